@@ -1,0 +1,12 @@
+/*
+ * Names the landing solvers Entry, Touchdown and Gfold; Entry is the zero value and so the
+ * default.
+ */
+namespace AdvancedFlightComputer.Features.Ui.Logic;
+
+internal enum LandSolver
+{
+    Entry,
+    Touchdown,
+    Gfold,
+}

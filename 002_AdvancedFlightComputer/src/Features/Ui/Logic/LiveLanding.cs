@@ -1,0 +1,14 @@
+/*
+ * Names which landing guidance is live, with None as the zero value when none is.
+ */
+namespace AdvancedFlightComputer.Features.Ui.Logic;
+
+internal enum LiveLanding
+{
+    None,
+    Boostback,
+    Entry,
+    Touchdown,
+    Gfold,
+    Hover,
+}

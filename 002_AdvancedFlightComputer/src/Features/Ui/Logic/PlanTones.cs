@@ -1,0 +1,25 @@
+/*
+ * Defines the tones for passes, plans and rows; each enum defaults to its first member.
+ */
+namespace AdvancedFlightComputer.Features.Ui.Logic;
+
+internal enum PassTone
+{
+    Inside,
+    Plain,
+    Far,
+}
+
+internal enum PlanTone
+{
+    Plain,
+    Good,
+    Warn,
+}
+
+internal enum RowTone
+{
+    Normal,
+    Dim,
+    Bright,
+}

@@ -1,0 +1,20 @@
+/*
+ * Warn is the zero value, so a row whose ink source is never set reads as Warn rather than a
+ * neutral ink.
+ */
+namespace AdvancedFlightComputer.Features.Ui.Logic;
+
+/// <summary>What sets a row's ink.</summary>
+internal enum TableInk
+{
+    Warn,
+    Danger,
+    WarnDim,
+    DangerDim,
+    Stock,
+    Afc,
+    WarnOnBand,
+    DangerOnBand,
+    Method,
+    MethodDim,
+}

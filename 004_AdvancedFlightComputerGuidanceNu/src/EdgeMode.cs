@@ -1,0 +1,8 @@
+namespace AdvancedFlightComputer.Guidance.Numerics;
+
+public enum EdgeMode
+{
+    Linear,
+    Clamp,
+    Native,
+}

@@ -1,0 +1,10 @@
+namespace AdvancedFlightComputer.Guidance.Numerics.Flight;
+
+public enum ImpactStatus
+{
+    Impact,
+    NoImpactWithinHorizon,
+    StepLimit,
+    StartedBelowSurface,
+    Invalid,
+}

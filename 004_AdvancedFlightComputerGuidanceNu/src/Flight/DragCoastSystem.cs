@@ -11,9 +11,6 @@
  */
 using System;
 using System.Runtime.CompilerServices;
-using AdvancedFlightComputer.Coordinates;
-using AdvancedFlightComputer.Ephemeris;
-using AdvancedFlightComputer.Physics;
 
 namespace AdvancedFlightComputer.Guidance.Numerics.Flight
 {
@@ -647,6 +644,57 @@ namespace AdvancedFlightComputer.Guidance.Numerics.Flight
             if (bestMag < 1e-6 * (gNorm * gNorm))
             {
                 freeDir[0] = freeDir[1] = freeDir[2] = 0.0;
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The velocity change that cancels the horizontal part of the impact miss to first order,
+        /// scaled by <paramref name="lambda"/>: G·Δv = -λ·(miss - (miss·up)·up), with G the ground
+        /// sensitivity dGroundDv and up the vertical at the impact. The impact only moves along
+        /// the surface, so G has no vertical reach and one free direction; the third equation
+        /// keeps Δv orthogonal to that direction (<paramref name="freeDir"/>, or
+        /// <see cref="FreeDirection"/> of G when empty, or up when G has none). Returns false (and
+        /// a zero Δv) for non-finite input, a zero up vector or a singular system.
+        /// </summary>
+        public static bool Correction(ReadOnlySpan<double> dGroundDv, ReadOnlySpan<double> miss, ReadOnlySpan<double> up,
+            double lambda, Span<double> dv, ReadOnlySpan<double> freeDir)
+        {
+            if (dGroundDv.Length < 9) throw new ArgumentException("Need a 3x3.", nameof(dGroundDv));
+            if (miss.Length < 3) throw new ArgumentException("Need 3.", nameof(miss));
+            if (up.Length < 3) throw new ArgumentException("Need 3.", nameof(up));
+            if (dv.Length < 3) throw new ArgumentException("Need room for 3.", nameof(dv));
+
+            dv[0] = dv[1] = dv[2] = 0.0;
+            double ul = Math.Sqrt(up[0] * up[0] + up[1] * up[1] + up[2] * up[2]);
+            if (!(ul > 0.0) || !double.IsFinite(ul) || !double.IsFinite(lambda)) return false;
+            double nx = up[0] / ul, ny = up[1] / ul, nz = up[2] / ul;
+
+            // The direction the step is kept orthogonal to.
+            Span<double> f = stackalloc double[3];
+            if (freeDir.Length >= 3) { f[0] = freeDir[0]; f[1] = freeDir[1]; f[2] = freeDir[2]; }
+            else if (!FreeDirection(dGroundDv, f)) { f[0] = nx; f[1] = ny; f[2] = nz; }
+
+            // A = P·G + n·fᵀ with P = I - n·nᵀ the horizontal projector; b = -λ·P·miss. The
+            // horizontal rows ask for the cancelled miss, the vertical row for f·Δv = 0.
+            Span<double> a = stackalloc double[9];
+            Span<double> b = stackalloc double[3];
+            Span<double> n = stackalloc double[3] { nx, ny, nz };
+            double mn = miss[0] * nx + miss[1] * ny + miss[2] * nz;
+            for (int c = 0; c < 3; c++)
+            {
+                double gn = dGroundDv[c] * nx + dGroundDv[3 + c] * ny + dGroundDv[6 + c] * nz;   // (nᵀG)_c
+                for (int r = 0; r < 3; r++)
+                    a[r * 3 + c] = dGroundDv[r * 3 + c] - n[r] * gn + n[r] * f[c];
+            }
+            for (int r = 0; r < 3; r++) b[r] = -lambda * (miss[r] - mn * n[r]);
+            for (int i = 0; i < 9; i++) if (!double.IsFinite(a[i])) return false;
+            for (int i = 0; i < 3; i++) if (!double.IsFinite(b[i])) return false;
+
+            if (!Solve3(a, b, dv) || !double.IsFinite(dv[0]) || !double.IsFinite(dv[1]) || !double.IsFinite(dv[2]))
+            {
+                dv[0] = dv[1] = dv[2] = 0.0;
                 return false;
             }
             return true;

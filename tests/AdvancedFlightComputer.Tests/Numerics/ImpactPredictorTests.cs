@@ -140,4 +140,30 @@ public class ImpactPredictorTests
         sys.Derivative(0, x, dx);
         Assert.Equal(0, dx[4].V, 1e-15);
     }
+    [Fact]
+    public void DragCoast_BodyAero_SuppliesTheWholeAeroForce()
+    {
+        // A tail-first body table whose only coefficient is 1.5 along the lead axis; the body
+        // axis is the reversed airspeed, so the force is pure drag of coefficient 1.5.
+        double[] mach = { 0.1, 2.0 }, a = { -20, 0, 20 }, b = { -20, 0, 20 };
+        var c = new double[3 * 18];
+        for (int i = 0; i < 18; i++) c[3 * i] = 1.5;
+        var atm = ExponentialAtmosphere.Earth;
+        var sys = new DragCoastSystem
+        {
+            Mu = Mu, MeanRadius = R, AreaOverMass = 0.01, Table = FlatDrag(0.8), Atmosphere = atm,
+            BodyAero = new BodyAeroTable(mach, a, b, c, noseFirst: false), RollRefZ = 1,
+        };
+        double h = 5000, v = 250;
+        Span<Dual> x = stackalloc Dual[6] { R + h, 0, 0, 0, v, 0 };
+        Span<Dual> dx = stackalloc Dual[6];
+        sys.Derivative(0, x, dx);
+        Assert.Equal(-0.5 * atm.Density(h) * v * v * 1.5 * 0.01, dx[4].V, 9);
+        Assert.Equal(0, dx[5].V, 9);
+
+        // A roll reference along the body axis leaves no frame, so the scalar table applies.
+        sys.RollRefZ = 0; sys.RollRefY = 1;
+        sys.Derivative(0, x, dx);
+        Assert.Equal(-0.5 * atm.Density(h) * v * v * 0.8 * 0.01, dx[4].V, 9);
+    }
 }

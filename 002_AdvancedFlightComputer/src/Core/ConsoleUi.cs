@@ -229,8 +229,6 @@ internal static partial class ConsoleUi
         ConsoleStyle.PopFont();
     }
 
-    public static string EscapeFormat(string text) => text.Replace("%", "%%");
-
     /// <summary>A hover card with a title; without one it is a plain tooltip.</summary>
     public static void Card(string title, string body)
     {

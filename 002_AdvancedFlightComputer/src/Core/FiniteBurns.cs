@@ -331,4 +331,11 @@ internal static partial class FiniteBurns
 
     private static bool IsFinite(double3 v) => double.IsFinite(v.X) && double.IsFinite(v.Y) && double.IsFinite(v.Z);
 
+    /// <summary>Whether any phase gives thrust for some time, so a finite burn can be flown.</summary>
+    public static bool HasThrust(ReadOnlySpan<KSA.FiniteBurnPhase> phases)
+    {
+        foreach (var phase in phases)
+            if (phase.Thrust > 0f && phase.Duration > 0) return true;
+        return false;
+    }
 }

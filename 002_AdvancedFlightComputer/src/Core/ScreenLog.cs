@@ -6,7 +6,6 @@
  */
 using System;
 using System.Reflection;
-using AdvancedFlightComputer.Features.Settings;
 using KSA;
 
 namespace AdvancedFlightComputer.Core;

@@ -146,6 +146,15 @@ internal static partial class StageControl
         return rebooting ? ProbeCorePower.Rebooting : ProbeCorePower.Good;
     }
 
+    /// <summary>Whether a battery on the consumer's circuit that the selection keeps still holds charge.</summary>
+    private static bool HasSelectedPower(PartTree tree, PowerConsumer consumer, Selection selection)
+    {
+        int circuit = tree.ElectricalCircuits.IndexFor(consumer.Parent.FullPart);
+        foreach (Battery battery in tree.ElectricalCircuits.Batteries(circuit))
+            if (selection.Contains(battery.Parent) && battery.Charge.Value() > 0) return true;
+        return false;
+    }
+
     /// <summary>The staging selection under evaluation; holds every part without one.</summary>
     private readonly record struct Selection(IReadOnlySet<Part>? Parts, bool Exclude)
     {

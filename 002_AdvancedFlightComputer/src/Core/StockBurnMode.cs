@@ -45,4 +45,15 @@ internal static partial class StockBurnMode
             ? VehicleReferenceFrame.Velocity : vehicle.VehicleRegion.GetVehicleReferenceFrame());
         vehicle.FlightComputer.BurnMode = mode;
     }
+
+    /// <summary>
+    /// Stock ends an auto-burn at once when the held burn has nothing left to deliver (the delta-v
+    /// to go no longer points along the target) or no engine can still burn.
+    /// </summary>
+    internal static bool WouldStopAtOnce(Vehicle vehicle, BurnTarget? heldTarget)
+    {
+        if (heldTarget == null) return true;
+        return Brutal.Numerics.double3.Dot(heldTarget.DeltaVToGoCci, heldTarget.DeltaVTargetCci) <= 0
+            || !VehiclePropellant.AnyUsable(vehicle, includeRcs: false);
+    }
 }

@@ -1,0 +1,139 @@
+/*
+ * The mod's entry class, found and called by the game's mod loader (StarMap). On load it creates
+ * the Harmony instance and applies the patches one class at a time, each through its guarded
+ * installer, so a game method that is missing turns off only the feature that needs it; the
+ * SharedVehicleHooks flags record which features' hooks loaded. Then it loads the UI settings and
+ * subscribes the features to the vehicle and save events. Once all mods are loaded it registers
+ * the AFC menu sections. Every frame it hands the frame on and draws the AFC menu in the game's
+ * main menu bar. On unload it removes every patch and leaves the game as it found it.
+ * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
+ * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
+ */
+using Brutal.ImGuiApi;
+using Brutal.Logging;
+using HarmonyLib;
+using KSA;
+using StarMap.API;
+
+namespace AdvancedFlightComputer.Core;
+
+[StarMapMod]
+internal sealed class AfcMod
+{
+    internal const string HarmonyId = "AdvancedFlightComputer";
+
+    private Harmony? _harmony;
+
+    /// <summary>Whether the simulation-step hook (FrameClock) loaded.</summary>
+    internal static bool FrameHookLoaded { get; private set; }
+
+    [StarMapImmediateLoad]
+    public void OnImmediateLoad(Mod mod)
+    {
+        _harmony = new Harmony(HarmonyId);
+        ApplyPatches(_harmony);
+        Load();
+        Subscribe();
+        DefaultCategory.Log.Info($"[AFC] Loaded from {mod.DirectoryPath}.");
+    }
+
+    [StarMapAllModsLoaded]
+    public void OnAllModsLoaded()
+    {
+        RegisterMenu();
+    }
+
+    [StarMapBeforeGui]
+    public void OnBeforeGui(double dt)
+    {
+        UiConfig.Tick();
+    }
+
+    [StarMapAfterGui]
+    public void OnAfterGui(double dt)
+    {
+        // The AFC menu sits in the game's main menu bar: beginning the bar again appends to it.
+        if (ImGui.BeginMainMenuBar())
+        {
+            AfcMenu.Draw();
+            ImGui.EndMainMenuBar();
+        }
+    }
+
+    [StarMapUnload]
+    public void OnUnload()
+    {
+        // Settings first, while the features can still write them.
+        UiConfig.Flush();
+        ScreenLog.RestoreOnUnload();
+        AfcMenu.Reset();
+        _harmony?.UnpatchAll(HarmonyId);
+        _harmony = null;
+        FrameHookLoaded = false;
+        SharedVehicleHooks.Reset();
+        SaveLoadObserver.Reset();
+        FrameClock.Reset();
+        PlannedBurnPhases.Reset();
+        DefaultCategory.Log.Info("[AFC] Unloaded.");
+    }
+
+    /// <summary>Each patch class through its own guarded installer; the flags follow the outcome.</summary>
+    private static void ApplyPatches(Harmony harmony)
+    {
+        FrameHookLoaded = TryPatchClass(harmony, typeof(SimStepHook));
+        SharedVehicleHooks.Outcome hooks = SharedVehicleHooks.Install(harmony);
+        SaveLoadObserver.Install(harmony);
+
+        SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
+        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
+        SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
+        SharedVehicleHooks.AutoStageEnabled = hooks.Tick;
+        SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+    }
+
+    private static void Load()
+    {
+        UiConfig.Load();
+    }
+
+    private static void RegisterMenu()
+    {
+        // The sections (the console's at 10, the targets window's at 20) register here with their
+        // features; the guidance switch is always drawn at the bottom of the menu.
+    }
+
+    private static void Subscribe()
+    {
+        SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
+        SaveLoadObserver.WorldClosing += OnWorldClosing;
+    }
+
+    // The per-save state of the world that is being left.
+    private static void OnWorldClosing()
+    {
+        FrameClock.Reset();
+        PlannedBurnPhases.Reset();
+    }
+
+    /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>
+    private static bool TryPatchClass(Harmony harmony, Type patchClass)
+    {
+        try
+        {
+            harmony.CreateClassProcessor(patchClass).Patch();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            LogHelper.WarnOnce("afc-patch:" + patchClass.Name, $"[AFC] Could not apply {patchClass.Name}; the features that need it stay off: {ex}");
+            return false;
+        }
+    }
+
+    /// <summary>Hands every simulation step to FrameClock before the vehicles move.</summary>
+    [HarmonyPatch(typeof(Universe), nameof(Universe.Simulate))]
+    private static class SimStepHook
+    {
+        private static void Prefix(in SimStep step) => FrameClock.Set(in step);
+    }
+}

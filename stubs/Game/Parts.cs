@@ -1,0 +1,624 @@
+// Stand-in for the game: a vehicle's parts and their modules (engines, RCS thrusters, tanks,
+// decouplers, control parts, power), its staging sequences and the staged burn performance.
+// Propellant is a mass per tank; engines burn it at their exhaust velocity; a fired decoupler drops
+// the parts below it.
+using System.Runtime.CompilerServices;
+using Brutal.Numerics;
+
+namespace KSA;
+
+[Flags]
+public enum DerivedData
+{
+    None = 0, ModulesCollected = 1, CollectedFueledEngines = 2, CollectedTanks = 4, CollectedDecouplers = 8, SequenceData = 16,
+}
+
+public abstract class ModuleBase
+{
+    public Part Parent { get; internal set; } = null!;
+}
+
+/// <summary>One part: its dry mass, modules and place in the tree.</summary>
+public sealed class Part
+{
+    private readonly List<ModuleBase> _modules = new();
+    private readonly List<Part> _children = new();
+
+    public Part(string id, double dryMass)
+    {
+        Id = id;
+        DryMass = dryMass;
+        Modules = new ModuleList(() => _modules);
+    }
+
+    public string Id { get; }
+    public double DryMass { get; }
+    public PartTree Tree { get; internal set; } = null!;
+    public Part? TreeParent { get; private set; }
+    public Part FullPart => this;
+    /// <summary>Attached to its parent as one structure (not through a decoupler).</summary>
+    public bool IsAttachedInternal { get; set; } = true;
+    /// <summary>The electrical circuit the part belongs to.</summary>
+    public int Circuit { get; set; }
+    public ModuleList Modules { get; }
+    public IReadOnlyList<Part> TreeChildren => _children;
+
+    public T Add<T>(T module) where T : ModuleBase
+    {
+        module.Parent = this;
+        _modules.Add(module);
+        return module;
+    }
+
+    public Part Attach(Part child, bool internalAttach = true)
+    {
+        child.TreeParent = this;
+        child.IsAttachedInternal = internalAttach;
+        _children.Add(child);
+        return child;
+    }
+
+    internal void Detach(Part child)
+    {
+        _children.Remove(child);
+        child.TreeParent = null;
+    }
+
+    internal IEnumerable<ModuleBase> AllModules => _modules;
+
+    public IEnumerable<Part> Subtree()
+    {
+        yield return this;
+        foreach (var c in _children)
+            foreach (var p in c.Subtree())
+                yield return p;
+    }
+}
+
+/// <summary>The modules of a part or a tree, by type.</summary>
+public sealed class ModuleList
+{
+    private readonly Func<IEnumerable<ModuleBase>> _source;
+    internal ModuleList(Func<IEnumerable<ModuleBase>> source) { _source = source; }
+    public Span<T> Get<T>() where T : class => _source().OfType<T>().ToArray().AsSpan();
+}
+
+/// <summary>Propellant held by one tank.</summary>
+public struct MoleState
+{
+    public double MassKg;
+}
+
+public sealed class MoleStates
+{
+    internal MoleState[] Items = [];
+    public ReadOnlySpan<MoleState> States => Items;
+}
+
+public struct RocketState
+{
+    public float Throttle;
+}
+
+public struct EmptyStruct { }
+
+/// <summary>Per-module state arrays of a tree.</summary>
+public sealed class ModuleStateStore
+{
+    internal readonly Dictionary<Type, object> Arrays = new();
+}
+
+/// <summary>The state array of one module type in a tree.</summary>
+public sealed class ModuleStateful<TModule, TState, TGlobal, TShared> where TState : struct
+{
+    internal TState[] Items = [];
+    public Span<TState> States => Items;
+
+    public static bool TryGetFrom(ModuleStateStore store, out ModuleStateful<TModule, TState, TGlobal, TShared>? states)
+    {
+        states = store.Arrays.TryGetValue(typeof(TModule), out var o) ? o as ModuleStateful<TModule, TState, TGlobal, TShared> : null;
+        return states != null;
+    }
+}
+
+public sealed class Tank : ModuleBase
+{
+    public Tank(double capacityKg) { CapacityKg = capacityKg; }
+    public double CapacityKg { get; }
+    public bool PropellantUseEnabled { get; set; } = true;
+    /// <summary>Index of this tank's propellant in the tree's moles.</summary>
+    public int MolesIdx { get; internal set; }
+}
+
+public sealed class TankList
+{
+    internal Tank[] Items = [];
+    public Span<Tank> Modules => Items;
+}
+
+/// <summary>A combustion core: the tanks it draws from.</summary>
+public class RocketCore
+{
+    public RocketCore(params Tank[] tanks) { Tanks = tanks; }
+    public Tank[] Tanks { get; }
+    public Rocket Rocket { get; internal set; } = null!;
+
+    /// <summary>Whether any enabled tank of the core holds propellant.</summary>
+    public bool ComputePropellantAvailable(ReadOnlySpan<MoleState> moles, bool burning)
+    {
+        foreach (var t in Tanks)
+            if (t.PropellantUseEnabled && t.MolesIdx < moles.Length && moles[t.MolesIdx].MassKg > 0) return true;
+        return false;
+    }
+}
+
+public sealed class SolidStack
+{
+    public bool IsValid { get; set; } = true;
+}
+
+public sealed class SolidMotor : RocketCore
+{
+    public SolidMotor(params Tank[] tanks) : base(tanks) { }
+    public SolidStack Stack { get; } = new();
+}
+
+/// <summary>A thrust source: vacuum thrust and exhaust velocity, fed by its cores.</summary>
+public class Rocket
+{
+    public Rocket(double thrust, double exhaustVelocity, params RocketCore[] cores)
+    {
+        Thrust = thrust;
+        ExhaustVelocity = exhaustVelocity;
+        Cores = cores;
+        foreach (var c in cores) c.Rocket = this;
+    }
+
+    public double Thrust { get; }
+    public double ExhaustVelocity { get; }
+    public double MassFlowRate => Thrust / ExhaustVelocity;
+    public RocketCore[] Cores { get; }
+    public float MinimumThrottle { get; init; }
+    public int StatesIdx { get; internal set; }
+}
+
+public sealed class SolidRocket : Rocket
+{
+    public SolidRocket(double thrust, double exhaustVelocity, params RocketCore[] cores) : base(thrust, exhaustVelocity, cores) { }
+}
+
+/// <summary>A main engine: lit by its sequence or by hand.</summary>
+public sealed class EngineController : ModuleBase
+{
+    public EngineController(params Rocket[] rockets) { Rockets = rockets; }
+    public Rocket[] Rockets { get; }
+    public bool IsActive { get; private set; }
+    public bool IsEnabled { get; set; } = true;
+    public Sequence? Sequence { get; internal set; }
+    public void SetIsActive(Vehicle vehicle, bool active) => IsActive = active && IsEnabled;
+}
+
+/// <summary>An RCS thruster block.</summary>
+public sealed class ThrusterController : ModuleBase
+{
+    public ThrusterController(params Rocket[] rockets) { Rockets = rockets; }
+    public Rocket[] Rockets { get; }
+    public bool IsActive { get; set; } = true;
+    public float MinimumPulseTime { get; init; } = 0.04f;
+}
+
+/// <summary>Separates the part's subtree (below it) from the vehicle when fired.</summary>
+public sealed class Decoupler : ModuleBase
+{
+    public bool IsEnabled { get; private set; } = true;
+    public bool IsActive { get; private set; }
+    public Sequence? Sequence { get; internal set; }
+    public void SetIsEnabled(bool enabled) => IsEnabled = enabled;
+    public void SetIsActive(Vehicle vehicle, bool active)
+    {
+        if (!active || IsActive || !IsEnabled) return;
+        IsActive = true;
+        vehicle.Parts.Drop(Parent);
+    }
+}
+
+/// <summary>A control part (probe core or command pod).</summary>
+public sealed class Control : ModuleBase { }
+
+public enum SequenceEnvironment { Any, Atmosphere, Vacuum }
+
+/// <summary>One staging row: its number and parts.</summary>
+public sealed class Sequence
+{
+    internal readonly List<Part> PartList = new();
+    public Sequence(int number) { Number = number; }
+    public int Number { get; }
+    public SequenceEnvironment Environment { get; set; }
+    public bool Activated { get; set; }
+    public ReadOnlySpan<Part> Parts => PartList.ToArray();
+}
+
+/// <summary>The staging rows in firing order; ActiveSequence is the index of the last fired (-1 before launch).</summary>
+public sealed class SequenceList
+{
+    internal readonly List<Sequence> Items = new();
+    public ReadOnlySpan<Sequence> Sequences => Items.ToArray();
+    public int ActiveSequence { get; private set; } = -1;
+    public bool Contains(Sequence sequence) => Items.Contains(sequence);
+
+    /// <summary>Fires the next row: its engines light, its decouplers separate.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ActivateNextSequence(Vehicle vehicle)
+    {
+        if (ActiveSequence + 1 >= Items.Count) return;
+        ActiveSequence++;
+        Sequence next = Items[ActiveSequence];
+        next.Activated = true;
+        foreach (var part in next.PartList.ToArray())
+        {
+            foreach (var e in part.Modules.Get<EngineController>()) e.SetIsActive(vehicle, true);
+            foreach (var d in part.Modules.Get<Decoupler>()) d.SetIsActive(vehicle, true);
+        }
+        ResetCaches();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetCaches() => CacheVersion++;
+
+    internal int CacheVersion;
+}
+
+// ---- power ----
+public enum PowerSwitchMode { Off, On }
+public enum PowerHold { None, Radiation, ElectricalFailure, ElectricalFault }
+public enum PowerDrain { None, Draining }
+public enum AvionicsHealth { Good, Dead, Destroyed }
+
+/// <summary>An amount of power (W).</summary>
+public readonly record struct Watts(double W)
+{
+    public double Value() => W;
+    public static Watts operator -(Watts a, Watts b) => new(a.W - b.W);
+    public static Watts operator +(Watts a, Watts b) => new(a.W + b.W);
+}
+
+/// <summary>An amount of energy (J).</summary>
+public readonly record struct Joules(double J)
+{
+    public double Value() => J;
+}
+
+public struct PowerConsumerState
+{
+    public bool Wanted;
+}
+
+public sealed class PowerConsumerList
+{
+    internal PowerConsumerState[] Items = [];
+    public ReadOnlySpan<PowerConsumerState> States => Items;
+}
+
+/// <summary>A module that draws electrical power, with its power switch.</summary>
+public sealed class PowerConsumer : ModuleBase
+{
+    public PowerConsumer(double watts) { Consumed = new Watts(watts); }
+    public Watts Consumed { get; }
+    /// <summary>Whether the module has a power switch.</summary>
+    public bool PowerSwitch { get; set; } = true;
+    public PowerSwitchMode Mode { get; set; } = PowerSwitchMode.On;
+    public PowerHold Hold { get; set; }
+    public bool StandbyInStorms { get; set; }
+    /// <summary>Whether the module wants power now (it draws it).</summary>
+    public bool Wanted { get; set; } = true;
+    internal int StatesIdx;
+    public bool IsWanted(ReadOnlySpan<PowerConsumerState> states) => StatesIdx < states.Length && states[StatesIdx].Wanted;
+    /// <summary>Whether the circuit of the part holds charge.</summary>
+    public bool HasPower(PartTree tree) =>
+        tree.ElectricalCircuits.Batteries(tree.ElectricalCircuits.IndexFor(Parent)).Any(b => b.Charge.Value() > 0);
+}
+
+public sealed class Battery : ModuleBase
+{
+    public Battery(double capacityJ, double chargeJ) { MaximumCapacity = new Joules(capacityJ); Charge = new Joules(chargeJ); }
+    public Joules MaximumCapacity { get; }
+    public Joules Charge { get; set; }
+}
+
+/// <summary>A power source (a solar panel...).</summary>
+public sealed class Generator : ModuleBase
+{
+    public Generator(double watts) { Supply = new Watts(watts); }
+    public Watts Supply { get; set; }
+}
+
+public sealed class Avionics : ModuleBase
+{
+    public AvionicsHealth Health { get; set; }
+    public double RebootingUntilS { get; set; } = double.NegativeInfinity;
+    public AvionicsHealth ComputeHealth() => Health;
+    public bool IsRebooting(double nowS) => nowS < RebootingUntilS;
+}
+
+public sealed class ElectricalCircuits
+{
+    private readonly PartTree _tree;
+    internal ElectricalCircuits(PartTree tree) { _tree = tree; }
+    public int IndexFor(Part part) => part.Circuit;
+    public IEnumerable<Battery> Batteries(int circuit) => _tree.Modules.Get<Battery>().ToArray().Where(b => b.Parent.Circuit == circuit);
+}
+
+/// <summary>The power outlook of a part's circuit.</summary>
+public readonly struct PowerForecast
+{
+    public Joules Charge { get; init; }
+    public Watts Draw { get; init; }
+    public Watts Supply { get; init; }
+    public PowerDrain Drain { get; init; }
+    /// <summary>Time until the charge runs out at the present net draw; end of time when not draining.</summary>
+    public UniverseTime Remaining { get; init; }
+
+    public static PowerForecast Compute(PartTree tree, Part part)
+    {
+        int circuit = tree.ElectricalCircuits.IndexFor(part);
+        double charge = tree.ElectricalCircuits.Batteries(circuit).Sum(b => b.Charge.Value());
+        var states = tree.PowerConsumers.States;
+        double draw = 0;
+        foreach (var c in tree.Modules.Get<PowerConsumer>())
+            if (c.Parent.Circuit == circuit && c.Mode != PowerSwitchMode.Off && c.IsWanted(states)) draw += c.Consumed.Value();
+        double supply = tree.Modules.Get<Generator>().ToArray().Where(g => g.Parent.Circuit == circuit).Sum(g => g.Supply.Value());
+        bool draining = draw > supply;
+        return new PowerForecast
+        {
+            Charge = new Joules(charge), Draw = new Watts(draw), Supply = new Watts(supply),
+            Drain = draining ? PowerDrain.Draining : PowerDrain.None,
+            Remaining = draining ? new UniverseTime(charge / (draw - supply)) : UniverseTime.EndOfTime,
+        };
+    }
+}
+
+// ---- crew ----
+public sealed class Habitat : ModuleBase
+{
+    public Part FullPart => Parent;
+}
+
+public sealed class IVASeat : ModuleBase
+{
+    public KeyHash AssignedKittenHash { get; set; }
+}
+
+/// <summary>A pressurised zone: its habitats and seats.</summary>
+public sealed class HabitatZone
+{
+    internal readonly List<Part> PartsInZone = new();
+    public List<Habitat> Habitats { get; } = new();
+    public List<IVASeat> Seats { get; } = new();
+
+    public static HabitatZone? FindZone(PartTree tree, Part part) => tree.Zones.FirstOrDefault(z => z.PartsInZone.Contains(part));
+}
+
+/// <summary>A vehicle's parts, their modules and module states.</summary>
+public sealed class PartTree
+{
+    private readonly List<Part> _parts = new();
+    internal readonly List<HabitatZone> Zones = new();
+
+    public PartTree(Part root)
+    {
+        Root = root;
+        Modules = new ModuleList(() => _parts.SelectMany(p => p.AllModules));
+        ElectricalCircuits = new ElectricalCircuits(this);
+        Rebuild();
+    }
+
+    public Part Root { get; }
+    public Part[] Parts => _parts.ToArray();
+    public int Count => _parts.Count;
+    public ModuleList Modules { get; }
+    public ModuleStateStore States { get; } = new();
+    public MoleStates Moles { get; } = new();
+    public TankList Tanks { get; } = new();
+    public SequenceList SequenceList { get; } = new();
+    public ElectricalCircuits ElectricalCircuits { get; }
+    public PowerConsumerList PowerConsumers { get; } = new();
+
+    /// <summary>Puts the parts of <paramref name="sequence"/>'s row in the staging list, in order.</summary>
+    public Sequence AddSequence(params Part[] parts)
+    {
+        var seq = new Sequence(SequenceList.Items.Count);
+        seq.PartList.AddRange(parts);
+        foreach (var p in parts)
+        {
+            foreach (var e in p.Modules.Get<EngineController>()) e.Sequence = seq;
+            foreach (var d in p.Modules.Get<Decoupler>()) d.Sequence = seq;
+        }
+        SequenceList.Items.Add(seq);
+        return seq;
+    }
+
+    public void EnsureDerived(DerivedData data) { }
+
+    /// <summary>Gathers the habitat zones: one per habitat part, holding it and the parts attached to it internally.</summary>
+    public void EnsureHabitatZones()
+    {
+        Zones.Clear();
+        foreach (var habitat in Modules.Get<Habitat>())
+        {
+            var zone = new HabitatZone();
+            zone.Habitats.Add(habitat);
+            foreach (var p in habitat.Parent.Subtree().TakeWhile(_ => true))
+                if (p == habitat.Parent || p.IsAttachedInternal && p.TreeParent == habitat.Parent)
+                {
+                    zone.PartsInZone.Add(p);
+                    zone.Seats.AddRange(p.Modules.Get<IVASeat>().ToArray());
+                }
+            Zones.Add(zone);
+        }
+    }
+
+    /// <summary>Propellant mass in the tank.</summary>
+    public double PropellantOf(Tank tank) => Moles.Items[tank.MolesIdx].MassKg;
+
+    public void SetPropellant(Tank tank, double massKg) => Moles.Items[tank.MolesIdx].MassKg = Math.Clamp(massKg, 0, tank.CapacityKg);
+
+    public double TotalMass => _parts.Sum(p => p.DryMass) + Moles.Items.Sum(m => m.MassKg);
+
+    /// <summary>Removes the subtree below <paramref name="decouplerPart"/> (the parts it held).</summary>
+    internal void Drop(Part decouplerPart)
+    {
+        foreach (var child in decouplerPart.TreeChildren.ToArray())
+            decouplerPart.Detach(child);
+        Rebuild();
+        SequenceList.ResetCaches();
+    }
+
+    /// <summary>Re-reads the parts below the root and renumbers the module states (keeping propellant).</summary>
+    public void Rebuild()
+    {
+        var oldMoles = Moles.Items;
+        var oldTanks = Tanks.Items;
+        _parts.Clear();
+        _parts.AddRange(Root.Subtree());
+        foreach (var p in _parts) p.Tree = this;
+        var tanks = Modules.Get<Tank>().ToArray();
+        var moles = new MoleState[tanks.Length];
+        for (int i = 0; i < tanks.Length; i++)
+        {
+            int old = Array.IndexOf(oldTanks, tanks[i]);
+            moles[i].MassKg = old >= 0 ? oldMoles[old].MassKg : tanks[i].CapacityKg;
+            tanks[i].MolesIdx = i;
+        }
+        Moles.Items = moles;
+        Tanks.Items = tanks;
+        var rockets = Modules.Get<EngineController>().ToArray().SelectMany(e => e.Rockets)
+            .Concat(Modules.Get<ThrusterController>().ToArray().SelectMany(t => t.Rockets)).ToArray();
+        for (int i = 0; i < rockets.Length; i++) rockets[i].StatesIdx = i;
+        States.Arrays[typeof(Rocket)] = new ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct> { Items = new RocketState[rockets.Length] };
+        var consumers = Modules.Get<PowerConsumer>().ToArray();
+        var cstates = new PowerConsumerState[consumers.Length];
+        for (int i = 0; i < consumers.Length; i++)
+        {
+            consumers[i].StatesIdx = i;
+            cstates[i].Wanted = consumers[i].Wanted;
+        }
+        PowerConsumers.Items = cstates;
+    }
+
+    internal Span<RocketState> RocketStates =>
+        ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<RocketState>.Empty;
+}
+
+// ---- staged performance ----
+/// <summary>One phase of the staged drain: thrust, flow, start mass and duration.</summary>
+public readonly record struct SequencePhaseInfo(double Thrust, double MassFlowRate, double StartMass, double Duration, bool EndsWithStaging);
+
+/// <summary>A core burning in the drain simulation.</summary>
+public sealed class CoreDrainState
+{
+    public CoreDrainState(RocketCore core) { Core = core; }
+    public RocketCore Core { get; }
+    public bool Active { get; set; } = true;
+}
+
+/// <summary>
+/// The vehicle's burn at full throttle from now on, stage after stage: the lit engines burn until
+/// their tanks run dry, then the next row fires (its decouplers drop their parts, its engines light).
+/// </summary>
+public sealed class SequencePerformanceList
+{
+    private const int MaxPhases = 32;
+    private readonly PartTree _tree;
+    private readonly List<SequencePhaseInfo> _phases = new();
+    private List<CoreDrainState> activeCores = new();
+    private int activeCoreCount;
+
+    public SequencePerformanceList(PartTree tree) { _tree = tree; }
+
+    public IReadOnlyList<SequencePhaseInfo> Phases => _phases;
+
+    public void RecomputeForFlight(double ambientPressure)
+    {
+        _phases.Clear();
+        RunDrainSimulation(ambientPressure, _phases);
+    }
+
+    /// <summary>Copies the phases into <paramref name="output"/>; the count written.</summary>
+    public int FillStagedBurn(bool fullThrottle, FiniteBurnPhase[] output)
+    {
+        int n = Math.Min(output.Length, _phases.Count);
+        for (int i = 0; i < n; i++)
+        {
+            var p = _phases[i];
+            output[i] = new FiniteBurnPhase((float)p.Thrust, (float)p.MassFlowRate, p.StartMass, p.Duration, p.EndsWithStaging);
+        }
+        return n;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RunDrainSimulation(double ambientPressure, List<SequencePhaseInfo> phases)
+    {
+        var tanks = _tree.Tanks.Items;
+        double[] fuel = tanks.Select(t => t.PropellantUseEnabled ? _tree.PropellantOf(t) : 0).ToArray();
+        var dropped = new HashSet<Part>();
+        var lit = new HashSet<EngineController>(_tree.Modules.Get<EngineController>().ToArray().Where(e => e.IsActive));
+        var rows = _tree.SequenceList.Items;
+        int next = _tree.SequenceList.ActiveSequence + 1;
+        double mass = _tree.TotalMass;
+        while (phases.Count < MaxPhases)
+        {
+            activeCores.Clear();
+            foreach (var e in lit)
+                foreach (var r in e.Rockets)
+                    foreach (var c in r.Cores)
+                        if (c.Tanks.Any(t => fuel[t.MolesIdx] > 0)) activeCores.Add(new CoreDrainState(c));
+            activeCoreCount = activeCores.Count;
+            if (activeCoreCount == 0)
+            {
+                if (next >= rows.Count) break;
+                mass -= Fire(rows[next++], lit, dropped, fuel);
+                continue;
+            }
+            // each burning rocket's flow is split over its cores' tanks that still hold propellant
+            double thrust = 0, flow = 0;
+            var demand = new double[fuel.Length];
+            foreach (var r in activeCores.Select(c => c.Core.Rocket).Distinct())
+            {
+                var feeding = r.Cores.SelectMany(c => c.Tanks).Where(t => fuel[t.MolesIdx] > 0).Distinct().ToArray();
+                if (feeding.Length == 0) continue;
+                thrust += r.Thrust;
+                flow += r.MassFlowRate;
+                foreach (var t in feeding) demand[t.MolesIdx] += r.MassFlowRate / feeding.Length;
+            }
+            double duration = double.PositiveInfinity;
+            for (int i = 0; i < fuel.Length; i++)
+                if (demand[i] > 0) duration = Math.Min(duration, fuel[i] / demand[i]);
+            bool staging = next < rows.Count;
+            phases.Add(new SequencePhaseInfo(thrust, flow, mass, duration, staging));
+            if (!double.IsFinite(duration)) break;
+            for (int i = 0; i < fuel.Length; i++) fuel[i] = Math.Max(0, fuel[i] - demand[i] * duration);
+            mass -= flow * duration;
+        }
+    }
+
+    // fires one row in the simulation; the mass it drops
+    private double Fire(Sequence row, HashSet<EngineController> lit, HashSet<Part> dropped, double[] fuel)
+    {
+        double lost = 0;
+        foreach (var part in row.PartList)
+        {
+            if (dropped.Contains(part)) continue;
+            foreach (var e in part.Modules.Get<EngineController>()) if (e.IsEnabled) lit.Add(e);
+            if (part.Modules.Get<Decoupler>().Length == 0) continue;
+            foreach (var child in part.TreeChildren)
+                foreach (var p in child.Subtree())
+                    if (dropped.Add(p))
+                    {
+                        lost += p.DryMass;
+                        foreach (var t in p.Modules.Get<Tank>()) { lost += fuel[t.MolesIdx]; fuel[t.MolesIdx] = 0; }
+                        foreach (var e in p.Modules.Get<EngineController>()) lit.Remove(e);
+                    }
+        }
+        return lost;
+    }
+}

@@ -1,0 +1,237 @@
+// Stand-in for the game: time, the universe and its current system, the game's settings, its
+// documents folder, alerts and the program's frame. Time advances by the frame step; each frame
+// steps the vehicles (Vehicle.Update), then draws the game's UI between the loader's BeforeGui and
+// AfterGui calls.
+using Brutal.ImGuiApi;
+using Brutal.Numerics;
+
+namespace KSA;
+
+/// <summary>A point in simulation time, in seconds since the epoch.</summary>
+public readonly struct UniverseTime : IEquatable<UniverseTime>, IComparable<UniverseTime>
+{
+    private readonly double _seconds;
+    public UniverseTime(double seconds) { _seconds = seconds; }
+    public static UniverseTime Zero => default;
+    /// <summary>"Never": the time of an event that does not come.</summary>
+    public static UniverseTime EndOfTime => new(double.PositiveInfinity);
+    public double Seconds() => _seconds;
+    public bool IsEndOfTime() => double.IsPositiveInfinity(_seconds);
+    public static UniverseTime operator +(UniverseTime a, UniverseTime b) => new(a._seconds + b._seconds);
+    public static UniverseTime operator +(UniverseTime a, double s) => new(a._seconds + s);
+    public static UniverseTime operator -(UniverseTime a, UniverseTime b) => new(a._seconds - b._seconds);
+    public static UniverseTime operator -(UniverseTime a, double s) => new(a._seconds - s);
+    public static UniverseTime operator *(UniverseTime a, double s) => new(a._seconds * s);
+    public static UniverseTime operator *(double s, UniverseTime a) => new(a._seconds * s);
+    public static UniverseTime operator /(UniverseTime a, double s) => new(a._seconds / s);
+    public static bool operator <(UniverseTime a, UniverseTime b) => a._seconds < b._seconds;
+    public static bool operator >(UniverseTime a, UniverseTime b) => a._seconds > b._seconds;
+    public static bool operator <=(UniverseTime a, UniverseTime b) => a._seconds <= b._seconds;
+    public static bool operator >=(UniverseTime a, UniverseTime b) => a._seconds >= b._seconds;
+    public static bool operator ==(UniverseTime a, UniverseTime b) => a._seconds == b._seconds;
+    public static bool operator !=(UniverseTime a, UniverseTime b) => a._seconds != b._seconds;
+    public bool Equals(UniverseTime o) => _seconds == o._seconds;
+    public override bool Equals(object? o) => o is UniverseTime t && Equals(t);
+    public override int GetHashCode() => _seconds.GetHashCode();
+    public int CompareTo(UniverseTime o) => _seconds.CompareTo(o._seconds);
+    public override string ToString() => FormattableString.Invariant($"T+{_seconds:0.00}s");
+}
+
+/// <summary>One simulation step: from <see cref="PreviousTime"/> to <see cref="NextTime"/>.</summary>
+public readonly struct SimStep
+{
+    public SimStep(UniverseTime previousTime, UniverseTime nextTime)
+    {
+        PreviousTime = previousTime;
+        NextTime = nextTime;
+    }
+
+    public UniverseTime PreviousTime { get; }
+    public UniverseTime NextTime { get; }
+    public double DeltaTime => (NextTime - PreviousTime).Seconds();
+}
+
+public sealed class SimulationSettings
+{
+    /// <summary>Flight computer runs per second.</summary>
+    public float MaxFlightComputerRate = 10f;
+}
+
+public sealed class GameSettings
+{
+    public static GameSettings? Current { get; set; } = new();
+    public SimulationSettings? Simulation { get; set; } = new();
+}
+
+public static class Constants
+{
+    /// <summary>
+    /// The game's documents folder. The stand-in never uses the user's documents: it takes the
+    /// AFC_GAME_DOCUMENTS environment variable, else a folder under the temp dir.
+    /// </summary>
+    public static string DocumentsFolderPath { get; set; } =
+        Environment.GetEnvironmentVariable("AFC_GAME_DOCUMENTS") is { Length: > 0 } path
+            ? path
+            : Path.Combine(Path.GetTempPath(), "afc-game-documents");
+}
+
+/// <summary>The rules of the running game.</summary>
+public sealed class GameRules
+{
+    public bool LifeSupport;
+    public bool Radiation;
+}
+
+public sealed class KittenCondition
+{
+    /// <summary>Time from which the kitten is incapacitated; end of time when healthy.</summary>
+    public UniverseTime IncapacitatedFrom = UniverseTime.EndOfTime;
+    public bool IsIncapacitated(UniverseTime now) => now >= IncapacitatedFrom;
+}
+
+public sealed class KittenRosterEntryData
+{
+    public KittenRosterEntryData(KeyHash hash) { Hash = hash; }
+    public KeyHash Hash { get; }
+    public bool Kia;
+    public KittenCondition Condition { get; } = new();
+}
+
+public sealed class KittenRoster
+{
+    private readonly Dictionary<KeyHash, KittenRosterEntryData> _entries = new();
+    public KittenRosterEntryData Add(KeyHash hash) => _entries[hash] = new KittenRosterEntryData(hash);
+    public KittenRosterEntryData? Find(KeyHash hash) => _entries.GetValueOrDefault(hash);
+}
+
+/// <summary>A hashed key (of a kitten, a vehicle...); Zero is "none".</summary>
+public readonly record struct KeyHash(ulong Value)
+{
+    public static KeyHash Zero => default;
+    public static KeyHash Of(string key) => new((ulong)StringComparer.Ordinal.GetHashCode(key) | 1UL);
+}
+
+/// <summary>The universe: the current system and the simulation clock.</summary>
+public static class Universe
+{
+    private static UniverseTime _time;
+
+    public static CelestialSystem? CurrentSystem { get; set; }
+    public static GameRules Rules { get; set; } = new();
+    public static KittenRoster KittenRoster { get; set; } = new();
+
+    public static UniverseTime GetElapsedTime() => _time;
+    public static double GetElapsedSeconds() => _time.Seconds();
+
+    /// <summary>Starts a new world at <paramref name="time"/> with the given system.</summary>
+    public static void Start(CelestialSystem system, UniverseTime time)
+    {
+        CurrentSystem = system;
+        _time = time;
+    }
+
+    /// <summary>Advances the clock by one step and moves every vehicle of the system over it.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void Simulate(in SimStep step)
+    {
+        foreach (var vehicle in CurrentSystem?.All.OfType<Vehicle>().ToArray() ?? [])
+            if (!vehicle.IsDisposed)
+                vehicle.Update(step.PreviousTime, step.DeltaTime);
+        _time = step.NextTime;
+    }
+
+    /// <summary>Loads the save in <paramref name="saveDirectory"/>: the world it holds becomes current.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void LoadFrom(DirectoryInfo saveDirectory)
+    {
+        string file = Path.Combine(saveDirectory.FullName, "universe.txt");
+        if (File.Exists(file) && double.TryParse(File.ReadAllText(file), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out double seconds))
+            _time = new UniverseTime(seconds);
+    }
+
+    /// <summary>Writes the world to the save in <paramref name="saveDirectory"/>.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void SaveTo(DirectoryInfo saveDirectory)
+    {
+        saveDirectory.Create();
+        File.WriteAllText(Path.Combine(saveDirectory.FullName, "universe.txt"),
+            _time.Seconds().ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+    }
+}
+
+/// <summary>The game's message console.</summary>
+public sealed class GameConsole
+{
+    public bool MessageFading { get; private set; } = true;
+    public List<string> Messages { get; } = new();
+    public void DisableMessageFading() => MessageFading = false;
+    public void EnableMessageFading() => MessageFading = true;
+}
+
+/// <summary>The program: the controlled vehicle, the console window and the frame.</summary>
+public static class Program
+{
+    public static GameConsole? ConsoleWindow = new();
+    public static Vehicle? ControlledVehicle { get; set; }
+    public static bool IsEditorOpen { get; set; }
+
+    /// <summary>The loader's per-frame calls (the mods' BeforeGui and AfterGui).</summary>
+    public static event Action<double>? BeforeGui;
+    public static event Action<double>? AfterGui;
+
+    /// <summary>
+    /// One frame: the simulation steps by <paramref name="dt"/>, then the UI is drawn: the loader's
+    /// BeforeGui, the game's main menu bar, the loader's AfterGui.
+    /// </summary>
+    public static void RunFrame(double dt)
+    {
+        UniverseTime now = Universe.GetElapsedTime();
+        var step = new SimStep(now, now + dt);
+        Universe.Simulate(in step);
+        ImGuiHost.NewFrame();
+        BeforeGui?.Invoke(dt);
+        DrawMainMenuBar();
+        AfterGui?.Invoke(dt);
+    }
+
+    private static void DrawMainMenuBar()
+    {
+        if (!ImGui.BeginMainMenuBar()) return;
+        if (ImGui.BeginMenu("Game"))
+        {
+            if (ImGui.MenuItem("Quit")) ConsoleWindow?.Messages.Add("Quit pressed");
+            ImGui.EndMenu();
+        }
+        if (ImGui.BeginMenu("View"))
+        {
+            bool planner = TransferPlanner.ShowPlanWindow;
+            if (ImGui.MenuItem("Transfer Planner", "", ref planner)) TransferPlanner.ShowPlanWindow = planner;
+            ImGui.EndMenu();
+        }
+        ImGui.EndMainMenuBar();
+    }
+}
+
+/// <summary>On-screen notices.</summary>
+public static class TimedAlert
+{
+    public static List<string> Shown { get; } = new();
+
+    public static void Create(string text, byte4 color, double seconds) => Shown.Add(text);
+    public static void CreateWarning(string text, double seconds) => Shown.Add("WARNING: " + text);
+}
+
+/// <summary>A localised message with {0}-style arguments.</summary>
+public sealed class LString
+{
+    private readonly string _text;
+    public LString(string text) { _text = text; }
+    public string Format(params object[] args) => string.Format(System.Globalization.CultureInfo.InvariantCulture, _text, args);
+}
+
+public static class LStrings
+{
+    public static LString AlertAutoBurnStopped { get; } = new("Auto burn stopped.");
+    public static LString AlertAutoBurnStoppedVehicle { get; } = new("Auto burn of {0} stopped.");
+}

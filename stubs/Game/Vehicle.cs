@@ -1,0 +1,413 @@
+// Stand-in for the game: the vehicle and its flight computer. A vehicle is simple real state: its
+// position and velocity around its parent body (CCI), an attitude (body to CCI) that a run or a
+// test sets, a throttle, and its parts. Update moves it under point-mass gravity and the thrust of
+// its lit engines along its body +X axis, burning their propellant; nothing more (no aero, no
+// collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
+// thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
+// the burn's delta-v is delivered or the propellant runs out.
+using System.Runtime.CompilerServices;
+using Brutal.Numerics;
+
+namespace KSA;
+
+public enum FlightComputerBurnMode { None, Manual, Auto, AutoBurn, Burn, Executing, NextNodeWarp, VabStage }
+public enum FlightComputerAction { AutoWarp }
+public enum CommandPodCrew { Unmanned, CrewedIncapacitated, CrewedGoood }
+/// <summary>Probe-core power rungs, worst first: a higher value is a better rung.</summary>
+public enum ProbeCorePower { Destroyed, ModuleOff, NoCircuitPower, InStorm, Rebooting, Good }
+public enum VehicleControl { None, Limited, Full }
+
+[Flags]
+public enum ThrusterMapFlags { None = 0, PitchUp = 1, PitchDown = 2, YawLeft = 4, YawRight = 8, RollLeft = 16, RollRight = 32 }
+
+/// <summary>The pilot's manual inputs this frame.</summary>
+public sealed class ManualControlInputs
+{
+    public ThrusterMapFlags ThrusterCommandFlags;
+}
+
+public enum VehicleReferenceFrame { Inertial, Surface, Orbital, Velocity, BurnTarget }
+
+/// <summary>Where a vehicle is (near its parent's surface or in space).</summary>
+public sealed class VehicleRegion
+{
+    private readonly Vehicle _vehicle;
+    internal VehicleRegion(Vehicle vehicle) { _vehicle = vehicle; }
+    public VehicleReferenceFrame GetVehicleReferenceFrame() =>
+        _vehicle.Altitude < Math.Max(_vehicle.Parent.GetAtmosphereRadius() - _vehicle.Parent.MeanRadius, 10_000)
+            ? VehicleReferenceFrame.Surface : VehicleReferenceFrame.Orbital;
+}
+
+public static class VehicleRegionEx
+{
+    public static VehicleReferenceFrame GetVehicleReferenceFrame(VehicleRegion region) => region.GetVehicleReferenceFrame();
+}
+
+/// <summary>A planned burn: its time and impulsive delta-v in the velocity-local frame.</summary>
+public class Burn
+{
+    public Burn(Vehicle vehicle, UniverseTime time, double3 deltaVVlf)
+    {
+        Vehicle = vehicle;
+        Time = time;
+        DeltaVVlf = deltaVVlf;
+    }
+
+    public Vehicle Vehicle { get; }
+    public UniverseTime Time { get; }
+    public UniverseTime ImpulseTime => Time;
+    public double3 DeltaVVlf { get; }
+    public FlightPlan? FlightPlan { get; set; }
+}
+
+/// <summary>The burn the flight computer is loaded with, and its progress.</summary>
+public class BurnTarget
+{
+    public BurnTarget(Burn burn, UniverseTime ignitionTime, double3 deltaVTargetCci, double burnDuration)
+    {
+        Burn = burn;
+        IgnitionTime = ignitionTime;
+        DeltaVTargetCci = deltaVTargetCci;
+        BurnDuration = burnDuration;
+    }
+
+    public Burn Burn { get; }
+    public UniverseTime IgnitionTime { get; }
+    public UniverseTime ImpulsiveInstant => Burn.ImpulseTime;
+    public double3 DeltaVTargetCci { get; }
+    public double BurnDuration { get; }
+    public UniverseTime? StartedAt { get; internal set; }
+    public float3 DeltaVAccumCci { get; internal set; }
+    public double3 DeltaVToGoCci => DeltaVTargetCci - double3.Unpack(DeltaVAccumCci);
+}
+
+public sealed class BurnPlan
+{
+    internal readonly List<Burn> Burns = new();
+    public int BurnCount => Burns.Count;
+    public Burn? FindFirstExecutableBurn() => Burns.Where(b => b.Time >= Universe.GetElapsedTime() - 600).MinBy(b => b.Time.Seconds());
+    public bool TryGetBurn(int index, out Burn? burn)
+    {
+        burn = index >= 0 && index < Burns.Count ? Burns[index] : null;
+        return burn != null;
+    }
+    public int TryGetBurnIndex(Burn burn) => Burns.IndexOf(burn);
+}
+
+/// <summary>Peak performance of the lit engines.</summary>
+public readonly record struct EnginePerformance(float Thrust, float MassFlowRate, float ExhaustVelocity, float MinThrottle);
+
+public readonly record struct MassProperties(double Mass);
+
+/// <summary>The vehicle's flight computer: burn mode, burn plan and the loaded burn.</summary>
+public sealed class FlightComputer
+{
+    private readonly Vehicle _vehicle;
+    internal FlightComputer(Vehicle vehicle) { _vehicle = vehicle; }
+
+    public FlightComputerBurnMode BurnMode { get; set; } = FlightComputerBurnMode.Manual;
+    public BurnPlan BurnPlan { get; } = new();
+    public BurnTarget? Burn { get; private set; }
+    public bool AutoBurnCompleted { get; private set; }
+    public bool AutoBurnStoppedOutOfPropellant { get; private set; }
+    public double AmbientPressure => _vehicle.AmbientPressure;
+    public MassProperties TotalMassPropsBody => new(_vehicle.TotalMass);
+
+    public EnginePerformance ActiveEnginePerformanceMax
+    {
+        get
+        {
+            double thrust = 0, flow = 0;
+            foreach (var r in _vehicle.LitRockets()) { thrust += r.Thrust; flow += r.MassFlowRate; }
+            return new EnginePerformance((float)thrust, (float)flow, flow > 0 ? (float)(thrust / flow) : 0f, 0f);
+        }
+    }
+
+    /// <summary>The lit engines at full throttle until their propellant runs out: one phase.</summary>
+    public ReadOnlySpan<FiniteBurnPhase> GetFullThrottlePhases()
+    {
+        var perf = ActiveEnginePerformanceMax;
+        if (perf.Thrust <= 0) return ReadOnlySpan<FiniteBurnPhase>.Empty;
+        double fuel = _vehicle.LitRockets().SelectMany(r => r.Cores).SelectMany(c => c.Tanks).Distinct()
+            .Sum(t => _vehicle.Parts.PropellantOf(t));
+        return new[] { new FiniteBurnPhase(perf.Thrust, perf.MassFlowRate, _vehicle.TotalMass, fuel / perf.MassFlowRate, false) };
+    }
+
+    /// <summary>Adds a burn to the plan and loads the first executable one.</summary>
+    public void AddBurn(Burn burn)
+    {
+        BurnPlan.Burns.Add(burn);
+        LoadFirstBurn();
+    }
+
+    public void RemoveBurn(Burn burn)
+    {
+        BurnPlan.Burns.Remove(burn);
+        if (Burn?.Burn == burn) Burn = null;
+        LoadFirstBurn();
+    }
+
+    private void LoadFirstBurn()
+    {
+        if (Burn != null || BurnPlan.FindFirstExecutableBurn() is not { } burn) return;
+        var at = _vehicle.Orbit!.GetStateVectorsAt(burn.Time);
+        double3 dvCci = Double3Ex.Transform(burn.DeltaVVlf, QuaternionEx.OrIdentity(at.GetVlf2ParentCci()));
+        double duration = FiniteBurnPredictor.BurnDuration(GetFullThrottlePhases(), burn.DeltaVVlf.Length());
+        Burn = new BurnTarget(burn, double.IsFinite(duration) ? burn.Time - duration / 2 : burn.Time, dvCci, duration);
+    }
+
+    /// <summary>Stock auto-burn for one step; true while it fires.</summary>
+    internal bool RunAutoBurn(UniverseTime time, double dt)
+    {
+        AutoBurnCompleted = false;
+        AutoBurnStoppedOutOfPropellant = false;
+        if (BurnMode != FlightComputerBurnMode.AutoBurn || Burn is not { } target || time < target.IgnitionTime) return false;
+        double3 toGo = target.DeltaVToGoCci;
+        if (double3.Dot(toGo, target.DeltaVTargetCci) <= 0 || toGo.Length() < 0.01)
+        {
+            AutoBurnCompleted = true;
+            ReleaseBurn(_vehicle);
+            return false;
+        }
+        if (!_vehicle.LitRockets().Any())
+        {
+            AutoBurnStoppedOutOfPropellant = true;
+            ReleaseBurn(_vehicle);
+            return false;
+        }
+        target.StartedAt ??= time;
+        _vehicle.Attitude = Vehicle.PointingAlong(toGo);
+        _vehicle.Throttle = 1f;
+        return true;
+    }
+
+    internal void Accumulate(double3 dvCci)
+    {
+        if (Burn is { StartedAt: not null } target)
+            target.DeltaVAccumCci = float3.Pack(double3.Unpack(target.DeltaVAccumCci) + dvCci);
+    }
+
+    /// <summary>Ends the loaded burn (completed or out of propellant): it leaves the plan, the mode goes manual.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReleaseBurn(Vehicle vehicle)
+    {
+        if (Burn is { } target) BurnPlan.Burns.Remove(target.Burn);
+        Burn = null;
+        BurnMode = FlightComputerBurnMode.Manual;
+        vehicle.Throttle = 0f;
+    }
+}
+
+/// <summary>A vehicle: parts, flight computer and its motion around its parent body.</summary>
+public class Vehicle : Astronomical
+{
+    private ManualControlInputs? manualControlInputs = new();
+    private readonly HashSet<Enum> _setEnums = new();
+    private double3 _position, _velocity;
+
+    public Vehicle(string id, Celestial parent, PartTree parts) : base(id)
+    {
+        Parent = parent;
+        Parts = parts;
+        FlightComputer = new FlightComputer(this);
+        VehicleRegion = new VehicleRegion(this);
+    }
+
+    public Celestial Parent { get; }
+    public PartTree Parts { get; }
+    public FlightComputer FlightComputer { get; }
+    public FlightPlan FlightPlan { get; } = new();
+    public VehicleRegion VehicleRegion { get; }
+    public VehicleReferenceFrame NavBallFrame { get; private set; } = VehicleReferenceFrame.Surface;
+    public bool IsDisposed { get; private set; }
+    public bool IsControllable { get; set; } = true;
+    public bool HasLaunched { get; private set; }
+    /// <summary>Resting on the surface (held there until the thrust beats the weight).</summary>
+    public bool Landed { get; private set; }
+    /// <summary>Body to CCI; the thrust acts along the body +X axis.</summary>
+    public doubleQuat Attitude { get; set; } = doubleQuat.Identity;
+    /// <summary>Throttle of the lit engines, 0..1.</summary>
+    public float Throttle { get; set; }
+    public double3 PositionCci => _position;
+    public double3 VelocityCci => _velocity;
+    public double TotalMass => Parts.TotalMass;
+    public double Altitude => _position.Length() - Parent.MeanRadius;
+    public double AmbientPressure => Parent is { } p && p.AtmosphereHeight > 0 && Altitude < p.AtmosphereHeight
+        ? p.SurfacePressure * Math.Exp(-Altitude / p.ScaleHeight) : 0;
+    public doubleQuat GetAsmb2Cci() => Attitude;
+    public double3 GetPositionEcl() => _position + (Parent.Orbit?.StateVectors.PositionCci ?? double3.Zero);
+
+    /// <summary>Places the vehicle at rest on the surface at <paramref name="positionCci"/>.</summary>
+    public void PlaceLanded(double3 positionCci)
+    {
+        _position = positionCci;
+        _velocity = double3.Zero;
+        Landed = true;
+        Orbit = null;
+    }
+
+    /// <summary>Places the vehicle in flight with the given state.</summary>
+    public void PlaceInFlight(UniverseTime time, double3 positionCci, double3 velocityCci)
+    {
+        _position = positionCci;
+        _velocity = velocityCci;
+        Landed = false;
+        Orbit = Orbit.CreateFromStateCci(Parent, time, positionCci, velocityCci);
+    }
+
+    public void SetNavBallFrame(VehicleReferenceFrame frame) => NavBallFrame = frame;
+
+    public static VehicleControl ComputeControl(CommandPodCrew crew, ProbeCorePower power) =>
+        crew == CommandPodCrew.CrewedGoood || power == ProbeCorePower.Good ? VehicleControl.Full
+        : crew == CommandPodCrew.CrewedIncapacitated || power == ProbeCorePower.Rebooting ? VehicleControl.Limited
+        : VehicleControl.None;
+
+    /// <summary>The attitude whose body +X axis points along <paramref name="direction"/>.</summary>
+    public static doubleQuat PointingAlong(double3 direction)
+    {
+        double3 x = double3.NormalizeOrZero(direction);
+        if (x == double3.Zero) return doubleQuat.Identity;
+        double3 helper = Math.Abs(x.Z) < 0.9 ? double3.UnitZ : double3.UnitX;
+        double3 y = double3.Normalize(double3.Cross(helper, x));
+        return doubleQuat.FromAxes(x, y, double3.Cross(x, y));
+    }
+
+    /// <summary>The rockets of the lit engines that still have propellant.</summary>
+    public IEnumerable<Rocket> LitRockets()
+    {
+        var moles = Parts.Moles.States.ToArray();
+        foreach (var e in Parts.Modules.Get<EngineController>().ToArray())
+            if (e.IsActive)
+                foreach (var r in e.Rockets)
+                    if (r.Cores.All(c => c.ComputePropellantAvailable(moles, true)))
+                        yield return r;
+    }
+
+    /// <summary>One simulation step of <paramref name="dt"/> seconds from <paramref name="time"/>.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update(UniverseTime time, double dt)
+    {
+        FlightComputer.RunAutoBurn(time, dt);
+        var rockets = LitRockets().ToArray();
+        var states = Parts.RocketStates;
+        for (int i = 0; i < states.Length; i++) states[i].Throttle = 0f;
+        double thrust = 0;
+        foreach (var r in rockets)
+        {
+            states[r.StatesIdx].Throttle = Throttle;
+            thrust += r.Thrust * Throttle;
+            Burn(r, r.MassFlowRate * Throttle * dt);
+        }
+        double mass = TotalMass;
+        double3 thrustAcc = Double3Ex.Transform(double3.UnitX, Attitude) * (thrust / mass);
+        double3 gravity(double3 r) => -Parent.Mu / Math.Pow(r.Length(), 3) * r;
+        if (Landed)
+        {
+            double3 up = double3.Normalize(_position);
+            if (double3.Dot(thrustAcc + gravity(_position), up) <= 0) return;
+            Landed = false;
+            HasLaunched = true;
+        }
+        // velocity Verlet over the step
+        double3 a0 = gravity(_position) + thrustAcc;
+        _position += _velocity * dt + a0 * (dt * dt / 2);
+        double3 a1 = gravity(_position) + thrustAcc;
+        _velocity += (a0 + a1) * (dt / 2);
+        FlightComputer.Accumulate(thrustAcc * dt);
+        if (_position.Length() <= Parent.MeanRadius)
+        {
+            _position = double3.Normalize(_position) * Parent.MeanRadius;
+            _velocity = double3.Zero;
+            Landed = true;
+            Orbit = null;
+            return;
+        }
+        Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+    }
+
+    // takes the rocket's propellant from its cores' tanks, evenly over those that hold some
+    private void Burn(Rocket rocket, double kg)
+    {
+        var tanks = rocket.Cores.SelectMany(c => c.Tanks).Where(t => t.PropellantUseEnabled && Parts.PropellantOf(t) > 0).Distinct().ToArray();
+        foreach (var t in tanks) Parts.SetPropellant(t, Parts.PropellantOf(t) - kg / tanks.Length);
+    }
+
+    /// <summary>The vehicle leaves the game.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Dispose()
+    {
+        IsDisposed = true;
+        Universe.CurrentSystem?.All.Remove(this);
+    }
+
+    // ---- flight computer switches (gauge buttons set and toggle them) ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetEnum(Enum enumValue)
+    {
+        if (enumValue is FlightComputerBurnMode mode) FlightComputer.BurnMode = mode;
+        else _setEnums.Add(enumValue);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleEnum(Enum enumValue)
+    {
+        if (enumValue is FlightComputerBurnMode mode)
+            FlightComputer.BurnMode = FlightComputer.BurnMode == mode ? FlightComputerBurnMode.Manual : mode;
+        else if (!_setEnums.Remove(enumValue)) _setEnums.Add(enumValue);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsSet(Enum value) => value is FlightComputerBurnMode mode ? FlightComputer.BurnMode == mode : _setEnums.Contains(value);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsFlightComputerDisabled(Enum value) => !IsControllable;
+
+    public bool IsFlightComputerDisabled(FlightComputerAction action) => !IsControllable;
+
+    /// <summary>The pilot's inputs of this frame (null when none).</summary>
+    public ManualControlInputs? ManualInputs => manualControlInputs;
+}
+
+/// <summary>One option of the flight computer gauge's enum list.</summary>
+public sealed class EnumTypeOption
+{
+    public EnumTypeOption(Type type) { Type = type; }
+    public Type Type { get; }
+}
+
+/// <summary>A flight-computer gauge button bound to one enum value of the vehicle.</summary>
+public sealed class GaugeButtonFlightComputer
+{
+    /// <summary>The enum types the gauge offers buttons for.</summary>
+    public static List<EnumTypeOption> EnumTypes = new() { new(typeof(FlightComputerBurnMode)), new(typeof(FlightComputerAction)) };
+
+    private readonly Vehicle _vehicle;
+    private Enum enumValue;
+
+    public GaugeButtonFlightComputer(Vehicle vehicle, Enum value)
+    {
+        _vehicle = vehicle;
+        enumValue = value;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsDisabled() => _vehicle.IsFlightComputerDisabled(enumValue);
+
+    /// <summary>The button's state for the gauge shader: (is set, is disabled).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public uint2 PackData() => new(_vehicle.IsSet(enumValue) ? 1u : 0u, IsDisabled() ? 1u : 0u);
+
+    public void Press() => _vehicle.ToggleEnum(enumValue);
+}
+
+/// <summary>The vehicle editor (the assembly building).</summary>
+public sealed class VehicleEditor
+{
+    public PartTree? EditingSpace { get; set; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDrawUi(Brutal.ImGuiApi.ImGuiWindowFlags flags)
+    {
+        Brutal.ImGuiApi.ImGui.Text($"Editor: {EditingSpace?.Count ?? 0} parts");
+    }
+}

@@ -13,11 +13,18 @@ public static class ImGuiHost
     private static readonly Queue<string> _queue = new();
     private static readonly HashSet<string> _opened = new(StringComparer.Ordinal);
     private static readonly List<string> _lines = new();
+    private static readonly List<string> _barLines = new();
+    private static int _outerDepth;
+    internal static bool InMenuBar;
     internal static int Depth;
     internal static int DisabledDepth;
 
-    /// <summary>The lines drawn since the last <see cref="NewFrame"/>, indented by nesting.</summary>
-    public static IReadOnlyList<string> Lines => _lines;
+    /// <summary>
+    /// The lines drawn since the last <see cref="NewFrame"/>, indented by nesting: the main menu bar
+    /// first (every BeginMainMenuBar of the frame appends to the one bar), then the rest in order.
+    /// </summary>
+    public static IReadOnlyList<string> Lines =>
+        (_barLines.Count > 0 ? new[] { "[menu bar]" }.Concat(_barLines) : []).Concat(_lines).ToList();
 
     /// <summary>Labels pressed this session, in order.</summary>
     public static List<string> Pressed { get; } = new();
@@ -30,6 +37,8 @@ public static class ImGuiHost
     public static void NewFrame()
     {
         _lines.Clear();
+        _barLines.Clear();
+        InMenuBar = false;
         Depth = 0;
         DisabledDepth = 0;
     }
@@ -50,7 +59,20 @@ public static class ImGuiHost
         return cut < 0 ? id : id[..cut];
     }
 
-    internal static void Record(string text) => _lines.Add(new string(' ', 2 * Depth) + text);
+    internal static void Record(string text) => (InMenuBar ? _barLines : _lines).Add(new string(' ', 2 * Depth) + text);
+
+    internal static void BeginMenuBar()
+    {
+        _outerDepth = Depth;
+        Depth = 1;
+        InMenuBar = true;
+    }
+
+    internal static void EndMenuBar()
+    {
+        InMenuBar = false;
+        Depth = _outerDepth;
+    }
 
     /// <summary>True once when the label is next in the queue (never while disabled).</summary>
     internal static bool TakePress(string id)
@@ -103,12 +125,11 @@ public static class ImGui
     // ---- windows and menus ----
     public static bool BeginMainMenuBar()
     {
-        ImGuiHost.Record("[menu bar]");
-        ImGuiHost.Depth++;
+        ImGuiHost.BeginMenuBar();
         return true;
     }
 
-    public static void EndMainMenuBar() => ImGuiHost.Depth--;
+    public static void EndMainMenuBar() => ImGuiHost.EndMenuBar();
 
     public static bool BeginMenu(string label) => BeginMenu(label, true);
 
@@ -128,17 +149,20 @@ public static class ImGui
 
     public static bool MenuItem(string label, string shortcut, ref bool selected, bool enabled)
     {
-        bool pressed = MenuItem(label, shortcut, selected, enabled, $"[{(selected ? "x" : " ")}] ");
+        bool pressed = enabled && ImGuiHost.TakePress(label);
         if (pressed) selected = !selected;
+        ImGuiHost.Record($"[item] [{(selected ? "x" : " ")}] {ImGuiHost.LabelOf(label)}{(enabled ? "" : " (disabled)")}{Mark(pressed)}");
         return pressed;
     }
 
-    private static bool MenuItem(string label, string shortcut, bool selected, bool enabled, string prefix = "")
+    private static bool MenuItem(string label, string shortcut, bool selected, bool enabled)
     {
         bool pressed = enabled && ImGuiHost.TakePress(label);
-        ImGuiHost.Record($"[item] {prefix}{ImGuiHost.LabelOf(label)}{(enabled ? "" : " (disabled)")}");
+        ImGuiHost.Record($"[item] {ImGuiHost.LabelOf(label)}{(enabled ? "" : " (disabled)")}{Mark(pressed)}");
         return pressed;
     }
+
+    private static string Mark(bool pressed) => pressed ? "  <- pressed" : "";
 
     public static bool Begin(string name, ref bool open) => Begin(name, ImGuiWindowFlags.None);
 
@@ -172,7 +196,7 @@ public static class ImGui
     public static bool Button(string label)
     {
         bool pressed = ImGuiHost.TakePress(label);
-        ImGuiHost.Record($"[button] {ImGuiHost.LabelOf(label)}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}");
+        ImGuiHost.Record($"[button] {ImGuiHost.LabelOf(label)}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{Mark(pressed)}");
         return pressed;
     }
 
@@ -181,7 +205,7 @@ public static class ImGui
     public static bool Selectable(string label, bool selected)
     {
         bool pressed = ImGuiHost.TakePress(label);
-        ImGuiHost.Record($"[select] {(selected ? "> " : "")}{ImGuiHost.LabelOf(label)}");
+        ImGuiHost.Record($"[select] {(selected ? "> " : "")}{ImGuiHost.LabelOf(label)}{Mark(pressed)}");
         return pressed;
     }
 
@@ -189,7 +213,7 @@ public static class ImGui
     {
         bool pressed = ImGuiHost.TakePress(label);
         if (pressed) value = !value;
-        ImGuiHost.Record($"[{(value ? "x" : " ")}] {ImGuiHost.LabelOf(label)}");
+        ImGuiHost.Record($"[{(value ? "x" : " ")}] {ImGuiHost.LabelOf(label)}{Mark(pressed)}");
         return pressed;
     }
 

@@ -1,0 +1,111 @@
+// The host's part of a run: a small world in the game stand-in (a body with an atmosphere, a launch
+// pad, one vehicle with engines, RCS and two stages), the mod loaded through its loader attributes,
+// then frames: each frame steps the world, draws the game's menu bar (where the AFC menu appears)
+// and the mod's windows, and presses the next label given on the command line. Every frame's drawn
+// text and the vehicle's state and commands are printed.
+//   dotnet run --project examples/HostRun -- [label to press]...
+using System.Globalization;
+using System.Reflection;
+using Brutal.ImGuiApi;
+using Brutal.Logging;
+using Brutal.Numerics;
+using KSA;
+using StarMap;
+using Game = KSA.Program;
+
+const double FrameStep = 0.1;
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+
+Console.WriteLine($"documents folder: {Constants.DocumentsFolderPath}");
+Vehicle vehicle = BuildWorld();
+
+// The loader: the mod assembly's [StarMapMod] class, its attributed methods in the loader's order.
+Assembly modAssembly = Assembly.Load(new AssemblyName("AdvancedFlightComputer"));
+var mod = LoadedMod.Load(modAssembly, new Mod("AdvancedFlightComputer", Path.GetDirectoryName(modAssembly.Location)!));
+mod.AllModsLoaded();
+Game.BeforeGui += mod.BeforeGui;
+Game.AfterGui += mod.AfterGui;
+Console.WriteLine($"loaded {mod.EntryType.FullName}; patched methods: {HarmonyLib.Harmony.GetAllPatchedMethods().Count()}");
+
+// The player's quicksave is loaded (the mod follows the save).
+Universe.LoadFrom(new DirectoryInfo(Path.Combine(Constants.DocumentsFolderPath, "saves", "quicksave")));
+
+// Each label is pressed in its own frame; one frame more shows where the presses left the UI.
+int frames = args.Length + 1;
+for (int frame = 0; frame < frames; frame++)
+{
+    string pressing = frame < args.Length ? args[frame] : "";
+    if (pressing.Length > 0) ImGuiHost.Press(pressing);
+    Game.RunFrame(FrameStep);
+    Console.WriteLine();
+    Console.WriteLine($"=== frame {frame + 1} at {Universe.GetElapsedTime()}{(pressing.Length > 0 ? $", pressing \"{pressing}\"" : "")}");
+    foreach (string line in ImGuiHost.Lines) Console.WriteLine("  " + line);
+    PrintVehicle(vehicle);
+}
+
+if (ImGuiHost.Queued.Count > 0)
+    Console.WriteLine($"\nnot pressed (not drawn when their turn came): {string.Join(", ", ImGuiHost.Queued)}");
+
+Game.BeforeGui -= mod.BeforeGui;
+Game.AfterGui -= mod.AfterGui;
+mod.Unload();
+Console.WriteLine($"\nunloaded; patched methods left: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m)?.Owners.Count > 0)}");
+Console.WriteLine("game log:");
+foreach (string entry in DefaultCategory.Log.Entries) Console.WriteLine("  " + entry);
+return 0;
+
+static Vehicle BuildWorld()
+{
+    // A body of 1000 km radius with surface gravity 9.81 m/s² and a 60 km atmosphere.
+    const double radius = 1_000_000;
+    double mass = 9.81 * radius * radius / Celestial.G;
+    var body = new Celestial("Homeworld", mass, radius, 60_000) { SurfacePressure = 101_325, ScaleHeight = 6_000 };
+    var system = new CelestialSystem("Home");
+    system.All.Add(body);
+    Universe.Start(system, new UniverseTime(0));
+
+    // Probe core with battery on top, upper stage (tank, engine, RCS), decoupler, booster (tank, engine).
+    var probe = new Part("probe-core", 50);
+    probe.Add(new Control());
+    probe.Add(new PowerConsumer(20));
+    probe.Add(new Battery(360_000, 360_000));
+    probe.Add(new Avionics());
+    var upperTank = new Part("upper-tank", 250);
+    var upperFuel = upperTank.Add(new Tank(2_000));
+    var rcsFuel = upperTank.Add(new Tank(50));
+    upperTank.Add(new ThrusterController(
+        new Rocket(400, 2_200, new RocketCore(rcsFuel)), new Rocket(400, 2_200, new RocketCore(rcsFuel))));
+    var upperEngine = new Part("upper-engine", 150);
+    var upper = upperEngine.Add(new EngineController(new Rocket(60_000, 3_300, new RocketCore(upperFuel))));
+    var decoupler = new Part("decoupler", 40);
+    decoupler.Add(new Decoupler());
+    var boosterTank = new Part("booster-tank", 600);
+    var boosterFuel = boosterTank.Add(new Tank(8_000));
+    var boosterEngine = new Part("booster-engine", 400);
+    var booster = boosterEngine.Add(new EngineController(new Rocket(250_000, 2_900, new RocketCore(boosterFuel))));
+    probe.Attach(upperTank).Attach(upperEngine).Attach(decoupler).Attach(boosterTank, internalAttach: false).Attach(boosterEngine);
+    var tree = new PartTree(probe);
+    tree.AddSequence(boosterEngine);
+    tree.AddSequence(decoupler, upperEngine);
+
+    // On the launch pad on the equator, nose up.
+    var vehicle = new Vehicle("AFC-1", body, tree);
+    double3 pad = new(radius, 0, 0);
+    vehicle.PlaceLanded(pad);
+    vehicle.Attitude = Vehicle.PointingAlong(pad);
+    system.All.Add(vehicle);
+    Game.ControlledVehicle = vehicle;
+    return vehicle;
+}
+
+static void PrintVehicle(Vehicle v)
+{
+    var fc = v.FlightComputer;
+    double3 up = double3.Normalize(v.PositionCci);
+    Console.WriteLine($"  vehicle {v.Id}: {(v.Landed ? "landed" : "flying")}, altitude {v.Altitude:F0} m, speed {v.VelocityCci.Length():F1} m/s, " +
+        $"vertical {double3.Dot(v.VelocityCci, up):F1} m/s, mass {v.TotalMass:F0} kg, throttle {v.Throttle:F2}, " +
+        $"stage {v.Parts.SequenceList.ActiveSequence + 1}/{v.Parts.SequenceList.Sequences.Length}");
+    Console.WriteLine($"  commands: burn mode {fc.BurnMode}, burn {(fc.Burn is { } b ? $"at {b.ImpulsiveInstant} dv {b.DeltaVTargetCci.Length():F1} m/s" : "none")}, " +
+        $"nav ball {v.NavBallFrame}, thrusters {v.ManualInputs?.ThrusterCommandFlags ?? ThrusterMapFlags.None}");
+}

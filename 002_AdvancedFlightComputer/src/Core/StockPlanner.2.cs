@@ -6,7 +6,7 @@
  */
 using HarmonyLib;
 using KSA;
-using KSA.OrbitalTransfers;
+using static KSA.OrbitalTransfers;
 
 namespace AdvancedFlightComputer.Core;
 

@@ -11,7 +11,7 @@ using AdvancedFlightComputer.Features.Ui.Pictures;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
-using KSA.OrbitalTransfers;
+using static KSA.OrbitalTransfers;
 using static AdvancedFlightComputer.Core.ConsoleUi;
 using Fmt = AdvancedFlightComputer.Features.Ui.Logic.Fmt;
 using ImGuiApi = Brutal.ImGuiApi;

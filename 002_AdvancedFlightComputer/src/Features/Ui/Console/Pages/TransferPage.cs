@@ -21,8 +21,8 @@ using AdvancedFlightComputer.Features.Ui.Pictures;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
-using KSA.InputEvents;
-using KSA.OrbitalTransfers;
+using static KSA.InputEvents;
+using static KSA.OrbitalTransfers;
 
 namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
 

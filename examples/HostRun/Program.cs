@@ -41,11 +41,9 @@ for (int frame = 0; frame < frames; frame++)
     Console.WriteLine();
     Console.WriteLine($"=== frame {frame + 1} at {Universe.GetElapsedTime()}{(pressing.Length > 0 ? $", pressing \"{pressing}\"" : "")}");
     foreach (string line in ImGuiHost.Lines) Console.WriteLine("  " + line);
+    foreach (string missed in ImGuiHost.DropQueued()) Console.WriteLine($"  (\"{missed}\" was not drawn this frame, so it was not pressed)");
     PrintVehicle(vehicle);
 }
-
-if (ImGuiHost.Queued.Count > 0)
-    Console.WriteLine($"\nnot pressed (not drawn when their turn came): {string.Join(", ", ImGuiHost.Queued)}");
 
 Game.BeforeGui -= mod.BeforeGui;
 Game.AfterGui -= mod.AfterGui;

@@ -34,6 +34,14 @@ public static class ImGuiHost
 
     public static void Press(string label) => _queue.Enqueue(label);
 
+    /// <summary>Drops the labels still queued (nothing drew them); returns them.</summary>
+    public static List<string> DropQueued()
+    {
+        var dropped = _queue.ToList();
+        _queue.Clear();
+        return dropped;
+    }
+
     public static void NewFrame()
     {
         _lines.Clear();

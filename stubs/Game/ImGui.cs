@@ -93,10 +93,11 @@ public static class ImGuiHost
     }
 
     /// <summary>A menu or tree node is open when its label is next in the queue or was opened before.</summary>
-    internal static bool TakeOpen(string id, bool openByDefault = false)
+    internal static bool TakeOpen(string id, out bool pressed, bool openByDefault = false)
     {
         string label = LabelOf(id);
-        if (TakePress(id)) _opened.Add(label);
+        pressed = TakePress(id);
+        if (pressed) _opened.Add(label);
         return openByDefault || _opened.Contains(label);
     }
 
@@ -143,8 +144,9 @@ public static class ImGui
 
     public static bool BeginMenu(string label, bool enabled)
     {
-        bool open = enabled && ImGuiHost.TakeOpen(label);
-        ImGuiHost.Record($"[menu] {ImGuiHost.LabelOf(label)}{(open ? "" : " (closed)")}");
+        bool pressed = false;
+        bool open = enabled && ImGuiHost.TakeOpen(label, out pressed);
+        ImGuiHost.Record($"[menu] {ImGuiHost.LabelOf(label)}{(open ? "" : " (closed)")}{Mark(pressed)}");
         if (open) ImGuiHost.Depth++;
         return open;
     }
@@ -185,8 +187,8 @@ public static class ImGui
 
     public static bool TreeNodeEx(string label, ImGuiTreeNodeFlags flags)
     {
-        bool open = ImGuiHost.TakeOpen(label, flags.HasFlag(ImGuiTreeNodeFlags.DefaultOpen));
-        ImGuiHost.Record($"[{(open ? "-" : "+")}] {ImGuiHost.LabelOf(label)}");
+        bool open = ImGuiHost.TakeOpen(label, out bool pressed, flags.HasFlag(ImGuiTreeNodeFlags.DefaultOpen));
+        ImGuiHost.Record($"[{(open ? "-" : "+")}] {ImGuiHost.LabelOf(label)}{Mark(pressed)}");
         if (open) ImGuiHost.Depth++;
         return open;
     }
@@ -195,8 +197,8 @@ public static class ImGui
 
     public static bool CollapsingHeader(string label, ImGuiTreeNodeFlags flags)
     {
-        bool open = ImGuiHost.TakeOpen(label, flags.HasFlag(ImGuiTreeNodeFlags.DefaultOpen));
-        ImGuiHost.Record($"[{(open ? "-" : "+")}] {ImGuiHost.LabelOf(label)}");
+        bool open = ImGuiHost.TakeOpen(label, out bool pressed, flags.HasFlag(ImGuiTreeNodeFlags.DefaultOpen));
+        ImGuiHost.Record($"[{(open ? "-" : "+")}] {ImGuiHost.LabelOf(label)}{Mark(pressed)}");
         return open;
     }
 

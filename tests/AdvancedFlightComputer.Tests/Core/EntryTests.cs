@@ -20,7 +20,7 @@ public class EntryTests
         Assert.True(SharedVehicleHooks.GuidanceEnabled);
 
         var lines = host.Frame("AFC");
-        int afc = lines.ToList().FindIndex(l => l.Trim() == "[menu] AFC");
+        int afc = lines.ToList().FindIndex(l => l.Trim().StartsWith("[menu] AFC"));
         Assert.True(afc > 0, string.Join("\n", lines));
         Assert.Equal("[menu bar]", lines[0]);
         Assert.Contains(lines, l => l.Trim() == "[item] [x] GUIDANCE ENABLED");

@@ -23,7 +23,7 @@ public class MenuAndStockTests
         lines = host.Frame("STOP BURN").Select(l => l.Trim()).ToList();
 
         Assert.True(cancelled);
-        Assert.Contains("[menu] AFC (FLYING)", lines);
+        Assert.Contains(lines, l => l.StartsWith("[menu] AFC (FLYING)"));
         int stop = lines.IndexOf("[item] STOP BURN  <- pressed");
         int first = lines.IndexOf("section 10");
         int second = lines.IndexOf("section 20");

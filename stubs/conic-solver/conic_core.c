@@ -22,7 +22,8 @@
  * permuted upper triangle is factorised by SuiteSparse LDL (symbolic once, numeric every
  * iteration). Static regularisation (+delta on the x block, -delta on the z block) keeps every
  * pivot nonzero; optional iterative refinement against the unregularised matrix recovers the
- * accuracy. Before solving, the data are equilibrated (Ruiz scaling of the columns and rows of
+ * accuracy. With refinement on, each second-order cone block of H also gets a diagonal shift of
+ * 1e-14 times its largest entry, which keeps the nearly singular block definite in floating point. Before solving, the data are equilibrated (Ruiz scaling of the columns and rows of
  * [P A'; A 0], one common factor per second-order cone, and a cost scale).
  * Exits: solved (residuals and gap within tolerance), primal infeasible (z with A'z ~ 0, b'z < 0),
  * dual infeasible (x with Px ~ 0, Ax + s ~ 0, q'x < 0), iteration or time limit, and, when the step
@@ -39,6 +40,9 @@
 #include <ldl.h>
 
 #include "conic_core.h"
+
+/* relative shift of a second-order cone block of H, used together with iterative refinement */
+static const double soc_shift_rel = 1e-14;
 
 struct cc_solver
 {
@@ -520,6 +524,20 @@ static void kkt_fill(cc_solver *w, int init)
         w->Kx[w->slotDz[r]] -= w->delta;
         w->dreg[w->pinv[n + r]] = -w->delta;
     }
+    /* H of a second-order cone near its boundary is known only to the rounding of its largest
+     * entry; a shift of about that size keeps the block definite, and refinement (only with it)
+     * removes the shift from the solution again */
+    for (int k = 0; !init && w->set.iterative_refinement_enable && k < w->ncones; k++)
+        if (w->ctype[k] == CC_CONE_SOC)
+        {
+            int o = w->coff[k];
+            double shift = soc_shift_rel * w->eta[k] * w->eta[k] * (2.0 * w->w[o] * w->w[o] - 1.0);
+            for (int r = o; r < o + w->cdim[k]; r++)
+            {
+                w->Kx[w->slotDz[r]] -= shift;
+                w->dreg[w->pinv[n + r]] -= shift;
+            }
+        }
 }
 
 /* Numeric LDL'; a zero pivot raises the regularisation and tries again. Returns 0 on failure. */
@@ -1083,6 +1101,7 @@ cc_status cc_solve(cc_solver *w)
     if (set->verbose)
         printf("%s after %d iterations, objective %.8e, %.3f ms\n", status_name(st), iter, w->pobj,
                1e3 * w->solve_time);
+    if (set->verbose) fflush(stdout);
     return st;
 }
 

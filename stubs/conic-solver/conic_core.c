@@ -23,7 +23,8 @@
  * iteration). Static regularisation (+delta on the x block, -delta on the z block) keeps every
  * pivot nonzero; optional iterative refinement against the unregularised matrix recovers the
  * accuracy. With refinement on, each second-order cone block of H also gets a diagonal shift of
- * 1e-14 times its largest entry, which keeps the nearly singular block definite in floating point. Before solving, the data are equilibrated (Ruiz scaling of the columns and rows of
+ * 1e-14 times its largest entry, which keeps the nearly singular block definite in floating
+ * point. Before solving, the data are equilibrated (Ruiz scaling of the columns and rows of
  * [P A'; A 0], one common factor per second-order cone, and a cost scale).
  * Exits: solved (residuals and gap within tolerance), primal infeasible (z with A'z ~ 0, b'z < 0),
  * dual infeasible (x with Px ~ 0, Ax + s ~ 0, q'x < 0), iteration or time limit, and, when the step

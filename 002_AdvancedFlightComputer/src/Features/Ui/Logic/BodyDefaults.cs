@@ -226,7 +226,7 @@ internal static class BodyDefaults
         }
 
         var on = spec;
-        on.Default = DefaultOf( in spec, body );
+        on = on with { Default = DefaultOf( in spec, body ) };
 
         return on;
     }
@@ -244,7 +244,7 @@ internal static class BodyDefaults
         }
 
         var on = spec;
-        on.Default = DefaultOf( in spec, body );
+        on = on with { Default = DefaultOf( in spec, body ) };
 
         return on;
     }

@@ -1,4 +1,3 @@
-using AdvancedFlightComputer.Flight;
 using AdvancedFlightComputer.Guidance.Conic;
 using AdvancedFlightComputer.Guidance.Scvx;
 using Brutal.Numerics;

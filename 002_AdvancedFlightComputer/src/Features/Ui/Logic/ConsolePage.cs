@@ -13,6 +13,9 @@ internal enum ConsolePage
     Rcs,
     Staging,
     Tune,
+
+    /// <summary>The Orbit page, by its button label MANEUVER.</summary>
+    Maneuver = Orbit,
 }
 
 internal enum ConsoleToggle

@@ -14,12 +14,3 @@ internal enum CraftSituation
     FallingNoAir,
     Escaping,
 }
-
-internal enum SeedPhase
-{
-    Unknown,
-    Ground,
-    Orbit,
-    Suborbital,
-    Escaping,
-}

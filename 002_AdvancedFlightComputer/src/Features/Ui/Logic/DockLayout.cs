@@ -232,8 +232,8 @@ internal static class DockLayout
         return new CardPlace(
             X: left ? windowLeft - gap : windowRight + gap,
             Y: lower ? rowY + rowH : rowY,
-            Pivot0: left ? 1f : 0f,
-            Pivot1: lower ? 1f : 0f
+            PivotX: left ? 1f : 0f,
+            PivotY: lower ? 1f : 0f
         );
     }
 

@@ -2,7 +2,6 @@
  * Chooses the word and ink for the impact mark from the miss distance and two guidance flags. It
  * checks on-target first, then a range burn still to come, then the miss itself.
  */
-using AdvancedFlightComputer.Guidance.PatchedConic;
 using Brutal.Text;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;

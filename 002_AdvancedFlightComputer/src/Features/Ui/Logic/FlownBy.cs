@@ -1,5 +1,4 @@
 using System.Globalization;
-using AdvancedFlightComputer.Flight;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 

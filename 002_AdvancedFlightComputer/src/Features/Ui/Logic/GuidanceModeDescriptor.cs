@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Brutal.ImGuiApi;
 using KSA;
-using static AdvancedFlightComputer.Guidance.GuidanceMethod;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 

@@ -9,8 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using AdvancedFlightComputer.Game.Guidance.Profiles.DeorbitToLand;
-using AdvancedFlightComputer.Game.Navigation;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 
@@ -540,7 +538,7 @@ internal static class GuidanceModes
         Func<PathFacts, GuidanceModeId?>? next = null) =>
         new(id, page, methodLabel, stopOrder,
             a => a.RegisteredModeLive == id, _ => StopTarget.Registered,
-            phases, commitEnabled: true, unavailableReason: "",
+            phases, Available: true, UnavailableReason: "",
             commitVerb, stopLabel, stopOutcome, stopDetail, modeName, steps, next);
 
     /// <summary>Restores the built-in registry.</summary>

@@ -9,4 +9,7 @@ internal enum LandSolver
     Entry,
     Touchdown,
     Gfold,
+
+    /// <summary>The Entry solver, by the mode it flies (ENTRY HERE, the RETRO BURN).</summary>
+    EntryHere = Entry,
 }

@@ -11,6 +11,134 @@ using System.Collections.Generic;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 
+/// <summary>The facts a landing line is judged from: the descent (<see cref="DescentFacts"/>) plus whether the craft is still flying.</summary>
+internal readonly record struct LandRead(DescentFacts Descent, bool Flying);
+
+/// <summary>One line of regime language on a landing row.</summary>
+internal readonly record struct RowNote(string Text, bool Stops = false)
+{
+    public static readonly RowNote None = new("");
+}
+
+/// <summary>A line of regime language on the plan above the charts.</summary>
+internal readonly record struct LandVerdict(string Text, Severity Severity = Severity.Info, bool Soft = false)
+{
+    public static readonly LandVerdict None = new("");
+
+    private static readonly System.Globalization.CultureInfo Inv = Fmt.Inv;
+
+    public static string TwrAtSite(in DescentFacts f, string place = "SITE") =>
+        f.Known ? $"TWR {f.TwrMax.ToString("F2", Inv)} AT {place}" : "";
+
+    /// <summary>The one read of a descent plan.</summary>
+    public static LandVerdict ForDescent(LandSolver solver, in DescentFacts f, bool checkStop)
+    {
+        if (!f.Known)
+        {
+            return new LandVerdict("NO LIT ENGINE. NO TWR.");
+        }
+
+        if (checkStop && f.CannotStopNow)
+        {
+            return new LandVerdict(
+                $"NO SOLUTION: TWR {f.TwrNeeded.ToString("F2", Inv)} NEEDED, {f.TwrMax.ToString("F2", Inv)} AVAILABLE.", Severity.Error);
+        }
+
+        if (solver == LandSolver.Touchdown && f.OverPowered)
+        {
+            return new LandVerdict(
+                $"OVERPOWERED: FLOOR ABOVE {f.FeasibleFloor.ToString("F2", Inv)}. LOWER FLOOR.", Severity.Error);
+        }
+
+        if (f.TwrMax < 1.0)
+        {
+            return new LandVerdict($"TWR {f.TwrMax.ToString("F2", Inv)} AT SITE, BELOW WEIGHT.", Severity.Warning);
+        }
+
+        if (checkStop && f.MarginalNow)
+        {
+            return new LandVerdict(
+                $"MARGINAL: STOP USES {f.StopM / f.AltToGoM * 100.0:F0} % OF HEIGHT.", Severity.Warning);
+        }
+
+        var deep = solver == LandSolver.Touchdown ? f.TwrAtFloor : f.TwrAtCraftMin;
+        return new LandVerdict($"TWR {f.TwrMax.ToString("F2", Inv)} AT SITE, {deep.ToString("F2", Inv)} AT MIN THROTTLE.");
+    }
+
+    /// <summary>
+    /// One read of a ground-track prediction: an impact, the lowest point, or the prospect's own line.
+    /// </summary>
+    /// <param name="hasAero">There is air data. With none there is no prediction at all.</param>
+    /// <param name="hasImpact">The prospect reported an impact with the surface, about <paramref name="impactInS"/> away.</param>
+    /// <param name="impactMs">The speed then.</param>
+    /// <param name="beyondHorizon">No impact within the prediction's reach.</param>
+    /// <param name="closestM">The lowest point of the prediction.</param>
+    /// <param name="otherStatus">What the prospect said when it had no impact and the lowest point is not shown.</param>
+    /// <param name="timeInHead">The time is shown elsewhere, so the line gives only the speed.</param>
+    public static LandVerdict ForImpact(bool hasAero, bool hasImpact, double impactInS, double impactMs, bool beyondHorizon, double horizonS, double closestM, string otherStatus, bool timeInHead = false)
+    {
+        if (!hasAero)
+        {
+            return new LandVerdict("NO AIR DATA. NO PREDICTION.", Severity.Warning);
+        }
+
+        if (hasImpact)
+        {
+            // The magnitude is the speed, so it is read in speed and its own units, not m/s.
+            return new LandVerdict(timeInHead
+                ? "IMPACT AT " + Fmt.Speed(impactMs)
+                : "IMPACT T-" + Fmt.Time(impactInS) + " AT " + Fmt.Speed(impactMs));
+        }
+
+        if (beyondHorizon)
+        {
+            return new LandVerdict("LOWEST POINT " + Fmt.Distance(closestM));
+        }
+
+        return new LandVerdict(otherStatus, Severity.Warning);
+    }
+
+    /// <summary>
+    /// The descent reads as short notes, one per line.
+    /// </summary>
+    public static IEnumerable<LandVerdict> Notes(LandSolver solver, DescentFacts f, bool checkStop)
+    {
+        if (!f.Known)
+        {
+            yield break;
+        }
+
+        if (checkStop && f.CannotStopNow)
+        {
+            yield return new LandVerdict(
+                $"NO SOLUTION: TWR {f.TwrNeeded.ToString("F2", Inv)} NEEDED, {f.TwrMax.ToString("F2", Inv)} AVAILABLE. BURN EARLIER OR ARRIVE SLOWER.", Severity.Error);
+        }
+        else if (checkStop && f.MarginalNow)
+        {
+            yield return new LandVerdict(
+                $"MARGINAL: STOP USES {f.StopM / f.AltToGoM * 100.0:F0} % OF ALTITUDE LEFT. TWR {f.TwrNeeded.ToString("F2", Inv)} NEEDED, {f.TwrMax.ToString("F2", Inv)} AVAILABLE.", Severity.Warning);
+        }
+
+        if (solver == LandSolver.Touchdown)
+        {
+            if (f.OverPowered)
+            {
+                yield return new LandVerdict(
+                    $"NO SOLUTION: OVERPOWERED, {f.NeedTiltDeg:F0} deg TILT NEEDED, LIMIT {f.TiltLimitDeg:F0} deg. SET FLOOR BELOW {f.FeasibleFloor.ToString("F2", Inv)} OR RAISE TILT LIMIT.", Severity.Error);
+            }
+            else if (f.TwrAtFloor > 1.0)
+            {
+                yield return new LandVerdict(
+                    $"MIN THRUST ABOVE WEIGHT: {f.NeedTiltDeg:F0} deg TILT TO HOLD ALTITUDE. NO STRAIGHT DESCENT.", Severity.Info, Soft: true);
+            }
+            else
+            {
+                yield return new LandVerdict("CAN HOVER AT MIN THROTTLE. STRAIGHT DESCENT.");
+            }
+        }
+    }
+}
+
 /// <summary>The landing method table under the land chase: wording and table rows.</summary>
 internal static class LandSolvers
 {

@@ -6,7 +6,6 @@
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 
 using System;
-using Guidance.Numerics;
 
 /// <summary>The land ways in their on-screen order, the names they go by, and where the craft is by itself.</summary>
 internal static class LandWays

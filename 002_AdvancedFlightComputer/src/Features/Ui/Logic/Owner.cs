@@ -13,4 +13,10 @@ internal enum Owner
     AfcPlansStockFlies,
     Settings,
     StockThenAfc,
+
+    /// <summary>Stock, by the name of the stock autopilot.</summary>
+    StockAuto = Stock,
+
+    /// <summary>AfcPlansStockFlies, by its FLOWN BY words (AFC PLANS + STOCK AUTO).</summary>
+    AfcPlansStockAuto = AfcPlansStockFlies,
 }

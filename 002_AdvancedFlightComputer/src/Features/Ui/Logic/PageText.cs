@@ -2513,7 +2513,7 @@ internal static class PageText
     /// <summary>
     /// A landing way, when given, takes priority over the page for the link's label.
     /// </summary>
-    public static string NextLabel(ConsolePage page, LandWay? way) =>
+    public static string NextLabel(ConsolePage page, LandWay? way = null) =>
         (way.HasValue ? LandWays.Label(way.Value) : ConsolePages.Label(page)) + " >";
 
     /// <summary>

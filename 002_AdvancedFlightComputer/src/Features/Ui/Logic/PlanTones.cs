@@ -15,6 +15,12 @@ internal enum PlanTone
     Plain,
     Good,
     Warn,
+
+    /// <summary>A figure that holds: plain ink.</summary>
+    Okay = Plain,
+
+    /// <summary>A figure that fails: warning ink.</summary>
+    Fail = Warn,
 }
 
 internal enum RowTone

@@ -5,7 +5,18 @@ namespace AdvancedFlightComputer.Features.Ui.Logic;
 // What the craft is doing, as words: the kind of motion (where, an orbit, a fall), the
 // figures worth reading about that kind of motion (an orbit's extremes, the height and
 // time to impact of a fall, whether the engine is lit), and who flies it.
-internal enum CraftSituation { Unknown, Ground, Orbit, CoastingUp, FallingAir, FallingNoAir, Escaping }
+internal enum CraftSituation { Unknown, Ground, Orbit, CoastingUp, FallingAir, FallingNoAir, Escaping,
+    // The same situations by the other names the pages give them.
+    Airborne = CoastingUp, Suborbital = CoastingUp, Flying = FallingAir, AtmosphericFlight = FallingAir, Terminal = FallingNoAir }
+
+internal enum SeedPhase
+{
+    Unknown,
+    Ground,
+    Orbit,
+    Suborbital,
+    Escaping,
+}
 
 // What the craft is doing, with the figures worth reading about it. NaN here means
 // that figure has no reading the caller could show, and the text downstream leaves it

@@ -283,7 +283,7 @@ internal static class SituationVerbs
         // Besides the values passed in, every gate is empty or false, so no site note, hover
         // problem or solver choice can change the line.
         var gates = new CommitGates(false, false, "", "", false, false, false, @where, hasAir, belowBrakingStart, false,
-            "", "", "", "", null, null, false, noStageHome, "", false, false);
+            "", "", "", "", null, null, false, noStageHome, false);
         // ForSituation is called directly, skipping For, so site notes never reach this line; a
         // fitting way gives VerbFit.Yes's text.
         return ForSituation(mode, in gates).Text;

@@ -7,7 +7,6 @@
  * and sentence in step. For Registered, the words come first from the activity, then from the
  * registry descriptor, then from a generic fallback.
  */
-using AdvancedFlightComputer.Features.Stock;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 

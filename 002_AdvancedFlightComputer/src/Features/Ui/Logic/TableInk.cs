@@ -17,4 +17,16 @@ internal enum TableInk
     DangerOnBand,
     Method,
     MethodDim,
+
+    // The roles the burn list and the landing method table mark their cells with.
+    Engine,
+    Rcs,
+    Selected,
+    Warning,
+    Caution,
+    Ice,
+    Dim,
+    Off,
+    Taken,
+    Void,
 }

@@ -1,4 +1,3 @@
-using AdvancedFlightComputer.Core.Localization;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 

@@ -13,6 +13,10 @@ internal enum TuneDiagnostics
     Gfold,
     Log,
     FlightPlan,
+
+    /// <summary>The boostback's diagnostics, by the names the guidance page uses.</summary>
+    Boost = Boostback,
+    Recovery = Boostback,
 }
 
 internal enum TuneLanding

@@ -11,4 +11,7 @@ internal enum TuneSet
     Recover,
     Landing,
     Diag,
+
+    /// <summary>The Afc set, shown as PREFERENCES.</summary>
+    Prefs = Afc,
 }

@@ -4,8 +4,6 @@
  * solver and label needed to switch without an announcement, and Yes is the shared value that
  * fits.
  */
-using AdvancedFlightComputer.Features.Landing;
-using AdvancedFlightComputer.Numerics;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 

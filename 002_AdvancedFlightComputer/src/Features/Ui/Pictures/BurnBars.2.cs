@@ -16,18 +16,6 @@ using AdvancedFlightComputer.Core;
 namespace AdvancedFlightComputer.Features.Ui.Pictures
 {
     /// <summary>
-    /// One line of the burn bar: a label, a Δv, the burn's duration, whether it is lit, when it
-    /// fires, and whether its fuel runs out.
-    /// </summary>
-    internal readonly record struct BurnBar(
-        string Label,
-        double DvMs,
-        double BurnTimeS,
-        bool Lit,
-        double InS = double.NaN,
-        bool FuelEnds = false);
-
-    /// <summary>
     /// The burn bar. One horizontal bar per burn: its Δv, when it fires, and the stage that
     /// pays for it, with a headline naming the payer and a fuel warning returned to the caller.
     /// </summary>

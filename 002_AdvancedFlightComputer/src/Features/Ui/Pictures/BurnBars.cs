@@ -22,6 +22,18 @@ using KSA;
 namespace AdvancedFlightComputer.Features.Ui.Pictures
 {
     /// <summary>
+    /// One line of the burn bar: a label, a Δv, the burn's duration, whether it is lit, when it
+    /// fires, and whether its fuel runs out.
+    /// </summary>
+    internal readonly record struct BurnBar(
+        string Label,
+        double DvMs,
+        double BurnTimeS,
+        bool Lit,
+        double InS = double.NaN,
+        bool FuelEnds = false);
+
+    /// <summary>
     /// The planned burns against the vehicle's delta-v budget: one row per burn -- its label,
     /// its delta-v and how long it will take -- and which stage's propellant pays for it.
     /// With nothing to say it draws nothing. Draw returns the fuel-short sentence, or "".

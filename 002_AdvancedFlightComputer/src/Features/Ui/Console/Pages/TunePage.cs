@@ -113,15 +113,15 @@ namespace AdvancedFlightComputer.Features.Ui.Console.Pages
             var lock_ = GuidanceWindow.TuneSetResetLock(shown, landing);
             var vehicle = s;
             return new CommitSpec(
-                actionLabel: "RESET SET", insert: "-", value: lock_,
-                changeNote: "",
-                error: false,
-                errorDetail: lock_.Length > 0 ? lock_
+                Verb: "RESET SET", FlownBy: "-", Refusal: lock_,
+                Status: "",
+                StatusPending: false,
+                Tooltip: lock_.Length > 0 ? lock_
                     : "Resets the changed values of this set to their defaults. Asks first.",
-                editing: false,
-                run: () => GuidanceWindow.ConfirmResetTuneSet(vehicle, shown, landing),
-                owner: Owner.Settings,
-                stateValue: PageText.ResetSetOutcome(changed));
+                NeedsTakeOver: false,
+                Act: () => GuidanceWindow.ConfirmResetTuneSet(vehicle, shown, landing),
+                Owner: Owner.Settings,
+                Outcome: PageText.ResetSetOutcome(changed));
         }
 
         private static void DrawSetRow(TuneSet shown, bool setsWork)

@@ -104,8 +104,8 @@ namespace AdvancedFlightComputer.Features.Ui.Console
                 try
                 {
                     var fall = Situation;
-                    fall.HeightM = GuidanceWindow.GroundHeightM(craft);
-                    fall.ImpactS = GuidanceWindow.ImpactSeconds(craft, GuidanceOn);
+                    fall = fall with { HeightM = GuidanceWindow.GroundHeightM(craft),
+                        ImpactS = GuidanceWindow.ImpactSeconds(craft, GuidanceOn) };
                     Situation = fall;
                 }
                 catch (System.Exception ex)

@@ -243,10 +243,7 @@ internal static class HeadDrawer
         // get their own rows below.
         CraftActivity raw = f.Activity;
 
-        CraftActivity noOpenCraft = raw;
-        noOpenCraft.MultiPassActive = false;
-        noOpenCraft.RcsFlying = false;
-        noOpenCraft.StockAutoOnNode = false;
+        CraftActivity noOpenCraft = raw with { MultiPassActive = false, RcsFlying = false, StockAutoOnNode = false };
         StopTarget guidance = StopResolver.Resolve(noOpenCraft);
 
         bool written = false;

@@ -230,7 +230,7 @@ internal static class PageKit
         var falling = SituationText.IsFalling(ctx.Frame.Situation.Where);
         var owner = mode == GuidanceModeId.DeorbitLand && !falling ? Owner.AfcPlansStockAuto : Owner.Afc;
         var facts = GuidanceWindow.CommitOutcomeFacts(subject);
-        facts.Falling = falling;
+        facts = facts with { Falling = falling };
         var outcome = PageText.GuidanceOutcome(mode, view.Verb, in facts);
         if (mode == GuidanceModeId.DeorbitLand && !view.NeedsTakeOver && outcome.Length > 0)
         {

@@ -34,24 +34,28 @@ public sealed class AscentRecovery
     
     public required double BoosterDryKg { get; init; }
 
-    /// <summary>True for an unconstrained optimal return.</summary> public bool OptimalReturn { get; init; }
+    /// <summary>True for an unconstrained optimal return.</summary>
+    public bool OptimalReturn { get; init; }
 
     /// <summary>The exhaust velocity during recovery, in m/s.</summary>
     public required double ExhaustVelocity { get; init; }
 
     /// <summary>The landing engines' exhaust velocity, in m/s. Defaults to
-    /// <see cref="ExhaustVelocity"/>.</summary> public double LandingVe { get => LandingExhaustVelocity > 0 && double.IsFinite(LandingExhaustVelocity) ? LandingExhaustVelocity : ExhaustVelocity; }
+    /// <see cref="ExhaustVelocity"/>.</summary>
+    public double LandingVe { get => LandingExhaustVelocity > 0 && double.IsFinite(LandingExhaustVelocity) ? LandingExhaustVelocity : ExhaustVelocity; }
     public double LandingExhaustVelocity { get; init; } = double.NaN;
 
     /// <summary>The landing thrust factor.</summary>
     public double LandingFactor { get; init; } = 1.3;
 
-    /// <summary>The landing acceleration.</summary> public double LandingAccel { get; init; } = double.NaN;
+    /// <summary>The landing acceleration.</summary>
+    public double LandingAccel { get; init; } = double.NaN;
 
     /// <summary>The landing margin.</summary>
     public double LandingMargin { get; init; } = 1.1;
 
-    /// <summary>The boost-back margin.</summary> public double BoostbackMargin { get; init; } = 1.25;
+    /// <summary>The boost-back margin.</summary>
+    public double BoostbackMargin { get; init; } = 1.25;
 
     /// <summary>The landing site's position, in meters.</summary>
     
@@ -69,15 +73,18 @@ public sealed class AscentRecovery
     
     public AeroTable Lift { get; init; } = null!;
 
-    /// <summary>The recovered stage's incidence in radians.</summary> public double Alpha { get; init; }
+    /// <summary>The recovered stage's incidence in radians.</summary>
+    public double Alpha { get; init; }
 
     /// <summary>The atmosphere model.</summary>
     
     public required AtmosphereModel Air { get; init; }
 
-    /// <summary>The correction burn's velocity change, in meters per second.</summary> public double CorrectionDv { get; init; }
+    /// <summary>The correction burn's velocity change, in meters per second.</summary>
+    public double CorrectionDv { get; init; }
 
-    /// <summary>The burn delay, in seconds.</summary> public double BurnDelayS { get; init; } = 15.0;
+    /// <summary>The burn delay, in seconds.</summary>
+    public double BurnDelayS { get; init; } = 15.0;
 
     /// <summary>A copy of this recovery whose booster holds a different reserve.</summary>
     public AscentRecovery WithInitialReserve(double initialReserveKg) =>

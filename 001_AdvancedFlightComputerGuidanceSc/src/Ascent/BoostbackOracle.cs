@@ -9,6 +9,7 @@
  * Every call reuses one scratch buffer and overwrites LastFailure.
  */
 using System;
+using System.Collections.Generic;
 using AdvancedFlightComputer.Guidance.Numerics;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
 
@@ -331,6 +332,72 @@ public sealed class BoostbackOracle
         // Same forward difference over the time step; 0 if that solve failed.
         double gt = double.IsFinite(mu) ? dKgDv * (mu - impulse) / StepTimeS : 0;
         return new Need(true, impulse, fuel, dv, gp, gvv, gt);
+    }
+
+    /// <summary>
+    /// Walks the booster's arc from separation to the ground: the ignition delay's coast first and
+    /// then the <paramref name="boost"/> impulse when one is given, else the unpowered arc. Appends
+    /// the body-fixed positions (three values a point) to <paramref name="ground"/> and their times
+    /// on the plan's clock to <paramref name="time"/>, and gives the body-fixed impact. False, with
+    /// <see cref="LastFailure"/> set, when the arc does not end on the ground.
+    /// </summary>
+    public bool Path(ReadOnlySpan<double> r, ReadOnlySpan<double> v, double tSep, double[]? boost,
+                     List<double> ground, List<double> time, out double[] impact)
+    {
+        impact = Array.Empty<double>();
+        Span<Dual> y = stackalloc Dual[6], next = stackalloc Dual[6];
+        for (int i = 0; i < 3; i++) { y[i] = (Dual)r[i]; y[3 + i] = (Dual)v[i]; }
+        double t = tSep;
+        Add(y, t);
+        // The boostback is lit only after the ignition delay, so its arc coasts through the delay
+        // first, in steps of about a second so the track shows it.
+        double tb = boost != null ? Math.Max(_r.BurnDelayS, 0) : 0;
+        if (tb > 0)
+        {
+            int steps = (int)Math.Ceiling(tb);
+            double h = tb / steps;
+            for (int k = 0; k < steps; k++)
+            {
+                Rk4.Step(in _sys, (Dual)(t - tSep), y, (Dual)h, next, _scratch.AsSpan(0, Rk4.IntegrateScratch(6)));
+                next.CopyTo(y);
+                t += h;
+                Add(y, t);
+            }
+        }
+        if (boost != null)
+            for (int i = 0; i < 3; i++) y[3 + i] = y[3 + i] + boost[i];
+
+        // The predictor records every few steps; the points are inertial with their time from
+        // the start of this coast.
+        var opt = _opt;
+        opt.PathStride = 4;
+        var path = new double[(opt.MaxSteps / opt.PathStride + 2) * ImpactPredictor.PathStrideDoubles];
+        var pr = ImpactPredictor.Predict(in _sys, y, in opt, _scratch, path);
+        if (!pr.Hit) { LastFailure = $"the booster's coast ends {pr.Status}"; return false; }
+        for (int k = 0; k < pr.PathPoints; k++)
+        {
+            int at = k * ImpactPredictor.PathStrideDoubles;
+            double tk = t + path[at + 3];
+            // The first point repeats the start already added.
+            if (k == 0 && path[at + 3] == 0) continue;
+            Fixed(path[at], path[at + 1], path[at + 2], tk);
+        }
+        double tImpact = t + pr.TimeOfFlight.V;
+        Fixed(pr.Rx.V, pr.Ry.V, pr.Rz.V, tImpact);
+        // The plan's inertial frame meets the body-fixed one at time zero, so a point at time t is
+        // turned back by the body's rotation over t.
+        double th = -_omega * tImpact, c = Math.Cos(th), s = Math.Sin(th);
+        impact = new[] { c * pr.Rx.V - s * pr.Ry.V, s * pr.Rx.V + c * pr.Ry.V, pr.Rz.V };
+        return true;
+
+        void Add(ReadOnlySpan<Dual> st, double at) => Fixed(st[0].V, st[1].V, st[2].V, at);
+
+        void Fixed(double x, double yy, double z, double at)
+        {
+            double a = -_omega * at, ca = Math.Cos(a), sa = Math.Sin(a);
+            ground.Add(ca * x - sa * yy); ground.Add(sa * x + ca * yy); ground.Add(z);
+            time.Add(at);
+        }
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 /*
- * Lists how an ascent solve can end and the three ways a separated booster's return is drawn. Site
+ * Lists how an ascent solve can end and the four ways a separated booster's return is drawn. Site
  * and OptimalReturn both describe a boostback relight, but BoosterReturn.Compute changes the path
- * only for Site and draws the inert arc for the other two.
+ * only for Site and draws the inert arc for the other three.
  */
 namespace AdvancedFlightComputer.Guidance.Scvx.Ascent;
 
@@ -28,4 +28,7 @@ public enum BoosterReturnMode
     /// <summary>A boostback relight first, placing the arc where its remaining boost carries it the
     /// farthest round the body.</summary>
     OptimalReturn,
+    /// <summary>The inert arc from separation, with the booster landing where it comes down: the
+    /// arc's impact is its landing site.</summary>
+    DownrangeLanding,
 }

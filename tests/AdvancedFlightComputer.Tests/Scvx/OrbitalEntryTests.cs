@@ -69,3 +69,80 @@ public class OrbitalEntryTests
         Assert.True(low.Item2 < high.Item2);
     }
 }
+
+public class EntryTrackerTests
+{
+    private static EntryModel Model() => new()
+    {
+        BodyRadius = 6.371e6, Mu = 3.986004418e14, Density = h => 1.225 * Math.Exp(-h / 7200.0), SpeedOfSound = _ => 300.0,
+        AtmosphereTop = 120000.0, DragCoefficient = _ => 1.3, LiftToDrag = _ => 0.3, Mass = 10000.0, ReferenceArea = 12.0,
+    };
+
+    /// <summary>A plan that holds 20 m/s² of drag, level, at half its lift up (a 60° bank).</summary>
+    private static EntryPlan Plan()
+    {
+        double[] two(double v) => new[] { v, v };
+        return new EntryPlan
+        {
+            E = new[] { 0.5, 0.9 }, R = two(1.01), Gamma = two(0), S = two(0.1), U = two(0.15), DragMs2 = two(20), SpeedMs = two(5000),
+            AltitudeM = two(60000), HdotMs = two(0), Mach = two(15), LiftToDrag = two(0.3), DragMaxMs2 = two(40), DragMinMs2 = two(5),
+            FloorAltitudeM = two(40000), RangeShortM = two(0), RangeLongM = two(1e6), BodyRadius = 6.371e6,
+        };
+    }
+
+    [Fact]
+    public void Update_AboveTheAir_HoldsLiftUpUntilTheDragTakesHold()
+    {
+        var cfg = new EntryConfig { EngageInAtmosphere = false, StartDrag = 0.5 };
+        var t = new EntryTracker(Model(), cfg);
+        var o = t.Update(Plan(), 0.7, 0.1, 0, 5000, 130000, 0, 1.0);
+        Assert.False(o.Engaged);
+        Assert.True(o.LiftUp);
+        // The measured drag is smoothed: one second of 1 m/s² does not reach 0.5 m/s² yet.
+        Assert.False(t.Update(Plan(), 0.7, 1.0, 0, 5000, 130000, 0, 1.0).Engaged);
+        // Once reached the drag latches the tracker even as it drops back.
+        Assert.True(t.Update(Plan(), 0.7, 3.0, 0, 5000, 130000, 0, 1.0).Engaged);
+        Assert.True(t.Update(Plan(), 0.7, 0.1, 0, 5000, 130000, 0, 1.0).Engaged);
+    }
+
+    [Theory]
+    [InlineData(25.0, true)]   // more drag than planned: too low, so more lift up
+    [InlineData(15.0, false)]  // less drag than planned: too high, so less lift up
+    public void Update_TracksTheDragError(double drag, bool moreLift)
+    {
+        var t = new EntryTracker(Model(), new EntryConfig());
+        var o = t.Update(Plan(), 0.7, drag, 0, 5000, 60000, 0, 1.0);
+        Assert.True(o.Engaged);
+        Assert.Equal(moreLift, o.UCmd > o.URef);
+        Assert.True(Math.Abs(o.UCmd - o.URef) <= new EntryConfig().FeedbackShare * 0.3 + 1e-12);
+    }
+
+    [Theory]
+    [InlineData(-0.2, true)]   // the site has drifted out of the band on the side the lift turns from
+    [InlineData(-0.01, false)] // still inside the band
+    [InlineData(0.2, false)]   // out of the band, but the lift already turns toward it
+    public void Update_ReversesTheBankOnlyOutsideTheBandOnTheWrongSide(double headingError, bool reverses)
+    {
+        var t = new EntryTracker(Model(), new EntryConfig());
+        var o = t.Update(Plan(), 0.7, 20, 0, 5000, 60000, headingError, 1.0);
+        Assert.Equal(reverses ? 1 : 0, t.Reversals);
+        Assert.Equal(reverses ? -1.0 : 1.0, o.Side);
+        Assert.Equal(reverses, o.Reversing);
+    }
+
+    [Fact]
+    public void Trim_PicksTheZeroNearestThePreferredAngle()
+    {
+        double[] mach = { 2, 10 }, alpha = { 30, 40, 50, 60, 70 };
+        // Moment zeros at 35°, 55° and 65° in the first row, none in the second (least at 50°).
+        var cm = new double[,] { { 1, -1, -1, 1, -1 }, { 3, 2, 1, 2, 3 } };
+        var cd = new double[,] { { 1, 1.2, 1.4, 1.6, 1.8 }, { 1, 1, 1, 1, 1 } };
+        var cl = new double[,] { { 0.3, 0.3, 0.3, 0.3, 0.3 }, { 0.5, 0.5, 0.5, 0.5, 0.5 } };
+        var trim = EntryTrim.Solve(mach, alpha, cm, cd, cl, 63);
+        Assert.Equal(65, trim.AlphaDeg[0], 9);
+        Assert.Equal(50, trim.AlphaDeg[1], 9);
+        Assert.Equal(0.3 / 1.7, trim.LiftToDragAt(2), 9);
+        Assert.Equal(0.5 * (65 + 50), trim.AlphaDegAt(6), 9);
+        Assert.Equal(35, EntryTrim.Solve(mach, alpha, cm, cd, cl, 40).AlphaDeg[0], 9);
+    }
+}

@@ -152,7 +152,7 @@ internal static class OrbitToolsPanel
             // A multi-pass that cannot start gets no action.
             case CommitState.Blocked:
                 return new(PlanVerbs.Create(passes, "CREATE BURN"), PlanVerbs.FlownByFor(passes), "Pass preview failed", "", false, "", false, null,
-                    Owner.AfcPlansStockFlies, Outcome(passes, null), passesCount: passes);
+                    Owner.AfcPlansStockFlies, Outcome(passes, null), Passes: passes);
 
             default:
                 if (plan.Maneuver is not { } maneuver)
@@ -200,7 +200,7 @@ internal static class OrbitToolsPanel
                     },
                     Owner.AfcPlansStockFlies,
                     Outcome(multi ? passes : 1, plan.Maneuver),
-                    passesCount: multi ? passes : 1);
+                    Passes: multi ? passes : 1);
         }
     }
 

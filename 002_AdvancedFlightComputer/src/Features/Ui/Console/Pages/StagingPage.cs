@@ -107,15 +107,15 @@ internal static partial class StagingPage
         {
             return new CommitSpec(
                 "SAVE DEFAULTS",
-                StatusButton: "-",
-                Summary: "",
+                FlownBy: "-",
+                Refusal: "",
                 Status: "DEFAULTS NOT SAVED",
-                Accent: true,
-                Tip: SaveDefaultsTip,
-                Enabled: false,
-                OnSave: AutoStageDefaults.SaveDefaults,
-                OwnerTab: Owner.Settings,
-                DoneTip: "Saves the delays as defaults for every new craft.");
+                StatusPending: true,
+                Tooltip: SaveDefaultsTip,
+                NeedsTakeOver: false,
+                Act: AutoStageDefaults.SaveDefaults,
+                Owner: Owner.Settings,
+                Outcome: "Saves the delays as defaults for every new craft.");
         }
 
         return unarmed && dormant.Length == 0 && ctx.Frame.GuidanceOn

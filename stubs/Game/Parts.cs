@@ -29,6 +29,34 @@ public sealed class Part
         Id = id;
         DryMass = dryMass;
         Modules = new ModuleList(() => _modules);
+        Template = new PartTemplate(id);
+    }
+
+    /// <summary>The template the part was made from (its id names the kind of part).</summary>
+    public PartTemplate Template { get; init; }
+    /// <summary>The part's attach points; a connection joins two of them.</summary>
+    public List<Connector> Connectors { get; } = new();
+    /// <summary>The part's position relative to its tree parent, in the assembly frame (m).</summary>
+    public double3 PositionParentAsmb { get; set; }
+    /// <summary>A sub-part is a piece of a full part; the stand-in's parts are all full parts.</summary>
+    public bool IsSubPart => false;
+
+    /// <summary>An attach point of a part.</summary>
+    public sealed class Connector
+    {
+        public Connector(Part parent, string id) { Parent = parent; Id = id; }
+        public Part Parent { get; }
+        public string Id { get; }
+        public Connection? Connection { get; internal set; }
+    }
+
+    /// <summary>Joins connector <paramref name="own"/> of this part to <paramref name="other"/> of another.</summary>
+    public static Connection Connect(Connector own, Connector other)
+    {
+        var connection = new Connection(own, other);
+        own.Connection = connection;
+        other.Connection = connection;
+        return connection;
     }
 
     public string Id { get; }
@@ -187,10 +215,25 @@ public sealed class SolidRocket : Rocket
     public SolidRocket(double thrust, double exhaustVelocity, params RocketCore[] cores) : base(thrust, exhaustVelocity, cores) { }
 }
 
+/// <summary>A part's template: the id of its kind.</summary>
+public sealed record PartTemplate(string Id);
+
+/// <summary>A link between two connectors of two parts.</summary>
+public sealed class Connection
+{
+    private readonly Part.Connector _a, _b;
+    public Connection(Part.Connector a, Part.Connector b) { _a = a; _b = b; }
+    /// <summary>The connector at the other end from <paramref name="connector"/>; null when it is not an end.</summary>
+    public Part.Connector? OtherConnector(Part.Connector connector)
+        => connector == _a ? _b : connector == _b ? _a : null;
+}
+
 /// <summary>A main engine: lit by its sequence or by hand.</summary>
 public sealed class EngineController : ModuleBase
 {
     public EngineController(params Rocket[] rockets) { Rockets = rockets; }
+    /// <summary>The id of the engine module's template.</summary>
+    public string TemplateId { get; init; } = "engine";
     public Rocket[] Rockets { get; }
     public bool IsActive { get; private set; }
     public bool IsEnabled { get; set; } = true;

@@ -400,6 +400,12 @@ public sealed class GaugeButtonFlightComputer
     public void Press() => _vehicle.ToggleEnum(enumValue);
 }
 
+/// <summary>A kitten out on EVA: a vehicle of its own while outside its craft.</summary>
+public sealed class KittenEva : Vehicle
+{
+    public KittenEva(string id, Celestial parent, PartTree parts) : base(id, parent, parts) { }
+}
+
 /// <summary>The vehicle editor (the assembly building).</summary>
 public sealed class VehicleEditor
 {

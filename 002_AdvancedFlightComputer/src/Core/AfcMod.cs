@@ -9,6 +9,7 @@
  * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
+using AdvancedFlightComputer.Features.Guidance;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -94,6 +95,7 @@ internal sealed class AfcMod
     private static void Load()
     {
         UiConfig.Load();
+        BodySettings.LoadFile();
     }
 
     private static void RegisterMenu()
@@ -106,6 +108,8 @@ internal sealed class AfcMod
     {
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
+        SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
+        SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
     }
 
     // The per-save state of the world that is being left.

@@ -1,6 +1,6 @@
 /*
- * Holds the mutable state of one catch engagement and of its wave-off fallback, plus an immutable
- * ascent target. The two classes carry no behaviour: other code fills and reads their public
+ * Holds the mutable state of one catch engagement and of its wave-off fallback (the ascent target
+ * that sat here is in AscentPlaneTarget.cs). The two classes carry no behaviour: other code fills and reads their public
  * fields. Both hold the same vehicle, part, spec, body, name and set-coordinate fields, so a
  * wave-off can be filled from an aim. Several doubles start as NaN so readers can tell a value not
  * yet latched from a real zero.
@@ -136,15 +136,3 @@ internal sealed class CatchWaveOff
 
   public double SetLonDeg;
 }
-
-/// <summary>
-/// A positional record, so it is immutable and compares by value across all five members. Angles
-/// are in degrees and the apsides in kilometres.
-/// </summary>
-public sealed record AscentPlaneTarget(
-  double IncDeg,
-  double LanDeg,
-  double PeKm,
-  double ApKm,
-  string Label
-);

@@ -183,6 +183,19 @@ public class HubTests : IDisposable
         Assert.True(StopResolver.NothingToRelease(GuidanceWindow.ReadMode(craft).Activity));
     }
 
+    [Theory]
+    [InlineData(true, true, "")]
+    [InlineData(false, true, "AFC MAY STEER OFF >")]
+    [InlineData(false, false, "AFC MAY STEER + USE ENGINES OFF >")]
+    public void TheMayOffLineNamesTheSwitchesThatAreOff(bool steer, bool engines, string line)
+    {
+        Assert.Equal("", GuidanceWindow.MayOffLine(null));
+        var state = VehicleAutopilotState.For(_host.Vehicle);
+        state.Engage = steer;
+        state.AutoStage = engines;
+        Assert.Equal(line, GuidanceWindow.MayOffLine(_host.Vehicle));
+    }
+
     [Fact]
     public void TheTuneSetsCountTheCraftsChangesAndLockWhileTheirModeFlies()
     {

@@ -251,6 +251,12 @@ internal static partial class GuidanceWindow
         ResetTuneState();
     }
 
+    /// <summary>The head's MAY-OFF line: which of the craft's AFC MAY switches are off; empty when none.</summary>
+    internal static string MayOffLine(Vehicle? vehicle)
+        => vehicle is not null && VehicleAutopilotState.TryGet(vehicle, out var state)
+            ? PageText.MayOffLine(!state.Engage, !state.AutoStage)
+            : "";
+
     /// <summary>
     /// The commit button's REFUSED answer for <paramref name="mode"/>: the last refusal, while it
     /// was for this mode and its line is among the head's lines; empty otherwise.

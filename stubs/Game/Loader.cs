@@ -1,6 +1,8 @@
 // Stand-in for the game's mod loader (StarMap) and its API: the attributes a mod's entry class
 // carries, as the loader's documentation gives them, and the loader that finds the [StarMapMod]
-// class of a mod assembly and calls its attributed methods in the loader's order.
+// class of a mod assembly and calls its attributed methods in the loader's order; and the game's
+// mod library with the player's mod list (which mods are switched on), where the loader puts a mod
+// before it loads it.
 using System.Reflection;
 
 namespace StarMap.API
@@ -65,6 +67,7 @@ namespace StarMap
         {
             Type entry = assembly.GetTypes().Single(t => t.GetCustomAttribute<StarMapModAttribute>() != null);
             object instance = Activator.CreateInstance(entry, nonPublic: true)!;
+            KSA.ModLibrary.Add(mod);
             var loaded = new LoadedMod(instance, mod);
             loaded.Call<StarMapImmediateLoadAttribute>(mod);
             KSA.ModLibrary.Loaded.Add(mod);
@@ -79,6 +82,7 @@ namespace StarMap
         {
             _unload?.Invoke(_instance, null);
             KSA.ModLibrary.Loaded.Remove(Mod);
+            KSA.ModLibrary.Remove(Mod.Id);
         }
 
         private void Call<T>(params object[] args) where T : Attribute => Find<T>()?.Invoke(_instance, args);
@@ -100,11 +104,54 @@ namespace KSA
         public string DirectoryPath { get; }
     }
 
-    /// <summary>The mods the game has loaded.</summary>
+    /// <summary>One line of the player's mod list: a mod's id and whether it is switched on.</summary>
+    public sealed class ModEntry
+    {
+        public ModEntry(string id, bool enabled)
+        {
+            Id = id;
+            Enabled = enabled;
+        }
+
+        public string Id { get; }
+        public bool Enabled { get; set; }
+    }
+
+    /// <summary>The player's mod list: every mod in the library, switched on or not.</summary>
+    public sealed class ModManifest
+    {
+        public List<ModEntry> Mods { get; } = new();
+    }
+
+    /// <summary>The mods the game knows (its library and the player's list of them) and the ones it has loaded.</summary>
     public static class ModLibrary
     {
+        private static readonly List<Mod> _library = new();
+
         public static List<Mod> Loaded { get; } = new();
 
-        public static Mod? Find(string id) => Loaded.FirstOrDefault(m => m.Id == id);
+        /// <summary>The player's mod list.</summary>
+        public static ModManifest Manifest { get; } = new();
+
+        /// <summary>The library's mod with this id, loaded or not; null when there is none.</summary>
+        public static Mod? Find(string id) => _library.FirstOrDefault(m => m.Id == id);
+
+        /// <summary>
+        /// Puts a mod in the library and on the player's list (the loader does this before it loads
+        /// the mod); a mod already there under the same id is replaced.
+        /// </summary>
+        public static void Add(Mod mod, bool enabled = true)
+        {
+            Remove(mod.Id);
+            _library.Add(mod);
+            Manifest.Mods.Add(new ModEntry(mod.Id, enabled));
+        }
+
+        /// <summary>Takes the mod with this id out of the library and the player's list.</summary>
+        public static void Remove(string id)
+        {
+            _library.RemoveAll(m => m.Id == id);
+            Manifest.Mods.RemoveAll(e => e.Id == id);
+        }
     }
 }

@@ -16,6 +16,10 @@ public interface IParentBody
     Orbit? Orbit { get; }
     double GetAtmosphereRadius();
     bool IsMoon();
+    /// <summary>The rotation from the body's inertial frame (CCI) to its body-fixed frame (CCF).</summary>
+    doubleQuat GetCci2Ccf();
+    /// <summary>A body-fixed point as latitude (deg), longitude (deg) and height above the mean radius (m).</summary>
+    double3 GetLlaFromCcf(double3 ccf);
 }
 
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
@@ -55,6 +59,16 @@ public class Celestial : Astronomical, IParentBody
     public double GetAtmosphereRadius() => MeanRadius + AtmosphereHeight;
     public override bool IsMoon() => Parent is Celestial { Parent: not null };
     public void SetOrbit(Orbit orbit) => Orbit = orbit;
+    /// <summary>The stand-in's bodies do not turn, so their body-fixed axes stay on the inertial ones.</summary>
+    public doubleQuat GetCci2Ccf() => doubleQuat.Identity;
+    /// <summary>Latitude from the equator (the XY plane) towards +Z, longitude from +X towards +Y, both in degrees.</summary>
+    public double3 GetLlaFromCcf(double3 ccf)
+    {
+        double r = ccf.Length();
+        double lat = r > 0 ? Math.Asin(Math.Clamp(ccf.Z / r, -1, 1)) * 180 / Math.PI : 0;
+        double lon = Math.Atan2(ccf.Y, ccf.X) * 180 / Math.PI;
+        return new double3(lat, lon, r - MeanRadius);
+    }
 }
 
 /// <summary>The bodies and vehicles of a system.</summary>

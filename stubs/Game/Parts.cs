@@ -101,6 +101,16 @@ public sealed class Part
             foreach (var p in c.Subtree())
                 yield return p;
     }
+
+    private static uint _lastInstanceId;
+    /// <summary>The id of this one part in the world, unique among the parts made.</summary>
+    public uint InstanceId { get; } = Interlocked.Increment(ref _lastInstanceId);
+    /// <summary>The part's rotation in the vehicle: its own axes to the vehicle's assembly axes.</summary>
+    public doubleQuat Asmb2VehicleAsmb { get; set; } = doubleQuat.Identity;
+    /// <summary>The part's position in the vehicle's assembly frame: its offsets from each tree parent, summed (m).</summary>
+    public double3 PositionVehicleAsmb => (TreeParent?.PositionVehicleAsmb ?? double3.Zero) + PositionParentAsmb;
+    /// <summary>The pieces a part is built of; the stand-in's parts are whole, so none.</summary>
+    public ReadOnlySpan<Part> SubParts => ReadOnlySpan<Part>.Empty;
 }
 
 /// <summary>The modules of a part or a tree, by type.</summary>

@@ -366,6 +366,27 @@ public class Vehicle : Astronomical
 
     /// <summary>The pilot's inputs of this frame (null when none).</summary>
     public ManualControlInputs? ManualInputs => manualControlInputs;
+
+    /// <summary>
+    /// The centre of mass in the vehicle's assembly frame: each part's dry mass and the propellant
+    /// of its tanks, placed at the part's position.
+    /// </summary>
+    public float3 CenterOfMassAsmbF
+    {
+        get
+        {
+            double total = 0;
+            double3 moment = double3.Zero;
+            foreach (Part part in Parts.Parts)
+            {
+                double mass = part.DryMass;
+                foreach (Tank tank in part.Modules.Get<Tank>()) mass += Parts.PropellantOf(tank);
+                total += mass;
+                moment += part.PositionVehicleAsmb * mass;
+            }
+            return total > 0 ? float3.Pack(moment / total) : float3.Zero;
+        }
+    }
 }
 
 /// <summary>One option of the flight computer gauge's enum list.</summary>

@@ -19,4 +19,8 @@ internal enum HandoverReason
     Impact,
     /// <summary>The controlled geometry finishes the catch but with insufficient horizontal recovery margin.</summary>
     CatchMargin,
+    /// <summary>The ignition deadline (ignition less the controller's lead) came first.</summary>
+    BeforeIgnition,
+    /// <summary>The mode-end deadline (mode end less the impact lead) came first.</summary>
+    BeforeImpact,
 }

@@ -67,8 +67,10 @@ public sealed record KsaPointMassModel : IPointMassModel
         Dual thrust = u[3] * ThrustScale * ThrustVacuum;
         if (Atmosphere is not null)
             thrust = thrust - u[3] * ThrustScale * (ThrustVacuum - ThrustSeaLevel) * Atmosphere.Pressure(h) / Atmosphere.SeaLevelPressure;
+        // Without a thrust direction there is no thrust to point.
+        bool pointed = bn.V > 1e-12;
         Span<Dual> a = stackalloc Dual[3];
-        for (int i = 0; i < 3; i++) a[i] = g * x[i] + thrust * u[i] / (bn * m);
+        for (int i = 0; i < 3; i++) a[i] = g * x[i] + (pointed ? thrust * u[i] / (bn * m) : 0.0);
         Dual v2 = x[3] * x[3] + x[4] * x[4] + x[5] * x[5];
         if (Atmosphere is not null && v2.V > 1e-12)
         {
@@ -76,7 +78,8 @@ public sealed record KsaPointMassModel : IPointMassModel
             Dual k = 0.5 * Atmosphere.Density(h) * v2 * ReferenceArea / m;
             // Unit velocity and the tail's axis against the thrust.
             Dual vx = x[3] / speed, vy = x[4] / speed, vz = x[5] / speed;
-            Dual tx = -u[0] / bn, ty = -u[1] / bn, tz = -u[2] / bn;
+            // Unpointed, the tail is taken along the airstream.
+            Dual tx = pointed ? -u[0] / bn : vx, ty = pointed ? -u[1] / bn : vy, tz = pointed ? -u[2] / bn : vz;
             Dual along = tx * vx + ty * vy + tz * vz;
             if (Drag is not null)
             {

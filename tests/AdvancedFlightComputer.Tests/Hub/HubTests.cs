@@ -183,6 +183,20 @@ public class HubTests : IDisposable
         Assert.True(StopResolver.NothingToRelease(GuidanceWindow.ReadMode(craft).Activity));
     }
 
+    [Fact]
+    public void SwitchingGuidanceOffEndsEveryModeAndLetsGo()
+    {
+        var entry = new FakeMode(GuidanceModeId.EntryHere, "RETRO BURN");
+        Vehicle craft = _host.Vehicle;
+        GuidanceWindow.CommitMode(craft, GuidanceModeId.EntryHere, StopTarget.None, false, false);
+
+        GuidanceWindow.SetModActive(false);
+        Assert.Equal("stop EntryHere AFC-1", entry.Calls[^1]);
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(craft));
+        GuidanceWindow.SetModActive(true);
+        Assert.False(GuidanceWindow.ReadMode(craft).Activity.AnyLive);
+    }
+
     [Theory]
     [InlineData(true, true, "")]
     [InlineData(false, true, "AFC MAY STEER OFF >")]

@@ -340,6 +340,17 @@ internal static partial class GuidanceWindow
         _refusedMode = null;
     }
 
+    // Every mode that flies on any vehicle ends (guidance is switched off).
+    private static void StopAllModes()
+    {
+        foreach (var (vehicle, state) in VehicleAutopilotState.Snapshot())
+        {
+            if (vehicle.IsDisposed) continue;
+            foreach (GuidanceModeHooks hooks in LiveHooks(state).ToArray())
+                StopMode(vehicle, hooks);
+        }
+    }
+
     // The registered controllers whose mode flies on this state.
     private static IEnumerable<GuidanceModeHooks> LiveHooks(VehicleAutopilotState state)
         => _hooks.Values.Where(h => h.IsLive(state));

@@ -1,6 +1,6 @@
 /*
  * The guidance on/off switch of the AFC menu and the console. On at every start and kept until the
- * game closes. Turning it off lets go of every craft AFC guidance holds; a craft that could not be
+ * game closes. Turning it off ends every AFC mode and lets go of every craft AFC guidance holds; a craft that could not be
  * let go keeps a note that the menu shows under the switch until guidance is switched on again.
  * This is the slice of GuidanceWindow that the start needs; the guidance controller's other
  * slices join it.
@@ -17,13 +17,14 @@ internal static partial class GuidanceWindow
     /// <summary>Whether AFC guidance may fly at all; on at every start.</summary>
     internal static bool ModActive { get; private set; } = true;
 
-    /// <summary>Switches guidance on or off; off releases every craft AFC guidance holds.</summary>
+    /// <summary>Switches guidance on or off; off ends every AFC mode and releases every craft AFC guidance holds.</summary>
     internal static void SetModActive(bool active)
     {
         if (active == ModActive) return;
         ModActive = active;
         _releaseFailures.Clear();
         if (active) return;
+        StopAllModes();
         foreach (Vehicle vehicle in VehicleControlOwnership.HeldBy(ControlClaimant.Guidance))
         {
             try

@@ -506,7 +506,7 @@ internal static partial class RcsPage
                 : "Hands the burn to STOCK AUTO, like AUTO on the BURN gauge. It burns at the planned time.",
             false, () => BurnModeInput.FlyWithAuto(craft),
             rcsBurns ? Owner.Afc : Owner.StockAuto,
-            "", cancel, fliesNow, "", fuelFact, false, false, false, "", 1, false);
+            "", cancel, fliesNow, "", fuelFact, false, false, false, "", 1);
     }
 
     private static void DrawPicture(in Picked p)

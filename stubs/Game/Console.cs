@@ -1,5 +1,7 @@
-// Stand-in for the game: the game's console-style UI helpers (KSA.ConsoleStyle and friends) as the
-// mod calls them. Colours and sizes are fixed values; drawing goes to the ImGui stand-in's record.
+// Stand-in for the game: the game's console-style UI helpers (KSA.ConsoleStyle, KSA.ConsoleWidgets,
+// ImGuiHelper) as the mod calls them. Colours and sizes are fixed values; fonts are sizes on the
+// ImGui stand-in's font stack; drawing goes to the ImGui stand-in's record: widgets record their
+// label and take presses from its queue like the ImGui widgets do.
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 
@@ -7,10 +9,153 @@ namespace KSA;
 
 public static class ConsoleStyle
 {
-    public static float4 Danger => new(0.95f, 0.35f, 0.3f, 1f);
-    public static float4 Positive => new(0.4f, 0.9f, 0.5f, 1f);
-    public static float4 TextPrimary => new(0.92f, 0.92f, 0.92f, 1f);
-    public static float4 TextMuted => new(0.6f, 0.6f, 0.6f, 1f);
+    private const float BaseFont = 13f;
+
+    public static readonly float4 Danger = new(0.95f, 0.35f, 0.3f, 1f);
+    public static readonly float4 Positive = new(0.4f, 0.9f, 0.5f, 1f);
+    public static readonly float4 TextPrimary = new(0.92f, 0.92f, 0.92f, 1f);
+    public static readonly float4 TextMuted = new(0.6f, 0.6f, 0.6f, 1f);
+    public static readonly float4 TextLabel = new(0.75f, 0.78f, 0.8f, 1f);
+    public static readonly float4 Frame = new(0.3f, 0.33f, 0.36f, 1f);
+    public static readonly float4 PanelRaised = new(0.16f, 0.17f, 0.19f, 1f);
+
+    public static uint TextPrimaryU32 => U32(TextPrimary);
+    public static uint TextMutedU32 => U32(TextMuted);
+    public static uint TextLabelU32 => U32(TextLabel);
+    public static uint FrameU32 => U32(Frame);
+    public static uint PanelRaisedU32 => U32(PanelRaised);
+    public static uint PanelU32 => new ImColor8(30, 32, 36, 255);
+    public static uint DangerU32 => U32(Danger);
+    public static uint HairlineU32 => new ImColor8(70, 74, 80, 255);
+    public static uint InsetU32 => new ImColor8(18, 19, 22, 255);
+    public static uint RowHoverWashU32 => new ImColor8(255, 255, 255, 20);
+    public static uint ButtonHoverLightenU32 => new ImColor8(255, 255, 255, 30);
+    public static uint ActiveToolU32 => new ImColor8(90, 170, 255, 255);
+    public static uint TopHighlightU32 => new ImColor8(255, 255, 255, 25);
+
+    public static float FrameHeightPx => 22f * ImGuiHelper.InterfaceScale;
+    public static float FrameRoundingPx => 3f * ImGuiHelper.InterfaceScale;
+    public static float BezelInsetPx => 2f * ImGuiHelper.InterfaceScale;
+    public static float WindowBorderThicknessPx => 1f * ImGuiHelper.InterfaceScale;
+    public static float2 ScaledWindowPaddingPx => new float2(8f, 8f) * ImGuiHelper.InterfaceScale;
+
+    private static uint U32(float4 c) => ImGui.ColorConvertFloat4ToU32(in c);
+
+    public static void EnsureInitialized() { }
+
+    /// <summary>The colour with its alpha scaled by the style's current alpha.</summary>
+    public static uint ApplyAlpha(uint colour) => ApplyAlpha(colour, 1f);
+
+    /// <summary>The colour with its alpha scaled by <paramref name="alpha"/> and the style's current alpha.</summary>
+    public static uint ApplyAlpha(uint colour, float alpha)
+    {
+        uint a = colour >> 24;
+        uint scaled = (uint)Math.Clamp((int)(a * alpha * ImGui.GetStyle().Alpha + 0.5f), 0, 255);
+        return (colour & 0x00FFFFFFu) | (scaled << 24);
+    }
+
+    // ---- faces: the label face (optionally scaled), the value face and the small signature face ----
+    public static void PushLabelFont() => PushLabelFont(1f);
+    public static void PushLabelFont(float scale) => ImGui.PushFont(BaseFont * scale * ImGuiHelper.InterfaceScale);
+    public static void PushValueFont() => ImGui.PushFont(BaseFont * ImGuiHelper.InterfaceScale);
+    public static void PushSignatureFont() => PushSignatureFont(1f);
+    public static void PushSignatureFont(float scale) => ImGui.PushFont(11f * scale * ImGuiHelper.InterfaceScale);
+    public static void PopFont() => ImGui.PopFont();
+
+    /// <summary>The room from the cursor to the window's right edge.</summary>
+    public static float ContentAvailWidth() => ImGui.AvailWidth;
+}
+
+/// <summary>The game's console widgets: rows, buttons, combos, wells and cards.</summary>
+public static class ConsoleWidgets
+{
+    public static float RowControlWidth => 180f * ImGuiHelper.InterfaceScale;
+    public static float MinRowGapPx => 4f * ImGuiHelper.InterfaceScale;
+    public static float MinControlGapPx => 8f * ImGuiHelper.InterfaceScale;
+    public static float ReadoutColumnGapPx => 12f * ImGuiHelper.InterfaceScale;
+    public static float RegionHeaderRuleGapPx => 6f * ImGuiHelper.InterfaceScale;
+    public static float RowLabelInsetPx => 0f;
+    public static float CheckboxStateGapPx => 6f * ImGuiHelper.InterfaceScale;
+    public static float ComboTextPaddingPx => 6f * ImGuiHelper.InterfaceScale;
+    public static float TooltipRoundingPx => 4f * ImGuiHelper.InterfaceScale;
+
+    /// <summary>The open row's top-left corner.</summary>
+    public static float2 RowMin { get; private set; }
+
+    /// <summary>Whether the mouse is over the open row (never, in the stand-in).</summary>
+    public static bool RowHovered => false;
+
+    /// <summary>Opens a row: its label at the left, the cursor left at the control column on the right.</summary>
+    public static void BeginRow(string label)
+    {
+        RowMin = ImGui.GetCursorScreenPos();
+        if (!string.IsNullOrWhiteSpace(label)) ImGuiHost.Record(label);
+        float width = ConsoleStyle.ContentAvailWidth();
+        ImGui.SetCursorScreenPos(new float2(RowMin.X + Math.Max(0f, width - RowControlWidth), RowMin.Y));
+    }
+
+    public static void EndRow() { }
+
+    public static float ButtonWidth(string label) => ImGui.CalcTextSize(label).X + 2f * ComboTextPaddingPx;
+
+    /// <summary>A button showing <paramref name="label"/>; pressed when that label is next in the queue.</summary>
+    public static bool Button(string label, string id, float2 size)
+    {
+        bool pressed = ImGuiHost.TakePress(label);
+        ImGuiHost.Record($"[button] {label}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{(pressed ? "  <- pressed" : "")}");
+        ImGui.Item(new float2(size.X > 0f ? size.X : ButtonWidth(label), size.Y > 0f ? size.Y : ConsoleStyle.FrameHeightPx));
+        return pressed;
+    }
+
+    public static bool Checkbox(ReadOnlySpan<char> id, ref bool value)
+    {
+        bool pressed = ImGui.Checkbox(id.ToString(), ref value);
+        ImGui.Item(new float2(ConsoleStyle.FrameHeightPx, ConsoleStyle.FrameHeightPx));
+        return pressed;
+    }
+
+    /// <summary>A combo showing <paramref name="preview"/>; open when its label is queued or was opened.</summary>
+    public static bool BeginComboControl(ReadOnlySpan<char> id, string preview)
+    {
+        bool open = ImGuiHost.TakeOpen(id.ToString(), out bool pressed);
+        ImGuiHost.Record($"[combo] {ImGuiHost.LabelOf(id.ToString())} = {preview}{(pressed ? "  <- pressed" : "")}");
+        if (open) ImGuiHost.Depth++;
+        return open;
+    }
+
+    public static void EndComboControl() => ImGuiHost.Depth--;
+
+    /// <summary>A one-line text field; the stand-in has no keyboard, so nothing is ever typed.</summary>
+    public static bool TextLine(string id, ref string text, bool multiline, ref bool done)
+    {
+        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(id)} = {text}");
+        return false;
+    }
+
+    public static bool BeginTooltipCard(string title, float width)
+    {
+        ImGuiHost.Record("[card] " + ImGuiHost.Unformat(title));
+        ImGuiHost.Depth++;
+        return true;
+    }
+
+    public static void EndTooltipCard() => ImGuiHost.Depth--;
+
+    /// <summary>The recessed well a picture sits in: a frame only, nothing recorded.</summary>
+    public static void InputWell(float2 min, float2 size) { }
+}
+
+/// <summary>The interface scale the player chose (1 in the stand-in).</summary>
+public static class ImGuiHelper
+{
+    public static float InterfaceScale => 1f;
+}
+
+/// <summary>An option a combo can list: a key that identifies it and the name it shows.</summary>
+public interface IComboable
+{
+    string GetKey();
+    string GetName();
 }
 
 /// <summary><c>using (new ImGuiDisabledScope(disabled))</c>: the widgets inside are disabled when it is true.</summary>

@@ -2,7 +2,11 @@
 // rendered. Every frame's drawn text, menus, buttons and items are recorded in order (ImGuiHost.Lines)
 // so a run can print them, and a press is a queued label: Button, MenuItem, Selectable and Checkbox
 // return true once when their label (the text before "##") is next in the queue; BeginMenu, tree
-// nodes and headers open when their label is next in the queue or was pressed before.
+// nodes and headers open when their label is next in the queue or was pressed before. An invisible
+// button is pressed by its label too (or, when it has none, by its id after the "##"). Layout is
+// plain bookkeeping: a cursor that items move down, a fixed-width text measure per font size. The
+// draw list records the text it is given (AddText) and otherwise draws nothing; the mouse is never
+// over anything, so nothing is hovered.
 using Brutal.Numerics;
 
 namespace Brutal.ImGuiApi;
@@ -44,6 +48,7 @@ public static class ImGuiHost
 
     public static void NewFrame()
     {
+        ImGui.ResetLayout();
         _lines.Clear();
         _barLines.Clear();
         InMenuBar = false;
@@ -102,11 +107,32 @@ public static class ImGuiHost
     }
 
     internal static string Unformat(string text) => text.Replace("%%", "%");
+
+    /// <summary>The label an invisible button answers to: its label, else its id after the "##".</summary>
+    internal static string InvisibleLabel(string id)
+    {
+        string label = LabelOf(id);
+        return label.Length > 0 ? label : id.TrimStart('#');
+    }
+
+    /// <summary>True once when the invisible button's label is next in the queue (never while disabled).</summary>
+    internal static bool TakeInvisiblePress(string id)
+    {
+        string label = InvisibleLabel(id);
+        if (DisabledDepth > 0 || _queue.Count == 0 || _queue.Peek() != label) return false;
+        _queue.Dequeue();
+        Pressed.Add(label);
+        return true;
+    }
 }
 
 public enum ImGuiCol { Text, Border, PopupBg, ScrollbarBg, ScrollbarGrab, ScrollbarGrabActive, ScrollbarGrabHovered }
 public enum ImGuiCond { None, Always, Appearing, FirstUseEver }
 public enum ImGuiStyleVar { Alpha, ItemSpacing, WindowBorderSize, WindowMinSize, WindowPadding, WindowRounding }
+[Flags] public enum ImGuiHoveredFlags { None = 0, ChildWindows = 1, AllowWhenDisabled = 128 }
+[Flags] public enum ImGuiItemFlags { None = 0, Disabled = 1 << 10 }
+[Flags] public enum ImGuiInputTextFlags { None = 0, CharsDecimal = 1 }
+[Flags] public enum ImDrawFlags { None = 0, RoundCornersTopLeft = 1 << 4, RoundCornersTopRight = 1 << 5 }
 [Flags] public enum ImGuiTreeNodeFlags { None = 0, DefaultOpen = 1 << 5 }
 [Flags]
 public enum ImGuiWindowFlags
@@ -227,7 +253,11 @@ public static class ImGui
         return pressed;
     }
 
-    public static void Text(string text) => ImGuiHost.Record(ImGuiHost.Unformat(text));
+    public static void Text(string text)
+    {
+        ImGuiHost.Record(ImGuiHost.Unformat(text));
+        Item(CalcTextSize(text));
+    }
     public static void Text(ImString text) => Text(text.ToString());
     public static void TextDisabled(string text) => ImGuiHost.Record("(" + ImGuiHost.Unformat(text) + ")");
     public static void TextDisabled(ImString text) => TextDisabled(text.ToString());
@@ -261,10 +291,226 @@ public static class ImGui
     public static void PopStyleColor(int count) => _styleColors -= count;
     public static void PushTextWrapPos(float pos) => _wrap.Push(pos);
     public static void PopTextWrapPos() { if (_wrap.Count > 0) _wrap.Pop(); }
-    public static float GetFontSize() => FontSize;
-    public static float GetTextLineHeight() => FontSize;
+    public static float GetFontSize() => Fonts.Count > 0 ? Fonts.Peek() : FontSize;
+    public static float GetTextLineHeight() => GetFontSize();
 
-    /// <summary>Width of the text at the fixed stand-in font: 7 px a character, 13 px a line.</summary>
-    public static float2 CalcTextSize(string text) => new(7f * text.Length, FontSize);
-    public static float2 CalcTextSize(ReadOnlySpan<char> text) => new(7f * text.Length, FontSize);
+    /// <summary>
+    /// Size of the text in the current font: each character is 7/13 of the font size wide (7 px at the
+    /// base 13 px font), each line one font size tall.
+    /// </summary>
+    public static float2 CalcTextSize(string text) => CalcTextSize(text.AsSpan());
+    public static float2 CalcTextSize(ReadOnlySpan<char> text) => CalcTextSize(text, false, -1f);
+    public static float2 CalcTextSize(string text, bool hideTextAfterDoubleHash) => CalcTextSize(text.AsSpan(), hideTextAfterDoubleHash, -1f);
+    public static float2 CalcTextSize(string text, float wrapWidth) => CalcTextSize(text.AsSpan(), false, wrapWidth);
+    public static float2 CalcTextSize(string text, bool hideTextAfterDoubleHash, float wrapWidth) =>
+        CalcTextSize(text.AsSpan(), hideTextAfterDoubleHash, wrapWidth);
+
+    /// <summary>The text's size; a positive wrap width breaks lines at spaces (or mid-word when one word is wider).</summary>
+    private static float2 CalcTextSize(ReadOnlySpan<char> text, bool hideTextAfterDoubleHash, float wrapWidth)
+    {
+        if (hideTextAfterDoubleHash)
+        {
+            int cut = text.IndexOf("##", StringComparison.Ordinal);
+            if (cut >= 0) text = text[..cut];
+        }
+        float size = GetFontSize();
+        float charW = 7f / 13f * size;
+        float widest = 0f;
+        int lines = 0;
+        foreach (var line in text.ToString().Split('\n'))
+        {
+            if (wrapWidth <= 0f)
+            {
+                widest = Math.Max(widest, charW * line.Length);
+                lines++;
+                continue;
+            }
+            int perLine = Math.Max(1, (int)(wrapWidth / charW));
+            string rest = line;
+            do
+            {
+                int take = rest.Length;
+                if (take > perLine)
+                {
+                    int space = rest.LastIndexOf(' ', perLine);
+                    take = space > 0 ? space : perLine;
+                }
+                widest = Math.Max(widest, charW * rest[..take].TrimEnd().Length);
+                lines++;
+                rest = rest[take..].TrimStart();
+            } while (rest.Length > 0);
+        }
+        return new float2(widest, size * Math.Max(1, lines));
+    }
+
+    // ---- fonts: a stack of sizes; the console's faces push their own ----
+    internal static readonly Stack<float> Fonts = new();
+    internal static void PushFont(float size) => Fonts.Push(size);
+    internal static void PopFont() { if (Fonts.Count > 0) Fonts.Pop(); }
+
+    // ---- layout: one window at the origin, a cursor that items move down ----
+    internal const float WindowWidth = 420f, WindowHeight = 720f;
+    private static float2 _cursor, _lastMin, _lastMax;
+    private static float _nextItemWidth;
+    private static readonly ImGuiStylePtr _style = new();
+    private static readonly Stack<(ImGuiStyleVar Var, float Alpha)> _styleVars = new();
+
+    internal static void ResetLayout()
+    {
+        _cursor = default;
+        _lastMin = _lastMax = default;
+        Fonts.Clear();
+        _styleVars.Clear();
+        _style.Alpha = 1f;
+        _wrap.Clear();
+        _styleColors = 0;
+    }
+
+    /// <summary>Claims an item of the given size at the cursor and moves the cursor below it.</summary>
+    internal static void Item(float2 size)
+    {
+        _lastMin = _cursor;
+        _lastMax = _cursor + size;
+        _cursor = new float2(0f, _lastMax.Y + _style.ItemSpacing.Y);
+    }
+
+    /// <summary>The room left on the cursor's line.</summary>
+    internal static float AvailWidth => Math.Max(0f, WindowWidth - _cursor.X);
+
+    public static float2 GetCursorScreenPos() => _cursor;
+    public static void SetCursorScreenPos(float2 pos) => _cursor = pos;
+    public static float GetCursorPosX() => _cursor.X;
+    public static void SetCursorPosX(float x) => _cursor = new float2(x, _cursor.Y);
+    public static float2 GetItemRectMin() => _lastMin;
+    public static float2 GetItemRectMax() => _lastMax;
+    public static float2 GetWindowPos() => default;
+    public static float GetWindowHeight() => WindowHeight;
+    public static float GetScrollY() => 0f;
+    public static float GetScrollMaxY() => 0f;
+    public static void SetScrollY(float y) { }
+    public static void SetNextItemWidth(float width) => _nextItemWidth = width;
+    public static void SetNextWindowPos(float2 pos, ImGuiCond cond, float2 pivot) { }
+    public static void Dummy(float2 size) => Item(size);
+    public static ImGuiStylePtr GetStyle() => _style;
+    public static ImGuiViewportPtr GetMainViewport() => new();
+    public static ImDrawListPtr GetWindowDrawList() => new();
+    public static float2 GetMousePos() => new(-1f, -1f);
+
+    /// <summary>ABGR packed, as the draw list takes colours.</summary>
+    public static uint ColorConvertFloat4ToU32(in float4 c) => new ImColor8(
+        To8(c.X), To8(c.Y), To8(c.Z), To8(c.W));
+
+    private static int To8(float v) => Math.Clamp((int)(v * 255f + 0.5f), 0, 255);
+
+    public static void PushStyleVar(ImGuiStyleVar var, float value)
+    {
+        _styleVars.Push((var, _style.Alpha));
+        if (var == ImGuiStyleVar.Alpha) _style.Alpha = value;
+    }
+
+    public static void PushStyleVar(ImGuiStyleVar var, float2 value) => _styleVars.Push((var, _style.Alpha));
+
+    public static void PopStyleVar() => PopStyleVar(1);
+
+    public static void PopStyleVar(int count)
+    {
+        for (int i = 0; i < count && _styleVars.Count > 0; i++) _style.Alpha = _styleVars.Pop().Alpha;
+    }
+
+    // ---- hover: the stand-in has no mouse, so nothing is ever hovered ----
+    public static bool IsItemHovered() => false;
+    public static bool IsItemHovered(ImGuiHoveredFlags flags) => false;
+    public static bool IsWindowHovered(ImGuiHoveredFlags flags) => false;
+    public static bool IsMouseHoveringRect(float2 min, float2 max, bool clip = true) => false;
+
+    /// <summary>An item with no look of its own: pressed when its label (or bare id) is next in the queue.</summary>
+    public static bool InvisibleButton(string id, float2 size)
+    {
+        Item(size);
+        return ImGuiHost.TakeInvisiblePress(id);
+    }
+
+    public static bool BeginTooltip()
+    {
+        ImGuiHost.Record("[tooltip]");
+        ImGuiHost.Depth++;
+        return true;
+    }
+
+    public static void EndTooltip() => ImGuiHost.Depth--;
+
+    public static bool InputDouble(ImString label, ref double value, double step, double stepFast, ImString format,
+        ImGuiInputTextFlags flags)
+    {
+        Item(new float2(_nextItemWidth, GetFontSize()));
+        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label.ToString())} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+        return false;
+    }
+
+    public static void Text(ReadOnlySpan<char> text) => Text(text.ToString());
+    public static void TextColored(float4 color, ReadOnlySpan<char> text) => Text(text.ToString());
+
+    public static ImGuiInternal Internal => default;
+}
+
+/// <summary>The style values the mod reads: the current alpha and the spacings.</summary>
+public sealed class ImGuiStylePtr
+{
+    public float Alpha = 1f;
+    public float2 ItemSpacing = new(8f, 4f);
+    public float2 ItemInnerSpacing = new(4f, 4f);
+    public float ScrollbarSize = 14f;
+}
+
+/// <summary>The main viewport: a 1920 x 1080 screen whose work area is all of it.</summary>
+public readonly struct ImGuiViewportPtr
+{
+    public float2 Pos => default;
+    public float2 Size => new(1920f, 1080f);
+    public float2 WorkPos => default;
+    public float2 WorkSize => new(1920f, 1080f);
+}
+
+/// <summary>ImGui's internal calls: the last item's flags (disabled while inside a disabled block).</summary>
+public readonly struct ImGuiInternal
+{
+    public ImGuiItemFlags GetItemFlags() => ImGuiHost.DisabledDepth > 0 ? ImGuiItemFlags.Disabled : ImGuiItemFlags.None;
+}
+
+/// <summary>A colour of four bytes; packs to the draw list's ABGR uint and back.</summary>
+public readonly struct ImColor8
+{
+    public readonly byte R, G, B, A;
+    public ImColor8(int r, int g, int b, int a = 255) { R = (byte)r; G = (byte)g; B = (byte)b; A = (byte)a; }
+    public static implicit operator uint(ImColor8 c) => (uint)c.R | ((uint)c.G << 8) | ((uint)c.B << 16) | ((uint)c.A << 24);
+    public static implicit operator ImColor8(uint c) => new((byte)c, (byte)(c >> 8), (byte)(c >> 16), (byte)(c >> 24));
+}
+
+/// <summary>
+/// A window's draw list. Text drawn on it is recorded with the frame's lines; shapes and clips are
+/// accepted and draw nothing.
+/// </summary>
+public readonly struct ImDrawListPtr
+{
+    public void AddText(float2 pos, uint col, string text) => ImGuiHost.Record(text);
+    public void AddText(float2 pos, uint col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
+    public void AddText(float2 pos, ImColor8 col, string text) => ImGuiHost.Record(text);
+    public void AddText(float2 pos, ImColor8 col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
+    public void AddLine(float2 a, float2 b, uint col, float thickness) { }
+    public void AddLine(float2 a, float2 b, ImColor8 col, float thickness) { }
+    public void AddLine(ref float2 a, ref float2 b, ImColor8 col, float thickness) { }
+    public void AddRect(float2 min, float2 max, uint col, float rounding, ImDrawFlags flags, float thickness) { }
+    public void AddRect(float2 min, float2 max, ImColor8 col, float rounding, ImDrawFlags flags, float thickness) { }
+    public void AddRectFilled(float2 min, float2 max, uint col, float rounding, ImDrawFlags flags) { }
+    public void AddRectFilled(float2 min, float2 max, ImColor8 col, float rounding) { }
+    public void AddRectFilled(float2 min, float2 max, ImColor8 col, float rounding, ImDrawFlags flags) { }
+    public void AddRectFilledMultiColor(float2 min, float2 max, uint upperLeft, uint upperRight, uint lowerRight, uint lowerLeft) { }
+    public void AddCircle(float2 centre, float radius, ImColor8 col, int segments, float thickness) { }
+    public void AddCircleFilled(float2 centre, float radius, ImColor8 col, int segments) { }
+    public void AddCircleFilled(ref float2 centre, float radius, ImColor8 col) { }
+    public void AddTriangleFilled(float2 a, float2 b, float2 c, ImColor8 col) { }
+    public void AddPolyline(ReadOnlySpan<float2> points, ImColor8 col, int flags, float thickness) { }
+    public void PushClipRect(float2 min, float2 max) { }
+    public void PushClipRect(float2 min, float2 max, bool intersectWithCurrent) { }
+    public void PopClipRect() { }
 }

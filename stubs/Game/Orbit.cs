@@ -149,6 +149,22 @@ public sealed class Orbit
     public double3 GetOrbitNormalCci() => double3.Normalize(double3.Cross(_r0, _v0));
     public StateVectors StateVectors => new(_r0, _v0);
 
+    /// <summary>
+    /// The position at a true anomaly, measured from periapsis (from the epoch position on a circular
+    /// orbit) in the direction of motion. Not finite where a hyperbola has no point (beyond its asymptotes).
+    /// </summary>
+    public double3 GetPositionCci(TrueAnomaly anomaly)
+    {
+        double3 h = double3.Cross(_r0, _v0);
+        double3 e = (double3.Cross(_v0, h) / Mu) - _r0 / _r0.Length();
+        double3 p = Eccentricity > 1e-9 ? e / e.Length() : _r0 / _r0.Length();
+        double3 q = double3.Normalize(double3.Cross(h, p));
+        double nu = anomaly.Radians;
+        double denominator = 1.0 + Eccentricity * Math.Cos(nu);
+        double radius = denominator > 0 ? h.LengthSquared() / Mu / denominator : double.NaN;
+        return (p * Math.Cos(nu) + q * Math.Sin(nu)) * radius;
+    }
+
     /// <summary>The state at <paramref name="time"/> (universal-variable Kepler propagation).</summary>
     public StateVectors GetStateVectorsAt(UniverseTime time)
     {
@@ -157,6 +173,14 @@ public sealed class Orbit
         var (r, v) = Kepler.Propagate(Mu, _r0, _v0, dt);
         return new StateVectors(r, v);
     }
+}
+
+/// <summary>An angle along an orbit from its periapsis, radians.</summary>
+public readonly struct TrueAnomaly
+{
+    public TrueAnomaly(double radians) { Radians = radians; }
+    public double Radians { get; }
+    public static TrueAnomaly Zero => default;
 }
 
 /// <summary>Universal-variable two-body propagation.</summary>

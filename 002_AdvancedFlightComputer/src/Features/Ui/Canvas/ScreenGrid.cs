@@ -9,7 +9,7 @@ using Brutal.Numerics;
 
 namespace AdvancedFlightComputer.Features.Ui.Canvas;
 
-/// <summary>An axis-aligned screen rectangle; edges count as overlap (Intersects is inclusive).</summary>
+/// <summary>An axis-aligned screen rectangle; rectangles that only share an edge do not overlap (Intersects is strict).</summary>
 internal readonly struct ScreenRect
 {
     public readonly float X, Y, W, H;

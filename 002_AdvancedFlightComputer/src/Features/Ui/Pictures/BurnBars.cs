@@ -28,8 +28,8 @@ namespace AdvancedFlightComputer.Features.Ui.Pictures
     internal readonly record struct BurnBar(
         string Label,
         double DvMs,
-        double BurnTimeS,
-        bool Lit,
+        double BurnTimeS = double.NaN,
+        bool Lit = false,
         double InS = double.NaN,
         bool FuelEnds = false);
 

@@ -33,7 +33,7 @@ internal static class OrbitSketch
     /// <summary>One conic to draw: its orbit, its ink, its stroke width and
     /// whether the stroke is dashed.</summary>
     internal readonly record struct Track(
-        Orbit Orbit, ImColor8 Colour, float Thickness, bool Dashed);
+        Orbit Orbit, ImColor8 Colour, float Thickness = 1.5f, bool Dashed = false);
 
     private static readonly PointBuffer _points = new();
 
@@ -116,6 +116,173 @@ internal static class OrbitSketch
         }
 
         return count;
+    }
+
+    /// <summary>The orbit change as a schematic: the body with its air, every track laid in
+    /// <paramref name="plane"/>'s plane on the sketch's radius scale (so a low orbit and a far
+    /// one both stand clear of the body), the burn point marked and named, the apsides of
+    /// <paramref name="after"/> (warn ink when its periapsis is in the air or the burn is short)
+    /// over those of <paramref name="now"/> in the side columns, the key, and the head line with
+    /// the big readout.</summary>
+    public static void Draw(
+        in PictureFrame f,
+        Orbit now, Orbit plane,
+        IReadOnlyList<Track> tracks,
+        double3? burnPoint,
+        string big,
+        Orbit? after,
+        string head,
+        System.ReadOnlySpan<Picture.Swatch> legend,
+        string burnLabel,
+        bool warned)
+    {
+        if (now.Parent is not { } body || !TryPlane(plane, out var axial, out var minor))
+        {
+            Picture.Empty(in f, "NO ORBIT");
+            return;
+        }
+
+        var scale = f.Scale;
+        var bodyR = body.MeanRadius;
+        var airR = body.GetAtmosphereRadius();
+
+        // The key goes down a right lane when the frame is wide enough to spare it, else along
+        // the bottom.
+        var keys = Math.Min(legend.Length, _shownLegend.Length);
+        for (var i = 0; i < keys; ++i)
+        {
+            _shownLegend[i] = legend[i];
+            _legendNames[i] = legend[i].Name;
+        }
+
+        var keyW = keys > 0 ? Picture.LegendWidth(_legendNames.AsSpan(0, keys)) : 0f;
+        var keyRight = keys > 0 && f.Width >= keyW * 3f;
+        var lanes = Picture.Lanes(
+            in f, Picture.HeadHeight(in f, big, head.Length > 0),
+            0f, keyRight ? keyW : 0f, keys > 0 && !keyRight ? Picture.TextLaneHeight(1) : 0f, 48f);
+        var plot = lanes.Plot;
+        var lb = _labels;
+        lb.Begin(f.Dl, in plot, scale);
+
+        // The apside texts: the orbit after the burn first, the one flown now under it; an orbit
+        // shown once needs no second line.
+        var afterAp = "";
+        var afterPe = "";
+        if (after is not null)
+        {
+            ApsisTexts(after, bodyR, out afterAp, out afterPe);
+        }
+
+        ApsisTexts(now, bodyR, out var nowAp, out var nowPe);
+        if (ReferenceEquals(after, now))
+        {
+            nowAp = "";
+            nowPe = "";
+        }
+
+        var afterInAir = after is not null && SketchMath.PeInAir(after.Periapsis - bodyR, airR - bodyR);
+
+        // The disc leaves the side columns their widest text.
+        var columnW = 0f;
+        foreach (var text in (ReadOnlySpan<string>)[afterAp, afterPe, nowAp, nowPe, "IN AIR"])
+        {
+            if (text.Length > 0)
+            {
+                columnW = Math.Max(columnW, lb.Size(text).X);
+            }
+        }
+
+        var rowH = lb.Size("AP").Y;
+        var outer = Math.Max(
+            8f * scale,
+            Math.Min(plot.H * 0.5f - (4f * scale), (plot.W * 0.5f) - columnW - (LineClearGap * 2f * scale)));
+        var top = Math.Max(airR, MaxClosedRadius(tracks));
+        if (!(top > bodyR))
+        {
+            top = Math.Max(now.Periapsis, bodyR * 1.1);
+        }
+
+        var frame = new SketchFrame(
+            new float2(plot.X + (plot.W * 0.5f), plot.Y + (plot.H * 0.5f)), outer,
+            axial, minor, bodyR, top, airR);
+
+        // The body, and its air as a ring when the ring stands clear of the surface.
+        var dl = f.Dl;
+        var bodyPx = (float)frame.Share(bodyR) * outer;
+        var centre = frame.Centre;
+        dl.AddCircleFilled(ref centre, bodyPx, new ImColor8(40, 46, 56, 255));
+        var airPx = (float)frame.Share(airR) * outer;
+        if (airR > bodyR && SketchMath.LineStandsClear(airPx, [bodyPx], LineClearGap * scale))
+        {
+            Glyphs.Ring(dl, centre, airPx, Palette.Air.A(0.45f), 1f * scale);
+        }
+
+        lb.Mark(centre, bodyPx);
+
+        // Every track in its own ink and stroke; an open conic is cut where it leaves the sketch.
+        foreach (var track in tracks)
+        {
+            var pts = _points.Get(Samples + 1);
+            var count = TrackPoints(track.Orbit, in frame, top, pts);
+            if (count < 2)
+            {
+                continue;
+            }
+
+            if (track.Dashed)
+            {
+                Glyphs.DashedPolyline(
+                    dl, pts.AsSpan(0, count), track.Colour,
+                    track.Thickness * scale, 5f * scale, 3f * scale);
+            }
+            else
+            {
+                dl.AddPolyline(pts.AsSpan(0, count), track.Colour, 0, track.Thickness * scale);
+            }
+
+            lb.Curve(pts.AsSpan(0, count));
+        }
+
+        // The apsis dots of the orbit the burn leads to, or of the one flown now.
+        var dotted = after ?? now;
+        if (dotted.Eccentricity < 1d && SketchMath.ApsisDotsShow(dotted.Eccentricity))
+        {
+            ApsisDots(in f, dotted, in frame, after is null ? Palette.Flown.Solid : Palette.Plan.Solid, lb);
+        }
+
+        // The burn point on the orbit it leaves from, named beside it.
+        if (burnPoint is { } burn && IsFinite(burn))
+        {
+            var at = ScreenOf(burn, ShapeOf(plane, in frame), in frame);
+            var ink = warned ? Palette.Warn.Solid : Palette.Plan.Solid;
+            Glyphs.Diamond(dl, at, 5f * scale, ink);
+            lb.Mark(at, 6f * scale);
+            if (burnLabel.Length > 0)
+            {
+                lb.Point(burnLabel, at, 6f * scale, ink);
+            }
+        }
+
+        // Periapsis lies along +U, to the right; apoapsis to the left.
+        Column(in f, lb, plot.Right - (LineClearGap * scale), centre.Y, rowH, true,
+            afterPe, nowPe, afterInAir, warned);
+        Column(in f, lb, plot.X + (LineClearGap * scale), centre.Y, rowH, false,
+            afterAp, nowAp, false, warned);
+
+        if (keys > 0)
+        {
+            if (keyRight)
+            {
+                Picture.Legend(in f, lanes.Right, _shownLegend.AsSpan(0, keys));
+            }
+            else
+            {
+                Picture.LegendRow(in f, lanes.Bottom, _shownLegend.AsSpan(0, keys));
+            }
+        }
+
+        Picture.HeadText(in f, lanes.Head, head, Palette.Text.Solid, big);
+        Picture.BigNumber(in f, big, Palette.Text.Solid);
     }
 
     /// <summary>Every track around the focus plus the planned arc, projected

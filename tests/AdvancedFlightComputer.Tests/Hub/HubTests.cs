@@ -2,6 +2,7 @@ using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
+using Brutal.ImGuiApi;
 using KSA;
 
 namespace AdvancedFlightComputer.Tests.Hub;
@@ -208,6 +209,30 @@ public class HubTests : IDisposable
         state.Engage = steer;
         state.AutoStage = engines;
         Assert.Equal(line, GuidanceWindow.MayOffLine(_host.Vehicle));
+    }
+
+    [Fact]
+    public void TurningAfcMaySteerOffEndsTheGuidanceThatHoldsTheCraft()
+    {
+        var entry = new FakeMode(GuidanceModeId.EntryHere, "RETRO BURN");
+        Vehicle craft = _host.Vehicle;
+        GuidanceWindow.CommitMode(craft, GuidanceModeId.EntryHere, StopTarget.None, false, false);
+        var state = VehicleAutopilotState.For(craft);
+
+        ImGuiHost.NewFrame();
+        ImGuiHost.Press("AfcCraftAutoStage");
+        GuidanceWindow.DrawCraftSwitches(craft, true, "A launch arms it at liftoff.");
+        Assert.False(state.AutoStage);
+        Assert.True(GuidanceWindow.ReadMode(craft).Activity.AnyGuidanceLive);
+        Assert.Contains(ImGuiHost.Lines, l => l.Contains("A launch arms it at liftoff."));
+
+        ImGuiHost.NewFrame();
+        ImGuiHost.Press("AfcCraftEngage");
+        GuidanceWindow.DrawCraftSwitches(craft, true, "");
+        Assert.False(state.Engage);
+        Assert.Equal("stop EntryHere AFC-1", entry.Calls[^1]);
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(craft));
+        Assert.Equal("AFC MAY STEER + USE ENGINES OFF >", GuidanceWindow.MayOffLine(craft));
     }
 
     [Fact]

@@ -182,7 +182,8 @@ internal static class OrbitSketch
 
         var afterInAir = after is not null && SketchMath.PeInAir(after.Periapsis - bodyR, airR - bodyR);
 
-        // The disc leaves the side columns their widest text.
+        // The disc leaves the side columns their widest text, past their inset and a gap wider
+        // than the burn and apsis marks on its rim; it keeps those marks inside the plot.
         var columnW = 0f;
         foreach (var text in (ReadOnlySpan<string>)[afterAp, afterPe, nowAp, nowPe, "IN AIR"])
         {
@@ -195,7 +196,7 @@ internal static class OrbitSketch
         var rowH = lb.Size("AP").Y;
         var outer = Math.Max(
             8f * scale,
-            Math.Min(plot.H * 0.5f - (4f * scale), (plot.W * 0.5f) - columnW - (LineClearGap * 2f * scale)));
+            Math.Min(plot.H * 0.5f - (7f * scale), (plot.W * 0.5f) - columnW - (LineClearGap * 3f * scale)));
         var top = Math.Max(airR, MaxClosedRadius(tracks));
         if (!(top > bodyR))
         {
@@ -250,24 +251,27 @@ internal static class OrbitSketch
             ApsisDots(in f, dotted, in frame, after is null ? Palette.Flown.Solid : Palette.Plan.Solid, lb);
         }
 
-        // The burn point on the orbit it leaves from, named beside it.
+        // The burn point on the orbit it leaves from.
+        var burnAt = default(float2?);
+        var burnInk = warned ? Palette.Warn.Solid : Palette.Plan.Solid;
         if (burnPoint is { } burn && IsFinite(burn))
         {
             var at = ScreenOf(burn, ShapeOf(plane, in frame), in frame);
-            var ink = warned ? Palette.Warn.Solid : Palette.Plan.Solid;
-            Glyphs.Diamond(dl, at, 5f * scale, ink);
+            Glyphs.Diamond(dl, at, 5f * scale, burnInk);
             lb.Mark(at, 6f * scale);
-            if (burnLabel.Length > 0)
-            {
-                lb.Point(burnLabel, at, 6f * scale, ink);
-            }
+            burnAt = at;
         }
 
-        // Periapsis lies along +U, to the right; apoapsis to the left.
+        // Periapsis lies along +U, to the right; apoapsis to the left. The columns keep their
+        // places; the burn's name then takes whichever face of its point is left free.
         Column(in f, lb, plot.Right - (LineClearGap * scale), centre.Y, rowH, true,
             afterPe, nowPe, afterInAir, warned);
         Column(in f, lb, plot.X + (LineClearGap * scale), centre.Y, rowH, false,
             afterAp, nowAp, false, warned);
+        if (burnAt is { } named && burnLabel.Length > 0)
+        {
+            lb.Point(burnLabel, named, 6f * scale, burnInk);
+        }
 
         if (keys > 0)
         {

@@ -18,6 +18,14 @@ public interface IParentBody
     bool IsMoon();
 }
 
+/// <summary>Anything that orbits a parent body: moons, planets and vehicles.</summary>
+public interface IOrbiter
+{
+    string Id { get; }
+    Orbit? Orbit { get; }
+    IParentBody? Parent { get; }
+}
+
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
 public abstract class Astronomical
 {
@@ -29,7 +37,7 @@ public abstract class Astronomical
 }
 
 /// <summary>A planet or moon: a point mass with a mean radius and an atmosphere of given height.</summary>
-public class Celestial : Astronomical, IParentBody
+public class Celestial : Astronomical, IParentBody, IOrbiter
 {
     public const double G = 6.6743e-11;
 
@@ -157,7 +165,17 @@ public sealed class Orbit
         var (r, v) = Kepler.Propagate(Mu, _r0, _v0, dt);
         return new StateVectors(r, v);
     }
+
+    /// <summary>The point of the orbit at <paramref name="time"/>.</summary>
+    public OrbitPointCce GetPointAt(UniverseTime time)
+    {
+        var state = GetStateVectorsAt(time);
+        return new OrbitPointCce(time, state.PositionCci, state.VelocityCci);
+    }
 }
+
+/// <summary>A point of an orbit: the time and the state there (CCI).</summary>
+public readonly record struct OrbitPointCce(UniverseTime Time, double3 PositionCci, double3 VelocityCci);
 
 /// <summary>Universal-variable two-body propagation.</summary>
 public static class Kepler
@@ -393,6 +411,8 @@ public sealed class PatchedConic
     public UniverseTime? StartTime { get; }
     public UniverseTime EndTime { get; set; }
     public BurnTrajectory? BurnTrajectory { get; init; }
+    /// <summary>When the conic starts: its start time, or time zero when it has none.</summary>
+    public UniverseTime ConicStartTime => StartTime ?? UniverseTime.Zero;
 }
 
 /// <summary>The vehicle's planned trajectory: a chain of conics, split where burns are.</summary>
@@ -418,4 +438,8 @@ public sealed class FlightPlan
         impacted = orbit.Periapsis < orbit.Parent.MeanRadius;
         return true;
     }
+
+    /// <summary>The patch that holds <paramref name="time"/>; null when none does.</summary>
+    public PatchedConic? TryFindPatch(UniverseTime time)
+        => Patches.FirstOrDefault(p => (p.StartTime is not { } start || start <= time) && time <= p.EndTime);
 }

@@ -175,17 +175,21 @@ public static class Program
     public static GameConsole? ConsoleWindow = new();
     public static Vehicle? ControlledVehicle { get; set; }
     public static bool IsEditorOpen { get; set; }
+    /// <summary>The vehicles of the current system that are still in the game.</summary>
+    public static IEnumerable<Vehicle> VehiclesInFrame =>
+        Universe.CurrentSystem?.All.OfType<Vehicle>().Where(v => !v.IsDisposed) ?? [];
 
     /// <summary>The loader's per-frame calls (the mods' BeforeGui and AfterGui).</summary>
     public static event Action<double>? BeforeGui;
     public static event Action<double>? AfterGui;
 
     /// <summary>
-    /// One frame: the simulation steps by <paramref name="dt"/>, then the UI is drawn: the loader's
+    /// One frame: the queued inputs apply, the simulation steps by <paramref name="dt"/>, then the UI is drawn: the loader's
     /// BeforeGui, the game's main menu bar, the loader's AfterGui.
     /// </summary>
     public static void RunFrame(double dt)
     {
+        InputEvents.Apply();
         UniverseTime now = Universe.GetElapsedTime();
         var step = new SimStep(now, now + dt);
         Universe.Simulate(in step);

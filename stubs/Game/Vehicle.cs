@@ -58,6 +58,24 @@ public class Burn
     public UniverseTime ImpulseTime => Time;
     public double3 DeltaVVlf { get; }
     public FlightPlan? FlightPlan { get; set; }
+    /// <summary>Whether the burn's editing gizmo shows on the map.</summary>
+    public bool IsGizmoActive { get; set; } = true;
+
+    /// <summary>
+    /// A burn at <paramref name="time"/> on <paramref name="patch"/>, with its forecast: the patch up to
+    /// the burn, then the conic the finite burn (the vehicle's full-throttle phases) leaves it on.
+    /// </summary>
+    public static Burn Create(OrbitPointCce point, double time, double3 deltaVVlf, PatchedConic patch, Vehicle vehicle)
+    {
+        var burn = new Burn(vehicle, new UniverseTime(time), deltaVVlf);
+        var forecast = new FlightPlan();
+        var before = new PatchedConic(patch.Orbit, patch.StartTime, UniverseTime.EndOfTime);
+        forecast.Patches.Add(before);
+        bool impacted = false;
+        forecast.TryAddFiniteBurn(burn.Time, deltaVVlf, before, vehicle.FlightComputer.GetFullThrottlePhases(), ref impacted);
+        burn.FlightPlan = forecast;
+        return burn;
+    }
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>
@@ -92,6 +110,8 @@ public sealed class BurnPlan
         return burn != null;
     }
     public int TryGetBurnIndex(Burn burn) => Burns.IndexOf(burn);
+    /// <summary>The last burn of the plan (by time) that changes the velocity; null when none does.</summary>
+    public Burn? FindFinalNontrivialBurn() => Burns.Where(b => b.DeltaVVlf.LengthSquared() > 0).MaxBy(b => b.Time.Seconds());
 }
 
 /// <summary>Peak performance of the lit engines.</summary>
@@ -199,7 +219,7 @@ public sealed class FlightComputer
 }
 
 /// <summary>A vehicle: parts, flight computer and its motion around its parent body.</summary>
-public class Vehicle : Astronomical
+public class Vehicle : Astronomical, IOrbiter
 {
     private ManualControlInputs? manualControlInputs = new();
     private readonly HashSet<Enum> _setEnums = new();
@@ -216,7 +236,6 @@ public class Vehicle : Astronomical
     public Celestial Parent { get; }
     public PartTree Parts { get; }
     public FlightComputer FlightComputer { get; }
-    public FlightPlan FlightPlan { get; } = new();
     public VehicleRegion VehicleRegion { get; }
     public VehicleReferenceFrame NavBallFrame { get; private set; } = VehicleReferenceFrame.Surface;
     public bool IsDisposed { get; private set; }
@@ -366,6 +385,28 @@ public class Vehicle : Astronomical
 
     /// <summary>The pilot's inputs of this frame (null when none).</summary>
     public ManualControlInputs? ManualInputs => manualControlInputs;
+
+    IParentBody? IOrbiter.Parent => Parent;
+
+    private readonly FlightPlan _flightPlan = new();
+
+    /// <summary>
+    /// The trajectory ahead: the current orbit's conic, rebuilt whenever the orbit changed (burns
+    /// added to it stay until then). Empty while landed.
+    /// </summary>
+    public FlightPlan FlightPlan
+    {
+        get
+        {
+            if (Orbit is null) _flightPlan.Patches.Clear();
+            else if (_flightPlan.Patches.Count == 0 || _flightPlan.Patches[0].Orbit != Orbit)
+            {
+                _flightPlan.Patches.Clear();
+                _flightPlan.Patches.Add(new PatchedConic(Orbit, null, UniverseTime.EndOfTime));
+            }
+            return _flightPlan;
+        }
+    }
 }
 
 /// <summary>One option of the flight computer gauge's enum list.</summary>
@@ -409,5 +450,35 @@ public sealed class VehicleEditor
     public void OnDrawUi(Brutal.ImGuiApi.ImGuiWindowFlags flags)
     {
         Brutal.ImGuiApi.ImGui.Text($"Editor: {EditingSpace?.Count ?? 0} parts");
+    }
+}
+
+/// <summary>
+/// The game's input queues: what the UI asks for is applied at the start of the next frame
+/// (<see cref="Apply"/>, called by the program).
+/// </summary>
+public static class InputEvents
+{
+    /// <summary>A burn to add to, or delete from, a flight computer's plan.</summary>
+    public sealed class BurnUpdateData
+    {
+        public Burn? Burn { get; set; }
+        public FlightComputer? FlightComputer { get; set; }
+        public bool AddBurn { get; set; }
+        public bool DeleteBurn { get; set; }
+    }
+
+    public static List<BurnUpdateData> BurnUpdateBuffer { get; } = new();
+
+    /// <summary>Applies the queued burn updates in order and empties the queue.</summary>
+    public static void Apply()
+    {
+        foreach (var update in BurnUpdateBuffer)
+        {
+            if (update.Burn is null || update.FlightComputer is null) continue;
+            if (update.AddBurn) update.FlightComputer.AddBurn(update.Burn);
+            else if (update.DeleteBurn) update.FlightComputer.RemoveBurn(update.Burn);
+        }
+        BurnUpdateBuffer.Clear();
     }
 }

@@ -22,6 +22,14 @@ public interface IParentBody
     double3 GetLlaFromCcf(double3 ccf);
 }
 
+/// <summary>Anything that orbits a parent body: moons, planets and vehicles.</summary>
+public interface IOrbiter
+{
+    string Id { get; }
+    Orbit? Orbit { get; }
+    IParentBody? Parent { get; }
+}
+
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
 public abstract class Astronomical
 {
@@ -33,7 +41,7 @@ public abstract class Astronomical
 }
 
 /// <summary>A planet or moon: a point mass with a mean radius and an atmosphere of given height.</summary>
-public class Celestial : Astronomical, IParentBody
+public class Celestial : Astronomical, IParentBody, IOrbiter
 {
     public const double G = 6.6743e-11;
 
@@ -163,6 +171,22 @@ public sealed class Orbit
     public double3 GetOrbitNormalCci() => double3.Normalize(double3.Cross(_r0, _v0));
     public StateVectors StateVectors => new(_r0, _v0);
 
+    /// <summary>
+    /// The position at a true anomaly, measured from periapsis (from the epoch position on a circular
+    /// orbit) in the direction of motion. Not finite where a hyperbola has no point (beyond its asymptotes).
+    /// </summary>
+    public double3 GetPositionCci(TrueAnomaly anomaly)
+    {
+        double3 h = double3.Cross(_r0, _v0);
+        double3 e = (double3.Cross(_v0, h) / Mu) - _r0 / _r0.Length();
+        double3 p = Eccentricity > 1e-9 ? e / e.Length() : _r0 / _r0.Length();
+        double3 q = double3.Normalize(double3.Cross(h, p));
+        double nu = anomaly.Radians;
+        double denominator = 1.0 + Eccentricity * Math.Cos(nu);
+        double radius = denominator > 0 ? h.LengthSquared() / Mu / denominator : double.NaN;
+        return (p * Math.Cos(nu) + q * Math.Sin(nu)) * radius;
+    }
+
     /// <summary>The state at <paramref name="time"/> (universal-variable Kepler propagation).</summary>
     public StateVectors GetStateVectorsAt(UniverseTime time)
     {
@@ -171,7 +195,25 @@ public sealed class Orbit
         var (r, v) = Kepler.Propagate(Mu, _r0, _v0, dt);
         return new StateVectors(r, v);
     }
+
+    /// <summary>The point of the orbit at <paramref name="time"/>.</summary>
+    public OrbitPointCce GetPointAt(UniverseTime time)
+    {
+        var state = GetStateVectorsAt(time);
+        return new OrbitPointCce(time, state.PositionCci, state.VelocityCci);
+    }
 }
+
+/// <summary>An angle along an orbit from its periapsis, radians.</summary>
+public readonly struct TrueAnomaly
+{
+    public TrueAnomaly(double radians) { Radians = radians; }
+    public double Radians { get; }
+    public static TrueAnomaly Zero => default;
+}
+
+/// <summary>A point of an orbit: the time and the state there (CCI).</summary>
+public readonly record struct OrbitPointCce(UniverseTime Time, double3 PositionCci, double3 VelocityCci);
 
 /// <summary>Universal-variable two-body propagation.</summary>
 public static class Kepler
@@ -407,6 +449,8 @@ public sealed class PatchedConic
     public UniverseTime? StartTime { get; }
     public UniverseTime EndTime { get; set; }
     public BurnTrajectory? BurnTrajectory { get; init; }
+    /// <summary>When the conic starts: its start time, or time zero when it has none.</summary>
+    public UniverseTime ConicStartTime => StartTime ?? UniverseTime.Zero;
 }
 
 /// <summary>The vehicle's planned trajectory: a chain of conics, split where burns are.</summary>
@@ -432,4 +476,8 @@ public sealed class FlightPlan
         impacted = orbit.Periapsis < orbit.Parent.MeanRadius;
         return true;
     }
+
+    /// <summary>The patch that holds <paramref name="time"/>; null when none does.</summary>
+    public PatchedConic? TryFindPatch(UniverseTime time)
+        => Patches.FirstOrDefault(p => (p.StartTime is not { } start || start <= time) && time <= p.EndTime);
 }

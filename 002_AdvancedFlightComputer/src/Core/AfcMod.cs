@@ -10,6 +10,7 @@
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.LandingSites;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -42,6 +43,8 @@ internal sealed class AfcMod
     public void OnAllModsLoaded()
     {
         RegisterMenu();
+        // Landing sites: the catch points every enabled mod declares, read once all mods are in.
+        CatchPointRegistry.Load();
     }
 
     [StarMapBeforeGui]
@@ -75,6 +78,9 @@ internal sealed class AfcMod
         SaveLoadObserver.Reset();
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
+        // Landing sites: forget the sites, custom targets and catch points read at start.
+        LandingSiteRegistry.Reset();
+        CatchPointRegistry.Reset();
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -96,6 +102,8 @@ internal sealed class AfcMod
     {
         UiConfig.Load();
         BodySettings.LoadFile();
+        // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
+        LandingSiteRegistry.Load();
     }
 
     private static void RegisterMenu()

@@ -41,7 +41,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
 
         /// <summary>Trust radius at the start, in scaled units (state over XScale, control over
         /// the control scale, durations over SigmaScale).</summary>
-        public double TrustRadius { get; init; } = 1.0;
+        public double TrustRadius { get; init; } = 0.25;
         public double TrustRadiusMin { get; init; } = 1e-4;
         public double TrustRadiusMax { get; init; } = 10.0;
 
@@ -70,9 +70,13 @@ public sealed partial class Scvx6DofSolver : IDisposable
     private readonly CcsAssembler _p;
     private readonly int _n, _nu, _ci;
 
-    public Scvx6DofSolver(Scvx6DofConfig cfg, Dynamics6Dof.Params dyn, Options? options = null)
+    /// <summary>A solver for one craft and config; <paramref name="catchValues"/> are the catch
+    /// corridor's numbers for the rows the config's <see cref="Scvx6DofConfig.CatchLayout"/> asks for.</summary>
+    public Scvx6DofSolver(Scvx6DofConfig cfg, Dynamics6Dof.Params dyn, Options? options = null,
+        CatchCorridorValues? catchValues = null)
     {
         _cfg = cfg;
+        _catch = catchValues;
         _dyn = dyn;
         _coast = dyn.WithEngineOff();
         _opt = options ?? new Options();
@@ -216,7 +220,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
                 continue;
             }
             double rho = (merit - meritN) / predicted;
-            if (rho < 0.1)
+            if (rho < 0.0)
             {
                 radius *= 0.5;
                 if (radius < _opt.TrustRadiusMin) { status = ScvxStatus.TrustRegionCollapsed; break; }
@@ -460,10 +464,4 @@ public sealed partial class Scvx6DofSolver : IDisposable
     {
         for (int j = 0; j < u.Length; j++) u[j] = (1.0 - f) * a[j] + f * b[j];
     }
-
-    // ---- catch corridor (rows written once the corridor's records are in) ------------------------
-    private int CatchFamilies() => 0;
-    private double CatchExcessAt(double[] x, int k) => 0.0;
-    private double CatchPrice(int r) => 0.0;
-    private void BuildCatch(Sub s, double[] x) { }
 }

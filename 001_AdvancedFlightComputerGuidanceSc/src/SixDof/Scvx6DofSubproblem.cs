@@ -109,7 +109,8 @@ public sealed partial class Scvx6DofSolver
                     s.Eq.Add((r, Iu(k + 1, j), -jac[row + NX + nu + j] * us[j] / xs[i]));
                 }
                 s.Eq.Add((r, timeVar, -jac[row + NX + 2 * nu] * dtPerScaled / xs[i]));
-                s.Eq.Add((r, _inu + k * NX + i, -1.0));
+                // The virtual control is what the linear model leaves for the defect: F - x+.
+                s.Eq.Add((r, _inu + k * NX + i, 1.0));
             }
         }
         int last = n - 1;
@@ -143,19 +144,19 @@ public sealed partial class Scvx6DofSolver
             bool burn = k >= ci;
             if (burn)
             {
-                s.In.Add((s.NewIn(-tLow), Iu(k, 2), -us[2]));
-                s.In.Add((s.NewIn(tHigh), Iu(k, 2), us[2]));
+                s.In.Add((s.NewIn(-tLow / us[2]), Iu(k, 2), -1.0));
+                s.In.Add((s.NewIn(tHigh / us[2]), Iu(k, 2), 1.0));
                 // The engine's roll torque, proportional to thrust when it follows it.
                 if (_cfg.RollTorqueFollowsThrust)
                 {
-                    double per = _cfg.TauRollMax / _cfg.Tmax;
-                    int r = s.NewIn(0.0); s.In.Add((r, Iu(k, 3), us[3])); s.In.Add((r, Iu(k, 2), -per * us[2]));
-                    r = s.NewIn(0.0); s.In.Add((r, Iu(k, 3), -us[3])); s.In.Add((r, Iu(k, 2), -per * us[2]));
+                    double per = _cfg.TauRollMax / _cfg.Tmax * us[2] / us[3];
+                    int r = s.NewIn(0.0); s.In.Add((r, Iu(k, 3), 1.0)); s.In.Add((r, Iu(k, 2), -per));
+                    r = s.NewIn(0.0); s.In.Add((r, Iu(k, 3), -1.0)); s.In.Add((r, Iu(k, 2), -per));
                 }
                 else
                 {
-                    s.In.Add((s.NewIn(_cfg.TauRollMax), Iu(k, 3), us[3]));
-                    s.In.Add((s.NewIn(_cfg.TauRollMax), Iu(k, 3), -us[3]));
+                    s.In.Add((s.NewIn(_cfg.TauRollMax / us[3]), Iu(k, 3), 1.0));
+                    s.In.Add((s.NewIn(_cfg.TauRollMax / us[3]), Iu(k, 3), -1.0));
                 }
             }
             for (int a = 0; a < 3; a++)
@@ -170,8 +171,9 @@ public sealed partial class Scvx6DofSolver
                     s.Eq.Add((s.NewEq(0.0), Iu(k, 4 + a), 1.0));
                     continue;
                 }
-                int r = s.NewIn(pos * _cfg.PlanRcsShare); s.In.Add((r, Iu(k, 4 + a), us[4 + a])); s.In.Add((r, Iu(k, 2), -per * us[2]));
-                r = s.NewIn(neg * _cfg.PlanRcsShare); s.In.Add((r, Iu(k, 4 + a), -us[4 + a])); s.In.Add((r, Iu(k, 2), -per * us[2]));
+                double ua = us[4 + a];
+                int r = s.NewIn(pos * _cfg.PlanRcsShare / ua); s.In.Add((r, Iu(k, 4 + a), 1.0)); s.In.Add((r, Iu(k, 2), -per * us[2] / ua));
+                r = s.NewIn(neg * _cfg.PlanRcsShare / ua); s.In.Add((r, Iu(k, 4 + a), -1.0)); s.In.Add((r, Iu(k, 2), -per * us[2] / ua));
             }
             for (int f = 0; f < _cfg.FinCount; f++)
             {
@@ -181,21 +183,21 @@ public sealed partial class Scvx6DofSolver
                     s.Eq.Add((s.NewEq(0.0), Iu(k, 7 + f), 1.0));
                     continue;
                 }
-                s.In.Add((s.NewIn(hi), Iu(k, 7 + f), us[7 + f]));
-                s.In.Add((s.NewIn(-lo), Iu(k, 7 + f), -us[7 + f]));
+                s.In.Add((s.NewIn(hi / us[7 + f]), Iu(k, 7 + f), 1.0));
+                s.In.Add((s.NewIn(-lo / us[7 + f]), Iu(k, 7 + f), -1.0));
                 if (k < n - 1 && _cfg.FinRate(f) > 0.0)
                 {
                     // |fin+ - fin| <= rate dt, with dt linear in the interval's duration.
                     int tv = k < ci ? _ic : _is;
-                    double per = _cfg.FinRate(f) * (k < ci ? ss / ci : ss / nb);
+                    double per = _cfg.FinRate(f) * (k < ci ? ss / ci : ss / nb) / us[7 + f];
                     int r = s.NewIn(0.0);
-                    s.In.Add((r, Iu(k + 1, 7 + f), us[7 + f])); s.In.Add((r, Iu(k, 7 + f), -us[7 + f])); s.In.Add((r, tv, -per));
+                    s.In.Add((r, Iu(k + 1, 7 + f), 1.0)); s.In.Add((r, Iu(k, 7 + f), -1.0)); s.In.Add((r, tv, -per));
                     r = s.NewIn(0.0);
-                    s.In.Add((r, Iu(k + 1, 7 + f), -us[7 + f])); s.In.Add((r, Iu(k, 7 + f), us[7 + f])); s.In.Add((r, tv, -per));
+                    s.In.Add((r, Iu(k + 1, 7 + f), -1.0)); s.In.Add((r, Iu(k, 7 + f), 1.0)); s.In.Add((r, tv, -per));
                 }
             }
             if (k >= 1)
-                s.In.Add((s.NewIn(-_cfg.GroundFloor), Ix(k, 2), -xs[2]));
+                s.In.Add((s.NewIn(-_cfg.GroundFloor / xs[2]), Ix(k, 2), -1.0));
         }
         // Trust region: a box of the radius about the reference, in scaled units.
         for (int k = 1; k < n; k++)
@@ -214,13 +216,13 @@ public sealed partial class Scvx6DofSolver
             }
             if (_sAccel >= 0)
             {
-                // T/m <= bound + slack, times the reference mass.
+                // T/m <= bound + slack, times the reference mass over the thrust scale.
                 bool on = AccelAt(k);
                 double m = x[k * NX + 13];
                 int r = s.NewIn(0.0);
-                s.In.Add((r, Iu(k, 2), on ? us[2] : 0.0));
-                s.In.Add((r, Ix(k, 13), on ? -_cfg.AccelBoundAt(k, n) * xs[13] : 0.0));
-                s.In.Add((r, _sAccel + k, -m));
+                s.In.Add((r, Iu(k, 2), on ? 1.0 : 0.0));
+                s.In.Add((r, Ix(k, 13), on ? -_cfg.AccelBoundAt(k, n) * xs[13] / us[2] : 0.0));
+                s.In.Add((r, _sAccel + k, -m / us[2]));
             }
         }
 
@@ -231,10 +233,11 @@ public sealed partial class Scvx6DofSolver
         {
             if (k >= ci)
             {
+                // |(Tx, Ty)| <= tan(gimbal) Tz, over the lateral scale
                 int r = s.NewSoc(3);
-                s.Soc.Add((r, Iu(k, 2), -tanG * us[2]));
-                s.Soc.Add((r + 1, Iu(k, 0), -us[0]));
-                s.Soc.Add((r + 2, Iu(k, 1), -us[1]));
+                s.Soc.Add((r, Iu(k, 2), -tanG * us[2] / us[0]));
+                s.Soc.Add((r + 1, Iu(k, 0), -1.0));
+                s.Soc.Add((r + 2, Iu(k, 1), -us[1] / us[0]));
             }
             if (k >= 1)
             {

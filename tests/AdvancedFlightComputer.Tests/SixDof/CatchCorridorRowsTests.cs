@@ -1,0 +1,56 @@
+using AdvancedFlightComputer.Guidance.Scvx.SixDof;
+using static AdvancedFlightComputer.Tests.SixDof.Scvx6DofSolverTests;
+
+namespace AdvancedFlightComputer.Tests.SixDof;
+
+public class CatchCorridorRowsTests
+{
+    // A funnel 2 m wide at the catch, opening 0.06 m per metre up to 200 m.
+    private static readonly CatchCorridorSpec Spec = new()
+    {
+        FunnelR0 = 2, FunnelS0 = 0.06, FunnelNeckM = 20, FunnelTopM = 200, FunnelRTopM = 14,
+    };
+
+    private static readonly CatchHull Hull = new(LDownM: 10, LUpM: 20, RadiusM: 2, FittingAboveComM: 5);
+
+    [Fact]
+    public void FunnelRow_KeepsThePathInsideTheWall()
+    {
+        var values = CatchCorridorBuilder.Build(Spec, Hull, zf: 0, craftTiltDeg: 30, tighten: 0, massFloorKg: 0);
+        var wall = values.Funnel!;
+        // Inside the wall at the start but drifting out at 2 m/s.
+        var x0 = State(4, 0, 150, 2, 0, -20, 20000);
+        var xf = State(0, 0, 0, 0, 0, 0, 0);
+
+        static double WorstOutside(double[] x, FunnelWall wall, double eta, int n)
+        {
+            double worst = double.NegativeInfinity;
+            for (int k = 1; k < n; k++)
+                worst = Math.Max(worst, Math.Sqrt(x[k * 14] * x[k * 14] + x[k * 14 + 1] * x[k * 14 + 1]) - wall.F(x[k * 14 + 2] + eta));
+            return worst;
+        }
+
+        var free = Config();
+        using (var solver = new Scvx6DofSolver(free, Craft))
+        {
+            var res = solver.Solve(x0, xf, 12);
+            Assert.Equal(ScvxStatus.Converged, res.Status);
+            Assert.True(WorstOutside(res.X, wall, values.EtaOffsetM, free.Nodes) > 0.5, $"the free path should leave the funnel {WorstOutside(res.X, wall, values.EtaOffsetM, free.Nodes)}");
+        }
+
+        var caught = new Scvx6DofConfig
+        {
+            Nodes = free.Nodes, Tmax = free.Tmax, ThrottleFloor = free.ThrottleFloor, SigmaMin = free.SigmaMin,
+            SigmaMax = free.SigmaMax, TiltMaxDeg = free.TiltMaxDeg, XScale = free.XScale,
+            CatchLayout = new CatchCorridorLayout(Funnel: true, Upright: false, Envelope: false, KeepOutBoxes: 0),
+        };
+        Assert.True(caught.HasCatch);
+        using (var solver = new Scvx6DofSolver(caught, Craft, catchValues: values))
+        {
+            var res = solver.Solve(x0, xf, 12);
+            Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why} it {res.Iterations} gate {res.Gate}");
+            Assert.InRange(res.Gate, 0, 1);
+            Assert.True(WorstOutside(res.X, wall, values.EtaOffsetM, caught.Nodes) <= 0.01, $"a node outside the funnel {WorstOutside(res.X, wall, values.EtaOffsetM, caught.Nodes)}");
+        }
+    }
+}

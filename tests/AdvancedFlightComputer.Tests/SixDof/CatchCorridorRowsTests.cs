@@ -53,4 +53,43 @@ public class CatchCorridorRowsTests
             Assert.True(WorstOutside(res.X, wall, values.EtaOffsetM, caught.Nodes) <= 0.01, $"a node outside the funnel {WorstOutside(res.X, wall, values.EtaOffsetM, caught.Nodes)}");
         }
     }
+
+    [Fact]
+    public void KeepOutRow_HoldsEveryNodeOutsideTheBox()
+    {
+        // A tower beside the pad that the free descent cuts through about 45 m up.
+        var tower = new KeepOutBox("TOWER", [15, -8, 20], [1, 0, 0], [0, 1, 0], [0, 0, 1], [3, 3, 3, 3, 30, 30], 3, 3, 30, 0);
+        var values = new CatchCorridorValues { Boxes = [tower], KeepOutDeltaM = 0.5 };
+        var x0 = State(30, -20, 200, 2, 0, -20, 20000);
+        var xf = State(0, 0, 0, 0, 0, 0, 0);
+
+        static double Closest(double[] x, KeepOutBox box, int n)
+        {
+            double least = double.PositiveInfinity;
+            for (int k = 0; k < n; k++) least = Math.Min(least, box.Clearance(x[k * 14], x[k * 14 + 1], x[k * 14 + 2]));
+            return least;
+        }
+
+        var free = Config();
+        using (var solver = new Scvx6DofSolver(free, Craft))
+        {
+            var res = solver.Solve(x0, xf, 12);
+            Assert.Equal(ScvxStatus.Converged, res.Status);
+            Assert.True(Closest(res.X, tower, free.Nodes) < 0, "the free path should cut through the tower");
+        }
+
+        var guarded = new Scvx6DofConfig
+        {
+            Nodes = free.Nodes, Tmax = free.Tmax, ThrottleFloor = free.ThrottleFloor, SigmaMin = free.SigmaMin,
+            SigmaMax = free.SigmaMax, TiltMaxDeg = free.TiltMaxDeg, XScale = free.XScale,
+            CatchLayout = new CatchCorridorLayout(Funnel: false, Upright: false, Envelope: false, KeepOutBoxes: 1),
+        };
+        using (var solver = new Scvx6DofSolver(guarded, Craft, catchValues: values))
+        {
+            var res = solver.Solve(x0, xf, 12);
+            Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why} it {res.Iterations} gate {res.Gate}");
+            Assert.True(Closest(res.X, tower, guarded.Nodes) >= values.KeepOutDeltaM - 0.01,
+                $"a node {Closest(res.X, tower, guarded.Nodes)} m from the tower");
+        }
+    }
 }

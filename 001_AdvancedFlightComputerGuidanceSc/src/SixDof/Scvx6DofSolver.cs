@@ -109,7 +109,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
     private int _rowsTotal;
     private double[] _x0 = [], _xf = [];
     // Soft-limit slacks: one per node for each enabled family, then the catch families.
-    private int _sGlide = -1, _sRate = -1, _sVz = -1, _sAccel = -1, _sCatch = -1, _catchRows;
+    private int _sGlide = -1, _sRate = -1, _sVz = -1, _sAccel = -1, _sTerm = -1, _sCatch = -1, _catchRows;
 
     private int Ix(int k, int i) => k * NX + i;
     private int Iu(int k, int j) => _iu + k * _nu + j;
@@ -128,6 +128,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
         if (_cfg.RateLimitEnabled) { _sRate = s; s += n; }
         if (_cfg.VzLimitEnabled) { _sVz = s; s += n; }
         if (_cfg.AccelLimitEnabled || _cfg.TerminalAccelEnabled) { _sAccel = s; s += n; }
+        if (_cfg.SoftTerminal) { _sTerm = s; s += 4; }
         _catchRows = CatchFamilies();
         if (_catchRows > 0) { _sCatch = s; s += n * _catchRows; }
         _vars = s;
@@ -394,23 +395,65 @@ public sealed partial class Scvx6DofSolver : IDisposable
             if (_sCatch >= 0)
                 sum += CatchExcessAt(x, k);
         }
+        if (_sTerm >= 0)
+            for (int t = 0; t < 4; t++)
+                if (TerminalPrice(t) > 0.0) sum += TerminalPrice(t) * TerminalMiss(x, t);
         return sum;
+    }
+
+    // ---- soft terminal ------------------------------------------------------------------------
+    // Families: 0 position, 1 velocity, 2 attitude, 3 body rates. A family with no weight stays an
+    // equality.
+
+    /// <summary>Price per metre, m/s, quaternion unit or rad/s of the end's miss in family t.</summary>
+    private double TerminalPrice(int t) => t switch
+    {
+        0 => _cfg.TerminalMissWeight > 0.0 ? _cfg.TerminalMissWeight / _cfg.TerminalMissPriceScale : 0.0,
+        1 => _cfg.TerminalSpeedWeight > 0.0 ? _cfg.TerminalSpeedWeight / _cfg.TerminalSpeedPriceScale : 0.0,
+        2 => _cfg.TerminalAttitudeWeight > 0.0 ? _cfg.TerminalAttitudeWeight / Scvx6DofConfig.TerminalAttitudePriceQuat : 0.0,
+        _ => _cfg.TerminalRateWeight > 0.0 ? _cfg.TerminalRateWeight / Scvx6DofConfig.TerminalRatePriceRadS : 0.0,
+    };
+
+    /// <summary>State components of family t and the factor each miss is read with: the height
+    /// miss over its tolerance factor, the side speeds over theirs; roll left out when free.</summary>
+    private (int index, double factor)[] TerminalComponents(int t) => t switch
+    {
+        0 => [(0, 1.0), (1, 1.0), (2, 1.0 / Math.Max(_cfg.TerminalHeightMissFactor, 1e-9))],
+        1 => [(3, 1.0 / Math.Max(_cfg.TerminalSideSpeedFactor, 1e-9)), (4, 1.0 / Math.Max(_cfg.TerminalSideSpeedFactor, 1e-9)), (5, 1.0)],
+        2 => _cfg.TerminalRollFree ? [(7, 1.0), (8, 1.0)] : [(6, 1.0), (7, 1.0), (8, 1.0), (9, 1.0)],
+        _ => _cfg.TerminalRollFree ? [(10, 1.0), (11, 1.0)] : [(10, 1.0), (11, 1.0), (12, 1.0)],
+    };
+
+    private double TerminalMiss(double[] x, int t)
+    {
+        int o = (_n - 1) * NX;
+        double sum = 0.0;
+        foreach (var (i, f) in TerminalComponents(t))
+        {
+            double d = f * (x[o + i] - _xf[i]);
+            sum += d * d;
+        }
+        return Math.Sqrt(sum);
     }
 
     private bool AccelAt(int k) => _sAccel >= 0 && k >= _cfg.AccelFirstNode(_n) && k >= _ci;
 
-    /// <summary>Slack variables and their prices per unit, in the subproblem's objective.</summary>
+    /// <summary>Slack variables and their prices per unit, in the subproblem's objective. Slacks
+    /// that no row uses (node 0, nodes outside the acceleration window, unpriced terminal families)
+    /// are priced too, so that they rest at zero.</summary>
     private IEnumerable<(int col, double price)> SlackPrices()
     {
-        for (int k = 1; k < _n; k++)
+        for (int k = 0; k < _n; k++)
         {
             if (_sGlide >= 0) yield return (_sGlide + k, _cfg.GlideSlopeWeight);
             if (_sRate >= 0) yield return (_sRate + k, _cfg.RateWeight);
             if (_sVz >= 0) yield return (_sVz + k, _cfg.VzWeight);
-            if (AccelAt(k)) yield return (_sAccel + k, _cfg.AccelWeightAt(k, _n));
+            if (_sAccel >= 0) yield return (_sAccel + k, _cfg.AccelWeightAt(k, _n));
             if (_sCatch >= 0)
                 for (int r = 0; r < _catchRows; r++) yield return (_sCatch + k * _catchRows + r, CatchPrice(r));
         }
+        if (_sTerm >= 0)
+            for (int t = 0; t < 4; t++) yield return (_sTerm + t, TerminalPrice(t) > 0.0 ? TerminalPrice(t) : 1.0);
     }
 
     // ---- discretisation -------------------------------------------------------------------------

@@ -114,10 +114,11 @@ public sealed partial class Scvx6DofSolver
             }
         }
         int last = n - 1;
-        for (int i = 0; i < 6; i++) s.Eq.Add((s.NewEq(_xf[i] / xs[i]), Ix(last, i), 1.0));
-        for (int i = 10; i < (_cfg.TerminalRollFree ? 12 : 13); i++) s.Eq.Add((s.NewEq(_xf[i] / xs[i]), Ix(last, i), 1.0));
-        for (int i = _cfg.TerminalRollFree ? 7 : 6; i < (_cfg.TerminalRollFree ? 9 : 10); i++)
-            s.Eq.Add((s.NewEq(_xf[i] / xs[i]), Ix(last, i), 1.0));
+        // The end: each terminal family is held, or priced as a miss cone when it has a weight.
+        for (int t = 0; t < 4; t++)
+            if (!(_sTerm >= 0 && TerminalPrice(t) > 0.0))
+                foreach (var (i, _) in TerminalComponents(t))
+                    s.Eq.Add((s.NewEq(_xf[i] / xs[i]), Ix(last, i), 1.0));
         for (int k = 0; k < ci; k++)
             for (int j = 0; j < 4; j++) s.Eq.Add((s.NewEq(0.0), Iu(k, j), 1.0));
         if (ci == 0) s.Eq.Add((s.NewEq(0.0), _ic, 1.0));
@@ -199,6 +200,17 @@ public sealed partial class Scvx6DofSolver
             if (k >= 1)
                 s.In.Add((s.NewIn(-_cfg.GroundFloor / xs[2]), Ix(k, 2), -1.0));
         }
+        if (_cfg.GimbalSlewPerS > 0.0)
+            for (int k = ci; k < n - 1; k++)
+                for (int j = 0; j < 2; j++)
+                {
+                    // |lateral thrust change| <= slew rate x full thrust x dt, dt linear in sigma.
+                    double per = _cfg.GimbalSlewPerS * _cfg.Tmax * ss / nb / us[j];
+                    int r = s.NewIn(0.0);
+                    s.In.Add((r, Iu(k + 1, j), 1.0)); s.In.Add((r, Iu(k, j), -1.0)); s.In.Add((r, _is, -per));
+                    r = s.NewIn(0.0);
+                    s.In.Add((r, Iu(k + 1, j), -1.0)); s.In.Add((r, Iu(k, j), 1.0)); s.In.Add((r, _is, -per));
+                }
         // Trust region: a box of the radius about the reference, in scaled units.
         for (int k = 1; k < n; k++)
             for (int i = 0; i < NX; i++) Box(s, Ix(k, i), x[k * NX + i] / xs[i], radius);
@@ -269,6 +281,21 @@ public sealed partial class Scvx6DofSolver
                 for (int i = 0; i < comps; i++) s.Soc.Add((r + 1 + i, Ix(k, 10 + i), -xs[10 + i]));
             }
         }
+        if (_sTerm >= 0)
+            for (int t = 0; t < 4; t++)
+            {
+                if (!(TerminalPrice(t) > 0.0)) continue;
+                // |factor (x - xf)| <= slack
+                var comps = TerminalComponents(t);
+                int r = s.NewSoc(1 + comps.Length);
+                s.Soc.Add((r, _sTerm + t, -1.0));
+                for (int c = 0; c < comps.Length; c++)
+                {
+                    var (i, f) = comps[c];
+                    s.BSoc[r + 1 + c] = -f * _xf[i];
+                    s.Soc.Add((r + 1 + c, Ix(last, i), -f * xs[i]));
+                }
+            }
         if (_sCatch >= 0) BuildCatch(s, x);
 
         // ---- objective ----

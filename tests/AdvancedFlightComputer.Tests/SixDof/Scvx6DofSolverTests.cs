@@ -80,4 +80,30 @@ public class Scvx6DofSolverTests
             Scvx6DofSolver.NodeTime(cfg.Nodes - 1, cfg.Nodes, cfg.CoastIntervals, res.Sigma, res.CoastSigma), 9);
         Assert.Equal(0, res.X[(cfg.Nodes - 1) * 14 + 2], 3);
     }
+
+    [Fact]
+    public void Solve_SoftTerminalAndGimbalSlew_PricesTheMissAndHoldsTheSlew()
+    {
+        var cfg = new Scvx6DofConfig
+        {
+            Nodes = 8, Tmax = 4e5, ThrottleFloor = 0.3, SigmaMin = 4, SigmaMax = 30, TiltMaxDeg = 30,
+            XScale = [100, 100, 100, 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, 20000],
+            TerminalMissWeight = 100, GimbalSlewPerS = 0.002,
+        };
+        Assert.True(cfg.SoftTerminal);
+        using var solver = new Scvx6DofSolver(cfg, Craft);
+        var res = solver.Solve(State(30, -20, 200, 2, 0, -20, 20000), State(0, 0, 0, 0, 0, 0, 0), 12);
+
+        Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why}");
+        int n = cfg.Nodes, nu = cfg.NU, last = (n - 1) * 14;
+        double miss = Math.Sqrt(res.X[last] * res.X[last] + res.X[last + 1] * res.X[last + 1] + res.X[last + 2] * res.X[last + 2]);
+        Assert.InRange(miss, 0, 0.5);
+        // The velocity family has no weight: it stays held.
+        for (int i = 3; i < 6; i++) Assert.Equal(0, res.X[last + i], 3);
+        double dt = res.Sigma / (n - 1);
+        for (int k = 0; k < n - 1; k++)
+            for (int j = 0; j < 2; j++)
+                Assert.True(Math.Abs(res.U[(k + 1) * nu + j] - res.U[k * nu + j]) <= cfg.GimbalSlewPerS * cfg.Tmax * dt * 1.001 + 1,
+                    $"lateral thrust {j} changes too fast after node {k}");
+    }
 }

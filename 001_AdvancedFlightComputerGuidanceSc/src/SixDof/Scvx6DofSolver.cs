@@ -27,6 +27,9 @@ public sealed partial class Scvx6DofSolver : IDisposable
 {
     private const int NX = Dynamics6Dof.NX;
 
+    /// <summary>Least price of a slack that has rows, so that an unpriced one stays bounded.</summary>
+    private const double MinPrice = 1e-6;
+
     /// <summary>Conic tolerance of a subproblem, the workspace's loosest.</summary>
     private const double SubproblemEps = ClarabelWorkspace.MaxPrimaryTolerance;
 
@@ -48,6 +51,10 @@ public sealed partial class Scvx6DofSolver : IDisposable
         /// <summary>Relative change of the cost, or predicted decrease of the merit, under which a
         /// step counts as nothing left to gain.</summary>
         public double Tolerance { get; init; } = 1e-4;
+
+        /// <summary>Trust radius at or under which an accepted step with the defects under the
+        /// gate ends the solve.</summary>
+        public double StepTolerance { get; init; } = 1e-3;
 
         /// <summary>RK4 steps per interval.</summary>
         public int SubSteps { get; init; } = 6;
@@ -110,6 +117,10 @@ public sealed partial class Scvx6DofSolver : IDisposable
     private double[] _x0 = [], _xf = [];
     // Soft-limit slacks: one per node for each enabled family, then the catch families.
     private int _sGlide = -1, _sRate = -1, _sVz = -1, _sAccel = -1, _sTerm = -1, _sCatch = -1, _catchRows;
+    private int _sSink = -1, _sTwist = -1, _sPhase = -1;
+    // The reference durations the subproblem's prices were taken at, and the twist price's slope
+    // in them (per second of burn and of coast).
+    private double _refSigma, _refCoast, _twistPerBurnS, _twistPerCoastS;
 
     private int Ix(int k, int i) => k * NX + i;
     private int Iu(int k, int j) => _iu + k * _nu + j;
@@ -129,6 +140,9 @@ public sealed partial class Scvx6DofSolver : IDisposable
         if (_cfg.VzLimitEnabled) { _sVz = s; s += n; }
         if (_cfg.AccelLimitEnabled || _cfg.TerminalAccelEnabled) { _sAccel = s; s += n; }
         if (_cfg.SoftTerminal) { _sTerm = s; s += 4; }
+        if (_cfg.DescentFloorEnabled) { _sSink = s; s += n; }
+        if (_cfg.CatchTwistEnabled) { _sTwist = s; s += n; }
+        if (_cfg.TerminalPhaseS > 0.0) { _sPhase = s; s += 2 * n; }
         _catchRows = CatchFamilies();
         if (_catchRows > 0) { _sCatch = s; s += n * _catchRows; }
         _vars = s;
@@ -239,6 +253,12 @@ public sealed partial class Scvx6DofSolver : IDisposable
                     lambda[at] = Math.Clamp(lambda[at] + w * defects[at] / _cfg.XScale[i], -0.5 * w, 0.5 * w);
                 }
             merit = Merit(x, u, sigma, coastSigma, lambda, defects, null);
+            if (radius <= _opt.StepTolerance && Gate(defects, sigma, coastSigma) <= 1.0)
+            {
+                // Steps this small under the gate: nothing left to gain at the model's resolution.
+                status = ScvxStatus.Converged;
+                break;
+            }
             if (rho < 0.25) radius *= 0.5;
             else if (rho > 0.7) radius = Math.Min(2.0 * radius, _opt.TrustRadiusMax);
             if (radius < _opt.TrustRadiusMin) { status = ScvxStatus.TrustRegionCollapsed; break; }
@@ -328,7 +348,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
                 aug += Price(i, k, sigma, coastSigma) * Math.Abs(ds) + lambda[k * NX + i] * ds;
             }
         }
-        return Cost(x, u, sigma, coastSigma) + SoftExcess(x, u) + aug;
+        return Cost(x, u, sigma, coastSigma) + SoftExcess(x, u, sigma, coastSigma) + aug;
     }
 
     /// <summary>The merit the subproblem predicts at its solution z.</summary>
@@ -344,6 +364,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
         double soft = 0.0;
         foreach (var (col, price) in SlackPrices())
             soft += price * Math.Max(z[col], 0.0);
+        soft += _twistPerBurnS * (sigma - _refSigma) + _twistPerCoastS * (coastSigma - _refCoast);
         return Cost(x, u, sigma, coastSigma) + soft + aug;
     }
 
@@ -372,12 +393,24 @@ public sealed partial class Scvx6DofSolver : IDisposable
 
     /// <summary>The soft limits' nonlinear excess, priced: each slack is in physical units
     /// (m, rad/s, m/s, m/s²) at the config's weight per unit.</summary>
-    private double SoftExcess(double[] x, double[] u)
+    private double SoftExcess(double[] x, double[] u, double sigma, double coastSigma)
     {
         double sum = 0.0;
         for (int k = 1; k < _n; k++)
         {
             int o = k * NX;
+            if (_sSink >= 0)
+                sum += _cfg.DescentFloorWeight * Math.Max(0.0, x[o + 5] + _cfg.DescentFloorAt(x[o + 2] - _xf[2], -_xf[5]));
+            if (_sTwist >= 0)
+                sum += _cfg.CatchTwistNodeWeight(k, _n, _ci, sigma, coastSigma) / Scvx6DofConfig.CatchTwistScale
+                    * Math.Abs(Scvx6DofConfig.CatchTwist(_xf.AsSpan(6, 4), x.AsSpan(o + 6, 4)));
+            if (_sPhase >= 0)
+            {
+                double share = _cfg.TerminalPhaseShare(k, _n, _ci, sigma, coastSigma);
+                sum += share * _cfg.TerminalPhaseTiltWeight / Scvx6DofConfig.PhaseTiltScaleQuat * Math.Sqrt(x[o + 7] * x[o + 7] + x[o + 8] * x[o + 8]);
+                sum += share * _cfg.TerminalPhaseRateWeight / Scvx6DofConfig.PhaseRateScaleRadS
+                    * Math.Sqrt(x[o + 10] * x[o + 10] + x[o + 11] * x[o + 11] + x[o + 12] * x[o + 12]);
+            }
             if (_sGlide >= 0)
             {
                 double dx = x[o] - _xf[0], dy = x[o + 1] - _xf[1];
@@ -451,6 +484,22 @@ public sealed partial class Scvx6DofSolver : IDisposable
             if (_sAccel >= 0) yield return (_sAccel + k, _cfg.AccelWeightAt(k, _n));
             if (_sCatch >= 0)
                 for (int r = 0; r < _catchRows; r++) yield return (_sCatch + k * _catchRows + r, CatchPrice(r));
+            if (_sSink >= 0) yield return (_sSink + k, _cfg.DescentFloorWeight);
+            // Duration-weighted prices at the reference durations. Node 0 has no rows (unit
+            // price); elsewhere a zero price is kept just above zero so the slack stays bounded.
+            if (_sTwist >= 0)
+            {
+                double w = _cfg.CatchTwistNodeWeight(k, _n, _ci, _refSigma, _refCoast) / Scvx6DofConfig.CatchTwistScale;
+                yield return (_sTwist + k, k == 0 ? 1.0 : Math.Max(w, MinPrice));
+            }
+            if (_sPhase >= 0)
+            {
+                double share = _cfg.TerminalPhaseShare(k, _n, _ci, _refSigma, _refCoast);
+                double wt = share * _cfg.TerminalPhaseTiltWeight / Scvx6DofConfig.PhaseTiltScaleQuat;
+                double wr = share * _cfg.TerminalPhaseRateWeight / Scvx6DofConfig.PhaseRateScaleRadS;
+                yield return (_sPhase + 2 * k, k == 0 ? 1.0 : Math.Max(wt, MinPrice));
+                yield return (_sPhase + 2 * k + 1, k == 0 ? 1.0 : Math.Max(wr, MinPrice));
+            }
         }
         if (_sTerm >= 0)
             for (int t = 0; t < 4; t++) yield return (_sTerm + t, TerminalPrice(t) > 0.0 ? TerminalPrice(t) : 1.0);

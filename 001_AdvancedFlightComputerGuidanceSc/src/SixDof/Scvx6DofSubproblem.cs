@@ -82,6 +82,8 @@ public sealed partial class Scvx6DofSolver
         double[] xs = _cfg.XScale, us = _cfg.ResolvedUScale;
         double ss = _cfg.SigmaScale;
         int block = NX + 2 * nu + 1;
+        _refSigma = sigma;
+        _refCoast = coastSigma;
 
         // ---- equalities ----
         for (int i = 0; i < NX; i++) s.Eq.Add((s.NewEq(_x0[i] / xs[i]), Ix(0, i), 1.0));
@@ -281,6 +283,45 @@ public sealed partial class Scvx6DofSolver
                 for (int i = 0; i < comps; i++) s.Soc.Add((r + 1 + i, Ix(k, 10 + i), -xs[10 + i]));
             }
         }
+        _twistPerBurnS = _twistPerCoastS = 0.0;
+        for (int k = 1; k < n; k++)
+        {
+            int o = k * NX;
+            if (_sSink >= 0)
+            {
+                // vz + floor(h) <= slack, the floor on its tangent at the reference height.
+                double h = x[o + 2] - _xf[2], f = _cfg.DescentFloorAt(h, -_xf[5]);
+                double slope = (_cfg.DescentFloorAt(h + 0.01, -_xf[5]) - _cfg.DescentFloorAt(h - 0.01, -_xf[5])) / 0.02;
+                int r = s.NewIn(-(f - slope * h) + slope * _xf[2]);
+                s.In.Add((r, Ix(k, 5), xs[5]));
+                s.In.Add((r, Ix(k, 2), slope * xs[2]));
+                s.In.Add((r, _sSink + k, -1.0));
+            }
+            if (_sTwist >= 0)
+            {
+                // |twist| <= slack; the twist is linear in the quaternion.
+                double a0 = -_xf[9], a3 = _xf[6];
+                int r = s.NewIn(0.0);
+                s.In.Add((r, Ix(k, 6), a0 * xs[6])); s.In.Add((r, Ix(k, 9), a3 * xs[9])); s.In.Add((r, _sTwist + k, -1.0));
+                r = s.NewIn(0.0);
+                s.In.Add((r, Ix(k, 6), -a0 * xs[6])); s.In.Add((r, Ix(k, 9), -a3 * xs[9])); s.In.Add((r, _sTwist + k, -1.0));
+                // The price grows with the durations: its slope times the reference twist.
+                _cfg.CatchTwistNodeWeightRates(k, n, ci, out double perBurn, out double perCoast);
+                double t = Math.Abs(Scvx6DofConfig.CatchTwist(_xf.AsSpan(6, 4), x.AsSpan(o + 6, 4))) / Scvx6DofConfig.CatchTwistScale;
+                _twistPerBurnS += perBurn * t;
+                _twistPerCoastS += perCoast * t;
+            }
+            if (_sPhase >= 0)
+            {
+                int r = s.NewSoc(3);
+                s.Soc.Add((r, _sPhase + 2 * k, -1.0));
+                s.Soc.Add((r + 1, Ix(k, 7), -xs[7]));
+                s.Soc.Add((r + 2, Ix(k, 8), -xs[8]));
+                r = s.NewSoc(4);
+                s.Soc.Add((r, _sPhase + 2 * k + 1, -1.0));
+                for (int i = 0; i < 3; i++) s.Soc.Add((r + 1 + i, Ix(k, 10 + i), -xs[10 + i]));
+            }
+        }
         if (_sTerm >= 0)
             for (int t = 0; t < 4; t++)
             {
@@ -300,8 +341,8 @@ public sealed partial class Scvx6DofSolver
 
         // ---- objective ----
         s.Linear.Add((Ix(last, 13), -1.0));
-        s.Linear.Add((_is, _cfg.TimeWeight));
-        s.Linear.Add((_ic, _cfg.TimeWeight));
+        s.Linear.Add((_is, _cfg.TimeWeight + _twistPerBurnS * ss));
+        s.Linear.Add((_ic, _cfg.TimeWeight + _twistPerCoastS * ss));
         for (int k = 0; k < n - 1; k++)
             for (int i = 0; i < NX; i++)
             {

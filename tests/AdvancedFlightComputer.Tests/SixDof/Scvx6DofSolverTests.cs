@@ -106,4 +106,49 @@ public class Scvx6DofSolverTests
                 Assert.True(Math.Abs(res.U[(k + 1) * nu + j] - res.U[k * nu + j]) <= cfg.GimbalSlewPerS * cfg.Tmax * dt * 1.001 + 1,
                     $"lateral thrust {j} changes too fast after node {k}");
     }
+
+    [Theory]
+    [InlineData(0.0)]
+    [InlineData(5.0)]
+    public void Solve_FreeRoll_TurnsToTheCatcherOnlyWhenTheTwistIsPriced(double twistWeight)
+    {
+        var cfg = new Scvx6DofConfig
+        {
+            Nodes = 8, Tmax = 4e5, ThrottleFloor = 0.3, SigmaMin = 4, SigmaMax = 30, TiltMaxDeg = 30,
+            XScale = [100, 100, 100, 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, 20000],
+            TerminalRollFree = true, CatchTwistWeight = twistWeight, RhoVc = 1e4,
+        };
+        using var solver = new Scvx6DofSolver(cfg, Craft, new Scvx6DofSolver.Options { MaxIterations = 60 });
+        // The catcher faces 40 deg about z; the craft starts at 0.
+        double h = 20 * Math.PI / 180;
+        double[] xf = [0, 0, 0, 0, 0, 0, Math.Cos(h), 0, 0, Math.Sin(h), 0, 0, 0, 0];
+        var res = solver.Solve(State(10, 5, 150, 0, 0, -15, 20000), xf, 12);
+
+        int last = (cfg.Nodes - 1) * 14;
+        double twist = Scvx6DofConfig.CatchTwistDeg(xf.AsSpan(6, 4), res.X.AsSpan(last + 6, 4));
+        Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why} it {res.Iterations} twist {twist}");
+        if (twistWeight > 0) Assert.True(twist < 2, $"twist {twist}");
+        else Assert.InRange(twist, 35, 45);
+        // Upright either way: the roll is free, the tilt is not.
+        Assert.Equal(0, res.X[last + 7], 4);
+        Assert.Equal(0, res.X[last + 8], 4);
+    }
+
+    [Fact]
+    public void Solve_DescentFloor_KeepsTheCraftSinking()
+    {
+        var cfg = new Scvx6DofConfig
+        {
+            Nodes = 8, Tmax = 4e5, ThrottleFloor = 0.3, SigmaMin = 4, SigmaMax = 30, TiltMaxDeg = 30,
+            XScale = [100, 100, 100, 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, 20000],
+            DescentFloorMs = 3, DescentFloorPerM = 0.5,
+        };
+        using var solver = new Scvx6DofSolver(cfg, Craft);
+        var res = solver.Solve(State(10, 0, 100, 0, 0, -12, 20000), State(0, 0, 0, 0, 0, 0, 0), 10);
+
+        Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why}");
+        for (int k = 1; k < cfg.Nodes; k++)
+            Assert.True(res.X[k * 14 + 5] <= -cfg.DescentFloorAt(res.X[k * 14 + 2], 0) + 0.01,
+                $"node {k} sinks at {-res.X[k * 14 + 5]:F2} m/s, under the floor");
+    }
 }

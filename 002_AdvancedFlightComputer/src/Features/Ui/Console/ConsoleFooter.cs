@@ -26,7 +26,7 @@ namespace AdvancedFlightComputer.Features.Ui.Console
         }
 
         /// <summary>The guard is fed on every console render; a console with no footer still feeds it.</summary>
-        public static void NoteNoFooter() => _guard.Update("\n", hovered: false, DateTime.UtcNow.Ticks / 1e7, footerMoved: false);
+        public static void NoteNoFooter() => _guard.Update("\n", mouseOver: false, DateTime.UtcNow.Ticks / 1e7, moved: false);
 
         /// <summary>
         /// The width a footer's text may wrap to. A call site measuring where text will land has to pass the footer's

@@ -7,12 +7,15 @@
  * controls and the duration by forward-mode Dual passes, and solves one convex subproblem through
  * ScvxConicWorkspaces: the linearised dynamics with a virtual control per interval, priced by the
  * L1 penalty and the defect multipliers of an augmented Lagrangian; the thrust band, gimbal cone,
- * torque, fin and tilt limits; the ground floor; the soft glide funnel, rate, climb and
- * acceleration limits; the catch corridor's rows; and a box trust region with the config's
- * proximal term. The subproblem keeps one sparsity pattern for the whole solve (CcsAssembler), so
- * the conic workspace updates its solver in place. A step is taken or refused by the ratio of the
- * merit's actual to predicted decrease, which also grows or shrinks the trust radius; the solve
- * converges when the defects are under the gate and the predicted decrease has vanished.
+ * torque, fin, gimbal-slew and tilt limits; the ground floor; the end state, held or priced as
+ * the config's soft terminal; the soft glide funnel, rate, climb, acceleration and descent-floor
+ * limits; the catch twist and terminal-phase prices; the catch corridor's rows; and a box trust
+ * region with the config's proximal term. The subproblem keeps one sparsity pattern for the whole
+ * solve (CcsAssembler), so the conic workspace updates its solver in place. A step is taken or
+ * refused by the ratio of the merit's actual to predicted decrease, which also grows or shrinks
+ * the trust radius; the solve converges when the defects are under the gate and the step no
+ * longer moves the cost, the predicted decrease has vanished, or the trust radius has come down to
+ * the step tolerance.
  */
 using System;
 using System.Collections.Generic;

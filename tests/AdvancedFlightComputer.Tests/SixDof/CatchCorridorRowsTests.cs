@@ -92,4 +92,41 @@ public class CatchCorridorRowsTests
                 $"a node {Closest(res.X, tower, guarded.Nodes)} m from the tower");
         }
     }
+
+    [Fact]
+    public void UprightAndEnvelopeRows_HoldTiltAndSpeedAtEveryNode()
+    {
+        // A 4 deg upright band below 30 m and braking at 3 m/s² to 1 m/s, tightened half way.
+        var spec = Spec with
+        {
+            UprightTiltDeg = 4, UprightAboveM = 30, UprightRampM = 30, ApproachDecelMs2 = 3, ApproachEndSpeedMs = 1,
+        };
+        var values = CatchCorridorBuilder.Build(spec, Hull, zf: 0, craftTiltDeg: 30, tighten: 0.5, massFloorKg: 0);
+        var cfg = new Scvx6DofConfig
+        {
+            Nodes = 10, Tmax = 4e5, ThrottleFloor = 0.3, SigmaMin = 4, SigmaMax = 40, TiltMaxDeg = 30,
+            XScale = [100, 100, 100, 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, 20000],
+            CatchLayout = new CatchCorridorLayout(Funnel: true, Upright: true, Envelope: true, KeepOutBoxes: 0),
+        };
+        using var solver = new Scvx6DofSolver(cfg, Craft, catchValues: values);
+        var res = solver.Solve(State(4, 0, 150, 2, 0, -20, 20000), State(0, 0, 0, 0, 0, 0, 0), 12);
+
+        Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why}");
+        var up = values.Upright!;
+        var env = values.Envelope!;
+        bool braked = false;
+        for (int k = 1; k < cfg.Nodes; k++)
+        {
+            int o = k * 14;
+            double eta = res.X[o + 2] + values.EtaOffsetM;
+            double speed = Math.Sqrt(res.X[o + 3] * res.X[o + 3] + res.X[o + 4] * res.X[o + 4] + res.X[o + 5] * res.X[o + 5]);
+            double limit = Math.Sqrt(env.EndSpeedMs * env.EndSpeedMs + 2 * env.DecelMs2 * eta);
+            Assert.True(speed <= limit + 0.01, $"node {k}: {speed:F2} m/s over the envelope's {limit:F2}");
+            braked |= speed > limit - 0.05;
+            double tilt = Math.Sqrt(res.X[o + 7] * res.X[o + 7] + res.X[o + 8] * res.X[o + 8]);
+            double allowed = up.SinHalfTilt + up.ExcessPerM * Math.Max(0, eta - up.EndAboveM);
+            Assert.True(tilt <= allowed + 1e-4, $"node {k}: tilt {tilt:F4} over the window's {allowed:F4}");
+        }
+        Assert.True(braked, "the envelope should bind somewhere on the way down");
+    }
 }

@@ -16,7 +16,14 @@ public interface IParentBody
     Orbit? Orbit { get; }
     double GetAtmosphereRadius();
     bool IsMoon();
+    /// <summary>The body's atmosphere; null when it has none.</summary>
+    PhysicalAtmosphere? GetPhysicalAtmosphere();
+    /// <summary>The radius of the body's highest terrain (m).</summary>
+    double MaxTerrainRadius { get; }
 }
+
+/// <summary>A body's atmosphere: its height above the mean radius (m).</summary>
+public sealed record PhysicalAtmosphere(double Height);
 
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
 public abstract class Astronomical
@@ -55,6 +62,9 @@ public class Celestial : Astronomical, IParentBody
     public double GetAtmosphereRadius() => MeanRadius + AtmosphereHeight;
     public override bool IsMoon() => Parent is Celestial { Parent: not null };
     public void SetOrbit(Orbit orbit) => Orbit = orbit;
+    public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
+    /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
+    public double MaxTerrainRadius => MeanRadius;
 }
 
 /// <summary>The bodies and vehicles of a system.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the game: a vehicle's parts and their modules (engines, RCS thrusters, tanks,
 // decouplers, control parts, power), its staging sequences and the staged burn performance.
-// Propellant is a mass per tank; engines burn it at their exhaust velocity; a fired decoupler drops
-// the parts below it.
+// Propellant is a mass per tank; engines burn it at their exhaust velocity; a fired decoupler breaks
+// its joint and the side away from the root leaves the vehicle as a tree of its own.
 using System.Runtime.CompilerServices;
 using Brutal.Numerics;
 
@@ -83,6 +83,12 @@ public sealed class Part
         child.TreeParent = this;
         child.IsAttachedInternal = internalAttach;
         _children.Add(child);
+        // an attachment is a joint between an attach point of each part
+        var own = new Connector(this, "node" + Connectors.Count);
+        var theirs = new Connector(child, "parent");
+        Connectors.Add(own);
+        child.Connectors.Add(theirs);
+        Connect(own, theirs);
         return child;
     }
 
@@ -100,6 +106,55 @@ public sealed class Part
         foreach (var c in _children)
             foreach (var p in c.Subtree())
                 yield return p;
+    }
+
+    /// <summary>A link between two connectors of two parts.</summary>
+    public sealed class Connection
+    {
+        private readonly Connector _a, _b;
+        public Connection(Connector a, Connector b) { _a = a; _b = b; }
+        /// <summary>The connector at the other end from <paramref name="connector"/>; null when it is not an end.</summary>
+        public Connector? OtherConnector(Connector connector)
+            => connector == _a ? _b : connector == _b ? _a : null;
+        /// <summary>The part at the other end from <paramref name="part"/>; null when it is not an end.</summary>
+        public Part? OtherPart(Part part) => part == _a.Parent ? _b.Parent : part == _b.Parent ? _a.Parent : null;
+
+        /// <summary>Breaks the joint: neither connector holds it any more.</summary>
+        internal void Break()
+        {
+            if (_a.Connection == this) _a.Connection = null;
+            if (_b.Connection == this) _b.Connection = null;
+        }
+    }
+
+    /// <summary>The joints the part holds now.</summary>
+    public IEnumerable<Connection> Connections => Connectors.Select(c => c.Connection).OfType<Connection>();
+    /// <summary>The pieces of a full part; the stand-in's parts have none.</summary>
+    public ReadOnlySpan<Part> SubParts => ReadOnlySpan<Part>.Empty;
+    /// <summary>The modules of the part and every part below it.</summary>
+    public ModuleList SubtreeModules => new(() => Subtree().SelectMany(p => p._modules));
+    /// <summary>The dry mass of the part and every part below it (kg).</summary>
+    public double ComputeSubtreeInertMass() => Subtree().Sum(p => p.DryMass);
+}
+
+/// <summary>Walks the parts below a part, depth first (not the part itself).</summary>
+public struct PartTreeChildrenIterator
+{
+    private readonly Stack<Part> _open;
+
+    public PartTreeChildrenIterator(Part part)
+    {
+        _open = new Stack<Part>();
+        for (int i = part.TreeChildren.Count - 1; i >= 0; i--) _open.Push(part.TreeChildren[i]);
+    }
+
+    /// <summary>The next part below, or null once every part was visited.</summary>
+    public Part? GetNextNode()
+    {
+        if (_open.Count == 0) return null;
+        Part next = _open.Pop();
+        for (int i = next.TreeChildren.Count - 1; i >= 0; i--) _open.Push(next.TreeChildren[i]);
+        return next;
     }
 }
 
@@ -216,20 +271,30 @@ public sealed class SolidRocket : Rocket
 }
 
 /// <summary>A part's template: the id of its kind.</summary>
-public sealed record PartTemplate(string Id);
-
-/// <summary>A link between two connectors of two parts.</summary>
-public sealed class Connection
+public sealed record PartTemplate(string Id)
 {
-    private readonly Part.Connector _a, _b;
-    public Connection(Part.Connector a, Part.Connector b) { _a = a; _b = b; }
-    /// <summary>The connector at the other end from <paramref name="connector"/>; null when it is not an end.</summary>
-    public Part.Connector? OtherConnector(Part.Connector connector)
-        => connector == _a ? _b : connector == _b ? _a : null;
+    /// <summary>The editor's tags of the kind of part.</summary>
+    public IReadOnlyCollection<EditorTag> EditorTags { get; init; } = [];
+    public bool HasEditorTag(EditorTag tag) => EditorTags.Contains(tag);
+}
+
+/// <summary>A tag the editor files a kind of part under.</summary>
+public sealed record EditorTag(string Name)
+{
+    public static EditorTag Radial { get; } = new("Radial");
+    public static EditorTag Interstage { get; } = new("Interstage");
+    public static EditorTag Booster { get; } = new("Booster");
+}
+
+/// <summary>A module that a staging row fires.</summary>
+public interface ISequenced
+{
+    /// <summary>The row that fires the module; null when none does.</summary>
+    Sequence? Sequence { get; }
 }
 
 /// <summary>A main engine: lit by its sequence or by hand.</summary>
-public sealed class EngineController : ModuleBase
+public sealed class EngineController : ModuleBase, ISequenced
 {
     public EngineController(params Rocket[] rockets) { Rockets = rockets; }
     /// <summary>The id of the engine module's template.</summary>
@@ -250,9 +315,14 @@ public sealed class ThrusterController : ModuleBase
     public float MinimumPulseTime { get; init; } = 0.04f;
 }
 
-/// <summary>Separates the part's subtree (below it) from the vehicle when fired.</summary>
-public sealed class Decoupler : ModuleBase
+/// <summary>
+/// Breaks the joint of its part with the part it holds (its first tree child) when fired: the side
+/// of the joint away from the vehicle's root leaves the vehicle.
+/// </summary>
+public sealed class Decoupler : ModuleBase, ISequenced
 {
+    private Part.Connector? _connector, _loose;
+
     public bool IsEnabled { get; private set; } = true;
     public bool IsActive { get; private set; }
     public Sequence? Sequence { get; internal set; }
@@ -261,8 +331,17 @@ public sealed class Decoupler : ModuleBase
     {
         if (!active || IsActive || !IsEnabled) return;
         IsActive = true;
-        vehicle.Parts.Drop(Parent);
+        if (Connector.Connection is not { } joint) return;
+        Part? far = joint.OtherPart(Parent);
+        joint.Break();
+        if (far?.TreeParent == Parent) vehicle.Parts.Separate(far);
+        else if (far != null && Parent.TreeParent == far) vehicle.Parts.Separate(Parent);
     }
+
+    /// <summary>The decoupler's joint: its part's connector to the part it holds (unjoined once fired).</summary>
+    public Part.Connector Connector =>
+        (_connector ??= Parent.Connectors.FirstOrDefault(c => c.Connection?.OtherConnector(c)?.Parent.TreeParent == Parent))
+        ?? (_loose ??= new Part.Connector(Parent, "decoupler"));
 }
 
 /// <summary>A control part (probe core or command pod).</summary>
@@ -281,21 +360,22 @@ public sealed class Sequence
     public ReadOnlySpan<Part> Parts => PartList.ToArray();
 }
 
-/// <summary>The staging rows in firing order; ActiveSequence is the index of the last fired (-1 before launch).</summary>
+/// <summary>
+/// The staging rows in firing order; ActiveSequence is the number of the last row fired (-1 before
+/// launch). A row is fired once: the next row is the first one in order not yet activated.
+/// </summary>
 public sealed class SequenceList
 {
     internal readonly List<Sequence> Items = new();
     public ReadOnlySpan<Sequence> Sequences => Items.ToArray();
-    public int ActiveSequence { get; private set; } = -1;
+    public int ActiveSequence => Items.LastOrDefault(s => s.Activated)?.Number ?? -1;
     public bool Contains(Sequence sequence) => Items.Contains(sequence);
 
     /// <summary>Fires the next row: its engines light, its decouplers separate.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ActivateNextSequence(Vehicle vehicle)
     {
-        if (ActiveSequence + 1 >= Items.Count) return;
-        ActiveSequence++;
-        Sequence next = Items[ActiveSequence];
+        if (Items.FirstOrDefault(s => !s.Activated) is not { } next) return;
         next.Activated = true;
         foreach (var part in next.PartList.ToArray())
         {
@@ -507,11 +587,18 @@ public sealed class PartTree
 
     public double TotalMass => _parts.Sum(p => p.DryMass) + Moles.Items.Sum(m => m.MassKg);
 
-    /// <summary>Removes the subtree below <paramref name="decouplerPart"/> (the parts it held).</summary>
-    internal void Drop(Part decouplerPart)
+    /// <summary>
+    /// The subtree of <paramref name="root"/> leaves: it becomes a tree of its own (keeping its
+    /// propellant) and its parts leave this tree's staging rows.
+    /// </summary>
+    internal void Separate(Part root)
     {
-        foreach (var child in decouplerPart.TreeChildren.ToArray())
-            decouplerPart.Detach(child);
+        var propellant = root.Subtree().SelectMany(p => p.Modules.Get<Tank>().ToArray()).ToDictionary(t => t, PropellantOf);
+        root.TreeParent?.Detach(root);
+        var debris = new PartTree(root);
+        foreach (var (tank, kg) in propellant) debris.SetPropellant(tank, kg);
+        var gone = root.Subtree().ToHashSet();
+        foreach (var row in SequenceList.Items) row.PartList.RemoveAll(gone.Contains);
         Rebuild();
         SequenceList.ResetCaches();
     }

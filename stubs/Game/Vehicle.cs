@@ -252,6 +252,7 @@ public class Vehicle : Astronomical
         _position = positionCci;
         _velocity = velocityCci;
         Landed = false;
+        HasLaunched = true;
         Orbit = Orbit.CreateFromStateCci(Parent, time, positionCci, velocityCci);
     }
 
@@ -366,7 +367,41 @@ public class Vehicle : Astronomical
 
     /// <summary>The pilot's inputs of this frame (null when none).</summary>
     public ManualControlInputs? ManualInputs => manualControlInputs;
+
+    /// <summary>Whether the vehicle touches the ground or flies.</summary>
+    public VehicleSituation Situation => Landed ? VehicleSituation.Landed : VehicleSituation.Flying;
+
+    /// <summary>The surroundings the physics sees: the stand-in's bodies are smooth, oceanless spheres.</summary>
+    public PhysicsEnvironment PhysicsEnvironment => new(Parent, AmbientPressure, true, Parent.MeanRadius, 0);
+
+    /// <summary>The radius of a sphere round the vehicle that holds all its parts (m); the stand-in's parts have no size of their own.</summary>
+    public int BoundingSphereRadiusBody { get; set; }
+
+    /// <summary>
+    /// Dynamic pressure 1/2 rho v^2 (Pa), with the density of the isothermal atmosphere at this
+    /// pressure, rho = p / (g H), and the velocity relative to the (non-rotating) air.
+    /// </summary>
+    public double ComputeDynamicPressure()
+    {
+        double p = AmbientPressure;
+        if (p <= 0) return 0;
+        double r = _position.Length();
+        double rho = p / (Parent.Mu / (r * r) * Parent.ScaleHeight);
+        return 0.5 * rho * _velocity.LengthSquared();
+    }
 }
+
+/// <summary>Where a vehicle is: in contact with a surface or flying.</summary>
+public enum VehicleSituation { Flying, Landed, Splashed }
+
+public static class SituationEx
+{
+    public static bool HasAnyContact(VehicleSituation situation) => situation != VehicleSituation.Flying;
+}
+
+/// <summary>A vehicle's physical surroundings: the nearest body, the air pressure and the local surface radii.</summary>
+public readonly record struct PhysicsEnvironment(Celestial ClosestParent, double AtmosphericPressure, bool InPhysicsRadius,
+    double TerrainRadius, double OceanRadius);
 
 /// <summary>One option of the flight computer gauge's enum list.</summary>
 public sealed class EnumTypeOption

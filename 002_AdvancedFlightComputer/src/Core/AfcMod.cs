@@ -9,6 +9,7 @@
  * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
+using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
@@ -66,6 +67,8 @@ internal sealed class AfcMod
     {
         // Settings first, while the features can still write them.
         UiConfig.Flush();
+        StagingConfig.FlushPendingSaves(); // AutoStage: per-craft delays
+        GaugeEnum(typeof(AfcAutoStageToggle), add: false); // AutoStage: the gauge button
         ScreenLog.RestoreOnUnload();
         AfcMenu.Reset();
         _harmony?.UnpatchAll(HarmonyId);
@@ -88,13 +91,17 @@ internal sealed class AfcMod
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
         SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
-        SharedVehicleHooks.AutoStageEnabled = hooks.Tick;
+        // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
+        bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));
+        SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
+        if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
     }
 
     private static void Load()
     {
         UiConfig.Load();
+        AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
     }
 
@@ -108,6 +115,7 @@ internal sealed class AfcMod
     {
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
+        if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
     }
@@ -117,6 +125,7 @@ internal sealed class AfcMod
     {
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
+        StagingDetector.Reset(); // AutoStage
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>
@@ -132,6 +141,24 @@ internal sealed class AfcMod
             LogHelper.WarnOnce("afc-patch:" + patchClass.Name, $"[AFC] Could not apply {patchClass.Name}; the features that need it stay off: {ex}");
             return false;
         }
+    }
+
+    /// <summary>Applies each nested [HarmonyPatch] class of <paramref name="holder"/>; false when any cannot be applied.</summary>
+    private static bool TryPatchNested(Harmony harmony, Type holder)
+    {
+        bool all = true;
+        foreach (Type patchClass in holder.GetNestedTypes(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+            if (patchClass.IsDefined(typeof(HarmonyPatch), false))
+                all &= TryPatchClass(harmony, patchClass);
+        return all;
+    }
+
+    /// <summary>Offers (or withdraws) a flight-computer gauge button for each value of <paramref name="enumType"/>.</summary>
+    private static void GaugeEnum(Type enumType, bool add)
+    {
+        if (GameReflection.GaugeButtonFlightComputer_EnumTypes?.GetValue(null) is not List<EnumTypeOption> list) return;
+        list.RemoveAll(o => o.Type == enumType);
+        if (add) list.Add(new EnumTypeOption(enumType));
     }
 
     /// <summary>Hands every simulation step to FrameClock before the vehicles move.</summary>

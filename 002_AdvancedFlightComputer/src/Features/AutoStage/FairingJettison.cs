@@ -380,7 +380,7 @@ internal static class FairingJettison
 			// it is tried again on a later call.
 			if (StageControl.Evaluate(vehicle,
 					fresh.Leaves.Select(leaf => leaf.Root).ToHashSet(),
-					terminalMode: true) != default(VehicleControl))
+					exclude: false) is not (null or VehicleControl.None))
 			{
 				continue;
 			}

@@ -53,6 +53,9 @@ internal sealed class VehicleAutopilotState
     /// <summary>The plane the ascent aims for when no target is chased; null for none.</summary>
     public AscentPlaneTarget? PlaneTarget;
 
+    /// <summary>Set when parts left the vehicle (a released fairing row), so the stage model is built again.</summary>
+    public bool StageModelDirty;
+
     // The settings, one per GuidanceSettingSpecs key, at their spec's default.
     public double PeKm = GuidanceSettingSpecs.PeKm.Default;
     public double ApKm = GuidanceSettingSpecs.ApKm.Default;

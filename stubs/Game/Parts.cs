@@ -316,8 +316,8 @@ public sealed class ThrusterController : ModuleBase
 }
 
 /// <summary>
-/// Breaks the joint of its part with the part it holds (its first tree child) when fired: the side
-/// of the joint away from the vehicle's root leaves the vehicle.
+/// Breaks the joint of its part with the part it holds (its first tree child, else its tree parent)
+/// when fired: the side of the joint away from the vehicle's root leaves the vehicle.
 /// </summary>
 public sealed class Decoupler : ModuleBase, ISequenced
 {
@@ -340,8 +340,11 @@ public sealed class Decoupler : ModuleBase, ISequenced
 
     /// <summary>The decoupler's joint: its part's connector to the part it holds (unjoined once fired).</summary>
     public Part.Connector Connector =>
-        (_connector ??= Parent.Connectors.FirstOrDefault(c => c.Connection?.OtherConnector(c)?.Parent.TreeParent == Parent))
+        (_connector ??= Joint(far => far.TreeParent == Parent) ?? Joint(far => far == Parent.TreeParent))
         ?? (_loose ??= new Part.Connector(Parent, "decoupler"));
+
+    private Part.Connector? Joint(Func<Part, bool> farSide) =>
+        Parent.Connectors.FirstOrDefault(c => c.Connection?.OtherConnector(c) is { } other && farSide(other.Parent));
 }
 
 /// <summary>A control part (probe core or command pod).</summary>

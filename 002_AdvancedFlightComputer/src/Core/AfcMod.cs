@@ -78,6 +78,7 @@ internal sealed class AfcMod
         SaveLoadObserver.Reset();
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
+        StagingDetector.Reset(); // AutoStage
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 

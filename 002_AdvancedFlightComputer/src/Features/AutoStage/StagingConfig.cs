@@ -68,11 +68,11 @@ internal static class StagingConfig
 		ClearOverride(vehicle, DelayKind.Decoupler, sequence);
 
 	/// <summary>The kind's default for one kind of part; 0 s for a kind without one.</summary>
-	internal static float DefaultOf(DelayKind kind, string templateId) =>
+	private static float DefaultOf(DelayKind kind, string templateId) =>
 		(kind == DelayKind.Engine ? EngineDefaults : DecouplerDefaults).GetValueOrDefault(templateId);
 
 	/// <summary>The template id the kind's defaults are kept under.</summary>
-	internal static string TemplateOf(ISequenced module) => module switch
+	private static string TemplateOf(ISequenced module) => module switch
 	{
 		EngineController engine => engine.TemplateId,
 		Decoupler decoupler => decoupler.Parent.Template.Id,

@@ -2,6 +2,7 @@ using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
+using Brutal.ImGuiApi;
 using KSA;
 
 namespace AdvancedFlightComputer.Tests.Hub;
@@ -181,6 +182,57 @@ public class HubTests : IDisposable
         GuidanceWindow.ReleaseGuidance(craft);
         Assert.Equal("stop EntryHere AFC-1", entry.Calls[^1]);
         Assert.True(StopResolver.NothingToRelease(GuidanceWindow.ReadMode(craft).Activity));
+    }
+
+    [Fact]
+    public void SwitchingGuidanceOffEndsEveryModeAndLetsGo()
+    {
+        var entry = new FakeMode(GuidanceModeId.EntryHere, "RETRO BURN");
+        Vehicle craft = _host.Vehicle;
+        GuidanceWindow.CommitMode(craft, GuidanceModeId.EntryHere, StopTarget.None, false, false);
+
+        GuidanceWindow.SetModActive(false);
+        Assert.Equal("stop EntryHere AFC-1", entry.Calls[^1]);
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(craft));
+        GuidanceWindow.SetModActive(true);
+        Assert.False(GuidanceWindow.ReadMode(craft).Activity.AnyLive);
+    }
+
+    [Theory]
+    [InlineData(true, true, "")]
+    [InlineData(false, true, "AFC MAY STEER OFF >")]
+    [InlineData(false, false, "AFC MAY STEER + USE ENGINES OFF >")]
+    public void TheMayOffLineNamesTheSwitchesThatAreOff(bool steer, bool engines, string line)
+    {
+        Assert.Equal("", GuidanceWindow.MayOffLine(null));
+        var state = VehicleAutopilotState.For(_host.Vehicle);
+        state.Engage = steer;
+        state.AutoStage = engines;
+        Assert.Equal(line, GuidanceWindow.MayOffLine(_host.Vehicle));
+    }
+
+    [Fact]
+    public void TurningAfcMaySteerOffEndsTheGuidanceThatHoldsTheCraft()
+    {
+        var entry = new FakeMode(GuidanceModeId.EntryHere, "RETRO BURN");
+        Vehicle craft = _host.Vehicle;
+        GuidanceWindow.CommitMode(craft, GuidanceModeId.EntryHere, StopTarget.None, false, false);
+        var state = VehicleAutopilotState.For(craft);
+
+        ImGuiHost.NewFrame();
+        ImGuiHost.Press("AfcCraftAutoStage");
+        GuidanceWindow.DrawCraftSwitches(craft, true, "A launch arms it at liftoff.");
+        Assert.False(state.AutoStage);
+        Assert.True(GuidanceWindow.ReadMode(craft).Activity.AnyGuidanceLive);
+        Assert.Contains(ImGuiHost.Lines, l => l.Contains("A launch arms it at liftoff."));
+
+        ImGuiHost.NewFrame();
+        ImGuiHost.Press("AfcCraftEngage");
+        GuidanceWindow.DrawCraftSwitches(craft, true, "");
+        Assert.False(state.Engage);
+        Assert.Equal("stop EntryHere AFC-1", entry.Calls[^1]);
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(craft));
+        Assert.Equal("AFC MAY STEER + USE ENGINES OFF >", GuidanceWindow.MayOffLine(craft));
     }
 
     [Fact]

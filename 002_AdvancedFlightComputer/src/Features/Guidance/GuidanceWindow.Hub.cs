@@ -251,6 +251,12 @@ internal static partial class GuidanceWindow
         ResetTuneState();
     }
 
+    /// <summary>The head's MAY-OFF line: which of the craft's AFC MAY switches are off; empty when none.</summary>
+    internal static string MayOffLine(Vehicle? vehicle)
+        => vehicle is not null && VehicleAutopilotState.TryGet(vehicle, out var state)
+            ? PageText.MayOffLine(!state.Engage, !state.AutoStage)
+            : "";
+
     /// <summary>
     /// The commit button's REFUSED answer for <paramref name="mode"/>: the last refusal, while it
     /// was for this mode and its line is among the head's lines; empty otherwise.
@@ -332,6 +338,17 @@ internal static partial class GuidanceWindow
         RefusedLine = "";
         _refusedCraft = "";
         _refusedMode = null;
+    }
+
+    // Every mode that flies on any vehicle ends (guidance is switched off).
+    private static void StopAllModes()
+    {
+        foreach (var (vehicle, state) in VehicleAutopilotState.Snapshot())
+        {
+            if (vehicle.IsDisposed) continue;
+            foreach (GuidanceModeHooks hooks in LiveHooks(state).ToArray())
+                StopMode(vehicle, hooks);
+        }
     }
 
     // The registered controllers whose mode flies on this state.

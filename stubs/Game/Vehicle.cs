@@ -388,6 +388,9 @@ public class Vehicle : Astronomical, IOrbiter
 
     IParentBody? IOrbiter.Parent => Parent;
 
+    /// <summary>The vehicle's stock target (the planner's and the map's), if any.</summary>
+    public IOrbiter? Target { get; set; }
+
     private readonly FlightPlan _flightPlan = new();
 
     /// <summary>
@@ -470,7 +473,16 @@ public static class InputEvents
 
     public static List<BurnUpdateData> BurnUpdateBuffer { get; } = new();
 
-    /// <summary>Applies the queued burn updates in order and empties the queue.</summary>
+    /// <summary>A new stock target for a vehicle; a null target clears it.</summary>
+    public sealed class ChangeTargetData
+    {
+        public Vehicle? Vehicle { get; set; }
+        public IOrbiter? Target { get; set; }
+    }
+
+    public static List<ChangeTargetData> ChangeTargetBuffer { get; } = new();
+
+    /// <summary>Applies the queued burn updates and target changes in order and empties the queues.</summary>
     public static void Apply()
     {
         foreach (var update in BurnUpdateBuffer)
@@ -480,5 +492,8 @@ public static class InputEvents
             else if (update.DeleteBurn) update.FlightComputer.RemoveBurn(update.Burn);
         }
         BurnUpdateBuffer.Clear();
+        foreach (var change in ChangeTargetBuffer)
+            if (change.Vehicle is { } vehicle) vehicle.Target = change.Target;
+        ChangeTargetBuffer.Clear();
     }
 }

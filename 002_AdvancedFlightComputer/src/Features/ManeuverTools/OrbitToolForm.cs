@@ -52,6 +52,8 @@ internal static partial class OrbitToolForm
     internal static bool SetsCraftTarget { get; private set; }
 
     private static Vehicle? _source;
+    // The apses of the orbit the tool plans from, km above the mean radius (this frame).
+    private static double _peKm, _apKm;
     private static string? _targetId;
     private static readonly List<TransferObject> _targets = [];
 
@@ -67,6 +69,7 @@ internal static partial class OrbitToolForm
         TargetInclinationRad = 0;
         UseDescendingNode = false;
         CurrentInclinationDeg = 0;
+        _peKm = _apKm = 0;
         Problem = "";
         SetsCraftTarget = false;
         _source = null;
@@ -108,8 +111,8 @@ internal static partial class OrbitToolForm
         Orbit orbit = basis.Orbit;
         CurrentInclinationDeg = orbit.Inclination * 180.0 / Math.PI;
         double radius = source.Parent?.MeanRadius ?? 0.0;
-        double peKm = (orbit.Periapsis - radius) / 1000.0;
-        double apKm = (orbit.Apoapsis - radius) / 1000.0;
+        double peKm = _peKm = (orbit.Periapsis - radius) / 1000.0;
+        double apKm = _apKm = (orbit.Apoapsis - radius) / 1000.0;
 
         if (key == OrbitToolCatalog.KeyMatchInclination)
         {

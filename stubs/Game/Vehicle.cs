@@ -4,7 +4,8 @@
 // its lit engines along its body +X axis, burning their propellant; nothing more (no aero, no
 // collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
 // thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
-// the burn's delta-v is delivered or the propellant runs out.
+// the burn's delta-v is delivered or the propellant runs out. The flight computer's attitude-control
+// settings (which system steers each axis, RCS mode, deadband, authorities) are plain state too.
 using System.Runtime.CompilerServices;
 using Brutal.Numerics;
 
@@ -16,6 +17,9 @@ public enum CommandPodCrew { Unmanned, CrewedIncapacitated, CrewedGoood }
 /// <summary>Probe-core power rungs, worst first: a higher value is a better rung.</summary>
 public enum ProbeCorePower { Destroyed, ModuleOff, NoCircuitPower, InStorm, Rebooting, Good }
 public enum VehicleControl { None, Limited, Full }
+/// <summary>What turns the vehicle about an axis.</summary>
+public enum AttitudeControlSystem { None, Rcs, ThrustVectorControl }
+public enum RcsMode { Off, On }
 
 [Flags]
 public enum ThrusterMapFlags { None = 0, PitchUp = 1, PitchDown = 2, YawLeft = 4, YawRight = 8, RollLeft = 16, RollRight = 32 }
@@ -76,6 +80,9 @@ public class Burn
         burn.FlightPlan = forecast;
         return burn;
     }
+
+    /// <summary>The throttle the burn is planned at; null for the engines' default.</summary>
+    public float? PlannedThrottle { get; set; }
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>
@@ -97,6 +104,7 @@ public class BurnTarget
     public UniverseTime? StartedAt { get; internal set; }
     public float3 DeltaVAccumCci { get; internal set; }
     public double3 DeltaVToGoCci => DeltaVTargetCci - double3.Unpack(DeltaVAccumCci);
+    public float? PlannedThrottle => Burn.PlannedThrottle;
 }
 
 public sealed class BurnPlan
@@ -215,6 +223,43 @@ public sealed class FlightComputer
         Burn = null;
         BurnMode = FlightComputerBurnMode.Manual;
         vehicle.Throttle = 0f;
+    }
+
+    // ---- attitude control: configuration state that a run or a test sets (the vehicle has no
+    // rotational dynamics, so nothing here turns it) ----
+
+    /// <summary>What turns the vehicle about its roll (X), pitch (Y) and yaw (Z) axes.</summary>
+    public (AttitudeControlSystem X, AttitudeControlSystem Y, AttitudeControlSystem Z) ActiveControlSystem { get; set; }
+    public RcsMode RCSMode { get; set; } = RcsMode.On;
+    /// <summary>The attitude error the attitude task lets stand, radians.</summary>
+    public float AngleDeadband { get; set; } = 0.01f;
+    /// <summary>The rate one RCS pulse gives about each axis, rad/s.</summary>
+    public float3 RateBit { get; set; }
+    /// <summary>The angular acceleration the RCS thrusters give about each axis, rad/s².</summary>
+    public float3 RcsTorqueAuthority { get; set; }
+    /// <summary>The largest angular acceleration the engine gimbals give about each axis, rad/s².</summary>
+    public float3 TvcTorqueAuthorityMax { get; set; }
+    /// <summary>The natural frequency of the gimbal's tracking loop about each axis, rad/s.</summary>
+    public float3 TvcNaturalFrequency { get; set; }
+
+    /// <summary>
+    /// How long the gimbal's tracking loop takes to bring an error of <paramref name="pointingError"/>
+    /// within <paramref name="tolerance"/>: a critically damped loop at
+    /// <paramref name="naturalFrequency"/>, e(t) = e0 (1 + ωt) e^(-ωt), sampled every
+    /// <paramref name="controlPeriod"/>. Infinite without authority or frequency.
+    /// </summary>
+    public static double ComputeTvcTrackSettleDuration(double controlPeriod, float authority, float naturalFrequency,
+        float pointingError, double tolerance)
+    {
+        if (!(authority > 0f) || !(naturalFrequency > 0f) || !(controlPeriod > 0)) return double.PositiveInfinity;
+        double e0 = Math.Abs(pointingError);
+        if (e0 <= tolerance) return 0;
+        for (int k = 1; k < 1_000_000; k++)
+        {
+            double wt = naturalFrequency * k * controlPeriod;
+            if (e0 * (1 + wt) * Math.Exp(-wt) <= tolerance) return k * controlPeriod;
+        }
+        return double.PositiveInfinity;
     }
 }
 

@@ -75,7 +75,7 @@ internal static class BurnPointing
             return BurnTurnRules.Classify(
                 thrust,
                 rcs,
-                computer.RCSMode != RcsMode.Off,
+                computer.RCSMode == RcsMode.Off,
                 computer.AngleDeadband,
                 RestingStallEdge(computer),
                 burnSeconds,

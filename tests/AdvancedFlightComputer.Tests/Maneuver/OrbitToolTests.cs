@@ -84,28 +84,31 @@ public class OrbitToolTests
         Assert.Equal("", OrbitToolForm.Problem);
     }
 
-    [Fact]
-    public void SetInclinationTurnsTheOrbitAtTheNodeByTwoVSinHalfTheChange()
+    [Theory]
+    // from 10° to 40° at the descending node (the ascending node of this orbit is +X)
+    [InlineData(10.0, 40.0, true)]
+    // an equatorial orbit has no node line: it turns where it is at the earliest time
+    [InlineData(0.0, 30.0, false)]
+    public void SetInclinationTurnsTheOrbitAtTheNodeByTwoVSinHalfTheChange(double fromDeg, double goalDeg, bool descending)
     {
         using var host = new GameHost(loadMod: false);
         OrbitToolForm.Reset();
-        PlaceOnOrbit(host, 300_000, 300_000, incDeg: 10);
+        PlaceOnOrbit(host, 300_000, 300_000, incDeg: fromDeg);
         OrbitToolForm.ApplyInputs(OrbitToolCatalog.KeySetInclination, host.Vehicle, PlanningBasis.For(host.Vehicle), CraftSituation.Orbit);
         // the seed is the next five-degree ring at least a degree away
-        Assert.Equal(15.0, OrbitToolForm.TargetInclinationRad * 180 / Math.PI, 9);
-        OrbitToolForm.TargetInclinationRad = 40 * Math.PI / 180;
-        OrbitToolForm.UseDescendingNode = true;
+        Assert.Equal(fromDeg + 5, OrbitToolForm.TargetInclinationRad * 180 / Math.PI, 9);
+        OrbitToolForm.TargetInclinationRad = goalDeg * Math.PI / 180;
+        OrbitToolForm.UseDescendingNode = descending;
         var before = host.Vehicle.Orbit!;
 
         var burn = Compute(host, OrbitToolCatalog.KeySetInclination)!.Value;
 
         double v = Math.Sqrt(host.Body.Mu / (GameHost.Radius + 300_000));
-        Assert.Equal(2 * v * Math.Sin(15 * Math.PI / 180), burn.DvCci.Length(), 1e-3);
-        // the descending node of an orbit whose ascending node is +X
+        Assert.Equal(2 * v * Math.Sin((goalDeg - fromDeg) / 2 * Math.PI / 180), burn.DvCci.Length(), 1e-3);
         var at = before.GetStateVectorsAt(burn.BurnTime).PositionCci;
-        Assert.True(at.X < 0 && Math.Abs(at.Z) < 10.0, $"burn point {at.X} {at.Y} {at.Z}");
+        Assert.True(Math.Abs(at.Z) < 10.0 && (at.X < 0) == descending, $"burn point {at.X} {at.Y} {at.Z}");
         var after = After(before, burn);
-        Assert.Equal(40.0, after.Inclination * 180 / Math.PI, 6);
+        Assert.Equal(goalDeg, after.Inclination * 180 / Math.PI, 6);
         Assert.Equal(before.SemiMajorAxis, after.SemiMajorAxis, 1.0);
     }
 
@@ -228,5 +231,15 @@ public class OrbitToolTests
         Assert.True(next.IsChained);
         Assert.True(next.Orbit.Eccentricity < 1e-3);
         Assert.True(next.Earliest >= node.Time);
+    }
+
+    [Fact]
+    public void CreateBurnQueuesNothingWhereNoPatchHoldsTheTime()
+    {
+        using var host = new GameHost(loadMod: false);
+        // landed: the craft has no trajectory to put a node on
+        Assert.Null(MultiPassCommitter.QueueAddBurn(host.Vehicle, new UniverseTime(600), new double3(100, 0, 0), null));
+        host.Frame();
+        Assert.Equal(0, host.Vehicle.FlightComputer.BurnPlan.BurnCount);
     }
 }

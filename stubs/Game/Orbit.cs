@@ -16,11 +16,18 @@ public interface IParentBody
     Orbit? Orbit { get; }
     double GetAtmosphereRadius();
     bool IsMoon();
+    /// <summary>The body's atmosphere; null when it has none.</summary>
+    PhysicalAtmosphere? GetPhysicalAtmosphere();
+    /// <summary>The radius of the body's highest terrain (m).</summary>
+    double MaxTerrainRadius { get; }
     /// <summary>The rotation from the body's inertial frame (CCI) to its body-fixed frame (CCF).</summary>
     doubleQuat GetCci2Ccf();
     /// <summary>A body-fixed point as latitude (deg), longitude (deg) and height above the mean radius (m).</summary>
     double3 GetLlaFromCcf(double3 ccf);
 }
+
+/// <summary>A body's atmosphere: its height above the mean radius (m).</summary>
+public sealed record PhysicalAtmosphere(double Height);
 
 /// <summary>Anything that orbits a parent body: moons, planets and vehicles.</summary>
 public interface IOrbiter
@@ -67,6 +74,9 @@ public class Celestial : Astronomical, IParentBody, IOrbiter
     public double GetAtmosphereRadius() => MeanRadius + AtmosphereHeight;
     public override bool IsMoon() => Parent is Celestial { Parent: not null };
     public void SetOrbit(Orbit orbit) => Orbit = orbit;
+    public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
+    /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
+    public double MaxTerrainRadius => MeanRadius;
     /// <summary>The stand-in's bodies do not turn, so their body-fixed axes stay on the inertial ones.</summary>
     public doubleQuat GetCci2Ccf() => doubleQuat.Identity;
     /// <summary>Latitude from the equator (the XY plane) towards +Z, longitude from +X towards +Y, both in degrees.</summary>

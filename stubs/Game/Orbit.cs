@@ -188,6 +188,61 @@ public sealed class Orbit
         var state = GetStateVectorsAt(time);
         return new OrbitPointCce(time, state.PositionCci, state.VelocityCci);
     }
+
+    /// <summary>
+    /// The true anomaly at <paramref name="time"/>: from periapsis (from the epoch position on a
+    /// circular orbit) in the direction of motion, in (-pi, pi].
+    /// </summary>
+    public TrueAnomaly GetTrueAnomaly(UniverseTime time)
+    {
+        var (p, q) = PerifocalAxes();
+        double3 r = GetStateVectorsAt(time).PositionCci;
+        return new TrueAnomaly(Math.Atan2(double3.Dot(r, q), double3.Dot(r, p)));
+    }
+
+    /// <summary>
+    /// The first time after <paramref name="after"/> (at it too when <paramref name="inclusive"/>) the
+    /// orbit is at <paramref name="anomaly"/>; null when an open orbit never reaches it again.
+    /// </summary>
+    public UniverseTime? TimeOfTrueAnomaly(TrueAnomaly anomaly, UniverseTime after, bool inclusive)
+    {
+        double e = Eccentricity;
+        double n = GetMeanMotion();
+        double mAfter = MeanAnomaly(GetTrueAnomaly(after).Radians, e);
+        if (e < 1.0)
+        {
+            double dm = MeanAnomaly(anomaly.Radians, e) - mAfter;
+            dm = dm - 2 * Math.PI * Math.Floor(dm / (2 * Math.PI));
+            if (dm == 0 && !inclusive) dm = 2 * Math.PI;
+            return after + dm / n;
+        }
+        double nu = Math.IEEERemainder(anomaly.Radians, 2 * Math.PI);
+        if (Math.Cos(nu) <= -1.0 / e) return null;
+        double dh = MeanAnomaly(nu, e) - mAfter;
+        if (dh < 0 || (dh == 0 && !inclusive)) return null;
+        return after + dh / n;
+    }
+
+    // periapsis direction (epoch position on a circular orbit) and the in-plane axis 90 degrees ahead
+    private (double3 P, double3 Q) PerifocalAxes()
+    {
+        double3 h = double3.Cross(_r0, _v0);
+        double3 ev = (double3.Cross(_v0, h) / Mu) - _r0 / _r0.Length();
+        double3 p = Eccentricity > 1e-9 ? ev / ev.Length() : _r0 / _r0.Length();
+        return (p, double3.Normalize(double3.Cross(h, p)));
+    }
+
+    // mean anomaly (elliptic, or hyperbolic for e > 1) of a true anomaly
+    private static double MeanAnomaly(double nu, double e)
+    {
+        if (e < 1.0)
+        {
+            double ea = 2 * Math.Atan(Math.Sqrt((1 - e) / (1 + e)) * Math.Tan(nu / 2));
+            return ea - e * Math.Sin(ea);
+        }
+        double f = 2 * Math.Atanh(Math.Sqrt((e - 1) / (e + 1)) * Math.Tan(nu / 2));
+        return e * Math.Sinh(f) - f;
+    }
 }
 
 /// <summary>An angle along an orbit from its periapsis, radians.</summary>
@@ -466,4 +521,7 @@ public sealed class FlightPlan
     /// <summary>The patch that holds <paramref name="time"/>; null when none does.</summary>
     public PatchedConic? TryFindPatch(UniverseTime time)
         => Patches.FirstOrDefault(p => (p.StartTime is not { } start || start <= time) && time <= p.EndTime);
+
+    /// <summary>An empty plan for the vehicle with <paramref name="vehicleHash"/>: no patches until a caller adds them.</summary>
+    public static FlightPlan CreateUninitialized(KeyHash vehicleHash) => new();
 }

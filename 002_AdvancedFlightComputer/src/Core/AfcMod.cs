@@ -87,7 +87,8 @@ internal sealed class AfcMod
 
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
-        SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
+        // MultiPass: passes advance on the burn end, the next one is queued on the tick.
+        SharedVehicleHooks.MultiPassEnabled = hooks.Tick && hooks.BurnEnd && hooks.Dispose;
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick;
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
     }
@@ -107,6 +108,10 @@ internal sealed class AfcMod
     private static void Subscribe()
     {
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
+        // MultiPass: a pass's end moves the run on, the tick queues the next pass, the craft's end ends the run.
+        SharedVehicleHooks.BurnCompleted += Features.MultiPass.MultiPassController.OnBurnCompleted;
+        SharedVehicleHooks.Tick += Features.MultiPass.MultiPassController.Tick;
+        SharedVehicleHooks.Disposing += Features.MultiPass.MultiPassController.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;

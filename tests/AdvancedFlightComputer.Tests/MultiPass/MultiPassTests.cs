@@ -1,0 +1,146 @@
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.ManeuverTools;
+using AdvancedFlightComputer.Features.MultiPass;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Tests.MultiPass;
+
+/// <summary>
+/// Split burns on the HostRun world (a 1000 km body with 9.81 m/s² at the surface), flown through
+/// the mod as the entry class joins it: MANEUVER's CREATE BURN starts the passes, stock's auto-burn
+/// flies each pass node (the pilot hands every pass to it), the shared hooks move the run on.
+/// </summary>
+[Collection(GameHostCollection.Name)]
+public class MultiPassTests
+{
+    private const double Altitude = 200_000, GoalApoapsis = 1_500_000;
+
+    // On a circular 200 km orbit with the upper stage's engine lit (60 kN on 11.5 t: a long burn).
+    private static GameHost OnOrbit()
+    {
+        var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        MultiPassUI.Reset();
+        OrbitToolForm.Reset();
+        OrbitToolForm.TargetAltitude = GoalApoapsis;
+        return host;
+    }
+
+    // Steps the world as the game does (queued burn updates first), finely while a burn may fire,
+    // handing every pass node to stock's auto-burn like FLY PASS. Stops when done says so.
+    private static void Fly(GameHost host, double maxSeconds, Func<bool> done)
+    {
+        Vehicle vehicle = host.Vehicle;
+        FlightComputer fc = vehicle.FlightComputer;
+        UniverseTime end = Universe.GetElapsedTime() + maxSeconds;
+        while (Universe.GetElapsedTime() < end && !done())
+        {
+            InputEvents.Apply();
+            if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn)
+                fc.BurnMode = FlightComputerBurnMode.AutoBurn;
+            UniverseTime now = Universe.GetElapsedTime();
+            double dt = 2.0;
+            if (fc.Burn is { } target)
+            {
+                double toIgnition = (target.IgnitionTime - now).Seconds();
+                dt = toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : 0.02;
+            }
+            Universe.Simulate(new SimStep(now, now + dt));
+        }
+    }
+
+    private static ApseIntent RaiseApoapsis() => new(true, GameHost.Radius + GoalApoapsis);
+
+    [Fact]
+    public void ApoapsisRaiseInThreePassesAddsUpToTheSingleBurnWithinTheFiniteBurnLoss()
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        double period = vehicle.Orbit!.Period;
+        var single = RaiseApoapsis().ComputeManeuver(vehicle)!.Value;
+        double singleDv = single.DvVlf.Length();
+        double singleSeconds = MultiPassForwardChainPlanner.BurnSeconds(FiniteBurns.FullThrottlePhases(vehicle), singleDv);
+        MultiPassUI.PassCount = 3;
+        MultiPassUI.CurrentSplitMode = MultiPassUI.SplitMode.EqualDv;
+
+        MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+        var passes = new List<Burn>();
+        Fly(host, 6 * 3600, () =>
+        {
+            if (MultiPassRegistry.TryGet(vehicle.Id, out var run) && run.CurrentBurn is { } b && !passes.Contains(b))
+                passes.Add(b);
+            return !MultiPassRegistry.Has(vehicle.Id);
+        });
+
+        Assert.Equal(3, passes.Count);
+        double sum = passes.Sum(p => p.DeltaVVlf.Length());
+        double loss = singleDv * MultiPassLoss.FiniteBurnLossFraction(singleSeconds / period);
+        Assert.True(loss > 0.1, $"a burn of {singleSeconds:F0} s on a {period:F0} s orbit loses {loss:F2} m/s");
+        Assert.InRange(sum, singleDv - loss, singleDv + loss);
+        Assert.Equal(GameHost.Radius + GoalApoapsis, vehicle.Orbit!.Apoapsis, 0.002 * (GameHost.Radius + GoalApoapsis));
+    }
+
+    [Fact]
+    public void EachCompletedPassQueuesTheNextAtTheFollowingPeriapsis()
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        MultiPassUI.PassCount = 3;
+        MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+        Assert.True(MultiPassRegistry.TryGet(vehicle.Id, out var run));
+        Burn first = run.CurrentBurn!;
+
+        Fly(host, 3600, () => run.PassIndex == 1 && run.CurrentBurn is not null);
+
+        Assert.Equal(1, run.PassIndex);
+        Burn second = Assert.IsType<Burn>(run.CurrentBurn);
+        Assert.NotSame(first, second);
+        InputEvents.Apply();
+        Assert.True(vehicle.FlightComputer.BurnPlan.TryGetBurnIndex(second) >= 0);
+        // The first pass left its burn point as the periapsis: the second fires there, one orbit on.
+        Orbit orbit = vehicle.Orbit!;
+        Assert.Equal(orbit.Periapsis, orbit.GetStateVectorsAt(second.Time).PositionCci.Length(), 0.002 * orbit.Periapsis);
+        Assert.InRange((second.Time - first.Time).Seconds(), 0.9 * orbit.Period, 1.1 * orbit.Period);
+    }
+
+    [Fact]
+    public void CancelEndsTheRunAndDeletesItsWaitingNode()
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        MultiPassUI.PassCount = 2;
+        MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+        Assert.True(MultiPassRegistry.TryGet(vehicle.Id, out var run));
+        Burn node = run.CurrentBurn!;
+        InputEvents.Apply();
+
+        MultiPassController.Cancel(vehicle);
+        InputEvents.Apply();
+
+        Assert.False(MultiPassRegistry.Has(vehicle.Id));
+        Assert.Equal(-1, vehicle.FlightComputer.BurnPlan.TryGetBurnIndex(node));
+    }
+
+    [Fact]
+    public void SplitTheFuelCannotCoverIsRefusedWithItsFact()
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        foreach (Tank tank in vehicle.Parts.Modules.Get<Tank>())
+            vehicle.Parts.SetPropellant(tank, tank.CapacityKg > 5_000 ? 0 : 100);
+        double needed = RaiseApoapsis().ComputeManeuver(vehicle)!.Value.DvVlf.Length();
+        double onBoard = MultiPassForwardChainPlanner.OnBoardDv(FiniteBurns.FullThrottlePhases(vehicle));
+
+        bool started = MultiPassController.Begin(vehicle, RaiseApoapsis(), 3, SplitMode.EqualBurnTime, out string refusal);
+
+        Assert.False(started);
+        Assert.False(MultiPassRegistry.Has(vehicle.Id));
+        Assert.Equal(PageText.FuelShort(needed, onBoard), refusal);
+        Assert.StartsWith("NEEDS ", refusal);
+        Assert.Empty(InputEvents.BurnUpdateBuffer);
+    }
+}

@@ -21,6 +21,9 @@ internal static partial class MultiPassUI
     /// <summary>The most passes a burn is split into.</summary>
     public const int MaxPasses = 6;
 
+    // Below this eccentricity an orbit's true anomaly does not mark a point (as for the orbit tools).
+    private const double CircularEccentricity = 0.001;
+
     /// <summary>The pass row's split: none, or how the passes share the burn.</summary>
     internal enum SplitMode
     {
@@ -165,6 +168,7 @@ internal static partial class MultiPassUI
     /// </summary>
     internal static void Preview(Vehicle source, in OrbitManeuvers.ManeuverResult impulsive, string key, bool inSpace)
     {
+        NoteSaving(source, in impulsive);
         if (!Enabled || !Wants || !inSpace || !OrbitToolCatalog.IsTool(key) || source.Orbit is not { } orbit)
         {
             ClearPreview();
@@ -177,8 +181,7 @@ internal static partial class MultiPassUI
         double total = impulsive.DvVlf.Length();
         ReadOnlySpan<FiniteBurnPhase> phases = FiniteBurns.FullThrottlePhases(source);
         PassAllocation[] allocations = Allocations(phases, total, 0.0, _passCount, ExecutionMode);
-        PassPreviewResult result = ApseBurnPlanner.Plan(source, impulsive.DvVlf, orbit.GetTrueAnomaly(impulsive.BurnTime),
-            allocations, Universe.GetElapsedTime());
+        PassPreviewResult result = PlanPasses(source, orbit, in impulsive, allocations);
         MultiPassPreviewCache.Store(in result);
         _previewKey = key;
         _previewSource = source.Id;
@@ -238,12 +241,41 @@ internal static partial class MultiPassUI
         double total = Math.Max(single.DvVlf.Length(), firstMs);
         ReadOnlySpan<FiniteBurnPhase> phases = FiniteBurns.FullThrottlePhases(vehicle);
         PassAllocation[] allocations = Allocations(phases, total, firstMs, left, execution.Mode);
-        PassPreview[] passes = ApseBurnPlanner.Plan(vehicle, single.DvVlf, orbit.GetTrueAnomaly(single.BurnTime),
-            allocations, Universe.GetElapsedTime()).Passes;
+        PassPreview[] passes = PlanPasses(vehicle, orbit, in single, allocations).Passes;
         if (current is not null && passes.Length > 0)
             passes[0] = new PassPreview(current.Time, current.DeltaVVlf, current.FlightPlan,
                 MultiPassForwardChainPlanner.BurnSeconds(phases, firstMs));
         return passes;
+    }
+
+    // Every pass at the single burn's point: on an eccentric orbit at its true anomaly (an apsis or
+    // a node keeps its anomaly from pass to pass); on a circular one, whose anomaly is only a
+    // reference, at the direction of the burn point, where the first pass puts the new apsis.
+    private static PassPreviewResult PlanPasses(Vehicle source, Orbit orbit, in OrbitManeuvers.ManeuverResult single,
+        PassAllocation[] allocations)
+    {
+        UniverseTime now = Universe.GetElapsedTime();
+        if (orbit.Eccentricity >= CircularEccentricity)
+            return ApseBurnPlanner.Plan(source, single.DvVlf, orbit.GetTrueAnomaly(single.BurnTime), allocations, now);
+        Brutal.Numerics.double3 dvDir = single.DvVlf.NormalizeOrZero();
+        if (dvDir.LengthSquared() < 0.5)
+            return new PassPreviewResult(Array.Empty<PassPreview>(), true, "zero dV direction", PassPlanFailure.None, null);
+        Brutal.Numerics.double3 point = orbit.GetStateVectorsAt(single.BurnTime).PositionCci;
+        return MultiPassForwardChainPlanner.PlanForwardChain(source, allocations, now,
+            (passOrbit, dvCap, earliest) =>
+            {
+                StateVectors at = passOrbit.GetStateVectorsAt(earliest);
+                Brutal.Numerics.double3 normal = passOrbit.GetOrbitNormalCci();
+                double ahead = Math.Atan2(Brutal.Numerics.double3.Dot(Brutal.Numerics.double3.Cross(at.PositionCci, point), normal),
+                    Brutal.Numerics.double3.Dot(at.PositionCci, point));
+                if (ahead < 0)
+                    ahead += 2.0 * Math.PI;
+                var anomaly = new TrueAnomaly(passOrbit.GetTrueAnomaly(earliest).Radians + ahead);
+                return passOrbit.TimeOfTrueAnomaly(anomaly, earliest, true) is { } time
+                    ? new PassStep(time, dvDir * dvCap, FiniteBurnGoal.Apsis)
+                    : null;
+            },
+            false);
     }
 
     private static void ClearPreview()

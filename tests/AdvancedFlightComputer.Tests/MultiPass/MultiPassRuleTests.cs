@@ -153,4 +153,28 @@ public class MultiPassRuleTests
         double miss = (after.GetStateVectorsAt(arrival).PositionCci - moon.Orbit!.GetStateVectorsAt(arrival).PositionCci).Length();
         Assert.True(miss < 0.002 * rt, $"misses the target by {miss:F0} m");
     }
+    [Fact]
+    public void SequenceStateSplitsTheStagedBurnWhereADecouplerDropsParts()
+    {
+        // Landed, nothing lit: the booster row fires first, then the decoupler row drops the
+        // booster (1 t dry) and lights the upper engine.
+        using var host = new GameHost();
+        MultiPassPreviewCache.Reset();
+
+        SequenceBurnState state = MultiPassPreviewCache.GetSequenceState(host.Vehicle);
+
+        Assert.Equal(2, state.Sequences.Count);
+        Assert.Equal(new SequenceInfo(0, 11_490, 8_000, 2_500), state.Sequences[0], new SequenceComparer());
+        Assert.Equal(new SequenceInfo(1, 2_490, 2_000, 3_000), state.Sequences[1], new SequenceComparer());
+        Assert.Equal(3_000 * Math.Log(2_490.0 / 490.0), state.DeltaVOf(1), 6);
+        Assert.Equal(0.0, state.DeltaVOf(2));
+    }
+
+    private sealed class SequenceComparer : IEqualityComparer<SequenceInfo>
+    {
+        public bool Equals(SequenceInfo a, SequenceInfo b) => a.Number == b.Number
+            && Math.Abs(a.StartMassKg - b.StartMassKg) < 1e-6 && Math.Abs(a.FuelMassKg - b.FuelMassKg) < 1e-6
+            && Math.Abs(a.ExhaustVelocityMs - b.ExhaustVelocityMs) < 1e-6;
+        public int GetHashCode(SequenceInfo s) => s.Number;
+    }
 }

@@ -1,12 +1,13 @@
 /*
  * The pass preview the MANEUVER page shows (kept until the next preview or a reset), and the
- * craft's staged burn as stages for the burn budget. The stages come from the full-throttle
- * phases of the staged burn (PlannedBurnPhases): consecutive phases are one stage until the mass
+ * craft's staged burn as stages for the burn budget. The stages come from the game's staged burn
+ * at full throttle (SequencePerformanceList: the lit engines, then each sequence fired in turn),
+ * also before launch when nothing is lit yet: consecutive phases are one stage until the mass
  * drops between them (a decoupler let parts go), and the k-th stage is credited to the k-th
  * sequence from the one burning now (the first to fire when none has). A phase that never ends
- * gives no stage: the fuel of an unbounded burn is not known.
+ * gives no stage: the fuel of an unbounded burn is not known. The stages are kept per craft until
+ * its mass or its active sequence changes.
  */
-using AdvancedFlightComputer.Core;
 using KSA;
 
 namespace AdvancedFlightComputer.Features.MultiPass;
@@ -33,12 +34,46 @@ internal static class MultiPassPreviewCache
     {
         Last = null;
         PreviewPasses = Array.Empty<PassPreview>();
+        _stages.Clear();
     }
+
+    private const int MaxPhases = 32;
+
+    // the stages per craft, with what they were read for
+    private sealed class Stages
+    {
+        public PartTree? Tree;
+        public double Mass = double.NaN;
+        public int Active = int.MinValue;
+        public SequenceBurnState State = SequenceBurnState.Empty;
+    }
+
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Vehicle, Stages> _stages = new();
 
     /// <summary>The craft's staged burn from now on, stage by stage.</summary>
     public static SequenceBurnState GetSequenceState(Vehicle vehicle)
     {
-        ReadOnlySpan<FiniteBurnPhase> phases = FiniteBurns.FullThrottlePhases(vehicle);
+        PartTree tree = vehicle.Parts;
+        if (tree is null)
+            return SequenceBurnState.Empty;
+        Stages kept = _stages.GetOrCreateValue(vehicle);
+        double mass = vehicle.TotalMass;
+        int active = tree.SequenceList.ActiveSequence;
+        if (ReferenceEquals(kept.Tree, tree) && kept.Mass == mass && kept.Active == active)
+            return kept.State;
+        var performance = new SequencePerformanceList(tree);
+        performance.RecomputeForFlight(vehicle.FlightComputer.AmbientPressure);
+        var buffer = new FiniteBurnPhase[MaxPhases];
+        int count = performance.FillStagedBurn(true, buffer);
+        kept.Tree = tree;
+        kept.Mass = mass;
+        kept.Active = active;
+        kept.State = Read(vehicle, buffer.AsSpan(0, count));
+        return kept.State;
+    }
+
+    private static SequenceBurnState Read(Vehicle vehicle, ReadOnlySpan<FiniteBurnPhase> phases)
+    {
         if (phases.IsEmpty)
             return SequenceBurnState.Empty;
 

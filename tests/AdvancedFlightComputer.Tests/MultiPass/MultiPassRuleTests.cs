@@ -18,6 +18,9 @@ public class MultiPassRuleTests
         host.Orbit(altitude);
         host.Upper.SetIsActive(host.Vehicle, true);
         MultiPassUI.Reset();
+        // nothing of an earlier test's run or queued burns
+        MultiPassRegistry.Remove(host.Vehicle.Id);
+        InputEvents.BurnUpdateBuffer.Clear();
         OrbitToolForm.Reset();
         return host;
     }
@@ -67,6 +70,22 @@ public class MultiPassRuleTests
 
         Assert.False(MultiPassRegistry.Has(vehicle.Id));
         Assert.Contains(TimedAlert.Shown, a => a.Contains("left the flight plan before it was flown"));
+    }
+
+    [Fact]
+    public void CraftLeavingTheGameEndsItsRun()
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        OrbitToolForm.TargetAltitude = 1_500_000;
+        MultiPassUI.PassCount = 2;
+        MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+        Assert.True(MultiPassRegistry.Has(vehicle.Id));
+
+        vehicle.Dispose();
+
+        Assert.False(MultiPassRegistry.Has(vehicle.Id));
+        InputEvents.BurnUpdateBuffer.Clear();
     }
 
     [Fact]

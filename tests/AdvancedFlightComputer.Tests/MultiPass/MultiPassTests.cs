@@ -25,6 +25,9 @@ public class MultiPassTests
         host.Orbit(Altitude);
         host.Upper.SetIsActive(host.Vehicle, true);
         MultiPassUI.Reset();
+        // nothing of an earlier test's run or queued burns
+        MultiPassRegistry.Remove(host.Vehicle.Id);
+        InputEvents.BurnUpdateBuffer.Clear();
         OrbitToolForm.Reset();
         OrbitToolForm.TargetAltitude = GoalApoapsis;
         return host;

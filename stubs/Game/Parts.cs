@@ -313,7 +313,25 @@ public sealed class ThrusterController : ModuleBase
     public Rocket[] Rockets { get; }
     public bool IsActive { get; set; } = true;
     public float MinimumPulseTime { get; init; } = 0.04f;
+    /// <summary>Where the block's thrust acts, in the assembly frame (m).</summary>
+    public float3 PositionAsmb { get; init; }
+    /// <summary>The unit direction of the push the block gives the vehicle, in the assembly frame.</summary>
+    public float3 ThrustDirectionAsmb { get; init; } = new(1f, 0f, 0f);
+    /// <summary>Index of the block's state in the tree's thruster states.</summary>
+    public int StatesIdx { get; internal set; }
 }
+
+/// <summary>
+/// A thruster block's command for the coming step: the seconds it fires within the step (the step
+/// consumes it), and whether its rockets found propellant when last fired or checked.
+/// </summary>
+public struct ThrusterControllerState
+{
+    public double CommandPulseTime;
+    public bool IsPropellantAvailable;
+}
+
+public struct ThrusterControllerGlobalState { }
 
 /// <summary>
 /// Breaks the joint of its part with the part it holds (its first tree child, else its tree parent)
@@ -628,6 +646,12 @@ public sealed class PartTree
             .Concat(Modules.Get<ThrusterController>().ToArray().SelectMany(t => t.Rockets)).ToArray();
         for (int i = 0; i < rockets.Length; i++) rockets[i].StatesIdx = i;
         States.Arrays[typeof(Rocket)] = new ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct> { Items = new RocketState[rockets.Length] };
+        var thrusters = Modules.Get<ThrusterController>().ToArray();
+        for (int i = 0; i < thrusters.Length; i++) thrusters[i].StatesIdx = i;
+        var thrusterStates = new ThrusterControllerState[thrusters.Length];
+        for (int i = 0; i < thrusters.Length; i++)
+            thrusterStates[i].IsPropellantAvailable = thrusters[i].Rockets.Any(r => r.Cores.All(c => c.ComputePropellantAvailable(moles, false)));
+        States.Arrays[typeof(ThrusterController)] = new ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct> { Items = thrusterStates };
         var consumers = Modules.Get<PowerConsumer>().ToArray();
         var cstates = new PowerConsumerState[consumers.Length];
         for (int i = 0; i < consumers.Length; i++)
@@ -640,6 +664,9 @@ public sealed class PartTree
 
     internal Span<RocketState> RocketStates =>
         ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<RocketState>.Empty;
+
+    internal Span<ThrusterControllerState> ThrusterStates =>
+        ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<ThrusterControllerState>.Empty;
 }
 
 // ---- staged performance ----

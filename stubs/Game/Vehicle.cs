@@ -1,7 +1,8 @@
 // Stand-in for the game: the vehicle and its flight computer. A vehicle is simple real state: its
 // position and velocity around its parent body (CCI), an attitude (body to CCI) that a run or a
 // test sets, a throttle, and its parts. Update moves it under point-mass gravity and the thrust of
-// its lit engines along its body +X axis, burning their propellant; nothing more (no aero, no
+// its lit engines along its body +X axis and of its RCS thruster blocks for their commanded pulse
+// times, burning their propellant; nothing more (no aero, no
 // collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
 // thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
 // the burn's delta-v is delivered or the propellant runs out.
@@ -300,7 +301,8 @@ public class Vehicle : Astronomical
             Burn(r, r.MassFlowRate * Throttle * dt);
         }
         double mass = TotalMass;
-        double3 thrustAcc = Double3Ex.Transform(double3.UnitX, Attitude) * (thrust / mass);
+        double3 thrustAcc = Double3Ex.Transform(double3.UnitX, Attitude) * (thrust / mass)
+            + Double3Ex.Transform(FireThrusters(dt), Attitude) / mass;
         double3 gravity(double3 r) => -Parent.Mu / Math.Pow(r.Length(), 3) * r;
         if (Landed)
         {
@@ -324,6 +326,34 @@ public class Vehicle : Astronomical
             return;
         }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+    }
+
+    // Fires each active thruster block for its commanded pulse time within the step (the command is
+    // used up): its rockets push along the block's direction and burn their propellant. Returns the
+    // mean force over the step in the assembly frame (N).
+    private double3 FireThrusters(double dt)
+    {
+        var states = Parts.ThrusterStates;
+        var moles = Parts.Moles.States.ToArray();
+        double3 impulse = double3.Zero;
+        foreach (var t in Parts.Modules.Get<ThrusterController>().ToArray())
+        {
+            ref ThrusterControllerState state = ref states[t.StatesIdx];
+            double on = Math.Clamp(state.CommandPulseTime, 0, dt);
+            state.CommandPulseTime = 0;
+            if (!t.IsActive || on <= 0) continue;
+            bool fed = false;
+            foreach (var r in t.Rockets)
+            {
+                if (!r.Cores.All(c => c.ComputePropellantAvailable(moles, true))) continue;
+                fed = true;
+                double3 dir = new(t.ThrustDirectionAsmb.X, t.ThrustDirectionAsmb.Y, t.ThrustDirectionAsmb.Z);
+                impulse += double3.NormalizeOrZero(dir) * (r.Thrust * on);
+                Burn(r, r.MassFlowRate * on);
+            }
+            state.IsPropellantAvailable = fed;
+        }
+        return dt > 0 ? impulse / dt : double3.Zero;
     }
 
     // takes the rocket's propellant from its cores' tanks, evenly over those that hold some

@@ -11,6 +11,7 @@
  */
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -90,7 +91,9 @@ internal sealed class AfcMod
         SaveLoadObserver.Install(harmony);
 
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
-        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
+        // RCS translation: the stock burn-mode gate (one copy; RcsBurnCanvasUi.2.cs stays out).
+        bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
+        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
         SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
         bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));
@@ -117,6 +120,8 @@ internal sealed class AfcMod
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
     }
@@ -127,6 +132,8 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        RcsExecutor.ResetUiCache(); // RCS translation
+        RcsCommandChannel.Reset(); // RCS translation
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

@@ -1,0 +1,185 @@
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.RcsTranslation;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Tests.Rcs;
+
+/// <summary>RCS translation burns as the entry class joins them: AUTO through Vehicle.SetEnum, flown by the vehicle tick.</summary>
+[Collection(GameHostCollection.Name)]
+public class RcsTranslationTests
+{
+    private const double Dt = 0.1;
+    private const double Altitude = 200_000;
+
+    // A 500 kg probe with an RCS tank and thruster pairs pushing each way along each axis; each pair
+    // sits either side of the origin so it gives no torque. forceX/veX rate the +X pair.
+    private static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false)
+    {
+        var probe = new Part(id + "-probe", 500);
+        probe.Add(new Control());
+        var tank = probe.Add(new Tank(100));
+        void Block(float3 at, float3 push, double thrust, double ve) =>
+            probe.Add(new ThrusterController(new Rocket(thrust, ve, new RocketCore(tank))) { PositionAsmb = at, ThrustDirectionAsmb = push });
+        if (lone) Block(new(0, 1, 0), new(1, 0, 0), 100, 700);
+        else if (thrusters)
+        {
+            for (int sign = -1; sign <= 1; sign += 2)
+            {
+                Block(new(0, 1, 0), new(sign, 0, 0), sign > 0 ? forceX : 100, sign > 0 ? veX : 700);
+                Block(new(0, -1, 0), new(sign, 0, 0), sign > 0 ? forceX : 100, sign > 0 ? veX : 700);
+                Block(new(0, 0, 1), new(0, sign, 0), 100, 700);
+                Block(new(0, 0, -1), new(0, sign, 0), 100, 700);
+                Block(new(1, 0, 0), new(0, 0, sign), 100, 700);
+                Block(new(-1, 0, 0), new(0, 0, sign), 100, 700);
+            }
+        }
+        var vehicle = new Vehicle(id, host.Body, new PartTree(probe));
+        Universe.CurrentSystem!.All.Add(vehicle);
+        double r = GameHost.Radius + Altitude;
+        vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(r, 0, 0), new double3(0, Math.Sqrt(host.Body.Mu / r), 0));
+        return vehicle;
+    }
+
+    private static Burn Plan(Vehicle vehicle, double inSeconds, double dvMs)
+    {
+        var burn = new Burn(vehicle, Universe.GetElapsedTime() + inSeconds, new double3(dvMs, 0, 0));
+        vehicle.FlightComputer.AddBurn(burn);
+        return burn;
+    }
+
+    private static void Run(double seconds)
+    {
+        for (int i = 0; i < Math.Round(seconds / Dt); i++) Program.RunFrame(Dt);
+    }
+
+    private static double Propellant(Vehicle v) => v.Parts.Tanks.Modules.ToArray().Sum(v.Parts.PropellantOf);
+
+    private static double[] Pulses(Vehicle v)
+    {
+        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.TryGetFrom(v.Parts.States, out var list));
+        var states = list!.States.ToArray();
+        return v.Parts.Modules.Get<ThrusterController>().ToArray().Select(t => states[t.StatesIdx].CommandPulseTime).ToArray();
+    }
+
+    // Runs frames until the thrusters carry pulses (at most a minute).
+    private static void UntilFiring(Vehicle v)
+    {
+        for (int i = 0; i < 600 && Pulses(v).All(p => p == 0); i++) Program.RunFrame(Dt);
+        Assert.Contains(Pulses(v), p => p > 0);
+    }
+
+    [Fact]
+    public void TwoMetresPerSecondBurnFlownOnRcsChangesVelocityByTwoAlongTheBurn()
+    {
+        using var host = new GameHost();
+        var vehicle = Craft(host, "rcs-craft");
+        var coast = Craft(host, "rcs-twin");
+        Program.ControlledVehicle = vehicle;
+        Plan(vehicle, 5, 2.0);
+        double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
+        // Pointed along the burn, so the burn is a pure +X push in the body frame.
+        vehicle.Attitude = coast.Attitude = Vehicle.PointingAlong(target);
+        double before = Propellant(vehicle);
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        Assert.True(RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec) && exec.IsActive);
+        Assert.NotEqual(FlightComputerBurnMode.Auto, vehicle.FlightComputer.BurnMode);
+        Assert.Equal(ControlClaimant.RcsTranslation, VehicleControlOwnership.HolderOf(vehicle));
+        double estimateKg = exec.Estimates.RequiredPropellantKg(exec.ResolvedStrategy);
+
+        // Once firing, only the two +X blocks carry pulses.
+        UntilFiring(vehicle);
+        var blocks = vehicle.Parts.Modules.Get<ThrusterController>().ToArray();
+        double[] pulses = Pulses(vehicle);
+        for (int i = 0; i < blocks.Length; i++)
+            Assert.Equal(blocks[i].ThrustDirectionAsmb.X > 0.5f, pulses[i] > 0);
+
+        Run(20);
+        Assert.False(exec.IsActive);
+        Assert.Equal(0, vehicle.FlightComputer.BurnPlan.BurnCount);
+        double3 dv = vehicle.VelocityCci - coast.VelocityCci;
+        Assert.Equal(2.0, double3.Dot(dv, double3.Normalize(target)), 0.02);
+        Assert.True((dv - target).Length() < RcsExecutor.ToleranceMs + 0.02);
+        Assert.Equal(before - Propellant(vehicle), estimateKg, 0.02);
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(vehicle));
+    }
+
+    [Fact]
+    public void HoldAndAlignGiveTheirEstimates()
+    {
+        using var host = new GameHost();
+        // The +X pair is strong and efficient; the burn lies along body +Y.
+        var vehicle = Craft(host, "rcs-est", forceX: 200, veX: 1000);
+        Program.ControlledVehicle = vehicle;
+        var burn = Plan(vehicle, 30, 5.0);
+        double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -Math.PI / 2), Vehicle.PointingAlong(target));
+        var options = RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 5.0);
+        options.Attitude = RcsAttitudeStrategy.Hold;
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        Assert.True(exec.IsActive);
+        RcsEstimates est = exec.Estimates;
+        double mass = vehicle.TotalMass;
+        Assert.True(est.Valid && est.HoldFeasible && est.AlignFeasible);
+        Assert.Equal(RcsAttitudeStrategy.Hold, exec.ResolvedStrategy);
+        Assert.Equal(mass * (1 - Math.Exp(-5.0 / 700)), est.HoldPropellantKg, 1e-6);
+        Assert.Equal(est.HoldPropellantKg / (200 / 700.0), est.HoldDurationSec, 1e-6);
+        Assert.Equal("+X", RcsExecutor.AxisName(est.AlignAxis));
+        Assert.Equal(mass * (1 - Math.Exp(-5.0 / 1000)), est.AlignTotalPropellantKg, 1e-6);
+        Assert.Equal(est.AlignTotalPropellantKg / (400 / 1000.0), est.AlignDurationSec, 1e-6);
+        Assert.Equal(est.HoldPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Hold));
+        Assert.Equal(est.AlignTotalPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Align));
+        RcsStop.Cancel(vehicle);
+    }
+
+    [Theory]
+    [InlineData(false)] // no thrusters at all
+    [InlineData(true)]  // one block off the centre: it cannot push without turning the craft
+    public void CraftThatCannotTranslateIsRefused(bool lone)
+    {
+        using var host = new GameHost();
+        var vehicle = Craft(host, "rcs-none", thrusters: false, lone: lone);
+        Program.ControlledVehicle = vehicle;
+        var burn = Plan(vehicle, 30, 2.0);
+        RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 2.0).Mode = RcsExecutionMode.Rcs;
+
+        Assert.False(RcsExecutor.ProbeCached(vehicle).HasAnyTranslation);
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        Assert.False(exec.IsActive);
+        Assert.Equal(FlightComputerBurnMode.Manual, vehicle.FlightComputer.BurnMode);
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(vehicle));
+    }
+
+    [Theory]
+    [InlineData(true)]  // the stop button
+    [InlineData(false)] // the burn mode set back to manual
+    public void StopMidBurnReleasesTheThrusters(bool cancel)
+    {
+        using var host = new GameHost();
+        var vehicle = Craft(host, "rcs-stop");
+        var coast = Craft(host, "rcs-stop-twin");
+        Program.ControlledVehicle = vehicle;
+        Plan(vehicle, 1, 5.0);
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        UntilFiring(vehicle);
+        Run(2);
+
+        if (cancel) RcsStop.Cancel(vehicle);
+        else vehicle.SetEnum(FlightComputerBurnMode.Manual);
+        Assert.False(exec.IsActive);
+        Assert.All(Pulses(vehicle), p => Assert.Equal(0, p));
+        Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(vehicle));
+        double3 gained = vehicle.VelocityCci - coast.VelocityCci;
+        double kg = Propellant(vehicle);
+        Run(3);
+        Assert.Equal(kg, Propellant(vehicle));
+        Assert.True((vehicle.VelocityCci - coast.VelocityCci - gained).Length() < 1e-3);
+        Assert.Equal(1, vehicle.FlightComputer.BurnPlan.BurnCount);
+    }
+}

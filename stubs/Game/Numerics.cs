@@ -93,6 +93,14 @@ public struct doubleQuat : IEquatable<doubleQuat>
     public readonly bool Equals(doubleQuat o) => X == o.X && Y == o.Y && Z == o.Z && W == o.W;
     public override readonly bool Equals(object? o) => o is doubleQuat q && Equals(q);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
+    /// <summary>Widens a packed rotation; <paramref name="normalize"/> rescales it to unit length.</summary>
+    public static doubleQuat Unpack(ref floatQuat q, bool normalize = false)
+    {
+        var d = new doubleQuat(q.X, q.Y, q.Z, q.W);
+        if (!normalize) return d;
+        double n = Math.Sqrt(d.X * d.X + d.Y * d.Y + d.Z * d.Z + d.W * d.W);
+        return n > 0 ? new(d.X / n, d.Y / n, d.Z / n, d.W / n) : Identity;
+    }
 }
 
 public struct float2
@@ -118,6 +126,7 @@ public struct float3 : IEquatable<float3>
     public readonly bool Equals(float3 o) => X == o.X && Y == o.Y && Z == o.Z;
     public override readonly bool Equals(object? o) => o is float3 f && Equals(f);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
+    public static float3 operator -(float3 a) => new(-a.X, -a.Y, -a.Z);
 }
 
 public struct float4
@@ -130,6 +139,61 @@ public struct floatQuat
 {
     public float X, Y, Z, W;
     public static floatQuat Identity => new() { W = 1 };
+    /// <summary>Narrows a rotation; <paramref name="normalize"/> rescales it to unit length first.</summary>
+    public static floatQuat Pack(ref doubleQuat q, bool normalize = false)
+    {
+        double n = normalize ? Math.Sqrt(q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W) : 1.0;
+        return new() { X = (float)(q.X / n), Y = (float)(q.Y / n), Z = (float)(q.Z / n), W = (float)(q.W / n) };
+    }
+}
+
+/// <summary>A 4x4 transform for row vectors (v' = v M): the rotation in the upper 3x3, the translation in row 4.</summary>
+public struct double4x4
+{
+    public double M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44;
+    public static double4x4 Identity => new() { M11 = 1, M22 = 1, M33 = 1, M44 = 1 };
+    public static double4x4 CreateTranslation(double3 t) { var m = Identity; m.M41 = t.X; m.M42 = t.Y; m.M43 = t.Z; return m; }
+    public static double4x4 CreateScale(double3 s) => new() { M11 = s.X, M22 = s.Y, M33 = s.Z, M44 = 1 };
+    public static double4x4 CreateFromQuaternion(doubleQuat q)
+    {
+        double3 x = doubleQuat.Rotate(q, double3.UnitX), y = doubleQuat.Rotate(q, double3.UnitY), z = doubleQuat.Rotate(q, double3.UnitZ);
+        return new() { M11 = x.X, M12 = x.Y, M13 = x.Z, M21 = y.X, M22 = y.Y, M23 = y.Z, M31 = z.X, M32 = z.Y, M33 = z.Z, M44 = 1 };
+    }
+    public static double4x4 operator *(double4x4 a, double4x4 b)
+    {
+        double[] l = a.Row(), r = b.Row(), o = new double[16];
+        for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) for (int k = 0; k < 4; k++) o[4 * i + j] += l[4 * i + k] * r[4 * k + j];
+        return new() { M11 = o[0], M12 = o[1], M13 = o[2], M14 = o[3], M21 = o[4], M22 = o[5], M23 = o[6], M24 = o[7],
+            M31 = o[8], M32 = o[9], M33 = o[10], M34 = o[11], M41 = o[12], M42 = o[13], M43 = o[14], M44 = o[15] };
+    }
+    private readonly double[] Row() => [M11, M12, M13, M14, M21, M22, M23, M24, M31, M32, M33, M34, M41, M42, M43, M44];
+}
+
+/// <summary>The single-precision 4x4 transform (row vectors, as double4x4).</summary>
+public struct float4x4
+{
+    public float M11, M12, M13, M21, M22, M23, M31, M32, M33, M41, M42, M43;
+    public static float4x4 Pack(ref double4x4 m) => new()
+    {
+        M11 = (float)m.M11, M12 = (float)m.M12, M13 = (float)m.M13, M21 = (float)m.M21, M22 = (float)m.M22, M23 = (float)m.M23,
+        M31 = (float)m.M31, M32 = (float)m.M32, M33 = (float)m.M33, M41 = (float)m.M41, M42 = (float)m.M42, M43 = (float)m.M43,
+    };
+}
+
+public static class Float3Ex
+{
+    /// <summary>The point <paramref name="v"/> carried by the transform <paramref name="m"/>.</summary>
+    public static float3 Transform(float3 v, float4x4 m) => new(
+        v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31 + m.M41,
+        v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32 + m.M42,
+        v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33 + m.M43);
+    public static bool IsExactlyZero(float3 v) => v.X == 0 && v.Y == 0 && v.Z == 0;
+    /// <summary>The vector <paramref name="v"/> turned by the rotation <paramref name="q"/>.</summary>
+    public static float3 Transform(float3 v, floatQuat q)
+    {
+        double3 r = doubleQuat.Rotate(doubleQuat.Unpack(ref q), new double3(v.X, v.Y, v.Z));
+        return new((float)r.X, (float)r.Y, (float)r.Z);
+    }
 }
 
 public struct int2

@@ -135,6 +135,12 @@ public sealed class Part
     public ModuleList SubtreeModules => new(() => Subtree().SelectMany(p => p._modules));
     /// <summary>The dry mass of the part and every part below it (kg).</summary>
     public double ComputeSubtreeInertMass() => Subtree().Sum(p => p.DryMass);
+    /// <summary>The part's origin in the vehicle's assembly frame: its offsets summed up to the root (m).</summary>
+    public double3 PositionVehicleAsmb => (TreeParent?.PositionVehicleAsmb ?? double3.Zero) + (TreeParent is null ? double3.Zero : PositionParentAsmb);
+    /// <summary>The part's rotation into the vehicle's assembly frame; the stand-in's parts are not rotated.</summary>
+    public doubleQuat Asmb2VehicleAsmb => doubleQuat.Identity;
+    /// <summary>The part's frame to the vehicle's assembly frame as a transform (rotation, then its position).</summary>
+    public double4x4 MatrixAsmb2VehicleAsmb => double4x4.CreateFromQuaternion(Asmb2VehicleAsmb) * double4x4.CreateTranslation(PositionVehicleAsmb);
 }
 
 /// <summary>Walks the parts below a part, depth first (not the part itself).</summary>
@@ -233,6 +239,37 @@ public class RocketCore
             if (t.PropellantUseEnabled && t.MolesIdx < moles.Length && moles[t.MolesIdx].MassKg > 0) return true;
         return false;
     }
+    /// <summary>The core's burning conditions at <paramref name="throttle"/>.</summary>
+    public RocketCoreConditions ComputeConditions(float throttle) => new() { Throttle = throttle };
+}
+
+/// <summary>What a core feeds its nozzles with: here only the throttle.</summary>
+public struct RocketCoreConditions
+{
+    public float Throttle;
+}
+
+/// <summary>A nozzle's output at some conditions.</summary>
+public readonly record struct NozzlePerformance(double Thrust)
+{
+    public double GetTotalThrust() => Thrust;
+}
+
+/// <summary>One exit of a rocket: where it sits on its part and which way the exhaust leaves (part frame).</summary>
+public sealed class RocketNozzle
+{
+    public RocketNozzle(Rocket rocket) { Rocket = rocket; }
+    public Rocket Rocket { get; }
+    public RocketCore? Core => Rocket.Cores.FirstOrDefault();
+    public Part? Parent => Rocket.Controller?.Parent;
+    public float3 LocationAsmb { get; set; }
+    public float3 FxLocationAsmb => LocationAsmb;
+    /// <summary>The exhaust leaves along -X: the thrust pushes along the body +X axis.</summary>
+    public float3 ExhaustDirectionAsmb { get; set; } = new(-1, 0, 0);
+    public float FxExitRadius { get; set; } = 0.5f;
+    /// <summary>The rocket's thrust at the conditions' throttle, shared evenly over its nozzles (N).</summary>
+    public NozzlePerformance ComputePerformance(ref RocketCoreConditions conditions) =>
+        new(Rocket.Thrust * conditions.Throttle / Rocket.AllNozzles.Length);
 }
 
 public sealed class SolidStack
@@ -263,6 +300,11 @@ public class Rocket
     public RocketCore[] Cores { get; }
     public float MinimumThrottle { get; init; }
     public int StatesIdx { get; internal set; }
+    private RocketNozzle[]? _nozzles;
+    /// <summary>The rocket's exits; one at its part's origin unless set.</summary>
+    public RocketNozzle[] AllNozzles { get => _nozzles ??= [new RocketNozzle(this)]; set => _nozzles = value; }
+    /// <summary>The engine or thruster module that fires the rocket.</summary>
+    public ModuleBase? Controller { get; internal set; }
 }
 
 public sealed class SolidRocket : Rocket
@@ -296,7 +338,7 @@ public interface ISequenced
 /// <summary>A main engine: lit by its sequence or by hand.</summary>
 public sealed class EngineController : ModuleBase, ISequenced
 {
-    public EngineController(params Rocket[] rockets) { Rockets = rockets; }
+    public EngineController(params Rocket[] rockets) { Rockets = rockets; foreach (var r in rockets) r.Controller = this; }
     /// <summary>The id of the engine module's template.</summary>
     public string TemplateId { get; init; } = "engine";
     public Rocket[] Rockets { get; }
@@ -309,7 +351,7 @@ public sealed class EngineController : ModuleBase, ISequenced
 /// <summary>An RCS thruster block.</summary>
 public sealed class ThrusterController : ModuleBase
 {
-    public ThrusterController(params Rocket[] rockets) { Rockets = rockets; }
+    public ThrusterController(params Rocket[] rockets) { Rockets = rockets; foreach (var r in rockets) r.Controller = this; }
     public Rocket[] Rockets { get; }
     public bool IsActive { get; set; } = true;
     public float MinimumPulseTime { get; init; } = 0.04f;

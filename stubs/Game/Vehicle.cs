@@ -389,6 +389,23 @@ public class Vehicle : Astronomical
         double rho = p / (Parent.Mu / (r * r) * Parent.ScaleHeight);
         return 0.5 * rho * _velocity.LengthSquared();
     }
+
+    /// <summary>The centre of mass in the assembly frame: parts' dry mass and their tanks' propellant at the parts' origins.</summary>
+    public float3 CenterOfMassAsmbF
+    {
+        get
+        {
+            double3 sum = double3.Zero;
+            double mass = 0;
+            foreach (var part in Parts.Parts)
+            {
+                double m = part.DryMass + part.Modules.Get<Tank>().ToArray().Sum(t => Parts.PropellantOf(t));
+                sum += part.PositionVehicleAsmb * m;
+                mass += m;
+            }
+            return mass > 0 ? float3.Pack(sum / mass) : float3.Zero;
+        }
+    }
 }
 
 /// <summary>Where a vehicle is: in contact with a surface or flying.</summary>

@@ -109,6 +109,98 @@ public static class KsaTvcAllocator
 	}
 
 	/// <summary>
+	/// Gimbal commands (Y, Z per gimbal, into <paramref name="output"/>) for a torque request about
+	/// the center of mass. The regularized least-squares step starts from neutral and Redistribute
+	/// keeps every gimbal on its unit disk. An axis rated under WeakAxisShare of the strongest one is
+	/// weak: it takes what the others leave unless <paramref name="trackWeak"/> is set. A non-zero
+	/// <paramref name="forceRequest"/> is then spent from the headroom the torque left.
+	/// </summary>
+	public static TvcAllocationResult Solve(
+		GimbalController[] gimbals,
+		double[] maxThrust,
+		float3 comAsmb,
+		double3 request,
+		double[] output,
+		bool trackWeak,
+		double3 forceRequest)
+	{
+		int engines = gimbals.Length;
+		int cols = 2 * engines;
+		Array.Clear(output, 0, cols);
+		TvcAllocationResult result = new TvcAllocationResult { GimbalCount = engines, SaturationScale = 1.0, WeakAxisScale = 1.0 };
+		if (engines == 0) return result;
+
+		double[] bTorque = new double[3 * cols];
+		double[] bForce = new double[3 * cols];
+		for (int g = 0; g < engines; ++g)
+		{
+			FillColumns(gimbals[g], comAsmb, maxThrust[g], bTorque, bForce, g);
+		}
+		Span<double> gram = stackalloc double[9];
+		for (int column = 0; column < cols; ++column)
+		{
+			for (int i = 0; i < 3; ++i)
+			{
+				for (int j = 0; j < 3; ++j) gram[3 * i + j] += bTorque[3 * column + i] * bTorque[3 * column + j];
+			}
+		}
+		// The regularization scales with the columns, so a large engine and a small one are
+		// damped alike.
+		double lambda = RelativeRegularization * Math.Max((gram[0] + gram[4] + gram[8]) / 3.0, 1.0e-12);
+		gram[0] += lambda;
+		gram[4] += lambda;
+		gram[8] += lambda;
+		if (!Invert3x3(gram, out Span<double> inverse)) return result;
+
+		double3 capability = new double3(
+			AxisCapability(bTorque, cols, inverse, 0),
+			AxisCapability(bTorque, cols, inverse, 1),
+			AxisCapability(bTorque, cols, inverse, 2));
+		result.MaxTorque = capability;
+		int weak = -1;
+		double strongest = Math.Max(capability.X, Math.Max(capability.Y, capability.Z));
+		double weakest = Math.Min(capability.X, Math.Min(capability.Y, capability.Z));
+		if (weakest < WeakAxisShare * strongest)
+		{
+			weak = capability.X == weakest ? 0 : capability.Y == weakest ? 1 : 2;
+		}
+		Redistribute(bTorque, cols, request, weak, lambda, output, trackWeak);
+		if (forceRequest != double3.Zero)
+		{
+			Redistribute(bForce, cols, forceRequest, -1, lambda, output, true);
+		}
+
+		double3 torque = double3.Zero;
+		double3 force = double3.Zero;
+		for (int g = 0; g < engines; ++g)
+		{
+			double commandY = output[2 * g];
+			double commandZ = output[2 * g + 1];
+			// Differences from neutral, as the columns are.
+			torque += Torque(gimbals[g], comAsmb, maxThrust[g], commandY, commandZ) - Torque(gimbals[g], comAsmb, maxThrust[g], 0.0, 0.0);
+			force += (ThrustDirection(gimbals[g], commandY, commandZ) - ThrustDirection(gimbals[g], 0.0, 0.0)) * maxThrust[g];
+		}
+		result.AchievedTorque = torque;
+		result.AchievedForce = force;
+		double requestLength = request.Length();
+		if (requestLength > 0.0)
+		{
+			result.SaturationScale = Math.Clamp(double3.Dot(torque, request) / (requestLength * requestLength), 0.0, 1.0);
+		}
+		double weakScale = 1.0;
+		for (int axis = 0; axis < 3; ++axis)
+		{
+			double wanted = axis == 0 ? request.X : axis == 1 ? request.Y : request.Z;
+			double got = axis == 0 ? torque.X : axis == 1 ? torque.Y : torque.Z;
+			if (Math.Abs(wanted) > 1.0e-9 * (requestLength + 1.0)) weakScale = Math.Min(weakScale, got / wanted);
+		}
+		result.WeakAxisScale = weakScale;
+		result.DemandClamped = forceRequest != double3.Zero
+			&& (forceRequest - force).Length() > 1.0e-6 * (forceRequest.Length() + 1.0);
+		return result;
+	}
+
+	/// <summary>
 	/// Alignment of the torque columns with one torque axis under the given inverse,
 	/// divided by the largest per-gimbal command that inverse produces.
 	/// </summary>

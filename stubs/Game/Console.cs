@@ -64,7 +64,28 @@ public static class ConsoleStyle
 
     /// <summary>The room from the cursor to the window's right edge.</summary>
     public static float ContentAvailWidth() => ImGui.AvailWidth;
+
+    /// <summary>
+    /// Opens a console-styled window (title bar with its tag, close button): recorded as a window
+    /// headed by its title; a queued "close" label presses the close button. Always visible.
+    /// </summary>
+    public static bool BeginWindow(ReadOnlySpan<char> id, ReadOnlySpan<char> title, ReadOnlySpan<char> tag, ref bool open,
+        float2 size, ImGuiWindowFlags flags, ImGuiCond cond, bool docked)
+    {
+        ImGui.Begin($"{title} ({tag})##{id}", flags);
+        if (ImGui.SmallButton("close")) open = false;
+        CurrentLayout = new ConsoleLayout(ImGui.GetCursorScreenPos(), size);
+        return true;
+    }
+
+    public static void EndWindow() => ImGui.End();
+
+    /// <summary>The layout of the window last opened by BeginWindow: where its body starts.</summary>
+    public static ConsoleLayout CurrentLayout { get; private set; }
 }
+
+/// <summary>Where a console window's body lies.</summary>
+public readonly record struct ConsoleLayout(float2 BodyPos, float2 BodySize);
 
 /// <summary>The game's console widgets: rows, buttons, combos, wells and cards.</summary>
 public static class ConsoleWidgets

@@ -379,6 +379,10 @@ public static class ImGui
 
     public static float2 GetCursorScreenPos() => _cursor;
     public static void SetCursorScreenPos(float2 pos) => _cursor = pos;
+    public static void SetCursorScreenPos(ref float2 pos) => _cursor = pos;
+    /// <summary>Groups the items that follow; the stand-in lays them out as any other items.</summary>
+    public static void BeginGroup() { }
+    public static void EndGroup() { }
     public static float GetCursorPosX() => _cursor.X;
     public static void SetCursorPosX(float x) => _cursor = new float2(x, _cursor.Y);
     public static float2 GetItemRectMin() => _lastMin;

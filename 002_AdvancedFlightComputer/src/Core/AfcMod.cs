@@ -9,6 +9,7 @@
  * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
+using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
 using Brutal.ImGuiApi;
@@ -79,6 +80,7 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        EditorBalanceWindow.Reset(); // Attitude
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -97,6 +99,7 @@ internal sealed class AfcMod
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
     }
 
     private static void Load()
@@ -104,7 +107,17 @@ internal sealed class AfcMod
         UiConfig.Load();
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
+        RegisterFins(); // Attitude: the game's hinged aero surfaces as control surfaces
     }
+
+    // Attitude: the provider that lists the vehicle's hinged aero surfaces (fins), reads and
+    // commands their deflection, and poses them in an aero model for the sweep.
+    private static void RegisterFins() => ControlSurfaces.Register("fins",
+        vehicle => vehicle.Parts.Parts.SelectMany(p => p.Modules.Get<AeroSurface>().ToArray()).Where(s => s.IsControl)
+            .Select(s => (s.Parent, s.Parent.Id, s.MinDeg, s.MaxDeg, s.RateDegS)).ToList(),
+        part => part.Modules.Get<AeroSurface>().ToArray().FirstOrDefault(s => s.IsControl)?.DeflectionDeg ?? 0.0,
+        (part, deg) => { foreach (var s in part.Modules.Get<AeroSurface>()) if (s.IsControl) s.Command(deg); },
+        (vehicle, part) => aero => deg => aero.Pose(part, deg));
 
     private static void RegisterMenu()
     {

@@ -213,7 +213,7 @@ internal sealed class AeroTorqueAllocator
 
     public Result Allocate(double demandX, double demandY, double demandZ, ReadOnlySpan<double> priority,
         Span<double> deflectionDeg, ReadOnlySpan<double> currentDeg, ReadOnlySpan<double> maxStepDeg,
-        ReadOnlySpan<double> backupTorque, ReadOnlySpan<double> backupCost, Span<double> backupDuty)
+        ReadOnlySpan<double> backupTorque = default, ReadOnlySpan<double> backupCost = default, Span<double> backupDuty = default)
     {
         // Outputs are zeroed first, so every early return leaves neutral deflections and zero
         // duty.
@@ -894,6 +894,45 @@ internal sealed class AeroTorqueAllocator
 
         double ex = demandX - tx, ey = demandY - ty, ez = demandZ - tz;
         return new Result(solved, tx, ty, tz, fx, fy, fz, Math.Sqrt(ex * ex + ey * ey + ez * ez), deflected);
+    }
+
+    /// <summary>
+    /// The most torque the surfaces give about one axis in one sense (<paramref name="sign"/> +1 or
+    /// −1) with the other two axes held: the demand is set past every surface's largest tabulated
+    /// torque together, the other axes' miss is priced 1000 times dearer, and the achieved torque and
+    /// force are read back from the allocation. Surfaces with no torque give a zero authority.
+    /// </summary>
+    public AxisAuthority Characterise(int axis, int sign)
+    {
+        double reach = 0d;
+        for (int i = 0; i < Count; i++)
+        {
+            double largest = 0d;
+            double[] torque = _torque[i];
+            for (int j = 0; j + 2 < torque.Length; j += 3)
+            {
+                largest = Math.Max(largest, Math.Sqrt(torque[j] * torque[j] + torque[j + 1] * torque[j + 1] + torque[j + 2] * torque[j + 2]));
+            }
+            reach += largest;
+        }
+        if (!(reach > 0d) || !double.IsFinite(reach))
+        {
+            return default;
+        }
+
+        Span<double> demand = stackalloc double[3];
+        Span<double> priority = stackalloc double[3] { 1000d, 1000d, 1000d };
+        demand[axis] = 2d * reach * Math.Sign(sign);
+        priority[axis] = 1d;
+        double[] deflection = new double[Count];
+        Result result = Allocate(demand[0], demand[1], demand[2], priority, deflection);
+        double achieved = Math.Sign(sign) * (axis == 0 ? result.TorqueX : axis == 1 ? result.TorqueY : result.TorqueZ);
+        if (!result.Solved || !(achieved > 0d))
+        {
+            return default;
+        }
+
+        return new AxisAuthority(achieved, result.ForceX / achieved, result.ForceY / achieved, result.ForceZ / achieved);
     }
 
     /// <summary>

@@ -178,6 +178,34 @@ internal sealed class RcsTorqueAllocator
     }
 
     /// <summary>
+    /// The most torque the disks give about one body axis in one sense (<paramref name="sign"/> +1 or
+    /// −1) while the other two axes stay balanced: the demand is set past every disk's reach together,
+    /// the other axes' error is priced 1000 times dearer, and the achieved torque, flow and force are
+    /// read back. No usable disk gives a zero authority.
+    /// </summary>
+    public AxisAuthority Characterise(int axis, int sign)
+    {
+        double reach = 0d;
+        for (int i = 0; i < Count; i++)
+        {
+            if (Usable(i))
+                reach += Math.Sqrt(Torque[3 * i] * Torque[3 * i] + Torque[3 * i + 1] * Torque[3 * i + 1] + Torque[3 * i + 2] * Torque[3 * i + 2]);
+        }
+        if (!(reach > 0d))
+            return default;
+        Span<double> demand = stackalloc double[3];
+        Span<double> priority = stackalloc double[3] { 1000.0, 1000.0, 1000.0 };
+        demand[axis] = 2.0 * reach * Math.Sign(sign);
+        priority[axis] = 1.0;
+        Span<double> duty = Count <= 256 ? stackalloc double[Count] : new double[Count];
+        Result result = Allocate(demand[0], demand[1], demand[2], priority, duty);
+        double achieved = Math.Sign(sign) * (axis == 0 ? result.TorqueX : axis == 1 ? result.TorqueY : result.TorqueZ);
+        if (!result.Solved || !(achieved > 0d))
+            return default;
+        return new AxisAuthority(achieved, result.FlowKgS / achieved, result.ForceX / achieved, result.ForceY / achieved, result.ForceZ / achieved);
+    }
+
+    /// <summary>
     /// Holds the totals from one Allocate call; a default value means the solver found no solution.
     /// </summary>
     public readonly record struct Result(

@@ -1,0 +1,185 @@
+/*
+ * Sweeps the game's aero model of a vehicle into coefficient tables. Sweep builds the model of the
+ * parts, then for every Mach, angle of attack and sideslip of the grid reads the body force and
+ * moment (about the centre of mass at the sweep) and divides them by q S and q S L into
+ * coefficients. Each control surface is posed at each of its tabulated deflections and its
+ * increment over neutral is tabled the same way, in the primary frame and nose forward. Newtonian
+ * impact flow does not depend on Mach, so the tables only repeat over the Mach grid; the grid is
+ * kept so the lookups clamp and fit as for a measured table.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AdvancedFlightComputer.Features.AeroControl;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
+using Brutal.Numerics;
+using KSA;
+using KSA.Aero;
+
+namespace AdvancedFlightComputer.Features.Guidance;
+
+/// <summary>The vehicle's aero model swept into body-axis coefficient tables.</summary>
+internal static class KsaAeroSweep
+{
+    /// <summary>The sweep's angle range either way, for the angle of attack and the sideslip (deg).</summary>
+    internal const double BodyAngleMaxDeg = 80.0;
+
+    private static readonly double[] MachGrid = { 0.3, 1.5, 5.0 };
+    private static readonly double[] AlphaGridDeg = Grid(BodyAngleMaxDeg, 10.0);
+    private static readonly double[] BetaGridDeg = Grid(BodyAngleMaxDeg, 20.0);
+    private const int DeflectionSamples = 5;
+
+    /// <summary>Which frame a table's angles are measured in.</summary>
+    internal enum TableSet
+    {
+        /// <summary>The frame the sweep was asked for (nose first, tail first or belly).</summary>
+        Primary,
+        /// <summary>Nose first, whatever the primary frame.</summary>
+        NoseForward,
+    }
+
+    /// <summary>One control surface's increments over neutral, one table per tabulated deflection.</summary>
+    internal sealed class SurfaceTable
+    {
+        internal Part Part = null!;
+        internal double[] DeflectionDeg = Array.Empty<double>();
+        internal BodyAeroTable[] PrimaryForce = Array.Empty<BodyAeroTable>(), PrimaryMoment = Array.Empty<BodyAeroTable>();
+        internal BodyAeroTable[] NoseForce = Array.Empty<BodyAeroTable>(), NoseMoment = Array.Empty<BodyAeroTable>();
+
+        internal BodyAeroTable[] ForceTables(TableSet set) => set == TableSet.NoseForward ? NoseForce : PrimaryForce;
+        internal BodyAeroTable[] MomentTables(TableSet set) => set == TableSet.NoseForward ? NoseMoment : PrimaryMoment;
+    }
+
+    /// <summary>A finished sweep.</summary>
+    internal sealed class Result
+    {
+        internal AtmosphereModel Atmosphere = null!;
+        internal double ReferenceArea;
+        internal double ReferenceLength;
+        /// <summary>The point the moments are taken about: the centre of mass at the sweep (assembly frame).</summary>
+        internal double3 ReferencePointAsmb;
+        internal BodyAeroFrame Frame;
+        /// <summary>The body's force and moment coefficients, primary frame, all surfaces at neutral.</summary>
+        internal BodyAeroTable BodyForce = null!;
+        internal BodyAeroTable BodyMoment = null!;
+        internal List<SurfaceTable> Surfaces = new();
+    }
+
+    /// <summary>
+    /// Sweeps the vehicle's parts in <paramref name="frame"/>; the control surfaces are those the
+    /// registered providers list for the vehicle, posed by their providers.
+    /// </summary>
+    internal static Result Sweep(Vehicle vehicle, BodyAeroFrame frame)
+    {
+        List<ControlSurface> surfaces = new();
+        ControlSurfaces.Collect(vehicle, surfaces);
+        float3 com = vehicle.CenterOfMassAsmbF;
+        return Sweep(vehicle.Parts.Parts, AtmosphereOf(vehicle.Parent), new double3(com.X, com.Y, com.Z), frame,
+            surfaces.Select(s => (s.Part, s.MinDeg, s.MaxDeg, ControlSurfaces.Poser(vehicle, s))).ToList());
+    }
+
+    /// <summary>Sweeps <paramref name="parts"/> about <paramref name="aboutAsmb"/>, posing each listed surface through its poser.</summary>
+    internal static Result Sweep(IReadOnlyList<Part> parts, AtmosphereModel atmosphere, double3 aboutAsmb, BodyAeroFrame frame,
+        IReadOnlyList<(Part Part, double MinDeg, double MaxDeg, Func<Aerodynamics, Action<double>>? Poser)> surfaces)
+    {
+        Aerodynamics model = new Aerodynamics(parts);
+        var panels = model.Panels.ToList();
+        double frontal = panels.Where(p => Math.Abs(p.Normal.X) > 0.5).Sum(p => p.Area);
+        double area = frontal > 0 ? frontal : Math.Max(panels.Sum(p => p.Area), 1.0);
+        double length = panels.Count > 1 ? panels.Max(p => p.Centre.X) - panels.Min(p => p.Centre.X) : 0.0;
+        Result result = new Result
+        {
+            Atmosphere = atmosphere,
+            ReferenceArea = area,
+            ReferenceLength = length > 0 ? length : 1.0,
+            ReferencePointAsmb = aboutAsmb,
+            Frame = frame,
+        };
+        (result.BodyForce, result.BodyMoment) = Tables(model, null, result, frame);
+        foreach (var (part, minDeg, maxDeg, poser) in surfaces)
+        {
+            Action<double>? pose = poser?.Invoke(model);
+            if (pose is null || !(maxDeg > minDeg)) continue;
+            SurfaceTable table = new SurfaceTable { Part = part, DeflectionDeg = new double[DeflectionSamples] };
+            table.PrimaryForce = new BodyAeroTable[DeflectionSamples];
+            table.PrimaryMoment = new BodyAeroTable[DeflectionSamples];
+            table.NoseForce = new BodyAeroTable[DeflectionSamples];
+            table.NoseMoment = new BodyAeroTable[DeflectionSamples];
+            for (int i = 0; i < DeflectionSamples; i++)
+            {
+                double deg = minDeg + (maxDeg - minDeg) * i / (DeflectionSamples - 1);
+                table.DeflectionDeg[i] = deg;
+                (table.PrimaryForce[i], table.PrimaryMoment[i]) = Tables(model, (pose, deg), result, frame);
+                (table.NoseForce[i], table.NoseMoment[i]) = Tables(model, (pose, deg), result, BodyAeroFrame.NoseFirst);
+            }
+            pose(0.0);
+            result.Surfaces.Add(table);
+        }
+        return result;
+    }
+
+    /// <summary>The force and moment coefficients of one table at a reference density of 1 kg/m³.</summary>
+    internal static void Coefficients(Aerodynamics model, Result scale, BodyAeroFrame frame, double alphaRad, double betaRad,
+        out double3 force, out double3 moment)
+    {
+        (double x, double y, double z) = BodyAeroTable.AirDirection(alphaRad, betaRad, frame);
+        // The table's direction is the way the body moves through the air; the air moves the other way past it.
+        const double speed = 1.0, density = 2.0;
+        model.Forces(new double3(-x, -y, -z) * speed, density, scale.ReferencePointAsmb, out double3 f, out double3 m);
+        // q = 1/2 · 2 · 1² = 1 Pa.
+        force = f / scale.ReferenceArea;
+        moment = m / (scale.ReferenceArea * scale.ReferenceLength);
+    }
+
+    /// <summary>The standard atmosphere of a body from its surface pressure and scale height.</summary>
+    internal static AtmosphereModel AtmosphereOf(Celestial body)
+    {
+        double g = body.Mu / (body.MeanRadius * body.MeanRadius);
+        double pressure = body.SurfacePressure > 0 ? body.SurfacePressure : 101_325.0;
+        return new ExponentialAtmosphere(pressure / (g * body.ScaleHeight), pressure, body.ScaleHeight);
+    }
+
+    private static (BodyAeroTable Force, BodyAeroTable Moment) Tables(Aerodynamics model,
+        (Action<double> Pose, double Deg)? surface, Result scale, BodyAeroFrame frame)
+    {
+        int n = MachGrid.Length * AlphaGridDeg.Length * BetaGridDeg.Length;
+        double[] force = new double[3 * n];
+        double[] moment = new double[3 * n];
+        int k = 0;
+        for (int m = 0; m < MachGrid.Length; m++)
+        {
+            for (int a = 0; a < AlphaGridDeg.Length; a++)
+            {
+                for (int b = 0; b < BetaGridDeg.Length; b++, k++)
+                {
+                    double alpha = AlphaGridDeg[a] * Math.PI / 180.0, beta = BetaGridDeg[b] * Math.PI / 180.0;
+                    double3 f, mo;
+                    if (surface is { } s)
+                    {
+                        // The surface's increment: posed minus neutral.
+                        s.Pose(s.Deg);
+                        Coefficients(model, scale, frame, alpha, beta, out f, out mo);
+                        s.Pose(0.0);
+                        Coefficients(model, scale, frame, alpha, beta, out double3 f0, out double3 m0);
+                        f -= f0;
+                        mo -= m0;
+                    }
+                    else
+                    {
+                        Coefficients(model, scale, frame, alpha, beta, out f, out mo);
+                    }
+                    force[3 * k] = f.X; force[3 * k + 1] = f.Y; force[3 * k + 2] = f.Z;
+                    moment[3 * k] = mo.X; moment[3 * k + 1] = mo.Y; moment[3 * k + 2] = mo.Z;
+                }
+            }
+        }
+        return (new BodyAeroTable(MachGrid, AlphaGridDeg, BetaGridDeg, force, frame),
+            new BodyAeroTable(MachGrid, AlphaGridDeg, BetaGridDeg, moment, frame));
+    }
+
+    private static double[] Grid(double max, double step)
+    {
+        int count = (int)Math.Round(2 * max / step) + 1;
+        return Enumerable.Range(0, count).Select(i => -max + i * step).ToArray();
+    }
+}

@@ -232,8 +232,7 @@ internal static class RcsExecutor
         int n = modules.Length;
         double[] force = new double[3 * n], torque = new double[3 * n], flow = new double[n];
         ReadOnlySpan<RocketState> states = RocketStates.Of(vehicle.Parts);
-        // Moments are taken about the assembly origin.
-        float3 com = float3.Zero;
+        float3 com = vehicle.CenterOfMassAsmbF;
         float pressure = (float)vehicle.PhysicsEnvironment.AtmosphericPressure;
         RcsCtrlFrame body = new(floatQuat.Identity);
         for (int i = 0; i < n; i++)

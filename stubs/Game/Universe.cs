@@ -192,7 +192,20 @@ public static class Program
         ImGuiHost.NewFrame();
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();
+        DrawBurnCanvas();
         AfterGui?.Invoke(dt);
+    }
+
+    /// <summary>The burn the gauge shows: the controlled vehicle's next executable burn.</summary>
+    public static Burn? ActiveBurn => ControlledVehicle?.FlightComputer.BurnPlan.FindFirstExecutableBurn();
+
+    private static readonly GaugeCanvas BurnCanvas = new();
+
+    // The burn gauge's canvas, drawn while there is a burn to show.
+    private static void DrawBurnCanvas()
+    {
+        if (ActiveBurn is null) return;
+        BurnCanvasHost.Draw(BurnCanvas, new float2(0, 0), new float2(320, 200));
     }
 
     private static void DrawMainMenuBar()

@@ -59,6 +59,8 @@ public class Burn
     public UniverseTime ImpulseTime => Time;
     public double3 DeltaVVlf { get; }
     public FlightPlan? FlightPlan { get; set; }
+    /// <summary>A child burn of a departure burn (drawn under its parent).</summary>
+    public bool ParentDepartureBurn { get; set; }
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>

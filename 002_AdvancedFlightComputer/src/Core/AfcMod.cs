@@ -96,6 +96,7 @@ internal sealed class AfcMod
         // RCS translation: the stock burn-mode gate (one copy; RcsBurnCanvasUi.2.cs stays out).
         bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
+        TryPatchClass(harmony, typeof(RcsBurnCanvasUi)); // RCS translation: the line on the burn gauge's canvas
         SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
         bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));

@@ -182,4 +182,19 @@ public class RcsTranslationTests
         Assert.True((vehicle.VelocityCci - coast.VelocityCci - gained).Length() < 1e-3);
         Assert.Equal(1, vehicle.FlightComputer.BurnPlan.BurnCount);
     }
+
+    [Fact]
+    public void BurnGaugeCanvasShowsTheRcsBurn()
+    {
+        using var host = new GameHost();
+        var vehicle = Craft(host, "rcs-gauge");
+        Program.ControlledVehicle = vehicle;
+        Plan(vehicle, 5, 2.0);
+        Assert.Contains(host.Frame(), l => l.StartsWith("ON RCS, 100.0 kg on board"));
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        UntilFiring(vehicle);
+        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, HOLD, MIN FUEL"));
+        RcsStop.Cancel(vehicle);
+    }
 }

@@ -61,6 +61,14 @@ public class Burn
     public FlightPlan? FlightPlan { get; set; }
     /// <summary>A child burn of a departure burn (drawn under its parent).</summary>
     public bool ParentDepartureBurn { get; set; }
+
+    /// <summary>The burn editor window's content: the burn's delta-v and time.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DrawBurnEditorWindowContent(Vehicle vehicle, FlightComputer flightComputer, bool editable, bool detached)
+    {
+        Brutal.ImGuiApi.ImGui.Text(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            "Burn {0:F1} m/s at T{1:+0;-0} s", DeltaVVlf.Length(), (Time - Universe.GetElapsedTime()).Seconds()));
+    }
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>
@@ -74,14 +82,29 @@ public class BurnTarget
         BurnDuration = burnDuration;
     }
 
-    public Burn Burn { get; }
-    public UniverseTime IgnitionTime { get; }
+    public Burn Burn { get; private set; }
+    public UniverseTime IgnitionTime { get; private set; }
     public UniverseTime ImpulsiveInstant => Burn.ImpulseTime;
-    public double3 DeltaVTargetCci { get; }
-    public double BurnDuration { get; }
+    public double3 DeltaVTargetCci { get; private set; }
+    public double BurnDuration { get; private set; }
     public UniverseTime? StartedAt { get; internal set; }
     public float3 DeltaVAccumCci { get; internal set; }
     public double3 DeltaVToGoCci => DeltaVTargetCci - double3.Unpack(DeltaVAccumCci);
+
+    /// <summary>A target not yet loaded with a burn (see <see cref="UpdateFromBurn"/>).</summary>
+    public BurnTarget() { Burn = null!; }
+
+    /// <summary>Loads <paramref name="burn"/> afresh, as the flight computer would: its delta-v in CCI, duration and ignition at full throttle.</summary>
+    public void UpdateFromBurn(Burn burn)
+    {
+        var at = burn.Vehicle.Orbit!.GetStateVectorsAt(burn.Time);
+        Burn = burn;
+        DeltaVTargetCci = Double3Ex.Transform(burn.DeltaVVlf, QuaternionEx.OrIdentity(at.GetVlf2ParentCci()));
+        BurnDuration = FiniteBurnPredictor.BurnDuration(burn.Vehicle.FlightComputer.GetFullThrottlePhases(), burn.DeltaVVlf.Length());
+        IgnitionTime = double.IsFinite(BurnDuration) ? burn.Time - BurnDuration / 2 : burn.Time;
+        StartedAt = null;
+        DeltaVAccumCci = default;
+    }
 }
 
 public sealed class BurnPlan

@@ -9,5 +9,8 @@ internal enum RcsAllocator
     Groups,
 
     /// <summary>Fuel-weighted bounded LP over the currently enabled chamber list members.</summary>
-    Lp
+    Lp,
+
+    /// <summary>The console's name for <see cref="Groups"/>: each group fires at full throttle.</summary>
+    DirectThrottle = Groups
 }

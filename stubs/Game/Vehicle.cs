@@ -98,7 +98,11 @@ public sealed class BurnPlan
 /// <summary>Peak performance of the lit engines.</summary>
 public readonly record struct EnginePerformance(float Thrust, float MassFlowRate, float ExhaustVelocity, float MinThrottle);
 
-public readonly record struct MassProperties(double Mass);
+public readonly record struct MassProperties(double Mass)
+{
+    /// <summary>The centre of mass in the frame the properties are given in (m).</summary>
+    public float3 Offset { get; init; }
+}
 
 /// <summary>The vehicle's flight computer: burn mode, burn plan and the loaded burn.</summary>
 public sealed class FlightComputer
@@ -402,7 +406,7 @@ public class Vehicle : Astronomical
     public VehicleSituation Situation => Landed ? VehicleSituation.Landed : VehicleSituation.Flying;
 
     /// <summary>The surroundings the physics sees: the stand-in's bodies are smooth, oceanless spheres.</summary>
-    public PhysicsEnvironment PhysicsEnvironment => new(Parent, AmbientPressure, true, Parent.MeanRadius, 0);
+    public PhysicsEnvironment PhysicsEnvironment => new(Parent, (float)AmbientPressure, true, Parent.MeanRadius, 0);
 
     /// <summary>The radius of a sphere round the vehicle that holds all its parts (m); the stand-in's parts have no size of their own.</summary>
     public int BoundingSphereRadiusBody { get; set; }
@@ -436,6 +440,9 @@ public class Vehicle : Astronomical
             return mass > 0 ? float3.Pack(sum / mass) : float3.Zero;
         }
     }
+
+    /// <summary>The mass and centre of mass in the assembly frame.</summary>
+    public MassProperties TotalMassPropsAsmb => new(TotalMass) { Offset = CenterOfMassAsmbF };
 }
 
 /// <summary>Where a vehicle is: in contact with a surface or flying.</summary>
@@ -447,7 +454,7 @@ public static class SituationEx
 }
 
 /// <summary>A vehicle's physical surroundings: the nearest body, the air pressure and the local surface radii.</summary>
-public readonly record struct PhysicsEnvironment(Celestial ClosestParent, double AtmosphericPressure, bool InPhysicsRadius,
+public readonly record struct PhysicsEnvironment(Celestial ClosestParent, float AtmosphericPressure, bool InPhysicsRadius,
     double TerrainRadius, double OceanRadius);
 
 /// <summary>One option of the flight computer gauge's enum list.</summary>
@@ -498,4 +505,13 @@ public sealed class VehicleEditor
     {
         Brutal.ImGuiApi.ImGui.Text($"Editor: {EditingSpace?.Count ?? 0} parts");
     }
+}
+
+/// <summary>One navigation sample of the flight computer: the attitude, the body rates and their time.</summary>
+public struct FlightComputerNavigation
+{
+    public doubleQuat Body2Cci;
+    /// <summary>Body-frame angular rates (rad/s).</summary>
+    public double3 BodyRates;
+    public UniverseTime Time;
 }

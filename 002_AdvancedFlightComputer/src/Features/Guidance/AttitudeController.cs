@@ -713,8 +713,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             // Invariant formatting keeps the decimal point the same in every locale; inputs that
             // are not usable show up as NaN in the text.
             return FormattableString.Invariant(
-                $"{plusNmS / 1000.0:F0}/{minusNmS / 1000.0:F0} kN m, {accel * degrees:F2} deg/s2, "
-                + $"rate bit {bit * degrees:F3} deg/s, turnaround {trim * degrees:F2} deg");
+                $"{plusNmS / 1000.0:F0}/{minusNmS / 1000.0:F0} kN m, {accel * degrees:F2} deg/s2, rate bit {bit * degrees:F3} deg/s, turnaround {trim * degrees:F2} deg");
         }
 
         internal static double FixedRateDifferentialNmForTest(double upNmS, double downNmS, double trimNmS)

@@ -894,8 +894,7 @@ internal static class KsaRcsTorqueControl
         var sb = new System.Text.StringBuilder();
         // Invariant formatting writes numbers the same way under any culture.
         sb.Append(FormattableString.Invariant(
-            $"[AFC] RCS refused a torque on '{vehicle.Id}' ({(solved ? "solved, gave under a tenth" : "unsolved")}):"
-            + $" demand {dx:F0} {dy:F0} {dz:F0} N m, priority"));
+            $"[AFC] RCS refused a torque on '{vehicle.Id}' ({(solved ? "solved, gave under a tenth" : "unsolved")}): demand {dx:F0} {dy:F0} {dz:F0} N m, priority"));
         foreach (double p in priority) sb.Append(FormattableString.Invariant($" {p:G4}"));
         sb.Append(FormattableString.Invariant(
             $"; {alloc.Count} thrusters, torque x y z N m / flow kg/s:"));

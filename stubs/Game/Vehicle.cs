@@ -443,6 +443,9 @@ public class Vehicle : Astronomical
 
     /// <summary>The mass and centre of mass in the assembly frame.</summary>
     public MassProperties TotalMassPropsAsmb => new(TotalMass) { Offset = CenterOfMassAsmbF };
+
+    /// <summary>Body-frame angular rates (rad/s): state a run or a test sets, as the stand-in has no rotational dynamics.</summary>
+    public double3 BodyRates { get; set; }
 }
 
 /// <summary>Where a vehicle is: in contact with a surface or flying.</summary>

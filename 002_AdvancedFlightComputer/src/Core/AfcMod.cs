@@ -11,6 +11,7 @@
  */
 using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
+using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
@@ -134,6 +135,7 @@ internal sealed class AfcMod
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;

@@ -5,7 +5,9 @@ namespace AdvancedFlightComputer.Tests.Attitude;
 
 /// <summary>
 /// A small craft in the game stand-in for the attitude tests: a core stage with two gimballed
-/// engines 10 m aft of the root, 1 m either side of the long axis, lit at full throttle.
+/// engines 10 m aft of the root, 1 m either side of the long axis, lit at full throttle; RCS blocks
+/// 4 m fore and aft pushing either way across the long axis; four tail fins 8 m aft, two hinged for
+/// pitch and two for yaw.
 /// </summary>
 internal sealed class AttitudeCraft
 {
@@ -32,9 +34,32 @@ internal sealed class AttitudeCraft
                 Nozzles = Engines[i].Rockets[0].AllNozzles,
             }));
         }
+        foreach (double x in new[] { 4.0, -4.0 })
+            foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
+                core.Add(new ThrusterController(new Rocket(500, 700, new RocketCore(fuel))) { PositionAsmb = new float3((float)x, 0, 0), ThrustDirectionAsmb = push });
+        for (int i = 0; i < 4; i++)
+        {
+            var fin = core.Attach(new Part("fin" + i, 50) { PositionParentAsmb = new double3(-8, 0, 0) });
+            bool pitch = i < 2;
+            fin.Add(new AeroSurface
+            {
+                Offset = pitch ? new double3(0, i == 0 ? 1.5 : -1.5, 0) : new double3(0, 0, i == 2 ? 1.5 : -1.5),
+                Normal = pitch ? double3.UnitZ : double3.UnitY,
+                Hinge = pitch ? double3.UnitY : double3.UnitZ,
+                Area = 2,
+            });
+        }
         var tree = new PartTree(core);
         Vehicle = new Vehicle("ATT-1", Body, tree);
         foreach (var e in Engines) e.SetIsActive(Vehicle, true);
         Vehicle.Throttle = 1f;
+    }
+
+    /// <summary>Flies the craft nose first (+X) at <paramref name="speed"/> m/s, 5 km up over the equator.</summary>
+    public void Fly(double speed)
+    {
+        double r = Body.MeanRadius + 5_000;
+        Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(r, 0, 0), new double3(speed, 0, 0));
+        Vehicle.Attitude = doubleQuat.Identity;
     }
 }

@@ -580,6 +580,120 @@ namespace AdvancedFlightComputer.Features.Guidance
             return vehicle is not null && Slots.TryGetValue(vehicle, out var slot) ? slot.Last : default;
         }
 
+        /// <summary>
+        /// The steering entry the guidance modes call: turns a commanded attitude (body to CCI) and
+        /// rate (CCI) into a body torque demand and hands it to the actuators in turn, the gimbals of
+        /// the lit engines first, then the fins (with an aero sweep), then the RCS jets, each taking
+        /// what the ones before could not give. The demand is the PD law of WorkerFeedback (capture
+        /// rate capped, inertia-scaled, gyroscopic term added) sampled at the present attitude and
+        /// rates; inside both deadbands nothing is demanded. The jets' duties are published for the
+        /// pulser (KsaRcsTorqueControl.RunPulser). Returns and keeps the step's Report.
+        /// </summary>
+        internal static Report Steer(Vehicle vehicle, doubleQuat targetBody2Cci, double3 targetRateCci,
+            in Settings settings, KsaAeroSweep.Result? aero = null, double momentLimiterPerPa = double.NaN)
+        {
+            var slot = Slots.GetValue(vehicle, static _ => new Slot());
+            var time = Universe.GetElapsedTime();
+            var now = time.Seconds();
+            var stepS = double.IsFinite(slot.LastT) && now > slot.LastT ? Math.Min(now - slot.LastT, MaxStepGapS) : 0.0;
+            KsaFrameBridge.BodyAxes(vehicle, out var mx, out var my, out var mz);
+            Inertias(vehicle, mx, my, mz, out var ixx, out var iyy, out var izz);
+            TargetColumns(targetBody2Cci, out var c0, out var c1, out var c2);
+            var body2Cci = vehicle.GetAsmb2Cci();
+            var cci2Body = doubleQuat.Inverse(body2Cci);
+            ErrorFromColumns(c0, c1, c2, cci2Body, mz, settings.RollFree, out var theta, out _, out _);
+            var rateError = KSA.Double3Ex.Transform(targetRateCci, cci2Body) - vehicle.BodyRates;
+            var errorDeg = theta.Length() * 180.0 / Math.PI;
+            var rateErrorDegS = rateError.Length() * 180.0 / Math.PI;
+            var inDeadband = errorDeg <= settings.DeadbandDeg && rateErrorDegS <= settings.RateDeadbandDegS;
+
+            // PD gains from the bandwidth and damping; roll takes its own bandwidth when one is set.
+            var kp = settings.BandwidthRadS * settings.BandwidthRadS;
+            var kd = 2.0 * settings.Damping * settings.BandwidthRadS;
+            var rollBw = double.IsFinite(settings.RollBandwidthRadS) ? settings.RollBandwidthRadS : settings.BandwidthRadS;
+            var law = new WorkerFeedback(time, c0, c1, c2, targetRateCci, mx, my, mz, ixx, iyy, izz,
+                settings.RollFree, kp, kd, rollBw * rollBw, 2.0 * settings.Damping * rollBw,
+                settings.CaptureRateDegS * Math.PI / 180.0,
+                settings.RollCaptureRateDegS * Math.PI / 180.0, double.NaN,
+                settings.AuthorityCapture, new double3(double.NaN, double.NaN, double.NaN), !inDeadband, default);
+            var nav = new FlightComputerNavigation { Body2Cci = body2Cci, BodyRates = vehicle.BodyRates, Time = time };
+            var demand = inDeadband ? default : law.DemandAt(in nav);
+
+            // The actuators in turn, each asked for what is left.
+            var left = demand;
+            double3 gimbalsNm = default, surfacesNm = default, rcsNm = default, rcsAsked = default;
+            if (settings.UseGimbals)
+            {
+                gimbalsNm = KsaGimbalControl.Command(vehicle, left).AchievedTorque;
+                slot.GimbalsOwned = true;
+                left -= gimbalsNm;
+            }
+            else if (slot.GimbalsOwned)
+            {
+                KsaGimbalControl.Disengage(vehicle);
+                slot.GimbalsOwned = false;
+            }
+            KsaAeroTorqueControl.Report fins = default;
+            if (settings.UseSurfaces && aero is not null)
+            {
+                fins = KsaAeroTorqueControl.Command(vehicle, aero, left, mx, my, mz, RcsPriority,
+                    momentLimiterPerPa, stepS, smoothS: settings.SurfaceSmoothS);
+                surfacesNm = fins.GivenNm.X * mx + fins.GivenNm.Y * my + fins.GivenNm.Z * mz;
+                left -= surfacesNm;
+            }
+            KsaRcsTorqueControl.Report jets = default;
+            if (settings.UseRcs)
+            {
+                rcsAsked = left;
+                jets = KsaRcsTorqueControl.Command(vehicle, left, mx, my, mz, RcsPriority, jetMapFallback: true);
+                rcsNm = jets.GivenNm.X * mx + jets.GivenNm.Y * my + jets.GivenNm.Z * mz;
+                left -= rcsNm;
+            }
+            else
+            {
+                KsaRcsTorqueControl.Release(vehicle);
+            }
+
+            var demandModel = Model(demand, mx, my, mz);
+            var shortfallModel = Model(left, mx, my, mz);
+            slot.Saturated = demand.Length() > 0.0 && left.Length() > SaturatedShare * demand.Length();
+            slot.LastDemandModel = demandModel;
+            slot.LastShortfallModel = shortfallModel;
+            slot.Feedback = !inDeadband;
+            slot.LastT = now;
+            slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, default, surfacesNm, rcsAsked, rcsNm,
+                jets.FlowKgS, aero is not null,
+                FinCommandDeg: fins.CommandDeg, FinNowDeg: fins.NowDeg, GimbalsNm: gimbalsNm,
+                Saturated: slot.Saturated, RcsAxes: jets.Active ? 3 : 0, RcsFiring: jets.Firing);
+            return slot.Last;
+        }
+
+        /// <summary>
+        /// The vehicle's principal inertias about the model axes through the centre of mass, with
+        /// each part's mass (dry and its tanks' propellant) at its origin; floored at one square
+        /// metre times the mass so a point-like craft still turns at a finite rate.
+        /// </summary>
+        private static void Inertias(Vehicle vehicle, double3 mx, double3 my, double3 mz,
+            out double ixx, out double iyy, out double izz)
+        {
+            var comF = vehicle.CenterOfMassAsmbF;
+            var com = new double3(comF.X, comF.Y, comF.Z);
+            ixx = iyy = izz = 0.0;
+            foreach (var part in vehicle.Parts.Parts)
+            {
+                var m = part.DryMass + part.Modules.Get<Tank>().ToArray().Sum(t => vehicle.Parts.PropellantOf(t));
+                var r = part.PositionVehicleAsmb - com;
+                var r2 = double3.Dot(r, r);
+                ixx += m * (r2 - Math.Pow(double3.Dot(r, mx), 2));
+                iyy += m * (r2 - Math.Pow(double3.Dot(r, my), 2));
+                izz += m * (r2 - Math.Pow(double3.Dot(r, mz), 2));
+            }
+            var floor = vehicle.TotalMass;
+            ixx = Math.Max(ixx, floor);
+            iyy = Math.Max(iyy, floor);
+            izz = Math.Max(izz, floor);
+        }
+
         // G8, driven by design, not by measurements. Scaled back toward the title's max turn
         // rate when the demand exceeds it. body-model target demand cap, every
         // arm that runs the loop is capped by the one claim it was built on, in

@@ -950,6 +950,66 @@ internal static class KsaRcsTorqueControl
         return plan is not null && ByBurnPlan.TryGetValue(plan, out Slot? st) ? st.Reached : 0;
     }
 
+    /// <summary>
+    /// The pulser worker, run on each vehicle tick: takes the vehicle's published command, retires
+    /// the time since its last run from the jets' end times, plans the new ones (the phase-plane law
+    /// through RunPhasePlane, plain duties through PlanDuty over one grid period) and fires each
+    /// thruster for its on-time within the coming step by writing its commanded pulse time. A new
+    /// set of modules starts fresh tables; with no command nothing is written.
+    /// </summary>
+    internal static void RunPulser(Vehicle vehicle)
+    {
+        var plan = vehicle?.FlightComputer?.BurnPlan;
+        if (plan is null || !ByBurnPlan.TryGetValue(plan, out Slot? st)) return;
+        Pulses? cmd = st.Cmd;
+        if (cmd is null || vehicle!.Parts is null
+            || !ModuleStateful<KSA.ThrusterController, KSA.ThrusterControllerState,
+                KSA.ThrusterControllerGlobalState, EmptyStruct>.TryGetFrom(vehicle.Parts.States, out var stateList))
+            return;
+        UniverseTime time = Universe.GetElapsedTime();
+        if (!st.EpochValid)
+        {
+            st.Epoch = time;
+            st.EpochValid = true;
+        }
+        double nowS = (time - st.Epoch).Seconds();
+        int n = cmd.Modules.Length;
+        if (!SameModules(st.LastModules, cmd.Modules) || st.OnTotal.Length != n)
+        {
+            st.LastModules = cmd.Modules;
+            st.End = new double[Rows * n];
+            st.OnTotal = new double[n];
+            st.Owed = new double[n];
+            st.DutyInForce = new double[n];
+            st.Flying = new bool[n];
+            st.LastRunS = nowS;
+        }
+        RcsPulseScheduler.Elapse(st.LastRunS, nowS, st.End, Rows, n, st.OnTotal, DutyRow, st.DutyInForce, st.Owed);
+        double gridS = FrameClock.GridS;
+        if (cmd.Law is { } law)
+        {
+            FlightComputerNavigation nav = new() { Body2Cci = vehicle.GetAsmb2Cci(), BodyRates = vehicle.BodyRates, Time = time };
+            RunPhasePlane(st, law, in nav, nowS, n);
+        }
+        else
+        {
+            RcsPulseScheduler.PlanDuty(nowS, gridS, cmd.Duty, cmd.MinPulseS,
+                st.End.AsSpan(DutyRow * n, n), st.Owed, st.DutyInForce, gridS);
+        }
+        st.Runs++;
+        st.Reached++;
+        st.LastRunS = nowS;
+        // Each thruster fires for its on-time in any row within the coming step.
+        double stepS = double.IsFinite(FrameClock.SpanS) && FrameClock.SpanS > 0.0 ? FrameClock.SpanS : gridS;
+        for (int j = 0; j < n; j++)
+        {
+            double on = 0.0;
+            for (int r = 0; r < Rows; r++)
+                on += RcsPulseScheduler.OnBetween(st.End[r * n + j], nowS, nowS + stepS);
+            stateList!.States[cmd.Modules[j].StatesIdx].CommandPulseTime = Math.Min(on, stepS);
+        }
+    }
+
     // Everything the pulser fired since the last drain: each jet's on-time up to now,
     // less what was already counted, against its mapped torque and flow. The first drain
     // against a new set of state totals only sets the baseline and reports unknown.

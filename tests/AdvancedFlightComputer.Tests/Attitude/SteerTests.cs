@@ -1,0 +1,65 @@
+using AdvancedFlightComputer.Features.AeroControl;
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.RcsTorque;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Tests.Attitude;
+
+[Collection(GameHostCollection.Name)]
+public class SteerTests
+{
+    private static readonly AttitudeController.Settings Only = AttitudeController.Settings.Default with
+    {
+        UseGimbals = false, UseSurfaces = false, UseRcs = false,
+    };
+
+    [Fact]
+    public void ThirtyDegreesOffTurnsTowardTheTargetOnEachActuatorWithinItsAuthority()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        craft.Fly(300);
+        var aero = KsaAeroSweep.Sweep(craft.Vehicle, BodyAeroFrame.NoseFirst);
+        // The target is 30 degrees nose-up about the body's +Y axis.
+        var target = doubleQuat.CreateFromAxisAngle(double3.UnitY, 30 * Math.PI / 180);
+
+        var gimbal = AttitudeController.Steer(craft.Vehicle, target, double3.Zero, Only with { UseGimbals = true });
+        Assert.Equal(30, gimbal.ErrorDeg, 6);
+        // The demand is a pitch about +Y; every share below turns the same way and stays inside its authority.
+        Assert.True(gimbal.DemandNm.Y > 0 && Math.Abs(gimbal.DemandNm.X) < 1e-6 * gimbal.DemandNm.Y);
+        KsaGimbalControl.PredictLsq(craft.Vehicle, gimbal.DemandNm, out var tvc);
+        Assert.InRange(gimbal.GimbalsNm.Y, 1e-3, Math.Min(gimbal.DemandNm.Y, tvc.MaxTorque.Y) * 1.01);
+
+        var fins = AttitudeController.Steer(craft.Vehicle, target, double3.Zero, Only with { UseSurfaces = true }, aero);
+        KsaFrameBridge.BodyAxes(craft.Vehicle, out var mx, out var my, out var mz);
+        Span<AeroTorqueAllocator.AxisAuthority> finAuthority = stackalloc AeroTorqueAllocator.AxisAuthority[6];
+        Assert.True(KsaAeroTorqueControl.TryCharacterise(craft.Vehicle, aero, mx, my, mz, double.NaN, finAuthority));
+        // The body's +Y is the model's mx: its positive authority bounds the fins' pitch.
+        Assert.InRange(fins.SurfacesNm.Y, 1e-3, finAuthority[0].MaxTorqueNm * 1.01);
+        Assert.NotNull(fins.FinCommandDeg);
+
+        var jets = AttitudeController.Steer(craft.Vehicle, target, double3.Zero, Only with { UseRcs = true });
+        Span<RcsTorqueAllocator.AxisAuthority> rcsAuthority = stackalloc RcsTorqueAllocator.AxisAuthority[6];
+        Assert.True(KsaRcsTorqueControl.TryCharacterise(craft.Vehicle, mx, my, mz, rcsAuthority));
+        Assert.InRange(jets.RcsNm.Y, 1e-3, rcsAuthority[0].MaxTorqueNm * 1.01);
+        Assert.True(jets.RcsFiring > 0);
+
+        // The pulser fires the published duties: the blocks that push the nose up get pulse time.
+        KsaRcsTorqueControl.RunPulser(craft.Vehicle);
+        var blocks = craft.Vehicle.Parts.Modules.Get<ThrusterController>().ToArray();
+        var states = craft.Vehicle.Parts.States;
+        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
+            .TryGetFrom(states, out var fired));
+        double pitchImpulse = 0;
+        foreach (var b in blocks)
+        {
+            var arm = new double3(b.PositionAsmb.X, b.PositionAsmb.Y, b.PositionAsmb.Z) - double3.Unpack(craft.Vehicle.CenterOfMassAsmbF);
+            var push = new double3(b.ThrustDirectionAsmb.X, b.ThrustDirectionAsmb.Y, b.ThrustDirectionAsmb.Z) * 500;
+            pitchImpulse += double3.Cross(arm, push).Y * fired!.States[b.StatesIdx].CommandPulseTime;
+        }
+        Assert.True(pitchImpulse > 0);
+    }
+}

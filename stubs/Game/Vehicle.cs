@@ -1,7 +1,8 @@
 // Stand-in for the game: the vehicle and its flight computer. A vehicle is simple real state: its
 // position and velocity around its parent body (CCI), an attitude (body to CCI) that a run or a
 // test sets, a throttle, and its parts. Update moves it under point-mass gravity and the thrust of
-// its lit engines along its body +X axis, burning their propellant; nothing more (no aero, no
+// its lit engines along its body +X axis and of its RCS thruster blocks for their commanded pulse
+// times, burning their propellant; nothing more (no aero, no
 // collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
 // thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
 // the burn's delta-v is delivered or the propellant runs out. The flight computer's attitude-control
@@ -83,6 +84,17 @@ public class Burn
 
     /// <summary>The throttle the burn is planned at; null for the engines' default.</summary>
     public float? PlannedThrottle { get; set; }
+
+    /// <summary>A child burn of a departure burn (drawn under its parent).</summary>
+    public bool ParentDepartureBurn { get; set; }
+
+    /// <summary>The burn editor window's content: the burn's delta-v and time.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DrawBurnEditorWindowContent(Vehicle vehicle, FlightComputer flightComputer, bool editable, bool detached)
+    {
+        Brutal.ImGuiApi.ImGui.Text(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            "Burn {0:F1} m/s at T{1:+0;-0} s", DeltaVVlf.Length(), (Time - Universe.GetElapsedTime()).Seconds()));
+    }
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>
@@ -96,15 +108,30 @@ public class BurnTarget
         BurnDuration = burnDuration;
     }
 
-    public Burn Burn { get; }
-    public UniverseTime IgnitionTime { get; }
+    public Burn Burn { get; private set; }
+    public UniverseTime IgnitionTime { get; private set; }
     public UniverseTime ImpulsiveInstant => Burn.ImpulseTime;
-    public double3 DeltaVTargetCci { get; }
-    public double BurnDuration { get; }
+    public double3 DeltaVTargetCci { get; private set; }
+    public double BurnDuration { get; private set; }
     public UniverseTime? StartedAt { get; internal set; }
     public float3 DeltaVAccumCci { get; internal set; }
     public double3 DeltaVToGoCci => DeltaVTargetCci - double3.Unpack(DeltaVAccumCci);
-    public float? PlannedThrottle => Burn.PlannedThrottle;
+    public float? PlannedThrottle => Burn?.PlannedThrottle;
+
+    /// <summary>A target not yet loaded with a burn (see <see cref="UpdateFromBurn"/>).</summary>
+    public BurnTarget() { Burn = null!; }
+
+    /// <summary>Loads <paramref name="burn"/> afresh, as the flight computer would: its delta-v in CCI, duration and ignition at full throttle.</summary>
+    public void UpdateFromBurn(Burn burn)
+    {
+        var at = burn.Vehicle.Orbit!.GetStateVectorsAt(burn.Time);
+        Burn = burn;
+        DeltaVTargetCci = Double3Ex.Transform(burn.DeltaVVlf, QuaternionEx.OrIdentity(at.GetVlf2ParentCci()));
+        BurnDuration = FiniteBurnPredictor.BurnDuration(burn.Vehicle.FlightComputer.GetFullThrottlePhases(), burn.DeltaVVlf.Length());
+        IgnitionTime = double.IsFinite(BurnDuration) ? burn.Time - BurnDuration / 2 : burn.Time;
+        StartedAt = null;
+        DeltaVAccumCci = default;
+    }
 }
 
 public sealed class BurnPlan
@@ -125,7 +152,11 @@ public sealed class BurnPlan
 /// <summary>Peak performance of the lit engines.</summary>
 public readonly record struct EnginePerformance(float Thrust, float MassFlowRate, float ExhaustVelocity, float MinThrottle);
 
-public readonly record struct MassProperties(double Mass);
+public readonly record struct MassProperties(double Mass)
+{
+    /// <summary>The centre of mass in the frame the properties are given in (m).</summary>
+    public float3 Offset { get; init; }
+}
 
 /// <summary>The vehicle's flight computer: burn mode, burn plan and the loaded burn.</summary>
 public sealed class FlightComputer
@@ -364,7 +395,8 @@ public class Vehicle : Astronomical, IOrbiter
             Burn(r, r.MassFlowRate * Throttle * dt);
         }
         double mass = TotalMass;
-        double3 thrustAcc = Double3Ex.Transform(double3.UnitX, Attitude) * (thrust / mass);
+        double3 thrustAcc = Double3Ex.Transform(double3.UnitX, Attitude) * (thrust / mass)
+            + Double3Ex.Transform(FireThrusters(dt), Attitude) / mass;
         double3 gravity(double3 r) => -Parent.Mu / Math.Pow(r.Length(), 3) * r;
         if (Landed)
         {
@@ -388,6 +420,34 @@ public class Vehicle : Astronomical, IOrbiter
             return;
         }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+    }
+
+    // Fires each active thruster block for its commanded pulse time within the step (the command is
+    // used up): its rockets push along the block's direction and burn their propellant. Returns the
+    // mean force over the step in the assembly frame (N).
+    private double3 FireThrusters(double dt)
+    {
+        var states = Parts.ThrusterStates;
+        var moles = Parts.Moles.States.ToArray();
+        double3 impulse = double3.Zero;
+        foreach (var t in Parts.Modules.Get<ThrusterController>().ToArray())
+        {
+            ref ThrusterControllerState state = ref states[t.StatesIdx];
+            double on = Math.Clamp(state.CommandPulseTime, 0, dt);
+            state.CommandPulseTime = 0;
+            if (!t.IsActive || on <= 0) continue;
+            bool fed = false;
+            foreach (var r in t.Rockets)
+            {
+                if (!r.Cores.All(c => c.ComputePropellantAvailable(moles, true))) continue;
+                fed = true;
+                double3 dir = new(t.ThrustDirectionAsmb.X, t.ThrustDirectionAsmb.Y, t.ThrustDirectionAsmb.Z);
+                impulse += double3.NormalizeOrZero(dir) * (r.Thrust * on);
+                Burn(r, r.MassFlowRate * on);
+            }
+            state.IsPropellantAvailable = fed;
+        }
+        return dt > 0 ? impulse / dt : double3.Zero;
     }
 
     // takes the rocket's propellant from its cores' tanks, evenly over those that hold some
@@ -436,7 +496,7 @@ public class Vehicle : Astronomical, IOrbiter
     public VehicleSituation Situation => Landed ? VehicleSituation.Landed : VehicleSituation.Flying;
 
     /// <summary>The surroundings the physics sees: the stand-in's bodies are smooth, oceanless spheres.</summary>
-    public PhysicsEnvironment PhysicsEnvironment => new(Parent, AmbientPressure, true, Parent.MeanRadius, 0);
+    public PhysicsEnvironment PhysicsEnvironment => new(Parent, (float)AmbientPressure, true, Parent.MeanRadius, 0);
 
     /// <summary>The radius of a sphere round the vehicle that holds all its parts (m); the stand-in's parts have no size of their own.</summary>
     public int BoundingSphereRadiusBody { get; set; }
@@ -499,6 +559,12 @@ public class Vehicle : Astronomical, IOrbiter
             return total > 0 ? float3.Pack(moment / total) : float3.Zero;
         }
     }
+
+    /// <summary>The mass and centre of mass in the assembly frame.</summary>
+    public MassProperties TotalMassPropsAsmb => new(TotalMass) { Offset = CenterOfMassAsmbF };
+
+    /// <summary>Body-frame angular rates (rad/s): state a run or a test sets, as the stand-in has no rotational dynamics.</summary>
+    public double3 BodyRates { get; set; }
 }
 
 /// <summary>Where a vehicle is: in contact with a surface or flying.</summary>
@@ -510,7 +576,7 @@ public static class SituationEx
 }
 
 /// <summary>A vehicle's physical surroundings: the nearest body, the air pressure and the local surface radii.</summary>
-public readonly record struct PhysicsEnvironment(Celestial ClosestParent, double AtmosphericPressure, bool InPhysicsRadius,
+public readonly record struct PhysicsEnvironment(Celestial ClosestParent, float AtmosphericPressure, bool InPhysicsRadius,
     double TerrainRadius, double OceanRadius);
 
 /// <summary>One option of the flight computer gauge's enum list.</summary>
@@ -603,4 +669,13 @@ public static class InputEvents
             if (change.Vehicle is { } vehicle) vehicle.Target = change.Target;
         ChangeTargetBuffer.Clear();
     }
+}
+
+/// <summary>One navigation sample of the flight computer: the attitude, the body rates and their time.</summary>
+public struct FlightComputerNavigation
+{
+    public doubleQuat Body2Cci;
+    /// <summary>Body-frame angular rates (rad/s).</summary>
+    public double3 BodyRates;
+    public UniverseTime Time;
 }

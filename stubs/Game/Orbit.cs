@@ -20,6 +20,10 @@ public interface IParentBody
     PhysicalAtmosphere? GetPhysicalAtmosphere();
     /// <summary>The radius of the body's highest terrain (m).</summary>
     double MaxTerrainRadius { get; }
+    /// <summary>The rotation from the body's inertial frame (CCI) to its body-fixed frame (CCF).</summary>
+    doubleQuat GetCci2Ccf();
+    /// <summary>A body-fixed point as latitude (deg), longitude (deg) and height above the mean radius (m).</summary>
+    double3 GetLlaFromCcf(double3 ccf);
 }
 
 /// <summary>A body's atmosphere: its height above the mean radius (m).</summary>
@@ -65,6 +69,16 @@ public class Celestial : Astronomical, IParentBody
     public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
     /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
     public double MaxTerrainRadius => MeanRadius;
+    /// <summary>The stand-in's bodies do not turn, so their body-fixed axes stay on the inertial ones.</summary>
+    public doubleQuat GetCci2Ccf() => doubleQuat.Identity;
+    /// <summary>Latitude from the equator (the XY plane) towards +Z, longitude from +X towards +Y, both in degrees.</summary>
+    public double3 GetLlaFromCcf(double3 ccf)
+    {
+        double r = ccf.Length();
+        double lat = r > 0 ? Math.Asin(Math.Clamp(ccf.Z / r, -1, 1)) * 180 / Math.PI : 0;
+        double lon = Math.Atan2(ccf.Y, ccf.X) * 180 / Math.PI;
+        return new double3(lat, lon, r - MeanRadius);
+    }
 }
 
 /// <summary>The bodies and vehicles of a system.</summary>

@@ -135,6 +135,13 @@ public sealed class Part
     public ModuleList SubtreeModules => new(() => Subtree().SelectMany(p => p._modules));
     /// <summary>The dry mass of the part and every part below it (kg).</summary>
     public double ComputeSubtreeInertMass() => Subtree().Sum(p => p.DryMass);
+    private static uint _lastInstanceId;
+    /// <summary>The id of this one part in the world, unique among the parts made.</summary>
+    public uint InstanceId { get; } = Interlocked.Increment(ref _lastInstanceId);
+    /// <summary>The part's rotation in the vehicle: its own axes to the vehicle's assembly axes.</summary>
+    public doubleQuat Asmb2VehicleAsmb { get; set; } = doubleQuat.Identity;
+    /// <summary>The part's position in the vehicle's assembly frame: its offsets from each tree parent, summed (m).</summary>
+    public double3 PositionVehicleAsmb => (TreeParent?.PositionVehicleAsmb ?? double3.Zero) + PositionParentAsmb;
 }
 
 /// <summary>Walks the parts below a part, depth first (not the part itself).</summary>

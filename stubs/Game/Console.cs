@@ -64,7 +64,29 @@ public static class ConsoleStyle
 
     /// <summary>The room from the cursor to the window's right edge.</summary>
     public static float ContentAvailWidth() => ImGui.AvailWidth;
+
+    /// <summary>The console window's parts as this frame lays them out: a title bar on top, a footer at the bottom, the body between.</summary>
+    public static ConsoleLayout CurrentLayout
+    {
+        get
+        {
+            float2 pos = ImGui.GetWindowPos();
+            float2 size = ImGui.GetWindowSize();
+            float bar = FrameHeightPx + 2f * ScaledWindowPaddingPx.Y;
+            float body = Math.Max(0f, size.Y - 2f * bar);
+            return new ConsoleLayout(pos, size, pos, new float2(size.X, bar),
+                pos + new float2(0f, bar), new float2(size.X, body),
+                pos + new float2(0f, bar + body), new float2(size.X, bar));
+        }
+    }
+
+    /// <summary>The footer's inner padding at each side.</summary>
+    public static float FooterHorizontalPaddingPx => 10f * ImGuiHelper.InterfaceScale;
 }
+
+/// <summary>A console window's parts in screen pixels: the whole window, its title bar, body and footer.</summary>
+public readonly record struct ConsoleLayout(float2 WindowPos, float2 WindowSize, float2 TitlebarPos, float2 TitlebarSize,
+    float2 BodyPos, float2 BodySize, float2 FooterPos, float2 FooterSize);
 
 /// <summary>The game's console widgets: rows, buttons, combos, wells and cards.</summary>
 public static class ConsoleWidgets
@@ -170,4 +192,24 @@ public readonly struct ImGuiDisabledScope : IDisposable
     }
 
     public void Dispose() => ImGui.EndDisabled();
+}
+
+/// <summary>
+/// A gauge canvas of the flight HUD (the altitude counter, the burn panel, ...), placed in the main
+/// viewport. The stand-in's host draws no gauges, so the list holds only what a run adds.
+/// </summary>
+public sealed class GaugeCanvas
+{
+    public static readonly List<GaugeCanvas> AllCanvases = new();
+
+    public GaugeCanvas(string id, float2 min, float2 size) { Id = id; _min = min; _size = size; }
+
+    private readonly float2 _min, _size;
+    public string Id { get; }
+    public bool Enabled { get; set; } = true;
+    public bool Detached { get; set; }
+    /// <summary>Whether the canvas shows in the current context: in flight with a craft under control.</summary>
+    public bool IsContextVisible() => Program.Instance?.ShouldDrawVehicleCanvas() == true;
+    public float2 GetPixelsMin() => _min;
+    public float2 GetPixelsSize() => _size;
 }

@@ -385,11 +385,14 @@ public static class ImGui
     public static float2 GetItemRectMax() => _lastMax;
     public static float2 GetWindowPos() => default;
     public static float GetWindowHeight() => WindowHeight;
+    public static float2 GetWindowSize() => new(WindowWidth, WindowHeight);
     public static float GetScrollY() => 0f;
     public static float GetScrollMaxY() => 0f;
     public static void SetScrollY(float y) { }
     public static void SetNextItemWidth(float width) => _nextItemWidth = width;
     public static void SetNextWindowPos(float2 pos, ImGuiCond cond, float2 pivot) { }
+    public static void SetNextWindowPos(ref float2 pos, ImGuiCond cond, ref float2? pivot) { }
+    public static void SetWindowSize(ref float2 size, ImGuiCond cond) { }
     public static void Dummy(float2 size) => Item(size);
     public static ImGuiStylePtr GetStyle() => _style;
     public static ImGuiViewportPtr GetMainViewport() => new();

@@ -170,8 +170,9 @@ public sealed class GameConsole
 }
 
 /// <summary>The program: the controlled vehicle, the console window and the frame.</summary>
-public static class Program
+public sealed class Program
 {
+    private Program() { }
     public static GameConsole? ConsoleWindow = new();
     public static Vehicle? ControlledVehicle { get; set; }
     public static bool IsEditorOpen { get; set; }
@@ -194,6 +195,12 @@ public static class Program
         DrawMainMenuBar();
         AfterGui?.Invoke(dt);
     }
+
+    /// <summary>The running program.</summary>
+    public static Program? Instance { get; } = new();
+
+    /// <summary>Whether the flight's vehicle gauges draw: in flight, with a craft under control.</summary>
+    public bool ShouldDrawVehicleCanvas() => !IsEditorOpen && ControlledVehicle != null;
 
     private static void DrawMainMenuBar()
     {

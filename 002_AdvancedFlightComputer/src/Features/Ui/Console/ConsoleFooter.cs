@@ -8,7 +8,7 @@ using KSA;
 
 namespace AdvancedFlightComputer.Features.Ui.Console
 {
-    internal static class ConsoleFooter
+    internal static partial class ConsoleFooter
     {
         private static readonly VerbGuard _guard = new VerbGuard();
         private static float _lastFooterY = float.NaN;

@@ -12,7 +12,7 @@ namespace AdvancedFlightComputer.Features.Ui.Console
     /// Where the windows that accompany a console dock. <see cref="Place"/> runs before a window begins;
     /// <see cref="Constrain"/> and <see cref="Record"/> run inside it, while the window is current.
     /// </summary>
-    internal static class Dock
+    internal static partial class Dock
     {
         // How much of a panel stays on screen, so it can still be grabbed.
         private const float MinVisiblePx = 64f;

@@ -82,6 +82,20 @@ public static class ConsoleStyle
 
     /// <summary>The footer's inner padding at each side.</summary>
     public static float FooterHorizontalPaddingPx => 10f * ImGuiHelper.InterfaceScale;
+
+    /// <summary>A warning in the footer's own line.</summary>
+    public static void FooterWarning(string text) => ImGuiHost.Record($"[footer warning] {text}");
+
+    /// <summary>A status in the footer's own line; a pending one waits on an answer.</summary>
+    public static void FooterStatus(string text, bool pending) => ImGuiHost.Record($"[footer] {text}{(pending ? " (pending)" : "")}");
+
+    /// <summary>Moves the cursor so that <paramref name="width"/> of buttons end at the footer's right padding.</summary>
+    public static void FooterRightAlign(float width)
+    {
+        ConsoleLayout layout = CurrentLayout;
+        float right = layout.FooterPos.X + layout.FooterSize.X - FooterHorizontalPaddingPx;
+        ImGui.SetCursorScreenPos(new float2(right - width, layout.FooterPos.Y + (layout.FooterSize.Y - ConsoleWidgets.ButtonHeight) * 0.5f));
+    }
 }
 
 /// <summary>A console window's parts in screen pixels: the whole window, its title bar, body and footer.</summary>
@@ -119,6 +133,15 @@ public static class ConsoleWidgets
     public static void EndRow() { }
 
     public static float ButtonWidth(string label) => ImGui.CalcTextSize(label).X + 2f * ComboTextPaddingPx;
+
+    /// <summary>The height of a footer button.</summary>
+    public static float ButtonHeight => ConsoleStyle.FrameHeightPx;
+
+    /// <summary>A button in the ready colour; pressed like <see cref="Button"/>.</summary>
+    public static bool PrimaryButton(string label, string id, float2 size) => Button(label, id, size);
+
+    /// <summary>A button in the danger colour; pressed like <see cref="Button"/>.</summary>
+    public static bool DangerButton(string label, string id, float2 size) => Button(label, id, size);
 
     /// <summary>A button showing <paramref name="label"/>; pressed when that label is next in the queue.</summary>
     public static bool Button(string label, string id, float2 size)

@@ -268,7 +268,7 @@ public static class ImGui
     public static void Separator() => ImGuiHost.Record("----");
     public static void Spacing() { }
     public static void SameLine() { }
-    public static void SameLine(int offset, float spacing) { }
+    public static void SameLine(float offset, float spacing) { }
     public static void PushID(string id) { }
     public static void PopID() { }
 
@@ -511,6 +511,7 @@ public readonly struct ImDrawListPtr
     public void AddCircle(float2 centre, float radius, ImColor8 col, int segments, float thickness) { }
     public void AddCircleFilled(float2 centre, float radius, ImColor8 col, int segments) { }
     public void AddCircleFilled(ref float2 centre, float radius, ImColor8 col) { }
+    public void AddCircleFilled(float2 centre, float radius, uint col) { }
     public void AddTriangleFilled(float2 a, float2 b, float2 c, ImColor8 col) { }
     public void AddPolyline(ReadOnlySpan<float2> points, ImColor8 col, int flags, float thickness) { }
     public void PushClipRect(float2 min, float2 max) { }

@@ -236,3 +236,24 @@ public sealed class GaugeCanvas
     public float2 GetPixelsMin() => _min;
     public float2 GetPixelsSize() => _size;
 }
+
+/// <summary>A view the game renders into (the flight view, the map).</summary>
+public interface IViewport { }
+
+/// <summary>The game's main view; the one the frame's overlays draw into.</summary>
+public interface IGameViewport : IViewport { }
+
+/// <summary>The game's key-bound actions the mod names.</summary>
+public enum InputAction { ConsoleToggle, TransferPlanner }
+
+/// <summary>The game's key bindings: the key assigned to each action, as the game prints it.</summary>
+public static class Input
+{
+    private static readonly Dictionary<InputAction, string> _assigned = new()
+    {
+        [InputAction.ConsoleToggle] = "C",
+        [InputAction.TransferPlanner] = "T",
+    };
+
+    public static string GetAssignmentString(InputAction action) => _assigned.TryGetValue(action, out var key) ? key : "";
+}

@@ -102,6 +102,7 @@ internal sealed class AfcMod
     private static void Load()
     {
         UiConfig.Load();
+        ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
     }

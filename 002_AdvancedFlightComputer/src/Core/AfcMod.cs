@@ -11,6 +11,7 @@
  */
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.LandingSites;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -43,6 +44,8 @@ internal sealed class AfcMod
     public void OnAllModsLoaded()
     {
         RegisterMenu();
+        // Landing sites: the catch points every enabled mod declares, read once all mods are in.
+        CatchPointRegistry.Load();
     }
 
     [StarMapBeforeGui]
@@ -79,6 +82,9 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        // Landing sites: forget the sites, custom targets and catch points read at start.
+        LandingSiteRegistry.Reset();
+        CatchPointRegistry.Reset();
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -105,6 +111,8 @@ internal sealed class AfcMod
         ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
+        // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
+        LandingSiteRegistry.Load();
     }
 
     private static void RegisterMenu()

@@ -31,6 +31,22 @@ public interface IOrbiter
     string Id { get; }
     Orbit? Orbit { get; }
     IParentBody? Parent { get; }
+    /// <summary>The radius of the orbiter's sphere of influence (m); zero for a vehicle.</summary>
+    double SphereOfInfluence => 0;
+    /// <summary>The orbiter's mean radius (m); zero for a vehicle.</summary>
+    double MeanRadius => 0;
+}
+
+/// <summary>Anything the game names by an id.</summary>
+public interface IObjectId
+{
+    string Id { get; }
+}
+
+/// <summary>Anything with a mean radius.</summary>
+public interface IRadius
+{
+    double MeanRadius { get; }
 }
 
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
@@ -41,10 +57,12 @@ public abstract class Astronomical
     public KeyHash Hash => KeyHash.Of(Id);
     public virtual Orbit? Orbit { get; protected set; }
     public virtual bool IsMoon() => false;
+    /// <summary>The system the object belongs to: the stand-in has one, the current one.</summary>
+    public CelestialSystem System => Universe.CurrentSystem!;
 }
 
 /// <summary>A planet or moon: a point mass with a mean radius and an atmosphere of given height.</summary>
-public class Celestial : Astronomical, IParentBody, IOrbiter
+public class Celestial : Astronomical, IParentBody, IOrbiter, IObjectId, IRadius
 {
     public const double G = 6.6743e-11;
 
@@ -127,7 +145,7 @@ public readonly struct StateVectors
 }
 
 /// <summary>A two-body conic around <see cref="Parent"/>.</summary>
-public sealed class Orbit
+public sealed partial class Orbit
 {
     private readonly double3 _r0, _v0;
     private readonly UniverseTime _epoch;
@@ -198,6 +216,61 @@ public sealed class Orbit
         var state = GetStateVectorsAt(time);
         return new OrbitPointCce(time, state.PositionCci, state.VelocityCci);
     }
+
+    /// <summary>
+    /// The true anomaly at <paramref name="time"/>: from periapsis (from the epoch position on a
+    /// circular orbit) in the direction of motion, in (-pi, pi].
+    /// </summary>
+    public TrueAnomaly GetTrueAnomaly(UniverseTime time)
+    {
+        var (p, q) = PerifocalAxes();
+        double3 r = GetStateVectorsAt(time).PositionCci;
+        return new TrueAnomaly(Math.Atan2(double3.Dot(r, q), double3.Dot(r, p)));
+    }
+
+    /// <summary>
+    /// The first time after <paramref name="after"/> (at it too when <paramref name="inclusive"/>) the
+    /// orbit is at <paramref name="anomaly"/>; null when an open orbit never reaches it again.
+    /// </summary>
+    public UniverseTime? TimeOfTrueAnomaly(TrueAnomaly anomaly, UniverseTime after, bool inclusive)
+    {
+        double e = Eccentricity;
+        double n = GetMeanMotion();
+        double mAfter = MeanAnomaly(GetTrueAnomaly(after).Radians, e);
+        if (e < 1.0)
+        {
+            double dm = MeanAnomaly(anomaly.Radians, e) - mAfter;
+            dm = dm - 2 * Math.PI * Math.Floor(dm / (2 * Math.PI));
+            if (dm == 0 && !inclusive) dm = 2 * Math.PI;
+            return after + dm / n;
+        }
+        double nu = Math.IEEERemainder(anomaly.Radians, 2 * Math.PI);
+        if (Math.Cos(nu) <= -1.0 / e) return null;
+        double dh = MeanAnomaly(nu, e) - mAfter;
+        if (dh < 0 || (dh == 0 && !inclusive)) return null;
+        return after + dh / n;
+    }
+
+    // periapsis direction (epoch position on a circular orbit) and the in-plane axis 90 degrees ahead
+    private (double3 P, double3 Q) PerifocalAxes()
+    {
+        double3 h = double3.Cross(_r0, _v0);
+        double3 ev = (double3.Cross(_v0, h) / Mu) - _r0 / _r0.Length();
+        double3 p = Eccentricity > 1e-9 ? ev / ev.Length() : _r0 / _r0.Length();
+        return (p, double3.Normalize(double3.Cross(h, p)));
+    }
+
+    // mean anomaly (elliptic, or hyperbolic for e > 1) of a true anomaly
+    private static double MeanAnomaly(double nu, double e)
+    {
+        if (e < 1.0)
+        {
+            double ea = 2 * Math.Atan(Math.Sqrt((1 - e) / (1 + e)) * Math.Tan(nu / 2));
+            return ea - e * Math.Sin(ea);
+        }
+        double f = 2 * Math.Atanh(Math.Sqrt((e - 1) / (e + 1)) * Math.Tan(nu / 2));
+        return e * Math.Sinh(f) - f;
+    }
 }
 
 /// <summary>An angle along an orbit from its periapsis, radians.</summary>
@@ -255,7 +328,7 @@ public static class Kepler
 
 public static class QuaternionEx
 {
-    public static doubleQuat OrIdentity(doubleQuat? q) => q ?? doubleQuat.Identity;
+    public static doubleQuat OrIdentity(this doubleQuat? q) => q ?? doubleQuat.Identity;
     public static doubleQuat Inverse(doubleQuat q) => doubleQuat.Inverse(q);
     public static doubleQuat Concatenate(doubleQuat a, doubleQuat b) => doubleQuat.Concatenate(a, b);
     public static doubleQuat CreateFromAxisAngle(double3 axis, double angle) => doubleQuat.CreateFromAxisAngle(axis, angle);
@@ -431,26 +504,27 @@ public static class FiniteBurnRefiner
 public readonly record struct BurnTrajectory(UniverseTime Ignition, UniverseTime Cutoff);
 
 /// <summary>One conic of a flight plan, from its start time to its end time.</summary>
-public sealed class PatchedConic
+public sealed partial class PatchedConic
 {
     public PatchedConic(Orbit orbit, UniverseTime? startTime, UniverseTime endTime)
     {
         Orbit = orbit;
-        StartTime = startTime;
+        StartTime = startTime ?? UniverseTime.Zero;
         EndTime = endTime;
     }
 
     public Orbit Orbit { get; }
     public IParentBody? PrimaryBody => Orbit.Parent;
-    public UniverseTime? StartTime { get; }
+    /// <summary>When the conic starts (time zero for the current orbit's conic).</summary>
+    public UniverseTime StartTime { get; }
     public UniverseTime EndTime { get; set; }
     public BurnTrajectory? BurnTrajectory { get; init; }
     /// <summary>When the conic starts: its start time, or time zero when it has none.</summary>
-    public UniverseTime ConicStartTime => StartTime ?? UniverseTime.Zero;
+    public UniverseTime ConicStartTime => StartTime;
 }
 
 /// <summary>The vehicle's planned trajectory: a chain of conics, split where burns are.</summary>
-public sealed class FlightPlan
+public sealed partial class FlightPlan
 {
     public List<PatchedConic> Patches { get; } = new();
 
@@ -475,5 +549,8 @@ public sealed class FlightPlan
 
     /// <summary>The patch that holds <paramref name="time"/>; null when none does.</summary>
     public PatchedConic? TryFindPatch(UniverseTime time)
-        => Patches.FirstOrDefault(p => (p.StartTime is not { } start || start <= time) && time <= p.EndTime);
+        => Patches.FirstOrDefault(p => p.StartTime <= time && time <= p.EndTime);
+
+    /// <summary>An empty plan for the vehicle with <paramref name="vehicleHash"/>: no patches until a caller adds them.</summary>
+    public static FlightPlan CreateUninitialized(KeyHash vehicleHash) => new();
 }

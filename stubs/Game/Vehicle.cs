@@ -99,7 +99,7 @@ public class BurnTarget
     public double3 DeltaVToGoCci => DeltaVTargetCci - double3.Unpack(DeltaVAccumCci);
 }
 
-public sealed class BurnPlan
+public sealed partial class BurnPlan
 {
     internal readonly List<Burn> Burns = new();
     public int BurnCount => Burns.Count;

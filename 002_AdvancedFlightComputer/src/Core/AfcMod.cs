@@ -91,7 +91,8 @@ internal sealed class AfcMod
 
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
-        SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
+        // MultiPass: passes advance on the burn end, the next one is queued on the tick.
+        SharedVehicleHooks.MultiPassEnabled = hooks.Tick && hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
         bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
@@ -115,6 +116,10 @@ internal sealed class AfcMod
     private static void Subscribe()
     {
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
+        // MultiPass: a pass's end moves the run on, the tick queues the next pass, the craft's end ends the run.
+        SharedVehicleHooks.BurnCompleted += Features.MultiPass.MultiPassController.OnBurnCompleted;
+        SharedVehicleHooks.Tick += Features.MultiPass.MultiPassController.Tick;
+        SharedVehicleHooks.Disposing += Features.MultiPass.MultiPassController.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;

@@ -1,5 +1,5 @@
 // The host's part of a run: a small world in the game stand-in (a body with an atmosphere, a launch
-// pad, one vehicle with engines, RCS and two stages), the mod loaded through its loader attributes,
+// pad, one vehicle with engines, RCS and two stages, and a moon to go to), the mod loaded through its loader attributes,
 // then frames: each frame steps the world, draws the game's menu bar (where the AFC menu appears)
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
 // text and the vehicle's state and commands are printed.
@@ -61,6 +61,11 @@ static Vehicle BuildWorld()
     var body = new Celestial("Homeworld", mass, radius, 60_000) { SurfacePressure = 101_325, ScaleHeight = 6_000 };
     var system = new CelestialSystem("Home");
     system.All.Add(body);
+    // A second body to go to: a moon on a circular 12 000 km orbit (a hundredth of the body's mass).
+    var moon = new Celestial("Moonlet", mass / 100, 250_000, 0, body) { SphereOfInfluence = 1_900_000 };
+    moon.SetOrbit(Orbit.CreateFromStateCci(body, new UniverseTime(0), new double3(12_000_000, 0, 0),
+        new double3(0, Math.Sqrt(body.Mu / 12_000_000), 0)));
+    system.All.Add(moon);
     Universe.Start(system, new UniverseTime(0));
 
     // Probe core with battery on top, upper stage (tank, engine, RCS), decoupler, booster (tank, engine).

@@ -295,7 +295,7 @@ public sealed partial class FlightPlan
             double impact = last.Orbit.Periapsis < body.MeanRadius
                 ? FirstTime(t => Radius(t) < body.MeanRadius, from, to, 512) : double.NaN;
             double encounter = double.NaN;
-            if (target is { Orbit: { } targetOrbit } && target.Parent?.Id == body.Id && target.SphereOfInfluence > 0)
+            if (target is { Orbit: { } targetOrbit } && target.Parent?.Id == body.Id && target.SphereOfInfluence > 0 && double.IsFinite(target.SphereOfInfluence))
             {
                 double Gap(double t) => (last.Orbit.GetStateVectorsAt(new UniverseTime(t)).PositionCci
                     - targetOrbit.GetStateVectorsAt(new UniverseTime(t)).PositionCci).Length();

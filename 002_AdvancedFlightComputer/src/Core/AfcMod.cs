@@ -98,6 +98,10 @@ internal sealed class AfcMod
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        // Transfer: one copy of each planner patch (HyperbolicTargets.cs repeats two of them and stays out).
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
     }
 
     private static void Load()
@@ -120,6 +124,9 @@ internal sealed class AfcMod
         SharedVehicleHooks.BurnCompleted += Features.MultiPass.MultiPassController.OnBurnCompleted;
         SharedVehicleHooks.Tick += Features.MultiPass.MultiPassController.Tick;
         SharedVehicleHooks.Disposing += Features.MultiPass.MultiPassController.OnVehicleDisposed;
+        // Transfer: a craft that leaves the game ends its transfer session and its flown plan.
+        SharedVehicleHooks.Disposing += Features.Transfer.TransferSession.OnVehicleDisposed;
+        SharedVehicleHooks.Disposing += Features.Transfer.TransferFlownPlan.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;

@@ -86,7 +86,8 @@ public class Celestial : Astronomical, IParentBody, IOrbiter, IObjectId, IRadius
     public IParentBody? Parent { get; }
     public double SphereOfInfluence { get; set; } = double.PositiveInfinity;
     public double GetAtmosphereRadius() => MeanRadius + AtmosphereHeight;
-    public override bool IsMoon() => Parent is Celestial { Parent: not null };
+    /// <summary>A moon orbits a planet: its parent is a body that is not a star.</summary>
+    public override bool IsMoon() => Parent is Celestial and not StellarBody;
     public void SetOrbit(Orbit orbit) => Orbit = orbit;
     public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
     /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>

@@ -66,4 +66,97 @@ public class TransferTests
         }
         finally { TransferSession.CancelAll(); }
     }
+
+    // An object passing the body on a hyperbola (periapsis 5000 km, 1 km/s in excess), at its periapsis
+    // periapsisIn seconds from now.
+    private static Celestial AddWanderer(GameHost host, double periapsisIn = 20_000)
+    {
+        double mu = host.Body.Mu, rp = 5_000_000, vInf = 1_000;
+        var wanderer = new Celestial("Wanderer", 1e12, 5_000, 0, host.Body);
+        var atPeriapsis = Orbit.CreateFromStateCci(host.Body, Universe.GetElapsedTime() + periapsisIn, new double3(0, -rp, 0),
+            new double3(Math.Sqrt(vInf * vInf + 2 * mu / rp), 0, 0));
+        var now = atPeriapsis.GetStateVectorsAt(Universe.GetElapsedTime());
+        wanderer.SetOrbit(Orbit.CreateFromStateCci(host.Body, Universe.GetElapsedTime(), now.PositionCci, now.VelocityCci));
+        Universe.CurrentSystem!.All.Add(wanderer);
+        return wanderer;
+    }
+
+    [Theory]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public void AnEscapingObjectIsAddedToThePlannerTargetsOnlyToTheBodyList(bool getAll, bool listed)
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        AddMoon(host);
+        var wanderer = AddWanderer(host);
+        TransferPlanner.SetSource(host.Vehicle);
+        try
+        {
+            var list = new TransferObject[16];
+            int count = 0;
+            TransferPlanner.PopulateWithPlanets(list, ref count, getAll);
+            Assert.Equal(listed, list.Take(count).Any(o => o.Body == wanderer));
+            Assert.Contains(list.Take(count), o => o.Body?.Id == "Moonlet");
+            // The session's own destinations offer it as well.
+            var destinations = new List<TransferObject>();
+            TransferBounds.Destinations(host.Vehicle, destinations);
+            Assert.Single(destinations, o => o.Body == wanderer);
+        }
+        finally { TransferPlanner.SetSource(null); }
+    }
+
+    [Theory]
+    [InlineData(true)]   // origin unbound: its periapsis stands in for its axis
+    [InlineData(false)]  // destination unbound
+    public void HohmannFlightOfAnUnboundOrbitUsesItsPeriapsis(bool originUnbound)
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host);
+        var wanderer = AddWanderer(host);
+        var (origin, destination) = originUnbound ? (wanderer.Orbit!, moon.Orbit!) : (moon.Orbit!, wanderer.Orbit!);
+        double a = (5_000_000 + MoonRadius) / 2;
+        double tof = OrbitalTransfers.HohmannFlight(origin, destination).Seconds();
+        Assert.Equal(Math.PI * Math.Sqrt(a * a * a / host.Body.Mu), tof, 6);
+    }
+
+    [Fact]
+    public void BoundOrbitsKeepTheStockHohmannTime()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host);
+        double a = (GameHost.Radius + Altitude + MoonRadius) / 2;
+        Assert.Equal(Math.PI * Math.Sqrt(a * a * a / host.Body.Mu),
+            OrbitalTransfers.HohmannFlight(host.Vehicle.Orbit!, moon.Orbit!).Seconds(), 6);
+    }
+
+    [Fact]
+    public void AnEscapingTargetGetsAClosestApproachAndAPastWindowAlertOnce()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var wanderer = AddWanderer(host, periapsisIn: 1_000);
+        TimedAlert.Shown.Clear();
+        try
+        {
+            TransferSession.CancelAll();
+            TransferSession.SetSource(host.Vehicle);
+            TransferSession.SetDestination(wanderer);
+            TransferSession.SetDestination(null);
+            TransferSession.SetDestination(wanderer);
+            Assert.Single(TimedAlert.Shown, t => t.Contains("Wanderer passes its periapsis"));
+
+            // Stock's intercept search needs the target's period; the patch measures the approach.
+            var info = TransferSession.Info!;
+            var plan = FlightPlan.CreateUninitialized(host.Vehicle.Hash);
+            OrbitPointCce point = default;
+            double distance = double.MaxValue;
+            Assert.True(OrbitalTransfers.BuildFlightPlan(ref plan, info, Universe.GetElapsedTime() + 10, new double3(300, 0, 0), ref point, ref distance));
+            Assert.InRange(distance, 1, 20_000_000);
+            Assert.Equal(distance, Patch_TryFindIntercept.FindPatchedConicClosestApproach(plan, wanderer, info.MaxTransferTimeOfFlight.Seconds()), 0);
+        }
+        finally { TransferSession.CancelAll(); }
+    }
 }

@@ -107,7 +107,7 @@ public class BurnTarget
     public float? PlannedThrottle => Burn.PlannedThrottle;
 }
 
-public sealed class BurnPlan
+public sealed partial class BurnPlan
 {
     internal readonly List<Burn> Burns = new();
     public int BurnCount => Burns.Count;

@@ -65,19 +65,38 @@ public static class ConsoleStyle
     /// <summary>The room from the cursor to the window's right edge.</summary>
     public static float ContentAvailWidth() => ImGui.AvailWidth;
 
-    /// <summary>The console window's parts as this frame lays them out: a title bar on top, a footer at the bottom, the body between.</summary>
-    public static ConsoleLayout CurrentLayout
+    /// <summary>
+    /// Opens a console-styled window (title bar with its tag, close button): recorded as a window
+    /// headed by its title; a queued "close" label presses the close button. Always visible.
+    /// </summary>
+    public static bool BeginWindow(ReadOnlySpan<char> id, ReadOnlySpan<char> title, ReadOnlySpan<char> tag, ref bool open,
+        float2 size, ImGuiWindowFlags flags, ImGuiCond cond, bool docked)
     {
-        get
-        {
-            float2 pos = ImGui.GetWindowPos();
-            float2 size = ImGui.GetWindowSize();
-            float bar = FrameHeightPx + 2f * ScaledWindowPaddingPx.Y;
-            float body = Math.Max(0f, size.Y - 2f * bar);
-            return new ConsoleLayout(pos, size, pos, new float2(size.X, bar),
-                pos + new float2(0f, bar), new float2(size.X, body),
-                pos + new float2(0f, bar + body), new float2(size.X, bar));
-        }
+        ImGui.Begin($"{title} ({tag})##{id}", flags);
+        if (ImGui.SmallButton("close")) open = false;
+        _opened = Layout(ImGui.GetCursorScreenPos() - new float2(0f, TitleBar), size); // the body starts under the close button
+        return true;
+    }
+
+    public static void EndWindow() => ImGui.End();
+
+    private static ConsoleLayout? _opened;
+
+    /// <summary>
+    /// The console window's parts: those of the window last opened by BeginWindow, else of the window
+    /// being drawn. A title bar on top, a footer at the bottom, the body between.
+    /// </summary>
+    public static ConsoleLayout CurrentLayout => _opened ?? Layout(ImGui.GetWindowPos(), ImGui.GetWindowSize());
+
+    private static float TitleBar => FrameHeightPx + 2f * ScaledWindowPaddingPx.Y;
+
+    private static ConsoleLayout Layout(float2 pos, float2 size)
+    {
+        float bar = TitleBar;
+        float body = Math.Max(0f, size.Y - 2f * bar);
+        return new ConsoleLayout(pos, size, pos, new float2(size.X, bar),
+            pos + new float2(0f, bar), new float2(size.X, body),
+            pos + new float2(0f, bar + body), new float2(size.X, bar));
     }
 
     /// <summary>The footer's inner padding at each side.</summary>
@@ -217,25 +236,6 @@ public readonly struct ImGuiDisabledScope : IDisposable
     public void Dispose() => ImGui.EndDisabled();
 }
 
-/// <summary>
-/// A gauge canvas of the flight HUD (the altitude counter, the burn panel, ...), placed in the main
-/// viewport. The stand-in's host draws no gauges, so the list holds only what a run adds.
-/// </summary>
-public sealed class GaugeCanvas
-{
-    public static readonly List<GaugeCanvas> AllCanvases = new();
-
-    public GaugeCanvas(string id, float2 min, float2 size) { Id = id; _min = min; _size = size; }
-
-    private readonly float2 _min, _size;
-    public string Id { get; }
-    public bool Enabled { get; set; } = true;
-    public bool Detached { get; set; }
-    /// <summary>Whether the canvas shows in the current context: in flight with a craft under control.</summary>
-    public bool IsContextVisible() => Program.Instance?.ShouldDrawVehicleCanvas() == true;
-    public float2 GetPixelsMin() => _min;
-    public float2 GetPixelsSize() => _size;
-}
 
 /// <summary>A view the game renders into (the flight view, the map).</summary>
 public interface IViewport { }

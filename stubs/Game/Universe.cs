@@ -197,6 +197,7 @@ public sealed class Program
         ImGuiHost.NewFrame();
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();
+        DrawBurnCanvas();
         AfterGui?.Invoke(dt);
     }
 
@@ -205,6 +206,18 @@ public sealed class Program
 
     /// <summary>Whether the flight's vehicle gauges draw: in flight, with a craft under control.</summary>
     public bool ShouldDrawVehicleCanvas() => !IsEditorOpen && ControlledVehicle != null;
+
+    /// <summary>The burn the gauge shows: the controlled vehicle's next executable burn.</summary>
+    public static Burn? ActiveBurn => ControlledVehicle?.FlightComputer.BurnPlan.FindFirstExecutableBurn();
+
+    private static readonly GaugeCanvas BurnCanvas = new();
+
+    // The burn gauge's canvas, drawn while there is a burn to show.
+    private static void DrawBurnCanvas()
+    {
+        if (ActiveBurn is null) return;
+        BurnCanvasHost.Draw(BurnCanvas, new float2(0, 0), new float2(320, 200));
+    }
 
     private static void DrawMainMenuBar()
     {

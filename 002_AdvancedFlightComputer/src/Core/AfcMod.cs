@@ -9,9 +9,11 @@
  * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
+using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.LandingSites;
+using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -85,6 +87,7 @@ internal sealed class AfcMod
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
+        EditorBalanceWindow.Reset(); // Attitude
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -96,7 +99,10 @@ internal sealed class AfcMod
         SaveLoadObserver.Install(harmony);
 
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
-        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
+        // RCS translation: the stock burn-mode gate (one copy; RcsBurnCanvasUi.2.cs stays out).
+        bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
+        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
+        TryPatchClass(harmony, typeof(RcsBurnCanvasUi)); // RCS translation: the line on the burn gauge's canvas
         // MultiPass: passes advance on the burn end, the next one is queued on the tick.
         SharedVehicleHooks.MultiPassEnabled = hooks.Tick && hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
@@ -108,6 +114,7 @@ internal sealed class AfcMod
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
+        EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
     }
 
     private static void Load()
@@ -118,7 +125,17 @@ internal sealed class AfcMod
         BodySettings.LoadFile();
         // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
         LandingSiteRegistry.Load();
+        RegisterFins(); // Attitude: the game's hinged aero surfaces as control surfaces
     }
+
+    // Attitude: the provider that lists the vehicle's hinged aero surfaces (fins), reads and
+    // commands their deflection, and poses them in an aero model for the sweep.
+    private static void RegisterFins() => ControlSurfaces.Register("fins",
+        vehicle => vehicle.Parts.Parts.SelectMany(p => p.Modules.Get<AeroSurface>().ToArray()).Where(s => s.IsControl)
+            .Select(s => (s.Parent, s.Parent.Id, s.MinDeg, s.MaxDeg, s.RateDegS)).ToList(),
+        part => part.Modules.Get<AeroSurface>().ToArray().FirstOrDefault(s => s.IsControl)?.DeflectionDeg ?? 0.0,
+        (part, deg) => { foreach (var s in part.Modules.Get<AeroSurface>()) if (s.IsControl) s.Command(deg); },
+        (vehicle, part) => aero => deg => aero.Pose(part, deg));
 
     private static void RegisterMenu()
     {
@@ -138,6 +155,8 @@ internal sealed class AfcMod
         SharedVehicleHooks.Disposing += Features.Transfer.TransferFlownPlan.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
     }
@@ -148,6 +167,8 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        RcsExecutor.ResetUiCache(); // RCS translation
+        RcsCommandChannel.Reset(); // RCS translation
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

@@ -157,13 +157,13 @@ public static class ConsoleWidgets
     public static float ButtonHeight => ConsoleStyle.FrameHeightPx;
 
     /// <summary>A button in the ready colour; pressed like <see cref="Button"/>.</summary>
-    public static bool PrimaryButton(string label, string id, float2 size) => Button(label, id, size);
+    public static bool PrimaryButton(string label, string id, float2 size = default) => Button(label, id, size);
 
     /// <summary>A button in the danger colour; pressed like <see cref="Button"/>.</summary>
-    public static bool DangerButton(string label, string id, float2 size) => Button(label, id, size);
+    public static bool DangerButton(string label, string id, float2 size = default) => Button(label, id, size);
 
     /// <summary>A button showing <paramref name="label"/>; pressed when that label is next in the queue.</summary>
-    public static bool Button(string label, string id, float2 size)
+    public static bool Button(string label, string id, float2 size = default)
     {
         bool pressed = ImGuiHost.TakePress(label);
         ImGuiHost.Record($"[button] {label}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{(pressed ? "  <- pressed" : "")}");

@@ -93,7 +93,7 @@ internal static class LandPage
             return PageKit.GuidanceCommit(in ctx, mode, "",
                 "Flies the glide with the engine off and lights it at the planned ignition. With TOUCHDOWN FOR BURN END on, TOUCHDOWN flies the last seconds of the burn once its standby plan is ready. A lit engine goes off at start. Without air it gets no plan and holds the engine off.");
         }
-        return PageKit.GuidanceCommit(in ctx, mode);
+        return PageKit.GuidanceCommit(in ctx, mode, "", "");
     }
 
     // The approaches as a tab bar; the tab fitting the current situation gets a dot.

@@ -4,6 +4,7 @@
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
 

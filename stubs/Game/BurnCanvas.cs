@@ -6,10 +6,25 @@ using Brutal.Numerics;
 
 namespace KSA;
 
-/// <summary>A gauge canvas; a detached one floats in its own window.</summary>
+/// <summary>
+/// A gauge canvas of the flight HUD (the burn gauge, the altitude counter, ...), placed in the main
+/// viewport; a detached one floats in its own window. <see cref="AllCanvases"/> holds the ones a
+/// run places.
+/// </summary>
 public sealed class GaugeCanvas
 {
+    public static readonly List<GaugeCanvas> AllCanvases = new();
+
+    public GaugeCanvas(string id = "", float2 min = default, float2 size = default) { Id = id; _min = min; _size = size; }
+
+    private readonly float2 _min, _size;
+    public string Id { get; }
+    public bool Enabled { get; set; } = true;
     public bool Detached { get; set; }
+    /// <summary>Whether the canvas shows in the current context: in flight with a craft under control.</summary>
+    public bool IsContextVisible() => Program.Instance?.ShouldDrawVehicleCanvas() == true;
+    public float2 GetPixelsMin() => _min;
+    public float2 GetPixelsSize() => _size;
 }
 
 public static class BurnCanvasHost

@@ -268,7 +268,7 @@ public static class ImGui
     public static void Separator() => ImGuiHost.Record("----");
     public static void Spacing() { }
     public static void SameLine() { }
-    public static void SameLine(int offset, float spacing) { }
+    public static void SameLine(float offset, float spacing) { }
     public static void PushID(string id) { }
     public static void PopID() { }
 
@@ -389,11 +389,14 @@ public static class ImGui
     public static float2 GetItemRectMax() => _lastMax;
     public static float2 GetWindowPos() => default;
     public static float GetWindowHeight() => WindowHeight;
+    public static float2 GetWindowSize() => new(WindowWidth, WindowHeight);
     public static float GetScrollY() => 0f;
     public static float GetScrollMaxY() => 0f;
     public static void SetScrollY(float y) { }
     public static void SetNextItemWidth(float width) => _nextItemWidth = width;
     public static void SetNextWindowPos(float2 pos, ImGuiCond cond, float2 pivot) { }
+    public static void SetNextWindowPos(ref float2 pos, ImGuiCond cond, ref float2? pivot) { }
+    public static void SetWindowSize(ref float2 size, ImGuiCond cond) { }
     public static void Dummy(float2 size) => Item(size);
     public static ImGuiStylePtr GetStyle() => _style;
     public static ImGuiViewportPtr GetMainViewport() => new();
@@ -512,6 +515,7 @@ public readonly struct ImDrawListPtr
     public void AddCircle(float2 centre, float radius, ImColor8 col, int segments, float thickness) { }
     public void AddCircleFilled(float2 centre, float radius, ImColor8 col, int segments) { }
     public void AddCircleFilled(ref float2 centre, float radius, ImColor8 col) { }
+    public void AddCircleFilled(float2 centre, float radius, uint col) { }
     public void AddTriangleFilled(float2 a, float2 b, float2 c, ImColor8 col) { }
     public void AddPolyline(ReadOnlySpan<float2> points, ImColor8 col, int flags, float thickness) { }
     public void PushClipRect(float2 min, float2 max) { }

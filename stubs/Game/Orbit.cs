@@ -35,6 +35,22 @@ public interface IOrbiter
     string Id { get; }
     Orbit? Orbit { get; }
     IParentBody? Parent { get; }
+    /// <summary>The radius of the orbiter's sphere of influence (m); zero for a vehicle.</summary>
+    double SphereOfInfluence => 0;
+    /// <summary>The orbiter's mean radius (m); zero for a vehicle.</summary>
+    double MeanRadius => 0;
+}
+
+/// <summary>Anything the game names by an id.</summary>
+public interface IObjectId
+{
+    string Id { get; }
+}
+
+/// <summary>Anything with a mean radius.</summary>
+public interface IRadius
+{
+    double MeanRadius { get; }
 }
 
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
@@ -45,10 +61,12 @@ public abstract class Astronomical
     public KeyHash Hash => KeyHash.Of(Id);
     public virtual Orbit? Orbit { get; protected set; }
     public virtual bool IsMoon() => false;
+    /// <summary>The system the object belongs to: the stand-in has one, the current one.</summary>
+    public CelestialSystem System => Universe.CurrentSystem!;
 }
 
 /// <summary>A planet or moon: a point mass with a mean radius and an atmosphere of given height.</summary>
-public class Celestial : Astronomical, IParentBody, IOrbiter
+public class Celestial : Astronomical, IParentBody, IOrbiter, IObjectId, IRadius
 {
     public const double G = 6.6743e-11;
 
@@ -72,7 +90,8 @@ public class Celestial : Astronomical, IParentBody, IOrbiter
     public IParentBody? Parent { get; }
     public double SphereOfInfluence { get; set; } = double.PositiveInfinity;
     public double GetAtmosphereRadius() => MeanRadius + AtmosphereHeight;
-    public override bool IsMoon() => Parent is Celestial { Parent: not null };
+    /// <summary>A moon orbits a planet: its parent is a body that is not a star.</summary>
+    public override bool IsMoon() => Parent is Celestial and not StellarBody;
     public void SetOrbit(Orbit orbit) => Orbit = orbit;
     public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
     /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
@@ -141,7 +160,7 @@ public readonly struct StateVectors
 }
 
 /// <summary>A two-body conic around <see cref="Parent"/>.</summary>
-public sealed class Orbit
+public sealed partial class Orbit
 {
     private readonly double3 _r0, _v0;
     private readonly UniverseTime _epoch;
@@ -324,7 +343,7 @@ public static class Kepler
 
 public static class QuaternionEx
 {
-    public static doubleQuat OrIdentity(doubleQuat? q) => q ?? doubleQuat.Identity;
+    public static doubleQuat OrIdentity(this doubleQuat? q) => q ?? doubleQuat.Identity;
     public static doubleQuat Inverse(doubleQuat q) => doubleQuat.Inverse(q);
     public static doubleQuat Concatenate(doubleQuat a, doubleQuat b) => doubleQuat.Concatenate(a, b);
     public static doubleQuat CreateFromAxisAngle(double3 axis, double angle) => doubleQuat.CreateFromAxisAngle(axis, angle);
@@ -500,26 +519,27 @@ public static class FiniteBurnRefiner
 public readonly record struct BurnTrajectory(UniverseTime Ignition, UniverseTime Cutoff);
 
 /// <summary>One conic of a flight plan, from its start time to its end time.</summary>
-public sealed class PatchedConic
+public sealed partial class PatchedConic
 {
     public PatchedConic(Orbit orbit, UniverseTime? startTime, UniverseTime endTime)
     {
         Orbit = orbit;
-        StartTime = startTime;
+        StartTime = startTime ?? UniverseTime.Zero;
         EndTime = endTime;
     }
 
     public Orbit Orbit { get; }
     public IParentBody? PrimaryBody => Orbit.Parent;
-    public UniverseTime? StartTime { get; }
+    /// <summary>When the conic starts (time zero for the current orbit's conic).</summary>
+    public UniverseTime StartTime { get; }
     public UniverseTime EndTime { get; set; }
     public BurnTrajectory? BurnTrajectory { get; init; }
     /// <summary>When the conic starts: its start time, or time zero when it has none.</summary>
-    public UniverseTime ConicStartTime => StartTime ?? UniverseTime.Zero;
+    public UniverseTime ConicStartTime => StartTime;
 }
 
 /// <summary>The vehicle's planned trajectory: a chain of conics, split where burns are.</summary>
-public sealed class FlightPlan
+public sealed partial class FlightPlan
 {
     public List<PatchedConic> Patches { get; } = new();
 
@@ -544,7 +564,7 @@ public sealed class FlightPlan
 
     /// <summary>The patch that holds <paramref name="time"/>; null when none does.</summary>
     public PatchedConic? TryFindPatch(UniverseTime time)
-        => Patches.FirstOrDefault(p => (p.StartTime is not { } start || start <= time) && time <= p.EndTime);
+        => Patches.FirstOrDefault(p => p.StartTime <= time && time <= p.EndTime);
 
     /// <summary>An empty plan for the vehicle with <paramref name="vehicleHash"/>: no patches until a caller adds them.</summary>
     public static FlightPlan CreateUninitialized(KeyHash vehicleHash) => new();

@@ -108,14 +108,6 @@ public sealed class Part
                 yield return p;
     }
 
-    private static uint _lastInstanceId;
-    /// <summary>The id of this one part in the world, unique among the parts made.</summary>
-    public uint InstanceId { get; } = Interlocked.Increment(ref _lastInstanceId);
-    /// <summary>The part's rotation in the vehicle: its own axes to the vehicle's assembly axes.</summary>
-    public doubleQuat Asmb2VehicleAsmb { get; set; } = doubleQuat.Identity;
-    /// <summary>The part's position in the vehicle's assembly frame: its offsets from each tree parent, summed (m).</summary>
-    public double3 PositionVehicleAsmb => (TreeParent?.PositionVehicleAsmb ?? double3.Zero) + PositionParentAsmb;
-
     /// <summary>A link between two connectors of two parts.</summary>
     public sealed class Connection
     {
@@ -143,6 +135,13 @@ public sealed class Part
     public ModuleList SubtreeModules => new(() => Subtree().SelectMany(p => p._modules));
     /// <summary>The dry mass of the part and every part below it (kg).</summary>
     public double ComputeSubtreeInertMass() => Subtree().Sum(p => p.DryMass);
+    private static uint _lastInstanceId;
+    /// <summary>The id of this one part in the world, unique among the parts made.</summary>
+    public uint InstanceId { get; } = Interlocked.Increment(ref _lastInstanceId);
+    /// <summary>The part's rotation in the vehicle: its own axes to the vehicle's assembly axes.</summary>
+    public doubleQuat Asmb2VehicleAsmb { get; set; } = doubleQuat.Identity;
+    /// <summary>The part's position in the vehicle's assembly frame: its offsets from each tree parent, summed (m).</summary>
+    public double3 PositionVehicleAsmb => (TreeParent?.PositionVehicleAsmb ?? double3.Zero) + PositionParentAsmb;
     /// <summary>The part's frame to the vehicle's assembly frame as a transform (rotation, then its position).</summary>
     public double4x4 MatrixAsmb2VehicleAsmb => double4x4.CreateFromQuaternion(Asmb2VehicleAsmb) * double4x4.CreateTranslation(PositionVehicleAsmb);
 }

@@ -134,7 +134,7 @@ public class BurnTarget
     }
 }
 
-public sealed class BurnPlan
+public sealed partial class BurnPlan
 {
     internal readonly List<Burn> Burns = new();
     public int BurnCount => Burns.Count;

@@ -111,12 +111,17 @@ internal sealed class AfcMod
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        // Transfer: one copy of each planner patch (HyperbolicTargets.cs repeats two of them and stays out).
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
         EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
     }
 
     private static void Load()
     {
         UiConfig.Load();
+        ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
         // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
@@ -146,6 +151,9 @@ internal sealed class AfcMod
         SharedVehicleHooks.BurnCompleted += Features.MultiPass.MultiPassController.OnBurnCompleted;
         SharedVehicleHooks.Tick += Features.MultiPass.MultiPassController.Tick;
         SharedVehicleHooks.Disposing += Features.MultiPass.MultiPassController.OnVehicleDisposed;
+        // Transfer: a craft that leaves the game ends its transfer session and its flown plan.
+        SharedVehicleHooks.Disposing += Features.Transfer.TransferSession.OnVehicleDisposed;
+        SharedVehicleHooks.Disposing += Features.Transfer.TransferFlownPlan.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn

@@ -20,6 +20,8 @@ public interface IParentBody
     PhysicalAtmosphere? GetPhysicalAtmosphere();
     /// <summary>The radius of the body's highest terrain (m).</summary>
     double MaxTerrainRadius { get; }
+    /// <summary>The lowest safe radius: the top of the atmosphere, or of the terrain when it has none.</summary>
+    double GetNearSurfaceRadius() => Math.Max(GetAtmosphereRadius(), MaxTerrainRadius);
 }
 
 /// <summary>A body's atmosphere: its height above the mean radius (m).</summary>
@@ -146,7 +148,7 @@ public readonly struct StateVectors
 }
 
 /// <summary>A two-body conic around <see cref="Parent"/>.</summary>
-public sealed partial class Orbit
+public partial class Orbit
 {
     private readonly double3 _r0, _v0;
     private readonly UniverseTime _epoch;
@@ -167,7 +169,7 @@ public sealed partial class Orbit
     }
 
     public static Orbit CreateFromStateCci(IParentBody parent, UniverseTime time, double3 positionCci,
-        double3 velocityCci, byte4 color = default) => new(parent, time, positionCci, velocityCci, color);
+        double3 velocityCci, byte4 color = default) => Create(parent, time, positionCci, velocityCci, color);
 
     public IParentBody Parent { get; }
     public double Mu => Parent.Mu;

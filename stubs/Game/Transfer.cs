@@ -129,9 +129,34 @@ public static class OrbitBoundEx
     public static bool IsBound(this Orbit orbit) => orbit.IsBound;
 }
 
-public sealed partial class Orbit
+public partial class Orbit
 {
     private double3[]? _cachedPoints;
+
+    /// <summary>An open conic (eccentricity above one).</summary>
+    public sealed class Hyperbolic : Orbit
+    {
+        internal Hyperbolic(IParentBody parent, UniverseTime epoch, double3 r0, double3 v0, byte4 color) : base(parent, epoch, r0, v0, color) { }
+    }
+
+    private static Orbit Create(IParentBody parent, UniverseTime time, double3 positionCci, double3 velocityCci, byte4 color)
+    {
+        var orbit = new Orbit(parent, time, positionCci, velocityCci, color);
+        return orbit.Eccentricity > 1.0 ? new Hyperbolic(parent, time, positionCci, velocityCci, color) : orbit;
+    }
+
+    /// <summary>The first periapsis passage after <paramref name="time"/>; null when an open orbit has passed it.</summary>
+    public UniverseTime? GetNextPeriapsisTime(UniverseTime time)
+    {
+        var at = TimeAtPeriapsis;
+        if (IsBound)
+        {
+            double period = Period;
+            double k = Math.Floor((time - at).Seconds() / period) + 1;
+            return at + k * period;
+        }
+        return at > time ? at : null;
+    }
 
     /// <summary>When the orbit passes (or passed, for an open one) its periapsis nearest its epoch.</summary>
     public UniverseTime TimeAtPeriapsis => _epoch - TimeSincePeriapsis(_r0, _v0);
@@ -253,6 +278,9 @@ public sealed partial class FlightPlan
 {
     public FlightPlan() { }
 
+    /// <summary>How far above a body's surface (m) the plan's craft must stay not to count as an impact.</summary>
+    public double ImpactClearanceMargin { get; set; }
+
     /// <summary>A copy of <paramref name="other"/>, patch by patch.</summary>
     public FlightPlan(FlightPlan other)
     {
@@ -292,8 +320,9 @@ public sealed partial class FlightPlan
             double from = last.ConicStartTime.Seconds(), to = last.SearchEnd();
             var body = last.PrimaryBody!;
             double Radius(double t) => last.Orbit.GetStateVectorsAt(new UniverseTime(t)).PositionCci.Length();
-            double impact = last.Orbit.Periapsis < body.MeanRadius
-                ? FirstTime(t => Radius(t) < body.MeanRadius, from, to, 512) : double.NaN;
+            double floor = body.MeanRadius + ImpactClearanceMargin;
+            double impact = last.Orbit.Periapsis < floor
+                ? FirstTime(t => Radius(t) < floor, from, to, 512) : double.NaN;
             double encounter = double.NaN;
             if (target is { Orbit: { } targetOrbit } && target.Parent?.Id == body.Id && target.SphereOfInfluence > 0 && double.IsFinite(target.SphereOfInfluence))
             {

@@ -127,6 +127,10 @@ internal sealed class AfcMod
         // Transfer: a craft that leaves the game ends its transfer session and its flown plan.
         SharedVehicleHooks.Disposing += Features.Transfer.TransferSession.OnVehicleDisposed;
         SharedVehicleHooks.Disposing += Features.Transfer.TransferFlownPlan.OnVehicleDisposed;
+        // Flyby: the moon course follow-up watches its node each tick, checks the course after the burn.
+        SharedVehicleHooks.Tick += Features.Flyby.FlybyCourse.TickVehicle;
+        SharedVehicleHooks.BurnCompleted += Features.Flyby.FlybyCourse.OnBurnCompleted;
+        SharedVehicleHooks.Disposing += Features.Flyby.FlybyCourse.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;

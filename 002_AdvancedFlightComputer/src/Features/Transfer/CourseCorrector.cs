@@ -110,7 +110,7 @@ internal static class CourseCorrector
                     continue;
                 // A late plan carries the periapsis from the preview, which is the value the
                 // on-course check compared.
-                candidate.PredictedPeriapsisRadius = lateTrimPeriapsis;
+                candidate = candidate with { PredictedPeriapsisRadius = lateTrimPeriapsis };
             }
             plan = candidate;
             planned = true;

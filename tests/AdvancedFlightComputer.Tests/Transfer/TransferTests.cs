@@ -1,4 +1,6 @@
+using AdvancedFlightComputer.Features.Flyby;
 using AdvancedFlightComputer.Features.HyperbolicTargets;
+using AdvancedFlightComputer.Features.MultiPass;
 using AdvancedFlightComputer.Features.Transfer;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
@@ -158,5 +160,65 @@ public class TransferTests
             Assert.Equal(distance, Patch_TryFindIntercept.FindPatchedConicClosestApproach(plan, wanderer, info.MaxTransferTimeOfFlight.Seconds()), 0);
         }
         finally { TransferSession.CancelAll(); }
+    }
+
+    [Fact]
+    public void CreateBurnQueuesTheDepartureAtTheSelectedTransferAndThenRefusesASecond()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        var moon = AddMoon(host, inclinationDeg: 5);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        InputEvents.BurnUpdateBuffer.Clear();
+        try
+        {
+            Solve(host, moon);
+            Assert.Equal("", TransferCommitter.Refusal());
+            TransferCommitter.Create();
+            var queued = Assert.Single(InputEvents.BurnUpdateBuffer);
+            Assert.True(queued.AddBurn);
+            InputEvents.Apply();
+            var burn = TransferSession.TransferBurn!;
+            Assert.Same(queued.Burn, burn);
+            Assert.True(host.Vehicle.FlightComputer.BurnPlan.TryGetBurn(burn));
+            Assert.Equal(TransferSession.SelectedEntry.TransferData.Start, burn.Time);
+            Assert.InRange(burn.DeltaVVlf.Length(), 900, 1_200);
+            Assert.Equal("TRANSFER CREATED", TransferCommitter.Refusal());
+        }
+        finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
+    }
+
+    [Theory]
+    [InlineData(1.0, false)]  // the departure as solved meets the moon
+    [InlineData(0.9, true)]   // flown 10 % short, its arc stays well inside the moon's orbit
+    public void ACorrectionIsOfferedOnlyForADepartureThatMissesAnInclinedMoon(double flown, bool offered)
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        var moon = AddMoon(host, inclinationDeg: 5);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        InputEvents.BurnUpdateBuffer.Clear();
+        try
+        {
+            Solve(host, moon);
+            var data = TransferSession.SelectedEntry.TransferData;
+            var patch = host.Vehicle.FlightPlan.TryFindPatch(data.Start)!;
+            var burn = Burn.Create(patch.Orbit.GetPointAt(data.Start), data.Start.Seconds(), data.TransferDvVlf * flown, patch, host.Vehicle);
+            InputEvents.BurnUpdateBuffer.Add(new InputEvents.BurnUpdateData { Burn = burn, FlightComputer = host.Vehicle.FlightComputer, AddBurn = true });
+            InputEvents.Apply();
+            TransferSession.OnCreated(burn);
+            Assert.Equal(offered, TransferSession.CorrectionOffered);
+            TransferSession.StartCorrection();
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (TransferSession.CorrectionCalculating && DateTime.UtcNow < until) Thread.Sleep(5);
+            TransferSession.Tick();
+            // The correction burn is queued for the flight computer as CREATE BURN queues the departure.
+            Assert.Equal(offered ? 1 : 0, InputEvents.BurnUpdateBuffer.Count(u => u.AddBurn));
+        }
+        finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
     }
 }

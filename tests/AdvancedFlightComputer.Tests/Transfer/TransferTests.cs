@@ -221,4 +221,60 @@ public class TransferTests
         }
         finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
     }
+
+    // Steps the world as the game does (queued burn updates first), finely near a burn, with stock's
+    // auto-burn flying the planned node. Stops when done says so.
+    private static void Fly(double maxSeconds, Vehicle vehicle, Func<bool> done)
+    {
+        FlightComputer fc = vehicle.FlightComputer;
+        UniverseTime end = Universe.GetElapsedTime() + maxSeconds;
+        while (Universe.GetElapsedTime() < end && !done())
+        {
+            InputEvents.Apply();
+            if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn)
+                fc.BurnMode = FlightComputerBurnMode.AutoBurn;
+            UniverseTime now = Universe.GetElapsedTime();
+            double dt = 2.0;
+            if (fc.Burn is { } target)
+            {
+                double toIgnition = (target.IgnitionTime - now).Seconds();
+                dt = toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : 0.05;
+            }
+            Universe.Simulate(new SimStep(now, now + dt));
+        }
+    }
+
+    [Fact]
+    public void AFlybyDepartureIsFollowedUpOnceItsBurnIsFlown()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        host.Booster.SetIsActive(host.Vehicle, true); // the whole craft: enough for the ~1 km/s departure
+        var moon = AddMoon(host);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        FlybyCourse.Reset();
+        InputEvents.BurnUpdateBuffer.Clear();
+        try
+        {
+            Solve(host, moon);
+            HohmannFlybyUI.Enabled = true;
+            HohmannFlybyUI.PeriapsisAltitudeM = 100_000;
+            Assert.True(HohmannFlybyUI.TryGetArmed(host.Vehicle, out var armed));
+            Assert.Equal(moon.MeanRadius + 100_000, armed.TargetPeRadiusMeters);
+            Assert.Equal("", TransferCommitter.Refusal());
+            TransferCommitter.Create();
+            Assert.True(FlybyCourse.Follows(host.Vehicle));
+            Assert.Equal(FlybyCourseStage.Departure, FlybyCourse.Stage);
+
+            Fly(4_000, host.Vehicle, () => FlybyCourse.Stage != FlybyCourseStage.Departure);
+            Assert.Equal(FlybyCourseStage.Check, FlybyCourse.Stage);
+            // The course is read 30 s and 30 ticks after the burn: on course, a correction, or why none.
+            Fly(120, host.Vehicle, () => FlybyCourse.Stage != FlybyCourseStage.Check);
+            Assert.NotEqual(FlybyCourseStage.Check, FlybyCourse.Stage);
+            Assert.NotEqual("", FlybyCourse.LastResult);
+        }
+        finally { TransferSession.CancelAll(); FlybyCourse.Reset(); HohmannFlybyUI.Reset(); InputEvents.BurnUpdateBuffer.Clear(); }
+    }
 }

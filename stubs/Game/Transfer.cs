@@ -638,7 +638,7 @@ public static class OrbitalTransfers
         flightPlan.ComputeCompleteTrajectory(out bool invalid, 5, 8, info.Target, false);
         if (invalid) return false;
         double distance = double.MaxValue;
-        if (!TryFindIntercept(flightPlan, info.Target, start + info.MaxTransferTimeOfFlight, ref distance)) return true;
+        if (!TryFindIntercept(flightPlan, info.Target, info.MaxTransferTimeOfFlight, ref distance)) return true;
         finalDistance = distance;
         foreach (var patch in flightPlan.Patches)
             if (patch.TryFindClosestEncounter(info.Target) is { } ca && ca.ClosestDistance <= distance)
@@ -647,17 +647,19 @@ public static class OrbitalTransfers
     }
 
     /// <summary>
-    /// The closest the plan comes to <paramref name="target"/> before <paramref name="transit"/>:
-    /// searched over one period of the target's orbit, so an unbound target has none.
+    /// The closest the plan comes to <paramref name="target"/> within <paramref name="transit"/>
+    /// (a time of flight) after its burn: searched over one period of the target's orbit, so an
+    /// unbound target has none.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool TryFindIntercept(FlightPlan flightPlan, IOrbiter target, UniverseTime transit, ref double distance)
     {
-        if (target.Orbit is not { IsBound: true }) return false;
+        if (target.Orbit is not { IsBound: true } || flightPlan.Patches.Count == 0) return false;
+        var limit = flightPlan.Patches[Math.Min(1, flightPlan.Patches.Count - 1)].StartTime + transit;
         bool found = false;
         foreach (var patch in flightPlan.Patches)
         {
-            if (patch.ConicStartTime > transit) break;
+            if (patch.ConicStartTime > limit) break;
             if (patch.TryFindClosestEncounter(target) is { } ca && ca.ClosestDistance < distance)
             {
                 distance = ca.ClosestDistance;

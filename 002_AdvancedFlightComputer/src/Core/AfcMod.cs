@@ -111,11 +111,11 @@ internal sealed class AfcMod
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
         // Transfer: one copy of each planner patch (HyperbolicTargets.cs repeats two of them and stays out).
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
-        EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
     }
 
     private static void Load()
@@ -154,6 +154,10 @@ internal sealed class AfcMod
         // Transfer: a craft that leaves the game ends its transfer session and its flown plan.
         SharedVehicleHooks.Disposing += Features.Transfer.TransferSession.OnVehicleDisposed;
         SharedVehicleHooks.Disposing += Features.Transfer.TransferFlownPlan.OnVehicleDisposed;
+        // Flyby: the moon course follow-up watches its node each tick, checks the course after the burn.
+        SharedVehicleHooks.Tick += Features.Flyby.FlybyCourse.TickVehicle;
+        SharedVehicleHooks.BurnCompleted += Features.Flyby.FlybyCourse.OnBurnCompleted;
+        SharedVehicleHooks.Disposing += Features.Flyby.FlybyCourse.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn

@@ -1,4 +1,6 @@
+using AdvancedFlightComputer.Features.Flyby;
 using AdvancedFlightComputer.Features.HyperbolicTargets;
+using AdvancedFlightComputer.Features.MultiPass;
 using AdvancedFlightComputer.Features.Transfer;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
@@ -158,5 +160,121 @@ public class TransferTests
             Assert.Equal(distance, Patch_TryFindIntercept.FindPatchedConicClosestApproach(plan, wanderer, info.MaxTransferTimeOfFlight.Seconds()), 0);
         }
         finally { TransferSession.CancelAll(); }
+    }
+
+    [Fact]
+    public void CreateBurnQueuesTheDepartureAtTheSelectedTransferAndThenRefusesASecond()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        var moon = AddMoon(host, inclinationDeg: 5);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        InputEvents.BurnUpdateBuffer.Clear();
+        try
+        {
+            Solve(host, moon);
+            Assert.Equal("", TransferCommitter.Refusal());
+            TransferCommitter.Create();
+            var queued = Assert.Single(InputEvents.BurnUpdateBuffer);
+            Assert.True(queued.AddBurn);
+            InputEvents.Apply();
+            var burn = TransferSession.TransferBurn!;
+            Assert.Same(queued.Burn, burn);
+            Assert.True(host.Vehicle.FlightComputer.BurnPlan.TryGetBurn(burn));
+            Assert.Equal(TransferSession.SelectedEntry.TransferData.Start, burn.Time);
+            Assert.InRange(burn.DeltaVVlf.Length(), 900, 1_200);
+            Assert.Equal("TRANSFER CREATED", TransferCommitter.Refusal());
+        }
+        finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
+    }
+
+    [Theory]
+    [InlineData(1.0, false)]  // the departure as solved meets the moon
+    [InlineData(0.9, true)]   // flown 10 % short, its arc stays well inside the moon's orbit
+    public void ACorrectionIsOfferedOnlyForADepartureThatMissesAnInclinedMoon(double flown, bool offered)
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        var moon = AddMoon(host, inclinationDeg: 5);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        InputEvents.BurnUpdateBuffer.Clear();
+        try
+        {
+            Solve(host, moon);
+            var data = TransferSession.SelectedEntry.TransferData;
+            var patch = host.Vehicle.FlightPlan.TryFindPatch(data.Start)!;
+            var burn = Burn.Create(patch.Orbit.GetPointAt(data.Start), data.Start.Seconds(), data.TransferDvVlf * flown, patch, host.Vehicle);
+            InputEvents.BurnUpdateBuffer.Add(new InputEvents.BurnUpdateData { Burn = burn, FlightComputer = host.Vehicle.FlightComputer, AddBurn = true });
+            InputEvents.Apply();
+            TransferSession.OnCreated(burn);
+            Assert.Equal(offered, TransferSession.CorrectionOffered);
+            TransferSession.StartCorrection();
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (TransferSession.CorrectionCalculating && DateTime.UtcNow < until) Thread.Sleep(5);
+            TransferSession.Tick();
+            // The correction burn is queued for the flight computer as CREATE BURN queues the departure.
+            Assert.Equal(offered ? 1 : 0, InputEvents.BurnUpdateBuffer.Count(u => u.AddBurn));
+        }
+        finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
+    }
+
+    // Steps the world as the game does (queued burn updates first), finely near a burn, with stock's
+    // auto-burn flying the planned node. Stops when done says so.
+    private static void Fly(double maxSeconds, Vehicle vehicle, Func<bool> done)
+    {
+        FlightComputer fc = vehicle.FlightComputer;
+        UniverseTime end = Universe.GetElapsedTime() + maxSeconds;
+        while (Universe.GetElapsedTime() < end && !done())
+        {
+            InputEvents.Apply();
+            if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn)
+                fc.BurnMode = FlightComputerBurnMode.AutoBurn;
+            UniverseTime now = Universe.GetElapsedTime();
+            double dt = 2.0;
+            if (fc.Burn is { } target)
+            {
+                double toIgnition = (target.IgnitionTime - now).Seconds();
+                dt = toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : 0.05;
+            }
+            Universe.Simulate(new SimStep(now, now + dt));
+        }
+    }
+
+    [Fact]
+    public void AFlybyDepartureIsFollowedUpOnceItsBurnIsFlown()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        host.Upper.SetIsActive(host.Vehicle, true);
+        host.Booster.SetIsActive(host.Vehicle, true); // the whole craft: enough for the ~1 km/s departure
+        var moon = AddMoon(host);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        FlybyCourse.Reset();
+        InputEvents.BurnUpdateBuffer.Clear();
+        try
+        {
+            Solve(host, moon);
+            HohmannFlybyUI.Enabled = true;
+            HohmannFlybyUI.PeriapsisAltitudeM = 100_000;
+            Assert.True(HohmannFlybyUI.TryGetArmed(host.Vehicle, out var armed));
+            Assert.Equal(moon.MeanRadius + 100_000, armed.TargetPeRadiusMeters);
+            Assert.Equal("", TransferCommitter.Refusal());
+            TransferCommitter.Create();
+            Assert.True(FlybyCourse.Follows(host.Vehicle));
+            Assert.Equal(FlybyCourseStage.Departure, FlybyCourse.Stage);
+
+            Fly(4_000, host.Vehicle, () => FlybyCourse.Stage != FlybyCourseStage.Departure);
+            Assert.Equal(FlybyCourseStage.Check, FlybyCourse.Stage);
+            // The course is read 30 s and 30 ticks after the burn: on course, a correction, or why none.
+            Fly(120, host.Vehicle, () => FlybyCourse.Stage != FlybyCourseStage.Check);
+            Assert.NotEqual(FlybyCourseStage.Check, FlybyCourse.Stage);
+            Assert.NotEqual("", FlybyCourse.LastResult);
+        }
+        finally { TransferSession.CancelAll(); FlybyCourse.Reset(); HohmannFlybyUI.Reset(); InputEvents.BurnUpdateBuffer.Clear(); }
     }
 }

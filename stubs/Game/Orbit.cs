@@ -24,6 +24,8 @@ public interface IParentBody
     doubleQuat GetCci2Ccf();
     /// <summary>A body-fixed point as latitude (deg), longitude (deg) and height above the mean radius (m).</summary>
     double3 GetLlaFromCcf(double3 ccf);
+    /// <summary>The body's ocean; null when it has none.</summary>
+    KSA.Rendering.Water.Data.OceanReference? GetOceanReference();
 }
 
 /// <summary>A body's atmosphere: its height above the mean radius (m).</summary>
@@ -87,6 +89,11 @@ public class Celestial : Astronomical, IParentBody, IOrbiter
         double lon = Math.Atan2(ccf.Y, ccf.X) * 180 / Math.PI;
         return new double3(lat, lon, r - MeanRadius);
     }
+    /// <summary>The height of the ground above the mean radius under a body-fixed direction (m); the stand-in's bodies are smooth spheres, so 0.</summary>
+    public double GetTerrainHeightFromDirCcf(double3 dirCcf) => 0;
+    /// <summary>The sea level above the mean radius (m); null for a body without an ocean.</summary>
+    public double? OceanLevel { get; set; }
+    public KSA.Rendering.Water.Data.OceanReference? GetOceanReference() => OceanLevel is { } level ? new(level) : null;
 }
 
 /// <summary>The bodies and vehicles of a system.</summary>

@@ -763,3 +763,43 @@ public sealed class SequencePerformanceList
         return lost;
     }
 }
+
+/// <summary>An animation of a part between its stowed and its deployed pose (legs, bays, chute covers).</summary>
+public class KeyframeAnimationModule : ModuleBase
+{
+    /// <summary>The shared data of the animation: how long a full stroke takes (s).</summary>
+    public sealed record SharedData(float Duration);
+
+    public KeyframeAnimationModule(string templateId, float duration, bool showDeployRetract = true)
+    {
+        TemplateId = templateId;
+        Shared = new SharedData(duration);
+        ShowDeployRetract = showDeployRetract;
+    }
+
+    public string TemplateId { get; }
+    public SharedData Shared { get; }
+    /// <summary>The animation offers the Deploy/Retract action.</summary>
+    public bool ShowDeployRetract { get; }
+    /// <summary>An extension module that drives the animation instead (null for a plain animation).</summary>
+    public object? Extension { get; init; }
+    /// <summary>The commanded animation time: 0 stowed, Duration deployed (s).</summary>
+    public float TimeGoal { get; set; }
+}
+
+/// <summary>The states of a parachute, from fitted on the vehicle to open.</summary>
+public enum ChuteState { Deployed, SafetyCheck, PilotDeploying, CanopyDeploying, Open, UserSlider }
+
+/// <summary>A recovery parachute; Arm() hands a fitted chute to the safety check that deploys it.</summary>
+public sealed class Parachute : ModuleBase
+{
+    public bool Fitted { get; set; } = true;
+    public bool IsEnabled { get; set; } = true;
+    /// <summary>Starts as Deployed: fitted on the vehicle, not yet armed.</summary>
+    public ChuteState State { get; set; } = ChuteState.Deployed;
+
+    public void Arm()
+    {
+        if (Fitted && State == ChuteState.Deployed) State = ChuteState.SafetyCheck;
+    }
+}

@@ -125,6 +125,8 @@ internal sealed class AfcMod
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
+        LandingGuidanceController.Register(); // Land: the LAND NOW G-FOLD and HOVER controllers join the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += LandingGuidanceController.Tick; // Land: they fly on the vehicle tick
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
     }

@@ -108,7 +108,7 @@ public class HubTests : IDisposable
     }
 
     [Theory]
-    [InlineData("hover", "REFUSED: HOVER CANNOT FLY: ITS CONTROLLER IS NOT LOADED")]
+    [InlineData("unloaded", "REFUSED: DEORBIT + LAND CANNOT FLY: ITS CONTROLLER IS NOT LOADED")]
     [InlineData("gravity", "REFUSED: NEEDS GRAVITY TURN")]
     [InlineData("off", "REFUSED: GUIDANCE OFF")]
     [InlineData("held", "REFUSED: RCS TRANSLATION HOLDS THE CRAFT")]
@@ -119,7 +119,7 @@ public class HubTests : IDisposable
         Vehicle craft = _host.Vehicle;
         GuidanceModeId id = why switch
         {
-            "hover" => GuidanceModeId.Hover,
+            "unloaded" => GuidanceModeId.DeorbitLand,
             "gravity" => GuidanceModeId.AscentGravityTurn,
             _ => GuidanceModeId.OrbitalEntry,
         };

@@ -1,0 +1,113 @@
+using AdvancedFlightComputer.Api;
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+using Phase = AdvancedFlightComputer.Features.Guidance.LandingGuidanceController.Phase;
+
+namespace AdvancedFlightComputer.Tests.Land;
+
+/// <summary>LAND NOW (G-FOLD here) and HOVER, committed through the guidance hub and flown on the vehicle tick.</summary>
+[Collection(GameHostCollection.Name)]
+public class LandNowTests
+{
+    private const double Dt = 0.05;
+
+    // The booster lit, the vehicle still in the air above the equator at longitude 0.
+    private static GameHost Hovering(double height, double eastM = 0)
+    {
+        var host = new GameHost();
+        host.Vehicle.Parts.SequenceList.ActivateNextSequence(host.Vehicle);
+        double lon = eastM / GameHost.Radius;
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(),
+            new double3(Math.Cos(lon), Math.Sin(lon), 0) * (GameHost.Radius + height), double3.Zero);
+        return host;
+    }
+
+    private static void Fly(double seconds)
+    {
+        for (double t = 0; t < seconds; t += Dt)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+        }
+    }
+
+    private static double3 Enu(Vehicle vehicle) =>
+        LandingGuidanceController.FrameAt(vehicle.Parent, 0, 0).ToEnu(vehicle.PositionCci);
+
+    [Fact]
+    public void Hover_HoldsItsHeight_WhileANudgeMovesIt()
+    {
+        using var host = Hovering(100);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.Hover, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Assert.Equal("HOVER", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+
+        Fly(20);
+        Assert.InRange(Enu(host.Vehicle).Z, 99, 101);
+        Assert.InRange(LandingGuidanceController.FlightOf(host.Vehicle)!.Last.Throttle, 0.05, 0.95);
+
+        VehicleAutopilotState.For(host.Vehicle).TermNudgeStep = 2;
+        Assert.True(LandingGuidanceController.Nudge(host.Vehicle, east: 5, north: 0, up: 0));
+        double lowest = double.PositiveInfinity;
+        for (int i = 0; i < 30; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
+        var at = Enu(host.Vehicle);
+        Assert.InRange(at.X, 9, 11);
+        Assert.InRange(at.Y, -0.5, 0.5);
+        Assert.InRange(lowest, 98, 101);
+    }
+
+    [Fact]
+    public void LandNowGfold_FromALowHover_PlanEndsOnTheSite_AndTheCommandsFollowIt()
+    {
+        using var host = Hovering(150, eastM: -60);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.SiteLatDeg = 0;
+        state.SiteLonDeg = 0;
+        state.GfoldNodes = 20;
+        state.GfoldSolveTimeLimitS = 0;
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        for (int i = 0; i < 500 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(10); }
+        Assert.Equal(Phase.Gfold, flight.Phase);
+        Assert.Equal("G-FOLD", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var plan = flight.Plan!;
+        int last = 3 * (plan.Nodes - 1);
+        Assert.InRange(Math.Sqrt(plan.Position[last + 1] * plan.Position[last + 1] + plan.Position[last + 2] * plan.Position[last + 2]), 0, 1);
+        Fly(Dt);
+        Assert.False(PlannedTrajectories.Get(host.Vehicle).IsEmpty);
+
+        // The commands follow the plan: the vehicle stays near the planned path all the way down.
+        double worst = 0;
+        while (flight.Phase == Phase.Gfold)
+        {
+            Fly(Dt);
+            double t = Universe.GetElapsedSeconds() - flight.PlanStart;
+            if (t >= plan.TimeOfFlight) break;
+            int k = (int)Math.Round(t / (plan.TimeOfFlight / (plan.Nodes - 1)));
+            var r = Enu(host.Vehicle);
+            double3 planned = new(plan.Position[3 * k + 1], plan.Position[3 * k + 2], plan.Position[3 * k]);
+            worst = Math.Max(worst, (r - planned).Length());
+        }
+        Assert.InRange(worst, 0, 15);
+
+        Fly(60);
+        Assert.Equal(Phase.Done, flight.Phase);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
+        var down = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+    }
+
+    [Fact]
+    public void LandNow_WithNoLitEngine_IsRefused()
+    {
+        using var host = new GameHost();
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + 500, 0, 0), double3.Zero);
+        Assert.False(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false));
+        Assert.Contains("G-FOLD FAILED TO START", GuidanceWindow.RefusedLine);
+        Assert.Null(LandingGuidanceController.FlightOf(host.Vehicle));
+    }
+}

@@ -9,9 +9,12 @@
  * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
+using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
+using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.LandingSites;
+using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -85,6 +88,7 @@ internal sealed class AfcMod
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
+        EditorBalanceWindow.Reset(); // Attitude
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -96,13 +100,16 @@ internal sealed class AfcMod
         SaveLoadObserver.Install(harmony);
 
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
-        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
+        // RCS translation: the stock burn-mode gate (one copy; RcsBurnCanvasUi.2.cs stays out).
+        bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
+        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
         SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
         bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
     }
 
     private static void Load()
@@ -112,7 +119,17 @@ internal sealed class AfcMod
         BodySettings.LoadFile();
         // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
         LandingSiteRegistry.Load();
+        RegisterFins(); // Attitude: the game's hinged aero surfaces as control surfaces
     }
+
+    // Attitude: the provider that lists the vehicle's hinged aero surfaces (fins), reads and
+    // commands their deflection, and poses them in an aero model for the sweep.
+    private static void RegisterFins() => ControlSurfaces.Register("fins",
+        vehicle => vehicle.Parts.Parts.SelectMany(p => p.Modules.Get<AeroSurface>().ToArray()).Where(s => s.IsControl)
+            .Select(s => (s.Parent, s.Parent.Id, s.MinDeg, s.MaxDeg, s.RateDegS)).ToList(),
+        part => part.Modules.Get<AeroSurface>().ToArray().FirstOrDefault(s => s.IsControl)?.DeflectionDeg ?? 0.0,
+        (part, deg) => { foreach (var s in part.Modules.Get<AeroSurface>()) if (s.IsControl) s.Command(deg); },
+        (vehicle, part) => aero => deg => aero.Pose(part, deg));
 
     private static void RegisterMenu()
     {
@@ -127,6 +144,9 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         LandingGuidanceController.Register(); // Land: the LAND NOW G-FOLD and HOVER controllers join the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += LandingGuidanceController.Tick; // Land: they fly on the vehicle tick
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
     }
@@ -137,6 +157,8 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        RcsExecutor.ResetUiCache(); // RCS translation
+        RcsCommandChannel.Reset(); // RCS translation
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

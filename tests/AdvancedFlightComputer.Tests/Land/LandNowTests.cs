@@ -31,6 +31,9 @@ public class LandNowTests
         {
             var now = Universe.GetElapsedTime();
             Universe.Simulate(new SimStep(now, now + Dt));
+            // The stand-in has no rotational dynamics: the test plays a perfect attitude hold of the command.
+            foreach (var vehicle in Universe.CurrentSystem!.All.OfType<Vehicle>())
+                if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Last.Throttle > 0) vehicle.Attitude = flight.Last.Attitude;
         }
     }
 

@@ -151,6 +151,7 @@ internal static class LandingGuidanceController
         flight.Job?.Dispose();
         Flights.Remove(state);
         vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
         PlannedTrajectoryPublisher.Withdraw(vehicle);
     }
 
@@ -188,6 +189,7 @@ internal static class LandingGuidanceController
             flight.Phase = Phase.Done;
             vehicle.Throttle = 0f;
             flight.Last = new Command(0, 0, flight.Last.DirectionCci, flight.Last.Attitude);
+            AttitudeController.Release(vehicle);
             VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
             return;
         }
@@ -254,9 +256,12 @@ internal static class LandingGuidanceController
         Steer(vehicle, attitude);
     }
 
-    // The commanded attitude goes to the vehicle's attitude hold. The stand-in game has no rotational
-    // dynamics: the attitude is the vehicle's state, so the command is that state.
-    private static void Steer(Vehicle vehicle, doubleQuat attitude) => vehicle.Attitude = attitude;
+    // The commanded attitude goes to the steering entry (gimbals when the landing lets them steer, then fins and RCS).
+    private static void Steer(Vehicle vehicle, doubleQuat attitude)
+        => AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+        {
+            UseGimbals = VehicleAutopilotState.For(vehicle).LandingGimbalSteers,
+        });
 
     // The smallest turn of the current attitude that brings its body +X axis onto the direction (the roll is kept).
     private static doubleQuat Pointing(doubleQuat current, double3 direction)

@@ -113,4 +113,51 @@ public class LandNowTests
         Assert.Contains("G-FOLD FAILED TO START", GuidanceWindow.RefusedLine);
         Assert.Null(LandingGuidanceController.FlightOf(host.Vehicle));
     }
+
+    // A catch point 40 m up on a tower at the frame's origin; the set site 100 m east.
+    private static CatchAim TowerArm(GameHost host) => new()
+    {
+        Catcher = new Vehicle("Tower", host.Body, new PartTree(new Part("tower", 1000))), Body = host.Body,
+        LatDeg = 0, LonDeg = 0, AltitudeM = 40, SetLatDeg = 0, SetLonDeg = 100 / GameHost.Radius * 180 / Math.PI, Name = "ARM",
+    };
+
+    [Fact]
+    public void Catch_WithTheCatchersWaveOff_ClimbsThenDivertsToTheSetSite()
+    {
+        using var host = Hovering(60, eastM: -30);
+        LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Fly(25);
+        Assert.Equal("TOUCHDOWN", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var before = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(before.X * before.X + before.Y * before.Y), 0, 2);
+
+        ExternalContact.Report(host.Vehicle, ExternalContact.WaveOff, 2);
+        Fly(Dt);
+        Assert.Equal("WAVE-OFF CLIMB", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        Assert.False(ExternalContact.IsWaveOff(host.Vehicle));   // the report is used up
+        double lowest = double.PositiveInfinity;
+        for (int i = 0; i < 60; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
+        Assert.Equal("WAVE-OFF DIVERT", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        Assert.InRange(lowest, before.Z - 1, double.PositiveInfinity);
+        var after = Enu(host.Vehicle);
+        Assert.InRange(after.X, 98, 102);
+        Assert.InRange(after.Z, 88, 92);
+        Assert.Equal(CatchWaveOffPhase.Divert, flight.WaveOff!.Phase);
+    }
+
+    [Fact]
+    public void Catch_HeldByTheCatcher_EndsAndLetsGo()
+    {
+        using var host = Hovering(60, eastM: -30);
+        LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Fly(25);
+        ExternalContact.Report(host.Vehicle, ExternalContact.Held, 2);
+        Fly(Dt);
+        Assert.Equal(LandingGuidanceController.Phase.Done, LandingGuidanceController.FlightOf(host.Vehicle)!.Phase);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+        Assert.False(GuidanceWindow.ReadMode(host.Vehicle).Activity.AnyGuidanceLive);
+    }
 }

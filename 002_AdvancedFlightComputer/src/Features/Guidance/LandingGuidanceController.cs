@@ -9,7 +9,10 @@
  * acceleration, and published through PlannedTrajectories. After the plan's last node the vehicle
  * comes down at a slow sink rate until it rests on the ground; the mode then ends (DONE).
  * HOVER: holds an aim point (where the commit found the vehicle); Nudge moves the aim, and the
- * PD law flies to it. The frame is fixed at the commit: the body's turn during a landing is not
+ * PD law flies to it.
+ * CATCH (the 6-DoF landing onto a catch point set by SetCatch): flies over the point, then down onto
+ * it with the same law; the catcher's reports through ExternalContact decide the end: held or
+ * cradled ends the landing, a wave-off climbs straight up, then diverts to the set site and hovers. The frame is fixed at the commit: the body's turn during a landing is not
  * followed.
  */
 using System.Runtime.CompilerServices;
@@ -25,7 +28,7 @@ namespace AdvancedFlightComputer.Features.Guidance;
 /// <summary>The LAND NOW G-FOLD and HOVER controllers: per-vehicle flights driven from the vehicle tick.</summary>
 internal static class LandingGuidanceController
 {
-    internal enum Phase { Planning, Gfold, Settle, Hover, Done }
+    internal enum Phase { Planning, Gfold, Settle, Hover, Catch, WaveOff, Done }
 
     /// <summary>What the controller commands in one tick: the thrust (N), its throttle share and the attitude that points the thrust.</summary>
     internal readonly record struct Command(double ThrustN, double Throttle, double3 DirectionCci, doubleQuat Attitude);
@@ -56,6 +59,8 @@ internal static class LandingGuidanceController
         public double3 HoverAim;
         public Command Last;
         public string Note = "";
+        public CatchAim? Catch;
+        public CatchWaveOff? WaveOff;
     }
 
     // Sink rate after the plan's last node, down to the ground (m/s).
@@ -66,6 +71,12 @@ internal static class LandingGuidanceController
     private const double HoverTiltDeg = 30;
 
     private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
+    private static readonly ConditionalWeakTable<VehicleAutopilotState, CatchAim> Catches = new();
+
+    // A catch comes down onto its point from this height above it (m), once it is over the point within CatchOverM.
+    private const double CatchApproachUpM = 20, CatchOverM = 2;
+    // A wave-off climbs this far above the catch point before it diverts (m).
+    private const double WaveOffUpM = 50;
 
     /// <summary>Registers both controllers with the guidance hub.</summary>
     internal static void Register()
@@ -74,6 +85,15 @@ internal static class LandingGuidanceController
             state => IsLive(state, GuidanceModeId.GfoldHere), PhaseLabel, CommitGfold, Stop));
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.Hover,
             state => IsLive(state, GuidanceModeId.Hover), PhaseLabel, CommitHover, Stop));
+        GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.SixDofHere,
+            state => IsLive(state, GuidanceModeId.SixDofHere), PhaseLabel, CommitCatch, Stop));
+    }
+
+    /// <summary>Sets (or, with null, clears) the catch point the vehicle's next 6-DoF landing brings its catch fitting onto.</summary>
+    internal static void SetCatch(Vehicle vehicle, CatchAim? aim)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        if (aim is null) Catches.Remove(state); else Catches.AddOrUpdate(state, aim);
     }
 
     /// <summary>The vehicle's flight, if a landing mode flies it.</summary>
@@ -90,6 +110,8 @@ internal static class LandingGuidanceController
                 Phase.Planning or Phase.Gfold => "G-FOLD",
                 Phase.Settle => "LANDING BURN",
                 Phase.Hover => "HOVER",
+                Phase.Catch => "TOUCHDOWN",
+                Phase.WaveOff => flight.WaveOff?.Phase == CatchWaveOffPhase.Climb ? "WAVE-OFF CLIMB" : "WAVE-OFF DIVERT",
                 _ => "DONE",
             };
 
@@ -126,6 +148,17 @@ internal static class LandingGuidanceController
         var frame = FrameAt(body, lla.X, lla.Y);
         var flight = Start(state, GuidanceModeId.Hover, frame, Phase.Hover);
         flight.HoverAim = frame.ToEnu(vehicle.PositionCci);
+    }
+
+    // The 6-DoF landing onto a catch point: only a set catch point can be flown here.
+    private static void CommitCatch(Vehicle vehicle, Orbit orbit, IParentBody body)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        if (!Catches.TryGetValue(state, out var aim)) throw new InvalidOperationException("NO CATCH POINT SET");
+        if (!(vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust > 0)) throw new InvalidOperationException("NO LIT ENGINE");
+        var flight = Start(state, GuidanceModeId.SixDofHere, FrameAt(aim.Body, aim.LatDeg, aim.LonDeg), Phase.Catch);
+        flight.Catch = aim;
+        ExternalContact.ConsumeWaveOff(vehicle);
     }
 
     private static Flight Start(VehicleAutopilotState state, GuidanceModeId mode, GroundFrame frame, Phase phase)
@@ -167,15 +200,26 @@ internal static class LandingGuidanceController
         switch (flight.Phase)
         {
             case Phase.Planning:
-                Adopt(flight, r);
+                Adopt(flight, r, now);
                 // While the plan is solved, the vertical and horizontal speed are held at zero.
                 accel = new double3(0, 0, g) - v * HoverKd;
                 break;
             case Phase.Gfold:
-                Adopt(flight, r);
+                Adopt(flight, r, now);
                 accel = Track(flight, state, now, r, v, g, out bool ended);
                 PublishPlan(vehicle, flight, now);
                 if (ended) { flight.Phase = Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
+                break;
+            case Phase.Catch or Phase.WaveOff:
+                accel = Hold(CatchStep(vehicle, flight, now, r), r, v, g);
+                if (flight.Phase == Phase.Done)
+                {
+                    vehicle.Throttle = 0f;
+                    flight.Last = new Command(0, 0, flight.Last.DirectionCci, flight.Last.Attitude);
+                    AttitudeController.Release(vehicle);
+                    VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
+                    return;
+                }
                 break;
             case Phase.Settle:
                 accel = new double3(0, 0, g) + (new double3(-HoverKp * r.X, -HoverKp * r.Y, -SettleSinkMs) - v) * HoverKd;
@@ -196,14 +240,62 @@ internal static class LandingGuidanceController
         CommandThrust(vehicle, flight, flight.Frame.VectorFromEnu(accel) * vehicle.TotalMass);
     }
 
+    // The catch's aim this tick. The catcher's reports about this vehicle decide: held or cradled ends the
+    // landing, a wave-off climbs straight up from the point, then diverts to the set site at that height
+    // and hovers there.
+    private static double3 CatchStep(Vehicle vehicle, Flight flight, double now, double3 r)
+    {
+        var aim = flight.Catch!;
+        double fitting = double.IsFinite(aim.FittingAboveComM) ? aim.FittingAboveComM : 0;
+        double pointZ = aim.AltitudeM - flight.Frame.Height - fitting;
+        if (flight.Phase == Phase.Catch)
+        {
+            if (ExternalContact.IsHeld(vehicle) || ExternalContact.IsCradled(vehicle))
+            {
+                aim.HeldSeen = true;
+                flight.Phase = Phase.Done;
+                return r;
+            }
+            if (ExternalContact.IsWaveOff(vehicle))
+            {
+                ExternalContact.ConsumeWaveOff(vehicle);
+                flight.WaveOff = new CatchWaveOff
+                {
+                    Catcher = aim.Catcher, PartId = aim.PartId, Spec = aim.Spec, Body = aim.Body, Phase = CatchWaveOffPhase.Climb,
+                    StartTime = now, CatchAltitudeM = aim.AltitudeM, HoverLatDeg = aim.SetLatDeg, HoverLonDeg = aim.SetLonDeg,
+                    HoverUpM = pointZ + WaveOffUpM, ApronLatDeg = aim.SetLatDeg, ApronLonDeg = aim.SetLonDeg, Hull = aim.Hull,
+                    Name = aim.Name, SetLatDeg = aim.SetLatDeg, SetLonDeg = aim.SetLonDeg,
+                };
+                flight.Note = "WAVED OFF BY " + aim.Catcher?.Id;
+                flight.Phase = Phase.WaveOff;
+            }
+            else
+            {
+                bool over = Math.Sqrt(r.X * r.X + r.Y * r.Y) <= CatchOverM;
+                return new double3(0, 0, over ? pointZ : pointZ + CatchApproachUpM);
+            }
+        }
+        var waveOff = flight.WaveOff!;
+        if (waveOff.Phase == CatchWaveOffPhase.Climb)
+        {
+            if (r.Z < waveOff.HoverUpM - 1) return new double3(r.X, r.Y, waveOff.HoverUpM);
+            waveOff.Phase = CatchWaveOffPhase.Divert;
+        }
+        var apron = FrameAt(aim.Body, waveOff.ApronLatDeg, waveOff.ApronLonDeg);
+        var over2 = flight.Frame.ToEnu(apron.Origin);
+        return new double3(over2.X, over2.Y, waveOff.HoverUpM);
+    }
+
     // Takes the solve's answer once it is ready; a job that fails leaves the vehicle holding with its reason noted.
-    private static void Adopt(Flight flight, double3 r)
+    private static void Adopt(Flight flight, double3 r, double now)
     {
         if (flight.Job is not { } job || !job.TryTakeResult(out var result, out bool final) || result is null) return;
         if (result.Status == GfoldSolveJob.Outcome.Ready && result.Trajectory is { IsUsable: true } plan)
         {
             flight.Plan = plan;
-            flight.PlanStart = job.SimTime;
+            // The vehicle held its place while the plan was solved, so the plan starts now from where it
+            // was solved; a plan adopted again in flight keeps the time it was solved for.
+            flight.PlanStart = flight.Phase == Phase.Planning ? now : job.SimTime;
             flight.Phase = Phase.Gfold;
         }
         else if (final && flight.Plan is null)

@@ -65,6 +65,8 @@ public class LandNowTests
     public void LandNowGfold_FromALowHover_PlanEndsOnTheSite_AndTheCommandsFollowIt()
     {
         using var host = Hovering(150, eastM: -60);
+        var leg = new KeyframeAnimationModule("LandingLeg", 2);
+        host.Vehicle.Parts.Root.Add(leg);
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.SiteLatDeg = 0;
         state.SiteLonDeg = 0;
@@ -95,6 +97,7 @@ public class LandNowTests
             worst = Math.Max(worst, (r - planned).Length());
         }
         Assert.InRange(worst, 0, 15);
+        Assert.Equal(2f, leg.TimeGoal);   // the leg is commanded down before the touchdown
 
         Fly(60);
         Assert.Equal(Phase.Done, flight.Phase);

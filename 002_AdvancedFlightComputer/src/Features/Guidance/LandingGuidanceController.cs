@@ -61,6 +61,7 @@ internal static class LandingGuidanceController
         public string Note = "";
         public CatchAim? Catch;
         public CatchWaveOff? WaveOff;
+        public bool LegsCommanded;
     }
 
     // Sink rate after the plan's last node, down to the ground (m/s).
@@ -228,6 +229,7 @@ internal static class LandingGuidanceController
                 accel = Hold(flight.HoverAim, r, v, g);
                 break;
         }
+        if (flight.Phase is Phase.Gfold or Phase.Settle) DeployLegs(vehicle, flight, state, now, r, v);
         if (flight.Phase == Phase.Settle && vehicle.Situation != VehicleSituation.Flying)
         {
             flight.Phase = Phase.Done;
@@ -284,6 +286,20 @@ internal static class LandingGuidanceController
         var apron = FrameAt(aim.Body, waveOff.ApronLatDeg, waveOff.ApronLonDeg);
         var over2 = flight.Frame.ToEnu(apron.Origin);
         return new double3(over2.X, over2.Y, waveOff.HoverUpM);
+    }
+
+    // With LegsAutoDeploy on, a landing deploys every landing leg once, when its time to the touchdown is
+    // the legs' stroke plus LegsDeployBufferS: the plan's time left, or without a plan the fall at the
+    // present sink rate (at least the settle's).
+    private static void DeployLegs(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v)
+    {
+        if (flight.LegsCommanded || !state.LegsAutoDeploy) return;
+        double toGo = flight.Phase == Phase.Gfold && flight.Plan is { } plan
+            ? flight.PlanStart + plan.TimeOfFlight - now
+            : Math.Max(r.Z, 0) / Math.Max(-v.Z, SettleSinkMs);
+        if (toGo > KsaLandingLegs.DeploySeconds(vehicle) + state.LegsDeployBufferS) return;
+        flight.LegsCommanded = true;
+        KsaLandingLegs.DeployAll(vehicle);
     }
 
     // Takes the solve's answer once it is ready; a job that fails leaves the vehicle holding with its reason noted.

@@ -1,0 +1,166 @@
+using AdvancedFlightComputer.Api;
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+using Phase = AdvancedFlightComputer.Features.Guidance.LandingGuidanceController.Phase;
+
+namespace AdvancedFlightComputer.Tests.Land;
+
+/// <summary>LAND NOW (G-FOLD here) and HOVER, committed through the guidance hub and flown on the vehicle tick.</summary>
+[Collection(GameHostCollection.Name)]
+public class LandNowTests
+{
+    private const double Dt = 0.05;
+
+    // The booster lit, the vehicle still in the air above the equator at longitude 0.
+    private static GameHost Hovering(double height, double eastM = 0)
+    {
+        var host = new GameHost();
+        host.Vehicle.Parts.SequenceList.ActivateNextSequence(host.Vehicle);
+        double lon = eastM / GameHost.Radius;
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(),
+            new double3(Math.Cos(lon), Math.Sin(lon), 0) * (GameHost.Radius + height), double3.Zero);
+        return host;
+    }
+
+    private static void Fly(double seconds)
+    {
+        for (double t = 0; t < seconds; t += Dt)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+            // The stand-in has no rotational dynamics: the test plays a perfect attitude hold of the command.
+            foreach (var vehicle in Universe.CurrentSystem!.All.OfType<Vehicle>())
+                if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Last.Throttle > 0) vehicle.Attitude = flight.Last.Attitude;
+        }
+    }
+
+    private static double3 Enu(Vehicle vehicle) =>
+        LandingGuidanceController.FrameAt(vehicle.Parent, 0, 0).ToEnu(vehicle.PositionCci);
+
+    [Fact]
+    public void Hover_HoldsItsHeight_WhileANudgeMovesIt()
+    {
+        using var host = Hovering(100);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.Hover, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Assert.Equal("HOVER", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+
+        Fly(20);
+        Assert.InRange(Enu(host.Vehicle).Z, 99, 101);
+        Assert.InRange(LandingGuidanceController.FlightOf(host.Vehicle)!.Last.Throttle, 0.05, 0.95);
+
+        VehicleAutopilotState.For(host.Vehicle).TermNudgeStep = 2;
+        Assert.True(LandingGuidanceController.Nudge(host.Vehicle, east: 5, north: 0, up: 0));
+        double lowest = double.PositiveInfinity;
+        for (int i = 0; i < 30; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
+        var at = Enu(host.Vehicle);
+        Assert.InRange(at.X, 9, 11);
+        Assert.InRange(at.Y, -0.5, 0.5);
+        Assert.InRange(lowest, 98, 101);
+    }
+
+    [Fact]
+    public void LandNowGfold_FromALowHover_PlanEndsOnTheSite_AndTheCommandsFollowIt()
+    {
+        using var host = Hovering(150, eastM: -60);
+        var leg = new KeyframeAnimationModule("LandingLeg", 2);
+        host.Vehicle.Parts.Root.Add(leg);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.SiteLatDeg = 0;
+        state.SiteLonDeg = 0;
+        state.GfoldNodes = 20;
+        state.GfoldSolveTimeLimitS = 0;
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        for (int i = 0; i < 500 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(10); }
+        Assert.Equal(Phase.Gfold, flight.Phase);
+        Assert.Equal("G-FOLD", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var plan = flight.Plan!;
+        int last = 3 * (plan.Nodes - 1);
+        Assert.InRange(Math.Sqrt(plan.Position[last + 1] * plan.Position[last + 1] + plan.Position[last + 2] * plan.Position[last + 2]), 0, 1);
+        Fly(Dt);
+        Assert.False(PlannedTrajectories.Get(host.Vehicle).IsEmpty);
+
+        // The commands follow the plan: the vehicle stays near the planned path all the way down.
+        double worst = 0;
+        while (flight.Phase == Phase.Gfold)
+        {
+            Fly(Dt);
+            double t = Universe.GetElapsedSeconds() - flight.PlanStart;
+            if (t >= plan.TimeOfFlight) break;
+            int k = (int)Math.Round(t / (plan.TimeOfFlight / (plan.Nodes - 1)));
+            var r = Enu(host.Vehicle);
+            double3 planned = new(plan.Position[3 * k + 1], plan.Position[3 * k + 2], plan.Position[3 * k]);
+            worst = Math.Max(worst, (r - planned).Length());
+        }
+        Assert.InRange(worst, 0, 15);
+        Assert.Equal(2f, leg.TimeGoal);   // the leg is commanded down before the touchdown
+
+        Fly(60);
+        Assert.Equal(Phase.Done, flight.Phase);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
+        var down = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+    }
+
+    [Fact]
+    public void LandNow_WithNoLitEngine_IsRefused()
+    {
+        using var host = new GameHost();
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + 500, 0, 0), double3.Zero);
+        Assert.False(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false));
+        Assert.Contains("G-FOLD FAILED TO START", GuidanceWindow.RefusedLine);
+        Assert.Null(LandingGuidanceController.FlightOf(host.Vehicle));
+    }
+
+    // A catch point 40 m up on a tower at the frame's origin; the set site 100 m east.
+    private static CatchAim TowerArm(GameHost host) => new()
+    {
+        Catcher = new Vehicle("Tower", host.Body, new PartTree(new Part("tower", 1000))), Body = host.Body,
+        LatDeg = 0, LonDeg = 0, AltitudeM = 40, SetLatDeg = 0, SetLonDeg = 100 / GameHost.Radius * 180 / Math.PI, Name = "ARM",
+    };
+
+    [Fact]
+    public void Catch_WithTheCatchersWaveOff_ClimbsThenDivertsToTheSetSite()
+    {
+        using var host = Hovering(60, eastM: -30);
+        LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Fly(25);
+        Assert.Equal("TOUCHDOWN", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var before = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(before.X * before.X + before.Y * before.Y), 0, 2);
+
+        ExternalContact.Report(host.Vehicle, ExternalContact.WaveOff, 2);
+        Fly(Dt);
+        Assert.Equal("WAVE-OFF CLIMB", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        Assert.False(ExternalContact.IsWaveOff(host.Vehicle));   // the report is used up
+        double lowest = double.PositiveInfinity;
+        for (int i = 0; i < 60; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
+        Assert.Equal("WAVE-OFF DIVERT", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        Assert.InRange(lowest, before.Z - 1, double.PositiveInfinity);
+        var after = Enu(host.Vehicle);
+        Assert.InRange(after.X, 98, 102);
+        Assert.InRange(after.Z, 88, 92);
+        Assert.Equal(CatchWaveOffPhase.Divert, flight.WaveOff!.Phase);
+    }
+
+    [Fact]
+    public void Catch_HeldByTheCatcher_EndsAndLetsGo()
+    {
+        using var host = Hovering(60, eastM: -30);
+        LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Fly(25);
+        ExternalContact.Report(host.Vehicle, ExternalContact.Held, 2);
+        Fly(Dt);
+        Assert.Equal(LandingGuidanceController.Phase.Done, LandingGuidanceController.FlightOf(host.Vehicle)!.Phase);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+        Assert.False(GuidanceWindow.ReadMode(host.Vehicle).Activity.AnyGuidanceLive);
+    }
+}

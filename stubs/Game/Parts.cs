@@ -648,6 +648,10 @@ public sealed class PartTree
 
     internal Span<RocketState> RocketStates =>
         ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<RocketState>.Empty;
+
+    private SequencePerformanceList? _performance;
+    /// <summary>The tree's staged full-throttle drain, recomputed on request.</summary>
+    public SequencePerformanceList PerformanceSequences => _performance ??= new SequencePerformanceList(this);
 }
 
 // ---- staged performance ----

@@ -103,6 +103,7 @@ internal sealed class AfcMod
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        StageThrottleLimits.ApplyPatch(harmony); // Ascent: the drain simulation records each phase's throttle limits
     }
 
     private static void Load()

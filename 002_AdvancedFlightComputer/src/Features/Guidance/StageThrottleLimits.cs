@@ -10,6 +10,7 @@ using System.Reflection.Emit;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using HarmonyLib;
+using static Brutal.Logging.DefaultCategory;
 using KSA;
 
 namespace AdvancedFlightComputer.Features.Guidance;

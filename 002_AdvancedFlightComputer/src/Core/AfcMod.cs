@@ -11,6 +11,7 @@
  */
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
@@ -82,6 +83,7 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        AscentUpfgController.Reset(); // Ascent
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
@@ -128,6 +130,9 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
+        // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
+        GuidanceWindow.RegisterMode(AscentUpfgController.Hooks());
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += AscentUpfgController.Tick;
     }
 
     // The per-save state of the world that is being left.
@@ -136,6 +141,7 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        AscentUpfgController.Reset(); // Ascent
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

@@ -1,0 +1,210 @@
+/*
+ * The CAT-S / UPFG ascent: the controller behind the AscentUpfg mode. A commit on the pad arms the
+ * launch; with AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
+ * fires and the craft climbs straight up until it clears the turn-start height, then UPFG steers it
+ * to the target orbit's periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its
+ * inclination, passing every vehicle tick from the vehicle's state. Near the end the terminal
+ * cutoff picks the throttle that meets the target energy, the escape guard cuts an overrun, and at
+ * cutoff the engines go to idle and the mode ends. Each tick's pitch, heading and throttle are kept
+ * for the page and the run to print.
+ */
+using AdvancedFlightComputer.Features.Ui.Logic;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Features.Guidance.Upfg;
+
+/// <summary>What the ascent commanded on one tick.</summary>
+internal readonly record struct AscentCommand(string Phase, double PitchDeg, double HeadingDeg, double Throttle,
+    double TgoS, double AltitudeKm, double SpeedMs);
+
+internal static class AscentUpfgController
+{
+    /// <summary>The climb stays vertical until this speed (m/s), whatever the turn-start height.</summary>
+    private const double VerticalSpeedMs = 60.0;
+
+    private sealed class Flight
+    {
+        public required VehicleAutopilotState State;
+        public string Phase = "ARMED";
+        public UpfgMemory Memory;
+        public UpfgTarget Target;
+        public double Throttle = 1.0;
+        public double3 Direction;
+        public AscentCommand Last;
+        public double LastTime = double.NaN;
+    }
+
+    private static readonly Dictionary<Vehicle, Flight> _flights = new();
+    private static readonly Dictionary<string, AscentCommand> _ended = new(StringComparer.Ordinal);
+
+    /// <summary>The AscentUpfg mode's hooks, for GuidanceWindow.RegisterMode.</summary>
+    internal static GuidanceModeHooks Hooks() => new(
+        GuidanceModeId.AscentUpfg,
+        IsLive: state => _flights.Values.Any(f => f.State == state),
+        PhaseLabel: state => _flights.Values.FirstOrDefault(f => f.State == state)?.Phase ?? "",
+        Commit: (vehicle, _, _) => Commit(vehicle),
+        Stop: Stop,
+        Readout: (vehicle, _) => _flights.TryGetValue(vehicle, out var f)
+            ? new ModeLiveReadout(f.Last.TgoS, "TGO", Array.Empty<HeadValue>(), false)
+            : new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), false));
+
+    /// <summary>Arms the ascent on the vehicle toward its settings' target orbit.</summary>
+    internal static void Commit(Vehicle vehicle)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        _ended.Remove(vehicle.Id);
+        _flights[vehicle] = new Flight { State = state, Target = TargetOf(vehicle, state) };
+    }
+
+    /// <summary>Ends the ascent on the vehicle: the engines go to idle.</summary>
+    internal static void Stop(Vehicle vehicle)
+    {
+        if (!_flights.Remove(vehicle)) return;
+        vehicle.Throttle = 0f;
+    }
+
+    /// <summary>Whether an ascent flies (or is armed) on the vehicle.</summary>
+    internal static bool Flies(Vehicle vehicle) => _flights.ContainsKey(vehicle);
+
+    /// <summary>The last tick's command of the vehicle's ascent; the cutoff one once it ended.</summary>
+    internal static AscentCommand? Last(Vehicle vehicle) =>
+        _flights.TryGetValue(vehicle, out var f) ? f.Last : _ended.TryGetValue(vehicle.Id, out var c) ? c : null;
+
+    internal static void Reset()
+    {
+        _flights.Clear();
+        _ended.Clear();
+    }
+
+    /// <summary>One vehicle tick: commands the next step of the ascent from the vehicle's state.</summary>
+    internal static void Tick(Vehicle vehicle)
+    {
+        if (!_flights.TryGetValue(vehicle, out var f)) return;
+        double t = Universe.GetElapsedSeconds();
+        double dt = double.IsFinite(f.LastTime) ? t - f.LastTime : 0.1;
+        if (dt <= 0) return;
+        f.LastTime = t;
+
+        var body = vehicle.Parent;
+        double3 r = vehicle.PositionCci, v = vehicle.VelocityCci;
+        double3 up = double3.Normalize(r);
+        double altitude = r.Length() - body.MeanRadius;
+
+        if (f.Phase == "ARMED")
+        {
+            // Lift-off: the first row fires under full throttle.
+            if (!vehicle.LitRockets().Any()) vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+            f.Phase = "VERTICAL";
+        }
+        // A burnt-out stage gives way to the next row.
+        if (!vehicle.LitRockets().Any() && f.Phase != "CUTOFF")
+            vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+
+        if (f.Phase == "VERTICAL")
+        {
+            f.Direction = up;
+            f.Throttle = 1.0;
+            if (altitude > f.State.TurnStartAltKm * 1000.0 && double3.Dot(v, up) > VerticalSpeedMs) f.Phase = "UPFG";
+        }
+        else if (f.Phase is "UPFG" or "TERMINAL")
+        {
+            Steer(vehicle, f, r, v, t, dt);
+        }
+
+        if (f.Phase == "CUTOFF")
+        {
+            f.Throttle = 0.0;
+            vehicle.Throttle = 0f;
+            f.Last = Command(f, r, v, altitude);
+            _ended[vehicle.Id] = f.Last;
+            _flights.Remove(vehicle);
+            return;
+        }
+        vehicle.Attitude = Vehicle.PointingAlong(f.Direction);
+        vehicle.Throttle = (float)f.Throttle;
+        f.Last = Command(f, r, v, altitude);
+    }
+
+    private static void Steer(Vehicle vehicle, Flight f, double3 r, double3 v, double t, double dt)
+    {
+        var body = vehicle.Parent;
+        var model = StageThrottleLimits.BuildForConvex(vehicle, (float)vehicle.AmbientPressure, [vehicle.AmbientPressure], []);
+        if (model.Stages.Count == 0)
+        {
+            f.Phase = "CUTOFF";
+            return;
+        }
+        double mass = vehicle.TotalMass;
+        var steer = f.Memory.Ready
+            ? Upfg.Step(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory)
+            : Upfg.Converge(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory);
+        if (double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
+        if (f.Direction == double3.Zero) f.Direction = double3.Normalize(r);
+
+        var stage = model.Stages[0];
+        double floor = stage.DrainThrottle?.Minimum ?? 0.0;
+        double thrustNow = vehicle.LitRockets().Sum(x => x.Thrust);
+        double peKm = f.State.PeKm, apKm = Math.Max(f.State.ApKm, f.State.PeKm);
+        if (AscentEscapeGuard.ShouldCutForEscape(body.MeanRadius, peKm, apKm, body.Mu, r.Length(), double3.Dot(v, v), out _, out _))
+        {
+            f.Phase = "CUTOFF";
+            return;
+        }
+        if (steer.Tgo <= AscentTerminalCutoff.EnergyGateSeconds) f.Phase = "TERMINAL";
+        double throttle = AscentTerminalCutoff.Evaluate(steer.Tgo, dt, floor, 1.0,
+            hasOrbit: true, body.Mu, body.MeanRadius, peKm, apKm, r.Length(), v.Length(),
+            double3.Dot(v, f.Direction), thrustNow / mass, out bool cutNow);
+        if (cutNow || steer.Tgo <= 0 && f.Phase == "TERMINAL")
+        {
+            f.Phase = "CUTOFF";
+            return;
+        }
+        f.Throttle = throttle;
+    }
+
+    private static AscentCommand Command(Flight f, double3 r, double3 v, double altitude)
+    {
+        var (pitch, heading) = PitchHeading(r, f.Direction);
+        return new AscentCommand(f.Phase, pitch, heading, f.Throttle, f.Memory.Ready ? f.Memory.Tgo : double.NaN,
+            altitude / 1000.0, v.Length());
+    }
+
+    /// <summary>Pitch above the local horizon and heading from north (degrees) of a direction at r.</summary>
+    internal static (double PitchDeg, double HeadingDeg) PitchHeading(double3 r, double3 direction)
+    {
+        double3 up = double3.Normalize(r);
+        double3 d = double3.NormalizeOrZero(direction);
+        double3 east = double3.NormalizeOrZero(double3.Cross(double3.UnitZ, up));
+        if (east == double3.Zero) east = double3.UnitY;
+        double3 north = double3.Cross(up, east);
+        double pitch = Math.Asin(Math.Clamp(double3.Dot(d, up), -1.0, 1.0)) * 180.0 / Math.PI;
+        double heading = Math.Atan2(double3.Dot(d, east), double3.Dot(d, north)) * 180.0 / Math.PI;
+        return (pitch, heading < 0 ? heading + 360.0 : heading);
+    }
+
+    /// <summary>
+    /// The target: the periapsis of the settings' orbit, reached horizontally, in the plane of the
+    /// settings' inclination through the launch site (ascending, or descending when asked). A
+    /// site further from the equator than the inclination flies the lowest plane it can.
+    /// </summary>
+    internal static UpfgTarget TargetOf(Vehicle vehicle, VehicleAutopilotState state)
+    {
+        var body = vehicle.Parent;
+        double rp = body.MeanRadius + state.PeKm * 1000.0;
+        double ra = body.MeanRadius + Math.Max(state.ApKm, state.PeKm) * 1000.0;
+        double a = 0.5 * (rp + ra);
+        double speed = Math.Sqrt(body.Mu * (2.0 / rp - 1.0 / a));
+        double3 up = double3.Normalize(vehicle.PositionCci);
+        double3 east = double3.NormalizeOrZero(double3.Cross(double3.UnitZ, up));
+        if (east == double3.Zero) east = double3.UnitY;
+        double3 north = double3.Cross(up, east);
+        double cosLat = Math.Sqrt(Math.Max(0.0, 1.0 - up.Z * up.Z));
+        double cosInc = Math.Cos(state.IncDeg * Math.PI / 180.0);
+        double cosBeta = cosLat > 1e-9 ? Math.Clamp(cosInc / cosLat, -1.0, 1.0) : 0.0;
+        double sinBeta = Math.Sqrt(1.0 - cosBeta * cosBeta) * (state.LaunchDescending ? 1.0 : -1.0);
+        // The orbit normal: its z part is cos(inc); a flight east along it has h along north.
+        double3 normal = double3.Normalize(cosBeta * north + sinBeta * east);
+        return new UpfgTarget(rp, speed, 0.0, -normal);
+    }
+}

@@ -1,0 +1,66 @@
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Guidance.Upfg;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Tests.Ascent;
+
+[Collection(GameHostCollection.Name)]
+public sealed class UpfgAscentTests
+{
+    [Fact]
+    public void PadToCircularOrbitStartsVerticalTurnsOverAndCutsOffAtTheTarget()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.PeKm = 200;
+        state.ApKm = 200;
+        state.IncDeg = 0;
+        AscentUpfgController.Commit(host.Vehicle);
+
+        var commands = new List<AscentCommand>();
+        for (int i = 0; i < 3000 && AscentUpfgController.Flies(host.Vehicle); i++)
+        {
+            Program.RunFrame(0.5);
+            if (AscentUpfgController.Last(host.Vehicle) is { } c) commands.Add(c);
+        }
+
+        Assert.False(AscentUpfgController.Flies(host.Vehicle));
+        Assert.Equal("VERTICAL", commands[0].Phase);
+        Assert.True(commands[0].PitchDeg > 89.9);
+        var upfg = commands.Where(c => c.Phase == "UPFG").ToList();
+        Assert.NotEmpty(upfg);
+        Assert.True(upfg[^1].PitchDeg < upfg[0].PitchDeg - 30, $"pitch {upfg[0].PitchDeg:F1} -> {upfg[^1].PitchDeg:F1}");
+        Assert.Equal("CUTOFF", commands[^1].Phase);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+
+        double r = host.Vehicle.PositionCci.Length();
+        double v = host.Vehicle.VelocityCci.Length();
+        double mu = host.Body.Mu;
+        double target = GameHost.Radius + 200_000;
+        double energy = 0.5 * v * v - mu / r;
+        Assert.InRange(energy / (-0.5 * mu / target), 0.98, 1.02);
+        Assert.InRange(r, target - 5_000, target + 5_000);
+        // Horizontal at cutoff, within a degree and a half.
+        double3 up = host.Vehicle.PositionCci / r;
+        Assert.InRange(Math.Asin(double3.Dot(host.Vehicle.VelocityCci, up) / v) * 180 / Math.PI, -1.5, 1.5);
+    }
+
+    [Theory]
+    [InlineData(0.0, false, 90.0)]   // equatorial, eastward
+    [InlineData(30.0, false, 60.0)]  // ascending: north of east
+    [InlineData(30.0, true, 120.0)]  // descending: south of east
+    public void TargetPlaneHeadsAlongTheInclination(double incDeg, bool descending, double headingDeg)
+    {
+        using var host = new GameHost(loadMod: false);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.IncDeg = incDeg;
+        state.LaunchDescending = descending;
+        var target = AscentUpfgController.TargetOf(host.Vehicle, state);
+        double3 r = host.Vehicle.PositionCci;
+        double3 along = double3.Cross(double3.Normalize(r), target.Iy);
+        var (_, heading) = AscentUpfgController.PitchHeading(r, along);
+        Assert.Equal(headingDeg, heading, 3);
+    }
+}

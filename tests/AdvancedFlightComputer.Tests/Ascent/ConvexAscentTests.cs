@@ -1,0 +1,55 @@
+using AdvancedFlightComputer.Guidance.Scvx.Ascent;
+
+namespace AdvancedFlightComputer.Tests.Ascent;
+
+public sealed class ConvexAscentTests
+{
+    private const double Mu = 9.81e12, Radius = 1e6;
+
+    private static AscentProblem Problem(double targetKm, double upperPropellant) => new()
+    {
+        Mu = Mu, BodyRadius = Radius, Omega = 0, GroundRadius = Radius,
+        R0 = [Radius, 0, 0], V0 = [0, 0, 0], M0 = 11_500,
+        Stages =
+        [
+            new AscentStage { PropellantMass = 8_000, JettisonMass = 1_000, LiquidThrust = 250_000, LiquidMassFlow = 100 },
+            new AscentStage { PropellantMass = upperPropellant, LiquidThrust = 60_000, LiquidMassFlow = 20 },
+        ],
+        Atmosphere = VacuumAscentAtmosphere.Instance,
+        TargetRadius = Radius + targetKm * 1000, TargetSpeed = Math.Sqrt(Mu / (Radius + targetKm * 1000)),
+        PlaneNormal = [0, 0, 1],
+        Settings = new AscentSettings { NodesPerStage = 8, ThrottleMin = 0.5, MaxIterations = 30 },
+    };
+
+    [Fact]
+    public void TwoStageSolveReachesTheTargetEnergyWithinItsThrottleLimits()
+    {
+        var p = Problem(200, 2_000);
+        var s = AscentSolver.Solve(p, out string why);
+
+        Assert.NotNull(s);
+        Assert.True(s.Usable, why);
+        Assert.Equal(16, s.Nodes);
+        Assert.Equal([0, 1], s.NodeStage.Distinct());
+        int e = (s.Nodes - 1) * 3;
+        double r = Math.Sqrt(s.Position[e] * s.Position[e] + s.Position[e + 1] * s.Position[e + 1] + s.Position[e + 2] * s.Position[e + 2]);
+        double v2 = s.Velocity[e] * s.Velocity[e] + s.Velocity[e + 1] * s.Velocity[e + 1] + s.Velocity[e + 2] * s.Velocity[e + 2];
+        double energy = 0.5 * v2 - Mu / r;
+        Assert.InRange(energy / (-0.5 * Mu / p.TargetRadius), 0.99, 1.01);
+        for (int i = 0; i < s.Nodes; i++)
+        {
+            double u = Math.Sqrt(s.Throttle[i * 3] * s.Throttle[i * 3] + s.Throttle[i * 3 + 1] * s.Throttle[i * 3 + 1] + s.Throttle[i * 3 + 2] * s.Throttle[i * 3 + 2]);
+            Assert.InRange(u, 0.5 - 1e-3, 1 + 1e-3);
+        }
+    }
+
+    [Fact]
+    public void StackShortOfTheTargetIsNotUsable()
+    {
+        var s = AscentSolver.Solve(Problem(200, 300), out string why);
+
+        Assert.NotNull(s);
+        Assert.False(s.Usable);
+        Assert.StartsWith("the stack cannot reach the target", why);
+    }
+}

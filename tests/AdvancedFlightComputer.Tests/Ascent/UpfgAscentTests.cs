@@ -1,5 +1,6 @@
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
+using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
 using KSA;
@@ -17,7 +18,9 @@ public sealed class UpfgAscentTests
         state.PeKm = 200;
         state.ApKm = 200;
         state.IncDeg = 0;
+        GuidanceWindow.BeginConsoleFrame(host.Vehicle);
         AscentUpfgController.Commit(host.Vehicle);
+        Assert.Equal("LAUNCH FLOWN BY AFC", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
 
         var commands = new List<AscentCommand>();
         for (int i = 0; i < 3000 && AscentUpfgController.Flies(host.Vehicle); i++)
@@ -45,6 +48,15 @@ public sealed class UpfgAscentTests
         // Horizontal at cutoff, within a degree and a half.
         double3 up = host.Vehicle.PositionCci / r;
         Assert.InRange(Math.Asin(double3.Dot(host.Vehicle.VelocityCci, up) / v) * 180 / Math.PI, -1.5, 1.5);
+
+        // The head's end of the ascent: it ended at cutoff, and the page's launch note is gone.
+        var orbit = host.Vehicle.Orbit!;
+        GuidanceWindow.NoteAscentEnded(new SituationFacts(CraftSituation.Orbit, host.Body.Id,
+            (orbit.Periapsis - GameHost.Radius) / 1000, (orbit.Apoapsis - GameHost.Radius) / 1000));
+        Assert.True(GuidanceWindow.AscentCutoffDone);
+        Assert.Equal("", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
+        GuidanceWindow.ForgetFlownAscent();
+        Assert.False(GuidanceWindow.AscentCutoffDone);
     }
 
     [Theory]

@@ -18,3 +18,10 @@ namespace KSA.Guidance.Types
     /// <summary>Anchors the namespace; nothing of it is called.</summary>
     public static class NamespaceAnchor { }
 }
+
+// HandFlying imports Brutal.Localization and uses nothing from it.
+namespace Brutal.Localization
+{
+    /// <summary>Anchors the namespace; nothing of it is called.</summary>
+    public static class NamespaceAnchor { }
+}

@@ -122,6 +122,9 @@ public static class Universe
 
     public static UniverseTime GetElapsedTime() => _time;
     public static double GetElapsedSeconds() => _time.Seconds();
+    /// <summary>The time warp factor: 1 at real time.</summary>
+    public static double SimulationSpeed { get; set; } = 1.0;
+    public static double GetSimulationSpeed() => SimulationSpeed;
 
     /// <summary>Starts a new world at <paramref name="time"/> with the given system.</summary>
     public static void Start(CelestialSystem system, UniverseTime time)
@@ -175,6 +178,8 @@ public static class Program
     public static GameConsole? ConsoleWindow = new();
     public static Vehicle? ControlledVehicle { get; set; }
     public static bool IsEditorOpen { get; set; }
+    /// <summary>A vehicle is controlled and the flight view (not the editor) is up.</summary>
+    public static bool IsControlledVehicleActive => ControlledVehicle is not null && !IsEditorOpen;
 
     /// <summary>The loader's per-frame calls (the mods' BeforeGui and AfterGui).</summary>
     public static event Action<double>? BeforeGui;

@@ -83,6 +83,8 @@ internal sealed class AfcMod
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
         EditorBalanceWindow.Reset(); // Attitude
+        HandFlying.Reset(); // Attitude
+        HandFlying.RemoveGaugeEnum(); // Attitude: the PILOT buttons
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -104,6 +106,7 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
         EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
+        HandFlying.ApplyPatches(harmony); // Attitude: the PILOT gauge buttons
     }
 
     private static void Load()
@@ -136,6 +139,7 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
@@ -149,6 +153,8 @@ internal sealed class AfcMod
         StagingDetector.Reset(); // AutoStage
         RcsExecutor.ResetUiCache(); // RCS translation
         RcsCommandChannel.Reset(); // RCS translation
+        HandFlying.Reset(); // Attitude
+        KsaRcsTorqueControl.Reset(); // Attitude: the published pulses
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

@@ -164,6 +164,95 @@ internal static class HandFlying
         slot.Hidden = ThrusterMapFlags.None;
     }
 
+    /// <summary>
+    /// The per-frame law, run on each vehicle tick. It hands back the keys hidden on the last tick
+    /// (stock has prepared its inputs by now), and while AFC hand flying is on and no guidance loop
+    /// holds the controls it reads the held rotation keys, hides them from stock, and flies them:
+    /// each held axis aims at the full rate <see cref="MaxRateDegS"/> in its sense, reached at the
+    /// selected share of the expected acceleration (AdmissibleAim); a released axis comes back to
+    /// rest at the same acceleration. The model rate turns the target attitude, whose lead over the
+    /// craft is damped past <see cref="SoftLeadDeg"/>, and the attitude controller steers to it.
+    /// </summary>
+    internal static void Tick(Vehicle vehicle)
+    {
+        AfterPrepare(vehicle);
+        if (Inputs == null || vehicle == null || vehicle.IsDisposed)
+            return;
+        var state = VehicleAutopilotState.TryGet(vehicle, out var s) ? s : null;
+        var live = Slots.TryGetValue(vehicle, out var existing) && existing.Active;
+        if (state is not { HandFlyAfc: true } || state.ControlAcquired)
+        {
+            if (live)
+                StandDown(vehicle, release: state is not { ControlAcquired: true });
+            return;
+        }
+        if (!live && !VehicleControlOwnership.Claim(vehicle, ControlClaimant.HandFlying))
+            return;
+
+        var slot = Slots.GetValue(vehicle, static _ => new Slot());
+        var now = Universe.GetElapsedTime().Seconds();
+        var attitude = vehicle.GetAsmb2Cci();
+        if (!slot.Active)
+        {
+            slot.Active = true;
+            slot.Target = slot.Raw = attitude;
+            slot.FiltRateCci = double3.Zero;
+            slot.RateModel = double3.Zero;
+            slot.Log = HandFlyingLog.Start(vehicle, state.HandFlyShare);
+        }
+        var dt = double.IsFinite(slot.LastT) && now > slot.LastT ? now - slot.LastT : 0.0;
+        slot.LastT = now;
+
+        // The held keys leave stock's inputs until the next tick hands them back.
+        var inputs = Inputs(vehicle);
+        var keys = (inputs?.ThrusterCommandFlags ?? ThrusterMapFlags.None) & RotationKeys;
+        if (inputs != null)
+            inputs.ThrusterCommandFlags &= ~keys;
+        slot.Hidden |= keys;
+
+        // Keys in stock's control frame (roll, pitch, yaw) onto the model axes: pitch about mx,
+        // yaw about my, roll about mz.
+        var keyAxes = new double3(KeyAxis(keys, ThrusterMapFlags.RollRight, ThrusterMapFlags.RollLeft),
+            KeyAxis(keys, ThrusterMapFlags.PitchUp, ThrusterMapFlags.PitchDown),
+            KeyAxis(keys, ThrusterMapFlags.YawRight, ThrusterMapFlags.YawLeft));
+        var want = new double3(keyAxes.Y, keyAxes.Z, keyAxes.X);
+        var spare = AttitudeController.Last(vehicle).SpareAccelRadS2;
+        var scale = new ShareScale { share = state.HandFlyShare, fallback = FallbackAccelDegS2 * Math.PI / 180.0 };
+        var accel = new double3(ShareOfAccel(spare.X, ref scale), ShareOfAccel(spare.Y, ref scale), ShareOfAccel(spare.Z, ref scale));
+        var cap = MaxRateDegS * Math.PI / 180.0;
+        double Step(double wantAxis, double accelAxis, double craft)
+        {
+            var aim = AdmissibleAim(wantAxis, cap, accelAxis, craft);
+            return craft + Math.Clamp(aim - craft, -accelAxis * dt, accelAxis * dt);
+        }
+        slot.RateModel = new double3(Step(want.X, accel.X, slot.RateModel.X), Step(want.Y, accel.Y, slot.RateModel.Y),
+            Step(want.Z, accel.Z, slot.RateModel.Z));
+
+        KsaFrameBridge.BodyAxes(vehicle, out var mx, out var my, out var mz);
+        var rateCci = Double3Ex.Transform(slot.RateModel.X * mx + slot.RateModel.Y * my + slot.RateModel.Z * mz, attitude);
+        var leadCci = Double3Ex.Transform(RotationVector(attitude, slot.Target), attitude);
+        rateCci = DampLeadRate(rateCci, leadCci, SoftLeadDeg, MaxLeadDeg);
+        slot.Raw = Turned(slot.Raw, rateCci, dt);
+        slot.Target = Turned(slot.Target, rateCci, dt);
+        // The flown rate is the craft's, followed over FollowS for the log.
+        var flownCci = Double3Ex.Transform(vehicle.BodyRates, attitude);
+        slot.FiltRateCci += (flownCci - slot.FiltRateCci) * Math.Min(dt / FollowS, 1.0);
+
+        var report = AttitudeController.Steer(vehicle, slot.Target, rateCci, AttitudeController.Settings.Default with
+        {
+            BandwidthRadS = CommandOmega,
+            UseGimbals = vehicle.Throttle > 0f,
+        });
+        if (slot.Log != null && now - slot.LogAt >= LogEveryS)
+        {
+            slot.LogAt = now;
+            var flown = Double3Ex.Transform(slot.FiltRateCci, doubleQuat.Inverse(attitude));
+            slot.Log.Row(now, keyAxes, state.HandFlyShare, accel, slot.RateModel,
+                new double3(double3.Dot(flown, mx), double3.Dot(flown, my), double3.Dot(flown, mz)),
+                LeadDeg(attitude, slot.Target), report);
+        }
+    }
+
     // ---- the command model -----------------------------------------------------
 
     /// <summary>

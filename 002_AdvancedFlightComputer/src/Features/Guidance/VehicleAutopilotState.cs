@@ -56,6 +56,15 @@ internal sealed class VehicleAutopilotState
     /// <summary>Set when parts left the vehicle (a released fairing row), so the stage model is built again.</summary>
     public bool StageModelDirty;
 
+    /// <summary>Hand flying (the PILOT gauge's AFC button): held rotation keys command a rate through the attitude controller.</summary>
+    public bool HandFlyAfc;
+
+    /// <summary>The hand-flying share of the expected acceleration about an axis (the 30/50/80 % buttons).</summary>
+    public double HandFlyShare = 0.5;
+
+    /// <summary>Whether a guidance loop holds the vehicle's controls; hand flying then leaves the actuators to it.</summary>
+    public bool ControlAcquired;
+
     // The settings, one per GuidanceSettingSpecs key, at their spec's default.
     public double PeKm = GuidanceSettingSpecs.PeKm.Default;
     public double ApKm = GuidanceSettingSpecs.ApKm.Default;

@@ -2,7 +2,10 @@
 // pad, one vehicle with engines, RCS and two stages), the mod loaded through its loader attributes,
 // then frames: each frame steps the world, draws the game's menu bar (where the AFC menu appears)
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
-// text and the vehicle's state and commands are printed.
+// text and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
+// name, e.g. hold:PitchUp) holds that rotation key from its frame on. The flight computer gauge is
+// drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button.
+// At the end the mod's hand-flying log (commanded rate and torque split) is printed.
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
 using System.Reflection;
@@ -19,6 +22,8 @@ CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
 Console.WriteLine($"documents folder: {Constants.DocumentsFolderPath}");
 Vehicle vehicle = BuildWorld();
+Game.ShowGauge = true;
+ThrusterMapFlags held = ThrusterMapFlags.None;
 
 // The loader: the mod assembly's [StarMapMod] class, its attributed methods in the loader's order.
 Assembly modAssembly = Assembly.Load(new AssemblyName("AdvancedFlightComputer"));
@@ -36,7 +41,10 @@ int frames = args.Length + 1;
 for (int frame = 0; frame < frames; frame++)
 {
     string pressing = frame < args.Length ? args[frame] : "";
-    if (pressing.Length > 0) ImGuiHost.Press(pressing);
+    if (pressing.StartsWith("hold:", StringComparison.Ordinal)) held |= Enum.Parse<ThrusterMapFlags>(pressing[5..]);
+    else if (pressing.Length > 0) ImGuiHost.Press(pressing);
+    // The keyboard: a held key is in the pilot's inputs every frame.
+    if (vehicle.ManualInputs is { } inputs) inputs.ThrusterCommandFlags |= held;
     Game.RunFrame(FrameStep);
     Console.WriteLine();
     Console.WriteLine($"=== frame {frame + 1} at {Universe.GetElapsedTime()}{(pressing.Length > 0 ? $", pressing \"{pressing}\"" : "")}");
@@ -51,6 +59,13 @@ mod.Unload();
 Console.WriteLine($"\nunloaded; patched methods left: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m)?.Owners.Count > 0)}");
 Console.WriteLine("game log:");
 foreach (string entry in DefaultCategory.Log.Entries) Console.WriteLine("  " + entry);
+// The mod's hand-flying logs: the commanded rate (cmd*, deg/s) and the torque split (demand*, surf*, rcs*, N m).
+string logs = Path.Combine(Constants.DocumentsFolderPath, "navbox-logs");
+foreach (string log in Directory.Exists(logs) ? Directory.GetFiles(logs, "*-hand-flying.csv") : [])
+{
+    Console.WriteLine($"hand-flying log {Path.GetFileName(log)}:");
+    foreach (string row in File.ReadLines(log)) Console.WriteLine("  " + row);
+}
 return 0;
 
 static Vehicle BuildWorld()
@@ -74,6 +89,10 @@ static Vehicle BuildWorld()
     var rcsFuel = upperTank.Add(new Tank(50));
     upperTank.Add(new ThrusterController(
         new Rocket(400, 2_200, new RocketCore(rcsFuel)), new Rocket(400, 2_200, new RocketCore(rcsFuel))));
+    // Attitude RCS: a block 3 m above and one 3 m below the centre pushing either way across the long axis.
+    foreach (float x in new[] { 3f, -3f })
+        foreach (float3 push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
+            upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
     var upperEngine = new Part("upper-engine", 150);
     var upper = upperEngine.Add(new EngineController(new Rocket(60_000, 3_300, new RocketCore(upperFuel))));
     var decoupler = new Part("decoupler", 40);
@@ -106,4 +125,13 @@ static void PrintVehicle(Vehicle v)
         $"stage {v.Parts.SequenceList.ActiveSequence + 1}/{v.Parts.SequenceList.Sequences.Length}");
     Console.WriteLine($"  commands: burn mode {fc.BurnMode}, burn {(fc.Burn is { } b ? $"at {b.ImpulsiveInstant} dv {b.DeltaVTargetCci.Length():F1} m/s" : "none")}, " +
         $"nav ball {v.NavBallFrame}, thrusters {v.ManualInputs?.ThrusterCommandFlags ?? ThrusterMapFlags.None}");
+    // The attitude commands the mod left on the stand-in (recorded, not flown): RCS pulse times, gimbals, fins.
+    var blocks = v.Parts.Modules.Get<ThrusterController>().ToArray();
+    var pulses = ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
+        .TryGetFrom(v.Parts.States, out var states) ? states!.States.ToArray() : [];
+    var firing = blocks.Where(b => b.StatesIdx < pulses.Length && pulses[b.StatesIdx].CommandPulseTime > 0)
+        .Select(b => $"({b.PositionAsmb.X:F0},{b.ThrustDirectionAsmb.Y:F0},{b.ThrustDirectionAsmb.Z:F0}) {pulses[b.StatesIdx].CommandPulseTime:F3} s");
+    var gimbals = v.Parts.Modules.Get<GimbalController>().ToArray().Select(g => $"({g.Command.X:F2},{g.Command.Y:F2})");
+    var fins = v.Parts.Modules.Get<AeroSurface>().ToArray().Where(s => s.IsControl).Select(s => $"{s.DeflectionDeg:F1} deg");
+    Console.WriteLine($"  attitude: rcs pulses [{string.Join("; ", firing)}], gimbals [{string.Join("; ", gimbals)}], fins [{string.Join("; ", fins)}]");
 }

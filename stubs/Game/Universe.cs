@@ -197,7 +197,30 @@ public static class Program
         ImGuiHost.NewFrame();
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();
+        if (ShowGauge) DrawGauge();
         AfterGui?.Invoke(dt);
+    }
+
+    /// <summary>Whether the frame draws the flight computer gauge of the controlled vehicle.</summary>
+    public static bool ShowGauge { get; set; }
+
+    // The flight computer gauge: a button per value of every enum type it offers ("Type.Value"),
+    // pressed as the game's gauge is clicked (unless disabled), and the lit ones listed.
+    private static void DrawGauge()
+    {
+        if (ControlledVehicle is not { } vehicle || !ImGui.Begin("Flight computer gauge", ImGuiWindowFlags.None)) return;
+        var lit = new List<string>();
+        foreach (var option in GaugeButtonFlightComputer.EnumTypes.ToArray())
+            foreach (Enum value in Enum.GetValues(option.Type))
+            {
+                var button = new GaugeButtonFlightComputer(vehicle, value);
+                string label = $"{option.Type.Name}.{value}";
+                if (ImGui.SmallButton(label) && !button.IsDisabled()) button.Press();
+                // Bit 0 is the stock "set" state; a mod's buttons light bit 1.
+                if ((button.PackData().X & 3u) != 0) lit.Add(label);
+            }
+        ImGui.Text("lit: " + string.Join(", ", lit));
+        ImGui.End();
     }
 
     private static void DrawMainMenuBar()

@@ -379,6 +379,10 @@ public static class ImGui
 
     public static float2 GetCursorScreenPos() => _cursor;
     public static void SetCursorScreenPos(float2 pos) => _cursor = pos;
+    public static void SetCursorScreenPos(ref float2 pos) => _cursor = pos;
+    /// <summary>Groups the items that follow; the stand-in lays them out as any other items.</summary>
+    public static void BeginGroup() { }
+    public static void EndGroup() { }
     public static float GetCursorPosX() => _cursor.X;
     public static void SetCursorPosX(float x) => _cursor = new float2(x, _cursor.Y);
     public static float2 GetItemRectMin() => _lastMin;
@@ -392,6 +396,8 @@ public static class ImGui
     public static void SetNextWindowPos(float2 pos, ImGuiCond cond, float2 pivot) { }
     public static void Dummy(float2 size) => Item(size);
     public static ImGuiStylePtr GetStyle() => _style;
+    public static ImGuiIOPtr GetIO() => _io;
+    private static readonly ImGuiIOPtr _io = new();
     public static ImGuiViewportPtr GetMainViewport() => new();
     public static ImDrawListPtr GetWindowDrawList() => new();
     public static float2 GetMousePos() => new(-1f, -1f);
@@ -513,4 +519,10 @@ public readonly struct ImDrawListPtr
     public void PushClipRect(float2 min, float2 max) { }
     public void PushClipRect(float2 min, float2 max, bool intersectWithCurrent) { }
     public void PopClipRect() { }
+}
+
+/// <summary>The UI's input state: whether a text field holds the keyboard (set by a run or a test).</summary>
+public sealed class ImGuiIOPtr
+{
+    public bool WantCaptureKeyboard { get; set; }
 }

@@ -143,6 +143,8 @@ public sealed class Part
     public ModuleList SubtreeModules => new(() => Subtree().SelectMany(p => p._modules));
     /// <summary>The dry mass of the part and every part below it (kg).</summary>
     public double ComputeSubtreeInertMass() => Subtree().Sum(p => p.DryMass);
+    /// <summary>The part's frame to the vehicle's assembly frame as a transform (rotation, then its position).</summary>
+    public double4x4 MatrixAsmb2VehicleAsmb => double4x4.CreateFromQuaternion(Asmb2VehicleAsmb) * double4x4.CreateTranslation(PositionVehicleAsmb);
 }
 
 /// <summary>Walks the parts below a part, depth first (not the part itself).</summary>
@@ -241,6 +243,37 @@ public class RocketCore
             if (t.PropellantUseEnabled && t.MolesIdx < moles.Length && moles[t.MolesIdx].MassKg > 0) return true;
         return false;
     }
+    /// <summary>The core's burning conditions at <paramref name="throttle"/>.</summary>
+    public RocketCoreConditions ComputeConditions(float throttle) => new() { Throttle = throttle };
+}
+
+/// <summary>What a core feeds its nozzles with: here only the throttle.</summary>
+public struct RocketCoreConditions
+{
+    public float Throttle;
+}
+
+/// <summary>A nozzle's output at some conditions.</summary>
+public readonly record struct NozzlePerformance(double Thrust)
+{
+    public double GetTotalThrust() => Thrust;
+}
+
+/// <summary>One exit of a rocket: where it sits on its part and which way the exhaust leaves (part frame).</summary>
+public sealed class RocketNozzle
+{
+    public RocketNozzle(Rocket rocket) { Rocket = rocket; }
+    public Rocket Rocket { get; }
+    public RocketCore? Core => Rocket.Cores.FirstOrDefault();
+    public Part? Parent => Rocket.Controller?.Parent;
+    public float3 LocationAsmb { get; set; }
+    public float3 FxLocationAsmb => LocationAsmb;
+    /// <summary>The exhaust leaves along -X: the thrust pushes along the body +X axis.</summary>
+    public float3 ExhaustDirectionAsmb { get; set; } = new(-1, 0, 0);
+    public float FxExitRadius { get; set; } = 0.5f;
+    /// <summary>The rocket's thrust at the conditions' throttle, shared evenly over its nozzles (N).</summary>
+    public NozzlePerformance ComputePerformance(ref RocketCoreConditions conditions) =>
+        new(Rocket.Thrust * conditions.Throttle / Rocket.AllNozzles.Length);
 }
 
 public sealed class SolidStack
@@ -271,6 +304,11 @@ public class Rocket
     public RocketCore[] Cores { get; }
     public float MinimumThrottle { get; init; }
     public int StatesIdx { get; internal set; }
+    private RocketNozzle[]? _nozzles;
+    /// <summary>The rocket's exits; one at its part's origin unless set.</summary>
+    public RocketNozzle[] AllNozzles { get => _nozzles ??= [new RocketNozzle(this)]; set => _nozzles = value; }
+    /// <summary>The engine or thruster module that fires the rocket.</summary>
+    public ModuleBase? Controller { get; internal set; }
 }
 
 public sealed class SolidRocket : Rocket
@@ -304,7 +342,7 @@ public interface ISequenced
 /// <summary>A main engine: lit by its sequence or by hand.</summary>
 public sealed class EngineController : ModuleBase, ISequenced
 {
-    public EngineController(params Rocket[] rockets) { Rockets = rockets; }
+    public EngineController(params Rocket[] rockets) { Rockets = rockets; foreach (var r in rockets) r.Controller = this; }
     /// <summary>The id of the engine module's template.</summary>
     public string TemplateId { get; init; } = "engine";
     public Rocket[] Rockets { get; }
@@ -317,11 +355,29 @@ public sealed class EngineController : ModuleBase, ISequenced
 /// <summary>An RCS thruster block.</summary>
 public sealed class ThrusterController : ModuleBase
 {
-    public ThrusterController(params Rocket[] rockets) { Rockets = rockets; }
+    public ThrusterController(params Rocket[] rockets) { Rockets = rockets; foreach (var r in rockets) r.Controller = this; }
     public Rocket[] Rockets { get; }
     public bool IsActive { get; set; } = true;
     public float MinimumPulseTime { get; init; } = 0.04f;
+    /// <summary>Where the block's thrust acts, in the assembly frame (m).</summary>
+    public float3 PositionAsmb { get; init; }
+    /// <summary>The unit direction of the push the block gives the vehicle, in the assembly frame.</summary>
+    public float3 ThrustDirectionAsmb { get; init; } = new(1f, 0f, 0f);
+    /// <summary>Index of the block's state in the tree's thruster states.</summary>
+    public int StatesIdx { get; internal set; }
 }
+
+/// <summary>
+/// A thruster block's command for the coming step: the seconds it fires within the step (the step
+/// consumes it), and whether its rockets found propellant when last fired or checked.
+/// </summary>
+public struct ThrusterControllerState
+{
+    public double CommandPulseTime;
+    public bool IsPropellantAvailable;
+}
+
+public struct ThrusterControllerGlobalState { }
 
 /// <summary>
 /// Breaks the joint of its part with the part it holds (its first tree child, else its tree parent)
@@ -636,6 +692,12 @@ public sealed class PartTree
             .Concat(Modules.Get<ThrusterController>().ToArray().SelectMany(t => t.Rockets)).ToArray();
         for (int i = 0; i < rockets.Length; i++) rockets[i].StatesIdx = i;
         States.Arrays[typeof(Rocket)] = new ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct> { Items = new RocketState[rockets.Length] };
+        var thrusters = Modules.Get<ThrusterController>().ToArray();
+        for (int i = 0; i < thrusters.Length; i++) thrusters[i].StatesIdx = i;
+        var thrusterStates = new ThrusterControllerState[thrusters.Length];
+        for (int i = 0; i < thrusters.Length; i++)
+            thrusterStates[i].IsPropellantAvailable = thrusters[i].Rockets.Any(r => r.Cores.All(c => c.ComputePropellantAvailable(moles, false)));
+        States.Arrays[typeof(ThrusterController)] = new ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct> { Items = thrusterStates };
         var consumers = Modules.Get<PowerConsumer>().ToArray();
         var cstates = new PowerConsumerState[consumers.Length];
         for (int i = 0; i < consumers.Length; i++)
@@ -652,6 +714,8 @@ public sealed class PartTree
     private SequencePerformanceList? _performance;
     /// <summary>The tree's staged full-throttle drain, recomputed on request.</summary>
     public SequencePerformanceList PerformanceSequences => _performance ??= new SequencePerformanceList(this);
+    internal Span<ThrusterControllerState> ThrusterStates =>
+        ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<ThrusterControllerState>.Empty;
 }
 
 // ---- staged performance ----

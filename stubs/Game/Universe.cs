@@ -122,6 +122,9 @@ public static class Universe
 
     public static UniverseTime GetElapsedTime() => _time;
     public static double GetElapsedSeconds() => _time.Seconds();
+    /// <summary>The time warp factor: 1 at real time.</summary>
+    public static double SimulationSpeed { get; set; } = 1.0;
+    public static double GetSimulationSpeed() => SimulationSpeed;
 
     /// <summary>Starts a new world at <paramref name="time"/> with the given system.</summary>
     public static void Start(CelestialSystem system, UniverseTime time)
@@ -178,6 +181,8 @@ public static class Program
     /// <summary>The vehicles of the current system that are still in the game.</summary>
     public static IEnumerable<Vehicle> VehiclesInFrame =>
         Universe.CurrentSystem?.All.OfType<Vehicle>().Where(v => !v.IsDisposed) ?? [];
+    /// <summary>A vehicle is controlled and the flight view (not the editor) is up.</summary>
+    public static bool IsControlledVehicleActive => ControlledVehicle is not null && !IsEditorOpen;
 
     /// <summary>The loader's per-frame calls (the mods' BeforeGui and AfterGui).</summary>
     public static event Action<double>? BeforeGui;
@@ -196,7 +201,30 @@ public static class Program
         ImGuiHost.NewFrame();
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();
+        if (ShowGauge) DrawGauge();
         AfterGui?.Invoke(dt);
+    }
+
+    /// <summary>Whether the frame draws the flight computer gauge of the controlled vehicle.</summary>
+    public static bool ShowGauge { get; set; }
+
+    // The flight computer gauge: a button per value of every enum type it offers ("Type.Value"),
+    // pressed as the game's gauge is clicked (unless disabled), and the lit ones listed.
+    private static void DrawGauge()
+    {
+        if (ControlledVehicle is not { } vehicle || !ImGui.Begin("Flight computer gauge", ImGuiWindowFlags.None)) return;
+        var lit = new List<string>();
+        foreach (var option in GaugeButtonFlightComputer.EnumTypes.ToArray())
+            foreach (Enum value in Enum.GetValues(option.Type))
+            {
+                var button = new GaugeButtonFlightComputer(vehicle, value);
+                string label = $"{option.Type.Name}.{value}";
+                if (ImGui.SmallButton(label) && !button.IsDisabled()) button.Press();
+                // Bit 0 is the stock "set" state; a mod's buttons light bit 1.
+                if ((button.PackData().X & 3u) != 0) lit.Add(label);
+            }
+        ImGui.Text("lit: " + string.Join(", ", lit));
+        ImGui.End();
     }
 
     private static void DrawMainMenuBar()

@@ -9,10 +9,13 @@
  * Each feature joins its part here: its patches in ApplyPatches, its files in Load, its menu
  * section in RegisterMenu, its handlers in Subscribe, its clean-up in OnUnload.
  */
+using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
+using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
+using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -87,6 +90,9 @@ internal sealed class AfcMod
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
+        EditorBalanceWindow.Reset(); // Attitude
+        HandFlying.Reset(); // Attitude
+        HandFlying.RemoveGaugeEnum(); // Attitude: the PILOT buttons
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -98,7 +104,9 @@ internal sealed class AfcMod
         SaveLoadObserver.Install(harmony);
 
         SharedVehicleHooks.GuidanceEnabled = hooks.Tick && FrameHookLoaded;
-        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose;
+        // RCS translation: the stock burn-mode gate (one copy; RcsBurnCanvasUi.2.cs stays out).
+        bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
+        SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
         SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
         bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));
@@ -106,6 +114,8 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
         StageThrottleLimits.ApplyPatch(harmony); // Ascent: the drain simulation records each phase's throttle limits
+        EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
+        HandFlying.ApplyPatches(harmony); // Attitude: the PILOT gauge buttons
     }
 
     private static void Load()
@@ -115,7 +125,17 @@ internal sealed class AfcMod
         BodySettings.LoadFile();
         // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
         LandingSiteRegistry.Load();
+        RegisterFins(); // Attitude: the game's hinged aero surfaces as control surfaces
     }
+
+    // Attitude: the provider that lists the vehicle's hinged aero surfaces (fins), reads and
+    // commands their deflection, and poses them in an aero model for the sweep.
+    private static void RegisterFins() => ControlSurfaces.Register("fins",
+        vehicle => vehicle.Parts.Parts.SelectMany(p => p.Modules.Get<AeroSurface>().ToArray()).Where(s => s.IsControl)
+            .Select(s => (s.Parent, s.Parent.Id, s.MinDeg, s.MaxDeg, s.RateDegS)).ToList(),
+        part => part.Modules.Get<AeroSurface>().ToArray().FirstOrDefault(s => s.IsControl)?.DeflectionDeg ?? 0.0,
+        (part, deg) => { foreach (var s in part.Modules.Get<AeroSurface>()) if (s.IsControl) s.Command(deg); },
+        (vehicle, part) => aero => deg => aero.Pose(part, deg));
 
     private static void RegisterMenu()
     {
@@ -128,6 +148,10 @@ internal sealed class AfcMod
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
+        if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
         // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
@@ -142,6 +166,10 @@ internal sealed class AfcMod
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
         AscentUpfgController.Reset(); // Ascent
+        RcsExecutor.ResetUiCache(); // RCS translation
+        RcsCommandChannel.Reset(); // RCS translation
+        HandFlying.Reset(); // Attitude
+        KsaRcsTorqueControl.Reset(); // Attitude: the published pulses
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

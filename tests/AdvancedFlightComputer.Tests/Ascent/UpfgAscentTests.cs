@@ -18,6 +18,8 @@ public sealed class UpfgAscentTests
         state.PeKm = 200;
         state.ApKm = 200;
         state.IncDeg = 0;
+        // The stock hold points the craft: the stand-in turns no craft by torque.
+        state.AscentOwnAttitude = false;
         GuidanceWindow.BeginConsoleFrame(host.Vehicle);
         AscentUpfgController.Commit(host.Vehicle);
         Assert.Equal("LAUNCH FLOWN BY AFC", GuidanceWindow.LaunchFlownByNote(host.Vehicle));

@@ -3,7 +3,8 @@
  * launch; with AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
  * fires and the craft climbs straight up until it clears the turn-start height, then UPFG steers it
  * to the target orbit's periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its
- * inclination, passing every vehicle tick from the vehicle's state. Near the end the terminal
+ * inclination, passing every vehicle tick from the vehicle's state; the pointing goes to AFC's
+ * attitude controller (AFC ATTITUDE CONTROL) or to the stock flight computer's hold. Near the end the terminal
  * cutoff picks the throttle that meets the target energy, the escape guard cuts an overrun, and at
  * cutoff the engines go to idle and the mode ends. Each tick's pitch, heading and throttle are kept
  * for the page and the run to print.
@@ -121,8 +122,18 @@ internal static class AscentUpfgController
             _flights.Remove(vehicle);
             return;
         }
-        vehicle.Attitude = Vehicle.PointingAlong(f.Direction);
         vehicle.Throttle = (float)f.Throttle;
+        var pointing = Vehicle.PointingAlong(f.Direction);
+        // AFC's attitude controller steers to the pointing (gimbals, fins when allowed, then RCS);
+        // otherwise the stock flight computer holds it.
+        if (f.State.AscentOwnAttitude)
+            AttitudeController.Steer(vehicle, pointing, double3.Zero, AttitudeController.Settings.Default with
+            {
+                UseGimbals = f.Throttle > 0,
+                UseSurfaces = f.State.AscentAeroControl,
+            });
+        else
+            vehicle.Attitude = pointing;
         f.Last = Command(f, r, v, altitude);
     }
 

@@ -13,6 +13,7 @@ using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
@@ -85,10 +86,13 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        AscentUpfgController.Reset(); // Ascent
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
         EditorBalanceWindow.Reset(); // Attitude
+        HandFlying.Reset(); // Attitude
+        HandFlying.RemoveGaugeEnum(); // Attitude: the PILOT buttons
         DefaultCategory.Log.Info("[AFC] Unloaded.");
     }
 
@@ -111,11 +115,13 @@ internal sealed class AfcMod
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        StageThrottleLimits.ApplyPatch(harmony); // Ascent: the drain simulation records each phase's throttle limits
         EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
         // Transfer: one copy of each planner patch (HyperbolicTargets.cs repeats two of them and stays out).
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
+        HandFlying.ApplyPatches(harmony); // Attitude: the PILOT gauge buttons
     }
 
     private static void Load()
@@ -164,9 +170,13 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += LandingGuidanceController.Tick; // Land: they fly on the vehicle tick
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
+        // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
+        GuidanceWindow.RegisterMode(AscentUpfgController.Hooks());
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += AscentUpfgController.Tick;
     }
 
     // The per-save state of the world that is being left.
@@ -175,8 +185,11 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        AscentUpfgController.Reset(); // Ascent
         RcsExecutor.ResetUiCache(); // RCS translation
         RcsCommandChannel.Reset(); // RCS translation
+        HandFlying.Reset(); // Attitude
+        KsaRcsTorqueControl.Reset(); // Attitude: the published pulses
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

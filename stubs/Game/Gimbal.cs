@@ -34,7 +34,7 @@ public sealed class GimbalData
     public float3 PivotPosVehicleAsmb;
     /// <summary>The summed vacuum thrust of the nozzles it swings (N).</summary>
     public double MaximumThrust;
-    public RocketNozzle[] Nozzles = [];
+    public List<RocketNozzle> Nozzles = new();
 }
 
 /// <summary>The module that swings an engine's nozzles.</summary>

@@ -183,13 +183,13 @@ public struct float4x4
 public static class Float3Ex
 {
     /// <summary>The point <paramref name="v"/> carried by the transform <paramref name="m"/>.</summary>
-    public static float3 Transform(float3 v, float4x4 m) => new(
+    public static float3 Transform(this float3 v, float4x4 m) => new(
         v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31 + m.M41,
         v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32 + m.M42,
         v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33 + m.M43);
     public static bool IsExactlyZero(float3 v) => v.X == 0 && v.Y == 0 && v.Z == 0;
     /// <summary>The vector <paramref name="v"/> turned by the rotation <paramref name="q"/>.</summary>
-    public static float3 Transform(float3 v, floatQuat q)
+    public static float3 Transform(this float3 v, floatQuat q)
     {
         double3 r = doubleQuat.Rotate(doubleQuat.Unpack(ref q), new double3(v.X, v.Y, v.Z));
         return new((float)r.X, (float)r.Y, (float)r.Z);

@@ -304,7 +304,14 @@ public class Rocket
     /// <summary>The rocket's exits; one at its part's origin unless set.</summary>
     public RocketNozzle[] AllNozzles { get => _nozzles ??= [new RocketNozzle(this)]; set => _nozzles = value; }
     /// <summary>The engine or thruster module that fires the rocket.</summary>
-    public ModuleBase? Controller { get; internal set; }
+    public IRocketController? Controller { get; internal set; }
+}
+
+/// <summary>A module that fires rockets (an engine or a thruster block): its part and whether it is lit.</summary>
+public interface IRocketController
+{
+    Part Parent { get; }
+    bool IsActive { get; }
 }
 
 public sealed class SolidRocket : Rocket
@@ -336,7 +343,7 @@ public interface ISequenced
 }
 
 /// <summary>A main engine: lit by its sequence or by hand.</summary>
-public sealed class EngineController : ModuleBase, ISequenced
+public sealed class EngineController : ModuleBase, ISequenced, IRocketController
 {
     public EngineController(params Rocket[] rockets) { Rockets = rockets; foreach (var r in rockets) r.Controller = this; }
     /// <summary>The id of the engine module's template.</summary>
@@ -349,7 +356,7 @@ public sealed class EngineController : ModuleBase, ISequenced
 }
 
 /// <summary>An RCS thruster block.</summary>
-public sealed class ThrusterController : ModuleBase
+public sealed class ThrusterController : ModuleBase, IRocketController
 {
     public ThrusterController(params Rocket[] rockets) { Rockets = rockets; foreach (var r in rockets) r.Controller = this; }
     public Rocket[] Rockets { get; }

@@ -140,6 +140,7 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += KsaIdleEngineParking.Tick; // Attitude: idle engines' exits kept clear of lit ones
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;

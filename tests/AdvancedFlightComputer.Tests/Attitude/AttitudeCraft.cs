@@ -27,11 +27,13 @@ internal sealed class AttitudeCraft
         {
             var engine = core.Attach(new Part("engine" + i, 500) { PositionParentAsmb = new double3(-10, i == 0 ? 1 : -1, 0) });
             Engines[i] = engine.Add(new EngineController(new Rocket(100_000, 3_000, new RocketCore(fuel))));
+            // The exit is 2 m aft of the engine's pivot.
+            Engines[i].Rockets[0].AllNozzles[0].LocationAsmb = new float3(-2, 0, 0);
             Gimbals[i] = engine.Add(new GimbalController(new GimbalData
             {
                 PivotPosVehicleAsmb = new float3(-10, i == 0 ? 1 : -1, 0),
                 MaximumThrust = 100_000,
-                Nozzles = Engines[i].Rockets[0].AllNozzles,
+                Nozzles = Engines[i].Rockets[0].AllNozzles.ToList(),
             }));
         }
         foreach (double x in new[] { 4.0, -4.0 })

@@ -2,8 +2,8 @@
  * Drives the gimbals of the vehicle's lit engines from a torque demand in the assembly frame.
  * Gimbals collects each gimbal module whose nozzles belong to an active engine, with the thrust it
  * swings at the current throttle. PredictLsq asks KsaTvcAllocator.Solve what a demand would give
- * without touching the gimbals; Command solves and writes the commands; Disengage returns every
- * gimbal of the vehicle to neutral.
+ * without touching the gimbals; Command solves and writes the lit engines' commands; Disengage
+ * returns every gimbal of the vehicle to neutral.
  */
 using System.Collections.Generic;
 
@@ -25,14 +25,13 @@ internal static class KsaGimbalControl
 		return result.AchievedTorque;
 	}
 
-	/// <summary>Solves for <paramref name="torqueAsmb"/> and commands the gimbals; gimbals of unlit engines go to neutral.</summary>
+	/// <summary>Solves for <paramref name="torqueAsmb"/> and commands the gimbals of the lit engines; idle ones are left as they are (parked).</summary>
 	internal static TvcAllocationResult Command(Vehicle vehicle, double3 torqueAsmb)
 	{
 		(GimbalController[] gimbals, double[] thrust) = Gimbals(vehicle);
 		double[] commands = new double[2 * gimbals.Length];
 		TvcAllocationResult result = KsaTvcAllocator.Solve(gimbals, thrust, vehicle.CenterOfMassAsmbF, torqueAsmb,
 			commands, false, default);
-		Disengage(vehicle);
 		for (int g = 0; g < gimbals.Length; ++g)
 		{
 			gimbals[g].Command = new float2((float)commands[2 * g], (float)commands[2 * g + 1]);

@@ -241,6 +241,52 @@ internal static class KsaIdleEngineParking
 
     private static IdleEngineParking.V3 ToV3(double3 v) => new(v.X, v.Y, v.Z);
 
+    /// <summary>The plan in force on a vehicle and the module signature it was built for.</summary>
+    private sealed class Parked
+    {
+        internal int Signature;
+        internal bool Built;
+        internal Plan? Plan;
+        internal double LastT = double.NaN;
+    }
+
+    private static readonly ConditionalWeakTable<KSA.Vehicle, Parked> ParkedBy = new();
+
+    /// <summary>
+    ///     Runs on each vehicle tick: while some engines are lit and some gimballed ones idle, the idle ones are slewed
+    ///     (at <see cref="SlewRangePerS"/> of their range a second) onto the exits the plan chose. The plan is built again
+    ///     whenever the modules or the lit set change; when no plan is left, the engines it parked go back to neutral.
+    /// </summary>
+    internal static void Tick(KSA.Vehicle vehicle)
+    {
+        if (vehicle?.Parts is null) return;
+        Parked parked = ParkedBy.GetValue(vehicle, static _ => new Parked());
+        int signature = Signature(vehicle);
+        if (!parked.Built || signature != parked.Signature)
+        {
+            Plan? before = parked.Plan;
+            parked.Plan = Build(vehicle);
+            parked.Signature = signature;
+            parked.Built = true;
+            // Engines the old plan held and the new one does not go back to rest.
+            if (before is not null)
+                foreach (KSA.GimbalController gc in before.Gimbals)
+                    if (parked.Plan is null || Array.IndexOf(parked.Plan.Gimbals, gc) < 0) gc.Command = float2.Zero;
+        }
+        double now = KSA.Universe.GetElapsedTime().Seconds();
+        double dt = double.IsFinite(parked.LastT) && now > parked.LastT ? now - parked.LastT : Core.FrameClock.GridS;
+        parked.LastT = now;
+        if (parked.Plan is not { } plan) return;
+        float step = (float)(SlewRangePerS * dt);
+        for (int i = 0; i < plan.Gimbals.Length; i++)
+        {
+            float2 now2 = plan.Gimbals[i].Command;
+            plan.Gimbals[i].Command = new float2(
+                now2.X + Math.Clamp(plan.CommandY[i] - now2.X, -step, step),
+                now2.Y + Math.Clamp(plan.CommandZ[i] - now2.Y, -step, step));
+        }
+    }
+
     /// <param name="Gimbals">Gimballed idle engines the plan commands.</param>
     /// <param name="CommandY">Chosen normalised command.</param>
     /// <param name="CommandZ">Chosen normalised command.</param>

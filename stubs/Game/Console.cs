@@ -74,18 +74,52 @@ public static class ConsoleStyle
     {
         ImGui.Begin($"{title} ({tag})##{id}", flags);
         if (ImGui.SmallButton("close")) open = false;
-        CurrentLayout = new ConsoleLayout(ImGui.GetCursorScreenPos(), size);
+        _opened = Layout(ImGui.GetCursorScreenPos() - new float2(0f, TitleBar), size); // the body starts under the close button
         return true;
     }
 
     public static void EndWindow() => ImGui.End();
 
-    /// <summary>The layout of the window last opened by BeginWindow: where its body starts.</summary>
-    public static ConsoleLayout CurrentLayout { get; private set; }
+    private static ConsoleLayout? _opened;
+
+    /// <summary>
+    /// The console window's parts: those of the window last opened by BeginWindow, else of the window
+    /// being drawn. A title bar on top, a footer at the bottom, the body between.
+    /// </summary>
+    public static ConsoleLayout CurrentLayout => _opened ?? Layout(ImGui.GetWindowPos(), ImGui.GetWindowSize());
+
+    private static float TitleBar => FrameHeightPx + 2f * ScaledWindowPaddingPx.Y;
+
+    private static ConsoleLayout Layout(float2 pos, float2 size)
+    {
+        float bar = TitleBar;
+        float body = Math.Max(0f, size.Y - 2f * bar);
+        return new ConsoleLayout(pos, size, pos, new float2(size.X, bar),
+            pos + new float2(0f, bar), new float2(size.X, body),
+            pos + new float2(0f, bar + body), new float2(size.X, bar));
+    }
+
+    /// <summary>The footer's inner padding at each side.</summary>
+    public static float FooterHorizontalPaddingPx => 10f * ImGuiHelper.InterfaceScale;
+
+    /// <summary>A warning in the footer's own line.</summary>
+    public static void FooterWarning(string text) => ImGuiHost.Record($"[footer warning] {text}");
+
+    /// <summary>A status in the footer's own line; a pending one waits on an answer.</summary>
+    public static void FooterStatus(string text, bool pending) => ImGuiHost.Record($"[footer] {text}{(pending ? " (pending)" : "")}");
+
+    /// <summary>Moves the cursor so that <paramref name="width"/> of buttons end at the footer's right padding.</summary>
+    public static void FooterRightAlign(float width)
+    {
+        ConsoleLayout layout = CurrentLayout;
+        float right = layout.FooterPos.X + layout.FooterSize.X - FooterHorizontalPaddingPx;
+        ImGui.SetCursorScreenPos(new float2(right - width, layout.FooterPos.Y + (layout.FooterSize.Y - ConsoleWidgets.ButtonHeight) * 0.5f));
+    }
 }
 
-/// <summary>Where a console window's body lies.</summary>
-public readonly record struct ConsoleLayout(float2 BodyPos, float2 BodySize);
+/// <summary>A console window's parts in screen pixels: the whole window, its title bar, body and footer.</summary>
+public readonly record struct ConsoleLayout(float2 WindowPos, float2 WindowSize, float2 TitlebarPos, float2 TitlebarSize,
+    float2 BodyPos, float2 BodySize, float2 FooterPos, float2 FooterSize);
 
 /// <summary>The game's console widgets: rows, buttons, combos, wells and cards.</summary>
 public static class ConsoleWidgets
@@ -119,8 +153,17 @@ public static class ConsoleWidgets
 
     public static float ButtonWidth(string label) => ImGui.CalcTextSize(label).X + 2f * ComboTextPaddingPx;
 
+    /// <summary>The height of a footer button.</summary>
+    public static float ButtonHeight => ConsoleStyle.FrameHeightPx;
+
+    /// <summary>A button in the ready colour; pressed like <see cref="Button"/>.</summary>
+    public static bool PrimaryButton(string label, string id, float2 size = default) => Button(label, id, size);
+
+    /// <summary>A button in the danger colour; pressed like <see cref="Button"/>.</summary>
+    public static bool DangerButton(string label, string id, float2 size = default) => Button(label, id, size);
+
     /// <summary>A button showing <paramref name="label"/>; pressed when that label is next in the queue.</summary>
-    public static bool Button(string label, string id, float2 size)
+    public static bool Button(string label, string id, float2 size = default)
     {
         bool pressed = ImGuiHost.TakePress(label);
         ImGuiHost.Record($"[button] {label}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{(pressed ? "  <- pressed" : "")}");
@@ -191,4 +234,26 @@ public readonly struct ImGuiDisabledScope : IDisposable
     }
 
     public void Dispose() => ImGui.EndDisabled();
+}
+
+
+/// <summary>A view the game renders into (the flight view, the map).</summary>
+public interface IViewport { }
+
+/// <summary>The game's main view; the one the frame's overlays draw into.</summary>
+public interface IGameViewport : IViewport { }
+
+/// <summary>The game's key-bound actions the mod names.</summary>
+public enum InputAction { ConsoleToggle, TransferPlanner }
+
+/// <summary>The game's key bindings: the key assigned to each action, as the game prints it.</summary>
+public static class Input
+{
+    private static readonly Dictionary<InputAction, string> _assigned = new()
+    {
+        [InputAction.ConsoleToggle] = "C",
+        [InputAction.TransferPlanner] = "T",
+    };
+
+    public static string GetAssignmentString(InputAction action) => _assigned.TryGetValue(action, out var key) ? key : "";
 }

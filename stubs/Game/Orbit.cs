@@ -20,10 +20,38 @@ public interface IParentBody
     PhysicalAtmosphere? GetPhysicalAtmosphere();
     /// <summary>The radius of the body's highest terrain (m).</summary>
     double MaxTerrainRadius { get; }
+    /// <summary>The rotation from the body's inertial frame (CCI) to its body-fixed frame (CCF).</summary>
+    doubleQuat GetCci2Ccf();
+    /// <summary>A body-fixed point as latitude (deg), longitude (deg) and height above the mean radius (m).</summary>
+    double3 GetLlaFromCcf(double3 ccf);
 }
 
 /// <summary>A body's atmosphere: its height above the mean radius (m).</summary>
 public sealed record PhysicalAtmosphere(double Height);
+
+/// <summary>Anything that orbits a parent body: moons, planets and vehicles.</summary>
+public interface IOrbiter
+{
+    string Id { get; }
+    Orbit? Orbit { get; }
+    IParentBody? Parent { get; }
+    /// <summary>The radius of the orbiter's sphere of influence (m); zero for a vehicle.</summary>
+    double SphereOfInfluence => 0;
+    /// <summary>The orbiter's mean radius (m); zero for a vehicle.</summary>
+    double MeanRadius => 0;
+}
+
+/// <summary>Anything the game names by an id.</summary>
+public interface IObjectId
+{
+    string Id { get; }
+}
+
+/// <summary>Anything with a mean radius.</summary>
+public interface IRadius
+{
+    double MeanRadius { get; }
+}
 
 /// <summary>Anything with an id in a system: bodies and vehicles.</summary>
 public abstract class Astronomical
@@ -33,10 +61,12 @@ public abstract class Astronomical
     public KeyHash Hash => KeyHash.Of(Id);
     public virtual Orbit? Orbit { get; protected set; }
     public virtual bool IsMoon() => false;
+    /// <summary>The system the object belongs to: the stand-in has one, the current one.</summary>
+    public CelestialSystem System => Universe.CurrentSystem!;
 }
 
 /// <summary>A planet or moon: a point mass with a mean radius and an atmosphere of given height.</summary>
-public class Celestial : Astronomical, IParentBody
+public class Celestial : Astronomical, IParentBody, IOrbiter, IObjectId, IRadius
 {
     public const double G = 6.6743e-11;
 
@@ -60,11 +90,22 @@ public class Celestial : Astronomical, IParentBody
     public IParentBody? Parent { get; }
     public double SphereOfInfluence { get; set; } = double.PositiveInfinity;
     public double GetAtmosphereRadius() => MeanRadius + AtmosphereHeight;
-    public override bool IsMoon() => Parent is Celestial { Parent: not null };
+    /// <summary>A moon orbits a planet: its parent is a body that is not a star.</summary>
+    public override bool IsMoon() => Parent is Celestial and not StellarBody;
     public void SetOrbit(Orbit orbit) => Orbit = orbit;
     public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
     /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
     public double MaxTerrainRadius => MeanRadius;
+    /// <summary>The stand-in's bodies do not turn, so their body-fixed axes stay on the inertial ones.</summary>
+    public doubleQuat GetCci2Ccf() => doubleQuat.Identity;
+    /// <summary>Latitude from the equator (the XY plane) towards +Z, longitude from +X towards +Y, both in degrees.</summary>
+    public double3 GetLlaFromCcf(double3 ccf)
+    {
+        double r = ccf.Length();
+        double lat = r > 0 ? Math.Asin(Math.Clamp(ccf.Z / r, -1, 1)) * 180 / Math.PI : 0;
+        double lon = Math.Atan2(ccf.Y, ccf.X) * 180 / Math.PI;
+        return new double3(lat, lon, r - MeanRadius);
+    }
 }
 
 /// <summary>The bodies and vehicles of a system.</summary>
@@ -119,7 +160,7 @@ public readonly struct StateVectors
 }
 
 /// <summary>A two-body conic around <see cref="Parent"/>.</summary>
-public sealed class Orbit
+public sealed partial class Orbit
 {
     private readonly double3 _r0, _v0;
     private readonly UniverseTime _epoch;
@@ -183,6 +224,68 @@ public sealed class Orbit
         var (r, v) = Kepler.Propagate(Mu, _r0, _v0, dt);
         return new StateVectors(r, v);
     }
+
+    /// <summary>The point of the orbit at <paramref name="time"/>.</summary>
+    public OrbitPointCce GetPointAt(UniverseTime time)
+    {
+        var state = GetStateVectorsAt(time);
+        return new OrbitPointCce(time, state.PositionCci, state.VelocityCci);
+    }
+
+    /// <summary>
+    /// The true anomaly at <paramref name="time"/>: from periapsis (from the epoch position on a
+    /// circular orbit) in the direction of motion, in (-pi, pi].
+    /// </summary>
+    public TrueAnomaly GetTrueAnomaly(UniverseTime time)
+    {
+        var (p, q) = PerifocalAxes();
+        double3 r = GetStateVectorsAt(time).PositionCci;
+        return new TrueAnomaly(Math.Atan2(double3.Dot(r, q), double3.Dot(r, p)));
+    }
+
+    /// <summary>
+    /// The first time after <paramref name="after"/> (at it too when <paramref name="inclusive"/>) the
+    /// orbit is at <paramref name="anomaly"/>; null when an open orbit never reaches it again.
+    /// </summary>
+    public UniverseTime? TimeOfTrueAnomaly(TrueAnomaly anomaly, UniverseTime after, bool inclusive)
+    {
+        double e = Eccentricity;
+        double n = GetMeanMotion();
+        double mAfter = MeanAnomaly(GetTrueAnomaly(after).Radians, e);
+        if (e < 1.0)
+        {
+            double dm = MeanAnomaly(anomaly.Radians, e) - mAfter;
+            dm = dm - 2 * Math.PI * Math.Floor(dm / (2 * Math.PI));
+            if (dm == 0 && !inclusive) dm = 2 * Math.PI;
+            return after + dm / n;
+        }
+        double nu = Math.IEEERemainder(anomaly.Radians, 2 * Math.PI);
+        if (Math.Cos(nu) <= -1.0 / e) return null;
+        double dh = MeanAnomaly(nu, e) - mAfter;
+        if (dh < 0 || (dh == 0 && !inclusive)) return null;
+        return after + dh / n;
+    }
+
+    // periapsis direction (epoch position on a circular orbit) and the in-plane axis 90 degrees ahead
+    private (double3 P, double3 Q) PerifocalAxes()
+    {
+        double3 h = double3.Cross(_r0, _v0);
+        double3 ev = (double3.Cross(_v0, h) / Mu) - _r0 / _r0.Length();
+        double3 p = Eccentricity > 1e-9 ? ev / ev.Length() : _r0 / _r0.Length();
+        return (p, double3.Normalize(double3.Cross(h, p)));
+    }
+
+    // mean anomaly (elliptic, or hyperbolic for e > 1) of a true anomaly
+    private static double MeanAnomaly(double nu, double e)
+    {
+        if (e < 1.0)
+        {
+            double ea = 2 * Math.Atan(Math.Sqrt((1 - e) / (1 + e)) * Math.Tan(nu / 2));
+            return ea - e * Math.Sin(ea);
+        }
+        double f = 2 * Math.Atanh(Math.Sqrt((e - 1) / (e + 1)) * Math.Tan(nu / 2));
+        return e * Math.Sinh(f) - f;
+    }
 }
 
 /// <summary>An angle along an orbit from its periapsis, radians.</summary>
@@ -192,6 +295,9 @@ public readonly struct TrueAnomaly
     public double Radians { get; }
     public static TrueAnomaly Zero => default;
 }
+
+/// <summary>A point of an orbit: the time and the state there (CCI).</summary>
+public readonly record struct OrbitPointCce(UniverseTime Time, double3 PositionCci, double3 VelocityCci);
 
 /// <summary>Universal-variable two-body propagation.</summary>
 public static class Kepler
@@ -237,7 +343,7 @@ public static class Kepler
 
 public static class QuaternionEx
 {
-    public static doubleQuat OrIdentity(doubleQuat? q) => q ?? doubleQuat.Identity;
+    public static doubleQuat OrIdentity(this doubleQuat? q) => q ?? doubleQuat.Identity;
     public static doubleQuat Inverse(doubleQuat q) => doubleQuat.Inverse(q);
     public static doubleQuat Concatenate(doubleQuat a, doubleQuat b) => doubleQuat.Concatenate(a, b);
     public static doubleQuat CreateFromAxisAngle(double3 axis, double angle) => doubleQuat.CreateFromAxisAngle(axis, angle);
@@ -413,24 +519,27 @@ public static class FiniteBurnRefiner
 public readonly record struct BurnTrajectory(UniverseTime Ignition, UniverseTime Cutoff);
 
 /// <summary>One conic of a flight plan, from its start time to its end time.</summary>
-public sealed class PatchedConic
+public sealed partial class PatchedConic
 {
     public PatchedConic(Orbit orbit, UniverseTime? startTime, UniverseTime endTime)
     {
         Orbit = orbit;
-        StartTime = startTime;
+        StartTime = startTime ?? UniverseTime.Zero;
         EndTime = endTime;
     }
 
     public Orbit Orbit { get; }
     public IParentBody? PrimaryBody => Orbit.Parent;
-    public UniverseTime? StartTime { get; }
+    /// <summary>When the conic starts (time zero for the current orbit's conic).</summary>
+    public UniverseTime StartTime { get; }
     public UniverseTime EndTime { get; set; }
     public BurnTrajectory? BurnTrajectory { get; init; }
+    /// <summary>When the conic starts: its start time, or time zero when it has none.</summary>
+    public UniverseTime ConicStartTime => StartTime;
 }
 
 /// <summary>The vehicle's planned trajectory: a chain of conics, split where burns are.</summary>
-public sealed class FlightPlan
+public sealed partial class FlightPlan
 {
     public List<PatchedConic> Patches { get; } = new();
 
@@ -452,4 +561,11 @@ public sealed class FlightPlan
         impacted = orbit.Periapsis < orbit.Parent.MeanRadius;
         return true;
     }
+
+    /// <summary>The patch that holds <paramref name="time"/>; null when none does.</summary>
+    public PatchedConic? TryFindPatch(UniverseTime time)
+        => Patches.FirstOrDefault(p => p.StartTime <= time && time <= p.EndTime);
+
+    /// <summary>An empty plan for the vehicle with <paramref name="vehicleHash"/>: no patches until a caller adds them.</summary>
+    public static FlightPlan CreateUninitialized(KeyHash vehicleHash) => new();
 }

@@ -173,30 +173,36 @@ public sealed class GameConsole
 }
 
 /// <summary>The program: the controlled vehicle, the console window and the frame.</summary>
-public static class Program
+public sealed class Program
 {
+    private Program() { }
     public static GameConsole? ConsoleWindow = new();
     public static Vehicle? ControlledVehicle { get; set; }
     public static bool IsEditorOpen { get; set; }
     /// <summary>A vehicle is controlled and the flight view (not the editor) is up.</summary>
     public static bool IsControlledVehicleActive => ControlledVehicle is not null && !IsEditorOpen;
+    /// <summary>The vehicles of the current system that are still in the game.</summary>
+    public static IEnumerable<Vehicle> VehiclesInFrame =>
+        Universe.CurrentSystem?.All.OfType<Vehicle>().Where(v => !v.IsDisposed) ?? [];
 
     /// <summary>The loader's per-frame calls (the mods' BeforeGui and AfterGui).</summary>
     public static event Action<double>? BeforeGui;
     public static event Action<double>? AfterGui;
 
     /// <summary>
-    /// One frame: the simulation steps by <paramref name="dt"/>, then the UI is drawn: the loader's
+    /// One frame: the queued inputs apply, the simulation steps by <paramref name="dt"/>, then the UI is drawn: the loader's
     /// BeforeGui, the game's main menu bar, the loader's AfterGui.
     /// </summary>
     public static void RunFrame(double dt)
     {
+        InputEvents.Apply();
         UniverseTime now = Universe.GetElapsedTime();
         var step = new SimStep(now, now + dt);
         Universe.Simulate(in step);
         ImGuiHost.NewFrame();
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();
+        DrawBurnCanvas();
         if (ShowGauge) DrawGauge();
         AfterGui?.Invoke(dt);
     }
@@ -221,6 +227,24 @@ public static class Program
             }
         ImGui.Text("lit: " + string.Join(", ", lit));
         ImGui.End();
+    }
+
+    /// <summary>The running program.</summary>
+    public static Program? Instance { get; } = new();
+
+    /// <summary>Whether the flight's vehicle gauges draw: in flight, with a craft under control.</summary>
+    public bool ShouldDrawVehicleCanvas() => !IsEditorOpen && ControlledVehicle != null;
+
+    /// <summary>The burn the gauge shows: the controlled vehicle's next executable burn.</summary>
+    public static Burn? ActiveBurn => ControlledVehicle?.FlightComputer.BurnPlan.FindFirstExecutableBurn();
+
+    private static readonly GaugeCanvas BurnCanvas = new();
+
+    // The burn gauge's canvas, drawn while there is a burn to show.
+    private static void DrawBurnCanvas()
+    {
+        if (ActiveBurn is null) return;
+        BurnCanvasHost.Draw(BurnCanvas, new float2(0, 0), new float2(320, 200));
     }
 
     private static void DrawMainMenuBar()

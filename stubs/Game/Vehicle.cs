@@ -5,7 +5,8 @@
 // times, burning their propellant; nothing more (no aero, no
 // collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
 // thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
-// the burn's delta-v is delivered or the propellant runs out.
+// the burn's delta-v is delivered or the propellant runs out. The flight computer's attitude-control
+// settings (which system steers each axis, RCS mode, deadband, authorities) are plain state too.
 using System.Runtime.CompilerServices;
 using Brutal.Numerics;
 
@@ -17,6 +18,9 @@ public enum CommandPodCrew { Unmanned, CrewedIncapacitated, CrewedGoood }
 /// <summary>Probe-core power rungs, worst first: a higher value is a better rung.</summary>
 public enum ProbeCorePower { Destroyed, ModuleOff, NoCircuitPower, InStorm, Rebooting, Good }
 public enum VehicleControl { None, Limited, Full }
+/// <summary>What turns the vehicle about an axis.</summary>
+public enum AttitudeControlSystem { None, Rcs, ThrustVectorControl }
+public enum RcsMode { Off, On }
 
 [Flags]
 public enum ThrusterMapFlags { None = 0, PitchUp = 1, PitchDown = 2, YawLeft = 4, YawRight = 8, RollLeft = 16, RollRight = 32 }
@@ -59,6 +63,38 @@ public class Burn
     public UniverseTime ImpulseTime => Time;
     public double3 DeltaVVlf { get; }
     public FlightPlan? FlightPlan { get; set; }
+    /// <summary>Whether the burn's editing gizmo shows on the map.</summary>
+    public bool IsGizmoActive { get; set; } = true;
+
+    /// <summary>
+    /// A burn at <paramref name="time"/> on <paramref name="patch"/>, with its forecast: the patch up to
+    /// the burn, then the conic the finite burn (the vehicle's full-throttle phases) leaves it on.
+    /// </summary>
+    public static Burn Create(OrbitPointCce point, double time, double3 deltaVVlf, PatchedConic patch, Vehicle vehicle)
+    {
+        var burn = new Burn(vehicle, new UniverseTime(time), deltaVVlf);
+        var forecast = new FlightPlan();
+        var before = new PatchedConic(patch.Orbit, patch.StartTime, UniverseTime.EndOfTime);
+        forecast.Patches.Add(before);
+        bool impacted = false;
+        forecast.TryAddFiniteBurn(burn.Time, deltaVVlf, before, vehicle.FlightComputer.GetFullThrottlePhases(), ref impacted);
+        burn.FlightPlan = forecast;
+        return burn;
+    }
+
+    /// <summary>The throttle the burn is planned at; null for the engines' default.</summary>
+    public float? PlannedThrottle { get; set; }
+
+    /// <summary>A child burn of a departure burn (drawn under its parent).</summary>
+    public bool ParentDepartureBurn { get; set; }
+
+    /// <summary>The burn editor window's content: the burn's delta-v and time.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DrawBurnEditorWindowContent(Vehicle vehicle, FlightComputer flightComputer, bool editable, bool detached)
+    {
+        Brutal.ImGuiApi.ImGui.Text(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            "Burn {0:F1} m/s at T{1:+0;-0} s", DeltaVVlf.Length(), (Time - Universe.GetElapsedTime()).Seconds()));
+    }
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>
@@ -72,17 +108,33 @@ public class BurnTarget
         BurnDuration = burnDuration;
     }
 
-    public Burn Burn { get; }
-    public UniverseTime IgnitionTime { get; }
+    public Burn Burn { get; private set; }
+    public UniverseTime IgnitionTime { get; private set; }
     public UniverseTime ImpulsiveInstant => Burn.ImpulseTime;
-    public double3 DeltaVTargetCci { get; }
-    public double BurnDuration { get; }
+    public double3 DeltaVTargetCci { get; private set; }
+    public double BurnDuration { get; private set; }
     public UniverseTime? StartedAt { get; internal set; }
     public float3 DeltaVAccumCci { get; internal set; }
     public double3 DeltaVToGoCci => DeltaVTargetCci - double3.Unpack(DeltaVAccumCci);
+    public float? PlannedThrottle => Burn?.PlannedThrottle;
+
+    /// <summary>A target not yet loaded with a burn (see <see cref="UpdateFromBurn"/>).</summary>
+    public BurnTarget() { Burn = null!; }
+
+    /// <summary>Loads <paramref name="burn"/> afresh, as the flight computer would: its delta-v in CCI, duration and ignition at full throttle.</summary>
+    public void UpdateFromBurn(Burn burn)
+    {
+        var at = burn.Vehicle.Orbit!.GetStateVectorsAt(burn.Time);
+        Burn = burn;
+        DeltaVTargetCci = Double3Ex.Transform(burn.DeltaVVlf, QuaternionEx.OrIdentity(at.GetVlf2ParentCci()));
+        BurnDuration = FiniteBurnPredictor.BurnDuration(burn.Vehicle.FlightComputer.GetFullThrottlePhases(), burn.DeltaVVlf.Length());
+        IgnitionTime = double.IsFinite(BurnDuration) ? burn.Time - BurnDuration / 2 : burn.Time;
+        StartedAt = null;
+        DeltaVAccumCci = default;
+    }
 }
 
-public sealed class BurnPlan
+public sealed partial class BurnPlan
 {
     internal readonly List<Burn> Burns = new();
     public int BurnCount => Burns.Count;
@@ -93,6 +145,8 @@ public sealed class BurnPlan
         return burn != null;
     }
     public int TryGetBurnIndex(Burn burn) => Burns.IndexOf(burn);
+    /// <summary>The last burn of the plan (by time) that changes the velocity; null when none does.</summary>
+    public Burn? FindFinalNontrivialBurn() => Burns.Where(b => b.DeltaVVlf.LengthSquared() > 0).MaxBy(b => b.Time.Seconds());
 }
 
 /// <summary>Peak performance of the lit engines.</summary>
@@ -201,10 +255,47 @@ public sealed class FlightComputer
         BurnMode = FlightComputerBurnMode.Manual;
         vehicle.Throttle = 0f;
     }
+
+    // ---- attitude control: configuration state that a run or a test sets (the vehicle has no
+    // rotational dynamics, so nothing here turns it) ----
+
+    /// <summary>What turns the vehicle about its roll (X), pitch (Y) and yaw (Z) axes.</summary>
+    public (AttitudeControlSystem X, AttitudeControlSystem Y, AttitudeControlSystem Z) ActiveControlSystem { get; set; }
+    public RcsMode RCSMode { get; set; } = RcsMode.On;
+    /// <summary>The attitude error the attitude task lets stand, radians.</summary>
+    public float AngleDeadband { get; set; } = 0.01f;
+    /// <summary>The rate one RCS pulse gives about each axis, rad/s.</summary>
+    public float3 RateBit { get; set; }
+    /// <summary>The angular acceleration the RCS thrusters give about each axis, rad/s².</summary>
+    public float3 RcsTorqueAuthority { get; set; }
+    /// <summary>The largest angular acceleration the engine gimbals give about each axis, rad/s².</summary>
+    public float3 TvcTorqueAuthorityMax { get; set; }
+    /// <summary>The natural frequency of the gimbal's tracking loop about each axis, rad/s.</summary>
+    public float3 TvcNaturalFrequency { get; set; }
+
+    /// <summary>
+    /// How long the gimbal's tracking loop takes to bring an error of <paramref name="pointingError"/>
+    /// within <paramref name="tolerance"/>: a critically damped loop at
+    /// <paramref name="naturalFrequency"/>, e(t) = e0 (1 + ωt) e^(-ωt), sampled every
+    /// <paramref name="controlPeriod"/>. Infinite without authority or frequency.
+    /// </summary>
+    public static double ComputeTvcTrackSettleDuration(double controlPeriod, float authority, float naturalFrequency,
+        float pointingError, double tolerance)
+    {
+        if (!(authority > 0f) || !(naturalFrequency > 0f) || !(controlPeriod > 0)) return double.PositiveInfinity;
+        double e0 = Math.Abs(pointingError);
+        if (e0 <= tolerance) return 0;
+        for (int k = 1; k < 1_000_000; k++)
+        {
+            double wt = naturalFrequency * k * controlPeriod;
+            if (e0 * (1 + wt) * Math.Exp(-wt) <= tolerance) return k * controlPeriod;
+        }
+        return double.PositiveInfinity;
+    }
 }
 
 /// <summary>A vehicle: parts, flight computer and its motion around its parent body.</summary>
-public class Vehicle : Astronomical
+public class Vehicle : Astronomical, IOrbiter
 {
     private ManualControlInputs? manualControlInputs = new();
     private readonly HashSet<Enum> _setEnums = new();
@@ -221,7 +312,6 @@ public class Vehicle : Astronomical
     public Celestial Parent { get; }
     public PartTree Parts { get; }
     public FlightComputer FlightComputer { get; }
-    public FlightPlan FlightPlan { get; } = new();
     public VehicleRegion VehicleRegion { get; }
     public VehicleReferenceFrame NavBallFrame { get; private set; } = VehicleReferenceFrame.Surface;
     public bool IsDisposed { get; private set; }
@@ -424,20 +514,49 @@ public class Vehicle : Astronomical
         return 0.5 * rho * _velocity.LengthSquared();
     }
 
-    /// <summary>The centre of mass in the assembly frame: parts' dry mass and their tanks' propellant at the parts' origins.</summary>
+    IParentBody? IOrbiter.Parent => Parent;
+
+    /// <summary>The vehicle's stock target (the planner's and the map's), if any.</summary>
+    public IOrbiter? Target { get; set; }
+
+    private readonly FlightPlan _flightPlan = new();
+
+    /// <summary>
+    /// The trajectory ahead: the current orbit's conic, rebuilt whenever the orbit changed (burns
+    /// added to it stay until then). Empty while landed.
+    /// </summary>
+    public FlightPlan FlightPlan
+    {
+        get
+        {
+            if (Orbit is null) _flightPlan.Patches.Clear();
+            else if (_flightPlan.Patches.Count == 0 || _flightPlan.Patches[0].Orbit != Orbit)
+            {
+                _flightPlan.Patches.Clear();
+                _flightPlan.Patches.Add(new PatchedConic(Orbit, null, UniverseTime.EndOfTime));
+            }
+            return _flightPlan;
+        }
+    }
+
+    /// <summary>
+    /// The centre of mass in the vehicle's assembly frame: each part's dry mass and the propellant
+    /// of its tanks, placed at the part's position.
+    /// </summary>
     public float3 CenterOfMassAsmbF
     {
         get
         {
-            double3 sum = double3.Zero;
-            double mass = 0;
-            foreach (var part in Parts.Parts)
+            double total = 0;
+            double3 moment = double3.Zero;
+            foreach (Part part in Parts.Parts)
             {
-                double m = part.DryMass + part.Modules.Get<Tank>().ToArray().Sum(t => Parts.PropellantOf(t));
-                sum += part.PositionVehicleAsmb * m;
-                mass += m;
+                double mass = part.DryMass;
+                foreach (Tank tank in part.Modules.Get<Tank>()) mass += Parts.PropellantOf(tank);
+                total += mass;
+                moment += part.PositionVehicleAsmb * mass;
             }
-            return mass > 0 ? float3.Pack(sum / mass) : float3.Zero;
+            return total > 0 ? float3.Pack(moment / total) : float3.Zero;
         }
     }
 
@@ -507,6 +626,48 @@ public sealed class VehicleEditor
     public void OnDrawUi(Brutal.ImGuiApi.ImGuiWindowFlags flags)
     {
         Brutal.ImGuiApi.ImGui.Text($"Editor: {EditingSpace?.Count ?? 0} parts");
+    }
+}
+
+/// <summary>
+/// The game's input queues: what the UI asks for is applied at the start of the next frame
+/// (<see cref="Apply"/>, called by the program).
+/// </summary>
+public static class InputEvents
+{
+    /// <summary>A burn to add to, or delete from, a flight computer's plan.</summary>
+    public sealed class BurnUpdateData
+    {
+        public Burn? Burn { get; set; }
+        public FlightComputer? FlightComputer { get; set; }
+        public bool AddBurn { get; set; }
+        public bool DeleteBurn { get; set; }
+    }
+
+    public static List<BurnUpdateData> BurnUpdateBuffer { get; } = new();
+
+    /// <summary>A new stock target for a vehicle; a null target clears it.</summary>
+    public sealed class ChangeTargetData
+    {
+        public Vehicle? Vehicle { get; set; }
+        public IOrbiter? Target { get; set; }
+    }
+
+    public static List<ChangeTargetData> ChangeTargetBuffer { get; } = new();
+
+    /// <summary>Applies the queued burn updates and target changes in order and empties the queues.</summary>
+    public static void Apply()
+    {
+        foreach (var update in BurnUpdateBuffer)
+        {
+            if (update.Burn is null || update.FlightComputer is null) continue;
+            if (update.AddBurn) update.FlightComputer.AddBurn(update.Burn);
+            else if (update.DeleteBurn) update.FlightComputer.RemoveBurn(update.Burn);
+        }
+        BurnUpdateBuffer.Clear();
+        foreach (var change in ChangeTargetBuffer)
+            if (change.Vehicle is { } vehicle) vehicle.Target = change.Target;
+        ChangeTargetBuffer.Clear();
     }
 }
 

@@ -13,6 +13,7 @@ using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
@@ -46,6 +47,8 @@ internal sealed class AfcMod
     public void OnAllModsLoaded()
     {
         RegisterMenu();
+        // Landing sites: the catch points every enabled mod declares, read once all mods are in.
+        CatchPointRegistry.Load();
     }
 
     [StarMapBeforeGui]
@@ -82,6 +85,9 @@ internal sealed class AfcMod
         FrameClock.Reset();
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
+        // Landing sites: forget the sites, custom targets and catch points read at start.
+        LandingSiteRegistry.Reset();
+        CatchPointRegistry.Reset();
         EditorBalanceWindow.Reset(); // Attitude
         HandFlying.Reset(); // Attitude
         HandFlying.RemoveGaugeEnum(); // Attitude: the PILOT buttons
@@ -99,12 +105,18 @@ internal sealed class AfcMod
         // RCS translation: the stock burn-mode gate (one copy; RcsBurnCanvasUi.2.cs stays out).
         bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
-        SharedVehicleHooks.MultiPassEnabled = hooks.BurnEnd && hooks.Dispose;
+        TryPatchClass(harmony, typeof(RcsBurnCanvasUi)); // RCS translation: the line on the burn gauge's canvas
+        // MultiPass: passes advance on the burn end, the next one is queued on the tick.
+        SharedVehicleHooks.MultiPassEnabled = hooks.Tick && hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
         bool autoStagePatched = TryPatchNested(harmony, typeof(AutoStageGaugePatches)) & TryPatchNested(harmony, typeof(SequenceListPatches));
         SharedVehicleHooks.AutoStageEnabled = hooks.Tick && autoStagePatched;
         if (SharedVehicleHooks.AutoStageEnabled) GaugeEnum(typeof(AfcAutoStageToggle), add: true);
         SharedVehicleHooks.AutoRemoveEnabled = hooks.Tick;
+        // Transfer: one copy of each planner patch (HyperbolicTargets.cs repeats two of them and stays out).
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
+        TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
         EditorBalanceWindow.ApplyPatches(harmony); // Attitude: the editor's belly-flop balance window
         HandFlying.ApplyPatches(harmony); // Attitude: the PILOT gauge buttons
     }
@@ -112,8 +124,11 @@ internal sealed class AfcMod
     private static void Load()
     {
         UiConfig.Load();
+        ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
+        // Landing sites: every enabled mod's AfcLandingSites.toml and the user's custom targets.
+        LandingSiteRegistry.Load();
         RegisterFins(); // Attitude: the game's hinged aero surfaces as control surfaces
     }
 
@@ -135,6 +150,13 @@ internal sealed class AfcMod
     private static void Subscribe()
     {
         SharedVehicleHooks.Disposing += PlannedBurnPhases.OnVehicleDisposed;
+        // MultiPass: a pass's end moves the run on, the tick queues the next pass, the craft's end ends the run.
+        SharedVehicleHooks.BurnCompleted += Features.MultiPass.MultiPassController.OnBurnCompleted;
+        SharedVehicleHooks.Tick += Features.MultiPass.MultiPassController.Tick;
+        SharedVehicleHooks.Disposing += Features.MultiPass.MultiPassController.OnVehicleDisposed;
+        // Transfer: a craft that leaves the game ends its transfer session and its flown plan.
+        SharedVehicleHooks.Disposing += Features.Transfer.TransferSession.OnVehicleDisposed;
+        SharedVehicleHooks.Disposing += Features.Transfer.TransferFlownPlan.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn

@@ -145,7 +145,7 @@ internal static class TransferSession
         MaxTofSec = Info?.MaxTransferTimeOfFlight.Seconds() ?? 0;
         // The past-window alert is raised only for destinations on an unbound orbit.
         if (Info != null && destination.Orbit is {} destOrb && !destOrb.IsBound())
-            HyperbolicTargets.MaybeAlertDepartureWindowPast(destination, Info.HohmannTimeOfFlight);
+            HyperbolicTargets.HyperbolicTargets.MaybeAlertDepartureWindowPast(destination, Info.HohmannTimeOfFlight);
     }
 
     /// <summary>

@@ -21,6 +21,7 @@ CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
 CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
 Console.WriteLine($"documents folder: {Constants.DocumentsFolderPath}");
+DateTime started = DateTime.UtcNow;
 Vehicle vehicle = BuildWorld();
 Game.ShowGauge = true;
 ThrusterMapFlags held = ThrusterMapFlags.None;
@@ -59,9 +60,10 @@ mod.Unload();
 Console.WriteLine($"\nunloaded; patched methods left: {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m)?.Owners.Count > 0)}");
 Console.WriteLine("game log:");
 foreach (string entry in DefaultCategory.Log.Entries) Console.WriteLine("  " + entry);
-// The mod's hand-flying logs: the commanded rate (cmd*, deg/s) and the torque split (demand*, surf*, rcs*, N m).
+// This run's hand-flying log (the newest): the commanded rate (cmd*, deg/s) and the torque split (demand*, surf*, rcs*, N m).
 string logs = Path.Combine(Constants.DocumentsFolderPath, "navbox-logs");
-foreach (string log in Directory.Exists(logs) ? Directory.GetFiles(logs, "*-hand-flying.csv") : [])
+foreach (string log in (Directory.Exists(logs) ? Directory.GetFiles(logs, "*-hand-flying.csv") : [])
+    .Where(f => File.GetLastWriteTimeUtc(f) >= started).OrderBy(File.GetLastWriteTimeUtc).TakeLast(1))
 {
     Console.WriteLine($"hand-flying log {Path.GetFileName(log)}:");
     foreach (string row in File.ReadLines(log)) Console.WriteLine("  " + row);

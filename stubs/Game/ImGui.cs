@@ -457,6 +457,17 @@ public static class ImGui
     public static void Text(ReadOnlySpan<char> text) => Text(text.ToString());
     public static void TextColored(float4 color, ReadOnlySpan<char> text) => Text(text.ToString());
 
+    /// <summary>A float field: recorded with its value; nothing is typed into it, so it never changes.</summary>
+    public static bool InputFloat(string label, ref float value, float step, float stepFast, string format)
+    {
+        Item(new float2(_nextItemWidth, GetFontSize()));
+        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label)} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+        return false;
+    }
+
+    /// <summary>No field is ever edited here.</summary>
+    public static bool IsItemDeactivatedAfterEdit() => false;
+
     public static ImGuiInternal Internal => default;
 }
 

@@ -25,4 +25,19 @@ public class StageHuesTests
         Assert.Equal(1f, shares[0]);
         Assert.Equal(1, hues[0]);
     }
+
+    [Fact]
+    public void ASequenceKeepsItsHueAfterTheStagesBeforeItAreShed()
+    {
+        using var host = new GameHost();
+        MultiPassPreviewCache.Reset();
+        Assert.Equal(1, StageHues.Of(host.Vehicle, 1).First);
+
+        // Both rows fire: the booster goes and only the upper stage is left to burn.
+        host.Vehicle.Parts.SequenceList.ActivateNextSequence(host.Vehicle);
+        host.Vehicle.Parts.SequenceList.ActivateNextSequence(host.Vehicle);
+        Assert.Single(MultiPassPreviewCache.GetSequenceState(host.Vehicle).Sequences);
+
+        Assert.Equal(new StageHueRange(1, 1, 1), StageHues.Of(host.Vehicle, 1));
+    }
 }

@@ -103,4 +103,28 @@ internal sealed class GameHost : IDisposable
         ImGuiHost.Reset();
         try { Directory.Delete(Documents, true); } catch (IOException) { }
     }
+
+    /// <summary>
+    /// Steps the world as the game does (queued burn updates first), finely near a burn, with stock's
+    /// auto-burn flying the planned node, until <paramref name="done"/> says so or the time is up.
+    /// </summary>
+    public void FlyStockAuto(double maxSeconds, Func<bool> done, double fineStep)
+    {
+        FlightComputer fc = Vehicle.FlightComputer;
+        UniverseTime end = Universe.GetElapsedTime() + maxSeconds;
+        while (Universe.GetElapsedTime() < end && !done())
+        {
+            InputEvents.Apply();
+            if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn)
+                fc.BurnMode = FlightComputerBurnMode.AutoBurn;
+            UniverseTime now = Universe.GetElapsedTime();
+            double dt = 2.0;
+            if (fc.Burn is { } target)
+            {
+                double toIgnition = (target.IgnitionTime - now).Seconds();
+                dt = toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : fineStep;
+            }
+            Universe.Simulate(new SimStep(now, now + dt));
+        }
+    }
 }

@@ -33,28 +33,6 @@ public class MultiPassTests
         return host;
     }
 
-    // Steps the world as the game does (queued burn updates first), finely while a burn may fire,
-    // handing every pass node to stock's auto-burn like FLY PASS. Stops when done says so.
-    private static void Fly(GameHost host, double maxSeconds, Func<bool> done)
-    {
-        Vehicle vehicle = host.Vehicle;
-        FlightComputer fc = vehicle.FlightComputer;
-        UniverseTime end = Universe.GetElapsedTime() + maxSeconds;
-        while (Universe.GetElapsedTime() < end && !done())
-        {
-            InputEvents.Apply();
-            if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn)
-                fc.BurnMode = FlightComputerBurnMode.AutoBurn;
-            UniverseTime now = Universe.GetElapsedTime();
-            double dt = 2.0;
-            if (fc.Burn is { } target)
-            {
-                double toIgnition = (target.IgnitionTime - now).Seconds();
-                dt = toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : 0.02;
-            }
-            Universe.Simulate(new SimStep(now, now + dt));
-        }
-    }
 
     private static ApseIntent RaiseApoapsis() => new(true, GameHost.Radius + GoalApoapsis);
 
@@ -72,7 +50,7 @@ public class MultiPassTests
 
         MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
         var passes = new List<Burn>();
-        Fly(host, 6 * 3600, () =>
+        host.FlyStockAuto(6 * 3600, fineStep: 0.02, done: () =>
         {
             if (MultiPassRegistry.TryGet(vehicle.Id, out var run) && run.CurrentBurn is { } b && !passes.Contains(b))
                 passes.Add(b);
@@ -97,7 +75,7 @@ public class MultiPassTests
         Assert.True(MultiPassRegistry.TryGet(vehicle.Id, out var run));
         Burn first = run.CurrentBurn!;
 
-        Fly(host, 3600, () => run.PassIndex == 1 && run.CurrentBurn is not null);
+        host.FlyStockAuto(3600, fineStep: 0.02, done: () => run.PassIndex == 1 && run.CurrentBurn is not null);
 
         Assert.Equal(1, run.PassIndex);
         Burn second = Assert.IsType<Burn>(run.CurrentBurn);

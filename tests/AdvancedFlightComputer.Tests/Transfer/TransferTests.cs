@@ -222,27 +222,6 @@ public class TransferTests
         finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
     }
 
-    // Steps the world as the game does (queued burn updates first), finely near a burn, with stock's
-    // auto-burn flying the planned node. Stops when done says so.
-    private static void Fly(double maxSeconds, Vehicle vehicle, Func<bool> done)
-    {
-        FlightComputer fc = vehicle.FlightComputer;
-        UniverseTime end = Universe.GetElapsedTime() + maxSeconds;
-        while (Universe.GetElapsedTime() < end && !done())
-        {
-            InputEvents.Apply();
-            if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn)
-                fc.BurnMode = FlightComputerBurnMode.AutoBurn;
-            UniverseTime now = Universe.GetElapsedTime();
-            double dt = 2.0;
-            if (fc.Burn is { } target)
-            {
-                double toIgnition = (target.IgnitionTime - now).Seconds();
-                dt = toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : 0.05;
-            }
-            Universe.Simulate(new SimStep(now, now + dt));
-        }
-    }
 
     [Fact]
     public void AFlybyDepartureIsFollowedUpOnceItsBurnIsFlown()
@@ -268,10 +247,10 @@ public class TransferTests
             Assert.True(FlybyCourse.Follows(host.Vehicle));
             Assert.Equal(FlybyCourseStage.Departure, FlybyCourse.Stage);
 
-            Fly(4_000, host.Vehicle, () => FlybyCourse.Stage != FlybyCourseStage.Departure);
+            host.FlyStockAuto(4_000, fineStep: 0.05, done: () => FlybyCourse.Stage != FlybyCourseStage.Departure);
             Assert.Equal(FlybyCourseStage.Check, FlybyCourse.Stage);
             // The course is read 30 s and 30 ticks after the burn: on course, a correction, or why none.
-            Fly(120, host.Vehicle, () => FlybyCourse.Stage != FlybyCourseStage.Check);
+            host.FlyStockAuto(120, fineStep: 0.05, done: () => FlybyCourse.Stage != FlybyCourseStage.Check);
             Assert.NotEqual(FlybyCourseStage.Check, FlybyCourse.Stage);
             Assert.NotEqual("", FlybyCourse.LastResult);
         }

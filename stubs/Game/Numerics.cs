@@ -17,6 +17,8 @@ public struct double3 : IEquatable<double3>
     public readonly double Length() => Math.Sqrt(LengthSquared());
     public readonly double LengthSquared() => X * X + Y * Y + Z * Z;
     public static double3 Normalize(double3 v) => v / v.Length();
+    /// <summary><paramref name="v"/> turned by <paramref name="q"/>.</summary>
+    public static double3 Transform(double3 v, doubleQuat q) => doubleQuat.Rotate(q, v);
     public static double3 NormalizeOrZero(double3 v) { double l = v.Length(); return l > 0 && double.IsFinite(l) ? v / l : Zero; }
     public readonly double3 Normalized() => Normalize(this);
     public readonly double3 NormalizeOrZero() => NormalizeOrZero(this);

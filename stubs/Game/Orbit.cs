@@ -28,6 +28,8 @@ public interface IParentBody
     double3 GetLlaFromCcf(double3 ccf);
     /// <summary>The body's ocean; null when it has none.</summary>
     KSA.Rendering.Water.Data.OceanReference? GetOceanReference();
+    /// <summary>The body's spin rate about its pole (rad/s); the stand-in's bodies do not turn (see GetCci2Ccf).</summary>
+    double GetAngularVelocity() => 0.0;
 }
 
 /// <summary>A body's atmosphere: its height above the mean radius (m).</summary>

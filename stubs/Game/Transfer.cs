@@ -145,6 +145,31 @@ public partial class Orbit
         return orbit.Eccentricity > 1.0 ? new Hyperbolic(parent, time, positionCci, velocityCci, color) : orbit;
     }
 
+    /// <summary>The first apoapsis passage after <paramref name="time"/>; null for an open orbit, which has none.</summary>
+    public UniverseTime? GetNextApoapsisTime(UniverseTime time)
+        => IsBound ? TimeOfTrueAnomaly(new TrueAnomaly(Math.PI), time, false) : null;
+
+    /// <summary>The periapsis in the orbit's own (perifocal) frame: x points at it, so only X is set (m).</summary>
+    public double3 GetPeriapsisPositionOrb() => new(Periapsis, 0, 0);
+
+    /// <summary>
+    /// The first time after <paramref name="time"/> the orbit's radius is <paramref name="radius"/>, with
+    /// the true anomaly there: inbound or outbound, whichever comes first; null when it never is.
+    /// </summary>
+    public (UniverseTime Time, TrueAnomaly Anomaly)? GetNextTimeOfRadius(UniverseTime time, Radius radius)
+    {
+        double e = Eccentricity, p = SemiMajorAxis * (1 - e * e), r = radius.Value;
+        if (!(r > 0) || e < 1e-9) return null; // a circle is at one radius always, or never
+        double cos = (p / r - 1) / e;
+        if (cos < -1 || cos > 1) return null;
+        double nu = Math.Acos(cos);
+        (UniverseTime Time, TrueAnomaly Anomaly)? first = null;
+        foreach (double a in new[] { nu, -nu })
+            if (TimeOfTrueAnomaly(new TrueAnomaly(a), time, false) is { } at && (first is null || at < first.Value.Time))
+                first = (at, new TrueAnomaly(a));
+        return first;
+    }
+
     /// <summary>The first periapsis passage after <paramref name="time"/>; null when an open orbit has passed it.</summary>
     public UniverseTime? GetNextPeriapsisTime(UniverseTime time)
     {
@@ -714,4 +739,11 @@ public sealed class OrbitingStar : StellarBody
 public sealed class FixedStar : Astronomical
 {
     public FixedStar(string id) : base(id) { }
+}
+
+/// <summary>A radius from a body's centre (m).</summary>
+public readonly struct Radius
+{
+    public Radius(double value) { Value = value; }
+    public double Value { get; }
 }

@@ -470,6 +470,22 @@ public static class ImGui
     /// <summary>No field is ever edited here.</summary>
     public static bool IsItemDeactivatedAfterEdit() => false;
 
+    /// <summary>Accepted; the stand-in keeps no window sizes.</summary>
+    public static void SetNextWindowSize(float2 size, ImGuiCond cond) { }
+
+    /// <summary>A text field: recorded with its text; nothing is typed into it, so it never changes.</summary>
+    public static bool InputText(string label, ImInputString text)
+    {
+        Item(new float2(_nextItemWidth, GetFontSize()));
+        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label)} = {text}");
+        return false;
+    }
+
+    /// <summary>The double field with ImGui's defaults for the step and the format.</summary>
+    public static bool InputDouble(string label, ref double value, double step = 0, double stepFast = 0,
+        string format = "%.6f", ImGuiInputTextFlags flags = ImGuiInputTextFlags.None)
+        => InputDouble((ImString)label, ref value, step, stepFast, (ImString)format, flags);
+
     public static ImGuiInternal Internal => default;
 }
 
@@ -540,4 +556,13 @@ public readonly struct ImDrawListPtr
 public sealed class ImGuiIOPtr
 {
     public bool WantCaptureKeyboard { get; set; }
+}
+
+/// <summary>A text field's buffer of a fixed capacity; nothing is typed into it here, so it holds what the code puts in.</summary>
+public sealed class ImInputString
+{
+    private readonly System.Text.StringBuilder _text = new();
+    public ImInputString(int capacity) { _text.Capacity = capacity; }
+    public void Clear() => _text.Clear();
+    public override string ToString() => _text.ToString();
 }

@@ -97,6 +97,10 @@ internal static class LandingGuidanceController
         if (aim is null) Catches.Remove(state); else Catches.AddOrUpdate(state, aim);
     }
 
+    /// <summary>The catch point set for the vehicle's next 6-DoF landing, or null.</summary>
+    internal static CatchAim? CatchOf(Vehicle vehicle)
+        => VehicleAutopilotState.TryGet(vehicle, out var state) && Catches.TryGetValue(state, out var aim) ? aim : null;
+
     /// <summary>The vehicle's flight, if a landing mode flies it.</summary>
     internal static Flight? FlightOf(Vehicle vehicle)
         => VehicleAutopilotState.TryGet(vehicle, out var state) && Flights.TryGetValue(state, out var flight) ? flight : null;

@@ -257,3 +257,90 @@ public static class Input
 
     public static string GetAssignmentString(InputAction action) => _assigned.TryGetValue(action, out var key) ? key : "";
 }
+
+/// <summary>Converts a size given as a share of the reference screen to pixels.</summary>
+public static class ScreenReference
+{
+    /// <summary>The reference screen the UV sizes are shares of.</summary>
+    public static readonly float2 Pixels = new(1920f, 1080f);
+
+    public static float2 UvToPixels(float2 uv) => new(uv.X * Pixels.X, uv.Y * Pixels.Y);
+}
+
+/// <summary>
+/// A modal popup. Creating one opens it: it joins the open popups, which the host draws each frame
+/// (<see cref="DrawAll"/>) until one sets <see cref="Active"/> false.
+/// </summary>
+public abstract class Popup
+{
+    private static readonly List<Popup> _open = new();
+    private static int _next;
+
+    public bool Active { get; set; } = true;
+    protected readonly string WindowId;
+
+    protected Popup()
+    {
+        WindowId = "##popup" + _next++;
+        _open.Add(this);
+    }
+
+    /// <summary>The open popups, oldest first.</summary>
+    public static IReadOnlyList<Popup> Open => _open;
+
+    /// <summary>Draws every active popup and drops the closed ones (the host calls it once a frame).</summary>
+    public static void DrawAll()
+    {
+        foreach (Popup popup in _open.ToArray())
+        {
+            if (popup.Active) popup.OnDrawUi();
+        }
+        _open.RemoveAll(p => !p.Active);
+    }
+
+    protected abstract void OnDrawUi();
+
+    /// <summary>A popup's default size as a share of the reference screen.</summary>
+    protected static readonly float2 DEFAULT_SIZE_UV = new(0.2f, 0.15f);
+
+    /// <summary>The CANCEL button: closes the popup.</summary>
+    protected static readonly PopupButton<Popup> PopupButtonCancel = new("CANCEL", static popup => popup.Active = false);
+
+    protected static PopupButton<T> CreateButton<T>(string label, Action<T> onPress) where T : Popup => new(label, onPress);
+
+    /// <summary>Opens the modal: recorded as a popup headed by its title.</summary>
+    protected static bool BeginConsoleModalSized(string id, string title, float2 size, bool open)
+    {
+        ImGuiHost.Record($"[popup] {title}");
+        ImGuiHost.Depth++;
+        return true;
+    }
+
+    protected static void CenteredWrappedText(string text) => ImGui.TextWrapped(text);
+
+    protected static void EndConsoleBody() { }
+
+    /// <summary>The popup's buttons in one row; a pressed one runs its action on the popup.</summary>
+    protected static void DrawConsoleButtonRow<T>(T popup, PopupButton<T>[] buttons) where T : Popup
+    {
+        foreach (PopupButton<T> button in buttons)
+        {
+            if (ConsoleWidgets.Button(button.Label, button.Label + popup.WindowId)) button.OnPress(popup);
+        }
+    }
+
+    protected static void EndConsoleModal() => ImGuiHost.Depth--;
+}
+
+/// <summary>A popup button: its label and what a press does to the popup.</summary>
+public sealed class PopupButton<T>(string label, Action<T> onPress) where T : Popup
+{
+    public string Label { get; } = label;
+    public Action<T> OnPress { get; } = onPress;
+}
+
+/// <summary>A popup that runs an action when the player confirms it.</summary>
+public abstract class SuccessActionPopup(Action onSuccess) : Popup
+{
+    public void OnSuccess() => onSuccess();
+}

@@ -61,6 +61,9 @@ public sealed class GameSettings
 {
     public static GameSettings? Current { get; set; } = new();
     public SimulationSettings? Simulation { get; set; } = new();
+
+    /// <summary>The interface scale the player chose.</summary>
+    public static float GetInterfaceScale() => ImGuiHelper.InterfaceScale;
 }
 
 public static class Constants

@@ -13,8 +13,11 @@ public static class ConsoleStyle
 
     public static readonly float4 Danger = new(0.95f, 0.35f, 0.3f, 1f);
     public static readonly float4 Positive = new(0.4f, 0.9f, 0.5f, 1f);
-    public static readonly float4 TextPrimary = new(0.92f, 0.92f, 0.92f, 1f);
-    public static readonly float4 TextMuted = new(0.6f, 0.6f, 0.6f, 1f);
+    // The colours the console passes by reference are plain fields, as the game keeps them.
+    public static float4 TextPrimary = new(0.92f, 0.92f, 0.92f, 1f);
+    public static float4 TextMuted = new(0.6f, 0.6f, 0.6f, 1f);
+    public static float4 Panel = new(30 / 255f, 32 / 255f, 36 / 255f, 1f);
+    public static float4 Transparent = new(0f, 0f, 0f, 0f);
     public static readonly float4 TextLabel = new(0.75f, 0.78f, 0.8f, 1f);
     public static readonly float4 Frame = new(0.3f, 0.33f, 0.36f, 1f);
     public static readonly float4 PanelRaised = new(0.16f, 0.17f, 0.19f, 1f);
@@ -78,7 +81,51 @@ public static class ConsoleStyle
         return true;
     }
 
+    /// <summary>A console window with no close button (the strip): opened like the one with it.</summary>
+    public static bool BeginWindow(ReadOnlySpan<char> id, ReadOnlySpan<char> title, ReadOnlySpan<char> tag,
+        float2 size, ImGuiWindowFlags flags, ImGuiCond cond, bool docked)
+    {
+        ImGui.Begin($"{title} ({tag})##{id}", flags);
+        _opened = Layout(ImGui.GetCursorScreenPos(), size);
+        return true;
+    }
+
     public static void EndWindow() => ImGui.End();
+
+    // ---- the window's parts and their sizes ----
+    public static float TitlebarHeight => TitleBar;
+    public static float FooterHeight => TitleBar;
+    public static float ContentPaddingPx => 8f * ImGuiHelper.InterfaceScale;
+    public static float TitlebarHorizontalPaddingPx => 10f * ImGuiHelper.InterfaceScale;
+    public static float TitlebarContextTagGapPx => 8f * ImGuiHelper.InterfaceScale;
+    public static float TitlebarSignatureGapPx => 6f * ImGuiHelper.InterfaceScale;
+    public static float CloseButtonSizePx => 16f * ImGuiHelper.InterfaceScale;
+    public static float ScrollbarGutterPx => 2f * ImGuiHelper.InterfaceScale;
+
+    /// <summary>The widget look (frame padding, spacing): pushed and popped in pairs; nothing to draw here.</summary>
+    public static void PushWidgetStyle() { }
+    public static void PopWidgetStyle() { }
+
+    /// <summary>The window's scrolling body at its place under the title bar.</summary>
+    public static void BeginBody() => ImGuiHost.Depth++;
+
+    /// <summary>A scrolling body at a place and size: the cursor moves to its top-left corner.</summary>
+    public static void BeginBody(ReadOnlySpan<char> id, float2 pos, float2 size, ImGuiWindowFlags flags)
+    {
+        ImGui.SetCursorScreenPos(pos);
+        ImGuiHost.Depth++;
+    }
+
+    public static void EndBody() => ImGuiHost.Depth--;
+
+    /// <summary>The footer strip: its buttons are recorded under "[footer]".</summary>
+    public static void BeginFooter()
+    {
+        ImGuiHost.Record("[footer]");
+        ImGuiHost.Depth++;
+    }
+
+    public static void EndFooter() => ImGuiHost.Depth--;
 
     private static ConsoleLayout? _opened;
 
@@ -152,6 +199,17 @@ public static class ConsoleWidgets
     public static void EndRow() { }
 
     public static float ButtonWidth(string label) => ImGui.CalcTextSize(label).X + 2f * ComboTextPaddingPx;
+    public static float ButtonWidth(ReadOnlySpan<char> label) => ButtonWidth(label.ToString());
+
+    /// <summary>A rule across the row.</summary>
+    public static void Rule() => ImGuiHost.Record("----");
+
+    /// <summary>A label and its value on one row.</summary>
+    public static void Readout(string label, string value)
+    {
+        ImGuiHost.Record($"{label}: {ImGuiHost.Unformat(value)}");
+        ImGui.Item(new float2(ImGui.AvailWidth, ConsoleStyle.FrameHeightPx));
+    }
 
     /// <summary>The height of a footer button.</summary>
     public static float ButtonHeight => ConsoleStyle.FrameHeightPx;
@@ -161,6 +219,11 @@ public static class ConsoleWidgets
 
     /// <summary>A button in the danger colour; pressed like <see cref="Button"/>.</summary>
     public static bool DangerButton(string label, string id, float2 size = default) => Button(label, id, size);
+    public static bool DangerButton(ReadOnlySpan<char> label, string id, float2 size = default) => Button(label.ToString(), id, size);
+
+    /// <summary>A button in the go colour; pressed like <see cref="Button"/>.</summary>
+    public static bool PositiveButton(ReadOnlySpan<char> label, string id, float2 size = default) => Button(label.ToString(), id, size);
+    public static bool Button(ReadOnlySpan<char> label, string id, float2 size = default) => Button(label.ToString(), id, size);
 
     /// <summary>A button showing <paramref name="label"/>; pressed when that label is next in the queue.</summary>
     public static bool Button(string label, string id, float2 size = default)

@@ -126,6 +126,8 @@ public static class ImGuiHost
     }
 }
 
+public enum ImGuiMouseButton { Left, Right, Middle }
+[Flags] public enum ImGuiButtonFlags { None = 0 }
 public enum ImGuiCol { Text, Border, PopupBg, ScrollbarBg, ScrollbarGrab, ScrollbarGrabActive, ScrollbarGrabHovered }
 public enum ImGuiCond { None, Always, Appearing, FirstUseEver }
 public enum ImGuiStyleVar { Alpha, ItemSpacing, WindowBorderSize, WindowMinSize, WindowPadding, WindowRounding }
@@ -286,7 +288,7 @@ public static class ImGui
     private static readonly Stack<bool> _disabledStack = new();
 
     // ---- style and layout: accepted and balanced, nothing drawn ----
-    public static void PushStyleColor(ImGuiCol col, float4 color) => _styleColors++;
+    public static void PushStyleColor(ImGuiCol col, in float4 color) => _styleColors++;
     public static void PopStyleColor() => PopStyleColor(1);
     public static void PopStyleColor(int count) => _styleColors -= count;
     public static void PushTextWrapPos(float pos) => _wrap.Push(pos);
@@ -378,8 +380,7 @@ public static class ImGui
     internal static float AvailWidth => Math.Max(0f, WindowWidth - _cursor.X);
 
     public static float2 GetCursorScreenPos() => _cursor;
-    public static void SetCursorScreenPos(float2 pos) => _cursor = pos;
-    public static void SetCursorScreenPos(ref float2 pos) => _cursor = pos;
+    public static void SetCursorScreenPos(in float2 pos) => _cursor = pos;
     /// <summary>Groups the items that follow; the stand-in lays them out as any other items.</summary>
     public static void BeginGroup() { }
     public static void EndGroup() { }
@@ -397,7 +398,7 @@ public static class ImGui
     public static void SetNextWindowPos(float2 pos, ImGuiCond cond, float2 pivot) { }
     public static void SetNextWindowPos(ref float2 pos, ImGuiCond cond, ref float2? pivot) { }
     public static void SetWindowSize(ref float2 size, ImGuiCond cond) { }
-    public static void Dummy(float2 size) => Item(size);
+    public static void Dummy(in float2 size) => Item(size);
     public static ImGuiStylePtr GetStyle() => _style;
     public static ImGuiIOPtr GetIO() => _io;
     private static readonly ImGuiIOPtr _io = new();
@@ -417,7 +418,7 @@ public static class ImGui
         if (var == ImGuiStyleVar.Alpha) _style.Alpha = value;
     }
 
-    public static void PushStyleVar(ImGuiStyleVar var, float2 value) => _styleVars.Push((var, _style.Alpha));
+    public static void PushStyleVar(ImGuiStyleVar var, in float2 value) => _styleVars.Push((var, _style.Alpha));
 
     public static void PopStyleVar() => PopStyleVar(1);
 
@@ -426,14 +427,25 @@ public static class ImGui
         for (int i = 0; i < count && _styleVars.Count > 0; i++) _style.Alpha = _styleVars.Pop().Alpha;
     }
 
+    // ---- the mouse: the stand-in has none, so no button is ever down or clicked ----
+    public static bool IsMouseDown(ImGuiMouseButton button) => false;
+    public static bool IsMouseClicked(ImGuiMouseButton button, bool repeat = false) => false;
+    public static bool IsItemClicked() => false;
+
+    /// <summary>The cursor's height inside the window.</summary>
+    public static float GetCursorPosY() => _cursor.Y;
+
+    /// <summary>The current font at its baked size.</summary>
+    public static ImFontBakedPtr GetFontBaked() => new(GetFontSize());
+
     // ---- hover: the stand-in has no mouse, so nothing is ever hovered ----
     public static bool IsItemHovered() => false;
     public static bool IsItemHovered(ImGuiHoveredFlags flags) => false;
     public static bool IsWindowHovered(ImGuiHoveredFlags flags) => false;
-    public static bool IsMouseHoveringRect(float2 min, float2 max, bool clip = true) => false;
+    public static bool IsMouseHoveringRect(in float2 min, in float2 max, bool clip = true) => false;
 
     /// <summary>An item with no look of its own: pressed when its label (or bare id) is next in the queue.</summary>
-    public static bool InvisibleButton(string id, float2 size)
+    public static bool InvisibleButton(string id, in float2 size, ImGuiButtonFlags flags = ImGuiButtonFlags.None)
     {
         Item(size);
         return ImGuiHost.TakeInvisiblePress(id);
@@ -471,7 +483,7 @@ public static class ImGui
     public static bool IsItemDeactivatedAfterEdit() => false;
 
     /// <summary>Accepted; the stand-in keeps no window sizes.</summary>
-    public static void SetNextWindowSize(float2 size, ImGuiCond cond) { }
+    public static void SetNextWindowSize(in float2 size, ImGuiCond cond) { }
 
     /// <summary>A text field: recorded with its text; nothing is typed into it, so it never changes.</summary>
     public static bool InputText(string label, ImInputString text)
@@ -528,28 +540,41 @@ public readonly struct ImColor8
 /// </summary>
 public readonly struct ImDrawListPtr
 {
-    public void AddText(float2 pos, uint col, string text) => ImGuiHost.Record(text);
-    public void AddText(float2 pos, uint col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
-    public void AddText(float2 pos, ImColor8 col, string text) => ImGuiHost.Record(text);
-    public void AddText(float2 pos, ImColor8 col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
-    public void AddLine(float2 a, float2 b, uint col, float thickness) { }
-    public void AddLine(float2 a, float2 b, ImColor8 col, float thickness) { }
-    public void AddLine(ref float2 a, ref float2 b, ImColor8 col, float thickness) { }
-    public void AddRect(float2 min, float2 max, uint col, float rounding, ImDrawFlags flags, float thickness) { }
-    public void AddRect(float2 min, float2 max, ImColor8 col, float rounding, ImDrawFlags flags, float thickness) { }
-    public void AddRectFilled(float2 min, float2 max, uint col, float rounding, ImDrawFlags flags) { }
-    public void AddRectFilled(float2 min, float2 max, ImColor8 col, float rounding) { }
-    public void AddRectFilled(float2 min, float2 max, ImColor8 col, float rounding, ImDrawFlags flags) { }
-    public void AddRectFilledMultiColor(float2 min, float2 max, uint upperLeft, uint upperRight, uint lowerRight, uint lowerLeft) { }
-    public void AddCircle(float2 centre, float radius, ImColor8 col, int segments, float thickness) { }
-    public void AddCircleFilled(float2 centre, float radius, ImColor8 col, int segments) { }
-    public void AddCircleFilled(ref float2 centre, float radius, ImColor8 col) { }
-    public void AddCircleFilled(float2 centre, float radius, uint col) { }
-    public void AddTriangleFilled(float2 a, float2 b, float2 c, ImColor8 col) { }
+    public void AddText(in float2 pos, uint col, string text) => ImGuiHost.Record(text);
+    public void AddText(in float2 pos, uint col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
+    public void AddText(in float2 pos, ImColor8 col, string text) => ImGuiHost.Record(text);
+    public void AddText(in float2 pos, ImColor8 col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
+    public void AddLine(in float2 a, in float2 b, uint col, float thickness) { }
+    public void AddLine(in float2 a, in float2 b, ImColor8 col, float thickness) { }
+    public void AddRect(in float2 min, in float2 max, uint col, float rounding, ImDrawFlags flags, float thickness) { }
+    public void AddRect(in float2 min, in float2 max, ImColor8 col, float rounding, ImDrawFlags flags, float thickness) { }
+    public void AddRectFilled(in float2 min, in float2 max, uint col, float rounding, ImDrawFlags flags) { }
+    public void AddRectFilled(in float2 min, in float2 max, ImColor8 col, float rounding = 0f) { }
+    public void AddRectFilled(in float2 min, in float2 max, ImColor8 col, float rounding, ImDrawFlags flags) { }
+    public void AddRectFilledMultiColor(in float2 min, in float2 max, uint upperLeft, uint upperRight, uint lowerRight, uint lowerLeft) { }
+    public void AddCircle(in float2 centre, float radius, ImColor8 col, int segments = 0, float thickness = 1f) { }
+    public void AddCircleFilled(in float2 centre, float radius, ImColor8 col, int segments) { }
+    public void AddCircleFilled(in float2 centre, float radius, ImColor8 col) { }
+    public void AddCircleFilled(in float2 centre, float radius, uint col) { }
+    public void AddTriangleFilled(in float2 a, in float2 b, in float2 c, ImColor8 col) { }
     public void AddPolyline(ReadOnlySpan<float2> points, ImColor8 col, int flags, float thickness) { }
-    public void PushClipRect(float2 min, float2 max) { }
-    public void PushClipRect(float2 min, float2 max, bool intersectWithCurrent) { }
+    public void PushClipRect(in float2 min, in float2 max) { }
+    public void PushClipRect(in float2 min, in float2 max, bool intersectWithCurrent) { }
     public void PopClipRect() { }
+}
+
+/// <summary>A font at one size: its ascent is four fifths of the size.</summary>
+public readonly struct ImFontBakedPtr(float size)
+{
+    public float Ascent => 0.8f * size;
+    public bool IsNull() => size <= 0f;
+}
+
+/// <summary>The draw-list calls that take an ImString.</summary>
+public static class ImDrawListExtensions
+{
+    public static void AddText(ImDrawListPtr list, in float2 pos, uint col, ImString text) => list.AddText(pos, col, text.ToString());
+    public static void AddLine(ImDrawListPtr list, in float2 a, in float2 b, uint col, float thickness) => list.AddLine(a, b, col, thickness);
 }
 
 /// <summary>The UI's input state: whether a text field holds the keyboard (set by a run or a test).</summary>

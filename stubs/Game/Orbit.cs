@@ -102,6 +102,7 @@ public class Celestial : Astronomical, IParentBody, IOrbiter, IObjectId, IRadius
     public PhysicalAtmosphere? GetPhysicalAtmosphere() => AtmosphereHeight > 0 ? new PhysicalAtmosphere(AtmosphereHeight) : null;
     /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
     public double MaxTerrainRadius => MeanRadius;
+    public double GetNearSurfaceRadius() => Math.Max(GetAtmosphereRadius(), MaxTerrainRadius);
     /// <summary>The stand-in's bodies do not turn, so their body-fixed axes stay on the inertial ones.</summary>
     public doubleQuat GetCci2Ccf() => doubleQuat.Identity;
     /// <summary>Latitude from the equator (the XY plane) towards +Z, longitude from +X towards +Y, both in degrees.</summary>

@@ -194,6 +194,14 @@ public struct RocketState
 
 public struct EmptyStruct { }
 
+/// <summary>A combustion core's state: the throttle it burns at.</summary>
+public struct RocketCoreState
+{
+    public float Throttle;
+}
+
+public struct RocketCoreGlobalState { }
+
 /// <summary>Per-module state arrays of a tree.</summary>
 public sealed class ModuleStateStore
 {
@@ -234,6 +242,8 @@ public class RocketCore
     public RocketCore(params Tank[] tanks) { Tanks = tanks; }
     public Tank[] Tanks { get; }
     public Rocket Rocket { get; internal set; } = null!;
+    /// <summary>Index of this core's state in the tree's core states.</summary>
+    public int StatesIdx { get; internal set; }
 
     /// <summary>Whether any enabled tank of the core holds propellant.</summary>
     public bool ComputePropellantAvailable(ReadOnlySpan<MoleState> moles, bool burning)
@@ -352,6 +362,8 @@ public sealed class EngineController : ModuleBase, ISequenced, IRocketController
     /// <summary>The id of the engine module's template.</summary>
     public string TemplateId { get; init; } = "engine";
     public Rocket[] Rockets { get; }
+    /// <summary>The combustion cores of the engine's rockets.</summary>
+    public RocketCore[] Cores => Rockets.SelectMany(r => r.Cores).ToArray();
     public bool IsActive { get; private set; }
     public bool IsEnabled { get; set; } = true;
     public Sequence? Sequence { get; internal set; }
@@ -698,6 +710,9 @@ public sealed class PartTree
             .Concat(Modules.Get<ThrusterController>().ToArray().SelectMany(t => t.Rockets)).ToArray();
         for (int i = 0; i < rockets.Length; i++) rockets[i].StatesIdx = i;
         States.Arrays[typeof(Rocket)] = new ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct> { Items = new RocketState[rockets.Length] };
+        var cores = rockets.SelectMany(r => r.Cores).ToArray();
+        for (int i = 0; i < cores.Length; i++) cores[i].StatesIdx = i;
+        States.Arrays[typeof(RocketCore)] = new ModuleStateful<RocketCore, RocketCoreState, RocketCoreGlobalState, EmptyStruct> { Items = new RocketCoreState[cores.Length] };
         var thrusters = Modules.Get<ThrusterController>().ToArray();
         for (int i = 0; i < thrusters.Length; i++) thrusters[i].StatesIdx = i;
         var thrusterStates = new ThrusterControllerState[thrusters.Length];
@@ -713,6 +728,9 @@ public sealed class PartTree
         }
         PowerConsumers.Items = cstates;
     }
+
+    internal Span<RocketCoreState> CoreStates =>
+        ModuleStateful<RocketCore, RocketCoreState, RocketCoreGlobalState, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<RocketCoreState>.Empty;
 
     internal Span<RocketState> RocketStates =>
         ModuleStateful<Rocket, RocketState, EmptyStruct, EmptyStruct>.TryGetFrom(States, out var s) ? s!.States : Span<RocketState>.Empty;

@@ -17,7 +17,7 @@ public sealed class TimeObject
 }
 
 /// <summary>A body or vehicle the planner can pick (index -1: none).</summary>
-public sealed class TransferObject
+public sealed class TransferObject : IComboable
 {
     public TransferObject(int index) { Index = index; }
     public TransferObject(Vehicle vehicle) { Body = vehicle; Index = 0; }
@@ -25,6 +25,7 @@ public sealed class TransferObject
     public int Index { get; }
     public Astronomical? Body { get; }
     public string GetKey() => Body?.Id ?? "";
+    public string GetName() => Body?.Id ?? "";
 }
 
 /// <summary>How a patch of a flight plan ends.</summary>

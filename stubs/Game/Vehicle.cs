@@ -386,11 +386,14 @@ public class Vehicle : Astronomical, IOrbiter
         FlightComputer.RunAutoBurn(time, dt);
         var rockets = LitRockets().ToArray();
         var states = Parts.RocketStates;
+        var coreStates = Parts.CoreStates;
         for (int i = 0; i < states.Length; i++) states[i].Throttle = 0f;
+        for (int i = 0; i < coreStates.Length; i++) coreStates[i].Throttle = 0f;
         double thrust = 0;
         foreach (var r in rockets)
         {
             states[r.StatesIdx].Throttle = Throttle;
+            foreach (var c in r.Cores) coreStates[c.StatesIdx].Throttle = Throttle;
             thrust += r.Thrust * Throttle;
             Burn(r, r.MassFlowRate * Throttle * dt);
         }

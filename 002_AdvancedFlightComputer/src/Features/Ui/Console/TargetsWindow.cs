@@ -14,6 +14,7 @@ using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using Brutal.ImGuiApi;
+using Brutal.Numerics;
 using KSA;
 using static Brutal.ImGuiApi.ImGui;
 

@@ -7,7 +7,8 @@ namespace AdvancedFlightComputer.Features.Ui.Logic;
 // time to impact of a fall, whether the engine is lit), and who flies it.
 internal enum CraftSituation { Unknown, Ground, Orbit, CoastingUp, FallingAir, FallingNoAir, Escaping,
     // The same situations by the other names the pages give them.
-    Airborne = CoastingUp, Suborbital = CoastingUp, Flying = FallingAir, AtmosphericFlight = FallingAir, Terminal = FallingNoAir }
+    Airborne = CoastingUp, Suborbital = CoastingUp, Flying = FallingAir, AtmosphericFlight = FallingAir, Terminal = FallingNoAir,
+    Static = Ground }
 
 internal enum SeedPhase
 {

@@ -69,6 +69,32 @@ public abstract class Astronomical
     public virtual bool IsMoon() => false;
     /// <summary>The system the object belongs to: the stand-in has one, the current one.</summary>
     public CelestialSystem System => Universe.CurrentSystem!;
+
+    // map drawing (area: map)
+    /// <summary>
+    /// What a flight plan's markers are drawn with: the view, the craft, the colour of the precise
+    /// stretch, the true-anomaly range drawn and the orbiter the encounters are measured to.
+    /// </summary>
+    public sealed class UiContext
+    {
+        public UiContext(IViewport viewport, Vehicle vehicle, byte4 preciseColor, TrueAnomaly startTrueAnomaly,
+            TrueAnomaly endTrueAnomaly, IOrbiter? targetOrbiter)
+        {
+            Viewport = viewport;
+            Vehicle = vehicle;
+            PreciseColor = preciseColor;
+            StartTrueAnomaly = startTrueAnomaly;
+            EndTrueAnomaly = endTrueAnomaly;
+            TargetOrbiter = targetOrbiter;
+        }
+
+        public IViewport Viewport { get; }
+        public Vehicle Vehicle { get; }
+        public byte4 PreciseColor { get; }
+        public TrueAnomaly StartTrueAnomaly { get; }
+        public TrueAnomaly EndTrueAnomaly { get; }
+        public IOrbiter? TargetOrbiter { get; }
+    }
 }
 
 /// <summary>A planet or moon: a point mass with a mean radius and an atmosphere of given height.</summary>
@@ -143,6 +169,16 @@ public sealed class CelestialSystem
     public string? Id { get; }
     public AstronomicalList All { get; } = new();
     public Astronomical? Get(string id) => All.TryGet(id, out var a) ? a : null;
+
+    // map drawing (area: map)
+    /// <summary>
+    /// Before the system is drawn into <paramref name="viewport"/> (the map or the world view): the
+    /// place where the lines of orbits and plans are handed to the view. The stand-in's bodies draw nothing.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void OnPreRender(IViewport viewport)
+    {
+    }
 }
 
 /// <summary>Position and velocity relative to the parent body, in its inertial frame (CCI).</summary>

@@ -214,6 +214,10 @@ public partial class Orbit
 
     internal void ReleaseCachedPoints() => _cachedPoints = null;
 
+    // map drawing (area: map)
+    /// <summary>Whether the orbit has no points for drawing yet (none kept, or released).</summary>
+    public bool IsMissingPoints() => _cachedPoints is null;
+
     private double TimeSincePeriapsis(double3 r, double3 v)
     {
         double e = Eccentricity, n = GetMeanMotion();
@@ -411,6 +415,57 @@ public sealed partial class FlightPlan
         }
         return double.NaN;
     }
+
+    // map drawing (area: map)
+    /// <summary>
+    /// Whether the plan's last conic still runs open while it dips under its body's surface (plus the
+    /// clearance margin): the impact on it has not been searched for yet.
+    /// </summary>
+    public bool ImpactSearchUnresolved => Patches.Count > 0 && Patches[^1] is { EndTransition: PatchTransition.None } last
+        && last.EndTime.IsEndOfTime() && last.Orbit.Periapsis < last.PrimaryBody!.MeanRadius + ImpactClearanceMargin;
+
+    /// <summary>Follows the plan's trailing conic on with no target: to its impact, if it has one.</summary>
+    public void ComputeCompleteTrajectory(out bool invalid, int maxPatches, int samplesPerOrbit, bool trailing)
+        => ComputeCompleteTrajectory(out invalid, maxPatches, samplesPerOrbit, null, trailing);
+
+    /// <summary>
+    /// Hands the plan's conics to <paramref name="viewport"/> as orbit lines, hidden patches left out;
+    /// the view keeps one line per patch.
+    /// </summary>
+    public void AddLineInstances(IViewport viewport, Vehicle vehicle, bool bright, bool dashed, object? color,
+        bool fromStart, bool trailing = false)
+    {
+        for (int i = 0; i < Patches.Count; i++)
+        {
+            if (Patches[i].HidePatch) continue;
+            MapViewport.Record(viewport, $"[line] {vehicle.Id} patch {i}: {MapViewport.Describe(Patches[i])}{(bright ? "" : " (dim)")}");
+        }
+    }
+
+    /// <summary>The plan's markers (its burns' points, apsides and encounters) in <paramref name="viewport"/>.</summary>
+    public void DrawUi(IViewport viewport, Astronomical.UiContext context, bool physicsTimeDebugOnTop)
+        => RecordMarkers(viewport, context);
+
+    /// <summary>The plan's markers in the game's view.</summary>
+    public void DrawUi(IGameViewport viewport, Astronomical.UiContext context, bool physicsTimeDebugOnTop, bool showBurns,
+        bool showApsides, bool showEncounters)
+        => RecordMarkers(viewport, context);
+
+    private void RecordMarkers(IViewport viewport, Astronomical.UiContext context)
+    {
+        var target = context.TargetOrbiter is { } orbiter ? " to " + orbiter.Id : "";
+        MapViewport.Record(viewport, $"[markers] {context.Vehicle.Id}: {Patches.Count} patches{target}");
+        foreach (var patch in Patches)
+            if (patch.BurnTrajectory is { } burn)
+                MapViewport.Record(viewport, $"[markers] burn at T {burn.Ignition.Seconds().ToString("F0", System.Globalization.CultureInfo.InvariantCulture)} s");
+    }
+
+    /// <summary>The stock table of the plan: one row per conic, its body, its apsides and how it ends.</summary>
+    public void DrawPatchInfo()
+    {
+        for (int i = 0; i < Patches.Count; i++)
+            Brutal.ImGuiApi.ImGui.Text($"PATCH {i}: {MapViewport.Describe(Patches[i])}");
+    }
 }
 
 public sealed partial class BurnPlan
@@ -500,6 +555,9 @@ public static class OrbitalTransfers
             if (findPhaseAngle && Source.Orbit is not null && target.Orbit is not null)
                 OptimalPhaseAngleTime = AlignmentTime(this, Universe.GetElapsedTime(), 0);
         }
+
+        /// <summary>A transfer from one craft's orbit to another's, flown by <paramref name="vehicle"/>.</summary>
+        public TransferInfo(Vehicle source, Vehicle target, Vehicle vehicle) : this(source, target, vehicle, false) { }
 
         public TransferInfo(TransferInfo other, bool findPhaseAngle)
         {
@@ -663,6 +721,7 @@ public static class OrbitalTransfers
         flightPlan.Patches.Add(flightPlan.CalculateBurnPatch(coast, coast.Orbit.GetTimeSincePeriapsisThisOrbit(start), dvVlf, start));
         flightPlan.ComputeCompleteTrajectory(out bool invalid, 5, 8, info.Target, false);
         if (invalid) return false;
+        if (info.Target is null) return true; // a plan with no target: nothing to intercept
         double distance = double.MaxValue;
         if (!TryFindIntercept(flightPlan, info.Target, info.MaxTransferTimeOfFlight, ref distance)) return true;
         finalDistance = distance;
@@ -721,6 +780,32 @@ public static class TransferPlanner
             if (a is IOrbiter { Orbit: { IsBound: false } }) continue;
             list[count++] = new TransferObject(a);
         }
+    }
+}
+
+/// <summary>
+/// The mission side of a craft's transfer (area: map): where its plan already takes it, and the
+/// supply line for an arrival.
+/// </summary>
+public static class MissionTransfer
+{
+    /// <summary>The id of the body the craft's flight plan is planned to enter; null when it enters none.</summary>
+    public static string? FindDestinationId(Vehicle vehicle)
+    {
+        foreach (var patch in vehicle.FlightPlan.Patches)
+            if (patch.EndTransition == PatchTransition.TargetEncounter && patch.EncounterBody is { } body)
+                return body.Id;
+        return null;
+    }
+
+    /// <summary>The supply line for the craft reaching <paramref name="destination"/> at <paramref name="arrival"/>, written through <paramref name="items"/>.</summary>
+    public static void Draw(Vehicle vehicle, Astronomical destination, UniverseTime arrival, Span<char> items)
+    {
+        double inSeconds = Math.Max(0, (arrival - Universe.GetElapsedTime()).Seconds());
+        if (!items.TryWrite(System.Globalization.CultureInfo.InvariantCulture,
+                $"{vehicle.Id} TO {destination.Id}: ARRIVES IN {inSeconds:F0} S", out int written))
+            written = items.Length;
+        Brutal.ImGuiApi.ImGui.Text(items[..written]);
     }
 }
 

@@ -95,6 +95,10 @@ public class Burn
         Brutal.ImGuiApi.ImGui.Text(string.Format(System.Globalization.CultureInfo.InvariantCulture,
             "Burn {0:F1} m/s at T{1:+0;-0} s", DeltaVVlf.Length(), (Time - Universe.GetElapsedTime()).Seconds()));
     }
+
+    // map drawing (area: map)
+    /// <summary>The conic the burn is placed on: the first patch of its forecast, the coast up to it.</summary>
+    public PatchedConic? Patch => FlightPlan is { Patches.Count: > 0 } plan ? plan.Patches[0] : null;
 }
 
 /// <summary>The burn the flight computer is loaded with, and its progress.</summary>

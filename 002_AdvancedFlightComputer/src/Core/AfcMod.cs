@@ -121,6 +121,7 @@ internal sealed class AfcMod
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_PopulateWithPlanets));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_HohmannFlight));
         TryPatchClass(harmony, typeof(Features.HyperbolicTargets.Patch_TryFindIntercept));
+        Patch_CelestialSystem_OnPreRender.Applied = TryPatchClass(harmony, typeof(Patch_CelestialSystem_OnPreRender)); // Map: the TRANSFER and MANEUVER previews' lines on the map and in the world
         HandFlying.ApplyPatches(harmony); // Attitude: the PILOT gauge buttons
     }
 

@@ -13,7 +13,7 @@ using KSA;
 
 namespace AdvancedFlightComputer.Features.Flyby;
 
-internal static class HohmannFlybyUI
+internal static partial class HohmannFlybyUI
 {
     /// <summary>TARGET FLYBY PERIAPSIS.</summary>
     internal static bool Enabled;
@@ -34,6 +34,7 @@ internal static class HohmannFlybyUI
         Side = FlybySide.Outer;
         _armedFor = null;
         _armed = null;
+        ClearPreview();
     }
 
     /// <summary>Whether the settings ask for a flyby of the session's destination.</summary>

@@ -188,7 +188,7 @@ internal static partial class TransferPage
         // Must come before BurnBars.Draw, because _bars is its input.
         CollectBars();
         // Captured here so that BuildCommit can use this frame's fuel caution.
-        _fuelFact = BurnBars.Draw(source, _bars, componentFactsAfterTotal: true, stageFuel: stageFuel);
+        _fuelFact = BurnBars.Draw(source, _bars, burnFits: true, precomputedStages: stageFuel);
 
         if (ctx.Flying && MultiPassRegistry.TryGet(source.Id, out var exec))
             MultiPassUI.NoteRunningShort(exec, BurnBars.LastShortMs); // Refuel advice
@@ -944,7 +944,7 @@ internal static partial class TransferPage
             // marks a pass beyond the first. Otherwise they start at pass 1.
             if (TransferSession.Source is not null && MultiPassRegistry.TryGet(TransferSession.Source.Id, out var exec))
                 pass = exec.PassIndex + 1;
-            PageKit.AddPassBars(_bars, arc, pass, pass > 1);
+            PageKit.AddPassBars(_bars, arc, pass, pass > 1, HohmannMultiPassUI.FuelShortFact().Length > 0);
             return;
         }
 

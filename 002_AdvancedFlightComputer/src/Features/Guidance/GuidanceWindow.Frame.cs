@@ -1,0 +1,46 @@
+/*
+ * What the console's frame and head read of guidance besides the modes: the engine as the failure
+ * band words it, the warp that runs while a live mode waits (with its STOP WARP), the entry's take-over
+ * to TOUCHDOWN, and whether the craft already flies the goal orbit of its settings.
+ */
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Ui.Console;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using KSA;
+
+namespace AdvancedFlightComputer.Features.Guidance;
+
+internal static partial class GuidanceWindow
+{
+    /// <summary>The engine now: left to STOCK AUTO, burning, or off.</summary>
+    internal static EngineNow EngineNowOf(Vehicle? vehicle)
+    {
+        if (vehicle is null) return EngineNow.Off;
+        if (vehicle.FlightComputer.BurnMode == FlightComputerBurnMode.Auto) return EngineNow.StockAuto;
+        return ConsoleFrame.EnginePercent(vehicle) is > 0 ? EngineNow.On : EngineNow.Off;
+    }
+
+    /// <summary>A warp runs while the console craft's live mode waits: the head then offers STOP WARP.</summary>
+    internal static bool HeadWarpPending
+        => _subject is { } vehicle && Universe.IsAutoWarpActive && ReadMode(vehicle).Tone == ModeTone.Waiting;
+
+    /// <summary>The head's STOP WARP: ends the warp so the waiting mode goes on at 1x.</summary>
+    internal static void DrawHeadWarp(Vehicle vehicle, float room, bool lit)
+    {
+        const string verb = "STOP WARP";
+        bool pressed = lit ? ConsoleWidgets.PrimaryButton(verb, "AfcHeadWarp") : ConsoleWidgets.Button(verb, "AfcHeadWarp");
+        ConsoleUi.NoteItem("AfcHeadWarp");
+        if (pressed) Universe.AutoWarpStop();
+    }
+
+    /// <summary>The entry card's override: ends the entry guidance and starts TOUCHDOWN.</summary>
+    internal static CommitAction EntryTakeOver(Vehicle vehicle)
+        => new(PageText.TakeOverTouchdown, "", PageText.TakeOverTouchdownTip,
+            () => CommitMode(vehicle, GuidanceModeId.SixDofHere, StopTarget.Registered, takeOver: true, pressEnds: false,
+                registered: GuidanceModeId.EntryHere));
+
+    /// <summary>Whether the console craft already flies the goal orbit of its settings.</summary>
+    internal static bool GoalOrbitHolds(in SituationFacts f)
+        => f.Where == CraftSituation.Orbit && _subject is { } vehicle && VehicleAutopilotState.TryGet(vehicle, out var state)
+           && PageText.GoalReached(f.PeKm, f.ApKm, state.PeKm, Math.Max(state.ApKm, state.PeKm));
+}

@@ -208,7 +208,11 @@ public sealed class Program
         DrawBurnCanvas();
         if (ShowGauge) DrawGauge();
         AfterGui?.Invoke(dt);
+        Popup.DrawAll();
     }
+
+    /// <summary>The game's main view, which the frame's overlays draw into.</summary>
+    public static IGameViewport MainViewport { get; } = new GameViewport();
 
     /// <summary>The running program.</summary>
     public static Program? Instance { get; } = new();

@@ -16,6 +16,7 @@ using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
+using AdvancedFlightComputer.Features.Ui.Console;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -48,6 +49,7 @@ internal sealed class AfcMod
     public void OnAllModsLoaded()
     {
         RegisterMenu();
+        AfcConsole.Enabled = true; // console: draws from the next frame on
         // Landing sites: the catch points every enabled mod declares, read once all mods are in.
         CatchPointRegistry.Load();
     }
@@ -67,13 +69,15 @@ internal sealed class AfcMod
             AfcMenu.Draw();
             ImGui.EndMainMenuBar();
         }
+        AfcConsole.Draw(Program.MainViewport); // console: the window, its strip, failure band and map markers
+        TargetsWindow.Draw(); // landing sites: the TARGETS window
     }
 
     [StarMapUnload]
     public void OnUnload()
     {
-        // Settings first, while the features can still write them.
-        UiConfig.Flush();
+        // Settings first, while the features can still write them: the console's unload flushes them.
+        AfcConsole.Unload();
         StagingConfig.FlushPendingSaves(); // AutoStage: per-craft delays
         GaugeEnum(typeof(AfcAutoStageToggle), add: false); // AutoStage: the gauge button
         ScreenLog.RestoreOnUnload();
@@ -127,6 +131,9 @@ internal sealed class AfcMod
     private static void Load()
     {
         UiConfig.Load();
+        AfcConsole.LoadPreferences(); // console: its saved place, width and the planner key's routing
+        Features.ManeuverTools.OrbitToolsPanel.Enabled = true; // maneuver: the MANEUVER page's orbit tools
+        Features.Flyby.HohmannFlybyUI.Enabled = true; // flyby: the moon flyby rows on the TRANSFER page
         ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
@@ -148,6 +155,8 @@ internal sealed class AfcMod
     {
         // The sections (the console's at 10, the targets window's at 20) register here with their
         // features; the guidance switch is always drawn at the bottom of the menu.
+        ConsoleMenu.Register();
+        TargetsWindow.Register();
     }
 
     private static void Subscribe()
@@ -165,6 +174,7 @@ internal sealed class AfcMod
         SharedVehicleHooks.BurnCompleted += Features.Flyby.FlybyCourse.OnBurnCompleted;
         SharedVehicleHooks.Disposing += Features.Flyby.FlybyCourse.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
+        SharedVehicleHooks.BurnCompleted += ConsoleHead.OnBurnCompleted; // console: the head's cue after a burn
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         LandingGuidanceController.Register(); // Land: the LAND NOW G-FOLD and HOVER controllers join the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += LandingGuidanceController.Tick; // Land: they fly on the vehicle tick
@@ -184,13 +194,9 @@ internal sealed class AfcMod
     private static void OnWorldClosing()
     {
         FrameClock.Reset();
-        PlannedBurnPhases.Reset();
-        StagingDetector.Reset(); // AutoStage
+        SaveScopedState.ResetAll(); // every feature's per-save state, in its order
         AscentUpfgController.Reset(); // Ascent
-        RcsExecutor.ResetUiCache(); // RCS translation
-        RcsCommandChannel.Reset(); // RCS translation
         HandFlying.Reset(); // Attitude
-        KsaRcsTorqueControl.Reset(); // Attitude: the published pulses
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

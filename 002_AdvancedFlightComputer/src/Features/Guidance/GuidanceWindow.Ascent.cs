@@ -2,7 +2,9 @@
  * The ascent slice of GuidanceWindow: what the console's head and pages read of the ascent. The
  * ascent method the console's craft flies, the record of the last insertion (the orbit flown
  * against the goal) kept from the end of one ascent until the next starts, whether that ascent
- * ended at its cutoff, and the note that a launch on the pad is flown by AFC.
+ * ended at its cutoff, and the note that a launch on the pad is flown by AFC. The LAUNCH page draws
+ * the settings the climb reads through here, with the rows TUNE draws, and the head asks whether a
+ * site pick waits for its click.
  */
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -16,6 +18,15 @@ internal static partial class GuidanceWindow
 
     /// <summary>Whether the ascent that ended last reached its cutoff (rather than being stopped).</summary>
     internal static bool AscentCutoffDone { get; private set; }
+
+    /// <summary>
+    /// Whether a pick of the site (the landing site, or the one a booster returns to) waits for its
+    /// click on the map or in the world; the head shows the pick request meanwhile.
+    /// </summary>
+    internal static bool RetargetArmed => PickSiteArmed;
+
+    /// <summary>The orbit the ascent that ended last flew, against its goal; null before the first end or once a new ascent starts.</summary>
+    internal static FlownAscent? LastFlownAscent => _flownAscent;
 
     /// <summary>The ascent method of the console's craft; the default method without one.</summary>
     internal static AscentChoice CurrentAscentChoice()
@@ -54,4 +65,19 @@ internal static partial class GuidanceWindow
     /// </summary>
     internal static string LaunchFlownByNote(Vehicle? vehicle)
         => vehicle is not null && AscentUpfgController.Flies(vehicle) ? "LAUNCH FLOWN BY AFC" : "";
+
+    /// <summary>
+    /// The LAUNCH page's rows of the craft's ascent settings, drawn as TUNE draws its rows: a
+    /// number row per <paramref name="doubles"/> entry, then a switch per <paramref name="bools"/> entry.
+    /// </summary>
+    internal static void DrawAscentSettings(Vehicle vehicle, SettingSpec[] doubles, BoolSpec[] bools)
+    {
+        VehicleAutopilotState state = VehicleAutopilotState.For(vehicle);
+        foreach (SettingSpec spec in doubles) DrawSettingRow(state, in spec);
+        foreach (BoolSpec spec in bools) DrawSwitchRow(state, in spec);
+    }
+
+    /// <summary>How many of these ascent settings of the craft are off their default.</summary>
+    internal static int CountAscentChanged(Vehicle vehicle, SettingSpec[] doubles, BoolSpec[] bools)
+        => SettingAccess.CountChanged(VehicleAutopilotState.For(vehicle), doubles, bools);
 }

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Generic;
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Guidance.Upfg;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using Brutal.ImGuiApi;
+using KSA;
+
+namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
+
+/// <summary>
+/// LAUNCH: the ascent from the pad into orbit. On the pad the page lays out the ascent method, the
+/// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), what the
+/// site reaches of that inclination and the thrust check of the stack, with the finer settings of the
+/// climb in its GNC fold; the commit arms the ascent mode of the chosen method. While the ascent flies
+/// the page shows what it commands, the plan fold keeping the target rows; after the ascent it shows
+/// the orbit flown against the goal.
+/// </summary>
+internal static class LaunchPage
+{
+    // The methods in AscentMethod order: their modes, and the cards they carry.
+    private static readonly GuidanceModeId[] MethodModes = [GuidanceModeId.AscentUpfg, GuidanceModeId.AscentGravityTurn];
+    private static readonly string[] MethodLabels = new string[MethodModes.Length];
+    private static readonly string[] MethodCards = new string[MethodModes.Length];
+    private static readonly bool[] MethodOff = new bool[MethodModes.Length];
+
+    // The target orbit's rows, and the settings the climb reads, as the GNC fold groups them.
+    private static readonly SettingSpec[] TargetRows =
+        [GuidanceSettingSpecs.PeKm, GuidanceSettingSpecs.ApKm, GuidanceSettingSpecs.IncDeg];
+    private static readonly BoolSpec[] TargetSwitches = [GuidanceSettingSpecs.LaunchDescending];
+    private static readonly SettingSpec[] ClimbRows = [GuidanceSettingSpecs.TurnStartAltKm];
+    private static readonly BoolSpec[] AttitudeSwitches =
+        [GuidanceSettingSpecs.AscentOwnAttitude, GuidanceSettingSpecs.AscentAeroControl];
+
+    // The stages the thrust check reads, rebuilt each frame.
+    private static readonly List<TwrStage> TwrStages = new();
+
+    public static CommitSpec Draw(in PageContext ctx)
+    {
+        if (!PageKit.GuidanceReady(in ctx, out CommitSpec refusal)) return refusal;
+
+        Vehicle craft = ctx.Subject;
+        VehicleAutopilotState state = VehicleAutopilotState.For(craft);
+        if (ctx.Flying)
+        {
+            DrawFlight(craft);
+            string reads = FlightView.LaunchReads(state.PeKm, Math.Max(state.ApKm, state.PeKm), state.IncDeg,
+                ctx.Frame.Activity.LaunchArmed, state.AutoLaunch);
+            if (ConsoleUi.Fold(FlightView.PlanLabel(reads), FlightView.PlanFoldId) && ctx.ToPlanForm())
+            {
+                ctx.PlanHead();
+                // The ascent flies toward the orbit it was armed with; a change applies at the next launch.
+                using (ConsoleUi.Dim(true))
+                {
+                    DrawMethodRow(state);
+                    GuidanceWindow.DrawAscentSettings(craft, TargetRows, TargetSwitches);
+                }
+            }
+        }
+        else
+        {
+            DrawFlown(in ctx.Frame.Situation);
+            DrawMethodRow(state);
+            ctx.ToInputs();
+            GuidanceWindow.DrawAscentSettings(craft, TargetRows, TargetSwitches);
+            DrawReach(craft, state);
+            DrawTwr(craft, ctx.Frame.Situation.Where);
+            ConsoleUi.Gap();
+            PageKit.HowItFlies("launch",
+                [
+                    new FoldPart("CLIMB", true, () => GuidanceWindow.DrawAscentSettings(craft, ClimbRows, [])),
+                    new FoldPart("ATTITUDE", true, () => GuidanceWindow.DrawAscentSettings(craft, [], AttitudeSwitches)),
+                ],
+                GuidanceWindow.CountAscentChanged(craft, ClimbRows, AttitudeSwitches), ctx.FoldsOpen);
+        }
+
+        GuidanceModeId? mode = ConsolePages.ModeIdFor(ConsolePage.Launch, default, default,
+            GuidanceWindow.CurrentAscentChoice());
+        return PageKit.GuidanceCommit(in ctx, mode, "", PageText.ClimbFliesCard);
+    }
+
+    // The ascent methods as one row; a method whose mode cannot run is listed dim, its card saying why.
+    private static void DrawMethodRow(VehicleAutopilotState state)
+    {
+        for (int i = 0; i < MethodModes.Length; i++)
+        {
+            GuidanceModeDescriptor? d = GuidanceModes.Of(MethodModes[i]);
+            MethodLabels[i] = d?.MethodLabel ?? MethodModes[i].ToString().ToUpperInvariant();
+            MethodOff[i] = d is not { Available: true };
+            MethodCards[i] = MethodOff[i] && d is { UnavailableReason.Length: > 0 }
+                ? PageText.AscentCards[i] + "\n\n" + d.UnavailableReason
+                : PageText.AscentCards[i];
+        }
+        int picked = ConsoleUi.ChoiceRow("METHOD", "AfcLaunchMethod", MethodLabels, (int)state.AscentMethod,
+            MethodOff, MethodCards);
+        if (picked >= 0) state.AscentMethod = (GuidanceWindow.AscentMethod)picked;
+    }
+
+    // While the ascent flies: what it commanded on the last tick, from the craft's state.
+    private static void DrawFlight(Vehicle craft)
+    {
+        ConsoleUi.SectionHead("ASCENT");
+        if (AscentUpfgController.Last(craft) is not { } c)
+        {
+            ConsoleUi.MutedWrapped(PageText.PlanStarting);
+            return;
+        }
+        ConsoleUi.Readout("PHASE", c.Phase);
+        ConsoleUi.Readout("PITCH", Fmt.Deg(c.PitchDeg));
+        ConsoleUi.Readout("HEADING", Fmt.Deg(c.HeadingDeg));
+        ConsoleUi.Readout("THROTTLE", Fmt.Percent(c.Throttle));
+        if (double.IsFinite(c.TgoS)) ConsoleUi.Readout("TGO", Fmt.Time(c.TgoS));
+        ConsoleUi.Readout("ALTITUDE", Fmt.KmFine(c.AltitudeKm));
+        ConsoleUi.Readout("SPEED", Fmt.Speed(c.SpeedMs));
+    }
+
+    // After an ascent: the orbit it flew against the goal, green once the goal is reached.
+    private static void DrawFlown(in SituationFacts now)
+    {
+        FlownAscent? last = GuidanceWindow.LastFlownAscent;
+        string line = last is { } f ? f.Line(in now) : "";
+        ConsoleUi.NoteShape("AfcLaunchFlown", line.Length > 0 ? 1 : 0);
+        if (last is not { } flown || line.Length == 0) return;
+        if (PageText.GoalReached(flown.PeKm, flown.ApKm, flown.GoalPeKm, flown.GoalApKm))
+            ConsoleUi.Positive(line);
+        else
+            ConsoleUi.Warning(line);
+    }
+
+    // An inclination below the site's latitude is out of direct reach: the ascent flies the lowest
+    // plane the site lies in, and USE INC sets the nearest inclination it reaches.
+    private static void DrawReach(Vehicle craft, VehicleAutopilotState state)
+    {
+        double lat = GuidanceWindow.CraftLatLon(craft).Lat;
+        double least = LaunchReach.LeastPlaneChangeDeg(lat, state.IncDeg);
+        IParentBody body = craft.Parent;
+        var facts = new ReachFacts(lat, state.IncDeg, least, least,
+            LaunchReach.PlaneChangeMs(body.Mu, body.MeanRadius + state.PeKm * 1000.0,
+                body.MeanRadius + Math.Max(state.ApKm, state.PeKm) * 1000.0, least),
+            HasTarget: false);
+        ConsoleUi.NoteShape("AfcLaunchReach", facts.OutOfReach ? 1 : 0);
+        if (!facts.OutOfReach) return;
+        ConsoleUi.WarningWrapped(PageText.Reach(in facts));
+        if (ConsoleUi.ButtonRow(PageText.ReachLabel, PageText.ReachFix(facts.OfferIncDeg), "AfcLaunchReachFix",
+                PageText.ReachFixTip))
+            state.IncDeg = facts.OfferIncDeg;
+    }
+
+    // The thrust check of the stack at the pad's air pressure: said only when a stage falls short of
+    // the weight it lifts.
+    private static void DrawTwr(Vehicle craft, CraftSituation where)
+    {
+        if (where != CraftSituation.Ground) return;
+        var parts = new Dictionary<UpfgStage, HashSet<Part>>();
+        UpfgVehicle stack = StageThrottleLimits.BuildForConvex(craft, (float)craft.AmbientPressure,
+            [craft.AmbientPressure], parts);
+        TwrStages.Clear();
+        HashSet<Part>? liftoff = stack.Stages.Count > 0 ? parts.GetValueOrDefault(stack.Stages[0]) : null;
+        foreach (UpfgStage stage in stack.Stages)
+            TwrStages.Add(new TwrStage(stage.Thrust, stage.MassTotal,
+                liftoff is not null && parts.TryGetValue(stage, out var burning) && burning.Overlaps(liftoff)));
+        double r = craft.PositionCci.Length();
+        LaunchTwrFacts twr = LaunchTwr.Of(TwrStages, craft.Parent.Mu / (r * r));
+        ConsoleUi.NoteShape("AfcLaunchTwr", twr.Shows ? 1 : 0);
+        if (!twr.Shows) return;
+        ConsoleUi.WarningWrapped(PageText.TwrLabel + " " + PageText.Twr(in twr) + ".");
+        if (ImGui.IsItemHovered()) ConsoleUi.Tooltip(PageText.TwrTip(in twr, gravityTurn: true));
+    }
+}

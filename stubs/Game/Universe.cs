@@ -1,5 +1,6 @@
 // Stand-in for the game: time, the universe and its current system, the game's settings, its
-// documents folder, alerts and the program's frame. Time advances by the frame step; each frame
+// documents folder, alerts and the program's frame. Time advances by the frame step (an auto warp
+// runs it on to the warp's time in steps of that size); each frame
 // steps the vehicles (Vehicle.Update), then draws the game's UI between the loader's BeforeGui and
 // AfterGui calls.
 using Brutal.ImGuiApi;
@@ -134,6 +135,7 @@ public static class Universe
     {
         CurrentSystem = system;
         _time = time;
+        _autoWarpTo = null;
     }
 
     /// <summary>Advances the clock by one step and moves every vehicle of the system over it.</summary>
@@ -164,6 +166,25 @@ public static class Universe
         File.WriteAllText(Path.Combine(saveDirectory.FullName, "universe.txt"),
             _time.Seconds().ToString("R", System.Globalization.CultureInfo.InvariantCulture));
     }
+
+    // ---- burns (finite-burn warp): the automatic warp to a time ----
+    private static UniverseTime? _autoWarpTo;
+
+    /// <summary>Whether an auto warp runs: from its start until the clock reaches its time or it is stopped.</summary>
+    public static bool IsAutoWarpActive => _autoWarpTo is { } end && _time < end;
+
+    /// <summary>The time the running auto warp stops at; null when none runs.</summary>
+    public static UniverseTime? AutoWarpTime => IsAutoWarpActive ? _autoWarpTo : null;
+
+    /// <summary>
+    /// Starts an auto warp to <paramref name="time"/>; a time not ahead of the clock starts none. The
+    /// stand-in warps at one rate (each frame runs the simulation on to the warp's time, see
+    /// <see cref="Program.RunFrame"/>), so <paramref name="rate"/> and <paramref name="notify"/> change nothing.
+    /// </summary>
+    public static void AutoWarpTo(UniverseTime time, int rate, bool notify) => _autoWarpTo = time > _time ? time : null;
+
+    /// <summary>Stops the running auto warp, if any; the clock stays where it is.</summary>
+    public static void AutoWarpStop(bool notify) => _autoWarpTo = null;
 }
 
 /// <summary>The game's message console.</summary>
@@ -193,15 +214,21 @@ public sealed class Program
     public static event Action<double>? AfterGui;
 
     /// <summary>
-    /// One frame: the queued inputs apply, the simulation steps by <paramref name="dt"/>, then the UI is drawn: the loader's
+    /// One frame: the queued inputs apply, the simulation steps by <paramref name="dt"/> (on to the time of a running auto
+    /// warp), then the UI is drawn: the loader's
     /// BeforeGui, the game's main menu bar, the loader's AfterGui.
     /// </summary>
     public static void RunFrame(double dt)
     {
         InputEvents.Apply();
-        UniverseTime now = Universe.GetElapsedTime();
-        var step = new SimStep(now, now + dt);
-        Universe.Simulate(in step);
+        // A running auto warp carries the simulation on, step after step of dt (the last one cut at
+        // the warp's time), to the warp's time within this frame, unless something stops it.
+        do
+        {
+            UniverseTime now = Universe.GetElapsedTime();
+            var step = new SimStep(now, Universe.AutoWarpTime is { } end && end < now + dt ? end : now + dt);
+            Universe.Simulate(in step);
+        } while (Universe.IsAutoWarpActive);
         ImGuiHost.NewFrame();
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();

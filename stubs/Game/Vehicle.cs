@@ -132,6 +132,13 @@ public class BurnTarget
         StartedAt = null;
         DeltaVAccumCci = default;
     }
+
+    // ---- burns (finite-burn warp) ----
+    /// <summary>
+    /// When the auto-burn starts turning the vehicle onto the burn. The stand-in turns it at once
+    /// (it has no rotational dynamics), so the turn starts at ignition; end of time while none is set.
+    /// </summary>
+    public UniverseTime AlignmentStartTime => IgnitionTime;
 }
 
 public sealed partial class BurnPlan
@@ -658,7 +665,7 @@ public static class InputEvents
 
     public static List<ChangeTargetData> ChangeTargetBuffer { get; } = new();
 
-    /// <summary>Applies the queued burn updates and target changes in order and empties the queues.</summary>
+    /// <summary>Applies the queued burn updates, target changes and flight computer inputs in order and empties the queues.</summary>
     public static void Apply()
     {
         foreach (var update in BurnUpdateBuffer)
@@ -671,6 +678,57 @@ public static class InputEvents
         foreach (var change in ChangeTargetBuffer)
             if (change.Vehicle is { } vehicle) vehicle.Target = change.Target;
         ChangeTargetBuffer.Clear();
+        ApplyFlightComputerInputs();
+    }
+
+    // ---- burns (finite-burn input and warp) ----
+    /// <summary>A flight computer switch for a vehicle: set to the value, or toggled.</summary>
+    public sealed class FlightComputerInputData
+    {
+        public Vehicle? Vehicle { get; set; }
+        public bool Toggle { get; set; }
+        public Enum? EnumValue { get; set; }
+    }
+
+    public static List<FlightComputerInputData> FlightComputerInputBuffer { get; } = new();
+
+    /// <summary>A request to warp automatically to a time.</summary>
+    public sealed class AutoWarpData
+    {
+        public UniverseTime Time { get; set; }
+    }
+
+    public static List<AutoWarpData> AutoWarpBuffer { get; } = new();
+
+    /// <summary>A new simulation speed (warp factor).</summary>
+    public sealed class SimSpeedData
+    {
+        public double Speed { get; set; }
+    }
+
+    public static List<SimSpeedData> SimSpeedBuffer { get; } = new();
+
+    // Applies (part of Apply) the queued switch changes, sim speeds and auto warps in order and
+    // empties their queues. The auto-warp switch warps to the loaded burn's ignition (toggled: stops
+    // a running warp instead); the other switches go to the vehicle's SetEnum or ToggleEnum.
+    private static void ApplyFlightComputerInputs()
+    {
+        foreach (var input in FlightComputerInputBuffer)
+        {
+            if (input.Vehicle is not { } vehicle || input.EnumValue is not { } value) continue;
+            if (value is FlightComputerAction.AutoWarp)
+            {
+                if (input.Toggle && Universe.IsAutoWarpActive) Universe.AutoWarpStop(true);
+                else if (vehicle.FlightComputer.Burn is { } burn) Universe.AutoWarpTo(burn.IgnitionTime, 0, true);
+            }
+            else if (input.Toggle) vehicle.ToggleEnum(value);
+            else vehicle.SetEnum(value);
+        }
+        FlightComputerInputBuffer.Clear();
+        foreach (var speed in SimSpeedBuffer) Universe.SimulationSpeed = speed.Speed;
+        SimSpeedBuffer.Clear();
+        foreach (var warp in AutoWarpBuffer) Universe.AutoWarpTo(warp.Time, 0, true);
+        AutoWarpBuffer.Clear();
     }
 }
 

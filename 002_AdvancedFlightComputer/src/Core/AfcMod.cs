@@ -87,6 +87,7 @@ internal sealed class AfcMod
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
         AscentUpfgController.Reset(); // Ascent
+        Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
@@ -108,6 +109,7 @@ internal sealed class AfcMod
         bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
         TryPatchClass(harmony, typeof(RcsBurnCanvasUi)); // RCS translation: the line on the burn gauge's canvas
+        TryPatchClass(harmony, typeof(RcsBurnWindowUi)); // Burns: the BURN WITH line and OPEN AFC under the stock burn editor
         // MultiPass: passes advance on the burn end, the next one is queued on the tick.
         SharedVehicleHooks.MultiPassEnabled = hooks.Tick && hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
@@ -173,6 +175,8 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += KsaIdleEngineParking.Tick; // Attitude: idle engines' exits kept clear of lit ones
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
+        SharedVehicleHooks.Tick += _ => Features.Burns.TurnWarp.Guard(); // Burns: the warp to the turn ends once its craft, burn, mode or margin changes (stock burn ends: StockBurnEnd.Capture in SharedVehicleHooks)
+        if (SharedVehicleHooks.AutoRemoveEnabled) SharedVehicleHooks.Tick += Features.AutoRemove.AutoRemoveFeature.Tick; // Burns: passed burns leave the plan
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
         // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
@@ -189,6 +193,7 @@ internal sealed class AfcMod
         AscentUpfgController.Reset(); // Ascent
         RcsExecutor.ResetUiCache(); // RCS translation
         RcsCommandChannel.Reset(); // RCS translation
+        Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn belongs to the world being left
         HandFlying.Reset(); // Attitude
         KsaRcsTorqueControl.Reset(); // Attitude: the published pulses
     }

@@ -24,9 +24,11 @@ internal static class AutoRemoveFeature
         if (!Enabled) return;
         FlightComputer fc = vehicle.FlightComputer;
         UniverseTime now = Universe.GetElapsedTime();
-        foreach (Burn burn in fc.BurnPlan.Burns.ToArray())
+        // From the last index down, so a removal does not move the burns still to be read.
+        for (int i = fc.BurnPlan.BurnCount - 1; i >= 0; i--)
         {
-            if (burn.Time < now && !StockBurnIdentity.IsLoaded(fc.Burn, burn)) fc.RemoveBurn(burn);
+            if (fc.BurnPlan.TryGetBurn(i, out Burn burn) && burn.Time < now && !StockBurnIdentity.IsLoaded(fc.Burn, burn))
+                fc.RemoveBurn(burn);
         }
     }
 }

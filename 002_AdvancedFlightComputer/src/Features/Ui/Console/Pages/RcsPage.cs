@@ -93,7 +93,7 @@ internal static partial class RcsPage
         if (ctx.Flying)
         {
             DrawFlying(in ctx, in picked, next, stages, pays, picture);
-            return BuildCommit(in picked, FuelFact(stages, pays, next), passes, in ctx.Frame.Activity);
+            return BuildCommit(in picked, FuelFact(stages, pays, next), passes, ctx.Frame.Activity);
         }
 
         DrawList(vehicle, next, node, stages, pays, false);
@@ -108,7 +108,7 @@ internal static partial class RcsPage
 
         ConsoleUi.Gap();
         DrawHowItFlies(in ctx, in picked);
-        return BuildCommit(in picked, FuelFact(stages, pays, next), passes, in ctx.Frame.Activity);
+        return BuildCommit(in picked, FuelFact(stages, pays, next), passes, ctx.Frame.Activity);
     }
 
     private static CommitSpec DrawEmpty(in PageContext ctx)
@@ -464,6 +464,19 @@ internal static partial class RcsPage
 
         if (p.RcsNow && !p.CanTranslate && !p.IsNext)
             ConsoleUi.Muted("No active thruster with propellant can translate.");
+    }
+
+    // The page's "how it flies" fold: the thruster mix, listed while RCS takes the burn.
+    private static void DrawHowItFlies(in PageContext ctx, in Picked p)
+    {
+        (Vehicle vehicle, KSA.Burn node, bool active) = (p.Vehicle, p.Node, p.Active);
+        RcsAllocator allocator = p.Options?.Allocator ?? RcsAllocator.Lp;
+        PageKit.HowItFlies("rcs",
+        [
+            new FoldPart("THRUSTER MIX", SharedVehicleHooks.RcsEnabled && p.HasThrusters && p.RcsNow,
+                () => DrawAllocatorRow(vehicle, node, active),
+                PageText.AllocatorLabels[allocator == RcsAllocator.Lp ? 1 : 0]),
+        ], allocator == RcsAllocator.Lp ? 0 : 1, ctx.FoldsOpen);
     }
 
     private static void DrawAutoRemove()

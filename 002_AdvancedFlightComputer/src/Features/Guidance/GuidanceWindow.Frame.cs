@@ -30,7 +30,7 @@ internal static partial class GuidanceWindow
         const string verb = "STOP WARP";
         bool pressed = lit ? ConsoleWidgets.PrimaryButton(verb, "AfcHeadWarp") : ConsoleWidgets.Button(verb, "AfcHeadWarp");
         ConsoleUi.NoteItem("AfcHeadWarp");
-        if (pressed) Universe.AutoWarpStop();
+        if (pressed) Universe.AutoWarpStop(true);
     }
 
     /// <summary>The entry card's override: ends the entry guidance and starts TOUCHDOWN.</summary>

@@ -16,6 +16,7 @@ using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
+using AdvancedFlightComputer.Features.Ui.Console;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -48,6 +49,7 @@ internal sealed class AfcMod
     public void OnAllModsLoaded()
     {
         RegisterMenu();
+        AfcConsole.Enabled = true; // console: draws from the next frame on
         // Landing sites: the catch points every enabled mod declares, read once all mods are in.
         CatchPointRegistry.Load();
     }
@@ -67,13 +69,15 @@ internal sealed class AfcMod
             AfcMenu.Draw();
             ImGui.EndMainMenuBar();
         }
+        AfcConsole.Draw(Program.MainViewport); // console: the window, its strip, failure band and map markers
+        TargetsWindow.Draw(); // landing sites: the TARGETS window
     }
 
     [StarMapUnload]
     public void OnUnload()
     {
-        // Settings first, while the features can still write them.
-        UiConfig.Flush();
+        // Settings first, while the features can still write them: the console's unload flushes them.
+        AfcConsole.Unload();
         StagingConfig.FlushPendingSaves(); // AutoStage: per-craft delays
         GaugeEnum(typeof(AfcAutoStageToggle), add: false); // AutoStage: the gauge button
         ScreenLog.RestoreOnUnload();
@@ -87,6 +91,7 @@ internal sealed class AfcMod
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
         AscentUpfgController.Reset(); // Ascent
+        Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
         CatchPointRegistry.Reset();
@@ -108,6 +113,7 @@ internal sealed class AfcMod
         bool rcsPatched = TryPatchClass(harmony, typeof(RcsSetEnumPatch));
         SharedVehicleHooks.RcsEnabled = hooks.Tick && hooks.Dispose && rcsPatched;
         TryPatchClass(harmony, typeof(RcsBurnCanvasUi)); // RCS translation: the line on the burn gauge's canvas
+        TryPatchClass(harmony, typeof(RcsBurnWindowUi)); // Burns: the BURN WITH line and OPEN AFC under the stock burn editor
         // MultiPass: passes advance on the burn end, the next one is queued on the tick.
         SharedVehicleHooks.MultiPassEnabled = hooks.Tick && hooks.BurnEnd && hooks.Dispose;
         // AutoStage: one copy of the gauge patches (AutoStageGaugePatches.2.cs stays out) and the sequence-list patches.
@@ -128,6 +134,9 @@ internal sealed class AfcMod
     private static void Load()
     {
         UiConfig.Load();
+        AfcConsole.LoadPreferences(); // console: its saved place, width and the planner key's routing
+        Features.ManeuverTools.OrbitToolsPanel.Enabled = true; // maneuver: the MANEUVER page's orbit tools
+        Features.Flyby.HohmannFlybyUI.Enabled = true; // flyby: the moon flyby rows on the TRANSFER page
         ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();
@@ -149,6 +158,8 @@ internal sealed class AfcMod
     {
         // The sections (the console's at 10, the targets window's at 20) register here with their
         // features; the guidance switch is always drawn at the bottom of the menu.
+        ConsoleMenu.Register();
+        TargetsWindow.Register();
     }
 
     private static void Subscribe()
@@ -166,6 +177,7 @@ internal sealed class AfcMod
         SharedVehicleHooks.BurnCompleted += Features.Flyby.FlybyCourse.OnBurnCompleted;
         SharedVehicleHooks.Disposing += Features.Flyby.FlybyCourse.OnVehicleDisposed;
         SaveLoadObserver.WorldClosing += OnWorldClosing;
+        SharedVehicleHooks.BurnCompleted += ConsoleHead.OnBurnCompleted; // console: the head's cue after a burn
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         LandingGuidanceController.Register(); // Land: the LAND NOW G-FOLD and HOVER controllers join the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += LandingGuidanceController.Tick; // Land: they fly on the vehicle tick
@@ -174,6 +186,8 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += KsaIdleEngineParking.Tick; // Attitude: idle engines' exits kept clear of lit ones
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Disposing += RcsVehicleDisposePatch.Remove; // RCS translation: drops the record
+        SharedVehicleHooks.Tick += _ => Features.Burns.TurnWarp.Guard(); // Burns: the warp to the turn ends once its craft, burn, mode or margin changes (stock burn ends: StockBurnEnd.Capture in SharedVehicleHooks)
+        if (SharedVehicleHooks.AutoRemoveEnabled) SharedVehicleHooks.Tick += Features.AutoRemove.AutoRemoveFeature.Tick; // Burns: passed burns leave the plan
         SaveLoadObserver.Loaded += CraftSettings.OnSaveLoaded;
         SaveLoadObserver.Written += CraftSettings.OnSaveWritten;
         // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
@@ -185,13 +199,10 @@ internal sealed class AfcMod
     private static void OnWorldClosing()
     {
         FrameClock.Reset();
-        PlannedBurnPhases.Reset();
-        StagingDetector.Reset(); // AutoStage
+        SaveScopedState.ResetAll(); // every feature's per-save state, in its order
         AscentUpfgController.Reset(); // Ascent
-        RcsExecutor.ResetUiCache(); // RCS translation
-        RcsCommandChannel.Reset(); // RCS translation
+        Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn belongs to the world being left
         HandFlying.Reset(); // Attitude
-        KsaRcsTorqueControl.Reset(); // Attitude: the published pulses
     }
 
     /// <summary>Applies one [HarmonyPatch] class; false (and a log line) when it cannot be applied.</summary>

@@ -438,7 +438,7 @@ public sealed partial class FlightPlan
         for (int i = 0; i < Patches.Count; i++)
         {
             if (Patches[i].HidePatch) continue;
-            MapViewport.Record(viewport, $"[line] {vehicle.Id} patch {i}: {MapViewport.Describe(Patches[i])}{(bright ? "" : " (dim)")}");
+            MapView.Record(viewport, $"[line] {vehicle.Id} patch {i}: {MapView.Describe(Patches[i])}{(bright ? "" : " (dim)")}");
         }
     }
 
@@ -454,17 +454,17 @@ public sealed partial class FlightPlan
     private void RecordMarkers(IViewport viewport, Astronomical.UiContext context)
     {
         var target = context.TargetOrbiter is { } orbiter ? " to " + orbiter.Id : "";
-        MapViewport.Record(viewport, $"[markers] {context.Vehicle.Id}: {Patches.Count} patches{target}");
+        MapView.Record(viewport, $"[markers] {context.Vehicle.Id}: {Patches.Count} patches{target}");
         foreach (var patch in Patches)
             if (patch.BurnTrajectory is { } burn)
-                MapViewport.Record(viewport, $"[markers] burn at T {burn.Ignition.Seconds().ToString("F0", System.Globalization.CultureInfo.InvariantCulture)} s");
+                MapView.Record(viewport, $"[markers] burn at T {burn.Ignition.Seconds().ToString("F0", System.Globalization.CultureInfo.InvariantCulture)} s");
     }
 
     /// <summary>The stock table of the plan: one row per conic, its body, its apsides and how it ends.</summary>
     public void DrawPatchInfo()
     {
         for (int i = 0; i < Patches.Count; i++)
-            Brutal.ImGuiApi.ImGui.Text($"PATCH {i}: {MapViewport.Describe(Patches[i])}");
+            Brutal.ImGuiApi.ImGui.Text($"PATCH {i}: {MapView.Describe(Patches[i])}");
     }
 }
 

@@ -216,7 +216,8 @@ public sealed class Program
     /// <summary>
     /// One frame: the queued inputs apply, the simulation steps by <paramref name="dt"/> (on to the time of a running auto
     /// warp), then the UI is drawn: the loader's
-    /// BeforeGui, the game's main menu bar, the loader's AfterGui.
+    /// BeforeGui, the game's main menu bar, the loader's AfterGui; then the frame renders, and the system's
+    /// pre-render hands the views (<see cref="MapView"/>) their lines.
     /// </summary>
     public static void RunFrame(double dt)
     {
@@ -230,12 +231,14 @@ public sealed class Program
             Universe.Simulate(in step);
         } while (Universe.IsAutoWarpActive);
         ImGuiHost.NewFrame();
+        MapView.NewFrame(); // map: the views' record starts afresh each frame
         BeforeGui?.Invoke(dt);
         DrawMainMenuBar();
         DrawBurnCanvas();
         if (ShowGauge) DrawGauge();
         AfterGui?.Invoke(dt);
         Popup.DrawAll();
+        Universe.CurrentSystem?.OnPreRender(MainViewport); // map: the frame renders, the system hands the views their lines
     }
 
     /// <summary>The game's main view, which the frame's overlays draw into.</summary>

@@ -1,0 +1,154 @@
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Flyby;
+using AdvancedFlightComputer.Features.Transfer;
+using AdvancedFlightComputer.Features.Ui.Console;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.ImGuiApi;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Tests.Transfer;
+
+/// <summary>
+/// The TRANSFER page as the console draws it on the HostRun world, with a moon on a circular
+/// 12 000 km orbit: its destination combo, its picture and move row, and the lines the map
+/// pre-render patch hands the game's views.
+/// </summary>
+[Collection(GameHostCollection.Name)]
+public class TransferMapTests
+{
+    private const double Altitude = 200_000, MoonRadius = 12_000_000;
+
+    private static Celestial AddMoon(GameHost host, string id = "Moonlet", double radius = MoonRadius)
+    {
+        double v = Math.Sqrt(host.Body.Mu / radius);
+        var moon = new Celestial(id, host.Body.Mass / 100, 250_000, 0, host.Body) { SphereOfInfluence = 1_900_000 };
+        moon.SetOrbit(Orbit.CreateFromStateCci(host.Body, Universe.GetElapsedTime(), new double3(radius, 0, 0), new double3(0, v, 0)));
+        Universe.CurrentSystem!.All.Add(moon);
+        return moon;
+    }
+
+    private static void Solve(GameHost host, IOrbiter destination)
+    {
+        TransferSession.CancelAll();
+        TransferSession.SetSource(host.Vehicle);
+        TransferSession.SetDestination(destination);
+        TransferSession.StartCalculation();
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (TransferSession.Calculating && DateTime.UtcNow < until)
+        {
+            TransferSession.Tick();
+            Thread.Sleep(2);
+        }
+        Assert.True(TransferSession.Calculated);
+    }
+
+    private static void Clear()
+    {
+        TransferSession.CancelAll();
+        HohmannFlybyUI.Reset();
+        AfcConsole.Close();
+    }
+
+    [Fact]
+    public void TheMapPreRenderHandsTheSelectedTransfersPlanToTheViewsWhileThePageShows()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host);
+        try
+        {
+            Assert.True(Patch_CelestialSystem_OnPreRender.Applied);
+            Solve(host, moon);
+            AfcConsole.Open(ConsolePage.Transfer);
+            host.Frame();
+            Assert.Contains(MapView.Lines, l => l.StartsWith("[line] AFC-1 patch") && l.Contains("TargetEncounter Moonlet"));
+
+            // Off the page the selected transfer is not drawn.
+            AfcConsole.Close();
+            host.Frame();
+            Assert.DoesNotContain(MapView.Lines, l => l.StartsWith("[line]"));
+        }
+        finally { Clear(); }
+    }
+
+    [Fact]
+    public void TheTransferPageDrawsItsDestinationComboAndAfterASolveThePorkchopAndMoveRow()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host);
+        try
+        {
+            TransferSession.CancelAll();
+            AfcConsole.Open(ConsolePage.Transfer);
+            var before = host.Frame();
+            // The default destination is written back to the session and shown in the combo.
+            Assert.Same(moon, TransferSession.Destination);
+            Assert.Contains(before, l => l.Contains("DESTINATION"));
+            Assert.DoesNotContain(before, l => l.Contains("MOVE PICK"));
+
+            Solve(host, moon);
+            var after = host.Frame();
+            Assert.Contains(after, l => l.Contains("PORKCHOP"));
+            Assert.Contains(after, l => l.Contains("DEPARTURE DV"));
+            Assert.Contains(after, l => l.Contains("MOVE PICK"));
+        }
+        finally { Clear(); }
+    }
+
+    [Theory]
+    [InlineData("v", 1, 0)]
+    [InlineData("^", -1, 0)]
+    [InlineData(">", 0, 1)]
+    [InlineData("<", 0, -1)]
+    public void TheMoveRowStepsThePickOnePorkchopCell(string press, int rows, int columns)
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host);
+        try
+        {
+            Solve(host, moon);
+            AfcConsole.Open(ConsolePage.Transfer);
+            host.Frame();
+            // Start from a cell inside the grid, so a step either way stays on it.
+            var start = new int2(146, 146);
+            TransferSession.Select(start);
+            Assert.Equal(start, TransferSession.Selected);
+            host.Frame(press);
+            Assert.Contains(press, ImGuiHost.Pressed);
+            Assert.Equal(new int2(start.X + rows * PorkchopRaster.Block, start.Y + columns * PorkchopRaster.Block), TransferSession.Selected);
+        }
+        finally { Clear(); }
+    }
+
+    [Fact]
+    public void ARequestedFlybyReplacesTheCentreAimedLineWithItsPreview()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host);
+        try
+        {
+            Solve(host, moon);
+            HohmannFlybyUI.Enabled = true;
+            HohmannFlybyUI.PeriapsisAltitudeM = 300_000;
+            AfcConsole.Open(ConsolePage.Transfer);
+            host.Frame();
+            Assert.True(HohmannFlybyUI.ReplacesCenterAimedPreview());
+            Assert.True(HohmannFlybyUI.ShouldRenderPreview(out var owner));
+            Assert.Same(host.Vehicle, owner);
+            // The preview's periapsis at the moon is near the one asked for.
+            Assert.InRange(HohmannFlybyUI.PredictedPeriapsisRadius, moon.MeanRadius + 150_000, moon.MeanRadius + 450_000);
+            // One plan is drawn, the preview: its conic at the moon passes at the asked height, not through the centre.
+            var lines = MapView.Lines.Where(l => l.StartsWith("[line]")).ToList();
+            Assert.Single(lines, l => l.Contains(" patch 0:"));
+            var atMoon = Assert.Single(lines, l => l.Contains(": Moonlet pe "));
+            var km = double.Parse(atMoon.Split(": Moonlet pe ")[1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(km, 150, 450);
+        }
+        finally { Clear(); }
+    }
+}

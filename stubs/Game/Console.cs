@@ -306,9 +306,6 @@ public interface IViewport { }
 /// <summary>The game's main view; the one the frame's overlays draw into.</summary>
 public interface IGameViewport : IViewport { }
 
-/// <summary>The stand-in's one main view: it renders nothing.</summary>
-public sealed class GameViewport : IGameViewport { }
-
 /// <summary>The game's key-bound actions the mod names.</summary>
 public enum InputAction { ConsoleToggle, TransferPlanner }
 

@@ -239,7 +239,7 @@ public sealed class Program
     }
 
     /// <summary>The game's main view, which the frame's overlays draw into.</summary>
-    public static IGameViewport MainViewport { get; } = new GameViewport();
+    public static IGameViewport MainViewport { get; } = new MapViewport("main");
 
     /// <summary>The running program.</summary>
     public static Program? Instance { get; } = new();

@@ -1,7 +1,8 @@
 /*
  * What the console's frame and head read of guidance besides the modes: the engine as the failure
  * band words it, the warp that runs while a live mode waits (with its STOP WARP), the entry's take-over
- * to TOUCHDOWN, and whether the craft already flies the goal orbit of its settings.
+ * to TOUCHDOWN, whether the craft already flies the goal orbit of its settings, and the landing's
+ * marks drawn in the game's view after the console.
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Console;
@@ -43,4 +44,17 @@ internal static partial class GuidanceWindow
     internal static bool GoalOrbitHolds(in SituationFacts f)
         => f.Where == CraftSituation.Orbit && _subject is { } vehicle && VehicleAutopilotState.TryGet(vehicle, out var state)
            && PageText.GoalReached(f.PeKm, f.ApKm, state.PeKm, Math.Max(state.ApKm, state.PeKm));
+
+    /// <summary>
+    /// After the console: while a landing mode flies the craft, its fall is marked in the view
+    /// through the stock flight plan, as the MANEUVER preview draws its orbit.
+    /// </summary>
+    internal static void DrawTrailing(IGameViewport viewport, Vehicle vehicle)
+    {
+        CraftActivity activity = ReadMode(vehicle).Activity;
+        if (!(activity.DescentLive || activity.LandingMachineLive || activity.HoverLive || activity.SixDofEngaged)) return;
+        var context = new Astronomical.UiContext(viewport, vehicle, preciseColor: Brutal.Numerics.Color.Green,
+            startTrueAnomaly: TrueAnomaly.Zero, endTrueAnomaly: new TrueAnomaly(Math.PI * 2), targetOrbiter: null);
+        vehicle.FlightPlan.DrawUi(viewport, context, physicsTimeDebugOnTop: false);
+    }
 }

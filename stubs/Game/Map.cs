@@ -28,3 +28,11 @@ public static class MapView
         return $"{orbit.Parent.Id} pe {pe} ap {ap}{end}";
     }
 }
+
+/// <summary>A view the game renders into (the stand-in's main view is one): what it is handed goes to <see cref="MapView"/>.</summary>
+public sealed class MapViewport : IGameViewport
+{
+    public MapViewport(string name) { Name = name; }
+
+    public string Name { get; }
+}

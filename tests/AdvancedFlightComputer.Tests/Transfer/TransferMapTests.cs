@@ -1,5 +1,6 @@
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Flyby;
+using AdvancedFlightComputer.Features.ManeuverTools;
 using AdvancedFlightComputer.Features.Transfer;
 using AdvancedFlightComputer.Features.Ui.Console;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -150,5 +151,27 @@ public class TransferMapTests
             Assert.InRange(km, 150, 450);
         }
         finally { Clear(); }
+    }
+
+    [Fact]
+    public void TheManeuverPreviewDrawsTheOrbitAfterTheBurnOnceShownInTheWorld()
+    {
+        using var host = new GameHost();
+        double mu = host.Body.Mu, rp = GameHost.Radius + 200_000, ra = GameHost.Radius + 400_000;
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(rp, 0, 0),
+            new double3(0, Math.Sqrt(2 * mu * ra / (rp * (rp + ra))), 0));
+        try
+        {
+            AfcConsole.OpenOrbitTool(OrbitToolCatalog.KeyCircularizeApoapsis, host.Vehicle);
+            host.Frame();
+            Assert.DoesNotContain(MapView.Lines, l => l.StartsWith("[line]"));
+
+            // SHOW IN WORLD, the picture head's switch: the coast and the circular orbit at 400 km after the burn.
+            host.Frame("AfcOrbitPicSw0");
+            Assert.True(OrbitToolsPanel.ShowOrbitPreview);
+            Assert.Contains("[line] AFC-1 patch 0: Homeworld pe 200 km ap 400 km", MapView.Lines);
+            Assert.Contains("[line] AFC-1 patch 1: Homeworld pe 400 km ap 400 km", MapView.Lines);
+        }
+        finally { OrbitToolsPanel.ShowOrbitPreview = false; Clear(); }
     }
 }

@@ -1,6 +1,7 @@
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Flyby;
 using AdvancedFlightComputer.Features.ManeuverTools;
+using AdvancedFlightComputer.Features.MultiPass;
 using AdvancedFlightComputer.Features.Transfer;
 using AdvancedFlightComputer.Features.Ui.Console;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -160,6 +161,8 @@ public class TransferMapTests
         double mu = host.Body.Mu, rp = GameHost.Radius + 200_000, ra = GameHost.Radius + 400_000;
         host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(rp, 0, 0),
             new double3(0, Math.Sqrt(2 * mu * ra / (rp * (rp + ra))), 0));
+        OrbitToolForm.Reset();
+        MultiPassUI.Reset(); // one burn, no passes
         try
         {
             AfcConsole.OpenOrbitTool(OrbitToolCatalog.KeyCircularizeApoapsis, host.Vehicle);
@@ -172,6 +175,6 @@ public class TransferMapTests
             Assert.Contains("[line] AFC-1 patch 0: Homeworld pe 200 km ap 400 km", MapView.Lines);
             Assert.Contains("[line] AFC-1 patch 1: Homeworld pe 400 km ap 400 km", MapView.Lines);
         }
-        finally { OrbitToolsPanel.ShowOrbitPreview = false; Clear(); }
+        finally { OrbitToolsPanel.ShowOrbitPreview = false; MultiPassUI.Reset(); Clear(); }
     }
 }

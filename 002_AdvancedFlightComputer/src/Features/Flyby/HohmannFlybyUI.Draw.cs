@@ -7,7 +7,6 @@
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Transfer;
-using AdvancedFlightComputer.Features.Ui.Logic;
 using KSA;
 
 namespace AdvancedFlightComputer.Features.Flyby;

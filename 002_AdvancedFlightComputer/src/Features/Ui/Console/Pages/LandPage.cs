@@ -30,7 +30,7 @@ internal static class LandPage
             read = GuidanceWindow.ReadLandForm(ctx.Subject, way);
             GuidanceWindow.DrawLandPicture(ctx.Subject, ctx.PictureHeight, way, statusRow: true);
             GuidanceWindow.DrawLandLive(ctx.Subject, ctx.Width, way);
-            if (GuidanceWindow.DrawLandPlanRow(way, in ctx.Frame.Activity) && ctx.ToPlanForm())
+            if (GuidanceWindow.DrawLandPlanRow(way, ctx.Frame.Activity) && ctx.ToPlanForm())
             {
                 ctx.PlanHead();
                 GuidanceWindow.DrawLandPlanLine(way);

@@ -127,6 +127,7 @@ public static class ImGuiHost
 }
 
 public enum ImGuiMouseButton { Left, Right, Middle }
+public enum ImGuiKey { Keypad0, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9, KeypadAdd, KeypadSubtract }
 [Flags] public enum ImGuiButtonFlags { None = 0 }
 public enum ImGuiCol { Text, Border, PopupBg, ScrollbarBg, ScrollbarGrab, ScrollbarGrabActive, ScrollbarGrabHovered }
 public enum ImGuiCond { None, Always, Appearing, FirstUseEver }
@@ -499,6 +500,9 @@ public static class ImGui
         => InputDouble((ImString)label, ref value, step, stepFast, (ImString)format, flags);
 
     public static ImGuiInternal Internal => default;
+
+    /// <summary>A key press is a queued label, the key's name (e.g. "Keypad8"), taken as a button's.</summary>
+    public static bool IsKeyPressed(ImGuiKey key, bool repeat = true) => ImGuiHost.TakePress(key.ToString());
 }
 
 /// <summary>The style values the mod reads: the current alpha and the spacings.</summary>

@@ -177,4 +177,25 @@ public class TransferMapTests
         }
         finally { OrbitToolsPanel.ShowOrbitPreview = false; MultiPassUI.Reset(); Clear(); }
     }
+
+    [Theory]
+    [InlineData("", "", "Moon-A")]             // neither: the first on the list
+    [InlineData("Moon-C", "", "Moon-C")]       // the craft's target
+    [InlineData("Moon-B", "Moon-C", "Moon-C")] // the body the craft's plan already goes to, over a target listed before it
+    [InlineData("Moon-C", "Moon-A", "Moon-A")] // ... and over a target listed after it
+    public void TheDefaultDestinationIsWhereThePlanGoesElseTheTargetElseTheFirst(string target, string planned, string expected)
+    {
+        using var host = new GameHost(loadMod: false);
+        host.Orbit(Altitude);
+        var moons = new[] { AddMoon(host, "Moon-A", 9_000_000), AddMoon(host, "Moon-B", 12_000_000), AddMoon(host, "Moon-C", 15_000_000) };
+        host.Vehicle.Target = moons.FirstOrDefault(m => m.Id == target);
+        if (planned.Length > 0)
+        {
+            var patch = host.Vehicle.FlightPlan.Patches[0];
+            patch.EndTransition = PatchTransition.TargetEncounter;
+            patch.EncounterBody = moons.First(m => m.Id == planned);
+        }
+        var list = moons.Select(m => new TransferObject(m)).ToList();
+        Assert.Equal(expected, Features.Ui.Console.Pages.TransferPage.DefaultDestination(host.Vehicle, list).GetKey());
+    }
 }

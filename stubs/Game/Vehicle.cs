@@ -349,8 +349,12 @@ public class Vehicle : Astronomical, IOrbiter
         _position = positionCci;
         _velocity = double3.Zero;
         Landed = true;
-        Orbit = null;
+        Orbit = SurfaceOrbit(Universe.GetElapsedTime());
     }
+
+    // A craft at rest on the surface still has a conic, as the game gives every vehicle one: the fall
+    // straight down from where it stands (the stand-in's bodies do not turn).
+    private Orbit SurfaceOrbit(UniverseTime time) => Orbit.CreateFromStateCci(Parent, time, _position, _velocity);
 
     /// <summary>Places the vehicle in flight with the given state.</summary>
     public void PlaceInFlight(UniverseTime time, double3 positionCci, double3 velocityCci)
@@ -430,7 +434,7 @@ public class Vehicle : Astronomical, IOrbiter
             _position = double3.Normalize(_position) * Parent.MeanRadius;
             _velocity = double3.Zero;
             Landed = true;
-            Orbit = null;
+            Orbit = SurfaceOrbit(time + dt);
             return;
         }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
@@ -543,7 +547,7 @@ public class Vehicle : Astronomical, IOrbiter
     {
         get
         {
-            if (Orbit is null) _flightPlan.Patches.Clear();
+            if (Orbit is null || Landed) _flightPlan.Patches.Clear();
             else if (_flightPlan.Patches.Count == 0 || _flightPlan.Patches[0].Orbit != Orbit)
             {
                 _flightPlan.Patches.Clear();

@@ -4,7 +4,9 @@
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
 // text and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
 // name, e.g. hold:PitchUp) holds that rotation key from its frame on. The flight computer gauge is
-// drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button.
+// drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button. A
+// console button answers to its id as well as its label (e.g. AfcFooterCommit for the footer's commit);
+// pressing an open menu's label again closes it.
 // At the end the mod's hand-flying log (commanded rate and torque split) is printed.
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;

@@ -225,10 +225,10 @@ public static class ConsoleWidgets
     public static bool PositiveButton(ReadOnlySpan<char> label, string id, float2 size = default) => Button(label.ToString(), id, size);
     public static bool Button(ReadOnlySpan<char> label, string id, float2 size = default) => Button(label.ToString(), id, size);
 
-    /// <summary>A button showing <paramref name="label"/>; pressed when that label is next in the queue.</summary>
+    /// <summary>A button showing <paramref name="label"/>; pressed when that label, or its id, is next in the queue.</summary>
     public static bool Button(string label, string id, float2 size = default)
     {
-        bool pressed = ImGuiHost.TakePress(label);
+        bool pressed = ImGuiHost.TakePress(label) || ImGuiHost.TakePress(id);
         ImGuiHost.Record($"[button] {label}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{(pressed ? "  <- pressed" : "")}");
         ImGui.Item(new float2(size.X > 0f ? size.X : ButtonWidth(label), size.Y > 0f ? size.Y : ConsoleStyle.FrameHeightPx));
         return pressed;

@@ -97,12 +97,15 @@ public static class ImGuiHost
         return true;
     }
 
-    /// <summary>A menu or tree node is open when its label is next in the queue or was opened before.</summary>
+    /// <summary>
+    /// A menu or tree node is open when its label is next in the queue or was opened before; pressing
+    /// an open one closes it.
+    /// </summary>
     internal static bool TakeOpen(string id, out bool pressed, bool openByDefault = false)
     {
         string label = LabelOf(id);
         pressed = TakePress(id);
-        if (pressed) _opened.Add(label);
+        if (pressed && !_opened.Remove(label)) _opened.Add(label);
         return openByDefault || _opened.Contains(label);
     }
 

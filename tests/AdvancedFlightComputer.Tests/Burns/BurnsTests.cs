@@ -2,7 +2,9 @@ using AdvancedFlightComputer.Features.AutoRemove;
 using AdvancedFlightComputer.Features.Burns;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using AdvancedFlightComputer.Features.Ui;
+using AdvancedFlightComputer.Features.Ui.Console;
 using AdvancedFlightComputer.Features.Ui.Console.Pages;
+using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
@@ -20,12 +22,19 @@ public class BurnsTests
     private const double Dt = 0.1;
 
     // A 500 kg probe in a 200 km orbit with an RCS tank and a pair of thruster blocks pushing each
-    // way along each axis, each pair either side of the centre so it gives no torque.
-    private static Vehicle RcsCraft(GameHost host, string id)
+    // way along each axis, each pair either side of the centre so it gives no torque; with an
+    // engine, also a lit one with its own tank.
+    private static Vehicle RcsCraft(GameHost host, string id, bool engine = false)
     {
         var probe = new Part(id + "-probe", 500);
         probe.Add(new Control());
         var tank = probe.Add(new Tank(100));
+        EngineController? lit = null;
+        if (engine)
+        {
+            var fuel = probe.Add(new Tank(200));
+            lit = probe.Add(new EngineController(new Rocket(5_000, 3_000, new RocketCore(fuel))));
+        }
         void Pair(float3 offset, float3 push)
         {
             foreach (float side in new[] { 1f, -1f })
@@ -39,6 +48,7 @@ public class BurnsTests
             Pair(new(1, 0, 0), new(0, 0, sign));
         }
         var vehicle = new Vehicle(id, host.Body, new PartTree(probe));
+        lit?.SetIsActive(vehicle, true);
         Universe.CurrentSystem!.All.Add(vehicle);
         double r = GameHost.Radius + 200_000;
         vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(r, 0, 0), new double3(0, Math.Sqrt(host.Body.Mu / r), 0));
@@ -76,6 +86,26 @@ public class BurnsTests
         Assert.False(exec.IsActive);
         Assert.Equal(0, craft.FlightComputer.BurnPlan.BurnCount);
         Assert.Equal(2.0, double3.Dot(craft.VelocityCci - twin.VelocityCci, double3.Normalize(target)), 0.02);
+    }
+
+    [Theory]
+    [InlineData(false, "STOCK AUTO, THE ENGINE")]      // the engine flies it
+    [InlineData(true, "AFC RCS ON STOCK AUTO")]        // no engine: the thrusters take it on AUTO
+    public void BurnEditorSaysWhoFliesTheBurnAndOpensTheBurnsPage(bool rcsOnly, string line)
+    {
+        using var host = new GameHost();
+        var craft = RcsCraft(host, "burns-editor", engine: !rcsOnly);
+        Program.ControlledVehicle = craft;
+        var burn = Plan(craft, 600, 10);
+
+        // The game draws its burn editor window: AFC's line follows the stock content.
+        ImGuiHost.NewFrame();
+        burn.DrawBurnEditorWindowContent(craft, craft.FlightComputer, true, false);
+        Assert.Contains("BURN WITH: " + line, ImGuiHost.Lines);
+        ImGuiHost.Press("OPEN AFC");
+        burn.DrawBurnEditorWindowContent(craft, craft.FlightComputer, true, false);
+        Assert.True(AfcConsole.IsOpen);
+        Assert.Equal(ConsolePage.Rcs, AfcConsole.Page);
     }
 
     [Theory]

@@ -183,8 +183,8 @@ public static class Universe
     /// </summary>
     public static void AutoWarpTo(UniverseTime time, int rate, bool notify) => _autoWarpTo = time > _time ? time : null;
 
-    /// <summary>Stops the running auto warp, if any; the clock stays where it is (<paramref name="notify"/> changes nothing here).</summary>
-    public static void AutoWarpStop(bool notify = true) => _autoWarpTo = null;
+    /// <summary>Stops the running auto warp, if any; the clock stays where it is.</summary>
+    public static void AutoWarpStop(bool notify) => _autoWarpTo = null;
 }
 
 /// <summary>The game's message console.</summary>

@@ -332,13 +332,13 @@ public class Vehicle : Astronomical, IOrbiter
     public doubleQuat GetAsmb2Cci() => Attitude;
     public double3 GetPositionEcl() => _position + (Parent.Orbit?.StateVectors.PositionCci ?? double3.Zero);
 
-    /// <summary>Places the vehicle at rest on the surface at <paramref name="positionCci"/>.</summary>
+    /// <summary>Places the vehicle at rest on the surface at <paramref name="positionCci"/>; its orbit is the resting state's.</summary>
     public void PlaceLanded(double3 positionCci)
     {
         _position = positionCci;
         _velocity = double3.Zero;
         Landed = true;
-        Orbit = null;
+        Orbit = Orbit.CreateFromStateCci(Parent, Universe.GetElapsedTime(), positionCci, double3.Zero);
     }
 
     /// <summary>Places the vehicle in flight with the given state.</summary>
@@ -419,7 +419,7 @@ public class Vehicle : Astronomical, IOrbiter
             _position = double3.Normalize(_position) * Parent.MeanRadius;
             _velocity = double3.Zero;
             Landed = true;
-            Orbit = null;
+            Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
             return;
         }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
@@ -532,7 +532,7 @@ public class Vehicle : Astronomical, IOrbiter
     {
         get
         {
-            if (Orbit is null) _flightPlan.Patches.Clear();
+            if (Orbit is null || Landed) _flightPlan.Patches.Clear();
             else if (_flightPlan.Patches.Count == 0 || _flightPlan.Patches[0].Orbit != Orbit)
             {
                 _flightPlan.Patches.Clear();

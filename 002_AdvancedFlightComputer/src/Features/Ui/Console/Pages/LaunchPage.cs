@@ -50,12 +50,10 @@ internal static class LaunchPage
             if (ConsoleUi.Fold(FlightView.PlanLabel(reads), FlightView.PlanFoldId) && ctx.ToPlanForm())
             {
                 ctx.PlanHead();
-                // The ascent flies toward the orbit it was armed with; a change applies at the next launch.
-                using (ConsoleUi.Dim(true))
-                {
-                    DrawMethodRow(state);
-                    GuidanceWindow.DrawAscentSettings(craft, TargetRows, TargetSwitches);
-                }
+                // The ascent flies toward the orbit it was armed with: the plan reads it, the rows wait
+                // for the next launch.
+                ConsoleUi.Readout("METHOD", GuidanceModes.Of(MethodModes[(int)state.AscentMethod])?.MethodLabel ?? "");
+                ConsoleUi.Readout("TARGET", PageText.TargetOrbit(state.PeKm, Math.Max(state.ApKm, state.PeKm), state.IncDeg));
             }
         }
         else

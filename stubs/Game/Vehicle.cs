@@ -343,14 +343,18 @@ public class Vehicle : Astronomical, IOrbiter
     public doubleQuat GetAsmb2Cci() => Attitude;
     public double3 GetPositionEcl() => _position + (Parent.Orbit?.StateVectors.PositionCci ?? double3.Zero);
 
-    /// <summary>Places the vehicle at rest on the surface at <paramref name="positionCci"/>; its orbit is the resting state's.</summary>
+    /// <summary>Places the vehicle at rest on the surface at <paramref name="positionCci"/>.</summary>
     public void PlaceLanded(double3 positionCci)
     {
         _position = positionCci;
         _velocity = double3.Zero;
         Landed = true;
-        Orbit = Orbit.CreateFromStateCci(Parent, Universe.GetElapsedTime(), positionCci, double3.Zero);
+        Orbit = SurfaceOrbit(Universe.GetElapsedTime());
     }
+
+    // A craft at rest on the surface still has a conic, as the game gives every vehicle one: the fall
+    // straight down from where it stands (the stand-in's bodies do not turn).
+    private Orbit SurfaceOrbit(UniverseTime time) => Orbit.CreateFromStateCci(Parent, time, _position, _velocity);
 
     /// <summary>Places the vehicle in flight with the given state.</summary>
     public void PlaceInFlight(UniverseTime time, double3 positionCci, double3 velocityCci)
@@ -430,7 +434,7 @@ public class Vehicle : Astronomical, IOrbiter
             _position = double3.Normalize(_position) * Parent.MeanRadius;
             _velocity = double3.Zero;
             Landed = true;
-            Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+            Orbit = SurfaceOrbit(time + dt);
             return;
         }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);

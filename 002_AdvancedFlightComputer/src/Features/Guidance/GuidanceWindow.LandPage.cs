@@ -137,7 +137,7 @@ internal static partial class GuidanceWindow
         ConsoleUi.Readout(PageText.HeightAboveGround, Fmt.Distance(Math.Max(0, GroundHeightM(vehicle))));
         double impact = ImpactSeconds(vehicle, true);
         if (double.IsFinite(impact))
-            ConsoleUi.Readout("LANDS", ConsoleUi.FitEllipsis(PageText.Tgo(PageText.LandsIn, Fmt.Time(impact)), width));
+            ConsoleUi.Readout(PageText.ImpactWord, ConsoleUi.FitEllipsis("T-" + Fmt.Time(impact), width));
 
         var state = VehicleAutopilotState.For(vehicle);
         if (way != LandWay.Hover && !LandSite.NonePicked(state.SiteLatDeg, state.SiteLonDeg, vehicle.Parent.Id))

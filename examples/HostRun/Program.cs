@@ -2,7 +2,7 @@
 // pad, one vehicle with engines, RCS and two stages, and a moon to go to), the mod loaded through its loader attributes,
 // then frames: each frame steps the world, draws the game's menu bar (where the AFC menu appears)
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
-// text and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
+// text, what the map view was handed, and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
 // name, e.g. hold:PitchUp) holds that rotation key from its frame on. The flight computer gauge is
 // drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button. A
 // console button answers to its id as well as its label (e.g. AfcFooterCommit for the footer's commit);
@@ -52,6 +52,7 @@ for (int frame = 0; frame < frames; frame++)
     Console.WriteLine();
     Console.WriteLine($"=== frame {frame + 1} at {Universe.GetElapsedTime()}{(pressing.Length > 0 ? $", pressing \"{pressing}\"" : "")}");
     foreach (string line in ImGuiHost.Lines) Console.WriteLine("  " + line);
+    foreach (string line in MapView.Lines) Console.WriteLine("  [map] " + line);
     foreach (string missed in ImGuiHost.DropQueued()) Console.WriteLine($"  (\"{missed}\" was not drawn this frame, so it was not pressed)");
     PrintVehicle(vehicle);
 }

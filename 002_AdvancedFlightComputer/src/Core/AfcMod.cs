@@ -78,6 +78,7 @@ internal sealed class AfcMod
     {
         // Settings first, while the features can still write them: the console's unload flushes them.
         AfcConsole.Unload();
+        AfcConsole.Reset(); // console: its session state, as when it first opened
         StagingConfig.FlushPendingSaves(); // AutoStage: per-craft delays
         GaugeEnum(typeof(AfcAutoStageToggle), add: false); // AutoStage: the gauge button
         ScreenLog.RestoreOnUnload();

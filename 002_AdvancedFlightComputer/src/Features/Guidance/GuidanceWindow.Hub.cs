@@ -238,6 +238,8 @@ internal static partial class GuidanceWindow
         _lastLanding.Clear();
         PendingNavigation = "";
         PendingCommitNote = "";
+        PickSiteArmed = false; // land: a site pick waits on a click in this world only
+        _footerPicksSite = false;
         ClearRefusal();
         _subject = null;
     }

@@ -30,6 +30,9 @@ public interface IParentBody
     KSA.Rendering.Water.Data.OceanReference? GetOceanReference();
     /// <summary>The body's spin rate about its pole (rad/s); the stand-in's bodies do not turn (see GetCci2Ccf).</summary>
     double GetAngularVelocity() => 0.0;
+    // Orbital entry (bellyflop): the body's spin as a vector in CCI.
+    /// <summary>The body's angular velocity in CCI (rad/s): its pole, the body-fixed +Z, times its spin rate.</summary>
+    double3 GetAngularVelocityCci() => Double3Ex.Transform(double3.UnitZ, doubleQuat.Inverse(GetCci2Ccf())) * GetAngularVelocity();
 }
 
 /// <summary>A body's atmosphere: its height above the mean radius (m).</summary>

@@ -91,6 +91,8 @@ internal sealed class AfcMod
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
         AscentUpfgController.Reset(); // Ascent
+        EntryGuidanceController.Reset(); // Entry: RETRO BURN, its log closed
+        OrbitalEntryController.Reset(); // Entry: ORBITAL ENTRY, its workers and log closed
         Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
@@ -193,6 +195,10 @@ internal sealed class AfcMod
         // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
         GuidanceWindow.RegisterMode(AscentUpfgController.Hooks());
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += AscentUpfgController.Tick;
+        GuidanceWindow.RegisterMode(EntryGuidanceController.Hooks()); // Entry: the RETRO BURN controller joins the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += EntryGuidanceController.Tick; // Entry: RETRO BURN flies on the vehicle tick
+        GuidanceWindow.RegisterMode(OrbitalEntryController.Hooks()); // Entry: the ORBITAL ENTRY controller joins the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += OrbitalEntryController.Tick; // Entry: ORBITAL ENTRY flies on the vehicle tick
     }
 
     // The per-save state of the world that is being left.
@@ -201,6 +207,8 @@ internal sealed class AfcMod
         FrameClock.Reset();
         SaveScopedState.ResetAll(); // every feature's per-save state, in its order
         AscentUpfgController.Reset(); // Ascent
+        EntryGuidanceController.Reset(); // Entry: RETRO BURN belongs to the world being left
+        OrbitalEntryController.Reset(); // Entry: ORBITAL ENTRY belongs to the world being left
         Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn belongs to the world being left
         HandFlying.Reset(); // Attitude
     }

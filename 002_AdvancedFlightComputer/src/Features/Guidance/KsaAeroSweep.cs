@@ -5,11 +5,14 @@
  * coefficients. Each control surface is posed at each of its tabulated deflections and its
  * increment over neutral is tabled the same way, in the primary frame and nose forward. Newtonian
  * impact flow does not depend on Mach, so the tables only repeat over the Mach grid; the grid is
- * kept so the lookups clamp and fit as for a measured table.
+ * kept so the lookups clamp and fit as for a measured table. A Job runs a sweep off the stepping
+ * thread; BellySweep reads a belly-first sweep into the drag, lift and pitching-moment rows the
+ * entry's trim is solved from.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using Brutal.Numerics;
@@ -63,6 +66,103 @@ internal static class KsaAeroSweep
         internal BodyAeroTable BodyForce = null!;
         internal BodyAeroTable BodyMoment = null!;
         internal List<SurfaceTable> Surfaces = new();
+        /// <summary>The body's force table when the sweep was taken belly first; null for a sweep along the centreline.</summary>
+        internal BodyAeroTable? BellyBodyAero => Frame.AlongX ? null : BodyForce;
+    }
+
+    /// <summary>
+    /// A sweep run off the stepping thread: the parts, the atmosphere, the centre of mass and the
+    /// surfaces' posers are read from the vehicle when the job is made, the tables are built on the
+    /// thread pool. Take hands the finished sweep over once.
+    /// </summary>
+    internal sealed class Job
+    {
+        private readonly Task<Result> _task;
+
+        internal Job(Vehicle vehicle, BodyAeroFrame frame)
+        {
+            List<ControlSurface> surfaces = new();
+            ControlSurfaces.Collect(vehicle, surfaces);
+            float3 com = vehicle.CenterOfMassAsmbF;
+            List<Part> parts = vehicle.Parts.Parts.ToList();
+            AtmosphereModel atmosphere = AtmosphereOf(vehicle.Parent);
+            var posers = surfaces.Select(s => (s.Part, s.MinDeg, s.MaxDeg, ControlSurfaces.Poser(vehicle, s))).ToList();
+            double3 about = new double3(com.X, com.Y, com.Z);
+            Frame = frame;
+            _task = Task.Run(() => Sweep(parts, atmosphere, about, frame, posers));
+        }
+
+        /// <summary>The frame the job sweeps in.</summary>
+        internal BodyAeroFrame Frame { get; }
+
+        /// <summary>Whether the sweep has ended, finished or failed.</summary>
+        internal bool Done => _task.IsCompleted;
+
+        /// <summary>
+        /// The finished sweep, or the reason it failed. False while it runs.
+        /// </summary>
+        internal bool TryTake(out Result? result, out string error)
+        {
+            result = null;
+            error = "";
+            if (!_task.IsCompleted) return false;
+            if (_task.IsCompletedSuccessfully) result = _task.Result;
+            else error = _task.Exception?.GetBaseException().Message ?? "the sweep was cancelled";
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// A belly-first sweep read at zero sideslip over the angle of attack from nose first: the
+    /// pitching moment about the span axis and the drag and lift coefficients, one row a Mach of
+    /// the table's grid. These are the rows the entry's trim is solved from (EntryTrim.Solve).
+    /// </summary>
+    internal sealed class BellySweep
+    {
+        internal double[] Mach = Array.Empty<double>();
+        internal double[] AlphaDeg = Array.Empty<double>();
+        internal double[,] Cm = new double[0, 0], Cd = new double[0, 0], Cl = new double[0, 0];
+
+        /// <summary>
+        /// The rows of <paramref name="result"/> from <paramref name="alphaMinDeg"/> to
+        /// <paramref name="alphaMaxDeg"/> of angle of attack from nose first, every
+        /// <paramref name="stepDeg"/>. The body moves along cos α · nose + sin α · belly; drag is
+        /// against that motion, lift across it away from the belly.
+        /// </summary>
+        internal static BellySweep From(Result result, double3 bellyBody, double alphaMinDeg, double alphaMaxDeg, double stepDeg = 5.0)
+        {
+            double3 nose = double3.UnitX;
+            double3 belly = double3.Normalize(bellyBody);
+            double3 span = double3.Cross(belly, nose);
+            double lo = Math.Min(alphaMinDeg, alphaMaxDeg), hi = Math.Max(alphaMinDeg, alphaMaxDeg);
+            int na = Math.Max(2, (int)Math.Round((hi - lo) / stepDeg) + 1);
+            double[] mach = result.BodyForce.MachGrid;
+            var rows = new BellySweep
+            {
+                Mach = (double[])mach.Clone(),
+                AlphaDeg = Enumerable.Range(0, na).Select(j => lo + (hi - lo) * j / (na - 1)).ToArray(),
+                Cm = new double[mach.Length, na],
+                Cd = new double[mach.Length, na],
+                Cl = new double[mach.Length, na],
+            };
+            for (int i = 0; i < mach.Length; i++)
+            {
+                for (int j = 0; j < na; j++)
+                {
+                    double a = rows.AlphaDeg[j] * Math.PI / 180.0;
+                    double3 dir = nose * Math.Cos(a) + belly * Math.Sin(a);
+                    double3 liftDir = nose * Math.Sin(a) - belly * Math.Cos(a);
+                    result.BodyForce.Angles(dir.X, dir.Y, dir.Z, out double ta, out double tb);
+                    result.BodyForce.Coefficients(mach[i], ta, tb, out double fx, out double fy, out double fz);
+                    result.BodyMoment.Coefficients(mach[i], ta, tb, out double mx, out double my, out double mz);
+                    double3 f = new double3(fx, fy, fz), m = new double3(mx, my, mz);
+                    rows.Cd[i, j] = -double3.Dot(f, dir);
+                    rows.Cl[i, j] = double3.Dot(f, liftDir);
+                    rows.Cm[i, j] = double3.Dot(m, span);
+                }
+            }
+            return rows;
+        }
     }
 
     /// <summary>

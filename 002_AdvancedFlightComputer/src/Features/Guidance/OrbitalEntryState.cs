@@ -15,7 +15,7 @@ using KSA;
 namespace AdvancedFlightComputer.Features.Guidance;
 
 // All of the orbital entry action's state.
-public sealed class OrbitalEntryState
+internal sealed class OrbitalEntryState
 {
     /// <summary>
     /// Stages of the aim-seek substage; None is both the default and what DisposeAim sets.

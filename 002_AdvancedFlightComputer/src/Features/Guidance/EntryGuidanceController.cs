@@ -1,0 +1,328 @@
+/*
+ * The RETRO BURN controller: the EntryHere mode, registered with the guidance hub through
+ * GuidanceWindow.RegisterMode and flown on every vehicle tick. A commit cuts a lit engine and
+ * starts the glide. The glide falls engine first with the engine off; to carry the impact onto the
+ * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis off the airflow by an angle of attack
+ * proportional to the miss as seen from the craft (GlideKp, at most GlideMaxAoaDeg), turned about
+ * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
+ * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
+ * along the airflow and throttles to stop at the ground. With AT BURN LEFT (ThreeDofSixDofTimeS)
+ * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest; while it
+ * refuses, the burn goes on and asks again each second. Without air there is no plan: the
+ * engine is held off and nothing is steered. Each run is logged to the entry CSV (EntryLog).
+ */
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Features.Guidance;
+
+/// <summary>The RETRO BURN controller: glide engine off, the landing burn, then TOUCHDOWN.</summary>
+internal static class EntryGuidanceController
+{
+    /// <summary>What the retro burn commanded on one tick: the glide's angle of attack and bank, the throttle and the attitude.</summary>
+    internal readonly record struct Command(string Phase, double AlphaDeg, double BankDeg, double Throttle, double3 ThrustAxisCci,
+        doubleQuat Attitude, double HeightM, double SpeedMs, double MissM, double IgnitionHeightM);
+
+    /// <summary>One vehicle's retro burn.</summary>
+    internal sealed class Flight
+    {
+        public required VehicleAutopilotState State;
+        public EntryStage Stage = EntryStage.Requested;
+        public bool NoAir;
+        public bool Done;
+        public LandingGuidanceController.GroundFrame Site;
+        public Command Last;
+        public string Status = "";
+        /// <summary>The last refusal of the TOUCHDOWN take-over; empty while none stands.</summary>
+        public string Handoff = "";
+        public double HandoffRetryAt = double.NegativeInfinity;
+        public int Refusals;
+        public double LastTime = double.NaN;
+    }
+
+    private static readonly Dictionary<Vehicle, Flight> _flights = new();
+
+    /// <summary>The EntryHere mode's hooks, for GuidanceWindow.RegisterMode.</summary>
+    internal static GuidanceModeHooks Hooks() => new(
+        GuidanceModeId.EntryHere,
+        IsLive: state => _flights.Values.Any(f => f.State == state && !f.Done),
+        PhaseLabel: state => _flights.Values.FirstOrDefault(f => f.State == state) is { } f ? PhaseOf(f) : "",
+        Commit: (vehicle, _, body) => Commit(vehicle, body),
+        Stop: Stop,
+        Readout: (vehicle, _) => Readout(vehicle),
+        StopText: state => _flights.Values.FirstOrDefault(f => f.State == state) is { } f
+            ? EntryGuidance.StopText(f.Stage, f.Stage != EntryStage.Requested)
+            : EntryGuidance.StopText(EntryStage.Requested, false));
+
+    /// <summary>The vehicle's retro burn, if one flies it.</summary>
+    internal static Flight? FlightOf(Vehicle vehicle) => _flights.TryGetValue(vehicle, out var f) ? f : null;
+
+    internal static void Reset()
+    {
+        foreach (var state in _flights.Values.Select(f => f.State)) EntryLog.Stop(state);
+        _flights.Clear();
+    }
+
+    private static string PhaseOf(Flight f)
+        => f.NoAir ? "NO PLAN, ENGINE OFF"
+            : f.Done ? EntryGuidance.Phases[3]
+            : f.Stage switch
+            {
+                EntryStage.Glide => EntryGuidance.Phases[1],
+                EntryStage.Burn => EntryGuidance.Phases[2],
+                _ => EntryGuidance.Phases[0],
+            };
+
+    private static ModeLiveReadout Readout(Vehicle vehicle)
+    {
+        if (!_flights.TryGetValue(vehicle, out var f))
+            return new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), false);
+        var word = f.Status.Length > 0 ? new PlanWord(f.Status, Warns: true) : default;
+        return new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), f.NoAir, word, HeightShown: true);
+    }
+
+    /// <summary>Starts the retro burn: a lit engine goes off, the glide begins; without air it holds the engine off with no plan.</summary>
+    internal static void Commit(Vehicle vehicle, IParentBody body)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        if (_flights.Remove(vehicle, out var old)) EntryLog.Stop(old.State);
+        var flight = new Flight
+        {
+            State = state,
+            Site = LandingGuidanceController.FrameAt(body, state.SiteLatDeg, state.SiteLonDeg),
+            NoAir = body.GetPhysicalAtmosphere() is null,
+        };
+        _flights[vehicle] = flight;
+        vehicle.Throttle = 0f;
+        if (flight.NoAir)
+        {
+            flight.Stage = EntryStage.Glide;
+            flight.Status = EntryGuidance.NoAirText;
+            return;
+        }
+        flight.Stage = EntryStage.Glide;
+        EntryLog.Start(state, vehicle.Id, body.Id);
+    }
+
+    /// <summary>Ends the retro burn: AFC stops steering; in the landing burn the engine stays lit at its last throttle, in the glide it is cut.</summary>
+    internal static void Stop(Vehicle vehicle)
+    {
+        if (!_flights.Remove(vehicle, out var flight)) return;
+        if (flight.Stage != EntryStage.Burn) vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
+        EntryLog.Stop(flight.State);
+    }
+
+    /// <summary>One vehicle tick: the glide, the landing burn, or the hand-over to TOUCHDOWN.</summary>
+    internal static void Tick(Vehicle vehicle)
+    {
+        if (!_flights.TryGetValue(vehicle, out var f) || f.Done) return;
+        double now = Universe.GetElapsedSeconds();
+        double dt = double.IsFinite(f.LastTime) ? now - f.LastTime : 0.0;
+        if (dt < 0) return;
+        f.LastTime = now;
+        if (f.NoAir)
+        {
+            vehicle.Throttle = 0f;
+            return;
+        }
+
+        var body = vehicle.Parent;
+        var state = f.State;
+        double3 r = vehicle.PositionCci;
+        double3 up = double3.Normalize(r);
+        double3 vAir = vehicle.VelocityCci - double3.Cross(((IParentBody)body).GetAngularVelocityCci(), r);
+        double speed = vAir.Length();
+        double g = body.Mu / r.LengthSquared();
+        double ground = KsaSurfaceHeight.At(body, up.Transform(body.GetCci2Ccf()));
+        double height = r.Length() - body.MeanRadius - ground;
+        var atmosphere = KsaAeroSweep.AtmosphereOf(body);
+        double altitude = r.Length() - body.MeanRadius;
+
+        if (vehicle.Situation != VehicleSituation.Flying)
+        {
+            Finish(vehicle, f);
+            return;
+        }
+
+        double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
+        double aMax = full / vehicle.TotalMass * Math.Clamp(state.ThreeDofBurnCeiling, 0.1, 1.0);
+        // The burn that stops the fall at the ground: along the airflow, gravity taken off the braking.
+        double brake = Math.Max(aMax - g, 1e-3);
+        double ignitionHeight = speed * speed / (2 * brake);
+        double3 vHat = speed > 1e-6 ? vAir / speed : -up;
+
+        if (f.Stage == EntryStage.Glide && full > 0 && height <= ignitionHeight)
+            f.Stage = EntryStage.Burn;
+
+        Command command;
+        if (f.Stage == EntryStage.Glide)
+        {
+            command = Glide(vehicle, f, r, vAir, up, g, height, ignitionHeight);
+            vehicle.Throttle = 0f;
+            f.Status = full > 0 ? "" : "NO ENGINE FOR THE LANDING BURN";
+        }
+        else
+        {
+            // Braking along the airflow, throttled to stop at the ground.
+            double sinDown = Math.Max(-double3.Dot(vHat, up), 0.1);
+            double along = Math.Max(height, 1.0) / sinDown;
+            double wanted = speed * speed / (2 * along) + g * sinDown;
+            double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
+            double3 axis = -vHat;
+            var attitude = Pointing(vehicle.Attitude, axis);
+            command = new Command(PhaseOf(f), 0, 0, throttle, axis, attitude, height, speed, double.NaN, ignitionHeight);
+            vehicle.Throttle = (float)throttle;
+            Steer(vehicle, attitude);
+
+            // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft.
+            double burnLeft = speed / brake;
+            if (state.ThreeDofSixDofTimeS > 0 && burnLeft <= state.ThreeDofSixDofTimeS && now >= f.HandoffRetryAt)
+            {
+                f.Last = command;
+                if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.SixDofHere, StopTarget.None, takeOver: false, pressEnds: false))
+                {
+                    // TOUCHDOWN flies the craft from here: the retro burn ends without touching the engine or the attitude.
+                    _flights.Remove(vehicle);
+                    EntryLog.Stop(state);
+                    return;
+                }
+                f.Handoff = GuidanceWindow.RefusedLine;
+                f.Refusals++;
+                f.HandoffRetryAt = now + 1.0;
+            }
+        }
+        f.Last = command;
+        LogRow(vehicle, f, now, altitude, speed, atmosphere);
+    }
+
+    // The engine-off glide: the thrust axis against the airflow, tilted by the angle of attack that
+    // turns the lift towards the site's side of the predicted impact.
+    private static Command Glide(Vehicle vehicle, Flight f, double3 r, double3 vAir, double3 up, double g, double height, double ignitionHeight)
+    {
+        double speed = vAir.Length();
+        double3 vHat = speed > 1e-6 ? vAir / speed : -up;
+        // The vacuum fall to the ground: where the craft comes down if nothing steers it.
+        double vz = double3.Dot(vAir, up);
+        double tFall = (vz + Math.Sqrt(vz * vz + 2 * g * Math.Max(height, 0))) / g;
+        double3 impact = r + (vAir - up * vz) * tFall;
+        double3 miss = f.Site.Origin - impact;
+        miss -= up * double3.Dot(miss, up);
+        double missM = miss.Length();
+        double3 toImpact = impact - r;
+
+        // The bank: the lift's angle about the airflow from lift-up, + to the right.
+        double3 upAcross = double3.NormalizeOrZero(up - vHat * double3.Dot(up, vHat));
+        if (upAcross == double3.Zero) upAcross = double3.NormalizeOrZero(double3.Cross(vHat, double3.Cross(up, vHat)));
+        double3 right = double3.Cross(vHat, upAcross);
+        double3 lift = double3.NormalizeOrZero(miss - vHat * double3.Dot(miss, vHat));
+        if (lift == double3.Zero) lift = upAcross;
+        double bankDeg = Math.Atan2(double3.Dot(lift, right), double3.Dot(lift, upAcross)) * 180 / Math.PI;
+
+        // The angle of attack: GlideKp times the miss as seen from the craft, held to GlideMaxAoaDeg.
+        double seen = Math.Atan2(missM, Math.Max(toImpact.Length(), 1.0));
+        double alphaDeg = Math.Clamp(f.State.GlideKp * seen * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
+        double alpha = alphaDeg * Math.PI / 180;
+        // Engine first, the axis tilted away from the lift: the air then pushes the craft towards it.
+        double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
+        var attitude = Pointing(vehicle.Attitude, axis);
+        Steer(vehicle, attitude);
+        return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
+    }
+
+    /// <summary>The smallest turn of <paramref name="current"/> that brings its body +X axis onto <paramref name="direction"/> (the roll is kept).</summary>
+    internal static doubleQuat Pointing(doubleQuat current, double3 direction)
+    {
+        double3 x = double3.UnitX.Transform(current);
+        double3 axis = double3.Cross(x, direction);
+        double sin = axis.Length(), cos = double3.Dot(x, direction);
+        if (sin < 1e-12)
+            return cos > 0 ? current : doubleQuat.Concatenate(current, doubleQuat.CreateFromAxisAngle(double3.Normalize(double3.Cross(x, Math.Abs(x.Z) < 0.9 ? double3.UnitZ : double3.UnitY)), Math.PI));
+        return doubleQuat.Concatenate(current, doubleQuat.CreateFromAxisAngle(axis / sin, Math.Atan2(sin, cos)));
+    }
+
+    /// <summary>
+    /// The attitude whose body +X axis lies along <paramref name="nose"/> and whose body axis
+    /// <paramref name="bodyAxis"/> (across X) lies as near <paramref name="toward"/> as the nose allows.
+    /// </summary>
+    internal static doubleQuat Posed(doubleQuat current, double3 nose, double3 bodyAxis, double3 toward)
+    {
+        doubleQuat pointed = Pointing(current, nose);
+        double3 n = double3.Normalize(nose);
+        double3 have = bodyAxis.Transform(pointed);
+        double3 want = double3.NormalizeOrZero(toward - n * double3.Dot(toward, n));
+        if (want == double3.Zero) return pointed;
+        double angle = Math.Atan2(double3.Dot(double3.Cross(have, want), n), double3.Dot(have, want));
+        return doubleQuat.Concatenate(pointed, doubleQuat.CreateFromAxisAngle(n, angle));
+    }
+
+    private static void Steer(Vehicle vehicle, doubleQuat attitude)
+        => AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+        {
+            UseGimbals = VehicleAutopilotState.For(vehicle).LandingGimbalSteers,
+        });
+
+    // On the ground: the engine goes off, the craft is let go and the run's log closes.
+    private static void Finish(Vehicle vehicle, Flight f)
+    {
+        f.Done = true;
+        vehicle.Throttle = 0f;
+        f.Last = f.Last with { Phase = EntryGuidance.Phases[3], Throttle = 0 };
+        AttitudeController.Release(vehicle);
+        VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
+        EntryLog.Stop(f.State);
+        _flights.Remove(vehicle);
+    }
+
+    // One row of the entry CSV a RowIntervalS: what the retro burn commanded and what the attitude controller did.
+    private static void LogRow(Vehicle vehicle, Flight f, double now, double altitude, double speed, AtmosphereModel atmosphere)
+    {
+        if (!EntryLog.Due(f.State, now)) return;
+        double h = Math.Max(altitude, 0);
+        double sound = atmosphere.SpeedOfSoundAt(h);
+        var c = f.Last;
+        var a = AttitudeController.Last(vehicle);
+        var row = BlankRow;
+        row.T = now;
+        row.Phase = c.Phase;
+        row.OnPlan = !f.NoAir;
+        row.Alt = altitude;
+        row.Speed = speed;
+        row.Mach = sound > 0 ? speed / sound : double.NaN;
+        row.Q = 0.5 * atmosphere.Density(h) * speed * speed;
+        row.AlphaAsked = row.AlphaSent = c.AlphaDeg;
+        row.Throttle = c.Throttle;
+        row.RollDeg = c.BankDeg;
+        row.Refusals = f.Refusals;
+        row.OwnAtt = true;
+        row.AcErrDeg = a.ErrorDeg;
+        row.AcRateErrDegS = a.RateErrorDegS;
+        row.AcDeadband = a.InDeadband;
+        row.AcAirKnown = a.AirKnown;
+        row.AcDemand = a.DemandNm;
+        row.AcAir = a.AirNm;
+        row.AcSurf = a.SurfacesNm;
+        row.AcRcsAsk = a.RcsAskedNm;
+        row.AcRcs = a.RcsNm;
+        row.AcRcsFlowKgS = a.RcsFlowKgS;
+        row.AcInt = a.IntegralNm;
+        row.FinCommandDeg = a.FinCommandDeg;
+        row.FinNowDeg = a.FinNowDeg;
+        row.Solver = f.Stage == EntryStage.Burn ? "landing burn" : "glide";
+        EntryLog.Row(f.State, in row);
+    }
+
+    // A row with every number not measured here left empty (NaN) rather than written as zero.
+    private static readonly EntryLog.EntryRow BlankRow = Blank();
+
+    private static EntryLog.EntryRow Blank()
+    {
+        object row = new EntryLog.EntryRow();
+        foreach (var field in typeof(EntryLog.EntryRow).GetFields())
+            if (field.FieldType == typeof(double)) field.SetValue(row, double.NaN);
+        return (EntryLog.EntryRow)row;
+    }
+}

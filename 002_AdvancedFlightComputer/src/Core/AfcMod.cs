@@ -17,6 +17,7 @@ using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using AdvancedFlightComputer.Features.Ui.Console;
+using AdvancedFlightComputer.Features.Ui.Logic;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -195,8 +196,10 @@ internal sealed class AfcMod
         // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
         GuidanceWindow.RegisterMode(AscentUpfgController.Hooks());
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += AscentUpfgController.Tick;
+        GuidanceModes.Register(EntryGuidance.Descriptor()); // Entry: the LAND page offers RETRO BURN
         GuidanceWindow.RegisterMode(EntryGuidanceController.Hooks()); // Entry: the RETRO BURN controller joins the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += EntryGuidanceController.Tick; // Entry: RETRO BURN flies on the vehicle tick
+        GuidanceModes.Register(OrbitalEntryGuidance.Descriptor()); // Entry: the LAND page offers ORBITAL ENTRY
         GuidanceWindow.RegisterMode(OrbitalEntryController.Hooks()); // Entry: the ORBITAL ENTRY controller joins the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += OrbitalEntryController.Tick; // Entry: ORBITAL ENTRY flies on the vehicle tick
     }

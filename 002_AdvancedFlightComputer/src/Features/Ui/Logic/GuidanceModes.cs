@@ -345,8 +345,7 @@ internal static class GuidanceModes
 
     /// <summary>
     /// Builds new descriptors on each call. Stop orders run from 10 to 70 and Live takes the lowest
-    /// one whose test holds, so 6-DOF outranks hover, which outranks G-FOLD. RETRO BURN (15) and
-    /// ORBITAL ENTRY (35) come from their own registrations. The gravity-turn entry
+    /// one whose test holds, so 6-DOF outranks hover, which outranks G-FOLD. The gravity-turn entry
     /// is never live and cannot commit. The two entries with null Steps fall back to their method
     /// label in StepsOf.
     /// </summary>
@@ -401,8 +400,6 @@ internal static class GuidanceModes
                         new ChainStep("IMPACT", false, true, false),
                     },
                 f => f.HasAir ? GuidanceModeId.EntryHere : null),
-            EntryGuidance.Descriptor(),
-            OrbitalEntryGuidance.Descriptor(),
             new(GuidanceModeId.AscentUpfg, ConsolePage.Launch, "CAT-S / UPFG", 60,
                 a => a.AscentRunning || a.LaunchArmed || a.ConvexLaunchPending,
                 a => a.AscentRunning ? StopTarget.Ascent : StopTarget.LaunchArmed,

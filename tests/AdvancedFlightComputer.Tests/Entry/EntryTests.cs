@@ -1,0 +1,173 @@
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Scvx.OrbitalEntry;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Numerics;
+using KSA;
+using KSA.Aero;
+using Phase = AdvancedFlightComputer.Features.Guidance.GuidanceWindow.OrbitalEntryPhase;
+
+namespace AdvancedFlightComputer.Tests.Entry;
+
+/// <summary>
+/// ORBITAL ENTRY and RETRO BURN, committed through the guidance hub over the HostRun body and flown
+/// on the vehicle tick. The craft carries a belly plate (+Z) for the sweep to measure.
+/// </summary>
+[Collection(GameHostCollection.Name)]
+public class EntryTests
+{
+    private const double Dt = 0.05;
+
+    // The host craft with a 20 m² belly plate, placed at the height and speed given, flying east
+    // along the equator from longitude 0, its flight-path angle gammaDeg.
+    private static GameHost Falling(double height, double speed, double gammaDeg)
+    {
+        var host = new GameHost();
+        host.Vehicle.Parts.Parts.First().Add(new AeroSurface { Normal = double3.UnitZ, Area = 20 });
+        double g = gammaDeg * Math.PI / 180;
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + height, 0, 0),
+            new double3(Math.Sin(g), Math.Cos(g), 0) * speed);
+        // Belly first into the air, the nose along the track.
+        double3 v = host.Vehicle.VelocityCci / speed;
+        host.Vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, double3.Normalize(new double3(0, 1, 0) - v * v.Y), double3.UnitZ, v);
+        return host;
+    }
+
+    private static void Site(GameHost host, double downrangeM, double crossM = 0)
+    {
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.SiteLonDeg = downrangeM / GameHost.Radius * 180 / Math.PI;
+        state.SiteLatDeg = crossM / GameHost.Radius * 180 / Math.PI;
+    }
+
+    // Steps the world (the stand-in has no rotational dynamics: the test holds the commanded attitude
+    // perfectly) until done says so, giving the solve workers wall time between the steps.
+    private static bool FlyUntil(Vehicle vehicle, Func<bool> done, double wallSeconds)
+    {
+        var end = DateTime.UtcNow.AddSeconds(wallSeconds);
+        while (DateTime.UtcNow < end)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+            if (OrbitalEntryController.FlightOf(vehicle) is { } f) vehicle.Attitude = f.Last.Attitude;
+            else if (EntryGuidanceController.FlightOf(vehicle) is { } g) vehicle.Attitude = g.Last.Attitude;
+            if (done()) return true;
+            Thread.Sleep(10);
+        }
+        return false;
+    }
+
+    [Fact]
+    public void OrbitalEntry_SweepsAndPlansAnEntryWhoseRangeReachesTheSite()
+    {
+        using var host = Falling(58_000, 3_050, -1.0);
+        var vehicle = host.Vehicle;
+        Site(host, 600_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Assert.Equal("SWEEP", GuidanceWindow.ReadMode(vehicle).Phase);
+
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Entry, 20), flight.Entry.Status);
+        Assert.True(flight.Entry.TablesReady);
+        Assert.InRange(flight.Entry.Trim.LiftToDragAt(5), 0.3, 1.5);
+
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Plan is not null, 60), flight.Entry.Status + " " + flight.Entry.LastRefusal);
+        EntryPlan plan = flight.Entry.Plan!;
+        Assert.Equal("ENTRY", GuidanceWindow.ReadMode(vehicle).Phase);
+        // The plan starts at the range to the site and ends on it, within its gate.
+        Assert.InRange(plan.S[0] * plan.BodyRadius, 500_000, 620_000);
+        Assert.InRange(plan.S[^1] * plan.BodyRadius, -flight.Config!.GateRangeM, flight.Config.GateRangeM);
+        Assert.True(double.IsFinite(flight.Last.BankDeg));
+
+        GuidanceWindow.StopGuidance(vehicle, StopTarget.Registered);
+        Assert.Null(OrbitalEntryController.FlightOf(vehicle));
+        string plans = OrbitalEntryLog.Path.Replace("-orbital-entry.csv", "-orbital-entry-plans.csv");
+        Assert.Contains("solve,t,converged,k,e,speed", File.ReadAllText(plans));
+    }
+
+    [Fact]
+    public void OrbitalEntry_PastTheHandOver_FallsByABellyflopPlanEndingAtTheSitesHeight()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        Site(host, 4_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        var bf = flight.Entry.Bellyflop;
+
+        Assert.True(FlyUntil(vehicle, () => bf.Plan is not null, 60), flight.Entry.Status + " " + bf.LastRefusal);
+        Assert.True(flight.Entry.BellyflopDirect);
+        Assert.Equal("BELLYFLOP", GuidanceWindow.ReadMode(vehicle).Phase);
+        var plan = bf.Plan!;
+        int last = plan.X.GetLength(0) - 1;
+        double[] end = Enumerable.Range(0, 6).Select(j => plan.X[last, j]).ToArray();
+        // The fall ends at the planner's target height over the site, on the aim short of it.
+        Assert.InRange(bf.Model!.Altitude(end), flight.BellyConfig!.TargetAltitude - 50, flight.BellyConfig.TargetAltitude + 50);
+        Assert.InRange(Math.Sqrt(end[0] * end[0] + end[1] * end[1]), 0, flight.BellyConfig.GateMissM);
+        Assert.True(double.IsFinite(flight.Last.AlphaDeg));
+    }
+
+    [Fact]
+    public void RetroBurn_CommitsAndGlidesEngineOffWithABankTowardsTheSite()
+    {
+        using var host = Falling(20_000, 300, -20);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        vehicle.Throttle = 1f;
+        Site(host, 6_000, crossM: 2_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+
+        var flight = EntryGuidanceController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        Assert.Equal("GLIDE", GuidanceWindow.ReadMode(vehicle).Phase);
+        Assert.Equal(EntryStage.Glide, flight.Stage);
+        Assert.Equal(0f, vehicle.Throttle);
+        // The site lies to the north (left of an eastward track): the lift banks left, at an angle of attack.
+        Assert.InRange(flight.Last.BankDeg, -180, -1);
+        Assert.InRange(flight.Last.AlphaDeg, 0.1, VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg);
+    }
+
+    [Theory]
+    // RETRO BURN holds the engine off; ORBITAL ENTRY never touches it.
+    [InlineData("EntryHere", EntryGuidance.NoAirText, 0f)]
+    [InlineData("OrbitalEntry", OrbitalEntryGuidance.NoAirText, 1f)]
+    public void AirlessBody_LeavesTheModeInertWithItsReason(string mode, string reason, float throttle)
+    {
+        using var host = new GameHost();
+        var moon = new Celestial("Moon", 1.62 * 1e12 / Celestial.G, 1_000_000, 0);
+        Universe.CurrentSystem!.All.Add(moon);
+        var vehicle = new Vehicle("AFC-M", moon, new PartTree(new Part("probe", 500)));
+        Universe.CurrentSystem.All.Add(vehicle);
+        vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(1_020_000, 0, 0), new double3(0, 1_000, 0));
+        vehicle.Throttle = 1f;
+
+        Assert.True(GuidanceWindow.CommitMode(vehicle, Enum.Parse<GuidanceModeId>(mode), StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        FlyUntil(vehicle, () => true, 1);
+        var read = GuidanceWindow.ReadMode(vehicle);
+        Assert.Equal(reason, read.Word.Text);
+        Assert.True(read.Word.Warns);
+        Assert.Equal(throttle, vehicle.Throttle);
+        Assert.Null(OrbitalEntryController.FlightOf(vehicle)?.Entry.AeroJob);
+        Assert.Null(OrbitalEntryController.FlightOf(vehicle)?.Entry.Plan);
+    }
+
+    [Fact]
+    public void RetroBurn_WritesItsEntryLog_HeaderAndRows()
+    {
+        using var host = Falling(20_000, 1_000, -20);
+        var vehicle = host.Vehicle;
+        Site(host, 15_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        FlyUntil(vehicle, () => false, 0.5);
+        GuidanceWindow.StopGuidance(vehicle, StopTarget.Registered);
+
+        Assert.StartsWith(Path.Combine(host.Documents, "navbox-logs"), EntryLog.Path);
+        string[] lines = File.ReadAllLines(EntryLog.Path);
+        Assert.StartsWith("# navbox entry guidance run", lines[0]);
+        string[] columns = lines.First(l => l.StartsWith("t,phase,")).Split(',');
+        string[] rows = lines.SkipWhile(l => !l.StartsWith("t,phase,")).Skip(1).ToArray();
+        Assert.NotEmpty(rows);
+        Assert.All(rows, r => Assert.Contains("\"GLIDE\"", r));
+        Assert.Equal(columns.Length, rows[0].Split(',').Length);
+    }
+}

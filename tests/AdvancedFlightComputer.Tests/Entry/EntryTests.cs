@@ -69,7 +69,9 @@ public class EntryTests
         var flight = OrbitalEntryController.FlightOf(vehicle)!;
         Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Entry, 20), flight.Entry.Status);
         Assert.True(flight.Entry.TablesReady);
-        Assert.InRange(flight.Entry.Trim.LiftToDragAt(5), 0.3, 1.5);
+        // A flat belly plate in Newtonian flow at ENTRY AoA (55 deg from nose first): L/D = cot 55 deg.
+        Assert.Equal(55, flight.Entry.Trim.AlphaDegAt(5), 6);
+        Assert.Equal(1 / Math.Tan(55 * Math.PI / 180), flight.Entry.Trim.LiftToDragAt(5), 2);
 
         Assert.True(FlyUntil(vehicle, () => flight.Entry.Plan is not null, 60), flight.Entry.Status + " " + flight.Entry.LastRefusal);
         EntryPlan plan = flight.Entry.Plan!;
@@ -169,5 +171,57 @@ public class EntryTests
         Assert.NotEmpty(rows);
         Assert.All(rows, r => Assert.Contains("\"GLIDE\"", r));
         Assert.Equal(columns.Length, rows[0].Split(',').Length);
+    }
+
+    [Theory]
+    // At the hand-over, FLIP AFTER ENTRY goes on to bellyflop; without it RETRO BURN takes the craft.
+    [InlineData(true)]
+    [InlineData(false)]
+    public void OrbitalEntry_AtTheHandOver_GoesOnToBellyflopOrHandsToRetroBurn(bool flip)
+    {
+        using var host = Falling(58_000, 3_050, -1.0);
+        var vehicle = host.Vehicle;
+        Site(host, 600_000);
+        var state = VehicleAutopilotState.For(vehicle);
+        state.EntryFlip = flip;
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Entry, 20), flight.Entry.Status);
+
+        // The hand-over Mach raised over the craft's: the next tick is past it.
+        flight.Config!.HandoverMach = 20;
+        FlyUntil(vehicle, () => false, 0.2);
+        if (flip)
+        {
+            Assert.Equal(Phase.Bellyflop, flight.Entry.Phase);
+            Assert.Equal("BELLYFLOP", GuidanceWindow.ReadMode(vehicle).Phase);
+        }
+        else
+        {
+            Assert.Null(OrbitalEntryController.FlightOf(vehicle));
+            Assert.NotNull(EntryGuidanceController.FlightOf(vehicle));
+            Assert.Equal(GuidanceModeId.EntryHere, GuidanceWindow.ReadMode(vehicle).Activity.RegisteredModeLive);
+        }
+    }
+
+    [Theory]
+    // STOP in the glide cuts the engine; in the landing burn it stays lit at its last throttle.
+    [InlineData(300.0, "GLIDE", false)]
+    [InlineData(1_000.0, "LANDING BURN", true)]
+    public void RetroBurn_Stop_CutsTheEngineInTheGlideButNotInTheBurn(double speed, string phase, bool lit)
+    {
+        using var host = Falling(20_000, speed, -20);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 6_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        FlyUntil(vehicle, () => false, 0.3);
+        Assert.Equal(phase, GuidanceWindow.ReadMode(vehicle).Phase);
+        float before = vehicle.Throttle;
+
+        GuidanceWindow.StopGuidance(vehicle, StopTarget.Registered);
+        Assert.Null(EntryGuidanceController.FlightOf(vehicle));
+        Assert.Equal(lit, vehicle.Throttle > 0);
+        if (lit) Assert.Equal(before, vehicle.Throttle);
     }
 }

@@ -83,8 +83,15 @@ public class EntryTests
 
         GuidanceWindow.StopGuidance(vehicle, StopTarget.Registered);
         Assert.Null(OrbitalEntryController.FlightOf(vehicle));
-        string plans = OrbitalEntryLog.Path.Replace("-orbital-entry.csv", "-orbital-entry-plans.csv");
-        Assert.Contains("solve,t,converged,k,e,speed", File.ReadAllText(plans));
+        // The run's log: its header, the column line and rows; the plans beside it, one row a node.
+        string[] lines = File.ReadAllLines(OrbitalEntryLog.Path);
+        Assert.StartsWith("# navbox orbital entry run", lines[0]);
+        int columns = Array.IndexOf(lines, string.Join(",", OrbitalEntryLog.Columns));
+        Assert.True(columns > 0 && lines.Length > columns + 1);
+        Assert.Equal(OrbitalEntryLog.Columns.Length, lines[^1].Split(',').Length);
+        string[] plans = File.ReadAllLines(OrbitalEntryLog.Path.Replace("-orbital-entry.csv", "-orbital-entry-plans.csv"));
+        Assert.StartsWith("solve,t,converged,k,e,speed", plans[1]);
+        Assert.True(plans.Length >= 2 + plan.Count);
     }
 
     [Fact]

@@ -196,7 +196,8 @@ internal static class OrbitalEntryController
         double3 toSite = double3.NormalizeOrZero(site - up * double3.Dot(site, up));
         e.HeadingErrorDeg = track == double3.Zero || toSite == double3.Zero ? 0
             : Math.Atan2(double3.Dot(double3.Cross(toSite, track), up), double3.Dot(track, toSite)) / Deg;
-        e.CrossrangeM = e.RangeM * Math.Sin(e.HeadingErrorDeg * Deg);
+        // Crossrange + with the site to the left, as the log counts it.
+        e.CrossrangeM = -e.RangeM * Math.Sin(e.HeadingErrorDeg * Deg);
 
         if (vehicle.Situation != VehicleSituation.Flying)
         {
@@ -229,7 +230,7 @@ internal static class OrbitalEntryController
                 if (!FlyBellyflop(vehicle, f, now, r, v)) return;
                 break;
         }
-        LogRow(f, now);
+        LogRow(vehicle, f, now);
     }
 
     // The first tick: the sweep is started in the belly frame the settings name, and a commit
@@ -689,10 +690,11 @@ internal static class OrbitalEntryController
         + $"bellyflop from M{s.OrbitalEntryBellyflopArmMach}  AoA {s.OrbitalEntryAoaDeg} (trim {s.OrbitalEntryTrimAoa})  flip {s.EntryFlip}  overrides [{BellyflopExperiment.Text}]");
 
     // One row a RowIntervalS, in the order of OrbitalEntryLog.Columns (the status last).
-    private static void LogRow(Flight f, double now)
+    private static void LogRow(Vehicle vehicle, Flight f, double now)
     {
         var e = f.Entry;
         if (!OrbitalEntryLog.Due(e, now)) return;
+        if (double.IsNaN(OrbitalEntryLog.StartMassKg)) OrbitalEntryLog.StartMassKg = vehicle.TotalMass;
         var bf = e.Bellyflop;
         var a = e.Attitude;
         var plan = e.Plan;
@@ -726,6 +728,7 @@ internal static class OrbitalEntryController
             ["planMissKm"] = plan is null ? double.NaN : plan.TerminalRangeErrorM / 1000, ["planDefect"] = plan?.MaxDefect ?? double.NaN,
             ["planIter"] = plan?.Iterations ?? double.NaN, ["planMs"] = plan?.SolveMs ?? double.NaN,
             ["solves"] = e.Solves, ["refusals"] = e.Refusals, ["tablesReady"] = e.TablesReady ? 1 : 0,
+            ["massDropKg"] = OrbitalEntryLog.StartMassKg - vehicle.TotalMass,
         };
         for (int k = 0; k < 4; k++)
         {

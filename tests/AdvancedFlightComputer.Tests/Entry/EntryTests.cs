@@ -20,10 +20,10 @@ public class EntryTests
 
     // The host craft with a 20 m² belly plate, placed at the height and speed given, flying east
     // along the equator from longitude 0, its flight-path angle gammaDeg.
-    private static GameHost Falling(double height, double speed, double gammaDeg)
+    private static GameHost Falling(double height, double speed, double gammaDeg, double3? plate = null)
     {
         var host = new GameHost();
-        host.Vehicle.Parts.Parts.First().Add(new AeroSurface { Normal = double3.UnitZ, Area = 20 });
+        host.Vehicle.Parts.Parts.First().Add(new AeroSurface { Normal = plate ?? double3.UnitZ, Area = 20 });
         double g = gammaDeg * Math.PI / 180;
         host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + height, 0, 0),
             new double3(Math.Sin(g), Math.Cos(g), 0) * speed);
@@ -230,5 +230,22 @@ public class EntryTests
         Assert.Null(EntryGuidanceController.FlightOf(vehicle));
         Assert.Equal(lit, vehicle.Throttle > 0);
         if (lit) Assert.Equal(before, vehicle.Throttle);
+    }
+
+    [Theory]
+    // BELLY AXIS 5 sweeps the four and flies the one of the most lift over drag: the plate's side.
+    [InlineData(0.0, 0.0, 1.0, "+Z")]
+    [InlineData(0.0, 1.0, 0.0, "+Y")]
+    public void OrbitalEntry_BestBellyAxis_IsTheOneThePlateFaces(double x, double y, double z, string axis)
+    {
+        using var host = Falling(58_000, 3_050, -1.0, new double3(x, y, z));
+        var vehicle = host.Vehicle;
+        Site(host, 600_000);
+        VehicleAutopilotState.For(vehicle).OrbitalEntryBellyAxis = 5;
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Entry, 20), flight.Entry.Status);
+        Assert.Equal(axis, flight.Entry.BellyAxisName);
+        Assert.Equal(1 / Math.Tan(55 * Math.PI / 180), flight.Entry.Trim.LiftToDragAt(5), 2);
     }
 }

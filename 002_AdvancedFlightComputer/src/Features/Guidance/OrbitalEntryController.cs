@@ -2,8 +2,9 @@
  * The ORBITAL ENTRY controller: the OrbitalEntry mode, registered with the guidance hub through
  * GuidanceWindow.RegisterMode and flown on every vehicle tick; all it keeps between ticks is an
  * OrbitalEntryState. SWEEP: the craft is measured belly first (a KsaAeroSweep job off the stepping
- * thread, belly axis from OrbitalEntryBellyAxis) and the entry's trim read from it: ENTRY AoA at
- * every Mach, or with TRIM AoA the pitch-trim angle (EntryTrim over the BellySweep rows). ENTRY: 001's
+ * thread, belly axis from OrbitalEntryBellyAxis, with 5 the one of the most lift over drag of four
+ * sweeps) and the entry's trim read from it: ENTRY AoA at every Mach, or with TRIM AoA the
+ * pitch-trim angle (EntryTrim over the BellySweep rows). ENTRY: 001's
  * EntryPlanner plans from the state (coasted to the planning drag first when the air is still thin)
  * to the hand-over at HAND-OVER MACH, re-solved warm every RE-SOLVE EVERY on a Ksa3DofWorker, and
  * EntryTracker banks to hold the plan's drag, reversing the bank when the site leaves the reversal
@@ -44,6 +45,8 @@ internal static class OrbitalEntryController
         public double SiteRadius;
         public KsaFrameBridge.SiteFrame Site;
         public double3 BellyBody = double3.UnitZ;
+        /// <summary>With BELLY AXIS 5, the four belly axes' sweeps until the best is picked.</summary>
+        public List<(string Name, double3 Body, KsaAeroSweep.Job Job)>? Candidates;
         public EntryModel? Model;
         public EntryConfig? Config;
         public BellyflopConfig? BellyConfig;
@@ -238,15 +241,17 @@ internal static class OrbitalEntryController
     private static void Engage(Vehicle vehicle, Flight f, double speed, double altitude)
     {
         var e = f.Entry;
-        (e.BellyAxisName, f.BellyBody) = (int)Math.Round(f.State.OrbitalEntryBellyAxis) switch
-        {
-            1 => ("-Z", -double3.UnitZ),
-            3 => ("-Y", -double3.UnitY),
-            4 => ("+Y", double3.UnitY),
-            _ => ("+Z", double3.UnitZ),
-        };
+        int code = (int)Math.Round(f.State.OrbitalEntryBellyAxis);
+        (e.BellyAxisName, f.BellyBody) = Axis(code);
         e.BellyIndex = f.BellyBody.Y != 0 ? 1 : 2;
-        e.AeroJob = new KsaAeroSweep.Job(vehicle, BodyAeroFrame.Belly(f.BellyBody.Y, f.BellyBody.Z));
+        if (code == 5)
+        {
+            // The best of the four: each is swept, the one of the most lift over drag at ENTRY AoA is flown.
+            f.Candidates = new[] { 2, 1, 4, 3 }.Select(k => (Axis(k).Name, Axis(k).Body,
+                new KsaAeroSweep.Job(vehicle, BodyAeroFrame.Belly(Axis(k).Body.Y, Axis(k).Body.Z)))).ToList();
+        }
+        else
+            e.AeroJob = new KsaAeroSweep.Job(vehicle, BodyAeroFrame.Belly(f.BellyBody.Y, f.BellyBody.Z));
         e.Phase = Phase.Sweep;
         var body = vehicle.Parent;
         double handAlt = f.State.OrbitalEntryHandoverAltKm * 1000;
@@ -258,12 +263,45 @@ internal static class OrbitalEntryController
         e.BellyflopDirect = eNow >= eHand && altitude < body.GetPhysicalAtmosphere()!.Height;
     }
 
+    // The belly axis of a BELLY AXIS code: 0 the craft's own belly (+Z), 1 -Z, 2 +Z, 3 -Y, 4 +Y.
+    private static (string Name, double3 Body) Axis(int code) => code switch
+    {
+        1 => ("-Z", -double3.UnitZ),
+        3 => ("-Y", -double3.UnitY),
+        4 => ("+Y", double3.UnitY),
+        _ => ("+Z", double3.UnitZ),
+    };
+
     // SWEEP: takes the sweep once it is in, reads the trim and builds the entry's model.
     private static void Sweep(Vehicle vehicle, Flight f, double speed, double altitude)
     {
         var e = f.Entry;
         var state = f.State;
-        if (e.AeroJob is null || !e.AeroJob.TryTake(out var aero, out string error)) return;
+        KsaAeroSweep.Result? aero;
+        string error = "";
+        if (f.Candidates is { } candidates)
+        {
+            if (!candidates.All(c => c.Job.Done)) return;
+            aero = null;
+            double best = double.NegativeInfinity;
+            foreach (var (name, body, job) in candidates)
+            {
+                if (!job.TryTake(out var swept, out error) || swept is null) continue;
+                var row = KsaAeroSweep.BellySweep.From(swept, body, state.OrbitalEntryAoaDeg, state.OrbitalEntryAoaDeg + 1);
+                int top = row.Mach.Length - 1;
+                double ld = Math.Abs(row.Cd[top, 0]) > 1e-12 ? row.Cl[top, 0] / row.Cd[top, 0] : double.NegativeInfinity;
+                if (!(ld > best)) continue;
+                best = ld;
+                aero = swept;
+                (e.BellyAxisName, f.BellyBody) = (name, body);
+                e.BellyIndex = body.Y != 0 ? 1 : 2;
+            }
+            f.Candidates = null;
+        }
+        else
+        {
+            if (e.AeroJob is null || !e.AeroJob.TryTake(out aero, out error)) return;
+        }
         e.AeroJob = null;
         if (aero is null)
         {

@@ -71,9 +71,10 @@ internal static class KsaAeroSweep
     }
 
     /// <summary>
-    /// A sweep run off the stepping thread: the parts, the atmosphere, the centre of mass and the
-    /// surfaces' posers are read from the vehicle when the job is made, the tables are built on the
-    /// thread pool. Take hands the finished sweep over once.
+    /// A sweep run off the stepping thread: the list of parts, the atmosphere, the centre of mass
+    /// and the surfaces' posers are taken from the vehicle when the job is made; the aero model of
+    /// those parts is built and swept into tables on the thread pool. TryTake hands the finished
+    /// sweep over.
     /// </summary>
     internal sealed class Job
     {

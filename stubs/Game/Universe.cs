@@ -129,6 +129,10 @@ public static class Universe
     /// <summary>The time warp factor: 1 at real time.</summary>
     public static double SimulationSpeed { get; set; } = 1.0;
     public static double GetSimulationSpeed() => SimulationSpeed;
+    /// <summary>Back to real time (1x).</summary>
+    public static void ResetSimulationSpeed() => SimulationSpeed = 1.0;
+    /// <summary>Sets the time acceleration; the notice to the player is not modelled.</summary>
+    public static void SetSimulationSpeed(double speed, bool notify) => SimulationSpeed = speed;
 
     /// <summary>Starts a new world at <paramref name="time"/> with the given system.</summary>
     public static void Start(CelestialSystem system, UniverseTime time)

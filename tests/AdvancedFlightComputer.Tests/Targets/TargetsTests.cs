@@ -6,7 +6,7 @@ namespace AdvancedFlightComputer.Tests.Targets;
 
 /// <summary>
 /// What the TARGETS window's SET, HERE and ADD do, through the loaded mod's registries and the
-/// GuidanceWindow targets slice (the window itself waits for the console).
+/// GuidanceWindow targets slice.
 /// </summary>
 [Collection(GameHostCollection.Name)]
 public class TargetsTests

@@ -1,0 +1,71 @@
+using AdvancedFlightComputer.Features.Ui.Console;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Tests.Core;
+using Brutal.Logging;
+using KSA;
+
+namespace AdvancedFlightComputer.Tests.Console;
+
+/// <summary>The AFC console as the entry class joins it: opened from the AFC menu, drawn each frame.</summary>
+[Collection(GameHostCollection.Name)]
+public class ConsoleTests
+{
+    [Theory]
+    [InlineData("LAUNCH", nameof(ConsolePage.Launch))]
+    [InlineData("MANEUVER", nameof(ConsolePage.Orbit))]
+    [InlineData("TRANSFER", nameof(ConsolePage.Transfer))]
+    [InlineData("BURNS", nameof(ConsolePage.Rcs))]
+    [InlineData("LAND", nameof(ConsolePage.Land))]
+    [InlineData("STAGING", nameof(ConsolePage.Staging))]
+    [InlineData("TUNE", nameof(ConsolePage.Tune))]
+    public void EachMenuItemOpensItsPageWhichDrawsWithoutFailing(string item, string page)
+    {
+        using var host = new GameHost();
+        host.Orbit(200_000);
+        DefaultCategory.Log.Clear();
+        host.Frame("AFC");
+        host.Frame(item);
+        host.Frame();
+        Assert.True(AfcConsole.IsOpen);
+        Assert.Equal(page, AfcConsole.Page.ToString());
+        Assert.DoesNotContain(DefaultCategory.Log.Entries, e => e.Contains("failed", StringComparison.OrdinalIgnoreCase));
+    }
+
+    [Fact]
+    public void TheMenusStopItemStopsTheAscentTheFooterStarted()
+    {
+        using var host = new GameHost();
+        host.Frame("AFC");
+        host.Frame("OPEN AFC");
+        host.Frame("AFC");
+        host.Frame("AfcFooterCommit");
+        host.Frame();
+        Assert.True(host.Vehicle.Throttle > 0);
+        // While AFC flies, the menu is headed AFC (FLYING); its first item stops what flies.
+        Assert.Contains(host.Frame("AFC (FLYING)"), l => l.Contains("STOP ASCENT (AFC-1)"));
+
+        host.Frame("STOP ASCENT (AFC-1)");
+        host.Frame();
+        Assert.False(AdvancedFlightComputer.Features.Guidance.Upfg.AscentUpfgController.Flies(host.Vehicle));
+        Assert.DoesNotContain(host.Frame(), l => l.Contains("STOP ASCENT (AFC-1)"));
+    }
+
+    [Fact]
+    public void TheTargetsWindowListsTheShippedPadAndSetAimsTheLandingSiteAtIt()
+    {
+        using var host = new GameHost(loadMod: false);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "AfcLandingSites.toml"), Path.Combine(host.Documents, "AfcLandingSites.toml"));
+        host.Load();
+        host.Orbit(100_000);
+        var state = AdvancedFlightComputer.Features.Guidance.VehicleAutopilotState.For(host.Vehicle);
+        state.SiteLatDeg = 10;
+        host.Frame("AFC");
+        host.Frame("TARGETS");
+        host.Frame("AFC");
+        var lines = host.Frame().Select(l => l.Trim()).ToList();
+        Assert.Contains("Homeworld Pad", lines);
+
+        host.Frame("SET");
+        Assert.Equal((0.0, 0.0), (state.SiteLatDeg, state.SiteLonDeg));
+    }
+}

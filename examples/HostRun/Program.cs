@@ -3,7 +3,8 @@
 // then frames: each frame steps the world, draws the game's menu bar (where the AFC menu appears)
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
 // text, what the map view was handed, and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
-// name, e.g. hold:PitchUp) holds that rotation key from its frame on. The flight computer gauge is
+// name, e.g. hold:PitchUp) holds that rotation key from its frame on; "orbit:<pe km>x<ap km>" places
+// the vehicle at the apoapsis of that orbit. The flight computer gauge is
 // drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button. A
 // console button answers to its id as well as its label (e.g. AfcFooterCommit for the footer's commit);
 // pressing an open menu's label again closes it.
@@ -45,6 +46,7 @@ for (int frame = 0; frame < frames; frame++)
 {
     string pressing = frame < args.Length ? args[frame] : "";
     if (pressing.StartsWith("hold:", StringComparison.Ordinal)) held |= Enum.Parse<ThrusterMapFlags>(pressing[5..]);
+    else if (pressing.StartsWith("orbit:", StringComparison.Ordinal)) PlaceInOrbit(vehicle, pressing[6..]);
     else if (pressing.Length > 0) ImGuiHost.Press(pressing);
     // The keyboard: a held key is in the pilot's inputs every frame.
     if (vehicle.ManualInputs is { } inputs) inputs.ThrusterCommandFlags |= held;
@@ -124,6 +126,16 @@ static Vehicle BuildWorld()
     system.All.Add(vehicle);
     Game.ControlledVehicle = vehicle;
     return vehicle;
+}
+
+// "orbit:<periapsis km>x<apoapsis km>": the vehicle is placed at the apoapsis of that equatorial
+// orbit, moving east (a periapsis under the surface gives a fall back to the ground).
+static void PlaceInOrbit(Vehicle v, string spec)
+{
+    string[] km = spec.Split('x');
+    double pe = v.Parent.MeanRadius + double.Parse(km[0]) * 1000, ap = v.Parent.MeanRadius + double.Parse(km[1]) * 1000;
+    double speed = Math.Sqrt(v.Parent.Mu * (2 / ap - 2 / (pe + ap)));
+    v.PlaceInFlight(Universe.GetElapsedTime(), new double3(ap, 0, 0), new double3(0, speed, 0));
 }
 
 static void PrintVehicle(Vehicle v)

@@ -118,6 +118,21 @@ public static class ImGuiHost
         return label.Length > 0 ? label : id.TrimStart('#');
     }
 
+    /// <summary>
+    /// A number typed into a field: true once when "&lt;label&gt;=&lt;number&gt;" is next in the queue, the label
+    /// being the field's (or, when it has none, its id after the "##"); never while disabled.
+    /// </summary>
+    internal static bool TakeTyped(string id, out double number)
+    {
+        number = double.NaN;
+        string prefix = InvisibleLabel(id) + "=";
+        if (DisabledDepth > 0 || _queue.Count == 0 || !_queue.Peek().StartsWith(prefix, StringComparison.Ordinal)
+            || !double.TryParse(_queue.Peek()[prefix.Length..], System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out number)) return false;
+        Pressed.Add(_queue.Dequeue());
+        return true;
+    }
+
     /// <summary>True once when the invisible button's label is next in the queue (never while disabled).</summary>
     internal static bool TakeInvisiblePress(string id)
     {
@@ -468,8 +483,10 @@ public static class ImGui
         ImGuiInputTextFlags flags)
     {
         Item(new float2(_nextItemWidth, GetFontSize()));
-        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label.ToString())} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
-        return false;
+        bool typed = ImGuiHost.TakeTyped(label.ToString(), out double number);
+        if (typed) value = number;
+        ImGuiHost.Record($"[input] {ImGuiHost.InvisibleLabel(label.ToString())} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}{Mark(typed)}");
+        return typed;
     }
 
     public static void Text(ReadOnlySpan<char> text) => Text(text.ToString());

@@ -91,6 +91,8 @@ internal sealed class AfcMod
         PlannedBurnPhases.Reset();
         StagingDetector.Reset(); // AutoStage
         AscentUpfgController.Reset(); // Ascent
+        BoostbackController.Reset(); // Land: BOOSTBACK
+        DeorbitLandController.Reset(); // Land: DEORBIT + LAND
         Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
@@ -181,6 +183,11 @@ internal sealed class AfcMod
         if (SharedVehicleHooks.AutoStageEnabled) SharedVehicleHooks.Tick += StagingDetector.Tick; // AutoStage: the stager and the fairing gate
         LandingGuidanceController.Register(); // Land: the LAND NOW G-FOLD and HOVER controllers join the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += LandingGuidanceController.Tick; // Land: they fly on the vehicle tick
+        GuidanceWindow.RegisterMode(BoostbackController.Hooks()); // Land: the BOOSTBACK controller joins the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += BoostbackController.Tick; // Land: BOOSTBACK flies on the vehicle tick
+        GuidanceWindow.RegisterMode(DeorbitLandController.Hooks()); // Land: the DEORBIT + LAND controller joins the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += DeorbitLandController.Tick; // Land: DEORBIT + LAND flies on the vehicle tick
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += SixDofTouchdownController.Tick; // Land: the 6-DoF TOUCHDOWN (SixDofHere's hooks, with the catch, in LandingGuidanceController.Register)
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back
@@ -201,6 +208,8 @@ internal sealed class AfcMod
         FrameClock.Reset();
         SaveScopedState.ResetAll(); // every feature's per-save state, in its order
         AscentUpfgController.Reset(); // Ascent
+        BoostbackController.Reset(); // Land: BOOSTBACK
+        DeorbitLandController.Reset(); // Land: DEORBIT + LAND
         Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn belongs to the world being left
         HandFlying.Reset(); // Attitude
     }

@@ -1,10 +1,100 @@
 /*
  * The 6-DoF guidance driver: one touchdown plan of the 6-DoF solver for one vehicle, the source a
  * 6-DoF solve job is started from and the guidance it produces (Ksa6DofSolveResult).
+ * A driver is immutable: it holds the solver's config, the craft's model, the tracker and the plan
+ * it flies (none before the first solve). Solve runs one job from it (InitCold from the cold seed,
+ * Update warm from its own plan) and answers with a new driver holding the new plan. Command reads
+ * the plan at a time: the planned thrust, corrected by Tracker6Dof against the measured state, and
+ * its direction (the plan's thrust in the plan's attitude). All vectors are in the site frame
+ * (east, north, up), the plan's state 14 numbers a node (r, v, q scalar first, body rates, mass).
  */
+using AdvancedFlightComputer.Guidance.Scvx.SixDof;
+using Brutal.Numerics;
+
 namespace AdvancedFlightComputer.Features.Guidance;
 
 /// <summary>The 6-DoF guidance driver of one vehicle's touchdown.</summary>
 public sealed class Ksa6DofGuidance
 {
+    private const int NX = Dynamics6Dof.NX;
+
+    public Ksa6DofGuidance(Scvx6DofConfig config, Dynamics6Dof.Params craft, Tracker6Dof tracker, double sigmaGuess,
+        Ksa6DofPlan? plan = null)
+    {
+        Config = config;
+        Craft = craft;
+        Tracker = tracker;
+        SigmaGuess = sigmaGuess;
+        Plan = plan;
+    }
+
+    public Scvx6DofConfig Config { get; }
+    public Dynamics6Dof.Params Craft { get; }
+    public Tracker6Dof Tracker { get; }
+
+    /// <summary>The burn time a cold solve starts from (s).</summary>
+    public double SigmaGuess { get; }
+
+    /// <summary>The plan flown; null before the first solve.</summary>
+    public Ksa6DofPlan? Plan { get; }
+
+    /// <summary>
+    /// Runs <paramref name="job"/> from the state <paramref name="x0"/> (14 numbers) taken at
+    /// <paramref name="now"/> to the site at rest, upright. Update warm-starts from this driver's plan
+    /// (cold without one); the answer's Produced driver flies the new plan from <paramref name="now"/>.
+    /// A solve that does not converge is no plan: Ok false with the solver's reason.
+    /// </summary>
+    public Ksa6DofSolveResult Solve(Ksa6DofJob job, double[] x0, double now)
+    {
+        try
+        {
+            TouchdownExperiment.Apply(Config);
+            using var solver = new Scvx6DofSolver(Config, Craft);
+            double[] xf = new double[NX];
+            xf[6] = 1;
+            bool warm = job == Ksa6DofJob.Update && Plan is not null;
+            var result = solver.Solve(x0, xf, warm ? Plan!.Sigma : SigmaGuess, 0, warm ? Plan!.X : null, warm ? Plan!.U : null);
+            if (result.Status != ScvxStatus.Converged)
+                return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false, null);
+            var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes)
+            {
+                WholeDefect = result.Gate,
+                IntervalDefects = result.IntervalDefects,
+            };
+            return new Ksa6DofSolveResult(job, this, true, null, false, new Ksa6DofGuidance(Config, Craft, Tracker, result.Sigma, plan));
+        }
+        catch (Exception ex)
+        {
+            return new Ksa6DofSolveResult(job, this, false, ex.Message, true, null);
+        }
+    }
+
+    /// <summary>
+    /// The plan's command at <paramref name="now"/> for the measured state <paramref name="x"/>: the
+    /// thrust (N), corrected by the tracker when <paramref name="track"/>, and its unit direction in
+    /// the site frame. <paramref name="ended"/> once the plan's time is over (its last node is held).
+    /// False without a plan.
+    /// </summary>
+    public bool Command(double now, double[] x, bool track, out double thrustN, out double3 direction,
+        out Tracker6Dof.Error error, out bool ended)
+    {
+        thrustN = 0;
+        direction = double3.UnitZ;
+        error = default;
+        ended = false;
+        if (Plan is not { } plan) return false;
+        double t = now - plan.SolveTime;
+        ended = t >= plan.Duration;
+        var (k, f) = plan.Locate(Math.Min(t, plan.Duration));
+        int k1 = Math.Min(k + 1, plan.Nodes - 1), nu = plan.NU;
+        double Lerp(double[] values, int stride, int i) => values[k * stride + i] * (1 - f) + values[k1 * stride + i] * f;
+        var body = new double3(Lerp(plan.U, nu, 0), Lerp(plan.U, nu, 1), Lerp(plan.U, nu, 2));
+        double planned = body.Length();
+        double qw = Lerp(plan.X, NX, 6), qx = Lerp(plan.X, NX, 7), qy = Lerp(plan.X, NX, 8), qz = Lerp(plan.X, NX, 9);
+        double norm = Math.Sqrt(qw * qw + qx * qx + qy * qy + qz * qz);
+        var q = norm > 0 ? new doubleQuat(qx / norm, qy / norm, qz / norm, qw / norm) : doubleQuat.Identity;
+        direction = planned > 0 ? double3.Normalize(body.Transform(q)) : double3.UnitZ.Transform(q);
+        thrustN = track ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
+        return true;
+    }
 }

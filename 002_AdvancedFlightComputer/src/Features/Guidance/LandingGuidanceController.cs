@@ -86,8 +86,11 @@ internal static class LandingGuidanceController
             state => IsLive(state, GuidanceModeId.GfoldHere), PhaseLabel, CommitGfold, Stop));
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.Hover,
             state => IsLive(state, GuidanceModeId.Hover), PhaseLabel, CommitHover, Stop));
+        // SixDofHere: the catch when a catch point is set, else the 6-DoF TOUCHDOWN (SixDofTouchdownController).
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.SixDofHere,
-            state => IsLive(state, GuidanceModeId.SixDofHere), PhaseLabel, CommitCatch, Stop));
+            state => IsLive(state, GuidanceModeId.SixDofHere) || SixDofTouchdownController.IsLive(state),
+            state => SixDofTouchdownController.IsLive(state) ? SixDofTouchdownController.PhaseLabel(state) : PhaseLabel(state),
+            CommitCatch, vehicle => { Stop(vehicle); SixDofTouchdownController.Stop(vehicle); }));
     }
 
     /// <summary>Sets (or, with null, clears) the catch point the vehicle's next 6-DoF landing brings its catch fitting onto.</summary>
@@ -155,11 +158,11 @@ internal static class LandingGuidanceController
         flight.HoverAim = frame.ToEnu(vehicle.PositionCci);
     }
 
-    // The 6-DoF landing onto a catch point: only a set catch point can be flown here.
+    // The 6-DoF landing onto a catch point; without one set, the 6-DoF touchdown on the site.
     private static void CommitCatch(Vehicle vehicle, Orbit orbit, IParentBody body)
     {
         var state = VehicleAutopilotState.For(vehicle);
-        if (!Catches.TryGetValue(state, out var aim)) throw new InvalidOperationException("NO CATCH POINT SET");
+        if (!Catches.TryGetValue(state, out var aim)) { SixDofTouchdownController.Commit(vehicle, orbit, body); return; }
         if (!(vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust > 0)) throw new InvalidOperationException("NO LIT ENGINE");
         var flight = Start(state, GuidanceModeId.SixDofHere, FrameAt(aim.Body, aim.LatDeg, aim.LonDeg), Phase.Catch);
         flight.Catch = aim;

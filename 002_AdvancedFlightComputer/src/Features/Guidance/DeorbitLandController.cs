@@ -1,0 +1,334 @@
+/*
+ * The DEORBIT + LAND controller: the controller behind the DeorbitLand mode. A commit in orbit
+ * copies the request once (DeorbitRequest: the body, the parking orbit, the lit engines, the mass
+ * and staged model, the site and descent settings) and PLANs the deorbit burn, a horizontal
+ * retrograde burn that lowers periapsis to the braking height (BRAKING START ALTITUDE):
+ *  - with air, EntryDeorbitPlanner.Plan gives the burn and the arrival at the atmosphere; the coast
+ *    ends there and the retro burn (EntryHere) is committed through the hub.
+ *  - without air, the burn is placed where its periapsis, half the lowered orbit later, comes
+ *    nearest the site over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at
+ *    each sampled time), and DeorbitArcCheck walks the arc to that periapsis for terrain.
+ * The burn goes on the stock flight plan (NODE PENDING until stock holds it) and stock's auto-burn
+ * flies it (DEORBIT BURN). The craft then coasts: without air, BRAKING PLAN finds the time where the
+ * ground left to the site is DOWNRANGE FACTOR times the braking distance at full thrust, the coast
+ * runs to it (COAST TO BRAKING, BRAKE READY once the craft points retrograde the last seconds), and
+ * the BRAKING BURN flies retrograde over the ground at full thrust until its time to go is DESCENT
+ * FROM; G-FOLD then takes the descent (GfoldHere, committed through the hub: its solve, tracking,
+ * legs and touchdown are the landing controller's).
+ */
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.MultiPass;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Features.Guidance;
+
+/// <summary>What the deorbit commanded on one tick: its phase, throttle, thrust direction and attitude.</summary>
+internal readonly record struct DeorbitCommand(string Phase, double Throttle, double3 DirectionCci, doubleQuat Attitude);
+
+internal static class DeorbitLandController
+{
+    // Departure times sampled over one turn of the parking orbit when the burn is placed without air.
+    private const int DepartureSamples = 360;
+    // The craft turns retrograde this long before the braking burn lights (s).
+    private const double BrakeReadyS = 30;
+    // Step of the coast walk that finds the braking ignition (s).
+    private const double BrakingSearchStepS = 1;
+
+    private sealed class Flight
+    {
+        public required VehicleAutopilotState State;
+        public required DeorbitRequest Request;
+        public string Phase = "PLANNING";
+        public bool HasAir;
+        public DeorbitPlan? Plan;
+        public Burn? Burn;
+        public bool BurnSeen;
+        public double BrakingIgnition = double.NaN;
+        public string Refusal = "";
+        public DeorbitCommand Last;
+    }
+
+    private static readonly Dictionary<Vehicle, Flight> _flights = new();
+
+    /// <summary>The DeorbitLand mode's hooks, for GuidanceWindow.RegisterMode.</summary>
+    internal static GuidanceModeHooks Hooks() => new(
+        GuidanceModeId.DeorbitLand,
+        IsLive: state => _flights.Values.Any(f => f.State == state),
+        PhaseLabel: state => _flights.Values.FirstOrDefault(f => f.State == state)?.Phase ?? "",
+        Commit: (vehicle, orbit, body) => Commit(vehicle, orbit, body),
+        Stop: Stop,
+        Readout: (vehicle, _) => _flights.TryGetValue(vehicle, out var f)
+            ? new ModeLiveReadout(SecondsToNext(f), f.Phase is "NODE PENDING" or "DEORBIT BURN" ? "BURN" : "BRAKING",
+                Array.Empty<HeadValue>(), f.Phase is "DEORBIT BURN" or "COAST" or "COAST TO BRAKING")
+            : new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), false));
+
+    /// <summary>The last tick's command of the vehicle's deorbit; null when none flies.</summary>
+    internal static DeorbitCommand? Last(Vehicle vehicle) => _flights.TryGetValue(vehicle, out var f) ? f.Last : null;
+
+    /// <summary>The deorbit burn the vehicle's deorbit placed on its flight plan; null when none stands.</summary>
+    internal static Burn? BurnOf(Vehicle vehicle) => _flights.TryGetValue(vehicle, out var f) ? f.Burn : null;
+
+    internal static void Reset() => _flights.Clear();
+
+    private static void Commit(Vehicle vehicle, Orbit orbit, IParentBody body)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        var perf = vehicle.FlightComputer.ActiveEnginePerformanceMax;
+        if (!(perf.Thrust > 0) || !(perf.MassFlowRate > 0)) throw new InvalidOperationException("NO LIT ENGINE");
+        double braking = state.BrakingAltitudeKm * 1000;
+        var settings = new DeorbitSettings(state.SiteLatDeg, state.SiteLonDeg, braking, state.LandingVerticalGateM,
+            state.GateUprangeKm * 1000, state.DescentRate, state.DownrangeFactor,
+            state.DeorbitArrivalAngleEnabled ? state.DeorbitArrivalDescentDeg : null, braking);
+        if (!settings.IsValid) throw new InvalidOperationException("DEORBIT SETTINGS ARE NOT VALID");
+        bool hasAir = body.GetPhysicalAtmosphere() is not null;
+        if (hasAir && EntryDeorbitPlanner.Refusal(body, braking) is { Length: > 0 } refusal) throw new InvalidOperationException(refusal);
+        var model = StageThrottleLimits.BuildForConvex(vehicle, (float)vehicle.AmbientPressure, [vehicle.AmbientPressure], []);
+        var request = new DeorbitRequest(body, orbit, [new DeorbitEngine(1, perf.Thrust, perf.MassFlowRate)], 0,
+            vehicle.TotalMass, model, Universe.GetElapsedSeconds(), settings, VehicleRadius(vehicle));
+        Drop(vehicle);
+        _flights[vehicle] = new Flight { State = state, Request = request, HasAir = hasAir };
+    }
+
+    private static void Stop(Vehicle vehicle)
+    {
+        if (!_flights.ContainsKey(vehicle)) return;
+        Drop(vehicle);
+        vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
+    }
+
+    // Forgets the vehicle's deorbit; a burn it placed and stock has not flown leaves the plan.
+    private static void Drop(Vehicle vehicle)
+    {
+        if (!_flights.Remove(vehicle, out var f) || f.Burn is not { } burn) return;
+        if (vehicle.FlightComputer.BurnPlan.TryGetBurnIndex(burn) >= 0)
+            InputEvents.BurnUpdateBuffer.Add(new InputEvents.BurnUpdateData { Burn = burn, FlightComputer = vehicle.FlightComputer, DeleteBurn = true });
+        else
+            InputEvents.BurnUpdateBuffer.RemoveAll(u => ReferenceEquals(u.Burn, burn) && u.AddBurn);
+    }
+
+    /// <summary>One vehicle tick: the deorbit's phase steps on and commands throttle and pointing.</summary>
+    internal static void Tick(Vehicle vehicle)
+    {
+        if (!_flights.TryGetValue(vehicle, out var f)) return;
+        double now = Universe.GetElapsedSeconds();
+        double throttle = 0;
+        double3 pointing = Retrograde(vehicle);
+        bool steer = false;
+        switch (f.Phase)
+        {
+            case "PLANNING":
+                f.Plan = f.HasAir ? EntryDeorbitPlanner.Plan(f.Request, out f.Refusal) : PlanAirless(f.Request, out f.Refusal);
+                if (f.Plan is not { } plan)
+                {
+                    // A refused plan ends the mode; the head shows why.
+                    GuidanceWindow.PendingCommitNote = "DEORBIT + LAND: " + f.Refusal;
+                    End(vehicle, release: true);
+                    return;
+                }
+                var at = f.Request.Source.GetStateVectorsAt(new UniverseTime(plan.DepartureTime));
+                var dvVlf = Double3Ex.Transform(plan.DeltaV, QuaternionEx.Inverse(at.GetVlf2ParentCci().OrIdentity()));
+                f.Burn = MultiPassCommitter.QueueAddBurn(vehicle, new UniverseTime(plan.DepartureTime), dvVlf, null);
+                if (f.Burn is null)
+                {
+                    GuidanceWindow.PendingCommitNote = "DEORBIT + LAND: NO FLIGHT-PLAN PATCH AT THE DEORBIT BURN";
+                    End(vehicle, release: true);
+                    return;
+                }
+                f.Phase = "NODE PENDING";
+                break;
+            case "NODE PENDING":
+                if (vehicle.FlightComputer.BurnPlan.TryGetBurnIndex(f.Burn!) < 0) break;
+                f.BurnSeen = true;
+                f.Phase = GuidanceModes.DeorbitBurnStep;
+                goto case GuidanceModes.DeorbitBurnStep;
+            case GuidanceModes.DeorbitBurnStep:
+                // Stock flies its burn: auto-burn once it holds ours; the burn leaves the plan when delivered.
+                var fc = vehicle.FlightComputer;
+                if (fc.BurnPlan.TryGetBurnIndex(f.Burn!) >= 0)
+                {
+                    if (fc.Burn?.Burn == f.Burn && fc.BurnMode != FlightComputerBurnMode.AutoBurn) fc.BurnMode = FlightComputerBurnMode.AutoBurn;
+                    break;
+                }
+                f.Burn = null;
+                f.Phase = f.HasAir ? "COAST" : "BRAKING PLAN";
+                break;
+            case "COAST":
+                // With air: the coast ends at the atmosphere, where the retro burn takes over once its controller is loaded.
+                if (vehicle.PositionCci.Length() > f.Request.Parent.GetAtmosphereRadius()) break;
+                if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false)) { End(vehicle, release: false); return; }
+                f.Phase = "DONE";
+                break;
+            case "BRAKING PLAN":
+                f.BrakingIgnition = BrakingIgnition(vehicle, f, now);
+                if (!double.IsFinite(f.BrakingIgnition))
+                {
+                    GuidanceWindow.PendingCommitNote = "DEORBIT + LAND: NO BRAKING POINT ON THE ARC";
+                    End(vehicle, release: true);
+                    return;
+                }
+                f.Phase = "COAST TO BRAKING";
+                break;
+            case "COAST TO BRAKING":
+                if (now >= f.BrakingIgnition - BrakeReadyS) f.Phase = "BRAKE READY";
+                break;
+            case "BRAKE READY":
+                steer = true;
+                if (now >= f.BrakingIgnition) f.Phase = "BRAKING BURN";
+                break;
+            case "BRAKING BURN":
+                {
+                    steer = true;
+                    throttle = 1;
+                    double accel = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust / vehicle.TotalMass;
+                    double tgo = accel > 0 ? SurfaceVelocity(vehicle).Length() / accel : 0;
+                    if (tgo <= f.State.GfoldHandoffTgo || !vehicle.LitRockets().Any())
+                    {
+                        // G-FOLD takes the powered descent from here.
+                        vehicle.Throttle = 0f;
+                        _flights.Remove(vehicle);
+                        if (!GuidanceWindow.CommitMode(vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false))
+                            End(vehicle, release: true);
+                        return;
+                    }
+                    break;
+                }
+        }
+        if (f.Phase == "DONE" || f.Phase != "PLANNING" && vehicle.Situation != VehicleSituation.Flying)
+        {
+            End(vehicle, release: true);
+            return;
+        }
+        var attitude = Vehicle.PointingAlong(pointing);
+        if (steer)
+        {
+            vehicle.Throttle = (float)throttle;
+            AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with { UseGimbals = throttle > 0 });
+        }
+        f.Last = new DeorbitCommand(f.Phase, throttle, pointing, attitude);
+    }
+
+    private static void End(Vehicle vehicle, bool release)
+    {
+        if (_flights.TryGetValue(vehicle, out var f)) f.Last = f.Last with { Phase = "DONE", Throttle = 0 };
+        _flights.Remove(vehicle);
+        if (!release) return;
+        vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
+        VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
+    }
+
+    // Without air: the horizontal burn whose periapsis, half the lowered orbit later, comes nearest
+    // the site, over one turn of the parking orbit from the earliest time the burn can be prepared;
+    // the arc to that periapsis must clear the terrain.
+    private static DeorbitPlan? PlanAirless(DeorbitRequest request, out string refusal)
+    {
+        refusal = "DEORBIT ONLY NEEDS A BOUND PARKING ORBIT ABOVE THE ATMOSPHERE.";
+        var source = request.Source;
+        if (!source.IsBound() || !(source.Period > 0)) return null;
+        var body = request.Parent;
+        double mu = body.Mu, target = body.MeanRadius + request.Settings.EntryPeriapsis!.Value;
+        double lat = request.Settings.Latitude * Math.PI / 180, lon = request.Settings.Longitude * Math.PI / 180;
+        var siteCcf = new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat));
+        double exhaust = request.ExhaustVelocity;
+        double earliest = request.Epoch + request.StockPreparation + 45;
+        double best = double.PositiveInfinity, bestTime = double.NaN;
+        for (int i = 0; i < DepartureSamples; i++)
+        {
+            double t = earliest + source.Period * i / DepartureSamples;
+            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var dv)) continue;
+            // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
+            double radius = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci.Length();
+            double a = (radius + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
+            var periapsis = -double3.Normalize(source.GetStateVectorsAt(new UniverseTime(t)).PositionCci);
+            var site = SiteAt(body, siteCcf, request.Epoch, t + half);
+            double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
+            if (angle < best) { best = angle; bestTime = t; }
+        }
+        refusal = "NO RETROGRADE BURN TO THE BRAKING HEIGHT.";
+        if (!double.IsFinite(bestTime) || !EntryDeorbitPlanner.TryHorizontalBurn(request, bestTime, out var deltaV)) return null;
+        var state = source.GetStateVectorsAt(new UniverseTime(bestTime));
+        var velocity = state.VelocityCci + deltaV;
+        double cutoffMass = request.Mass * Math.Exp(-deltaV.Length() / exhaust);
+        refusal = "INSUFFICIENT PROPELLANT FOR THE DEORBIT BURN.";
+        if (!(cutoffMass >= (request.Model.Stages.Count > 0 ? request.Model.Stages[0].MassDry : double.PositiveInfinity))) return null;
+        var lowered = Orbit.CreateFromStateCci(body, new UniverseTime(bestTime), state.PositionCci, velocity, source.OrbitLineColor);
+        double r0 = state.PositionCci.Length(), semi = (r0 + target) / 2;
+        double arrival = bestTime + Math.PI * Math.Sqrt(semi * semi * semi / mu);
+        var check = new DeorbitArcCheck(request, lowered, bestTime, arrival);
+        while (check.Advance()) { }
+        refusal = check.Refusal;
+        if (refusal.Length > 0) return null;
+        var end = lowered.GetStateVectorsAt(new UniverseTime(arrival));
+        return new DeorbitPlan(bestTime, arrival, state.PositionCci, velocity, deltaV, end.PositionCci, end.VelocityCci, 0,
+            end.PositionCci.Length() - body.MeanRadius, cutoffMass);
+    }
+
+    // The braking ignition: the first time on the vehicle's coast where the ground left to the site
+    // is DOWNRANGE FACTOR times the distance a full-thrust burn needs to stop the motion over the ground.
+    private static double BrakingIgnition(Vehicle vehicle, Flight f, double now)
+    {
+        if (vehicle.Orbit is not { } orbit) return double.NaN;
+        var body = f.Request.Parent;
+        double accel = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust / vehicle.TotalMass;
+        if (!(accel > 0)) return double.NaN;
+        double lat = f.Request.Settings.Latitude * Math.PI / 180, lon = f.Request.Settings.Longitude * Math.PI / 180;
+        var siteCcf = new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat));
+        double omega = body.GetAngularVelocity();
+        double end = f.Plan is { } plan ? Math.Max(plan.ArrivalTime, now) + orbit.Period / 4 : now + orbit.Period;
+        for (double t = now; t <= end; t += BrakingSearchStepS)
+        {
+            var s = orbit.GetStateVectorsAt(new UniverseTime(t));
+            var ground = s.VelocityCci - double3.Cross(new double3(0, 0, omega), s.PositionCci);
+            double stop = ground.LengthSquared() / (2 * accel);
+            var site = SiteAt(body, siteCcf, f.Request.Epoch, t);
+            double left = Math.Acos(Math.Clamp(double3.Dot(double3.Normalize(s.PositionCci), site), -1, 1)) * body.MeanRadius;
+            if (left <= f.Request.Settings.DownrangeFactor * stop) return t;
+        }
+        return double.NaN;
+    }
+
+    // The site's direction in the inertial frame at time t: the body turns about its z axis from the epoch's orientation.
+    private static double3 SiteAt(IParentBody body, double3 siteCcf, double epoch, double t)
+    {
+        var now = siteCcf.Transform(doubleQuat.Inverse(body.GetCci2Ccf()));
+        var (sin, cos) = Math.SinCos(body.GetAngularVelocity() * (t - epoch));
+        return new double3(now.X * cos - now.Y * sin, now.X * sin + now.Y * cos, now.Z);
+    }
+
+    private static double3 SurfaceVelocity(Vehicle vehicle)
+        => vehicle.VelocityCci - double3.Cross(new double3(0, 0, ((IParentBody)vehicle.Parent).GetAngularVelocity()), vehicle.PositionCci);
+
+    // Against the motion over the ground (up when there is none).
+    private static double3 Retrograde(Vehicle vehicle)
+    {
+        var ground = SurfaceVelocity(vehicle);
+        return ground.Length() > 1e-3 ? -double3.Normalize(ground) : double3.Normalize(vehicle.PositionCci);
+    }
+
+    // Seconds to the next burn: the deorbit burn's node, then the braking ignition.
+    private static double SecondsToNext(Flight f)
+    {
+        double now = Universe.GetElapsedSeconds();
+        return f.Phase switch
+        {
+            "NODE PENDING" or "DEORBIT BURN" when f.Plan is { } plan => plan.DepartureTime - now,
+            "COAST TO BRAKING" or "BRAKE READY" => f.BrakingIgnition - now,
+            _ => double.NaN,
+        };
+    }
+
+    // Half the vehicle's length along its thrust axis, from its parts (at least 1 m).
+    private static double VehicleRadius(Vehicle vehicle)
+    {
+        double low = double.PositiveInfinity, high = double.NegativeInfinity;
+        foreach (var part in vehicle.Parts.Parts)
+        {
+            low = Math.Min(low, part.PositionVehicleAsmb.X);
+            high = Math.Max(high, part.PositionVehicleAsmb.X);
+        }
+        return double.IsFinite(high - low) ? Math.Max(1, (high - low) / 2) : 1;
+    }
+}

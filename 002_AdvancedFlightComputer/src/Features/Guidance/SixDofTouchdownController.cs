@@ -1,0 +1,201 @@
+/*
+ * The 6-DoF TOUCHDOWN controller (SixDofHere without a catch point; a set catch point is the
+ * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
+ * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
+ * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess) and the lit engines,
+ * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
+ * centre of mass), the tracker's gains. START holds the craft while the first job (InitCold) is
+ * handed to a worker; PLANNING holds it until the plan comes back; TOUCHDOWN flies the plan: the
+ * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
+ * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
+ * converged. Past the plan's end the craft sinks slowly onto the ground. With CUT SUPERVISOR on,
+ * CutSupervisor cuts the engine near the ground; the mode ends when the craft rests (DONE).
+ * The stand-in has no rotational dynamics: the measured body rates are none.
+ */
+using System.Runtime.CompilerServices;
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Scvx.SixDof;
+using Brutal.Numerics;
+using KSA;
+
+namespace AdvancedFlightComputer.Features.Guidance;
+
+/// <summary>What the touchdown commanded on one tick: its phase, thrust, throttle, direction and attitude.</summary>
+internal readonly record struct TouchdownCommand(string Phase, double ThrustN, double Throttle, double3 DirectionCci, doubleQuat Attitude);
+
+internal static class SixDofTouchdownController
+{
+    // Hold gain while the plan is solved, and the sink after the plan's end (m/s), as the landing controller's.
+    private const double HoldKd = 1.0, SettleSinkMs = 1.0;
+
+    internal sealed class Flight
+    {
+        public string Phase = "START";
+        public LandingGuidanceController.GroundFrame Frame;
+        public required Ksa6DofGuidance Guidance;
+        public Task<Ksa6DofSolveResult>? Job;
+        public double NextSolve;
+        public CutSupervisorState Cut;
+        public bool Ended;
+        public string Note = "";
+        public TouchdownCommand Last;
+        public double LastTime = double.NaN;
+    }
+
+    private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
+
+    /// <summary>The vehicle's touchdown, if one flies it.</summary>
+    internal static Flight? FlightOf(Vehicle vehicle)
+        => VehicleAutopilotState.TryGet(vehicle, out var state) && Flights.TryGetValue(state, out var f) ? f : null;
+
+    internal static bool IsLive(VehicleAutopilotState state) => Flights.TryGetValue(state, out var f) && f.Phase != "DONE";
+
+    internal static string PhaseLabel(VehicleAutopilotState state) => Flights.TryGetValue(state, out var f) ? f.Phase : "";
+
+    /// <summary>Starts the touchdown on the vehicle toward its site.</summary>
+    internal static void Commit(Vehicle vehicle, Orbit orbit, IParentBody body)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        if (vehicle.Situation != VehicleSituation.Flying) throw new InvalidOperationException("NOT IN FLIGHT");
+        var perf = vehicle.FlightComputer.ActiveEnginePerformanceMax;
+        if (!(perf.Thrust > 0) || !(perf.ExhaustVelocity > 0)) throw new InvalidOperationException("NO LIT ENGINE");
+        var frame = LandingGuidanceController.FrameAt(body, state.SiteLatDeg, state.SiteLonDeg);
+        double3 r = frame.ToEnu(vehicle.PositionCci);
+        double mass = vehicle.TotalMass, g = body.Mu / vehicle.PositionCci.LengthSquared();
+        Inertias(vehicle, out double ixx, out double iyy, out double izz, out double arm);
+        var config = new Scvx6DofConfig
+        {
+            Nodes = Math.Max(5, (int)state.SixDofNodes), Tmax = perf.Thrust,
+            ThrottleFloor = state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor,
+            TiltMaxDeg = state.SixDofTiltDeg,
+            XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
+        };
+        // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
+        var craft = new Dynamics6Dof.Params { Ixx = iyy, Iyy = izz, Izz = ixx, LArm = arm, Gz = -g, Alpha = 1 / (double)perf.ExhaustVelocity };
+        var tracker = new Tracker6Dof { Kp = state.SixDofTrackKp, Kd = state.SixDofTrackKd };
+        var flight = new Flight { Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed) };
+        Flights.AddOrUpdate(state, flight);
+    }
+
+    internal static void Stop(Vehicle vehicle)
+    {
+        if (!VehicleAutopilotState.TryGet(vehicle, out var state) || !Flights.TryGetValue(state, out _)) return;
+        Flights.Remove(state);
+        vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
+    }
+
+    /// <summary>One vehicle tick: the touchdown reads the vehicle's state and commands thrust and attitude.</summary>
+    internal static void Tick(Vehicle vehicle)
+    {
+        if (!VehicleAutopilotState.TryGet(vehicle, out var state) || !Flights.TryGetValue(state, out var f) || f.Phase == "DONE") return;
+        double now = Universe.GetElapsedSeconds();
+        double dt = double.IsFinite(f.LastTime) ? now - f.LastTime : 0.1;
+        f.LastTime = now;
+        var body = vehicle.Parent;
+        double g = body.Mu / vehicle.PositionCci.LengthSquared();
+        double3 r = f.Frame.ToEnu(vehicle.PositionCci), v = f.Frame.VectorToEnu(vehicle.VelocityCci);
+        double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
+        double[] x = State(r, v, axis, vehicle.TotalMass);
+
+        if (vehicle.Situation != VehicleSituation.Flying && f.Phase == "TOUCHDOWN")
+        {
+            f.Phase = "DONE";
+            f.Last = f.Last with { Phase = "DONE", ThrustN = 0, Throttle = 0 };
+            vehicle.Throttle = 0f;
+            AttitudeController.Release(vehicle);
+            VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
+            return;
+        }
+
+        // A finished job's plan is adopted when it converged; the next one starts from the state then.
+        if (f.Job is { IsCompleted: true } job)
+        {
+            f.Job = null;
+            var result = job.Result;
+            if (result.Ok && result.Produced is { } produced && result.Matches(result.Job, f.Guidance))
+            {
+                f.Guidance = produced;
+                f.Phase = "TOUCHDOWN";
+            }
+            else f.Note = "6-DOF: " + (result.Error ?? "NO PLAN");
+            f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
+        }
+        if (f.Job is null && !f.Ended && (f.Phase == "START" || now >= f.NextSolve))
+        {
+            var source = f.Guidance;
+            var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
+            f.Job = Task.Run(() => source.Solve(kind, x, now));
+            if (f.Phase == "START") f.Phase = "PLANNING";
+        }
+
+        double3 thrust;
+        if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out _, out bool ended) && !ended)
+            thrust = direction * thrustN;
+        else if (f.Phase == "TOUCHDOWN")
+        {
+            // Past the plan's end: down slowly onto the site.
+            f.Ended = true;
+            thrust = (new double3(0, 0, g) + (new double3(-0.25 * r.X, -0.25 * r.Y, -SettleSinkMs) - v) * HoldKd) * vehicle.TotalMass;
+        }
+        else
+            // Held while the plan is solved: no vertical and no horizontal speed.
+            thrust = (new double3(0, 0, g) - v * HoldKd) * vehicle.TotalMass;
+
+        double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
+        double wanted = thrust.Length();
+        double throttle = full > 0 ? Math.Clamp(wanted / full, 0, 1) : 0;
+        if (state.CutSupervisorOn && f.Phase == "TOUCHDOWN")
+        {
+            var settings = new CutSupervisorSettings(state.CutSupervisorSinkMs, state.CutSupervisorShortfallM,
+                state.CutSupervisorMaxHeightM, state.CutSupervisorWatchHeightM);
+            var action = CutSupervisor.Step(ref f.Cut, settings, r.Z, v.Z, dt, throttle > 0, vehicle.Situation != VehicleSituation.Flying, f.Ended);
+            if (action is CutSupervisorAction.Cut or CutSupervisorAction.HoldOff) throttle = 0;
+        }
+        double3 directionCci = f.Frame.VectorFromEnu(wanted > 0 ? thrust / wanted : new double3(0, 0, 1));
+        var attitude = Vehicle.PointingAlong(directionCci);
+        vehicle.Throttle = (float)throttle;
+        AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+        {
+            UseGimbals = state.LandingGimbalSteers,
+        });
+        f.Last = new TouchdownCommand(f.Phase, throttle * full, throttle, directionCci, attitude);
+    }
+
+    // The solver's state from the measured one: the attitude is the shortest turn of up onto the thrust axis.
+    private static double[] State(double3 r, double3 v, double3 axis, double mass)
+    {
+        axis = double3.NormalizeOrZero(axis);
+        double w = 1 + axis.Z;
+        double3 q = double3.Cross(double3.UnitZ, axis);
+        if (w < 1e-9) { w = 0; q = double3.UnitX; }
+        double n = Math.Sqrt(w * w + q.LengthSquared());
+        return [r.X, r.Y, r.Z, v.X, v.Y, v.Z, w / n, q.X / n, q.Y / n, q.Z / n, 0, 0, 0, mass];
+    }
+
+    // The craft's inertias about its +X (roll), +Y and +Z axes through the centre of mass, with each
+    // part's mass at its place (floored at one square metre times the mass), and the lever of its
+    // lowest engine below the centre of mass along +X (at least 1 m).
+    private static void Inertias(Vehicle vehicle, out double ixx, out double iyy, out double izz, out double arm)
+    {
+        var comF = vehicle.CenterOfMassAsmbF;
+        var com = new double3(comF.X, comF.Y, comF.Z);
+        ixx = iyy = izz = 0;
+        arm = 1;
+        foreach (var part in vehicle.Parts.Parts)
+        {
+            double m = part.DryMass + part.Modules.Get<Tank>().ToArray().Sum(t => vehicle.Parts.PropellantOf(t));
+            var d = part.PositionVehicleAsmb - com;
+            ixx += m * (d.Y * d.Y + d.Z * d.Z);
+            iyy += m * (d.X * d.X + d.Z * d.Z);
+            izz += m * (d.X * d.X + d.Y * d.Y);
+            foreach (var engine in part.Modules.Get<EngineController>())
+                if (engine.IsActive) arm = Math.Max(arm, -d.X);
+        }
+        double floor = vehicle.TotalMass;
+        ixx = Math.Max(ixx, floor);
+        iyy = Math.Max(iyy, floor);
+        izz = Math.Max(izz, floor);
+    }
+}

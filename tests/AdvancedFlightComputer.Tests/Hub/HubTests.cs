@@ -108,7 +108,7 @@ public class HubTests : IDisposable
     }
 
     [Theory]
-    [InlineData("unloaded", "REFUSED: DEORBIT + LAND CANNOT FLY: ITS CONTROLLER IS NOT LOADED")]
+    [InlineData("unloaded", "REFUSED: SPARE CANNOT FLY: ITS CONTROLLER IS NOT LOADED")]
     [InlineData("gravity", "REFUSED: NEEDS GRAVITY TURN")]
     [InlineData("off", "REFUSED: GUIDANCE OFF")]
     [InlineData("held", "REFUSED: RCS TRANSLATION HOLDS THE CRAFT")]
@@ -119,10 +119,13 @@ public class HubTests : IDisposable
         Vehicle craft = _host.Vehicle;
         GuidanceModeId id = why switch
         {
-            "unloaded" => GuidanceModeId.DeorbitLand,
+            "unloaded" => GuidanceModeId.Registered,
             "gravity" => GuidanceModeId.AscentGravityTurn,
             _ => GuidanceModeId.OrbitalEntry,
         };
+        // A mode with a descriptor and no controller: every built-in mode has its controller now.
+        if (why == "unloaded") GuidanceModes.Register(GuidanceModes.Registered(GuidanceModeId.Registered, ConsolePage.Land, "SPARE", 46,
+            ["BURN"], "SPARE", "STOP SPARE", "ends SPARE", "", "SPARE"));
         if (why == "off") GuidanceWindow.SetModActive(false);
         if (why == "held") VehicleControlOwnership.Claim(craft, ControlClaimant.RcsTranslation);
         mode.Throws = why == "throws";

@@ -12,9 +12,10 @@
  * flies it (DEORBIT BURN). The craft then coasts: without air, BRAKING PLAN finds the time where the
  * ground left to the site is DOWNRANGE FACTOR times the braking distance at full thrust, the coast
  * runs to it (COAST TO BRAKING, BRAKE READY once the craft points retrograde the last seconds), and
- * the BRAKING BURN flies retrograde over the ground at full thrust until its time to go is DESCENT
- * FROM; G-FOLD then takes the descent (GfoldHere, committed through the hub: its solve, tracking,
- * legs and touchdown are the landing controller's).
+ * the BRAKING BURN flies to the gate (AIM ALTITUDE over the site, GATE UPRANGE back along the
+ * approach, sinking at DESCENT RATE) until its time to go is DESCENT FROM; G-FOLD then takes the
+ * descent (GfoldHere, committed through the hub: its solve, tracking, legs and touchdown are the
+ * landing controller's).
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.MultiPass;
@@ -181,10 +182,8 @@ internal static class DeorbitLandController
             case "BRAKING BURN":
                 {
                     steer = true;
-                    throttle = 1;
-                    double accel = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust / vehicle.TotalMass;
-                    double tgo = accel > 0 ? SurfaceVelocity(vehicle).Length() / accel : 0;
-                    if (tgo <= f.State.GfoldHandoffTgo || !vehicle.LitRockets().Any())
+                    var brake = Braking(vehicle, f);
+                    if (!(brake.Tgo > f.State.GfoldHandoffTgo) || !vehicle.LitRockets().Any())
                     {
                         // G-FOLD takes the powered descent from here.
                         vehicle.Throttle = 0f;
@@ -193,6 +192,8 @@ internal static class DeorbitLandController
                             End(vehicle, release: true);
                         return;
                     }
+                    throttle = brake.Throttle;
+                    pointing = brake.Direction;
                     break;
                 }
         }
@@ -288,6 +289,29 @@ internal static class DeorbitLandController
             if (left <= f.Request.Settings.DownrangeFactor * stop) return t;
         }
         return double.NaN;
+    }
+
+    // The braking burn's command: from the state now to the gate (AIM ALTITUDE over the site, GATE UPRANGE
+    // back along the approach) with the sink DESCENT RATE, in the time the motion over the ground takes to
+    // stop over the distance left at a constant rate (the quadratic law of a fixed time to go); the thrust
+    // is what that acceleration needs over gravity, the throttle its share of full thrust.
+    private static (double Tgo, double Throttle, double3 Direction) Braking(Vehicle vehicle, Flight f)
+    {
+        var body = f.Request.Parent;
+        var frame = LandingGuidanceController.FrameAt(body, f.Request.Settings.Latitude, f.Request.Settings.Longitude);
+        double3 r = frame.ToEnu(vehicle.PositionCci), v = frame.VectorToEnu(SurfaceVelocity(vehicle));
+        var across = new double3(r.X, r.Y, 0);
+        double3 back = across.Length() > 1e-6 ? double3.Normalize(across) : double3.Zero;
+        double3 gate = back * f.Request.Settings.GateUprange + new double3(0, 0, f.State.AimAltKm * 1000);
+        var gateVelocity = new double3(0, 0, -f.Request.Settings.SinkRate);
+        double horizontal = new double3(v.X, v.Y, 0).Length();
+        double tgo = Math.Max(1, 2 * new double3(gate.X - r.X, gate.Y - r.Y, 0).Length() / Math.Max(horizontal, 1e-3));
+        double3 accel = (gate - r) * (6 / (tgo * tgo)) - (v * 4 + gateVelocity * 2) / tgo;
+        double3 gravity = frame.VectorToEnu(-vehicle.PositionCci * (body.Mu / Math.Pow(vehicle.PositionCci.Length(), 3)));
+        double3 thrust = (accel - gravity) * vehicle.TotalMass;
+        double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
+        double wanted = thrust.Length();
+        return (tgo, full > 0 ? Math.Clamp(wanted / full, 0, 1) : 0, wanted > 0 ? frame.VectorFromEnu(thrust / wanted) : Retrograde(vehicle));
     }
 
     // The site's direction in the inertial frame at time t: the body turns about its z axis from the epoch's orientation.

@@ -37,6 +37,9 @@ public struct double3 : IEquatable<double3>
     public override readonly bool Equals(object? o) => o is double3 d && Equals(d);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
     public override readonly string ToString() => FormattableString.Invariant($"({X:0.###}, {Y:0.###}, {Z:0.###})");
+    // land (deorbit2): KsaVehicleHeight widens an animation's decomposed position and scale.
+    /// <summary>Widens <paramref name="v"/>; <paramref name="normalize"/> rescales it to unit length.</summary>
+    public static double3 Unpack(ref float3 v, bool normalize) { var d = new double3(v.X, v.Y, v.Z); return normalize ? NormalizeOrZero(d) : d; }
 }
 
 /// <summary>A rotation quaternion; <see cref="Rotate"/> applies it to a vector.</summary>
@@ -129,6 +132,8 @@ public struct float3 : IEquatable<float3>
     public override readonly bool Equals(object? o) => o is float3 f && Equals(f);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
     public static float3 operator -(float3 a) => new(-a.X, -a.Y, -a.Z);
+    // land (deorbit2): LandingEngineLayout reads an engine's thrust as the length of its thrust vector.
+    public readonly float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z);
 }
 
 public struct float4
@@ -180,6 +185,21 @@ public struct float4x4
         M11 = (float)m.M11, M12 = (float)m.M12, M13 = (float)m.M13, M21 = (float)m.M21, M22 = (float)m.M22, M23 = (float)m.M23,
         M31 = (float)m.M31, M32 = (float)m.M32, M33 = (float)m.M33, M41 = (float)m.M41, M42 = (float)m.M42, M43 = (float)m.M43,
     };
+    // land (deorbit2): KsaVehicleHeight splits an animation's matrix into scale, rotation and position.
+    /// <summary>
+    /// Splits a scale-rotate-translate transform (row vectors): the scale is each row's length, the
+    /// rotation the one whose axes are the rows over their lengths, the position the last row.
+    /// </summary>
+    public static void Decompose(float4x4 m, ref float3 scale, ref floatQuat rotation, ref float3 translation)
+    {
+        var x = new double3(m.M11, m.M12, m.M13);
+        var y = new double3(m.M21, m.M22, m.M23);
+        var z = new double3(m.M31, m.M32, m.M33);
+        scale = new float3((float)x.Length(), (float)y.Length(), (float)z.Length());
+        var q = doubleQuat.FromAxes(double3.NormalizeOrZero(x), double3.NormalizeOrZero(y), double3.NormalizeOrZero(z));
+        rotation = floatQuat.Pack(ref q, normalize: true);
+        translation = new float3(m.M41, m.M42, m.M43);
+    }
 }
 
 public static class Float3Ex

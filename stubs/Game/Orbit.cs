@@ -402,6 +402,12 @@ public static class Double3Ex
     public static double3 Transform(double3 v, doubleQuat q) => doubleQuat.Rotate(q, v);
     public static double3 Normalized(double3 v) => double3.Normalize(v);
     public static double3 NormalizeOrZero(double3 v) => double3.NormalizeOrZero(v);
+    // land (deorbit2): KsaVehicleHeight carries a part's position through its parent's transform.
+    /// <summary>The point <paramref name="v"/> carried by the transform <paramref name="m"/> (row vectors: v M).</summary>
+    public static double3 Transform(double3 v, double4x4 m) => new(
+        v.X * m.M11 + v.Y * m.M21 + v.Z * m.M31 + m.M41,
+        v.X * m.M12 + v.Y * m.M22 + v.Z * m.M32 + m.M42,
+        v.X * m.M13 + v.Y * m.M23 + v.Z * m.M33 + m.M43);
 }
 
 /// <summary>

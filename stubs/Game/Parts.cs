@@ -144,6 +144,14 @@ public sealed class Part
     public double3 PositionVehicleAsmb => (TreeParent?.PositionVehicleAsmb ?? double3.Zero) + PositionParentAsmb;
     /// <summary>The part's frame to the vehicle's assembly frame as a transform (rotation, then its position).</summary>
     public double4x4 MatrixAsmb2VehicleAsmb => double4x4.CreateFromQuaternion(Asmb2VehicleAsmb) * double4x4.CreateTranslation(PositionVehicleAsmb);
+    // land (deorbit2): KsaVehicleHeight composes a sub-part's pose from the full part it belongs to.
+    /// <summary>The full part a sub-part belongs to; the stand-in's parts are all full parts, so none.</summary>
+    public Part PartParent => null!;
+    /// <summary>The part's scale in its parent's frame; the stand-in's parts are never scaled.</summary>
+    public double3 Scale => new(1, 1, 1);
+    /// <summary>The part's rotation relative to its tree parent's axes.</summary>
+    public doubleQuat Asmb2ParentAsmb => TreeParent is { } parent
+        ? doubleQuat.Concatenate(Asmb2VehicleAsmb, doubleQuat.Inverse(parent.Asmb2VehicleAsmb)) : Asmb2VehicleAsmb;
 }
 
 /// <summary>Walks the parts below a part, depth first (not the part itself).</summary>
@@ -269,7 +277,7 @@ public readonly record struct NozzlePerformance(double Thrust)
 }
 
 /// <summary>One exit of a rocket: where it sits on its part and which way the exhaust leaves (part frame).</summary>
-public sealed class RocketNozzle
+public class RocketNozzle
 {
     public RocketNozzle(Rocket rocket) { Rocket = rocket; }
     public Rocket Rocket { get; }
@@ -283,6 +291,42 @@ public sealed class RocketNozzle
     /// <summary>The rocket's thrust at the conditions' throttle, shared evenly over its nozzles (N).</summary>
     public NozzlePerformance ComputePerformance(ref RocketCoreConditions conditions) =>
         new(Rocket.Thrust * conditions.Throttle / Rocket.AllNozzles.Length);
+}
+
+// land (deorbit2): LandingEngineLayout skips a jet engine's turbine exhaust, which is no thrust exit.
+/// <summary>The exhaust of a jet engine's turbine: listed among the rocket's exits, but it carries no thrust.</summary>
+public sealed class TurbineExhaustNozzle : RocketNozzle
+{
+    public TurbineExhaustNozzle(Rocket rocket) : base(rocket) { }
+}
+
+// land (deorbit2): LandingEngineLayout reads each engine's thrust and flow at full and at its lowest throttle.
+/// <summary>What a set of rockets gives together at a throttle: the summed thrust vector and mass flow.</summary>
+public readonly record struct RocketControllerData(float3 ThrustMax, float MassFlowRateMax)
+{
+    /// <summary>
+    /// The rockets at <paramref name="throttle"/> (raised to each rocket's minimum throttle): each
+    /// nozzle's share of its rocket's thrust along the way it pushes (against its exhaust, part
+    /// frame), summed, and the rockets' mass flow. The stand-in's rockets give their vacuum thrust at
+    /// any <paramref name="pressure"/>.
+    /// </summary>
+    public static RocketControllerData ComputeFromRockets(Rocket[] rockets, float pressure, float throttle)
+    {
+        double3 thrust = double3.Zero;
+        double flow = 0;
+        foreach (var rocket in rockets)
+        {
+            double share = Math.Max(throttle, rocket.MinimumThrottle);
+            foreach (var nozzle in rocket.AllNozzles)
+            {
+                if (nozzle is TurbineExhaustNozzle) continue;
+                var push = nozzle.ExhaustDirectionAsmb;
+                thrust -= new double3(push.X, push.Y, push.Z) * (rocket.Thrust * share / rocket.AllNozzles.Length);
+            }
+            flow += rocket.MassFlowRate * share;
+        }
+        return new RocketControllerData(float3.Pack(thrust), (float)flow);
+    }
 }
 
 public sealed class SolidStack
@@ -860,7 +904,33 @@ public sealed class SequencePerformanceList
 public class KeyframeAnimationModule : ModuleBase
 {
     /// <summary>The shared data of the animation: how long a full stroke takes (s).</summary>
-    public sealed record SharedData(float Duration);
+    public sealed record SharedData(float Duration)
+    {
+        // land (deorbit2): KsaVehicleHeight reads where a leg's animation puts the sub-parts it moves.
+        /// <summary>The sub-parts the animation moves, by part id.</summary>
+        public Dictionary<string, KeyframeAnimationData.AnimatedPart> PartLookup { get; } = new();
+
+        /// <summary>
+        /// The moved part's local transform (scale, rotation, then position, for row vectors) at
+        /// <paramref name="time"/> into the stroke: its pose carried from stowed to deployed in
+        /// proportion (the rotation along the shorter arc); <paramref name="loop"/> wraps the time
+        /// over the stroke instead of holding the end.
+        /// </summary>
+        public float4x4 EvaluateWorldMatrix(KeyframeAnimationData.AnimatedPart part, float time, bool loop)
+        {
+            double f = Duration > 0 ? time / Duration : 1;
+            f = loop ? f - Math.Floor(f) : Math.Clamp(f, 0, 1);
+            double3 position = part.StowedPosition * (1 - f) + part.DeployedPosition * f;
+            doubleQuat a = part.StowedRotation, b = part.DeployedRotation;
+            double dot = a.X * b.X + a.Y * b.Y + a.Z * b.Z + a.W * b.W, sign = dot < 0 ? -1 : 1;
+            var q = new doubleQuat(a.X * (1 - f) + sign * b.X * f, a.Y * (1 - f) + sign * b.Y * f,
+                a.Z * (1 - f) + sign * b.Z * f, a.W * (1 - f) + sign * b.W * f);
+            double n = Math.Sqrt(q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W);
+            q = new doubleQuat(q.X / n, q.Y / n, q.Z / n, q.W / n);
+            var m = double4x4.CreateScale(part.Scale) * double4x4.CreateFromQuaternion(q) * double4x4.CreateTranslation(position);
+            return float4x4.Pack(ref m);
+        }
+    }
 
     public KeyframeAnimationModule(string templateId, float duration, bool showDeployRetract = true)
     {
@@ -877,6 +947,39 @@ public class KeyframeAnimationModule : ModuleBase
     public object? Extension { get; init; }
     /// <summary>The commanded animation time: 0 stowed, Duration deployed (s).</summary>
     public float TimeGoal { get; set; }
+}
+
+// land (deorbit2): KsaVehicleHeight looks a leg's moved sub-parts up by this type.
+/// <summary>The data of a keyframe animation: the parts it moves.</summary>
+public static class KeyframeAnimationData
+{
+    /// <summary>A part the animation moves: its pose in its parent's frame stowed and deployed, and its scale.</summary>
+    public sealed record AnimatedPart(double3 StowedPosition, doubleQuat StowedRotation, double3 DeployedPosition,
+        doubleQuat DeployedRotation, double3 Scale);
+}
+
+// land (deorbit2): KsaVehicleHeight bounds each collider of the craft.
+/// <summary>A collision shape on a part: which shape (in the physics library's shape store) and where it sits on its part.</summary>
+public sealed class ColliderModule : ModuleBase
+{
+    public ColliderModule(BepuPhysics.Collidables.TypedIndex handle) { Handle = handle; }
+
+    /// <summary>The shape in <see cref="ConstraintSim.ReadOnlyShapes"/>.</summary>
+    public BepuPhysics.Collidables.TypedIndex Handle { get; }
+    /// <summary>The collider's place and rotation in its part's frame.</summary>
+    public double3 PositionPartAsmb { get; set; }
+    public doubleQuat Collider2PartAsmb { get; set; } = doubleQuat.Identity;
+    /// <summary>The collider's place in the vehicle's assembly frame: its part's, plus its offset turned with the part.</summary>
+    public double3 PositionVehicleAsmb => Parent.PositionVehicleAsmb + doubleQuat.Rotate(Parent.Asmb2VehicleAsmb, PositionPartAsmb);
+    /// <summary>The collider's rotation to the vehicle's assembly frame.</summary>
+    public doubleQuat Collider2VehicleAsmb => doubleQuat.Concatenate(Collider2PartAsmb, Parent.Asmb2VehicleAsmb);
+}
+
+// land (deorbit2): KsaVehicleHeight reads the collision shapes from the physics step's store.
+/// <summary>The physics step: the store of every collision shape.</summary>
+public static class ConstraintSim
+{
+    public static BepuPhysics.Collidables.Shapes ReadOnlyShapes { get; } = new();
 }
 
 /// <summary>The states of a parachute, from fitted on the vehicle to open.</summary>

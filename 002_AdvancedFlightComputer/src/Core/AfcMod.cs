@@ -17,6 +17,7 @@ using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using AdvancedFlightComputer.Features.Ui.Console;
+using AdvancedFlightComputer.Features.Ui.Logic;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -78,6 +79,7 @@ internal sealed class AfcMod
     {
         // Settings first, while the features can still write them: the console's unload flushes them.
         AfcConsole.Unload();
+        AfcConsole.Reset(); // console: its session state, as when it first opened
         StagingConfig.FlushPendingSaves(); // AutoStage: per-craft delays
         GaugeEnum(typeof(AfcAutoStageToggle), add: false); // AutoStage: the gauge button
         ScreenLog.RestoreOnUnload();
@@ -93,6 +95,8 @@ internal sealed class AfcMod
         AscentUpfgController.Reset(); // Ascent
         BoostbackController.Reset(); // Land: BOOSTBACK
         DeorbitLandController.Reset(); // Land: DEORBIT + LAND
+        EntryGuidanceController.Reset(); // Entry: RETRO BURN, its log closed
+        OrbitalEntryController.Reset(); // Entry: ORBITAL ENTRY, its workers and log closed
         Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn
         // Landing sites: forget the sites, custom targets and catch points read at start.
         LandingSiteRegistry.Reset();
@@ -200,6 +204,12 @@ internal sealed class AfcMod
         // Ascent: the CAT-S / UPFG controller flies the AscentUpfg mode, passing each vehicle tick.
         GuidanceWindow.RegisterMode(AscentUpfgController.Hooks());
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += AscentUpfgController.Tick;
+        GuidanceModes.Register(EntryGuidance.Descriptor()); // Entry: the LAND page offers RETRO BURN
+        GuidanceWindow.RegisterMode(EntryGuidanceController.Hooks()); // Entry: the RETRO BURN controller joins the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += EntryGuidanceController.Tick; // Entry: RETRO BURN flies on the vehicle tick
+        GuidanceModes.Register(OrbitalEntryGuidance.Descriptor()); // Entry: the LAND page offers ORBITAL ENTRY
+        GuidanceWindow.RegisterMode(OrbitalEntryController.Hooks()); // Entry: the ORBITAL ENTRY controller joins the guidance hub
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += OrbitalEntryController.Tick; // Entry: ORBITAL ENTRY flies on the vehicle tick
     }
 
     // The per-save state of the world that is being left.
@@ -210,6 +220,8 @@ internal sealed class AfcMod
         AscentUpfgController.Reset(); // Ascent
         BoostbackController.Reset(); // Land: BOOSTBACK
         DeorbitLandController.Reset(); // Land: DEORBIT + LAND
+        EntryGuidanceController.Reset(); // Entry: RETRO BURN belongs to the world being left
+        OrbitalEntryController.Reset(); // Entry: ORBITAL ENTRY belongs to the world being left
         Features.Burns.TurnWarp.Reset(); // Burns: the warp to the turn belongs to the world being left
         HandFlying.Reset(); // Attitude
     }

@@ -9,7 +9,7 @@
  * burn's first direction, the solve being renewed from the state the craft has while it turns;
  * the BURN flies the solved steering by its clock and cuts at its duration or once the predicted
  * impact comes onto the site. Then the booster GLIDEs engine first (FALL without air) and the mode
- * ENDs when it rests on the ground; with air, the retro burn that follows (EntryHere) is
+ * ends when it rests on the ground; with air, the retro burn that follows (EntryHere) is
  * committed through the hub once the booster falls. The prediction is drag-free: the stand-in
  * and the solve carry no aero model of the booster. Each tick's phase, throttle and pointing are
  * kept for the page and the run to print.
@@ -116,7 +116,7 @@ internal static class BoostbackController
         f.LastTime = now;
         if (vehicle.Situation != VehicleSituation.Flying && f.Phase is not ("SETTLE" or "SLEW" or "BURN"))
         {
-            End(vehicle, f, release: true);
+            End(vehicle, release: true);
             return;
         }
 
@@ -181,7 +181,7 @@ internal static class BoostbackController
                         f.HandOverTried = true;
                         if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false))
                         {
-                            End(vehicle, f, release: false);
+                            End(vehicle, release: false);
                             return;
                         }
                     }
@@ -201,10 +201,9 @@ internal static class BoostbackController
         f.PhaseStart = now;
     }
 
-    // The mode ends: its last command shows ENDED; control is let go unless the next mode took it.
-    private static void End(Vehicle vehicle, Flight f, bool release)
+    // The mode ends; control is let go unless the next mode took it.
+    private static void End(Vehicle vehicle, bool release)
     {
-        f.Last = f.Last with { Phase = "ENDED", Throttle = 0 };
         _flights.Remove(vehicle);
         if (!release) return;
         vehicle.Throttle = 0f;

@@ -45,7 +45,6 @@ internal static class DeorbitLandController
         public bool HasAir;
         public DeorbitPlan? Plan;
         public Burn? Burn;
-        public bool BurnSeen;
         public double BrakingIgnition = double.NaN;
         public string Refusal = "";
         public DeorbitCommand Last;
@@ -142,7 +141,6 @@ internal static class DeorbitLandController
                 break;
             case "NODE PENDING":
                 if (vehicle.FlightComputer.BurnPlan.TryGetBurnIndex(f.Burn!) < 0) break;
-                f.BurnSeen = true;
                 f.Phase = GuidanceModes.DeorbitBurnStep;
                 goto case GuidanceModes.DeorbitBurnStep;
             case GuidanceModes.DeorbitBurnStep:
@@ -211,9 +209,9 @@ internal static class DeorbitLandController
         f.Last = new DeorbitCommand(f.Phase, throttle, pointing, attitude);
     }
 
+    // The mode ends; control is let go unless the next mode took it.
     private static void End(Vehicle vehicle, bool release)
     {
-        if (_flights.TryGetValue(vehicle, out var f)) f.Last = f.Last with { Phase = "DONE", Throttle = 0 };
         _flights.Remove(vehicle);
         if (!release) return;
         vehicle.Throttle = 0f;

@@ -1,6 +1,8 @@
 using AdvancedFlightComputer.Features.Ui.Console;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Tests.Core;
+using AdvancedFlightComputer.Tests.Hub;
 using Brutal.Logging;
 using KSA;
 
@@ -67,5 +69,22 @@ public class ConsoleTests
 
         host.Frame("SET");
         Assert.Equal((0.0, 0.0), (state.SiteLatDeg, state.SiteLonDeg));
+    }
+
+    [Fact]
+    public void AModeThatFailsToStartShowsTheFailureBandUntilItsOkIsPressed()
+    {
+        using var host = new GameHost();
+        host.Orbit(200_000);
+        new FakeMode(GuidanceModeId.OrbitalEntry, "ORBITAL ENTRY") { Throws = true };
+        host.Frame("AFC");
+        host.Frame("OPEN AFC");
+        host.Frame("AFC");
+        Assert.False(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false));
+
+        var lines = host.Frame();
+        Assert.Contains(lines, l => l.Contains("ORBITAL ENTRY STOPPED: ERROR"));
+        host.Frame("AfcFailureOk");
+        Assert.DoesNotContain(host.Frame(), l => l.Contains("ORBITAL ENTRY STOPPED: ERROR"));
     }
 }

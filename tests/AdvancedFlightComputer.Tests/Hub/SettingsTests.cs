@@ -10,10 +10,16 @@ namespace AdvancedFlightComputer.Tests.Hub;
 public class SettingsTests
 {
     [Fact]
-    public void SettingsChangedThroughSettingAccessComeBackWithTheSave()
+    public void ASettingChangedOnTheTunePageComesBackWithTheSave()
     {
         using var host = new GameHost();
         var state = VehicleAutopilotState.For(host.Vehicle);
+        // TUNE > ASCENT, from the AFC menu; the number is typed into its field.
+        host.Frame("AFC");
+        host.Frame("TUNE");
+        host.Frame("AFC");
+        host.Frame("ConvexQAlphaMax=4000");
+        Assert.Equal(4000, state.ConvexQAlphaMax);
         SettingAccess.SetDouble(state, "PeKm", 312.5);
         SettingAccess.SetBool(state, "ArgPeFixed", true);
         state.AscentMethod = GuidanceWindow.AscentMethod.GravityTurn;
@@ -31,6 +37,7 @@ public class SettingsTests
         Assert.Equal(GuidanceSettingSpecs.PeKm.Default, state.PeKm);
 
         Universe.LoadFrom(save);
+        Assert.Equal(4000, state.ConvexQAlphaMax);
         Assert.Equal(312.5, state.PeKm);
         Assert.True(state.ArgPeFixed);
         Assert.Equal(GuidanceWindow.AscentMethod.GravityTurn, state.AscentMethod);

@@ -32,6 +32,14 @@ public class LandSliceTests
     }
 
     [Fact]
+    public void ImpactSeconds_IsNoneOnAnOrbitThatStaysAboveTheGround()
+    {
+        using var host = new GameHost(loadMod: false);
+        host.Orbit(200_000);
+        Assert.True(double.IsNaN(GuidanceWindow.ImpactSeconds(host.Vehicle, guidanceOn: true)));
+    }
+
+    [Fact]
     public void BrakingStartAndAirlessEntry()
     {
         using var host = new GameHost(loadMod: false);

@@ -35,7 +35,7 @@ internal static partial class GuidanceWindow
     /// <summary>
     /// Seconds until the vehicle meets the ground: with guidance on and a G-FOLD plan flying, the plan's
     /// time left; otherwise the unpowered fall from the present height and vertical speed under the local
-    /// gravity. NaN on the ground.
+    /// gravity. NaN on the ground, and on a path whose periapsis stays above the ground.
     /// </summary>
     internal static double ImpactSeconds(Vehicle vehicle, bool guidanceOn)
     {
@@ -44,6 +44,7 @@ internal static partial class GuidanceWindow
             return Math.Max(0, flight.PlanStart + plan.TimeOfFlight - Universe.GetElapsedSeconds());
         double3 r = vehicle.PositionCci;
         double h = Math.Max(0, GroundHeightM(vehicle));
+        if (vehicle.Orbit is { } orbit && orbit.Periapsis > r.Length() - h) return double.NaN;
         double vz = double3.Dot(vehicle.VelocityCci, double3.NormalizeOrZero(r));
         double g = vehicle.Parent.Mu / r.LengthSquared();
         // h + vz t - g t^2 / 2 = 0, the root ahead.

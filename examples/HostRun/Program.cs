@@ -4,7 +4,7 @@
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
 // text, what the map view was handed, and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
 // name, e.g. hold:PitchUp) holds that rotation key from its frame on; "orbit:<pe km>x<ap km>" places
-// the vehicle at the apoapsis of that orbit. The flight computer gauge is
+// the vehicle at the apoapsis of that orbit; "point:prograde" turns its nose along its velocity. The flight computer gauge is
 // drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button. A
 // console button answers to its id as well as its label (e.g. AfcFooterCommit for the footer's commit);
 // pressing an open menu's label again closes it.
@@ -47,6 +47,7 @@ for (int frame = 0; frame < frames; frame++)
     string pressing = frame < args.Length ? args[frame] : "";
     if (pressing.StartsWith("hold:", StringComparison.Ordinal)) held |= Enum.Parse<ThrusterMapFlags>(pressing[5..]);
     else if (pressing.StartsWith("orbit:", StringComparison.Ordinal)) PlaceInOrbit(vehicle, pressing[6..]);
+    else if (pressing == "point:prograde") vehicle.Attitude = Vehicle.PointingAlong(vehicle.VelocityCci);
     else if (pressing.Length > 0) ImGuiHost.Press(pressing);
     // The keyboard: a held key is in the pilot's inputs every frame.
     if (vehicle.ManualInputs is { } inputs) inputs.ThrusterCommandFlags |= held;
@@ -142,7 +143,7 @@ static void PrintVehicle(Vehicle v)
 {
     var fc = v.FlightComputer;
     double3 up = double3.Normalize(v.PositionCci);
-    Console.WriteLine($"  vehicle {v.Id}: {(v.Landed ? "landed" : "flying")}, altitude {v.Altitude:F0} m, speed {v.VelocityCci.Length():F1} m/s, " +
+    Console.WriteLine($"  vehicle {v.Id}: {(v.Landed ? "landed" : "flying")}, altitude {v.Altitude:F0} m, speed {v.VelocityCci.Length():F2} m/s, " +
         $"vertical {double3.Dot(v.VelocityCci, up):F1} m/s, mass {v.TotalMass:F0} kg, throttle {v.Throttle:F2}, " +
         $"stage {v.Parts.SequenceList.ActiveSequence + 1}/{v.Parts.SequenceList.Sequences.Length}");
     Console.WriteLine($"  commands: burn mode {fc.BurnMode}, burn {(fc.Burn is { } b ? $"at {b.ImpulsiveInstant} dv {b.DeltaVTargetCci.Length():F1} m/s" : "none")}, " +

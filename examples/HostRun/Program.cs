@@ -7,7 +7,10 @@
 // the vehicle at the apoapsis of that orbit. The flight computer gauge is
 // drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button. A
 // console button answers to its id as well as its label (e.g. AfcFooterCommit for the footer's commit);
-// pressing an open menu's label again closes it.
+// pressing an open menu's label again closes it. "auto:<seconds>" is the player flying the planned burns with the
+// stock auto-burn for that much game time (as the tests' GameHost.FlyStockAuto): the next staging row fires first
+// when no engine is lit (so "auto:0" only stages), then the world steps 2 s at a time, the last step cut at the
+// loaded burn's ignition, 0.1 s steps while it burns, with the burn mode on AutoBurn whenever a burn is loaded.
 // At the end the mod's hand-flying log (commanded rate and torque split) is printed.
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
@@ -47,6 +50,7 @@ for (int frame = 0; frame < frames; frame++)
     string pressing = frame < args.Length ? args[frame] : "";
     if (pressing.StartsWith("hold:", StringComparison.Ordinal)) held |= Enum.Parse<ThrusterMapFlags>(pressing[5..]);
     else if (pressing.StartsWith("orbit:", StringComparison.Ordinal)) PlaceInOrbit(vehicle, pressing[6..]);
+    else if (pressing.StartsWith("auto:", StringComparison.Ordinal)) FlyStockAuto(vehicle, double.Parse(pressing[5..]));
     else if (pressing.Length > 0) ImGuiHost.Press(pressing);
     // The keyboard: a held key is in the pilot's inputs every frame.
     if (vehicle.ManualInputs is { } inputs) inputs.ThrusterCommandFlags |= held;
@@ -136,6 +140,23 @@ static void PlaceInOrbit(Vehicle v, string spec)
     double pe = v.Parent.MeanRadius + double.Parse(km[0]) * 1000, ap = v.Parent.MeanRadius + double.Parse(km[1]) * 1000;
     double speed = Math.Sqrt(v.Parent.Mu * (2 / ap - 2 / (pe + ap)));
     v.PlaceInFlight(Universe.GetElapsedTime(), new double3(ap, 0, 0), new double3(0, speed, 0));
+}
+
+// "auto:<seconds>": stage when nothing is lit, then step the world with the stock auto-burn flying the loaded burns.
+static void FlyStockAuto(Vehicle v, double seconds)
+{
+    if (!v.LitRockets().Any()) v.Parts.SequenceList.ActivateNextSequence(v);
+    FlightComputer fc = v.FlightComputer;
+    UniverseTime end = Universe.GetElapsedTime() + seconds;
+    while (Universe.GetElapsedTime() < end)
+    {
+        InputEvents.Apply();
+        if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn) fc.BurnMode = FlightComputerBurnMode.AutoBurn;
+        UniverseTime now = Universe.GetElapsedTime();
+        double toIgnition = fc.Burn is { } target ? (target.IgnitionTime - now).Seconds() : 2.0;
+        double dt = Math.Min((end - now).Seconds(), toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : FrameStep);
+        Universe.Simulate(new SimStep(now, now + dt));
+    }
 }
 
 static void PrintVehicle(Vehicle v)

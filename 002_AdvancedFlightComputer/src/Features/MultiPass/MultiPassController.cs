@@ -10,6 +10,7 @@
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.ManeuverTools;
+using AdvancedFlightComputer.Features.Transfer;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using KSA;
 
@@ -117,8 +118,8 @@ internal static class MultiPassController
         {
             MultiPassRegistry.Remove(vehicle.Id);
             AfcAlerts.Info(PageText.PassesDone, Brutal.Numerics.Color.Green, 5.0, vehicle);
-            // Join (once built): OrbitToolsPanel.OnMultiPassCompleted() for a tool's run,
-            // TransferSession.OnTransferPassesCompleted(vehicle.Id) for a transfer's.
+            if (execution.Intent is HohmannTransferIntent) TransferSession.OnTransferPassesCompleted(vehicle.Id);
+            else OrbitToolsPanel.OnMultiPassCompleted();
             return;
         }
 
@@ -134,7 +135,7 @@ internal static class MultiPassController
             return;
         }
         execution.AssignCurrentBurn(burn);
-        // Join (once built): TransferSession.OnPassBurn(burn) for a transfer's run.
+        if (execution.Intent is HohmannTransferIntent) TransferSession.OnPassBurn(burn);
         Log(vehicle, execution, planned.Pass!.Value, "queued");
     }
 

@@ -216,8 +216,10 @@ public class TransferTests
             var until = DateTime.UtcNow.AddSeconds(30);
             while (TransferSession.CorrectionCalculating && DateTime.UtcNow < until) Thread.Sleep(5);
             TransferSession.Tick();
-            // The correction burn is queued for the flight computer as CREATE BURN queues the departure.
+            // The correction burn is queued for the flight computer as CREATE BURN queues the departure,
+            // solved on the transfer orbit: after the departure, not on the parking orbit before it.
             Assert.Equal(offered ? 1 : 0, InputEvents.BurnUpdateBuffer.Count(u => u.AddBurn));
+            Assert.All(InputEvents.BurnUpdateBuffer.Where(u => u.AddBurn), u => Assert.True(u.Burn!.Time > burn.Time));
         }
         finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
     }

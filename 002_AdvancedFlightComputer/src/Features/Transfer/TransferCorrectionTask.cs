@@ -115,7 +115,7 @@ internal sealed class TransferCorrectionTask
     }
 
     /// <summary>
-    /// Uses the plan's first patch orbiting the same body as the target and solves in that patch's
+    /// Uses the plan's first patch after the departure orbiting the same body as the target and solves in that patch's
     /// parent frame. Returns false before storing anything when no such patch exists, the target is
     /// not a parent body, the run was cancelled or the burn is not finite; otherwise stores burn
     /// time, burn point and finally a VLF-frame delta-v.
@@ -131,7 +131,8 @@ internal sealed class TransferCorrectionTask
 
         foreach (KSA.PatchedConic patch in flightPlan.Patches)
         {
-            if (patch.Orbit.Parent.Id == target.Parent.Id)
+            // The coast up to the departure burn is not the transfer orbit, even around the same body.
+            if (patch.Orbit.Parent.Id == target.Parent.Id && patch.EndTime > transferData.Start)
             {
                 startingPatch = patch;
                 break;

@@ -10,7 +10,7 @@
 // pressing an open menu's label again closes it. "auto:<seconds>" is the player flying the planned burns with the
 // stock auto-burn for that much game time (as the tests' GameHost.FlyStockAuto): the next staging row fires first
 // when no engine is lit (so "auto:0" only stages), then the world steps 2 s at a time, the last step cut at the
-// loaded burn's ignition, 0.1 s steps while it burns, with the burn mode on AutoBurn whenever a burn is loaded.
+// loaded burn's ignition, 0.01 s steps while it burns, with the burn mode on AutoBurn whenever a burn is loaded.
 // At the end the mod's hand-flying log (commanded rate and torque split) is printed.
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
@@ -154,7 +154,7 @@ static void FlyStockAuto(Vehicle v, double seconds)
         if (fc.Burn is not null && fc.BurnMode != FlightComputerBurnMode.AutoBurn) fc.BurnMode = FlightComputerBurnMode.AutoBurn;
         UniverseTime now = Universe.GetElapsedTime();
         double toIgnition = fc.Burn is { } target ? (target.IgnitionTime - now).Seconds() : 2.0;
-        double dt = Math.Min((end - now).Seconds(), toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : FrameStep);
+        double dt = Math.Min((end - now).Seconds(), toIgnition > 0.05 ? Math.Min(2.0, toIgnition) : 0.01);
         Universe.Simulate(new SimStep(now, now + dt));
     }
 }

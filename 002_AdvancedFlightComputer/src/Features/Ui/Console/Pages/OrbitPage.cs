@@ -492,7 +492,7 @@ internal static class OrbitPage
             passNumber = execution.PassIndex + 1;
         if (MultiPassUI.HasMultiPassPreview)
         {
-            PageKit.AddPassBars(_bars, MultiPassPreviewCache.PreviewPasses, passNumber,
+            PageKit.AddPassBars(_bars, execution is not null ? MultiPassUI.RunningPasses(source, execution) : MultiPassPreviewCache.PreviewPasses, passNumber,
                 execution is not null,
                 MultiPassUI.FuelShortFact(key, plan.Impulsive?.DvCci.Length() ?? 0.0).Length > 0);
         }

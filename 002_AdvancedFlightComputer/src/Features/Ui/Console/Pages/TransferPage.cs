@@ -943,7 +943,7 @@ internal static partial class TransferPage
             // With a running execution the bars start at its pass, counted from 1, and the flag
             // marks a pass beyond the first. Otherwise they start at pass 1.
             if (TransferSession.Source is not null && MultiPassRegistry.TryGet(TransferSession.Source.Id, out var exec))
-                pass = exec.PassIndex + 1;
+                (pass, arc) = (exec.PassIndex + 1, MultiPassUI.RunningPasses(TransferSession.Source, exec));
             PageKit.AddPassBars(_bars, arc, pass, pass > 1, HohmannMultiPassUI.FuelShortFact().Length > 0);
             return;
         }

@@ -1,6 +1,9 @@
 using AdvancedFlightComputer.Features.ManeuverTools;
 using AdvancedFlightComputer.Features.MultiPass;
 using AdvancedFlightComputer.Features.Transfer;
+using AdvancedFlightComputer.Features.Ui.Console;
+using AdvancedFlightComputer.Features.Ui.Logic;
+using Brutal.ImGuiApi;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
 using KSA;
@@ -9,7 +12,8 @@ namespace AdvancedFlightComputer.Tests.MultiPass;
 
 /// <summary>
 /// The run's joins to the pages that started it: a tool's run ends by dropping MANEUVER's orbit
-/// preview; a transfer's run hands each queued pass to the TRANSFER session and ends it.
+/// preview; a transfer's run hands each queued pass to the TRANSFER session and ends it; a
+/// running split's burn bars on MANEUVER are the passes it has left.
 /// </summary>
 [Collection(GameHostCollection.Name)]
 public class MultiPassJoinTests
@@ -76,6 +80,42 @@ public class MultiPassJoinTests
         {
             TransferSession.CancelAll(); MultiPassRegistry.Remove(vehicle.Id); InputEvents.BurnUpdateBuffer.Clear();
             OrbitToolsPanel.ShowOrbitPreview = false;
+        }
+    }
+
+    [Fact]
+    public void ARunningSplitsBurnBarsOnManeuverAreThePassesItHasLeft()
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        OrbitToolForm.Reset();
+        OrbitToolForm.TargetAltitude = 1_500_000;
+        MultiPassUI.Reset();
+        MultiPassUI.PassCount = 3;
+        try
+        {
+            AfcConsole.OpenOrbitTool(OrbitToolCatalog.KeySetApoapsis, vehicle);
+            host.Frame(); // the page previews the three passes
+            MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+            Assert.True(MultiPassRegistry.TryGet(vehicle.Id, out var run));
+            host.FlyStockAuto(3600, fineStep: 0.02, done: () => run.PassIndex == 1 && run.CurrentBurn is not null);
+            Burn second = run.CurrentBurn!;
+
+            host.Frame();
+
+            var lines = ImGuiHost.Lines.Select(l => l.Trim()).ToList();
+            int bar = lines.IndexOf("PASS 2");
+            Assert.True(bar >= 0, string.Join("\n", lines));
+            Assert.StartsWith(second.DeltaVVlf.Length().ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " m/s", lines[bar + 1]);
+            Assert.Contains("PASS 3", lines);
+            Assert.DoesNotContain("PASS 4", lines);
+        }
+        finally
+        {
+            MultiPassController.Cancel(vehicle);
+            InputEvents.BurnUpdateBuffer.Clear();
+            MultiPassUI.Reset();
+            OrbitToolForm.Reset();
         }
     }
 }

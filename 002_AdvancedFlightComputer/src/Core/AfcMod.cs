@@ -142,7 +142,6 @@ internal sealed class AfcMod
         UiConfig.Load();
         AfcConsole.LoadPreferences(); // console: its saved place, width and the planner key's routing
         Features.ManeuverTools.OrbitToolsPanel.Enabled = true; // maneuver: the MANEUVER page's orbit tools
-        Features.Flyby.HohmannFlybyUI.Enabled = true; // flyby: the moon flyby rows on the TRANSFER page
         ScreenLog.Apply(); // console: the game console's fading follows the log-lines preference; restored at unload
         AutoStageDefaults.Load(); // AutoStage: the defaults in autostage.toml
         BodySettings.LoadFile();

@@ -103,12 +103,11 @@ internal static partial class GuidanceWindow
     private static bool SiteOutOfFall(Vehicle vehicle, VehicleAutopilotState state)
     {
         if (vehicle.Situation != VehicleSituation.Flying) return false;
-        var (lat, lon) = CraftLatLon(vehicle);
         double3 up = double3.NormalizeOrZero(vehicle.PositionCci);
         double3 v = vehicle.VelocityCci;
         double surfaceSpeed = (v - up * double3.Dot(v, up)).Length();
         return LandingSiteRules.InReachOfFall(
-            LandingSiteRules.DistanceM(lat, lon, state.SiteLatDeg, state.SiteLonDeg, vehicle.Parent.MeanRadius),
+            SurfaceDistanceM(vehicle, state.SiteLatDeg, state.SiteLonDeg),
             ImpactSeconds(vehicle, true), surfaceSpeed) == false;
     }
 }

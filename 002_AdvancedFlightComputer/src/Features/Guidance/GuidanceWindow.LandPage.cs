@@ -413,17 +413,7 @@ internal static partial class GuidanceWindow
     private static double SurfaceDistanceM(Vehicle vehicle, double latDeg, double lonDeg)
     {
         var (craftLat, craftLon) = CraftLatLon(vehicle);
-        return CentralAngle(craftLat, craftLon, latDeg, lonDeg) * vehicle.Parent.MeanRadius;
-    }
-
-    // The angle at the body's centre between two latitude/longitude points (rad).
-    private static double CentralAngle(double lat1Deg, double lon1Deg, double lat2Deg, double lon2Deg)
-    {
-        const double rad = Math.PI / 180;
-        double dLat = (lat2Deg - lat1Deg) * rad, dLon = (lon2Deg - lon1Deg) * rad;
-        double h = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
-                   + Math.Cos(lat1Deg * rad) * Math.Cos(lat2Deg * rad) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-        return 2 * Math.Asin(Math.Min(1, Math.Sqrt(h)));
+        return LandingSiteRules.DistanceM(craftLat, craftLon, latDeg, lonDeg, vehicle.Parent.MeanRadius);
     }
 
     // The craft's closest pass to the site over its next three revolutions: the distance over the
@@ -443,9 +433,9 @@ internal static partial class GuidanceWindow
             var (sin, cos) = Math.SinCos(-spin * t);
             var turned = new double3(r.X * cos - r.Y * sin, r.X * sin + r.Y * cos, r.Z);
             double3 lla = body.GetLlaFromCcf(turned.Transform(cci2ccf));
-            double angle = CentralAngle(lla.X, lla.Y, latDeg, lonDeg);
-            if (angle < best) (best, bestT) = (angle, t);
+            double distance = LandingSiteRules.DistanceM(lla.X, lla.Y, latDeg, lonDeg, body.MeanRadius);
+            if (distance < best) (best, bestT) = (distance, t);
         }
-        return (best * body.MeanRadius / 1000, bestT);
+        return (best / 1000, bestT);
     }
 }

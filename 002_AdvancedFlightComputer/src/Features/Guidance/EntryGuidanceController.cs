@@ -173,7 +173,7 @@ internal static class EntryGuidanceController
             double wanted = speed * speed / (2 * along) + g * sinDown;
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
             double3 axis = -vHat;
-            var attitude = Pointing(vehicle.Attitude, axis);
+            var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
             command = new Command(PhaseOf(f), 0, 0, throttle, axis, attitude, height, speed, double.NaN, ignitionHeight);
             vehicle.Throttle = (float)throttle;
             Steer(vehicle, attitude);
@@ -228,20 +228,9 @@ internal static class EntryGuidanceController
         double alpha = alphaDeg * Math.PI / 180;
         // Engine first, the axis tilted away from the lift: the air then pushes the craft towards it.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
-        var attitude = Pointing(vehicle.Attitude, axis);
+        var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
         Steer(vehicle, attitude);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
-    }
-
-    /// <summary>The smallest turn of <paramref name="current"/> that brings its body +X axis onto <paramref name="direction"/> (the roll is kept).</summary>
-    internal static doubleQuat Pointing(doubleQuat current, double3 direction)
-    {
-        double3 x = double3.UnitX.Transform(current);
-        double3 axis = double3.Cross(x, direction);
-        double sin = axis.Length(), cos = double3.Dot(x, direction);
-        if (sin < 1e-12)
-            return cos > 0 ? current : doubleQuat.Concatenate(current, doubleQuat.CreateFromAxisAngle(double3.Normalize(double3.Cross(x, Math.Abs(x.Z) < 0.9 ? double3.UnitZ : double3.UnitY)), Math.PI));
-        return doubleQuat.Concatenate(current, doubleQuat.CreateFromAxisAngle(axis / sin, Math.Atan2(sin, cos)));
     }
 
     /// <summary>
@@ -250,7 +239,7 @@ internal static class EntryGuidanceController
     /// </summary>
     internal static doubleQuat Posed(doubleQuat current, double3 nose, double3 bodyAxis, double3 toward)
     {
-        doubleQuat pointed = Pointing(current, nose);
+        doubleQuat pointed = LandingGuidanceController.Pointing(current, nose);
         double3 n = double3.Normalize(nose);
         double3 have = bodyAxis.Transform(pointed);
         double3 want = double3.NormalizeOrZero(toward - n * double3.Dot(toward, n));

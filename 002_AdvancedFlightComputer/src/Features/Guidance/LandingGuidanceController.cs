@@ -379,7 +379,7 @@ internal static class LandingGuidanceController
         });
 
     // The smallest turn of the current attitude that brings its body +X axis onto the direction (the roll is kept).
-    private static doubleQuat Pointing(doubleQuat current, double3 direction)
+    internal static doubleQuat Pointing(doubleQuat current, double3 direction)
     {
         double3 x = double3.UnitX.Transform(current);
         double3 axis = double3.Cross(x, direction);

@@ -20,31 +20,7 @@ namespace AdvancedFlightComputer.Tests.Transfer;
 [Collection(GameHostCollection.Name)]
 public class TransferMapTests
 {
-    private const double Altitude = 200_000, MoonRadius = 12_000_000;
-
-    private static Celestial AddMoon(GameHost host, string id = "Moonlet", double radius = MoonRadius)
-    {
-        double v = Math.Sqrt(host.Body.Mu / radius);
-        var moon = new Celestial(id, host.Body.Mass / 100, 250_000, 0, host.Body) { SphereOfInfluence = 1_900_000 };
-        moon.SetOrbit(Orbit.CreateFromStateCci(host.Body, Universe.GetElapsedTime(), new double3(radius, 0, 0), new double3(0, v, 0)));
-        Universe.CurrentSystem!.All.Add(moon);
-        return moon;
-    }
-
-    private static void Solve(GameHost host, IOrbiter destination)
-    {
-        TransferSession.CancelAll();
-        TransferSession.SetSource(host.Vehicle);
-        TransferSession.SetDestination(destination);
-        TransferSession.StartCalculation();
-        var until = DateTime.UtcNow.AddSeconds(60);
-        while (TransferSession.Calculating && DateTime.UtcNow < until)
-        {
-            TransferSession.Tick();
-            Thread.Sleep(2);
-        }
-        Assert.True(TransferSession.Calculated);
-    }
+    private const double Altitude = 200_000;
 
     private static void Clear()
     {
@@ -58,11 +34,11 @@ public class TransferMapTests
     {
         using var host = new GameHost();
         host.Orbit(Altitude);
-        var moon = AddMoon(host);
+        var moon = TransferTests.AddMoon(host);
         try
         {
             Assert.True(Patch_CelestialSystem_OnPreRender.Applied);
-            Solve(host, moon);
+            TransferTests.Solve(host, moon);
             AfcConsole.Open(ConsolePage.Transfer);
             host.Frame();
             Assert.Contains(MapView.Lines, l => l.StartsWith("[line] AFC-1 patch") && l.Contains("TargetEncounter Moonlet"));
@@ -80,7 +56,7 @@ public class TransferMapTests
     {
         using var host = new GameHost();
         host.Orbit(Altitude);
-        var moon = AddMoon(host);
+        var moon = TransferTests.AddMoon(host);
         try
         {
             TransferSession.CancelAll();
@@ -91,7 +67,7 @@ public class TransferMapTests
             Assert.Contains(before, l => l.Contains("DESTINATION"));
             Assert.DoesNotContain(before, l => l.Contains("MOVE PICK"));
 
-            Solve(host, moon);
+            TransferTests.Solve(host, moon);
             var after = host.Frame();
             Assert.Contains(after, l => l.Contains("PORKCHOP"));
             Assert.Contains(after, l => l.Contains("DEPARTURE DV"));
@@ -109,10 +85,10 @@ public class TransferMapTests
     {
         using var host = new GameHost();
         host.Orbit(Altitude);
-        var moon = AddMoon(host);
+        var moon = TransferTests.AddMoon(host);
         try
         {
-            Solve(host, moon);
+            TransferTests.Solve(host, moon);
             AfcConsole.Open(ConsolePage.Transfer);
             host.Frame();
             // Start from a cell inside the grid, so a step either way stays on it.
@@ -131,10 +107,10 @@ public class TransferMapTests
     {
         using var host = new GameHost();
         host.Orbit(Altitude);
-        var moon = AddMoon(host);
+        var moon = TransferTests.AddMoon(host);
         try
         {
-            Solve(host, moon);
+            TransferTests.Solve(host, moon);
             HohmannFlybyUI.Enabled = true;
             HohmannFlybyUI.PeriapsisAltitudeM = 300_000;
             AfcConsole.Open(ConsolePage.Transfer);
@@ -187,7 +163,7 @@ public class TransferMapTests
     {
         using var host = new GameHost(loadMod: false);
         host.Orbit(Altitude);
-        var moons = new[] { AddMoon(host, "Moon-A", 9_000_000), AddMoon(host, "Moon-B", 12_000_000), AddMoon(host, "Moon-C", 15_000_000) };
+        var moons = new[] { TransferTests.AddMoon(host, id: "Moon-A", radius: 9_000_000), TransferTests.AddMoon(host, id: "Moon-B", radius: 12_000_000), TransferTests.AddMoon(host, id: "Moon-C", radius: 15_000_000) };
         host.Vehicle.Target = moons.FirstOrDefault(m => m.Id == target);
         if (planned.Length > 0)
         {

@@ -16,20 +16,21 @@ namespace AdvancedFlightComputer.Tests.Transfer;
 [Collection(GameHostCollection.Name)]
 public class TransferTests
 {
-    private const double Altitude = 200_000, MoonRadius = 12_000_000;
+    private const double Altitude = 200_000;
+    internal const double MoonRadius = 12_000_000;
 
-    private static Celestial AddMoon(GameHost host, double inclinationDeg = 0)
+    internal static Celestial AddMoon(GameHost host, double inclinationDeg = 0, string id = "Moonlet", double radius = MoonRadius)
     {
-        double v = Math.Sqrt(host.Body.Mu / MoonRadius), i = inclinationDeg * Math.PI / 180;
-        var moon = new Celestial("Moonlet", host.Body.Mass / 100, 250_000, 0, host.Body) { SphereOfInfluence = 1_900_000 };
-        moon.SetOrbit(Orbit.CreateFromStateCci(host.Body, Universe.GetElapsedTime(), new double3(MoonRadius, 0, 0),
+        double v = Math.Sqrt(host.Body.Mu / radius), i = inclinationDeg * Math.PI / 180;
+        var moon = new Celestial(id, host.Body.Mass / 100, 250_000, 0, host.Body) { SphereOfInfluence = 1_900_000 };
+        moon.SetOrbit(Orbit.CreateFromStateCci(host.Body, Universe.GetElapsedTime(), new double3(radius, 0, 0),
             new double3(0, v * Math.Cos(i), v * Math.Sin(i))));
         Universe.CurrentSystem!.All.Add(moon);
         return moon;
     }
 
     // Source, destination and SOLVE, then the session's ticks until the best cell is validated.
-    private static void Solve(GameHost host, IOrbiter destination)
+    internal static void Solve(GameHost host, IOrbiter destination)
     {
         TransferSession.CancelAll();
         TransferSession.SetSource(host.Vehicle);

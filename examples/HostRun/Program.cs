@@ -1,5 +1,5 @@
 // The host's part of a run: a small world in the game stand-in (a body with an atmosphere, a launch
-// pad, one vehicle with engines, RCS and two stages, and a moon to go to), the mod loaded through its loader attributes,
+// pad, one vehicle with gimballed engines, RCS, aero surfaces and two stages, and a moon to go to), the mod loaded through its loader attributes,
 // then frames: each frame steps the world, draws the game's menu bar (where the AFC menu appears)
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
 // text, what the map view was handed, and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
@@ -11,7 +11,9 @@
 // stock auto-burn for that much game time (as the tests' GameHost.FlyStockAuto): the next staging row fires first
 // when no engine is lit (so "auto:0" only stages), then the world steps 2 s at a time, the last step cut at the
 // loaded burn's ignition, 0.01 s steps while it burns, with the burn mode on AutoBurn whenever a burn is loaded.
-// At the end the mod's hand-flying log (commanded rate and torque split) is printed.
+// "craft:<pe km>x<ap km>" adds a second craft in that orbit, "control:<id>" switches the controlled craft and
+// "wait:<seconds>" lets that much real time pass before the frame. Every craft's state is printed, the controlled
+// one first. At the end the mod's hand-flying log (commanded rate and torque split) is printed.
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
 using System.Reflection;
@@ -50,6 +52,10 @@ for (int frame = 0; frame < frames; frame++)
     string pressing = frame < args.Length ? args[frame] : "";
     if (pressing.StartsWith("hold:", StringComparison.Ordinal)) held |= Enum.Parse<ThrusterMapFlags>(pressing[5..]);
     else if (pressing.StartsWith("orbit:", StringComparison.Ordinal)) PlaceInOrbit(vehicle, pressing[6..]);
+    else if (pressing.StartsWith("wait:", StringComparison.Ordinal)) Thread.Sleep(TimeSpan.FromSeconds(double.Parse(pressing[5..])));
+    else if (pressing.StartsWith("craft:", StringComparison.Ordinal)) AddCraft(vehicle.Parent, pressing[6..]);
+    else if (pressing.StartsWith("control:", StringComparison.Ordinal))
+        Game.ControlledVehicle = vehicle = Universe.CurrentSystem!.All.OfType<Vehicle>().First(v => v.Id == pressing[8..]);
     else if (pressing == "point:prograde") vehicle.Attitude = Vehicle.PointingAlong(vehicle.VelocityCci);
     else if (pressing.StartsWith("auto:", StringComparison.Ordinal)) FlyStockAuto(vehicle, double.Parse(pressing[5..]));
     else if (pressing.Length > 0) ImGuiHost.Press(pressing);
@@ -62,6 +68,7 @@ for (int frame = 0; frame < frames; frame++)
     foreach (string line in MapView.Lines) Console.WriteLine("  [map] " + line);
     foreach (string missed in ImGuiHost.DropQueued()) Console.WriteLine($"  (\"{missed}\" was not drawn this frame, so it was not pressed)");
     PrintVehicle(vehicle);
+    foreach (Vehicle other in Universe.CurrentSystem!.All.OfType<Vehicle>().Where(v => v != vehicle && !v.IsDisposed)) PrintVehicle(other);
 }
 
 Game.BeforeGui -= mod.BeforeGui;
@@ -88,40 +95,74 @@ static Vehicle BuildWorld()
     var body = new Celestial("Homeworld", mass, radius, 60_000) { SurfacePressure = 101_325, ScaleHeight = 6_000 };
     var system = new CelestialSystem("Home");
     system.All.Add(body);
-    // A second body to go to: a moon on a circular 12 000 km orbit (a hundredth of the body's mass).
+    // A second body to go to: a moon on a circular 12 000 km orbit inclined 5 degrees (a hundredth of the body's mass).
     var moon = new Celestial("Moonlet", mass / 100, 250_000, 0, body) { SphereOfInfluence = 1_900_000 };
+    double tilt = 5 * Math.PI / 180;
     moon.SetOrbit(Orbit.CreateFromStateCci(body, new UniverseTime(0), new double3(12_000_000, 0, 0),
-        new double3(0, Math.Sqrt(body.Mu / 12_000_000), 0)));
+        new double3(0, Math.Cos(tilt), Math.Sin(tilt)) * Math.Sqrt(body.Mu / 12_000_000)));
     system.All.Add(moon);
     Universe.Start(system, new UniverseTime(0));
 
-    // Probe core with battery on top, upper stage (tank, engine, RCS), decoupler, booster (tank, engine).
+    // The stack along its long axis (+X, the nose), each part at its centre, at real lengths: probe core with
+    // battery and chute on top (0.5 m), upper stage (4 m tank with RCS, 1.5 m gimballed engine) under a fairing,
+    // decoupler (0.5 m), booster (10 m tank with a belly plate, 2 m gimballed engine with tail fins and legs).
     var probe = new Part("probe-core", 50);
     probe.Add(new Control());
     probe.Add(new PowerConsumer(20));
     probe.Add(new Battery(360_000, 360_000));
     probe.Add(new Avionics());
-    var upperTank = new Part("upper-tank", 250);
+    probe.Add(new Parachute());
+    // The nose: a 1 m² cone face that the air strikes nose first.
+    probe.Add(new AeroSurface { Normal = double3.UnitX, Area = 1, TwoSided = false });
+    var upperTank = new Part("upper-tank", 250) { PositionParentAsmb = new double3(-2.25, 0, 0) };
     var upperFuel = upperTank.Add(new Tank(2_000));
     var rcsFuel = upperTank.Add(new Tank(50));
     upperTank.Add(new ThrusterController(
         new Rocket(400, 2_200, new RocketCore(rcsFuel)), new Rocket(400, 2_200, new RocketCore(rcsFuel))));
-    // Attitude RCS: a block 3 m above and one 3 m below the centre pushing either way across the long axis.
-    foreach (float x in new[] { 3f, -3f })
+    // Attitude RCS: a block at the top and one at the bottom of the upper stage pushing either way across the long axis.
+    foreach (float x in new[] { 0f, -5f })
         foreach (float3 push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
             upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
-    var upperEngine = new Part("upper-engine", 150);
+    var upperEngine = new Part("upper-engine", 150) { PositionParentAsmb = new double3(-2.75, 0, 0) };
     var upper = upperEngine.Add(new EngineController(new Rocket(60_000, 3_300, new RocketCore(upperFuel))));
-    var decoupler = new Part("decoupler", 40);
+    Gimballed(upperEngine, upper, -5);
+    // The fairing: a stock aeroshroud on a radial decoupler beside the upper stage, its own staging row.
+    const string shroudId = "CoreFairingA_Prefab_AeroshroudSmallV1A";
+    var fairingMount = new Part("CoreStructuralA_Prefab_RadialDecouplerSmallA", 20);
+    fairingMount.Add(new Decoupler());
+    var fairing = new Part(shroudId, 120)
+    {
+        Template = new PartTemplate(shroudId) { EditorTags = [new EditorTag("Structural"), EditorTag.Radial] },
+    };
+    var decoupler = new Part("decoupler", 40) { PositionParentAsmb = new double3(-1, 0, 0) };
     decoupler.Add(new Decoupler());
-    var boosterTank = new Part("booster-tank", 600);
+    var boosterTank = new Part("booster-tank", 600) { PositionParentAsmb = new double3(-5.25, 0, 0) };
     var boosterFuel = boosterTank.Add(new Tank(8_000));
-    var boosterEngine = new Part("booster-engine", 400);
+    // The belly: a 20 m² plate on the -Z side of the booster.
+    boosterTank.Add(new AeroSurface { Offset = new double3(0, 0, -1), Normal = double3.UnitZ, Area = 20 });
+    var boosterEngine = new Part("booster-engine", 400) { PositionParentAsmb = new double3(-6, 0, 0) };
     var booster = boosterEngine.Add(new EngineController(new Rocket(250_000, 2_900, new RocketCore(boosterFuel))));
+    Gimballed(boosterEngine, booster, -17.25f);
+    // Four 2 m² tail fins, two hinged for pitch and two for yaw, and the landing legs.
+    for (int i = 0; i < 4; i++)
+    {
+        bool pitch = i < 2;
+        double side = i % 2 == 0 ? 1.5 : -1.5;
+        boosterEngine.Add(new AeroSurface
+        {
+            Offset = pitch ? new double3(0, side, 0) : new double3(0, 0, side),
+            Normal = pitch ? double3.UnitZ : double3.UnitY,
+            Hinge = pitch ? double3.UnitY : double3.UnitZ,
+            Area = 2,
+        });
+    }
+    boosterEngine.Add(new KeyframeAnimationModule("LandingLeg", 2));
+    upperTank.Attach(fairingMount).Attach(fairing);
     probe.Attach(upperTank).Attach(upperEngine).Attach(decoupler).Attach(boosterTank, internalAttach: false).Attach(boosterEngine);
     var tree = new PartTree(probe);
     tree.AddSequence(boosterEngine);
     tree.AddSequence(decoupler, upperEngine);
+    tree.AddSequence(fairingMount);
 
     // On the launch pad on the equator, nose up.
     var vehicle = new Vehicle("AFC-1", body, tree);
@@ -133,6 +174,19 @@ static Vehicle BuildWorld()
     return vehicle;
 }
 
+// An engine gimballed at its top (x, along the long axis), its nozzle exit 1 m below the pivot, 6 degrees each way.
+static void Gimballed(Part part, EngineController engine, float pivotX)
+{
+    var nozzles = engine.Rockets.SelectMany(r => r.AllNozzles).ToList();
+    part.Add(new GimbalController(new GimbalData
+    {
+        PivotPosVehicleAsmb = new float3(pivotX, 0, 0),
+        ThrustOffsetGimbal = new float3(-1, 0, 0),
+        MaximumThrust = engine.Rockets.Sum(r => r.Thrust),
+        Nozzles = nozzles,
+    }));
+}
+
 // "orbit:<periapsis km>x<apoapsis km>": the vehicle is placed at the apoapsis of that equatorial
 // orbit, moving east (a periapsis under the surface gives a fall back to the ground).
 static void PlaceInOrbit(Vehicle v, string spec)
@@ -141,6 +195,22 @@ static void PlaceInOrbit(Vehicle v, string spec)
     double pe = v.Parent.MeanRadius + double.Parse(km[0]) * 1000, ap = v.Parent.MeanRadius + double.Parse(km[1]) * 1000;
     double speed = Math.Sqrt(v.Parent.Mu * (2 / ap - 2 / (pe + ap)));
     v.PlaceInFlight(Universe.GetElapsedTime(), new double3(ap, 0, 0), new double3(0, speed, 0));
+}
+
+// "craft:<pe km>x<ap km>": a second craft (AFC-2, a probe core with a catch arm) at the periapsis of that
+// equatorial orbit on the far side of the body, moving east; a negative apoapsis is a hyperbola's (an escape).
+static void AddCraft(Celestial body, string spec)
+{
+    string[] km = spec.Split('x');
+    double pe = body.MeanRadius + double.Parse(km[0]) * 1000, ap = double.Parse(km[1]) * 1000;
+    double a = ap < 0 ? ap : (pe + body.MeanRadius + ap) / 2;
+    var probe = new Part("probe-core", 50);
+    probe.Add(new Control());
+    probe.Add(new Battery(360_000, 360_000));
+    probe.Attach(new Part("catch-arm", 200) { PositionParentAsmb = new double3(2, 0, 0) });
+    var craft = new Vehicle("AFC-2", body, new PartTree(probe));
+    craft.PlaceInFlight(Universe.GetElapsedTime(), new double3(-pe, 0, 0), new double3(0, -Math.Sqrt(body.Mu * (2 / pe - 1 / a)), 0));
+    Universe.CurrentSystem!.All.Add(craft);
 }
 
 // "auto:<seconds>": stage when nothing is lit, then step the world with the stock auto-burn flying the loaded burns.
@@ -169,7 +239,13 @@ static void PrintVehicle(Vehicle v)
         $"stage {v.Parts.SequenceList.ActiveSequence + 1}/{v.Parts.SequenceList.Sequences.Length}");
     Console.WriteLine($"  commands: burn mode {fc.BurnMode}, burn {(fc.Burn is { } b ? $"at {b.ImpulsiveInstant} dv {b.DeltaVTargetCci.Length():F1} m/s" : "none")}, " +
         $"nav ball {v.NavBallFrame}, thrusters {v.ManualInputs?.ThrusterCommandFlags ?? ThrusterMapFlags.None}");
-    // The attitude commands the mod left on the stand-in (recorded, not flown): RCS pulse times, gimbals, fins.
+    // Where the nose points (pitch above the horizon, heading from north) and how fast the craft turns.
+    double3 nose = Double3Ex.Transform(double3.UnitX, v.Attitude), east = double3.NormalizeOrZero(double3.Cross(double3.UnitZ, up));
+    double3 rates = v.BodyRates * (180 / Math.PI);
+    Console.WriteLine($"  nose: pitch {Math.Asin(Math.Clamp(double3.Dot(nose, up), -1, 1)) * 180 / Math.PI:F2} deg, " +
+        $"heading {(Math.Atan2(double3.Dot(nose, east), nose.Z) * 180 / Math.PI + 360) % 360:F2} deg, " +
+        $"rates ({rates.X:F2}, {rates.Y:F2}, {rates.Z:F2}) deg/s, parent {v.Parent.Id}");
+    // The attitude commands the mod left on the stand-in for the next step: RCS pulse times, gimbals, fins.
     var blocks = v.Parts.Modules.Get<ThrusterController>().ToArray();
     var pulses = ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
         .TryGetFrom(v.Parts.States, out var states) ? states!.States.ToArray() : [];

@@ -3,8 +3,8 @@
 // hinge axis and turns its panel about it by its deflection. Aerodynamics builds the model of a
 // set of parts and gives the force and moment of the air on it by Newtonian impact flow: a panel
 // the air strikes at angle s feels the pressure q 2 sin^2(s) along its inward normal. The
-// stand-in vehicle does not fly this model (no aero in its motion); the mod sweeps it into
-// tables, and a fin command is recorded on its module.
+// stand-in vehicle flies this model (Motion.cs); the mod also sweeps it into tables, and a fin
+// command moves the surface at once.
 using Brutal.Numerics;
 using KSA.Aero;
 

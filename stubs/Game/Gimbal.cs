@@ -1,6 +1,6 @@
 // Stand-in for the game: an engine gimbal. It holds the gimbal's geometry (its pivot, the thrust
-// direction and offset at neutral, its two axes' travel) and the command it was last given. The
-// stand-in vehicle has no rotational dynamics: a gimbal command is recorded, not flown.
+// direction and offset at neutral, its two axes' travel) and the command it was last given; the
+// stand-in vehicle's engines push along the commanded direction (Motion.cs).
 using Brutal.Numerics;
 
 namespace KSA;

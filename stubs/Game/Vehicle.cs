@@ -1,12 +1,14 @@
 // Stand-in for the game: the vehicle and its flight computer. A vehicle is simple real state: its
-// position and velocity around its parent body (CCI), an attitude (body to CCI) that a run or a
-// test sets, a throttle, and its parts. Update moves it under point-mass gravity and the thrust of
-// its lit engines along its body +X axis and of its RCS thruster blocks for their commanded pulse
-// times, burning their propellant; nothing more (no aero, no
-// collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
-// thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
-// the burn's delta-v is delivered or the propellant runs out. The flight computer's attitude-control
-// settings (which system steers each axis, RCS mode, deadband, authorities) are plain state too.
+// position and velocity around its parent body (CCI), an attitude (body to CCI) and body rates, a
+// throttle, and its parts. Update moves it as a rigid body (Motion.cs) under point-mass gravity, the
+// thrust of its lit engines (through their nozzles or along their gimbals' commanded directions) and
+// of its RCS thruster blocks for their commanded pulse times, burning their propellant, and the air
+// on its aero panels; the torques of those forces about the centre of mass turn it. Nothing more (no
+// collisions beyond resting on the ground). A vehicle resting on the surface stays there until its
+// thrust beats its weight. The stock auto-burn points the vehicle along the burn outright and fires
+// until the burn's delta-v is delivered or the propellant runs out. The flight computer's
+// attitude-control settings (which system steers each axis, RCS mode, deadband, authorities) are
+// plain state.
 using System.Runtime.CompilerServices;
 using Brutal.Numerics;
 
@@ -139,8 +141,8 @@ public class BurnTarget
 
     // ---- burns (finite-burn warp) ----
     /// <summary>
-    /// When the auto-burn starts turning the vehicle onto the burn. The stand-in turns it at once
-    /// (it has no rotational dynamics), so the turn starts at ignition; end of time while none is set.
+    /// When the auto-burn starts turning the vehicle onto the burn. The stand-in's auto-burn sets the
+    /// attitude outright, so the turn starts at ignition; end of time while none is set.
     /// </summary>
     public UniverseTime AlignmentStartTime => IgnitionTime;
 }
@@ -267,8 +269,8 @@ public sealed class FlightComputer
         vehicle.Throttle = 0f;
     }
 
-    // ---- attitude control: configuration state that a run or a test sets (the vehicle has no
-    // rotational dynamics, so nothing here turns it) ----
+    // ---- attitude control: configuration state that a run or a test sets (nothing here turns the
+    // vehicle: the mod's commands to its thrusters, gimbals and fins do) ----
 
     /// <summary>What turns the vehicle about its roll (X), pitch (Y) and yaw (Z) axes.</summary>
     public (AttitudeControlSystem X, AttitudeControlSystem Y, AttitudeControlSystem Z) ActiveControlSystem { get; set; }
@@ -306,7 +308,7 @@ public sealed class FlightComputer
 }
 
 /// <summary>A vehicle: parts, flight computer and its motion around its parent body.</summary>
-public class Vehicle : Astronomical, IOrbiter
+public partial class Vehicle : Astronomical, IOrbiter
 {
     private ManualControlInputs? manualControlInputs = new();
     private readonly HashSet<Enum> _setEnums = new();
@@ -398,74 +400,110 @@ public class Vehicle : Astronomical, IOrbiter
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update(UniverseTime time, double dt)
     {
-        FlightComputer.RunAutoBurn(time, dt);
+        // The stock auto-burn holds the attitude itself: the vehicle does not turn while it fires.
+        bool held = FlightComputer.RunAutoBurn(time, dt);
         var rockets = LitRockets().ToArray();
         var states = Parts.RocketStates;
         var coreStates = Parts.CoreStates;
         for (int i = 0; i < states.Length; i++) states[i].Throttle = 0f;
         for (int i = 0; i < coreStates.Length; i++) coreStates[i].Throttle = 0f;
-        double thrust = 0;
         foreach (var r in rockets)
         {
             states[r.StatesIdx].Throttle = Throttle;
             foreach (var c in r.Cores) coreStates[c.StatesIdx].Throttle = Throttle;
-            thrust += r.Thrust * Throttle;
-            Burn(r, r.MassFlowRate * Throttle * dt);
         }
-        double mass = TotalMass;
-        double3 thrustAcc = Double3Ex.Transform(double3.UnitX, Attitude) * (thrust / mass)
-            + Double3Ex.Transform(FireThrusters(dt), Attitude) / mass;
+        var thrustLines = EngineThrustLines(rockets);
+        // Each RCS block fires for its commanded pulse time from the start of the step (the command is used up).
+        var blocks = Parts.Modules.Get<ThrusterController>().ToArray();
+        var pulses = new double[blocks.Length];
+        for (int i = 0; i < blocks.Length; i++)
+        {
+            ref ThrusterControllerState state = ref Parts.ThrusterStates[blocks[i].StatesIdx];
+            pulses[i] = blocks[i].IsActive ? Math.Clamp(state.CommandPulseTime, 0, dt) : 0;
+            state.CommandPulseTime = 0;
+        }
+        var aero = new Aero.Aerodynamics(Parts.Parts);
+        bool acts = rockets.Length > 0 && Throttle > 0 || pulses.Any(p => p > 0) || AirDensity() > 0 || BodyRates != double3.Zero;
+        int substeps = acts ? Math.Max(1, (int)Math.Ceiling(dt / MaxSubstepS - 1e-9)) : 1;
+        double h = dt / substeps;
+        double3 com = double3.Unpack(CenterOfMassAsmbF);
+        double[] inertia = InertiaAbout(com);
         double3 gravity(double3 r) => -Parent.Mu / Math.Pow(r.Length(), 3) * r;
-        if (Landed)
+        for (int k = 0; k < substeps; k++)
         {
-            double3 up = double3.Normalize(_position);
-            if (double3.Dot(thrustAcc + gravity(_position), up) <= 0) return;
-            Landed = false;
-            HasLaunched = true;
+            double3 force = double3.Zero, torque = double3.Zero;
+            foreach (var (at, along, rocket, share) in thrustLines)
+            {
+                double3 f = along * (rocket.Thrust * Throttle * share);
+                force += f;
+                torque += double3.Cross(at - com, f);
+            }
+            foreach (var r in rockets) Burn(r, r.MassFlowRate * Throttle * h);
+            force += FireThrusters(blocks, pulses, k * h, h, com, ref torque);
+            double mass = TotalMass;
+            double3 thrustAcc = Double3Ex.Transform(force, Attitude) / mass;
+            double density = AirDensity();
+            if (density > 0)
+            {
+                aero.Forces(Double3Ex.Transform(-_velocity, doubleQuat.Inverse(Attitude)), density, com, out var air, out var moment);
+                force += air;
+                torque += moment;
+            }
+            double3 acc = Double3Ex.Transform(force, Attitude) / mass;
+            if (Landed)
+            {
+                BodyRates = double3.Zero;
+                if (double3.Dot(acc + gravity(_position), double3.Normalize(_position)) <= 0) continue;
+                Landed = false;
+                HasLaunched = true;
+            }
+            // velocity Verlet over the substep
+            double3 a0 = gravity(_position) + acc;
+            _position += _velocity * h + a0 * (h * h / 2);
+            double3 a1 = gravity(_position) + acc;
+            _velocity += (a0 + a1) * (h / 2);
+            FlightComputer.Accumulate(thrustAcc * h);
+            if (held) BodyRates = double3.Zero;
+            else Turn(inertia, torque, h);
+            if (_position.Length() <= Parent.MeanRadius)
+            {
+                _position = double3.Normalize(_position) * Parent.MeanRadius;
+                _velocity = double3.Zero;
+                BodyRates = double3.Zero;
+                Landed = true;
+                Orbit = SurfaceOrbit(time + dt);
+                return;
+            }
         }
-        // velocity Verlet over the step
-        double3 a0 = gravity(_position) + thrustAcc;
-        _position += _velocity * dt + a0 * (dt * dt / 2);
-        double3 a1 = gravity(_position) + thrustAcc;
-        _velocity += (a0 + a1) * (dt / 2);
-        FlightComputer.Accumulate(thrustAcc * dt);
-        if (_position.Length() <= Parent.MeanRadius)
-        {
-            _position = double3.Normalize(_position) * Parent.MeanRadius;
-            _velocity = double3.Zero;
-            Landed = true;
-            Orbit = SurfaceOrbit(time + dt);
-            return;
-        }
-        Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+        if (!Landed) Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
     }
 
-    // Fires each active thruster block for its commanded pulse time within the step (the command is
-    // used up): its rockets push along the block's direction and burn their propellant. Returns the
-    // mean force over the step in the assembly frame (N).
-    private double3 FireThrusters(double dt)
+    // Fires each block for the part of its pulse that falls in the substep [from, from + h): its
+    // rockets push along the block's direction at its position and burn their propellant. Returns
+    // the mean force over the substep in the assembly frame (N) and adds its torque about com.
+    private double3 FireThrusters(ThrusterController[] blocks, double[] pulses, double from, double h, double3 com, ref double3 torque)
     {
-        var states = Parts.ThrusterStates;
         var moles = Parts.Moles.States.ToArray();
-        double3 impulse = double3.Zero;
-        foreach (var t in Parts.Modules.Get<ThrusterController>().ToArray())
+        double3 force = double3.Zero;
+        for (int i = 0; i < blocks.Length; i++)
         {
-            ref ThrusterControllerState state = ref states[t.StatesIdx];
-            double on = Math.Clamp(state.CommandPulseTime, 0, dt);
-            state.CommandPulseTime = 0;
-            if (!t.IsActive || on <= 0) continue;
+            double on = Math.Min(pulses[i], from + h) - from;
+            if (on <= 0) continue;
+            ThrusterController t = blocks[i];
             bool fed = false;
+            double3 dir = double3.NormalizeOrZero(double3.Unpack(t.ThrustDirectionAsmb));
             foreach (var r in t.Rockets)
             {
                 if (!r.Cores.All(c => c.ComputePropellantAvailable(moles, true))) continue;
                 fed = true;
-                double3 dir = new(t.ThrustDirectionAsmb.X, t.ThrustDirectionAsmb.Y, t.ThrustDirectionAsmb.Z);
-                impulse += double3.NormalizeOrZero(dir) * (r.Thrust * on);
+                double3 f = dir * (r.Thrust * on / h);
+                force += f;
+                torque += double3.Cross(double3.Unpack(t.PositionAsmb) - com, f);
                 Burn(r, r.MassFlowRate * on);
             }
-            state.IsPropellantAvailable = fed;
+            Parts.ThrusterStates[t.StatesIdx].IsPropellantAvailable = fed;
         }
-        return dt > 0 ? impulse / dt : double3.Zero;
+        return force;
     }
 
     // takes the rocket's propellant from its cores' tanks, evenly over those that hold some
@@ -523,14 +561,7 @@ public class Vehicle : Astronomical, IOrbiter
     /// Dynamic pressure 1/2 rho v^2 (Pa), with the density of the isothermal atmosphere at this
     /// pressure, rho = p / (g H), and the velocity relative to the (non-rotating) air.
     /// </summary>
-    public double ComputeDynamicPressure()
-    {
-        double p = AmbientPressure;
-        if (p <= 0) return 0;
-        double r = _position.Length();
-        double rho = p / (Parent.Mu / (r * r) * Parent.ScaleHeight);
-        return 0.5 * rho * _velocity.LengthSquared();
-    }
+    public double ComputeDynamicPressure() => 0.5 * AirDensity() * _velocity.LengthSquared();
 
     IParentBody? IOrbiter.Parent => Parent;
 
@@ -581,7 +612,7 @@ public class Vehicle : Astronomical, IOrbiter
     /// <summary>The mass and centre of mass in the assembly frame.</summary>
     public MassProperties TotalMassPropsAsmb => new(TotalMass) { Offset = CenterOfMassAsmbF };
 
-    /// <summary>Body-frame angular rates (rad/s): state a run or a test sets, as the stand-in has no rotational dynamics.</summary>
+    /// <summary>Body-frame angular rates (rad/s), the vehicle's spin; a run or a test may set them.</summary>
     public double3 BodyRates { get; set; }
 }
 

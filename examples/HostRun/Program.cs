@@ -4,7 +4,8 @@
 // and the mod's windows, and presses the next label given on the command line. Every frame's drawn
 // text, what the map view was handed, and the vehicle's state and commands are printed. A label "hold:<key>" (a ThrusterMapFlags
 // name, e.g. hold:PitchUp) holds that rotation key from its frame on; "orbit:<pe km>x<ap km>" places
-// the vehicle at the apoapsis of that orbit; "point:prograde" turns its nose along its velocity. The flight computer gauge is
+// the vehicle at the apoapsis of that orbit; "point:prograde" turns its nose along its velocity; "escaping" adds a
+// second craft on an escape path. The flight computer gauge is
 // drawn: its buttons are pressed as "<type>.<value>", e.g. AfcPilot.Afc for the PILOT AFC button. A
 // console button answers to its id as well as its label (e.g. AfcFooterCommit for the footer's commit);
 // pressing an open menu's label again closes it. "auto:<seconds>" is the player flying the planned burns with the
@@ -51,6 +52,7 @@ for (int frame = 0; frame < frames; frame++)
     if (pressing.StartsWith("hold:", StringComparison.Ordinal)) held |= Enum.Parse<ThrusterMapFlags>(pressing[5..]);
     else if (pressing.StartsWith("orbit:", StringComparison.Ordinal)) PlaceInOrbit(vehicle, pressing[6..]);
     else if (pressing == "point:prograde") vehicle.Attitude = Vehicle.PointingAlong(vehicle.VelocityCci);
+    else if (pressing == "escaping") AddEscapingCraft(vehicle.Parent);
     else if (pressing.StartsWith("auto:", StringComparison.Ordinal)) FlyStockAuto(vehicle, double.Parse(pressing[5..]));
     else if (pressing.Length > 0) ImGuiHost.Press(pressing);
     // The keyboard: a held key is in the pilot's inputs every frame.
@@ -141,6 +143,14 @@ static void PlaceInOrbit(Vehicle v, string spec)
     double pe = v.Parent.MeanRadius + double.Parse(km[0]) * 1000, ap = v.Parent.MeanRadius + double.Parse(km[1]) * 1000;
     double speed = Math.Sqrt(v.Parent.Mu * (2 / ap - 2 / (pe + ap)));
     v.PlaceInFlight(Universe.GetElapsedTime(), new double3(ap, 0, 0), new double3(0, speed, 0));
+}
+
+// "escaping": a second craft, "Escaper", 5000 km from the body's centre at one and a half times the escape speed.
+static void AddEscapingCraft(Celestial body)
+{
+    var craft = new Vehicle("Escaper", body, new PartTree(new Part("probe-core", 50)));
+    craft.PlaceInFlight(Universe.GetElapsedTime(), new double3(0, 5_000_000, 0), new double3(-1.5 * Math.Sqrt(2 * body.Mu / 5_000_000), 0, 0));
+    Universe.CurrentSystem!.All.Add(craft);
 }
 
 // "auto:<seconds>": stage when nothing is lit, then step the world with the stock auto-burn flying the loaded burns.

@@ -252,11 +252,13 @@ public static class ConsoleWidgets
 
     public static void EndComboControl() => ImGuiHost.Depth--;
 
-    /// <summary>A one-line text field; the stand-in has no keyboard, so nothing is ever typed.</summary>
+    /// <summary>A one-line text field; typed text replaces its line and finishes the entry (as with Enter).</summary>
     public static bool TextLine(string id, ref string text, bool multiline, ref bool done)
     {
-        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(id)} = {text}");
-        return false;
+        bool typed = ImGuiHost.TakeTyped(id, out string typedText);
+        if (typed) (text, done) = (typedText, true);
+        ImGuiHost.Record($"[input] {ImGuiHost.InvisibleLabel(id)} = {text}{(typed ? "  <- pressed" : "")}");
+        return typed;
     }
 
     public static bool BeginTooltipCard(string title, float width)
@@ -306,8 +308,8 @@ public interface IViewport { }
 /// <summary>The game's main view; the one the frame's overlays draw into.</summary>
 public interface IGameViewport : IViewport { }
 
-/// <summary>The game's key-bound actions the mod names.</summary>
-public enum InputAction { ConsoleToggle, TransferPlanner }
+/// <summary>The game's key-bound actions the mod names, numbered as the mod casts them (the planner's is 38).</summary>
+public enum InputAction { ConsoleToggle, TransferPlanner = 38 }
 
 /// <summary>The game's key bindings: the key assigned to each action, as the game prints it.</summary>
 public static class Input

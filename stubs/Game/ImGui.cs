@@ -1,9 +1,11 @@
 // Stand-in for the game: the immediate-mode UI of Brutal.ImGuiApi as the mod calls it. Nothing is
 // rendered. Every frame's drawn text, menus, buttons and items are recorded in order (ImGuiHost.Lines)
 // so a run can print them, and a press is a queued label: Button, MenuItem, Selectable and Checkbox
-// return true once when their label (the text before "##") is next in the queue; BeginMenu, tree
-// nodes and headers open when their label is next in the queue or was pressed before. An invisible
-// button is pressed by its label too (or, when it has none, by its id after the "##"). Layout is
+// return true once when their label (the text before "##"; a control with none answers to its id
+// after the "##") is next in the queue; BeginMenu, tree nodes and headers open when their label is
+// next in the queue or was pressed before. An invisible button is pressed by its label too, by its
+// whole id, or by the text last drawn on it (its visible label). Typing into a field is a queued
+// "<label>=<text or number>", taken by text, float and double fields alike. Layout is
 // plain bookkeeping: a cursor that items move down, a fixed-width text measure per font size. The
 // draw list records the text it is given (AddText) and otherwise draws nothing; the mouse is never
 // over anything, so nothing is hovered.
@@ -19,6 +21,9 @@ public static class ImGuiHost
     private static readonly List<string> _lines = new();
     private static readonly List<string> _barLines = new();
     private static int _outerDepth;
+    // The text last drawn on each invisible button (its visible label), by id, and the button whose text comes next.
+    private static readonly Dictionary<string, string> _shownOn = new(StringComparer.Ordinal);
+    internal static string? LastInvisible;
     internal static bool InMenuBar;
     internal static int Depth;
     internal static int DisabledDepth;
@@ -52,6 +57,7 @@ public static class ImGuiHost
         _lines.Clear();
         _barLines.Clear();
         InMenuBar = false;
+        LastInvisible = null;
         Depth = 0;
         DisabledDepth = 0;
     }
@@ -61,6 +67,7 @@ public static class ImGuiHost
     {
         _queue.Clear();
         _opened.Clear();
+        _shownOn.Clear();
         Pressed.Clear();
         NewFrame();
     }
@@ -73,6 +80,14 @@ public static class ImGuiHost
     }
 
     internal static void Record(string text) => (InMenuBar ? _barLines : _lines).Add(new string(' ', 2 * Depth) + text);
+
+    /// <summary>Text on the draw list: recorded, and the visible label of the invisible button just claimed, if any.</summary>
+    internal static void RecordDrawn(string text)
+    {
+        if (LastInvisible is { } id) _shownOn[id] = text;
+        LastInvisible = null;
+        Record(text);
+    }
 
     internal static void BeginMenuBar()
     {
@@ -87,10 +102,10 @@ public static class ImGuiHost
         Depth = _outerDepth;
     }
 
-    /// <summary>True once when the label is next in the queue (never while disabled).</summary>
+    /// <summary>True once when the label (or, with none, the id) is next in the queue (never while disabled).</summary>
     internal static bool TakePress(string id)
     {
-        string label = LabelOf(id);
+        string label = InvisibleLabel(id);
         if (DisabledDepth > 0 || _queue.Count == 0 || _queue.Peek() != label) return false;
         _queue.Dequeue();
         Pressed.Add(label);
@@ -103,7 +118,7 @@ public static class ImGuiHost
     /// </summary>
     internal static bool TakeOpen(string id, out bool pressed, bool openByDefault = false)
     {
-        string label = LabelOf(id);
+        string label = InvisibleLabel(id);
         pressed = TakePress(id);
         if (pressed && !_opened.Remove(label)) _opened.Add(label);
         return openByDefault || _opened.Contains(label);
@@ -119,25 +134,38 @@ public static class ImGuiHost
     }
 
     /// <summary>
-    /// A number typed into a field: true once when "&lt;label&gt;=&lt;number&gt;" is next in the queue, the label
+    /// Text typed into a field: true once when "&lt;label&gt;=&lt;text&gt;" is next in the queue, the label
     /// being the field's (or, when it has none, its id after the "##"); never while disabled.
     /// </summary>
+    internal static bool TakeTyped(string id, out string text)
+    {
+        string prefix = InvisibleLabel(id) + "=";
+        bool typed = DisabledDepth == 0 && _queue.Count > 0 && _queue.Peek().StartsWith(prefix, StringComparison.Ordinal);
+        text = typed ? _queue.Peek()[prefix.Length..] : "";
+        if (typed) Pressed.Add(_queue.Dequeue());
+        return typed;
+    }
+
+    /// <summary>A number typed into a field: as <see cref="TakeTyped(string, out string)"/>, when the text is a number.</summary>
     internal static bool TakeTyped(string id, out double number)
     {
         number = double.NaN;
         string prefix = InvisibleLabel(id) + "=";
-        if (DisabledDepth > 0 || _queue.Count == 0 || !_queue.Peek().StartsWith(prefix, StringComparison.Ordinal)
-            || !double.TryParse(_queue.Peek()[prefix.Length..], System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out number)) return false;
-        Pressed.Add(_queue.Dequeue());
-        return true;
+        return _queue.Count > 0 && _queue.Peek().StartsWith(prefix, StringComparison.Ordinal)
+            && double.TryParse(_queue.Peek()[prefix.Length..], System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out number)
+            && TakeTyped(id, out string _);
     }
 
-    /// <summary>True once when the invisible button's label is next in the queue (never while disabled).</summary>
+    /// <summary>
+    /// True once when the invisible button's label, its whole id or the text last drawn on it is next in
+    /// the queue (never while disabled): buttons that share a label are told apart by their id or text.
+    /// </summary>
     internal static bool TakeInvisiblePress(string id)
     {
-        string label = InvisibleLabel(id);
-        if (DisabledDepth > 0 || _queue.Count == 0 || _queue.Peek() != label) return false;
+        string label = _queue.Count > 0 ? _queue.Peek() : "";
+        if (DisabledDepth > 0 || _queue.Count == 0
+            || (label != InvisibleLabel(id) && label != id && _shownOn.GetValueOrDefault(id) != label)) return false;
         _queue.Dequeue();
         Pressed.Add(label);
         return true;
@@ -270,7 +298,7 @@ public static class ImGui
     {
         bool pressed = ImGuiHost.TakePress(label);
         if (pressed) value = !value;
-        ImGuiHost.Record($"[{(value ? "x" : " ")}] {ImGuiHost.LabelOf(label)}{Mark(pressed)}");
+        ImGuiHost.Record($"[{(value ? "x" : " ")}] {ImGuiHost.InvisibleLabel(label)}{Mark(pressed)}");
         return pressed;
     }
 
@@ -373,6 +401,7 @@ public static class ImGui
     internal const float WindowWidth = 420f, WindowHeight = 720f;
     private static float2 _cursor, _lastMin, _lastMax;
     private static float _nextItemWidth;
+    private static bool _edited; // text was typed into the last item
     private static readonly ImGuiStylePtr _style = new();
     private static readonly Stack<(ImGuiStyleVar Var, float Alpha)> _styleVars = new();
 
@@ -390,6 +419,8 @@ public static class ImGui
     /// <summary>Claims an item of the given size at the cursor and moves the cursor below it.</summary>
     internal static void Item(float2 size)
     {
+        ImGuiHost.LastInvisible = null;
+        _edited = false;
         _lastMin = _cursor;
         _lastMax = _cursor + size;
         _cursor = new float2(0f, _lastMax.Y + _style.ItemSpacing.Y);
@@ -467,6 +498,7 @@ public static class ImGui
     public static bool InvisibleButton(string id, in float2 size, ImGuiButtonFlags flags = ImGuiButtonFlags.None)
     {
         Item(size);
+        ImGuiHost.LastInvisible = id;
         return ImGuiHost.TakeInvisiblePress(id);
     }
 
@@ -483,7 +515,7 @@ public static class ImGui
         ImGuiInputTextFlags flags)
     {
         Item(new float2(_nextItemWidth, GetFontSize()));
-        bool typed = ImGuiHost.TakeTyped(label.ToString(), out double number);
+        bool typed = _edited = ImGuiHost.TakeTyped(label.ToString(), out double number);
         if (typed) value = number;
         ImGuiHost.Record($"[input] {ImGuiHost.InvisibleLabel(label.ToString())} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}{Mark(typed)}");
         return typed;
@@ -492,26 +524,30 @@ public static class ImGui
     public static void Text(ReadOnlySpan<char> text) => Text(text.ToString());
     public static void TextColored(float4 color, ReadOnlySpan<char> text) => Text(text.ToString());
 
-    /// <summary>A float field: recorded with its value; nothing is typed into it, so it never changes.</summary>
+    /// <summary>A float field: recorded with its value; a typed number replaces it.</summary>
     public static bool InputFloat(string label, ref float value, float step, float stepFast, string format)
     {
         Item(new float2(_nextItemWidth, GetFontSize()));
-        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label)} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
-        return false;
+        bool typed = _edited = ImGuiHost.TakeTyped(label, out double number);
+        if (typed) value = (float)number;
+        ImGuiHost.Record($"[input] {ImGuiHost.InvisibleLabel(label)} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}{Mark(typed)}");
+        return typed;
     }
 
-    /// <summary>No field is ever edited here.</summary>
-    public static bool IsItemDeactivatedAfterEdit() => false;
+    /// <summary>Whether the last field was typed into: a typed entry is finished at once (as with Enter).</summary>
+    public static bool IsItemDeactivatedAfterEdit() => _edited;
 
     /// <summary>Accepted; the stand-in keeps no window sizes.</summary>
     public static void SetNextWindowSize(in float2 size, ImGuiCond cond) { }
 
-    /// <summary>A text field: recorded with its text; nothing is typed into it, so it never changes.</summary>
+    /// <summary>A text field: recorded with its text; typed text (up to its capacity) replaces it.</summary>
     public static bool InputText(string label, ImInputString text)
     {
         Item(new float2(_nextItemWidth, GetFontSize()));
-        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label)} = {text}");
-        return false;
+        bool typed = _edited = ImGuiHost.TakeTyped(label, out string typedText);
+        if (typed) text.Set(typedText);
+        ImGuiHost.Record($"[input] {ImGuiHost.InvisibleLabel(label)} = {text}{Mark(typed)}");
+        return typed;
     }
 
     /// <summary>The double field with ImGui's defaults for the step and the format.</summary>
@@ -564,10 +600,10 @@ public readonly struct ImColor8
 /// </summary>
 public readonly struct ImDrawListPtr
 {
-    public void AddText(in float2 pos, uint col, string text) => ImGuiHost.Record(text);
-    public void AddText(in float2 pos, uint col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
-    public void AddText(in float2 pos, ImColor8 col, string text) => ImGuiHost.Record(text);
-    public void AddText(in float2 pos, ImColor8 col, ReadOnlySpan<char> text) => ImGuiHost.Record(text.ToString());
+    public void AddText(in float2 pos, uint col, string text) => ImGuiHost.RecordDrawn(text);
+    public void AddText(in float2 pos, uint col, ReadOnlySpan<char> text) => ImGuiHost.RecordDrawn(text.ToString());
+    public void AddText(in float2 pos, ImColor8 col, string text) => ImGuiHost.RecordDrawn(text);
+    public void AddText(in float2 pos, ImColor8 col, ReadOnlySpan<char> text) => ImGuiHost.RecordDrawn(text.ToString());
     public void AddLine(in float2 a, in float2 b, uint col, float thickness) { }
     public void AddLine(in float2 a, in float2 b, ImColor8 col, float thickness) { }
     public void AddRect(in float2 min, in float2 max, uint col, float rounding, ImDrawFlags flags, float thickness) { }
@@ -607,11 +643,13 @@ public sealed class ImGuiIOPtr
     public bool WantCaptureKeyboard { get; set; }
 }
 
-/// <summary>A text field's buffer of a fixed capacity; nothing is typed into it here, so it holds what the code puts in.</summary>
+/// <summary>A text field's buffer of a fixed capacity: it holds what is typed into it, cut to its capacity.</summary>
 public sealed class ImInputString
 {
     private readonly System.Text.StringBuilder _text = new();
-    public ImInputString(int capacity) { _text.Capacity = capacity; }
+    private readonly int _capacity;
+    public ImInputString(int capacity) { _text.Capacity = _capacity = capacity; }
     public void Clear() => _text.Clear();
+    internal void Set(string text) => _text.Clear().Append(text.Length > _capacity ? text[.._capacity] : text);
     public override string ToString() => _text.ToString();
 }

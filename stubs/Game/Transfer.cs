@@ -1,6 +1,6 @@
 // Stand-in for the game: the stock transfer planner and the OrbitalTransfers statics, as far as
 // the mod reaches them. The planner keeps its state in private static fields that the mod reads by
-// reflection. The transfer solver is an honest zero-revolution Lambert solve (universal variables,
+// reflection; its window lists the targets for the controlled vehicle. The transfer solver is an honest zero-revolution Lambert solve (universal variables,
 // bisection on psi), the flight plans honest patched conics: a conic is followed until it enters
 // the target's sphere of influence or meets its primary's surface, found by sampling and bisection.
 using System.Runtime.CompilerServices;
@@ -780,6 +780,22 @@ public static class TransferPlanner
             if (a is IOrbiter { Orbit: { IsBound: false } }) continue;
             list[count++] = new TransferObject(a);
         }
+    }
+
+    /// <summary>
+    /// The planner window as the frame draws it while it shows: the source (the controlled vehicle) and
+    /// the targets <see cref="PopulateWithPlanets"/> lists for it.
+    /// </summary>
+    public static void DrawPlanWindow(Vehicle? source)
+    {
+        if (!Brutal.ImGuiApi.ImGui.Begin("Transfer Planner", Brutal.ImGuiApi.ImGuiWindowFlags.None)) return;
+        SetSource(source);
+        var targets = new TransferObject[64];
+        int count = 0;
+        PopulateWithPlanets(targets, ref count, false);
+        Brutal.ImGuiApi.ImGui.Text("From: " + sourceBody.GetName());
+        foreach (var target in targets.AsSpan(0, count)) Brutal.ImGuiApi.ImGui.Text("Target: " + target.GetName());
+        Brutal.ImGuiApi.ImGui.End();
     }
 }
 

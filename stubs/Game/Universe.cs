@@ -2,7 +2,9 @@
 // documents folder, alerts and the program's frame. Time advances by the frame step (an auto warp
 // runs it on to the warp's time in steps of that size); each frame
 // steps the vehicles (Vehicle.Update), then draws the game's UI between the loader's BeforeGui and
-// AfterGui calls.
+// AfterGui calls: the menu bar (Game: quicksave, the vehicle editor; View: the transfer planner),
+// the burn gauge, the flight computer gauge and the open vehicle editor; after AfterGui the burn
+// editor of the planned burn, the transfer planner's target list while it shows, and the popups.
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 
@@ -240,7 +242,10 @@ public sealed class Program
         DrawMainMenuBar();
         DrawBurnCanvas();
         if (ShowGauge) DrawGauge();
+        _editor?.OnDrawUi(ImGuiWindowFlags.None);
         AfterGui?.Invoke(dt);
+        DrawBurnEditor();
+        if (TransferPlanner.ShowPlanWindow) TransferPlanner.DrawPlanWindow(ControlledVehicle);
         Popup.DrawAll();
         Universe.CurrentSystem?.OnPreRender(MainViewport); // map: the frame renders, the system hands the views their lines
     }
@@ -258,6 +263,18 @@ public sealed class Program
     public static Burn? ActiveBurn => ControlledVehicle?.FlightComputer.BurnPlan.FindFirstExecutableBurn();
 
     private static readonly GaugeCanvas BurnCanvas = new();
+    private static VehicleEditor? _editor;
+
+    /// <summary>The save the Game menu's Quicksave writes (and a run loads at its start).</summary>
+    public static DirectoryInfo QuicksaveDirectory => new(Path.Combine(Constants.DocumentsFolderPath, "saves", "quicksave"));
+
+    // The stock burn editor of the planned burn, as the game shows it for the selected burn.
+    private static void DrawBurnEditor()
+    {
+        if (ActiveBurn is not { } burn || !ImGui.Begin("Burn editor", ImGuiWindowFlags.None)) return;
+        burn.DrawBurnEditorWindowContent(burn.Vehicle, burn.Vehicle.FlightComputer, true, false);
+        ImGui.End();
+    }
 
     // The burn gauge's canvas, drawn while there is a burn to show.
     private static void DrawBurnCanvas()
@@ -293,6 +310,11 @@ public sealed class Program
         if (!ImGui.BeginMainMenuBar()) return;
         if (ImGui.BeginMenu("Game"))
         {
+            if (ImGui.MenuItem("Quicksave")) Universe.SaveTo(QuicksaveDirectory);
+            // The editor opens on the controlled craft's parts; pressed again, it closes back to the flight.
+            bool editor = IsEditorOpen;
+            if (ImGui.MenuItem("Vehicle Editor", "", ref editor, ControlledVehicle is not null || IsEditorOpen))
+                (IsEditorOpen, _editor) = (editor, editor ? new VehicleEditor { EditingSpace = ControlledVehicle!.Parts } : null);
             if (ImGui.MenuItem("Quit")) ConsoleWindow?.Messages.Add("Quit pressed");
             ImGui.EndMenu();
         }

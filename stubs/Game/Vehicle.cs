@@ -5,7 +5,8 @@
 // times, burning their propellant; nothing more (no aero, no
 // collisions, no rotational dynamics). A vehicle resting on the surface stays there until its
 // thrust beats its weight. The stock auto-burn points the vehicle along the burn and fires until
-// the burn's delta-v is delivered or the propellant runs out. The flight computer's attitude-control
+// the burn's delta-v is delivered or the propellant runs out, in AutoBurn and in Auto (from the loaded
+// burn's time). The flight computer's attitude-control
 // settings (which system steers each axis, RCS mode, deadband, authorities) are plain state too.
 using System.Runtime.CompilerServices;
 using Brutal.Numerics;
@@ -226,12 +227,13 @@ public sealed class FlightComputer
         Burn = new BurnTarget(burn, double.IsFinite(duration) ? burn.Time - duration / 2 : burn.Time, dvCci, duration);
     }
 
-    /// <summary>Stock auto-burn for one step; true while it fires.</summary>
+    /// <summary>Stock auto-burn for one step (in AutoBurn, or Auto: the loaded burn at its time); true while it fires.</summary>
     internal bool RunAutoBurn(UniverseTime time, double dt)
     {
         AutoBurnCompleted = false;
         AutoBurnStoppedOutOfPropellant = false;
-        if (BurnMode != FlightComputerBurnMode.AutoBurn || Burn is not { } target || time < target.IgnitionTime) return false;
+        if (BurnMode is not (FlightComputerBurnMode.AutoBurn or FlightComputerBurnMode.Auto) || Burn is not { } target
+            || time < target.IgnitionTime) return false;
         double3 toGo = target.DeltaVToGoCci;
         if (double3.Dot(toGo, target.DeltaVTargetCci) <= 0 || toGo.Length() < 0.01)
         {

@@ -34,6 +34,15 @@ public class ConsolePiecesTests
     }
 
     [Fact]
+    public void TheFirstOpenNoticeNamesThePlannerKey()
+    {
+        using var host = new GameHost();
+        AfcConsole.Open();
+        string key = Input.GetAssignmentString(InputAction.TransferPlanner);
+        Assert.Contains(host.Frame(), l => l.Trim() == key + " opens AFC, not the stock planner. Set under TUNE > PREFERENCES.");
+    }
+
+    [Fact]
     public void PlannerRouteChoiceIsSavedInUiTomlAndReadBack()
     {
         using var host = new GameHost();

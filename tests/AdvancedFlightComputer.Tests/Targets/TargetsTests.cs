@@ -40,6 +40,15 @@ public class TargetsTests
     }
 
     [Fact]
+    public void AddInTheWindowKeepsThePointUnderTheTypedName()
+    {
+        using var host = new GameHost();
+        AdvancedFlightComputer.Features.Ui.Console.TargetsWindow.Shown = true; // AFC menu > TARGETS
+        foreach (string press in new[] { "NAME=North Rock", "LAT=10", "LON=20", "ADD" }) host.Frame(press);
+        Assert.Contains(LandingSiteRegistry.On(host.Body), s => LandingSiteRegistry.IsCustom(s) && s.Name == "North Rock" && s.LatDeg == 10);
+    }
+
+    [Fact]
     public void SetOnACatchAimsTheCatchAndItsSiteAndSetOnAPadDropsTheCatch()
     {
         using var host = new GameHost(loadMod: false);

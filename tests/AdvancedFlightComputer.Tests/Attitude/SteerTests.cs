@@ -62,4 +62,23 @@ public class SteerTests
         }
         Assert.True(pitchImpulse > 0);
     }
+
+    [Fact]
+    public void SteeringOnTheGimbalsAndJetsBringsTheFlyingCraftOntoTheTarget()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        var v = craft.Vehicle;
+        v.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + 200_000, 0, 0), new double3(0, 2_900, 0));
+        var target = doubleQuat.CreateFromAxisAngle(double3.UnitY, 30 * Math.PI / 180);
+        AttitudeController.Report last = default;
+        for (double t = 0; t < 20; t += 0.05)
+        {
+            last = AttitudeController.Steer(v, target, double3.Zero, AttitudeController.Settings.Default);
+            KsaRcsTorqueControl.RunPulser(v);
+            v.Update(Universe.GetElapsedTime() + t, 0.05);
+        }
+        Assert.InRange(last.ErrorDeg, 0, 1);
+        Assert.InRange(v.BodyRates.Length() * 180 / Math.PI, 0, 0.5);
+    }
 }

@@ -164,11 +164,15 @@ static void PrintVehicle(Vehicle v)
 {
     var fc = v.FlightComputer;
     double3 up = double3.Normalize(v.PositionCci);
-    Console.WriteLine($"  vehicle {v.Id}: {(v.Landed ? "landed" : "flying")}, altitude {v.Altitude:F0} m, speed {v.VelocityCci.Length():F2} m/s, " +
+    Console.WriteLine($"  vehicle {v.Id}: {(v.Landed ? "landed" : "flying")} at {v.Parent.Id}, altitude {v.Altitude:F0} m, speed {v.VelocityCci.Length():F2} m/s, " +
         $"vertical {double3.Dot(v.VelocityCci, up):F1} m/s, mass {v.TotalMass:F0} kg, throttle {v.Throttle:F2}, " +
         $"stage {v.Parts.SequenceList.ActiveSequence + 1}/{v.Parts.SequenceList.Sequences.Length}");
     Console.WriteLine($"  commands: burn mode {fc.BurnMode}, burn {(fc.Burn is { } b ? $"at {b.ImpulsiveInstant} dv {b.DeltaVTargetCci.Length():F1} m/s" : "none")}, " +
         $"nav ball {v.NavBallFrame}, thrusters {v.ManualInputs?.ThrusterCommandFlags ?? ThrusterMapFlags.None}");
+    // The live flight plan, once it goes on into another sphere of influence: each conic's body, periapsis altitude and end.
+    if (v.FlightPlan.Patches is { Count: > 1 } patches)
+        Console.WriteLine($"  flight plan: {string.Join("; ", patches.Select(p => $"{p.Orbit.Parent.Id} pe {p.Orbit.PeriapsisAltitude / 1000:F0} km" +
+            (p.EndTransition == PatchTransition.None ? "" : $", {p.EndTransition}{(p.EncounterBody is { } body ? " " + body.Id : "")} at {p.EndTime}")))}");
     // The attitude commands the mod left on the stand-in (recorded, not flown): RCS pulse times, gimbals, fins.
     var blocks = v.Parts.Modules.Get<ThrusterController>().ToArray();
     var pulses = ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>

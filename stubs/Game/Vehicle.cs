@@ -306,7 +306,7 @@ public sealed class FlightComputer
 }
 
 /// <summary>A vehicle: parts, flight computer and its motion around its parent body.</summary>
-public class Vehicle : Astronomical, IOrbiter
+public partial class Vehicle : Astronomical, IOrbiter
 {
     private ManualControlInputs? manualControlInputs = new();
     private readonly HashSet<Enum> _setEnums = new();
@@ -320,7 +320,7 @@ public class Vehicle : Astronomical, IOrbiter
         VehicleRegion = new VehicleRegion(this);
     }
 
-    public Celestial Parent { get; }
+    public Celestial Parent { get; private set; }
     public PartTree Parts { get; }
     public FlightComputer FlightComputer { get; }
     public VehicleRegion VehicleRegion { get; }
@@ -438,6 +438,7 @@ public class Vehicle : Astronomical, IOrbiter
             return;
         }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+        CrossSpheres(time + dt);
     }
 
     // Fires each active thruster block for its commanded pulse time within the step (the command is
@@ -540,7 +541,8 @@ public class Vehicle : Astronomical, IOrbiter
     private readonly FlightPlan _flightPlan = new();
 
     /// <summary>
-    /// The trajectory ahead: the current orbit's conic, rebuilt whenever the orbit changed (burns
+    /// The trajectory ahead: the current orbit's conic and the conics it goes on to through the
+    /// spheres of influence it crosses (see Spheres.cs), rebuilt whenever the orbit changed (burns
     /// added to it stay until then). Empty while landed.
     /// </summary>
     public FlightPlan FlightPlan
@@ -552,6 +554,7 @@ public class Vehicle : Astronomical, IOrbiter
             {
                 _flightPlan.Patches.Clear();
                 _flightPlan.Patches.Add(new PatchedConic(Orbit, null, UniverseTime.EndOfTime));
+                _flightPlan.FollowSpheres(Universe.GetElapsedTime(), 4);
             }
             return _flightPlan;
         }

@@ -227,7 +227,7 @@ public class TransferTests
 
 
     [Fact]
-    public void AFlybyDepartureIsFollowedUpOnceItsBurnIsFlown()
+    public void AFlybyDepartureIsFollowedUpOnceItsBurnIsFlownAndTheCraftEntersTheMoon()
     {
         using var host = new GameHost();
         host.Orbit(Altitude);
@@ -255,7 +255,12 @@ public class TransferTests
             // The course is read 30 s and 30 ticks after the burn: on course, a correction, or why none.
             host.FlyStockAuto(120, fineStep: 0.05, done: () => FlybyCourse.Stage != FlybyCourseStage.Check);
             Assert.NotEqual(FlybyCourseStage.Check, FlybyCourse.Stage);
-            Assert.NotEqual("", FlybyCourse.LastResult);
+            // The craft's live plan goes on into the moon's sphere, where the follow-up reads the periapsis.
+            Assert.Contains("PERIAPSIS AT MOONLET", FlybyCourse.LastResult);
+            // Flown on, the craft becomes the moon's, and its plan's first conic is the flyby about it.
+            host.FlyStockAuto(20_000, fineStep: 0.05, done: () => host.Vehicle.Parent == moon);
+            Assert.Same(moon, host.Vehicle.Parent);
+            Assert.InRange(MoonInjectionPlanner.PredictedPeriapsisRadius(host.Vehicle, moon) - moon.MeanRadius, 50_000, 150_000);
         }
         finally { TransferSession.CancelAll(); FlybyCourse.Reset(); HohmannFlybyUI.Reset(); InputEvents.BurnUpdateBuffer.Clear(); }
     }

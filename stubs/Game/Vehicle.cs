@@ -324,7 +324,7 @@ public partial class Vehicle : Astronomical, IOrbiter
         VehicleRegion = new VehicleRegion(this);
     }
 
-    public Celestial Parent { get; }
+    public Celestial Parent { get; private set; }
     public PartTree Parts { get; }
     public FlightComputer FlightComputer { get; }
     public VehicleRegion VehicleRegion { get; }
@@ -477,7 +477,9 @@ public partial class Vehicle : Astronomical, IOrbiter
                 return;
             }
         }
-        if (!Landed) Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+        if (Landed) return;
+        Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
+        CrossSpheres(time + dt);
     }
 
     // Fires each block for the part of its pulse that falls in the substep [from, from + h): its
@@ -573,7 +575,8 @@ public partial class Vehicle : Astronomical, IOrbiter
     private readonly FlightPlan _flightPlan = new();
 
     /// <summary>
-    /// The trajectory ahead: the current orbit's conic, rebuilt whenever the orbit changed (burns
+    /// The trajectory ahead: the current orbit's conic and the conics it goes on to through the
+    /// spheres of influence it crosses (see Spheres.cs), rebuilt whenever the orbit changed (burns
     /// added to it stay until then). Empty while landed.
     /// </summary>
     public FlightPlan FlightPlan
@@ -585,6 +588,7 @@ public partial class Vehicle : Astronomical, IOrbiter
             {
                 _flightPlan.Patches.Clear();
                 _flightPlan.Patches.Add(new PatchedConic(Orbit, null, UniverseTime.EndOfTime));
+                _flightPlan.FollowSpheres(Universe.GetElapsedTime(), 4);
             }
             return _flightPlan;
         }

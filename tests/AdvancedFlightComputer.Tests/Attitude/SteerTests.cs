@@ -62,4 +62,23 @@ public class SteerTests
         }
         Assert.True(pitchImpulse > 0);
     }
+
+    [Fact]
+    public void TheSpareAccelerationIsTheJetsAuthorityLessWhatTheStepTook()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        craft.Fly(300);
+        var jets = Only with { UseRcs = true };
+        var onTarget = AttitudeController.Steer(craft.Vehicle, doubleQuat.Identity, double3.Zero, jets);
+        var turning = AttitudeController.Steer(craft.Vehicle, doubleQuat.CreateFromAxisAngle(double3.UnitY, 30 * Math.PI / 180), double3.Zero, jets);
+        KsaFrameBridge.BodyAxes(craft.Vehicle, out var mx, out var my, out var mz);
+        Span<RcsTorqueAllocator.AxisAuthority> authority = stackalloc RcsTorqueAllocator.AxisAuthority[6];
+        Assert.True(KsaRcsTorqueControl.TryCharacterise(craft.Vehicle, mx, my, mz, authority));
+
+        // Pitch (model x, body +Y): on target the jets' whole authority is spare; the turn takes its torque from it.
+        Assert.True(onTarget.SpareAccelRadS2.X > 0);
+        double pitchNm = Math.Min(authority[0].MaxTorqueNm, authority[1].MaxTorqueNm);
+        Assert.Equal(onTarget.SpareAccelRadS2.X * (1 - turning.RcsNm.Y / pitchNm), turning.SpareAccelRadS2.X, 9);
+    }
 }

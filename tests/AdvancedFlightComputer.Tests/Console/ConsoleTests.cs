@@ -3,6 +3,10 @@ using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Tests.Core;
 using AdvancedFlightComputer.Tests.Hub;
+using AdvancedFlightComputer.Tests.MultiPass;
+using AdvancedFlightComputer.Tests.Rcs;
+using AdvancedFlightComputer.Features.ManeuverTools;
+using AdvancedFlightComputer.Features.MultiPass;
 using Brutal.Logging;
 using KSA;
 
@@ -50,6 +54,35 @@ public class ConsoleTests
         host.Frame();
         Assert.False(AdvancedFlightComputer.Features.Guidance.Upfg.AscentUpfgController.Flies(host.Vehicle));
         Assert.DoesNotContain(host.Frame(), l => l.Contains("STOP ASCENT (AFC-1)"));
+    }
+
+    [Theory]
+    [InlineData("STOP RCS BURN", "AFC (FLYING)")]
+    [InlineData("STOP PASSES", "AFC (FLYING)")]
+    [InlineData("STOP STOCK AUTO", "AFC")]
+    public void TheMenusStopItemStopsAnRcsBurnASplitRunOrTheStockAutoBurn(string stop, string menu)
+    {
+        using var host = stop == "STOP PASSES" ? MultiPassTests.OnOrbit() : new GameHost();
+        Vehicle vehicle = host.Vehicle;
+        if (stop == "STOP RCS BURN")
+            Program.ControlledVehicle = vehicle = RcsTranslationTests.Craft(host, "rcs-menu");
+        else if (stop == "STOP STOCK AUTO")
+            host.Orbit(200_000);
+        if (stop == "STOP PASSES")
+            MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+        else
+        {
+            RcsTranslationTests.Plan(vehicle, 600, 10.0);
+            vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        }
+        string item = $"{stop} ({vehicle.Id})";
+        host.Frame();
+        Assert.Contains(host.Frame(menu), l => l.Contains(item));
+
+        host.Frame(item);
+        host.Frame();
+        Assert.Equal(StopTarget.None, StopResolver.Resolve(GuidanceWindow.ReadMode(vehicle).Activity));
+        Assert.DoesNotContain(host.Frame(), l => l.Contains(item));
     }
 
     [Fact]

@@ -19,7 +19,7 @@ public class MultiPassTests
     private const double Altitude = 200_000, GoalApoapsis = 1_500_000;
 
     // On a circular 200 km orbit with the upper stage's engine lit (60 kN on 11.5 t: a long burn).
-    private static GameHost OnOrbit()
+    internal static GameHost OnOrbit()
     {
         var host = new GameHost();
         host.Orbit(Altitude);

@@ -1,4 +1,5 @@
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
@@ -15,7 +16,7 @@ public class RcsTranslationTests
 
     // A 500 kg probe with an RCS tank and thruster pairs pushing each way along each axis; each pair
     // sits either side of the origin so it gives no torque. forceX/veX rate the +X pair.
-    private static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false)
+    internal static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false)
     {
         var probe = new Part(id + "-probe", 500);
         probe.Add(new Control());
@@ -42,7 +43,7 @@ public class RcsTranslationTests
         return vehicle;
     }
 
-    private static Burn Plan(Vehicle vehicle, double inSeconds, double dvMs)
+    internal static Burn Plan(Vehicle vehicle, double inSeconds, double dvMs)
     {
         var burn = new Burn(vehicle, Universe.GetElapsedTime() + inSeconds, new double3(dvMs, 0, 0));
         vehicle.FlightComputer.AddBurn(burn);
@@ -134,6 +135,54 @@ public class RcsTranslationTests
         Assert.Equal(est.HoldPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Hold));
         Assert.Equal(est.AlignTotalPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Align));
         RcsStop.Cancel(vehicle);
+    }
+
+    [Fact]
+    public void SidewaysBurnWithAHairAlongAnAxisNoThrusterPushesFliesOnTheSideThrusters()
+    {
+        using var host = new GameHost();
+        // No +X push; the burn lies 0.2 % off body +Y toward +X (0.004 m/s of 2, within the tolerance).
+        var vehicle = Craft(host, "rcs-side", forceX: 0);
+        Program.ControlledVehicle = vehicle;
+        Plan(vehicle, 5, 2.0);
+        double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -(Math.PI / 2 - 0.002)), Vehicle.PointingAlong(target));
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        UntilFiring(vehicle);
+        var blocks = vehicle.Parts.Modules.Get<ThrusterController>().ToArray();
+        double[] pulses = Pulses(vehicle);
+        for (int i = 0; i < blocks.Length; i++)
+            Assert.Equal(blocks[i].ThrustDirectionAsmb.Y > 0.5f, pulses[i] > 0);
+        Run(10);
+        Assert.Equal(0, vehicle.FlightComputer.BurnPlan.BurnCount);
+    }
+
+    [Fact]
+    public void AlignAsksTheAttitudeControllerToTurnTheChosenAxisOntoTheBurnBeforeItPushes()
+    {
+        using var host = new GameHost();
+        // As in HoldAndAlignGiveTheirEstimates: ALIGN's axis is +X, the burn lies along body +Y.
+        var vehicle = Craft(host, "rcs-align", forceX: 200, veX: 1000);
+        Program.ControlledVehicle = vehicle;
+        var burn = Plan(vehicle, 1, 5.0);
+        double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -Math.PI / 2), Vehicle.PointingAlong(target));
+        RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 5.0).Attitude = RcsAttitudeStrategy.Align;
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        Program.RunFrame(Dt);
+        // Past ignition: Steer is asked for the shortest turn that puts +X on the burn, 90 degrees about body +Z.
+        var asked = AttitudeController.Last(vehicle);
+        Assert.Equal(90, asked.ErrorDeg, 6);
+        Assert.True(asked.DemandNm.Z > 0 && Math.Abs(asked.DemandNm.X) + Math.Abs(asked.DemandNm.Y) < 1e-6 * asked.DemandNm.Z);
+        Program.RunFrame(Dt);
+        Assert.True(exec.IsActive);
+        Assert.Equal(double3.Zero, exec.FlownCci);
+
+        RcsStop.Cancel(vehicle);
+        Assert.Equal(default, AttitudeController.Last(vehicle));
     }
 
     [Theory]

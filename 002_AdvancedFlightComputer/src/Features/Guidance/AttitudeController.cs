@@ -302,13 +302,12 @@ namespace AdvancedFlightComputer.Features.Guidance
             /// (Check/_research/20260818_the_nozzle_lane_is_the_coast_trim_fix.md
             /// part 7).</summary>
             double3 GimbalsNm = default,
-            /// <summary>In the three nozzles' per-axis headroom remaining
-            /// after the loop's own command, radians per second
-            /// squared, the world demand's in this case: the spare the
-            /// consider hands the fins, the orientation loop's the
-            /// airframe's own (Check/_research/20260815_exemplar_one_the_roll_factor_and_the_specific_lever.md
-            /// part 4). NaN per axis when a set is not landed, the spare is
-            /// then not knowable from this side of the flight computer.
+            /// <summary>Each model axis's headroom remaining after the
+            /// loop's own command, radians per second squared: the lit
+            /// nozzles', the fins' and the jets' torque in the axis's
+            /// weaker sense, as far as the step uses them, less what the
+            /// command took, over the axis's inertia; zero where nothing
+            /// is left. Hand flying scales its rate by it.
             /// </summary>
             double3 SpareAccelRadS2 = default,
             double AirAxisAccelRadS2 = double.NaN,
@@ -664,8 +663,37 @@ namespace AdvancedFlightComputer.Features.Guidance
             slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, default, surfacesNm, rcsAsked, rcsNm,
                 jets.FlowKgS, aero is not null,
                 FinCommandDeg: fins.CommandDeg, FinNowDeg: fins.NowDeg, GimbalsNm: gimbalsNm,
+                SpareAccelRadS2: Spare(vehicle, in settings, aero, momentLimiterPerPa, mx, my, mz,
+                    new double3(ixx, iyy, izz), Model(demand - left, mx, my, mz)),
                 Saturated: slot.Saturated, RcsAxes: jets.Active ? 3 : 0, RcsFiring: jets.Firing);
             return slot.Last;
+        }
+
+        // What each model axis has left, rad/s²: the torque the actuators the loop uses (the lit
+        // nozzles, the fins, the jets) give in the axis's weaker sense, less what the step's command
+        // took, over the axis's inertia; zero where nothing is left.
+        private static double3 Spare(Vehicle vehicle, in Settings settings, KsaAeroSweep.Result? aero,
+            double momentLimiterPerPa, double3 mx, double3 my, double3 mz, double3 inertia, double3 usedModel)
+        {
+            var jets = new RcsTorqueAllocator.AxisAuthority[6];
+            var fins = new AeroTorqueAllocator.AxisAuthority[6];
+            if (settings.UseRcs) KsaRcsTorqueControl.TryCharacterise(vehicle, mx, my, mz, jets);
+            if (settings.UseSurfaces && aero is not null)
+                KsaAeroTorqueControl.TryCharacterise(vehicle, aero, mx, my, mz, momentLimiterPerPa, fins);
+            var gimbals = settings.UseGimbals;
+            double Left(int a, double3 unit)
+            {
+                var nm = Math.Min(jets[2 * a].MaxTorqueNm, jets[2 * a + 1].MaxTorqueNm)
+                    + Math.Min(fins[2 * a].MaxTorqueNm, fins[2 * a + 1].MaxTorqueNm);
+                if (gimbals)
+                {
+                    var probe = unit * Math.Max(vehicle.TotalMass * 9.81 * 1000.0, 1.0);
+                    nm += Math.Max(Math.Min(double3.Dot(KsaGimbalControl.PredictLsq(vehicle, probe, out _), unit),
+                        -double3.Dot(KsaGimbalControl.PredictLsq(vehicle, -probe, out _), unit)), 0.0);
+                }
+                return Math.Max(nm - Math.Abs(Axis(usedModel, a)), 0.0) / Axis(inertia, a);
+            }
+            return new double3(Left(0, mx), Left(1, my), Left(2, mz));
         }
 
         /// <summary>

@@ -10,6 +10,9 @@
  * that mode's commit button.
  */
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.MultiPass;
+using AdvancedFlightComputer.Features.RcsTranslation;
+using AdvancedFlightComputer.Features.Ui;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using KSA;
 
@@ -73,13 +76,14 @@ internal static partial class GuidanceWindow
 
     /// <summary>
     /// What the vehicle flies: the activity its controllers report, the live mode's name, method,
-    /// phase and numbers. Without a state nothing of guidance is live, only who holds the craft.
+    /// phase and numbers, with the RCS burn, the split run and the stock auto-burn that fly it. Without
+    /// a state nothing of guidance is live, only who holds the craft and those three.
     /// </summary>
     internal static ModeReadout ReadMode(Vehicle vehicle, VehicleAutopilotState? state)
     {
         ControlClaimant holder = VehicleControlOwnership.HolderOf(vehicle);
         GuidanceModeId? registered = null;
-        bool ascent = false, boostback = false, descent = false, machine = false, hover = false, sixDof = false;
+        bool ascent = false, boostback = false, descent = false, machine = false, hover = false, sixDof = false, stockLanding = false;
         GuidanceModeHooks? live = null;
         if (state is not null && ModActive)
         {
@@ -89,7 +93,7 @@ internal static partial class GuidanceWindow
                 {
                     case GuidanceModeId.AscentUpfg or GuidanceModeId.AscentGravityTurn: ascent = true; break;
                     case GuidanceModeId.Boostback: boostback = true; break;
-                    case GuidanceModeId.DeorbitLand: descent = true; break;
+                    case GuidanceModeId.DeorbitLand: descent = true; stockLanding = hooks.PhaseLabel(state) == GuidanceModes.DeorbitBurnStep; break;
                     case GuidanceModeId.GfoldHere: machine = true; break;
                     case GuidanceModeId.Hover: hover = true; break;
                     case GuidanceModeId.SixDofHere: sixDof = true; break;
@@ -110,6 +114,10 @@ internal static partial class GuidanceWindow
             RegisteredModeLive = registered,
             RegisteredStopOutcome = regDescriptor?.StopOutcome,
             RegisteredStopDetail = regDescriptor?.StopDetail,
+            LandingStockAuto = stockLanding,
+            MultiPassActive = MultiPassRegistry.Has(vehicle.Id),
+            RcsFlying = RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution rcs) && rcs.IsActive,
+            StockAutoOnNode = BurnModeInput.StockAutoOnNode(vehicle),
             ControlAcquired = holder != ControlClaimant.None,
             HoldsNoControl = holder != ControlClaimant.Guidance,
             ReleaseWouldAct = holder == ControlClaimant.Guidance,

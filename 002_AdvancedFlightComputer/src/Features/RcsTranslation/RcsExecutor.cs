@@ -6,7 +6,9 @@
  * the delta-v still to go and commands their pulse times for the next step. The delta-v the
  * thrusters delivered is summed from what they fired; the burn ends when it is flown (the burn
  * leaves the plan, as a stock burn does), when the thrusters run dry, or when the player or a
- * fault stops it.
+ * fault stops it. With ALIGN the attitude controller first turns the chosen axis onto the burn, and
+ * the thrusters push once it lies there. A part of the burn along an axis no thruster pushes along
+ * is left over when it is within the tolerance the burn is flown to.
  *
  * The probe measures each active thruster block's force, torque and flow; the allocator (the LP by
  * default) finds the duties that give the most force along a direction with no torque at the least
@@ -14,6 +16,7 @@
  * (Hold) and for the thruster axis that flies the burn cheapest turned onto it (Align).
  */
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Guidance;
 using Brutal.Numerics;
 using KSA;
 
@@ -47,6 +50,9 @@ internal static class RcsExecutor
 {
     /// <summary>The burn is flown when less than this is left, m/s.</summary>
     internal const double ToleranceMs = 0.01;
+
+    /// <summary>ALIGN pushes once the chosen axis lies this close to the burn, degrees.</summary>
+    internal const double AlignToleranceDeg = 1.0;
 
     /// <summary>Torque shortfall price per N·m, against one unit per newton of force won.</summary>
     private const double TorquePrice = 1e3;
@@ -140,6 +146,7 @@ internal static class RcsExecutor
         exec.Vehicle ??= vehicle;
         exec.Faulted = true;
         exec.End();
+        if (exec.ResolvedStrategy == RcsAttitudeStrategy.Align) AttitudeController.Release(vehicle);
         VehicleControlOwnership.Release(vehicle, ControlClaimant.RcsTranslation);
         _fired.Remove(vehicle.Id);
         exec.CleanupPending = true;
@@ -158,10 +165,11 @@ internal static class RcsExecutor
             Finish(vehicle, exec, flown: true);
             return;
         }
+        if (exec.ResolvedStrategy == RcsAttitudeStrategy.Align && Turning(vehicle, exec.ResolvedAxis, toGo)) return;
         if (Universe.GetElapsedSeconds() < exec.IgnitionSec) return;
 
         RcsProbe probe = Probe(vehicle);
-        double3 dirBody = double3.Normalize(Double3Ex.Transform(toGo, doubleQuat.Inverse(vehicle.Attitude)));
+        double3 dirBody = double3.Normalize(Flyable(in probe, Double3Ex.Transform(toGo, doubleQuat.Inverse(vehicle.Attitude))));
         double[] duty = new double[probe.Modules.Length];
         double forceN = Allocate(in probe, dirBody, exec.ResolvedAllocator, duty, out _);
         if (forceN <= 0)
@@ -176,6 +184,33 @@ internal static class RcsExecutor
         for (int i = 0; i < duty.Length; i++) pulse[i] = duty[i] * scale * dt;
         RcsCommandChannel.Write(vehicle, probe.Modules, pulse);
         _fired[vehicle.Id] = (probe.Modules, probe.Force, pulse);
+    }
+
+    // ALIGN: until the body axis lies on the burn (within AlignToleranceDeg) the attitude controller
+    // turns the craft the shortest way and nothing pushes; aligned, the controller lets go of the jets.
+    private static bool Turning(Vehicle vehicle, int axis, double3 toGo)
+    {
+        double3 dir = double3.Normalize(toGo), on = Double3Ex.Transform(Axes[axis], vehicle.Attitude);
+        double angle = Math.Acos(Math.Clamp(double3.Dot(on, dir), -1, 1));
+        if (angle <= AlignToleranceDeg * Math.PI / 180)
+        {
+            AttitudeController.Release(vehicle);
+            return false;
+        }
+        double3 about = double3.Cross(on, dir);
+        if (about.Length() < 1e-9) about = double3.Cross(on, Math.Abs(on.X) < 0.9 ? double3.UnitX : new double3(0, 1, 0));
+        doubleQuat turn = doubleQuat.CreateFromAxisAngle(double3.Normalize(about), angle);
+        AttitudeController.Steer(vehicle, doubleQuat.Concatenate(vehicle.Attitude, turn), double3.Zero, AttitudeController.Settings.Default);
+        return true;
+    }
+
+    // The to-go (body frame) less its parts along axes no thruster pushes along, when those parts are
+    // within the tolerance the burn is flown to; otherwise the to-go unchanged.
+    private static double3 Flyable(in RcsProbe probe, double3 dv)
+    {
+        double3 off = new(probe.AxisForceN[dv.X < 0 ? 1 : 0] > 0 ? 0 : dv.X,
+            probe.AxisForceN[dv.Y < 0 ? 3 : 2] > 0 ? 0 : dv.Y, probe.AxisForceN[dv.Z < 0 ? 5 : 4] > 0 ? 0 : dv.Z);
+        return off.Length() <= ToleranceMs ? dv - off : dv;
     }
 
     // Adds the delta-v of last tick's pulses that fired (the step that just ran) to the flown sum.
@@ -340,7 +375,7 @@ internal static class RcsExecutor
         if (!(dv > 0) || probe.Modules.Length == 0) return est;
         est.Valid = true;
         double mass = vehicle.TotalMass;
-        double3 dirBody = double3.Normalize(Double3Ex.Transform(dvCci, doubleQuat.Inverse(vehicle.Attitude)));
+        double3 dirBody = double3.Normalize(Flyable(in probe, Double3Ex.Transform(dvCci, doubleQuat.Inverse(vehicle.Attitude))));
         double holdForce = Allocate(in probe, dirBody, RcsAllocator.Lp, new double[probe.Modules.Length], out double holdFlow);
         if (holdForce > 0 && holdFlow > 0)
         {

@@ -1,9 +1,10 @@
 /*
- * Ends an RCS burn: the thrusters are released, the vehicle is let go and the record no longer
- * flies a burn (the burn stays in the plan). Cancel is the player's stop; RetryCleanup releases
+ * Ends an RCS burn: the thrusters (and, for ALIGN, the attitude controller) are released, the
+ * vehicle is let go and the record no longer flies a burn (the burn stays in the plan). Cancel is the player's stop; RetryCleanup releases
  * the thrusters of a faulted burn whose release failed.
  */
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.Guidance;
 using KSA;
 
 namespace AdvancedFlightComputer.Features.RcsTranslation;
@@ -19,6 +20,7 @@ internal static class RcsStop
     internal static void Stop(Vehicle vehicle, RcsExecution exec)
     {
         exec.End();
+        if (exec.ResolvedStrategy == RcsAttitudeStrategy.Align) AttitudeController.Release(vehicle);
         RcsExecutor.ForgetFired(vehicle);
         VehicleControlOwnership.Release(vehicle, ControlClaimant.RcsTranslation);
         RcsCommandChannel.Release(vehicle);

@@ -60,6 +60,22 @@ public sealed class LaunchPageTests
     }
 
     [Fact]
+    public void APeriapsisAboveTheApoapsisIsSwappedWithIt()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.PeKm = 400;
+        state.ApKm = 250;
+        state.AscentOwnAttitude = false;
+
+        OpenLaunch(host);
+        PressCommit(host);
+        var lines = host.Frame();
+        Assert.True(Shows(lines, "250 x 400 km"), string.Join("\n", lines));
+        Assert.Equal(GameHost.Radius + 250_000, AscentUpfgController.TargetOf(host.Vehicle, state).Radius, 6);
+    }
+
+    [Fact]
     public void TheGravityTurnMethodCannotFlyYetSoItsLaunchIsRefusedWithTheReason()
     {
         using var host = new GameHost();

@@ -45,7 +45,7 @@ internal static partial class GuidanceWindow
         if (_subject is not { } vehicle) return;
         AscentCutoffDone = AscentUpfgController.Last(vehicle) is { Phase: "CUTOFF" };
         var state = VehicleAutopilotState.For(vehicle);
-        _flownAscent = new FlownAscent(now.Body, now.PeKm, now.ApKm, state.PeKm, Math.Max(state.ApKm, state.PeKm));
+        _flownAscent = new FlownAscent(now.Body, now.PeKm, now.ApKm, Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm));
     }
 
     /// <summary>A new ascent starts: the last one's record and cutoff are forgotten.</summary>

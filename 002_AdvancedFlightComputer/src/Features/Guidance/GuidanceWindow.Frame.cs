@@ -43,7 +43,7 @@ internal static partial class GuidanceWindow
     /// <summary>Whether the console craft already flies the goal orbit of its settings.</summary>
     internal static bool GoalOrbitHolds(in SituationFacts f)
         => f.Where == CraftSituation.Orbit && _subject is { } vehicle && VehicleAutopilotState.TryGet(vehicle, out var state)
-           && PageText.GoalReached(f.PeKm, f.ApKm, state.PeKm, Math.Max(state.ApKm, state.PeKm));
+           && PageText.GoalReached(f.PeKm, f.ApKm, Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm));
 
     /// <summary>
     /// After the console: while a landing mode flies the craft, its fall is marked in the view

@@ -156,7 +156,7 @@ internal static class AscentUpfgController
         var stage = model.Stages[0];
         double floor = stage.DrainThrottle?.Minimum ?? 0.0;
         double thrustNow = vehicle.LitRockets().Sum(x => x.Thrust);
-        double peKm = f.State.PeKm, apKm = Math.Max(f.State.ApKm, f.State.PeKm);
+        double peKm = Math.Min(f.State.PeKm, f.State.ApKm), apKm = Math.Max(f.State.ApKm, f.State.PeKm);
         if (AscentEscapeGuard.ShouldCutForEscape(body.MeanRadius, peKm, apKm, body.Mu, r.Length(), double3.Dot(v, v), out _, out _))
         {
             f.Phase = "CUTOFF";
@@ -202,7 +202,7 @@ internal static class AscentUpfgController
     internal static UpfgTarget TargetOf(Vehicle vehicle, VehicleAutopilotState state)
     {
         var body = vehicle.Parent;
-        double rp = body.MeanRadius + state.PeKm * 1000.0;
+        double rp = body.MeanRadius + Math.Min(state.PeKm, state.ApKm) * 1000.0;
         double ra = body.MeanRadius + Math.Max(state.ApKm, state.PeKm) * 1000.0;
         double a = 0.5 * (rp + ra);
         double speed = Math.Sqrt(body.Mu * (2.0 / rp - 1.0 / a));

@@ -45,7 +45,7 @@ internal static class LaunchPage
         if (ctx.Flying)
         {
             DrawFlight(craft);
-            string reads = FlightView.LaunchReads(state.PeKm, Math.Max(state.ApKm, state.PeKm), state.IncDeg,
+            string reads = FlightView.LaunchReads(Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm), state.IncDeg,
                 ctx.Frame.Activity.LaunchArmed, state.AutoLaunch);
             if (ConsoleUi.Fold(FlightView.PlanLabel(reads), FlightView.PlanFoldId) && ctx.ToPlanForm())
             {
@@ -53,7 +53,7 @@ internal static class LaunchPage
                 // The ascent flies toward the orbit it was armed with: the plan reads it, the rows wait
                 // for the next launch.
                 ConsoleUi.Readout("METHOD", GuidanceModes.Of(MethodModes[(int)state.AscentMethod])?.MethodLabel ?? "");
-                ConsoleUi.Readout("TARGET", PageText.TargetOrbit(state.PeKm, Math.Max(state.ApKm, state.PeKm), state.IncDeg));
+                ConsoleUi.Readout("TARGET", PageText.TargetOrbit(Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm), state.IncDeg));
             }
         }
         else
@@ -134,7 +134,7 @@ internal static class LaunchPage
         double least = LaunchReach.LeastPlaneChangeDeg(lat, state.IncDeg);
         IParentBody body = craft.Parent;
         var facts = new ReachFacts(lat, state.IncDeg, least, least,
-            LaunchReach.PlaneChangeMs(body.Mu, body.MeanRadius + state.PeKm * 1000.0,
+            LaunchReach.PlaneChangeMs(body.Mu, body.MeanRadius + Math.Min(state.PeKm, state.ApKm) * 1000.0,
                 body.MeanRadius + Math.Max(state.ApKm, state.PeKm) * 1000.0, least),
             HasTarget: false);
         ConsoleUi.NoteShape("AfcLaunchReach", facts.OutOfReach ? 1 : 0);

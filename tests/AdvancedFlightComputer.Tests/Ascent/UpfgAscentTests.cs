@@ -1,3 +1,4 @@
+using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -59,6 +60,38 @@ public sealed class UpfgAscentTests
         Assert.Equal("", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
         GuidanceWindow.ForgetFlownAscent();
         Assert.False(GuidanceWindow.AscentCutoffDone);
+    }
+
+    [Fact]
+    public void LiftOffArmsAutoStageAndItsEngineDelayHoldsTheUpperEngine()
+    {
+        using var host = new GameHost();
+        var vehicle = host.Vehicle;
+        var state = VehicleAutopilotState.For(vehicle);
+        state.AscentOwnAttitude = false;
+        vehicle.Parts.SetPropellant(vehicle.Parts.Tanks.Modules.ToArray().Single(t => t.Parent.Id == "booster-tank"), 1_000); // 10 s of burn
+        StagingConfig.SetSequenceEngineOverride(vehicle, 1, 2f);
+        try
+        {
+            AscentUpfgController.Commit(vehicle);
+            double? dropped = null, lit = null;
+            for (int i = 0; i < 150 && lit == null; i++)
+            {
+                Program.RunFrame(0.1);
+                double now = Universe.GetElapsedSeconds();
+                if (dropped == null && !ReferenceEquals(host.Booster.Parent.Tree, vehicle.Parts)) dropped = now;
+                if (host.Upper.IsActive) lit = now;
+            }
+
+            Assert.True(StagingDetector.IsArmed(vehicle));
+            Assert.NotNull(dropped);
+            Assert.Equal(2.0, lit!.Value - dropped!.Value, 0.15);
+            Assert.True(AscentUpfgController.Flies(vehicle));
+        }
+        finally
+        {
+            StagingConfig.ClearSequenceEngineOverride(vehicle, 1);
+        }
     }
 
     [Theory]

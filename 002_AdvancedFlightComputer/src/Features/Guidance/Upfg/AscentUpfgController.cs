@@ -1,14 +1,16 @@
 /*
  * The CAT-S / UPFG ascent: the controller behind the AscentUpfg mode. A commit on the pad arms the
  * launch; with AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
- * fires and the craft climbs straight up until it clears the turn-start height, then UPFG steers it
- * to the target orbit's periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its
- * inclination, passing every vehicle tick from the vehicle's state; the pointing goes to AFC's
- * attitude controller (AFC ATTITUDE CONTROL) or to the stock flight computer's hold. Near the end the terminal
- * cutoff picks the throttle that meets the target energy, the escape guard cuts an overrun, and at
+ * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft climbs
+ * straight up until it clears the turn-start height, then UPFG steers it to the target orbit's
+ * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
+ * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
+ * ATTITUDE CONTROL) or to the stock flight computer's hold. Near the end the terminal cutoff picks the throttle that meets the target energy, the escape guard cuts an overrun, and at
  * cutoff the engines go to idle and the mode ends. Each tick's pitch, heading and throttle are kept
  * for the page and the run to print.
  */
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using Brutal.Numerics;
 using KSA;
@@ -94,13 +96,11 @@ internal static class AscentUpfgController
 
         if (f.Phase == "ARMED")
         {
-            // Lift-off: the first row fires under full throttle.
+            // Lift-off: the first row fires under full throttle, and AutoStage arms to stage the rest.
             if (!vehicle.LitRockets().Any()) vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+            if (f.State.AutoStage && SharedVehicleHooks.AutoStageEnabled) StagingDetector.Arm(vehicle, true);
             f.Phase = "VERTICAL";
         }
-        // A burnt-out stage gives way to the next row.
-        if (!vehicle.LitRockets().Any() && f.Phase != "CUTOFF")
-            vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
 
         if (f.Phase == "VERTICAL")
         {

@@ -492,12 +492,14 @@ public static class ImGui
     public static void Text(ReadOnlySpan<char> text) => Text(text.ToString());
     public static void TextColored(float4 color, ReadOnlySpan<char> text) => Text(text.ToString());
 
-    /// <summary>A float field: recorded with its value; nothing is typed into it, so it never changes.</summary>
+    /// <summary>A float field: recorded with its value; a queued <c>&lt;label or id&gt;=&lt;number&gt;</c> types into it.</summary>
     public static bool InputFloat(string label, ref float value, float step, float stepFast, string format)
     {
         Item(new float2(_nextItemWidth, GetFontSize()));
-        ImGuiHost.Record($"[input] {ImGuiHost.LabelOf(label)} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
-        return false;
+        bool typed = ImGuiHost.TakeTyped(label, out double number);
+        if (typed) value = (float)number;
+        ImGuiHost.Record($"[input] {ImGuiHost.InvisibleLabel(label)} = {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}{Mark(typed)}");
+        return typed;
     }
 
     /// <summary>No field is ever edited here.</summary>

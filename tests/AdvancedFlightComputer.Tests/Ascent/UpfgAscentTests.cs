@@ -94,6 +94,25 @@ public sealed class UpfgAscentTests
         }
     }
 
+    [Fact]
+    public void GLimitCapsTheAscentsAcceleration()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.AscentOwnAttitude = false;
+        state.GLimitEnabled = true;
+        state.GLimitG = 1.5;
+        AscentUpfgController.Commit(host.Vehicle);
+        double most = 0;
+        for (int i = 0; i < 200 && AscentUpfgController.Flies(host.Vehicle); i++)
+        {
+            Program.RunFrame(0.5);
+            double thrust = host.Vehicle.LitRockets().Sum(x => x.Thrust) * host.Vehicle.Throttle;
+            most = Math.Max(most, thrust / host.Vehicle.TotalMass / 9.80665);
+        }
+        Assert.InRange(most, 1.3, 1.51);
+    }
+
     [Theory]
     [InlineData(0.0, false, 90.0)]   // equatorial, eastward
     [InlineData(30.0, false, 60.0)]  // ascending: north of east

@@ -5,9 +5,10 @@
  * straight up until it clears the turn-start height, then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
  * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
- * ATTITUDE CONTROL) or to the stock flight computer's hold. Near the end the terminal cutoff picks the throttle that meets the target energy, the escape guard cuts an overrun, and at
- * cutoff the engines go to idle and the mode ends. Each tick's pitch, heading and throttle are kept
- * for the page and the run to print.
+ * ATTITUDE CONTROL) or to the stock flight computer's hold. G-LIMIT caps the throttle throughout.
+ * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
+ * guard cuts an overrun, and at cutoff the engines go to idle and the mode ends. Each tick's pitch,
+ * heading and throttle are kept for the page and the run to print.
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.AutoStage;
@@ -122,6 +123,10 @@ internal static class AscentUpfgController
             _flights.Remove(vehicle);
             return;
         }
+        // G-LIMIT caps the acceleration at MAX ACCELERATION (standard g).
+        double fullThrust = vehicle.LitRockets().Sum(x => x.Thrust);
+        if (f.State.GLimitEnabled && fullThrust > 0)
+            f.Throttle = Math.Min(f.Throttle, f.State.GLimitG * 9.80665 * vehicle.TotalMass / fullThrust);
         vehicle.Throttle = (float)f.Throttle;
         var pointing = Vehicle.PointingAlong(f.Direction);
         // AFC's attitude controller steers to the pointing (gimbals, fins when allowed, then RCS);

@@ -113,6 +113,25 @@ public sealed class UpfgAscentTests
         Assert.InRange(most, 1.3, 1.51);
     }
 
+    [Fact]
+    public void ForceRollHoldsTheRollAngleOnceTheCraftTurns()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.AscentOwnAttitude = false;
+        state.ForceRoll = true;
+        state.ForceRollDeg = 90;
+        AscentUpfgController.Commit(host.Vehicle);
+        for (int i = 0; i < 60; i++) Program.RunFrame(0.5);
+        Assert.Equal("UPFG", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+
+        var attitude = host.Vehicle.Attitude;
+        double3 up = double3.Normalize(host.Vehicle.PositionCci);
+        double3 x = Double3Ex.Transform(double3.UnitX, attitude);
+        double3 leansUp = double3.Normalize(up - double3.Dot(up, x) * x);
+        Assert.Equal(1.0, double3.Dot(Double3Ex.Transform(double3.UnitY, attitude), leansUp), 3);
+    }
+
     [Theory]
     [InlineData(0.0, false, 90.0)]   // equatorial, eastward
     [InlineData(30.0, false, 60.0)]  // ascending: north of east

@@ -5,7 +5,8 @@
  * straight up until it clears the turn-start height, then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
  * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
- * ATTITUDE CONTROL) or to the stock flight computer's hold. G-LIMIT caps the throttle throughout.
+ * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
+ * ROLL on. G-LIMIT caps the throttle throughout.
  * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
  * guard cuts an overrun, and at cutoff the engines go to idle and the mode ends. Each tick's pitch,
  * heading and throttle are kept for the page and the run to print.
@@ -128,7 +129,7 @@ internal static class AscentUpfgController
         if (f.State.GLimitEnabled && fullThrust > 0)
             f.Throttle = Math.Min(f.Throttle, f.State.GLimitG * 9.80665 * vehicle.TotalMass / fullThrust);
         vehicle.Throttle = (float)f.Throttle;
-        var pointing = Vehicle.PointingAlong(f.Direction);
+        var pointing = f.State.ForceRoll ? Rolled(f.Direction, up, f.State.ForceRollDeg) : Vehicle.PointingAlong(f.Direction);
         // AFC's attitude controller steers to the pointing (gimbals, fins when allowed, then RCS);
         // otherwise the stock flight computer holds it.
         if (f.State.AscentOwnAttitude)
@@ -177,6 +178,20 @@ internal static class AscentUpfgController
             return;
         }
         f.Throttle = throttle;
+    }
+
+    /// <summary>
+    /// FORCE ROLL: the pointing along <paramref name="direction"/> rolled <paramref name="rollDeg"/>
+    /// about it from the attitude whose third axis leans up; straight up there is nothing to roll from.
+    /// </summary>
+    private static doubleQuat Rolled(double3 direction, double3 up, double rollDeg)
+    {
+        double3 x = double3.Normalize(direction);
+        double3 z0 = double3.NormalizeOrZero(up - double3.Dot(up, x) * x);
+        if (z0 == double3.Zero) return Vehicle.PointingAlong(direction);
+        double a = rollDeg * Math.PI / 180.0;
+        double3 y = Math.Cos(a) * double3.Cross(z0, x) + Math.Sin(a) * z0;
+        return doubleQuat.FromAxes(x, y, double3.Cross(x, y));
     }
 
     private static AscentCommand Command(Flight f, double3 r, double3 v, double altitude)

@@ -1,3 +1,4 @@
+using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -59,6 +60,76 @@ public sealed class UpfgAscentTests
         Assert.Equal("", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
         GuidanceWindow.ForgetFlownAscent();
         Assert.False(GuidanceWindow.AscentCutoffDone);
+    }
+
+    [Fact]
+    public void LiftOffArmsAutoStageAndItsEngineDelayHoldsTheUpperEngine()
+    {
+        using var host = new GameHost();
+        var vehicle = host.Vehicle;
+        var state = VehicleAutopilotState.For(vehicle);
+        state.AscentOwnAttitude = false;
+        vehicle.Parts.SetPropellant(vehicle.Parts.Tanks.Modules.ToArray().Single(t => t.Parent.Id == "booster-tank"), 1_000); // 10 s of burn
+        StagingConfig.SetSequenceEngineOverride(vehicle, 1, 2f);
+        try
+        {
+            AscentUpfgController.Commit(vehicle);
+            double? dropped = null, lit = null;
+            for (int i = 0; i < 150 && lit == null; i++)
+            {
+                Program.RunFrame(0.1);
+                double now = Universe.GetElapsedSeconds();
+                if (dropped == null && !ReferenceEquals(host.Booster.Parent.Tree, vehicle.Parts)) dropped = now;
+                if (host.Upper.IsActive) lit = now;
+            }
+
+            Assert.True(StagingDetector.IsArmed(vehicle));
+            Assert.NotNull(dropped);
+            Assert.Equal(2.0, lit!.Value - dropped!.Value, 0.15);
+            Assert.True(AscentUpfgController.Flies(vehicle));
+        }
+        finally
+        {
+            StagingConfig.ClearSequenceEngineOverride(vehicle, 1);
+        }
+    }
+
+    [Fact]
+    public void GLimitCapsTheAscentsAcceleration()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.AscentOwnAttitude = false;
+        state.GLimitEnabled = true;
+        state.GLimitG = 1.5;
+        AscentUpfgController.Commit(host.Vehicle);
+        double most = 0;
+        for (int i = 0; i < 200 && AscentUpfgController.Flies(host.Vehicle); i++)
+        {
+            Program.RunFrame(0.5);
+            double thrust = host.Vehicle.LitRockets().Sum(x => x.Thrust) * host.Vehicle.Throttle;
+            most = Math.Max(most, thrust / host.Vehicle.TotalMass / 9.80665);
+        }
+        Assert.InRange(most, 1.3, 1.51);
+    }
+
+    [Fact]
+    public void ForceRollHoldsTheRollAngleOnceTheCraftTurns()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.AscentOwnAttitude = false;
+        state.ForceRoll = true;
+        state.ForceRollDeg = 90;
+        AscentUpfgController.Commit(host.Vehicle);
+        for (int i = 0; i < 60; i++) Program.RunFrame(0.5);
+        Assert.Equal("UPFG", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+
+        var attitude = host.Vehicle.Attitude;
+        double3 up = double3.Normalize(host.Vehicle.PositionCci);
+        double3 x = Double3Ex.Transform(double3.UnitX, attitude);
+        double3 leansUp = double3.Normalize(up - double3.Dot(up, x) * x);
+        Assert.Equal(1.0, double3.Dot(Double3Ex.Transform(double3.UnitY, attitude), leansUp), 3);
     }
 
     [Theory]

@@ -1,14 +1,18 @@
 /*
  * The CAT-S / UPFG ascent: the controller behind the AscentUpfg mode. A commit on the pad arms the
  * launch; with AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
- * fires and the craft climbs straight up until it clears the turn-start height, then UPFG steers it
- * to the target orbit's periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its
- * inclination, passing every vehicle tick from the vehicle's state; the pointing goes to AFC's
- * attitude controller (AFC ATTITUDE CONTROL) or to the stock flight computer's hold. Near the end the terminal
- * cutoff picks the throttle that meets the target energy, the escape guard cuts an overrun, and at
- * cutoff the engines go to idle and the mode ends. Each tick's pitch, heading and throttle are kept
- * for the page and the run to print.
+ * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft climbs
+ * straight up until it clears the turn-start height, then UPFG steers it to the target orbit's
+ * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
+ * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
+ * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
+ * ROLL on. G-LIMIT caps the throttle throughout.
+ * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
+ * guard cuts an overrun, and at cutoff the engines go to idle and the mode ends. Each tick's pitch,
+ * heading and throttle are kept for the page and the run to print.
  */
+using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using Brutal.Numerics;
 using KSA;
@@ -94,13 +98,11 @@ internal static class AscentUpfgController
 
         if (f.Phase == "ARMED")
         {
-            // Lift-off: the first row fires under full throttle.
+            // Lift-off: the first row fires under full throttle, and AutoStage arms to stage the rest.
             if (!vehicle.LitRockets().Any()) vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+            if (f.State.AutoStage && SharedVehicleHooks.AutoStageEnabled) StagingDetector.Arm(vehicle, true);
             f.Phase = "VERTICAL";
         }
-        // A burnt-out stage gives way to the next row.
-        if (!vehicle.LitRockets().Any() && f.Phase != "CUTOFF")
-            vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
 
         if (f.Phase == "VERTICAL")
         {
@@ -122,8 +124,12 @@ internal static class AscentUpfgController
             _flights.Remove(vehicle);
             return;
         }
+        // G-LIMIT caps the acceleration at MAX ACCELERATION (standard g).
+        double fullThrust = vehicle.LitRockets().Sum(x => x.Thrust);
+        if (f.State.GLimitEnabled && fullThrust > 0)
+            f.Throttle = Math.Min(f.Throttle, f.State.GLimitG * 9.80665 * vehicle.TotalMass / fullThrust);
         vehicle.Throttle = (float)f.Throttle;
-        var pointing = Vehicle.PointingAlong(f.Direction);
+        var pointing = f.State.ForceRoll ? Rolled(f.Direction, up, f.State.ForceRollDeg) : Vehicle.PointingAlong(f.Direction);
         // AFC's attitude controller steers to the pointing (gimbals, fins when allowed, then RCS);
         // otherwise the stock flight computer holds it.
         if (f.State.AscentOwnAttitude)
@@ -156,7 +162,7 @@ internal static class AscentUpfgController
         var stage = model.Stages[0];
         double floor = stage.DrainThrottle?.Minimum ?? 0.0;
         double thrustNow = vehicle.LitRockets().Sum(x => x.Thrust);
-        double peKm = f.State.PeKm, apKm = Math.Max(f.State.ApKm, f.State.PeKm);
+        double peKm = Math.Min(f.State.PeKm, f.State.ApKm), apKm = Math.Max(f.State.ApKm, f.State.PeKm);
         if (AscentEscapeGuard.ShouldCutForEscape(body.MeanRadius, peKm, apKm, body.Mu, r.Length(), double3.Dot(v, v), out _, out _))
         {
             f.Phase = "CUTOFF";
@@ -172,6 +178,20 @@ internal static class AscentUpfgController
             return;
         }
         f.Throttle = throttle;
+    }
+
+    /// <summary>
+    /// FORCE ROLL: the pointing along <paramref name="direction"/> rolled <paramref name="rollDeg"/>
+    /// about it from the attitude whose third axis leans up; straight up there is nothing to roll from.
+    /// </summary>
+    private static doubleQuat Rolled(double3 direction, double3 up, double rollDeg)
+    {
+        double3 x = double3.Normalize(direction);
+        double3 z0 = double3.NormalizeOrZero(up - double3.Dot(up, x) * x);
+        if (z0 == double3.Zero) return Vehicle.PointingAlong(direction);
+        double a = rollDeg * Math.PI / 180.0;
+        double3 y = Math.Cos(a) * double3.Cross(z0, x) + Math.Sin(a) * z0;
+        return doubleQuat.FromAxes(x, y, double3.Cross(x, y));
     }
 
     private static AscentCommand Command(Flight f, double3 r, double3 v, double altitude)
@@ -202,7 +222,7 @@ internal static class AscentUpfgController
     internal static UpfgTarget TargetOf(Vehicle vehicle, VehicleAutopilotState state)
     {
         var body = vehicle.Parent;
-        double rp = body.MeanRadius + state.PeKm * 1000.0;
+        double rp = body.MeanRadius + Math.Min(state.PeKm, state.ApKm) * 1000.0;
         double ra = body.MeanRadius + Math.Max(state.ApKm, state.PeKm) * 1000.0;
         double a = 0.5 * (rp + ra);
         double speed = Math.Sqrt(body.Mu * (2.0 / rp - 1.0 / a));

@@ -622,10 +622,10 @@ public static class OrbitalTransfers
 
     /// <summary>
     /// The aim offset at the sphere of influence for a hyperbola of periapsis
-    /// <paramref name="periapsisRadius"/>: b = rp sqrt(1 + 2 mu / (rp vinf^2)).
+    /// <paramref name="periapsisRadius"/> and excess speed vinf: h / v there, b = rp sqrt((vinf^2 + 2 mu / rp) / (vinf^2 + 2 mu / soi)).
     /// </summary>
     public static double ImpactParameterAtSoiEntry(double mu, double sphereOfInfluence, double vInfinity, double periapsisRadius)
-        => periapsisRadius * Math.Sqrt(1 + 2 * mu / (periapsisRadius * vInfinity * vInfinity));
+        => periapsisRadius * Math.Sqrt((vInfinity * vInfinity + 2 * mu / periapsisRadius) / (vInfinity * vInfinity + 2 * mu / sphereOfInfluence));
 
     /// <summary>
     /// Zero-revolution Lambert solve from <paramref name="r1"/> to <paramref name="r2"/> in

@@ -225,6 +225,27 @@ public class TransferTests
         finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
     }
 
+    [Fact]
+    public void AFlybyDepartureAimsAtTheAskedPeriapsisWhereItsConicAtTheMoonBegins()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host, inclinationDeg: 5);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        try
+        {
+            Solve(host, moon);
+            HohmannFlybyUI.Enabled = true;
+            HohmannFlybyUI.PeriapsisAltitudeM = 100_000;
+            Assert.True(HohmannFlybyUI.TryGetArmed(host.Vehicle, out var armed));
+            // The page's preview follows the departure into the moon's sphere: its periapsis is the asked one.
+            var preview = HohmannFlybyUI.BuildPreview(host.Vehicle, moon, moon, armed, out _, surface: false);
+            Assert.True(CourseCorrector.OnCourse(preview.PeriapsisRadius!.Value, moon, 100_000), $"{preview.PeriapsisRadius}");
+        }
+        finally { TransferSession.CancelAll(); HohmannFlybyUI.Reset(); }
+    }
+
 
     [Fact]
     public void AFlybyDepartureIsFollowedUpOnceItsBurnIsFlown()

@@ -1,9 +1,9 @@
 /*
  * Aims a departure at a moon's periapsis instead of its centre. The transfer arc is the Lambert
- * arc from the craft at the burn time to a point beside the moon at arrival, offset by the impact
- * parameter that a hyperbola of the asked periapsis radius needs at the arc's arrival excess
- * speed, on the asked side. The offset changes the excess speed, so the aim is repeated a few
- * times.
+ * arc from the craft at the burn time to a point beside the moon at arrival, moved until the arc
+ * enters the moon's sphere offset by the impact parameter that a hyperbola of the asked periapsis
+ * radius needs there at the arc's excess speed, on the asked side. The offset changes the arc, so
+ * the aim is repeated a few times.
  */
 using Brutal.Numerics;
 using KSA;
@@ -56,8 +56,13 @@ internal static class FlybyTargeting
             speed = relative.Length();
             if (!double.IsFinite(speed) || speed <= 0) return new(null, "No transfer arc for this departure and transit.");
             if (i == iterations) break;
-            impact = OrbitalTransfers.ImpactParameterAtSoiEntry(moon.Mu, moon.SphereOfInfluence, speed, periapsisRadius);
-            var next = moonAt.PositionCci + impact * SideDirection(side, relative, moonAt, moonOrbit);
+            // The moon's conic starts where the arc enters its sphere: the offset is set there.
+            var (at, approach) = SphereEntry(Orbit.CreateFromStateCci(orbit.Parent, start, craft.PositionCci, v1), moonOrbit,
+                moon.SphereOfInfluence, start, arrival);
+            double excess = Math.Sqrt(Math.Max(0, double3.Dot(approach, approach) - 2 * moon.Mu / moon.SphereOfInfluence));
+            impact = OrbitalTransfers.ImpactParameterAtSoiEntry(moon.Mu, moon.SphereOfInfluence, excess, periapsisRadius);
+            var across = at - double3.Dot(at, Double3Ex.Normalized(approach)) * Double3Ex.Normalized(approach);
+            var next = aim + impact * SideDirection(side, approach, moonAt, moonOrbit) - across;
             change = (next - aim).Length();
             aim = next;
         }
@@ -65,6 +70,23 @@ internal static class FlybyTargeting
         var dvVlf = Double3Ex.Transform(dvCci, QuaternionEx.Inverse(craft.GetVlf2ParentCci().OrIdentity()));
         return new(new FlybyResult(dvVlf, dvCci, start, transit.Seconds(), speed, periapsisRadius, change < SettledM,
             impact, change, arrival), "");
+    }
+
+    // The arc's position and velocity relative to the moon where it enters the moon's sphere
+    // (bisection between the burn, outside, and the arrival, inside).
+    private static (double3 Position, double3 Velocity) SphereEntry(Orbit arc, Orbit moonOrbit, double sphere, UniverseTime from, UniverseTime to)
+    {
+        (double3, double3) Relative(UniverseTime t)
+        {
+            StateVectors craft = arc.GetStateVectorsAt(t), moon = moonOrbit.GetStateVectorsAt(t);
+            return (craft.PositionCci - moon.PositionCci, craft.VelocityCci - moon.VelocityCci);
+        }
+        for (int k = 0; k < 60; k++)
+        {
+            var mid = from + (to - from) * 0.5;
+            if (Relative(mid).Item1.Length() > sphere) from = mid; else to = mid;
+        }
+        return Relative(to);
     }
 
     // Unit vector across the approach: towards the parent (inner), away (outer), or along the

@@ -64,7 +64,7 @@ public class Burn
     public Vehicle Vehicle { get; }
     public UniverseTime Time { get; }
     public UniverseTime ImpulseTime => Time;
-    public double3 DeltaVVlf { get; }
+    public double3 DeltaVVlf { get; private set; }
     public FlightPlan? FlightPlan { get; set; }
     /// <summary>Whether the burn's editing gizmo shows on the map.</summary>
     public bool IsGizmoActive { get; set; } = true;
@@ -91,12 +91,22 @@ public class Burn
     /// <summary>A child burn of a departure burn (drawn under its parent).</summary>
     public bool ParentDepartureBurn { get; set; }
 
-    /// <summary>The burn editor window's content: the burn's delta-v and time.</summary>
+    /// <summary>
+    /// The burn editor window's content: the burn's delta-v and time, and when editable its prograde
+    /// delta-v (a typed value moves the burn: its forecast is made again and the computer loads it anew).
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DrawBurnEditorWindowContent(Vehicle vehicle, FlightComputer flightComputer, bool editable, bool detached)
     {
         Brutal.ImGuiApi.ImGui.Text(string.Format(System.Globalization.CultureInfo.InvariantCulture,
             "Burn {0:F1} m/s at T{1:+0;-0} s", DeltaVVlf.Length(), (Time - Universe.GetElapsedTime()).Seconds()));
+        double prograde = DeltaVVlf.X;
+        if (!editable || FlightPlan is not { Patches.Count: > 0 } plan
+            || !Brutal.ImGuiApi.ImGui.InputDouble("PROGRADE##BurnPrograde", ref prograde)) return;
+        DeltaVVlf = new double3(prograde, DeltaVVlf.Y, DeltaVVlf.Z);
+        FlightPlan = Create(default, Time.Seconds(), DeltaVVlf, plan.Patches[0], vehicle).FlightPlan;
+        flightComputer.RemoveBurn(this);
+        flightComputer.AddBurn(this);
     }
 
     // map drawing (area: map)
@@ -261,7 +271,10 @@ public sealed class FlightComputer
             target.DeltaVAccumCci = float3.Pack(double3.Unpack(target.DeltaVAccumCci) + dvCci);
     }
 
-    /// <summary>Ends the loaded burn (completed or out of propellant): it leaves the plan, the mode goes manual.</summary>
+    /// <summary>
+    /// Ends the loaded burn (completed or out of propellant): it leaves the plan, the mode goes manual
+    /// and the plan's next burn is loaded.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseBurn(Vehicle vehicle)
     {
@@ -269,6 +282,7 @@ public sealed class FlightComputer
         Burn = null;
         BurnMode = FlightComputerBurnMode.Manual;
         vehicle.Throttle = 0f;
+        LoadFirstBurn();
     }
 
     // ---- attitude control: configuration state that a run or a test sets (nothing here turns the

@@ -217,6 +217,8 @@ public class TransferTests
             var until = DateTime.UtcNow.AddSeconds(30);
             while (TransferSession.CorrectionCalculating && DateTime.UtcNow < until) Thread.Sleep(5);
             TransferSession.Tick();
+            // Made, it is offered no more, though its burn is only queued yet.
+            Assert.False(TransferSession.CorrectionOffered);
             // The correction burn is queued for the flight computer as CREATE BURN queues the departure,
             // solved on the transfer orbit: after the departure, not on the parking orbit before it.
             Assert.Equal(offered ? 1 : 0, InputEvents.BurnUpdateBuffer.Count(u => u.AddBurn));

@@ -238,7 +238,6 @@ internal static class TransferSession
         // Only one candidate cell is tried per call, spreading the plan builds over several calls.
         if (_bestAttempts is { } attempts) ValidateNextBest(attempts);
         if (_refine is { IsDone: true }) FinishRefine();
-        if (_correction is { IsDone: true }) FinishCorrection();
 
         // Stock's burn can be destroyed behind our back. Forget it so the next burn is not
         // appended to a dead list; once it is flown, the session ends unless passes carry it.
@@ -264,6 +263,8 @@ internal static class TransferSession
             && (Source == null
                 || !Source.FlightComputer.BurnPlan.TryGetBurn(_correctionBurn)))
             _correctionBurn = null;
+        // After that check: a correction finished now is queued, not yet in the plan.
+        if (_correction is { IsDone: true }) FinishCorrection();
     }
 
     // Whether the departure burn is one of this mod's scheduled transfer passes.

@@ -7,7 +7,8 @@
 // collisions beyond resting on the ground). A vehicle resting on the surface stays there until its
 // thrust beats its weight. The stock auto-burn points the vehicle along the burn outright and fires
 // until the burn's delta-v is delivered or the propellant runs out, in AutoBurn and in Auto (from the
-// loaded burn's time). The flight computer's
+// loaded burn's time), then loads the plan's next burn; the burn editor takes a typed prograde
+// delta-v. The flight computer's
 // attitude-control settings (which system steers each axis, RCS mode, deadband, authorities) are
 // plain state.
 using System.Runtime.CompilerServices;

@@ -217,12 +217,35 @@ public class TransferTests
             var until = DateTime.UtcNow.AddSeconds(30);
             while (TransferSession.CorrectionCalculating && DateTime.UtcNow < until) Thread.Sleep(5);
             TransferSession.Tick();
+            // Made, it is offered no more, though its burn is only queued yet.
+            Assert.False(TransferSession.CorrectionOffered);
             // The correction burn is queued for the flight computer as CREATE BURN queues the departure,
             // solved on the transfer orbit: after the departure, not on the parking orbit before it.
             Assert.Equal(offered ? 1 : 0, InputEvents.BurnUpdateBuffer.Count(u => u.AddBurn));
             Assert.All(InputEvents.BurnUpdateBuffer.Where(u => u.AddBurn), u => Assert.True(u.Burn!.Time > burn.Time));
         }
         finally { TransferSession.CancelAll(); InputEvents.BurnUpdateBuffer.Clear(); }
+    }
+
+    [Fact]
+    public void AFlybyDepartureAimsAtTheAskedPeriapsisWhereItsConicAtTheMoonBegins()
+    {
+        using var host = new GameHost();
+        host.Orbit(Altitude);
+        var moon = AddMoon(host, inclinationDeg: 5);
+        HohmannMultiPassUI.Reset();
+        HohmannFlybyUI.Reset();
+        try
+        {
+            Solve(host, moon);
+            HohmannFlybyUI.Enabled = true;
+            HohmannFlybyUI.PeriapsisAltitudeM = 100_000;
+            Assert.True(HohmannFlybyUI.TryGetArmed(host.Vehicle, out var armed));
+            // The page's preview follows the departure into the moon's sphere: its periapsis is the asked one.
+            var preview = HohmannFlybyUI.BuildPreview(host.Vehicle, moon, moon, armed, out _, surface: false);
+            Assert.True(CourseCorrector.OnCourse(preview.PeriapsisRadius!.Value, moon, 100_000), $"{preview.PeriapsisRadius}");
+        }
+        finally { TransferSession.CancelAll(); HohmannFlybyUI.Reset(); }
     }
 
 

@@ -113,7 +113,7 @@ public class LandNowTests
         using var host = new GameHost();
         host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + 500, 0, 0), double3.Zero);
         Assert.False(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false));
-        Assert.Contains("G-FOLD FAILED TO START", GuidanceWindow.RefusedLine);
+        Assert.Equal("REFUSED: G-FOLD: NO LIT ENGINE", GuidanceWindow.RefusedLine);
         Assert.Null(LandingGuidanceController.FlightOf(host.Vehicle));
     }
 

@@ -7,8 +7,9 @@
  * LARGE BOOSTBACK FROM first SETTLES (a settling burn of SETTLING BURN seconds on the lit engine),
  * a smaller one turns with the engine off. The SLEW turns the pointing at SLEW RATE onto the
  * burn's first direction, the solve being renewed from the state the craft has while it turns;
- * the BURN flies the solved steering by its clock and cuts at its duration or once the predicted
- * impact comes onto the site. Then the booster GLIDEs engine first (FALL without air) and the mode
+ * the BURN flies the solved steering by its clock and cuts once the predicted impact reaches the
+ * site (on it, or just past it), not at the solved duration: a burn that lit off its direction
+ * goes on until its impact comes back. Then the booster GLIDEs engine first (FALL without air) and the mode
  * ends when it rests on the ground; with air, the retro burn that follows (EntryHere) is
  * committed through the hub once the booster falls. The prediction is drag-free: the stand-in
  * and the solve carry no aero model of the booster. Each tick's phase, throttle and pointing are
@@ -152,6 +153,7 @@ internal static class BoostbackController
                     {
                         // The burn flies the last solve, in the frame it was solved in, by its own clock from now.
                         f.BurnStart = now;
+                        f.MissM = Miss(vehicle, f);
                         Next(f, "BURN", now);
                     }
                 }
@@ -162,8 +164,13 @@ internal static class BoostbackController
                     double tau = now - f.BurnStart;
                     BoostbackShooter.SteeringAt(solved.Frame, solved.Result.Parameters, tau, out double dx, out double dy, out double dz);
                     f.Pointing = new double3(dx, dy, dz);
+                    double before = f.MissM;
                     f.MissM = Miss(vehicle, f);
-                    if (tau >= solved.Result.Parameters.Duration || f.MissM <= OnSiteM || !vehicle.LitRockets().Any())
+                    // The impact reaches the site: within the tolerance or half the last tick's step (a tick moves it
+                    // further than the tolerance), or past it, where the miss grows again, once within GLIDE ONLY WITHIN
+                    // or past the solved duration.
+                    bool passed = f.MissM > before && (before <= f.State.BoostbackGlideMissKm * 1000 || tau >= solved.Result.Parameters.Duration);
+                    if (f.MissM <= Math.Max(OnSiteM, (before - f.MissM) / 2) || passed || !vehicle.LitRockets().Any())
                         Next(f, f.HasAir ? "GLIDE" : "FALL", now);
                     else
                         throttle = 1;

@@ -320,6 +320,9 @@ internal static partial class GuidanceWindow
         {
             if (!LiveHooks(VehicleAutopilotState.For(vehicle)).Any())
                 VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
+            // A controller's own refusal (its reason in capitals, e.g. NO LIT ENGINE) is shown as the reason, not as an error.
+            if (ex is InvalidOperationException && ex.Message == ex.Message.ToUpperInvariant())
+                return Refuse(vehicle, mode, label + ": " + ex.Message);
             NoteFailure(vehicle, label, ex);
             return Refuse(vehicle, mode, label + " FAILED TO START");
         }

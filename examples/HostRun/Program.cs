@@ -253,5 +253,7 @@ static void PrintVehicle(Vehicle v)
         .Select(b => $"({b.PositionAsmb.X:F0},{b.ThrustDirectionAsmb.Y:F0},{b.ThrustDirectionAsmb.Z:F0}) {pulses[b.StatesIdx].CommandPulseTime:F3} s");
     var gimbals = v.Parts.Modules.Get<GimbalController>().ToArray().Select(g => $"({g.Command.X:F2},{g.Command.Y:F2})");
     var fins = v.Parts.Modules.Get<AeroSurface>().ToArray().Where(s => s.IsControl).Select(s => $"{s.DeflectionDeg:F1} deg");
-    Console.WriteLine($"  attitude: rcs pulses [{string.Join("; ", firing)}], gimbals [{string.Join("; ", gimbals)}], fins [{string.Join("; ", fins)}]");
+    var legs = v.Parts.Modules.Get<KeyframeAnimationModule>().ToArray().Select(a => a.TimeGoal > 0 ? "down" : "up");
+    var lit = v.Parts.Modules.Get<EngineController>().ToArray().Where(e => e.IsActive).Select(e => e.Parent.Id);
+    Console.WriteLine($"  attitude: rcs pulses [{string.Join("; ", firing)}], gimbals [{string.Join("; ", gimbals)}], fins [{string.Join("; ", fins)}], legs [{string.Join("; ", legs)}], lit [{string.Join("; ", lit)}]");
 }

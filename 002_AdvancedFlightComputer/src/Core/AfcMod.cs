@@ -191,6 +191,7 @@ internal sealed class AfcMod
         GuidanceWindow.RegisterMode(DeorbitLandController.Hooks()); // Land: the DEORBIT + LAND controller joins the guidance hub
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += DeorbitLandController.Tick; // Land: DEORBIT + LAND flies on the vehicle tick
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += SixDofTouchdownController.Tick; // Land: the 6-DoF TOUCHDOWN (SixDofHere's hooks, with the catch, in LandingGuidanceController.Register)
+        if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += GuidanceWindow.TickLandingLegs; // Land: the legs deploy in every landing (its engine group lights on its commit)
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += RcsDriverPatch.TickVehicle; // RCS translation: flies the burn
         if (SharedVehicleHooks.RcsEnabled) SharedVehicleHooks.Tick += KsaRcsTorqueControl.RunPulser; // Attitude: fires the published RCS torque pulses
         if (SharedVehicleHooks.GuidanceEnabled) SharedVehicleHooks.Tick += HandFlying.Tick; // Attitude: hand flying's per-frame law and key hand-back

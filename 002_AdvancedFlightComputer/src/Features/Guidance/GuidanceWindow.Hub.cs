@@ -312,6 +312,7 @@ internal static partial class GuidanceWindow
             return Refuse(vehicle, mode, VehicleControlOwnership.Describe(holder).ToUpperInvariant() + " HOLDS THE CRAFT");
 
         VehicleAutopilotState.For(vehicle);
+        if (IsLanding(mode)) LightLandingGroup(vehicle);
         try
         {
             hooks.Commit(vehicle, orbit, orbit.Parent);

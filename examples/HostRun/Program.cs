@@ -17,6 +17,7 @@
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
 using System.Reflection;
+using AdvancedFlightComputer.Api;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using Brutal.Numerics;
@@ -255,5 +256,9 @@ static void PrintVehicle(Vehicle v)
     var fins = v.Parts.Modules.Get<AeroSurface>().ToArray().Where(s => s.IsControl).Select(s => $"{s.DeflectionDeg:F1} deg");
     var legs = v.Parts.Modules.Get<KeyframeAnimationModule>().ToArray().Select(a => a.TimeGoal > 0 ? "down" : "up");
     var lit = v.Parts.Modules.Get<EngineController>().ToArray().Where(e => e.IsActive).Select(e => e.Parent.Id);
+    // The plan the mod publishes for other mods (PlannedTrajectories), when one is current.
+    var plan = PlannedTrajectories.Get(v).Span;
+    if (!plan.IsEmpty) Console.WriteLine($"  published plan: source {plan[PlannedTrajectoryLayout.HSource]:F0}, {plan[PlannedTrajectoryLayout.HCount]:F0} rows, " +
+        $"T+{plan[PlannedTrajectoryLayout.HValidFrom]:F1} to T+{plan[PlannedTrajectoryLayout.HValidUntil]:F1} s");
     Console.WriteLine($"  attitude: rcs pulses [{string.Join("; ", firing)}], gimbals [{string.Join("; ", gimbals)}], fins [{string.Join("; ", fins)}], legs [{string.Join("; ", legs)}], lit [{string.Join("; ", lit)}]");
 }

@@ -45,6 +45,11 @@ internal static class LandingGuidanceController
         internal double3 VectorToEnu(double3 v) => new(double3.Dot(v, East), double3.Dot(v, North), double3.Dot(v, Up));
 
         internal double3 VectorFromEnu(double3 enu) => East * enu.X + North * enu.Y + Up * enu.Z;
+
+        /// <summary>A published plan's header about this frame on a body of <paramref name="meanRadius"/>.</summary>
+        internal PlannedTrajectoryLayout.Header Header(int source, double adoptedAt, double meanRadius)
+            => new(0, source, 0, adoptedAt, adoptedAt, meanRadius, LatDeg, LonDeg, Height, (Origin.X, Origin.Y, Origin.Z),
+                (East.X, East.Y, East.Z), (North.X, North.Y, North.Z), (Up.X, Up.Y, Up.Z), (0, 0, 0));
     }
 
     /// <summary>One vehicle's landing flight.</summary>
@@ -391,10 +396,7 @@ internal static class LandingGuidanceController
 
     private static void PublishPlan(Vehicle vehicle, Flight flight, double now)
     {
-        var fr = flight.Frame;
-        var header = new PlannedTrajectoryLayout.Header(0, PlannedTrajectoryLayout.SourceGfold, 0, flight.PlanStart, flight.PlanStart,
-            vehicle.Parent.MeanRadius, fr.LatDeg, fr.LonDeg, fr.Height, (fr.Origin.X, fr.Origin.Y, fr.Origin.Z),
-            (fr.East.X, fr.East.Y, fr.East.Z), (fr.North.X, fr.North.Y, fr.North.Z), (fr.Up.X, fr.Up.Y, fr.Up.Z), (0, 0, 0));
+        var header = flight.Frame.Header(PlannedTrajectoryLayout.SourceGfold, flight.PlanStart, vehicle.Parent.MeanRadius);
         PlannedTrajectoryPublisher.ConfirmGfold(vehicle, flight.Plan!, flight.PlanStart, now, header);
     }
 

@@ -8,11 +8,13 @@
  * handed to a worker; PLANNING holds it until the plan comes back; TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
- * converged. Past the plan's end the craft sinks slowly onto the ground. With CUT SUPERVISOR on,
+ * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
+ * and on stop. Past the plan's end the craft sinks slowly onto the ground. With CUT SUPERVISOR on,
  * CutSupervisor cuts the engine near the ground; the mode ends when the craft rests (DONE).
  * The stand-in has no rotational dynamics: the measured body rates are none.
  */
 using System.Runtime.CompilerServices;
+using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Scvx.SixDof;
@@ -82,6 +84,7 @@ internal static class SixDofTouchdownController
     {
         if (!VehicleAutopilotState.TryGet(vehicle, out var state) || !Flights.TryGetValue(state, out _)) return;
         Flights.Remove(state);
+        PlannedTrajectoryPublisher.Withdraw(vehicle);
         vehicle.Throttle = 0f;
         AttitudeController.Release(vehicle);
     }
@@ -102,6 +105,7 @@ internal static class SixDofTouchdownController
         if (vehicle.Situation != VehicleSituation.Flying && f.Phase == "TOUCHDOWN")
         {
             f.Phase = "DONE";
+            PlannedTrajectoryPublisher.Withdraw(vehicle);
             f.Last = f.Last with { Phase = "DONE", ThrustN = 0, Throttle = 0 };
             vehicle.Throttle = 0f;
             AttitudeController.Release(vehicle);
@@ -132,11 +136,15 @@ internal static class SixDofTouchdownController
 
         double3 thrust;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out _, out bool ended) && !ended)
+        {
             thrust = direction * thrustN;
+            PlannedTrajectoryPublisher.ConfirmTouchdown(vehicle, f.Guidance.Plan!, now, f.Frame.Header(PlannedTrajectoryLayout.SourceTouchdown, f.Guidance.Plan!.SolveTime, body.MeanRadius));
+        }
         else if (f.Phase == "TOUCHDOWN")
         {
             // Past the plan's end: down slowly onto the site.
             f.Ended = true;
+            PlannedTrajectoryPublisher.Withdraw(vehicle);
             thrust = (new double3(0, 0, g) + (new double3(-0.25 * r.X, -0.25 * r.Y, -SettleSinkMs) - v) * HoldKd) * vehicle.TotalMass;
         }
         else

@@ -9,8 +9,9 @@
  * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
- * and on stop. Past the plan's end the craft sinks slowly onto the ground. With CUT SUPERVISOR on,
- * CutSupervisor cuts the engine near the ground; the mode ends when the craft rests (DONE).
+ * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
+ * on, the next plan taking over. With CUT SUPERVISOR on, CutSupervisor cuts the engine near the ground; the mode ends when
+ * the craft rests (DONE), in any phase.
  * The stand-in has no rotational dynamics: the measured body rates are none.
  */
 using System.Runtime.CompilerServices;
@@ -102,7 +103,7 @@ internal static class SixDofTouchdownController
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
 
-        if (vehicle.Situation != VehicleSituation.Flying && f.Phase == "TOUCHDOWN")
+        if (vehicle.Situation != VehicleSituation.Flying)
         {
             f.Phase = "DONE";
             PlannedTrajectoryPublisher.Withdraw(vehicle);
@@ -126,7 +127,7 @@ internal static class SixDofTouchdownController
             else f.Note = "6-DOF: " + (result.Error ?? "NO PLAN");
             f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
         }
-        if (f.Job is null && !f.Ended && (f.Phase == "START" || now >= f.NextSolve))
+        if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
@@ -137,12 +138,13 @@ internal static class SixDofTouchdownController
         double3 thrust;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out _, out bool ended) && !ended)
         {
+            f.Ended = false;
             thrust = direction * thrustN;
             PlannedTrajectoryPublisher.ConfirmTouchdown(vehicle, f.Guidance.Plan!, now, f.Frame.Header(PlannedTrajectoryLayout.SourceTouchdown, f.Guidance.Plan!.SolveTime, body.MeanRadius));
         }
         else if (f.Phase == "TOUCHDOWN")
         {
-            // Past the plan's end: down slowly onto the site.
+            // Past the plan's end: down slowly onto the site until a plan solved from here takes over.
             f.Ended = true;
             PlannedTrajectoryPublisher.Withdraw(vehicle);
             thrust = (new double3(0, 0, g) + (new double3(-0.25 * r.X, -0.25 * r.Y, -SettleSinkMs) - v) * HoldKd) * vehicle.TotalMass;

@@ -4,7 +4,7 @@
  * LandingEngineGroups.Chosen): its engines on, the others off; a group that no longer resolves
  * leaves the lit engines as they are. Each vehicle tick, while such a landing flies and guidance
  * holds the craft, LegsRules decides the legs: they deploy once, when the first clock (the
- * touchdown plan's end, the G-FOLD plan's end, the predicted impact, the fall) comes down to the
+ * touchdown plan's end or the fall if sooner, the G-FOLD plan's end, the predicted impact, the fall) comes down to the
  * legs' stroke plus BUFFER, and rearm when the landing lets go.
  */
 using System.Runtime.CompilerServices;
@@ -49,12 +49,13 @@ internal static partial class GuidanceWindow
         bool holds = VehicleControlOwnership.HolderOf(vehicle) == ControlClaimant.Guidance;
         double now = Universe.GetElapsedSeconds();
         double3 r = vehicle.PositionCci;
-        double touchdown = SixDofTouchdownController.FlightOf(vehicle) is { Phase: "TOUCHDOWN", Guidance.Plan: { } p }
-            ? LegsRules.PlanToGo(p.SolveTime + p.Duration, now) : double.NaN;
-        double gfold = LandingGuidanceController.FlightOf(vehicle) is { Phase: LandingGuidanceController.Phase.Gfold, Plan: { } plan } f
-            ? LegsRules.PlanToGo(f.PlanStart + plan.TimeOfFlight, now) : double.NaN;
         double fall = LegsRules.FallSeconds(GroundHeightM(vehicle), -double3.Dot(vehicle.VelocityCci, double3.NormalizeOrZero(r)),
             vehicle.Parent.Mu / r.LengthSquared());
+        // A re-solved touchdown plan's end recedes (each lasts at least its shortest burn): the fall bounds it.
+        double touchdown = SixDofTouchdownController.FlightOf(vehicle) is { Phase: "TOUCHDOWN", Guidance.Plan: { } p }
+            ? Math.Min(LegsRules.PlanToGo(p.SolveTime + p.Duration, now), fall) : double.NaN;
+        double gfold = LandingGuidanceController.FlightOf(vehicle) is { Phase: LandingGuidanceController.Phase.Gfold, Plan: { } plan } f
+            ? LegsRules.PlanToGo(f.PlanStart + plan.TimeOfFlight, now) : double.NaN;
         var clocks = new LegsClocks(touchdown, double.NaN, gfold, double.NaN, ImpactSeconds(vehicle, true), fall);
         double deployAt = LegsRules.DeployAtS(KsaLandingLegs.DeploySeconds(vehicle), state.LegsDeployBufferS);
         switch (LegsRules.Decide(state.LegsAutoDeploy, flies, holds, legs.Fired, vehicle.Situation != VehicleSituation.Flying,

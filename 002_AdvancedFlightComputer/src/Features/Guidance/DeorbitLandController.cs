@@ -3,11 +3,11 @@
  * copies the request once (DeorbitRequest: the body, the parking orbit, the lit engines, the mass
  * and staged model, the site and descent settings) and PLANs the deorbit burn, a horizontal
  * retrograde burn that lowers periapsis to the braking height (BRAKING START ALTITUDE):
- *  - with air, EntryDeorbitPlanner.Plan gives the burn and the arrival at the atmosphere; the coast
- *    ends there and the retro burn (EntryHere) is committed through the hub.
- *  - without air, the burn is placed where its periapsis, half the lowered orbit later, comes
- *    nearest the site over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at
- *    each sampled time), and DeorbitArcCheck walks the arc to that periapsis for terrain.
+ * the burn is placed where its periapsis, half the lowered orbit later, comes nearest the site
+ * over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at each sampled time):
+ *  - with air, EntryDeorbitPlanner.PlanAt sizes the burn at that time and gives the arrival at the
+ *    atmosphere; the coast ends there and the retro burn (EntryHere) is committed through the hub.
+ *  - without air, DeorbitArcCheck walks the arc to that periapsis for terrain.
  * The burn goes on the stock flight plan (NODE PENDING until stock holds it) and stock's auto-burn
  * flies it (DEORBIT BURN). The craft then coasts: without air, BRAKING PLAN finds the time where the
  * ground left to the site is DOWNRANGE FACTOR times the braking distance at full thrust, the coast
@@ -120,7 +120,7 @@ internal static class DeorbitLandController
         switch (f.Phase)
         {
             case "PLANNING":
-                f.Plan = f.HasAir ? EntryDeorbitPlanner.Plan(f.Request, out f.Refusal) : PlanAirless(f.Request, out f.Refusal);
+                f.Plan = f.HasAir ? PlanEntry(f.Request, out f.Refusal) : PlanAirless(f.Request, out f.Refusal);
                 if (f.Plan is not { } plan)
                 {
                     // A refused plan ends the mode; the head shows why.
@@ -222,6 +222,15 @@ internal static class DeorbitLandController
     // Without air: the horizontal burn whose periapsis, half the lowered orbit later, comes nearest
     // the site, over one turn of the parking orbit from the earliest time the burn can be prepared;
     // the arc to that periapsis must clear the terrain.
+    // With air: the burn at the aimed time, sized and checked by EntryDeorbitPlanner.PlanAt.
+    private static DeorbitPlan? PlanEntry(DeorbitRequest request, out string refusal)
+    {
+        double t = AimedDeparture(request);
+        if (double.IsFinite(t)) return EntryDeorbitPlanner.PlanAt(request, t, out refusal);
+        refusal = "NO RETROGRADE BURN TO THE BRAKING HEIGHT.";
+        return null;
+    }
+
     private static DeorbitPlan? PlanAirless(DeorbitRequest request, out string refusal)
     {
         refusal = "DEORBIT ONLY NEEDS A BOUND PARKING ORBIT ABOVE THE ATMOSPHERE.";
@@ -229,25 +238,10 @@ internal static class DeorbitLandController
         if (!source.IsBound() || !(source.Period > 0)) return null;
         var body = request.Parent;
         double mu = body.Mu, target = body.MeanRadius + request.Settings.EntryPeriapsis!.Value;
-        double lat = request.Settings.Latitude * Math.PI / 180, lon = request.Settings.Longitude * Math.PI / 180;
-        var siteCcf = new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat));
-        double exhaust = request.ExhaustVelocity;
-        double earliest = request.Epoch + request.StockPreparation + 45;
-        double best = double.PositiveInfinity, bestTime = double.NaN;
-        for (int i = 0; i < DepartureSamples; i++)
-        {
-            double t = earliest + source.Period * i / DepartureSamples;
-            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var dv)) continue;
-            // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
-            double radius = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci.Length();
-            double a = (radius + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
-            var periapsis = -double3.Normalize(source.GetStateVectorsAt(new UniverseTime(t)).PositionCci);
-            var site = SiteAt(body, siteCcf, request.Epoch, t + half);
-            double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
-            if (angle < best) { best = angle; bestTime = t; }
-        }
+        double bestTime = AimedDeparture(request);
         refusal = "NO RETROGRADE BURN TO THE BRAKING HEIGHT.";
         if (!double.IsFinite(bestTime) || !EntryDeorbitPlanner.TryHorizontalBurn(request, bestTime, out var deltaV)) return null;
+        double exhaust = request.ExhaustVelocity;
         var state = source.GetStateVectorsAt(new UniverseTime(bestTime));
         var velocity = state.VelocityCci + deltaV;
         double cutoffMass = request.Mass * Math.Exp(-deltaV.Length() / exhaust);
@@ -263,6 +257,33 @@ internal static class DeorbitLandController
         var end = lowered.GetStateVectorsAt(new UniverseTime(arrival));
         return new DeorbitPlan(bestTime, arrival, state.PositionCci, velocity, deltaV, end.PositionCci, end.VelocityCci, 0,
             end.PositionCci.Length() - body.MeanRadius, cutoffMass);
+    }
+
+    // The burn time over one turn of the parking orbit whose periapsis, half the lowered orbit later,
+    // comes nearest the site (NaN when no time has a retrograde burn to the braking height).
+    private static double AimedDeparture(DeorbitRequest request)
+    {
+        var source = request.Source;
+        if (!source.IsBound() || !(source.Period > 0)) return double.NaN;
+        var body = request.Parent;
+        double mu = body.Mu, target = body.MeanRadius + request.Settings.EntryPeriapsis!.Value;
+        double lat = request.Settings.Latitude * Math.PI / 180, lon = request.Settings.Longitude * Math.PI / 180;
+        var siteCcf = new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat));
+        double earliest = request.Epoch + request.StockPreparation + 45;
+        double best = double.PositiveInfinity, bestTime = double.NaN;
+        for (int i = 0; i < DepartureSamples; i++)
+        {
+            double t = earliest + source.Period * i / DepartureSamples;
+            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out _)) continue;
+            // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
+            double radius = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci.Length();
+            double a = (radius + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
+            var periapsis = -double3.Normalize(source.GetStateVectorsAt(new UniverseTime(t)).PositionCci);
+            var site = SiteAt(body, siteCcf, request.Epoch, t + half);
+            double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
+            if (angle < best) { best = angle; bestTime = t; }
+        }
+        return bestTime;
     }
 
     // The braking ignition: the first time on the vehicle's coast where the ground left to the site

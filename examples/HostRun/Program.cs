@@ -17,6 +17,7 @@
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
 using System.Reflection;
+using AdvancedFlightComputer.Api;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using Brutal.Numerics;
@@ -257,5 +258,11 @@ static void PrintVehicle(Vehicle v)
         .Select(b => $"({b.PositionAsmb.X:F0},{b.ThrustDirectionAsmb.Y:F0},{b.ThrustDirectionAsmb.Z:F0}) {pulses[b.StatesIdx].CommandPulseTime:F3} s");
     var gimbals = v.Parts.Modules.Get<GimbalController>().ToArray().Select(g => $"({g.Command.X:F2},{g.Command.Y:F2})");
     var fins = v.Parts.Modules.Get<AeroSurface>().ToArray().Where(s => s.IsControl).Select(s => $"{s.DeflectionDeg:F1} deg");
-    Console.WriteLine($"  attitude: rcs pulses [{string.Join("; ", firing)}], gimbals [{string.Join("; ", gimbals)}], fins [{string.Join("; ", fins)}]");
+    var legs = v.Parts.Modules.Get<KeyframeAnimationModule>().ToArray().Select(a => a.TimeGoal > 0 ? "down" : "up");
+    var lit = v.Parts.Modules.Get<EngineController>().ToArray().Where(e => e.IsActive).Select(e => e.Parent.Id);
+    // The plan the mod publishes for other mods (PlannedTrajectories), when one is current.
+    var plan = PlannedTrajectories.Get(v).Span;
+    if (!plan.IsEmpty) Console.WriteLine($"  published plan: source {plan[PlannedTrajectoryLayout.HSource]:F0}, {plan[PlannedTrajectoryLayout.HCount]:F0} rows, " +
+        $"T+{plan[PlannedTrajectoryLayout.HValidFrom]:F1} to T+{plan[PlannedTrajectoryLayout.HValidUntil]:F1} s");
+    Console.WriteLine($"  attitude: rcs pulses [{string.Join("; ", firing)}], gimbals [{string.Join("; ", gimbals)}], fins [{string.Join("; ", fins)}], legs [{string.Join("; ", legs)}], lit [{string.Join("; ", lit)}]");
 }

@@ -8,11 +8,14 @@
  * handed to a worker; PLANNING holds it until the plan comes back; TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
- * converged. Past the plan's end the craft sinks slowly onto the ground. With CUT SUPERVISOR on,
- * CutSupervisor cuts the engine near the ground; the mode ends when the craft rests (DONE).
+ * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
+ * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
+ * on, the next plan taking over. With CUT SUPERVISOR on, CutSupervisor cuts the engine near the ground; the mode ends when
+ * the craft rests (DONE), in any phase.
  * The stand-in has no rotational dynamics: the measured body rates are none.
  */
 using System.Runtime.CompilerServices;
+using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Scvx.SixDof;
@@ -82,6 +85,7 @@ internal static class SixDofTouchdownController
     {
         if (!VehicleAutopilotState.TryGet(vehicle, out var state) || !Flights.TryGetValue(state, out _)) return;
         Flights.Remove(state);
+        PlannedTrajectoryPublisher.Withdraw(vehicle);
         vehicle.Throttle = 0f;
         AttitudeController.Release(vehicle);
     }
@@ -99,9 +103,10 @@ internal static class SixDofTouchdownController
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
 
-        if (vehicle.Situation != VehicleSituation.Flying && f.Phase == "TOUCHDOWN")
+        if (vehicle.Situation != VehicleSituation.Flying)
         {
             f.Phase = "DONE";
+            PlannedTrajectoryPublisher.Withdraw(vehicle);
             f.Last = f.Last with { Phase = "DONE", ThrustN = 0, Throttle = 0 };
             vehicle.Throttle = 0f;
             AttitudeController.Release(vehicle);
@@ -122,7 +127,7 @@ internal static class SixDofTouchdownController
             else f.Note = "6-DOF: " + (result.Error ?? "NO PLAN");
             f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
         }
-        if (f.Job is null && !f.Ended && (f.Phase == "START" || now >= f.NextSolve))
+        if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
@@ -132,11 +137,16 @@ internal static class SixDofTouchdownController
 
         double3 thrust;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out _, out bool ended) && !ended)
+        {
+            f.Ended = false;
             thrust = direction * thrustN;
+            PlannedTrajectoryPublisher.ConfirmTouchdown(vehicle, f.Guidance.Plan!, now, f.Frame.Header(PlannedTrajectoryLayout.SourceTouchdown, f.Guidance.Plan!.SolveTime, body.MeanRadius));
+        }
         else if (f.Phase == "TOUCHDOWN")
         {
-            // Past the plan's end: down slowly onto the site.
+            // Past the plan's end: down slowly onto the site until a plan solved from here takes over.
             f.Ended = true;
+            PlannedTrajectoryPublisher.Withdraw(vehicle);
             thrust = (new double3(0, 0, g) + (new double3(-0.25 * r.X, -0.25 * r.Y, -SettleSinkMs) - v) * HoldKd) * vehicle.TotalMass;
         }
         else

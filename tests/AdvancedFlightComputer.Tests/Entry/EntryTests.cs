@@ -95,6 +95,30 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_Log_HeaderNamesTheOverridesAndRowsFillTheDynamicPressure()
+    {
+        // The overrides are read once a process: the earlier tests' reading is dropped.
+        var cached = typeof(BellyflopExperiment).GetField("_overrides", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Environment.SetEnvironmentVariable("AFC_XBF_GateMissM", "123");
+        cached.SetValue(null, null);
+        try
+        {
+            using var host = Falling(58_000, 3_050, -1.0);
+            var vehicle = host.Vehicle;
+            Site(host, 600_000);
+            Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+            FlyUntil(vehicle, () => false, 0.5);
+            GuidanceWindow.StopGuidance(vehicle, StopTarget.Registered);
+            string[] lines = File.ReadAllLines(OrbitalEntryLog.Path);
+            Assert.Contains("GateMissM", lines[1].Substring(lines[1].IndexOf("overrides [")));
+            int q = Array.IndexOf(OrbitalEntryLog.Columns, "q");
+            // The air at 58 km: q = rho v^2 / 2, some hundreds of pascals.
+            Assert.InRange(double.Parse(lines[^1].Split(',')[q], System.Globalization.CultureInfo.InvariantCulture), 10, 5_000);
+        }
+        finally { Environment.SetEnvironmentVariable("AFC_XBF_GateMissM", null); cached.SetValue(null, null); }
+    }
+
+    [Fact]
     public void OrbitalEntry_PastTheHandOver_FallsByABellyflopPlanEndingAtTheSitesHeight()
     {
         using var host = Falling(15_000, 400, -30);

@@ -128,6 +128,8 @@ internal static class OrbitalEntryController
         }
         entry.EngagePending = true;
         entry.SetStatus("MEASURING THE CRAFT BELLY FIRST");
+        // The AFC_XBF_ overrides are read before the log's header names them.
+        BellyflopExperiment.Apply(new BellyflopConfig());
         OrbitalEntryLog.Start(entry, vehicle.Id, body.Id, Setup(state));
     }
 
@@ -739,6 +741,8 @@ internal static class OrbitalEntryController
         var values = new Dictionary<string, double>
         {
             ["t"] = now, ["phase"] = (int)e.Phase, ["alt"] = e.AltitudeM, ["speed"] = e.SpeedMs, ["mach"] = e.Mach,
+            ["q"] = e.AltitudeM < vehicle.Parent.GetPhysicalAtmosphere()!.Height
+                ? 0.5 * KsaAeroSweep.AtmosphereOf(vehicle.Parent).Density(Math.Max(e.AltitudeM, 0)) * e.SpeedMs * e.SpeedMs : 0,
             ["gammaDeg"] = Math.Asin(Math.Clamp(e.HdotMs / Math.Max(e.SpeedMs, 1e-9), -1, 1)) / Deg,
             ["energy"] = e.Energy, ["energyF"] = plan?.EF ?? double.NaN,
             ["rangeKm"] = e.RangeM / 1000, ["downKm"] = e.RangeM * Math.Cos(e.HeadingErrorDeg * Deg) / 1000,

@@ -40,7 +40,7 @@ public class EntryTests
         state.SiteLatDeg = crossM / GameHost.Radius * 180 / Math.PI;
     }
 
-    // Steps the world (the stand-in has no rotational dynamics: the test holds the commanded attitude
+    // Steps the world (the test holds the commanded attitude perfectly, so the guidance is tested, not the turn)
     // perfectly) until done says so, giving the solve workers wall time between the steps.
     private static bool FlyUntil(Vehicle vehicle, Func<bool> done, double wallSeconds)
     {

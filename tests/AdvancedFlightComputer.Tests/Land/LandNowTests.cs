@@ -31,7 +31,7 @@ public class LandNowTests
         {
             var now = Universe.GetElapsedTime();
             Universe.Simulate(new SimStep(now, now + Dt));
-            // The stand-in has no rotational dynamics: the test plays a perfect attitude hold of the command.
+            // The test plays a perfect attitude hold of the command (the controller is tested, not the turn).
             foreach (var vehicle in Universe.CurrentSystem!.All.OfType<Vehicle>())
                 if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Last.Throttle > 0) vehicle.Attitude = flight.Last.Attitude;
         }

@@ -12,7 +12,7 @@
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
  * on, the next plan taking over. With CUT SUPERVISOR on, CutSupervisor cuts the engine near the ground; the mode ends when
  * the craft rests (DONE), in any phase.
- * The stand-in has no rotational dynamics: the measured body rates are none.
+ * Each solve starts from the craft at rest in rotation (no body rates), pointed along its thrust axis.
  */
 using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Api;

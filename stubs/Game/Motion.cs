@@ -25,14 +25,21 @@ public partial class Vehicle
         return p / (Parent.Mu / (r * r) * Parent.ScaleHeight);
     }
 
+    /// <summary>A part's dry mass and the propellant of its tanks (kg).</summary>
+    private double PartMass(Part part)
+    {
+        double mass = part.DryMass;
+        foreach (Tank tank in part.Modules.Get<Tank>()) mass += Parts.PropellantOf(tank);
+        return mass;
+    }
+
     /// <summary>The inertia tensor about <paramref name="com"/> (assembly frame, kg m²), row-major.</summary>
     private double[] InertiaAbout(double3 com)
     {
         var inertia = new double[9];
         foreach (Part part in Parts.Parts)
         {
-            double m = part.DryMass;
-            foreach (Tank tank in part.Modules.Get<Tank>()) m += Parts.PropellantOf(tank);
+            double m = PartMass(part);
             double3 r = part.PositionVehicleAsmb - com;
             double[] c = [r.X, r.Y, r.Z];
             double own = 0.4 * m; // a solid ball of 1 m radius

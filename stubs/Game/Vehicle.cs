@@ -621,8 +621,7 @@ public partial class Vehicle : Astronomical, IOrbiter
             double3 moment = double3.Zero;
             foreach (Part part in Parts.Parts)
             {
-                double mass = part.DryMass;
-                foreach (Tank tank in part.Modules.Get<Tank>()) mass += Parts.PropellantOf(tank);
+                double mass = PartMass(part);
                 total += mass;
                 moment += part.PositionVehicleAsmb * mass;
             }

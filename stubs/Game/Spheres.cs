@@ -80,24 +80,17 @@ public sealed partial class FlightPlan
             }
             if (double.IsNaN(first) || next is null) break;
             var at = new UniverseTime(first);
-            var craft = conic.GetStateVectorsAt(at);
-            last.EndTime = at;
-            StateVectors frame;
             if (next.Parent?.Id == body.Id)
             {
-                last.EndTransition = PatchTransition.TargetEncounter;
-                last.EncounterBody = next;
-                var moon = next.Orbit!.GetStateVectorsAt(at);
-                frame = new StateVectors(craft.PositionCci - moon.PositionCci, craft.VelocityCci - moon.VelocityCci);
+                Patches.Add(Enter(last, next, at));
+                continue;
             }
-            else
-            {
-                last.EndTransition = PatchTransition.SoiExit;
-                var own = body.Orbit!.GetStateVectorsAt(at);
-                frame = new StateVectors(craft.PositionCci + own.PositionCci, craft.VelocityCci + own.VelocityCci);
-            }
-            Patches.Add(new PatchedConic(Orbit.CreateFromStateCci((IParentBody)next, at, frame.PositionCci, frame.VelocityCci,
-                conic.OrbitLineColor), at, UniverseTime.EndOfTime));
+            var craft = conic.GetStateVectorsAt(at);
+            last.EndTime = at;
+            last.EndTransition = PatchTransition.SoiExit;
+            var own = body.Orbit!.GetStateVectorsAt(at);
+            Patches.Add(new PatchedConic(Orbit.CreateFromStateCci((IParentBody)next, at, craft.PositionCci + own.PositionCci,
+                craft.VelocityCci + own.VelocityCci, conic.OrbitLineColor), at, UniverseTime.EndOfTime));
         }
     }
 }

@@ -362,15 +362,7 @@ public sealed partial class FlightPlan
             }
             if (!double.IsNaN(encounter))
             {
-                var at = new UniverseTime(encounter);
-                last.EndTime = at;
-                last.EndTransition = PatchTransition.TargetEncounter;
-                last.EncounterBody = target;
-                var craft = last.Orbit.GetStateVectorsAt(at);
-                var moon = target!.Orbit!.GetStateVectorsAt(at);
-                var inside = Orbit.CreateFromStateCci((IParentBody)target, at, craft.PositionCci - moon.PositionCci,
-                    craft.VelocityCci - moon.VelocityCci, last.Orbit.OrbitLineColor);
-                Patches.Add(new PatchedConic(inside, at, UniverseTime.EndOfTime));
+                Patches.Add(Enter(last, target!, new UniverseTime(encounter)));
                 continue;
             }
             if (!double.IsNaN(impact))
@@ -380,6 +372,19 @@ public sealed partial class FlightPlan
             }
             break;
         }
+    }
+
+    // Ends the patch where it enters the moon's sphere at the time given: the next patch is the conic around the moon.
+    private static PatchedConic Enter(PatchedConic last, IOrbiter moon, UniverseTime at)
+    {
+        last.EndTime = at;
+        last.EndTransition = PatchTransition.TargetEncounter;
+        last.EncounterBody = moon;
+        var craft = last.Orbit.GetStateVectorsAt(at);
+        var place = moon.Orbit!.GetStateVectorsAt(at);
+        var inside = Orbit.CreateFromStateCci((IParentBody)moon, at, craft.PositionCci - place.PositionCci,
+            craft.VelocityCci - place.VelocityCci, last.Orbit.OrbitLineColor);
+        return new PatchedConic(inside, at, UniverseTime.EndOfTime);
     }
 
     /// <summary>Whether some patch enters <paramref name="target"/>'s sphere of influence.</summary>

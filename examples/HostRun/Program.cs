@@ -105,7 +105,7 @@ static Vehicle BuildWorld()
     Universe.Start(system, new UniverseTime(0));
 
     // The stack along its long axis (+X, the nose), each part at its centre, at real lengths: probe core with
-    // battery and chute on top (0.5 m), upper stage (4 m tank with RCS, 1.5 m gimballed engine) under a fairing,
+    // battery and chute on top (0.5 m), upper stage (4 m tank with RCS, 1.5 m gimballed engine of 0.8 g at ignition, as upper stages are) under a fairing,
     // decoupler (0.5 m), booster (10 m tank with a belly plate, 2 m gimballed engine with tail fins and legs).
     var probe = new Part("probe-core", 50);
     probe.Add(new Control());
@@ -125,7 +125,7 @@ static Vehicle BuildWorld()
         foreach (float3 push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
             upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
     var upperEngine = new Part("upper-engine", 150) { PositionParentAsmb = new double3(-2.75, 0, 0) };
-    var upper = upperEngine.Add(new EngineController(new Rocket(60_000, 3_300, new RocketCore(upperFuel))));
+    var upper = upperEngine.Add(new EngineController(new Rocket(20_000, 3_300, new RocketCore(upperFuel))));
     Gimballed(upperEngine, upper, -5);
     // The fairing: a stock aeroshroud on a radial decoupler beside the upper stage, its own staging row.
     const string shroudId = "CoreFairingA_Prefab_AeroshroudSmallV1A";
@@ -138,7 +138,7 @@ static Vehicle BuildWorld()
     var decoupler = new Part("decoupler", 40) { PositionParentAsmb = new double3(-1, 0, 0) };
     decoupler.Add(new Decoupler());
     var boosterTank = new Part("booster-tank", 600) { PositionParentAsmb = new double3(-5.25, 0, 0) };
-    var boosterFuel = boosterTank.Add(new Tank(8_000));
+    var boosterFuel = boosterTank.Add(new Tank(6_000));
     // The belly: a 20 m² plate on the -Z side of the booster.
     boosterTank.Add(new AeroSurface { Offset = new double3(0, 0, -1), Normal = double3.UnitZ, Area = 20 });
     var boosterEngine = new Part("booster-engine", 400) { PositionParentAsmb = new double3(-6, 0, 0) };

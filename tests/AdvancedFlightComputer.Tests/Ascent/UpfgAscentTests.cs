@@ -12,14 +12,16 @@ namespace AdvancedFlightComputer.Tests.Ascent;
 public sealed class UpfgAscentTests
 {
     [Fact]
-    public void PadToCircularOrbitStartsVerticalTurnsOverAndCutsOffAtTheTarget()
+    public void PadToOrbitClimbsTurnsAtTheTurnRateHandsOverToUpfgAndCutsOffOnTheTarget()
     {
-        using var host = new GameHost();
+        // An upper stage of 0.8 g at ignition: UPFG's one burn then spans the climb above the air.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
-        state.PeKm = 200;
-        state.ApKm = 200;
-        state.IncDeg = 0;
-        // The stock hold points the craft: the stand-in turns no craft by torque.
+        state.PeKm = 250;
+        state.ApKm = 400;
+        state.IncDeg = 28.5;
+        state.TurnRateDegS = 0.9;
+        // The stock hold points the craft.
         state.AscentOwnAttitude = false;
         GuidanceWindow.BeginConsoleFrame(host.Vehicle);
         AscentUpfgController.Commit(host.Vehicle);
@@ -35,31 +37,51 @@ public sealed class UpfgAscentTests
         Assert.False(AscentUpfgController.Flies(host.Vehicle));
         Assert.Equal("VERTICAL", commands[0].Phase);
         Assert.True(commands[0].PitchDeg > 89.9);
+        // The turn leaves the vertical at TURN RATE, along the target plane (heading 61.5 deg here).
+        var turn = commands.Where(c => c.Phase == "GRAVITY TURN").ToList();
+        Assert.Equal(-0.9 * 0.5, turn[11].PitchDeg - turn[10].PitchDeg, 2);
+        Assert.Equal(61.5, turn[10].HeadingDeg, 0);
+        // UPFG takes over at UPFG FROM (80 km) and steers in the plane.
         var upfg = commands.Where(c => c.Phase == "UPFG").ToList();
-        Assert.NotEmpty(upfg);
-        Assert.True(upfg[^1].PitchDeg < upfg[0].PitchDeg - 30, $"pitch {upfg[0].PitchDeg:F1} -> {upfg[^1].PitchDeg:F1}");
+        Assert.InRange(upfg[0].AltitudeKm, 80, 82);
+        Assert.All(upfg, c => Assert.InRange(c.HeadingDeg, 50, 75));
         Assert.Equal("CUTOFF", commands[^1].Phase);
         Assert.Equal(0f, host.Vehicle.Throttle);
 
-        double r = host.Vehicle.PositionCci.Length();
-        double v = host.Vehicle.VelocityCci.Length();
-        double mu = host.Body.Mu;
-        double target = GameHost.Radius + 200_000;
-        double energy = 0.5 * v * v - mu / r;
-        Assert.InRange(energy / (-0.5 * mu / target), 0.98, 1.02);
-        Assert.InRange(r, target - 5_000, target + 5_000);
-        // Horizontal at cutoff, within a degree and a half.
+        var orbit = host.Vehicle.Orbit!;
+        Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 245, 255);
+        Assert.InRange((orbit.Apoapsis - GameHost.Radius) / 1000, 390, 410);
+        // Cut at the periapsis: within a degree and a half of horizontal.
+        double r = host.Vehicle.PositionCci.Length(), v = host.Vehicle.VelocityCci.Length();
         double3 up = host.Vehicle.PositionCci / r;
         Assert.InRange(Math.Asin(double3.Dot(host.Vehicle.VelocityCci, up) / v) * 180 / Math.PI, -1.5, 1.5);
 
         // The head's end of the ascent: it ended at cutoff, and the page's launch note is gone.
-        var orbit = host.Vehicle.Orbit!;
         GuidanceWindow.NoteAscentEnded(new SituationFacts(CraftSituation.Orbit, host.Body.Id,
             (orbit.Periapsis - GameHost.Radius) / 1000, (orbit.Apoapsis - GameHost.Radius) / 1000));
         Assert.True(GuidanceWindow.AscentCutoffDone);
         Assert.Equal("", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
         GuidanceWindow.ForgetFlownAscent();
         Assert.False(GuidanceWindow.AscentCutoffDone);
+    }
+
+    [Fact]
+    public void UpfgHandedOverLowSteersIntoTheTargetPlaneFromItsFirstPass()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.IncDeg = 51.6;
+        state.ConvexHandoverAltKm = 0.6;
+        state.AscentOwnAttitude = false;
+        AscentUpfgController.Commit(host.Vehicle);
+        var upfg = new List<AscentCommand>();
+        for (int i = 0; i < 80 && upfg.Count < 20; i++)
+        {
+            Program.RunFrame(0.5);
+            if (AscentUpfgController.Last(host.Vehicle) is { Phase: "UPFG" } c) upfg.Add(c);
+        }
+        // The plane heads 38.4 deg from the equator; the position bias must not turn the first passes round.
+        Assert.All(upfg, c => Assert.InRange(c.HeadingDeg, 30, 47));
     }
 
     [Fact]
@@ -123,7 +145,7 @@ public sealed class UpfgAscentTests
         state.ForceRollDeg = 90;
         AscentUpfgController.Commit(host.Vehicle);
         for (int i = 0; i < 60; i++) Program.RunFrame(0.5);
-        Assert.Equal("UPFG", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+        Assert.Equal("GRAVITY TURN", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
 
         var attitude = host.Vehicle.Attitude;
         double3 up = double3.Normalize(host.Vehicle.PositionCci);

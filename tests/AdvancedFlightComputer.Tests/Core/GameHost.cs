@@ -29,7 +29,7 @@ internal sealed class GameHost : IDisposable
     public LoadedMod? Mod { get; private set; }
     public string Documents { get; }
 
-    public GameHost(bool loadMod = true)
+    public GameHost(bool loadMod = true, double upperThrust = 60_000, double boosterPropellant = 8_000)
     {
         Documents = Directory.CreateTempSubdirectory("afc-core-tests-").FullName;
         Constants.DocumentsFolderPath = Documents;
@@ -48,11 +48,11 @@ internal sealed class GameHost : IDisposable
         var upperTank = new Part("upper-tank", 250);
         var upperFuel = upperTank.Add(new Tank(2_000));
         var upperEngine = new Part("upper-engine", 150);
-        Upper = upperEngine.Add(new EngineController(new Rocket(60_000, 3_000, new RocketCore(upperFuel))));
+        Upper = upperEngine.Add(new EngineController(new Rocket(upperThrust, 3_000, new RocketCore(upperFuel))));
         var decoupler = new Part("decoupler", 40);
         decoupler.Add(new Decoupler());
         var boosterTank = new Part("booster-tank", 600);
-        var boosterFuel = boosterTank.Add(new Tank(8_000));
+        var boosterFuel = boosterTank.Add(new Tank(boosterPropellant));
         var boosterEngine = new Part("booster-engine", 400);
         Booster = boosterEngine.Add(new EngineController(new Rocket(250_000, 2_500, new RocketCore(boosterFuel))));
         probe.Attach(upperTank).Attach(upperEngine).Attach(decoupler).Attach(boosterTank, internalAttach: false).Attach(boosterEngine);

@@ -2,7 +2,8 @@
  * The CAT-S / UPFG ascent: the controller behind the AscentUpfg mode. A commit on the pad arms the
  * launch; with AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
  * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft climbs
- * straight up until it clears the turn-start height, then UPFG steers it to the target orbit's
+ * straight up until it clears the turn-start height, turns over at TURN RATE (the GRAVITY TURN) up
+ * to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
  * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
  * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
@@ -38,6 +39,7 @@ internal static class AscentUpfgController
         public double3 Direction;
         public AscentCommand Last;
         public double LastTime = double.NaN;
+        public double TurnStart;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -108,7 +110,24 @@ internal static class AscentUpfgController
         {
             f.Direction = up;
             f.Throttle = 1.0;
-            if (altitude > f.State.TurnStartAltKm * 1000.0 && double3.Dot(v, up) > VerticalSpeedMs) f.Phase = "UPFG";
+            if (altitude > f.State.TurnStartAltKm * 1000.0 && double3.Dot(v, up) > VerticalSpeedMs)
+            {
+                f.Phase = "GRAVITY TURN";
+                f.TurnStart = t;
+            }
+        }
+        else if (f.Phase == "GRAVITY TURN")
+        {
+            // The nose leaves the vertical toward the target plane at TURN RATE, then follows the
+            // velocity down; UPFG takes over at the hand-over altitude (UPFG FROM, under the orbit).
+            double kick = 90.0 - f.State.TurnRateDegS * (t - f.TurnStart);
+            double prograde = Math.Asin(Math.Clamp(double3.Dot(double3.Normalize(v), up), -1.0, 1.0)) * 180.0 / Math.PI;
+            double pitch = Math.Max(Math.Min(kick, prograde), 0.0) * Math.PI / 180.0;
+            double3 downrange = double3.Normalize(double3.Cross(up, f.Target.Iy));
+            f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;
+            f.Throttle = 1.0;
+            double peKm = Math.Min(f.State.PeKm, f.State.ApKm), apKm = Math.Max(f.State.ApKm, f.State.PeKm);
+            if (altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
         }
         else if (f.Phase is "UPFG" or "TERMINAL")
         {

@@ -106,12 +106,12 @@ public static class Upfg
         // Steering: a direction that turns at a constant rate about lambda.
         double3 lambda = mem.Vgo / vgoMag;
         if (mem.Tgo > 0) mem.RGrav = mem.RGrav * (tgo / mem.Tgo) * (tgo / mem.Tgo);
-        double3 rgo = mem.Rd - (r + v * tgo + mem.RGrav) + mem.RBias;
+        double3 rgo = mem.Rd - (r + v * tgo + mem.RGrav);
         double3 iz = double3.Normalize(double3.Cross(mem.Rd, target.Iy));
         double3 rgoxy = rgo - double3.Dot(iz, rgo) * iz;
         double lz = double3.Dot(lambda, iz);
         double rgoz = Math.Abs(lz) > 1e-9 ? (S - double3.Dot(lambda, rgoxy)) / lz : double3.Dot(iz, rgo);
-        rgo = rgoxy + rgoz * iz;
+        rgo = rgoxy + rgoz * iz + mem.RBias;
         double lambdaDe = Q - S * J / L;
         double3 lambdaDot = Math.Abs(lambdaDe) > 1e-9 ? (rgo - S * lambda) / lambdaDe : double3.Zero;
         double3 iF = double3.Normalize(lambda - lambdaDot * (J / L));

@@ -227,7 +227,9 @@ public sealed class EntryDynamics
         }
         var rFloor = 1.0 + cfg.AltitudeFloor / R0;
         var rTop = 1.0 + Model.AtmosphereTop / R0;
-        var rInner = e > 1.0e-9 ? Math.Min(rTop, 1.0 / e * (1.0 - 1.0e-6)) : rTop;
+        // The upper end lies just inside the air, where the drag (and so the range it allows) is
+        // not zero yet.
+        var rInner = (e > 1.0e-9 ? Math.Min(rTop, 1.0 / e) : rTop) * (1.0 - 1.0e-6);
         if (rInner <= rFloor) return rFloor;
         // Past these two checks Balance is negative at rInner and positive at rFloor, so the
         // bisection below has a sign change to close on.

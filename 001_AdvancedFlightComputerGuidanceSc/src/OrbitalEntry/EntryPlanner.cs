@@ -315,6 +315,11 @@ public sealed partial class EntryPlanner
 		double FinalRange(double lambda)
 		{
 			ShootConstantBank(dyn, cfg, e, x0, lambda, u, x);
+			// A shot that climbs out of the air (or turns over where the air thins out) skips on past
+			// any site: it counts as flying too far.
+			for (int k = 1; k < n; k++)
+				if (!(x[k, IR] < 1.0 + dyn.Model.AtmosphereTop / dyn.R0 && Math.Abs(x[k, IG]) < 0.5 * Math.PI))
+					return double.NegativeInfinity;
 			return x[n - 1, IS] - sT;
 		}
 
@@ -346,7 +351,8 @@ public sealed partial class EntryPlanner
 					hi = mid;
 			}
 
-			lambda = 0.5 * (lo + hi);
+			// The short side: where the range left never reaches the aim, hi skips out.
+			lambda = lo;
 		}
 
 		// Reshoots at the chosen lambda, because the last shot inside the loop was at a different

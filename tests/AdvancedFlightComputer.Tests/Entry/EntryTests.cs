@@ -94,6 +94,37 @@ public class EntryTests
         Assert.True(plans.Length >= 2 + plan.Count);
     }
 
+    // The HostRun body and craft as the entry planner models them: air to 60 km (scale height 6 km), CdA 26.8 m², L/D 0.67.
+    private static readonly EntryModel HostModel = new()
+    {
+        BodyRadius = GameHost.Radius, Mu = 9.81 * GameHost.Radius * GameHost.Radius, AtmosphereTop = 60_000,
+        Density = h => 1.72 * Math.Exp(-h / 6_000), SpeedOfSound = _ => 287, DragCoefficient = _ => 26.8, LiftToDrag = _ => 0.67,
+        Mass = 9_680, ReferenceArea = 1,
+    };
+
+    private static readonly EntryConfig HostConfig = new() { HeatingRateMax = 440_000, HandoverAltitude = 38_000, HandoverMach = 5 };
+
+    [Fact]
+    public void OrbitalEntry_ReachBand_AboveCircularSpeedAtTheTopOfTheAir_IsHundredsOfKilometres()
+    {
+        // 30 x 200 km met at the top of the air: 3116 m/s, over the circular 3042 m/s, 3.2 degrees down.
+        double rn = 1.05999, e0 = EntryDynamics.Energy(rn, 3116 / HostModel.SpeedUnit);
+        var (shortM, longM) = EntryPlanner.Corridor(HostModel, HostConfig, e0, [rn, -3.24 * Math.PI / 180, 0.7]);
+        Assert.InRange(shortM, 100_000, 400_000);
+        Assert.InRange(longM, 600_000, 2_000_000);
+    }
+
+    [Fact]
+    public void OrbitalEntry_Planner_PlansAReachableSiteFromTheTopOfTheAir_WhereFullLiftSkipsOut()
+    {
+        // At 59 km, 3000 m/s and climbing half a degree, full lift leaves the air: the seed banks to stay in it.
+        double rn = 1.059;
+        var result = new EntryPlanner().Solve(HostModel, HostConfig, EntryDynamics.Energy(rn, 3_000 / HostModel.SpeedUnit),
+            [rn, 0.5 * Math.PI / 180, 0.7], null);
+        Assert.Equal("", result.Why);
+        Assert.InRange(result.Plan!.S[^1] * GameHost.Radius, -HostConfig.GateRangeM, HostConfig.GateRangeM);
+    }
+
     [Fact]
     public void OrbitalEntry_Log_HeaderNamesTheOverridesAndRowsFillTheDynamicPressure()
     {

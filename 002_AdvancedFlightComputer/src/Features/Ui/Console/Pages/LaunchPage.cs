@@ -11,7 +11,7 @@ namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
 
 /// <summary>
 /// LAUNCH: the ascent from the pad into orbit. On the pad the page lays out the ascent method, the
-/// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), what the
+/// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), the SOLVED CLIMB switch, what the
 /// site reaches of that inclination and the thrust check of the stack, with the finer settings of the
 /// climb in its GNC fold; the commit arms the ascent mode of the chosen method. While the ascent flies
 /// the page shows what it commands, the plan fold keeping the target rows; after the ascent it shows
@@ -28,7 +28,7 @@ internal static class LaunchPage
     // The target orbit's rows, and the settings the climb reads, as the GNC fold groups them.
     private static readonly SettingSpec[] TargetRows =
         [GuidanceSettingSpecs.PeKm, GuidanceSettingSpecs.ApKm, GuidanceSettingSpecs.IncDeg];
-    private static readonly BoolSpec[] TargetSwitches = [GuidanceSettingSpecs.LaunchDescending];
+    private static readonly BoolSpec[] TargetSwitches = [GuidanceSettingSpecs.LaunchDescending, GuidanceSettingSpecs.FlyConvexAscent];
     private static readonly SettingSpec[] ClimbRows = [GuidanceSettingSpecs.TurnStartAltKm];
     private static readonly BoolSpec[] AttitudeSwitches =
         [GuidanceSettingSpecs.AscentOwnAttitude, GuidanceSettingSpecs.AscentAeroControl];
@@ -63,7 +63,7 @@ internal static class LaunchPage
             ctx.ToInputs();
             GuidanceWindow.DrawAscentSettings(craft, TargetRows, TargetSwitches);
             DrawReach(craft, state);
-            DrawTwr(craft, ctx.Frame.Situation.Where);
+            DrawTwr(craft, ctx.Frame.Situation.Where, !state.FlyConvexAscent);
             ConsoleUi.Gap();
             PageKit.HowItFlies("launch",
                 [
@@ -147,7 +147,7 @@ internal static class LaunchPage
 
     // The thrust check of the stack at the pad's air pressure: said only when a stage falls short of
     // the weight it lifts.
-    private static void DrawTwr(Vehicle craft, CraftSituation where)
+    private static void DrawTwr(Vehicle craft, CraftSituation where, bool gravityTurn)
     {
         if (where != CraftSituation.Ground) return;
         var parts = new Dictionary<UpfgStage, HashSet<Part>>();
@@ -163,6 +163,6 @@ internal static class LaunchPage
         ConsoleUi.NoteShape("AfcLaunchTwr", twr.Shows ? 1 : 0);
         if (!twr.Shows) return;
         ConsoleUi.WarningWrapped(PageText.TwrLabel + " " + PageText.Twr(in twr) + ".");
-        if (ImGui.IsItemHovered()) ConsoleUi.Tooltip(PageText.TwrTip(in twr, gravityTurn: true));
+        if (ImGui.IsItemHovered()) ConsoleUi.Tooltip(PageText.TwrTip(in twr, gravityTurn));
     }
 }

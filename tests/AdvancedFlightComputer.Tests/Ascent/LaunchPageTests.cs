@@ -36,6 +36,8 @@ public sealed class LaunchPageTests
         var state = VehicleAutopilotState.For(host.Vehicle);
         // The stock hold points the craft: the stand-in turns no craft by torque.
         state.AscentOwnAttitude = false;
+        // The gravity turn flies: SOLVED CLIMB off.
+        state.FlyConvexAscent = false;
 
         var lines = OpenLaunch(host);
         foreach (string row in new[] { "METHOD", "CAT-S / UPFG", "PERIAPSIS", "APOAPSIS", "INCLINATION", "DESC NODE" })
@@ -67,6 +69,7 @@ public sealed class LaunchPageTests
         state.PeKm = 400;
         state.ApKm = 250;
         state.AscentOwnAttitude = false;
+        state.FlyConvexAscent = false;
 
         OpenLaunch(host);
         PressCommit(host);

@@ -23,6 +23,8 @@ public sealed class UpfgAscentTests
         state.TurnRateDegS = 0.9;
         // The stock hold points the craft.
         state.AscentOwnAttitude = false;
+        // The gravity turn flies: SOLVED CLIMB off.
+        state.FlyConvexAscent = false;
         GuidanceWindow.BeginConsoleFrame(host.Vehicle);
         AscentUpfgController.Commit(host.Vehicle);
         Assert.Equal("LAUNCH FLOWN BY AFC", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
@@ -65,6 +67,63 @@ public sealed class UpfgAscentTests
         Assert.False(GuidanceWindow.AscentCutoffDone);
     }
 
+    // Commits the ascent and runs frames in real time until its climb is solved.
+    private static AscentPlan? Planned(GameHost host)
+    {
+        AscentUpfgController.Commit(host.Vehicle);
+        Assert.Equal("PLANNING", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        Assert.True(GuidanceWindow.ReadMode(host.Vehicle).Activity.ConvexLaunchPending);
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (AscentUpfgController.Last(host.Vehicle)?.Phase is null or "PLANNING" && watch.Elapsed.TotalSeconds < 60)
+        {
+            Thread.Sleep(20);
+            Program.RunFrame(0.1);
+        }
+        Assert.Equal(0.0, host.Vehicle.Altitude, 1);
+        return AscentUpfgController.PlanOf(host.Vehicle);
+    }
+
+    [Fact]
+    public void SolvedClimbPlansFirstFliesThePlanAndHandsOverToUpfgAtUpfgFrom()
+    {
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.PeKm = state.ApKm = 150;
+        state.AscentOwnAttitude = false;
+        Assert.True(GuidanceWindow.CommitGatesFor(host.Vehicle, GuidanceModeId.AscentUpfg, default).PlansFirst);
+
+        var plan = Planned(host);
+        Assert.True(plan is { Usable: true }, string.Join("\n", plan?.Notes ?? []));
+        var commands = new List<AscentCommand>();
+        for (int i = 0; i < 400 && commands.All(c => c.Phase != "UPFG"); i++)
+        {
+            Program.RunFrame(0.5);
+            commands.Add(AscentUpfgController.Last(host.Vehicle)!.Value);
+        }
+        // The climb flies the plan's thrust direction and throttle, then UPFG takes over at UPFG FROM (80 km).
+        Assert.Equal("SOLVED CLIMB", commands[0].Phase);
+        Assert.Equal(plan!.Series.PitchDeg[0], commands[0].PitchDeg, 0);
+        var (direction, throttle) = plan.Profile.At(30.0, double3.Normalize(host.Vehicle.PositionCci), -AscentUpfgController.TargetOf(host.Vehicle, state).Iy);
+        Assert.InRange(throttle, state.ConvexThrottleMinPct / 100 - 1e-6, 1.0);
+        Assert.Equal(1.0, direction.Length(), 6);
+        Assert.Equal(["SOLVED CLIMB", "UPFG"], commands.Select(c => c.Phase).Distinct());
+        Assert.InRange(commands[^1].AltitudeKm, 80, 82);
+    }
+
+    [Fact]
+    public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
+    {
+        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 2_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.PeKm = state.ApKm = 3000;
+        state.AscentOwnAttitude = false;
+
+        Assert.False(Planned(host)!.Usable);
+        Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+        Assert.True(host.Booster.IsActive);
+    }
+
     [Fact]
     public void UpfgHandedOverLowSteersIntoTheTargetPlaneFromItsFirstPass()
     {
@@ -73,6 +132,7 @@ public sealed class UpfgAscentTests
         state.IncDeg = 51.6;
         state.ConvexHandoverAltKm = 0.6;
         state.AscentOwnAttitude = false;
+        state.FlyConvexAscent = false;
         AscentUpfgController.Commit(host.Vehicle);
         var upfg = new List<AscentCommand>();
         for (int i = 0; i < 80 && upfg.Count < 20; i++)
@@ -91,6 +151,7 @@ public sealed class UpfgAscentTests
         var vehicle = host.Vehicle;
         var state = VehicleAutopilotState.For(vehicle);
         state.AscentOwnAttitude = false;
+        state.FlyConvexAscent = false;
         vehicle.Parts.SetPropellant(vehicle.Parts.Tanks.Modules.ToArray().Single(t => t.Parent.Id == "booster-tank"), 1_000); // 10 s of burn
         StagingConfig.SetSequenceEngineOverride(vehicle, 1, 2f);
         try
@@ -122,6 +183,7 @@ public sealed class UpfgAscentTests
         using var host = new GameHost();
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.AscentOwnAttitude = false;
+        state.FlyConvexAscent = false;
         state.GLimitEnabled = true;
         state.GLimitG = 1.5;
         AscentUpfgController.Commit(host.Vehicle);
@@ -141,6 +203,7 @@ public sealed class UpfgAscentTests
         using var host = new GameHost();
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.AscentOwnAttitude = false;
+        state.FlyConvexAscent = false;
         state.ForceRoll = true;
         state.ForceRollDeg = 90;
         AscentUpfgController.Commit(host.Vehicle);

@@ -41,6 +41,7 @@ public class ConsoleTests
     public void TheMenusStopItemStopsTheAscentTheFooterStarted()
     {
         using var host = new GameHost();
+        AdvancedFlightComputer.Features.Guidance.VehicleAutopilotState.For(host.Vehicle).FlyConvexAscent = false;
         host.Frame("AFC");
         host.Frame("OPEN AFC");
         host.Frame("AFC");

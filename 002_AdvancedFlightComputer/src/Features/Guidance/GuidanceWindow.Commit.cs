@@ -35,7 +35,7 @@ internal static partial class GuidanceWindow
     /// <summary>
     /// What the commit resolver checks <paramref name="mode"/> against for the craft besides its
     /// activity. The page fact is left empty for the page to fill. The ascent launches at once: no
-    /// built ascent arms for a target's window or solves a plan first.
+    /// built ascent arms for a target's window; with SOLVED CLIMB on it solves its plan first.
     /// </summary>
     internal static CommitGates CommitGatesFor(Vehicle vehicle, GuidanceModeId mode, SituationFacts situation)
     {
@@ -51,7 +51,7 @@ internal static partial class GuidanceWindow
             DeorbitRefusal: DeorbitRefusal(state),
             GravityTurnRefusal: GuidanceModes.Of(GuidanceModeId.AscentGravityTurn) is { Available: false } turn ? turn.UnavailableReason : "",
             BackupChosen: state.AscentMethod == AscentMethod.GravityTurn,
-            PlansFirst: false,
+            PlansFirst: state.FlyConvexAscent,
             GfoldChosen: LandSolvers.Chosen(useEntry, useTouchdown) == LandSolver.Gfold,
             Where: situation.Where,
             HasAir: situation.HasAir,

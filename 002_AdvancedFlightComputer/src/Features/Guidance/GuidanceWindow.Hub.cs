@@ -83,7 +83,7 @@ internal static partial class GuidanceWindow
     {
         ControlClaimant holder = VehicleControlOwnership.HolderOf(vehicle);
         GuidanceModeId? registered = null;
-        bool ascent = false, boostback = false, descent = false, machine = false, hover = false, sixDof = false, stockLanding = false;
+        bool ascent = false, planning = false, boostback = false, descent = false, machine = false, hover = false, sixDof = false, stockLanding = false;
         GuidanceModeHooks? live = null;
         if (state is not null && ModActive)
         {
@@ -91,7 +91,10 @@ internal static partial class GuidanceWindow
             {
                 switch (hooks.Id)
                 {
-                    case GuidanceModeId.AscentUpfg or GuidanceModeId.AscentGravityTurn: ascent = true; break;
+                    // An ascent that still solves its climb is a launch pending, not yet running.
+                    case GuidanceModeId.AscentUpfg or GuidanceModeId.AscentGravityTurn:
+                        if (hooks.PhaseLabel(state) == "PLANNING") planning = true; else ascent = true;
+                        break;
                     case GuidanceModeId.Boostback: boostback = true; break;
                     case GuidanceModeId.DeorbitLand: descent = true; stockLanding = hooks.PhaseLabel(state) == GuidanceModes.DeorbitBurnStep; break;
                     case GuidanceModeId.GfoldHere: machine = true; break;
@@ -106,6 +109,7 @@ internal static partial class GuidanceWindow
         var activity = new CraftActivity
         {
             AscentRunning = ascent,
+            ConvexLaunchPending = planning,
             BoostbackLive = boostback,
             DescentLive = descent,
             LandingMachineLive = machine,
@@ -137,7 +141,9 @@ internal static partial class GuidanceWindow
         string name = descriptor.ModeName.Length > 0 ? descriptor.ModeName : descriptor.MethodLabel;
         return new ModeReadout(activity, name, descriptor.MethodLabel, phase, tone,
             numbers?.Seconds ?? double.NaN, numbers?.SecondsLabel ?? "",
-            numbers?.Numbers ?? Array.Empty<HeadValue>(), PhaseList: descriptor.Phases)
+            numbers?.Numbers ?? Array.Empty<HeadValue>(), PhaseList: descriptor.Id == GuidanceModeId.AscentUpfg
+                ? GuidanceModes.AscentPhasesFor(phase == "PLANNING" || Upfg.AscentUpfgController.PlanOf(vehicle) is { Usable: true })
+                : descriptor.Phases)
         {
             Word = numbers?.Word ?? default,
             HeightShown = numbers?.HeightShown ?? false,

@@ -1,9 +1,12 @@
 /*
  * The CAT-S / UPFG ascent: the controller behind the AscentUpfg mode. A commit on the pad arms the
- * launch; with AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
- * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft climbs
- * straight up until it clears the turn-start height, turns over at TURN RATE (the GRAVITY TURN) up
- * to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
+ * launch; with SOLVED CLIMB on it first plans the climb (PLANNING): the convex ascent of the craft's
+ * stages to the target orbit under MAX Q, MAX Q-ALPHA and MIN THROTTLE, solved off the game thread.
+ * With AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
+ * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft flies the
+ * plan's thrust direction and throttle (SOLVED CLIMB), or, with the switch off or a plan that is not
+ * usable, climbs straight up until it clears the turn-start height and turns over at TURN RATE (the
+ * GRAVITY TURN), up to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
  * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
  * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
@@ -15,6 +18,7 @@
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Scvx.Ascent;
 using Brutal.Numerics;
 using KSA;
 
@@ -29,6 +33,9 @@ internal static class AscentUpfgController
     /// <summary>The climb stays vertical until this speed (m/s), whatever the turn-start height.</summary>
     private const double VerticalSpeedMs = 60.0;
 
+    /// <summary>Nodes on each stage of the solved climb: enough for the climb UPFG takes over from.</summary>
+    private const int PlanNodesPerStage = 12;
+
     private sealed class Flight
     {
         public required VehicleAutopilotState State;
@@ -40,6 +47,9 @@ internal static class AscentUpfgController
         public AscentCommand Last;
         public double LastTime = double.NaN;
         public double TurnStart;
+        public Task<AscentPlan>? Planning;
+        public AscentPlan? Plan;
+        public double LiftOff;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -61,7 +71,80 @@ internal static class AscentUpfgController
     {
         var state = VehicleAutopilotState.For(vehicle);
         _ended.Remove(vehicle.Id);
-        _flights[vehicle] = new Flight { State = state, Target = TargetOf(vehicle, state) };
+        var f = new Flight { State = state, Target = TargetOf(vehicle, state) };
+        if (state.FlyConvexAscent)
+        {
+            var problem = ProblemOf(vehicle, state, f.Target);
+            var body = vehicle.Parent;
+            double peKm = Math.Min(state.PeKm, state.ApKm), apKm = Math.Max(state.ApKm, state.PeKm);
+            double incDeg = state.IncDeg, gLimit = state.GLimitEnabled ? state.GLimitG : double.PositiveInfinity;
+            double now = Universe.GetElapsedSeconds();
+            f.Phase = "PLANNING";
+            f.Planning = Task.Run(() => Plan(problem, vehicle.Id, body, now, peKm, apKm, incDeg, gLimit));
+        }
+        _flights[vehicle] = f;
+    }
+
+    /// <summary>The vehicle's solved climb: the plan its ascent solved, once solved; null without one.</summary>
+    internal static AscentPlan? PlanOf(Vehicle vehicle) => _flights.TryGetValue(vehicle, out var f) ? f.Plan : null;
+
+    /// <summary>
+    /// The convex ascent of the vehicle from where it stands to the target orbit: one stage per
+    /// drain phase of its stack in vacuum, under the settings' MAX Q, MAX Q-ALPHA and MIN THROTTLE
+    /// (or a phase's own higher floor). The air drags on the stack's area flown nose first, from its aero model.
+    /// </summary>
+    internal static AscentProblem ProblemOf(Vehicle vehicle, VehicleAutopilotState state, UpfgTarget target)
+    {
+        var body = vehicle.Parent;
+        var model = StageThrottleLimits.BuildForConvex(vehicle, 0f, [0.0], []);
+        var stages = new AscentStage[model.Stages.Count];
+        // The drag area: the force of 1 Pa of dynamic pressure on the whole stack, nose first.
+        new KSA.Aero.Aerodynamics(vehicle.Parts.Parts).Forces(-double3.UnitX, 2.0, double3.Zero, out double3 drag, out _);
+        double floor = state.ConvexThrottleMinPct / 100.0;
+        for (int i = 0; i < stages.Length; i++)
+        {
+            var s = model.Stages[i];
+            double next = i + 1 < stages.Length ? model.Stages[i + 1].MassTotal : s.MassDry;
+            stages[i] = new AscentStage
+            {
+                PropellantMass = s.MassTotal - s.MassDry, JettisonMass = s.MassDry - next,
+                LiquidThrust = s.Thrust, LiquidMassFlow = s.Isp > 0 ? s.Thrust / (s.Isp * 9.80665) : 0.0,
+                ReferenceArea = Math.Max(-drag.X, 0.0),
+            };
+            floor = Math.Max(floor, s.DrainThrottle?.Minimum ?? 0.0);
+        }
+        double3 r = vehicle.PositionCci, v = vehicle.VelocityCci, h = -target.Iy;
+        return new AscentProblem
+        {
+            Mu = body.Mu, BodyRadius = body.MeanRadius, Omega = ((IParentBody)body).GetAngularVelocity(),
+            R0 = [r.X, r.Y, r.Z], V0 = [v.X, v.Y, v.Z], M0 = model.Stages.Count > 0 ? model.Stages[0].MassTotal : vehicle.TotalMass,
+            Stages = stages,
+            Atmosphere = body.AtmosphereHeight > 0
+                ? new KsaAscentAtmosphere(KsaAeroSweep.AtmosphereOf(body), null, constantCd: 1.0) : VacuumAscentAtmosphere.Instance,
+            GroundRadius = body.MeanRadius, TargetRadius = target.Radius, TargetSpeed = target.Speed,
+            PlaneNormal = [h.X, h.Y, h.Z],
+            QMax = state.ConvexQMaxKpa * 1000.0, QAlphaMax = state.ConvexQAlphaMax,
+            Settings = new AscentSettings { NodesPerStage = PlanNodesPerStage, ThrottleMin = floor, MaxIterations = 30 },
+        };
+    }
+
+    // Solves the climb (off the game thread) and keeps it with what it was solved for.
+    private static AscentPlan Plan(AscentProblem p, string vehicleId, Celestial body, double now, double peKm, double apKm,
+        double incDeg, double gLimitG)
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        var s = AscentSolver.Solve(p, out string why);
+        return new AscentPlan
+        {
+            Solution = s, Profile = s is null ? null : ConvexAscentProfile.From(s, new double3(p.PlaneNormal[0], p.PlaneNormal[1], p.PlaneNormal[2])),
+            Series = s is null ? null : AscentPlanSeries.Build(s, p.Omega, p.BodyRadius, p.QMax, p.QAlphaMax),
+            VehicleId = vehicleId, BodyName = body.Id, Body = body, Omega = p.Omega, BodyRadius = p.BodyRadius,
+            SolvedAt = now, WindowAt = now, Mass0 = p.M0, PeKm = peKm, ApKm = apKm, IncDeg = incDeg,
+            QMaxKpa = p.QMax / 1000.0, QMaxRequestedKpa = p.QMax / 1000.0, QAlphaMax = p.QAlphaMax,
+            ThrottleMinPct = 100.0 * p.Settings.ThrottleMin, ThrottleMinRequestedPct = 100.0 * p.Settings.ThrottleMin,
+            GLimitG = gLimitG, FinalMassFloor = p.FinalMassFloor, StagesPlanned = p.Stages.Length,
+            StagesAvailable = p.Stages.Length, Notes = why.Length > 0 ? [why] : [], WallSeconds = watch.Elapsed.TotalSeconds,
+        };
     }
 
     /// <summary>Ends the ascent on the vehicle: the engines go to idle.</summary>
@@ -98,15 +181,40 @@ internal static class AscentUpfgController
         double3 up = double3.Normalize(r);
         double altitude = r.Length() - body.MeanRadius;
 
+        double peKm = Math.Min(f.State.PeKm, f.State.ApKm), apKm = Math.Max(f.State.ApKm, f.State.PeKm);
+        if (f.Phase == "PLANNING")
+        {
+            // The craft waits on the pad until its climb is solved; a plan that is not usable
+            // falls back to the vertical rise and the gravity turn.
+            if (!f.Planning!.IsCompleted)
+            {
+                f.Direction = up;
+                f.Throttle = 0.0;
+                f.Last = Command(f, r, v, altitude);
+                return;
+            }
+            f.Plan = f.Planning.IsCompletedSuccessfully ? f.Planning.Result : null;
+            if (f.Plan is not { Usable: true })
+                Log.Warning($"[AFC] solved climb of '{vehicle.Id}' not usable ({f.Plan?.Notes.FirstOrDefault() ?? f.Planning.Exception?.InnerException?.Message}): the gravity turn flies");
+            f.Phase = "ARMED";
+        }
+
         if (f.Phase == "ARMED")
         {
             // Lift-off: the first row fires under full throttle, and AutoStage arms to stage the rest.
             if (!vehicle.LitRockets().Any()) vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
             if (f.State.AutoStage && SharedVehicleHooks.AutoStageEnabled) StagingDetector.Arm(vehicle, true);
-            f.Phase = "VERTICAL";
+            f.Phase = f.Plan is { Usable: true } ? "SOLVED CLIMB" : "VERTICAL";
+            f.LiftOff = t;
         }
 
-        if (f.Phase == "VERTICAL")
+        if (f.Phase == "SOLVED CLIMB")
+        {
+            // The plan's thrust direction and throttle, up to the hand-over altitude.
+            (f.Direction, f.Throttle) = f.Plan!.Profile.At(t - f.LiftOff, up, -f.Target.Iy);
+            if (altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
+        }
+        else if (f.Phase == "VERTICAL")
         {
             f.Direction = up;
             f.Throttle = 1.0;
@@ -126,7 +234,6 @@ internal static class AscentUpfgController
             double3 downrange = double3.Normalize(double3.Cross(up, f.Target.Iy));
             f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;
             f.Throttle = 1.0;
-            double peKm = Math.Min(f.State.PeKm, f.State.ApKm), apKm = Math.Max(f.State.ApKm, f.State.PeKm);
             if (altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
         }
         else if (f.Phase is "UPFG" or "TERMINAL")

@@ -14,7 +14,7 @@ namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
 /// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), the SOLVED CLIMB switch, what the
 /// site reaches of that inclination and the thrust check of the stack, with the finer settings of the
 /// climb in its GNC fold; the commit arms the ascent mode of the chosen method. While the ascent flies
-/// the page shows what it commands, the plan fold keeping the target rows; after the ascent it shows
+/// the page shows what it commands and what its solved climb planned, the plan fold keeping the target rows; after the ascent it shows
 /// the orbit flown against the goal.
 /// </summary>
 internal static class LaunchPage
@@ -105,6 +105,14 @@ internal static class LaunchPage
             return;
         }
         ConsoleUi.Readout("PHASE", c.Phase);
+        // The solved climb's answer: what its plan takes to orbit, or that the gravity turn flies instead.
+        if (AscentUpfgController.PlanOf(craft) is { } plan)
+        {
+            if (plan.Usable)
+                ConsoleUi.MutedWrapped(PageText.LaunchAnswer("", "", true, true, plan.FinalMassFloor, plan.StagesPlanned, plan.StagesAvailable));
+            else
+                ConsoleUi.WarningWrapped(PageText.LaunchAnswer("NO SOLUTION", "", false, true, 0, 0, 0) + ". " + PageText.BannerBackup);
+        }
         ConsoleUi.Readout("PITCH", Fmt.Deg(c.PitchDeg));
         ConsoleUi.Readout("HEADING", Fmt.Deg(c.HeadingDeg));
         ConsoleUi.Readout("THROTTLE", Fmt.Percent(c.Throttle));

@@ -100,26 +100,31 @@ public sealed class UpfgAscentTests
             Program.RunFrame(0.5);
             commands.Add(AscentUpfgController.Last(host.Vehicle)!.Value);
         }
-        // The climb flies the plan's thrust direction and throttle, then UPFG takes over at UPFG FROM (80 km).
-        Assert.Equal("SOLVED CLIMB", commands[0].Phase);
-        Assert.Equal(plan!.Series.PitchDeg[0], commands[0].PitchDeg, 0);
-        var (direction, throttle) = plan.Profile.At(30.0, double3.Normalize(host.Vehicle.PositionCci), -AscentUpfgController.TargetOf(host.Vehicle, state).Iy);
-        Assert.InRange(throttle, state.ConvexThrottleMinPct / 100 - 1e-6, 1.0);
-        Assert.Equal(1.0, direction.Length(), 6);
+        // The climb flies the plan's pitch and throttle from lift-off (the tick the plan came in, a
+        // 0.1 s frame before the first of these), then UPFG takes over at UPFG FROM (80 km).
         Assert.Equal(["SOLVED CLIMB", "UPFG"], commands.Select(c => c.Phase).Distinct());
+        var climb = commands.TakeWhile(c => c.Phase == "SOLVED CLIMB").ToList();
+        for (int i = 0; i < climb.Count; i += 25)
+        {
+            var (direction, throttle) = plan!.Profile.At(0.1 + i * 0.5, double3.UnitX, double3.UnitZ);
+            Assert.Equal(Math.Asin(direction.X) * 180 / Math.PI, climb[i].PitchDeg, 1);
+            Assert.Equal(throttle, climb[i].Throttle, 3);
+        }
         Assert.InRange(commands[^1].AltitudeKm, 80, 82);
     }
 
     [Fact]
     public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
     {
-        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit.
+        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit: the solve does not converge.
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 2_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.PeKm = state.ApKm = 3000;
         state.AscentOwnAttitude = false;
 
-        Assert.False(Planned(host)!.Usable);
+        var plan = Planned(host)!;
+        Assert.False(plan.Usable);
+        Assert.Equal("the ascent did not converge", plan.Notes[0]);
         Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
         Assert.True(host.Booster.IsActive);
     }

@@ -11,10 +11,10 @@ namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
 
 /// <summary>
 /// LAUNCH: the ascent from the pad into orbit. On the pad the page lays out the ascent method, the
-/// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), what the
+/// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), the SOLVED CLIMB switch, what the
 /// site reaches of that inclination and the thrust check of the stack, with the finer settings of the
 /// climb in its GNC fold; the commit arms the ascent mode of the chosen method. While the ascent flies
-/// the page shows what it commands, the plan fold keeping the target rows; after the ascent it shows
+/// the page shows what it commands and what its solved climb planned, the plan fold keeping the target rows; after the ascent it shows
 /// the orbit flown against the goal.
 /// </summary>
 internal static class LaunchPage
@@ -28,7 +28,7 @@ internal static class LaunchPage
     // The target orbit's rows, and the settings the climb reads, as the GNC fold groups them.
     private static readonly SettingSpec[] TargetRows =
         [GuidanceSettingSpecs.PeKm, GuidanceSettingSpecs.ApKm, GuidanceSettingSpecs.IncDeg];
-    private static readonly BoolSpec[] TargetSwitches = [GuidanceSettingSpecs.LaunchDescending];
+    private static readonly BoolSpec[] TargetSwitches = [GuidanceSettingSpecs.LaunchDescending, GuidanceSettingSpecs.FlyConvexAscent];
     private static readonly SettingSpec[] ClimbRows = [GuidanceSettingSpecs.TurnStartAltKm];
     private static readonly BoolSpec[] AttitudeSwitches =
         [GuidanceSettingSpecs.AscentOwnAttitude, GuidanceSettingSpecs.AscentAeroControl];
@@ -63,7 +63,7 @@ internal static class LaunchPage
             ctx.ToInputs();
             GuidanceWindow.DrawAscentSettings(craft, TargetRows, TargetSwitches);
             DrawReach(craft, state);
-            DrawTwr(craft, ctx.Frame.Situation.Where);
+            DrawTwr(craft, ctx.Frame.Situation.Where, !state.FlyConvexAscent);
             ConsoleUi.Gap();
             PageKit.HowItFlies("launch",
                 [
@@ -105,6 +105,14 @@ internal static class LaunchPage
             return;
         }
         ConsoleUi.Readout("PHASE", c.Phase);
+        // The solved climb's answer: what its plan takes to orbit, or that the gravity turn flies instead.
+        if (AscentUpfgController.PlanOf(craft) is { } plan)
+        {
+            if (plan.Usable)
+                ConsoleUi.MutedWrapped(PageText.LaunchAnswer("", "", true, true, plan.FinalMassFloor, plan.StagesPlanned, plan.StagesAvailable));
+            else
+                ConsoleUi.WarningWrapped(PageText.LaunchAnswer("NO SOLUTION", "", false, true, 0, 0, 0) + ". " + PageText.BannerBackup);
+        }
         ConsoleUi.Readout("PITCH", Fmt.Deg(c.PitchDeg));
         ConsoleUi.Readout("HEADING", Fmt.Deg(c.HeadingDeg));
         ConsoleUi.Readout("THROTTLE", Fmt.Percent(c.Throttle));
@@ -147,7 +155,7 @@ internal static class LaunchPage
 
     // The thrust check of the stack at the pad's air pressure: said only when a stage falls short of
     // the weight it lifts.
-    private static void DrawTwr(Vehicle craft, CraftSituation where)
+    private static void DrawTwr(Vehicle craft, CraftSituation where, bool gravityTurn)
     {
         if (where != CraftSituation.Ground) return;
         var parts = new Dictionary<UpfgStage, HashSet<Part>>();
@@ -163,6 +171,6 @@ internal static class LaunchPage
         ConsoleUi.NoteShape("AfcLaunchTwr", twr.Shows ? 1 : 0);
         if (!twr.Shows) return;
         ConsoleUi.WarningWrapped(PageText.TwrLabel + " " + PageText.Twr(in twr) + ".");
-        if (ImGui.IsItemHovered()) ConsoleUi.Tooltip(PageText.TwrTip(in twr, gravityTurn: true));
+        if (ImGui.IsItemHovered()) ConsoleUi.Tooltip(PageText.TwrTip(in twr, gravityTurn));
     }
 }

@@ -5,7 +5,8 @@
  * it flies (none before the first solve). Solve runs one job from it (InitCold from the cold seed,
  * Update warm from its own plan) and answers with a new driver holding the new plan. Command reads
  * the plan at a time: the planned thrust, corrected by Tracker6Dof against the measured state, and
- * its direction (the plan's thrust in the plan's attitude). All vectors are in the site frame
+ * its direction (the plan's thrust axis, body z in the plan's attitude; the gimbal's lateral part
+ * is the attitude controller's to make, not a tilt of the craft). All vectors are in the site frame
  * (east, north, up), the plan's state 14 numbers a node (r, v, q scalar first, body rates, mass).
  */
 using AdvancedFlightComputer.Guidance.Scvx.SixDof;
@@ -71,7 +72,7 @@ public sealed class Ksa6DofGuidance
 
     /// <summary>
     /// The plan's command at <paramref name="now"/> for the measured state <paramref name="x"/>: the
-    /// thrust (N), corrected by the tracker when <paramref name="track"/>, and its unit direction in
+    /// thrust (N), corrected by the tracker when <paramref name="track"/>, and the plan's thrust axis in
     /// the site frame. <paramref name="ended"/> once the plan's time is over (its last node is held).
     /// False without a plan.
     /// </summary>
@@ -93,7 +94,7 @@ public sealed class Ksa6DofGuidance
         double qw = Lerp(plan.X, NX, 6), qx = Lerp(plan.X, NX, 7), qy = Lerp(plan.X, NX, 8), qz = Lerp(plan.X, NX, 9);
         double norm = Math.Sqrt(qw * qw + qx * qx + qy * qy + qz * qz);
         var q = norm > 0 ? new doubleQuat(qx / norm, qy / norm, qz / norm, qw / norm) : doubleQuat.Identity;
-        direction = planned > 0 ? double3.Normalize(body.Transform(q)) : double3.UnitZ.Transform(q);
+        direction = double3.UnitZ.Transform(q);
         thrustN = track ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
         return true;
     }

@@ -5,8 +5,10 @@
  * retrograde burn that lowers periapsis to the braking height (BRAKING START ALTITUDE):
  * the burn is placed where its periapsis, half the lowered orbit later, comes nearest the site
  * over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at each sampled time):
- *  - with air, EntryDeorbitPlanner.PlanAt sizes the burn at that time and gives the arrival at the
- *    atmosphere; the coast ends there and the retro burn (EntryHere) is committed through the hub.
+ *  - with air, the burn is placed instead where the fall from its arrival at the atmosphere comes
+ *    down nearest the site (ImpactPredictor, with the craft's drag along its centreline from a
+ *    KsaAeroSweep at the commit); EntryDeorbitPlanner.PlanAt sizes the burn at that time; the
+ *    coast ends at the atmosphere and the retro burn (EntryHere) is committed through the hub.
  *  - without air, DeorbitArcCheck walks the arc to that periapsis for terrain.
  * The burn goes on the stock flight plan (NODE PENDING until stock holds it) and stock's auto-burn
  * flies it (DEORBIT BURN). The craft then coasts: without air, BRAKING PLAN finds the time where the
@@ -20,6 +22,8 @@
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.MultiPass;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Numerics;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using Brutal.Numerics;
 using KSA;
 
@@ -43,6 +47,7 @@ internal static class DeorbitLandController
         public required DeorbitRequest Request;
         public string Phase = "PLANNING";
         public bool HasAir;
+        public DragCoastSystem Air;
         public DeorbitPlan? Plan;
         public Burn? Burn;
         public double BrakingIgnition = double.NaN;
@@ -88,7 +93,7 @@ internal static class DeorbitLandController
         var request = new DeorbitRequest(body, orbit, [new DeorbitEngine(1, perf.Thrust, perf.MassFlowRate)], 0,
             vehicle.TotalMass, model, Universe.GetElapsedSeconds(), settings, VehicleRadius(vehicle));
         Drop(vehicle);
-        _flights[vehicle] = new Flight { State = state, Request = request, HasAir = hasAir };
+        _flights[vehicle] = new Flight { State = state, Request = request, HasAir = hasAir, Air = hasAir ? Fall(vehicle) : default };
     }
 
     private static void Stop(Vehicle vehicle)
@@ -120,7 +125,7 @@ internal static class DeorbitLandController
         switch (f.Phase)
         {
             case "PLANNING":
-                f.Plan = f.HasAir ? PlanEntry(f.Request, out f.Refusal) : PlanAirless(f.Request, out f.Refusal);
+                f.Plan = f.HasAir ? PlanEntry(f.Request, f.Air, out f.Refusal) : PlanAirless(f.Request, out f.Refusal);
                 if (f.Plan is not { } plan)
                 {
                     // A refused plan ends the mode; the head shows why.
@@ -222,10 +227,10 @@ internal static class DeorbitLandController
     // Without air: the horizontal burn whose periapsis, half the lowered orbit later, comes nearest
     // the site, over one turn of the parking orbit from the earliest time the burn can be prepared;
     // the arc to that periapsis must clear the terrain.
-    // With air: the burn at the aimed time, sized and checked by EntryDeorbitPlanner.PlanAt.
-    private static DeorbitPlan? PlanEntry(DeorbitRequest request, out string refusal)
+    // With air: the burn whose fall through the air comes down nearest the site, sized and checked by EntryDeorbitPlanner.PlanAt.
+    private static DeorbitPlan? PlanEntry(DeorbitRequest request, DragCoastSystem air, out string refusal)
     {
-        double t = AimedDeparture(request);
+        double t = AimedDeparture(request, air);
         if (double.IsFinite(t)) return EntryDeorbitPlanner.PlanAt(request, t, out refusal);
         refusal = "NO RETROGRADE BURN TO THE BRAKING HEIGHT.";
         return null;
@@ -260,8 +265,9 @@ internal static class DeorbitLandController
     }
 
     // The burn time over one turn of the parking orbit whose periapsis, half the lowered orbit later,
-    // comes nearest the site (NaN when no time has a retrograde burn to the braking height).
-    private static double AimedDeparture(DeorbitRequest request)
+    // or with air (a fall given) whose fall through the air, comes nearest the site (NaN when no time
+    // has a retrograde burn to the braking height).
+    private static double AimedDeparture(DeorbitRequest request, DragCoastSystem? air = null)
     {
         var source = request.Source;
         if (!source.IsBound() || !(source.Period > 0)) return double.NaN;
@@ -280,10 +286,38 @@ internal static class DeorbitLandController
             double a = (radius + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
             var periapsis = -double3.Normalize(source.GetStateVectorsAt(new UniverseTime(t)).PositionCci);
             var site = SiteAt(body, siteCcf, request.Epoch, t + half);
+            if (air is { } fall) Landing(request, fall, siteCcf, t, ref periapsis, ref site);
             double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
             if (angle < best) { best = angle; bestTime = t; }
         }
         return bestTime;
+    }
+
+    // The craft's fall through the air: gravity and its drag along its centreline, from a sweep of its parts.
+    private static DragCoastSystem Fall(Vehicle vehicle)
+    {
+        var aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.NoseFirst);
+        aero.BodyForce.Coefficients(aero.BodyForce.MachGrid[0], 0, 0, out double cx, out _, out _);
+        IParentBody body = vehicle.Parent;
+        return new DragCoastSystem
+        {
+            Mu = body.Mu, OmegaZ = body.GetAngularVelocity(), MeanRadius = body.MeanRadius, Atmosphere = aero.Atmosphere,
+            AreaOverMass = (Dual)(Math.Abs(cx) * aero.ReferenceArea / vehicle.TotalMass),
+            Table = new AeroTable([0, 100], [0, 180], [1, 1, 1, 1]),
+        };
+    }
+
+    // With air: where the burn at t comes down, falling from its arrival at the atmosphere, and the site then;
+    // a fall that does not come down (no drag to bring it below its periapsis) leaves the periapsis aimed.
+    private static void Landing(DeorbitRequest request, DragCoastSystem fall, double3 siteCcf, double t, ref double3 landing, ref double3 site)
+    {
+        if (!EntryDeorbitPlanner.TryArrival(request, t, out double arrival, out var entry)) return;
+        Span<Dual> x0 = [entry.PositionCci.X, entry.PositionCci.Y, entry.PositionCci.Z, entry.VelocityCci.X, entry.VelocityCci.Y, entry.VelocityCci.Z];
+        Span<Dual> scratch = stackalloc Dual[ImpactPredictor.ScratchLength];
+        var p = ImpactPredictor.Predict(fall, x0, ImpactOptions.Default(request.Parent.MeanRadius), scratch, Span<double>.Empty);
+        if (!p.Hit) return;
+        landing = double3.Normalize(new double3(p.Rx.V, p.Ry.V, p.Rz.V));
+        site = SiteAt(request.Parent, siteCcf, request.Epoch, arrival + p.TimeOfFlight.V);
     }
 
     // The braking ignition: the first time on the vehicle's coast where the ground left to the site

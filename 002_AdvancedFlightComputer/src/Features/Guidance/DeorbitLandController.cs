@@ -280,13 +280,13 @@ internal static class DeorbitLandController
         for (int i = 0; i < DepartureSamples; i++)
         {
             double t = earliest + source.Period * i / DepartureSamples;
-            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out _)) continue;
+            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var deltaV)) continue;
             // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
             double radius = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci.Length();
             double a = (radius + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
             var periapsis = -double3.Normalize(source.GetStateVectorsAt(new UniverseTime(t)).PositionCci);
             var site = SiteAt(body, siteCcf, request.Epoch, t + half);
-            if (air is { } fall) Landing(request, fall, siteCcf, t, ref periapsis, ref site);
+            if (air is { } fall) Landing(request, fall with { AreaOverMass = fall.AreaOverMass * Math.Exp(deltaV.Length() / request.ExhaustVelocity) }, siteCcf, t, ref periapsis, ref site);
             double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
             if (angle < best) { best = angle; bestTime = t; }
         }
@@ -307,8 +307,9 @@ internal static class DeorbitLandController
         };
     }
 
-    // With air: where the burn at t comes down, falling from its arrival at the atmosphere, and the site then;
-    // a fall that does not come down (no drag to bring it below its periapsis) leaves the periapsis aimed.
+    // With air: where the burn at t comes down, falling from its arrival at the atmosphere with the mass the
+    // burn leaves, and the site then; a fall that does not come down (no drag to bring it below its
+    // periapsis) leaves the periapsis aimed.
     private static void Landing(DeorbitRequest request, DragCoastSystem fall, double3 siteCcf, double t, ref double3 landing, ref double3 site)
     {
         if (!EntryDeorbitPlanner.TryArrival(request, t, out double arrival, out var entry)) return;

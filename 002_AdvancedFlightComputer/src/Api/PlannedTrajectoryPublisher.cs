@@ -3,10 +3,12 @@
  * and withdraw it when they stop or their plan ends. A 6-DoF touchdown plan is already in the
  * site's (east, north, up) frame, sampled at its mesh's nodes from its solve time. A G-FOLD plan is laid out in the site's frame with the axes
  * (up, east, north); the published rows are east, north, up about the same site origin, sampled at
- * the plan's nodes from its ignition time.
+ * the plan's nodes from its ignition time. An entry plan is a profile over the range to go: its nodes
+ * lie on the great circle from the site through the craft, in the site's (east, north, up) frame.
  */
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Guidance.Gfold;
+using AdvancedFlightComputer.Guidance.Scvx.OrbitalEntry;
 using Brutal.Numerics;
 using KSA;
 
@@ -62,6 +64,36 @@ internal static class PlannedTrajectoryPublisher
             }
         }
         return PlannedTrajectoryLayout.Pack(header, t, r, v, null, nose, null, mass);
+    }
+
+    /// <summary>
+    /// Confirms an entry plan adopted at <paramref name="adoptedAt" /> (its node 0) as ConfirmTouchdown does; the
+    /// craft's place when it is packed gives the great circle its nodes lie on.
+    /// </summary>
+    internal static void ConfirmEntry(Vehicle vehicle, EntryPlan plan, double adoptedAt, double now, LandingGuidanceController.GroundFrame site)
+        => PlannedTrajectories.Confirm(vehicle, plan, now, id => PackEntry(site.Header(PlannedTrajectoryLayout.SourceEntry, adoptedAt, plan.BodyRadius) with { PlanId = id },
+            plan, adoptedAt, site, vehicle.PositionCci, vehicle.TotalMass));
+
+    /// <summary>The entry plan's nodes as rows: the planned speed along the track to the site; each node's time from the range it covers.</summary>
+    internal static double[]? PackEntry(in PlannedTrajectoryLayout.Header header, EntryPlan plan, double start,
+        LandingGuidanceController.GroundFrame site, double3 craftCci, double mass)
+    {
+        int n = plan.Count;
+        var t = new double[n];
+        var r = new double[3 * n];
+        var v = new double[3 * n];
+        // s: up at the site; b: along the ground from the site toward the craft.
+        double3 s = double3.Normalize(site.Origin), b = double3.NormalizeOrZero(craftCci - s * double3.Dot(craftCci, s));
+        double Rate(int k) => plan.SpeedMs[k] * Math.Cos(plan.Gamma[k]) / (plan.R[k] * plan.BodyRadius);   // rad/s over the ground
+        for (int k = 0; k < n; k++)
+        {
+            double3 up = s * Math.Cos(plan.S[k]) + b * Math.Sin(plan.S[k]), ahead = s * Math.Sin(plan.S[k]) - b * Math.Cos(plan.S[k]);
+            double3 p = site.ToEnu(up * plan.R[k] * plan.BodyRadius);
+            double3 w = site.VectorToEnu((ahead * Math.Cos(plan.Gamma[k]) + up * Math.Sin(plan.Gamma[k])) * plan.SpeedMs[k]);
+            (r[3 * k], r[3 * k + 1], r[3 * k + 2], v[3 * k], v[3 * k + 1], v[3 * k + 2]) = (p.X, p.Y, p.Z, w.X, w.Y, w.Z);
+            t[k] = k == 0 ? start : t[k - 1] + 2 * (plan.S[k - 1] - plan.S[k]) / (Rate(k - 1) + Rate(k));
+        }
+        return PlannedTrajectoryLayout.Pack(header, t, r, v, null, null, null, Enumerable.Repeat(mass, n).ToArray());
     }
 
     /// <summary>Stops publishing the vehicle's plan.</summary>

@@ -1,3 +1,4 @@
+using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Scvx.OrbitalEntry;
@@ -80,9 +81,15 @@ public class EntryTests
         Assert.InRange(plan.S[0] * plan.BodyRadius, 500_000, 620_000);
         Assert.InRange(plan.S[^1] * plan.BodyRadius, -flight.Config!.GateRangeM, flight.Config.GateRangeM);
         Assert.True(double.IsFinite(flight.Last.BankDeg));
+        // The plan flown is published as the entry's, in the site's frame: it starts some 600 km west and ends on the site.
+        var published = PlannedTrajectories.Get(vehicle).Span;
+        Assert.True(PlannedTrajectoryLayout.IsReadable(published));
+        Assert.Equal(PlannedTrajectoryLayout.SourceEntry, published[PlannedTrajectoryLayout.HSource]);
+        Assert.InRange(published[PlannedTrajectoryLayout.HeaderLength + PlannedTrajectoryLayout.SPosition], -620_000, -500_000);
 
         GuidanceWindow.StopGuidance(vehicle, StopTarget.Registered);
         Assert.Null(OrbitalEntryController.FlightOf(vehicle));
+        Assert.True(PlannedTrajectories.Get(vehicle).IsEmpty);
         // The run's log: its header, the column line and rows; the plans beside it, one row a node.
         string[] lines = File.ReadAllLines(OrbitalEntryLog.Path);
         Assert.StartsWith("# navbox orbital entry run", lines[0]);

@@ -8,7 +8,8 @@
  * EntryPlanner plans from the state (coasted to the planning drag first when the air is still thin)
  * to the hand-over at HAND-OVER MACH, re-solved warm every RE-SOLVE EVERY on a Ksa3DofWorker, and
  * EntryTracker banks to hold the plan's drag, reversing the bank when the site leaves the reversal
- * band. From BELLYFLOP FROM MACH bellyflop solves in the background (with FLIP AFTER ENTRY) and
+ * band; the plan flown is published (PlannedTrajectoryPublisher) until the hand-over. From
+ * BELLYFLOP FROM MACH bellyflop solves in the background (with FLIP AFTER ENTRY) and
  * takes over at its first plan that reaches the site, or at the hand-over. Without the flip the
  * hand-over commits RETRO BURN; if it refuses, HOLD keeps the entry attitude (chutes armed where
  * the craft has them). BELLYFLOP: 001's BellyflopPlanner over the model KsaBellyflopSetup builds from
@@ -17,6 +18,7 @@
  * ends. A commit already past the hand-over skips the entry and starts at BELLYFLOP; on a body
  * without air the mode stays inert with its reason. Each run is logged (OrbitalEntryLog).
  */
+using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
@@ -44,6 +46,7 @@ internal static class OrbitalEntryController
         public double3 SiteCci;
         public double SiteRadius;
         public KsaFrameBridge.SiteFrame Site;
+        public LandingGuidanceController.GroundFrame Ground;
         public double3 BellyBody = double3.UnitZ;
         /// <summary>With BELLY AXIS 5, the four belly axes' sweeps until the best is picked.</summary>
         public List<(string Name, double3 Body, KsaAeroSweep.Job Job)>? Candidates;
@@ -117,6 +120,7 @@ internal static class OrbitalEntryController
             SiteCci = ground.Origin,
             SiteRadius = ground.Origin.Length(),
             Site = new KsaFrameBridge.SiteFrame(ground.Origin, pole),
+            Ground = ground,
         };
         _flights[vehicle] = flight;
         entry.Phase = Phase.Sweep;
@@ -138,6 +142,7 @@ internal static class OrbitalEntryController
     {
         if (!_flights.Remove(vehicle, out var flight)) return;
         End(flight);
+        PlannedTrajectoryPublisher.Withdraw(vehicle);
         AttitudeController.Release(vehicle);
     }
 
@@ -153,6 +158,7 @@ internal static class OrbitalEntryController
     {
         _flights.Remove(vehicle);
         End(f);
+        PlannedTrajectoryPublisher.Withdraw(vehicle);
     }
 
     /// <summary>One vehicle tick: the phase's step.</summary>
@@ -479,6 +485,7 @@ internal static class OrbitalEntryController
         }
         if (handover)
         {
+            PlannedTrajectoryPublisher.Withdraw(vehicle);
             if (f.State.EntryFlip)
             {
                 e.Phase = Phase.Bellyflop;
@@ -503,6 +510,7 @@ internal static class OrbitalEntryController
         {
             e.Last = tracker.Update(p, e.Energy, e.DragMs2, e.HdotMs, speed, altitude, e.HeadingErrorDeg * Deg, dt);
             bankDeg = e.Last.BankCmdDeg;
+            PlannedTrajectoryPublisher.ConfirmEntry(vehicle, p, e.PlanAt, now, f.Ground);
             e.Reversals = tracker.Reversals;
             var sample = p.At(e.Energy);
             e.RangeShortM = sample.RangeShortM;

@@ -198,6 +198,23 @@ public class EntryTests
         Assert.InRange(flight.Last.AlphaDeg, 0.1, VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg);
     }
 
+    [Fact]
+    public void RetroBurn_LightsTheLandingBurnWhereItsThrottleLawAsksForTheCeiling()
+    {
+        // 1200 m/s at 16 km on a 20 deg path: a burn straight down would have to light now, the one down the path not yet.
+        using var host = Falling(16_000, 1_200, -20);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 6_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = EntryGuidanceController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        Assert.Equal(EntryStage.Glide, flight.Stage);
+
+        Assert.True(FlyUntil(vehicle, () => flight.Stage == EntryStage.Burn, 10));
+        Assert.InRange(flight.Last.Throttle, VehicleAutopilotState.For(vehicle).ThreeDofBurnCeiling - 0.05, 1);
+    }
+
     [Theory]
     // RETRO BURN holds the engine off; ORBITAL ENTRY never touches it.
     [InlineData("EntryHere", EntryGuidance.NoAirText, 0f)]
@@ -276,7 +293,7 @@ public class EntryTests
     [Theory]
     // STOP in the glide cuts the engine; in the landing burn it stays lit at its last throttle.
     [InlineData(300.0, "GLIDE", false)]
-    [InlineData(1_000.0, "LANDING BURN", true)]
+    [InlineData(2_000.0, "LANDING BURN", true)]
     public void RetroBurn_Stop_CutsTheEngineInTheGlideButNotInTheBurn(double speed, string phase, bool lit)
     {
         using var host = Falling(20_000, speed, -20);

@@ -150,10 +150,12 @@ internal static class EntryGuidanceController
 
         double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
         double aMax = full / vehicle.TotalMass * Math.Clamp(state.ThreeDofBurnCeiling, 0.1, 1.0);
-        // The burn that stops the fall at the ground: along the airflow, gravity taken off the braking.
-        double brake = Math.Max(aMax - g, 1e-3);
-        double ignitionHeight = speed * speed / (2 * brake);
         double3 vHat = speed > 1e-6 ? vAir / speed : -up;
+        // The burn that stops the fall at the ground: along the airflow down the path the burn's throttle law flies,
+        // gravity's share along it taken off the braking; lit where that law asks for the ceiling.
+        double sinDown = Math.Max(-double3.Dot(vHat, up), 0.1);
+        double brake = Math.Max(aMax - g * sinDown, 1e-3);
+        double ignitionHeight = speed * speed * sinDown / (2 * brake);
 
         if (f.Stage == EntryStage.Glide && full > 0 && height <= ignitionHeight)
             f.Stage = EntryStage.Burn;
@@ -168,7 +170,6 @@ internal static class EntryGuidanceController
         else
         {
             // Braking along the airflow, throttled to stop at the ground.
-            double sinDown = Math.Max(-double3.Dot(vHat, up), 0.1);
             double along = Math.Max(height, 1.0) / sinDown;
             double wanted = speed * speed / (2 * along) + g * sinDown;
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;

@@ -17,9 +17,6 @@ public sealed class ConvexAscentProfile
     public double3[] Direction { get; init; } = [];   // x up, y downrange, z along the plane normal
     public double[] Throttle { get; init; } = [];
 
-    /// <summary>The seconds from lift-off the plan's nodes span.</summary>
-    public double EndS => Time.Length > 0 ? Time[^1] : 0.0;
-
     /// <summary>
     /// The profile of a solution whose target plane has <paramref name="planeNormal"/> (the orbit's
     /// angular momentum direction); null when the solution has no nodes.

@@ -282,9 +282,9 @@ internal static class DeorbitLandController
             double t = earliest + source.Period * i / DepartureSamples;
             if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var deltaV)) continue;
             // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
-            double radius = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci.Length();
-            double a = (radius + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
-            var periapsis = -double3.Normalize(source.GetStateVectorsAt(new UniverseTime(t)).PositionCci);
+            double3 burnAt = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci;
+            double a = (burnAt.Length() + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
+            var periapsis = -double3.Normalize(burnAt);
             var site = SiteAt(body, siteCcf, request.Epoch, t + half);
             if (air is { } fall) Landing(request, fall with { AreaOverMass = fall.AreaOverMass * Math.Exp(deltaV.Length() / request.ExhaustVelocity) }, siteCcf, t, ref periapsis, ref site);
             double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));

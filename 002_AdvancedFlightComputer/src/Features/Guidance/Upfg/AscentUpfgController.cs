@@ -210,9 +210,8 @@ internal static class AscentUpfgController
 
         if (f.Phase == "SOLVED CLIMB")
         {
-            // The plan's thrust direction and throttle, up to the hand-over altitude.
+            // The plan's thrust direction and throttle.
             (f.Direction, f.Throttle) = f.Plan!.Profile.At(t - f.LiftOff, up, -f.Target.Iy);
-            if (altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
         }
         else if (f.Phase == "VERTICAL")
         {
@@ -227,19 +226,21 @@ internal static class AscentUpfgController
         else if (f.Phase == "GRAVITY TURN")
         {
             // The nose leaves the vertical toward the target plane at TURN RATE, then follows the
-            // velocity down; UPFG takes over at the hand-over altitude (UPFG FROM, under the orbit).
+            // velocity down.
             double kick = 90.0 - f.State.TurnRateDegS * (t - f.TurnStart);
             double prograde = Math.Asin(Math.Clamp(double3.Dot(double3.Normalize(v), up), -1.0, 1.0)) * 180.0 / Math.PI;
             double pitch = Math.Max(Math.Min(kick, prograde), 0.0) * Math.PI / 180.0;
             double3 downrange = double3.Normalize(double3.Cross(up, f.Target.Iy));
             f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;
             f.Throttle = 1.0;
-            if (altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
         }
         else if (f.Phase is "UPFG" or "TERMINAL")
         {
-            Steer(vehicle, f, r, v, t, dt);
+            Steer(vehicle, f, r, v, t, dt, peKm, apKm);
         }
+        // The climb, solved or turned, hands over to UPFG at the hand-over altitude (UPFG FROM, under the orbit).
+        if (f.Phase is "SOLVED CLIMB" or "GRAVITY TURN"
+            && altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
 
         if (f.Phase == "CUTOFF")
         {
@@ -269,7 +270,7 @@ internal static class AscentUpfgController
         f.Last = Command(f, r, v, altitude);
     }
 
-    private static void Steer(Vehicle vehicle, Flight f, double3 r, double3 v, double t, double dt)
+    private static void Steer(Vehicle vehicle, Flight f, double3 r, double3 v, double t, double dt, double peKm, double apKm)
     {
         var body = vehicle.Parent;
         var model = StageThrottleLimits.BuildForConvex(vehicle, (float)vehicle.AmbientPressure, [vehicle.AmbientPressure], []);
@@ -288,7 +289,6 @@ internal static class AscentUpfgController
         var stage = model.Stages[0];
         double floor = stage.DrainThrottle?.Minimum ?? 0.0;
         double thrustNow = vehicle.LitRockets().Sum(x => x.Thrust);
-        double peKm = Math.Min(f.State.PeKm, f.State.ApKm), apKm = Math.Max(f.State.ApKm, f.State.PeKm);
         if (AscentEscapeGuard.ShouldCutForEscape(body.MeanRadius, peKm, apKm, body.Mu, r.Length(), double3.Dot(v, v), out _, out _))
         {
             f.Phase = "CUTOFF";

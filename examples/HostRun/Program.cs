@@ -12,7 +12,7 @@
 // when no engine is lit (so "auto:0" only stages), then the world steps 2 s at a time, the last step cut at the
 // loaded burn's ignition, 0.01 s steps while it burns, with the burn mode on AutoBurn whenever a burn is loaded.
 // "craft:<pe km>x<ap km>" adds a second craft in that orbit, "control:<id>" switches the controlled craft and
-// "wait:<seconds>" lets that much real time pass before the frame. Every craft's state is printed, the controlled
+// "wait:<seconds>" lets that much real time pass before the frame; "spin:<hours>" turns the body once in that many hours. Every craft's state is printed, the controlled
 // one first. At the end the mod's hand-flying log (commanded rate and torque split) is printed.
 //   dotnet run --project examples/HostRun -- [label to press]...
 using System.Globalization;
@@ -59,6 +59,7 @@ for (int frame = 0; frame < frames; frame++)
         Game.ControlledVehicle = vehicle = Universe.CurrentSystem!.All.OfType<Vehicle>().First(v => v.Id == pressing[8..]);
     else if (pressing == "point:prograde") vehicle.Attitude = Vehicle.PointingAlong(vehicle.VelocityCci);
     else if (pressing.StartsWith("auto:", StringComparison.Ordinal)) FlyStockAuto(vehicle, double.Parse(pressing[5..]));
+    else if (pressing.StartsWith("spin:", StringComparison.Ordinal)) Spin(vehicle, double.Parse(pressing[5..]));
     else if (pressing.Length > 0) ImGuiHost.Press(pressing);
     // The keyboard: a held key is in the pilot's inputs every frame.
     if (vehicle.ManualInputs is { } inputs) inputs.ThrusterCommandFlags |= held;
@@ -196,6 +197,14 @@ static void PlaceInOrbit(Vehicle v, string spec)
     double pe = v.Parent.MeanRadius + double.Parse(km[0]) * 1000, ap = v.Parent.MeanRadius + double.Parse(km[1]) * 1000;
     double speed = Math.Sqrt(v.Parent.Mu * (2 / ap - 2 / (pe + ap)));
     v.PlaceInFlight(Universe.GetElapsedTime(), new double3(ap, 0, 0), new double3(0, speed, 0));
+}
+
+// "spin:<hours>": the body turns about its pole once in that many hours (the world starts still); a craft on
+// the ground turns with it.
+static void Spin(Vehicle v, double hours)
+{
+    v.Parent.AngularVelocity = 2 * Math.PI / (hours * 3600);
+    if (v.Landed) v.PlaceLanded(v.PositionCci);
 }
 
 // "craft:<pe km>x<ap km>": a second craft (AFC-2, a probe core with a catch arm) at the periapsis of that

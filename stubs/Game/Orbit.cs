@@ -1,7 +1,8 @@
 // Stand-in for the game: bodies, the system, orbits and burns. Orbits are two-body Kepler conics
 // around a point mass, kept as a state at an epoch and propagated with the universal-variable
 // Kepler solution; elements come from the state vectors. Finite burns are integrated (RK4) under
-// gravity and the thrust of the burn phases along a fixed direction.
+// gravity and the thrust of the burn phases along a fixed direction. A body turns about its pole
+// (+Z) at its spin rate, still by default.
 using Brutal.Numerics;
 
 namespace KSA;
@@ -28,7 +29,7 @@ public interface IParentBody
     double3 GetLlaFromCcf(double3 ccf);
     /// <summary>The body's ocean; null when it has none.</summary>
     KSA.Rendering.Water.Data.OceanReference? GetOceanReference();
-    /// <summary>The body's spin rate about its pole (rad/s); the stand-in's bodies do not turn (see GetCci2Ccf).</summary>
+    /// <summary>The body's spin rate about its pole (rad/s).</summary>
     double GetAngularVelocity() => 0.0;
     // Orbital entry (bellyflop): the body's spin as a vector in CCI.
     /// <summary>The body's angular velocity in CCI (rad/s): its pole, the body-fixed +Z, times its spin rate.</summary>
@@ -132,8 +133,11 @@ public class Celestial : Astronomical, IParentBody, IOrbiter, IObjectId, IRadius
     /// <summary>The stand-in's bodies are smooth spheres: the highest terrain is the mean radius.</summary>
     public double MaxTerrainRadius => MeanRadius;
     public double GetNearSurfaceRadius() => Math.Max(GetAtmosphereRadius(), MaxTerrainRadius);
-    /// <summary>The stand-in's bodies do not turn, so their body-fixed axes stay on the inertial ones.</summary>
-    public doubleQuat GetCci2Ccf() => doubleQuat.Identity;
+    /// <summary>The spin rate about the pole, +Z (rad/s); 0, the default, keeps the body still.</summary>
+    public double AngularVelocity { get; set; }
+    public double GetAngularVelocity() => AngularVelocity;
+    /// <summary>The body-fixed axes lay on the inertial ones at time 0 and have turned with the body about +Z since.</summary>
+    public doubleQuat GetCci2Ccf() => doubleQuat.CreateFromAxisAngle(double3.UnitZ, -AngularVelocity * Universe.GetElapsedSeconds());
     /// <summary>Latitude from the equator (the XY plane) towards +Z, longitude from +X towards +Y, both in degrees.</summary>
     public double3 GetLlaFromCcf(double3 ccf)
     {

@@ -3,9 +3,9 @@
 // throttle, and its parts. Update moves it as a rigid body (Motion.cs) under point-mass gravity, the
 // thrust of its lit engines (through their nozzles or along their gimbals' commanded directions) and
 // of its RCS thruster blocks for their commanded pulse times, burning their propellant, and the air
-// on its aero panels; the torques of those forces about the centre of mass turn it. Nothing more (no
-// collisions beyond resting on the ground). A vehicle resting on the surface stays there until its
-// thrust beats its weight. The stock auto-burn points the vehicle along the burn outright and fires
+// on its aero panels (the air turns with the body); the torques of those forces about the centre of mass turn it. Nothing more (no
+// collisions beyond resting on the ground). A vehicle resting on the surface stays there, turning
+// with the body, until its thrust beats its weight. The stock auto-burn points the vehicle along the burn outright and fires
 // until the burn's delta-v is delivered or the propellant runs out, in AutoBurn and in Auto (from the
 // loaded burn's time), then loads the plan's next burn; the burn editor takes a typed prograde
 // delta-v. The flight computer's
@@ -366,14 +366,17 @@ public partial class Vehicle : Astronomical, IOrbiter
     public void PlaceLanded(double3 positionCci)
     {
         _position = positionCci;
-        _velocity = double3.Zero;
+        _velocity = GroundVelocity();
         Landed = true;
         Orbit = SurfaceOrbit(Universe.GetElapsedTime());
     }
 
     // A craft at rest on the surface still has a conic, as the game gives every vehicle one: the fall
-    // straight down from where it stands (the stand-in's bodies do not turn).
+    // from where it stands, with the ground's speed.
     private Orbit SurfaceOrbit(UniverseTime time) => Orbit.CreateFromStateCci(Parent, time, _position, _velocity);
+
+    // The velocity of the ground (and of the air, which turns with it) where the craft is.
+    private double3 GroundVelocity() => double3.Cross(new double3(0, 0, Parent.AngularVelocity), _position);
 
     /// <summary>Places the vehicle in flight with the given state.</summary>
     public void PlaceInFlight(UniverseTime time, double3 positionCci, double3 velocityCci)
@@ -462,7 +465,7 @@ public partial class Vehicle : Astronomical, IOrbiter
             double density = AirDensity();
             if (density > 0)
             {
-                aero.Forces(Double3Ex.Transform(-_velocity, doubleQuat.Inverse(Attitude)), density, com, out var air, out var moment);
+                aero.Forces(Double3Ex.Transform(GroundVelocity() - _velocity, doubleQuat.Inverse(Attitude)), density, com, out var air, out var moment);
                 force += air;
                 torque += moment;
             }
@@ -470,7 +473,15 @@ public partial class Vehicle : Astronomical, IOrbiter
             if (Landed)
             {
                 BodyRates = double3.Zero;
-                if (double3.Dot(acc + gravity(_position), double3.Normalize(_position)) <= 0) continue;
+                if (double3.Dot(acc + gravity(_position), double3.Normalize(_position)) <= 0)
+                {
+                    // held on the ground, the craft turns with the body
+                    var turn = doubleQuat.CreateFromAxisAngle(double3.UnitZ, Parent.AngularVelocity * h);
+                    _position = Double3Ex.Transform(_position, turn);
+                    _velocity = GroundVelocity();
+                    Attitude = doubleQuat.Concatenate(Attitude, turn);
+                    continue;
+                }
                 Landed = false;
                 HasLaunched = true;
             }
@@ -485,14 +496,18 @@ public partial class Vehicle : Astronomical, IOrbiter
             if (_position.Length() <= Parent.MeanRadius)
             {
                 _position = double3.Normalize(_position) * Parent.MeanRadius;
-                _velocity = double3.Zero;
+                _velocity = GroundVelocity();
                 BodyRates = double3.Zero;
                 Landed = true;
                 Orbit = SurfaceOrbit(time + dt);
                 return;
             }
         }
-        if (Landed) return;
+        if (Landed)
+        {
+            if (Parent.AngularVelocity != 0) Orbit = SurfaceOrbit(time + dt);
+            return;
+        }
         Orbit = Orbit.CreateFromStateCci(Parent, time + dt, _position, _velocity);
         CrossSpheres(time + dt);
     }
@@ -578,9 +593,9 @@ public partial class Vehicle : Astronomical, IOrbiter
 
     /// <summary>
     /// Dynamic pressure 1/2 rho v^2 (Pa), with the density of the isothermal atmosphere at this
-    /// pressure, rho = p / (g H), and the velocity relative to the (non-rotating) air.
+    /// pressure, rho = p / (g H), and the velocity relative to the air, which turns with the body.
     /// </summary>
-    public double ComputeDynamicPressure() => 0.5 * AirDensity() * _velocity.LengthSquared();
+    public double ComputeDynamicPressure() => 0.5 * AirDensity() * (_velocity - GroundVelocity()).LengthSquared();
 
     IParentBody? IOrbiter.Parent => Parent;
 

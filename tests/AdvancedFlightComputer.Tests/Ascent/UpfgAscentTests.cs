@@ -67,6 +67,44 @@ public sealed class UpfgAscentTests
         Assert.False(GuidanceWindow.AscentCutoffDone);
     }
 
+    [Fact]
+    public void WithATargetTheLaunchArmsWarpsToTheWindowAndLiftsOffIntoTheTargetPlane()
+    {
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        // The body turns once in 6 h; the target's plane (30 deg) has its ascending node 30 deg
+        // east of the pad, which turns under it in 1800 s.
+        host.Body.AngularVelocity = 2 * Math.PI / 21_600;
+        host.Vehicle.PlaceLanded(host.Vehicle.PositionCci);
+        double inc = 30 * Math.PI / 180, node = 30 * Math.PI / 180, rt = GameHost.Radius + 300_000;
+        var target = new Vehicle("AFC-2", host.Body, new PartTree(new Part("probe", 50)));
+        double3 nodeDir = new(Math.Cos(node), Math.Sin(node), 0);
+        double3 normal = new(Math.Sin(node) * Math.Sin(inc), -Math.Cos(node) * Math.Sin(inc), Math.Cos(inc));
+        target.PlaceInFlight(Universe.GetElapsedTime(), nodeDir * rt, double3.Cross(normal, nodeDir) * Math.Sqrt(host.Body.Mu / rt));
+        host.Vehicle.Target = target;
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.AscentOwnAttitude, state.FlyConvexAscent) = (200, 200, false, false);
+
+        Assert.True(GuidanceWindow.CommitGatesFor(host.Vehicle, GuidanceModeId.AscentUpfg, default).HasTarget);
+        GuidanceWindow.BeginConsoleFrame(host.Vehicle);
+        AscentUpfgController.Commit(host.Vehicle);
+        var window = AscentUpfgController.ArmedWindow(host.Vehicle);
+        Assert.NotNull(window);
+        Assert.Equal(1800, window.Value.WaitS, 0);
+        Assert.False(window.Value.Descending);
+        Assert.True(GuidanceWindow.ReadMode(host.Vehicle, state).Activity.LaunchArmed);
+
+        // AUTO WARP TO WINDOW: the next frame warps to the window, and the craft lifts off there.
+        Program.RunFrame(0.1);
+        Assert.Equal(1800, Universe.GetElapsedSeconds(), 0);
+        Program.RunFrame(0.1);
+        Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+        for (int i = 0; i < 3000 && AscentUpfgController.Flies(host.Vehicle); i++) Program.RunFrame(0.5);
+
+        Assert.False(AscentUpfgController.Flies(host.Vehicle));
+        double3 flown = double3.Normalize(double3.Cross(host.Vehicle.PositionCci, host.Vehicle.VelocityCci));
+        Assert.InRange(Math.Acos(Math.Min(1, double3.Dot(flown, normal))) * 180 / Math.PI, 0, 1);
+    }
+
     // Commits the ascent and runs frames in real time until its climb is solved.
     private static AscentPlan? Planned(GameHost host)
     {

@@ -34,8 +34,8 @@ internal static partial class GuidanceWindow
 
     /// <summary>
     /// What the commit resolver checks <paramref name="mode"/> against for the craft besides its
-    /// activity. The page fact is left empty for the page to fill. The ascent launches at once: no
-    /// built ascent arms for a target's window; with SOLVED CLIMB on it solves its plan first.
+    /// activity. The page fact is left empty for the page to fill. The ascent arms for the window
+    /// of the craft's target, or launches at once without one; with SOLVED CLIMB on it solves its plan first.
     /// </summary>
     internal static CommitGates CommitGatesFor(Vehicle vehicle, GuidanceModeId mode, SituationFacts situation)
     {
@@ -46,7 +46,7 @@ internal static partial class GuidanceWindow
         var (useEntry, useTouchdown) = PickOf(vehicle);
         string noSite = LandSite.NonePicked(state.SiteLatDeg, state.SiteLonDeg, body.Id) ? PageText.SiteNonePicked(body.Id) : "";
         return new CommitGates(
-            HasTarget: false,
+            HasTarget: Upfg.AscentUpfgController.TargetPlane(vehicle) is not null,
             LandingSwitchesOff: !(state.Engage && state.AutoStage),
             DeorbitRefusal: DeorbitRefusal(state),
             GravityTurnRefusal: GuidanceModes.Of(GuidanceModeId.AscentGravityTurn) is { Available: false } turn ? turn.UnavailableReason : "",

@@ -83,7 +83,7 @@ internal static partial class GuidanceWindow
     {
         ControlClaimant holder = VehicleControlOwnership.HolderOf(vehicle);
         GuidanceModeId? registered = null;
-        bool ascent = false, planning = false, boostback = false, descent = false, machine = false, hover = false, sixDof = false, stockLanding = false;
+        bool ascent = false, planning = false, armed = false, boostback = false, descent = false, machine = false, hover = false, sixDof = false, stockLanding = false;
         GuidanceModeHooks? live = null;
         if (state is not null && ModActive)
         {
@@ -91,9 +91,12 @@ internal static partial class GuidanceWindow
             {
                 switch (hooks.Id)
                 {
-                    // An ascent that still solves its climb is a launch pending, not yet running.
+                    // An ascent that still solves its climb is a launch pending, one that waits for its
+                    // window is armed; neither runs yet.
                     case GuidanceModeId.AscentUpfg or GuidanceModeId.AscentGravityTurn:
-                        if (hooks.PhaseLabel(state) == "PLANNING") planning = true; else ascent = true;
+                        if (hooks.PhaseLabel(state) == "PLANNING") planning = true;
+                        else if (Upfg.AscentUpfgController.ArmedWindow(vehicle) is not null) armed = true;
+                        else ascent = true;
                         break;
                     case GuidanceModeId.Boostback: boostback = true; break;
                     case GuidanceModeId.DeorbitLand: descent = true; stockLanding = hooks.PhaseLabel(state) == GuidanceModes.DeorbitBurnStep; break;
@@ -110,6 +113,7 @@ internal static partial class GuidanceWindow
         {
             AscentRunning = ascent,
             ConvexLaunchPending = planning,
+            LaunchArmed = armed,
             BoostbackLive = boostback,
             DescentLive = descent,
             LandingMachineLive = machine,

@@ -50,6 +50,8 @@ internal static class AscentUpfgController
         public Task<AscentPlan>? Planning;
         public AscentPlan? Plan;
         public double LiftOff;
+        public double WindowAt;
+        public bool WindowDescending;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -72,15 +74,20 @@ internal static class AscentUpfgController
         var state = VehicleAutopilotState.For(vehicle);
         _ended.Remove(vehicle.Id);
         var f = new Flight { State = state, Target = TargetOf(vehicle, state) };
+        double now = Universe.GetElapsedSeconds();
+        // With a target the launch waits for its window; with none, or no window to come, it lifts off now.
+        var window = WindowOf(vehicle);
+        double waitS = window is { WaitS: var wait } && double.IsFinite(wait) ? wait : 0.0;
+        f.WindowAt = now + waitS;
+        f.WindowDescending = window?.Descending ?? false;
         if (state.FlyConvexAscent)
         {
-            var problem = ProblemOf(vehicle, state, f.Target);
+            var problem = ProblemOf(vehicle, state, f.Target, waitS);
             var body = vehicle.Parent;
             double peKm = Math.Min(state.PeKm, state.ApKm), apKm = Math.Max(state.ApKm, state.PeKm);
             double incDeg = state.IncDeg, gLimit = state.GLimitEnabled ? state.GLimitG : double.PositiveInfinity;
-            double now = Universe.GetElapsedSeconds();
             f.Phase = "PLANNING";
-            f.Planning = Task.Run(() => Plan(problem, vehicle.Id, body, now, peKm, apKm, incDeg, gLimit));
+            f.Planning = Task.Run(() => Plan(problem, vehicle.Id, body, now, f.WindowAt, peKm, apKm, incDeg, gLimit));
         }
         _flights[vehicle] = f;
     }
@@ -92,8 +99,9 @@ internal static class AscentUpfgController
     /// The convex ascent of the vehicle from where it stands to the target orbit: one stage per
     /// drain phase of its stack in vacuum, under the settings' MAX Q, MAX Q-ALPHA and MIN THROTTLE
     /// (or a phase's own higher floor). The air drags on the stack's area flown nose first, from its aero model.
+    /// The climb starts where the site stands after <paramref name="waitS"/>, at its launch window.
     /// </summary>
-    internal static AscentProblem ProblemOf(Vehicle vehicle, VehicleAutopilotState state, UpfgTarget target)
+    internal static AscentProblem ProblemOf(Vehicle vehicle, VehicleAutopilotState state, UpfgTarget target, double waitS = 0.0)
     {
         var body = vehicle.Parent;
         var model = StageThrottleLimits.BuildForConvex(vehicle, 0f, [0.0], []);
@@ -114,6 +122,12 @@ internal static class AscentUpfgController
             floor = Math.Max(floor, s.DrainThrottle?.Minimum ?? 0.0);
         }
         double3 r = vehicle.PositionCci, v = vehicle.VelocityCci, h = -target.Iy;
+        double3 spin = ((IParentBody)body).GetAngularVelocityCci();
+        if (waitS > 0)
+        {
+            r = r.Transform(doubleQuat.CreateFromAxisAngle(spin, spin.Length() * waitS));
+            v = double3.Cross(spin, r);
+        }
         return new AscentProblem
         {
             Mu = body.Mu, BodyRadius = body.MeanRadius, Omega = ((IParentBody)body).GetAngularVelocity(),
@@ -129,7 +143,7 @@ internal static class AscentUpfgController
     }
 
     // Solves the climb (off the game thread) and keeps it with what it was solved for.
-    private static AscentPlan Plan(AscentProblem p, string vehicleId, Celestial body, double now, double peKm, double apKm,
+    private static AscentPlan Plan(AscentProblem p, string vehicleId, Celestial body, double now, double windowAt, double peKm, double apKm,
         double incDeg, double gLimitG)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
@@ -139,7 +153,7 @@ internal static class AscentUpfgController
             Solution = s, Profile = s is null ? null : ConvexAscentProfile.From(s, new double3(p.PlaneNormal[0], p.PlaneNormal[1], p.PlaneNormal[2])),
             Series = s is null ? null : AscentPlanSeries.Build(s, p.Omega, p.BodyRadius, p.QMax, p.QAlphaMax),
             VehicleId = vehicleId, BodyName = body.Id, Body = body, Omega = p.Omega, BodyRadius = p.BodyRadius,
-            SolvedAt = now, WindowAt = now, Mass0 = p.M0, PeKm = peKm, ApKm = apKm, IncDeg = incDeg,
+            SolvedAt = now, WindowAt = windowAt, Mass0 = p.M0, PeKm = peKm, ApKm = apKm, IncDeg = incDeg,
             QMaxKpa = p.QMax / 1000.0, QMaxRequestedKpa = p.QMax / 1000.0, QAlphaMax = p.QAlphaMax,
             ThrottleMinPct = 100.0 * p.Settings.ThrottleMin, ThrottleMinRequestedPct = 100.0 * p.Settings.ThrottleMin,
             GLimitG = gLimitG, FinalMassFloor = p.FinalMassFloor, StagesPlanned = p.Stages.Length,
@@ -199,6 +213,15 @@ internal static class AscentUpfgController
             f.Phase = "ARMED";
         }
 
+        if (f.Phase == "ARMED" && t < f.WindowAt)
+        {
+            // The launch waits on the pad for its window; with AUTO WARP TO WINDOW on the game warps to it.
+            if (f.State.AutoLaunch && !Universe.IsAutoWarpActive) Universe.AutoWarpTo(new UniverseTime(f.WindowAt), 0, true);
+            f.Direction = up;
+            f.Throttle = 0.0;
+            f.Last = Command(f, r, v, altitude);
+            return;
+        }
         if (f.Phase == "ARMED")
         {
             // Lift-off: the first row fires under full throttle, and AutoStage arms to stage the rest.
@@ -228,7 +251,8 @@ internal static class AscentUpfgController
             // The nose leaves the vertical toward the target plane at TURN RATE, then follows the
             // velocity down.
             double kick = 90.0 - f.State.TurnRateDegS * (t - f.TurnStart);
-            double prograde = Math.Asin(Math.Clamp(double3.Dot(double3.Normalize(v), up), -1.0, 1.0)) * 180.0 / Math.PI;
+            double3 air = v - double3.Cross(((IParentBody)body).GetAngularVelocityCci(), r);
+            double prograde = Math.Asin(Math.Clamp(double3.Dot(double3.Normalize(air), up), -1.0, 1.0)) * 180.0 / Math.PI;
             double pitch = Math.Max(Math.Min(kick, prograde), 0.0) * Math.PI / 180.0;
             double3 downrange = double3.Normalize(double3.Cross(up, f.Target.Iy));
             f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;
@@ -340,10 +364,54 @@ internal static class AscentUpfgController
         return (pitch, heading < 0 ? heading + 360.0 : heading);
     }
 
+    /// <summary>The launch window of an armed ascent that waits on the pad: seconds to it and its node; null otherwise.</summary>
+    internal static (double WaitS, bool Descending)? ArmedWindow(Vehicle vehicle) =>
+        _flights.TryGetValue(vehicle, out var f) && f.Phase == "ARMED" && Universe.GetElapsedSeconds() < f.WindowAt
+            ? (f.WindowAt - Universe.GetElapsedSeconds(), f.WindowDescending) : null;
+
+    /// <summary>The plane of the craft's target (its orbit's normal) when it orbits the craft's body; null without one.</summary>
+    internal static double3? TargetPlane(Vehicle vehicle) =>
+        vehicle.Target is { Orbit: { } o } target && target != vehicle && o.Parent == (IParentBody)vehicle.Parent
+            ? double3.Normalize(double3.Cross(o.StateVectors.PositionCci, o.StateVectors.VelocityCci)) : null;
+
+    /// <summary>
+    /// The launch window into the target's plane: the seconds until the site, turning with the body,
+    /// next lies in it, and whether the plane's orbit heads south over the site there (DESC NODE).
+    /// NaN when the plane never passes over the site (its inclination is below the site's
+    /// latitude); infinite when the body does not turn and the site lies off the plane; null
+    /// without a target.
+    /// </summary>
+    internal static (double WaitS, bool Descending)? WindowOf(Vehicle vehicle)
+    {
+        if (TargetPlane(vehicle) is not { } n) return null;
+        double3 s = vehicle.PositionCci;
+        double3 spin = ((IParentBody)vehicle.Parent).GetAngularVelocityCci();
+        double omega = spin.Length();
+        double3 pole = omega > 0 ? spin / omega : double3.UnitZ;
+        // The site turned by an angle a about the pole: along + cos a * across + sin a * side.
+        double3 along = pole * double3.Dot(pole, s), across = s - along, side = double3.Cross(pole, across);
+        double c = double3.Dot(n, along), a = double3.Dot(n, across), b = double3.Dot(n, side);
+        double reach = Math.Sqrt(a * a + b * b);
+        if (reach < Math.Abs(c)) return (double.NaN, false);
+        bool Descends(double3 p) => double3.Dot(double3.Cross(n, p), pole) < 0;
+        if (omega == 0 || reach == 0)
+            return (Math.Abs(double3.Dot(n, s)) < 1e-6 * s.Length() ? 0.0 : double.PositiveInfinity, Descends(s));
+        double phi = Math.Atan2(b, a), delta = Math.Acos(Math.Clamp(-c / reach, -1.0, 1.0));
+        (double WaitS, bool Descending) next = (double.PositiveInfinity, false);
+        foreach (double angle in new[] { phi + delta, phi - delta })
+        {
+            double turn = (angle % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
+            if (turn / omega < next.WaitS)
+                next = (turn / omega, Descends(along + Math.Cos(turn) * across + Math.Sin(turn) * side));
+        }
+        return next;
+    }
+
     /// <summary>
     /// The target: the periapsis of the settings' orbit, reached horizontally, in the plane of the
-    /// settings' inclination through the launch site (ascending, or descending when asked). A
-    /// site further from the equator than the inclination flies the lowest plane it can.
+    /// craft's target, or of the settings' inclination through the launch site (ascending, or
+    /// descending when asked). A site further from the equator than the inclination flies the
+    /// lowest plane it can.
     /// </summary>
     internal static UpfgTarget TargetOf(Vehicle vehicle, VehicleAutopilotState state)
     {
@@ -361,7 +429,7 @@ internal static class AscentUpfgController
         double cosBeta = cosLat > 1e-9 ? Math.Clamp(cosInc / cosLat, -1.0, 1.0) : 0.0;
         double sinBeta = Math.Sqrt(1.0 - cosBeta * cosBeta) * (state.LaunchDescending ? 1.0 : -1.0);
         // The orbit normal: its z part is cos(inc); a flight east along it has h along north.
-        double3 normal = double3.Normalize(cosBeta * north + sinBeta * east);
+        double3 normal = TargetPlane(vehicle) ?? double3.Normalize(cosBeta * north + sinBeta * east);
         return new UpfgTarget(rp, speed, 0.0, -normal);
     }
 }

@@ -63,6 +63,7 @@ internal static class LaunchPage
             ctx.ToInputs();
             GuidanceWindow.DrawAscentSettings(craft, TargetRows, TargetSwitches);
             DrawReach(craft, state);
+            DrawWindow(craft, state, ctx.Frame.Situation.Where);
             DrawTwr(craft, ctx.Frame.Situation.Where, !state.FlyConvexAscent);
             ConsoleUi.Gap();
             PageKit.HowItFlies("launch",
@@ -105,6 +106,12 @@ internal static class LaunchPage
             return;
         }
         ConsoleUi.Readout("PHASE", c.Phase);
+        // An armed launch counts down to its window.
+        if (AscentUpfgController.ArmedWindow(craft) is { } window)
+        {
+            ConsoleUi.Readout("WINDOW", PageText.WindowCountdown(window.WaitS, window.Descending, 0.0));
+            ConsoleUi.MutedWrapped(PageText.ArmedLaunch(Universe.IsAutoWarpActive, VehicleAutopilotState.For(craft).AutoLaunch));
+        }
         // The solved climb's answer: what its plan takes to orbit, or that the gravity turn flies instead.
         if (AscentUpfgController.PlanOf(craft) is { } plan)
         {
@@ -151,6 +158,18 @@ internal static class LaunchPage
         if (ConsoleUi.ButtonRow(PageText.ReachLabel, PageText.ReachFix(facts.OfferIncDeg), "AfcLaunchReachFix",
                 PageText.ReachFixTip))
             state.IncDeg = facts.OfferIncDeg;
+    }
+
+    // With a target, the WINDOW row on the pad: the countdown to the site's next pass through the
+    // target's plane, which the launch arms for.
+    private static void DrawWindow(Vehicle craft, VehicleAutopilotState state, CraftSituation where)
+    {
+        var window = where == CraftSituation.Ground ? AscentUpfgController.WindowOf(craft) : null;
+        LaunchWindowRow row = FormRules.WindowRow(window is not null, window is { WaitS: var w } && double.IsFinite(w),
+            window is { WaitS: double.NaN }, !state.FlyConvexAscent);
+        ConsoleUi.NoteShape("AfcLaunchWindow", row == LaunchWindowRow.Countdown ? 1 : 0);
+        if (row == LaunchWindowRow.Countdown)
+            ConsoleUi.Readout("WINDOW", PageText.WindowCountdown(window!.Value.WaitS, window.Value.Descending, 0.0));
     }
 
     // The thrust check of the stack at the pad's air pressure: said only when a stage falls short of

@@ -86,13 +86,16 @@ public sealed class BoosterTrackView
     public string SiteKey { get; init; } = "";
     public string SiteLabel { get; init; } = "";
     public double SiteDownrangeKm { get; init; } = double.NaN;   // the landing site's downrange, on the same axis as the track
+    public double LandingDv { get; init; } = double.NaN;         // the landing burn the return keeps, m/s
+    public double RequiredKg { get; init; } = double.NaN;        // the propellant its boostback, correction and landing burn take
 
     /// <summary>
     /// turn rotates the site, the ground points and the impact point about Z into the launch frame
     /// before they are measured against pad.
     /// </summary>
     public static BoosterTrackView From(uint rootId, string name, BoosterReturnTrack track, double turn, double3 pad,
-        double bodyRadius, string siteKey, string siteLabel, double[] selectedSite)
+        double bodyRadius, string siteKey, string siteLabel, double[] selectedSite, double landingDv = double.NaN,
+        double requiredKg = double.NaN)
     {
         double c = Math.Cos(turn), s = Math.Sin(turn);
         // A successful downrange landing measures against its own impact point, and any other case
@@ -106,7 +109,7 @@ public sealed class BoosterTrackView
             sitePt = bodyRadius * Math.Acos(Math.Clamp(double3.Dot(double3.NormalizeOrZero(spt), pad), -1.0, 1.0)) / 1000.0;
         }
         // A failed track still carries its site, but its altitude and downrange series stay empty.
-        if (!track.Ok) return new BoosterTrackView { RootId = rootId, Name = name, Track = track, SiteKey = siteKey, SiteLabel = siteLabel, SiteDownrangeKm = sitePt };
+        if (!track.Ok) return new BoosterTrackView { RootId = rootId, Name = name, Track = track, SiteKey = siteKey, SiteLabel = siteLabel, SiteDownrangeKm = sitePt, LandingDv = landingDv };
         // The clone lets the rotation below leave the original track's Ground array untouched. The
         // returned Track is a copy that holds the rotated arrays.
         var ground = (double[])track.Ground.Clone();
@@ -131,7 +134,8 @@ public sealed class BoosterTrackView
         return new BoosterTrackView
         {
             RootId = rootId, Name = name, Track = track with { Ground = ground, Impact = impact },
-            AltitudeKm = alt, DownrangeKm = down, SiteKey = siteKey, SiteLabel = siteLabel, SiteDownrangeKm = sitePt
+            AltitudeKm = alt, DownrangeKm = down, SiteKey = siteKey, SiteLabel = siteLabel, SiteDownrangeKm = sitePt,
+            LandingDv = landingDv, RequiredKg = requiredKg
         };
     }
 }

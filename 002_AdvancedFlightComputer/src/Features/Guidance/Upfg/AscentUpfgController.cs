@@ -1,7 +1,9 @@
 /*
  * The CAT-S / UPFG ascent: the controller behind the AscentUpfg mode. A commit on the pad arms the
  * launch; with SOLVED CLIMB on it first plans the climb (PLANNING): the convex ascent of the craft's
- * stages to the target orbit under MAX Q, MAX Q-ALPHA and MIN THROTTLE, solved off the game thread.
+ * stages to the target orbit under MAX Q, MAX Q-ALPHA and MIN THROTTLE, solved off the game thread,
+ * with each separating stage's return from its separation in the plan (the first to the craft's
+ * picked site with the boostback that lands it there, the others on their unpowered arc).
  * With AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
  * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft flies the
  * plan's thrust direction and throttle (SOLVED CLIMB), or, with the switch off or a plan that is not
@@ -18,6 +20,8 @@
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Features.LandingSites;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using AdvancedFlightComputer.Guidance.Scvx.Ascent;
 using Brutal.Numerics;
 using KSA;
@@ -79,8 +83,9 @@ internal static class AscentUpfgController
             double peKm = Math.Min(state.PeKm, state.ApKm), apKm = Math.Max(state.ApKm, state.PeKm);
             double incDeg = state.IncDeg, gLimit = state.GLimitEnabled ? state.GLimitG : double.PositiveInfinity;
             double now = Universe.GetElapsedSeconds();
+            var boosters = BoostersOf(vehicle, state, problem, out string? siteName);
             f.Phase = "PLANNING";
-            f.Planning = Task.Run(() => Plan(problem, vehicle.Id, body, now, peKm, apKm, incDeg, gLimit));
+            f.Planning = Task.Run(() => Plan(problem, vehicle.Id, body, now, peKm, apKm, incDeg, gLimit, boosters, siteName));
         }
         _flights[vehicle] = f;
     }
@@ -128,9 +133,38 @@ internal static class AscentUpfgController
         };
     }
 
-    // Solves the climb (off the game thread) and keeps it with what it was solved for.
+    /// <summary>
+    /// The problem's separating stages as boosters flown home from their separation: the first to the
+    /// craft's picked site (a site takes one booster), in <paramref name="siteName"/> null without one; each
+    /// with its stage's dry mass and exhaust, the stack's drag area nose first and the body's air.
+    /// </summary>
+    internal static AscentRecovery[] BoostersOf(Vehicle vehicle, VehicleAutopilotState state, AscentProblem p, out string? siteName)
+    {
+        var body = vehicle.Parent;
+        siteName = LandSite.NonePicked(state.SiteLatDeg, state.SiteLonDeg, body.Id) ? null
+            : LandingSiteRegistry.Holding(body, state.SiteLatDeg, state.SiteLonDeg)?.Name ?? "";
+        double lat = state.SiteLatDeg * Math.PI / 180, lon = state.SiteLonDeg * Math.PI / 180;
+        // The site where the plan's clock starts: its inertial frame meets the body's there.
+        double3 site = (new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat)) * body.MeanRadius)
+            .Transform(doubleQuat.Inverse(((IParentBody)body).GetCci2Ccf()));
+        var boosters = new List<AscentRecovery>();
+        for (int i = 0; i + 1 < p.Stages.Length; i++)
+        {
+            var s = p.Stages[i];
+            if (!(s.JettisonMass > 0) || !(s.LiquidMassFlow > 0)) continue;
+            boosters.Add(new AscentRecovery
+            {
+                Stage = i, InitialReserveKg = 0, BoosterDryKg = s.JettisonMass, ExhaustVelocity = s.LiquidThrust / s.LiquidMassFlow,
+                CorrectionDv = state.BoosterCorrectionDvMs, SiteCci = [site.X, site.Y, site.Z], ReferenceArea = s.ReferenceArea,
+                Drag = new AeroTable([0, 100], [0, 180], [1, 1, 1, 1]), Air = KsaAeroSweep.AtmosphereOf(body),
+            });
+        }
+        return boosters.ToArray();
+    }
+
+    // Solves the climb (off the game thread) and keeps it with what it was solved for and its boosters' returns.
     private static AscentPlan Plan(AscentProblem p, string vehicleId, Celestial body, double now, double peKm, double apKm,
-        double incDeg, double gLimitG)
+        double incDeg, double gLimitG, AscentRecovery[] boosters, string? siteName)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
         var s = AscentSolver.Solve(p, out string why);
@@ -144,7 +178,25 @@ internal static class AscentUpfgController
             ThrottleMinPct = 100.0 * p.Settings.ThrottleMin, ThrottleMinRequestedPct = 100.0 * p.Settings.ThrottleMin,
             GLimitG = gLimitG, FinalMassFloor = p.FinalMassFloor, StagesPlanned = p.Stages.Length,
             StagesAvailable = p.Stages.Length, Notes = why.Length > 0 ? [why] : [], WallSeconds = watch.Elapsed.TotalSeconds,
+            BoosterTracks = s is { Nodes: > 0 } ? Returns(p, s, boosters, siteName) : [], RecoverySite = siteName ?? "",
         };
+    }
+
+    // Each booster's flight from its separation in the plan to the ground, on the plan's downrange axis:
+    // the first to the site with the boostback that lands it there, the others on their unpowered arc.
+    private static BoosterTrackView[] Returns(AscentProblem p, AscentSolution s, AscentRecovery[] boosters, string? siteName)
+    {
+        var pad = double3.Normalize(new double3(s.Position[0], s.Position[1], s.Position[2]));
+        var views = new BoosterTrackView[boosters.Length];
+        for (int i = 0; i < boosters.Length; i++)
+        {
+            var r = boosters[i];
+            var track = BoosterReturn.Compute(p, r, siteName is not null && i == 0 ? BoosterReturnMode.Site : BoosterReturnMode.Expendable, s);
+            var oracle = new BoostbackOracle(p, r);
+            views[i] = BoosterTrackView.From((uint)r.Stage, $"STAGE {r.Stage + 1}", track, 0, pad, p.BodyRadius, "",
+                siteName ?? "", r.SiteCci, oracle.LandingDv, track.Ok ? oracle.RequiredKg(track.BoostbackDv) : double.NaN);
+        }
+        return views;
     }
 
     /// <summary>Ends the ascent on the vehicle: the engines go to idle.</summary>

@@ -62,6 +62,38 @@ public sealed class LaunchPageTests
     }
 
     [Fact]
+    public void WhileTheSolvedClimbFliesThePageDrawsItsSeriesAndItsBoosterFlownBackOntoTheSite()
+    {
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.PeKm = state.ApKm = 150;
+        state.AscentOwnAttitude = false;
+        // The site picked on the pad: the booster flies back to where it lifted off.
+        state.SiteLatDeg = state.SiteLonDeg = 0;
+
+        OpenLaunch(host);
+        host.Frame("AfcFooterCommit");
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while (AscentUpfgController.PlanOf(host.Vehicle) is null && watch.Elapsed.TotalSeconds < 60)
+        {
+            Thread.Sleep(20);
+            host.Frame();
+        }
+        var lines = host.Frame();
+        foreach (string row in new[] { "AIRSPEED", "THROTTLE", "STAGING", "REUSE: REUSED", "TO SITE", "m/s BOOSTBACK + " })
+            Assert.True(Shows(lines, row), row + " missing:\n" + string.Join("\n", lines));
+
+        // The booster's track, on the climb's downrange axis, leaves the climb at its staging and comes down on the site.
+        AscentPlan plan = AscentUpfgController.PlanOf(host.Vehicle)!;
+        BoosterTrackView booster = Assert.Single(plan.BoosterTracks);
+        int staging = plan.Series.StagingNodes[0] - 1;
+        Assert.Equal(plan.Series.DownrangeKm[staging], booster.DownrangeKm[0], 3);
+        Assert.Equal(plan.Series.AltitudeKm[staging], booster.AltitudeKm[0], 3);
+        Assert.Equal(booster.SiteDownrangeKm, booster.DownrangeKm[^1], 2);
+        Assert.Equal(0.0, booster.AltitudeKm[^1], 2);
+    }
+
+    [Fact]
     public void APeriapsisAboveTheApoapsisIsSwappedWithIt()
     {
         using var host = new GameHost();

@@ -137,12 +137,13 @@ internal static class PageText
         "Opens the GNC switches: AFC MAY STEER off ends the mode and cuts the engine, AFC MAY USE ENGINES off leaves engine and stages to MANUAL.";
 
     /// <summary>
-    /// One card per launch plot, in plot order: altitude against downrange, then pitch, dynamic
-    /// pressure and throttle against time.
+    /// One card per launch plot, in plot order: altitude against downrange, then airspeed, pitch,
+    /// dynamic pressure and throttle against time.
     /// </summary>
     public static readonly string[] LaunchViewCards =
     [
         "Altitude against downrange. Shows the whole climb.",
+        "Airspeed against time. Shows where the plan speeds through the air.",
         "Pitch against time. Shows hard turns.",
         "Dynamic pressure against time, as a share of the limit. Shows how close the plan comes to MAX Q.",
         "Throttle against time. Shows where the plan throttles back.",

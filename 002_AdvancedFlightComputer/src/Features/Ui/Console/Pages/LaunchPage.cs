@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
+using AdvancedFlightComputer.Features.Ui.Canvas;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Scvx.Ascent;
 using Brutal.ImGuiApi;
+using Brutal.Numerics;
 using KSA;
 
 namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
@@ -14,7 +17,8 @@ namespace AdvancedFlightComputer.Features.Ui.Console.Pages;
 /// target orbit (periapsis, apoapsis, inclination and the node the first turn heads for), the SOLVED CLIMB switch, what the
 /// site reaches of that inclination and the thrust check of the stack, with the finer settings of the
 /// climb in its GNC fold; the commit arms the ascent mode of the chosen method. While the ascent flies
-/// the page shows what it commands and what its solved climb planned, the plan fold keeping the target rows; after the ascent it shows
+/// the page shows what it commands and what its solved climb planned (its series in the FLIGHT PROFILE picture and its
+/// boosters' returns in the SOLVED fold), the plan fold keeping the target rows; after the ascent it shows
 /// the orbit flown against the goal.
 /// </summary>
 internal static class LaunchPage
@@ -119,6 +123,90 @@ internal static class LaunchPage
         if (double.IsFinite(c.TgoS)) ConsoleUi.Readout("TGO", Fmt.Time(c.TgoS));
         ConsoleUi.Readout("ALTITUDE", Fmt.KmFine(c.AltitudeKm));
         ConsoleUi.Readout("SPEED", Fmt.Speed(c.SpeedMs));
+        if (AscentUpfgController.PlanOf(craft) is { Usable: true, Series: not null } solved) DrawPlan(VehicleAutopilotState.For(craft), solved);
+    }
+
+    // The solved climb's views, in PageText.LaunchViewCards order, and the picture's key.
+    private static readonly string[] PlanViews = ["ALTITUDE", "AIRSPEED", "PITCH", "Q", "THROTTLE"];
+    private static int _planView;
+    private static readonly List<Picture.Swatch> PlanKey = new();
+    private static readonly PointBuffer PlanPoints = new();
+
+    // The solved climb's fold: its series in the FLIGHT PROFILE picture, a view a tab, the stagings
+    // ticked on it and, on the altitude view, each booster's track from its separation to the ground;
+    // then the boosters' rows: where each returns and what its return takes.
+    private static void DrawPlan(VehicleAutopilotState state, AscentPlan plan)
+    {
+        if (!ConsoleUi.Fold(FoldNames.ConvexPlan, "AfcLaunchSolved", true)) return;
+        AscentPlanSeries s = plan.Series;
+        Picture.Header("FLIGHT PROFILE", PlanViews, ref _planView, "AfcLaunchPlan", viewCards: PageText.LaunchViewCards);
+        bool ground = _planView == 0;
+        double[] x = ground ? s.DownrangeKm : s.Time;
+        double[] y = _planView switch { 0 => s.AltitudeKm, 1 => s.AirSpeed, 2 => s.PitchDeg, 3 => s.QFraction, _ => s.ThrottlePct };
+        double[]? also = _planView == 3 ? s.QAlphaFraction : null;
+        double x1 = Math.Max(x.DefaultIfEmpty(0).Max(), 1e-3), y0 = Math.Min(y.DefaultIfEmpty(0).Min(), 0);
+        double y1 = Math.Max(y.DefaultIfEmpty(0).Max(), also?.DefaultIfEmpty(0).Max() ?? 0);
+        if (ground)
+            foreach (BoosterTrackView b in plan.BoosterTracks)
+            {
+                x1 = Math.Max(x1, b.DownrangeKm.DefaultIfEmpty(0).Max());
+                y1 = Math.Max(y1, b.AltitudeKm.DefaultIfEmpty(0).Max());
+            }
+        y1 = Math.Max(_planView == 3 ? Math.Max(y1, 1.0) : y1, y0 + 1e-3);
+
+        using var picture = Picture.Open(Picture.FrameHeight(140f * ImGuiHelper.InterfaceScale));
+        PictureFrame f = picture.Frame;
+        PictureLanes lanes = Picture.Lanes(in f, Picture.TextLaneHeight(), Picture.TickWidth("0000"), 0f, Picture.TextLaneHeight());
+        PicBox box = lanes.Plot;
+        float X(double v) => box.X + (float)(v / x1) * box.W;
+        float Y(double v) => box.Bottom - (float)((v - y0) / (y1 - y0)) * box.H;
+        Picture.AxisX(in f, in lanes, 0, x1, !ground, X, v => ground ? Fmt.Km(v) : Fmt.TimeShort(v));
+        Picture.AxisY(in f, in lanes, y0, y1, Y, v => _planView == 3 ? Fmt.Percent(v) : Fmt.Fixed(v, 0));
+        PlanKey.Clear();
+        PlanKey.Add(new Picture.Swatch(_planView == 3 ? "Q" : PlanViews[_planView], Palette.Plan));
+        using (new PlotClip(f.Dl, in box))
+        {
+            PlanLine(in f, x, y, X, Y, Palette.Plan.Solid);
+            if (also is not null)
+            {
+                PlanLine(in f, x, also, X, Y, Palette.QAlpha.Solid);
+                Picture.GuideY(in f, in box, Y(1.0), Palette.Warn.Solid);
+                PlanKey.Add(new Picture.Swatch("Q-ALPHA", Palette.QAlpha));
+            }
+            foreach (int k in s.StagingNodes)
+                f.Dl.AddLine(new float2(X(x[k]), box.Y), new float2(X(x[k]), box.Bottom), Palette.Dim.Solid, f.Scale);
+            if (s.StagingNodes.Length > 0) PlanKey.Add(new Picture.Swatch("STAGING", Palette.Dim, SwatchKind.Tick));
+            if (ground)
+                foreach (BoosterTrackView b in plan.BoosterTracks.Where(b => b.Track.Ok))
+                {
+                    PlanLine(in f, b.DownrangeKm, b.AltitudeKm, X, Y, Palette.Flown.Solid);
+                    if (double.IsFinite(b.SiteDownrangeKm) && b.Mode == BoosterReturnMode.Site)
+                        Glyphs.Diamond(f.Dl, new float2(X(b.SiteDownrangeKm), box.Bottom), 4f * f.Scale, Palette.Flown.Solid);
+                    PlanKey.Add(new Picture.Swatch(b.Name, Palette.Flown));
+                }
+        }
+        Picture.LegendRow(in f, lanes.Head, System.Runtime.InteropServices.CollectionsMarshal.AsSpan(PlanKey));
+
+        int reused = plan.BoosterTracks.Count(b => b.Mode == BoosterReturnMode.Site);
+        ConsoleUi.MutedWrapped(plan.BoosterTracks.Length == 0 ? PageText.BoostersNone : PageText.BoostersLabel(plan.BoosterTracks.Length, reused));
+        foreach (BoosterTrackView b in plan.BoosterTracks)
+        {
+            bool site = b.Mode == BoosterReturnMode.Site;
+            ConsoleUi.Readout(b.Name, PageText.StageReturn(site, false, state.SiteLatDeg, state.SiteLonDeg, b.SiteLabel));
+            if (!b.Track.Ok)
+                ConsoleUi.WarningWrapped(b.Track.Note.ToUpperInvariant());
+            else if (site)
+                ConsoleUi.MutedWrapped(PageText.PlanBooster(b.RequiredKg, b.Track.BoostbackDv, b.LandingDv, b.Track.SeparationTime));
+        }
+    }
+
+    // One series of the plan as a line through its points.
+    private static void PlanLine(in PictureFrame f, double[] x, double[] y, Func<double, float> toX, Func<double, float> toY, ImColor8 ink)
+    {
+        int n = Math.Min(x.Length, y.Length);
+        float2[] pts = PlanPoints.Get(n);
+        for (int i = 0; i < n; i++) pts[i] = new float2(toX(x[i]), toY(y[i]));
+        if (n > 1) f.Dl.AddPolyline(pts.AsSpan(0, n), ink, 0, 1.5f * f.Scale);
     }
 
     // After an ascent: the orbit it flew against the goal, green once the goal is reached.

@@ -73,6 +73,8 @@ public sealed class LaunchPageTests
 
         OpenLaunch(host);
         host.Frame("AfcFooterCommit");
+        // The footer says the launch plans while the climb is solved.
+        Assert.True(Shows(host.Frame(), "PLANNING ASCENT"));
         var watch = System.Diagnostics.Stopwatch.StartNew();
         while (AscentUpfgController.PlanOf(host.Vehicle) is null && watch.Elapsed.TotalSeconds < 60)
         {

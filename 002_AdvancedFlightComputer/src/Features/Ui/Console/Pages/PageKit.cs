@@ -241,7 +241,11 @@ internal static class PageKit
         {
             var live = view.Reason == "STOCK AUTO: DEORBIT BURN"
                 ? CommitSpec.StatusOnly(view.Reason, true, "STOCK AUTO") with { Owner = Owner.Stock }
-                : CommitSpec.StatusOnly(view.Reason, true, backend) with { Owner = Owner.Afc };
+                : CommitSpec.StatusOnly(view.Reason, true, backend) with
+                {
+                    // A launch that plans or waits for its window keeps saying so on the pad.
+                    Owner = Owner.Afc, HoldsFooter = activity.ConvexLaunchPending || activity.LaunchArmed,
+                };
             return ctx.Frame.FailureWhat.Length > 0 ? live with { Caution = ctx.Frame.FailureWhat + "." } : live;
         }
         if (!view.Enabled)

@@ -6,7 +6,8 @@
  * magnitude, which is held between the lower throttle limit and one (a lossless relaxation); the
  * final state lies on the target radius with no radial rate, in the target plane, and no faster
  * than the target speed; the objective takes the most of the target speed, then the most final
- * mass, with the defects of the linearization paid for by virtual controls in weighted L1 and a
+ * mass, with the defects of the linearization, and the dynamic pressure over MAX Q (linearized
+ * like the dynamics), paid for in weighted L1 and a
  * proximal term holding each pass near the last. Units are scaled by the body radius, the circular
  * speed there and the lift-off mass.
  */
@@ -73,12 +74,12 @@ public static class AscentSolver
         var (xbar, ubar) = Seed(p, dyn, n, k, stages, burn, nodeStage);
         double throttleMin = Math.Clamp(set.ThrottleMin, 0.0, 1.0);
 
-        // Variables: x (7n), u (3n), sigma (n), nu (7 per step), w (7 per step).
+        // Variables: x (7n), u (3n), sigma (n), nu (7 per step), w (7 per step), q over MAX Q (n).
         int steps = stages.Count * (k - 1);
-        int ix = 0, iu = NX * n, isg = iu + NU * n, inu = isg + n, iw = inu + NX * steps, nv = iw + NX * steps;
+        int ix = 0, iu = NX * n, isg = iu + NU * n, inu = isg + n, iw = inu + NX * steps, iq = iw + NX * steps, nv = iq + n;
         int links = stages.Count - 1;
         int eqRows = NX + NX * steps + NX * links + 4;
-        int inRows = 2 * n + 2 * NX * steps;
+        int inRows = 4 * n + 2 * NX * steps;
         int socRows = 4 * n + 4;
         using var ws = new ScvxConicWorkspaces(set.ClarabelEquilibrateMaxIter >= 0 ? (uint)set.ClarabelEquilibrateMaxIter : null);
         double[] xs = new double[nv];
@@ -175,6 +176,23 @@ public static class AscentSolver
                 a.Add(row, isg + i, 1.0); b[row++] = 1.0;
                 a.Add(row, isg + i, -1.0); b[row++] = p.Stages[nodeStage[i]].HasLiquid ? -throttleMin : 0.0;
             }
+            // The dynamic pressure under MAX Q, linearized about the last trajectory:
+            // q̄ + ∂q/∂x (x - x̄) <= QMax, in units of QMax, over it by a paid excess.
+            for (int i = 0; i < n; i++)
+            {
+                double rhs = p.QMax - lin.Q[i];
+                for (int col = 0; col < NX; col++)
+                {
+                    double jq = lin.Jq[i * NX + col];
+                    if (jq == 0) continue;
+                    a.Add(row, ix + i * NX + col, jq * scale[col] / p.QMax);
+                    rhs += jq * xbar[i * NX + col];
+                }
+                a.Add(row, iq + i, -1.0);
+                b[row++] = rhs / p.QMax;
+                a.Add(row, iq + i, -1.0);
+                b[row++] = 0;
+            }
             // |nu| <= w.
             for (int i = 0; i < NX * steps; i++)
             {
@@ -196,6 +214,7 @@ public static class AscentSolver
             for (int d = 0; d < 3; d++) q[ix + end + 3 + d] -= ve[d] / vn;
             q[ix + end + 6] -= 0.1;
             for (int i = 0; i < NX * steps; i++) q[iw + i] = set.RhoVirtualControl > 0 ? Math.Min(set.RhoVirtualControl, 1e4) : 1e4;
+            for (int i = 0; i < n; i++) q[iq + i] = 1e2;
             for (int i = 0; i < NX * n; i++)
             {
                 pm.Add(ix + i, ix + i, proximal);

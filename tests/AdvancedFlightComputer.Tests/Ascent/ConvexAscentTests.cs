@@ -1,3 +1,4 @@
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using AdvancedFlightComputer.Guidance.Scvx.Ascent;
 
 namespace AdvancedFlightComputer.Tests.Ascent;
@@ -6,16 +7,16 @@ public sealed class ConvexAscentTests
 {
     private const double Mu = 9.81e12, Radius = 1e6;
 
-    private static AscentProblem Problem(double targetKm, double upperPropellant) => new()
+    private static AscentProblem Problem(double targetKm, double upperPropellant, AscentAtmosphere? air = null, double qMax = 35_000) => new()
     {
         Mu = Mu, BodyRadius = Radius, Omega = 0, GroundRadius = Radius,
         R0 = [Radius, 0, 0], V0 = [0, 0, 0], M0 = 11_500,
         Stages =
         [
-            new AscentStage { PropellantMass = 8_000, JettisonMass = 1_000, LiquidThrust = 250_000, LiquidMassFlow = 100 },
-            new AscentStage { PropellantMass = upperPropellant, LiquidThrust = 60_000, LiquidMassFlow = 20 },
+            new AscentStage { PropellantMass = 8_000, JettisonMass = 1_000, LiquidThrust = 250_000, LiquidMassFlow = 100, ReferenceArea = 2 },
+            new AscentStage { PropellantMass = upperPropellant, LiquidThrust = 60_000, LiquidMassFlow = 20, ReferenceArea = 2 },
         ],
-        Atmosphere = VacuumAscentAtmosphere.Instance,
+        Atmosphere = air ?? VacuumAscentAtmosphere.Instance, QMax = qMax,
         TargetRadius = Radius + targetKm * 1000, TargetSpeed = Math.Sqrt(Mu / (Radius + targetKm * 1000)),
         PlaneNormal = [0, 0, 1],
         Settings = new AscentSettings { NodesPerStage = 8, ThrottleMin = 0.5, MaxIterations = 30 },
@@ -41,6 +42,19 @@ public sealed class ConvexAscentTests
             double u = Math.Sqrt(s.Throttle[i * 3] * s.Throttle[i * 3] + s.Throttle[i * 3 + 1] * s.Throttle[i * 3 + 1] + s.Throttle[i * 3 + 2] * s.Throttle[i * 3 + 2]);
             Assert.InRange(u, 0.5 - 1e-3, 1 + 1e-3);
         }
+    }
+
+    [Fact]
+    public void TheSolvedClimbThroughTheAirHoldsItsDynamicPressureUnderMaxQ()
+    {
+        // Through the air, the stack's 2 m² nose first: climbed freely it meets about 48 kPa.
+        var air = new KsaAscentAtmosphere(new ExponentialAtmosphere(1.2, 101_325, 6_000), null, constantCd: 1.0);
+        var free = AscentSolver.Solve(Problem(200, 2_000, air), out _)!;
+        Assert.True(free.DynamicPressure.Max() > 30_000, free.DynamicPressure.Max().ToString());
+
+        var held = AscentSolver.Solve(Problem(200, 2_000, air, qMax: 20_000), out string why)!;
+        Assert.True(held.Usable, why);
+        Assert.InRange(held.DynamicPressure.Max(), 0, 20_000 * 1.02);
     }
 
     [Fact]

@@ -260,9 +260,13 @@ public sealed partial class EntryPlanner
 		bool ok = maxDefect <= cfg.GateDefect && outside <= cfg.GateRangeM;
 		EntryPlan plan = Publish(dyn, cfg, e, x, u, floor, cosMin, ok, iter, maxDefect, rangeErr,
 			stopwatch.Elapsed.TotalMilliseconds, cold);
-		// A defect failure is reported ahead of any range failure; the range message depends on
-		// whether a band was configured.
+		// A site nearer than the steepest bank reaches (that bank, held, flies past it) is reported
+		// first; then a defect failure ahead of any range failure, whose message depends on whether
+		// a band was configured.
+		var steepest = new double[n, NX];
+		if (!ok) ShootConstantBank(dyn, cfg, e, x0, Math.Min(cosMin, cosMax), new double[n], steepest);
 		string why = ok ? ""
+			: steepest[n - 1, IS] < rShort ? "site too close: the steepest bank flies past it"
 			: maxDefect > cfg.GateDefect ? $"defect {maxDefect:F3} over the gate"
 			: bandGiven ? $"ends {outside / 1000.0:F1} km outside bellyflop's reach"
 			: $"misses the target by {rangeErr / 1000.0:F1} km";

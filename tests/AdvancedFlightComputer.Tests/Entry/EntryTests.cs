@@ -101,6 +101,29 @@ public class EntryTests
         Assert.True(plans.Length >= 2 + plan.Count);
     }
 
+    [Fact]
+    public void OrbitalEntry_MeasuresTheDragOverTheStepJustFlown_WhenTheStepsDiffer()
+    {
+        using var host = Falling(50_000, 3_000, -2.0);
+        var vehicle = host.Vehicle;
+        Site(host, 600_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var entry = OrbitalEntryController.FlightOf(vehicle)!.Entry;
+        // Steps of 0.05, 1 and 0.05 s (as a player's warp and frames mix them), the attitude held as it is.
+        var drag = new List<double>();
+        foreach (double step in new[] { 0.05, 0.05, 1.0, 0.05 })
+        {
+            var now = Universe.GetElapsedTime();
+            var attitude = vehicle.Attitude;
+            Universe.Simulate(new SimStep(now, now + step));
+            (vehicle.Attitude, vehicle.BodyRates) = (attitude, double3.Zero);
+            drag.Add(entry.DragMs2);
+        }
+        // The drag changes little within a second: each step reads what the one before read.
+        Assert.InRange(drag[2], 0.9 * drag[1], 1.1 * drag[1]);
+        Assert.InRange(drag[3], 0.9 * drag[1], 1.1 * drag[1]);
+    }
+
     // The HostRun body and craft as the entry planner models them: air to 60 km (scale height 6 km), CdA 26.8 m², L/D 0.67.
     private static readonly EntryModel HostModel = new()
     {
@@ -130,6 +153,16 @@ public class EntryTests
             [rn, 0.5 * Math.PI / 180, 0.7], null);
         Assert.Equal("", result.Why);
         Assert.InRange(result.Plan!.S[^1] * GameHost.Radius, -HostConfig.GateRangeM, HostConfig.GateRangeM);
+    }
+
+    [Fact]
+    public void OrbitalEntry_Planner_RefusesASiteNearerThanTheSteepestBankReaches_AsTooClose()
+    {
+        // Level at 58 km and 3024 m/s (the top of a 30 x 58 km orbit), the steepest bank held flies some 600 km.
+        double rn = 1.058;
+        var result = new EntryPlanner().Solve(HostModel, HostConfig, EntryDynamics.Energy(rn, 3_024 / HostModel.SpeedUnit),
+            [rn, 0, 560_000 / GameHost.Radius], null);
+        Assert.StartsWith("site too close", result.Why);
     }
 
     [Fact]

@@ -187,11 +187,12 @@ internal static class OrbitalEntryController
         e.HdotMs = double3.Dot(v, up);
         // Mach as the aero tables measure it: over the sea-level speed of sound.
         e.Mach = speed / atmosphere.SpeedOfSound;
-        // The non-gravitational acceleration, from the change of velocity over the step (engine off: the air's).
+        // The non-gravitational acceleration, from the change of velocity over the step (engine off: the air's):
+        // the step just flown, whose start the clock reads here (dt is the step before it).
         if (dt > 0)
         {
             double3 gravity = -r * (body.Mu / Math.Pow(r.Length(), 3));
-            e.AeroAccelCci = (vehicle.VelocityCci - f.PrevVelocityCci) / dt - gravity;
+            e.AeroAccelCci = (vehicle.VelocityCci - f.PrevVelocityCci) / (FrameClock.SpanS is > 0 and var step ? step : dt) - gravity;
             e.AeroAccelKnown = true;
             e.DragMs2 = Math.Max(-double3.Dot(e.AeroAccelCci, vHat), 0);
         }

@@ -6,8 +6,9 @@
  * magnitude, which is held between the lower throttle limit and one (a lossless relaxation); the
  * final state lies on the target radius with no radial rate, in the target plane, and no faster
  * than the target speed; the objective takes the most of the target speed, then the most final
- * mass, with the defects of the linearization, and the dynamic pressure over MAX Q (linearized
- * like the dynamics), paid for in weighted L1 and a
+ * mass, with the defects of the linearization, the dynamic pressure over MAX Q (linearized
+ * like the dynamics) and the throttle's angle off the airstream over what MAX Q-ALPHA allows at
+ * the last pass's dynamic pressure, paid for in weighted L1 and a
  * proximal term holding each pass near the last. Units are scaled by the body radius, the circular
  * speed there and the lift-off mass.
  */
@@ -74,13 +75,13 @@ public static class AscentSolver
         var (xbar, ubar) = Seed(p, dyn, n, k, stages, burn, nodeStage);
         double throttleMin = Math.Clamp(set.ThrottleMin, 0.0, 1.0);
 
-        // Variables: x (7n), u (3n), sigma (n), nu (7 per step), w (7 per step), q over MAX Q (n).
+        // Variables: x (7n), u (3n), sigma (n), nu (7 per step), w (7 per step), q over MAX Q (n), q·alpha over MAX Q-ALPHA (n).
         int steps = stages.Count * (k - 1);
-        int ix = 0, iu = NX * n, isg = iu + NU * n, inu = isg + n, iw = inu + NX * steps, iq = iw + NX * steps, nv = iq + n;
+        int ix = 0, iu = NX * n, isg = iu + NU * n, inu = isg + n, iw = inu + NX * steps, iq = iw + NX * steps, iqa = iq + n, nv = iqa + n;
         int links = stages.Count - 1;
         int eqRows = NX + NX * steps + NX * links + 4;
-        int inRows = 4 * n + 2 * NX * steps;
-        int socRows = 4 * n + 4;
+        int inRows = 5 * n + 2 * NX * steps;
+        int socRows = 8 * n + 4;
         using var ws = new ScvxConicWorkspaces(set.ClarabelEquilibrateMaxIter >= 0 ? (uint)set.ClarabelEquilibrateMaxIter : null);
         double[] xs = new double[nv];
         double defect = double.PositiveInfinity;
@@ -193,6 +194,12 @@ public static class AscentSolver
                 a.Add(row, iq + i, -1.0);
                 b[row++] = 0;
             }
+            // The excess over MAX Q-ALPHA is not negative.
+            for (int i = 0; i < n; i++)
+            {
+                a.Add(row, iqa + i, -1.0);
+                b[row++] = 0;
+            }
             // |nu| <= w.
             for (int i = 0; i < NX * steps; i++)
             {
@@ -208,13 +215,39 @@ public static class AscentSolver
             // |v_end| <= target speed.
             b[row++] = p.TargetSpeed / lv;
             for (int d = 0; d < 3; d++) a.Add(row++, ix + end + 3 + d, -1.0);
+            // q·alpha under MAX Q-ALPHA at the last pass's dynamic pressure: the throttle within the
+            // angle that allows of the last pass's airstream, |u across it| <= tan(alpha) u·along it,
+            // over it by a paid excess.
+            for (int i = 0; i < n; i++)
+            {
+                int at = i * NX;
+                double[] along = [xbar[at + 3] + p.Omega * xbar[at + 1], xbar[at + 4] - p.Omega * xbar[at], xbar[at + 5]];
+                double na = Norm(along);
+                a.Add(row, iqa + i, -1.0);
+                if (!(lin.Q[i] > 1.0 && na > 1e-6))
+                {
+                    // No air to meet: the cone holds nothing.
+                    b[row] = 1.0;
+                    row += 4;
+                    continue;
+                }
+                double tan = Math.Tan(Math.Min(p.QAlphaMax / lin.Q[i], 1.5));
+                for (int d = 0; d < 3; d++) a.Add(row, iu + i * NU + d, -tan * along[d] / na);
+                row++;
+                for (int r = 0; r < 3; r++, row++)
+                    for (int d = 0; d < 3; d++)
+                    {
+                        double across = (r == d ? 1.0 : 0.0) - along[r] * along[d] / (na * na);
+                        if (across != 0) a.Add(row, iu + i * NU + d, -across);
+                    }
+            }
 
             // Objective: speed along the last end velocity, final mass, virtual control, proximal.
             double vn = Norm(ve);
             for (int d = 0; d < 3; d++) q[ix + end + 3 + d] -= ve[d] / vn;
             q[ix + end + 6] -= 0.1;
             for (int i = 0; i < NX * steps; i++) q[iw + i] = set.RhoVirtualControl > 0 ? Math.Min(set.RhoVirtualControl, 1e4) : 1e4;
-            for (int i = 0; i < n; i++) q[iq + i] = 1e2;
+            for (int i = 0; i < n; i++) q[iq + i] = q[iqa + i] = 1e2;
             for (int i = 0; i < NX * n; i++)
             {
                 pm.Add(ix + i, ix + i, proximal);
@@ -229,7 +262,7 @@ public static class AscentSolver
             a.Assemble();
             pm.Assemble();
             var solver = ws.ForSolve();
-            var st = solver.Solve(a, b, q, pm, eqRows, inRows, [.. Repeat(4, n + 1)], warmStart: false,
+            var st = solver.Solve(a, b, q, pm, eqRows, inRows, [.. Repeat(4, 2 * n + 1)], warmStart: false,
                 maxIterations: Math.Max(50, set.SubproblemMaxIterations), epsAbs: set.SubproblemEps, epsRel: set.SubproblemEps);
             status = solver.StatusText;
             var sol = solver.X;

@@ -7,7 +7,7 @@ public sealed class ConvexAscentTests
 {
     private const double Mu = 9.81e12, Radius = 1e6;
 
-    private static AscentProblem Problem(double targetKm, double upperPropellant, AscentAtmosphere? air = null, double qMax = 35_000) => new()
+    private static AscentProblem Problem(double targetKm, double upperPropellant, AscentAtmosphere? air = null, double qMax = 35_000, double qAlphaMax = 1e7) => new()
     {
         Mu = Mu, BodyRadius = Radius, Omega = 0, GroundRadius = Radius,
         R0 = [Radius, 0, 0], V0 = [0, 0, 0], M0 = 11_500,
@@ -16,7 +16,7 @@ public sealed class ConvexAscentTests
             new AscentStage { PropellantMass = 8_000, JettisonMass = 1_000, LiquidThrust = 250_000, LiquidMassFlow = 100, ReferenceArea = 2 },
             new AscentStage { PropellantMass = upperPropellant, LiquidThrust = 60_000, LiquidMassFlow = 20, ReferenceArea = 2 },
         ],
-        Atmosphere = air ?? VacuumAscentAtmosphere.Instance, QMax = qMax,
+        Atmosphere = air ?? VacuumAscentAtmosphere.Instance, QMax = qMax, QAlphaMax = qAlphaMax,
         TargetRadius = Radius + targetKm * 1000, TargetSpeed = Math.Sqrt(Mu / (Radius + targetKm * 1000)),
         PlaneNormal = [0, 0, 1],
         Settings = new AscentSettings { NodesPerStage = 8, ThrottleMin = 0.5, MaxIterations = 30 },
@@ -45,7 +45,7 @@ public sealed class ConvexAscentTests
     }
 
     [Fact]
-    public void TheSolvedClimbThroughTheAirHoldsItsDynamicPressureUnderMaxQ()
+    public void TheSolvedClimbThroughTheAirHoldsItsDynamicPressureUnderMaxQAndItsQAlphaUnderMaxQAlpha()
     {
         // Through the air, the stack's 2 m² nose first: climbed freely it meets about 48 kPa.
         var air = new KsaAscentAtmosphere(new ExponentialAtmosphere(1.2, 101_325, 6_000), null, constantCd: 1.0);
@@ -55,6 +55,12 @@ public sealed class ConvexAscentTests
         var held = AscentSolver.Solve(Problem(200, 2_000, air, qMax: 20_000), out string why)!;
         Assert.True(held.Usable, why);
         Assert.InRange(held.DynamicPressure.Max(), 0, 20_000 * 1.02);
+
+        // MAX Q-ALPHA: the throttle stays near the airstream where the air is thick.
+        Assert.True(free.QAlpha.Max() > 600, free.QAlpha.Max().ToString());
+        var aligned = AscentSolver.Solve(Problem(200, 2_000, air, qAlphaMax: 300), out why)!;
+        Assert.True(aligned.Usable, why);
+        Assert.InRange(aligned.QAlpha.Max(), 0, 300 * 1.02);
     }
 
     [Fact]

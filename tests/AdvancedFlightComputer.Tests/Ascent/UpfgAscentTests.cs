@@ -154,7 +154,7 @@ public sealed class UpfgAscentTests
     [Fact]
     public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
     {
-        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit: the solve does not converge.
+        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit.
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 2_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.PeKm = state.ApKm = 3000;
@@ -162,7 +162,7 @@ public sealed class UpfgAscentTests
 
         var plan = Planned(host)!;
         Assert.False(plan.Usable);
-        Assert.Equal("the ascent did not converge", plan.Notes[0]);
+        Assert.StartsWith("the stack cannot reach the target", plan.Notes[0]);
         Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
         Assert.True(host.Booster.IsActive);
     }

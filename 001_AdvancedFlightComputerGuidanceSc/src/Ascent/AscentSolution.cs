@@ -40,6 +40,9 @@ public sealed class AscentSolution
     /// <summary>The recovered boosters' figures, one per recovery of the problem.</summary>
     public AscentRecoveryResult[] Recoveries { get; init; } = [];
 
+    /// <summary>The mass at the end of the climb, kilograms.</summary>
+    public double FinalMass { get; init; }
+
     /// <summary>True when the trajectory may be flown.</summary>
     public bool Usable { get; init; }
 

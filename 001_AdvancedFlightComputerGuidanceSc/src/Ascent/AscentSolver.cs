@@ -322,7 +322,7 @@ public static class AscentSolver
         {
             Nodes = n, Time = time, Position = pos, Velocity = vel, Throttle = (double[])ubar.Clone(),
             DynamicPressure = qDyn, QAlpha = qAlpha, NodeStage = nodeStage, BurnTime = burnTimes,
-            Usable = usable,
+            FinalMass = xbar[e + 6], Usable = usable,
         };
     }
 

@@ -71,16 +71,7 @@ public sealed class UpfgAscentTests
     public void WithATargetTheLaunchArmsWarpsToTheWindowAndLiftsOffIntoTheTargetPlane()
     {
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
-        // The body turns once in 6 h; the target's plane (30 deg) has its ascending node 30 deg
-        // east of the pad, which turns under it in 1800 s.
-        host.Body.AngularVelocity = 2 * Math.PI / 21_600;
-        host.Vehicle.PlaceLanded(host.Vehicle.PositionCci);
-        double inc = 30 * Math.PI / 180, node = 30 * Math.PI / 180, rt = GameHost.Radius + 300_000;
-        var target = new Vehicle("AFC-2", host.Body, new PartTree(new Part("probe", 50)));
-        double3 nodeDir = new(Math.Cos(node), Math.Sin(node), 0);
-        double3 normal = new(Math.Sin(node) * Math.Sin(inc), -Math.Cos(node) * Math.Sin(inc), Math.Cos(inc));
-        target.PlaceInFlight(Universe.GetElapsedTime(), nodeDir * rt, double3.Cross(normal, nodeDir) * Math.Sqrt(host.Body.Mu / rt));
-        host.Vehicle.Target = target;
+        double3 normal = TargetPlaneTurningOverThePadIn1800S(host);
         var state = VehicleAutopilotState.For(host.Vehicle);
         (state.PeKm, state.ApKm, state.AscentOwnAttitude, state.FlyConvexAscent) = (200, 200, false, false);
 
@@ -103,6 +94,43 @@ public sealed class UpfgAscentTests
         Assert.False(AscentUpfgController.Flies(host.Vehicle));
         double3 flown = double3.Normalize(double3.Cross(host.Vehicle.PositionCci, host.Vehicle.VelocityCci));
         Assert.InRange(Math.Acos(Math.Min(1, double3.Dot(flown, normal))) * 180 / Math.PI, 0, 1);
+    }
+
+    [Fact]
+    public void SolveLiftoffArmsForTheLiftoffNearTheWindowThatItsPlanWasSolvedFor()
+    {
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        TargetPlaneTurningOverThePadIn1800S(host);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.AscentOwnAttitude, state.AutoLaunch) = (200, 200, false, false);
+        state.ConvexOptimiseTiming = false;
+        var atWindow = Planned(host)!;
+        AscentUpfgController.Stop(host.Vehicle);
+
+        state.ConvexOptimiseTiming = true;
+        var solved = Planned(host)!;
+        Assert.True(solved.Usable, string.Join("; ", solved.Notes));
+        Assert.InRange(solved.WindowAt - atWindow.WindowAt, -600, 600);
+        Assert.True(solved.Solution!.FinalMass >= atWindow.Solution!.FinalMass - 1e-6);
+        // Armed for the plan's liftoff: the countdown runs to the window and names the shift.
+        var armed = AscentUpfgController.ArmedWindow(host.Vehicle)!.Value;
+        Assert.Equal(solved.WindowAt - atWindow.WindowAt, armed.PlanShiftS, 3);
+        Assert.Equal(atWindow.WindowAt - Universe.GetElapsedSeconds(), armed.WaitS, 3);
+    }
+
+    // The body turns once in 6 h; the target's plane (30 deg) has its ascending node 30 deg east
+    // of the pad, which turns under it in 1800 s. Returns the plane's normal.
+    private static double3 TargetPlaneTurningOverThePadIn1800S(GameHost host)
+    {
+        host.Body.AngularVelocity = 2 * Math.PI / 21_600;
+        host.Vehicle.PlaceLanded(host.Vehicle.PositionCci);
+        double inc = 30 * Math.PI / 180, node = 30 * Math.PI / 180, rt = GameHost.Radius + 300_000;
+        var target = new Vehicle("AFC-2", host.Body, new PartTree(new Part("probe", 50)));
+        double3 nodeDir = new(Math.Cos(node), Math.Sin(node), 0);
+        double3 normal = new(Math.Sin(node) * Math.Sin(inc), -Math.Cos(node) * Math.Sin(inc), Math.Cos(inc));
+        target.PlaceInFlight(Universe.GetElapsedTime(), nodeDir * rt, double3.Cross(normal, nodeDir) * Math.Sqrt(host.Body.Mu / rt));
+        host.Vehicle.Target = target;
+        return normal;
     }
 
     // Commits the ascent and runs frames in real time until its climb is solved.

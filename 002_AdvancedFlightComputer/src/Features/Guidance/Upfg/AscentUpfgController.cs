@@ -55,6 +55,7 @@ internal static class AscentUpfgController
         public AscentPlan? Plan;
         public double LiftOff;
         public double WindowAt;
+        public double PlanShift;
         public bool WindowDescending;
     }
 
@@ -86,13 +87,18 @@ internal static class AscentUpfgController
         f.WindowDescending = window?.Descending ?? false;
         if (state.FlyConvexAscent)
         {
-            var problem = ProblemOf(vehicle, state, f.Target, waitS);
+            // SOLVE LIFTOFF: with a window, the liftoff up to 10 minutes from it that takes the most mass to orbit.
+            double[] shifts = state.ConvexOptimiseTiming && waitS > 0 ? [-600.0, -300.0, 0.0, 300.0, 600.0] : [0.0];
+            var tries = shifts.Where(shift => waitS + shift >= 0)
+                .Select(shift => (At: now + waitS + shift, Problem: ProblemOf(vehicle, state, f.Target, waitS + shift))).ToArray();
             var body = vehicle.Parent;
             double peKm = Math.Min(state.PeKm, state.ApKm), apKm = Math.Max(state.ApKm, state.PeKm);
             double incDeg = state.IncDeg, gLimit = state.GLimitEnabled ? state.GLimitG : double.PositiveInfinity;
-            var boosters = BoostersOf(vehicle, state, problem, out string? siteName);
+            var boosters = BoostersOf(vehicle, state, tries[0].Problem, out string? siteName);
             f.Phase = "PLANNING";
-            f.Planning = Task.Run(() => Plan(problem, vehicle.Id, body, now, f.WindowAt, peKm, apKm, incDeg, gLimit, boosters, siteName));
+            f.Planning = Task.Run(() => tries
+                .Select(t => Plan(t.Problem, vehicle.Id, body, now, t.At, peKm, apKm, incDeg, gLimit, boosters, siteName))
+                .OrderByDescending(plan => plan.Usable).ThenByDescending(plan => plan.Solution?.FinalMass ?? 0.0).First());
         }
         _flights[vehicle] = f;
     }
@@ -260,6 +266,12 @@ internal static class AscentUpfgController
                 return;
             }
             f.Plan = f.Planning.IsCompletedSuccessfully ? f.Planning.Result : null;
+            // The launch arms for the liftoff its plan was solved for.
+            if (f.Plan is { Usable: true } solved)
+            {
+                f.PlanShift = solved.WindowAt - f.WindowAt;
+                f.WindowAt = solved.WindowAt;
+            }
             if (f.Plan is not { Usable: true })
                 Log.Warning($"[AFC] solved climb of '{vehicle.Id}' not usable ({f.Plan?.Notes.FirstOrDefault() ?? f.Planning.Exception?.InnerException?.Message}): the gravity turn flies");
             f.Phase = "ARMED";
@@ -416,10 +428,13 @@ internal static class AscentUpfgController
         return (pitch, heading < 0 ? heading + 360.0 : heading);
     }
 
-    /// <summary>The launch window of an armed ascent that waits on the pad: seconds to it and its node; null otherwise.</summary>
-    internal static (double WaitS, bool Descending)? ArmedWindow(Vehicle vehicle) =>
+    /// <summary>
+    /// The launch window of an armed ascent that waits on the pad: seconds to the window, its node
+    /// and the shift of the planned liftoff from it; null otherwise.
+    /// </summary>
+    internal static (double WaitS, bool Descending, double PlanShiftS)? ArmedWindow(Vehicle vehicle) =>
         _flights.TryGetValue(vehicle, out var f) && f.Phase == "ARMED" && Universe.GetElapsedSeconds() < f.WindowAt
-            ? (f.WindowAt - Universe.GetElapsedSeconds(), f.WindowDescending) : null;
+            ? (f.WindowAt - f.PlanShift - Universe.GetElapsedSeconds(), f.WindowDescending, f.PlanShift) : null;
 
     /// <summary>The plane of the craft's target (its orbit's normal) when it orbits the craft's body; null without one.</summary>
     internal static double3? TargetPlane(Vehicle vehicle) =>

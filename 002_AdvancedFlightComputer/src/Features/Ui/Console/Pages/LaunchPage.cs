@@ -113,8 +113,9 @@ internal static class LaunchPage
         // An armed launch counts down to its window.
         if (AscentUpfgController.ArmedWindow(craft) is { } window)
         {
-            ConsoleUi.Readout("WINDOW", PageText.WindowCountdown(window.WaitS, window.Descending, 0.0));
-            ConsoleUi.MutedWrapped(PageText.ArmedLaunch(Universe.IsAutoWarpActive, VehicleAutopilotState.For(craft).AutoLaunch));
+            ConsoleUi.Readout("WINDOW", PageText.WindowCountdown(window.WaitS, window.Descending, 0.0, window.PlanShiftS));
+            ConsoleUi.MutedWrapped(PageText.ArmedLaunch(Universe.IsAutoWarpActive, VehicleAutopilotState.For(craft).AutoLaunch,
+                window.PlanShiftS));
         }
         // The solved climb's answer: what its plan takes to orbit, or that the gravity turn flies instead.
         if (AscentUpfgController.PlanOf(craft) is { } plan)

@@ -150,10 +150,11 @@ internal sealed class AfcMod
         RegisterFins(); // Attitude: the game's hinged aero surfaces as control surfaces
     }
 
-    // Attitude: the provider that lists the vehicle's hinged aero surfaces (fins), reads and
-    // commands their deflection, and poses them in an aero model for the sweep.
+    // Attitude: the provider that lists each part with hinged aero surfaces (fins) once, as one
+    // surface (its fins are read, commanded and posed together), reads and commands its
+    // deflection, and poses it in an aero model for the sweep.
     private static void RegisterFins() => ControlSurfaces.Register("fins",
-        vehicle => vehicle.Parts.Parts.SelectMany(p => p.Modules.Get<AeroSurface>().ToArray()).Where(s => s.IsControl)
+        vehicle => vehicle.Parts.Parts.Select(p => p.Modules.Get<AeroSurface>().ToArray().FirstOrDefault(s => s.IsControl)).OfType<AeroSurface>()
             .Select(s => (s.Parent, s.Parent.Id, s.MinDeg, s.MaxDeg, s.RateDegS)).ToList(),
         part => part.Modules.Get<AeroSurface>().ToArray().FirstOrDefault(s => s.IsControl)?.DeflectionDeg ?? 0.0,
         (part, deg) => { foreach (var s in part.Modules.Get<AeroSurface>()) if (s.IsControl) s.Command(deg); },

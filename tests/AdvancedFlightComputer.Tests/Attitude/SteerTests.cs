@@ -100,4 +100,33 @@ public class SteerTests
         double pitchNm = Math.Min(authority[0].MaxTorqueNm, authority[1].MaxTorqueNm);
         Assert.Equal(onTarget.SpareAccelRadS2.X * (1 - turning.RcsNm.Y / pitchNm), turning.SpareAccelRadS2.X, 9);
     }
+    [Fact]
+    public void APartCarryingTwoFinsIsOneSurface_ItsAuthorityIsWhatTheAirGivesIt()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        // A second pitch fin on fin0's part: the part's fins are commanded and posed together.
+        craft.Vehicle.Parts.Parts.First(p => p.Id == "fin0").Add(new AeroSurface
+        {
+            Offset = new double3(0, 1.5, 0), Normal = double3.UnitZ, Hinge = double3.UnitY, Area = 2,
+        });
+        craft.Fly(300);
+        var aero = KsaAeroSweep.Sweep(craft.Vehicle, BodyAeroFrame.NoseFirst);
+        KsaFrameBridge.BodyAxes(craft.Vehicle, out var mx, out var my, out var mz);
+        Span<AeroTorqueAllocator.AxisAuthority> authority = stackalloc AeroTorqueAllocator.AxisAuthority[6];
+        Assert.True(KsaAeroTorqueControl.TryCharacterise(craft.Vehicle, aero, mx, my, mz, double.NaN, authority));
+
+        // The air's pitch moment with both pitch parts at their stop, over neutral, at the craft's dynamic pressure.
+        var model = new KSA.Aero.Aerodynamics(craft.Vehicle.Parts.Parts);
+        var com = double3.Unpack(craft.Vehicle.CenterOfMassAsmbF);
+        double density = 2 * craft.Vehicle.ComputeDynamicPressure() / (300.0 * 300.0);
+        double Pitch(double deg)
+        {
+            foreach (var id in new[] { "fin0", "fin1" }) model.Pose(craft.Vehicle.Parts.Parts.First(p => p.Id == id), deg);
+            model.Forces(new double3(-300, 0, 0), density, com, out _, out var moment);
+            return moment.Y;
+        }
+        double given = Math.Max(Pitch(20) - Pitch(0), Pitch(-20) - Pitch(0));
+        Assert.InRange(authority[0].MaxTorqueNm, 0.9 * given, 1.1 * given);
+    }
 }

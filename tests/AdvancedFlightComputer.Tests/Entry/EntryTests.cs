@@ -291,6 +291,31 @@ public class EntryTests
     }
 
     [Theory]
+    // RETRO BURN and the 6-DoF TOUCHDOWN steer the fins too, on the craft's aero swept at the commit.
+    [InlineData("EntryHere")]
+    [InlineData("SixDofHere")]
+    public void RetroBurnAndTouchdown_TurnTheCraftOnItsFinsToo(string mode)
+    {
+        using var host = Falling(20_000, 300, -20);
+        var vehicle = host.Vehicle;
+        // Tail fins: one for pitch on the engine, one for yaw on the tank beside it.
+        host.Booster.Parent.Add(new AeroSurface { Offset = new double3(-8, 1.5, 0), Normal = double3.UnitZ, Hinge = double3.UnitY, Area = 2 });
+        vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Add(new AeroSurface
+        {
+            Offset = new double3(-8, 0, 1.5), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2,
+        });
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 6_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, Enum.Parse<GuidanceModeId>(mode), StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var now = Universe.GetElapsedTime();
+        Universe.Simulate(new SimStep(now, now + Dt));
+
+        var steered = AttitudeController.Last(vehicle);
+        Assert.True(steered.AirKnown);
+        Assert.Contains(steered.FinCommandDeg!, deg => Math.Abs(deg) > 0.1);
+    }
+
+    [Theory]
     // STOP in the glide cuts the engine; in the landing burn it stays lit at its last throttle.
     [InlineData(300.0, "GLIDE", false)]
     [InlineData(2_000.0, "LANDING BURN", true)]

@@ -1,7 +1,7 @@
 /*
  * The RETRO BURN controller: the EntryHere mode, registered with the guidance hub through
- * GuidanceWindow.RegisterMode and flown on every vehicle tick. A commit cuts a lit engine and
- * starts the glide. The glide falls engine first with the engine off; to carry the impact onto the
+ * GuidanceWindow.RegisterMode and flown on every vehicle tick. A commit cuts a lit engine, sweeps
+ * the craft's aero engine first (the attitude controller steers its fins on it) and starts the glide. The glide falls engine first with the engine off; to carry the impact onto the
  * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis off the airflow by an angle of attack
  * proportional to the miss as seen from the craft (GlideKp, at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
@@ -41,6 +41,8 @@ internal static class EntryGuidanceController
         public double HandoffRetryAt = double.NegativeInfinity;
         public int Refusals;
         public double LastTime = double.NaN;
+        /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
+        public KsaAeroSweep.Result? Aero;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -94,6 +96,7 @@ internal static class EntryGuidanceController
             State = state,
             Site = LandingGuidanceController.FrameAt(body, state.SiteLatDeg, state.SiteLonDeg),
             NoAir = body.GetPhysicalAtmosphere() is null,
+            Aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst),
         };
         _flights[vehicle] = flight;
         vehicle.Throttle = 0f;
@@ -177,7 +180,7 @@ internal static class EntryGuidanceController
             var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
             command = new Command(PhaseOf(f), 0, 0, throttle, axis, attitude, height, speed, double.NaN, ignitionHeight);
             vehicle.Throttle = (float)throttle;
-            Steer(vehicle, attitude);
+            Steer(vehicle, attitude, f.Aero);
 
             // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft.
             double burnLeft = speed / brake;
@@ -230,7 +233,7 @@ internal static class EntryGuidanceController
         // Engine first, the axis tilted away from the lift: the air then pushes the craft towards it.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
         var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
-        Steer(vehicle, attitude);
+        Steer(vehicle, attitude, f.Aero);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
     }
 
@@ -249,11 +252,11 @@ internal static class EntryGuidanceController
         return doubleQuat.Concatenate(pointed, doubleQuat.CreateFromAxisAngle(n, angle));
     }
 
-    private static void Steer(Vehicle vehicle, doubleQuat attitude)
+    private static void Steer(Vehicle vehicle, doubleQuat attitude, KsaAeroSweep.Result? aero)
         => AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
         {
             UseGimbals = VehicleAutopilotState.For(vehicle).LandingGimbalSteers,
-        });
+        }, aero);
 
     // On the ground: the engine goes off, the craft is let go and the run's log closes.
     private static void Finish(Vehicle vehicle, Flight f)

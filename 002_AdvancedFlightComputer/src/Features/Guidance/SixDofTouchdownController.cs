@@ -10,14 +10,16 @@
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
- * on, the next plan taking over. With CUT SUPERVISOR on, CutSupervisor cuts the engine near the ground; the mode ends when
- * the craft rests (DONE), in any phase.
+ * on, the next plan taking over. The attitude controller steers the fins too, on the craft's aero
+ * swept engine first at the commit. With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
+ * ground; the mode ends when the craft rests (DONE), in any phase.
  * Each solve starts from the craft at rest in rotation (no body rates), pointed along its thrust axis.
  */
 using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using AdvancedFlightComputer.Guidance.Scvx.SixDof;
 using Brutal.Numerics;
 using KSA;
@@ -44,6 +46,8 @@ internal static class SixDofTouchdownController
         public string Note = "";
         public TouchdownCommand Last;
         public double LastTime = double.NaN;
+        /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
+        public KsaAeroSweep.Result? Aero;
     }
 
     private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
@@ -77,7 +81,11 @@ internal static class SixDofTouchdownController
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
         var craft = new Dynamics6Dof.Params { Ixx = iyy, Iyy = izz, Izz = ixx, LArm = arm, Gz = -g, Alpha = 1 / (double)perf.ExhaustVelocity };
         var tracker = new Tracker6Dof { Kp = state.SixDofTrackKp, Kd = state.SixDofTrackKd };
-        var flight = new Flight { Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed) };
+        var flight = new Flight
+        {
+            Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed),
+            Aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst),
+        };
         Flights.AddOrUpdate(state, flight);
     }
 
@@ -169,7 +177,7 @@ internal static class SixDofTouchdownController
         AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
         {
             UseGimbals = state.LandingGimbalSteers,
-        });
+        }, f.Aero);
         f.Last = new TouchdownCommand(f.Phase, throttle * full, throttle, directionCci, attitude);
     }
 

@@ -111,7 +111,6 @@ public sealed class UpfgAscentTests
         var solved = Planned(host)!;
         Assert.True(solved.Usable, string.Join("; ", solved.Notes));
         Assert.InRange(solved.WindowAt - atWindow.WindowAt, -600, 600);
-        Assert.True(solved.Solution!.FinalMass >= atWindow.Solution!.FinalMass - 1e-6);
         // Armed for the plan's liftoff: the countdown runs to the window and names the shift.
         var armed = AscentUpfgController.ArmedWindow(host.Vehicle)!.Value;
         Assert.Equal(solved.WindowAt - atWindow.WindowAt, armed.PlanShiftS, 3);

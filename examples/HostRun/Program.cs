@@ -107,7 +107,8 @@ static Vehicle BuildWorld()
 
     // The stack along its long axis (+X, the nose), each part at its centre, at real lengths: probe core with
     // battery and chute on top (0.5 m), upper stage (4 m tank with RCS, 1.5 m gimballed engine of 0.8 g at ignition, as upper stages are) under a fairing,
-    // decoupler (0.5 m), booster (10 m tank with a belly plate, 2 m gimballed engine with tail fins and legs).
+    // decoupler (0.5 m), booster (10 m tank with a belly plate and grid fins at its top, 2 m gimballed engine with legs).
+    // The booster's side area lies ahead of its centre of mass, so that the air holds it engine first as it falls.
     var probe = new Part("probe-core", 50);
     probe.Add(new Control());
     probe.Add(new PowerConsumer(20));
@@ -138,28 +139,29 @@ static Vehicle BuildWorld()
     };
     var decoupler = new Part("decoupler", 40) { PositionParentAsmb = new double3(-1, 0, 0) };
     decoupler.Add(new Decoupler());
-    var boosterTank = new Part("booster-tank", 600) { PositionParentAsmb = new double3(-5.25, 0, 0) };
+    var boosterTank = new Part("booster-tank", 540) { PositionParentAsmb = new double3(-5.25, 0, 0) };
     var boosterFuel = boosterTank.Add(new Tank(6_000));
-    // The belly: a 20 m² plate on the -Z side of the booster.
-    boosterTank.Add(new AeroSurface { Offset = new double3(0, 0, -1), Normal = double3.UnitZ, Area = 20 });
+    // The belly: a 20 m² plate on the -Z side of the booster, over its upper part.
+    boosterTank.Add(new AeroSurface { Offset = new double3(2.5, 0, -1), Normal = double3.UnitZ, Area = 20 });
     var boosterEngine = new Part("booster-engine", 400) { PositionParentAsmb = new double3(-6, 0, 0) };
     var booster = boosterEngine.Add(new EngineController(new Rocket(250_000, 2_900, new RocketCore(boosterFuel))));
     Gimballed(boosterEngine, booster, -17.25f);
-    // Four 2 m² tail fins, two hinged for pitch and two for yaw, and the landing legs.
-    for (int i = 0; i < 4; i++)
+    // The engine end's base: a 1 m² face that the air strikes engine first, as the nose's cone nose first.
+    boosterEngine.Add(new AeroSurface { Offset = new double3(-1, 0, 0), Normal = -double3.UnitX, Area = 1, TwoSided = false });
+    // Four 2 m² grid fins at the top of the booster, ahead of its centre of mass, so that it falls engine first:
+    // two hinged for pitch on one part and two for yaw on another (each part's fins move together).
+    var pitchFins = new Part("pitch-fins", 30) { PositionParentAsmb = new double3(4.5, 0, 0) };
+    var yawFins = new Part("yaw-fins", 30) { PositionParentAsmb = new double3(4.5, 0, 0) };
+    foreach (double side in new[] { 1.5, -1.5 })
     {
-        bool pitch = i < 2;
-        double side = i % 2 == 0 ? 1.5 : -1.5;
-        boosterEngine.Add(new AeroSurface
-        {
-            Offset = pitch ? new double3(0, side, 0) : new double3(0, 0, side),
-            Normal = pitch ? double3.UnitZ : double3.UnitY,
-            Hinge = pitch ? double3.UnitY : double3.UnitZ,
-            Area = 2,
-        });
+        pitchFins.Add(new AeroSurface { Offset = new double3(0, side, 0), Normal = double3.UnitZ, Hinge = double3.UnitY, Area = 2 });
+        yawFins.Add(new AeroSurface { Offset = new double3(0, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
     }
+    // The landing legs.
     boosterEngine.Add(new KeyframeAnimationModule("LandingLeg", 2));
     upperTank.Attach(fairingMount).Attach(fairing);
+    boosterTank.Attach(pitchFins);
+    boosterTank.Attach(yawFins);
     probe.Attach(upperTank).Attach(upperEngine).Attach(decoupler).Attach(boosterTank, internalAttach: false).Attach(boosterEngine);
     var tree = new PartTree(probe);
     tree.AddSequence(boosterEngine);

@@ -232,6 +232,21 @@ public class EntryTests
     }
 
     [Fact]
+    public void RetroBurn_GlideAimsWithTheFallThroughTheAir()
+    {
+        // 2000 m/s at 30 km behind a 20 m² base: the fall through the air comes down about 45 km on, the vacuum fall past the site.
+        using var host = Falling(30_000, 2_000, -2, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 100_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = EntryGuidanceController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        // Short of the site: the lift is turned up, to carry the craft on.
+        Assert.InRange(flight.Last.BankDeg, -90, 90);
+    }
+
+    [Fact]
     public void RetroBurn_LightsTheLandingBurnWhereItsThrottleLawAsksForTheCeiling()
     {
         // 1200 m/s at 16 km on a 20 deg path: a burn straight down would have to light now, the one down the path not yet.

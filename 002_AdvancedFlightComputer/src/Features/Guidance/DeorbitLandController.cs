@@ -93,7 +93,7 @@ internal static class DeorbitLandController
         var request = new DeorbitRequest(body, orbit, [new DeorbitEngine(1, perf.Thrust, perf.MassFlowRate)], 0,
             vehicle.TotalMass, model, Universe.GetElapsedSeconds(), settings, VehicleRadius(vehicle));
         Drop(vehicle);
-        _flights[vehicle] = new Flight { State = state, Request = request, HasAir = hasAir, Air = hasAir ? Fall(vehicle) : default };
+        _flights[vehicle] = new Flight { State = state, Request = request, HasAir = hasAir, Air = hasAir ? Fall(vehicle, KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.NoseFirst)) : default };
     }
 
     private static void Stop(Vehicle vehicle)
@@ -294,9 +294,8 @@ internal static class DeorbitLandController
     }
 
     // The craft's fall through the air: gravity and its drag along its centreline, from a sweep of its parts.
-    private static DragCoastSystem Fall(Vehicle vehicle)
+    internal static DragCoastSystem Fall(Vehicle vehicle, KsaAeroSweep.Result aero)
     {
-        var aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.NoseFirst);
         aero.BodyForce.Coefficients(aero.BodyForce.MachGrid[0], 0, 0, out double cx, out _, out _);
         IParentBody body = vehicle.Parent;
         return new DragCoastSystem

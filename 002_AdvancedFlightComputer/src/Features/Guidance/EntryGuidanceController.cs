@@ -13,6 +13,7 @@
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Numerics;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using Brutal.Numerics;
 using KSA;
@@ -166,7 +167,7 @@ internal static class EntryGuidanceController
         Command command;
         if (f.Stage == EntryStage.Glide)
         {
-            command = Glide(vehicle, f, r, vAir, up, g, height, ignitionHeight);
+            command = Glide(vehicle, f, r, vAir, up, height, ignitionHeight);
             vehicle.Throttle = 0f;
             f.Status = full > 0 ? "" : "NO ENGINE FOR THE LANDING BURN";
         }
@@ -205,14 +206,17 @@ internal static class EntryGuidanceController
 
     // The engine-off glide: the thrust axis against the airflow, tilted by the angle of attack that
     // turns the lift towards the site's side of the predicted impact.
-    private static Command Glide(Vehicle vehicle, Flight f, double3 r, double3 vAir, double3 up, double g, double height, double ignitionHeight)
+    private static Command Glide(Vehicle vehicle, Flight f, double3 r, double3 vAir, double3 up, double height, double ignitionHeight)
     {
         double speed = vAir.Length();
         double3 vHat = speed > 1e-6 ? vAir / speed : -up;
-        // The vacuum fall to the ground: where the craft comes down if nothing steers it.
-        double vz = double3.Dot(vAir, up);
-        double tFall = (vz + Math.Sqrt(vz * vz + 2 * g * Math.Max(height, 0))) / g;
-        double3 impact = r + (vAir - up * vz) * tFall;
+        // The fall through the air to the ground: where the craft comes down if nothing steers it.
+        double3 v = vehicle.VelocityCci;
+        Span<Dual> x0 = [r.X, r.Y, r.Z, v.X, v.Y, v.Z];
+        Span<Dual> scratch = stackalloc Dual[ImpactPredictor.ScratchLength];
+        var fall = DeorbitLandController.Fall(vehicle, f.Aero!);
+        var p = ImpactPredictor.Predict(fall, x0, ImpactOptions.Default(f.Site.Origin.Length()), scratch, Span<double>.Empty);
+        double3 impact = p.Hit ? new double3(p.Fx.V, p.Fy.V, p.Fz.V) : r;
         double3 miss = f.Site.Origin - impact;
         miss -= up * double3.Dot(miss, up);
         double missM = miss.Length();

@@ -247,6 +247,28 @@ public class EntryTests
     }
 
     [Fact]
+    public void RetroBurn_GlideTiltsToTheSideWhereTheAirPushesTowardsTheLift()
+    {
+        // A base alone, tilted off the airflow, pushes along the axis: the axis leans towards the lift, not away.
+        using var host = Falling(30_000, 2_000, -2, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 100_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = EntryGuidanceController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        double t0 = Universe.GetElapsedSeconds();
+        double3 v0 = vehicle.VelocityCci;
+        Assert.True(FlyUntil(vehicle, () => Universe.GetElapsedSeconds() >= t0 + 1, 5));
+        double3 r = vehicle.PositionCci, up = double3.Normalize(r);
+        double3 aero = (vehicle.VelocityCci - v0) / (Universe.GetElapsedSeconds() - t0) + r * (host.Body.Mu / Math.Pow(r.Length(), 3));
+        double3 vHat = double3.Normalize(vehicle.VelocityCci);
+        Assert.True(flight.Last.AlphaDeg > 1);
+        // The lift is up (short of the site): the air pushes the craft up, across its path.
+        Assert.True(double3.Dot(aero, double3.Normalize(up - vHat * double3.Dot(up, vHat))) > 0.1);
+    }
+
+    [Fact]
     public void RetroBurn_LightsTheLandingBurnWhereItsThrottleLawAsksForTheCeiling()
     {
         // 1200 m/s at 16 km on a 20 deg path: a burn straight down would have to light now, the one down the path not yet.

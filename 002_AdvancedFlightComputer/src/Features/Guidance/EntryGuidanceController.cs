@@ -234,11 +234,21 @@ internal static class EntryGuidanceController
         double seen = Math.Atan2(missM, Math.Max(toImpact.Length(), 1.0));
         double alphaDeg = Math.Clamp(f.State.GlideKp * seen * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
         double alpha = alphaDeg * Math.PI / 180;
-        // Engine first, the axis tilted away from the lift: the air then pushes the craft towards it.
+        // Engine first, the axis tilted off the airflow to the side where the craft's swept aero pushes it towards the lift.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
+        if (f.Aero is { } aero && Across(aero, LandingGuidanceController.Pointing(vehicle.Attitude, axis), vHat, lift) < 0)
+            axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
         var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
         Steer(vehicle, attitude, f.Aero);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
+    }
+
+    // The swept aero force (per unit dynamic pressure and area) along lift, the craft in attitude moving along vHat.
+    private static double Across(KsaAeroSweep.Result aero, doubleQuat attitude, double3 vHat, double3 lift)
+    {
+        double3 u = vHat.Transform(doubleQuat.Inverse(attitude));
+        aero.BodyForce.Coefficients(aero.BodyForce.MachGrid[0], Math.Atan2(u.Z, -u.X), Math.Atan2(u.Y, -u.X), out double cx, out double cy, out double cz);
+        return double3.Dot(new double3(cx, cy, cz).Transform(attitude), lift);
     }
 
     /// <summary>

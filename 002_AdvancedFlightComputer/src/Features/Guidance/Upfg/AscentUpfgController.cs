@@ -96,9 +96,14 @@ internal static class AscentUpfgController
             double incDeg = state.IncDeg, gLimit = state.GLimitEnabled ? state.GLimitG : double.PositiveInfinity;
             var boosters = BoostersOf(vehicle, state, tries[0].Problem, out string? siteName);
             f.Phase = "PLANNING";
-            f.Planning = Task.Run(() => tries
-                .Select(t => Plan(t.Problem, vehicle.Id, body, now, t.At, peKm, apKm, incDeg, gLimit, boosters, siteName))
-                .OrderByDescending(plan => plan.Usable).ThenByDescending(plan => plan.Solution?.FinalMass ?? 0.0).First());
+            f.Planning = Task.Run(() =>
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                var best = tries.Select(t => (t.At, t.Problem, Solution: AscentSolver.Solve(t.Problem, out string why), Why: why))
+                    .OrderByDescending(t => t.Solution?.Usable ?? false).ThenByDescending(t => t.Solution?.FinalMass ?? 0.0).First();
+                return Plan(best.Problem, best.Solution, best.Why, watch, vehicle.Id, body, now, best.At, peKm, apKm, incDeg, gLimit,
+                    boosters, siteName);
+            });
         }
         _flights[vehicle] = f;
     }
@@ -182,13 +187,11 @@ internal static class AscentUpfgController
         return boosters.ToArray();
     }
 
-    // Solves the climb (off the game thread) and keeps it with what it was solved for and its boosters' returns.
-    private static AscentPlan Plan(AscentProblem p, string vehicleId, Celestial body, double now, double windowAt, double peKm, double apKm,
-        double incDeg, double gLimitG, AscentRecovery[] boosters, string? siteName)
-    {
-        var watch = System.Diagnostics.Stopwatch.StartNew();
-        var s = AscentSolver.Solve(p, out string why);
-        return new AscentPlan
+    // The solved climb (off the game thread) kept with what it was solved for and its boosters' returns.
+    private static AscentPlan Plan(AscentProblem p, AscentSolution? s, string why, System.Diagnostics.Stopwatch watch, string vehicleId,
+        Celestial body, double now, double windowAt, double peKm, double apKm, double incDeg, double gLimitG, AscentRecovery[] boosters,
+        string? siteName)
+        => new()
         {
             Solution = s, Profile = s is null ? null : ConvexAscentProfile.From(s, new double3(p.PlaneNormal[0], p.PlaneNormal[1], p.PlaneNormal[2])),
             Series = s is null ? null : AscentPlanSeries.Build(s, p.Omega, p.BodyRadius, p.QMax, p.QAlphaMax),
@@ -200,7 +203,6 @@ internal static class AscentUpfgController
             StagesAvailable = p.Stages.Length, Notes = why.Length > 0 ? [why] : [], WallSeconds = watch.Elapsed.TotalSeconds,
             BoosterTracks = s is { Nodes: > 0 } ? Returns(p, s, boosters, siteName) : [], RecoverySite = siteName ?? "",
         };
-    }
 
     // Each booster's flight from its separation in the plan to the ground, on the plan's downrange axis:
     // the first to the site with the boostback that lands it there, the others on their unpowered arc.

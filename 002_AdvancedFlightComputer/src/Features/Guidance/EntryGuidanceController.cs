@@ -236,9 +236,12 @@ internal static class EntryGuidanceController
         double alpha = alphaDeg * Math.PI / 180;
         // Engine first, the axis tilted off the airflow to the side where the craft's swept aero pushes it towards the lift.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
-        if (f.Aero is { } aero && Across(aero, LandingGuidanceController.Pointing(vehicle.Attitude, axis), vHat, lift) < 0)
-            axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
         var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
+        if (f.Aero is { } aero && Across(aero, attitude, vHat, lift) < 0)
+        {
+            axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
+            attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
+        }
         Steer(vehicle, attitude, f.Aero);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
     }

@@ -41,6 +41,15 @@ public class EntryTests
         state.SiteLatDeg = crossM / GameHost.Radius * 180 / Math.PI;
     }
 
+    // Commits RETRO BURN on the craft and flies until its first command.
+    private static EntryGuidanceController.Flight CommittedRetroBurn(Vehicle vehicle)
+    {
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = EntryGuidanceController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        return flight;
+    }
+
     // Steps the world (the test holds the commanded attitude perfectly, so the guidance is tested, not the turn)
     // perfectly) until done says so, giving the solve workers wall time between the steps.
     private static bool FlyUntil(Vehicle vehicle, Func<bool> done, double wallSeconds)
@@ -219,10 +228,8 @@ public class EntryTests
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         vehicle.Throttle = 1f;
         Site(host, 6_000, crossM: 2_000);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
 
-        var flight = EntryGuidanceController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        var flight = CommittedRetroBurn(vehicle);
         Assert.Equal("GLIDE", GuidanceWindow.ReadMode(vehicle).Phase);
         Assert.Equal(EntryStage.Glide, flight.Stage);
         Assert.Equal(0f, vehicle.Throttle);
@@ -239,9 +246,7 @@ public class EntryTests
         var vehicle = host.Vehicle;
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 100_000);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        var flight = EntryGuidanceController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        var flight = CommittedRetroBurn(vehicle);
         // Short of the site: the lift is turned up, to carry the craft on.
         Assert.InRange(flight.Last.BankDeg, -90, 90);
     }
@@ -254,9 +259,7 @@ public class EntryTests
         var vehicle = host.Vehicle;
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 100_000);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        var flight = EntryGuidanceController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        var flight = CommittedRetroBurn(vehicle);
         double t0 = Universe.GetElapsedSeconds();
         double3 v0 = vehicle.VelocityCci;
         Assert.True(FlyUntil(vehicle, () => Universe.GetElapsedSeconds() >= t0 + 1, 5));
@@ -276,9 +279,7 @@ public class EntryTests
         var vehicle = host.Vehicle;
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 6_000);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        var flight = EntryGuidanceController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => flight.Last.Phase.Length > 0, 5));
+        var flight = CommittedRetroBurn(vehicle);
         Assert.Equal(EntryStage.Glide, flight.Stage);
 
         Assert.True(FlyUntil(vehicle, () => flight.Stage == EntryStage.Burn, 10));

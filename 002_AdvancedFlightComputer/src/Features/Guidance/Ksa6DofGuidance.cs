@@ -3,7 +3,7 @@
  * 6-DoF solve job is started from and the guidance it produces (Ksa6DofSolveResult).
  * A driver is immutable: it holds the solver's config, the craft's model, the tracker and the plan
  * it flies (none before the first solve). Solve runs one job from it (InitCold from the cold seed,
- * Update warm from its own plan) and answers with a new driver holding the new plan. Command reads
+ * Update warm from what is left of its own plan, moved onto the measured state) and answers with a new driver holding the new plan. Command reads
  * the plan at a time: the planned thrust, corrected by Tracker6Dof against the measured state, and
  * its direction (the plan's thrust axis, body z in the plan's attitude; the gimbal's lateral part
  * is the attitude controller's to make, not a tilt of the craft). All vectors are in the site frame
@@ -42,7 +42,7 @@ public sealed class Ksa6DofGuidance
     /// <summary>
     /// Runs <paramref name="job"/> from the state <paramref name="x0"/> (14 numbers) taken at
     /// <paramref name="now"/> to the site at rest, upright. Update warm-starts from this driver's plan
-    /// (cold without one); the answer's Produced driver flies the new plan from <paramref name="now"/>.
+    /// (cold without one or once it is over), seeded with what is left of it; the answer's Produced driver flies the new plan from <paramref name="now"/>.
     /// A solve that does not converge is no plan: Ok false with the solver's reason.
     /// </summary>
     public Ksa6DofSolveResult Solve(Ksa6DofJob job, double[] x0, double now)
@@ -53,8 +53,11 @@ public sealed class Ksa6DofGuidance
             using var solver = new Scvx6DofSolver(Config, Craft);
             double[] xf = new double[NX];
             xf[6] = 1;
-            bool warm = job == Ksa6DofJob.Update && Plan is not null;
-            var result = solver.Solve(x0, xf, warm ? Plan!.Sigma : SigmaGuess, 0, warm ? Plan!.X : null, warm ? Plan!.U : null);
+            bool warm = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration;
+            double sigma = SigmaGuess;
+            double[]? xWarm = null, uWarm = null;
+            if (warm) Ahead(Plan!, x0, now, out sigma, out xWarm, out uWarm);
+            var result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm);
             if (result.Status != ScvxStatus.Converged)
                 return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false, null);
             var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes)
@@ -68,6 +71,24 @@ public sealed class Ksa6DofGuidance
         {
             return new Ksa6DofSolveResult(job, this, false, ex.Message, true, null);
         }
+    }
+
+    // What is left of the plan at now, over the same number of nodes, shifted onto the measured state x0 with its end kept.
+    private static void Ahead(Ksa6DofPlan plan, double[] x0, double now, out double sigma, out double[] x, out double[] u)
+    {
+        double gone = Math.Max(now - plan.SolveTime, 0);
+        int n = plan.Nodes, nu = plan.NU;
+        sigma = plan.Duration - gone;
+        x = new double[n * NX];
+        u = new double[n * nu];
+        for (int k = 0; k < n; k++)
+        {
+            var (i, f) = plan.Locate(gone + sigma * k / (n - 1));
+            int i1 = Math.Min(i + 1, n - 1);
+            for (int j = 0; j < NX; j++) x[k * NX + j] = plan.X[i * NX + j] * (1 - f) + plan.X[i1 * NX + j] * f;
+            for (int j = 0; j < nu; j++) u[k * nu + j] = plan.U[i * nu + j] * (1 - f) + plan.U[i1 * nu + j] * f;
+        }
+        ColdReferenceShift.Apply(x, n, sigma, x0, 0, 0, keepEnd: true);
     }
 
     /// <summary>

@@ -4,14 +4,14 @@
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
- * centre of mass), the tracker's gains. START holds the craft while the first job (InitCold) is
+ * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker; PLANNING holds it until the plan comes back; TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
- * on, the next plan taking over. The attitude controller steers the fins too, on the craft's aero
- * swept engine first at the commit. With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
+ * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
+ * With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
  * ground; the mode ends when the craft rests (DONE), in any phase.
  * Each solve starts from the craft at rest in rotation (no body rates), pointed along its thrust axis.
  */
@@ -79,12 +79,23 @@ internal static class SixDofTouchdownController
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
-        var craft = new Dynamics6Dof.Params { Ixx = iyy, Iyy = izz, Izz = ixx, LArm = arm, Gz = -g, Alpha = 1 / (double)perf.ExhaustVelocity };
+        var aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst);
+        // The plan flies through the air on the same sweep, its forces only: plan body x, y and z are the craft's +Y, +Z and +X.
+        var air = new BodyAero6Dof
+        {
+            Atmosphere = aero.Atmosphere, Force = aero.BodyForce, ReferenceArea = aero.ReferenceArea, ModelToTable = [0, 0, 1, 1, 0, 0, 0, 1, 0],
+            FadeTiltEndRad = KsaAeroSweep.BodyAngleMaxDeg * Math.PI / 180, FadeTiltStartRad = (KsaAeroSweep.BodyAngleMaxDeg - 10) * Math.PI / 180,
+        };
+        var craft = new Dynamics6Dof.Params
+        {
+            Ixx = iyy, Iyy = izz, Izz = ixx, LArm = arm, Gz = -g, Alpha = 1 / (double)perf.ExhaustVelocity,
+            Aero = air, SiteAltitudeM = frame.Origin.Length() - body.MeanRadius,
+        };
         var tracker = new Tracker6Dof { Kp = state.SixDofTrackKp, Kd = state.SixDofTrackKd };
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed),
-            Aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst),
+            Aero = aero,
         };
         Flights.AddOrUpdate(state, flight);
     }

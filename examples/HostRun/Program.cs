@@ -122,10 +122,11 @@ static Vehicle BuildWorld()
     var rcsFuel = upperTank.Add(new Tank(50));
     upperTank.Add(new ThrusterController(
         new Rocket(400, 2_200, new RocketCore(rcsFuel)), new Rocket(400, 2_200, new RocketCore(rcsFuel))));
-    // Attitude RCS: a block at the top and one at the bottom of the upper stage pushing either way across the long axis.
+    // Attitude RCS: a block at the top and one at the bottom of the upper stage pushing either way across the long axis,
+    // each jet 1 m off the axis so that the pairs also roll the craft.
     foreach (float x in new[] { 0f, -5f })
         foreach (float3 push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
-            upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
+            upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, push.Z, push.Y), ThrustDirectionAsmb = push });
     var upperEngine = new Part("upper-engine", 150) { PositionParentAsmb = new double3(-2.75, 0, 0) };
     var upper = upperEngine.Add(new EngineController(new Rocket(20_000, 3_300, new RocketCore(upperFuel))));
     Gimballed(upperEngine, upper, -5);
@@ -141,8 +142,9 @@ static Vehicle BuildWorld()
     decoupler.Add(new Decoupler());
     var boosterTank = new Part("booster-tank", 540) { PositionParentAsmb = new double3(-5.25, 0, 0) };
     var boosterFuel = boosterTank.Add(new Tank(6_000));
-    // The belly: a 20 m² plate on the -Z side of the booster, over its upper part.
-    boosterTank.Add(new AeroSurface { Offset = new double3(2.5, 0, -1), Normal = double3.UnitZ, Area = 20 });
+    // The belly: a 20 m² plate on the -Z side of the booster, over its upper part, just behind the stack's centre of
+    // mass, so that the grid fins can trim the stack belly first (and the booster alone still falls engine first).
+    boosterTank.Add(new AeroSurface { Offset = new double3(1.8, 0, -1), Normal = double3.UnitZ, Area = 20 });
     var boosterEngine = new Part("booster-engine", 400) { PositionParentAsmb = new double3(-6, 0, 0) };
     var booster = boosterEngine.Add(new EngineController(new Rocket(250_000, 2_900, new RocketCore(boosterFuel))));
     Gimballed(boosterEngine, booster, -17.25f);

@@ -86,9 +86,10 @@ public sealed class BellyflopModel
 
     /// <summary>
     /// The wind axes of the attitude: <paramref name="lift"/> across the airstream towards the nose's
-    /// reference (the bearing turned by <paramref name="psi"/> about the airstream), <paramref name="side"/>
-    /// completing them and <paramref name="drag"/> against the airstream. False when the state does not move
-    /// through the air or the airstream runs along the bearing.
+    /// reference (the bearing tilted up by 45 degrees, so that a level airstream along the bearing has the nose
+    /// up, turned by <paramref name="psi"/> about the airstream), <paramref name="side"/> completing them and
+    /// <paramref name="drag"/> against the airstream. False when the state does not move through the air or the
+    /// airstream runs along that reference.
     /// </summary>
     public bool Axes(ReadOnlySpan<double> x, double alpha, double beta, double psi, out V3 lift, out V3 side, out V3 drag, out double speed)
     {
@@ -97,7 +98,7 @@ public sealed class BellyflopModel
         speed = v.Length;
         if (!(speed > 1e-6)) return false;
         V3 e3 = v / speed;
-        var bearing = new V3(BearingX, BearingY, 0);
+        var bearing = new V3(BearingX, BearingY, 1);
         V3 across = bearing - e3 * V3.Dot(bearing, e3);
         double n = across.Length;
         if (!(n > 1e-9)) return false;

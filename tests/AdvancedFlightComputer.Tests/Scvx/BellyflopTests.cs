@@ -52,6 +52,16 @@ public class BellyflopTests
     }
 
     [Fact]
+    public void Axes_OfAnAirstreamAlmostAlongTheBearing_LiftUpWhetherItSinksOrClimbsAFraction()
+    {
+        // Far from the site its frame's up leans back, so level flight there climbs a little in it.
+        var model = Model();
+        Assert.True(model.Axes(new double[] { -100000, 0, 30000, 2000, 0, -1 }, 0, 0, 0, out V3 sinking, out _, out _, out _));
+        Assert.True(model.Axes(new double[] { -100000, 0, 30000, 2000, 0, 1 }, 0, 0, 0, out V3 climbing, out _, out _, out _));
+        Assert.True(sinking.Z > 0.99 && climbing.Z > 0.99);
+    }
+
+    [Fact]
     public void AnglesOf_ReadsBackTheAttitudeTheModelFlies()
     {
         // At a commanded alpha and beta the airstream reads (tan α, tan β, 1) on the body's axes,

@@ -123,10 +123,10 @@ static Vehicle BuildWorld()
     upperTank.Add(new ThrusterController(
         new Rocket(400, 2_200, new RocketCore(rcsFuel)), new Rocket(400, 2_200, new RocketCore(rcsFuel))));
     // Attitude RCS: a block at the top and one at the bottom of the upper stage pushing either way across the long axis,
-    // each jet 1 m off the axis so that the pairs also roll the craft.
-    foreach (float x in new[] { 0f, -5f })
+    // each jet 1 m off the axis (the bottom block's mirrored) so that a block's opposite jets roll the craft.
+    foreach (var (x, side) in new[] { (0f, 1f), (-5f, -1f) })
         foreach (float3 push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
-            upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, push.Z, push.Y), ThrustDirectionAsmb = push });
+            upperTank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(rcsFuel))) { PositionAsmb = new float3(x, side * push.Z, side * push.Y), ThrustDirectionAsmb = push });
     var upperEngine = new Part("upper-engine", 150) { PositionParentAsmb = new double3(-2.75, 0, 0) };
     var upper = upperEngine.Add(new EngineController(new Rocket(20_000, 3_300, new RocketCore(upperFuel))));
     Gimballed(upperEngine, upper, -5);

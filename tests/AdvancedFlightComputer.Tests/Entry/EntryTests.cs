@@ -330,6 +330,20 @@ public class EntryTests
         Assert.Equal(columns.Length, rows[0].Split(',').Length);
     }
 
+    [Fact]
+    public void OrbitalEntry_BellyflopSolveRefused_IsTheNextSolvesWarmStart()
+    {
+        // A site far beyond the fall's reach: every solve is refused.
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        Site(host, 200_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var bf = OrbitalEntryController.FlightOf(vehicle)!.Entry.Bellyflop;
+        Assert.True(FlyUntil(vehicle, () => bf.Refusals > 0, 60), bf.LastRefusal);
+        Assert.Null(bf.Plan);
+        Assert.NotNull(bf.Warm);
+    }
+
     [Theory]
     // At the hand-over, FLIP AFTER ENTRY goes on to bellyflop; without it RETRO BURN takes the craft.
     [InlineData(true)]

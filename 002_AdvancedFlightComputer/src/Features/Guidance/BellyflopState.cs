@@ -22,7 +22,7 @@ public sealed class BellyflopState
     public volatile BellyflopModel Model;
     public readonly BellyflopPlanner Planner = new BellyflopPlanner();
 
-    // Warm solve: the last accepted plan and the model the pending answer was built on.
+    // Warm solve: the last plan solved, accepted or refused, and the model the pending answer was built on.
     public volatile BellyflopPlan Warm;
     public volatile BellyflopModel PendingModel;
     /// <summary>

@@ -571,10 +571,11 @@ internal static class OrbitalEntryController
         if (bf.Pending is { } result)
         {
             bf.Pending = null;
+            // The next solve starts from this one's plan, refused or not.
+            bf.Warm = result.Plan ?? bf.Warm;
             if (result.Plan is { } plan && result.Why.Length == 0)
             {
                 bf.Plan = plan;
-                bf.Warm = plan;
                 bf.Model = bf.PendingModel;
                 bf.Solves++;
                 bf.RefusedInRow = 0;

@@ -287,6 +287,26 @@ public class EntryTests
     }
 
     [Theory]
+    // In the burn, TOUCHDOWN is committed once the throttle law's braking has AT BURN LEFT to go (2 km at 150 m/s is 27 s, 20 km
+    // at 300 m/s 133 s), and the burn flies on until TOUCHDOWN's first plan is ready.
+    [InlineData(2_000.0, 150.0, true)]
+    [InlineData(20_000.0, 300.0, false)]
+    public void RetroBurn_HandsOverToTouchdown_WhenTheLawsBurnLeftIsAtBurnLeft(double height, double speed, bool handed)
+    {
+        using var host = Falling(height, speed, -90, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 0);
+        VehicleAutopilotState.For(vehicle).ThreeDofSixDofTimeS = 30;
+        var flight = CommittedRetroBurn(vehicle);
+        flight.Stage = EntryStage.Burn;
+        FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle) is not null, 0.5);
+        Assert.Equal(handed, SixDofTouchdownController.FlightOf(vehicle) is not null);
+        Assert.Same(flight, EntryGuidanceController.FlightOf(vehicle));
+        Assert.Equal((float)flight.Last.Throttle, vehicle.Throttle);
+    }
+
+    [Theory]
     // RETRO BURN holds the engine off; ORBITAL ENTRY never touches it.
     [InlineData("EntryHere", EntryGuidance.NoAirText, 0f)]
     [InlineData("OrbitalEntry", OrbitalEntryGuidance.NoAirText, 1f)]

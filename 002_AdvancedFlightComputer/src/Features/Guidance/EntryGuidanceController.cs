@@ -7,7 +7,7 @@
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
  * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
  * along the airflow and throttles to stop at the ground. With AT BURN LEFT (ThreeDofSixDofTimeS)
- * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest; while it
+ * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest once its first plan is ready (the burn flies on until then); while it
  * refuses, the burn goes on and asks again each second. Without air there is no plan: the
  * engine is held off and nothing is steered. Each run is logged to the entry CSV (EntryLog).
  */
@@ -41,6 +41,8 @@ internal static class EntryGuidanceController
         public string Handoff = "";
         public double HandoffRetryAt = double.NegativeInfinity;
         public int Refusals;
+        /// <summary>TOUCHDOWN is committed and solving its first plan: the burn flies on until that plan is ready.</summary>
+        public bool Standby;
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
@@ -171,9 +173,16 @@ internal static class EntryGuidanceController
             vehicle.Throttle = 0f;
             f.Status = full > 0 ? "" : "NO ENGINE FOR THE LANDING BURN";
         }
+        else if (f.Standby && SixDofTouchdownController.PhaseLabel(state) is not ("START" or "PLANNING"))
+        {
+            // TOUCHDOWN's plan is ready: it flies the craft from here, the retro burn ends without touching the engine or the attitude.
+            _flights.Remove(vehicle);
+            EntryLog.Stop(state);
+            return;
+        }
         else
         {
-            // Braking along the airflow, throttled to stop at the ground.
+            // Braking along the airflow, throttled to stop at the ground; once TOUCHDOWN is committed, until its plan is ready.
             double along = Math.Max(height, 1.0) / sinDown;
             double wanted = speed * speed / (2 * along) + g * sinDown;
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
@@ -183,21 +192,19 @@ internal static class EntryGuidanceController
             vehicle.Throttle = (float)throttle;
             Steer(vehicle, attitude, f.Aero);
 
-            // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft.
-            double burnLeft = speed / brake;
-            if (state.ThreeDofSixDofTimeS > 0 && burnLeft <= state.ThreeDofSixDofTimeS && now >= f.HandoffRetryAt)
+            // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft: the law's steady braking stops it in twice the path over the speed.
+            double burnLeft = 2 * along / Math.Max(speed, 1e-3);
+            if (state.ThreeDofSixDofTimeS > 0 && burnLeft <= state.ThreeDofSixDofTimeS && now >= f.HandoffRetryAt && !f.Standby)
             {
                 f.Last = command;
                 if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.SixDofHere, StopTarget.None, takeOver: false, pressEnds: false))
+                    f.Standby = true;
+                else
                 {
-                    // TOUCHDOWN flies the craft from here: the retro burn ends without touching the engine or the attitude.
-                    _flights.Remove(vehicle);
-                    EntryLog.Stop(state);
-                    return;
+                    f.Handoff = GuidanceWindow.RefusedLine;
+                    f.Refusals++;
+                    f.HandoffRetryAt = now + 1.0;
                 }
-                f.Handoff = GuidanceWindow.RefusedLine;
-                f.Refusals++;
-                f.HandoffRetryAt = now + 1.0;
             }
         }
         f.Last = command;

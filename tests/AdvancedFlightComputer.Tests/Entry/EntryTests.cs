@@ -1,6 +1,7 @@
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Scvx.Bellyflop;
 using AdvancedFlightComputer.Guidance.Scvx.OrbitalEntry;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
@@ -362,6 +363,36 @@ public class EntryTests
         Assert.True(FlyUntil(vehicle, () => bf.Refusals > 0, 60), bf.LastRefusal);
         Assert.Null(bf.Plan);
         Assert.NotNull(bf.Warm);
+    }
+
+    [Fact]
+    public void Bellyflop_AnglesNow_ReadsBackTheYawOfAnAttitudePitchedAndBanked()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        var site = new KsaFrameBridge.SiteFrame(new double3(GameHost.Radius, 0, 0), double3.UnitZ);
+        double[] x = { -3_000, 500, 12_000, 200, 30, -250 };
+        double deg = Math.PI / 180, alpha = 30 * deg, beta = 25 * deg, psi = 10 * deg;
+        // Without gravity, a model whose air pushes along one body axis alone shows that axis of the attitude it flies.
+        BellyflopModel Model(double nose, double span) => new()
+        {
+            Mu = 0, BodyRadius = GameHost.Radius, Density = _ => 1, Mass = 1, ReferenceArea = 1,
+            Coefficients = (double m, double a, double b, out double cn, out double cs, out double cb) => { cn = nose; cs = span; cb = 0; },
+        };
+        double3 Axis(double nose, double span)
+        {
+            var dx = new double[6];
+            Model(nose, span).Derivative(x, alpha, beta, psi, dx);
+            var local = double3.Normalize(new double3(dx[3], dx[4], dx[5]));
+            return site.East * local.X + site.North * local.Y + site.Up * local.Z;
+        }
+        double3 noseCci = Axis(1, 0), spanCci = Axis(0, 1);
+        vehicle.Attitude = EntryGuidanceController.Posed(vehicle.Attitude, noseCci, double3.UnitZ, double3.Cross(noseCci, spanCci));
+
+        var (a, b, roll) = KsaBellyflopSetup.AnglesNow(vehicle, site, Model(0, 0), double3.UnitZ, x);
+        Assert.Equal(alpha, a, 6);
+        Assert.Equal(beta, b, 6);
+        Assert.Equal(psi, roll, 6);
     }
 
     [Theory]

@@ -117,8 +117,9 @@ internal static class KsaBellyflopSetup
     /// What the vehicle's own body axes say about angle of attack, sideslip and roll now.
     /// 
     /// <para>
-    /// <b>Roll is the angle of the model's lift about the airstream</b>, measured from the part of the nose that
-    /// lies across the airstream; zero when the model has no axes or the nose is along the airstream.
+    /// <b>Roll is the model's yaw</b>: the angle of the model's lift about the airstream, measured from the part of
+    /// the nose that lies across the airstream, less the angle the model's own nose lies off its lift at the same
+    /// flow angles; zero when the model has no axes or the nose is along the airstream.
     /// </para>
     /// </summary>
     public static (double AlphaDeg, double BetaDeg, double RollDeg) AnglesNow(
@@ -141,8 +142,13 @@ internal static class KsaBellyflopSetup
             V3 airstream = vel / speed;
             // Removes the nose's component along the airstream.
             V3 across = ToV3(nose) - airstream * V3.Dot(ToV3(nose), airstream);
+            // Less the angle the model's own nose lies off its lift at these flow angles (the turn that
+            // carries the airstream onto the belly leans it when both are pitched and banked), so that
+            // roll reads the model's yaw.
+            double ta = double.Tan(alpha), tb = double.Tan(beta);
             if (across.Length > 1.0e-6)
-                roll = double.Atan2(V3.Dot(V3.Cross(lift, across), airstream), V3.Dot(lift, across));
+                roll = double.Atan2(V3.Dot(V3.Cross(lift, across), airstream), V3.Dot(lift, across))
+                    - double.Atan2(-ta * tb, double.Sqrt(ta * ta + tb * tb + 1) + 1 + tb * tb);
         }
         return (alpha, beta, roll);
     }

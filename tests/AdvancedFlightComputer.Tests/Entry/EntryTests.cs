@@ -222,6 +222,21 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_BellyflopNearItsPlansEnd_FliesOnUntilTouchdownsFirstPlanIsReady()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 4_000);
+        VehicleAutopilotState.For(vehicle).OrbitalEntryBellyflopTouchdownS = 300;
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+
+        Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle) is not null, 60), flight.Entry.Bellyflop.TouchdownHandoff);
+        Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
+    }
+
+    [Fact]
     public void RetroBurn_CommitsAndGlidesEngineOffWithABankTowardsTheSite()
     {
         using var host = Falling(20_000, 300, -20);

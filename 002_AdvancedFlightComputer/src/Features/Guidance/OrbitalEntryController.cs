@@ -15,7 +15,7 @@
  * the craft has them). BELLYFLOP: 001's BellyflopPlanner over the model KsaBellyflopSetup builds from
  * the sweep, with the AFC_XBF_ overrides (BellyflopExperiment.Apply) on every solve; the craft flies
  * the plan's flow angles and yaw, and TOUCHDOWN is committed TOUCHDOWN FROM seconds before the plan
- * ends. A commit already past the hand-over skips the entry and starts at BELLYFLOP; on a body
+ * ends, the bellyflop flying on until TOUCHDOWN's first plan is ready. A commit already past the hand-over skips the entry and starts at BELLYFLOP; on a body
  * without air the mode stays inert with its reason. Each run is logged (OrbitalEntryLog).
  */
 using AdvancedFlightComputer.Api;
@@ -637,6 +637,12 @@ internal static class OrbitalEntryController
     {
         var e = f.Entry;
         var bf = e.Bellyflop;
+        if (bf.TouchdownStandby && SixDofTouchdownController.PhaseLabel(f.State) is not ("START" or "PLANNING"))
+        {
+            // TOUCHDOWN's first plan is ready: it flies the craft from here.
+            HandOver(vehicle, f);
+            return false;
+        }
         SolveBellyflop(vehicle, f, now, r, v);
         if (bf.Plan is not { } plan || bf.Model is not { } model)
         {
@@ -670,16 +676,17 @@ internal static class OrbitalEntryController
         f.Last = new Command(PhaseOf(f), bf.CmdAlpha, bf.CmdBeta, bf.CmdPsi, attitude, e.Mach, e.RangeM, e.HeadingErrorDeg);
         Steer(vehicle, f, attitude);
 
-        // TOUCHDOWN takes the flip and the landing burn TOUCHDOWN FROM seconds before the plan ends.
-        if (plan.EndTime - now <= f.State.OrbitalEntryBellyflopTouchdownS && now >= bf.TouchdownHandoffRetryAt)
+        // TOUCHDOWN takes the flip and the landing burn TOUCHDOWN FROM seconds before the plan ends, once its first plan
+        // is ready: committed then, it solves that plan on standby while the bellyflop flies on.
+        if (plan.EndTime - now <= f.State.OrbitalEntryBellyflopTouchdownS && now >= bf.TouchdownHandoffRetryAt && !bf.TouchdownStandby)
         {
             if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.SixDofHere, StopTarget.None, takeOver: false, pressEnds: false))
+                bf.TouchdownStandby = true;
+            else
             {
-                HandOver(vehicle, f);
-                return false;
+                bf.TouchdownHandoff = GuidanceWindow.RefusedLine;
+                bf.TouchdownHandoffRetryAt = now + 1.0;
             }
-            bf.TouchdownHandoff = GuidanceWindow.RefusedLine;
-            bf.TouchdownHandoffRetryAt = now + 1.0;
         }
         return true;
     }

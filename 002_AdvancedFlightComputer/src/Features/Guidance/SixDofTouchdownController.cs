@@ -5,7 +5,7 @@
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
- * handed to a worker; PLANNING holds it until the plan comes back (after a RETRO BURN's hand-over, its burn flies on meanwhile); TOUCHDOWN flies the plan: the
+ * handed to a worker; PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
@@ -153,8 +153,9 @@ internal static class SixDofTouchdownController
             f.Job = Task.Run(() => source.Solve(kind, x, now));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
-        // A retro burn that handed the craft over flies its burn until the first plan is ready.
-        if (f.Phase == "PLANNING" && EntryGuidanceController.FlightOf(vehicle) is { Standby: true }) return;
+        // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
+        if (f.Phase == "PLANNING" && (EntryGuidanceController.FlightOf(vehicle) is { Standby: true }
+            || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true })) return;
 
         double3 thrust;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out _, out bool ended) && !ended)

@@ -173,7 +173,7 @@ internal static class EntryGuidanceController
             vehicle.Throttle = 0f;
             f.Status = full > 0 ? "" : "NO ENGINE FOR THE LANDING BURN";
         }
-        else if (f.Standby && SixDofTouchdownController.PhaseLabel(state) is not ("START" or "PLANNING"))
+        else if (f.Standby && !SixDofTouchdownController.AwaitsFirstPlan(state))
         {
             // TOUCHDOWN's plan is ready: it flies the craft from here, the retro burn ends without touching the engine or the attitude.
             _flights.Remove(vehicle);

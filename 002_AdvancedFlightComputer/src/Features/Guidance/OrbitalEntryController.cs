@@ -637,7 +637,7 @@ internal static class OrbitalEntryController
     {
         var e = f.Entry;
         var bf = e.Bellyflop;
-        if (bf.TouchdownStandby && SixDofTouchdownController.PhaseLabel(f.State) is not ("START" or "PLANNING"))
+        if (bf.TouchdownStandby && !SixDofTouchdownController.AwaitsFirstPlan(f.State))
         {
             // TOUCHDOWN's first plan is ready: it flies the craft from here.
             HandOver(vehicle, f);

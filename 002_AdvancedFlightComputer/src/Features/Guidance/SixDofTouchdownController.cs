@@ -60,6 +60,9 @@ internal static class SixDofTouchdownController
 
     internal static string PhaseLabel(VehicleAutopilotState state) => Flights.TryGetValue(state, out var f) ? f.Phase : "";
 
+    /// <summary>Whether the vehicle's touchdown is still waiting for its first plan (START or PLANNING).</summary>
+    internal static bool AwaitsFirstPlan(VehicleAutopilotState state) => PhaseLabel(state) is "START" or "PLANNING";
+
     /// <summary>Starts the touchdown on the vehicle toward its site.</summary>
     internal static void Commit(Vehicle vehicle, Orbit orbit, IParentBody body)
     {

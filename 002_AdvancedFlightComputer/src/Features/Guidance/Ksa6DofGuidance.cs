@@ -94,14 +94,15 @@ public sealed class Ksa6DofGuidance
     /// <summary>
     /// The plan's command at <paramref name="now"/> for the measured state <paramref name="x"/>: the
     /// thrust (N), corrected by the tracker when <paramref name="track"/>, and the plan's thrust axis in
-    /// the site frame. <paramref name="ended"/> once the plan's time is over (its last node is held).
+    /// the site frame, with the plan's turn rate of the craft in the site frame. <paramref name="ended"/> once the plan's time is over (its last node is held).
     /// False without a plan.
     /// </summary>
-    public bool Command(double now, double[] x, bool track, out double thrustN, out double3 direction,
+    public bool Command(double now, double[] x, bool track, out double thrustN, out double3 direction, out double3 rate,
         out Tracker6Dof.Error error, out bool ended)
     {
         thrustN = 0;
         direction = double3.UnitZ;
+        rate = double3.Zero;
         error = default;
         ended = false;
         if (Plan is not { } plan) return false;
@@ -116,6 +117,7 @@ public sealed class Ksa6DofGuidance
         double norm = Math.Sqrt(qw * qw + qx * qx + qy * qy + qz * qz);
         var q = norm > 0 ? new doubleQuat(qx / norm, qy / norm, qz / norm, qw / norm) : doubleQuat.Identity;
         direction = double3.UnitZ.Transform(q);
+        rate = new double3(Lerp(plan.X, NX, 10), Lerp(plan.X, NX, 11), Lerp(plan.X, NX, 12)).Transform(q);
         thrustN = track ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
         return true;
     }

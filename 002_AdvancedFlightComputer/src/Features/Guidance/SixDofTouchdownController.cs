@@ -2,11 +2,12 @@
  * The 6-DoF TOUCHDOWN controller (SixDofHere without a catch point; a set catch point is the
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
- * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess) and the lit engines,
+ * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess, glide slope and
+ * funnel, climb limit) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker; PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
- * planned thrust in the plan's attitude, corrected by Tracker6Dof against the measured state, and
+ * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
@@ -74,11 +75,19 @@ internal static class SixDofTouchdownController
         double3 r = frame.ToEnu(vehicle.PositionCci);
         double mass = vehicle.TotalMass, g = body.Mu / vehicle.PositionCci.LengthSquared();
         Inertias(vehicle, out double ixx, out double iyy, out double izz, out double arm);
+        // The funnel's tiers one craft length, 300 m and 1000 m over the site; a 0 angle leaves its height out.
+        double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
+        var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
+            .Where(t => t.Item2 > 0).ToArray();
         var config = new Scvx6DofConfig
         {
             Nodes = Math.Max(5, (int)state.SixDofNodes), Tmax = perf.Thrust,
             ThrottleFloor = state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor,
             TiltMaxDeg = state.SixDofTiltDeg,
+            GlideSlopeDeg = state.SixDofGlideSlopeDeg,
+            GlideFunnelHeightsM = [.. tiers.Select(t => t.Item1)],
+            GlideFunnelHalfAngleDeg = [.. tiers.Select(t => t.Item2)],
+            VzMax = state.SixDofVzEnabled ? state.SixDofVzMaxMs : -1,
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
@@ -160,11 +169,12 @@ internal static class SixDofTouchdownController
         if (f.Phase == "PLANNING" && (EntryGuidanceController.FlightOf(vehicle) is { Standby: true }
             || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true })) return;
 
-        double3 thrust;
-        if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out _, out bool ended) && !ended)
+        double3 thrust, turn = double3.Zero;
+        if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out double3 rate, out _, out bool ended) && !ended)
         {
             f.Ended = false;
             thrust = direction * thrustN;
+            turn = f.Frame.VectorFromEnu(rate - direction * double3.Dot(rate, direction));
             PlannedTrajectoryPublisher.ConfirmTouchdown(vehicle, f.Guidance.Plan!, now, f.Frame.Header(PlannedTrajectoryLayout.SourceTouchdown, f.Guidance.Plan!.SolveTime, body.MeanRadius));
         }
         else if (f.Phase == "TOUCHDOWN")
@@ -191,7 +201,7 @@ internal static class SixDofTouchdownController
         double3 directionCci = f.Frame.VectorFromEnu(wanted > 0 ? thrust / wanted : new double3(0, 0, 1));
         var attitude = Vehicle.PointingAlong(directionCci);
         vehicle.Throttle = (float)throttle;
-        AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+        AttitudeController.Steer(vehicle, attitude, turn, AttitudeController.Settings.Default with
         {
             UseGimbals = state.LandingGimbalSteers,
         }, f.Aero);

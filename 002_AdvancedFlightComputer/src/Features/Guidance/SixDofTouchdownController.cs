@@ -6,7 +6,7 @@
  * funnel, climb limit) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
- * handed to a worker; PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
+ * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
@@ -162,7 +162,8 @@ internal static class SixDofTouchdownController
         {
             var source = f.Guidance;
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
-            f.Job = Task.Run(() => source.Solve(kind, x, now));
+            // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
+            f.Job = state.SixDofThreaded ? Task.Run(() => source.Solve(kind, x, now)) : Task.FromResult(source.Solve(kind, x, now));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
         // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.

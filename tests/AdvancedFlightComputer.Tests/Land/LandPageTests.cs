@@ -48,6 +48,23 @@ public class LandPageTests
         Assert.Equal("DEORBIT + LAND", spec.Verb);
     }
 
+    [Fact]
+    public void Entry_ThePageSetsTheEntrysHandOversAndInItsFoldTheBellyflopsLimits()
+    {
+        using var host = new GameHost();
+        host.Orbit(200_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+
+        ImGuiHost.Press("OrbitalEntryBellyflopArmMach=5");
+        DrawLand(host, LandWay.Entry);
+        Assert.Equal(5, state.OrbitalEntryBellyflopArmMach);
+        ImGuiHost.Press("AfcFoldAfcLandFold" + FoldNames.EntryAim);
+        DrawLand(host, LandWay.Entry);
+        ImGuiHost.Press("OrbitalEntryBellyflopBankMaxDeg=6");
+        DrawLand(host, LandWay.Entry);
+        Assert.Equal(6, state.OrbitalEntryBellyflopBankMaxDeg);
+    }
+
     [Theory]
     [InlineData(false)] // no site picked: the press flies to the stored default
     [InlineData(true)]  // a site a quarter of the way round the equator: the closest pass is a quarter period ahead

@@ -376,8 +376,9 @@ internal static partial class GuidanceWindow
             GuidanceSettingSpecs.LandFromOrbitExpert, GuidanceSettingSpecs.LandFromOrbitExpertBools),
         LandWay.Boostback => (GuidanceSettingSpecs.LandHandOvers, GuidanceSettingSpecs.LandLegsBools, FoldNames.Burn,
             GuidanceSettingSpecs.LandBoostbackExpert, Array.Empty<BoolSpec>()),
-        LandWay.Entry => (GuidanceSettingSpecs.LandLegs, GuidanceSettingSpecs.LandLegsBools, FoldNames.EntryAim,
-            Array.Empty<SettingSpec>(), GuidanceSettingSpecs.LandOrbitalEntryExpertBools),
+        LandWay.Entry => ([.. GuidanceSettingSpecs.LandOrbitalEntryPlayer, .. GuidanceSettingSpecs.LandOrbitalHandOvers, .. GuidanceSettingSpecs.LandLegs],
+            GuidanceSettingSpecs.LandLegsBools, FoldNames.EntryAim,
+            GuidanceSettingSpecs.LandOrbitalEntryExpert, GuidanceSettingSpecs.LandOrbitalEntryExpertBools),
         LandWay.Glide => (GuidanceSettingSpecs.LandHandOvers, GuidanceSettingSpecs.LandLegsBools, FoldNames.Glide,
             GuidanceSettingSpecs.LandEntryExpert, GuidanceSettingSpecs.LandEntryExpertBools),
         LandWay.FromHere => solver switch

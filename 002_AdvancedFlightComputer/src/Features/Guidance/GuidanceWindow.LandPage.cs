@@ -27,6 +27,9 @@ internal static partial class GuidanceWindow
     private static readonly List<string> _siteOptions = new();
     private static readonly List<LandingSite> _siteChoices = new();
     private static readonly List<TableMark> _methodMarks = new();
+    // ORBITAL ENTRY's rows: its limits, its hand-overs, the legs.
+    private static readonly SettingSpec[] _entryRows = [.. GuidanceSettingSpecs.LandOrbitalEntryPlayer,
+        .. GuidanceSettingSpecs.LandOrbitalHandOvers, .. GuidanceSettingSpecs.LandLegs];
 
     // PICK SITE leads the footer this frame, so the site rows leave their own button out.
     private static bool _footerPicksSite;
@@ -376,8 +379,7 @@ internal static partial class GuidanceWindow
             GuidanceSettingSpecs.LandFromOrbitExpert, GuidanceSettingSpecs.LandFromOrbitExpertBools),
         LandWay.Boostback => (GuidanceSettingSpecs.LandHandOvers, GuidanceSettingSpecs.LandLegsBools, FoldNames.Burn,
             GuidanceSettingSpecs.LandBoostbackExpert, Array.Empty<BoolSpec>()),
-        LandWay.Entry => ([.. GuidanceSettingSpecs.LandOrbitalEntryPlayer, .. GuidanceSettingSpecs.LandOrbitalHandOvers, .. GuidanceSettingSpecs.LandLegs],
-            GuidanceSettingSpecs.LandLegsBools, FoldNames.EntryAim,
+        LandWay.Entry => (_entryRows, GuidanceSettingSpecs.LandLegsBools, FoldNames.EntryAim,
             GuidanceSettingSpecs.LandOrbitalEntryExpert, GuidanceSettingSpecs.LandOrbitalEntryExpertBools),
         LandWay.Glide => (GuidanceSettingSpecs.LandHandOvers, GuidanceSettingSpecs.LandLegsBools, FoldNames.Glide,
             GuidanceSettingSpecs.LandEntryExpert, GuidanceSettingSpecs.LandEntryExpertBools),

@@ -107,7 +107,8 @@ static Vehicle BuildWorld()
 
     // The stack along its long axis (+X, the nose), each part at its centre, at real lengths: probe core with
     // battery and chute on top (0.5 m), upper stage (4 m tank with RCS, 1.5 m gimballed engine of 0.8 g at ignition, as upper stages are) under a fairing,
-    // decoupler (0.5 m), booster (10 m tank with a belly plate and grid fins at its top, 2 m gimballed engine with legs).
+    // decoupler (0.5 m), booster (10 m tank with a belly plate and grid fins at its top, 2 m gimballed engine with legs),
+    // flaps at the stack's two ends.
     // The booster's side area lies ahead of its centre of mass, so that the air holds it engine first as it falls.
     var probe = new Part("probe-core", 50);
     probe.Add(new Control());
@@ -161,6 +162,15 @@ static Vehicle BuildWorld()
     }
     // The landing legs.
     boosterEngine.Add(new KeyframeAnimationModule("LandingLeg", 2));
+    // Four flaps, one at each side of the upper stage's top and of the booster's bottom, each its own part, hinged
+    // along the long axis: edge-on nose or engine first, belly first they turn the stack in pitch (top against bottom),
+    // roll (side against side) and yaw (folded, each pushes sideways).
+    foreach (var (host, x, area) in new[] { (upperTank, 1.75, 0.5), (boosterTank, -4.5, 0.7) })
+        foreach (double side in new[] { 1.5, -1.5 })
+        {
+            var flap = host.Attach(new Part("flap", 10) { PositionParentAsmb = new double3(x, 0, 0) });
+            flap.Add(new AeroSurface { Offset = new double3(0, side, 0), Normal = double3.UnitZ, Hinge = double3.UnitX, Area = area, MinDeg = -45, MaxDeg = 45 });
+        }
     upperTank.Attach(fairingMount).Attach(fairing);
     boosterTank.Attach(pitchFins);
     boosterTank.Attach(yawFins);

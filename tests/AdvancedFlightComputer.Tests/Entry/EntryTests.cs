@@ -237,6 +237,27 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_Bellyflop_LetsTheCraftTurnOntoItsPlanFasterThanThePlanTurns()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        Site(host, 4_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Bellyflop.Plan is not null, 60), flight.Entry.Status);
+
+        // 40 deg off the plan's attitude about the span, turning back onto it at twice the plan's angle rate.
+        double rate = 2 * flight.BellyConfig!.AngleRateDegS * Math.PI / 180;
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitY, 40 * Math.PI / 180), flight.Last.Attitude);
+        vehicle.BodyRates = double3.UnitY * -rate;
+        var now = Universe.GetElapsedTime();
+        Universe.Simulate(new SimStep(now, now + Dt));
+
+        // The loop speeds the turn on (its demand along the turn) rather than braking it to the plan's own rate.
+        Assert.True(AttitudeController.Last(vehicle).DemandNm.Y < 0, $"{AttitudeController.Last(vehicle).DemandNm}");
+    }
+
+    [Fact]
     public void RetroBurn_CommitsAndGlidesEngineOffWithABankTowardsTheSite()
     {
         using var host = Falling(20_000, 300, -20);

@@ -62,6 +62,9 @@ internal static class OrbitalEntryController
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
 
     private const double Deg = Math.PI / 180.0;
+    // The bellyflop's plan turns its flow angles at up to 5 deg/s (BellyflopConfig.AngleRateDegS) while the flow
+    // turns under them as the fall steepens: a capture capped at that rate never catches the plan up.
+    private const double BellyflopCaptureRateDegS = 12.0;
 
     /// <summary>The OrbitalEntry mode's hooks, for GuidanceWindow.RegisterMode.</summary>
     internal static GuidanceModeHooks Hooks() => new(
@@ -736,6 +739,7 @@ internal static class OrbitalEntryController
             UseRcs = state.OrbitalEntryUseRcs,
             RcsAngleBandDeg = state.OrbitalEntryRcsDeadbandDeg,
             RollCaptureRateDegS = Math.Max(state.OrbitalEntryRollRateDegS, 10.0),
+            CaptureRateDegS = e.Phase == Phase.Bellyflop ? BellyflopCaptureRateDegS : AttitudeController.Settings.Default.CaptureRateDegS,
         }, e.Aero);
         e.AttitudeOwn = true;
     }

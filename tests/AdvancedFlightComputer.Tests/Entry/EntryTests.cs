@@ -42,6 +42,16 @@ public class EntryTests
         state.SiteLatDeg = crossM / GameHost.Radius * 180 / Math.PI;
     }
 
+    // Commits ORBITAL ENTRY on a craft already past its hand-over and flies until its first bellyflop plan.
+    private static OrbitalEntryController.Flight FirstBellyflopPlan(Vehicle vehicle)
+    {
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        var bf = flight.Entry.Bellyflop;
+        Assert.True(FlyUntil(vehicle, () => bf.Plan is not null, 60), flight.Entry.Status + " " + bf.LastRefusal);
+        return flight;
+    }
+
     // Commits RETRO BURN on the craft and flies until its first command.
     private static EntryGuidanceController.Flight CommittedRetroBurn(Vehicle vehicle)
     {
@@ -205,11 +215,9 @@ public class EntryTests
         using var host = Falling(15_000, 400, -30);
         var vehicle = host.Vehicle;
         Site(host, 4_000);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        var flight = FirstBellyflopPlan(vehicle);
         var bf = flight.Entry.Bellyflop;
 
-        Assert.True(FlyUntil(vehicle, () => bf.Plan is not null, 60), flight.Entry.Status + " " + bf.LastRefusal);
         Assert.True(flight.Entry.BellyflopDirect);
         Assert.Equal("BELLYFLOP", GuidanceWindow.ReadMode(vehicle).Phase);
         var plan = bf.Plan!;
@@ -242,9 +250,7 @@ public class EntryTests
         using var host = Falling(15_000, 400, -30);
         var vehicle = host.Vehicle;
         Site(host, 4_000);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        var flight = OrbitalEntryController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => flight.Entry.Bellyflop.Plan is not null, 60), flight.Entry.Status);
+        var flight = FirstBellyflopPlan(vehicle);
 
         // 40 deg off the plan's attitude about the span, turning back onto it at twice the plan's angle rate.
         double rate = 2 * flight.BellyConfig!.AngleRateDegS * Math.PI / 180;

@@ -2,7 +2,8 @@
  * A solved ascent as flat node arrays: time, inertial position, velocity and throttle vector (three
  * values a node), the dynamic pressure and its product with the angle of attack, the stage each
  * node flies on, each stage's burn time and the recovered boosters' figures. Usable says whether
- * the trajectory may be flown; SeedLeastMaxQ is the least peak dynamic pressure the seed could
+ * the trajectory may be flown; Iterations and Accepted count the solve's passes and those whose
+ * subproblem solved; SeedLeastMaxQ is the least peak dynamic pressure the seed could
  * reach, NaN when the seed never measured it.
  */
 namespace AdvancedFlightComputer.Guidance.Scvx.Ascent;
@@ -45,6 +46,10 @@ public sealed class AscentSolution
 
     /// <summary>True when the trajectory may be flown.</summary>
     public bool Usable { get; init; }
+
+    /// <summary>The passes the solve ran, and those of them whose subproblem solved and moved the trajectory.</summary>
+    public int Iterations { get; init; }
+    public int Accepted { get; init; }
 
     /// <summary>The least peak dynamic pressure the seed could reach, pascals; NaN when unknown.</summary>
     public double SeedLeastMaxQ { get; init; } = double.NaN;

@@ -88,9 +88,10 @@ public static class AscentSolver
         bool solved = false;
         string status = "";
         double proximal = 1.0;
-        int iterations = Math.Clamp(set.MaxIterations, 1, 40);
+        int iterations = Math.Clamp(set.MaxIterations, 1, 40), passes = 0, accepted = 0;
         for (int it = 0; it < iterations; it++)
         {
+            passes++;
             lin.Fill(c, xbar, ubar);
             var a = new CcsAssembler(eqRows + inRows + socRows, nv);
             var b = new double[eqRows + inRows + socRows];
@@ -287,6 +288,7 @@ public static class AscentSolver
             defect = 0;
             for (int i = 0; i < NX * steps; i++) defect += Math.Abs(xs[inu + i]);
             solved = true;
+            accepted++;
             if (defect < 1e-6 && change < 1e-3) break;
         }
 
@@ -322,7 +324,7 @@ public static class AscentSolver
         {
             Nodes = n, Time = time, Position = pos, Velocity = vel, Throttle = (double[])ubar.Clone(),
             DynamicPressure = qDyn, QAlpha = qAlpha, NodeStage = nodeStage, BurnTime = burnTimes,
-            FinalMass = xbar[e + 6], Usable = usable,
+            FinalMass = xbar[e + 6], Usable = usable, Iterations = passes, Accepted = accepted,
         };
     }
 

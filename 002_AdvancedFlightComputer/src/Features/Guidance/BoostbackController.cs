@@ -66,6 +66,7 @@ internal static class BoostbackController
         PhaseLabel: state => _flights.Values.FirstOrDefault(f => f.State == state)?.Phase ?? "",
         Commit: (vehicle, _, body) => Commit(vehicle, body),
         Stop: Stop,
+        Diagnostics: GuidanceWindow.DiagnosticsOf(GuidanceModeId.Boostback, TuneDiagnostics.Boostback),
         Readout: (vehicle, _) => _flights.TryGetValue(vehicle, out var f)
             ? new ModeLiveReadout(f.Phase == "BURN" && f.Burn is { } b ? b.Result.Parameters.Duration - (Universe.GetElapsedSeconds() - f.BurnStart) : double.NaN,
                 "BURN", Array.Empty<HeadValue>(), f.Phase is "SETTLE" or "SLEW" && f.Burn is null)
@@ -73,6 +74,9 @@ internal static class BoostbackController
 
     /// <summary>The last tick's command of the vehicle's boostback; null when none flies.</summary>
     internal static BoostbackCommand? Last(Vehicle vehicle) => _flights.TryGetValue(vehicle, out var f) ? f.Last : null;
+
+    /// <summary>The burn the vehicle's boostback flies, as last solved; null before its first solve or when none flies.</summary>
+    internal static BoostbackShooter.SolveResult? BurnOf(Vehicle vehicle) => _flights.TryGetValue(vehicle, out var f) ? f.Burn?.Result : null;
 
     internal static void Reset() => _flights.Clear();
 

@@ -3,7 +3,7 @@
  * question RESET SET asks. A number row shows the value as the pilot reads it (a share in per cent)
  * with its per-body default in the card; a value something sets automatically is drawn dim and not
  * taken. LANDING first picks the landing mode whose values show. DIAG shows the live mode's own
- * diagnostics when it has them, else the built-in views.
+ * diagnostics when it has them, else the built-in views (GuidanceWindow.Diagnostics draws them).
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Console.Pages;
@@ -78,7 +78,7 @@ internal static partial class GuidanceWindow
         if (diag == TuneDiagnostics.FlightPlan)
             TunePage.DrawFlightPlanView(vehicle);
         else
-            ConsoleUi.MutedWrapped(PageText.DiagEmpty(diag));
+            DrawDiagView(vehicle, diag);
     }
 
     private static void DrawSettingRow(VehicleAutopilotState state, in SettingSpec spec)

@@ -88,14 +88,16 @@ internal static class LandingGuidanceController
     internal static void Register()
     {
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.GfoldHere,
-            state => IsLive(state, GuidanceModeId.GfoldHere), PhaseLabel, CommitGfold, Stop));
+            state => IsLive(state, GuidanceModeId.GfoldHere), PhaseLabel, CommitGfold, Stop,
+            Diagnostics: GuidanceWindow.DiagnosticsOf(GuidanceModeId.GfoldHere, TuneDiagnostics.Gfold)));
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.Hover,
             state => IsLive(state, GuidanceModeId.Hover), PhaseLabel, CommitHover, Stop));
         // SixDofHere: the catch when a catch point is set, else the 6-DoF TOUCHDOWN (SixDofTouchdownController).
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.SixDofHere,
             state => IsLive(state, GuidanceModeId.SixDofHere) || SixDofTouchdownController.IsLive(state),
             state => SixDofTouchdownController.IsLive(state) ? SixDofTouchdownController.PhaseLabel(state) : PhaseLabel(state),
-            CommitCatch, vehicle => { Stop(vehicle); SixDofTouchdownController.Stop(vehicle); }));
+            CommitCatch, vehicle => { Stop(vehicle); SixDofTouchdownController.Stop(vehicle); },
+            Diagnostics: GuidanceWindow.DiagnosticsOf(GuidanceModeId.SixDofHere, TuneDiagnostics.Log)));
     }
 
     /// <summary>Sets (or, with null, clears) the catch point the vehicle's next 6-DoF landing brings its catch fitting onto.</summary>

@@ -49,6 +49,8 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>Each solve that came back, with the time it was taken: TUNE > DIAG > LOG lists them.</summary>
+        public readonly List<(double At, Ksa6DofSolveResult Result)> Log = new();
     }
 
     private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
@@ -156,6 +158,7 @@ internal static class SixDofTouchdownController
                 f.Phase = "TOUCHDOWN";
             }
             else f.Note = "6-DOF: " + (result.Error ?? "NO PLAN");
+            f.Log.Add((now, result));
             f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
         }
         if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))

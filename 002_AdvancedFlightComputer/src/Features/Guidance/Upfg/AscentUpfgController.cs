@@ -69,6 +69,7 @@ internal static class AscentUpfgController
         PhaseLabel: state => _flights.Values.FirstOrDefault(f => f.State == state)?.Phase ?? "",
         Commit: (vehicle, _, _) => Commit(vehicle),
         Stop: Stop,
+        Diagnostics: GuidanceWindow.DiagnosticsOf(GuidanceModeId.AscentUpfg, TuneDiagnostics.Ascent),
         Readout: (vehicle, _) => _flights.TryGetValue(vehicle, out var f)
             ? new ModeLiveReadout(f.Last.TgoS, "TGO", Array.Empty<HeadValue>(), false)
             : new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), false));

@@ -142,16 +142,23 @@ public class DiagnosticsTests
         Assert.Contains(lines, l => l.Contains("kg/m³ MEASURED") && l.EndsWith("x1.04"));
     }
 
-    [Fact]
-    public void Gfold_ShowsTheCommittedPlanOnceSolved()
+    // The booster lit, at rest 150 m over a point 60 m west of the site at (0, 0).
+    private static GameHost OverTheSite(out VehicleAutopilotState state)
     {
-        using var host = new GameHost();
+        var host = new GameHost();
         host.Vehicle.Parts.SequenceList.ActivateNextSequence(host.Vehicle);
         host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + 150, -60, 0), double3.Zero);
-        var state = VehicleAutopilotState.For(host.Vehicle);
+        state = VehicleAutopilotState.For(host.Vehicle);
         state.SiteLatDeg = state.SiteLonDeg = 0;
         state.GfoldNodes = 20;
         state.GfoldSolveTimeLimitS = 0;
+        return host;
+    }
+
+    [Fact]
+    public void Gfold_ShowsTheCommittedPlanOnceSolved()
+    {
+        using var host = OverTheSite(out _);
         Assert.Contains(PageText.DiagEmpty(TuneDiagnostics.Gfold), Diag(host.Vehicle, TuneDiagnostics.Gfold));
 
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
@@ -166,6 +173,21 @@ public class DiagnosticsTests
         Assert.True(Shows(lines, "OPTIMAL") && Shows(lines, "20 NODES"), string.Join("\n", lines));
         Assert.Contains(PageText.PlanBurn(plan.TimeOfFlight) + ", " + Fmt.Kg(plan.FuelUsed), lines);
         Assert.True(Shows(lines, " m UP, ") && Shows(lines, " m OFF, "), string.Join("\n", lines));
+    }
+
+    [Fact]
+    public void Gfold_WhoseSolveFindsNoPlan_ShowsWhy()
+    {
+        // A tenth of the booster's thrust does not hold the craft up: no descent plan lands it.
+        using var host = OverTheSite(out var state);
+        state.GfoldThrottleMax = 0.1;
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        for (int i = 0; i < 500 && flight.Note.Length == 0; i++) { Fly(Dt, _ => null); Thread.Sleep(10); }
+        var lines = Diag(host.Vehicle, TuneDiagnostics.Gfold);
+        Assert.StartsWith("G-FOLD: ", flight.Note);
+        Assert.Contains(flight.Note, lines);
+        Assert.DoesNotContain(PageText.DiagEmpty(TuneDiagnostics.Gfold), lines);
     }
 
     [Fact]

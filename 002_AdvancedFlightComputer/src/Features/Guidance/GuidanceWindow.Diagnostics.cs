@@ -175,10 +175,16 @@ internal static partial class GuidanceWindow
     private static string Measured(double measured, double model, string unit, string format)
         => string.Create(Fmt.Inv, $"{measured.ToString(format, Fmt.Inv)} {unit} MEASURED, {model.ToString(format, Fmt.Inv)} {unit} MODEL, x{measured / model:F2}");
 
-    // The committed G-FOLD plan and how much of it is left; nothing before its solve.
+    // The committed G-FOLD plan and how much of it is left, or why its solve gave none; nothing before its solve.
     private static bool DrawGfoldDiag(Vehicle vehicle)
     {
-        if (LandingGuidanceController.FlightOf(vehicle) is not { Mode: GuidanceModeId.GfoldHere, Plan: { } plan } flight) return false;
+        if (LandingGuidanceController.FlightOf(vehicle) is not { Mode: GuidanceModeId.GfoldHere } flight
+            || flight.Plan is null && flight.Note.Length == 0) return false;
+        if (flight.Plan is not { } plan)
+        {
+            ConsoleUi.WarningWrapped(flight.Note);
+            return true;
+        }
         double left = flight.PlanStart + plan.TimeOfFlight - Universe.GetElapsedSeconds();
         ConsoleUi.Readout("SOLVE", string.Create(Fmt.Inv, $"{plan.Status.ToString().ToUpperInvariant()}, {plan.Nodes} NODES, {plan.SolveMs:F0} ms"));
         ConsoleUi.Readout("FLIGHT", PageText.PlanBurn(plan.TimeOfFlight) + ", " + Fmt.Kg(plan.FuelUsed));

@@ -63,7 +63,7 @@ public class DiagnosticsTests
         AsModesOwn(lines, "ASCENT");
         var plan = AscentUpfgController.PlanOf(host.Vehicle)!;
         Assert.True(plan.Solution!.Iterations > 0);
-        Assert.Contains(PageText.PlanSolve("converged", plan.Solution.Iterations, plan.Solution.Accepted, plan.WallSeconds), lines);
+        Assert.Contains(PageText.PlanSolve("usable", plan.Solution.Iterations, plan.Solution.Accepted, plan.WallSeconds), lines);
         Assert.Contains(PageText.PlanBurn(plan.Solution.BurnTime.Sum()) + ", 2 STAGES", lines);
         Assert.True(Shows(lines, PageText.PeakQ(plan.PeakQKpa)));
         Assert.Contains("SOLVED CLIMB", lines);

@@ -60,12 +60,12 @@ internal static partial class GuidanceWindow
         if (plan is not null)
         {
             var s = plan.Solution;
-            string message = plan.Usable ? "converged" : plan.Notes.FirstOrDefault() ?? "not usable";
+            string message = plan.Usable ? "usable" : plan.Notes.FirstOrDefault() ?? "not usable";
             ConsoleUi.Readout("SOLVE", PageText.PlanSolve(message, s?.Iterations ?? 0, s?.Accepted ?? 0, plan.WallSeconds));
             if (s is { Nodes: > 0 })
             {
                 ConsoleUi.Readout("BURN", PageText.PlanBurn(s.BurnTime.Sum()) + ", " + PageText.Stages(plan.StagesPlanned));
-                ConsoleUi.Readout("TO ORBIT", Fmt.Mass(s.FinalMass));
+                ConsoleUi.Readout("FINAL MASS", Fmt.Mass(s.FinalMass));
                 ConsoleUi.Readout("", PageText.PeakQ(plan.PeakQKpa) + ", " + PageText.QLimits(plan.QMaxKpa, plan.QAlphaMax));
             }
         }

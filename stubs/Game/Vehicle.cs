@@ -7,7 +7,8 @@
 // collisions beyond resting on the ground). A vehicle resting on the surface stays there, turning
 // with the body, until its thrust beats its weight. The stock auto-burn points the vehicle along the burn outright and fires
 // until the burn's delta-v is delivered or the propellant runs out, in AutoBurn and in Auto (from the
-// loaded burn's time), then loads the plan's next burn; the burn editor takes a typed prograde
+// loaded burn's time), then loads the plan's next burn; its mode left or its burn deleted mid-burn,
+// it cuts the throttle it held; the burn editor takes a typed prograde
 // delta-v. The flight computer's
 // attitude-control settings (which system steers each axis, RCS mode, deadband, authorities) are
 // plain state.
@@ -240,13 +241,22 @@ public sealed class FlightComputer
         Burn = new BurnTarget(burn, double.IsFinite(duration) ? burn.Time - duration / 2 : burn.Time, dvCci, duration);
     }
 
+    private bool _firing;
+
     /// <summary>Stock auto-burn for one step (in AutoBurn, or Auto: the loaded burn at its time); true while it fires.</summary>
     internal bool RunAutoBurn(UniverseTime time, double dt)
     {
         AutoBurnCompleted = false;
         AutoBurnStoppedOutOfPropellant = false;
+        bool wasFiring = _firing;
+        _firing = false;
         if (BurnMode is not (FlightComputerBurnMode.AutoBurn or FlightComputerBurnMode.Auto) || Burn is not { } target
-            || time < target.IgnitionTime) return false;
+            || time < target.IgnitionTime)
+        {
+            // Its mode or its burn gone mid-burn, the auto-burn lets go of the throttle it held.
+            if (wasFiring) _vehicle.Throttle = 0f;
+            return false;
+        }
         double3 toGo = target.DeltaVToGoCci;
         if (double3.Dot(toGo, target.DeltaVTargetCci) <= 0 || toGo.Length() < 0.01)
         {
@@ -263,7 +273,7 @@ public sealed class FlightComputer
         target.StartedAt ??= time;
         _vehicle.Attitude = Vehicle.PointingAlong(toGo);
         _vehicle.Throttle = 1f;
-        return true;
+        return _firing = true;
     }
 
     internal void Accumulate(double3 dvCci)

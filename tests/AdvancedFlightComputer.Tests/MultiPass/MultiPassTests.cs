@@ -1,6 +1,7 @@
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.ManeuverTools;
 using AdvancedFlightComputer.Features.MultiPass;
+using AdvancedFlightComputer.Features.Ui;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
 using Brutal.Numerics;
@@ -104,6 +105,28 @@ public class MultiPassTests
 
         Assert.False(MultiPassRegistry.Has(vehicle.Id));
         Assert.Equal(-1, vehicle.FlightComputer.BurnPlan.TryGetBurnIndex(node));
+    }
+
+    [Theory]
+    [InlineData(true)]  // STOP PASSES: the pass node deleted
+    [InlineData(false)] // STOP STOCK AUTO: the mode to None, the burn kept
+    public void AStopMidBurnCutsTheEngine(bool passes)
+    {
+        using var host = OnOrbit();
+        Vehicle vehicle = host.Vehicle;
+        MultiPassUI.PassCount = 2;
+        MultiPassController.Start(vehicle, OrbitToolCatalog.KeySetApoapsis);
+        host.FlyStockAuto(3600, fineStep: 0.1, done: () => vehicle.Throttle > 0);
+        Assert.Equal(1f, vehicle.Throttle);
+
+        if (passes) MultiPassController.Cancel(vehicle); else BurnModeInput.StopAuto(vehicle);
+        Program.RunFrame(0.1);
+        double apoapsis = vehicle.Orbit!.Apoapsis;
+        for (int i = 0; i < 20; i++) Program.RunFrame(0.1);
+
+        Assert.Equal(0f, vehicle.Throttle);
+        Assert.Equal(apoapsis, vehicle.Orbit!.Apoapsis, 1.0);
+        Assert.Equal(!passes, vehicle.FlightComputer.Burn is not null);
     }
 
     [Fact]

@@ -1,11 +1,16 @@
+using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.AutoRemove;
 using AdvancedFlightComputer.Features.Burns;
+using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.ManeuverTools;
+using AdvancedFlightComputer.Features.MultiPass;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using AdvancedFlightComputer.Features.Ui;
 using AdvancedFlightComputer.Features.Ui.Console;
 using AdvancedFlightComputer.Features.Ui.Console.Pages;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
+using AdvancedFlightComputer.Tests.MultiPass;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
@@ -86,6 +91,40 @@ public class BurnsTests
         Assert.False(exec.IsActive);
         Assert.Equal(0, craft.FlightComputer.BurnPlan.BurnCount);
         Assert.Equal(2.0, double3.Dot(craft.VelocityCci - twin.VelocityCci, double3.Normalize(target)), 0.02);
+    }
+
+    [Fact]
+    public void GuidanceSwitchedOffEndsTheRcsBurnAndTheSplitRunItFlies()
+    {
+        using var host = MultiPassTests.OnOrbit();
+        var craft = RcsCraft(host, "burns-off");
+        var twin = RcsCraft(host, "burns-off-twin");
+        Program.ControlledVehicle = craft;
+        Plan(craft, 1, 2.0);
+        BurnModeInput.FlyWithAuto(craft);
+        for (int i = 0; i < 30; i++) Program.RunFrame(Dt);
+        Assert.True(RcsExecRegistry.TryGet(craft.Id, out RcsExecution exec) && exec.IsActive);
+        MultiPassUI.PassCount = 2;
+        MultiPassController.Start(host.Vehicle, OrbitToolCatalog.KeySetApoapsis);
+        Program.RunFrame(Dt);
+        Assert.True(MultiPassRegistry.Has(host.Vehicle.Id));
+
+        GuidanceWindow.SetModActive(false);
+        try
+        {
+            Program.RunFrame(Dt);
+            double3 flown = craft.VelocityCci - twin.VelocityCci;
+            for (int i = 0; i < 10; i++) Program.RunFrame(Dt);
+            Assert.False(exec.IsActive);
+            Assert.Equal(ControlClaimant.None, VehicleControlOwnership.HolderOf(craft));
+            Assert.Equal(0, (craft.VelocityCci - twin.VelocityCci - flown).Length(), 3);
+            Assert.False(MultiPassRegistry.Has(host.Vehicle.Id));
+            Assert.Equal(0, host.Vehicle.FlightComputer.BurnPlan.BurnCount);
+        }
+        finally
+        {
+            GuidanceWindow.SetModActive(true);
+        }
     }
 
     [Theory]

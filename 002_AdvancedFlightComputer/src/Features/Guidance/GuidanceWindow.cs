@@ -1,11 +1,13 @@
 /*
  * The guidance on/off switch of the AFC menu and the console. On at every start and kept until the
- * game closes. Turning it off ends every AFC mode and lets go of every craft AFC guidance holds; a craft that could not be
+ * game closes. Turning it off ends every AFC mode, RCS burn and split run and lets go of every craft AFC guidance holds; a craft that could not be
  * let go keeps a note that the menu shows under the switch until guidance is switched on again.
  * This is the slice of GuidanceWindow that the start needs; the guidance controller's other
  * slices join it.
  */
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.MultiPass;
+using AdvancedFlightComputer.Features.RcsTranslation;
 using KSA;
 
 namespace AdvancedFlightComputer.Features.Guidance;
@@ -17,7 +19,7 @@ internal static partial class GuidanceWindow
     /// <summary>Whether AFC guidance may fly at all; on at every start.</summary>
     internal static bool ModActive { get; private set; } = true;
 
-    /// <summary>Switches guidance on or off; off ends every AFC mode and releases every craft AFC guidance holds.</summary>
+    /// <summary>Switches guidance on or off; off ends every AFC mode, RCS burn and split run and releases every craft AFC guidance holds.</summary>
     internal static void SetModActive(bool active)
     {
         if (active == ModActive) return;
@@ -25,6 +27,12 @@ internal static partial class GuidanceWindow
         _releaseFailures.Clear();
         if (active) return;
         StopAllModes();
+        foreach (Astronomical craft in LoadedVehicles.All)
+        {
+            if (craft is not Vehicle flown) continue;
+            RcsStop.Cancel(flown);
+            MultiPassController.Cancel(flown);
+        }
         foreach (Vehicle vehicle in VehicleControlOwnership.HeldBy(ControlClaimant.Guidance))
         {
             try

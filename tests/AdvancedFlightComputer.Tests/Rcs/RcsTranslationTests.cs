@@ -159,11 +159,12 @@ public class RcsTranslationTests
     }
 
     [Fact]
-    public void AlignAsksTheAttitudeControllerToTurnTheChosenAxisOntoTheBurnBeforeItPushes()
+    public void AlignAsksTheAttitudeControllerToTurnTheChosenAxisOntoTheBurnBeforeItPushesAndEndsAtTheBurnsDeltaV()
     {
         using var host = new GameHost();
         // As in HoldAndAlignGiveTheirEstimates: ALIGN's axis is +X, the burn lies along body +Y.
         var vehicle = Craft(host, "rcs-align", forceX: 200, veX: 1000);
+        var coast = Craft(host, "rcs-align-twin");
         Program.ControlledVehicle = vehicle;
         var burn = Plan(vehicle, 1, 5.0);
         double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
@@ -179,10 +180,33 @@ public class RcsTranslationTests
         Assert.True(asked.DemandNm.Z > 0 && Math.Abs(asked.DemandNm.X) + Math.Abs(asked.DemandNm.Y) < 1e-6 * asked.DemandNm.Z);
         Program.RunFrame(Dt);
         Assert.True(exec.IsActive);
-        Assert.Equal(double3.Zero, exec.FlownCci);
 
-        RcsStop.Cancel(vehicle);
+        // The turn's jets push the craft too: the burn counts them and ends at its delta-v.
+        for (int i = 0; i < 3000 && exec.IsActive; i++) Program.RunFrame(Dt);
+        Assert.False(exec.IsActive);
+        Assert.True((vehicle.VelocityCci - coast.VelocityCci - target).Length() < RcsExecutor.ToleranceMs + 0.02);
         Assert.Equal(default, AttitudeController.Last(vehicle));
+    }
+
+    [Fact]
+    public void AlignHoldsTheBurnsLineNotTheToGoThatTheTurnsPushesSetOffIt()
+    {
+        using var host = new GameHost();
+        var vehicle = Craft(host, "rcs-aim", forceX: 200, veX: 1000);
+        Program.ControlledVehicle = vehicle;
+        var burn = Plan(vehicle, 1, 5.0);
+        double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
+        vehicle.Attitude = Vehicle.PointingAlong(target);
+        RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 5.0).Attitude = RcsAttitudeStrategy.Align;
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        // A turn pushed 0.2 m/s across the burn: the to-go lies 2.3 degrees off its line.
+        exec.FlownCci = double3.Normalize(double3.Cross(target, double3.UnitZ)) * 0.2;
+
+        Program.RunFrame(Dt);
+        Assert.Equal(default, AttitudeController.Last(vehicle));
+        Assert.Contains(Pulses(vehicle), p => p > 0);
+        RcsStop.Cancel(vehicle);
     }
 
     [Theory]

@@ -275,6 +275,7 @@ internal static class KsaRcsTorqueControl
         internal int AskedSeq = int.MinValue; // the law the jets were last asked for
         internal double LastRunS = double.NaN; // the pulser's delivery grid, end to end
         internal double CountedAtS = double.NaN; // the grid point Counted is about
+        internal (KSA.ThrusterController[] Modules, double[] Pulse)? Fired; // the pulse times last written, until taken
     }
 
     // The phase-plane law's jets: the duty rows, the torque of each set along its axis, the
@@ -1001,13 +1002,28 @@ internal static class KsaRcsTorqueControl
         st.LastRunS = nowS;
         // Each thruster fires for its on-time in any row within the coming step.
         double stepS = double.IsFinite(FrameClock.SpanS) && FrameClock.SpanS > 0.0 ? FrameClock.SpanS : gridS;
+        double[] fired = new double[n];
         for (int j = 0; j < n; j++)
         {
             double on = 0.0;
             for (int r = 0; r < Rows; r++)
                 on += RcsPulseScheduler.OnBetween(st.End[r * n + j], nowS, nowS + stepS);
-            stateList!.States[cmd.Modules[j].StatesIdx].CommandPulseTime = Math.Min(on, stepS);
+            stateList!.States[cmd.Modules[j].StatesIdx].CommandPulseTime = fired[j] = Math.Min(on, stepS);
         }
+        st.Fired = (cmd.Modules, fired);
+    }
+
+    /// <summary>
+    /// The pulse times (s) the pulser last wrote for the vehicle's jets, in its modules' order, taken
+    /// once: null when it wrote none since the last take.
+    /// </summary>
+    internal static (KSA.ThrusterController[] Modules, double[] Pulse)? TakeFired(Vehicle vehicle)
+    {
+        var plan = vehicle?.FlightComputer?.BurnPlan;
+        if (plan is null || !ByBurnPlan.TryGetValue(plan, out Slot? st)) return null;
+        var fired = st.Fired;
+        st.Fired = null;
+        return fired;
     }
 
     // Everything the pulser fired since the last drain: each jet's on-time up to now,

@@ -17,6 +17,7 @@
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Guidance;
+using AdvancedFlightComputer.Features.RcsTorque;
 using Brutal.Numerics;
 using KSA;
 
@@ -128,6 +129,7 @@ internal static class RcsExecutor
         double duration = strategy == RcsAttitudeStrategy.Hold ? est.HoldDurationSec : est.AlignDurationSec;
         exec.IgnitionSec = burn.Time.Seconds() - duration / 2;
         _fired.Remove(vehicle.Id);
+        KsaRcsTorqueControl.TakeFired(vehicle);
         return true;
     }
 
@@ -165,7 +167,7 @@ internal static class RcsExecutor
             Finish(vehicle, exec, flown: true);
             return;
         }
-        if (exec.ResolvedStrategy == RcsAttitudeStrategy.Align && Turning(vehicle, exec.ResolvedAxis, toGo)) return;
+        if (exec.ResolvedStrategy == RcsAttitudeStrategy.Align && Turning(vehicle, exec.ResolvedAxis, exec.TargetCci)) return;
         if (Universe.GetElapsedSeconds() < exec.IgnitionSec) return;
 
         RcsProbe probe = Probe(vehicle);
@@ -188,9 +190,11 @@ internal static class RcsExecutor
 
     // ALIGN: until the body axis lies on the burn (within AlignToleranceDeg) the attitude controller
     // turns the craft the shortest way and nothing pushes; aligned, the controller lets go of the jets.
-    private static bool Turning(Vehicle vehicle, int axis, double3 toGo)
+    // The line is the burn's whole delta-v: the turn's jets push too, and the to-go they set off it
+    // is flown where the craft points.
+    private static bool Turning(Vehicle vehicle, int axis, double3 burn)
     {
-        double3 dir = double3.Normalize(toGo), on = Double3Ex.Transform(Axes[axis], vehicle.Attitude);
+        double3 dir = double3.Normalize(burn), on = Double3Ex.Transform(Axes[axis], vehicle.Attitude);
         double angle = Math.Acos(Math.Clamp(double3.Dot(on, dir), -1, 1));
         if (angle <= AlignToleranceDeg * Math.PI / 180)
         {
@@ -213,20 +217,30 @@ internal static class RcsExecutor
         return off.Length() <= ToleranceMs ? dv - off : dv;
     }
 
-    // Adds the delta-v of last tick's pulses that fired (the step that just ran) to the flown sum.
+    // Adds the delta-v of last tick's pulses that fired (the step that just ran) to the flown sum:
+    // the executor's own, and those the attitude controller's pulser fired (ALIGN's turn), at the
+    // blocks' force the probe measures.
     private static void Account(Vehicle vehicle, RcsExecution exec)
     {
-        if (!_fired.Remove(vehicle.Id, out var fired)) return;
         double dt = FrameClock.SpanS is > 0 and var span ? span : FrameClock.GridS;
         double3 impulse = double3.Zero;
-        for (int i = 0; i < fired.Modules.Length; i++)
+        if (_fired.Remove(vehicle.Id, out var fired))
+            for (int i = 0; i < fired.Modules.Length; i++)
+                impulse += Pushed(vehicle, fired.Modules[i], fired.Force, i, fired.Pulse[i], dt);
+        if (KsaRcsTorqueControl.TakeFired(vehicle) is { } jets)
         {
-            if (fired.Pulse[i] <= 0 || !RcsCommandChannel.Fed(vehicle, fired.Modules[i])) continue;
-            double on = Math.Min(fired.Pulse[i], dt);
-            impulse += new double3(fired.Force[3 * i], fired.Force[3 * i + 1], fired.Force[3 * i + 2]) * on;
+            RcsProbe probe = ProbeCached(vehicle);
+            for (int i = 0; i < jets.Modules.Length; i++)
+                if (Array.IndexOf(probe.Modules, jets.Modules[i]) is >= 0 and var k)
+                    impulse += Pushed(vehicle, jets.Modules[i], probe.Force, k, jets.Pulse[i], dt);
         }
         exec.FlownCci += Double3Ex.Transform(impulse, vehicle.Attitude) / vehicle.TotalMass;
     }
+
+    // The impulse (body frame, N s) of one block's pulse at force column k, when its rockets were fed.
+    private static double3 Pushed(Vehicle vehicle, ThrusterController module, double[] force, int k, double pulse, double dt)
+        => pulse <= 0 || !RcsCommandChannel.Fed(vehicle, module) ? double3.Zero
+            : new double3(force[3 * k], force[3 * k + 1], force[3 * k + 2]) * Math.Min(pulse, dt);
 
     private static void Finish(Vehicle vehicle, RcsExecution exec, bool flown)
     {

@@ -108,17 +108,15 @@ public class RcsTranslationTests
     }
 
     [Fact]
-    public void HoldAndAlignGiveTheirEstimates()
+    public void HoldAndAlignGiveTheirEstimatesAndFreeTakesTheCheaper()
     {
         using var host = new GameHost();
         // The +X pair is strong and efficient; the burn lies along body +Y.
         var vehicle = Craft(host, "rcs-est", forceX: 200, veX: 1000);
         Program.ControlledVehicle = vehicle;
-        var burn = Plan(vehicle, 30, 5.0);
+        Plan(vehicle, 30, 5.0);
         double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
         vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -Math.PI / 2), Vehicle.PointingAlong(target));
-        var options = RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 5.0);
-        options.Attitude = RcsAttitudeStrategy.Hold;
 
         vehicle.SetEnum(FlightComputerBurnMode.Auto);
         RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
@@ -126,7 +124,8 @@ public class RcsTranslationTests
         RcsEstimates est = exec.Estimates;
         double mass = vehicle.TotalMass;
         Assert.True(est.Valid && est.HoldFeasible && est.AlignFeasible);
-        Assert.Equal(RcsAttitudeStrategy.Hold, exec.ResolvedStrategy);
+        // FREE: ALIGN's +X pair flies it on less than HOLD's +Y pair.
+        Assert.Equal(RcsAttitudeStrategy.Align, exec.ResolvedStrategy);
         Assert.Equal(mass * (1 - Math.Exp(-5.0 / 700)), est.HoldPropellantKg, 1e-6);
         Assert.Equal(est.HoldPropellantKg / (200 / 700.0), est.HoldDurationSec, 1e-6);
         Assert.Equal("+X", RcsExecutor.AxisName(est.AlignAxis));
@@ -267,7 +266,8 @@ public class RcsTranslationTests
 
         vehicle.SetEnum(FlightComputerBurnMode.Auto);
         UntilFiring(vehicle);
-        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, HOLD, MIN FUEL"));
+        // FREE: the burn lies 0.7 degrees off body +Y, so HOLD pushes on two pairs and ALIGN is cheaper.
+        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, ALIGN +X, MIN FUEL"));
         RcsStop.Cancel(vehicle);
     }
 }

@@ -18,8 +18,8 @@ internal struct RcsEstimates
     public int AlignAxis;
 
     /// <summary>
-    /// The propellant the burn needs with <paramref name="strategy"/>; Auto takes Hold when it is
-    /// feasible, else Align. Infinite when the strategy cannot fly the burn.
+    /// The propellant the burn needs with <paramref name="strategy"/>; Auto takes the feasible one of
+    /// Hold and Align that needs less. Infinite when the strategy cannot fly the burn.
     /// </summary>
     public readonly double RequiredPropellantKg(RcsAttitudeStrategy strategy) =>
         Resolve(strategy) switch
@@ -28,8 +28,8 @@ internal struct RcsEstimates
             _ => AlignFeasible ? AlignTotalPropellantKg : double.PositiveInfinity,
         };
 
-    /// <summary>The strategy actually flown for <paramref name="strategy"/>: Auto becomes Hold when Hold is feasible, else Align.</summary>
+    /// <summary>The strategy actually flown for <paramref name="strategy"/>: Auto becomes whichever feasible one of Hold and Align needs less propellant, Hold on a tie.</summary>
     internal readonly RcsAttitudeStrategy Resolve(RcsAttitudeStrategy strategy) =>
         strategy != RcsAttitudeStrategy.Auto ? strategy
-        : HoldFeasible || !AlignFeasible ? RcsAttitudeStrategy.Hold : RcsAttitudeStrategy.Align;
+        : AlignFeasible && (!HoldFeasible || AlignTotalPropellantKg < HoldPropellantKg) ? RcsAttitudeStrategy.Align : RcsAttitudeStrategy.Hold;
 }

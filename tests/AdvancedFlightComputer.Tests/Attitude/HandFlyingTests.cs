@@ -38,4 +38,23 @@ public class HandFlyingTests
         Assert.Equal(1, double.Parse(cells[2], CultureInfo.InvariantCulture));
         Assert.False(VehicleAutopilotState.For(host.Vehicle).HandFlyAfc);
     }
+
+    // In the air hand flying steers on the fins too: the held pitch key moves them.
+    [Fact]
+    public void HeldPitchKeyInTheAirMovesTheFins()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        craft.Fly(300);
+        Universe.CurrentSystem!.All.Add(craft.Vehicle);
+        Program.ControlledVehicle = craft.Vehicle;
+        craft.Vehicle.Throttle = 0f;
+        craft.Vehicle.ToggleEnum(AfcPilot.Afc);
+        craft.Vehicle.ManualInputs!.ThrusterCommandFlags = ThrusterMapFlags.PitchUp;
+        for (int i = 0; i < 5; i++) host.Frame();
+
+        Assert.NotEqual(0, AttitudeController.Last(craft.Vehicle).SurfacesNm.Length());
+        Assert.Contains(craft.Vehicle.Parts.Modules.Get<AeroSurface>().ToArray(), s => s.IsControl && s.DeflectionDeg != 0);
+        craft.Vehicle.ToggleEnum(AfcPilot.Stock);
+    }
 }

@@ -9,6 +9,7 @@
  */
 using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using Brutal.ImGuiApi;
 using Brutal.Localization;
 using Brutal.Logging;
@@ -52,6 +53,8 @@ internal static class HandFlying
         /// passes; stand-downs restore it.
         /// </summary>
         public double LogAt = double.NegativeInfinity;
+        /// <summary>The craft's aero the fins steer on, swept the way it moves through the air; null until the run's first tick.</summary>
+        public KsaAeroSweep.Result? Aero;
     }
 
     /// <summary>Per-vehicle hand-flying state.</summary>
@@ -199,6 +202,7 @@ internal static class HandFlying
             slot.FiltRateCci = double3.Zero;
             slot.RateModel = double3.Zero;
             slot.Log = HandFlyingLog.Start(vehicle, state.HandFlyShare);
+            slot.Aero = null;
         }
         var dt = double.IsFinite(slot.LastT) && now > slot.LastT ? now - slot.LastT : 0.0;
         slot.LastT = now;
@@ -238,11 +242,17 @@ internal static class HandFlying
         var flownCci = Double3Ex.Transform(vehicle.BodyRates, attitude);
         slot.FiltRateCci += (flownCci - slot.FiltRateCci) * Math.Min(dt / FollowS, 1.0);
 
+        // In the air the fins steer too, on the craft's aero swept nose or tail first as it moves
+        // through the air, again when that way turns over.
+        var frame = Double3Ex.Transform(vehicle.VelocityCci, doubleQuat.Inverse(attitude)).X >= 0
+            ? BodyAeroFrame.NoseFirst : BodyAeroFrame.TailFirst;
+        if (slot.Aero?.Frame != frame)
+            slot.Aero = KsaAeroSweep.Sweep(vehicle, frame);
         var report = AttitudeController.Steer(vehicle, slot.Target, rateCci, AttitudeController.Settings.Default with
         {
             BandwidthRadS = CommandOmega,
             UseGimbals = vehicle.Throttle > 0f,
-        });
+        }, slot.Aero);
         if (slot.Log != null && now - slot.LogAt >= LogEveryS)
         {
             slot.LogAt = now;

@@ -2,7 +2,8 @@
 // the mod reaches them. The planner keeps its state in private static fields that the mod reads by
 // reflection; its window lists the targets for the controlled vehicle. The transfer solver is an honest zero-revolution Lambert solve (universal variables,
 // bisection on psi), the flight plans honest patched conics: a conic is followed until it enters
-// the target's sphere of influence or meets its primary's surface, found by sampling and bisection.
+// the target's sphere of influence or meets its primary's surface, found by sampling and bisection;
+// the closest approach to the target is sampled as finely as the two conics' speeds need, then refined.
 using System.Runtime.CompilerServices;
 using Brutal.Numerics;
 
@@ -271,17 +272,22 @@ public sealed partial class PatchedConic
         if (!(to > from)) return null;
         double Distance(double t) => (Orbit.GetStateVectorsAt(new UniverseTime(t)).PositionCci
             - orbit.GetStateVectorsAt(new UniverseTime(t)).PositionCci).Length();
-        const int samples = 256;
-        double step = (to - from) / samples, best = double.MaxValue;
-        int index = 0;
-        for (int i = 0; i <= samples; i++)
+        // Sampled at least every 256th of the patch and of the target's period, and further apart only
+        // where the gap, closing at most at the two conics' top speeds (at their periapses), cannot
+        // come below the nearest sample so far before the next.
+        static double TopSpeed(Orbit o) => Math.Sqrt(o.Mu * (2 / o.Periapsis - 1 / o.SemiMajorAxis));
+        double fine = Math.Min(to - from, orbit.Period) / 256, closing = TopSpeed(Orbit) + TopSpeed(orbit);
+        double best = double.MaxValue, at = from;
+        for (double t = from; ; )
         {
-            double d = Distance(from + i * step);
-            if (d < best) { best = d; index = i; }
+            double d = Distance(t);
+            if (d < best) { best = d; at = t; }
+            if (t >= to) break;
+            t = Math.Min(to, t + Math.Max(fine, (d - best) / closing));
         }
-        double time = MathEx.BrentMin(Distance, from + Math.Max(0, index - 1) * step, from + Math.Min(samples, index + 1) * step, 1e-9, 60);
+        double time = MathEx.BrentMin(Distance, Math.Max(from, at - fine), Math.Min(to, at + fine), 1e-9, 60);
         double refined = Distance(time);
-        return refined < best ? new ClosestApproach(target, refined, new UniverseTime(time)) : new ClosestApproach(target, best, new UniverseTime(from + index * step));
+        return refined < best ? new ClosestApproach(target, refined, new UniverseTime(time)) : new ClosestApproach(target, best, new UniverseTime(at));
     }
 
     /// <summary>The closest approach, when the patch ends in the target's sphere of influence, or that of the next patch inside it.</summary>

@@ -194,6 +194,7 @@ public class TransferTests
     [Theory]
     [InlineData(1.0, false)]  // the departure as solved meets the moon
     [InlineData(0.9, true)]   // flown 10 % short, its arc stays well inside the moon's orbit
+    [InlineData(1.1, false)]  // flown 10 % long, its near-parabolic arc (a 15-year period) still passes the moon
     public void ACorrectionIsOfferedOnlyForADepartureThatMissesAnInclinedMoon(double flown, bool offered)
     {
         using var host = new GameHost();

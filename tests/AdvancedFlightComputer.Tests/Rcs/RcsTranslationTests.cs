@@ -108,17 +108,15 @@ public class RcsTranslationTests
     }
 
     [Fact]
-    public void HoldAndAlignGiveTheirEstimates()
+    public void HoldAndAlignGiveTheirEstimatesAndFreeTakesTheCheaper()
     {
         using var host = new GameHost();
         // The +X pair is strong and efficient; the burn lies along body +Y.
         var vehicle = Craft(host, "rcs-est", forceX: 200, veX: 1000);
         Program.ControlledVehicle = vehicle;
-        var burn = Plan(vehicle, 30, 5.0);
+        Plan(vehicle, 30, 5.0);
         double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
         vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -Math.PI / 2), Vehicle.PointingAlong(target));
-        var options = RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 5.0);
-        options.Attitude = RcsAttitudeStrategy.Hold;
 
         vehicle.SetEnum(FlightComputerBurnMode.Auto);
         RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
@@ -126,7 +124,8 @@ public class RcsTranslationTests
         RcsEstimates est = exec.Estimates;
         double mass = vehicle.TotalMass;
         Assert.True(est.Valid && est.HoldFeasible && est.AlignFeasible);
-        Assert.Equal(RcsAttitudeStrategy.Hold, exec.ResolvedStrategy);
+        // FREE: ALIGN's +X pair flies it on less than HOLD's +Y pair.
+        Assert.Equal(RcsAttitudeStrategy.Align, exec.ResolvedStrategy);
         Assert.Equal(mass * (1 - Math.Exp(-5.0 / 700)), est.HoldPropellantKg, 1e-6);
         Assert.Equal(est.HoldPropellantKg / (200 / 700.0), est.HoldDurationSec, 1e-6);
         Assert.Equal("+X", RcsExecutor.AxisName(est.AlignAxis));
@@ -159,11 +158,12 @@ public class RcsTranslationTests
     }
 
     [Fact]
-    public void AlignAsksTheAttitudeControllerToTurnTheChosenAxisOntoTheBurnBeforeItPushes()
+    public void AlignAsksTheAttitudeControllerToTurnTheChosenAxisOntoTheBurnBeforeItPushesAndEndsAtTheBurnsDeltaV()
     {
         using var host = new GameHost();
         // As in HoldAndAlignGiveTheirEstimates: ALIGN's axis is +X, the burn lies along body +Y.
         var vehicle = Craft(host, "rcs-align", forceX: 200, veX: 1000);
+        var coast = Craft(host, "rcs-align-twin");
         Program.ControlledVehicle = vehicle;
         var burn = Plan(vehicle, 1, 5.0);
         double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
@@ -179,10 +179,33 @@ public class RcsTranslationTests
         Assert.True(asked.DemandNm.Z > 0 && Math.Abs(asked.DemandNm.X) + Math.Abs(asked.DemandNm.Y) < 1e-6 * asked.DemandNm.Z);
         Program.RunFrame(Dt);
         Assert.True(exec.IsActive);
-        Assert.Equal(double3.Zero, exec.FlownCci);
 
-        RcsStop.Cancel(vehicle);
+        // The turn's jets push the craft too: the burn counts them and ends at its delta-v.
+        for (int i = 0; i < 3000 && exec.IsActive; i++) Program.RunFrame(Dt);
+        Assert.False(exec.IsActive);
+        Assert.True((vehicle.VelocityCci - coast.VelocityCci - target).Length() < RcsExecutor.ToleranceMs + 0.02);
         Assert.Equal(default, AttitudeController.Last(vehicle));
+    }
+
+    [Fact]
+    public void AlignHoldsTheBurnsLineNotTheToGoThatTheTurnsPushesSetOffIt()
+    {
+        using var host = new GameHost();
+        var vehicle = Craft(host, "rcs-aim", forceX: 200, veX: 1000);
+        Program.ControlledVehicle = vehicle;
+        var burn = Plan(vehicle, 1, 5.0);
+        double3 target = vehicle.FlightComputer.Burn!.DeltaVTargetCci;
+        vehicle.Attitude = Vehicle.PointingAlong(target);
+        RcsExecRegistry.GetOrCreate(vehicle.Id).GetOrCreateOptions(burn.Time.Seconds(), 5.0).Attitude = RcsAttitudeStrategy.Align;
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        // A turn pushed 0.2 m/s across the burn: the to-go lies 2.3 degrees off its line.
+        exec.FlownCci = double3.Normalize(double3.Cross(target, double3.UnitZ)) * 0.2;
+
+        Program.RunFrame(Dt);
+        Assert.Equal(default, AttitudeController.Last(vehicle));
+        Assert.Contains(Pulses(vehicle), p => p > 0);
+        RcsStop.Cancel(vehicle);
     }
 
     [Theory]
@@ -243,7 +266,8 @@ public class RcsTranslationTests
 
         vehicle.SetEnum(FlightComputerBurnMode.Auto);
         UntilFiring(vehicle);
-        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, HOLD, MIN FUEL"));
+        // FREE: the burn lies 0.7 degrees off body +Y, so HOLD pushes on two pairs and ALIGN is cheaper.
+        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, ALIGN +X, MIN FUEL"));
         RcsStop.Cancel(vehicle);
     }
 }

@@ -52,6 +52,15 @@ public class EntryTests
         return flight;
     }
 
+    // Commits ORBITAL ENTRY and flies until its first entry solve has answered.
+    private static OrbitalEntryController.Flight FirstEntryAnswer(Vehicle vehicle)
+    {
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Plan is not null || flight.Entry.Refusals > 0, 60), flight.Entry.Status);
+        return flight;
+    }
+
     // Commits RETRO BURN on the craft and flies until its first command.
     private static EntryGuidanceController.Flight CommittedRetroBurn(Vehicle vehicle)
     {
@@ -183,6 +192,22 @@ public class EntryTests
         var result = new EntryPlanner().Solve(HostModel, HostConfig, EntryDynamics.Energy(rn, 3_024 / HostModel.SpeedUnit),
             [rn, 0, 560_000 / GameHost.Radius], null);
         Assert.StartsWith("site too close", result.Why);
+    }
+
+    [Fact]
+    public void OrbitalEntry_Refused_TheHeadShowsNoPlanAndTheReason()
+    {
+        using var host = Falling(58_000, 3_050, -1.0);
+        Site(host, 200_000);
+        host.Frame("AFC");
+        host.Frame("OPEN AFC");
+        host.Frame("AFC");
+        var flight = FirstEntryAnswer(host.Vehicle);
+
+        Assert.Null(flight.Entry.Plan);
+        var lines = host.Frame().Select(l => l.Trim()).ToList();
+        Assert.Contains("NO PLAN", lines);
+        Assert.True(lines.Contains("SITE TOO CLOSE: THE STEEPEST BANK FLIES PAST IT"), string.Join("\n", lines));
     }
 
     [Fact]
@@ -366,7 +391,8 @@ public class EntryTests
         Assert.True(GuidanceWindow.CommitMode(vehicle, Enum.Parse<GuidanceModeId>(mode), StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         FlyUntil(vehicle, () => true, 1);
         var read = GuidanceWindow.ReadMode(vehicle);
-        Assert.Equal(reason, read.Word.Text);
+        // The reason as the plan word, or beside a short one on the numbers row.
+        Assert.Contains(reason, read.Numbers.Select(n => n.Text).Append(read.Word.Text));
         Assert.True(read.Word.Warns);
         Assert.Equal(throttle, vehicle.Throttle);
         Assert.Null(OrbitalEntryController.FlightOf(vehicle)?.Entry.AeroJob);

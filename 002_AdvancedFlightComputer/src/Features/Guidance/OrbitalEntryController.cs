@@ -102,10 +102,15 @@ internal static class OrbitalEntryController
         if (!_flights.TryGetValue(vehicle, out var f))
             return new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), false);
         var e = f.Entry;
-        var word = e.Status.Length > 0 ? new PlanWord(e.Status, Warns: e.StatusWarn) : default;
         bool waiting = f.NoAir || e.Phase == Phase.Sweep || (e.Phase == Phase.Entry && e.Plan is null)
             || (e.Phase == Phase.Bellyflop && e.Bellyflop.Plan is null);
-        return new ModeLiveReadout(e.PredictedStartS, "TO AIR", Array.Empty<HeadValue>(), waiting, word, HeightShown: true);
+        // The head's plan word, short; the status in full on the numbers row where it fits (its reason alone
+        // where only that fits), else on the row's card.
+        var word = e.StatusWarn ? PlanWords.NoPlan : waiting ? PlanWords.Planning : e.Phase == Phase.Hold ? default : PlanWords.OnPlan;
+        int colon = e.StatusWarn ? e.Status.IndexOf(": ", StringComparison.Ordinal) : -1;
+        HeadValue[] numbers = e.Status.Length > 0 ? [new HeadValue(e.Status, 0, colon > 0 ? e.Status[(colon + 2)..] : "")] : [];
+        // The time to the air while the craft coasts to it; none once it is there.
+        return new ModeLiveReadout(e.PredictedStartS > 0 ? e.PredictedStartS : double.NaN, "TO AIR", numbers, waiting, word, HeightShown: true);
     }
 
     /// <summary>Starts the orbital entry: the belly-first sweep is queued; without air the mode stays inert with its reason.</summary>

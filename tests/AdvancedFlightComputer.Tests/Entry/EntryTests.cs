@@ -289,6 +289,33 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_Bellyflop_HoldsItsCommandedBankWithinBellyflopBank_WhileTheCraftDriftsPastIt()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        Site(host, 4_000);
+        VehicleAutopilotState.For(vehicle).OrbitalEntryBellyflopBankMaxDeg = 6;
+        var flight = FirstBellyflopPlan(vehicle);
+        var bf = flight.Entry.Bellyflop;
+
+        // The craft flies 15 deg off each command about its nose; re-solves pin their first node to the craft's bank.
+        int solves = bf.Solves;
+        var end = DateTime.UtcNow.AddSeconds(60);
+        while (bf.Solves < solves + 3 && DateTime.UtcNow < end)
+        {
+            // Each solve is given the wall time it takes, so that its plan is flown from where it starts.
+            if (bf.Worker is { Busy: true }) { Thread.Sleep(10); continue; }
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+            var held = flight.Last.Attitude;
+            vehicle.Attitude = doubleQuat.Concatenate(held, doubleQuat.CreateFromAxisAngle(double3.UnitX.Transform(held), 15 * Math.PI / 180));
+            Thread.Sleep(10);
+        }
+        Assert.True(bf.Solves >= solves + 3, bf.LastRefusal);
+        Assert.InRange(Math.Abs(bf.CmdBeta), 0, 6.01);
+    }
+
+    [Fact]
     public void RetroBurn_CommitsAndGlidesEngineOffWithABankTowardsTheSite()
     {
         using var host = Falling(20_000, 300, -20);

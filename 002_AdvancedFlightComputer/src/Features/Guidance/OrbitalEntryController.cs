@@ -629,6 +629,9 @@ internal static class OrbitalEntryController
         x[0] -= bf.AimOffsetLocal.X;
         x[1] -= bf.AimOffsetLocal.Y;
         var (alphaNow, betaNow, rollNow) = KsaBellyflopSetup.AnglesNow(vehicle, f.Site, model, f.BellyBody, x);
+        // The plan starts from the craft's bank held within BELLYFLOP BANK: pinned to a bank past it, the plan
+        // widened its limit to it and its first node, which the craft flies, followed the craft's drift.
+        betaNow = Math.Clamp(betaNow, -cfg.BankMaxDeg * Deg, cfg.BankMaxDeg * Deg);
         var planner = bf.Planner;
         var warm = bf.Warm;
         bf.Worker.TryRun(bf, _ =>

@@ -340,6 +340,7 @@ internal static class OrbitalEntryController
         e.TablesReady = true;
         f.Model = Model(vehicle, f);
         f.Config = Config(state, f);
+        if (state.EntryFlip) BellyflopReach(vehicle, f);
         e.LiftToDrag = e.Trim.LiftToDragAt(e.Mach);
         if (e.BellyflopDirect)
         {
@@ -414,9 +415,35 @@ internal static class OrbitalEntryController
         CorridorWeight = s.OrbitalEntryCorridorWeight,
         CommandSmoothS = s.OrbitalEntrySmoothS,
         // The hand-over aims short of the site by the ground the fall after it covers: the retro
-        // burn's glide, or nothing for bellyflop, which plans its own fall onto the site.
+        // burn's glide, or with the flip the bellyflop's reach (BellyflopReach).
         TerminalRangeM = s.EntryFlip ? 0.0 : s.OrbitalEntryRetroAimShortKm * 1000,
     };
+
+    // With the flip the entry ends where the bellyflop's fall can take the craft onto the site: its range to go inside
+    // the band the fall from the hand-over covers (HAND-OVER ALTITUDE and MACH, level), its pitch held from its
+    // least to its most (BELLYFLOP PITCH DOWN, belly first, BELLYFLOP PITCH UP), aimed at the band's middle.
+    private static void BellyflopReach(Vehicle vehicle, Flight f)
+    {
+        var cfg = f.Config!;
+        var state = f.State;
+        var bellyCfg = BellyflopExperiment.Apply(new BellyflopConfig
+        {
+            AngleMaxDeg = state.OrbitalEntryBellyflopAngleMaxDeg,
+            PitchUpMaxDeg = state.OrbitalEntryBellyflopPitchUpDeg,
+            BankMaxDeg = state.OrbitalEntryBellyflopBankMaxDeg,
+        });
+        var model = KsaBellyflopSetup.Build(vehicle, vehicle.Parent, f.Site, f.SiteRadius, f.Entry.Aero, double3.UnitX, 1.0, out _);
+        if (model is null) return;
+        double height = cfg.HandoverAltitude + vehicle.Parent.MeanRadius - f.SiteRadius;
+        double speed = cfg.HandoverMach * f.Model!.SpeedOfSound(cfg.HandoverAltitude);
+        var ranges = new[] { -bellyCfg.AngleMaxDeg, 0, Math.Max(bellyCfg.PitchUpMaxDeg, bellyCfg.AngleMaxDeg) }
+            .Select(a => BellyflopPlanner.FallRange(model, bellyCfg, height, speed, 0, a * Deg, a * Deg)).ToArray();
+        var bf = f.Entry.Bellyflop;
+        (bf.TerminalShortM, bf.TerminalLongM) = (ranges.Min(), ranges.Max());
+        cfg.TerminalRangeShortM = bf.TerminalShortM;
+        cfg.TerminalRangeLongM = bf.TerminalLongM;
+        cfg.TerminalRangeM = 0.5 * (bf.TerminalShortM + bf.TerminalLongM);
+    }
 
     // ENTRY: adopts the published plan, queues the next solve, tracks the plan's drag and hands over.
     // False when the flight handed the craft over this tick.

@@ -52,12 +52,12 @@ public class EntryTests
         return flight;
     }
 
-    // Commits ORBITAL ENTRY and flies until its first entry solve has answered.
-    private static OrbitalEntryController.Flight FirstEntryAnswer(Vehicle vehicle)
+    // Commits ORBITAL ENTRY and flies until its first entry solve has answered, or until done.
+    private static OrbitalEntryController.Flight FirstEntryAnswer(Vehicle vehicle, Func<bool>? done = null)
     {
         Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         var flight = OrbitalEntryController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => flight.Entry.Plan is not null || flight.Entry.Refusals > 0, 60), flight.Entry.Status);
+        Assert.True(FlyUntil(vehicle, done ?? (() => flight.Entry.Plan is not null || flight.Entry.Refusals > 0), 60), flight.Entry.Status);
         return flight;
     }
 
@@ -131,6 +131,27 @@ public class EntryTests
         string[] plans = File.ReadAllLines(OrbitalEntryLog.Path.Replace("-orbital-entry.csv", "-orbital-entry-plans.csv"));
         Assert.StartsWith("solve,t,converged,k,e,speed", plans[1]);
         Assert.True(plans.Length >= 2 + plan.Count);
+    }
+
+    [Fact]
+    public void OrbitalEntry_FromAnOrbitAboveTheAir_AimsAndFliesTheDeorbitBurnThatBringsTheSiteIntoTheCorridor()
+    {
+        double r = GameHost.Radius + 200_000;
+        using var host = Falling(200_000, Math.Sqrt(GameHost.Radius * GameHost.Radius * 9.81 / r), -1e-3);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 5_000_000);
+        var flight = FirstEntryAnswer(vehicle, () => OrbitalEntryController.FlightOf(vehicle)!.Entry.AimStage == OrbitalEntryState.AimSteps.Check);
+        var e = flight.Entry;
+
+        // The site sits at AIM IN CORRIDOR (the middle) of the corridor where the lowered orbit comes into the air.
+        Assert.InRange(e.AimStartRangeM, e.AimShortM + 0.45 * (e.AimLongM - e.AimShortM), e.AimShortM + 0.55 * (e.AimLongM - e.AimShortM));
+        Assert.Equal(e.AimDeparture, flight.AimBurn!.Time.Seconds(), 3);
+
+        // The stock auto-burn flies it and the entry coasts on into the air.
+        host.FlyStockAuto(4_000, () => e.AimStage == OrbitalEntryState.AimSteps.None, 0.05);
+        Assert.Equal(OrbitalEntryState.AimSteps.None, e.AimStage);
+        Assert.InRange(vehicle.Orbit!.GetPeriapsisPositionOrb().Length() - GameHost.Radius, 5_000, 20_000);
     }
 
     [Fact]

@@ -31,7 +31,7 @@ using Phase = AdvancedFlightComputer.Features.Guidance.GuidanceWindow.OrbitalEnt
 namespace AdvancedFlightComputer.Features.Guidance;
 
 /// <summary>The ORBITAL ENTRY controller: sweep, entry, hold or bellyflop.</summary>
-internal static class OrbitalEntryController
+internal static partial class OrbitalEntryController
 {
     /// <summary>What the orbital entry commanded on one tick.</summary>
     internal readonly record struct Command(string Phase, double AlphaDeg, double BankDeg, double YawDeg, doubleQuat Attitude,
@@ -54,6 +54,9 @@ internal static class OrbitalEntryController
         public EntryConfig? Config;
         public BellyflopConfig? BellyConfig;
         public readonly EntryPlanner Planner = new();
+        /// <summary>From an orbit above the air: the deorbit burn's request, and the burn put on the flight plan.</summary>
+        public DeorbitRequest? AimRequest;
+        public Burn? AimBurn;
         public double3 PrevVelocityCci;
         public double PrevTime = double.NaN;
         public Command Last;
@@ -109,8 +112,11 @@ internal static class OrbitalEntryController
         var word = e.StatusWarn ? PlanWords.NoPlan : waiting ? PlanWords.Planning : e.Phase == Phase.Hold ? default : PlanWords.OnPlan;
         int colon = e.StatusWarn ? e.Status.IndexOf(": ", StringComparison.Ordinal) : -1;
         HeadValue[] numbers = e.Status.Length > 0 ? [new HeadValue(e.Status, 0, colon > 0 ? e.Status[(colon + 2)..] : "")] : [];
-        // The time to the air while the craft coasts to it; none once it is there.
-        return new ModeLiveReadout(e.PredictedStartS > 0 ? e.PredictedStartS : double.NaN, "TO AIR", numbers, waiting, word, HeightShown: true);
+        // The time to the deorbit burn while it waits on the flight plan, to the air while the craft coasts to it;
+        // none once it is there.
+        return e.AimStage is OrbitalEntryState.AimSteps.Check or OrbitalEntryState.AimSteps.Ready
+            ? new ModeLiveReadout(e.AimDeparture - Universe.GetElapsedSeconds(), "BURN", numbers, waiting, word, HeightShown: true)
+            : new ModeLiveReadout(e.PredictedStartS > 0 ? e.PredictedStartS : double.NaN, "TO AIR", numbers, waiting, word, HeightShown: true);
     }
 
     /// <summary>Starts the orbital entry: the belly-first sweep is queued; without air the mode stays inert with its reason.</summary>
@@ -149,6 +155,7 @@ internal static class OrbitalEntryController
     internal static void Stop(Vehicle vehicle)
     {
         if (!_flights.Remove(vehicle, out var flight)) return;
+        DropAimedBurn(vehicle, flight);
         End(flight);
         PlannedTrajectoryPublisher.Withdraw(vehicle);
         AttitudeController.Release(vehicle);
@@ -239,6 +246,9 @@ internal static class OrbitalEntryController
             case Phase.Sweep:
                 Sweep(vehicle, f, speed, altitude);
                 HoldEntryAttitude(vehicle, f, vHat, up, 0.0);
+                break;
+            case Phase.Entry when e.AimStage != OrbitalEntryState.AimSteps.None:
+                Aim(vehicle, f, now);
                 break;
             case Phase.Entry:
                 if (!FlyEntry(vehicle, f, now, dt, r, v, up, speed, altitude)) return;
@@ -350,7 +360,9 @@ internal static class OrbitalEntryController
         else
         {
             e.Phase = Phase.Entry;
-            e.SetStatus("PLANNING THE ENTRY");
+            // From an orbit that stays above the air, the deorbit burn is aimed and flown first.
+            if (AboveTheAir(vehicle)) e.AimStage = OrbitalEntryState.AimSteps.Search;
+            e.SetStatus(AboveTheAir(vehicle) ? "AIMING THE DEORBIT BURN" : "PLANNING THE ENTRY");
         }
     }
 

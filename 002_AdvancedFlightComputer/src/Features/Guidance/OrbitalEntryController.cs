@@ -432,8 +432,9 @@ internal static partial class OrbitalEntryController
     };
 
     // With the flip the entry ends where the bellyflop's fall can take the craft onto the site: its range to go inside
-    // the band the fall from the hand-over covers (HAND-OVER ALTITUDE and MACH, level), its pitch held from its
-    // least to its most (BELLYFLOP PITCH DOWN, belly first, BELLYFLOP PITCH UP), aimed at the band's middle.
+    // the band the fall from the hand-over (HAND-OVER ALTITUDE and MACH, level) covers between a dive at BELLYFLOP
+    // PITCH DOWN and belly first, aimed at the belly-first fall; the bellyflop stretches it pitching up, as the
+    // fall's path angle, which the level fall leaves out, shortens it.
     private static void BellyflopReach(Vehicle vehicle, Flight f)
     {
         var cfg = f.Config!;
@@ -448,13 +449,13 @@ internal static partial class OrbitalEntryController
         if (model is null) return;
         double height = cfg.HandoverAltitude + vehicle.Parent.MeanRadius - f.SiteRadius;
         double speed = cfg.HandoverMach * f.Model!.SpeedOfSound(cfg.HandoverAltitude);
-        var ranges = new[] { -bellyCfg.AngleMaxDeg, 0, Math.Max(bellyCfg.PitchUpMaxDeg, bellyCfg.AngleMaxDeg) }
-            .Select(a => BellyflopPlanner.FallRange(model, bellyCfg, height, speed, 0, a * Deg, a * Deg)).ToArray();
+        double Fall(double alphaDeg) => BellyflopPlanner.FallRange(model, bellyCfg, height, speed, 0, alphaDeg * Deg, alphaDeg * Deg);
+        double belly = Fall(0), dive = Fall(-bellyCfg.AngleMaxDeg);
         var bf = f.Entry.Bellyflop;
-        (bf.TerminalShortM, bf.TerminalLongM) = (ranges.Min(), ranges.Max());
+        (bf.TerminalShortM, bf.TerminalLongM) = (Math.Min(dive, belly), Math.Max(dive, belly));
         cfg.TerminalRangeShortM = bf.TerminalShortM;
         cfg.TerminalRangeLongM = bf.TerminalLongM;
-        cfg.TerminalRangeM = 0.5 * (bf.TerminalShortM + bf.TerminalLongM);
+        cfg.TerminalRangeM = belly;
     }
 
     // ENTRY: adopts the published plan, queues the next solve, tracks the plan's drag and hands over.

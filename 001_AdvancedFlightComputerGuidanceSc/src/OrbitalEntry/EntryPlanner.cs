@@ -260,13 +260,16 @@ public sealed partial class EntryPlanner
 		bool ok = maxDefect <= cfg.GateDefect && outside <= cfg.GateRangeM;
 		EntryPlan plan = Publish(dyn, cfg, e, x, u, floor, cosMin, ok, iter, maxDefect, rangeErr,
 			stopwatch.Elapsed.TotalMilliseconds, cold);
-		// A site nearer than the steepest bank reaches (that bank, held, flies past it) is reported
-		// first; then a defect failure ahead of any range failure, whose message depends on whether
-		// a band was configured.
+		// A site nearer than the steepest bank reaches (that bank, held, flies past it) or farther
+		// than the shallowest reaches (held, it falls short of it) is reported first; then a defect
+		// failure ahead of any range failure, whose message depends on whether a band was configured.
 		var steepest = new double[n, NX];
+		var shallowest = new double[n, NX];
 		if (!ok) ShootConstantBank(dyn, cfg, e, x0, Math.Min(cosMin, cosMax), new double[n], steepest);
+		if (!ok) ShootConstantBank(dyn, cfg, e, x0, Math.Max(cosMin, cosMax), new double[n], shallowest);
 		string why = ok ? ""
 			: steepest[n - 1, IS] < rShort ? "site too close: the steepest bank flies past it"
+			: shallowest[n - 1, IS] > rLong ? "site too far: the shallowest bank falls short of it"
 			: maxDefect > cfg.GateDefect ? $"defect {maxDefect:F3} over the gate"
 			: bandGiven ? $"ends {outside / 1000.0:F1} km outside bellyflop's reach"
 			: $"misses the target by {rangeErr / 1000.0:F1} km";

@@ -208,14 +208,17 @@ public class EntryTests
         Assert.InRange(result.Plan!.S[^1] * GameHost.Radius, -HostConfig.GateRangeM, HostConfig.GateRangeM);
     }
 
-    [Fact]
-    public void OrbitalEntry_Planner_RefusesASiteNearerThanTheSteepestBankReaches_AsTooClose()
+    [Theory]
+    // Level at 58 km and 3024 m/s (the top of a 30 x 58 km orbit), the steepest bank held flies some 600 km,
+    // the shallowest some 1600 km.
+    [InlineData(560_000, "site too close")]
+    [InlineData(2_500_000, "site too far")]
+    public void OrbitalEntry_Planner_RefusesASiteOutOfReach_AsTooCloseOrTooFar(double rangeM, string why)
     {
-        // Level at 58 km and 3024 m/s (the top of a 30 x 58 km orbit), the steepest bank held flies some 600 km.
         double rn = 1.058;
         var result = new EntryPlanner().Solve(HostModel, HostConfig, EntryDynamics.Energy(rn, 3_024 / HostModel.SpeedUnit),
-            [rn, 0, 560_000 / GameHost.Radius], null);
-        Assert.StartsWith("site too close", result.Why);
+            [rn, 0, rangeM / GameHost.Radius], null);
+        Assert.StartsWith(why, result.Why);
     }
 
     [Fact]

@@ -107,17 +107,20 @@ internal static partial class OrbitalEntryController
         var e = f.Entry;
         bool waiting = f.NoAir || e.Phase == Phase.Sweep || (e.Phase == Phase.Entry && e.Plan is null)
             || (e.Phase == Phase.Bellyflop && e.Bellyflop.Plan is null);
-        // The head's plan word, short; the status in full on the numbers row where it fits (its reason alone
-        // where only that fits), else on the row's card.
+        // The head's plan word, short; beside it on the numbers row the status, of a refusal its reason, where it
+        // fits (where only that fits, the reason's first words), else on the row's card.
         var word = e.StatusWarn ? PlanWords.NoPlan : waiting ? PlanWords.Planning : e.Phase == Phase.Hold ? default : PlanWords.OnPlan;
-        int colon = e.StatusWarn ? e.Status.IndexOf(": ", StringComparison.Ordinal) : -1;
-        HeadValue[] numbers = e.Status.Length > 0 ? [new HeadValue(e.Status, 0, colon > 0 ? e.Status[(colon + 2)..] : "")] : [];
+        string reason = e.StatusWarn ? After(e.Status) : e.Status;
+        HeadValue[] numbers = e.Status.Length > 0 ? [new HeadValue(reason, 0, reason.Length - After(reason).Length > 2 ? reason[..(reason.Length - After(reason).Length - 2)] : "")] : [];
         // The time to the deorbit burn while it waits on the flight plan, to the air while the craft coasts to it;
         // none once it is there.
         return e.AimStage is OrbitalEntryState.AimSteps.Check or OrbitalEntryState.AimSteps.Ready
             ? new ModeLiveReadout(e.AimDeparture - Universe.GetElapsedSeconds(), "BURN", numbers, waiting, word, HeightShown: true)
             : new ModeLiveReadout(e.PredictedStartS > 0 ? e.PredictedStartS : double.NaN, "TO AIR", numbers, waiting, word, HeightShown: true);
     }
+
+    // What follows a sentence's first colon; all of it without one.
+    private static string After(string text) => text.IndexOf(": ", StringComparison.Ordinal) is var at and > 0 ? text[(at + 2)..] : text;
 
     /// <summary>Starts the orbital entry: the belly-first sweep is queued; without air the mode stays inert with its reason.</summary>
     internal static void Commit(Vehicle vehicle, IParentBody body)

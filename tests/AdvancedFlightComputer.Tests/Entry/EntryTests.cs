@@ -106,12 +106,9 @@ public class EntryTests
         Assert.True(FlyUntil(vehicle, () => flight.Entry.Plan is not null, 60), flight.Entry.Status + " " + flight.Entry.LastRefusal);
         EntryPlan plan = flight.Entry.Plan!;
         Assert.Equal("ENTRY", GuidanceWindow.ReadMode(vehicle).Phase);
-        // The plan starts at the range to the site and ends, within its gate, where the bellyflop's fall from the
-        // hand-over reaches the site: some kilometres short of it.
-        var cfg = flight.Config!;
+        // The plan starts at the range to the site and ends on it, within its gate.
         Assert.InRange(plan.S[0] * plan.BodyRadius, 500_000, 620_000);
-        Assert.InRange(cfg.TerminalRangeShortM, 1_000, cfg.TerminalRangeLongM);
-        Assert.InRange(plan.S[^1] * plan.BodyRadius, cfg.TerminalRangeShortM - cfg.GateRangeM, cfg.TerminalRangeLongM + cfg.GateRangeM);
+        Assert.InRange(plan.S[^1] * plan.BodyRadius, -flight.Config!.GateRangeM, flight.Config.GateRangeM);
         Assert.True(double.IsFinite(flight.Last.BankDeg));
         // The plan flown is published as the entry's, in the site's frame: it starts some 600 km west and ends on the site.
         var published = PlannedTrajectories.Get(vehicle).Span;

@@ -353,7 +353,6 @@ internal static partial class OrbitalEntryController
         e.TablesReady = true;
         f.Model = Model(vehicle, f);
         f.Config = Config(state, f);
-        if (state.EntryFlip) BellyflopReach(vehicle, f);
         e.LiftToDrag = e.Trim.LiftToDragAt(e.Mach);
         if (e.BellyflopDirect)
         {
@@ -430,36 +429,9 @@ internal static partial class OrbitalEntryController
         CorridorWeight = s.OrbitalEntryCorridorWeight,
         CommandSmoothS = s.OrbitalEntrySmoothS,
         // The hand-over aims short of the site by the ground the fall after it covers: the retro
-        // burn's glide, or with the flip the bellyflop's reach (BellyflopReach).
+        // burn's glide, or nothing for bellyflop, which plans its own fall onto the site.
         TerminalRangeM = s.EntryFlip ? 0.0 : s.OrbitalEntryRetroAimShortKm * 1000,
     };
-
-    // With the flip the entry ends where the bellyflop's fall can take the craft onto the site: its range to go inside
-    // the band the fall from the hand-over (HAND-OVER ALTITUDE and MACH, level) covers between a dive at BELLYFLOP
-    // PITCH DOWN and belly first, aimed at the belly-first fall; the bellyflop stretches it pitching up, as the
-    // fall's path angle, which the level fall leaves out, shortens it.
-    private static void BellyflopReach(Vehicle vehicle, Flight f)
-    {
-        var cfg = f.Config!;
-        var state = f.State;
-        var bellyCfg = BellyflopExperiment.Apply(new BellyflopConfig
-        {
-            AngleMaxDeg = state.OrbitalEntryBellyflopAngleMaxDeg,
-            PitchUpMaxDeg = state.OrbitalEntryBellyflopPitchUpDeg,
-            BankMaxDeg = state.OrbitalEntryBellyflopBankMaxDeg,
-        });
-        var model = KsaBellyflopSetup.Build(vehicle, vehicle.Parent, f.Site, f.SiteRadius, f.Entry.Aero, double3.UnitX, 1.0, out _);
-        if (model is null) return;
-        double height = cfg.HandoverAltitude + vehicle.Parent.MeanRadius - f.SiteRadius;
-        double speed = cfg.HandoverMach * f.Model!.SpeedOfSound(cfg.HandoverAltitude);
-        double Fall(double alphaDeg) => BellyflopPlanner.FallRange(model, bellyCfg, height, speed, 0, alphaDeg * Deg, alphaDeg * Deg);
-        double belly = Fall(0), dive = Fall(-bellyCfg.AngleMaxDeg);
-        var bf = f.Entry.Bellyflop;
-        (bf.TerminalShortM, bf.TerminalLongM) = (Math.Min(dive, belly), Math.Max(dive, belly));
-        cfg.TerminalRangeShortM = bf.TerminalShortM;
-        cfg.TerminalRangeLongM = bf.TerminalLongM;
-        cfg.TerminalRangeM = belly;
-    }
 
     // ENTRY: adopts the published plan, queues the next solve, tracks the plan's drag and hands over.
     // False when the flight handed the craft over this tick.

@@ -31,7 +31,7 @@ using Phase = AdvancedFlightComputer.Features.Guidance.GuidanceWindow.OrbitalEnt
 namespace AdvancedFlightComputer.Features.Guidance;
 
 /// <summary>The ORBITAL ENTRY controller: sweep, entry, hold or bellyflop.</summary>
-internal static class OrbitalEntryController
+internal static partial class OrbitalEntryController
 {
     /// <summary>What the orbital entry commanded on one tick.</summary>
     internal readonly record struct Command(string Phase, double AlphaDeg, double BankDeg, double YawDeg, doubleQuat Attitude,
@@ -54,6 +54,9 @@ internal static class OrbitalEntryController
         public EntryConfig? Config;
         public BellyflopConfig? BellyConfig;
         public readonly EntryPlanner Planner = new();
+        /// <summary>From an orbit above the air: the deorbit burn's request, and the burn put on the flight plan.</summary>
+        public DeorbitRequest? AimRequest;
+        public Burn? AimBurn;
         public double3 PrevVelocityCci;
         public double PrevTime = double.NaN;
         public Command Last;
@@ -102,11 +105,22 @@ internal static class OrbitalEntryController
         if (!_flights.TryGetValue(vehicle, out var f))
             return new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), false);
         var e = f.Entry;
-        var word = e.Status.Length > 0 ? new PlanWord(e.Status, Warns: e.StatusWarn) : default;
         bool waiting = f.NoAir || e.Phase == Phase.Sweep || (e.Phase == Phase.Entry && e.Plan is null)
             || (e.Phase == Phase.Bellyflop && e.Bellyflop.Plan is null);
-        return new ModeLiveReadout(e.PredictedStartS, "TO AIR", Array.Empty<HeadValue>(), waiting, word, HeightShown: true);
+        // The head's plan word, short; beside it on the numbers row the status, of a refusal its reason, where it
+        // fits (where only that fits, the reason's first words), else on the row's card.
+        var word = e.StatusWarn ? PlanWords.NoPlan : waiting ? PlanWords.Planning : e.Phase == Phase.Hold ? default : PlanWords.OnPlan;
+        string reason = e.StatusWarn ? After(e.Status) : e.Status;
+        HeadValue[] numbers = e.Status.Length > 0 ? [new HeadValue(reason, 0, reason.Length - After(reason).Length > 2 ? reason[..(reason.Length - After(reason).Length - 2)] : "")] : [];
+        // The time to the deorbit burn while it waits on the flight plan, to the air while the craft coasts to it;
+        // none once it is there.
+        return e.AimStage is OrbitalEntryState.AimSteps.Check or OrbitalEntryState.AimSteps.Ready
+            ? new ModeLiveReadout(e.AimDeparture - Universe.GetElapsedSeconds(), "BURN", numbers, waiting, word, HeightShown: true)
+            : new ModeLiveReadout(e.PredictedStartS > 0 ? e.PredictedStartS : double.NaN, "TO AIR", numbers, waiting, word, HeightShown: true);
     }
+
+    // What follows a sentence's first colon; all of it without one.
+    private static string After(string text) => text.IndexOf(": ", StringComparison.Ordinal) is var at and > 0 ? text[(at + 2)..] : text;
 
     /// <summary>Starts the orbital entry: the belly-first sweep is queued; without air the mode stays inert with its reason.</summary>
     internal static void Commit(Vehicle vehicle, IParentBody body)
@@ -144,6 +158,7 @@ internal static class OrbitalEntryController
     internal static void Stop(Vehicle vehicle)
     {
         if (!_flights.Remove(vehicle, out var flight)) return;
+        DropAimedBurn(vehicle, flight);
         End(flight);
         PlannedTrajectoryPublisher.Withdraw(vehicle);
         AttitudeController.Release(vehicle);
@@ -234,6 +249,9 @@ internal static class OrbitalEntryController
             case Phase.Sweep:
                 Sweep(vehicle, f, speed, altitude);
                 HoldEntryAttitude(vehicle, f, vHat, up, 0.0);
+                break;
+            case Phase.Entry when e.AimStage != OrbitalEntryState.AimSteps.None:
+                Aim(vehicle, f, now);
                 break;
             case Phase.Entry:
                 if (!FlyEntry(vehicle, f, now, dt, r, v, up, speed, altitude)) return;
@@ -344,7 +362,9 @@ internal static class OrbitalEntryController
         else
         {
             e.Phase = Phase.Entry;
-            e.SetStatus("PLANNING THE ENTRY");
+            // From an orbit that stays above the air, the deorbit burn is aimed and flown first.
+            if (AboveTheAir(vehicle)) e.AimStage = OrbitalEntryState.AimSteps.Search;
+            e.SetStatus(AboveTheAir(vehicle) ? "AIMING THE DEORBIT BURN" : "PLANNING THE ENTRY");
         }
     }
 
@@ -624,6 +644,9 @@ internal static class OrbitalEntryController
         x[0] -= bf.AimOffsetLocal.X;
         x[1] -= bf.AimOffsetLocal.Y;
         var (alphaNow, betaNow, rollNow) = KsaBellyflopSetup.AnglesNow(vehicle, f.Site, model, f.BellyBody, x);
+        // The plan starts from the craft's bank held within BELLYFLOP BANK: pinned to a bank past it, the plan
+        // widened its limit to it and its first node, which the craft flies, followed the craft's drift.
+        betaNow = Math.Clamp(betaNow, -cfg.BankMaxDeg * Deg, cfg.BankMaxDeg * Deg);
         var planner = bf.Planner;
         var warm = bf.Warm;
         bf.Worker.TryRun(bf, _ =>

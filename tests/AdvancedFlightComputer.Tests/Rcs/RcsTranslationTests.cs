@@ -129,8 +129,9 @@ public class RcsTranslationTests
         Assert.Equal(mass * (1 - Math.Exp(-5.0 / 700)), est.HoldPropellantKg, 1e-6);
         Assert.Equal(est.HoldPropellantKg / (200 / 700.0), est.HoldDurationSec, 1e-6);
         Assert.Equal("+X", RcsExecutor.AxisName(est.AlignAxis));
-        Assert.Equal(mass * (1 - Math.Exp(-5.0 / 1000)), est.AlignTotalPropellantKg, 1e-6);
-        Assert.Equal(est.AlignTotalPropellantKg / (400 / 1000.0), est.AlignDurationSec, 1e-6);
+        // ALIGN: the burn on the +X pair, and the turn of 90 degrees onto it.
+        Assert.InRange(est.AlignTotalPropellantKg - mass * (1 - Math.Exp(-5.0 / 1000)), 0.05, 0.5);
+        Assert.Equal(5.0 * mass / 400, est.AlignDurationSec, 0.1);
         Assert.Equal(est.HoldPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Hold));
         Assert.Equal(est.AlignTotalPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Align));
         RcsStop.Cancel(vehicle);
@@ -266,8 +267,9 @@ public class RcsTranslationTests
 
         vehicle.SetEnum(FlightComputerBurnMode.Auto);
         UntilFiring(vehicle);
-        // FREE: the burn lies 0.7 degrees off body +Y, so HOLD pushes on two pairs and ALIGN is cheaper.
-        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, ALIGN +X, MIN FUEL"));
+        // FREE: the burn lies 0.7 degrees off body +Y; HOLD pushes on two pairs, a hair dearer than
+        // ALIGN's burn on the +X pair, but not than that burn and the 89-degree turn onto +X.
+        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, HOLD, MIN FUEL"));
         RcsStop.Cancel(vehicle);
     }
 }

@@ -701,7 +701,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         /// each part's mass (dry and its tanks' propellant) at its origin; floored at one square
         /// metre times the mass so a point-like craft still turns at a finite rate.
         /// </summary>
-        private static void Inertias(Vehicle vehicle, double3 mx, double3 my, double3 mz,
+        internal static void Inertias(Vehicle vehicle, double3 mx, double3 my, double3 mz,
             out double ixx, out double iyy, out double izz)
         {
             var comF = vehicle.CenterOfMassAsmbF;
@@ -744,7 +744,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         // square root that arrests on the share of the axis's authority (never
         // below the floor), so the two branches meet rather than cross; the cap
         // bounds both.
-        private static double3 SqrtCapture(double3 theta, double k, double cap, double accel)
+        internal static double3 SqrtCapture(double3 theta, double k, double cap, double accel)
         {
             // Works on the error's magnitude and returns the shaped rate along the same direction
             // as theta.

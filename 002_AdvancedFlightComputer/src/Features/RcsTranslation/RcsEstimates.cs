@@ -1,7 +1,8 @@
 /*
  * What an RCS burn would cost: the propellant and time with the attitude held (the thrusters push
  * along the burn from wherever the craft points) and with the craft aligned so its strongest
- * thruster axis faces the burn. A default value is not valid and feasible in neither way.
+ * thruster axis faces the burn (the turn onto it and the burn). A default value is not valid and
+ * feasible in neither way.
  */
 namespace AdvancedFlightComputer.Features.RcsTranslation;
 

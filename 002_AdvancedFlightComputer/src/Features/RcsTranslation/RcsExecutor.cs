@@ -13,7 +13,8 @@
  * The probe measures each active thruster block's force, torque and flow; the allocator (the LP by
  * default) finds the duties that give the most force along a direction with no torque at the least
  * flow. The estimates follow from that force and flow by the rocket equation, for the attitude held
- * (Hold) and for the thruster axis that flies the burn cheapest turned onto it (Align).
+ * (Hold) and for the thruster axis that flies the burn cheapest turned onto it (Align), with the
+ * propellant of that turn.
  */
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Guidance;
@@ -194,18 +195,24 @@ internal static class RcsExecutor
     // is flown where the craft points.
     private static bool Turning(Vehicle vehicle, int axis, double3 burn)
     {
-        double3 dir = double3.Normalize(burn), on = Double3Ex.Transform(Axes[axis], vehicle.Attitude);
-        double angle = Math.Acos(Math.Clamp(double3.Dot(on, dir), -1, 1));
+        double3 about = TurnAxis(Double3Ex.Transform(Axes[axis], vehicle.Attitude), double3.Normalize(burn), out double angle);
         if (angle <= AlignToleranceDeg * Math.PI / 180)
         {
             AttitudeController.Release(vehicle);
             return false;
         }
-        double3 about = double3.Cross(on, dir);
-        if (about.Length() < 1e-9) about = double3.Cross(on, Math.Abs(on.X) < 0.9 ? double3.UnitX : new double3(0, 1, 0));
-        doubleQuat turn = doubleQuat.CreateFromAxisAngle(double3.Normalize(about), angle);
+        doubleQuat turn = doubleQuat.CreateFromAxisAngle(about, angle);
         AttitudeController.Steer(vehicle, doubleQuat.Concatenate(vehicle.Attitude, turn), double3.Zero, AttitudeController.Settings.Default);
         return true;
+    }
+
+    // The unit axis of the shortest turn that puts the unit vector on onto the unit vector dir, and its angle (rad).
+    private static double3 TurnAxis(double3 on, double3 dir, out double angle)
+    {
+        angle = Math.Acos(Math.Clamp(double3.Dot(on, dir), -1, 1));
+        double3 about = double3.Cross(on, dir);
+        if (about.Length() < 1e-9) about = double3.Cross(on, Math.Abs(on.X) < 0.9 ? double3.UnitX : new double3(0, 1, 0));
+        return double3.Normalize(about);
     }
 
     // The to-go (body frame) less its parts along axes no thruster pushes along, when those parts are
@@ -413,7 +420,43 @@ internal static class RcsExecutor
         }
         est.AlignFeasible = best >= 0;
         est.AlignAxis = Math.Max(best, 0);
+        if (!est.AlignFeasible) return est;
+        // Its total counts the turn that puts the axis on the burn from where the craft points now:
+        // the jets that start and stop it, and the burn then flies what their pushes leave of it.
+        double3 about = TurnAxis(Axes[best], dirBody, out double angle);
+        TurnRate(vehicle, about, angle, out double turnKg, out double3 startNs, out double3 stopNs);
+        doubleQuat aligned = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(about, angle), vehicle.Attitude);
+        double3 left = dvCci - (Double3Ex.Transform(startNs, vehicle.Attitude) + Double3Ex.Transform(stopNs, aligned)) / mass;
+        double force = Allocate(in probe, double3.Normalize(Flyable(in probe, Double3Ex.Transform(left, doubleQuat.Inverse(aligned)))),
+            RcsAllocator.Lp, new double[probe.Modules.Length], out double flow);
+        if (force > 0 && flow > 0)
+        {
+            est.AlignTotalPropellantKg = Propellant(mass, left.Length(), force, flow);
+            est.AlignDurationSec = est.AlignTotalPropellantKg / flow;
+        }
+        est.AlignTotalPropellantKg += turnKg;
         return est;
+    }
+
+    // ALIGN's turn through angle (rad) about the unit body axis about: the rate it is flown at
+    // (rad/s), the attitude controller's capture at that angle on the jets' torque about the axis
+    // (the weaker way); the propellant of spinning up to that rate and stopping again (kg), and
+    // the impulse (body frame, N s) the jets push the craft with to start it and to stop it.
+    private static double TurnRate(Vehicle vehicle, double3 about, double angle, out double kg, out double3 startNs, out double3 stopNs)
+    {
+        double3 side = double3.Normalize(double3.Cross(about, Math.Abs(about.X) < 0.9 ? double3.UnitX : new double3(0, 1, 0)));
+        double3 third = double3.Cross(about, side);
+        RcsTorqueAllocator? jets = KsaRcsTorqueControl.Measure(vehicle, about, side, third, out _);
+        RcsTorqueAllocator.AxisAuthority up = jets?.Characterise(0, 1) ?? default, down = jets?.Characterise(0, -1) ?? default;
+        AttitudeController.Inertias(vehicle, about, side, third, out double inertia, out _, out _);
+        var settings = AttitudeController.Settings.Default;
+        double rate = AttitudeController.SqrtCapture(new double3(angle, 0, 0), settings.BandwidthRadS / (2 * settings.Damping),
+            settings.CaptureRateDegS * Math.PI / 180, Math.Min(up.MaxTorqueNm, down.MaxTorqueNm) / inertia).X;
+        double momentum = inertia * rate;
+        kg = momentum * (up.FlowPerNm + down.FlowPerNm);
+        startNs = momentum * (up.ForcePerNmX * about + up.ForcePerNmY * side + up.ForcePerNmZ * third);
+        stopNs = momentum * (down.ForcePerNmX * about + down.ForcePerNmY * side + down.ForcePerNmZ * third);
+        return rate;
     }
 
     // The rocket equation at the allocation's effective exhaust velocity (force over flow).

@@ -15,8 +15,9 @@ public class RcsTranslationTests
     private const double Altitude = 200_000;
 
     // A 500 kg probe with an RCS tank and thruster pairs pushing each way along each axis; each pair
-    // sits either side of the origin so it gives no torque. forceX/veX rate the +X pair.
-    internal static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false)
+    // sits either side of the origin so it gives no torque. forceX/veX rate the +X pair; a ballast
+    // part 20 m behind makes the jets turn the craft slowly and push it as they turn it.
+    internal static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false, double ballast = 0)
     {
         var probe = new Part(id + "-probe", 500);
         probe.Add(new Control());
@@ -36,6 +37,7 @@ public class RcsTranslationTests
                 Block(new(-1, 0, 0), new(0, 0, sign), 100, 700);
             }
         }
+        if (ballast > 0) probe.Attach(new Part(id + "-ballast", ballast) { PositionParentAsmb = new double3(-20, 0, 0) });
         var vehicle = new Vehicle(id, host.Body, new PartTree(probe));
         Universe.CurrentSystem!.All.Add(vehicle);
         double r = GameHost.Radius + Altitude;
@@ -186,6 +188,36 @@ public class RcsTranslationTests
         Assert.False(exec.IsActive);
         Assert.True((vehicle.VelocityCci - coast.VelocityCci - target).Length() < RcsExecutor.ToleranceMs + 0.02);
         Assert.Equal(default, AttitudeController.Last(vehicle));
+    }
+
+    [Fact]
+    public void FreeFliesAlignOnThePropellantItsEstimateCountsForTheTurnAndTheBurn()
+    {
+        using var host = new GameHost();
+        // The burn lies along body +Y; the jets turn the ballasted craft slowly and push it across the burn as they do.
+        var vehicle = Craft(host, "rcs-free", forceX: 200, veX: 1000, ballast: 2000);
+        Program.ControlledVehicle = vehicle;
+        Plan(vehicle, 1, 1.0);
+        double3 line = double3.Normalize(vehicle.FlightComputer.Burn!.DeltaVTargetCci);
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -Math.PI / 2), Vehicle.PointingAlong(line));
+        double before = Propellant(vehicle);
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        Assert.Equal(RcsAttitudeStrategy.Align, exec.ResolvedStrategy);
+        double estimate = exec.Estimates.AlignTotalPropellantKg, past = 0;
+        bool reached = false;
+        for (int i = 0; i < 3000 && exec.IsActive; i++)
+        {
+            Program.RunFrame(Dt);
+            double off = Math.Acos(Math.Clamp(double3.Dot(Double3Ex.Transform(double3.UnitX, vehicle.Attitude), line), -1, 1)) * 180 / Math.PI;
+            reached |= off <= RcsExecutor.AlignToleranceDeg;
+            if (reached) past = Math.Max(past, off);
+        }
+        Assert.False(exec.IsActive);
+        // The turn stops on the burn's line rather than swinging past it and back.
+        Assert.True(past < 2 * RcsExecutor.AlignToleranceDeg);
+        Assert.Equal(estimate, before - Propellant(vehicle), estimate * 0.05);
     }
 
     [Fact]

@@ -190,7 +190,8 @@ internal static class RcsExecutor
     }
 
     // ALIGN: until the body axis lies on the burn (within AlignToleranceDeg) the attitude controller
-    // turns the craft the shortest way and nothing pushes; aligned, the controller lets go of the jets.
+    // turns the craft the shortest way, no faster than the jets can stop it in the angle left (see
+    // TurnRate), and nothing pushes; aligned, the controller lets go of the jets.
     // The line is the burn's whole delta-v: the turn's jets push too, and the to-go they set off it
     // is flown where the craft points.
     private static bool Turning(Vehicle vehicle, int axis, double3 burn)
@@ -202,7 +203,9 @@ internal static class RcsExecutor
             return false;
         }
         doubleQuat turn = doubleQuat.CreateFromAxisAngle(about, angle);
-        AttitudeController.Steer(vehicle, doubleQuat.Concatenate(vehicle.Attitude, turn), double3.Zero, AttitudeController.Settings.Default);
+        double rate = TurnRate(vehicle, Double3Ex.Transform(about, doubleQuat.Inverse(vehicle.Attitude)), angle, out _, out _, out _);
+        AttitudeController.Steer(vehicle, doubleQuat.Concatenate(vehicle.Attitude, turn), double3.Zero,
+            AttitudeController.Settings.Default with { CaptureRateDegS = rate * 180 / Math.PI });
         return true;
     }
 

@@ -15,8 +15,9 @@ public class RcsTranslationTests
     private const double Altitude = 200_000;
 
     // A 500 kg probe with an RCS tank and thruster pairs pushing each way along each axis; each pair
-    // sits either side of the origin so it gives no torque. forceX/veX rate the +X pair.
-    internal static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false)
+    // sits either side of the origin so it gives no torque. forceX/veX rate the +X pair; a ballast
+    // part 20 m behind makes the jets turn the craft slowly and push it as they turn it.
+    internal static Vehicle Craft(GameHost host, string id, bool thrusters = true, double forceX = 100, double veX = 700, bool lone = false, double ballast = 0)
     {
         var probe = new Part(id + "-probe", 500);
         probe.Add(new Control());
@@ -36,6 +37,7 @@ public class RcsTranslationTests
                 Block(new(-1, 0, 0), new(0, 0, sign), 100, 700);
             }
         }
+        if (ballast > 0) probe.Attach(new Part(id + "-ballast", ballast) { PositionParentAsmb = new double3(-20, 0, 0) });
         var vehicle = new Vehicle(id, host.Body, new PartTree(probe));
         Universe.CurrentSystem!.All.Add(vehicle);
         double r = GameHost.Radius + Altitude;
@@ -129,8 +131,9 @@ public class RcsTranslationTests
         Assert.Equal(mass * (1 - Math.Exp(-5.0 / 700)), est.HoldPropellantKg, 1e-6);
         Assert.Equal(est.HoldPropellantKg / (200 / 700.0), est.HoldDurationSec, 1e-6);
         Assert.Equal("+X", RcsExecutor.AxisName(est.AlignAxis));
-        Assert.Equal(mass * (1 - Math.Exp(-5.0 / 1000)), est.AlignTotalPropellantKg, 1e-6);
-        Assert.Equal(est.AlignTotalPropellantKg / (400 / 1000.0), est.AlignDurationSec, 1e-6);
+        // ALIGN: the burn on the +X pair, and the turn of 90 degrees onto it.
+        Assert.InRange(est.AlignTotalPropellantKg - mass * (1 - Math.Exp(-5.0 / 1000)), 0.05, 0.5);
+        Assert.Equal(5.0 * mass / 400, est.AlignDurationSec, 0.1);
         Assert.Equal(est.HoldPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Hold));
         Assert.Equal(est.AlignTotalPropellantKg, est.RequiredPropellantKg(RcsAttitudeStrategy.Align));
         RcsStop.Cancel(vehicle);
@@ -185,6 +188,36 @@ public class RcsTranslationTests
         Assert.False(exec.IsActive);
         Assert.True((vehicle.VelocityCci - coast.VelocityCci - target).Length() < RcsExecutor.ToleranceMs + 0.02);
         Assert.Equal(default, AttitudeController.Last(vehicle));
+    }
+
+    [Fact]
+    public void FreeFliesAlignOnThePropellantItsEstimateCountsForTheTurnAndTheBurn()
+    {
+        using var host = new GameHost();
+        // The burn lies along body +Y; the jets turn the ballasted craft slowly and push it across the burn as they do.
+        var vehicle = Craft(host, "rcs-free", forceX: 200, veX: 1000, ballast: 2000);
+        Program.ControlledVehicle = vehicle;
+        Plan(vehicle, 1, 1.0);
+        double3 line = double3.Normalize(vehicle.FlightComputer.Burn!.DeltaVTargetCci);
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(new double3(0, 0, 1), -Math.PI / 2), Vehicle.PointingAlong(line));
+        double before = Propellant(vehicle);
+
+        vehicle.SetEnum(FlightComputerBurnMode.Auto);
+        RcsExecRegistry.TryGet(vehicle.Id, out RcsExecution exec);
+        Assert.Equal(RcsAttitudeStrategy.Align, exec.ResolvedStrategy);
+        double estimate = exec.Estimates.AlignTotalPropellantKg, past = 0;
+        bool reached = false;
+        for (int i = 0; i < 3000 && exec.IsActive; i++)
+        {
+            Program.RunFrame(Dt);
+            double off = Math.Acos(Math.Clamp(double3.Dot(Double3Ex.Transform(double3.UnitX, vehicle.Attitude), line), -1, 1)) * 180 / Math.PI;
+            reached |= off <= RcsExecutor.AlignToleranceDeg;
+            if (reached) past = Math.Max(past, off);
+        }
+        Assert.False(exec.IsActive);
+        // The turn stops on the burn's line rather than swinging past it and back.
+        Assert.True(past < 2 * RcsExecutor.AlignToleranceDeg);
+        Assert.Equal(estimate, before - Propellant(vehicle), estimate * 0.05);
     }
 
     [Fact]
@@ -266,8 +299,9 @@ public class RcsTranslationTests
 
         vehicle.SetEnum(FlightComputerBurnMode.Auto);
         UntilFiring(vehicle);
-        // FREE: the burn lies 0.7 degrees off body +Y, so HOLD pushes on two pairs and ALIGN is cheaper.
-        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, ALIGN +X, MIN FUEL"));
+        // FREE: the burn lies 0.7 degrees off body +Y; HOLD pushes on two pairs, a hair dearer than
+        // ALIGN's burn on the +X pair, but not than that burn and the 89-degree turn onto +X.
+        Assert.Contains(host.Frame(), l => l.StartsWith("RCS ") && l.EndsWith("/ 2.00 m/s, HOLD, MIN FUEL"));
         RcsStop.Cancel(vehicle);
     }
 }

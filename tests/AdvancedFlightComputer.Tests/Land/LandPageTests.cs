@@ -104,6 +104,27 @@ public class LandPageTests
             ConsolePages.ModeIdFor(ConsolePage.Land, LandWay.FromHere, GuidanceWindow.LandSolverRoute, AscentChoice.CatsUpfg));
     }
 
+    [Fact]
+    public void OnAnAirlessBody_TheGfoldRowClick_PicksGfoldForLandNow()
+    {
+        using var host = new GameHost();
+        var moon = new Celestial("Airless", 1.62 * 200_000.0 * 200_000.0 / Celestial.G, 200_000, 0);
+        Universe.CurrentSystem!.All.Add(moon);
+        var lander = new Vehicle("LANDER", moon, new PartTree(new Part("probe", 300)));
+        Universe.CurrentSystem.All.Add(lander);
+        lander.PlaceInFlight(Universe.GetElapsedTime(), new double3(202_500, 0, 0), double3.Zero);
+        DrawLand(host, LandWay.FromHere, lander);
+        Assert.Contains(LandSolvers.How(LandSolver.Gfold), ImGuiHost.Lines.Select(l => l.Trim()));
+        Assert.Equal(LandSolver.Touchdown, GuidanceWindow.LandSolverRoute);
+
+        ImGuiHost.Press(LandSolvers.How(LandSolver.Gfold));
+        DrawLand(host, LandWay.FromHere, lander);
+
+        Assert.Equal(LandSolver.Gfold, GuidanceWindow.LandSolverRoute);
+        Assert.Equal(GuidanceModeId.GfoldHere,
+            ConsolePages.ModeIdFor(ConsolePage.Land, LandWay.FromHere, GuidanceWindow.LandSolverRoute, AscentChoice.CatsUpfg));
+    }
+
     [Theory]
     [InlineData("Boostback", true)]  // in orbit: deorbit first
     [InlineData("Hover", true)]

@@ -484,9 +484,9 @@ internal static class LandSolvers
     public static LandSolver Shown(LandSolver chosen, bool gfoldFlies)
         => chosen == LandSolver.Gfold && !gfoldFlies ? LandSolver.Touchdown : chosen;
 
-    /// <summary>A method row click onto the land page's settings: RETRO BURN keeps <paramref name="useTouchdown"/>, any other pick clears RETRO BURN and sets TOUCHDOWN.</summary>
+    /// <summary>A method row click onto the land page's settings: RETRO BURN keeps <paramref name="useTouchdown"/>, TOUCHDOWN clears RETRO BURN and sets TOUCHDOWN, G-FOLD (the row left once both are clear) clears both.</summary>
     public static (bool UseEntry, bool UseTouchdown) Apply(LandSolver picked, bool useTouchdown)
-        => picked == LandSolver.Entry ? (true, useTouchdown) : (false, true);
+        => picked == LandSolver.Entry ? (true, useTouchdown) : (false, picked == LandSolver.Touchdown);
 
     /// <summary>Whether a row is held while a deorbit flies: every row but RETRO BURN.</summary>
     public static bool LockedByDeorbit(LandSolver solver) => solver != LandSolver.Entry;

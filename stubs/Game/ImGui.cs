@@ -2,7 +2,9 @@
 // rendered. Every frame's drawn text, menus, buttons and items are recorded in order (ImGuiHost.Lines)
 // so a run can print them, and a press is a queued label: Button, MenuItem, Selectable and Checkbox
 // return true once when their label (the text before "##"; a control with none answers to its id
-// after the "##") is next in the queue; BeginMenu, tree nodes and headers open when their label is
+// after the "##") is next in the queue, or that label after the ids pushed around it ("<id>/<label>", the
+// innermost ids enough: controls that share a label are told apart by the ID stack, as the game does;
+// a button whose label another button of the frame shares is printed with that press); BeginMenu, tree nodes and headers open when their label is
 // next in the queue or was pressed before. An invisible button is pressed by its label too, by its
 // whole id, or by the text last drawn on it (its visible label). Typing into a field is a queued
 // "<label>=<text or number>", taken by text, float and double fields alike. Layout is
@@ -24,6 +26,10 @@ public static class ImGuiHost
     // The text last drawn on each invisible button (its visible label), by id, and the button whose text comes next.
     private static readonly Dictionary<string, string> _shownOn = new(StringComparer.Ordinal);
     internal static string? LastInvisible;
+    // The ids pushed now (PushID), outermost first, and each button drawn: its line, label and, under a
+    // pushed id, the press that names it by the innermost one.
+    private static readonly List<string> _ids = new();
+    private static readonly List<(int Line, string Label, string? Scoped)> _buttons = new();
     internal static bool InMenuBar;
     internal static int Depth;
     internal static int DisabledDepth;
@@ -32,8 +38,16 @@ public static class ImGuiHost
     /// The lines drawn since the last <see cref="NewFrame"/>, indented by nesting: the main menu bar
     /// first (every BeginMainMenuBar of the frame appends to the one bar), then the rest in order.
     /// </summary>
-    public static IReadOnlyList<string> Lines =>
-        (_barLines.Count > 0 ? new[] { "[menu bar]" }.Concat(_barLines) : []).Concat(_lines).ToList();
+    public static IReadOnlyList<string> Lines
+    {
+        get
+        {
+            var lines = new List<string>(_lines);
+            foreach (var b in _buttons)
+                if (b.Scoped is { } press && _buttons.Count(o => o.Label == b.Label) > 1) lines[b.Line] += $"  ({press})";
+            return (_barLines.Count > 0 ? new[] { "[menu bar]" }.Concat(_barLines) : []).Concat(lines).ToList();
+        }
+    }
 
     /// <summary>Labels pressed this session, in order.</summary>
     public static List<string> Pressed { get; } = new();
@@ -56,6 +70,8 @@ public static class ImGuiHost
         ImGui.ResetLayout();
         _lines.Clear();
         _barLines.Clear();
+        _ids.Clear();
+        _buttons.Clear();
         InMenuBar = false;
         LastInvisible = null;
         Depth = 0;
@@ -80,6 +96,29 @@ public static class ImGuiHost
     }
 
     internal static void Record(string text) => (InMenuBar ? _barLines : _lines).Add(new string(' ', 2 * Depth) + text);
+
+    internal static void PushId(string id) => _ids.Add(id);
+
+    internal static void PopId() { if (_ids.Count > 0) _ids.RemoveAt(_ids.Count - 1); }
+
+    /// <summary>A button's line, kept with its label and the press that names it by the innermost pushed id.</summary>
+    internal static void RecordButton(string text, string label)
+    {
+        if (!InMenuBar) _buttons.Add((_lines.Count, label, _ids.Count > 0 ? _ids[^1] + "/" + label : null));
+        Record(text);
+    }
+
+    // Whether a press names the control of this label: the label alone, or after the ids pushed around it.
+    private static bool Names(string press, string label)
+    {
+        string path = label;
+        for (int i = _ids.Count; ; i--)
+        {
+            if (press == path) return true;
+            if (i == 0) return false;
+            path = _ids[i - 1] + "/" + path;
+        }
+    }
 
     /// <summary>Text on the draw list: recorded, and the visible label of the invisible button just claimed, if any.</summary>
     internal static void RecordDrawn(string text)
@@ -106,7 +145,7 @@ public static class ImGuiHost
     internal static bool TakePress(string id)
     {
         string label = InvisibleLabel(id);
-        if (DisabledDepth > 0 || _queue.Count == 0 || _queue.Peek() != label) return false;
+        if (DisabledDepth > 0 || _queue.Count == 0 || !Names(_queue.Peek(), label)) return false;
         _queue.Dequeue();
         Pressed.Add(label);
         return true;
@@ -165,7 +204,7 @@ public static class ImGuiHost
     {
         string label = _queue.Count > 0 ? _queue.Peek() : "";
         if (DisabledDepth > 0 || _queue.Count == 0
-            || (label != InvisibleLabel(id) && label != id && _shownOn.GetValueOrDefault(id) != label)) return false;
+            || (!Names(label, InvisibleLabel(id)) && label != id && _shownOn.GetValueOrDefault(id) != label)) return false;
         _queue.Dequeue();
         Pressed.Add(label);
         return true;
@@ -281,7 +320,7 @@ public static class ImGui
     public static bool Button(string label)
     {
         bool pressed = ImGuiHost.TakePress(label);
-        ImGuiHost.Record($"[button] {ImGuiHost.LabelOf(label)}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{Mark(pressed)}");
+        ImGuiHost.RecordButton($"[button] {ImGuiHost.LabelOf(label)}{(ImGuiHost.DisabledDepth > 0 ? " (disabled)" : "")}{Mark(pressed)}", ImGuiHost.LabelOf(label));
         return pressed;
     }
 
@@ -318,8 +357,8 @@ public static class ImGui
     public static void Spacing() { }
     public static void SameLine() { }
     public static void SameLine(float offset, float spacing) { }
-    public static void PushID(string id) { }
-    public static void PopID() { }
+    public static void PushID(string id) => ImGuiHost.PushId(id);
+    public static void PopID() => ImGuiHost.PopId();
 
     public static void BeginDisabled(bool disabled = true)
     {

@@ -70,6 +70,23 @@ public class TargetsTests
     }
 
     [Fact]
+    public void TheWindowsCatchRowSet_IsPressedByItsIdBesideThePadsSet()
+    {
+        using var host = new GameHost(loadMod: false);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "AfcLandingSites.toml"), Path.Combine(host.Documents, "AfcLandingSites.toml"));
+        File.WriteAllLines(Path.Combine(host.Documents, "AfcCatchPoints.toml"),
+            ["format = 1", "[[catch]]", "part = \"probe\"", "name = \"Arm\"", "pointX = 0", "pointY = 0", "pointZ = 0"]);
+        host.Load();
+        host.Orbit(100_000);
+        AdvancedFlightComputer.Features.Ui.Console.TargetsWindow.Shown = true; // AFC menu > TARGETS
+        string set = host.Frame().Select(l => l.Trim()).Single(l => l.StartsWith("[button] SET  (catch"));
+
+        host.Frame(set[(set.IndexOf('(') + 1)..^1]);
+
+        Assert.True(GuidanceWindow.AimsAtCatch(host.Vehicle));
+    }
+
+    [Fact]
     public void SetWithoutACraftOrOffItsBodyChangesNothingAndSaysWhy()
     {
         using var host = new GameHost();

@@ -41,24 +41,33 @@ public class LandNowTests
         LandingGuidanceController.FrameAt(vehicle.Parent, 0, 0).ToEnu(vehicle.PositionCci);
 
     [Fact]
-    public void Hover_HoldsItsHeight_WhileANudgeMovesIt()
+    public void Hover_SinksAlongItsSettingsToTheGround_ANudgeDriftingItWithinMaxTilt()
     {
         using var host = Hovering(100);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.TermMaxDescRate, state.TermNudgeStep, state.TermKpL, state.TermMaxTiltDeg) = (3, 1, 1, 2);
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.Hover, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         Assert.Equal("HOVER", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
 
-        Fly(20);
-        Assert.InRange(Enu(host.Vehicle).Z, 99, 101);
-        Assert.InRange(LandingGuidanceController.FlightOf(host.Vehicle)!.Last.Throttle, 0.05, 0.95);
+        Fly(10);
+        double3 up = double3.Normalize(host.Vehicle.PositionCci);
+        Assert.InRange(double3.Dot(host.Vehicle.VelocityCci, up), -3.1, -2.9);   // MAX DESCENT RATE
 
-        VehicleAutopilotState.For(host.Vehicle).TermNudgeStep = 2;
-        Assert.True(LandingGuidanceController.Nudge(host.Vehicle, east: 5, north: 0, up: 0));
-        double lowest = double.PositiveInfinity;
-        for (int i = 0; i < 30; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
-        var at = Enu(host.Vehicle);
-        Assert.InRange(at.X, 9, 11);
-        Assert.InRange(at.Y, -0.5, 0.5);
-        Assert.InRange(lowest, 98, 101);
+        Assert.True(LandingGuidanceController.Nudge(host.Vehicle, east: 2, north: 0, up: 0));
+        double tilt = 0;
+        for (int i = 0; i < 200; i++) { Fly(Dt); tilt = Math.Max(tilt, Math.Acos(double3.Dot(flight.Last.DirectionCci, up)) * 180 / Math.PI); }
+        Assert.InRange(tilt, 1.5, 2.01);                                            // LATERAL KP 1 asks more than MAX TILT gives
+        Fly(10);
+        var frame = LandingGuidanceController.FrameAt(host.Body, 0, 0);
+        var v = frame.VectorToEnu(host.Vehicle.VelocityCci);
+        Assert.InRange(v.X, 1.9, 2.1);                                              // the drift settles on the nudge
+        Assert.InRange(v.Y, -0.1, 0.1);
+
+        Fly(60);
+        Assert.Equal(Phase.Done, flight.Phase);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
+        Assert.Equal(0f, host.Vehicle.Throttle);
     }
 
     [Fact]
@@ -130,7 +139,7 @@ public class LandNowTests
         using var host = Hovering(60, eastM: -30);
         LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        Fly(25);
+        Fly(90);
         Assert.Equal("TOUCHDOWN", GuidanceWindow.ReadMode(host.Vehicle).Phase);
         var before = Enu(host.Vehicle);
         Assert.InRange(Math.Sqrt(before.X * before.X + before.Y * before.Y), 0, 2);
@@ -141,7 +150,7 @@ public class LandNowTests
         var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
         Assert.False(ExternalContact.IsWaveOff(host.Vehicle));   // the report is used up
         double lowest = double.PositiveInfinity;
-        for (int i = 0; i < 60; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
+        for (int i = 0; i < 150; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
         Assert.Equal("WAVE-OFF DIVERT", GuidanceWindow.ReadMode(host.Vehicle).Phase);
         Assert.InRange(lowest, before.Z - 1, double.PositiveInfinity);
         var after = Enu(host.Vehicle);
@@ -151,12 +160,37 @@ public class LandNowTests
     }
 
     [Fact]
+    public void Catch_FromAbove_ComesDownOntoThePointNoFasterThanTheSinkCurve_AndEndsOnTheGround()
+    {
+        using var host = Hovering(400);
+        var arm = TowerArm(host);
+        arm.AltitudeM = 1;
+        LandingGuidanceController.SetCatch(host.Vehicle, arm);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        double3 up = double3.Normalize(host.Vehicle.PositionCci);
+        double lowestThrustUp = 1, fastestDown = 0;
+        for (int i = 0; i < 4000 && flight.Phase != Phase.Done; i++)
+        {
+            Fly(Dt);
+            if (flight.Last.Throttle > 0) lowestThrustUp = Math.Min(lowestThrustUp, double3.Dot(flight.Last.DirectionCci, up));
+            fastestDown = Math.Max(fastestDown, -double3.Dot(host.Vehicle.VelocityCci, up));
+        }
+        Assert.InRange(lowestThrustUp, 0.99, 1);
+        Assert.InRange(fastestDown, 0, VehicleAutopilotState.For(host.Vehicle).TermMaxDescRate + 0.5);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+        var down = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 2);
+    }
+
+    [Fact]
     public void Catch_HeldByTheCatcher_EndsAndLetsGo()
     {
         using var host = Hovering(60, eastM: -30);
         LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        Fly(25);
+        Fly(90);
         ExternalContact.Report(host.Vehicle, ExternalContact.Held, 2);
         Fly(Dt);
         Assert.Equal(LandingGuidanceController.Phase.Done, LandingGuidanceController.FlightOf(host.Vehicle)!.Phase);

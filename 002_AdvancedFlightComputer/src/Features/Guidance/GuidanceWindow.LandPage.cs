@@ -149,7 +149,7 @@ internal static partial class GuidanceWindow
         if (way != LandWay.Hover || LandingGuidanceController.FlightOf(vehicle) is not { Phase: LandingGuidanceController.Phase.Hover } hover)
             return;
         double3 aim = hover.HoverAim;
-        ConsoleUi.Readout("AIM", string.Create(Fmt.Inv, $"E {aim.X:F0}  N {aim.Y:F0}  UP {aim.Z:F0} m"));
+        ConsoleUi.Readout("AIM", string.Create(Fmt.Inv, $"E {aim.X:F1}  N {aim.Y:F1}  UP {aim.Z:F1} m/s"));
         Nudge(vehicle, "N", PageText.NudgeNorth, 0, 1, 0);
         Nudge(vehicle, "S", PageText.NudgeSouth, 0, -1, 0);
         Nudge(vehicle, "E", PageText.NudgeEast, 1, 0, 0);

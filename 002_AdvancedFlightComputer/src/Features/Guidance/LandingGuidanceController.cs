@@ -8,12 +8,17 @@
  * PD term on the position and velocity errors (GfoldKp, GfoldKd) added to the planned thrust
  * acceleration, and published through PlannedTrajectories. After the plan's last node the vehicle
  * comes down at a slow sink rate until it rests on the ground; the mode then ends (DONE).
- * HOVER: holds an aim point (where the commit found the vehicle); Nudge moves the aim, and the
- * PD law flies to it.
+ * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
+ * RATE in the CONSTANT-RATE ZONE, above it SINK CURVE per metre more, at most MAX DESCENT RATE); its
+ * aim is a velocity that Nudge moves by NUDGE STEP (east, north, and the sink slowed). Its law is a PID
+ * on the error from that velocity (TUNE > LANDING > HOVER's vertical and lateral gains), the thrust
+ * within MAX TILT of vertical and never pointed down; it ends on the ground.
  * CATCH (the 6-DoF landing onto a catch point set by SetCatch): flies over the point, then down onto
- * it with the same law; the catcher's reports through ExternalContact decide the end: held or
- * cradled ends the landing, a wave-off climbs straight up, then diverts to the set site and hovers. The frame is fixed at the commit: the body's turn during a landing is not
- * followed.
+ * it with the same law, aimed at a velocity toward the point (a hold slower than the law's own
+ * velocity loop, down no faster than the sink curve); the catcher's reports through ExternalContact
+ * decide the end: held or cradled ends the landing, as does the ground, a wave-off climbs straight
+ * up, then diverts to the set site and hovers. The frame is fixed at the commit: the body's turn
+ * during a landing is not followed.
  */
 using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Api;
@@ -61,7 +66,11 @@ internal static class LandingGuidanceController
         public GfoldSolveJob? Job;
         public GfoldTrajectory? Plan;
         public double PlanStart;
+        // The hover's aimed velocity (east, north, and up on top of the sink curve's) (m/s).
         public double3 HoverAim;
+        // The hover law's memory: the error's integral, the last error and when it was read.
+        public double3 ErrorSum, LastError;
+        public double LastT = double.NaN;
         public Command Last;
         public string Note = "";
         public CatchAim? Catch;
@@ -71,10 +80,8 @@ internal static class LandingGuidanceController
 
     // Sink rate after the plan's last node, down to the ground (m/s).
     private const double SettleSinkMs = 1.0;
-    // Hover hold gains: a critically damped loop of about 2 s.
+    // Hold gains of the plan's wait and the settle: a critically damped loop of about 2 s.
     private const double HoverKp = 0.25, HoverKd = 1.0;
-    // Largest horizontal share of the hover's commanded acceleration, as a tilt from vertical (deg).
-    private const double HoverTiltDeg = 30;
 
     private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
     private static readonly ConditionalWeakTable<VehicleAutopilotState, CatchAim> Catches = new();
@@ -158,9 +165,7 @@ internal static class LandingGuidanceController
         var state = VehicleAutopilotState.For(vehicle);
         if (!(vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust > 0)) throw new InvalidOperationException("NO LIT ENGINE");
         var lla = body.GetLlaFromCcf(vehicle.PositionCci.Transform(body.GetCci2Ccf()));
-        var frame = FrameAt(body, lla.X, lla.Y);
-        var flight = Start(state, GuidanceModeId.Hover, frame, Phase.Hover);
-        flight.HoverAim = frame.ToEnu(vehicle.PositionCci);
+        Start(state, GuidanceModeId.Hover, FrameAt(body, lla.X, lla.Y), Phase.Hover);
     }
 
     // The 6-DoF landing onto a catch point; without one set, the 6-DoF touchdown on the site.
@@ -182,7 +187,7 @@ internal static class LandingGuidanceController
         return flight;
     }
 
-    /// <summary>Moves the hover's aim by whole nudge steps east, north and up (TermNudgeStep metres a step).</summary>
+    /// <summary>Moves the hover's aimed velocity by whole nudge steps east, north and up (TermNudgeStep m/s a step).</summary>
     internal static bool Nudge(Vehicle vehicle, int east, int north, int up)
     {
         if (FlightOf(vehicle) is not { Phase: Phase.Hover } flight) return false;
@@ -224,7 +229,7 @@ internal static class LandingGuidanceController
                 if (ended) { flight.Phase = Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
             case Phase.Catch or Phase.WaveOff:
-                accel = Hold(CatchStep(vehicle, flight, now, r), r, v, g);
+                accel = Fly(flight, state, CatchStep(vehicle, flight, state, now, r), v, g, now);
                 if (flight.Phase == Phase.Done)
                 {
                     vehicle.Throttle = 0f;
@@ -238,11 +243,11 @@ internal static class LandingGuidanceController
                 accel = new double3(0, 0, g) + (new double3(-HoverKp * r.X, -HoverKp * r.Y, -SettleSinkMs) - v) * HoverKd;
                 break;
             default:
-                accel = Hold(flight.HoverAim, r, v, g);
+                accel = Fly(flight, state, flight.HoverAim - new double3(0, 0, SinkRate(state, GuidanceWindow.GroundHeightM(vehicle))), v, g, now);
                 break;
         }
-        if (flight.Phase is Phase.Gfold or Phase.Settle) DeployLegs(vehicle, flight, state, now, r, v);
-        if (flight.Phase == Phase.Settle && vehicle.Situation != VehicleSituation.Flying)
+        if (flight.Phase is Phase.Gfold or Phase.Settle or Phase.Hover) DeployLegs(vehicle, flight, state, now, r, v);
+        if (flight.Phase is Phase.Settle or Phase.Hover or Phase.Catch && vehicle.Situation != VehicleSituation.Flying)
         {
             flight.Phase = Phase.Done;
             vehicle.Throttle = 0f;
@@ -254,10 +259,11 @@ internal static class LandingGuidanceController
         CommandThrust(vehicle, flight, flight.Frame.VectorFromEnu(accel) * vehicle.TotalMass);
     }
 
-    // The catch's aim this tick. The catcher's reports about this vehicle decide: held or cradled ends the
-    // landing, a wave-off climbs straight up from the point, then diverts to the set site at that height
-    // and hovers there.
-    private static double3 CatchStep(Vehicle vehicle, Flight flight, double now, double3 r)
+    // The catch's aimed velocity this tick. The catcher's reports about this vehicle decide: held or cradled
+    // ends the landing, a wave-off climbs straight up from the point, then diverts to the set site at that
+    // height and hovers there. Over the point the craft comes down onto it along the sink curve, and on at
+    // TOUCHDOWN RATE until it is held or on the ground.
+    private static double3 CatchStep(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r)
     {
         var aim = flight.Catch!;
         double fitting = double.IsFinite(aim.FittingAboveComM) ? aim.FittingAboveComM : 0;
@@ -268,7 +274,7 @@ internal static class LandingGuidanceController
             {
                 aim.HeldSeen = true;
                 flight.Phase = Phase.Done;
-                return r;
+                return double3.Zero;
             }
             if (ExternalContact.IsWaveOff(vehicle))
             {
@@ -285,19 +291,19 @@ internal static class LandingGuidanceController
             }
             else
             {
-                bool over = Math.Sqrt(r.X * r.X + r.Y * r.Y) <= CatchOverM;
-                return new double3(0, 0, over ? pointZ : pointZ + CatchApproachUpM);
+                if (Math.Sqrt(r.X * r.X + r.Y * r.Y) > CatchOverM) return Toward(state, new double3(0, 0, pointZ + CatchApproachUpM), r);
+                return Toward(state, new double3(0, 0, pointZ), r) with { Z = -SinkRate(state, r.Z - pointZ) };
             }
         }
         var waveOff = flight.WaveOff!;
         if (waveOff.Phase == CatchWaveOffPhase.Climb)
         {
-            if (r.Z < waveOff.HoverUpM - 1) return new double3(r.X, r.Y, waveOff.HoverUpM);
+            if (r.Z < waveOff.HoverUpM - 1) return Toward(state, new double3(r.X, r.Y, waveOff.HoverUpM), r);
             waveOff.Phase = CatchWaveOffPhase.Divert;
         }
         var apron = FrameAt(aim.Body, waveOff.ApronLatDeg, waveOff.ApronLonDeg);
         var over2 = flight.Frame.ToEnu(apron.Origin);
-        return new double3(over2.X, over2.Y, waveOff.HoverUpM);
+        return Toward(state, new double3(over2.X, over2.Y, waveOff.HoverUpM), r);
     }
 
     // With LegsAutoDeploy on, a landing deploys every landing leg once, when its time to the touchdown is
@@ -330,7 +336,6 @@ internal static class LandingGuidanceController
         {
             flight.Note = "G-FOLD: " + result.Status.ToString().ToUpperInvariant() + (result.Error is { } e ? " " + e : "");
             flight.Phase = Phase.Hover;
-            flight.HoverAim = r;
         }
         if (final) { job.Dispose(); flight.Job = null; }
     }
@@ -353,14 +358,34 @@ internal static class LandingGuidanceController
     // Node k of a G-FOLD (up, east, north) array as (east, north, up).
     private static double3 Enu(double[] x, int k) => new(x[3 * k + 1], x[3 * k + 2], x[3 * k]);
 
-    // The hover's PD hold of an aim point, with the horizontal part limited to the hover's tilt.
-    private static double3 Hold(double3 aim, double3 r, double3 v, double g)
+    // The hover's sink rate at a height over the ground (m/s): TOUCHDOWN RATE in the CONSTANT-RATE ZONE,
+    // above it SINK CURVE more for each metre, at most MAX DESCENT RATE.
+    private static double SinkRate(VehicleAutopilotState s, double heightM)
+        => Math.Min(s.TermMaxDescRate, s.TermTouchdownRate + s.TermQuadK * Math.Max(heightM - s.TermConstAltM, 0));
+
+    // The velocity that brings the craft to an aim point: across at half the LATERAL KP, so that the hold
+    // stays damped about the hover law's own velocity loop (which is slow beside the craft's turn), up
+    // and down at a quarter of the VERTICAL KP, down no faster than the sink curve above the point.
+    private static double3 Toward(VehicleAutopilotState s, double3 aim, double3 r)
     {
-        double3 a = (aim - r) * HoverKp - v * HoverKd;
-        double vertical = g + a.Z;
-        double side = Math.Sqrt(a.X * a.X + a.Y * a.Y), most = Math.Max(vertical, 0) * Math.Tan(HoverTiltDeg * Math.PI / 180);
+        double3 d = aim - r;
+        return new double3(d.X * s.TermKpL / 2, d.Y * s.TermKpL / 2, Math.Clamp(d.Z * s.TermKpV / 4, -SinkRate(s, -d.Z), s.TermMaxDescRate));
+    }
+
+    // The hover's law: a PID on the error from the aimed velocity, vertical and lateral gains apart, the
+    // thrust acceleration (east-north-up) never pointed down and within MAX TILT of vertical.
+    private static double3 Fly(Flight flight, VehicleAutopilotState s, double3 aimV, double3 v, double g, double now)
+    {
+        double3 e = aimV - v, rate = double3.Zero;
+        double dt = now - flight.LastT;
+        if (dt > 0) { flight.ErrorSum += e * dt; rate = (e - flight.LastError) / dt; }
+        (flight.LastError, flight.LastT) = (e, now);
+        double3 sum = flight.ErrorSum;
+        double ax = s.TermKpL * e.X + s.TermKiL * sum.X + s.TermKdL * rate.X, ay = s.TermKpL * e.Y + s.TermKiL * sum.Y + s.TermKdL * rate.Y;
+        double vertical = Math.Max(g + s.TermKpV * e.Z + s.TermKiV * sum.Z + s.TermKdV * rate.Z, 0);
+        double side = Math.Sqrt(ax * ax + ay * ay), most = vertical * Math.Tan(s.TermMaxTiltDeg * Math.PI / 180);
         double scale = side > most && side > 0 ? most / side : 1;
-        return new double3(a.X * scale, a.Y * scale, vertical);
+        return new double3(ax * scale, ay * scale, vertical);
     }
 
     // Turns a thrust vector into the throttle of the lit engines and the attitude whose body +X axis points along it.

@@ -33,7 +33,7 @@ public class LandNowTests
             Universe.Simulate(new SimStep(now, now + Dt));
             // The test plays a perfect attitude hold of the command (the controller is tested, not the turn).
             foreach (var vehicle in Universe.CurrentSystem!.All.OfType<Vehicle>())
-                if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Last.Throttle > 0) vehicle.Attitude = flight.Last.Attitude;
+                if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Phase != Phase.Done) vehicle.Attitude = flight.Last.Attitude;
         }
     }
 
@@ -93,19 +93,21 @@ public class LandNowTests
         Fly(Dt);
         Assert.False(PlannedTrajectories.Get(host.Vehicle).IsEmpty);
 
-        // The commands follow the plan: the vehicle stays near the planned path all the way down.
+        // The commands follow the plan: the vehicle stays near the planned path down to HOVER FROM, where
+        // the hover takes the descent.
         double worst = 0;
         while (flight.Phase == Phase.Gfold)
         {
             Fly(Dt);
-            double t = Universe.GetElapsedSeconds() - flight.PlanStart;
-            if (t >= plan.TimeOfFlight) break;
-            int k = (int)Math.Round(t / (plan.TimeOfFlight / (plan.Nodes - 1)));
-            var r = Enu(host.Vehicle);
-            double3 planned = new(plan.Position[3 * k + 1], plan.Position[3 * k + 2], plan.Position[3 * k]);
-            worst = Math.Max(worst, (r - planned).Length());
+            double at = (Universe.GetElapsedSeconds() - flight.PlanStart) / (plan.TimeOfFlight / (plan.Nodes - 1));
+            if (at >= plan.Nodes - 1 || flight.Phase != Phase.Gfold) break;
+            double3 Node(int j) => new(plan.Position[3 * j + 1], plan.Position[3 * j + 2], plan.Position[3 * j]);
+            double3 planned = Node((int)at) + (Node((int)at + 1) - Node((int)at)) * (at - (int)at);
+            worst = Math.Max(worst, (Enu(host.Vehicle) - planned).Length());
         }
         Assert.InRange(worst, 0, 15);
+        Assert.Equal("HOVER", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        Assert.InRange(Enu(host.Vehicle).Z, 0, state.GfoldHoverHandoffAltM + 1);
         Assert.Equal(2f, leg.TimeGoal);   // the leg is commanded down before the touchdown
 
         Fly(60);
@@ -114,6 +116,35 @@ public class LandNowTests
         var down = Enu(host.Vehicle);
         Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
         Assert.Equal(0f, host.Vehicle.Throttle);
+    }
+
+    [Fact]
+    public void LandNowGfold_FromHigh_CoastsPointedWhereItsBurnWillPush_AndLands()
+    {
+        using var host = Hovering(2000, eastM: -80);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.SiteLatDeg, state.SiteLonDeg, state.GfoldNodes, state.GfoldSolveTimeLimitS) = (0, 0, 20, 0);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        for (int i = 0; i < 500 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(10); }
+        Assert.Equal(Phase.Gfold, flight.Phase);
+
+        // While the plan coasts at its least thrust (whose direction the solve leaves loose) the craft
+        // is kept pointed near vertical, where the burn that follows pushes.
+        double coastTilt = 0;
+        for (int i = 0; i < 3000 && flight.Phase != Phase.Done; i++)
+        {
+            Fly(Dt);
+            double3 up = double3.Normalize(host.Vehicle.PositionCci);
+            if (flight.Phase != Phase.Gfold) continue;
+            var plan = flight.Plan!;
+            int k = (int)((Universe.GetElapsedSeconds() - flight.PlanStart) / (plan.TimeOfFlight / (plan.Nodes - 1)));
+            double thrustN = plan.Mass[k] * Math.Sqrt(Enumerable.Range(3 * k, 3).Sum(j => plan.ThrustAccel[j] * plan.ThrustAccel[j]));
+            if (thrustN <= 1.05 * state.GfoldThrottleMin * 250_000)
+                coastTilt = Math.Max(coastTilt, Math.Acos(double3.Dot(flight.Last.DirectionCci, up)) * 180 / Math.PI);
+        }
+        Assert.InRange(coastTilt, 0, 30);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
     }
 
     [Fact]

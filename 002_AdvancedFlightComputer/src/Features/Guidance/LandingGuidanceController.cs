@@ -2,12 +2,16 @@
  * The controllers of LAND NOW (G-FOLD here) and HOVER, registered with the guidance hub through
  * GuidanceWindow.RegisterMode. A commit fixes a local frame on the ground (east, north, up about a
  * point on the surface) and starts the mode; every vehicle tick then reads the vehicle's state in
- * that frame and commands a thrust and an attitude.
+ * that frame and commands a thrust and an attitude; the throttle gives the share of that thrust that
+ * lies along the craft's thrust axis as it is turned.
  * G-FOLD: a min-fuel solve (GfoldSolveJob, off the host thread) from the state at the commit to the
  * site; while it runs the vehicle holds its velocity at zero. The adopted plan is tracked with a
  * PD term on the position and velocity errors (GfoldKp, GfoldKd) added to the planned thrust
- * acceleration, and published through PlannedTrajectories. After the plan's last node the vehicle
- * comes down at a slow sink rate until it rests on the ground; the mode then ends (DONE).
+ * acceleration (never pointed down, within G-FOLD's MAX TILT), and published through
+ * PlannedTrajectories; the craft turns at the plan's rate while it burns and, while it coasts, points
+ * where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
+ * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
+ * ground; the mode then ends (DONE).
  * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
  * RATE in the CONSTANT-RATE ZONE, above it SINK CURVE per metre more, at most MAX DESCENT RATE); its
  * aim is a velocity that Nudge moves by NUDGE STEP (east, north, and the sink slowed). Its law is a PID
@@ -76,6 +80,13 @@ internal static class LandingGuidanceController
         public CatchAim? Catch;
         public CatchWaveOff? WaveOff;
         public bool LegsCommanded;
+        // Whether the craft can hover (its thrust at its least throttle under its weight): G-FOLD then
+        // hands the descent to the hover at HOVER FROM.
+        public bool HoverFlies;
+        // While G-FOLD's plan burns, the turn of its thrust direction (rad/s); while it coasts, the direction
+        // of its next burn (east-north-up; zero otherwise); the least thrust it plans (N).
+        public double3 Turn, Coast;
+        public double FloorN;
     }
 
     // Sink rate after the plan's last node, down to the ground (m/s).
@@ -156,6 +167,8 @@ internal static class LandingGuidanceController
         };
         double now = Universe.GetElapsedSeconds();
         var flight = Start(state, GuidanceModeId.GfoldHere, frame, Phase.Planning);
+        flight.HoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
+        flight.FloorN = parameters.R1;
         flight.Job = new GfoldSolveJob(new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
             double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg }));
     }
@@ -223,10 +236,10 @@ internal static class LandingGuidanceController
                 accel = new double3(0, 0, g) - v * HoverKd;
                 break;
             case Phase.Gfold:
-                Adopt(flight, r, now);
                 accel = Track(flight, state, now, r, v, g, out bool ended);
                 PublishPlan(vehicle, flight, now);
-                if (ended) { flight.Phase = Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
+                if (flight.HoverFlies && r.Z <= state.GfoldHoverHandoffAltM) ended = true;
+                if (ended) { flight.Phase = flight.HoverFlies ? Phase.Hover : Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
             case Phase.Catch or Phase.WaveOff:
                 accel = Fly(flight, state, CatchStep(vehicle, flight, state, now, r), v, g, now);
@@ -256,7 +269,9 @@ internal static class LandingGuidanceController
             VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
             return;
         }
-        CommandThrust(vehicle, flight, flight.Frame.VectorFromEnu(accel) * vehicle.TotalMass);
+        bool gfold = flight.Phase == Phase.Gfold;
+        CommandThrust(vehicle, flight, flight.Frame.VectorFromEnu(accel) * vehicle.TotalMass,
+            flight.Frame.VectorFromEnu(gfold ? flight.Coast : double3.Zero), flight.Frame.VectorFromEnu(gfold ? flight.Turn : double3.Zero));
     }
 
     // The catch's aimed velocity this tick. The catcher's reports about this vehicle decide: held or cradled
@@ -328,9 +343,11 @@ internal static class LandingGuidanceController
         {
             flight.Plan = plan;
             // The vehicle held its place while the plan was solved, so the plan starts now from where it
-            // was solved; a plan adopted again in flight keeps the time it was solved for.
-            flight.PlanStart = flight.Phase == Phase.Planning ? now : job.SimTime;
+            // was solved. The search's later answers, solved from that same state for other times of
+            // flight, no longer fit the craft that flies this one: the job ends here.
+            flight.PlanStart = now;
             flight.Phase = Phase.Gfold;
+            final = true;
         }
         else if (final && flight.Plan is null)
         {
@@ -340,7 +357,8 @@ internal static class LandingGuidanceController
         if (final) { job.Dispose(); flight.Job = null; }
     }
 
-    // The plan's thrust acceleration at the current time plus the PD correction towards the plan's state, in east-north-up.
+    // The plan's thrust acceleration at the current time plus the PD correction towards the plan's state, in
+    // east-north-up, never pointed down and within G-FOLD's MAX TILT.
     private static double3 Track(Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v, double g, out bool ended)
     {
         var plan = flight.Plan!;
@@ -352,7 +370,15 @@ internal static class LandingGuidanceController
         double f = s - k;
         double3 At(double[] x) => Enu(x, k) * (1 - f) + Enu(x, k + 1) * f;
         double3 planR = At(plan.Position), planV = At(plan.Velocity), planA = At(plan.ThrustAccel);
-        return planA + (planR - r) * state.GfoldKp + (planV - v) * state.GfoldKd;
+        // While the plan coasts (its thrust at its floor, where the solve leaves the thrust's direction loose)
+        // the craft points where its next burn pushes, so that it is turned when that burn comes; while it
+        // burns the craft turns at the plan's rate.
+        int next = k;
+        while (next < plan.Nodes - 1 && Enu(plan.ThrustAccel, next).Length() * plan.Mass[next] <= 1.05 * flight.FloorN + 1) next++;
+        double3 from = Enu(plan.ThrustAccel, k), to = Enu(plan.ThrustAccel, k + 1), axis = double3.Cross(from, to);
+        flight.Coast = next > k ? Enu(plan.ThrustAccel, next) : double3.Zero;
+        flight.Turn = next == k && axis.Length() > 0 ? double3.Normalize(axis) * Math.Atan2(axis.Length(), double3.Dot(from, to)) / dt : double3.Zero;
+        return Upright(planA + (planR - r) * state.GfoldKp + (planV - v) * state.GfoldKd, state.GfoldPointingDeg);
     }
 
     // Node k of a G-FOLD (up, east, north) array as (east, north, up).
@@ -373,7 +399,7 @@ internal static class LandingGuidanceController
     }
 
     // The hover's law: a PID on the error from the aimed velocity, vertical and lateral gains apart, the
-    // thrust acceleration (east-north-up) never pointed down and within MAX TILT of vertical.
+    // thrust within MAX TILT of vertical.
     private static double3 Fly(Flight flight, VehicleAutopilotState s, double3 aimV, double3 v, double g, double now)
     {
         double3 e = aimV - v, rate = double3.Zero;
@@ -382,28 +408,38 @@ internal static class LandingGuidanceController
         (flight.LastError, flight.LastT) = (e, now);
         double3 sum = flight.ErrorSum;
         double ax = s.TermKpL * e.X + s.TermKiL * sum.X + s.TermKdL * rate.X, ay = s.TermKpL * e.Y + s.TermKiL * sum.Y + s.TermKdL * rate.Y;
-        double vertical = Math.Max(g + s.TermKpV * e.Z + s.TermKiV * sum.Z + s.TermKdV * rate.Z, 0);
-        double side = Math.Sqrt(ax * ax + ay * ay), most = vertical * Math.Tan(s.TermMaxTiltDeg * Math.PI / 180);
-        double scale = side > most && side > 0 ? most / side : 1;
-        return new double3(ax * scale, ay * scale, vertical);
+        return Upright(new double3(ax, ay, g + s.TermKpV * e.Z + s.TermKiV * sum.Z + s.TermKdV * rate.Z), s.TermMaxTiltDeg);
     }
 
-    // Turns a thrust vector into the throttle of the lit engines and the attitude whose body +X axis points along it.
-    private static void CommandThrust(Vehicle vehicle, Flight flight, double3 thrustCci)
+    // A thrust acceleration (east-north-up) never pointed down, its horizontal part within a tilt from
+    // vertical: where the commands ask to go down faster, the engine eases and the craft falls.
+    private static double3 Upright(double3 a, double maxTiltDeg)
+    {
+        double vertical = Math.Max(a.Z, 0), side = Math.Sqrt(a.X * a.X + a.Y * a.Y);
+        double most = vertical * Math.Tan(Math.Min(maxTiltDeg, 90) * Math.PI / 180), scale = side > most && side > 0 ? most / side : 1;
+        return new double3(a.X * scale, a.Y * scale, vertical);
+    }
+
+    // Turns a thrust vector into the attitude whose body +X axis points along it (or along a direction given
+    // instead, turning at a rate given) and the throttle of the lit engines for the share of the thrust that
+    // lies along that axis now: while the craft turns it pushes no more than that share, and never away from
+    // the thrust wanted.
+    private static void CommandThrust(Vehicle vehicle, Flight flight, double3 thrustCci, double3 pointCci, double3 turnCci)
     {
         double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
         double wanted = thrustCci.Length();
-        double throttle = full > 0 ? Math.Clamp(wanted / full, 0, 1) : 0;
-        double3 direction = wanted > 0 ? thrustCci / wanted : flight.Frame.Up;
+        double along = double3.Dot(thrustCci, double3.UnitX.Transform(vehicle.Attitude));
+        double throttle = full > 0 ? Math.Clamp(along / full, 0, 1) : 0;
+        double3 direction = pointCci != double3.Zero ? double3.Normalize(pointCci) : wanted > 0 ? thrustCci / wanted : flight.Frame.Up;
         var attitude = Pointing(vehicle.Attitude, direction);
         flight.Last = new Command(throttle * full, throttle, direction, attitude);
         vehicle.Throttle = (float)throttle;
-        Steer(vehicle, attitude);
+        Steer(vehicle, attitude, turnCci);
     }
 
     // The commanded attitude goes to the steering entry (gimbals when the landing lets them steer, then fins and RCS).
-    private static void Steer(Vehicle vehicle, doubleQuat attitude)
-        => AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+    private static void Steer(Vehicle vehicle, doubleQuat attitude, double3 turnCci)
+        => AttitudeController.Steer(vehicle, attitude, turnCci, AttitudeController.Settings.Default with
         {
             UseGimbals = VehicleAutopilotState.For(vehicle).LandingGimbalSteers,
         });

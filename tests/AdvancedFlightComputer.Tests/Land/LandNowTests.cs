@@ -33,7 +33,7 @@ public class LandNowTests
             Universe.Simulate(new SimStep(now, now + Dt));
             // The test plays a perfect attitude hold of the command (the controller is tested, not the turn).
             foreach (var vehicle in Universe.CurrentSystem!.All.OfType<Vehicle>())
-                if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Last.Throttle > 0) vehicle.Attitude = flight.Last.Attitude;
+                if (LandingGuidanceController.FlightOf(vehicle) is { } flight && flight.Phase != Phase.Done) vehicle.Attitude = flight.Last.Attitude;
         }
     }
 
@@ -41,24 +41,33 @@ public class LandNowTests
         LandingGuidanceController.FrameAt(vehicle.Parent, 0, 0).ToEnu(vehicle.PositionCci);
 
     [Fact]
-    public void Hover_HoldsItsHeight_WhileANudgeMovesIt()
+    public void Hover_SinksAlongItsSettingsToTheGround_ANudgeDriftingItWithinMaxTilt()
     {
         using var host = Hovering(100);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.TermMaxDescRate, state.TermNudgeStep, state.TermKpL, state.TermMaxTiltDeg) = (3, 1, 1, 2);
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.Hover, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         Assert.Equal("HOVER", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
 
-        Fly(20);
-        Assert.InRange(Enu(host.Vehicle).Z, 99, 101);
-        Assert.InRange(LandingGuidanceController.FlightOf(host.Vehicle)!.Last.Throttle, 0.05, 0.95);
+        Fly(10);
+        double3 up = double3.Normalize(host.Vehicle.PositionCci);
+        Assert.InRange(double3.Dot(host.Vehicle.VelocityCci, up), -3.1, -2.9);   // MAX DESCENT RATE
 
-        VehicleAutopilotState.For(host.Vehicle).TermNudgeStep = 2;
-        Assert.True(LandingGuidanceController.Nudge(host.Vehicle, east: 5, north: 0, up: 0));
-        double lowest = double.PositiveInfinity;
-        for (int i = 0; i < 30; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
-        var at = Enu(host.Vehicle);
-        Assert.InRange(at.X, 9, 11);
-        Assert.InRange(at.Y, -0.5, 0.5);
-        Assert.InRange(lowest, 98, 101);
+        Assert.True(LandingGuidanceController.Nudge(host.Vehicle, east: 2, north: 0, up: 0));
+        double tilt = 0;
+        for (int i = 0; i < 200; i++) { Fly(Dt); tilt = Math.Max(tilt, Math.Acos(double3.Dot(flight.Last.DirectionCci, up)) * 180 / Math.PI); }
+        Assert.InRange(tilt, 1.5, 2.01);                                            // LATERAL KP 1 asks more than MAX TILT gives
+        Fly(10);
+        var frame = LandingGuidanceController.FrameAt(host.Body, 0, 0);
+        var v = frame.VectorToEnu(host.Vehicle.VelocityCci);
+        Assert.InRange(v.X, 1.9, 2.1);                                              // the drift settles on the nudge
+        Assert.InRange(v.Y, -0.1, 0.1);
+
+        Fly(60);
+        Assert.Equal(Phase.Done, flight.Phase);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
+        Assert.Equal(0f, host.Vehicle.Throttle);
     }
 
     [Fact]
@@ -84,19 +93,21 @@ public class LandNowTests
         Fly(Dt);
         Assert.False(PlannedTrajectories.Get(host.Vehicle).IsEmpty);
 
-        // The commands follow the plan: the vehicle stays near the planned path all the way down.
+        // The commands follow the plan: the vehicle stays near the planned path down to HOVER FROM, where
+        // the hover takes the descent.
         double worst = 0;
         while (flight.Phase == Phase.Gfold)
         {
             Fly(Dt);
-            double t = Universe.GetElapsedSeconds() - flight.PlanStart;
-            if (t >= plan.TimeOfFlight) break;
-            int k = (int)Math.Round(t / (plan.TimeOfFlight / (plan.Nodes - 1)));
-            var r = Enu(host.Vehicle);
-            double3 planned = new(plan.Position[3 * k + 1], plan.Position[3 * k + 2], plan.Position[3 * k]);
-            worst = Math.Max(worst, (r - planned).Length());
+            double at = (Universe.GetElapsedSeconds() - flight.PlanStart) / (plan.TimeOfFlight / (plan.Nodes - 1));
+            if (at >= plan.Nodes - 1 || flight.Phase != Phase.Gfold) break;
+            double3 Node(int j) => new(plan.Position[3 * j + 1], plan.Position[3 * j + 2], plan.Position[3 * j]);
+            double3 planned = Node((int)at) + (Node((int)at + 1) - Node((int)at)) * (at - (int)at);
+            worst = Math.Max(worst, (Enu(host.Vehicle) - planned).Length());
         }
         Assert.InRange(worst, 0, 15);
+        Assert.Equal("HOVER", GuidanceWindow.ReadMode(host.Vehicle).Phase);
+        Assert.InRange(Enu(host.Vehicle).Z, 0, state.GfoldHoverHandoffAltM + 1);
         Assert.Equal(2f, leg.TimeGoal);   // the leg is commanded down before the touchdown
 
         Fly(60);
@@ -105,6 +116,35 @@ public class LandNowTests
         var down = Enu(host.Vehicle);
         Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
         Assert.Equal(0f, host.Vehicle.Throttle);
+    }
+
+    [Fact]
+    public void LandNowGfold_FromHigh_CoastsPointedWhereItsBurnWillPush_AndLands()
+    {
+        using var host = Hovering(2000, eastM: -80);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.SiteLatDeg, state.SiteLonDeg, state.GfoldNodes, state.GfoldSolveTimeLimitS) = (0, 0, 20, 0);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        for (int i = 0; i < 500 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(10); }
+        Assert.Equal(Phase.Gfold, flight.Phase);
+
+        // While the plan coasts at its least thrust (whose direction the solve leaves loose) the craft
+        // is kept pointed near vertical, where the burn that follows pushes.
+        double coastTilt = 0;
+        for (int i = 0; i < 3000 && flight.Phase != Phase.Done; i++)
+        {
+            Fly(Dt);
+            double3 up = double3.Normalize(host.Vehicle.PositionCci);
+            if (flight.Phase != Phase.Gfold) continue;
+            var plan = flight.Plan!;
+            int k = (int)((Universe.GetElapsedSeconds() - flight.PlanStart) / (plan.TimeOfFlight / (plan.Nodes - 1)));
+            double thrustN = plan.Mass[k] * Math.Sqrt(Enumerable.Range(3 * k, 3).Sum(j => plan.ThrustAccel[j] * plan.ThrustAccel[j]));
+            if (thrustN <= 1.05 * state.GfoldThrottleMin * 250_000)
+                coastTilt = Math.Max(coastTilt, Math.Acos(double3.Dot(flight.Last.DirectionCci, up)) * 180 / Math.PI);
+        }
+        Assert.InRange(coastTilt, 0, 30);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
     }
 
     [Fact]
@@ -130,7 +170,7 @@ public class LandNowTests
         using var host = Hovering(60, eastM: -30);
         LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        Fly(25);
+        Fly(90);
         Assert.Equal("TOUCHDOWN", GuidanceWindow.ReadMode(host.Vehicle).Phase);
         var before = Enu(host.Vehicle);
         Assert.InRange(Math.Sqrt(before.X * before.X + before.Y * before.Y), 0, 2);
@@ -141,7 +181,7 @@ public class LandNowTests
         var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
         Assert.False(ExternalContact.IsWaveOff(host.Vehicle));   // the report is used up
         double lowest = double.PositiveInfinity;
-        for (int i = 0; i < 60; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
+        for (int i = 0; i < 150; i++) { Fly(1); lowest = Math.Min(lowest, Enu(host.Vehicle).Z); }
         Assert.Equal("WAVE-OFF DIVERT", GuidanceWindow.ReadMode(host.Vehicle).Phase);
         Assert.InRange(lowest, before.Z - 1, double.PositiveInfinity);
         var after = Enu(host.Vehicle);
@@ -151,12 +191,37 @@ public class LandNowTests
     }
 
     [Fact]
+    public void Catch_FromAbove_ComesDownOntoThePointNoFasterThanTheSinkCurve_AndEndsOnTheGround()
+    {
+        using var host = Hovering(400);
+        var arm = TowerArm(host);
+        arm.AltitudeM = 1;
+        LandingGuidanceController.SetCatch(host.Vehicle, arm);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        double3 up = double3.Normalize(host.Vehicle.PositionCci);
+        double lowestThrustUp = 1, fastestDown = 0;
+        for (int i = 0; i < 4000 && flight.Phase != Phase.Done; i++)
+        {
+            Fly(Dt);
+            if (flight.Last.Throttle > 0) lowestThrustUp = Math.Min(lowestThrustUp, double3.Dot(flight.Last.DirectionCci, up));
+            fastestDown = Math.Max(fastestDown, -double3.Dot(host.Vehicle.VelocityCci, up));
+        }
+        Assert.InRange(lowestThrustUp, 0.99, 1);
+        Assert.InRange(fastestDown, 0, VehicleAutopilotState.For(host.Vehicle).TermMaxDescRate + 0.5);
+        Assert.Equal(VehicleSituation.Landed, host.Vehicle.Situation);
+        Assert.Equal(0f, host.Vehicle.Throttle);
+        var down = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 2);
+    }
+
+    [Fact]
     public void Catch_HeldByTheCatcher_EndsAndLetsGo()
     {
         using var host = Hovering(60, eastM: -30);
         LandingGuidanceController.SetCatch(host.Vehicle, TowerArm(host));
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
-        Fly(25);
+        Fly(90);
         ExternalContact.Report(host.Vehicle, ExternalContact.Held, 2);
         Fly(Dt);
         Assert.Equal(LandingGuidanceController.Phase.Done, LandingGuidanceController.FlightOf(host.Vehicle)!.Phase);

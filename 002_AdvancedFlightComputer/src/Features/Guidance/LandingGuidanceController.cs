@@ -2,18 +2,27 @@
  * The controllers of LAND NOW (G-FOLD here) and HOVER, registered with the guidance hub through
  * GuidanceWindow.RegisterMode. A commit fixes a local frame on the ground (east, north, up about a
  * point on the surface) and starts the mode; every vehicle tick then reads the vehicle's state in
- * that frame and commands a thrust and an attitude.
+ * that frame and commands a thrust and an attitude; the throttle gives the share of that thrust that
+ * lies along the craft's thrust axis as it is turned.
  * G-FOLD: a min-fuel solve (GfoldSolveJob, off the host thread) from the state at the commit to the
  * site; while it runs the vehicle holds its velocity at zero. The adopted plan is tracked with a
  * PD term on the position and velocity errors (GfoldKp, GfoldKd) added to the planned thrust
- * acceleration, and published through PlannedTrajectories. After the plan's last node the vehicle
- * comes down at a slow sink rate until it rests on the ground; the mode then ends (DONE).
- * HOVER: holds an aim point (where the commit found the vehicle); Nudge moves the aim, and the
- * PD law flies to it.
+ * acceleration (never pointed down, within G-FOLD's MAX TILT), and published through
+ * PlannedTrajectories; the craft turns at the plan's rate while it burns and, while it coasts, points
+ * where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
+ * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
+ * ground; the mode then ends (DONE).
+ * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
+ * RATE in the CONSTANT-RATE ZONE, above it SINK CURVE per metre more, at most MAX DESCENT RATE); its
+ * aim is a velocity that Nudge moves by NUDGE STEP (east, north, and the sink slowed). Its law is a PID
+ * on the error from that velocity (TUNE > LANDING > HOVER's vertical and lateral gains), the thrust
+ * within MAX TILT of vertical and never pointed down; it ends on the ground.
  * CATCH (the 6-DoF landing onto a catch point set by SetCatch): flies over the point, then down onto
- * it with the same law; the catcher's reports through ExternalContact decide the end: held or
- * cradled ends the landing, a wave-off climbs straight up, then diverts to the set site and hovers. The frame is fixed at the commit: the body's turn during a landing is not
- * followed.
+ * it with the same law, aimed at a velocity toward the point (a hold slower than the law's own
+ * velocity loop, down no faster than the sink curve); the catcher's reports through ExternalContact
+ * decide the end: held or cradled ends the landing, as does the ground, a wave-off climbs straight
+ * up, then diverts to the set site and hovers. The frame is fixed at the commit: the body's turn
+ * during a landing is not followed.
  */
 using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Api;
@@ -61,20 +70,29 @@ internal static class LandingGuidanceController
         public GfoldSolveJob? Job;
         public GfoldTrajectory? Plan;
         public double PlanStart;
+        // The hover's aimed velocity (east, north, and up on top of the sink curve's) (m/s).
         public double3 HoverAim;
+        // The hover law's memory: the error's integral, the last error and when it was read.
+        public double3 ErrorSum, LastError;
+        public double LastT = double.NaN;
         public Command Last;
         public string Note = "";
         public CatchAim? Catch;
         public CatchWaveOff? WaveOff;
         public bool LegsCommanded;
+        // Whether the craft can hover (its thrust at its least throttle under its weight): G-FOLD then
+        // hands the descent to the hover at HOVER FROM.
+        public bool HoverFlies;
+        // While G-FOLD's plan burns, the turn of its thrust direction (rad/s); while it coasts, the direction
+        // of its next burn (east-north-up; zero otherwise); the least thrust it plans (N).
+        public double3 Turn, Coast;
+        public double FloorN;
     }
 
     // Sink rate after the plan's last node, down to the ground (m/s).
     private const double SettleSinkMs = 1.0;
-    // Hover hold gains: a critically damped loop of about 2 s.
+    // Hold gains of the plan's wait and the settle: a critically damped loop of about 2 s.
     private const double HoverKp = 0.25, HoverKd = 1.0;
-    // Largest horizontal share of the hover's commanded acceleration, as a tilt from vertical (deg).
-    private const double HoverTiltDeg = 30;
 
     private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
     private static readonly ConditionalWeakTable<VehicleAutopilotState, CatchAim> Catches = new();
@@ -151,6 +169,8 @@ internal static class LandingGuidanceController
         };
         double now = Universe.GetElapsedSeconds();
         var flight = Start(state, GuidanceModeId.GfoldHere, frame, Phase.Planning);
+        flight.HoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
+        flight.FloorN = parameters.R1;
         flight.Job = new GfoldSolveJob(new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
             double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg }));
     }
@@ -160,9 +180,7 @@ internal static class LandingGuidanceController
         var state = VehicleAutopilotState.For(vehicle);
         if (!(vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust > 0)) throw new InvalidOperationException("NO LIT ENGINE");
         var lla = body.GetLlaFromCcf(vehicle.PositionCci.Transform(body.GetCci2Ccf()));
-        var frame = FrameAt(body, lla.X, lla.Y);
-        var flight = Start(state, GuidanceModeId.Hover, frame, Phase.Hover);
-        flight.HoverAim = frame.ToEnu(vehicle.PositionCci);
+        Start(state, GuidanceModeId.Hover, FrameAt(body, lla.X, lla.Y), Phase.Hover);
     }
 
     // The 6-DoF landing onto a catch point; without one set, the 6-DoF touchdown on the site.
@@ -184,7 +202,7 @@ internal static class LandingGuidanceController
         return flight;
     }
 
-    /// <summary>Moves the hover's aim by whole nudge steps east, north and up (TermNudgeStep metres a step).</summary>
+    /// <summary>Moves the hover's aimed velocity by whole nudge steps east, north and up (TermNudgeStep m/s a step).</summary>
     internal static bool Nudge(Vehicle vehicle, int east, int north, int up)
     {
         if (FlightOf(vehicle) is not { Phase: Phase.Hover } flight) return false;
@@ -220,13 +238,13 @@ internal static class LandingGuidanceController
                 accel = new double3(0, 0, g) - v * HoverKd;
                 break;
             case Phase.Gfold:
-                Adopt(flight, r, now);
                 accel = Track(flight, state, now, r, v, g, out bool ended);
                 PublishPlan(vehicle, flight, now);
-                if (ended) { flight.Phase = Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
+                if (flight.HoverFlies && r.Z <= state.GfoldHoverHandoffAltM) ended = true;
+                if (ended) { flight.Phase = flight.HoverFlies ? Phase.Hover : Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
             case Phase.Catch or Phase.WaveOff:
-                accel = Hold(CatchStep(vehicle, flight, now, r), r, v, g);
+                accel = Fly(flight, state, CatchStep(vehicle, flight, state, now, r), v, g, now);
                 if (flight.Phase == Phase.Done)
                 {
                     vehicle.Throttle = 0f;
@@ -240,11 +258,11 @@ internal static class LandingGuidanceController
                 accel = new double3(0, 0, g) + (new double3(-HoverKp * r.X, -HoverKp * r.Y, -SettleSinkMs) - v) * HoverKd;
                 break;
             default:
-                accel = Hold(flight.HoverAim, r, v, g);
+                accel = Fly(flight, state, flight.HoverAim - new double3(0, 0, SinkRate(state, GuidanceWindow.GroundHeightM(vehicle))), v, g, now);
                 break;
         }
-        if (flight.Phase is Phase.Gfold or Phase.Settle) DeployLegs(vehicle, flight, state, now, r, v);
-        if (flight.Phase == Phase.Settle && vehicle.Situation != VehicleSituation.Flying)
+        if (flight.Phase is Phase.Gfold or Phase.Settle or Phase.Hover) DeployLegs(vehicle, flight, state, now, r, v);
+        if (flight.Phase is Phase.Settle or Phase.Hover or Phase.Catch && vehicle.Situation != VehicleSituation.Flying)
         {
             flight.Phase = Phase.Done;
             vehicle.Throttle = 0f;
@@ -253,13 +271,16 @@ internal static class LandingGuidanceController
             VehicleControlOwnership.Release(vehicle, ControlClaimant.Guidance);
             return;
         }
-        CommandThrust(vehicle, flight, flight.Frame.VectorFromEnu(accel) * vehicle.TotalMass);
+        bool gfold = flight.Phase == Phase.Gfold;
+        CommandThrust(vehicle, flight, flight.Frame.VectorFromEnu(accel) * vehicle.TotalMass,
+            flight.Frame.VectorFromEnu(gfold ? flight.Coast : double3.Zero), flight.Frame.VectorFromEnu(gfold ? flight.Turn : double3.Zero));
     }
 
-    // The catch's aim this tick. The catcher's reports about this vehicle decide: held or cradled ends the
-    // landing, a wave-off climbs straight up from the point, then diverts to the set site at that height
-    // and hovers there.
-    private static double3 CatchStep(Vehicle vehicle, Flight flight, double now, double3 r)
+    // The catch's aimed velocity this tick. The catcher's reports about this vehicle decide: held or cradled
+    // ends the landing, a wave-off climbs straight up from the point, then diverts to the set site at that
+    // height and hovers there. Over the point the craft comes down onto it along the sink curve, and on at
+    // TOUCHDOWN RATE until it is held or on the ground.
+    private static double3 CatchStep(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r)
     {
         var aim = flight.Catch!;
         double fitting = double.IsFinite(aim.FittingAboveComM) ? aim.FittingAboveComM : 0;
@@ -270,7 +291,7 @@ internal static class LandingGuidanceController
             {
                 aim.HeldSeen = true;
                 flight.Phase = Phase.Done;
-                return r;
+                return double3.Zero;
             }
             if (ExternalContact.IsWaveOff(vehicle))
             {
@@ -287,19 +308,19 @@ internal static class LandingGuidanceController
             }
             else
             {
-                bool over = Math.Sqrt(r.X * r.X + r.Y * r.Y) <= CatchOverM;
-                return new double3(0, 0, over ? pointZ : pointZ + CatchApproachUpM);
+                if (Math.Sqrt(r.X * r.X + r.Y * r.Y) > CatchOverM) return Toward(state, new double3(0, 0, pointZ + CatchApproachUpM), r);
+                return Toward(state, new double3(0, 0, pointZ), r) with { Z = -SinkRate(state, r.Z - pointZ) };
             }
         }
         var waveOff = flight.WaveOff!;
         if (waveOff.Phase == CatchWaveOffPhase.Climb)
         {
-            if (r.Z < waveOff.HoverUpM - 1) return new double3(r.X, r.Y, waveOff.HoverUpM);
+            if (r.Z < waveOff.HoverUpM - 1) return Toward(state, new double3(r.X, r.Y, waveOff.HoverUpM), r);
             waveOff.Phase = CatchWaveOffPhase.Divert;
         }
         var apron = FrameAt(aim.Body, waveOff.ApronLatDeg, waveOff.ApronLonDeg);
         var over2 = flight.Frame.ToEnu(apron.Origin);
-        return new double3(over2.X, over2.Y, waveOff.HoverUpM);
+        return Toward(state, new double3(over2.X, over2.Y, waveOff.HoverUpM), r);
     }
 
     // With LegsAutoDeploy on, a landing deploys every landing leg once, when its time to the touchdown is
@@ -324,20 +345,22 @@ internal static class LandingGuidanceController
         {
             flight.Plan = plan;
             // The vehicle held its place while the plan was solved, so the plan starts now from where it
-            // was solved; a plan adopted again in flight keeps the time it was solved for.
-            flight.PlanStart = flight.Phase == Phase.Planning ? now : job.SimTime;
+            // was solved. The search's later answers, solved from that same state for other times of
+            // flight, no longer fit the craft that flies this one: the job ends here.
+            flight.PlanStart = now;
             flight.Phase = Phase.Gfold;
+            final = true;
         }
         else if (final && flight.Plan is null)
         {
             flight.Note = "G-FOLD: " + result.Status.ToString().ToUpperInvariant() + (result.Error is { } e ? " " + e : "");
             flight.Phase = Phase.Hover;
-            flight.HoverAim = r;
         }
         if (final) { job.Dispose(); flight.Job = null; }
     }
 
-    // The plan's thrust acceleration at the current time plus the PD correction towards the plan's state, in east-north-up.
+    // The plan's thrust acceleration at the current time plus the PD correction towards the plan's state, in
+    // east-north-up, never pointed down and within G-FOLD's MAX TILT.
     private static double3 Track(Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v, double g, out bool ended)
     {
         var plan = flight.Plan!;
@@ -349,38 +372,76 @@ internal static class LandingGuidanceController
         double f = s - k;
         double3 At(double[] x) => Enu(x, k) * (1 - f) + Enu(x, k + 1) * f;
         double3 planR = At(plan.Position), planV = At(plan.Velocity), planA = At(plan.ThrustAccel);
-        return planA + (planR - r) * state.GfoldKp + (planV - v) * state.GfoldKd;
+        // While the plan coasts (its thrust at its floor, where the solve leaves the thrust's direction loose)
+        // the craft points where its next burn pushes, so that it is turned when that burn comes; while it
+        // burns the craft turns at the plan's rate.
+        int next = k;
+        while (next < plan.Nodes - 1 && Enu(plan.ThrustAccel, next).Length() * plan.Mass[next] <= 1.05 * flight.FloorN + 1) next++;
+        double3 from = Enu(plan.ThrustAccel, k), to = Enu(plan.ThrustAccel, k + 1), axis = double3.Cross(from, to);
+        flight.Coast = next > k ? Enu(plan.ThrustAccel, next) : double3.Zero;
+        flight.Turn = next == k && axis.Length() > 0 ? double3.Normalize(axis) * Math.Atan2(axis.Length(), double3.Dot(from, to)) / dt : double3.Zero;
+        return Upright(planA + (planR - r) * state.GfoldKp + (planV - v) * state.GfoldKd, state.GfoldPointingDeg);
     }
 
     // Node k of a G-FOLD (up, east, north) array as (east, north, up).
     private static double3 Enu(double[] x, int k) => new(x[3 * k + 1], x[3 * k + 2], x[3 * k]);
 
-    // The hover's PD hold of an aim point, with the horizontal part limited to the hover's tilt.
-    private static double3 Hold(double3 aim, double3 r, double3 v, double g)
+    // The hover's sink rate at a height over the ground (m/s): TOUCHDOWN RATE in the CONSTANT-RATE ZONE,
+    // above it SINK CURVE more for each metre, at most MAX DESCENT RATE.
+    private static double SinkRate(VehicleAutopilotState s, double heightM)
+        => Math.Min(s.TermMaxDescRate, s.TermTouchdownRate + s.TermQuadK * Math.Max(heightM - s.TermConstAltM, 0));
+
+    // The velocity that brings the craft to an aim point: across at half the LATERAL KP, so that the hold
+    // stays damped about the hover law's own velocity loop (which is slow beside the craft's turn), up
+    // and down at a quarter of the VERTICAL KP, down no faster than the sink curve above the point.
+    private static double3 Toward(VehicleAutopilotState s, double3 aim, double3 r)
     {
-        double3 a = (aim - r) * HoverKp - v * HoverKd;
-        double vertical = g + a.Z;
-        double side = Math.Sqrt(a.X * a.X + a.Y * a.Y), most = Math.Max(vertical, 0) * Math.Tan(HoverTiltDeg * Math.PI / 180);
-        double scale = side > most && side > 0 ? most / side : 1;
+        double3 d = aim - r;
+        return new double3(d.X * s.TermKpL / 2, d.Y * s.TermKpL / 2, Math.Clamp(d.Z * s.TermKpV / 4, -SinkRate(s, -d.Z), s.TermMaxDescRate));
+    }
+
+    // The hover's law: a PID on the error from the aimed velocity, vertical and lateral gains apart, the
+    // thrust within MAX TILT of vertical.
+    private static double3 Fly(Flight flight, VehicleAutopilotState s, double3 aimV, double3 v, double g, double now)
+    {
+        double3 e = aimV - v, rate = double3.Zero;
+        double dt = now - flight.LastT;
+        if (dt > 0) { flight.ErrorSum += e * dt; rate = (e - flight.LastError) / dt; }
+        (flight.LastError, flight.LastT) = (e, now);
+        double3 sum = flight.ErrorSum;
+        double ax = s.TermKpL * e.X + s.TermKiL * sum.X + s.TermKdL * rate.X, ay = s.TermKpL * e.Y + s.TermKiL * sum.Y + s.TermKdL * rate.Y;
+        return Upright(new double3(ax, ay, g + s.TermKpV * e.Z + s.TermKiV * sum.Z + s.TermKdV * rate.Z), s.TermMaxTiltDeg);
+    }
+
+    // A thrust acceleration (east-north-up) never pointed down, its horizontal part within a tilt from
+    // vertical: where the commands ask to go down faster, the engine eases and the craft falls.
+    private static double3 Upright(double3 a, double maxTiltDeg)
+    {
+        double vertical = Math.Max(a.Z, 0), side = Math.Sqrt(a.X * a.X + a.Y * a.Y);
+        double most = vertical * Math.Tan(Math.Min(maxTiltDeg, 90) * Math.PI / 180), scale = side > most && side > 0 ? most / side : 1;
         return new double3(a.X * scale, a.Y * scale, vertical);
     }
 
-    // Turns a thrust vector into the throttle of the lit engines and the attitude whose body +X axis points along it.
-    private static void CommandThrust(Vehicle vehicle, Flight flight, double3 thrustCci)
+    // Turns a thrust vector into the attitude whose body +X axis points along it (or along a direction given
+    // instead, turning at a rate given) and the throttle of the lit engines for the share of the thrust that
+    // lies along that axis now: while the craft turns it pushes no more than that share, and never away from
+    // the thrust wanted.
+    private static void CommandThrust(Vehicle vehicle, Flight flight, double3 thrustCci, double3 pointCci, double3 turnCci)
     {
         double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
         double wanted = thrustCci.Length();
-        double throttle = full > 0 ? Math.Clamp(wanted / full, 0, 1) : 0;
-        double3 direction = wanted > 0 ? thrustCci / wanted : flight.Frame.Up;
+        double along = double3.Dot(thrustCci, double3.UnitX.Transform(vehicle.Attitude));
+        double throttle = full > 0 ? Math.Clamp(along / full, 0, 1) : 0;
+        double3 direction = pointCci != double3.Zero ? double3.Normalize(pointCci) : wanted > 0 ? thrustCci / wanted : flight.Frame.Up;
         var attitude = Pointing(vehicle.Attitude, direction);
         flight.Last = new Command(throttle * full, throttle, direction, attitude);
         vehicle.Throttle = (float)throttle;
-        Steer(vehicle, attitude);
+        Steer(vehicle, attitude, turnCci);
     }
 
     // The commanded attitude goes to the steering entry (gimbals when the landing lets them steer, then fins and RCS).
-    private static void Steer(Vehicle vehicle, doubleQuat attitude)
-        => AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+    private static void Steer(Vehicle vehicle, doubleQuat attitude, double3 turnCci)
+        => AttitudeController.Steer(vehicle, attitude, turnCci, AttitudeController.Settings.Default with
         {
             UseGimbals = VehicleAutopilotState.For(vehicle).LandingGimbalSteers,
         });

@@ -18,6 +18,7 @@ using AdvancedFlightComputer.Features.LandingSites;
 using AdvancedFlightComputer.Features.RcsTranslation;
 using AdvancedFlightComputer.Features.Ui.Console;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Conic;
 using Brutal.ImGuiApi;
 using Brutal.Logging;
 using HarmonyLib;
@@ -59,6 +60,9 @@ internal sealed class AfcMod
     public void OnBeforeGui(double dt)
     {
         UiConfig.Tick();
+        // CLARABEL SOLVER: the focused craft's switch picks the conic backend of every craft's plans.
+        if (Program.ControlledVehicle is { } focused && VehicleAutopilotState.TryGet(focused, out var settings))
+            ScvxConic.Backend = settings.ScvxClarabel ? ScvxConicBackend.Clarabel : ScvxConicBackend.Scs;
     }
 
     [StarMapAfterGui]

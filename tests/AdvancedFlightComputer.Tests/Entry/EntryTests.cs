@@ -281,6 +281,40 @@ public class EntryTests
         Assert.InRange(flight.Last.AlphaDeg, 0.1, VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg);
     }
 
+    [Theory]
+    // NEW ATTITUDE CONTROL: the glide's jets coast across GLIDE RCS DEAD BAND and fire at its edge; off, they fire at any error.
+    [InlineData(true, 1.0, true)]
+    [InlineData(true, 40.0, false)]
+    [InlineData(false, 40.0, true)]
+    public void RetroBurn_GlideFliesItsJetsWithinGlideRcsDeadBand_UnderNewAttitudeControl(bool newAttitude, double bandDeg, bool fires)
+    {
+        using var host = Falling(20_000, 300, -20);
+        var vehicle = host.Vehicle;
+        // Jets 4 m fore and aft of the root pushing either way across the long axis.
+        var fuel = vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Modules.Get<Tank>()[0];
+        foreach (float x in new[] { 4f, -4f })
+            foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
+                vehicle.Parts.Parts.First().Add(new ThrusterController(new Rocket(500, 700, new RocketCore(fuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
+        vehicle.Parts.Rebuild();
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 6_000);
+        var state = VehicleAutopilotState.For(vehicle);
+        state.ThreeDofNewAttitude = newAttitude;
+        state.ThreeDofRcsDeadbandDeg = bandDeg;
+        var flight = CommittedRetroBurn(vehicle);
+
+        // 10 deg off the glide's attitude: the command is published on one tick and fired on the next.
+        vehicle.Attitude = doubleQuat.Concatenate(flight.Last.Attitude, doubleQuat.CreateFromAxisAngle(double3.UnitY, 10 * Math.PI / 180));
+        for (int i = 0; i < 2; i++)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+        }
+        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
+            .TryGetFrom(vehicle.Parts.States, out var jets));
+        Assert.Equal(fires, vehicle.Parts.Modules.Get<ThrusterController>().ToArray().Any(j => jets!.States[j.StatesIdx].CommandPulseTime > 0));
+    }
+
     [Fact]
     public void RetroBurn_GlideAimsWithTheFallThroughTheAir()
     {

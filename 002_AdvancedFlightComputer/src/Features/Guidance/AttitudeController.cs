@@ -583,7 +583,9 @@ namespace AdvancedFlightComputer.Features.Guidance
         /// The steering entry the guidance modes call: turns a commanded attitude (body to CCI) and
         /// rate (CCI) into a body torque demand and hands it to the actuators in turn, the gimbals of
         /// the lit engines first, then the fins (with an aero sweep), then the RCS jets, each taking
-        /// what the ones before could not give. The demand is the PD law of WorkerFeedback (capture
+        /// what the ones before could not give (with PhasePlaneRcs, the jets fly the axes on which they
+        /// give more than the fins by the phase-plane law within RcsAngleBandDeg, and watch the fins'
+        /// axes over a wider band). The demand is the PD law of WorkerFeedback (capture
         /// rate capped, inertia-scaled, gyroscopic term added) sampled at the present attitude and
         /// rates; inside both deadbands nothing is demanded. The jets' duties are published for the
         /// pulser (KsaRcsTorqueControl.RunPulser). Returns and keeps the step's Report.
@@ -632,16 +634,31 @@ namespace AdvancedFlightComputer.Features.Guidance
                 KsaGimbalControl.Disengage(vehicle);
                 slot.GimbalsOwned = false;
             }
+            // The phase-plane RCS: the jets fly the axes they own by their own law, the fins the others.
+            var phasePlane = settings.UseRcs && settings.PhasePlaneRcs
+                && OwnAxes(vehicle, slot, aero, in settings, momentLimiterPerPa, mx, my, mz);
             KsaAeroTorqueControl.Report fins = default;
             if (settings.UseSurfaces && aero is not null)
             {
-                fins = KsaAeroTorqueControl.Command(vehicle, aero, left, mx, my, mz, RcsPriority,
+                var finsAsked = left;
+                if (phasePlane)
+                {
+                    var m = Model(left, mx, my, mz);
+                    finsAsked = (slot.RcsOwns[0] ? 0 : m.X) * mx + (slot.RcsOwns[1] ? 0 : m.Y) * my + (slot.RcsOwns[2] ? 0 : m.Z) * mz;
+                }
+                fins = KsaAeroTorqueControl.Command(vehicle, aero, finsAsked, mx, my, mz, RcsPriority,
                     momentLimiterPerPa, stepS, smoothS: settings.SurfaceSmoothS);
                 surfacesNm = fins.GivenNm.X * mx + fins.GivenNm.Y * my + fins.GivenNm.Z * mz;
                 left -= surfacesNm;
             }
             KsaRcsTorqueControl.Report jets = default;
-            if (settings.UseRcs)
+            if (phasePlane)
+            {
+                rcsAsked = left;
+                KsaRcsTorqueControl.CommandPhasePlane(vehicle, BuildPhasePlaneLaw(slot, c0, c1, c2, targetRateCci,
+                    mx, my, mz, ixx, iyy, izz, in settings));
+            }
+            else if (settings.UseRcs)
             {
                 rcsAsked = left;
                 jets = KsaRcsTorqueControl.Command(vehicle, left, mx, my, mz, RcsPriority, jetMapFallback: true);
@@ -665,8 +682,49 @@ namespace AdvancedFlightComputer.Features.Guidance
                 FinCommandDeg: fins.CommandDeg, FinNowDeg: fins.NowDeg, GimbalsNm: gimbalsNm,
                 SpareAccelRadS2: Spare(vehicle, in settings, aero, momentLimiterPerPa, mx, my, mz,
                     new double3(ixx, iyy, izz), Model(demand - left, mx, my, mz)),
-                Saturated: slot.Saturated, RcsAxes: jets.Active ? 3 : 0, RcsFiring: jets.Firing);
+                Saturated: slot.Saturated, RcsAxes: phasePlane ? slot.RcsOwns.Count(o => o) : jets.Active ? 3 : 0, RcsFiring: jets.Firing);
             return slot.Last;
+        }
+
+        // The phase-plane law's jet sets from the measured jets, and on each model axis whether the
+        // jets own it: they give more than the fins in its weaker sense. False without jets.
+        private static bool OwnAxes(Vehicle vehicle, Slot slot, KsaAeroSweep.Result? aero, in Settings settings,
+            double momentLimiterPerPa, double3 mx, double3 my, double3 mz)
+        {
+            var alloc = KsaRcsTorqueControl.Measure(vehicle, mx, my, mz, out var modules);
+            if (alloc is null)
+            {
+                return false;
+            }
+
+            double[] plus = new double[3], minus = new double[3];
+            for (var a = 0; a < 3; a++)
+            {
+                plus[a] = alloc.Characterise(a, 1).MaxTorqueNm;
+                minus[a] = alloc.Characterise(a, -1).MaxTorqueNm;
+            }
+            slot.Jets = KsaRcsTorqueControl.BuildJetSets(alloc, modules, plus, minus, slot.RcsMinImpulseNms);
+            if (slot.Jets is null)
+            {
+                return false;
+            }
+
+            Span<AeroTorqueAllocator.AxisAuthority> fins = stackalloc AeroTorqueAllocator.AxisAuthority[6];
+            if (settings.UseSurfaces && aero is not null)
+            {
+                KsaAeroTorqueControl.TryCharacterise(vehicle, aero, mx, my, mz, momentLimiterPerPa, fins);
+            }
+            for (var a = 0; a < 3; a++)
+            {
+                var owns = Math.Min(plus[a], minus[a]) > Math.Min(fins[2 * a].MaxTorqueNm, fins[2 * a + 1].MaxTorqueNm);
+                if (owns != slot.RcsOwns[a])
+                {
+                    // A change of owner starts the axis's law afresh.
+                    slot.RcsOwns[a] = owns;
+                    slot.RcsEpoch[a]++;
+                }
+            }
+            return true;
         }
 
         // What each model axis has left, rad/s²: the torque the actuators the loop uses (the lit

@@ -249,7 +249,7 @@ internal static class EntryGuidanceController
             axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
             attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
         }
-        Steer(vehicle, attitude, f.Aero);
+        Steer(vehicle, attitude, f.Aero, glide: true);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
     }
 
@@ -276,11 +276,17 @@ internal static class EntryGuidanceController
         return doubleQuat.Concatenate(pointed, doubleQuat.CreateFromAxisAngle(n, angle));
     }
 
-    private static void Steer(Vehicle vehicle, doubleQuat attitude, KsaAeroSweep.Result? aero)
-        => AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
+    // The glide under NEW ATTITUDE CONTROL: the RCS by the phase-plane law within GLIDE RCS DEAD BAND.
+    private static void Steer(Vehicle vehicle, doubleQuat attitude, KsaAeroSweep.Result? aero, bool glide = false)
+    {
+        var state = VehicleAutopilotState.For(vehicle);
+        AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
         {
-            UseGimbals = VehicleAutopilotState.For(vehicle).LandingGimbalSteers,
+            UseGimbals = state.LandingGimbalSteers,
+            PhasePlaneRcs = glide && state.ThreeDofNewAttitude,
+            RcsAngleBandDeg = state.ThreeDofRcsDeadbandDeg,
         }, aero);
+    }
 
     // On the ground: the engine goes off, the craft is let go and the run's log closes.
     private static void Finish(Vehicle vehicle, Flight f)

@@ -315,6 +315,25 @@ public class EntryTests
         Assert.Equal(fires, vehicle.Parts.Modules.Get<ThrusterController>().ToArray().Any(j => jets!.States[j.StatesIdx].CommandPulseTime > 0));
     }
 
+    [Theory]
+    // GLIDE KI and GLIDE KD: with no proportional term the glide still tilts on the miss's integral or its rate.
+    [InlineData(0.0, 0.0, false)]
+    [InlineData(1.0, 0.0, true)]
+    [InlineData(0.0, 10.0, true)]
+    public void RetroBurn_GlideTiltsOnTheIntegralAndRateOfItsMiss(double ki, double kd, bool tilts)
+    {
+        using var host = Falling(20_000, 300, -20);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 6_000, crossM: 2_000);
+        var state = VehicleAutopilotState.For(vehicle);
+        (state.GlideKp, state.GlideKi, state.GlideKd) = (0, ki, kd);
+        var flight = CommittedRetroBurn(vehicle);
+        double t0 = Universe.GetElapsedSeconds();
+        Assert.True(FlyUntil(vehicle, () => Universe.GetElapsedSeconds() >= t0 + 1, 5));
+        Assert.Equal(tilts, flight.Last.AlphaDeg > 0);
+    }
+
     [Fact]
     public void RetroBurn_GlideAimsWithTheFallThroughTheAir()
     {

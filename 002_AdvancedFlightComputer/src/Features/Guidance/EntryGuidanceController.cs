@@ -3,7 +3,7 @@
  * GuidanceWindow.RegisterMode and flown on every vehicle tick. A commit cuts a lit engine, sweeps
  * the craft's aero engine first (the attitude controller steers its fins on it) and starts the glide. The glide falls engine first with the engine off; to carry the impact onto the
  * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis off the airflow by an angle of attack
- * proportional to the miss as seen from the craft (GlideKp, at most GlideMaxAoaDeg), turned about
+ * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
  * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
  * along the airflow and throttles to stop at the ground. With AT BURN LEFT (ThreeDofSixDofTimeS)
@@ -46,6 +46,8 @@ internal static class EntryGuidanceController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>The glide's miss as seen from the craft (rad) integrated over time, and its last value.</summary>
+        public double SeenIntegral, SeenLast = double.NaN;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -169,7 +171,7 @@ internal static class EntryGuidanceController
         Command command;
         if (f.Stage == EntryStage.Glide)
         {
-            command = Glide(vehicle, f, r, vAir, up, height, ignitionHeight);
+            command = Glide(vehicle, f, r, vAir, up, height, ignitionHeight, dt);
             vehicle.Throttle = 0f;
             f.Status = full > 0 ? "" : "NO ENGINE FOR THE LANDING BURN";
         }
@@ -213,7 +215,7 @@ internal static class EntryGuidanceController
 
     // The engine-off glide: the thrust axis against the airflow, tilted by the angle of attack that
     // turns the lift towards the site's side of the predicted impact.
-    private static Command Glide(Vehicle vehicle, Flight f, double3 r, double3 vAir, double3 up, double height, double ignitionHeight)
+    private static Command Glide(Vehicle vehicle, Flight f, double3 r, double3 vAir, double3 up, double height, double ignitionHeight, double dt)
     {
         double speed = vAir.Length();
         double3 vHat = speed > 1e-6 ? vAir / speed : -up;
@@ -237,9 +239,13 @@ internal static class EntryGuidanceController
         if (lift == double3.Zero) lift = upAcross;
         double bankDeg = Math.Atan2(double3.Dot(lift, right), double3.Dot(lift, upAcross)) * 180 / Math.PI;
 
-        // The angle of attack: GlideKp times the miss as seen from the craft, held to GlideMaxAoaDeg.
+        // The angle of attack: GlideKp times the miss as seen from the craft, GlideKi its integral and GlideKd its rate, held to GlideMaxAoaDeg.
         double seen = Math.Atan2(missM, Math.Max(toImpact.Length(), 1.0));
-        double alphaDeg = Math.Clamp(f.State.GlideKp * seen * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
+        f.SeenIntegral += seen * dt;
+        double seenRate = double.IsFinite(f.SeenLast) && dt > 0 ? (seen - f.SeenLast) / dt : 0;
+        f.SeenLast = seen;
+        double pid = f.State.GlideKp * seen + f.State.GlideKi * f.SeenIntegral + f.State.GlideKd * seenRate;
+        double alphaDeg = Math.Clamp(pid * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
         double alpha = alphaDeg * Math.PI / 180;
         // Engine first, the axis tilted off the airflow to the side where the craft's swept aero pushes it towards the lift.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));

@@ -72,6 +72,8 @@ public class LandNowTests
         state.SiteLonDeg = 0;
         state.GfoldNodes = 20;
         state.GfoldSolveTimeLimitS = 0;
+        // One plan, flown to its end: no re-solve during the descent.
+        state.GfoldIntervalS = 60;
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
 
         var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
@@ -105,6 +107,47 @@ public class LandNowTests
         var down = Enu(host.Vehicle);
         Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
         Assert.Equal(0f, host.Vehicle.Throttle);
+    }
+
+    // G-FOLD committed 150 m over a point 60 m west of the site, flown until its first plan is in.
+    private static LandingGuidanceController.Flight GfoldPlanned(GameHost host, Action<VehicleAutopilotState> set)
+    {
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.SiteLatDeg, state.SiteLonDeg, state.GfoldNodes, state.GfoldSolveTimeLimitS) = (0, 0, 20, 0);
+        set(state);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        for (int i = 0; i < 500 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(10); }
+        Assert.Equal(Phase.Gfold, flight.Phase);
+        return flight;
+    }
+
+    [Fact]
+    public void LandNowGfold_SolvesAgainFromTheStateEveryResolveInterval_AndLandsOnTheSite()
+    {
+        using var host = Hovering(150, eastM: -60);
+        var flight = GfoldPlanned(host, s => s.GfoldIntervalS = 0.5);
+        double first = flight.PlanStart;
+        // The solves take wall time: the steps give it them.
+        for (int i = 0; i < 100 && flight.PlanStart <= first; i++) { Fly(Dt); Thread.Sleep(20); }
+        Assert.InRange(flight.PlanStart, first + 0.5, first + 5);
+        Fly(60);
+        Assert.Equal(Phase.Done, flight.Phase);
+        var down = Enu(host.Vehicle);
+        Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
+    }
+
+    [Theory]
+    // COMMAND SMOOTHING: where the first plan takes over from the hold, the throttle steps to the plan's at once, or eases over the time constant.
+    [InlineData(0.0, 0.02, 1.0)]
+    [InlineData(10.0, 0.0, 0.01)]
+    public void LandNowGfold_LowPassesItsCommandsOverCommandSmoothing(double tau, double least, double most)
+    {
+        using var host = Hovering(150, eastM: -60);
+        var flight = GfoldPlanned(host, s => s.GfoldSmoothTau = tau);
+        double held = flight.Last.Throttle;
+        Fly(Dt);
+        Assert.InRange(Math.Abs(flight.Last.Throttle - held), least, most);
     }
 
     [Fact]

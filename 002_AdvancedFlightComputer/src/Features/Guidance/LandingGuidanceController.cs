@@ -6,7 +6,9 @@
  * G-FOLD: a min-fuel solve (GfoldSolveJob, off the host thread) from the state at the commit to the
  * site; while it runs the vehicle holds its velocity at zero. The adopted plan is tracked with a
  * PD term on the position and velocity errors (GfoldKp, GfoldKd) added to the planned thrust
- * acceleration, and published through PlannedTrajectories. After the plan's last node the vehicle
+ * acceleration, the commands low-passed over COMMAND SMOOTHING (GfoldSmoothTau), and published
+ * through PlannedTrajectories; G-FOLD solves again from the state RE-SOLVE EVERY (GfoldIntervalS)
+ * after its last solve ended, for the same arrival. After the plan's last node the vehicle
  * comes down at a slow sink rate until it rests on the ground; the mode then ends (DONE).
  * HOVER: holds an aim point (where the commit found the vehicle); Nudge moves the aim, and the
  * PD law flies to it.
@@ -59,8 +61,14 @@ internal static class LandingGuidanceController
         public Phase Phase;
         public GroundFrame Frame;
         public GfoldSolveJob? Job;
+        /// <summary>G-FOLD's solve request at the commit, which each re-solve repeats from the state then; and when the last solve ended.</summary>
+        public GfoldSolveJob.Request? Request;
+        public double SolvedAt;
         public GfoldTrajectory? Plan;
         public double PlanStart;
+        /// <summary>G-FOLD's commanded acceleration after COMMAND SMOOTHING, and when it was set.</summary>
+        public double3 Smoothed;
+        public double SmoothedAt = double.NaN;
         public double3 HoverAim;
         public Command Last;
         public string Note = "";
@@ -151,8 +159,9 @@ internal static class LandingGuidanceController
         };
         double now = Universe.GetElapsedSeconds();
         var flight = Start(state, GuidanceModeId.GfoldHere, frame, Phase.Planning);
-        flight.Job = new GfoldSolveJob(new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
-            double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg }));
+        flight.Request = new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
+            double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg });
+        flight.Job = new GfoldSolveJob(flight.Request);
     }
 
     private static void CommitHover(Vehicle vehicle, Orbit orbit, IParentBody body)
@@ -217,11 +226,12 @@ internal static class LandingGuidanceController
             case Phase.Planning:
                 Adopt(flight, r, now);
                 // While the plan is solved, the vertical and horizontal speed are held at zero.
-                accel = new double3(0, 0, g) - v * HoverKd;
+                accel = Smooth(flight, state, new double3(0, 0, g) - v * HoverKd, now);
                 break;
             case Phase.Gfold:
                 Adopt(flight, r, now);
-                accel = Track(flight, state, now, r, v, g, out bool ended);
+                Resolve(vehicle, flight, state, now, r, v);
+                accel = Smooth(flight, state, Track(flight, state, now, r, v, g, out bool ended), now);
                 PublishPlan(vehicle, flight, now);
                 if (ended) { flight.Phase = Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
@@ -334,7 +344,33 @@ internal static class LandingGuidanceController
             flight.Phase = Phase.Hover;
             flight.HoverAim = r;
         }
-        if (final) { job.Dispose(); flight.Job = null; }
+        if (final) { job.Dispose(); flight.Job = null; flight.SolvedAt = now; }
+    }
+
+    // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
+    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight is left.
+    private static void Resolve(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v)
+    {
+        if (flight.Job is not null || flight.Request is not { } request || flight.Plan is not { } plan
+            || now < flight.SolvedAt + Math.Max(state.GfoldIntervalS, 0)) return;
+        double arrival = flight.PlanStart + plan.TimeOfFlight;
+        if (arrival - now <= request.MinTime) return;
+        double fuel = 0;
+        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        flight.Job = new GfoldSolveJob(request with
+        {
+            Parameters = request.Parameters with { R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], WetMass = vehicle.TotalMass, FuelMass = fuel },
+            SimTime = now, RetainedArrival = arrival,
+        });
+    }
+
+    // COMMAND SMOOTHING: G-FOLD's commanded acceleration through a first-order low-pass of GfoldSmoothTau seconds (0: none).
+    private static double3 Smooth(Flight flight, VehicleAutopilotState state, double3 accel, double now)
+    {
+        double dt = double.IsFinite(flight.SmoothedAt) ? now - flight.SmoothedAt : double.PositiveInfinity;
+        flight.SmoothedAt = now;
+        double share = state.GfoldSmoothTau > 0 ? 1 - Math.Exp(-dt / state.GfoldSmoothTau) : 1;
+        return flight.Smoothed += (accel - flight.Smoothed) * share;
     }
 
     // The plan's thrust acceleration at the current time plus the PD correction towards the plan's state, in east-north-up.

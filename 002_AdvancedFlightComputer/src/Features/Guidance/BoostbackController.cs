@@ -4,14 +4,15 @@
  * SiteLatDeg/SiteLonDeg). A miss within GLIDE ONLY WITHIN flies no burn: the booster glides (or, on a
  * body without air, falls) at once. A larger miss is a boostback: BoostbackShooter solves, off the
  * host thread, the finite burn (pitch, yaw, duration) whose coast ends on the site; a miss beyond
- * LARGE BOOSTBACK FROM first SETTLES (a settling burn of SETTLING BURN seconds on the lit engine),
+ * LARGE BOOSTBACK FROM first SETTLES (engine off until CLEARANCE AT SEPARATION from the craft it
+ * separated from, the nearest at the commit, then a settling burn of SETTLING BURN seconds on the lit engine),
  * a smaller one turns with the engine off. The SLEW turns the pointing at SLEW RATE onto the
  * burn's first direction, the solve being renewed from the state the craft has while it turns;
  * the BURN flies the solved steering by its clock and cuts once the predicted impact reaches the
  * site (on it, or just past it), not at the solved duration: a burn that lit off its direction
  * goes on until its impact comes back. Then the booster GLIDEs engine first (FALL without air) and the mode
  * ends when it rests on the ground; with air, the retro burn that follows (EntryHere) is
- * committed through the hub once the booster falls. The prediction is drag-free: the stand-in
+ * committed through the hub once the falling booster meets AT DYNAMIC PRESSURE or AT IMPACT T-. The prediction is drag-free: the stand-in
  * and the solve carry no aero model of the booster. Each tick's phase, throttle and pointing are
  * kept for the page and the run to print.
  */
@@ -49,6 +50,10 @@ internal static class BoostbackController
         public Solved? Burn;
         public double BurnStart;
         public double MissM = double.NaN;
+        /// <summary>The drag-free predicted time to the impact (s), as Miss last found it.</summary>
+        public double ImpactInS = double.NaN;
+        /// <summary>The craft the booster separated from (the nearest at the commit), which it coasts clear of before settling.</summary>
+        public Vehicle? Stage;
         public bool HandOverTried;
         public BoostbackCommand Last;
         public double LastTime = double.NaN;
@@ -92,6 +97,8 @@ internal static class BoostbackController
         {
             State = state, PhaseStart = now, HasAir = body.GetPhysicalAtmosphere() is not null,
             SiteCcf = site.Origin.Transform(body.GetCci2Ccf()), Pointing = double3.UnitX.Transform(vehicle.Attitude),
+            Stage = Universe.CurrentSystem?.All.OfType<Vehicle>().Where(o => o != vehicle && !o.IsDisposed && o.Parent == vehicle.Parent)
+                .MinBy(o => (o.PositionCci - vehicle.PositionCci).Length()),
         };
         f.MissM = Miss(vehicle, f);
         if (f.MissM <= state.BoostbackGlideMissKm * 1000)
@@ -143,6 +150,12 @@ internal static class BoostbackController
         switch (f.Phase)
         {
             case "SETTLE":
+                // Engine off until CLEARANCE AT SEPARATION from the stage, then the settling burn for SETTLING BURN.
+                if (f.Stage is { IsDisposed: false } stage && (stage.PositionCci - vehicle.PositionCci).Length() < f.State.BoostbackClearanceM)
+                {
+                    f.PhaseStart = now;
+                    break;
+                }
                 throttle = SettleThrottle;
                 if (now - f.PhaseStart >= f.State.BoostbackSeparationS) Next(f, "SLEW", now);
                 break;
@@ -186,9 +199,12 @@ internal static class BoostbackController
                     double3 relative = vehicle.VelocityCci - double3.Cross(new double3(0, 0, ((IParentBody)vehicle.Parent).GetAngularVelocity()), vehicle.PositionCci);
                     if (relative.Length() > 1) f.Pointing = -double3.Normalize(relative);
                     f.MissM = Miss(vehicle, f);
-                    if (f.HasAir && !f.HandOverTried && double3.Dot(vehicle.VelocityCci, vehicle.PositionCci) < 0)
+                    double q = f.State.ThreeDofEngageQkPa;
+                    if (f.HasAir && !f.HandOverTried && double3.Dot(vehicle.VelocityCci, vehicle.PositionCci) < 0
+                        && (q > 0 && vehicle.ComputeDynamicPressure() >= q * 1000 || f.ImpactInS <= f.State.ThreeDofEngageTgoS))
                     {
-                        // The retro burn takes the booster down once it falls, when its controller is loaded.
+                        // The retro burn takes the falling booster down at AT DYNAMIC PRESSURE or AT IMPACT T-, whichever comes first,
+                        // when its controller is loaded.
                         f.HandOverTried = true;
                         if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false))
                         {
@@ -268,6 +284,7 @@ internal static class BoostbackController
         Span<Dual> x0 = [r.X, r.Y, r.Z, v.X, v.Y, v.Z];
         Span<Dual> scratch = new Dual[ImpactPredictor.ScratchLength];
         var prediction = ImpactPredictor.Predict(coast, x0, ImpactOptions.Default(site.Length()), scratch, Span<double>.Empty);
+        f.ImpactInS = prediction.Status == ImpactStatus.Impact ? prediction.TimeOfFlight.V : double.PositiveInfinity;
         if (prediction.Status != ImpactStatus.Impact) return double.PositiveInfinity;
         return (new double3(prediction.Fx.V, prediction.Fy.V, prediction.Fz.V) - site).Length();
     }

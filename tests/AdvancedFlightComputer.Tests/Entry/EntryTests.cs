@@ -52,6 +52,15 @@ public class EntryTests
         return flight;
     }
 
+    // Commits ORBITAL ENTRY and flies until its first entry solve has answered, or until done.
+    private static OrbitalEntryController.Flight FirstEntryAnswer(Vehicle vehicle, Func<bool>? done = null)
+    {
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, done ?? (() => flight.Entry.Plan is not null || flight.Entry.Refusals > 0), 60), flight.Entry.Status);
+        return flight;
+    }
+
     // Commits RETRO BURN on the craft and flies until its first command.
     private static EntryGuidanceController.Flight CommittedRetroBurn(Vehicle vehicle)
     {
@@ -122,6 +131,27 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_FromAnOrbitAboveTheAir_AimsAndFliesTheDeorbitBurnThatBringsTheSiteIntoTheCorridor()
+    {
+        double r = GameHost.Radius + 200_000;
+        using var host = Falling(200_000, Math.Sqrt(GameHost.Radius * GameHost.Radius * 9.81 / r), -1e-3);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 5_000_000);
+        var flight = FirstEntryAnswer(vehicle, () => OrbitalEntryController.FlightOf(vehicle)!.Entry.AimStage == OrbitalEntryState.AimSteps.Check);
+        var e = flight.Entry;
+
+        // The site sits at AIM IN CORRIDOR (the middle) of the corridor where the lowered orbit comes into the air.
+        Assert.InRange(e.AimStartRangeM, e.AimShortM + 0.45 * (e.AimLongM - e.AimShortM), e.AimShortM + 0.55 * (e.AimLongM - e.AimShortM));
+        Assert.Equal(e.AimDeparture, flight.AimBurn!.Time.Seconds(), 3);
+
+        // The stock auto-burn flies it and the entry coasts on into the air.
+        host.FlyStockAuto(4_000, () => e.AimStage == OrbitalEntryState.AimSteps.None, 0.05);
+        Assert.Equal(OrbitalEntryState.AimSteps.None, e.AimStage);
+        Assert.InRange(vehicle.Orbit!.GetPeriapsisPositionOrb().Length() - GameHost.Radius, 5_000, 20_000);
+    }
+
+    [Fact]
     public void OrbitalEntry_MeasuresTheDragOverTheStepJustFlown_WhenTheStepsDiffer()
     {
         using var host = Falling(50_000, 3_000, -2.0);
@@ -175,14 +205,33 @@ public class EntryTests
         Assert.InRange(result.Plan!.S[^1] * GameHost.Radius, -HostConfig.GateRangeM, HostConfig.GateRangeM);
     }
 
-    [Fact]
-    public void OrbitalEntry_Planner_RefusesASiteNearerThanTheSteepestBankReaches_AsTooClose()
+    [Theory]
+    // Level at 58 km and 3024 m/s (the top of a 30 x 58 km orbit), the steepest bank held flies some 600 km,
+    // the shallowest some 1600 km.
+    [InlineData(560_000, "site too close")]
+    [InlineData(2_500_000, "site too far")]
+    public void OrbitalEntry_Planner_RefusesASiteOutOfReach_AsTooCloseOrTooFar(double rangeM, string why)
     {
-        // Level at 58 km and 3024 m/s (the top of a 30 x 58 km orbit), the steepest bank held flies some 600 km.
         double rn = 1.058;
         var result = new EntryPlanner().Solve(HostModel, HostConfig, EntryDynamics.Energy(rn, 3_024 / HostModel.SpeedUnit),
-            [rn, 0, 560_000 / GameHost.Radius], null);
-        Assert.StartsWith("site too close", result.Why);
+            [rn, 0, rangeM / GameHost.Radius], null);
+        Assert.StartsWith(why, result.Why);
+    }
+
+    [Fact]
+    public void OrbitalEntry_Refused_TheHeadShowsNoPlanAndTheReason()
+    {
+        using var host = Falling(58_000, 3_050, -1.0);
+        Site(host, 200_000);
+        host.Frame("AFC");
+        host.Frame("OPEN AFC");
+        host.Frame("AFC");
+        var flight = FirstEntryAnswer(host.Vehicle);
+
+        Assert.Null(flight.Entry.Plan);
+        var lines = host.Frame().Select(l => l.Trim()).ToList();
+        Assert.Contains("NO PLAN", lines);
+        Assert.True(lines.Contains("SITE TOO CLOSE: THE STEEPEST BANK FLIES PAST IT"), string.Join("\n", lines));
     }
 
     [Fact]
@@ -261,6 +310,33 @@ public class EntryTests
 
         // The loop speeds the turn on (its demand along the turn) rather than braking it to the plan's own rate.
         Assert.True(AttitudeController.Last(vehicle).DemandNm.Y < 0, $"{AttitudeController.Last(vehicle).DemandNm}");
+    }
+
+    [Fact]
+    public void OrbitalEntry_Bellyflop_HoldsItsCommandedBankWithinBellyflopBank_WhileTheCraftDriftsPastIt()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        Site(host, 4_000);
+        VehicleAutopilotState.For(vehicle).OrbitalEntryBellyflopBankMaxDeg = 6;
+        var flight = FirstBellyflopPlan(vehicle);
+        var bf = flight.Entry.Bellyflop;
+
+        // The craft flies 15 deg off each command about its nose; re-solves pin their first node to the craft's bank.
+        int solves = bf.Solves;
+        var end = DateTime.UtcNow.AddSeconds(60);
+        while (bf.Solves < solves + 3 && DateTime.UtcNow < end)
+        {
+            // Each solve is given the wall time it takes, so that its plan is flown from where it starts.
+            if (bf.Worker is { Busy: true }) { Thread.Sleep(10); continue; }
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+            var held = flight.Last.Attitude;
+            vehicle.Attitude = doubleQuat.Concatenate(held, doubleQuat.CreateFromAxisAngle(double3.UnitX.Transform(held), 15 * Math.PI / 180));
+            Thread.Sleep(10);
+        }
+        Assert.True(bf.Solves >= solves + 3, bf.LastRefusal);
+        Assert.InRange(Math.Abs(bf.CmdBeta), 0, 6.01);
     }
 
     [Fact]
@@ -419,7 +495,8 @@ public class EntryTests
         Assert.True(GuidanceWindow.CommitMode(vehicle, Enum.Parse<GuidanceModeId>(mode), StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         FlyUntil(vehicle, () => true, 1);
         var read = GuidanceWindow.ReadMode(vehicle);
-        Assert.Equal(reason, read.Word.Text);
+        // The reason as the plan word, or beside a short one on the numbers row.
+        Assert.Contains(reason, read.Numbers.Select(n => n.Text).Append(read.Word.Text));
         Assert.True(read.Word.Warns);
         Assert.Equal(throttle, vehicle.Throttle);
         Assert.Null(OrbitalEntryController.FlightOf(vehicle)?.Entry.AeroJob);

@@ -7,8 +7,10 @@
  * G-FOLD: a min-fuel solve (GfoldSolveJob, off the host thread) from the state at the commit to the
  * site; while it runs the vehicle holds its velocity at zero. The adopted plan is tracked with a
  * PD term on the position and velocity errors (GfoldKp, GfoldKd) added to the planned thrust
- * acceleration (never pointed down, within G-FOLD's MAX TILT), and published through
- * PlannedTrajectories; the craft turns at the plan's rate while it burns and, while it coasts, points
+ * acceleration (never pointed down, within G-FOLD's MAX TILT), the commands low-passed over
+ * COMMAND SMOOTHING (GfoldSmoothTau), and published through PlannedTrajectories; G-FOLD solves
+ * again from the state RE-SOLVE EVERY (GfoldIntervalS) after its last solve ended, for the same
+ * arrival; the craft turns at the plan's rate while it burns and, while it coasts, points
  * where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
  * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
  * ground; the mode then ends (DONE).
@@ -68,8 +70,14 @@ internal static class LandingGuidanceController
         public Phase Phase;
         public GroundFrame Frame;
         public GfoldSolveJob? Job;
+        /// <summary>G-FOLD's solve request at the commit, which each re-solve repeats from the state then; and when the last solve ended.</summary>
+        public GfoldSolveJob.Request? Request;
+        public double SolvedAt;
         public GfoldTrajectory? Plan;
         public double PlanStart;
+        /// <summary>G-FOLD's commanded acceleration after COMMAND SMOOTHING, and when it was set.</summary>
+        public double3 Smoothed;
+        public double SmoothedAt = double.NaN;
         // The hover's aimed velocity (east, north, and up on top of the sink curve's) (m/s).
         public double3 HoverAim;
         // The hover law's memory: the error's integral, the last error and when it was read.
@@ -171,8 +179,9 @@ internal static class LandingGuidanceController
         var flight = Start(state, GuidanceModeId.GfoldHere, frame, Phase.Planning);
         flight.HoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
         flight.FloorN = parameters.R1;
-        flight.Job = new GfoldSolveJob(new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
-            double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg }));
+        flight.Request = new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
+            double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg });
+        flight.Job = new GfoldSolveJob(flight.Request);
     }
 
     private static void CommitHover(Vehicle vehicle, Orbit orbit, IParentBody body)
@@ -235,10 +244,12 @@ internal static class LandingGuidanceController
             case Phase.Planning:
                 Adopt(flight, r, now);
                 // While the plan is solved, the vertical and horizontal speed are held at zero.
-                accel = new double3(0, 0, g) - v * HoverKd;
+                accel = Smooth(flight, state, new double3(0, 0, g) - v * HoverKd, now);
                 break;
             case Phase.Gfold:
-                accel = Track(flight, state, now, r, v, g, out bool ended);
+                Adopt(flight, r, now);
+                Resolve(vehicle, flight, state, now, r, v);
+                accel = Smooth(flight, state, Track(flight, state, now, r, v, g, out bool ended), now);
                 PublishPlan(vehicle, flight, now);
                 if (flight.HoverFlies && r.Z <= state.GfoldHoverHandoffAltM) ended = true;
                 if (ended) { flight.Phase = flight.HoverFlies ? Phase.Hover : Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
@@ -344,19 +355,47 @@ internal static class LandingGuidanceController
         if (result.Status == GfoldSolveJob.Outcome.Ready && result.Trajectory is { IsUsable: true } plan)
         {
             flight.Plan = plan;
-            // The vehicle held its place while the plan was solved, so the plan starts now from where it
-            // was solved. The search's later answers, solved from that same state for other times of
-            // flight, no longer fit the craft that flies this one: the job ends here.
-            flight.PlanStart = now;
+            // The vehicle held its place while the first plan was solved, so that plan starts now from where
+            // it was solved. The search's later answers, solved from that same state for other times of
+            // flight, no longer fit the craft that flies this one: the job ends here. A re-solve's plan
+            // keeps the time it was solved for.
+            bool first = flight.Phase == Phase.Planning;
+            flight.PlanStart = first ? now : job.SimTime;
             flight.Phase = Phase.Gfold;
-            final = true;
+            final |= first;
         }
         else if (final && flight.Plan is null)
         {
             flight.Note = "G-FOLD: " + result.Status.ToString().ToUpperInvariant() + (result.Error is { } e ? " " + e : "");
             flight.Phase = Phase.Hover;
         }
-        if (final) { job.Dispose(); flight.Job = null; }
+        if (final) { job.Dispose(); flight.Job = null; flight.SolvedAt = now; }
+    }
+
+    // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
+    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight is left.
+    private static void Resolve(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v)
+    {
+        if (flight.Job is not null || flight.Request is not { } request || flight.Plan is not { } plan
+            || now < flight.SolvedAt + Math.Max(state.GfoldIntervalS, 0)) return;
+        double arrival = flight.PlanStart + plan.TimeOfFlight;
+        if (arrival - now <= request.MinTime) return;
+        double fuel = 0;
+        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        flight.Job = new GfoldSolveJob(request with
+        {
+            Parameters = request.Parameters with { R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], WetMass = vehicle.TotalMass, FuelMass = fuel },
+            SimTime = now, RetainedArrival = arrival,
+        });
+    }
+
+    // COMMAND SMOOTHING: G-FOLD's commanded acceleration through a first-order low-pass of GfoldSmoothTau seconds (0: none).
+    private static double3 Smooth(Flight flight, VehicleAutopilotState state, double3 accel, double now)
+    {
+        double dt = double.IsFinite(flight.SmoothedAt) ? now - flight.SmoothedAt : double.PositiveInfinity;
+        flight.SmoothedAt = now;
+        double share = state.GfoldSmoothTau > 0 ? 1 - Math.Exp(-dt / state.GfoldSmoothTau) : 1;
+        return flight.Smoothed += (accel - flight.Smoothed) * share;
     }
 
     // The plan's thrust acceleration at the current time plus the PD correction towards the plan's state, in

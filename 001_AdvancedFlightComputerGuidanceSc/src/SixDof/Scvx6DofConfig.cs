@@ -413,7 +413,8 @@ public sealed class Scvx6DofConfig
     /// </summary>
     public double GlideFunnelWeight { get; init; } = 10.0;
 
-    /// <summary>Side-speed term per metre of transverse offset; 0 disables.</summary>
+    /// <summary>Side-speed limit per metre of height over the end, over SideSpeedFloorMs, its excess priced at
+    /// SideSpeedWeight per m/s; 0 disables.</summary>
     public double SideSpeedPerM { get; set; } = 0.0;
     public bool SideSpeedEnabled => SideSpeedPerM > 0.0;
     public double SideSpeedFloorMs { get; set; } = 0.3;

@@ -120,7 +120,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
     private double[] _x0 = [], _xf = [];
     // Soft-limit slacks: one per node for each enabled family, then the catch families.
     private int _sGlide = -1, _sRate = -1, _sVz = -1, _sAccel = -1, _sTerm = -1, _sCatch = -1, _catchRows;
-    private int _sSink = -1, _sTwist = -1, _sPhase = -1;
+    private int _sSink = -1, _sTwist = -1, _sPhase = -1, _sSide = -1;
     // The reference durations the subproblem's prices were taken at, and the twist price's slope
     // in them (per second of burn and of coast).
     private double _refSigma, _refCoast, _twistPerBurnS, _twistPerCoastS;
@@ -139,6 +139,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
         _islack = _ina + (n - 1) * NX;
         int s = _islack;
         if (_cfg.GlideSlopeEnabled) { _sGlide = s; s += n; }
+        if (_cfg.SideSpeedEnabled) { _sSide = s; s += n; }
         if (_cfg.RateLimitEnabled) { _sRate = s; s += n; }
         if (_cfg.VzLimitEnabled) { _sVz = s; s += n; }
         if (_cfg.AccelLimitEnabled || _cfg.TerminalAccelEnabled) { _sAccel = s; s += n; }
@@ -419,6 +420,11 @@ public sealed partial class Scvx6DofSolver : IDisposable
                 double dx = x[o] - _xf[0], dy = x[o + 1] - _xf[1];
                 sum += _cfg.GlideSlopeWeight * Math.Max(0.0, Math.Sqrt(dx * dx + dy * dy) - _cfg.GlideSlopeRadiusAt(x[o + 2] - _xf[2]));
             }
+            if (_sSide >= 0)
+            {
+                double dvx = x[o + 3] - _xf[3], dvy = x[o + 4] - _xf[4];
+                sum += _cfg.SideSpeedWeight * Math.Max(0.0, Math.Sqrt(dvx * dvx + dvy * dvy) - SideSpeedAt(x[o + 2] - _xf[2]));
+            }
             if (_sRate >= 0)
             {
                 double w2 = x[o + 10] * x[o + 10] + x[o + 11] * x[o + 11] + (_cfg.RateLimitIncludesRoll ? x[o + 12] * x[o + 12] : 0.0);
@@ -472,6 +478,9 @@ public sealed partial class Scvx6DofSolver : IDisposable
         return Math.Sqrt(sum);
     }
 
+    /// <summary>The side speed allowed at a height over the end (m/s): SideSpeedPerM a metre over the floor.</summary>
+    private double SideSpeedAt(double heightM) => _cfg.SideSpeedFloorMs + _cfg.SideSpeedPerM * heightM;
+
     private bool AccelAt(int k) => _sAccel >= 0 && k >= _cfg.AccelFirstNode(_n) && k >= _ci;
 
     /// <summary>Slack variables and their prices per unit, in the subproblem's objective. Slacks
@@ -482,6 +491,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
         for (int k = 0; k < _n; k++)
         {
             if (_sGlide >= 0) yield return (_sGlide + k, _cfg.GlideSlopeWeight);
+            if (_sSide >= 0) yield return (_sSide + k, _cfg.SideSpeedWeight);
             if (_sRate >= 0) yield return (_sRate + k, _cfg.RateWeight);
             if (_sVz >= 0) yield return (_sVz + k, _cfg.VzWeight);
             if (_sAccel >= 0) yield return (_sAccel + k, _cfg.AccelWeightAt(k, _n));

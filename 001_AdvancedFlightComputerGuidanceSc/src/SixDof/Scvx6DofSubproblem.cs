@@ -274,6 +274,18 @@ public sealed partial class Scvx6DofSolver
                 s.BSoc[r + 2] = -_xf[1];
                 s.Soc.Add((r + 2, Ix(k, 1), -xs[1]));
             }
+            if (k >= 1 && _sSide >= 0)
+            {
+                // |(vx, vy) - end| <= floor + per metre of height over the end + slack.
+                int r = s.NewSoc(3);
+                s.BSoc[r] = _cfg.SideSpeedFloorMs - _cfg.SideSpeedPerM * _xf[2];
+                s.Soc.Add((r, Ix(k, 2), -_cfg.SideSpeedPerM * xs[2]));
+                s.Soc.Add((r, _sSide + k, -1.0));
+                s.BSoc[r + 1] = -_xf[3];
+                s.Soc.Add((r + 1, Ix(k, 3), -xs[3]));
+                s.BSoc[r + 2] = -_xf[4];
+                s.Soc.Add((r + 2, Ix(k, 4), -xs[4]));
+            }
             if (k >= 1 && _sRate >= 0)
             {
                 int comps = _cfg.RateLimitComponents;

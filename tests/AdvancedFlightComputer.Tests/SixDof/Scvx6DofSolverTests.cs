@@ -151,4 +151,28 @@ public class Scvx6DofSolverTests
             Assert.True(res.X[k * 14 + 5] <= -cfg.DescentFloorAt(res.X[k * 14 + 2], 0) + 0.01,
                 $"node {k} sinks at {-res.X[k * 14 + 5]:F2} m/s, under the floor");
     }
+
+    [Theory]
+    // SIDE SPEED PER M: the plan's side speed within its limit per metre of height over the end, plus the 0.3 m/s floor; without it, past it.
+    [InlineData(0.0, false)]
+    [InlineData(0.05, true)]
+    public void Solve_SideSpeedPerM_HoldsTheSideSpeedUnderItsLimitByHeight(double perM, bool within)
+    {
+        var cfg = new Scvx6DofConfig
+        {
+            Nodes = 8, Tmax = 4e5, ThrottleFloor = 0.3, SigmaMin = 4, SigmaMax = 30, TiltMaxDeg = 30,
+            XScale = [100, 100, 100, 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, 20000],
+            SideSpeedPerM = perM,
+        };
+        using var solver = new Scvx6DofSolver(cfg, Craft);
+        var res = solver.Solve(State(30, 0, 100, 0, 0, -10, 20000), State(0, 0, 0, 0, 0, 0, 0), 10);
+
+        Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} {res.Why}");
+        double worst = double.NegativeInfinity;
+        for (int k = 1; k < cfg.Nodes; k++)
+            worst = Math.Max(worst, Math.Sqrt(res.X[k * 14 + 3] * res.X[k * 14 + 3] + res.X[k * 14 + 4] * res.X[k * 14 + 4])
+                - (0.3 + 0.05 * res.X[k * 14 + 2]));
+        // The limit is priced, not held hard: within half a metre a second of it.
+        Assert.Equal(within, worst <= 0.5);
+    }
 }

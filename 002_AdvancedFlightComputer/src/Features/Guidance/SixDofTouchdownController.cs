@@ -3,7 +3,7 @@
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess, glide slope and
- * funnel, climb limit) and the lit engines,
+ * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
@@ -55,6 +55,9 @@ internal static class SixDofTouchdownController
 
     private static readonly ConditionalWeakTable<VehicleAutopilotState, Flight> Flights = new();
 
+    // The solver's own weights, which RATE DAMPING and CONTROL SMOOTHING scale.
+    private static readonly Scvx6DofConfig Solver = new();
+
     /// <summary>The vehicle's touchdown, if one flies it.</summary>
     internal static Flight? FlightOf(Vehicle vehicle)
         => VehicleAutopilotState.TryGet(vehicle, out var state) && Flights.TryGetValue(state, out var f) ? f : null;
@@ -90,6 +93,12 @@ internal static class SixDofTouchdownController
             GlideFunnelHeightsM = [.. tiers.Select(t => t.Item1)],
             GlideFunnelHalfAngleDeg = [.. tiers.Select(t => t.Item2)],
             VzMax = state.SixDofVzEnabled ? state.SixDofVzMaxMs : -1,
+            // RATE DAMPING and CONTROL SMOOTHING price the body rates and the control changes against the fuel term (the
+            // final mass over the craft's), in proportion to the solver's own weights, which their defaults give.
+            WW = Solver.WW * (state.SixDofRateDampShare / GuidanceSettingSpecs.SixDofRateDampShare.Default),
+            WDu = Solver.WDu * (state.SixDofControlSmooth / GuidanceSettingSpecs.SixDofControlSmooth.Default),
+            ProximalWeight = state.SixDofProximal,
+            SideSpeedPerM = state.SixDofSideSpeedPerM,
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.

@@ -3,6 +3,7 @@ using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
+using AdvancedFlightComputer.Tests.Rcs;
 using Brutal.Numerics;
 using KSA;
 
@@ -49,6 +50,9 @@ public sealed class UpfgAscentTests
         Assert.All(upfg, c => Assert.InRange(c.HeadingDeg, 50, 75));
         Assert.Equal("CUTOFF", commands[^1].Phase);
         Assert.Equal(0f, host.Vehicle.Throttle);
+        // The nose holds through TERMINAL to the cutoff (the horizon turning under it).
+        var terminal = commands.SkipWhile(c => c.Phase != "TERMINAL").ToList();
+        Assert.All(terminal, c => { Assert.Equal(terminal[0].PitchDeg, c.PitchDeg, 1.0); Assert.Equal(terminal[0].HeadingDeg, c.HeadingDeg, 1.0); });
 
         var orbit = host.Vehicle.Orbit!;
         Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 245, 255);
@@ -65,6 +69,37 @@ public sealed class UpfgAscentTests
         Assert.Equal("", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
         GuidanceWindow.ForgetFlownAscent();
         Assert.False(GuidanceWindow.AscentCutoffDone);
+    }
+
+    [Theory]
+    [InlineData(true)]  // cut off: climbing through 200 km, the craft is past the 150 km orbit
+    [InlineData(false)] // the STOP while it rises slower than the vertical rise's end
+    public void TheAscentsEndLetsGoOfTheJetsItSteeredWith(bool cutOff)
+    {
+        // A probe on RCS alone, nose east: the ascent turns it up on its jets.
+        using var host = new GameHost();
+        var craft = RcsTranslationTests.Craft(host, "ascent-rcs");
+        Program.ControlledVehicle = craft;
+        double r = GameHost.Radius + 200_000;
+        craft.PlaceInFlight(Universe.GetElapsedTime(), new double3(r, 0, 0), new double3(cutOff ? 100 : 10, Math.Sqrt(host.Body.Mu / r), 0));
+        craft.Attitude = Vehicle.PointingAlong(double3.UnitY);
+        var state = VehicleAutopilotState.For(craft);
+        (state.PeKm, state.ApKm, state.FlyConvexAscent) = (150, 150, false);
+        AscentUpfgController.Commit(craft);
+        Program.RunFrame(0.1);
+        if (!cutOff) AscentUpfgController.Stop(craft);
+        for (int i = 0; i < 5 && AscentUpfgController.Flies(craft); i++) Program.RunFrame(0.1);
+        Assert.False(AscentUpfgController.Flies(craft));
+
+        // The jet lit when it ended burns out its pulse; then none fires, and the craft turns no faster.
+        Program.RunFrame(0.1);
+        double3 rates = craft.BodyRates;
+        for (int i = 0; i < 20; i++)
+        {
+            Program.RunFrame(0.1);
+            Assert.All(RcsTranslationTests.Pulses(craft), p => Assert.Equal(0, p));
+        }
+        Assert.Equal(rates, craft.BodyRates);
     }
 
     [Fact]

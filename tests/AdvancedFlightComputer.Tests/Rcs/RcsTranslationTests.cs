@@ -57,7 +57,7 @@ public class RcsTranslationTests
 
     private static double Propellant(Vehicle v) => v.Parts.Tanks.Modules.ToArray().Sum(v.Parts.PropellantOf);
 
-    private static double[] Pulses(Vehicle v)
+    internal static double[] Pulses(Vehicle v)
     {
         Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.TryGetFrom(v.Parts.States, out var list));
         var states = list!.States.ToArray();

@@ -14,7 +14,7 @@
  * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
  * ROLL on. G-LIMIT caps the throttle throughout.
  * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
- * guard cuts an overrun, and at cutoff the engines go to idle and the mode ends. Each tick's pitch,
+ * guard cuts an overrun, and at cutoff the engines go to idle, the attitude controller lets go and the mode ends. Each tick's pitch,
  * heading and throttle are kept for the page and the run to print.
  */
 using AdvancedFlightComputer.Core;
@@ -221,11 +221,12 @@ internal static class AscentUpfgController
         return views;
     }
 
-    /// <summary>Ends the ascent on the vehicle: the engines go to idle.</summary>
+    /// <summary>Ends the ascent on the vehicle: the engines go to idle and the attitude controller lets go.</summary>
     internal static void Stop(Vehicle vehicle)
     {
         if (!_flights.Remove(vehicle)) return;
         vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
     }
 
     /// <summary>Whether an ascent flies (or is armed) on the vehicle.</summary>
@@ -339,6 +340,7 @@ internal static class AscentUpfgController
             f.Last = Command(f, r, v, altitude);
             _ended[vehicle.Id] = f.Last;
             _flights.Remove(vehicle);
+            AttitudeController.Release(vehicle);
             return;
         }
         // G-LIMIT caps the acceleration at MAX ACCELERATION (standard g).
@@ -373,7 +375,8 @@ internal static class AscentUpfgController
         var steer = f.Memory.Ready
             ? Upfg.Step(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory)
             : Upfg.Converge(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory);
-        if (double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
+        // In its last seconds (TERMINAL) UPFG's direction swings as its time to go runs out: the nose holds.
+        if (f.Phase != "TERMINAL" && double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
         if (f.Direction == double3.Zero) f.Direction = double3.Normalize(r);
 
         var stage = model.Stages[0];

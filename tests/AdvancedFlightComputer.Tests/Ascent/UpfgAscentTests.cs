@@ -31,10 +31,14 @@ public sealed class UpfgAscentTests
         Assert.Equal("LAUNCH FLOWN BY AFC", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
 
         var commands = new List<AscentCommand>();
+        var progrades = new List<double>();
         for (int i = 0; i < 3000 && AscentUpfgController.Flies(host.Vehicle); i++)
         {
             Program.RunFrame(0.5);
-            if (AscentUpfgController.Last(host.Vehicle) is { } c) commands.Add(c);
+            if (AscentUpfgController.Last(host.Vehicle) is not { } c) continue;
+            commands.Add(c);
+            var (prograde, _) = AscentUpfgController.PitchHeading(host.Vehicle.PositionCci, host.Vehicle.VelocityCci);
+            progrades.Add(prograde);
         }
 
         Assert.False(AscentUpfgController.Flies(host.Vehicle));
@@ -44,6 +48,9 @@ public sealed class UpfgAscentTests
         var turn = commands.Where(c => c.Phase == "GRAVITY TURN").ToList();
         Assert.Equal(-0.9 * 0.5, turn[11].PitchDeg - turn[10].PitchDeg, 2);
         Assert.Equal(61.5, turn[10].HeadingDeg, 0);
+        // Once the velocity has turned half as far, the nose follows it down.
+        int last = commands.FindLastIndex(c => c.Phase == "GRAVITY TURN");
+        Assert.Equal(progrades[last], commands[last].PitchDeg, 0.5);
         // UPFG takes over at UPFG FROM (80 km) and steers in the plane.
         var upfg = commands.Where(c => c.Phase == "UPFG").ToList();
         Assert.InRange(upfg[0].AltitudeKm, 80, 82);

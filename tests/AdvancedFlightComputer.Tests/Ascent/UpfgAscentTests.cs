@@ -78,6 +78,27 @@ public sealed class UpfgAscentTests
         Assert.False(GuidanceWindow.AscentCutoffDone);
     }
 
+    [Fact]
+    public void AGravityTurnStartedFastFollowsTheVelocityFromMaxQ()
+    {
+        // Turned at 8 km the velocity never turns half as far as the nose: from max Q the nose follows it.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.TurnStartAltKm, state.AscentOwnAttitude, state.FlyConvexAscent) = (8, false, false);
+        AscentUpfgController.Commit(host.Vehicle);
+        double most = 0, prograde = double.NaN;
+        for (int i = 0; i < 400 && AscentUpfgController.Last(host.Vehicle)?.Phase != "UPFG"; i++)
+        {
+            most = Math.Max(most, host.Vehicle.ComputeDynamicPressure());
+            var c = AscentUpfgController.Last(host.Vehicle);
+            if (c?.Phase == "GRAVITY TURN" && host.Vehicle.ComputeDynamicPressure() < most)
+                Assert.Equal(prograde, c.Value.PitchDeg, 0.5);
+            prograde = AscentUpfgController.PitchHeading(host.Vehicle.PositionCci, host.Vehicle.VelocityCci).PitchDeg;
+            Program.RunFrame(0.5);
+        }
+        Assert.Equal("UPFG", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+    }
+
     [Theory]
     [InlineData(true)]  // cut off: climbing through 200 km, the craft is past the 150 km orbit
     [InlineData(false)] // the STOP while it rises slower than the vertical rise's end

@@ -51,6 +51,7 @@ internal static class AscentUpfgController
         public AscentCommand Last;
         public double LastTime = double.NaN;
         public double TurnStart;
+        public double TurnQ;
         public bool TurnFollows;
         public Task<AscentPlan>? Planning;
         public AscentPlan? Plan;
@@ -317,11 +318,13 @@ internal static class AscentUpfgController
         else if (f.Phase == "GRAVITY TURN")
         {
             // The nose leaves the vertical toward the target plane at TURN RATE until the velocity has
-            // turned half as far, then follows the velocity down.
+            // turned half as far or the air has pushed its hardest (max Q), then follows the velocity down.
             double kick = 90.0 - f.State.TurnRateDegS * (t - f.TurnStart);
             double3 air = v - double3.Cross(((IParentBody)body).GetAngularVelocityCci(), r);
             double prograde = Math.Asin(Math.Clamp(double3.Dot(double3.Normalize(air), up), -1.0, 1.0)) * 180.0 / Math.PI;
-            f.TurnFollows |= kick < 90.0 && 90.0 - prograde >= (90.0 - kick) / 2;
+            double q = vehicle.ComputeDynamicPressure();
+            f.TurnFollows |= kick < 90.0 && (90.0 - prograde >= (90.0 - kick) / 2 || q < f.TurnQ);
+            f.TurnQ = Math.Max(f.TurnQ, q);
             double pitch = Math.Max(f.TurnFollows ? prograde : Math.Min(kick, prograde), 0.0) * Math.PI / 180.0;
             double3 downrange = double3.Normalize(double3.Cross(up, f.Target.Iy));
             f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;

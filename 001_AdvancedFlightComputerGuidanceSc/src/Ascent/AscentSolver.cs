@@ -84,7 +84,7 @@ public static class AscentSolver
         int socRows = 8 * n + 4;
         using var ws = new ScvxConicWorkspaces(set.ClarabelEquilibrateMaxIter >= 0 ? (uint)set.ClarabelEquilibrateMaxIter : null);
         double[] xs = new double[nv];
-        double defect = double.PositiveInfinity;
+        double defect = double.PositiveInfinity, change = double.PositiveInfinity;
         bool solved = false;
         string status = "";
         double proximal = 1.0;
@@ -272,7 +272,7 @@ public static class AscentSolver
                 break;
             }
             Array.Copy(sol, xs, nv);
-            double change = 0;
+            change = 0;
             for (int i = 0; i < NX * n; i++)
             {
                 double next = xs[ix + i] * scale[i % NX];
@@ -313,8 +313,10 @@ public static class AscentSolver
         double speed = Math.Sqrt(xbar[e + 3] * xbar[e + 3] + xbar[e + 4] * xbar[e + 4] + xbar[e + 5] * xbar[e + 5]);
         bool reaches = speed >= p.TargetSpeed * (1.0 - 1e-3);
         bool usable = solved && defect < 1e-3 * NX * steps && reaches;
-        if (solved && !usable)
-            why = !reaches ? $"the stack cannot reach the target: {speed:F0} of {p.TargetSpeed:F0} m/s"
+        // A failed subproblem keeps its reason; passes that settled short of the target tell that the
+        // stack cannot reach it, passes still moving that they did not converge.
+        if (solved && !usable && why.Length == 0)
+            why = change < 1e-3 ? $"the stack cannot reach the target: {speed:F0} of {p.TargetSpeed:F0} m/s"
                 : "the ascent did not converge";
         var burnTimes = new double[p.Stages.Length];
         foreach (int s in stages) burnTimes[s] = burn[s];

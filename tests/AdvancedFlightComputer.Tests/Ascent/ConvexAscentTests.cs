@@ -7,19 +7,20 @@ public sealed class ConvexAscentTests
 {
     private const double Mu = 9.81e12, Radius = 1e6;
 
-    private static AscentProblem Problem(double targetKm, double upperPropellant, AscentAtmosphere? air = null, double qMax = 35_000, double qAlphaMax = 1e7) => new()
+    private static AscentProblem Problem(double targetKm, double upperPropellant, AscentAtmosphere? air = null, double qMax = 35_000, double qAlphaMax = 1e7,
+        double upperThrust = 60_000, int iterations = 30) => new()
     {
         Mu = Mu, BodyRadius = Radius, Omega = 0, GroundRadius = Radius,
         R0 = [Radius, 0, 0], V0 = [0, 0, 0], M0 = 11_500,
         Stages =
         [
             new AscentStage { PropellantMass = 8_000, JettisonMass = 1_000, LiquidThrust = 250_000, LiquidMassFlow = 100, ReferenceArea = 2 },
-            new AscentStage { PropellantMass = upperPropellant, LiquidThrust = 60_000, LiquidMassFlow = 20, ReferenceArea = 2 },
+            new AscentStage { PropellantMass = upperPropellant, LiquidThrust = upperThrust, LiquidMassFlow = upperThrust / 3_000, ReferenceArea = 2 },
         ],
         Atmosphere = air ?? VacuumAscentAtmosphere.Instance, QMax = qMax, QAlphaMax = qAlphaMax,
         TargetRadius = Radius + targetKm * 1000, TargetSpeed = Math.Sqrt(Mu / (Radius + targetKm * 1000)),
         PlaneNormal = [0, 0, 1],
-        Settings = new AscentSettings { NodesPerStage = 8, ThrottleMin = 0.5, MaxIterations = 30 },
+        Settings = new AscentSettings { NodesPerStage = 8, ThrottleMin = 0.5, MaxIterations = iterations },
     };
 
     [Fact]
@@ -71,5 +72,11 @@ public sealed class ConvexAscentTests
         Assert.NotNull(s);
         Assert.False(s.Usable);
         Assert.StartsWith("the stack cannot reach the target", why);
+
+        // Passes stopped while still moving short of a target the stack reaches did not converge.
+        var weak = Problem(200, 2_000, upperThrust: 20_000);
+        Assert.True(AscentSolver.Solve(weak, out why)!.Usable, why);
+        Assert.False(AscentSolver.Solve(Problem(200, 2_000, upperThrust: 20_000, iterations: 2), out why)!.Usable);
+        Assert.Equal("the ascent did not converge", why);
     }
 }

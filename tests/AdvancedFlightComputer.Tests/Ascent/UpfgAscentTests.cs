@@ -79,6 +79,27 @@ public sealed class UpfgAscentTests
     }
 
     [Fact]
+    public void AnOrbitAboveWhereTheClimbCoastsToIsReachedOverACoastToIt()
+    {
+        // Handed over at 80 km, the craft would coast to about 350 km: UPFG burns until it coasts to
+        // 600 km, and inserts there about the apoapsis.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (600, 600, 0, false, false);
+        AscentUpfgController.Commit(host.Vehicle);
+        var phases = new List<string>();
+        for (int i = 0; i < 4000 && AscentUpfgController.Flies(host.Vehicle); i++)
+        {
+            Program.RunFrame(0.5);
+            if (AscentUpfgController.Last(host.Vehicle)?.Phase is { } phase && (phases.Count == 0 || phases[^1] != phase)) phases.Add(phase);
+        }
+        Assert.Equal(["VERTICAL", "GRAVITY TURN", "UPFG", "COAST", "UPFG", "TERMINAL", "CUTOFF"], phases);
+        var orbit = host.Vehicle.Orbit!;
+        Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 590, 610);
+        Assert.InRange((orbit.Apoapsis - GameHost.Radius) / 1000, 590, 610);
+    }
+
+    [Fact]
     public void AGravityTurnStartedFastFollowsTheVelocityFromMaxQ()
     {
         // Turned at 8 km the velocity never turns half as far as the nose: from max Q the nose follows it.
@@ -244,7 +265,7 @@ public sealed class UpfgAscentTests
     [Fact]
     public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
     {
-        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit.
+        // The booster's 2 t and the upper stage's 2 t of propellant: the solve of a 3000 km orbit fails.
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 2_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.PeKm = state.ApKm = 3000;
@@ -252,7 +273,7 @@ public sealed class UpfgAscentTests
 
         var plan = Planned(host)!;
         Assert.False(plan.Usable);
-        Assert.StartsWith("the stack cannot reach the target", plan.Notes[0]);
+        Assert.StartsWith("the ascent subproblem failed", plan.Notes[0]);
         Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
         Assert.True(host.Booster.IsActive);
     }

@@ -10,7 +10,8 @@
  * usable, climbs straight up until it clears the turn-start height and turns over at TURN RATE (the
  * GRAVITY TURN), up to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
- * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
+ * every vehicle tick from the vehicle's state (to a periapsis above where the craft would coast to, it
+ * burns until the craft coasts up to it, COAST, and inserts about the apoapsis); the pointing goes to AFC's attitude controller (AFC
  * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
  * ROLL on. G-LIMIT caps the throttle throughout.
  * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
@@ -53,6 +54,7 @@ internal static class AscentUpfgController
         public double TurnStart;
         public double TurnQ;
         public bool TurnFollows;
+        public bool Coasts;
         public Task<AscentPlan>? Planning;
         public AscentPlan? Plan;
         public double LiftOff;
@@ -330,13 +332,19 @@ internal static class AscentUpfgController
             f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;
             f.Throttle = 1.0;
         }
-        else if (f.Phase is "UPFG" or "TERMINAL")
+        else if (f.Phase is "UPFG" or "COAST" or "TERMINAL")
         {
             Steer(vehicle, f, r, v, t, dt, peKm, apKm);
         }
         // The climb, solved or turned, hands over to UPFG at the hand-over altitude (UPFG FROM, under the orbit).
+        // A goal above where the craft would coast to is reached over a coast: UPFG burns until the craft
+        // coasts up to it (COAST), and inserts there.
         if (f.Phase is "SOLVED CLIMB" or "GRAVITY TURN"
-            && altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
+            && altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0)
+        {
+            f.Phase = "UPFG";
+            f.Coasts = vehicle.Orbit is { } coast && coast.Apoapsis < f.Target.Radius;
+        }
 
         if (f.Phase == "CUTOFF")
         {
@@ -377,6 +385,8 @@ internal static class AscentUpfgController
             return;
         }
         double mass = vehicle.TotalMass;
+        // Coasting, UPFG solves the insertion afresh each tick from where the craft is.
+        if (f.Phase == "COAST") f.Memory = default;
         var steer = f.Memory.Ready
             ? Upfg.Step(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory)
             : Upfg.Converge(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory);
@@ -384,6 +394,17 @@ internal static class AscentUpfgController
         if (f.Phase != "TERMINAL" && double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
         if (f.Direction == double3.Zero) f.Direction = double3.Normalize(r);
 
+        if (f.Phase == "COAST" || f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= f.Target.Radius)
+        {
+            // The burn up is over once the craft coasts to the goal; the insertion, centred on the
+            // apoapsis, lights when half of it lies before it.
+            f.Phase = "COAST";
+            f.Coasts = false;
+            f.Throttle = 0.0;
+            if (vehicle.Orbit?.GetNextApoapsisTime(Universe.GetElapsedTime()) is not { } apoapsis
+                || apoapsis.Seconds() - t > steer.Tgo / 2) return;
+            f.Phase = "UPFG";
+        }
         var stage = model.Stages[0];
         double floor = stage.DrainThrottle?.Minimum ?? 0.0;
         double thrustNow = vehicle.LitRockets().Sum(x => x.Thrust);

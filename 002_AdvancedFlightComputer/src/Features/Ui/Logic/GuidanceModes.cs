@@ -47,7 +47,7 @@ internal static class GuidanceModes
     // and every consumer match against exactly these.
     public static readonly string[] AscentPhases =
         {"ARMED", "PLANNING", "VERTICAL", "GRAVITY TURN", "SOLVED CLIMB",
-            "UPFG", "TERMINAL", "CUTOFF"};
+            "UPFG", "COAST", "TERMINAL", "CUTOFF"};
 
     /// <summary>The ascent vocab the LIVE guidance commands — for the swap
     /// menus and the saved profile, which offer only what can really fly.</summary>
@@ -59,14 +59,14 @@ internal static class GuidanceModes
     /// CLIMB", not "GRAVITY TURN" as in the full vocabulary.
     /// </summary>
     private static readonly string[] PlanClimbPhases =
-        {"ARMED", "PLANNING", "SOLVED CLIMB", "UPFG", "TERMINAL", "CUTOFF"};
+        {"ARMED", "PLANNING", "SOLVED CLIMB", "UPFG", "COAST", "TERMINAL", "CUTOFF"};
 
     /// <summary>
     /// The pitch-program climb: it has VERTICAL and GRAVITY TURN and lacks PLANNING and SOLVED
     /// CLIMB.
     /// </summary>
     private static readonly string[] PitchClimbPhases =
-        {"ARMED", "VERTICAL", "GRAVITY TURN", "UPFG", "TERMINAL", "CUTOFF"};
+        {"ARMED", "VERTICAL", "GRAVITY TURN", "UPFG", "COAST", "TERMINAL", "CUTOFF"};
 
     /// <summary>
     /// The boostback descriptor's vocabulary; "ENDED" is the last index, so on that phase there is

@@ -100,6 +100,21 @@ public sealed class UpfgAscentTests
     }
 
     [Fact]
+    public void UpfgConvergedAtTheApoapsisOfAShortInsertionPointsAlongTheHorizon()
+    {
+        // 780 m/s at the apoapsis of 3000 km, to circle there (1566 m/s): a 35 s burn of the upper stage.
+        var stage = new UpfgStage { Thrust = 20_000, Isp = 3_300 / 9.80665, MassTotal = 983, MassDry = 548 };
+        var vehicle = new UpfgVehicle();
+        vehicle.Stages.Add(stage);
+        double mu = 9.81e12, r = 4e6;
+        var memory = default(UpfgMemory);
+        var steer = Upfg.Converge(vehicle, new UpfgTarget(r, Math.Sqrt(mu / r), 0, -double3.UnitZ), mu,
+            new double3(r, 0, 0), new double3(0, 780, 0), 983, 0, ref memory);
+        Assert.InRange(steer.Tgo, 30, 40);
+        Assert.InRange(AscentUpfgController.PitchHeading(new double3(r, 0, 0), steer.Direction).PitchDeg, -5, 5);
+    }
+
+    [Fact]
     public void AGravityTurnStartedFastFollowsTheVelocityFromMaxQ()
     {
         // Turned at 8 km the velocity never turns half as far as the nose: from max Q the nose follows it.

@@ -385,8 +385,18 @@ internal static class AscentUpfgController
             return;
         }
         double mass = vehicle.TotalMass;
-        // Coasting, UPFG solves the insertion afresh each tick from where the craft is.
-        if (f.Phase == "COAST") f.Memory = default;
+        if (f.Phase == "COAST")
+        {
+            // Coasting up to the goal the nose lies along the way ahead; the insertion, centred on the
+            // apoapsis, lights when half of its burn lies before it.
+            f.Direction = double3.Normalize(double3.Cross(double3.Normalize(r), f.Target.Iy));
+            f.Throttle = 0.0;
+            var burning = model.Stages[0];
+            double ve = burning.Isp * 9.80665, dv = f.Target.Speed - double3.Cross(r, v).Length() / f.Target.Radius;
+            if (vehicle.Orbit?.GetNextApoapsisTime(Universe.GetElapsedTime()) is not { } apoapsis
+                || apoapsis.Seconds() - t > mass * ve / burning.Thrust * (1.0 - Math.Exp(-dv / ve)) / 2) return;
+            f.Phase = "UPFG";
+        }
         var steer = f.Memory.Ready
             ? Upfg.Step(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory)
             : Upfg.Converge(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory);
@@ -394,16 +404,17 @@ internal static class AscentUpfgController
         if (f.Phase != "TERMINAL" && double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
         if (f.Direction == double3.Zero) f.Direction = double3.Normalize(r);
 
-        if (f.Phase == "COAST" || f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= f.Target.Radius)
+        if (f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= f.Target.Radius)
         {
-            // The burn up is over once the craft coasts to the goal; the insertion, centred on the
-            // apoapsis, lights when half of it lies before it.
+            // The burn up is over once the craft coasts to the goal; it inserts where it coasts to,
+            // under the goal's apoapsis.
+            double ra = Math.Max(body.MeanRadius + apKm * 1000.0, orbit.Apoapsis);
+            f.Target = f.Target with { Radius = orbit.Apoapsis, Speed = Math.Sqrt(body.Mu * (2.0 / orbit.Apoapsis - 2.0 / (orbit.Apoapsis + ra))) };
             f.Phase = "COAST";
             f.Coasts = false;
             f.Throttle = 0.0;
-            if (vehicle.Orbit?.GetNextApoapsisTime(Universe.GetElapsedTime()) is not { } apoapsis
-                || apoapsis.Seconds() - t > steer.Tgo / 2) return;
-            f.Phase = "UPFG";
+            f.Memory = default;
+            return;
         }
         var stage = model.Stages[0];
         double floor = stage.DrainThrottle?.Minimum ?? 0.0;

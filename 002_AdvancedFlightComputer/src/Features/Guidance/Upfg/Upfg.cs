@@ -153,6 +153,9 @@ public static class Upfg
         UpfgSteer steer = default;
         for (int i = 0; i < passes; i++)
         {
+            // The position bias is what the steering misses over time; a pass at the same instant
+            // starts without the last pass's, whose cutoff point was still moving.
+            mem.RBias = double3.Zero;
             steer = Step(vehicle, target, mu, r, v, mass, t, ref mem);
             if (steer.Converged) break;
         }

@@ -278,6 +278,24 @@ public sealed class UpfgAscentTests
     }
 
     [Fact]
+    public void AReusedBoosterSeparatesWithTheReserveItsReturnTakes()
+    {
+        // The site picked on the pad; the air on the stack's 1 m² nose brakes the booster's fall.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        host.Vehicle.Parts.Parts.First(p => p.Id == "probe").Add(new AeroSurface { Normal = double3.UnitX, Area = 1, TwoSided = false });
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.AscentOwnAttitude, state.SiteLatDeg, state.SiteLonDeg) = (150, 150, false, 0, 0);
+
+        var plan = Planned(host)!;
+        Assert.True(plan.Usable, string.Join("; ", plan.Notes));
+        double reserve = Assert.Single(plan.BoosterTracks).RequiredKg;
+        Assert.InRange(reserve, 100, 2_000);
+        for (int i = 0; i < 1000 && ReferenceEquals(host.Booster.Parent.Tree, host.Vehicle.Parts); i++) Program.RunFrame(0.1);
+        var dropped = host.Booster.Parent.Tree;
+        Assert.InRange(dropped.Tanks.Modules.ToArray().Sum(dropped.PropellantOf), reserve - 15, reserve);
+    }
+
+    [Fact]
     public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
     {
         // The booster's 2 t and the upper stage's 2 t of propellant: the solve of a 3000 km orbit fails.

@@ -3,10 +3,12 @@
  * launch; with SOLVED CLIMB on it first plans the climb (PLANNING): the convex ascent of the craft's
  * stages to the target orbit under MAX Q, MAX Q-ALPHA and MIN THROTTLE, solved off the game thread,
  * with each separating stage's return from its separation in the plan (the first to the craft's
- * picked site with the boostback that lands it there, the others on their unpowered arc).
+ * picked site with the boostback that lands it there, the propellant that takes held back in it,
+ * the others on their unpowered arc).
  * With AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
  * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft flies the
- * plan's thrust direction and throttle (SOLVED CLIMB), or, with the switch off or a plan that is not
+ * plan's thrust direction and throttle (SOLVED CLIMB; a reused booster separates with its reserve),
+ * or, with the switch off or a plan that is not
  * usable, climbs straight up until it clears the turn-start height and turns over at TURN RATE (the
  * GRAVITY TURN), up to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
@@ -105,7 +107,21 @@ internal static class AscentUpfgController
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 var best = tries.Select(t => (t.At, t.Problem, Solution: AscentSolver.Solve(t.Problem, out string why), Why: why))
                     .OrderByDescending(t => t.Solution?.Usable ?? false).ThenByDescending(t => t.Solution?.FinalMass ?? 0.0).First();
-                return Plan(best.Problem, best.Solution, best.Why, watch, vehicle.Id, body, now, best.At, peKm, apKm, incDeg, gLimit,
+                var (problem, solution, why) = (best.Problem, best.Solution, best.Why);
+                // A reused booster holds back what its return takes: the climb is solved again with
+                // that reserve kept in it until the reserve is what the return from there takes.
+                for (int i = 0; i < 4 && siteName is not null && boosters.Length > 0 && solution is { Usable: true }; i++)
+                {
+                    var track = BoosterReturn.Compute(problem, boosters[0], BoosterReturnMode.Site, solution);
+                    double reserve = track.Ok ? new BoostbackOracle(problem, boosters[0]).RequiredKg(track.BoostbackDv) : 0.0;
+                    // A return the stage cannot hold (past its propellant) is left as the plan shows it.
+                    if (!(Math.Abs(reserve - boosters[0].InitialReserveKg) > 1.0)
+                        || !(reserve < problem.Stages[boosters[0].Stage].PropellantMass + boosters[0].InitialReserveKg)) break;
+                    problem = problem.WithRecovery(boosters[0]).WithInitialReserve(reserve);
+                    boosters[0] = problem.Recovery!;
+                    solution = AscentSolver.Solve(problem, out why);
+                }
+                return Plan(problem, solution, why, watch, vehicle.Id, body, now, best.At, peKm, apKm, incDeg, gLimit,
                     boosters, siteName);
             });
         }
@@ -304,8 +320,13 @@ internal static class AscentUpfgController
 
         if (f.Phase == "SOLVED CLIMB")
         {
-            // The plan's thrust direction and throttle.
+            // The plan's thrust direction and throttle; a reused booster separates with the reserve
+            // its return takes, as the plan holds it back.
             (f.Direction, f.Throttle) = f.Plan!.Profile.At(t - f.LiftOff, up, -f.Target.Iy);
+            if (f.Plan.BoosterTracks is [{ Mode: BoosterReturnMode.Site, RequiredKg: > 0 } reused, ..]
+                && StageThrottleLimits.BuildForConvex(vehicle, 0f, [0.0], []).Stages is { } left
+                && left.Count == f.Plan.StagesPlanned - (int)reused.RootId && left[0].MassTotal - left[0].MassDry <= reused.RequiredKg)
+                vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         }
         else if (f.Phase == "VERTICAL")
         {

@@ -3,6 +3,7 @@ using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Tests.Core;
+using AdvancedFlightComputer.Tests.Rcs;
 using Brutal.Numerics;
 using KSA;
 
@@ -30,10 +31,14 @@ public sealed class UpfgAscentTests
         Assert.Equal("LAUNCH FLOWN BY AFC", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
 
         var commands = new List<AscentCommand>();
+        var progrades = new List<double>();
         for (int i = 0; i < 3000 && AscentUpfgController.Flies(host.Vehicle); i++)
         {
             Program.RunFrame(0.5);
-            if (AscentUpfgController.Last(host.Vehicle) is { } c) commands.Add(c);
+            if (AscentUpfgController.Last(host.Vehicle) is not { } c) continue;
+            commands.Add(c);
+            var (prograde, _) = AscentUpfgController.PitchHeading(host.Vehicle.PositionCci, host.Vehicle.VelocityCci);
+            progrades.Add(prograde);
         }
 
         Assert.False(AscentUpfgController.Flies(host.Vehicle));
@@ -43,12 +48,18 @@ public sealed class UpfgAscentTests
         var turn = commands.Where(c => c.Phase == "GRAVITY TURN").ToList();
         Assert.Equal(-0.9 * 0.5, turn[11].PitchDeg - turn[10].PitchDeg, 2);
         Assert.Equal(61.5, turn[10].HeadingDeg, 0);
+        // Once the velocity has turned half as far, the nose follows it down.
+        int last = commands.FindLastIndex(c => c.Phase == "GRAVITY TURN");
+        Assert.Equal(progrades[last], commands[last].PitchDeg, 0.5);
         // UPFG takes over at UPFG FROM (80 km) and steers in the plane.
         var upfg = commands.Where(c => c.Phase == "UPFG").ToList();
         Assert.InRange(upfg[0].AltitudeKm, 80, 82);
         Assert.All(upfg, c => Assert.InRange(c.HeadingDeg, 50, 75));
         Assert.Equal("CUTOFF", commands[^1].Phase);
         Assert.Equal(0f, host.Vehicle.Throttle);
+        // The nose holds through TERMINAL to the cutoff (the horizon turning under it).
+        var terminal = commands.SkipWhile(c => c.Phase != "TERMINAL").ToList();
+        Assert.All(terminal, c => { Assert.Equal(terminal[0].PitchDeg, c.PitchDeg, 1.0); Assert.Equal(terminal[0].HeadingDeg, c.HeadingDeg, 1.0); });
 
         var orbit = host.Vehicle.Orbit!;
         Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 245, 255);
@@ -65,6 +76,94 @@ public sealed class UpfgAscentTests
         Assert.Equal("", GuidanceWindow.LaunchFlownByNote(host.Vehicle));
         GuidanceWindow.ForgetFlownAscent();
         Assert.False(GuidanceWindow.AscentCutoffDone);
+    }
+
+    [Fact]
+    public void AnOrbitAboveWhereTheClimbCoastsToIsReachedOverACoastToIt()
+    {
+        // Handed over at 80 km, the craft would coast to about 350 km: UPFG burns until it coasts to
+        // 600 km, and inserts there about the apoapsis.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (600, 600, 0, false, false);
+        AscentUpfgController.Commit(host.Vehicle);
+        var phases = new List<string>();
+        for (int i = 0; i < 4000 && AscentUpfgController.Flies(host.Vehicle); i++)
+        {
+            Program.RunFrame(0.5);
+            if (AscentUpfgController.Last(host.Vehicle)?.Phase is { } phase && (phases.Count == 0 || phases[^1] != phase)) phases.Add(phase);
+        }
+        Assert.Equal(["VERTICAL", "GRAVITY TURN", "UPFG", "COAST", "UPFG", "TERMINAL", "CUTOFF"], phases);
+        var orbit = host.Vehicle.Orbit!;
+        Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 590, 610);
+        Assert.InRange((orbit.Apoapsis - GameHost.Radius) / 1000, 590, 610);
+    }
+
+    [Fact]
+    public void UpfgConvergedAtTheApoapsisOfAShortInsertionPointsAlongTheHorizon()
+    {
+        // 780 m/s at the apoapsis of 3000 km, to circle there (1566 m/s): a 35 s burn of the upper stage.
+        var stage = new UpfgStage { Thrust = 20_000, Isp = 3_300 / 9.80665, MassTotal = 983, MassDry = 548 };
+        var vehicle = new UpfgVehicle();
+        vehicle.Stages.Add(stage);
+        double mu = 9.81e12, r = 4e6;
+        var memory = default(UpfgMemory);
+        var steer = Upfg.Converge(vehicle, new UpfgTarget(r, Math.Sqrt(mu / r), 0, -double3.UnitZ), mu,
+            new double3(r, 0, 0), new double3(0, 780, 0), 983, 0, ref memory);
+        Assert.InRange(steer.Tgo, 30, 40);
+        Assert.InRange(AscentUpfgController.PitchHeading(new double3(r, 0, 0), steer.Direction).PitchDeg, -5, 5);
+    }
+
+    [Fact]
+    public void AGravityTurnStartedFastFollowsTheVelocityFromMaxQ()
+    {
+        // Turned at 8 km the velocity never turns half as far as the nose: from max Q the nose follows it.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.TurnStartAltKm, state.AscentOwnAttitude, state.FlyConvexAscent) = (8, false, false);
+        AscentUpfgController.Commit(host.Vehicle);
+        double most = 0, prograde = double.NaN;
+        for (int i = 0; i < 400 && AscentUpfgController.Last(host.Vehicle)?.Phase != "UPFG"; i++)
+        {
+            most = Math.Max(most, host.Vehicle.ComputeDynamicPressure());
+            var c = AscentUpfgController.Last(host.Vehicle);
+            if (c?.Phase == "GRAVITY TURN" && host.Vehicle.ComputeDynamicPressure() < most)
+                Assert.Equal(prograde, c.Value.PitchDeg, 0.5);
+            prograde = AscentUpfgController.PitchHeading(host.Vehicle.PositionCci, host.Vehicle.VelocityCci).PitchDeg;
+            Program.RunFrame(0.5);
+        }
+        Assert.Equal("UPFG", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
+    }
+
+    [Theory]
+    [InlineData(true)]  // cut off: climbing through 200 km, the craft is past the 150 km orbit
+    [InlineData(false)] // the STOP while it rises slower than the vertical rise's end
+    public void TheAscentsEndLetsGoOfTheJetsItSteeredWith(bool cutOff)
+    {
+        // A probe on RCS alone, nose east: the ascent turns it up on its jets.
+        using var host = new GameHost();
+        var craft = RcsTranslationTests.Craft(host, "ascent-rcs");
+        Program.ControlledVehicle = craft;
+        double r = GameHost.Radius + 200_000;
+        craft.PlaceInFlight(Universe.GetElapsedTime(), new double3(r, 0, 0), new double3(cutOff ? 100 : 10, Math.Sqrt(host.Body.Mu / r), 0));
+        craft.Attitude = Vehicle.PointingAlong(double3.UnitY);
+        var state = VehicleAutopilotState.For(craft);
+        (state.PeKm, state.ApKm, state.FlyConvexAscent) = (150, 150, false);
+        AscentUpfgController.Commit(craft);
+        Program.RunFrame(0.1);
+        if (!cutOff) AscentUpfgController.Stop(craft);
+        for (int i = 0; i < 5 && AscentUpfgController.Flies(craft); i++) Program.RunFrame(0.1);
+        Assert.False(AscentUpfgController.Flies(craft));
+
+        // The jet lit when it ended burns out its pulse; then none fires, and the craft turns no faster.
+        Program.RunFrame(0.1);
+        double3 rates = craft.BodyRates;
+        for (int i = 0; i < 20; i++)
+        {
+            Program.RunFrame(0.1);
+            Assert.All(RcsTranslationTests.Pulses(craft), p => Assert.Equal(0, p));
+        }
+        Assert.Equal(rates, craft.BodyRates);
     }
 
     [Fact]
@@ -179,9 +278,27 @@ public sealed class UpfgAscentTests
     }
 
     [Fact]
+    public void AReusedBoosterSeparatesWithTheReserveItsReturnTakes()
+    {
+        // The site picked on the pad; the air on the stack's 1 m² nose brakes the booster's fall.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        host.Vehicle.Parts.Parts.First(p => p.Id == "probe").Add(new AeroSurface { Normal = double3.UnitX, Area = 1, TwoSided = false });
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.AscentOwnAttitude, state.SiteLatDeg, state.SiteLonDeg) = (150, 150, false, 0, 0);
+
+        var plan = Planned(host)!;
+        Assert.True(plan.Usable, string.Join("; ", plan.Notes));
+        double reserve = Assert.Single(plan.BoosterTracks).RequiredKg;
+        Assert.InRange(reserve, 100, 2_000);
+        for (int i = 0; i < 1000 && ReferenceEquals(host.Booster.Parent.Tree, host.Vehicle.Parts); i++) Program.RunFrame(0.1);
+        var dropped = host.Booster.Parent.Tree;
+        Assert.InRange(dropped.Tanks.Modules.ToArray().Sum(dropped.PropellantOf), reserve - 15, reserve);
+    }
+
+    [Fact]
     public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
     {
-        // The booster's 2 t and the upper stage's 2 t of propellant cannot reach a 3000 km orbit.
+        // The booster's 2 t and the upper stage's 2 t of propellant: the solve of a 3000 km orbit fails.
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 2_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.PeKm = state.ApKm = 3000;
@@ -189,7 +306,7 @@ public sealed class UpfgAscentTests
 
         var plan = Planned(host)!;
         Assert.False(plan.Usable);
-        Assert.StartsWith("the stack cannot reach the target", plan.Notes[0]);
+        Assert.StartsWith("the ascent subproblem failed", plan.Notes[0]);
         Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
         Assert.True(host.Booster.IsActive);
     }

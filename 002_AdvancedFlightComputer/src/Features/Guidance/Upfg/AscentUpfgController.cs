@@ -3,18 +3,21 @@
  * launch; with SOLVED CLIMB on it first plans the climb (PLANNING): the convex ascent of the craft's
  * stages to the target orbit under MAX Q, MAX Q-ALPHA and MIN THROTTLE, solved off the game thread,
  * with each separating stage's return from its separation in the plan (the first to the craft's
- * picked site with the boostback that lands it there, the others on their unpowered arc).
+ * picked site with the boostback that lands it there, the propellant that takes held back in it,
+ * the others on their unpowered arc).
  * With AUTO LAUNCH on (or the commit itself when the craft sits on the pad) the first row
  * fires, AutoStage arms (with AFC MAY USE ENGINES on) to stage the rest, and the craft flies the
- * plan's thrust direction and throttle (SOLVED CLIMB), or, with the switch off or a plan that is not
+ * plan's thrust direction and throttle (SOLVED CLIMB; a reused booster separates with its reserve),
+ * or, with the switch off or a plan that is not
  * usable, climbs straight up until it clears the turn-start height and turns over at TURN RATE (the
  * GRAVITY TURN), up to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
- * every vehicle tick from the vehicle's state; the pointing goes to AFC's attitude controller (AFC
+ * every vehicle tick from the vehicle's state (to a periapsis above where the craft would coast to, it
+ * burns until the craft coasts up to it, COAST, and inserts about the apoapsis); the pointing goes to AFC's attitude controller (AFC
  * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
  * ROLL on. G-LIMIT caps the throttle throughout.
  * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
- * guard cuts an overrun, and at cutoff the engines go to idle and the mode ends. Each tick's pitch,
+ * guard cuts an overrun, and at cutoff the engines go to idle, the attitude controller lets go and the mode ends. Each tick's pitch,
  * heading and throttle are kept for the page and the run to print.
  */
 using AdvancedFlightComputer.Core;
@@ -51,6 +54,9 @@ internal static class AscentUpfgController
         public AscentCommand Last;
         public double LastTime = double.NaN;
         public double TurnStart;
+        public double TurnQ;
+        public bool TurnFollows;
+        public bool Coasts;
         public Task<AscentPlan>? Planning;
         public AscentPlan? Plan;
         public double LiftOff;
@@ -102,7 +108,21 @@ internal static class AscentUpfgController
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 var best = tries.Select(t => (t.At, t.Problem, Solution: AscentSolver.Solve(t.Problem, out string why), Why: why))
                     .OrderByDescending(t => t.Solution?.Usable ?? false).ThenByDescending(t => t.Solution?.FinalMass ?? 0.0).First();
-                return Plan(best.Problem, best.Solution, best.Why, watch, vehicle.Id, body, now, best.At, peKm, apKm, incDeg, gLimit,
+                var (problem, solution, why) = (best.Problem, best.Solution, best.Why);
+                // A reused booster holds back what its return takes: the climb is solved again with
+                // that reserve kept in it until the reserve is what the return from there takes.
+                for (int i = 0; i < 4 && siteName is not null && boosters.Length > 0 && solution is { Usable: true }; i++)
+                {
+                    var track = BoosterReturn.Compute(problem, boosters[0], BoosterReturnMode.Site, solution);
+                    double reserve = track.Ok ? new BoostbackOracle(problem, boosters[0]).RequiredKg(track.BoostbackDv) : 0.0;
+                    // A return the stage cannot hold (past its propellant) is left as the plan shows it.
+                    if (!(Math.Abs(reserve - boosters[0].InitialReserveKg) > 1.0)
+                        || !(reserve < problem.Stages[boosters[0].Stage].PropellantMass + boosters[0].InitialReserveKg)) break;
+                    problem = problem.WithRecovery(boosters[0]).WithInitialReserve(reserve);
+                    boosters[0] = problem.Recovery!;
+                    solution = AscentSolver.Solve(problem, out why);
+                }
+                return Plan(problem, solution, why, watch, vehicle.Id, body, now, best.At, peKm, apKm, incDeg, gLimit,
                     boosters, siteName);
             });
         }
@@ -222,11 +242,12 @@ internal static class AscentUpfgController
         return views;
     }
 
-    /// <summary>Ends the ascent on the vehicle: the engines go to idle.</summary>
+    /// <summary>Ends the ascent on the vehicle: the engines go to idle and the attitude controller lets go.</summary>
     internal static void Stop(Vehicle vehicle)
     {
         if (!_flights.Remove(vehicle)) return;
         vehicle.Throttle = 0f;
+        AttitudeController.Release(vehicle);
     }
 
     /// <summary>Whether an ascent flies (or is armed) on the vehicle.</summary>
@@ -300,8 +321,13 @@ internal static class AscentUpfgController
 
         if (f.Phase == "SOLVED CLIMB")
         {
-            // The plan's thrust direction and throttle.
+            // The plan's thrust direction and throttle; a reused booster separates with the reserve
+            // its return takes, as the plan holds it back.
             (f.Direction, f.Throttle) = f.Plan!.Profile.At(t - f.LiftOff, up, -f.Target.Iy);
+            if (f.Plan.BoosterTracks is [{ Mode: BoosterReturnMode.Site, RequiredKg: > 0 } reused, ..]
+                && StageThrottleLimits.BuildForConvex(vehicle, 0f, [0.0], []).Stages is { } left
+                && left.Count == f.Plan.StagesPlanned - (int)reused.RootId && left[0].MassTotal - left[0].MassDry <= reused.RequiredKg)
+                vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         }
         else if (f.Phase == "VERTICAL")
         {
@@ -315,23 +341,32 @@ internal static class AscentUpfgController
         }
         else if (f.Phase == "GRAVITY TURN")
         {
-            // The nose leaves the vertical toward the target plane at TURN RATE, then follows the
-            // velocity down.
+            // The nose leaves the vertical toward the target plane at TURN RATE until the velocity has
+            // turned half as far or the air has pushed its hardest (max Q), then follows the velocity down.
             double kick = 90.0 - f.State.TurnRateDegS * (t - f.TurnStart);
             double3 air = v - double3.Cross(((IParentBody)body).GetAngularVelocityCci(), r);
             double prograde = Math.Asin(Math.Clamp(double3.Dot(double3.Normalize(air), up), -1.0, 1.0)) * 180.0 / Math.PI;
-            double pitch = Math.Max(Math.Min(kick, prograde), 0.0) * Math.PI / 180.0;
+            double q = vehicle.ComputeDynamicPressure();
+            f.TurnFollows |= kick < 90.0 && (90.0 - prograde >= (90.0 - kick) / 2 || q < f.TurnQ);
+            f.TurnQ = Math.Max(f.TurnQ, q);
+            double pitch = Math.Max(f.TurnFollows ? prograde : Math.Min(kick, prograde), 0.0) * Math.PI / 180.0;
             double3 downrange = double3.Normalize(double3.Cross(up, f.Target.Iy));
             f.Direction = Math.Cos(pitch) * downrange + Math.Sin(pitch) * up;
             f.Throttle = 1.0;
         }
-        else if (f.Phase is "UPFG" or "TERMINAL")
+        else if (f.Phase is "UPFG" or "COAST" or "TERMINAL")
         {
             Steer(vehicle, f, r, v, t, dt, peKm, apKm);
         }
         // The climb, solved or turned, hands over to UPFG at the hand-over altitude (UPFG FROM, under the orbit).
+        // A goal above where the craft would coast to is reached over a coast: UPFG burns until the craft
+        // coasts up to it (COAST), and inserts there.
         if (f.Phase is "SOLVED CLIMB" or "GRAVITY TURN"
-            && altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0) f.Phase = "UPFG";
+            && altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0)
+        {
+            f.Phase = "UPFG";
+            f.Coasts = vehicle.Orbit is { } coast && coast.Apoapsis < f.Target.Radius;
+        }
 
         if (f.Phase == "CUTOFF")
         {
@@ -340,6 +375,7 @@ internal static class AscentUpfgController
             f.Last = Command(f, r, v, altitude);
             _ended[vehicle.Id] = f.Last;
             _flights.Remove(vehicle);
+            AttitudeController.Release(vehicle);
             return;
         }
         // G-LIMIT caps the acceleration at MAX ACCELERATION (standard g).
@@ -371,12 +407,37 @@ internal static class AscentUpfgController
             return;
         }
         double mass = vehicle.TotalMass;
+        if (f.Phase == "COAST")
+        {
+            // Coasting up to the goal the nose lies along the way ahead; the insertion, centred on the
+            // apoapsis, lights when half of its burn lies before it.
+            f.Direction = double3.Normalize(double3.Cross(double3.Normalize(r), f.Target.Iy));
+            f.Throttle = 0.0;
+            var burning = model.Stages[0];
+            double ve = burning.Isp * 9.80665, dv = f.Target.Speed - double3.Cross(r, v).Length() / f.Target.Radius;
+            if (vehicle.Orbit?.GetNextApoapsisTime(Universe.GetElapsedTime()) is not { } apoapsis
+                || apoapsis.Seconds() - t > mass * ve / burning.Thrust * (1.0 - Math.Exp(-dv / ve)) / 2) return;
+            f.Phase = "UPFG";
+        }
         var steer = f.Memory.Ready
             ? Upfg.Step(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory)
             : Upfg.Converge(model, f.Target, body.Mu, r, v, mass, t, ref f.Memory);
-        if (double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
+        // In its last seconds (TERMINAL) UPFG's direction swings as its time to go runs out: the nose holds.
+        if (f.Phase != "TERMINAL" && double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
         if (f.Direction == double3.Zero) f.Direction = double3.Normalize(r);
 
+        if (f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= f.Target.Radius)
+        {
+            // The burn up is over once the craft coasts to the goal; it inserts where it coasts to,
+            // under the goal's apoapsis.
+            double ra = Math.Max(body.MeanRadius + apKm * 1000.0, orbit.Apoapsis);
+            f.Target = f.Target with { Radius = orbit.Apoapsis, Speed = Math.Sqrt(body.Mu * (2.0 / orbit.Apoapsis - 2.0 / (orbit.Apoapsis + ra))) };
+            f.Phase = "COAST";
+            f.Coasts = false;
+            f.Throttle = 0.0;
+            f.Memory = default;
+            return;
+        }
         var stage = model.Stages[0];
         double floor = stage.DrainThrottle?.Minimum ?? 0.0;
         double thrustNow = vehicle.LitRockets().Sum(x => x.Thrust);

@@ -87,12 +87,34 @@ public sealed class LaunchPageTests
 
         // The booster's track, on the climb's downrange axis, leaves the climb at its staging and comes down on the site.
         AscentPlan plan = AscentUpfgController.PlanOf(host.Vehicle)!;
+        // The plan's answer tells the mass it takes to orbit, not the mass left with every stage burnt.
+        Assert.True(Shows(lines, $"PLAN READY: {Fmt.Tons(plan.Solution.FinalMass)} TO ORBIT"), string.Join("\n", lines));
+        Assert.NotEqual(Fmt.Tons(plan.FinalMassFloor), Fmt.Tons(plan.Solution.FinalMass));
         BoosterTrackView booster = Assert.Single(plan.BoosterTracks);
         int staging = plan.Series.StagingNodes[0] - 1;
         Assert.Equal(plan.Series.DownrangeKm[staging], booster.DownrangeKm[0], 3);
         Assert.Equal(plan.Series.AltitudeKm[staging], booster.AltitudeKm[0], 3);
         Assert.Equal(booster.SiteDownrangeKm, booster.DownrangeKm[^1], 2);
         Assert.Equal(0.0, booster.AltitudeKm[^1], 2);
+    }
+
+    [Fact]
+    public void ALaunchIntoTheTargetsPlaneReadsThatPlanesInclinationNotTheTypedOne()
+    {
+        using var host = new GameHost();
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (51.6, false, false);
+        // The target circles in a 30 deg plane whose node lies over the pad: the footer's ARM flies now, into it.
+        double inc = 30 * Math.PI / 180, rt = GameHost.Radius + 300_000;
+        var target = new Vehicle("AFC-2", host.Body, new PartTree(new Part("probe", 50)));
+        target.PlaceInFlight(Universe.GetElapsedTime(), new double3(rt, 0, 0), new double3(0, Math.Cos(inc), Math.Sin(inc)) * Math.Sqrt(host.Body.Mu / rt));
+        host.Vehicle.Target = target;
+
+        OpenLaunch(host);
+        var lines = host.Frame("AfcFooterCommit");
+        for (int i = 0; i < 20; i++) lines = host.Frame();
+        Assert.True(AscentUpfgController.Flies(host.Vehicle), string.Join("\n", lines));
+        Assert.True(Shows(lines, "30.0 deg") && !Shows(lines, "51.6 deg"), string.Join("\n", lines));
     }
 
     [Fact]

@@ -49,7 +49,9 @@ internal static class LaunchPage
         if (ctx.Flying)
         {
             DrawFlight(craft);
-            string reads = FlightView.LaunchReads(Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm), state.IncDeg,
+            // A launch into the target's plane flies that plane's inclination, not the one typed.
+            double incDeg = AscentUpfgController.TargetPlane(craft) is { } plane ? Math.Acos(Math.Clamp(plane.Z, -1.0, 1.0)) * 180.0 / Math.PI : state.IncDeg;
+            string reads = FlightView.LaunchReads(Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm), incDeg,
                 ctx.Frame.Activity.LaunchArmed, state.AutoLaunch);
             if (ConsoleUi.Fold(FlightView.PlanLabel(reads), FlightView.PlanFoldId) && ctx.ToPlanForm())
             {
@@ -57,7 +59,7 @@ internal static class LaunchPage
                 // The ascent flies toward the orbit it was armed with: the plan reads it, the rows wait
                 // for the next launch.
                 ConsoleUi.Readout("METHOD", GuidanceModes.Of(MethodModes[(int)state.AscentMethod])?.MethodLabel ?? "");
-                ConsoleUi.Readout("TARGET", PageText.TargetOrbit(Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm), state.IncDeg));
+                ConsoleUi.Readout("TARGET", PageText.TargetOrbit(Math.Min(state.PeKm, state.ApKm), Math.Max(state.ApKm, state.PeKm), incDeg));
             }
         }
         else
@@ -121,7 +123,7 @@ internal static class LaunchPage
         if (AscentUpfgController.PlanOf(craft) is { } plan)
         {
             if (plan.Usable)
-                ConsoleUi.MutedWrapped(PageText.LaunchAnswer("", "", true, true, plan.FinalMassFloor, plan.StagesPlanned, plan.StagesAvailable));
+                ConsoleUi.MutedWrapped(PageText.LaunchAnswer("", "", true, true, plan.Solution.FinalMass, plan.StagesPlanned, plan.StagesAvailable));
             else
                 ConsoleUi.WarningWrapped(PageText.LaunchAnswer("NO SOLUTION", "", false, true, 0, 0, 0) + ". " + PageText.BannerBackup);
         }

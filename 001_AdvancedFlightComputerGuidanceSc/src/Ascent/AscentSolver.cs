@@ -313,12 +313,16 @@ public static class AscentSolver
         }
         int e = (n - 1) * NX;
         double speed = Math.Sqrt(xbar[e + 3] * xbar[e + 3] + xbar[e + 4] * xbar[e + 4] + xbar[e + 5] * xbar[e + 5]);
-        bool reaches = speed >= p.TargetSpeed * (1.0 - 1e-3);
+        // A plan ending lighter than the stack burnt dry reaches only with mass its defects lend.
+        double shortKg = p.FinalMassFloor - xbar[e + 6];
+        bool reaches = speed >= p.TargetSpeed * (1.0 - 1e-3) && shortKg <= 1e-3 * p.M0;
         bool usable = solved && defect < 1e-3 * NX * steps && reaches;
-        // A failed subproblem keeps its reason; passes that settled short of the target tell that the
-        // stack cannot reach it, passes still moving that they did not converge.
+        // A failed subproblem keeps its reason; passes that settled short of the target, or ended
+        // past the stack's propellant, tell that the stack cannot reach it, passes still moving that
+        // they did not converge.
         if (solved && !usable && why.Length == 0)
-            why = change < 1e-3 ? $"the stack cannot reach the target: {speed:F0} of {p.TargetSpeed:F0} m/s"
+            why = shortKg > 1e-3 * p.M0 ? $"the stack cannot reach the target: {shortKg:F0} kg past its propellant"
+                : change < 1e-3 ? $"the stack cannot reach the target: {speed:F0} of {p.TargetSpeed:F0} m/s"
                 : "the ascent did not converge";
         var burnTimes = new double[p.Stages.Length];
         foreach (int s in stages) burnTimes[s] = burn[s];

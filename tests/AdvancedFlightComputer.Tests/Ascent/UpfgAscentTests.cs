@@ -2,6 +2,7 @@ using AdvancedFlightComputer.Features.AutoStage;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Guidance.Upfg;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Scvx.Ascent;
 using AdvancedFlightComputer.Tests.Core;
 using AdvancedFlightComputer.Tests.Rcs;
 using Brutal.Numerics;
@@ -309,6 +310,19 @@ public sealed class UpfgAscentTests
         Assert.StartsWith("the ascent subproblem failed", plan.Notes[0]);
         Assert.Equal("VERTICAL", AscentUpfgController.Last(host.Vehicle)!.Value.Phase);
         Assert.True(host.Booster.IsActive);
+    }
+
+    [Fact]
+    public void ASolvedClimbThatEndsLighterThanTheStackBurntDryDoesNotReachItsOrbit()
+    {
+        // 2000 km with no coast: the passes end on the orbit only with mass their defects lend.
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        state.PeKm = state.ApKm = 2000;
+        var p = AscentUpfgController.ProblemOf(host.Vehicle, state, AscentUpfgController.TargetOf(host.Vehicle, state));
+        var s = AscentSolver.Solve(p, out string why)!;
+        Assert.False(s.Usable, $"{s.FinalMass:F0} kg of {p.FinalMassFloor:F0}");
+        Assert.StartsWith("the stack cannot reach the target", why);
     }
 
     [Fact]

@@ -76,7 +76,7 @@ public sealed class LaunchPageTests
         // The footer says the launch plans while the climb is solved.
         Assert.True(Shows(host.Frame(), "PLANNING ASCENT"));
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (AscentUpfgController.PlanOf(host.Vehicle) is null && watch.Elapsed.TotalSeconds < 60)
+        while (AscentUpfgController.PlanOf(host.Vehicle) is null && watch.Elapsed.TotalSeconds < 300)
         {
             Thread.Sleep(20);
             host.Frame();

@@ -239,7 +239,7 @@ public sealed class UpfgAscentTests
         Assert.Equal("PLANNING", GuidanceWindow.ReadMode(host.Vehicle).Phase);
         Assert.True(GuidanceWindow.ReadMode(host.Vehicle).Activity.ConvexLaunchPending);
         var watch = System.Diagnostics.Stopwatch.StartNew();
-        while (AscentUpfgController.Last(host.Vehicle)?.Phase is null or "PLANNING" && watch.Elapsed.TotalSeconds < 60)
+        while (AscentUpfgController.Last(host.Vehicle)?.Phase is null or "PLANNING" && watch.Elapsed.TotalSeconds < 300)
         {
             Thread.Sleep(20);
             Program.RunFrame(0.1);

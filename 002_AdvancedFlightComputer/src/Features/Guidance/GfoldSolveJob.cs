@@ -21,8 +21,7 @@ namespace AdvancedFlightComputer.Features.Guidance;
 internal sealed class GfoldSolveJob : IDisposable
 {
     /// <summary>
-    /// Cap in seconds for one solve leg, and the fallback leg limit when the options give no
-    /// positive limit.
+    /// Cap in seconds for one solve leg when the options give a positive limit.
     /// </summary>
     const double RefinementLegTimeLimitS = 0.12;
     const double MinFuelSearchStepS = 0.25;
@@ -62,14 +61,14 @@ internal sealed class GfoldSolveJob : IDisposable
         // arrival that is past or too near gives a duration at or below MinTime, which skips the
         // feasibility gate.
         double durationSeconds = request.RetainedArrival - request.SimTime;
-        // For example, a limit of 0.5 gives a 0.12 s leg, 0.05 stays 0.05, and 0 falls back to
-        // 0.12.
+        // For example, a limit of 0.5 gives a 0.12 s leg, 0.05 stays 0.05, and 0 (no limit) stays 0.
         double legLimit = request.Options.SolveTimeLimitS > 0
             ? Math.Min(request.Options.SolveTimeLimitS, RefinementLegTimeLimitS)
-            : RefinementLegTimeLimitS;
+            : 0;
         var legOptions = request.Options with { SolveTimeLimitS = legLimit };
-        // The whole search shares one cumulative budget, a bounded multiple of a single leg's limit.
-        double cumulativeBudget = Math.Clamp(legLimit * 8, 0.4, 0.6);
+        // The whole search shares one cumulative budget, a bounded multiple of a single leg's limit;
+        // without a limit it has none.
+        double cumulativeBudget = legLimit > 0 ? Math.Clamp(legLimit * 8, 0.4, 0.6) : double.PositiveInfinity;
         // Reads the clock on each call and turns negative once the budget is spent.
         double RemainingBudget() => cumulativeBudget - clock.Elapsed.TotalSeconds;
 

@@ -92,18 +92,17 @@ public class LandNowTests
         var plan = flight.Plan!;
         int last = 3 * (plan.Nodes - 1);
         Assert.InRange(Math.Sqrt(plan.Position[last + 1] * plan.Position[last + 1] + plan.Position[last + 2] * plan.Position[last + 2]), 0, 1);
-        Assert.Equal(state.GfoldHoverHandoffAltM, plan.Position[last], 1);   // at rest at HOVER FROM, where the hover takes over
         Fly(Dt);
         Assert.False(PlannedTrajectories.Get(host.Vehicle).IsEmpty);
 
-        // The commands follow the plan: the vehicle stays near the planned path down to its end at HOVER
-        // FROM, where the hover takes the descent.
+        // The commands follow the plan: the vehicle stays near the planned path down to HOVER FROM, where
+        // the hover takes the descent.
         double worst = 0;
         while (flight.Phase == Phase.Gfold)
         {
             Fly(Dt);
             double at = (Universe.GetElapsedSeconds() - flight.PlanStart) / (plan.TimeOfFlight / (plan.Nodes - 1));
-            if (at >= plan.Nodes - 1 || flight.Phase != Phase.Gfold) continue;
+            if (at >= plan.Nodes - 1 || flight.Phase != Phase.Gfold) break;
             double3 Node(int j) => new(plan.Position[3 * j + 1], plan.Position[3 * j + 2], plan.Position[3 * j]);
             double3 planned = Node((int)at) + (Node((int)at + 1) - Node((int)at)) * (at - (int)at);
             worst = Math.Max(worst, (Enu(host.Vehicle) - planned).Length());

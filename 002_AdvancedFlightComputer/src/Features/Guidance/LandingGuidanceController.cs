@@ -11,8 +11,8 @@
  * COMMAND SMOOTHING (GfoldSmoothTau), and published through PlannedTrajectories; G-FOLD solves
  * again from the state RE-SOLVE EVERY (GfoldIntervalS) after its last solve ended, for the same
  * arrival; the craft turns at the plan's rate while it burns and, while it coasts, points
- * where its next burn pushes. A craft that can hover is planned to rest at HOVER FROM over the site,
- * where the plan hands the descent to the hover; one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
+ * where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
+ * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
  * ground; the mode then ends (DONE).
  * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
  * RATE in the CONSTANT-RATE ZONE, above it SINK CURVE per metre more, at most MAX DESCENT RATE); its
@@ -165,11 +165,10 @@ internal static class LandingGuidanceController
         double fuel = 0;
         foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
         double3 r = frame.ToEnu(vehicle.PositionCci), v = frame.VectorToEnu(vehicle.VelocityCci);
-        bool hoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
         var parameters = new GfoldParams
         {
-            // G-FOLD's axes are (up, east, north); a craft that hovers is brought to rest at HOVER FROM over the site.
-            R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], Rf = [hoverFlies ? state.GfoldHoverHandoffAltM : 0, 0, 0], Vf = [0, 0, 0],
+            // G-FOLD's axes are (up, east, north).
+            R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], Rf = [0, 0, 0], Vf = [0, 0, 0],
             R1 = state.GfoldThrottleMin * perf.Thrust, R2 = state.GfoldThrottleMax * perf.Thrust,
             Alpha = 1 / (double)perf.ExhaustVelocity, WetMass = vehicle.TotalMass, FuelMass = fuel,
             AccelMax = state.LandingAccelLimitG > 0 ? state.LandingAccelLimitG * 9.80665 : double.PositiveInfinity,
@@ -178,7 +177,7 @@ internal static class LandingGuidanceController
         };
         double now = Universe.GetElapsedSeconds();
         var flight = Start(state, GuidanceModeId.GfoldHere, frame, Phase.Planning);
-        flight.HoverFlies = hoverFlies;
+        flight.HoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
         flight.FloorN = parameters.R1;
         flight.Request = new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
             double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg });
@@ -254,6 +253,7 @@ internal static class LandingGuidanceController
                 Resolve(vehicle, flight, state, now, r, v);
                 accel = Smooth(flight, state, Track(flight, state, now, r, v, g, out bool ended), now);
                 PublishPlan(vehicle, flight, now);
+                if (flight.HoverFlies && r.Z <= state.GfoldHoverHandoffAltM) ended = true;
                 if (ended) { flight.Phase = flight.HoverFlies ? Phase.Hover : Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
             case Phase.Catch or Phase.WaveOff:

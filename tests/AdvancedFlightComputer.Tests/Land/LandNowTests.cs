@@ -148,6 +148,14 @@ public class LandNowTests
         Assert.InRange(Math.Sqrt(down.X * down.X + down.Y * down.Y), 0, 5);
     }
 
+    [Fact]
+    public void LandNowGfold_WhoseSolveOverrunsItsSolveTimeLimit_StillGetsItsFirstPlan()
+    {
+        // The craft holds while its first plan is solved: SOLVE TIME LIMIT bounds only the re-solves.
+        using var host = Hovering(150, eastM: -60);
+        Assert.NotNull(GfoldPlanned(host, s => s.GfoldSolveTimeLimitS = 1e-4).Plan);
+    }
+
     [Theory]
     // COMMAND SMOOTHING: where the first plan takes over from the hold, the throttle steps to the plan's at once, or eases over the time constant.
     [InlineData(0.0, 0.02, 1.0)]

@@ -181,7 +181,9 @@ internal static class LandingGuidanceController
         flight.FloorN = parameters.R1;
         flight.Request = new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
             double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg });
-        flight.Job = new GfoldSolveJob(flight.Request);
+        // The craft holds until its first plan is in, which then starts from where it was solved: that
+        // solve runs to its end without SOLVE TIME LIMIT, which only the re-solves keep.
+        flight.Job = new GfoldSolveJob(flight.Request with { Options = flight.Request.Options with { SolveTimeLimitS = 0 } });
     }
 
     private static void CommitHover(Vehicle vehicle, Orbit orbit, IParentBody body)

@@ -3,7 +3,8 @@
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess, glide slope and
- * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning) and the lit engines,
+ * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
+ * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
@@ -34,6 +35,8 @@ internal static class SixDofTouchdownController
 {
     // Hold gain while the plan is solved, and the sink after the plan's end (m/s), as the landing controller's.
     private const double HoldKd = 1.0, SettleSinkMs = 1.0;
+    // LAST SECONDS SMOOTH's span (s) and the squared ramp's integral over its last second (s).
+    private const double LastSecondsS = 3.0, LastSecondRamp = 1 - 8.0 / 27;
 
     internal sealed class Flight
     {
@@ -87,7 +90,8 @@ internal static class SixDofTouchdownController
         var config = new Scvx6DofConfig
         {
             Nodes = Math.Max(5, (int)state.SixDofNodes), Tmax = perf.Thrust,
-            ThrottleFloor = state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor,
+            // PLAN MIN THROTTLE MARGIN: the plan's floor lies that far above the engine's, for the tracker's feedback.
+            ThrottleFloor = Math.Min((state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor) + state.LandingPlanFloorMargin, 1),
             TiltMaxDeg = state.SixDofTiltDeg,
             GlideSlopeDeg = state.SixDofGlideSlopeDeg,
             GlideFunnelHeightsM = [.. tiers.Select(t => t.Item1)],
@@ -99,6 +103,11 @@ internal static class SixDofTouchdownController
             WDu = Solver.WDu * (state.SixDofControlSmooth / GuidanceSettingSpecs.SixDofControlSmooth.Default),
             ProximalWeight = state.SixDofProximal,
             SideSpeedPerM = state.SixDofSideSpeedPerM,
+            // LAST SECONDS SMOOTH prices tilt and turning over the last 3 s, ramping in, at 1 so that two degrees or
+            // 4 deg/s held through the last second (0.70 s of the squared ramp) cost a metre at the miss price scale.
+            TerminalPhaseS = state.SixDofLastSecondsSmooth > 0 ? LastSecondsS : 0,
+            TerminalPhaseTiltWeight = state.SixDofLastSecondsSmooth / (2 * LastSecondRamp * 100),
+            TerminalPhaseRateWeight = state.SixDofLastSecondsSmooth / (4 * LastSecondRamp * 100),
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.

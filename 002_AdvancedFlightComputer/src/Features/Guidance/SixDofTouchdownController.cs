@@ -10,7 +10,8 @@
  * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
- * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
+ * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan);
+ * the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
  * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
  * With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
@@ -184,7 +185,8 @@ internal static class SixDofTouchdownController
             var source = f.Guidance;
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
             // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
-            f.Job = state.SixDofThreaded ? Task.Run(() => source.Solve(kind, x, now)) : Task.FromResult(source.Solve(kind, x, now));
+            int samples = state.SixDofFixedTime ? Math.Max(1, (int)state.SixDofSigmaSamples) : 0;
+            f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, x, now, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
         // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
@@ -229,6 +231,32 @@ internal static class SixDofTouchdownController
         }, f.Aero);
         f.Last = new TouchdownCommand(f.Phase, throttle * full, throttle, directionCci, attitude);
     }
+
+    // A solve; with FIXED BURN TIME (samples > 0) at burn times held fixed: a first plan at BURN-TIME SAMPLES times
+    // spread over the solver's span (one: the first burn-time guess), the one that lands heaviest kept, a later one at
+    // what is left of the plan flown.
+    private static Ksa6DofSolveResult Solve(Ksa6DofGuidance source, Ksa6DofJob kind, double[] x, double now, int samples)
+    {
+        var config = source.Config;
+        if (samples == 0) return source.Solve(kind, x, now);
+        double lo = config.SigmaMin, hi = config.SigmaMax;
+        double[] times = source.Plan is { } plan && now - plan.SolveTime < plan.Duration ? [plan.Duration - (now - plan.SolveTime)]
+            : samples == 1 ? [source.SigmaGuess] : [.. Enumerable.Range(0, samples).Select(i => lo + (hi - lo) * i / (samples - 1))];
+        Ksa6DofSolveResult? best = null;
+        try
+        {
+            foreach (double time in times)
+            {
+                config.SigmaMin = config.SigmaMax = time;
+                var result = source.Solve(kind, x, now);
+                if (best is null || result.Ok && (!best.Ok || Landed(result) > Landed(best))) best = result;
+            }
+        }
+        finally { (config.SigmaMin, config.SigmaMax) = (lo, hi); }
+        return best!;
+    }
+
+    private static double Landed(Ksa6DofSolveResult result) => result.Produced!.Plan!.X[^1];
 
     // The solver's state from the measured one: the attitude is the shortest turn of up onto the thrust axis.
     private static double[] State(double3 r, double3 v, double3 axis, double mass)

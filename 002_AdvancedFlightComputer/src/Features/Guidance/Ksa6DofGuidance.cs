@@ -56,7 +56,7 @@ public sealed class Ksa6DofGuidance
             bool warm = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration;
             double sigma = SigmaGuess;
             double[]? xWarm = null, uWarm = null;
-            if (warm) Ahead(Plan!, x0, now, out sigma, out xWarm, out uWarm);
+            if (warm) Ahead(Plan!, Config.Nodes, x0, now, out sigma, out xWarm, out uWarm);
             var result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm);
             if (result.Status != ScvxStatus.Converged)
                 return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false, null);
@@ -73,18 +73,18 @@ public sealed class Ksa6DofGuidance
         }
     }
 
-    // What is left of the plan at now, over the same number of nodes, shifted onto the measured state x0 with its end kept.
-    private static void Ahead(Ksa6DofPlan plan, double[] x0, double now, out double sigma, out double[] x, out double[] u)
+    // What is left of the plan at now, over n nodes, shifted onto the measured state x0 with its end kept.
+    private static void Ahead(Ksa6DofPlan plan, int n, double[] x0, double now, out double sigma, out double[] x, out double[] u)
     {
         double gone = Math.Max(now - plan.SolveTime, 0);
-        int n = plan.Nodes, nu = plan.NU;
+        int nu = plan.NU;
         sigma = plan.Duration - gone;
         x = new double[n * NX];
         u = new double[n * nu];
         for (int k = 0; k < n; k++)
         {
             var (i, f) = plan.Locate(gone + sigma * k / (n - 1));
-            int i1 = Math.Min(i + 1, n - 1);
+            int i1 = Math.Min(i + 1, plan.Nodes - 1);
             for (int j = 0; j < NX; j++) x[k * NX + j] = plan.X[i * NX + j] * (1 - f) + plan.X[i1 * NX + j] * f;
             for (int j = 0; j < nu; j++) u[k * nu + j] = plan.U[i * nu + j] * (1 - f) + plan.U[i1 * nu + j] * f;
         }

@@ -10,7 +10,8 @@
  * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
- * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan);
+ * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan;
+ * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it);
  * the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
  * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
@@ -53,6 +54,8 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>The solver's config at a number of points.</summary>
+        public Func<int, Scvx6DofConfig> ConfigOf = _ => new();
         /// <summary>Each solve that came back, with the time it was taken: TUNE > DIAG > LOG lists them.</summary>
         public readonly List<(double At, Ksa6DofSolveResult Result)> Log = new();
     }
@@ -88,9 +91,10 @@ internal static class SixDofTouchdownController
         double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
         var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
             .Where(t => t.Item2 > 0).ToArray();
-        var config = new Scvx6DofConfig
+        // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
+        Scvx6DofConfig ConfigOf(int nodes) => new()
         {
-            Nodes = Math.Max(5, (int)state.SixDofNodes), Tmax = perf.Thrust,
+            Nodes = nodes, Tmax = perf.Thrust,
             // PLAN MIN THROTTLE MARGIN: the plan's floor lies that far above the engine's, for the tracker's feedback.
             ThrottleFloor = Math.Min((state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor) + state.LandingPlanFloorMargin, 1),
             TiltMaxDeg = state.SixDofTiltDeg,
@@ -111,6 +115,7 @@ internal static class SixDofTouchdownController
             TerminalPhaseRateWeight = state.SixDofLastSecondsSmooth / (4 * LastSecondRamp * 100),
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
+        var config = ConfigOf(Math.Max(5, (int)state.SixDofNodes));
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
         var aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst);
         // The plan flies through the air on the same sweep, its forces only: plan body x, y and z are the craft's +Y, +Z and +X.
@@ -128,7 +133,7 @@ internal static class SixDofTouchdownController
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed),
-            Aero = aero,
+            Aero = aero, ConfigOf = ConfigOf,
         };
         Flights.AddOrUpdate(state, flight);
     }
@@ -184,6 +189,14 @@ internal static class SixDofTouchdownController
         {
             var source = f.Guidance;
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
+            // FEWER POINTS ON APPROACH: a re-solve spaces its points about POINT SPACING apart over what is left of the plan.
+            if (kind == Ksa6DofJob.Update && state.SixDofNodeGates && state.SixDofNodeDtTarget > 0)
+            {
+                int nodes = Math.Clamp((int)Math.Ceiling((source.Plan!.Duration - (now - source.Plan.SolveTime)) / state.SixDofNodeDtTarget) + 1,
+                    5, Math.Max(5, (int)state.SixDofNodes));
+                if (nodes != source.Config.Nodes)
+                    f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(nodes), source.Craft, source.Tracker, source.SigmaGuess, source.Plan);
+            }
             // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
             int samples = state.SixDofFixedTime ? Math.Max(1, (int)state.SixDofSigmaSamples) : 0;
             f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, x, now, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));

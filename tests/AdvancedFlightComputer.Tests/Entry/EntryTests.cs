@@ -479,6 +479,27 @@ public class EntryTests
     }
 
     [Theory]
+    // From the burn's first command on, its throttle follows the law through COMMAND SMOOTHING's low-pass: slowed to a third of
+    // its speed, the law asks a third less, which the throttle takes at once without smoothing and hardly in a tick at 10 s.
+    [InlineData(0.0, 0.2, 1.0)]
+    [InlineData(10.0, 0.0, 0.02)]
+    public void RetroBurn_BurnFollowsItsLawThroughCommandSmoothing(double tau, double low, double high)
+    {
+        using var host = Falling(2_000, 150, -90, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 0);
+        (VehicleAutopilotState.For(vehicle).ThreeDofSixDofTimeS, VehicleAutopilotState.For(vehicle).ThreeDofSmoothTau) = (0, tau);
+        var flight = CommittedRetroBurn(vehicle);
+        flight.Stage = EntryStage.Burn;
+        FlyUntil(vehicle, () => flight.Last.Throttle > 0, 1);
+        double lit = flight.Last.Throttle;
+        vehicle.PlaceInFlight(Universe.GetElapsedTime(), vehicle.PositionCci, vehicle.VelocityCci / 3);
+        FlyUntil(vehicle, () => true, 1);
+        Assert.InRange((lit - flight.Last.Throttle) / lit, low, high);
+    }
+
+    [Theory]
     // RETRO BURN holds the engine off; ORBITAL ENTRY never touches it.
     [InlineData("EntryHere", EntryGuidance.NoAirText, 0f)]
     [InlineData("OrbitalEntry", OrbitalEntryGuidance.NoAirText, 1f)]

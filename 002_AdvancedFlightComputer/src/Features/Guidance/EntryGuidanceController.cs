@@ -6,7 +6,7 @@
  * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
  * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
- * along the airflow and throttles to stop at the ground. With AT BURN LEFT (ThreeDofSixDofTimeS)
+ * along the airflow and throttles to stop at the ground, both through COMMAND SMOOTHING's low-pass (ThreeDofSmoothTau). With AT BURN LEFT (ThreeDofSixDofTimeS)
  * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest once its first plan is ready (the burn flies on until then); while it
  * refuses, the burn goes on and asks again each second. Without air there is no plan: the
  * engine is held off and nothing is steered. Each run is logged to the entry CSV (EntryLog).
@@ -189,6 +189,13 @@ internal static class EntryGuidanceController
             double wanted = speed * speed / (2 * along) + g * sinDown;
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
             double3 axis = -vHat;
+            // COMMAND SMOOTHING: from the burn's first command on, the throttle and the axis follow the law's through a low-pass of that time constant.
+            if (state.ThreeDofSmoothTau > 0 && f.Last.Phase == EntryGuidance.Phases[2])
+            {
+                double share = dt / (state.ThreeDofSmoothTau + dt);
+                throttle = f.Last.Throttle + (throttle - f.Last.Throttle) * share;
+                axis = double3.NormalizeOrZero(f.Last.ThrustAxisCci + (axis - f.Last.ThrustAxisCci) * share);
+            }
             var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
             command = new Command(PhaseOf(f), 0, 0, throttle, axis, attitude, height, speed, double.NaN, ignitionHeight);
             vehicle.Throttle = (float)throttle;

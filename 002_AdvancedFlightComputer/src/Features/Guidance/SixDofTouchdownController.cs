@@ -11,7 +11,8 @@
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
  * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan;
- * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it);
+ * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it; with FIRST PLAN FROM G-FOLD
+ * the first starts from a G-FOLD descent);
  * the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
  * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
@@ -23,6 +24,7 @@ using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Gfold;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using AdvancedFlightComputer.Guidance.Scvx.SixDof;
 using Brutal.Numerics;
@@ -188,6 +190,9 @@ internal static class SixDofTouchdownController
         if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
+            // FIRST PLAN FROM G-FOLD: the first solve starts warm from a G-FOLD descent.
+            if (source.Plan is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, x, now) is { } seed)
+                f.Guidance = source = new Ksa6DofGuidance(source.Config, source.Craft, source.Tracker, source.SigmaGuess, seed);
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
             // FEWER POINTS ON APPROACH: a re-solve spaces its points about POINT SPACING apart over what is left of the plan.
             if (kind == Ksa6DofJob.Update && state.SixDofNodeGates && state.SixDofNodeDtTarget > 0)
@@ -270,6 +275,39 @@ internal static class SixDofTouchdownController
     }
 
     private static double Landed(Ksa6DofSolveResult result) => result.Produced!.Plan!.X[^1];
+
+    // G-FOLD's fuel-optimal descent from the state x as a plan on the solver's points: the
+    // craft along the thrust at each point, its thrust along its axis; null when G-FOLD finds none.
+    private static Ksa6DofPlan? GfoldSeed(Vehicle vehicle, VehicleAutopilotState state, Ksa6DofGuidance source, double[] x, double now)
+    {
+        var config = source.Config;
+        int n = config.Nodes, nu = config.NU;
+        double fuel = 0;
+        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        var parameters = new GfoldParams
+        {
+            // G-FOLD's axes are (up, east, north).
+            R0 = [x[2], x[0], x[1]], V0 = [x[5], x[3], x[4]], Rf = [0, 0, 0],
+            R1 = config.ThrottleFloor * config.Tmax, R2 = config.Tmax, Alpha = source.Craft.Alpha,
+            WetMass = x[13], FuelMass = fuel, GravityMag = -source.Craft.Gz,
+        };
+        var options = new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS };
+        // Over the guess, or else over the time G-FOLD's own search finds (within the G-FOLD job's budget, 0.6 s).
+        var descent = GfoldPlanner.SolveMinFuel(parameters, source.SigmaGuess, n, [0, 0, 0], false, options);
+        if (!descent.IsUsable)
+            descent = GfoldPlanner.SearchMinFuel(parameters, n, 10, 0.25, 1, 300, options, source.SigmaGuess, 0.6, CancellationToken.None, null).Trajectory;
+        if (descent is not { IsUsable: true }) return null;
+        double[] xs = new double[n * Dynamics6Dof.NX], us = new double[n * nu];
+        for (int k = 0; k < n; k++)
+        {
+            double3 At(double[] values) => new(values[3 * k + 1], values[3 * k + 2], values[3 * k]);
+            double3 push = At(descent.ThrustAccel);
+            State(At(descent.Position), At(descent.Velocity), push.LengthSquared() > 0 ? push : double3.UnitZ, descent.Mass[k])
+                .CopyTo(xs, k * Dynamics6Dof.NX);
+            us[k * nu + 2] = push.Length() * descent.Mass[k];
+        }
+        return new Ksa6DofPlan(xs, us, descent.TimeOfFlight, now, n);
+    }
 
     // The solver's state from the measured one: the attitude is the shortest turn of up onto the thrust axis.
     private static double[] State(double3 r, double3 v, double3 axis, double mass)

@@ -3,13 +3,17 @@
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess, glide slope and
- * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning) and the lit engines,
+ * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
+ * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
- * converged; the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
+ * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan;
+ * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it; with FIRST PLAN FROM G-FOLD
+ * the first starts from a G-FOLD descent);
+ * the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
  * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
  * With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
@@ -20,6 +24,7 @@ using System.Runtime.CompilerServices;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
+using AdvancedFlightComputer.Guidance.Gfold;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using AdvancedFlightComputer.Guidance.Scvx.SixDof;
 using Brutal.Numerics;
@@ -34,6 +39,8 @@ internal static class SixDofTouchdownController
 {
     // Hold gain while the plan is solved, and the sink after the plan's end (m/s), as the landing controller's.
     private const double HoldKd = 1.0, SettleSinkMs = 1.0;
+    // LAST SECONDS SMOOTH's span (s) and the squared ramp's integral over its last second (s).
+    private const double LastSecondsS = 3.0, LastSecondRamp = 1 - 8.0 / 27;
 
     internal sealed class Flight
     {
@@ -49,6 +56,8 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>The solver's config at a number of points.</summary>
+        public Func<int, Scvx6DofConfig> ConfigOf = _ => new();
         /// <summary>Each solve that came back, with the time it was taken: TUNE > DIAG > LOG lists them.</summary>
         public readonly List<(double At, Ksa6DofSolveResult Result)> Log = new();
     }
@@ -84,10 +93,12 @@ internal static class SixDofTouchdownController
         double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
         var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
             .Where(t => t.Item2 > 0).ToArray();
-        var config = new Scvx6DofConfig
+        // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
+        Scvx6DofConfig ConfigOf(int nodes) => new()
         {
-            Nodes = Math.Max(5, (int)state.SixDofNodes), Tmax = perf.Thrust,
-            ThrottleFloor = state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor,
+            Nodes = nodes, Tmax = perf.Thrust,
+            // PLAN MIN THROTTLE MARGIN: the plan's floor lies that far above the engine's, for the tracker's feedback.
+            ThrottleFloor = Math.Min((state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor) + state.LandingPlanFloorMargin, 1),
             TiltMaxDeg = state.SixDofTiltDeg,
             GlideSlopeDeg = state.SixDofGlideSlopeDeg,
             GlideFunnelHeightsM = [.. tiers.Select(t => t.Item1)],
@@ -99,8 +110,14 @@ internal static class SixDofTouchdownController
             WDu = Solver.WDu * (state.SixDofControlSmooth / GuidanceSettingSpecs.SixDofControlSmooth.Default),
             ProximalWeight = state.SixDofProximal,
             SideSpeedPerM = state.SixDofSideSpeedPerM,
+            // LAST SECONDS SMOOTH prices tilt and turning over the last 3 s, ramping in, at 1 so that two degrees or
+            // 4 deg/s held through the last second (0.70 s of the squared ramp) cost a metre at the miss price scale.
+            TerminalPhaseS = state.SixDofLastSecondsSmooth > 0 ? LastSecondsS : 0,
+            TerminalPhaseTiltWeight = state.SixDofLastSecondsSmooth / (2 * LastSecondRamp * 100),
+            TerminalPhaseRateWeight = state.SixDofLastSecondsSmooth / (4 * LastSecondRamp * 100),
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
+        var config = ConfigOf(Math.Max(5, (int)state.SixDofNodes));
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
         var aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst);
         // The plan flies through the air on the same sweep, its forces only: plan body x, y and z are the craft's +Y, +Z and +X.
@@ -118,7 +135,7 @@ internal static class SixDofTouchdownController
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed),
-            Aero = aero,
+            Aero = aero, ConfigOf = ConfigOf,
         };
         Flights.AddOrUpdate(state, flight);
     }
@@ -173,9 +190,21 @@ internal static class SixDofTouchdownController
         if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
+            // FIRST PLAN FROM G-FOLD: the first solve starts warm from a G-FOLD descent.
+            if (source.Plan is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, x, now) is { } seed)
+                f.Guidance = source = new Ksa6DofGuidance(source.Config, source.Craft, source.Tracker, source.SigmaGuess, seed);
             var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
+            // FEWER POINTS ON APPROACH: a re-solve spaces its points about POINT SPACING apart over what is left of the plan.
+            if (kind == Ksa6DofJob.Update && state.SixDofNodeGates && state.SixDofNodeDtTarget > 0)
+            {
+                int nodes = Math.Clamp((int)Math.Ceiling((source.Plan!.Duration - (now - source.Plan.SolveTime)) / state.SixDofNodeDtTarget) + 1,
+                    5, Math.Max(5, (int)state.SixDofNodes));
+                if (nodes != source.Config.Nodes)
+                    f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(nodes), source.Craft, source.Tracker, source.SigmaGuess, source.Plan);
+            }
             // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
-            f.Job = state.SixDofThreaded ? Task.Run(() => source.Solve(kind, x, now)) : Task.FromResult(source.Solve(kind, x, now));
+            int samples = state.SixDofFixedTime ? Math.Max(1, (int)state.SixDofSigmaSamples) : 0;
+            f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, x, now, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
         // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
@@ -219,6 +248,65 @@ internal static class SixDofTouchdownController
             UseGimbals = state.LandingGimbalSteers,
         }, f.Aero);
         f.Last = new TouchdownCommand(f.Phase, throttle * full, throttle, directionCci, attitude);
+    }
+
+    // A solve; with FIXED BURN TIME (samples > 0) at burn times held fixed: a first plan at BURN-TIME SAMPLES times
+    // spread over the solver's span (one: the first burn-time guess), the one that lands heaviest kept, a later one at
+    // what is left of the plan flown.
+    private static Ksa6DofSolveResult Solve(Ksa6DofGuidance source, Ksa6DofJob kind, double[] x, double now, int samples)
+    {
+        var config = source.Config;
+        if (samples == 0) return source.Solve(kind, x, now);
+        double lo = config.SigmaMin, hi = config.SigmaMax;
+        double[] times = source.Plan is { } plan && now - plan.SolveTime < plan.Duration ? [plan.Duration - (now - plan.SolveTime)]
+            : samples == 1 ? [source.SigmaGuess] : [.. Enumerable.Range(0, samples).Select(i => lo + (hi - lo) * i / (samples - 1))];
+        Ksa6DofSolveResult? best = null;
+        try
+        {
+            foreach (double time in times)
+            {
+                config.SigmaMin = config.SigmaMax = time;
+                var result = source.Solve(kind, x, now);
+                if (best is null || result.Ok && (!best.Ok || Landed(result) > Landed(best))) best = result;
+            }
+        }
+        finally { (config.SigmaMin, config.SigmaMax) = (lo, hi); }
+        return best!;
+    }
+
+    private static double Landed(Ksa6DofSolveResult result) => result.Produced!.Plan!.X[^1];
+
+    // G-FOLD's fuel-optimal descent from the state x as a plan on the solver's points: the
+    // craft along the thrust at each point, its thrust along its axis; null when G-FOLD finds none.
+    private static Ksa6DofPlan? GfoldSeed(Vehicle vehicle, VehicleAutopilotState state, Ksa6DofGuidance source, double[] x, double now)
+    {
+        var config = source.Config;
+        int n = config.Nodes, nu = config.NU;
+        double fuel = 0;
+        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        var parameters = new GfoldParams
+        {
+            // G-FOLD's axes are (up, east, north).
+            R0 = [x[2], x[0], x[1]], V0 = [x[5], x[3], x[4]], Rf = [0, 0, 0],
+            R1 = config.ThrottleFloor * config.Tmax, R2 = config.Tmax, Alpha = source.Craft.Alpha,
+            WetMass = x[13], FuelMass = fuel, GravityMag = -source.Craft.Gz,
+        };
+        var options = new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS };
+        // Over the guess, or else over the time G-FOLD's own search finds (within the G-FOLD job's budget, 0.6 s).
+        var descent = GfoldPlanner.SolveMinFuel(parameters, source.SigmaGuess, n, [0, 0, 0], false, options);
+        if (!descent.IsUsable)
+            descent = GfoldPlanner.SearchMinFuel(parameters, n, 10, 0.25, 1, 300, options, source.SigmaGuess, 0.6, CancellationToken.None, null).Trajectory;
+        if (descent is not { IsUsable: true }) return null;
+        double[] xs = new double[n * Dynamics6Dof.NX], us = new double[n * nu];
+        for (int k = 0; k < n; k++)
+        {
+            double3 At(double[] values) => new(values[3 * k + 1], values[3 * k + 2], values[3 * k]);
+            double3 push = At(descent.ThrustAccel);
+            State(At(descent.Position), At(descent.Velocity), push.LengthSquared() > 0 ? push : double3.UnitZ, descent.Mass[k])
+                .CopyTo(xs, k * Dynamics6Dof.NX);
+            us[k * nu + 2] = push.Length() * descent.Mass[k];
+        }
+        return new Ksa6DofPlan(xs, us, descent.TimeOfFlight, now, n);
     }
 
     // The solver's state from the measured one: the attitude is the shortest turn of up onto the thrust axis.

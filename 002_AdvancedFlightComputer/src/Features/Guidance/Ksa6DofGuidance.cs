@@ -20,13 +20,14 @@ public sealed class Ksa6DofGuidance
     private const int NX = Dynamics6Dof.NX;
 
     public Ksa6DofGuidance(Scvx6DofConfig config, Dynamics6Dof.Params craft, Tracker6Dof tracker, double sigmaGuess,
-        Ksa6DofPlan? plan = null)
+        Ksa6DofPlan? plan = null, Ksa6DofPlan? seed = null)
     {
         Config = config;
         Craft = craft;
         Tracker = tracker;
         SigmaGuess = sigmaGuess;
         Plan = plan;
+        Seed = seed;
     }
 
     public Scvx6DofConfig Config { get; }
@@ -38,6 +39,9 @@ public sealed class Ksa6DofGuidance
 
     /// <summary>The plan flown; null before the first solve.</summary>
     public Ksa6DofPlan? Plan { get; }
+
+    /// <summary>What the last solve that did not converge got to: the next solve starts warm from it where no plan flown is left.</summary>
+    public Ksa6DofPlan? Seed { get; }
 
     /// <summary>
     /// Runs <paramref name="job"/> from the state <paramref name="x0"/> (14 numbers) taken at
@@ -53,13 +57,17 @@ public sealed class Ksa6DofGuidance
             using var solver = new Scvx6DofSolver(Config, Craft);
             double[] xf = new double[NX];
             xf[6] = 1;
-            bool warm = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration;
+            var from = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan
+                : Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed : null;
             double sigma = SigmaGuess;
             double[]? xWarm = null, uWarm = null;
-            if (warm) Ahead(Plan!, x0, now, out sigma, out xWarm, out uWarm);
+            if (from is not null) Ahead(from, x0, now, out sigma, out xWarm, out uWarm);
             var result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm);
             if (result.Status != ScvxStatus.Converged)
-                return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false, null);
+                return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false,
+                    result.X.All(double.IsFinite) && result.U.All(double.IsFinite) && result.Sigma > 0
+                        ? new Ksa6DofGuidance(Config, Craft, Tracker, SigmaGuess, Plan, new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes))
+                        : null);
             var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes)
             {
                 WholeDefect = result.Gate,

@@ -95,7 +95,8 @@ internal static class LandingGuidanceController
         GuidanceWindow.RegisterMode(new GuidanceModeHooks(GuidanceModeId.SixDofHere,
             state => IsLive(state, GuidanceModeId.SixDofHere) || SixDofTouchdownController.IsLive(state),
             state => SixDofTouchdownController.IsLive(state) ? SixDofTouchdownController.PhaseLabel(state) : PhaseLabel(state),
-            CommitCatch, vehicle => { Stop(vehicle); SixDofTouchdownController.Stop(vehicle); }));
+            CommitCatch, vehicle => { Stop(vehicle); SixDofTouchdownController.Stop(vehicle); },
+            Readout: (_, state) => SixDofTouchdownController.Readout(state)));
     }
 
     /// <summary>Sets (or, with null, clears) the catch point the vehicle's next 6-DoF landing brings its catch fitting onto.</summary>

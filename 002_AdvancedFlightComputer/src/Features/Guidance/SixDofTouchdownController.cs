@@ -17,6 +17,7 @@
  * Each solve starts from the craft at rest in rotation (no body rates), pointed along its thrust axis.
  */
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -63,6 +64,14 @@ internal static class SixDofTouchdownController
 
     /// <summary>Whether the vehicle's touchdown is still waiting for its first plan (START or PLANNING).</summary>
     internal static bool AwaitsFirstPlan(VehicleAutopilotState state) => PhaseLabel(state) is "START" or "PLANNING";
+
+    /// <summary>The head's readout: while no plan is flown (before the first, or past a plan's end), why the last solve gave none.</summary>
+    internal static ModeLiveReadout Readout(VehicleAutopilotState state)
+    {
+        bool waiting = Flights.TryGetValue(state, out var f) && (f.Phase is "START" or "PLANNING" || f.Ended);
+        return new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), waiting,
+            waiting && f!.Note.Length > 0 ? new PlanWord(f.Note, Warns: true) : default);
+    }
 
     /// <summary>Starts the touchdown on the vehicle toward its site.</summary>
     internal static void Commit(Vehicle vehicle, Orbit orbit, IParentBody body)
@@ -154,8 +163,14 @@ internal static class SixDofTouchdownController
             {
                 f.Guidance = produced;
                 f.Phase = "TOUCHDOWN";
+                f.Note = "";
             }
-            else f.Note = "6-DOF: " + (result.Error ?? "NO PLAN");
+            else
+            {
+                // A solve that did not converge is no plan; where it got to is the next solve's start.
+                if (result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
+                f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace(result.Error ?? "", "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
+            }
             f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
         }
         if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))

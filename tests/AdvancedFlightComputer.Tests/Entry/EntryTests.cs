@@ -329,6 +329,21 @@ public class EntryTests
         Assert.InRange(flight.Last.Throttle, VehicleAutopilotState.For(vehicle).ThreeDofBurnCeiling - 0.05, 1);
     }
 
+    [Fact]
+    public void RetroBurn_LandingBurnTiltsTowardsTheSite_AtMostTrackMaxTilt()
+    {
+        // Straight down at 5 km, the site 5 km east: braking along the airflow alone stops the craft 5 km short of it.
+        using var host = Falling(5_000, 200, -90, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 5_000);
+        var flight = CommittedRetroBurn(vehicle);
+        flight.Stage = EntryStage.Burn;
+        FlyUntil(vehicle, () => flight.Last.Phase == "LANDING BURN", 1);
+        double tiltDeg = Math.Asin(double3.Dot(flight.Last.ThrustAxisCci, double3.UnitY)) * 180 / Math.PI;
+        Assert.InRange(tiltDeg, VehicleAutopilotState.For(vehicle).ThreeDofTrackTiltDeg - 1, VehicleAutopilotState.For(vehicle).ThreeDofTrackTiltDeg + 0.1);
+    }
+
     [Theory]
     // In the burn, TOUCHDOWN is committed once the throttle law's braking has AT BURN LEFT to go (2 km at 150 m/s is 27 s, 20 km
     // at 300 m/s 133 s), and the burn flies on until TOUCHDOWN's first plan is ready.

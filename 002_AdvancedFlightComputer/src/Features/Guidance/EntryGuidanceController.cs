@@ -6,7 +6,7 @@
  * proportional to the miss as seen from the craft (GlideKp, at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
  * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
- * along the airflow and throttles to stop at the ground. With AT BURN LEFT (ThreeDofSixDofTimeS)
+ * along the airflow and throttles to stop at the ground, tilted (at most TRACK MAX TILT) to carry its stop onto the site. With AT BURN LEFT (ThreeDofSixDofTimeS)
  * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest once its first plan is ready (the burn flies on until then); while it
  * refuses, the burn goes on and asks again each second. Without air there is no plan: the
  * engine is held off and nothing is steered. Each run is logged to the entry CSV (EntryLog).
@@ -185,15 +185,23 @@ internal static class EntryGuidanceController
             // Braking along the airflow, throttled to stop at the ground; once TOUCHDOWN is committed, until its plan is ready.
             double along = Math.Max(height, 1.0) / sinDown;
             double wanted = speed * speed / (2 * along) + g * sinDown;
+            // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft: the law's steady braking stops it in twice the path over the speed.
+            double burnLeft = 2 * along / Math.Max(speed, 1e-3);
+            // Steered onto the site: where the law stops the craft (half the burn left at its speed) misses the site by this across the ground;
+            // the push that carries that miss away over the burn left, at most TRACK MAX TILT off the airflow.
+            double3 miss = f.Site.Origin - (r + vAir * (burnLeft / 2));
+            miss -= up * double3.Dot(miss, up);
+            double3 push = miss * (6 / (burnLeft * burnLeft));
+            double most = wanted * Math.Tan(Math.Clamp(state.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
+            if (push.Length() > most) push *= most / push.Length();
+            double3 axis = double3.Normalize(-vHat * wanted + push);
+            wanted = (-vHat * wanted + push).Length();
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
-            double3 axis = -vHat;
             var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
             command = new Command(PhaseOf(f), 0, 0, throttle, axis, attitude, height, speed, double.NaN, ignitionHeight);
             vehicle.Throttle = (float)throttle;
             Steer(vehicle, attitude, f.Aero);
 
-            // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft: the law's steady braking stops it in twice the path over the speed.
-            double burnLeft = 2 * along / Math.Max(speed, 1e-3);
             if (state.ThreeDofSixDofTimeS > 0 && burnLeft <= state.ThreeDofSixDofTimeS && now >= f.HandoffRetryAt && !f.Standby)
             {
                 f.Last = command;

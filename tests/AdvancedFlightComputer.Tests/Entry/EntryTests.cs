@@ -362,6 +362,8 @@ public class EntryTests
         Assert.Equal(handed, SixDofTouchdownController.FlightOf(vehicle) is not null);
         Assert.Same(flight, EntryGuidanceController.FlightOf(vehicle));
         Assert.Equal((float)flight.Last.Throttle, vehicle.Throttle);
+        // TOUCHDOWN's first plan starts from the burn left (twice the height over the sink), not from the shorter FIRST BURN TIME GUESS.
+        if (handed) Assert.InRange(SixDofTouchdownController.FlightOf(vehicle)!.Guidance.SigmaGuess, 2 * height / speed - 2, 2 * height / speed + 1);
     }
 
     [Theory]

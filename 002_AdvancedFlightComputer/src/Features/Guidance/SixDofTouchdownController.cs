@@ -2,7 +2,7 @@
  * The 6-DoF TOUCHDOWN controller (SixDofHere without a catch point; a set catch point is the
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
- * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess, glide slope and
+ * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), glide slope and
  * funnel, climb limit) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
@@ -113,9 +113,12 @@ internal static class SixDofTouchdownController
             Aero = air, SiteAltitudeM = frame.Origin.Length() - body.MeanRadius,
         };
         var tracker = new Tracker6Dof { Kp = state.SixDofTrackKp, Kd = state.SixDofTrackKd };
+        // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (twice the height over the sink): the first plan starts from that burn time where it is the longer.
+        double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
+        if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
         var flight = new Flight
         {
-            Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed),
+            Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, sigma),
             Aero = aero,
         };
         Flights.AddOrUpdate(state, flight);

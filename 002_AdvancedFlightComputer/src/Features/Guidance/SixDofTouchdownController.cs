@@ -171,8 +171,9 @@ internal static class SixDofTouchdownController
             else
             {
                 // A solve that did not converge is no plan; where it got to is the next solve's start.
+                // The head's row holds the solver's status (the words before the reason's first colon).
                 if (result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
-                f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace(result.Error ?? "", "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
+                f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
             }
             f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
         }

@@ -123,7 +123,8 @@ internal static class LandingGuidanceController
             state => IsLive(state, GuidanceModeId.SixDofHere) || SixDofTouchdownController.IsLive(state),
             state => SixDofTouchdownController.IsLive(state) ? SixDofTouchdownController.PhaseLabel(state) : PhaseLabel(state),
             CommitCatch, vehicle => { Stop(vehicle); SixDofTouchdownController.Stop(vehicle); },
-            Diagnostics: GuidanceWindow.DiagnosticsOf(GuidanceModeId.SixDofHere, TuneDiagnostics.Log)));
+            Diagnostics: GuidanceWindow.DiagnosticsOf(GuidanceModeId.SixDofHere, TuneDiagnostics.Log),
+            Readout: (_, state) => SixDofTouchdownController.Readout(state)));
     }
 
     /// <summary>Sets (or, with null, clears) the catch point the vehicle's next 6-DoF landing brings its catch fitting onto.</summary>

@@ -2,7 +2,7 @@
  * The 6-DoF TOUCHDOWN controller (SixDofHere without a catch point; a set catch point is the
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
- * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess, glide slope and
+ * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), glide slope and
  * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
  * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
@@ -21,6 +21,7 @@
  * Each solve starts from the craft at rest in rotation (no body rates), pointed along its thrust axis.
  */
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
 using AdvancedFlightComputer.Features.Ui.Logic;
@@ -78,6 +79,14 @@ internal static class SixDofTouchdownController
     /// <summary>Whether the vehicle's touchdown is still waiting for its first plan (START or PLANNING).</summary>
     internal static bool AwaitsFirstPlan(VehicleAutopilotState state) => PhaseLabel(state) is "START" or "PLANNING";
 
+    /// <summary>The head's readout: while no plan is flown (before the first, or past a plan's end), why the last solve gave none.</summary>
+    internal static ModeLiveReadout Readout(VehicleAutopilotState state)
+    {
+        bool waiting = Flights.TryGetValue(state, out var f) && (f.Phase is "START" or "PLANNING" || f.Ended);
+        return new ModeLiveReadout(double.NaN, "", Array.Empty<HeadValue>(), waiting,
+            waiting && f!.Note.Length > 0 ? new PlanWord(f.Note, Warns: true) : default);
+    }
+
     /// <summary>Starts the touchdown on the vehicle toward its site.</summary>
     internal static void Commit(Vehicle vehicle, Orbit orbit, IParentBody body)
     {
@@ -132,9 +141,12 @@ internal static class SixDofTouchdownController
             Aero = air, SiteAltitudeM = frame.Origin.Length() - body.MeanRadius,
         };
         var tracker = new Tracker6Dof { Kp = state.SixDofTrackKp, Kd = state.SixDofTrackKd };
+        // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (twice the height over the sink): the first plan starts from that burn time where it is the longer.
+        double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
+        if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
         var flight = new Flight
         {
-            Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, state.SixDofSigmaSeed),
+            Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, sigma),
             Aero = aero, ConfigOf = ConfigOf,
         };
         Flights.AddOrUpdate(state, flight);
@@ -182,8 +194,15 @@ internal static class SixDofTouchdownController
             {
                 f.Guidance = produced;
                 f.Phase = "TOUCHDOWN";
+                f.Note = "";
             }
-            else f.Note = "6-DOF: " + (result.Error ?? "NO PLAN");
+            else
+            {
+                // A solve that did not converge is no plan; where it got to is the next solve's start.
+                // The head's row holds the solver's status (the words before the reason's first colon).
+                if (result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
+                f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
+            }
             f.Log.Add((now, result));
             f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
         }

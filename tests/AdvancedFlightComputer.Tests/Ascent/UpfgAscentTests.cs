@@ -101,6 +101,26 @@ public sealed class UpfgAscentTests
     }
 
     [Fact]
+    public void AFarOrbitInsertsWhereTheCraftCoastsTo()
+    {
+        // To 8000 km the burn up's last tick lifts the apoapsis tens of km past the goal: the insertion
+        // aims there, not at the apoapsis read as the coast began (UPFG dove for that one and burnt dry).
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (8000, 8000, 0, false, false);
+        AscentUpfgController.Commit(host.Vehicle);
+        for (int i = 0; i < 20000 && AscentUpfgController.Flies(host.Vehicle); i++)
+        {
+            Program.RunFrame(AscentUpfgController.Last(host.Vehicle)?.Phase == "COAST"
+                && host.Vehicle.Orbit!.GetNextApoapsisTime(Universe.GetElapsedTime())!.Value.Seconds() - Universe.GetElapsedSeconds() > 200 ? 50 : 0.5);
+        }
+        Assert.Equal("CUTOFF", AscentUpfgController.Last(host.Vehicle)?.Phase);
+        var orbit = host.Vehicle.Orbit!;
+        Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 7900, 8100);
+        Assert.InRange((orbit.Apoapsis - GameHost.Radius) / 1000, 7900, 8100);
+    }
+
+    [Fact]
     public void UpfgConvergedAtTheApoapsisOfAShortInsertionPointsAlongTheHorizon()
     {
         // 780 m/s at the apoapsis of 3000 km, to circle there (1566 m/s): a 35 s burn of the upper stage.

@@ -413,6 +413,12 @@ internal static class AscentUpfgController
             // apoapsis, lights when half of its burn lies before it.
             f.Direction = double3.Normalize(double3.Cross(double3.Normalize(r), f.Target.Iy));
             f.Throttle = 0.0;
+            // It inserts where it coasts to, under the goal's apoapsis.
+            if (vehicle.Orbit is { } coast)
+            {
+                double ra = Math.Max(body.MeanRadius + apKm * 1000.0, coast.Apoapsis);
+                f.Target = f.Target with { Radius = coast.Apoapsis, Speed = Math.Sqrt(body.Mu * (2.0 / coast.Apoapsis - 2.0 / (coast.Apoapsis + ra))) };
+            }
             var burning = model.Stages[0];
             double ve = burning.Isp * 9.80665, dv = f.Target.Speed - double3.Cross(r, v).Length() / f.Target.Radius;
             if (vehicle.Orbit?.GetNextApoapsisTime(Universe.GetElapsedTime()) is not { } apoapsis
@@ -428,10 +434,7 @@ internal static class AscentUpfgController
 
         if (f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= f.Target.Radius)
         {
-            // The burn up is over once the craft coasts to the goal; it inserts where it coasts to,
-            // under the goal's apoapsis.
-            double ra = Math.Max(body.MeanRadius + apKm * 1000.0, orbit.Apoapsis);
-            f.Target = f.Target with { Radius = orbit.Apoapsis, Speed = Math.Sqrt(body.Mu * (2.0 / orbit.Apoapsis - 2.0 / (orbit.Apoapsis + ra))) };
+            // The burn up is over once the craft coasts to the goal.
             f.Phase = "COAST";
             f.Coasts = false;
             f.Throttle = 0.0;

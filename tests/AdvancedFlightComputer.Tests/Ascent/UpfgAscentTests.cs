@@ -82,19 +82,19 @@ public sealed class UpfgAscentTests
     [Fact]
     public void AnOrbitAboveWhereTheClimbCoastsToIsReachedOverACoastToIt()
     {
-        // Handed over at 80 km, the craft would coast to about 350 km: UPFG burns until it coasts to
-        // 600 km, and inserts there about the apoapsis.
+        // Handed over at 80 km, the craft would coast to about 350 km: UPFG burns there, level, until it
+        // coasts to 600 km, and inserts there about the apoapsis.
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
         (state.PeKm, state.ApKm, state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (600, 600, 0, false, false);
         AscentUpfgController.Commit(host.Vehicle);
         var phases = new List<string>();
-        for (int i = 0; i < 4000 && AscentUpfgController.Flies(host.Vehicle); i++)
+        for (int i = 0; i < 8000 && AscentUpfgController.Flies(host.Vehicle); i++)
         {
             Program.RunFrame(0.5);
             if (AscentUpfgController.Last(host.Vehicle)?.Phase is { } phase && (phases.Count == 0 || phases[^1] != phase)) phases.Add(phase);
         }
-        Assert.Equal(["VERTICAL", "GRAVITY TURN", "UPFG", "COAST", "UPFG", "TERMINAL", "CUTOFF"], phases);
+        Assert.Equal(["VERTICAL", "GRAVITY TURN", "UPFG", "TERMINAL", "COAST", "UPFG", "TERMINAL", "CUTOFF"], phases);
         var orbit = host.Vehicle.Orbit!;
         Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 590, 610);
         Assert.InRange((orbit.Apoapsis - GameHost.Radius) / 1000, 590, 610);
@@ -103,17 +103,23 @@ public sealed class UpfgAscentTests
     [Fact]
     public void AFarOrbitInsertsWhereTheCraftCoastsTo()
     {
-        // To 8000 km the burn up's last tick lifts the apoapsis tens of km past the goal: the insertion
-        // aims there, not at the apoapsis read as the coast began (UPFG dove for that one and burnt dry).
+        // To 8000 km the burn up aims at the periapsis of the orbit that coasts up to the goal, not at the
+        // goal (which it cannot reach under power), and the insertion aims at where its last tick of thrust
+        // lifted the apoapsis, tens of km past the goal, not at the apoapsis read as the coast began.
         using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
         var state = VehicleAutopilotState.For(host.Vehicle);
         (state.PeKm, state.ApKm, state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (8000, 8000, 0, false, false);
         AscentUpfgController.Commit(host.Vehicle);
+        double climbMs = double.NaN;
         for (int i = 0; i < 20000 && AscentUpfgController.Flies(host.Vehicle); i++)
         {
+            if (double.IsNaN(climbMs) && AscentUpfgController.Last(host.Vehicle)?.Phase == "COAST")
+                climbMs = double3.Dot(host.Vehicle.VelocityCci, double3.Normalize(host.Vehicle.PositionCci));
             Program.RunFrame(AscentUpfgController.Last(host.Vehicle)?.Phase == "COAST"
                 && host.Vehicle.Orbit!.GetNextApoapsisTime(Universe.GetElapsedTime())!.Value.Seconds() - Universe.GetElapsedSeconds() > 200 ? 50 : 0.5);
         }
+        // The burn up ends about level, at the periapsis of the orbit that coasts up to the goal.
+        Assert.InRange(climbMs, -100, 100);
         Assert.Equal("CUTOFF", AscentUpfgController.Last(host.Vehicle)?.Phase);
         var orbit = host.Vehicle.Orbit!;
         Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 7900, 8100);

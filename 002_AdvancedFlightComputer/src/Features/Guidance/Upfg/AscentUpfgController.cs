@@ -13,7 +13,7 @@
  * GRAVITY TURN), up to the hand-over altitude (UPFG FROM, held under the target orbit), then UPFG steers it to the target orbit's
  * periapsis (the craft's PeKm/ApKm/IncDeg settings) in the plane of its inclination, passing
  * every vehicle tick from the vehicle's state (to a periapsis above where the craft would coast to, it
- * burns until the craft coasts up to it, COAST, and inserts about the apoapsis); the pointing goes to AFC's attitude controller (AFC
+ * burns, level there, until the craft coasts up to it, COAST, and inserts about the apoapsis); the pointing goes to AFC's attitude controller (AFC
  * ATTITUDE CONTROL) or to the stock flight computer's hold, rolled to the ROLL ANGLE with FORCE
  * ROLL on. G-LIMIT caps the throttle throughout.
  * Near the end the terminal cutoff picks the throttle that meets the target energy, the escape
@@ -365,7 +365,10 @@ internal static class AscentUpfgController
             && altitude > AscentHandover.AltitudeKm(f.State.ConvexHandoverAltKm, peKm, apKm) * 1000.0)
         {
             f.Phase = "UPFG";
-            f.Coasts = vehicle.Orbit is { } coast && coast.Apoapsis < f.Target.Radius;
+            // The burn up aims at the periapsis, where the craft would coast to now, of the orbit that coasts up to the goal.
+            if (vehicle.Orbit is { } coast && coast.Apoapsis < f.Target.Radius)
+                (f.Coasts, f.Target) = (true, f.Target with { Radius = coast.Apoapsis,
+                    Speed = Math.Sqrt(body.Mu * (2.0 / coast.Apoapsis - 2.0 / (coast.Apoapsis + f.Target.Radius))) });
         }
 
         if (f.Phase == "CUTOFF")
@@ -432,7 +435,7 @@ internal static class AscentUpfgController
         if (f.Phase != "TERMINAL" && double3.NormalizeOrZero(steer.Direction) != double3.Zero) f.Direction = steer.Direction;
         if (f.Direction == double3.Zero) f.Direction = double3.Normalize(r);
 
-        if (f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= f.Target.Radius)
+        if (f.Coasts && vehicle.Orbit is { } orbit && orbit.Apoapsis >= body.MeanRadius + peKm * 1000.0)
         {
             // The burn up is over once the craft coasts to the goal.
             f.Phase = "COAST";
@@ -453,7 +456,8 @@ internal static class AscentUpfgController
         double throttle = AscentTerminalCutoff.Evaluate(steer.Tgo, dt, floor, 1.0,
             hasOrbit: true, body.Mu, body.MeanRadius, peKm, apKm, r.Length(), v.Length(),
             double3.Dot(v, f.Direction), thrustNow / mass, out bool cutNow);
-        if (cutNow || steer.Tgo <= 0 && f.Phase == "TERMINAL")
+        // The burn up to a coast ends only once the craft coasts to the goal.
+        if (!f.Coasts && (cutNow || steer.Tgo <= 0 && f.Phase == "TERMINAL"))
         {
             f.Phase = "CUTOFF";
             return;

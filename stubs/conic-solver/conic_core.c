@@ -22,7 +22,8 @@
  * permuted upper triangle is factorised by SuiteSparse LDL (symbolic once, numeric every
  * iteration). Static regularisation (+delta on the x block, -delta on the z block) keeps every
  * pivot nonzero; optional iterative refinement against the unregularised matrix recovers the
- * accuracy. With refinement on, each second-order cone block of H also gets a diagonal shift of
+ * accuracy. Where refinement stops short on a problem without second-order cones, the x block's
+ * delta drops to the smallest curvature of the scaled cost for the rest of the solve. With refinement on, each second-order cone block of H also gets a diagonal shift of
  * 1e-14 times its largest entry, which keeps the nearly singular block definite in floating
  * point. Before solving, the data are equilibrated (Ruiz scaling of the columns and rows of
  * [P A'; A 0], one common factor per second-order cone, and a cost scale).
@@ -69,6 +70,7 @@ struct cc_solver
     int *slotP, *slotA, *slotDx, *slotDz, *slotH;
     double *dreg;
     double delta;
+    int stalled; /* refinement fell short (1), may not be blamed on the x block's shift (-1) */
     int *Lp, *Parent, *Lnz, *Li, *Flag, *Pattern;
     double *Lx, *Dl, *Y;
 
@@ -511,14 +513,17 @@ static void kkt_fill(cc_solver *w, int init)
                 }
         }
     }
-    double maxdiag = 0;
+    double maxdiag = 0, dx = INFINITY;
     for (int j = 0; j < n; j++) maxdiag = fmax(maxdiag, fabs(w->Kx[w->slotDx[j]]));
     for (int r = 0; r < w->m; r++) maxdiag = fmax(maxdiag, fabs(w->Kx[w->slotDz[r]]));
     w->delta = w->set.static_reg_constant + w->set.static_reg_proportional * maxdiag;
+    for (int j = 0; w->stalled > 0 && j < n; j++)
+        if (w->Kx[w->slotDx[j]] > 0) dx = fmin(dx, w->Kx[w->slotDx[j]]);
+    dx = fmin(dx, w->delta);
     for (int j = 0; j < n; j++)
     {
-        w->Kx[w->slotDx[j]] += w->delta;
-        w->dreg[w->pinv[j]] = w->delta;
+        w->Kx[w->slotDx[j]] += dx;
+        w->dreg[w->pinv[j]] = dx;
     }
     for (int r = 0; r < w->m; r++)
     {
@@ -583,11 +588,11 @@ static void kkt_solve(cc_solver *w, const double *rhs, double *sol)
     ldl_apply(w, xp);
     if (w->set.iterative_refinement_enable)
     {
-        double nb = norm_inf(bp, N);
+        double tol = w->set.ir_abstol + w->set.ir_reltol * norm_inf(bp, N);
         double nr = kkt_residual(w, bp, xp, r);
         for (int it = 0; it < w->set.ir_max_iter; it++)
         {
-            if (nr <= w->set.ir_abstol + w->set.ir_reltol * nb) break;
+            if (nr <= tol) break;
             memcpy(d, r, sizeof(double) * (size_t)N);
             ldl_apply(w, d);
             memcpy(bak, xp, sizeof(double) * (size_t)N);
@@ -598,7 +603,11 @@ static void kkt_solve(cc_solver *w, const double *rhs, double *sol)
                 memcpy(xp, bak, sizeof(double) * (size_t)N);
                 break;
             }
-            if (nr2 * w->set.ir_stop_ratio > nr) break;
+            if (nr2 * w->set.ir_stop_ratio > nr)
+            {
+                if (w->stalled >= 0) w->stalled |= nr2 > tol;
+                break;
+            }
             nr = nr2;
         }
     }
@@ -988,6 +997,12 @@ cc_status cc_solve(cc_solver *w)
     int iter = 0;
 
     equilibrate(w);
+    /* a static shift larger than the cost's smallest curvature outweighs it, and refinement
+     * cannot win that back: once it stops short, the x block's shift drops to that curvature.
+     * Second-order cones shift their H blocks too, so there the shortfall is not the x block's */
+    w->stalled = 0;
+    for (int k = 0; k < w->ncones; k++)
+        if (w->ctype[k] == CC_CONE_SOC) w->stalled = -1;
 
     /* start: K(H = I) [x; z] = [-q; b], s = -z, both moved into their cones */
     kkt_fill(w, 1);

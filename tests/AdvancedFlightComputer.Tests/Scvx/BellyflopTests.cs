@@ -44,6 +44,22 @@ public class BellyflopTests
     }
 
     [Fact]
+    public void Solve_FromAHandOverFarUpstream_PlansOntoTheSite()
+    {
+        // 37 km up at 1700 m/s, 3 deg down, the site 100 km ahead (the belly square to the flow
+        // falls 59 km short): each pass's subproblem must solve at its full trust region.
+        var model = Model();
+        var cfg = new BellyflopConfig();
+        double speed = 1700, gamma = -3 * Math.PI / 180;
+        double[] x0 = { -100_000, 0, 37_000, speed * Math.Cos(gamma), 0, speed * Math.Sin(gamma) };
+
+        var result = new BellyflopPlanner().Solve(model, cfg, x0, 0, 0, 0, 0, null);
+
+        Assert.Equal("", result.Why);
+        Assert.True(result.Plan!.MissM <= cfg.GateMissM);
+    }
+
+    [Fact]
     public void Solve_AtOrUnderTheTargetAltitude_Refuses()
     {
         var result = new BellyflopPlanner().Solve(Model(), Config(), new double[] { 0, 0, 900, 10, 0, -50 }, 0, 0, 0, 0, null);

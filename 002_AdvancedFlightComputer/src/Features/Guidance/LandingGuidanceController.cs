@@ -163,8 +163,7 @@ internal static class LandingGuidanceController
         var frame = FrameAt(body, state.SiteLatDeg, state.SiteLonDeg);
         var perf = vehicle.FlightComputer.ActiveEnginePerformanceMax;
         if (!(perf.Thrust > 0) || !(perf.ExhaustVelocity > 0)) throw new InvalidOperationException("NO LIT ENGINE");
-        double fuel = 0;
-        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        double fuel = FuelOf(vehicle);
         double3 r = frame.ToEnu(vehicle.PositionCci), v = frame.VectorToEnu(vehicle.VelocityCci);
         var parameters = new GfoldParams
         {
@@ -377,14 +376,21 @@ internal static class LandingGuidanceController
 
     // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
     // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight is left.
+    /// <summary>The propellant the craft's lit engines can burn at full throttle (kg): G-FOLD's fuel.</summary>
+    internal static double FuelOf(Vehicle vehicle)
+    {
+        double fuel = 0;
+        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        return fuel;
+    }
+
     private static void Resolve(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v)
     {
         if (flight.Job is not null || flight.Request is not { } request || flight.Plan is not { } plan
             || now < flight.SolvedAt + Math.Max(state.GfoldIntervalS, 0)) return;
         double arrival = flight.PlanStart + plan.TimeOfFlight;
         if (arrival - now <= request.MinTime) return;
-        double fuel = 0;
-        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        double fuel = FuelOf(vehicle);
         flight.Job = new GfoldSolveJob(request with
         {
             Parameters = request.Parameters with { R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], WetMass = vehicle.TotalMass, FuelMass = fuel },

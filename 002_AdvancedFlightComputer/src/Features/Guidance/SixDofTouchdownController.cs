@@ -301,8 +301,7 @@ internal static class SixDofTouchdownController
     {
         var config = source.Config;
         int n = config.Nodes, nu = config.NU;
-        double fuel = 0;
-        foreach (var phase in FiniteBurns.FullThrottlePhases(vehicle)) fuel += phase.MassFlowRate * phase.Duration;
+        double fuel = LandingGuidanceController.FuelOf(vehicle);
         var parameters = new GfoldParams
         {
             // G-FOLD's axes are (up, east, north).

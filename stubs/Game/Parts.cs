@@ -873,7 +873,9 @@ public sealed class SequencePerformanceList
             bool staging = next < rows.Count;
             phases.Add(new SequencePhaseInfo(thrust, flow, mass, duration, staging));
             if (!double.IsFinite(duration)) break;
-            for (int i = 0; i < fuel.Length; i++) fuel[i] = Math.Max(0, fuel[i] - demand[i] * duration);
+            // a tank that runs dry within rounding of the phase's end is dry: no phase of a few ulps follows it
+            for (int i = 0; i < fuel.Length; i++)
+                fuel[i] = demand[i] > 0 && fuel[i] / demand[i] <= duration * (1 + 1e-9) ? 0 : Math.Max(0, fuel[i] - demand[i] * duration);
             mass -= flow * duration;
         }
     }

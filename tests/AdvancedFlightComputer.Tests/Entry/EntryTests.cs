@@ -357,6 +357,24 @@ public class EntryTests
         Assert.InRange(flight.Last.AlphaDeg, 0.1, VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg);
     }
 
+    [Fact]
+    public void RetroBurn_GlideHoldsTheRollItStartedWith()
+    {
+        using var host = Falling(20_000, 300, -20);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 6_000, crossM: 2_000);
+        var flight = CommittedRetroBurn(vehicle);
+        double3 held = double3.UnitZ.Transform(flight.Last.Attitude);
+
+        // Rolled 20 deg about its long axis (an unpaired jet pulse): the glide turns the belly back, not on from there.
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitX, 20 * Math.PI / 180), flight.Last.Attitude);
+        var now = Universe.GetElapsedTime();
+        Universe.Simulate(new SimStep(now, now + Dt));
+        double3 asked = double3.UnitZ.Transform(flight.Last.Attitude);
+        Assert.InRange(Math.Acos(Math.Clamp(double3.Dot(asked, held), -1, 1)) * 180 / Math.PI, 0, 2);
+    }
+
     [Theory]
     // NEW ATTITUDE CONTROL: the glide's jets coast across GLIDE RCS DEAD BAND and fire at its edge; off, they fire at any error.
     [InlineData(true, 1.0, true)]
@@ -379,8 +397,8 @@ public class EntryTests
         state.ThreeDofRcsDeadbandDeg = bandDeg;
         var flight = CommittedRetroBurn(vehicle);
 
-        // 10 deg off the glide's attitude: the command is published on one tick and fired on the next.
-        vehicle.Attitude = doubleQuat.Concatenate(flight.Last.Attitude, doubleQuat.CreateFromAxisAngle(double3.UnitY, 10 * Math.PI / 180));
+        // 10 deg off the glide's axis (pitched about the body's Y): the command is published on one tick and fired on the next.
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitY, 10 * Math.PI / 180), flight.Last.Attitude);
         for (int i = 0; i < 2; i++)
         {
             var now = Universe.GetElapsedTime();

@@ -1,7 +1,7 @@
 /*
  * The RETRO BURN controller: the EntryHere mode, registered with the guidance hub through
  * GuidanceWindow.RegisterMode and flown on every vehicle tick. A commit cuts a lit engine, sweeps
- * the craft's aero engine first (the attitude controller steers its fins on it) and starts the glide. The glide falls engine first with the engine off; to carry the impact onto the
+ * the craft's aero engine first (the attitude controller steers its fins on it) and starts the glide. The glide falls engine first with the engine off, holding the roll it started with about the airflow; to carry the impact onto the
  * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis off the airflow by an angle of attack
  * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
@@ -48,6 +48,8 @@ internal static class EntryGuidanceController
         public KsaAeroSweep.Result? Aero;
         /// <summary>The glide's miss as seen from the craft (rad) integrated over time, and its last value.</summary>
         public double SeenIntegral, SeenLast = double.NaN;
+        /// <summary>The roll the glide holds: the body +Z axis's angle about the airflow from lift-up, + to the right (rad), as its first tick found it.</summary>
+        public double RollRad = double.NaN;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -262,13 +264,17 @@ internal static class EntryGuidanceController
         double pid = f.State.GlideKp * seen + f.State.GlideKi * f.SeenIntegral + f.State.GlideKd * seenRate;
         double alphaDeg = Math.Clamp(pid * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
         double alpha = alphaDeg * Math.PI / 180;
+        // The roll is held where the glide found it, about the airflow from lift-up (it drifted with every unpaired jet pulse).
+        double3 z = double3.UnitZ.Transform(vehicle.Attitude);
+        if (double.IsNaN(f.RollRad)) f.RollRad = Math.Atan2(double3.Dot(z, right), double3.Dot(z, upAcross));
+        double3 held = upAcross * Math.Cos(f.RollRad) + right * Math.Sin(f.RollRad);
         // Engine first, the axis tilted off the airflow to the side where the craft's swept aero pushes it towards the lift.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
-        var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
+        var attitude = Posed(vehicle.Attitude, axis, double3.UnitZ, held);
         if (f.Aero is { } aero && Across(aero, attitude, vHat, lift) < 0)
         {
             axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
-            attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
+            attitude = Posed(vehicle.Attitude, axis, double3.UnitZ, held);
         }
         Steer(vehicle, attitude, f.Aero, glide: true);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);

@@ -149,6 +149,20 @@ public class LandNowTests
     }
 
     [Fact]
+    public void LandNowGfold_ReSolvesForTheSameArrival_KeepingThePlanWhenNoneReachesItThen()
+    {
+        using var host = Hovering(150, eastM: -60);
+        var flight = GfoldPlanned(host, s => s.GfoldIntervalS = 0.5);
+        double arrival = flight.PlanStart + flight.Plan!.TimeOfFlight, lon = 3000 / GameHost.Radius;
+        // Knocked 3 km east: no plan reaches the site by the arrival from there.
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), new double3(Math.Cos(lon), Math.Sin(lon), 0) * (GameHost.Radius + 150), double3.Zero);
+        double knocked = Universe.GetElapsedSeconds();
+        for (int i = 0; i < 200 && flight.SolvedAt < knocked + 1.5; i++) { Fly(Dt); Thread.Sleep(20); }
+        Assert.True(flight.SolvedAt >= knocked + 1.5);
+        Assert.Equal(arrival, flight.PlanStart + flight.Plan!.TimeOfFlight, 6);
+    }
+
+    [Fact]
     public void LandNowGfold_WhoseSolveOverrunsItsSolveTimeLimit_StillGetsItsFirstPlan()
     {
         // The craft holds while its first plan is solved: SOLVE TIME LIMIT bounds only the re-solves.

@@ -10,8 +10,8 @@
  * acceleration (never pointed down, within G-FOLD's MAX TILT), the commands low-passed over
  * COMMAND SMOOTHING (GfoldSmoothTau), and published through PlannedTrajectories; G-FOLD solves
  * again from the state RE-SOLVE EVERY (GfoldIntervalS) after its last solve ended, for the same
- * arrival; the craft turns at the plan's rate while it burns and, while it coasts, points
- * where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
+ * arrival (one that finds no plan by then keeps the plan flown); the craft turns at the plan's
+ * rate while it burns and, while it coasts, points where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
  * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
  * ground; the mode then ends (DONE).
  * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
@@ -394,7 +394,7 @@ internal static class LandingGuidanceController
         flight.Job = new GfoldSolveJob(request with
         {
             Parameters = request.Parameters with { R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], WetMass = vehicle.TotalMass, FuelMass = fuel },
-            SimTime = now, RetainedArrival = arrival,
+            SimTime = now, RetainedArrival = arrival, RestSearch = true,
         });
     }
 

@@ -9,7 +9,8 @@
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
- * an Update job re-solves from the state every RE-SOLVE EVERY seconds, its plan adopted when it
+ * an Update job re-solves from the state every RE-SOLVE EVERY seconds (each solve planning with the acceleration its model
+ * lacks, measured less modelled, with ESTIMATE UNMODELED ACCEL), its plan adopted when it
  * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan;
  * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it; with FIRST PLAN FROM G-FOLD
  * the first starts from a G-FOLD descent);
@@ -42,6 +43,8 @@ internal static class SixDofTouchdownController
     private const double HoldKd = 1.0, SettleSinkMs = 1.0;
     // LAST SECONDS SMOOTH's span (s) and the squared ramp's integral over its last second (s).
     private const double LastSecondsS = 3.0, LastSecondRamp = 1 - 8.0 / 27;
+    // ESTIMATE UNMODELED ACCEL's low-pass time constant (s).
+    private const double BiasTauS = 1.0;
 
     internal sealed class Flight
     {
@@ -57,6 +60,11 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>The craft's model at the commit, and the state of the last tick: ESTIMATE UNMODELED ACCEL measures against it.</summary>
+        public Dynamics6Dof.Params Craft = new();
+        public double[]? LastX;
+        /// <summary>The acceleration the model does not hold (site frame, m/s²), low-passed; each solve plans with it.</summary>
+        public Ksa6DofInputs Inputs = Ksa6DofInputs.None;
         /// <summary>The solver's config at a number of points.</summary>
         public Func<int, Scvx6DofConfig> ConfigOf = _ => new();
         /// <summary>Each solve that came back, with the time it was taken: TUNE > DIAG > LOG lists them.</summary>
@@ -147,7 +155,7 @@ internal static class SixDofTouchdownController
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, sigma),
-            Aero = aero, ConfigOf = ConfigOf,
+            Aero = aero, ConfigOf = ConfigOf, Craft = craft,
         };
         Flights.AddOrUpdate(state, flight);
     }
@@ -173,6 +181,16 @@ internal static class SixDofTouchdownController
         double3 r = f.Frame.ToEnu(vehicle.PositionCci), v = f.Frame.VectorToEnu(vehicle.VelocityCci);
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
+        // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
+        // the thrust flown along the craft's axis), low-passed.
+        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0)
+        {
+            Span<double> dx = stackalloc double[Dynamics6Dof.NX];
+            Dynamics6Dof.Eval(last, [0, 0, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust, 0, 0, 0, 0], f.Craft, dx);
+            var unmodelled = (v - new double3(last[3], last[4], last[5])) / dt - new double3(dx[3], dx[4], dx[5]);
+            f.Inputs = f.Inputs.WithBias(f.Inputs.AccelBias + (unmodelled - f.Inputs.AccelBias) * Math.Min(dt / BiasTauS, 1));
+        }
+        f.LastX = x;
 
         if (vehicle.Situation != VehicleSituation.Flying)
         {
@@ -209,6 +227,13 @@ internal static class SixDofTouchdownController
         if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
+            // The solve plans with the unmodelled acceleration estimated, on top of gravity.
+            if (state.SixDofBiasEnabled)
+            {
+                var bias = f.Inputs.AccelBias;
+                f.Guidance = source = new Ksa6DofGuidance(source.Config, f.Craft with { Gx = bias.X, Gy = bias.Y, Gz = f.Craft.Gz + bias.Z },
+                    source.Tracker, source.SigmaGuess, source.Plan, source.Seed);
+            }
             // FIRST PLAN FROM G-FOLD: the first solve starts warm from a G-FOLD descent.
             if (source.Plan is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, x, now) is { } seed)
                 f.Guidance = source = new Ksa6DofGuidance(source.Config, source.Craft, source.Tracker, source.SigmaGuess, seed);

@@ -162,15 +162,24 @@ public sealed partial class Scvx6DofSolver : IDisposable
     }
 
     // ---- the solve --------------------------------------------------------------------------------
+    // A solve's iterate between Solve and Resume: the point, its multipliers, defects and sensitivities, its merit,
+    // the trust radius, the iterations run and the time spent.
+    private double[] _x = [], _u = [], _lambda = [], _defects = [], _jac = [];
+    private double _sigma, _coastSigma, _merit, _radius;
+    private int _iter;
+    private readonly Stopwatch _clock = new();
+
     /// <summary>
     /// Solves from <paramref name="x0"/> to <paramref name="xf"/> (14 each), starting from the
     /// burn time <paramref name="sigma"/> and coast time <paramref name="coastSigma"/>, seeded by
-    /// <paramref name="xWarm"/>/<paramref name="uWarm"/> or, without them, by the cold seed.
+    /// <paramref name="xWarm"/>/<paramref name="uWarm"/> or, without them, by the cold seed. With
+    /// <paramref name="iterations"/> short of the budget, a solve that has not ended by then answers
+    /// IterationLimit with fewer iterations than the budget, and <see cref="Resume"/> goes on with it.
     /// </summary>
     public Result Solve(ReadOnlySpan<double> x0, ReadOnlySpan<double> xf, double sigma, double coastSigma = 0.0,
-        double[]? xWarm = null, double[]? uWarm = null)
+        double[]? xWarm = null, double[]? uWarm = null, int iterations = int.MaxValue)
     {
-        var clock = Stopwatch.StartNew();
+        _clock.Restart();
         int n = _n, nu = _nu;
         _x0 = x0[..NX].ToArray();
         _xf = xf[..NX].ToArray();
@@ -191,13 +200,25 @@ public sealed partial class Scvx6DofSolver : IDisposable
         var lambda = new double[(n - 1) * NX];
         var defects = new double[(n - 1) * NX];
         var jac = new double[(n - 1) * NX * (NX + 2 * nu + 1)];
-        double merit = Merit(x, u, sigma, coastSigma, lambda, defects, jac);
-        double radius = _opt.TrustRadius;
+        (_x, _u, _sigma, _coastSigma, _lambda, _defects, _jac) = (x, u, sigma, coastSigma, lambda, defects, jac);
+        _merit = Merit(x, u, sigma, coastSigma, lambda, defects, jac);
+        _radius = _opt.TrustRadius;
+        _iter = 0;
+        return Resume(iterations);
+    }
+
+    /// <summary>Goes on with the last solve for at most <paramref name="iterations"/> more of its budget.</summary>
+    public Result Resume(int iterations)
+    {
+        _clock.Start();
+        int n = _n;
+        var (x, u, sigma, coastSigma, lambda, defects, jac) = (_x, _u, _sigma, _coastSigma, _lambda, _defects, _jac);
+        double merit = _merit, radius = _radius;
+        int iter = _iter, stop = (int)Math.Min((long)iter + iterations, _opt.MaxIterations);
         var sub = new Sub();
-        int iter = 0;
         string why = "";
         ScvxStatus status = ScvxStatus.IterationLimit;
-        while (iter < _opt.MaxIterations)
+        while (iter < stop)
         {
             iter++;
             sub.Clear();
@@ -267,10 +288,13 @@ public sealed partial class Scvx6DofSolver : IDisposable
             else if (rho > 0.7) radius = Math.Min(2.0 * radius, _opt.TrustRadiusMax);
             if (radius < _opt.TrustRadiusMin) { status = ScvxStatus.TrustRegionCollapsed; break; }
         }
+        (_x, _u, _sigma, _coastSigma, _lambda, _defects, _jac) = (x, u, sigma, coastSigma, lambda, defects, jac);
+        (_merit, _radius, _iter) = (merit, radius, iter);
+        _clock.Stop();
         double gate = Gate(defects, sigma, coastSigma);
         if (status == ScvxStatus.IterationLimit && gate <= 1.0 && iter >= _opt.MaxIterations)
             why = "iteration budget spent; the defects are under the gate";
-        return new Result(status, x, u, sigma, coastSigma, iter, gate, defects, merit, clock.Elapsed.TotalMilliseconds, why);
+        return new Result(status, x, u, sigma, coastSigma, iter, gate, defects, merit, _clock.Elapsed.TotalMilliseconds, why);
     }
 
     /// <summary>The end node carries xf's position, velocity and rates; its attitude too unless the

@@ -199,7 +199,7 @@ public class DiagnosticsTests
         var state = VehicleAutopilotState.For(host.Vehicle);
         state.SiteLatDeg = state.SiteLonDeg = 0;
         state.SixDofNodes = 8;
-        state.SixDofThreaded = false;
+        (state.SixDofThreaded, state.SixDofSpreadCold) = (false, false);
         Assert.Contains(PageText.DiagEmpty(TuneDiagnostics.Log), Diag(host.Vehicle, TuneDiagnostics.Log));
 
         Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.SixDofHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);

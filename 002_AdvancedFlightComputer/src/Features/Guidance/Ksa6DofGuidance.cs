@@ -3,7 +3,8 @@
  * 6-DoF solve job is started from and the guidance it produces (Ksa6DofSolveResult).
  * A driver is immutable: it holds the solver's config, the craft's model, the tracker and the plan
  * it flies (none before the first solve). Solve runs one job from it (InitCold from the cold seed,
- * Update warm from what is left of its own plan, moved onto the measured state) and answers with a new driver holding the new plan. Command reads
+ * Update warm from what is left of its own plan, moved onto the measured state, StepCold one iteration of a cold
+ * solve from where the last step got to) and answers with a new driver holding the new plan. Command reads
  * the plan at a time: the planned thrust, corrected by Tracker6Dof against the measured state, and
  * its direction (the plan's thrust axis, body z in the plan's attitude; the gimbal's lateral part
  * is the attitude controller's to make, not a tilt of the craft). All vectors are in the site frame
@@ -43,6 +44,9 @@ public sealed class Ksa6DofGuidance
     /// <summary>What the last solve that did not converge got to: the next solve starts warm from it where no plan flown is left.</summary>
     public Ksa6DofPlan? Seed { get; }
 
+    /// <summary>A first plan spread over frames (StepCold): its solver part way through, and the time of its first call.</summary>
+    public (Scvx6DofSolver Solver, double Since)? Stepping { get; init; }
+
     /// <summary>
     /// Runs <paramref name="job"/> from the state <paramref name="x0"/> (14 numbers) taken at
     /// <paramref name="now"/> to the site at rest, upright. Update warm-starts from this driver's plan
@@ -51,18 +55,38 @@ public sealed class Ksa6DofGuidance
     /// </summary>
     public Ksa6DofSolveResult Solve(Ksa6DofJob job, double[] x0, double now)
     {
+        Scvx6DofSolver? solver = null;
+        bool keep = false;
         try
         {
             TouchdownExperiment.Apply(Config);
-            using var solver = new Scvx6DofSolver(Config, Craft);
-            double[] xf = new double[NX];
-            xf[6] = 1;
-            var from = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan
-                : Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed : null;
-            double sigma = SigmaGuess;
-            double[]? xWarm = null, uWarm = null;
-            if (from is not null) Ahead(from, Config.Nodes, x0, now, out sigma, out xWarm, out uWarm);
-            var result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm);
+            // StepCold: the first plan's solve one iteration a call, from the state and time of its first call, the solver
+            // kept between calls; its answer is the plan once the solve ends.
+            var stepping = job == Ksa6DofJob.StepCold ? Stepping : null;
+            solver = stepping?.Solver ?? new Scvx6DofSolver(Config, Craft);
+            Scvx6DofSolver.Result result;
+            if (stepping is not null)
+            {
+                result = solver.Resume(1);
+                now = stepping.Value.Since;
+            }
+            else
+            {
+                double[] xf = new double[NX];
+                xf[6] = 1;
+                var from = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan
+                    : Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed : null;
+                double sigma = SigmaGuess;
+                double[]? xWarm = null, uWarm = null;
+                if (from is not null) Ahead(from, Config.Nodes, x0, now, out sigma, out xWarm, out uWarm);
+                result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm, job == Ksa6DofJob.StepCold ? 1 : int.MaxValue);
+            }
+            if (job == Ksa6DofJob.StepCold && result.Status == ScvxStatus.IterationLimit && result.Iterations < new Scvx6DofSolver.Options().MaxIterations)
+            {
+                keep = true;
+                return new Ksa6DofSolveResult(job, this, false, result.Status.ToString(), false,
+                    new Ksa6DofGuidance(Config, Craft, Tracker, SigmaGuess, Plan, Seed) { Stepping = (solver, now) });
+            }
             if (result.Status != ScvxStatus.Converged)
                 return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false,
                     result.X.All(double.IsFinite) && result.U.All(double.IsFinite) && result.Sigma > 0
@@ -78,6 +102,10 @@ public sealed class Ksa6DofGuidance
         catch (Exception ex)
         {
             return new Ksa6DofSolveResult(job, this, false, ex.Message, true, null);
+        }
+        finally
+        {
+            if (!keep) solver?.Dispose();
         }
     }
 

@@ -7,7 +7,8 @@
  * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
- * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
+ * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
+ * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds (each solve planning with the acceleration its model
  * lacks, measured less modelled, with ESTIMATE UNMODELED ACCEL), its plan adopted when it
@@ -162,8 +163,9 @@ internal static class SixDofTouchdownController
 
     internal static void Stop(Vehicle vehicle)
     {
-        if (!VehicleAutopilotState.TryGet(vehicle, out var state) || !Flights.TryGetValue(state, out _)) return;
+        if (!VehicleAutopilotState.TryGet(vehicle, out var state) || !Flights.TryGetValue(state, out var f)) return;
         Flights.Remove(state);
+        f.Guidance.Stepping?.Solver.Dispose();
         PlannedTrajectoryPublisher.Withdraw(vehicle);
         vehicle.Throttle = 0f;
         AttitudeController.Release(vehicle);
@@ -208,6 +210,7 @@ internal static class SixDofTouchdownController
         {
             f.Job = null;
             var result = job.Result;
+            bool spreading = result.Produced?.Stepping is not null;
             if (result.Ok && result.Produced is { } produced && result.Matches(result.Job, f.Guidance))
             {
                 f.Guidance = produced;
@@ -219,25 +222,35 @@ internal static class SixDofTouchdownController
                 // A solve that did not converge is no plan; where it got to is the next solve's start.
                 // The head's row holds the solver's status (the words before the reason's first colon).
                 if (result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
-                f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
+                // A first plan spread over frames goes on from where its step got to.
+                if (!spreading)
+                    f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
             }
             f.Log.Add((now, result));
-            f.NextSolve = now + Math.Max(state.SixDofReplanSec, 0);
+            f.NextSolve = now + Math.Max(spreading ? state.SixDofColdIntervalS : state.SixDofReplanSec, 0);
         }
+        // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
+        bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true }
+            || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true };
         if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
-            // The solve plans with the unmodelled acceleration estimated, on top of gravity.
-            if (state.SixDofBiasEnabled)
+            // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's).
+            if (state.SixDofBiasEnabled && source.Stepping is null)
             {
                 var bias = f.Inputs.AccelBias;
                 f.Guidance = source = new Ksa6DofGuidance(source.Config, f.Craft with { Gx = bias.X, Gy = bias.Y, Gz = f.Craft.Gz + bias.Z },
                     source.Tracker, source.SigmaGuess, source.Plan, source.Seed);
             }
             // FIRST PLAN FROM G-FOLD: the first solve starts warm from a G-FOLD descent.
-            if (source.Plan is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, x, now) is { } seed)
+            if (source.Plan is null && source.Stepping is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, x, now) is { } seed)
                 f.Guidance = source = new Ksa6DofGuidance(source.Config, source.Craft, source.Tracker, source.SigmaGuess, seed);
-            var kind = source.Plan is null ? Ksa6DofJob.InitCold : Ksa6DofJob.Update;
+            int samples = state.SixDofFixedTime ? Math.Max(1, (int)state.SixDofSigmaSamples) : 0;
+            // SPREAD FIRST PLAN: the first plan of a craft held for it, solved in the tick, runs one iteration a step, ITERATION
+            // GAP apart, the solve from the state and time of its first step going on in the solver kept between steps (a burn
+            // that flies on meanwhile would leave it seconds behind the craft).
+            var kind = source.Plan is not null ? Ksa6DofJob.Update
+                : state.SixDofSpreadCold && !state.SixDofThreaded && samples == 0 && !flownOn ? Ksa6DofJob.StepCold : Ksa6DofJob.InitCold;
             // FEWER POINTS ON APPROACH: a re-solve spaces its points about POINT SPACING apart over what is left of the plan.
             if (kind == Ksa6DofJob.Update && state.SixDofNodeGates && state.SixDofNodeDtTarget > 0)
             {
@@ -247,13 +260,10 @@ internal static class SixDofTouchdownController
                     f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(nodes), source.Craft, source.Tracker, source.SigmaGuess, source.Plan);
             }
             // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
-            int samples = state.SixDofFixedTime ? Math.Max(1, (int)state.SixDofSigmaSamples) : 0;
             f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, x, now, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
-        // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
-        if (f.Phase == "PLANNING" && (EntryGuidanceController.FlightOf(vehicle) is { Standby: true }
-            || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true })) return;
+        if (f.Phase == "PLANNING" && flownOn) return;
 
         double3 thrust, turn = double3.Zero;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out double3 rate, out _, out bool ended) && !ended)

@@ -114,7 +114,12 @@ public sealed class UpfgAscentTests
         for (int i = 0; i < 20000 && AscentUpfgController.Flies(host.Vehicle); i++)
         {
             if (double.IsNaN(climbMs) && AscentUpfgController.Last(host.Vehicle)?.Phase == "COAST")
+            {
                 climbMs = double3.Dot(host.Vehicle.VelocityCci, double3.Normalize(host.Vehicle.PositionCci));
+                // 5 km off the launch plane (0.03 deg of inclination, as HostRun's climb ends): as far off it at
+                // the apoapsis, which the insertion aimed at the launch plane crossed, steering 60 deg out of the plane.
+                host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), host.Vehicle.PositionCci + 5_000 * double3.UnitZ, host.Vehicle.VelocityCci);
+            }
             Program.RunFrame(AscentUpfgController.Last(host.Vehicle)?.Phase == "COAST"
                 && host.Vehicle.Orbit!.GetNextApoapsisTime(Universe.GetElapsedTime())!.Value.Seconds() - Universe.GetElapsedSeconds() > 200 ? 50 : 0.5);
         }
@@ -124,6 +129,37 @@ public sealed class UpfgAscentTests
         var orbit = host.Vehicle.Orbit!;
         Assert.InRange((orbit.Periapsis - GameHost.Radius) / 1000, 7900, 8100);
         Assert.InRange((orbit.Apoapsis - GameHost.Radius) / 1000, 7900, 8100);
+    }
+
+    [Fact]
+    public void TheCoastUpToAFarOrbitHoldsItsNoseOnFewPulses()
+    {
+        // Coasting up to 8000 km the nose lies along the way ahead, turning with the orbit; the jets hold it
+        // there across a band (held with none, they spent HostRun's RCS tank long before the insertion).
+        using var host = new GameHost(upperThrust: 20_000, boosterPropellant: 6_000);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.PeKm, state.ApKm, state.IncDeg, state.AscentOwnAttitude, state.FlyConvexAscent) = (8000, 8000, 0, false, false);
+        AscentUpfgController.Commit(host.Vehicle);
+        for (int i = 0; i < 2000 && AscentUpfgController.Last(host.Vehicle)?.Phase != "COAST"; i++) Program.RunFrame(0.5);
+        Assert.Equal("COAST", AscentUpfgController.Last(host.Vehicle)?.Phase);
+        // Jets 2.5 m fore and aft of the centre of mass, 1 m off the axis, pushing either way across it.
+        var tank = host.Vehicle.Parts.Parts.First(p => p.Id == "upper-tank");
+        var fuel = tank.Add(new Tank(50));
+        foreach (var (x, side) in new[] { (2.5f, 1f), (-2.5f, -1f) })
+            foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
+                tank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(fuel))) { PositionAsmb = new float3(x, side * push.Z, side * push.Y), ThrustDirectionAsmb = push });
+        host.Vehicle.Parts.Rebuild();
+        state.AscentOwnAttitude = true;
+        int firing = 0;
+        for (int i = 0; i < 1200; i++)
+        {
+            Program.RunFrame(0.1);
+            if (i >= 600 && RcsTranslationTests.Pulses(host.Vehicle).Any(p => p > 0)) firing++;
+        }
+        Assert.Equal("COAST", AscentUpfgController.Last(host.Vehicle)?.Phase);
+        // Within a degree or two of the way ahead, firing in about one step of twenty (it fired in one of six).
+        Assert.InRange(firing, 0, 50);
+        Assert.InRange(AttitudeController.Last(host.Vehicle).ErrorDeg, 0, 3);
     }
 
     [Fact]

@@ -389,11 +389,18 @@ internal static class AscentUpfgController
         var pointing = f.State.ForceRoll ? Rolled(f.Direction, up, f.State.ForceRollDeg) : Vehicle.PointingAlong(f.Direction);
         // AFC's attitude controller steers to the pointing (gimbals, fins when allowed, then RCS);
         // otherwise the stock flight computer holds it.
+        // Coasting, the nose turns with the orbit, and the jets let it lie within their band of it, roll free,
+        // as the stock flight computer coasts across its dead band: their smallest pulse turns the craft by more
+        // than the 0.5 deg/s a held rate asks, so a hold with no band fired at every step.
+        bool coasting = f.Phase == "COAST";
         if (f.State.AscentOwnAttitude)
-            AttitudeController.Steer(vehicle, pointing, double3.Zero, AttitudeController.Settings.Default with
+            AttitudeController.Steer(vehicle, pointing, coasting ? double3.Cross(r, v) / double3.Dot(r, r) : double3.Zero, AttitudeController.Settings.Default with
             {
                 UseGimbals = f.Throttle > 0,
                 UseSurfaces = f.State.AscentAeroControl,
+                RollFree = coasting,
+                DeadbandDeg = coasting ? AttitudeController.Settings.Default.RcsAngleBandDeg : 0.0,
+                RateDeadbandDegS = coasting ? AttitudeController.Settings.Default.CaptureRateDegS : AttitudeController.Settings.Default.RateDeadbandDegS,
             });
         else
             vehicle.Attitude = pointing;
@@ -416,11 +423,12 @@ internal static class AscentUpfgController
             // apoapsis, lights when half of its burn lies before it.
             f.Direction = double3.Normalize(double3.Cross(double3.Normalize(r), f.Target.Iy));
             f.Throttle = 0.0;
-            // It inserts where it coasts to, under the goal's apoapsis.
+            // It inserts where it coasts to, under the goal's apoapsis, in the plane it coasts in.
             if (vehicle.Orbit is { } coast)
             {
                 double ra = Math.Max(body.MeanRadius + apKm * 1000.0, coast.Apoapsis);
-                f.Target = f.Target with { Radius = coast.Apoapsis, Speed = Math.Sqrt(body.Mu * (2.0 / coast.Apoapsis - 2.0 / (coast.Apoapsis + ra))) };
+                f.Target = f.Target with { Radius = coast.Apoapsis, Speed = Math.Sqrt(body.Mu * (2.0 / coast.Apoapsis - 2.0 / (coast.Apoapsis + ra))),
+                    Iy = -double3.Normalize(double3.Cross(r, v)) };
             }
             var burning = model.Stages[0];
             double ve = burning.Isp * 9.80665, dv = f.Target.Speed - double3.Cross(r, v).Length() / f.Target.Radius;

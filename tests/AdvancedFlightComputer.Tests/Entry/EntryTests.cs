@@ -423,14 +423,32 @@ public class EntryTests
         Assert.InRange(flight.Last.BankDeg, -90, 90);
     }
 
-    [Fact]
-    public void RetroBurn_GlideTiltsToTheSideWhereTheAirPushesTowardsTheLift()
+    [Theory]
+    // A base alone, tilted off the airflow, pushes along the axis: the axis leans towards the lift, not away.
+    [InlineData(false)]
+    // HostRun's stack (a 1 m² base, a nose, 2 m² grid fins both ways, a 20 m² belly plate) tilted 1 deg, mostly in the yaw
+    // fins' plane: the base still outweighs the fins, whose push the sweep's tables (20 deg apart there) overstate.
+    [InlineData(true)]
+    public void RetroBurn_GlideTiltsToTheSideWhereTheAirPushesTowardsTheLift(bool finned)
     {
-        // A base alone, tilted off the airflow, pushes along the axis: the axis leans towards the lift, not away.
-        using var host = Falling(30_000, 2_000, -2, -double3.UnitX);
+        using var host = Falling(30_000, 2_000, -2, finned ? double3.UnitZ : -double3.UnitX);
         var vehicle = host.Vehicle;
+        if (finned)
+        {
+            host.Booster.Parent.Add(new AeroSurface { Offset = new double3(-1, 0, 0), Normal = -double3.UnitX, Area = 1, TwoSided = false });
+            var top = vehicle.Parts.Parts.First();
+            top.Add(new AeroSurface { Normal = double3.UnitX, Area = 1, TwoSided = false });
+            foreach (double side in new[] { 1.5, -1.5 })
+            {
+                top.Add(new AeroSurface { Offset = new double3(0, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
+                host.Booster.Parent.Add(new AeroSurface { Offset = new double3(0, side, 0), Normal = double3.UnitZ, Hinge = double3.UnitY, Area = 2 });
+            }
+            VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 1;
+        }
+        // Engine first, body +Y (tilted towards +Z for the stack) up: the glide tilts in that plane.
+        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), finned ? double3.Normalize(new double3(0, 1, 0.4)) : double3.UnitY, double3.Normalize(vehicle.PositionCci));
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
-        Site(host, 100_000);
+        Site(host, 1_000_000);
         var flight = CommittedRetroBurn(vehicle);
         double t0 = Universe.GetElapsedSeconds();
         double3 v0 = vehicle.VelocityCci;
@@ -438,9 +456,9 @@ public class EntryTests
         double3 r = vehicle.PositionCci, up = double3.Normalize(r);
         double3 aero = (vehicle.VelocityCci - v0) / (Universe.GetElapsedSeconds() - t0) + r * (host.Body.Mu / Math.Pow(r.Length(), 3));
         double3 vHat = double3.Normalize(vehicle.VelocityCci);
-        Assert.True(flight.Last.AlphaDeg > 1);
+        Assert.True(flight.Last.AlphaDeg > 0.5);
         // The lift is up (short of the site): the air pushes the craft up, across its path.
-        Assert.True(double3.Dot(aero, double3.Normalize(up - vHat * double3.Dot(up, vHat))) > 0.1);
+        Assert.True(double3.Dot(aero, double3.Normalize(up - vHat * double3.Dot(up, vHat))) > 0.05);
     }
 
     [Fact]

@@ -17,6 +17,7 @@ using AdvancedFlightComputer.Guidance.Numerics;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
 using Brutal.Numerics;
 using KSA;
+using KSA.Aero;
 
 namespace AdvancedFlightComputer.Features.Guidance;
 
@@ -262,10 +263,10 @@ internal static class EntryGuidanceController
         double pid = f.State.GlideKp * seen + f.State.GlideKi * f.SeenIntegral + f.State.GlideKd * seenRate;
         double alphaDeg = Math.Clamp(pid * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
         double alpha = alphaDeg * Math.PI / 180;
-        // Engine first, the axis tilted off the airflow to the side where the craft's swept aero pushes it towards the lift.
+        // Engine first, the axis tilted off the airflow to the side where the craft's aero pushes it towards the lift.
         double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
         var attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
-        if (f.Aero is { } aero && Across(aero, attitude, vHat, lift) < 0)
+        if (f.Aero is { } aero && Across(vehicle, aero, attitude, vHat, lift) < 0)
         {
             axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
             attitude = LandingGuidanceController.Pointing(vehicle.Attitude, axis);
@@ -274,12 +275,14 @@ internal static class EntryGuidanceController
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
     }
 
-    // The swept aero force (per unit dynamic pressure and area) along lift, the craft in attitude moving along vHat.
-    private static double Across(KsaAeroSweep.Result aero, doubleQuat attitude, double3 vHat, double3 lift)
+    // The aero force (per unit dynamic pressure and area) along lift, the craft in attitude moving along vHat: read from the
+    // craft's own aero model there, as the sweep reads it (its tables, 20 deg apart in sideslip, are too coarse at a few degrees off the airflow).
+    private static double Across(Vehicle vehicle, KsaAeroSweep.Result aero, doubleQuat attitude, double3 vHat, double3 lift)
     {
         double3 u = vHat.Transform(doubleQuat.Inverse(attitude));
-        aero.BodyForce.Coefficients(aero.BodyForce.MachGrid[0], Math.Atan2(u.Z, -u.X), Math.Atan2(u.Y, -u.X), out double cx, out double cy, out double cz);
-        return double3.Dot(new double3(cx, cy, cz).Transform(attitude), lift);
+        aero.BodyForce.Angles(u.X, u.Y, u.Z, out double alpha, out double beta);
+        KsaAeroSweep.Coefficients(new Aerodynamics(vehicle.Parts.Parts), aero, aero.Frame, alpha, beta, out double3 force, out _);
+        return double3.Dot(force.Transform(attitude), lift);
     }
 
     /// <summary>

@@ -92,6 +92,7 @@ public class LandNowTests
         var plan = flight.Plan!;
         int last = 3 * (plan.Nodes - 1);
         Assert.InRange(Math.Sqrt(plan.Position[last + 1] * plan.Position[last + 1] + plan.Position[last + 2] * plan.Position[last + 2]), 0, 1);
+        Assert.Equal(state.GfoldHoverHandoffAltM, plan.Position[last], 1);   // at rest at HOVER FROM, where the hover takes over
         Fly(Dt);
         Assert.False(PlannedTrajectories.Get(host.Vehicle).IsEmpty);
 
@@ -102,7 +103,7 @@ public class LandNowTests
         {
             Fly(Dt);
             double at = (Universe.GetElapsedSeconds() - flight.PlanStart) / (plan.TimeOfFlight / (plan.Nodes - 1));
-            if (at >= plan.Nodes - 1 || flight.Phase != Phase.Gfold) break;
+            if (at >= plan.Nodes - 1 || flight.Phase != Phase.Gfold) continue;
             double3 Node(int j) => new(plan.Position[3 * j + 1], plan.Position[3 * j + 2], plan.Position[3 * j]);
             double3 planned = Node((int)at) + (Node((int)at + 1) - Node((int)at)) * (at - (int)at);
             worst = Math.Max(worst, (Enu(host.Vehicle) - planned).Length());
@@ -160,6 +161,22 @@ public class LandNowTests
         for (int i = 0; i < 200 && flight.SolvedAt < knocked + 1.5; i++) { Fly(Dt); Thread.Sleep(20); }
         Assert.True(flight.SolvedAt >= knocked + 1.5);
         Assert.Equal(arrival, flight.PlanStart + flight.Plan!.TimeOfFlight, 6);
+    }
+
+    [Fact]
+    public void LandNowGfold_SolvesNoMoreInItsPlansLastSeconds()
+    {
+        using var host = Hovering(150, eastM: -60);
+        var flight = GfoldPlanned(host, s => s.GfoldIntervalS = 0);
+        double arrival = flight.PlanStart + flight.Plan!.TimeOfFlight, lastFrom = flight.PlanStart;
+        for (int i = 0; i < 1000 && flight.Phase == Phase.Gfold; i++)
+        {
+            Fly(Dt);
+            Thread.Sleep(10);
+            if (flight.Job is { } job) lastFrom = Math.Max(lastFrom, job.SimTime);
+        }
+        Assert.Equal(Phase.Hover, flight.Phase);
+        Assert.InRange(arrival - lastFrom, 3, 60);   // the last re-solve started 3 s or more before the arrival
     }
 
     [Fact]

@@ -11,7 +11,9 @@
  * COMMAND SMOOTHING (GfoldSmoothTau), and published through PlannedTrajectories; G-FOLD solves
  * again from the state RE-SOLVE EVERY (GfoldIntervalS) after its last solve ended, for the same
  * arrival (one that finds no plan by then keeps the plan flown); the craft turns at the plan's
- * rate while it burns and, while it coasts, points where its next burn pushes. A craft that can hover hands the descent to the hover at HOVER FROM;
+ * rate while it burns and, while it coasts, points where its next burn pushes. A craft that can
+ * hover is planned to rest at HOVER FROM over the site and hands the descent to the hover at the
+ * plan's end;
  * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
  * ground; the mode then ends (DONE).
  * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
@@ -97,6 +99,9 @@ internal static class LandingGuidanceController
         public double FloorN;
     }
 
+    // G-FOLD solves no more in a plan's last seconds (s): a plan solved that near its end turns the thrust
+    // faster than the stack turns, and the craft came to the hover still turning.
+    private const double LastSolveS = 3;
     // Sink rate after the plan's last node, down to the ground (m/s).
     private const double SettleSinkMs = 1.0;
     // Hold gains of the plan's wait and the settle: a critically damped loop of about 2 s.
@@ -165,10 +170,11 @@ internal static class LandingGuidanceController
         if (!(perf.Thrust > 0) || !(perf.ExhaustVelocity > 0)) throw new InvalidOperationException("NO LIT ENGINE");
         double fuel = FuelOf(vehicle);
         double3 r = frame.ToEnu(vehicle.PositionCci), v = frame.VectorToEnu(vehicle.VelocityCci);
+        bool hoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
         var parameters = new GfoldParams
         {
-            // G-FOLD's axes are (up, east, north).
-            R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], Rf = [0, 0, 0], Vf = [0, 0, 0],
+            // G-FOLD's axes are (up, east, north); a craft that hovers is brought to rest at HOVER FROM over the site.
+            R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], Rf = [hoverFlies ? state.GfoldHoverHandoffAltM : 0, 0, 0], Vf = [0, 0, 0],
             R1 = state.GfoldThrottleMin * perf.Thrust, R2 = state.GfoldThrottleMax * perf.Thrust,
             Alpha = 1 / (double)perf.ExhaustVelocity, WetMass = vehicle.TotalMass, FuelMass = fuel,
             AccelMax = state.LandingAccelLimitG > 0 ? state.LandingAccelLimitG * 9.80665 : double.PositiveInfinity,
@@ -177,7 +183,7 @@ internal static class LandingGuidanceController
         };
         double now = Universe.GetElapsedSeconds();
         var flight = Start(state, GuidanceModeId.GfoldHere, frame, Phase.Planning);
-        flight.HoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
+        flight.HoverFlies = hoverFlies;
         flight.FloorN = parameters.R1;
         flight.Request = new GfoldSolveJob.Request(parameters, Math.Max(2, (int)state.GfoldNodes), now,
             double.NaN, 1, 300, false, new GfoldOptions { SolveTimeLimitS = state.GfoldSolveTimeLimitS, SlewReg = state.GfoldSlewReg });
@@ -253,7 +259,6 @@ internal static class LandingGuidanceController
                 Resolve(vehicle, flight, state, now, r, v);
                 accel = Smooth(flight, state, Track(flight, state, now, r, v, g, out bool ended), now);
                 PublishPlan(vehicle, flight, now);
-                if (flight.HoverFlies && r.Z <= state.GfoldHoverHandoffAltM) ended = true;
                 if (ended) { flight.Phase = flight.HoverFlies ? Phase.Hover : Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
             case Phase.Catch or Phase.WaveOff:
@@ -375,7 +380,7 @@ internal static class LandingGuidanceController
     }
 
     // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
-    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight is left.
+    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight and LastSolveS are left.
     /// <summary>The propellant the craft's lit engines can burn at full throttle (kg): G-FOLD's fuel.</summary>
     internal static double FuelOf(Vehicle vehicle)
     {
@@ -389,7 +394,7 @@ internal static class LandingGuidanceController
         if (flight.Job is not null || flight.Request is not { } request || flight.Plan is not { } plan
             || now < flight.SolvedAt + Math.Max(state.GfoldIntervalS, 0)) return;
         double arrival = flight.PlanStart + plan.TimeOfFlight;
-        if (arrival - now <= request.MinTime) return;
+        if (arrival - now <= Math.Max(request.MinTime, LastSolveS)) return;
         double fuel = FuelOf(vehicle);
         flight.Job = new GfoldSolveJob(request with
         {
@@ -462,11 +467,11 @@ internal static class LandingGuidanceController
     }
 
     // A thrust acceleration (east-north-up) never pointed down, its horizontal part within a tilt from
-    // vertical: where the commands ask to go down faster, the engine eases and the craft falls.
+    // vertical (at 90 deg or more, any): where the commands ask to go down faster, the engine eases and the craft falls.
     private static double3 Upright(double3 a, double maxTiltDeg)
     {
         double vertical = Math.Max(a.Z, 0), side = Math.Sqrt(a.X * a.X + a.Y * a.Y);
-        double most = vertical * Math.Tan(Math.Min(maxTiltDeg, 90) * Math.PI / 180), scale = side > most && side > 0 ? most / side : 1;
+        double most = maxTiltDeg >= 90 ? double.PositiveInfinity : vertical * Math.Tan(maxTiltDeg * Math.PI / 180), scale = side > most && side > 0 ? most / side : 1;
         return new double3(a.X * scale, a.Y * scale, vertical);
     }
 

@@ -15,6 +15,7 @@
  * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan;
  * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it; with FIRST PLAN FROM G-FOLD
  * the first starts from a G-FOLD descent);
+ * a plan with less left than the solver's shortest burn time is flown to its end unsolved;
  * the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
  * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
@@ -232,7 +233,11 @@ internal static class SixDofTouchdownController
         // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
         bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true }
             || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true };
-        if (f.Job is null && (f.Phase == "START" || now >= f.NextSolve))
+        // A plan with less left than the solver's shortest burn time is flown to its end, not re-solved: a re-solve stretched
+        // it to that time (SigmaMin), and the craft, levelling off to fill it, hovered 10-65 m up and then dropped.
+        bool closing = !state.SixDofFixedTime && f.Guidance.Plan is { } flown && now - flown.SolveTime < flown.Duration
+            && flown.Duration - (now - flown.SolveTime) < f.Guidance.Config.SigmaMin;
+        if (f.Job is null && !closing && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
             // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's).

@@ -129,26 +129,4 @@ public class SteerTests
         double given = Math.Max(Pitch(20) - Pitch(0), Pitch(-20) - Pitch(0));
         Assert.InRange(authority[0].MaxTorqueNm, 0.9 * given, 1.1 * given);
     }
-
-    [Fact]
-    public void TheAirsOwnMomentIsFedForward_TheDemandIsTheFeedbackLessTheAir()
-    {
-        using var host = new GameHost();
-        var craft = new AttitudeCraft();
-        craft.Fly(300);
-        var aero = KsaAeroSweep.Sweep(craft.Vehicle, BodyAeroFrame.NoseFirst);
-        // 10 deg off the airflow, asked for 11: the tail fins' air turns the nose back.
-        craft.Vehicle.Attitude = doubleQuat.CreateFromAxisAngle(double3.UnitY, 10 * Math.PI / 180);
-        var target = doubleQuat.CreateFromAxisAngle(double3.UnitY, 11 * Math.PI / 180);
-        var blind = AttitudeController.Steer(craft.Vehicle, target, double3.Zero, Only);
-        var fed = AttitudeController.Steer(craft.Vehicle, target, double3.Zero, Only, aero);
-
-        // The stand-in's air on the craft as it flies, every fin at neutral.
-        var model = new KSA.Aero.Aerodynamics(craft.Vehicle.Parts.Parts);
-        var air = KSA.Double3Ex.Transform(-craft.Vehicle.VelocityCci, doubleQuat.Inverse(craft.Vehicle.GetAsmb2Cci()));
-        model.Forces(air, 2 * craft.Vehicle.ComputeDynamicPressure() / air.LengthSquared(), double3.Unpack(craft.Vehicle.CenterOfMassAsmbF), out _, out var moment);
-        Assert.True(Math.Abs(moment.Y) > 1000);
-        Assert.InRange(fed.AirNm.Y, moment.Y - 0.1 * Math.Abs(moment.Y), moment.Y + 0.1 * Math.Abs(moment.Y));
-        Assert.Equal(blind.DemandNm.Y - fed.AirNm.Y, fed.DemandNm.Y, 6);
-    }
 }

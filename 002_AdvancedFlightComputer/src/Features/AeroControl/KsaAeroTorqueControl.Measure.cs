@@ -67,26 +67,4 @@ internal static partial class KsaAeroTorqueControl
             slot.LiveScratch.Clear();
         }
     }
-
-    /// <summary>
-    /// The air's own moment on the craft about its centre of mass at the present flight condition
-    /// (assembly frame, N m): the sweep's body tables, every surface at neutral, scaled and moved
-    /// onto today's centre of mass as Measure does the fins'; zero where the air is too thin.
-    /// </summary>
-    internal static double3 AirMoment(Vehicle vehicle, KsaAeroSweep.Result aero, double momentLimiterPerPa)
-    {
-        double q = vehicle.ComputeDynamicPressure();
-        double3 motion = Double3Ex.Transform(vehicle.VelocityCci, doubleQuat.Inverse(vehicle.GetAsmb2Cci()));
-        double speed = motion.Length();
-        if (!(q >= MinQPa) || !(speed > 0.0) || aero.BodyForce is null || aero.BodyMoment is null) return default;
-        double mach = Math.Clamp(aero.Atmosphere.Mach(speed, vehicle.Altitude), aero.BodyForce.MachMin, aero.BodyForce.MachMax);
-        BodyAeroTable.Angles(aero.Frame, motion.X / speed, motion.Y / speed, motion.Z / speed, out double alpha, out double beta);
-        aero.BodyForce.Coefficients(mach, alpha, beta, out double fx, out double fy, out double fz);
-        aero.BodyMoment.Coefficients(mach, alpha, beta, out double mx, out double my, out double mz);
-        double a = q * aero.ReferenceArea;
-        float3 comF = vehicle.CenterOfMassAsmbF;
-        double3 comShift = aero.ReferencePointAsmb - new double3(comF.X, comF.Y, comF.Z);
-        double divisor = 1.0 + (double.IsFinite(momentLimiterPerPa) && momentLimiterPerPa > 0.0 ? momentLimiterPerPa * q : 0.0);
-        return (a * aero.ReferenceLength * new double3(mx, my, mz) + double3.Cross(comShift, a * new double3(fx, fy, fz))) / divisor;
-    }
 }

@@ -612,13 +612,11 @@ namespace AdvancedFlightComputer.Features.Guidance
             var kp = settings.BandwidthRadS * settings.BandwidthRadS;
             var kd = 2.0 * settings.Damping * settings.BandwidthRadS;
             var rollBw = double.IsFinite(settings.RollBandwidthRadS) ? settings.RollBandwidthRadS : settings.BandwidthRadS;
-            // The air's own moment is fed forward: the demand is feedback + gyroscopic - air.
-            var airNm = aero is not null ? KsaAeroTorqueControl.AirMoment(vehicle, aero, momentLimiterPerPa) : default;
             var law = new WorkerFeedback(time, c0, c1, c2, targetRateCci, mx, my, mz, ixx, iyy, izz,
                 settings.RollFree, kp, kd, rollBw * rollBw, 2.0 * settings.Damping * rollBw,
                 settings.CaptureRateDegS * Math.PI / 180.0,
                 settings.RollCaptureRateDegS * Math.PI / 180.0, double.NaN,
-                settings.AuthorityCapture, new double3(double.NaN, double.NaN, double.NaN), !inDeadband, -airNm);
+                settings.AuthorityCapture, new double3(double.NaN, double.NaN, double.NaN), !inDeadband, default);
             var nav = new FlightComputerNavigation { Body2Cci = body2Cci, BodyRates = vehicle.BodyRates, Time = time };
             var demand = inDeadband ? default : law.DemandAt(in nav);
 
@@ -679,7 +677,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             slot.LastShortfallModel = shortfallModel;
             slot.Feedback = !inDeadband;
             slot.LastT = now;
-            slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, airNm, surfacesNm, rcsAsked, rcsNm,
+            slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, default, surfacesNm, rcsAsked, rcsNm,
                 jets.FlowKgS, aero is not null,
                 FinCommandDeg: fins.CommandDeg, FinNowDeg: fins.NowDeg, GimbalsNm: gimbalsNm,
                 SpareAccelRadS2: Spare(vehicle, in settings, aero, momentLimiterPerPa, mx, my, mz,

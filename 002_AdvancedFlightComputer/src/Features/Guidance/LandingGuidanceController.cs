@@ -379,8 +379,6 @@ internal static class LandingGuidanceController
         if (final) { job.Dispose(); flight.Job = null; flight.SolvedAt = now; }
     }
 
-    // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
-    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight and LastSolveS are left.
     /// <summary>The propellant the craft's lit engines can burn at full throttle (kg): G-FOLD's fuel.</summary>
     internal static double FuelOf(Vehicle vehicle)
     {
@@ -389,6 +387,8 @@ internal static class LandingGuidanceController
         return fuel;
     }
 
+    // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
+    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight and LastSolveS are left.
     private static void Resolve(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v)
     {
         if (flight.Job is not null || flight.Request is not { } request || flight.Plan is not { } plan

@@ -16,13 +16,13 @@ public partial class Vehicle
     /// <summary>The longest substep the motion is integrated over while something acts beside gravity (s).</summary>
     private const double MaxSubstepS = 0.02;
 
-    /// <summary>The density of the air around the vehicle (kg/m³): rho = p / (g H); zero above the air.</summary>
+    /// <summary>The density of the air around the vehicle (kg/m³): rho = p / (g H), g the surface's, as the
+    /// air is isothermal; zero above the air.</summary>
     private double AirDensity()
     {
         double p = AmbientPressure;
         if (p <= 0) return 0;
-        double r = _position.Length();
-        return p / (Parent.Mu / (r * r) * Parent.ScaleHeight);
+        return p / (Parent.Mu / (Parent.MeanRadius * Parent.MeanRadius) * Parent.ScaleHeight);
     }
 
     /// <summary>A part's dry mass and the propellant of its tanks (kg).</summary>

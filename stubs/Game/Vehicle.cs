@@ -603,7 +603,7 @@ public partial class Vehicle : Astronomical, IOrbiter
 
     /// <summary>
     /// Dynamic pressure 1/2 rho v^2 (Pa), with the density of the isothermal atmosphere at this
-    /// pressure, rho = p / (g H), and the velocity relative to the air, which turns with the body.
+    /// pressure, rho = p / (g H) with the surface's g, and the velocity relative to the air, which turns with the body.
     /// </summary>
     public double ComputeDynamicPressure() => 0.5 * AirDensity() * (_velocity - GroundVelocity()).LengthSquared();
 

@@ -136,10 +136,9 @@ public class DiagnosticsTests
         InTheAir(host, true);
         var lines = Diag(host.Vehicle, TuneDiagnostics.Atmosphere);
         Assert.Contains("20.0 km", lines);
-        // The game's pressure is the model's; its density is read off its dynamic pressure, under the
-        // gravity 20 km up where the model takes the surface's.
+        // The game's pressure is the model's; its density, read off its dynamic pressure, too.
         Assert.Contains(lines, l => l.Contains("kPa MEASURED") && l.EndsWith("x1.00"));
-        Assert.Contains(lines, l => l.Contains("kg/m³ MEASURED") && l.EndsWith("x1.04"));
+        Assert.Contains(lines, l => l.Contains("kg/m³ MEASURED") && l.EndsWith("x1.00"));
     }
 
     // The booster lit, at rest 150 m over a point 60 m west of the site at (0, 0).

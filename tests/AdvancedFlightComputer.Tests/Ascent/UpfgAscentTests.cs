@@ -359,6 +359,28 @@ public sealed class UpfgAscentTests
     }
 
     [Fact]
+    public void AReusedBoostersPredictedFallGlidesAtGlideNominalAoa()
+    {
+        // A 1 m² nose and engine base and a 6 m² plate along the booster: tilted off engine first, the plate lifts it.
+        using var host = new GameHost();
+        host.Vehicle.Parts.Parts.First(p => p.Id == "probe").Add(new AeroSurface { Normal = double3.UnitX, Area = 1, TwoSided = false });
+        host.Booster.Parent.Add(new AeroSurface { Normal = -double3.UnitX, Area = 1, TwoSided = false });
+        host.Booster.Parent.Add(new AeroSurface { Normal = double3.UnitZ, Area = 6 });
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.SiteLatDeg, state.SiteLonDeg) = (0, 0);
+        var p = AscentUpfgController.ProblemOf(host.Vehicle, state, AscentUpfgController.TargetOf(host.Vehicle, state));
+        double Downrange(double aoaDeg)
+        {
+            state.GlideNominalAoaDeg = aoaDeg;
+            var oracle = new BoostbackOracle(host.Body.Mu, GameHost.Radius, 0, AscentUpfgController.BoostersOf(host.Vehicle, state, p, out _)[0]);
+            Assert.True(oracle.Path([GameHost.Radius + 30_000, 0, 0], [300, 1200, 0], 0, null, [], [], out var impact), oracle.LastFailure);
+            return Math.Atan2(impact[1], impact[0]) * GameHost.Radius;
+        }
+        // Engine first it falls short of where its lift, up its path, carries it at 20 deg.
+        Assert.InRange(Downrange(20) - Downrange(0), 10_000, double.PositiveInfinity);
+    }
+
+    [Fact]
     public void ASolvedClimbThatCannotReachTheOrbitFallsBackToTheGravityTurn()
     {
         // The booster's 2 t and the upper stage's 2 t of propellant: the solve of a 3000 km orbit fails.

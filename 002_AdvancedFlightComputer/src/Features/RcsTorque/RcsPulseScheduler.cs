@@ -139,7 +139,8 @@ internal static class RcsPulseScheduler
 
     /// <summary>
     /// Turns each valve's <paramref name="duty" /> (fraction of <paramref name="horizonS" />, clamped to 0..1) into an end time: the balance is the carried <paramref name="owed" /> (clamped to ±max(<paramref name="carryCapS" />, minimum pulse)) plus
-    /// duty × horizon. A positive balance keeps an open valve open, and opens a closed one only when it reaches the valve's minimum pulse; otherwise the valve is shut at <paramref name="nowS" />. A zero duty clears the balance. Returns the number
+    /// duty × horizon. A positive balance keeps an open valve open, and opens a closed one only when it reaches the valve's minimum pulse; otherwise the valve is shut at <paramref name="nowS" />. Once any valve runs this pass, a closed one whose balance
+    /// is at least half its minimum pulse opens with it at the minimum, as SizeSet raises a set's shares, so that the valves of one command fire together. A zero duty clears the balance. Returns the number
     /// of valves given on-time this pass.
     /// </summary>
     internal static int PlanDuty(double nowS, double horizonS, ReadOnlySpan<double> duty, ReadOnlySpan<double> minPulseS, Span<double> end, Span<double> owed, Span<double> dutyInForce, double carryCapS)
@@ -189,6 +190,22 @@ internal static class RcsPulseScheduler
 
             // Elapse charges this against the time served over the next interval.
             dutyInForce[i] = d;
+        }
+
+        // The duties are one command's: a valve that waited for its own minimum pulse while its
+        // pair opened fired a pass apart from it (BOOSTBACK's glide held its yaw with two jets
+        // at 0.43 and 0.42 duty, and their pulses, a frame apart, rolled the stack). Minimum 0.04:
+        // a balance of 0.039 opens at 0.04 beside a valve that opened, 0.019 stays shut.
+        for (var i = 0; i < end.Length && scheduled > 0; i++)
+        {
+            var floor = i < minPulseS.Length && minPulseS[i] > 0.0 ? minPulseS[i] : 0.0;
+            var balance = owed[i] + (dutyInForce[i] * horizon);
+
+            if (dutyInForce[i] > 0.0 && end[i] <= nowS + 1e-9 && balance > 1e-9 && balance >= 0.5 * floor)
+            {
+                end[i] = nowS + floor;
+                scheduled++;
+            }
         }
 
         return scheduled;

@@ -142,24 +142,28 @@ public sealed class UpfgAscentTests
         AscentUpfgController.Commit(host.Vehicle);
         for (int i = 0; i < 2000 && AscentUpfgController.Last(host.Vehicle)?.Phase != "COAST"; i++) Program.RunFrame(0.5);
         Assert.Equal("COAST", AscentUpfgController.Last(host.Vehicle)?.Phase);
-        // Jets 2.5 m fore and aft of the centre of mass, 1 m off the axis, pushing either way across it.
+        // HostRun's upper stage: the tank and engine at their lengths, jets at the tank's top and bottom, 1 m off
+        // the axis, pushing either way across it (its smallest pulse turns the stage about a degree a second).
         var tank = host.Vehicle.Parts.Parts.First(p => p.Id == "upper-tank");
+        tank.PositionParentAsmb = new double3(-2.25, 0, 0);
+        host.Vehicle.Parts.Parts.First(p => p.Id == "upper-engine").PositionParentAsmb = new double3(-2.75, 0, 0);
         var fuel = tank.Add(new Tank(50));
-        foreach (var (x, side) in new[] { (2.5f, 1f), (-2.5f, -1f) })
+        foreach (var (x, side) in new[] { (0f, 1f), (-5f, -1f) })
             foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
                 tank.Add(new ThrusterController(new Rocket(200, 2_200, new RocketCore(fuel))) { PositionAsmb = new float3(x, side * push.Z, side * push.Y), ThrustDirectionAsmb = push });
         host.Vehicle.Parts.Rebuild();
         state.AscentOwnAttitude = true;
-        int firing = 0;
-        for (int i = 0; i < 1200; i++)
+        double held = double.NaN;
+        for (int i = 0; i < 5500; i++)
         {
             Program.RunFrame(0.1);
-            if (i >= 600 && RcsTranslationTests.Pulses(host.Vehicle).Any(p => p > 0)) firing++;
+            if (i == 1000) held = host.Vehicle.Parts.PropellantOf(fuel);
         }
         Assert.Equal("COAST", AscentUpfgController.Last(host.Vehicle)?.Phase);
-        // Within a degree or two of the way ahead, firing in about one step of twenty (it fired in one of six).
-        Assert.InRange(firing, 0, 50);
-        Assert.InRange(AttitudeController.Last(host.Vehicle).ErrorDeg, 0, 3);
+        // Within its band of the way ahead, on 0.3 kg in 450 s: fired to pull the nose back whenever it lay out of
+        // a 1 deg band, it spent 1.1 kg, at which the tank would not last HostRun's 3-hour coast.
+        Assert.InRange(held - host.Vehicle.Parts.PropellantOf(fuel), 0, 0.6);
+        Assert.InRange(AttitudeController.Last(host.Vehicle).ErrorDeg, 0, 5);
     }
 
     [Fact]

@@ -606,7 +606,11 @@ namespace AdvancedFlightComputer.Features.Guidance
             var rateError = KSA.Double3Ex.Transform(targetRateCci, cci2Body) - vehicle.BodyRates;
             var errorDeg = theta.Length() * 180.0 / Math.PI;
             var rateErrorDegS = rateError.Length() * 180.0 / Math.PI;
-            var inDeadband = errorDeg <= settings.DeadbandDeg && rateErrorDegS <= settings.RateDeadbandDegS;
+            // Out of its band, the nose is let be while the way it turns carries it back within it.
+            var turning = double3.NormalizeOrZero(rateError - double3.Dot(rateError, mz) * mz);
+            var inDeadband = (errorDeg <= settings.DeadbandDeg || settings.DeadbandDeg > 0.0 && double3.Dot(theta, turning) < 0.0
+                    && (theta - double3.Dot(theta, turning) * turning).Length() * 180.0 / Math.PI <= settings.DeadbandDeg)
+                && rateErrorDegS <= settings.RateDeadbandDegS;
 
             // PD gains from the bandwidth and damping; roll takes its own bandwidth when one is set.
             var kp = settings.BandwidthRadS * settings.BandwidthRadS;

@@ -399,7 +399,7 @@ internal static class AscentUpfgController
                 UseGimbals = f.Throttle > 0,
                 UseSurfaces = f.State.AscentAeroControl,
                 RollFree = coasting,
-                DeadbandDeg = coasting ? AttitudeController.Settings.Default.RcsAngleBandDeg : 0.0,
+                DeadbandDeg = coasting ? 3 * AttitudeController.Settings.Default.RcsAngleBandDeg : 0.0,
                 RateDeadbandDegS = coasting ? AttitudeController.Settings.Default.CaptureRateDegS : AttitudeController.Settings.Default.RateDeadbandDegS,
             });
         else

@@ -7,8 +7,9 @@
  * over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at each sampled time):
  *  - with air, the burn is placed instead where the fall from its arrival at the atmosphere comes
  *    down nearest the site (ImpactPredictor, with the craft's drag along its centreline from a
- *    KsaAeroSweep at the commit); EntryDeorbitPlanner.PlanAt sizes the burn at that time; the
- *    coast ends at the atmosphere and the retro burn (EntryHere) is committed through the hub.
+ *    KsaAeroSweep at the commit), the best sampled time narrowed between its neighbours; EntryDeorbitPlanner.PlanAt
+ *    sizes the burn at that time; the craft turns retrograde (engine first) the last BrakeReadyS of the
+ *    coast, which ends at the atmosphere, and the retro burn (EntryHere) is committed through the hub.
  *  - without air, DeorbitArcCheck walks the arc to that periapsis for terrain.
  * The burn goes on the stock flight plan (NODE PENDING until stock holds it) and stock's auto-burn
  * flies it (DEORBIT BURN). The craft then coasts: without air, BRAKING PLAN finds the time where the
@@ -36,7 +37,7 @@ internal static class DeorbitLandController
 {
     // Departure times sampled over one turn of the parking orbit when the burn is placed without air.
     private const int DepartureSamples = 360;
-    // The craft turns retrograde this long before the braking burn lights (s).
+    // The craft turns retrograde this long before the braking burn lights, or before the air (s).
     private const double BrakeReadyS = 30;
     // Step of the coast walk that finds the braking ignition (s).
     private const double BrakingSearchStepS = 1;
@@ -160,8 +161,11 @@ internal static class DeorbitLandController
                 f.Phase = f.HasAir ? "COAST" : "BRAKING PLAN";
                 break;
             case "COAST":
-                // With air: the coast ends at the atmosphere, where the retro burn takes over once its controller is loaded.
-                if (vehicle.PositionCci.Length() > f.Request.Parent.GetAtmosphereRadius()) break;
+                // With air: the coast ends at the atmosphere, where the retro burn takes over once its controller is loaded;
+                // the craft turns engine first (retrograde) the last BrakeReadyS before it, so that it meets the air as the glide flies it.
+                double above = vehicle.PositionCci.Length() - f.Request.Parent.GetAtmosphereRadius();
+                steer = above < -double3.Dot(vehicle.VelocityCci, double3.Normalize(vehicle.PositionCci)) * BrakeReadyS;
+                if (above > 0) break;
                 if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false)) { End(vehicle, release: false); return; }
                 f.Phase = "DONE";
                 break;
@@ -280,17 +284,32 @@ internal static class DeorbitLandController
         for (int i = 0; i < DepartureSamples; i++)
         {
             double t = earliest + source.Period * i / DepartureSamples;
-            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var deltaV)) continue;
+            double angle = Miss(t);
+            if (angle < best) { best = angle; bestTime = t; }
+        }
+        // The samples lie a degree of the orbit apart, some 17 km of ground on a 1000 km body: the best is narrowed
+        // to the nearest time between its neighbours (golden section).
+        double step = source.Period / DepartureSamples, lo = bestTime - step, hi = bestTime + step, k = (Math.Sqrt(5) - 1) / 2;
+        for (int i = 0; i < 40 && double.IsFinite(bestTime); i++)
+        {
+            double t1 = hi - k * (hi - lo), t2 = lo + k * (hi - lo);
+            if (Miss(t1) < Miss(t2)) hi = t2; else lo = t1;
+        }
+        if (double.IsFinite(bestTime) && Miss((lo + hi) / 2) < best) bestTime = Math.Max((lo + hi) / 2, earliest);
+        return bestTime;
+
+        // The angle between where the burn at t comes down and the site then (infinite where no burn at t reaches the braking height).
+        double Miss(double t)
+        {
+            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var deltaV)) return double.PositiveInfinity;
             // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
             double3 burnAt = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci;
             double a = (burnAt.Length() + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
             var periapsis = -double3.Normalize(burnAt);
             var site = SiteAt(body, siteCcf, request.Epoch, t + half);
             if (air is { } fall) Landing(request, fall with { AreaOverMass = fall.AreaOverMass * Math.Exp(deltaV.Length() / request.ExhaustVelocity) }, siteCcf, t, ref periapsis, ref site);
-            double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
-            if (angle < best) { best = angle; bestTime = t; }
+            return Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
         }
-        return bestTime;
     }
 
     // The craft's fall through the air: gravity and its drag along its centreline, from a sweep of its parts.

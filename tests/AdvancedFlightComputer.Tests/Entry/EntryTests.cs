@@ -509,6 +509,23 @@ public class EntryTests
         Assert.InRange(tiltDeg, VehicleAutopilotState.For(vehicle).ThreeDofTrackTiltDeg - 1, VehicleAutopilotState.For(vehicle).ThreeDofTrackTiltDeg + 0.1);
     }
 
+    [Fact]
+    public void RetroBurn_LandingBurnHoldsGravityAcrossItsPath()
+    {
+        // 200 m/s at 2 km on a 40 deg path, the site where that path meets the ground: the burn brakes along the path and holds gravity's
+        // part across it (7.5 m/s²), so the path stays the straight line its stop lies on (left to gravity it bent down, short of the site).
+        using var host = Falling(2_000, 200, -40);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 2_000 / Math.Tan(40 * Math.PI / 180));
+        var flight = CommittedRetroBurn(vehicle);
+        flight.Stage = EntryStage.Burn;
+        FlyUntil(vehicle, () => flight.Last.Phase == "LANDING BURN", 1);
+        double3 v = double3.Normalize(vehicle.VelocityCci), up = double3.Normalize(vehicle.PositionCci);
+        double accel = flight.Last.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust / vehicle.TotalMass;
+        Assert.InRange(double3.Dot(flight.Last.ThrustAxisCci, double3.Normalize(up - v * double3.Dot(up, v))) * accel, 6.5, 8.5);
+    }
+
     [Theory]
     // In the burn, TOUCHDOWN is committed once the throttle law's braking has AT BURN LEFT to go (2 km at 150 m/s is 27 s, 20 km
     // at 300 m/s 133 s), and the burn flies on until TOUCHDOWN's first plan is ready.

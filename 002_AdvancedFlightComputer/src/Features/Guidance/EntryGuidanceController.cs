@@ -6,7 +6,7 @@
  * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
  * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
- * along the airflow and throttles to stop at the ground, tilted (at most TRACK MAX TILT) to carry its stop onto the site, both through COMMAND SMOOTHING's low-pass (ThreeDofSmoothTau). With AT BURN LEFT (ThreeDofSixDofTimeS)
+ * along the airflow, holding gravity, and throttles to stop at the ground, tilted (at most TRACK MAX TILT) to carry its stop onto the site, both through COMMAND SMOOTHING's low-pass (ThreeDofSmoothTau). With AT BURN LEFT (ThreeDofSixDofTimeS)
  * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest once its first plan is ready (the burn flies on until then); while it
  * refuses, the burn goes on and asks again each second. Without air there is no plan: the
  * engine is held off and nothing is steered. Each run is logged to the entry CSV (EntryLog).
@@ -199,8 +199,10 @@ internal static class EntryGuidanceController
             double3 push = miss * (6 / (burnLeft * burnLeft));
             double most = wanted * Math.Tan(Math.Clamp(state.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
             if (push.Length() > most) push *= most / push.Length();
-            double3 axis = double3.Normalize(-vHat * wanted + push);
-            wanted = (-vHat * wanted + push).Length();
+            // Gravity is held whole, so that the path stays the straight line the stop above lies on (its part across the path bent it down, short of that stop).
+            double3 thrust = up * g - vHat * (wanted - g * sinDown) + push;
+            double3 axis = double3.Normalize(thrust);
+            wanted = thrust.Length();
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
             // COMMAND SMOOTHING: from the burn's first command on, the throttle and the axis follow the law's through a low-pass of that time constant.
             if (state.ThreeDofSmoothTau > 0 && f.Last.Phase == EntryGuidance.Phases[2])

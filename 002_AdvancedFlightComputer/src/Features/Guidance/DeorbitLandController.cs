@@ -7,8 +7,7 @@
  * over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at each sampled time):
  *  - with air, the burn is placed instead where the fall from its arrival at the atmosphere comes
  *    down nearest the site (ImpactPredictor, with the craft's drag along its centreline from a
- *    KsaAeroSweep at the commit), the best sampled time narrowed between its neighbours; EntryDeorbitPlanner.PlanAt
- *    sizes the burn at that time; the craft turns retrograde (engine first) the last BrakeReadyS of the
+ *    KsaAeroSweep at the commit); EntryDeorbitPlanner.PlanAt sizes the burn at that time; the craft turns retrograde (engine first) the last BrakeReadyS of the
  *    coast, which ends at the atmosphere, and the retro burn (EntryHere) is committed through the hub.
  *  - without air, DeorbitArcCheck walks the arc to that periapsis for terrain.
  * The burn goes on the stock flight plan (NODE PENDING until stock holds it) and stock's auto-burn
@@ -284,32 +283,17 @@ internal static class DeorbitLandController
         for (int i = 0; i < DepartureSamples; i++)
         {
             double t = earliest + source.Period * i / DepartureSamples;
-            double angle = Miss(t);
-            if (angle < best) { best = angle; bestTime = t; }
-        }
-        // The samples lie a degree of the orbit apart, some 17 km of ground on a 1000 km body: the best is narrowed
-        // to the nearest time between its neighbours (golden section).
-        double step = source.Period / DepartureSamples, lo = bestTime - step, hi = bestTime + step, k = (Math.Sqrt(5) - 1) / 2;
-        for (int i = 0; i < 40 && double.IsFinite(bestTime); i++)
-        {
-            double t1 = hi - k * (hi - lo), t2 = lo + k * (hi - lo);
-            if (Miss(t1) < Miss(t2)) hi = t2; else lo = t1;
-        }
-        if (double.IsFinite(bestTime) && Miss((lo + hi) / 2) < best) bestTime = Math.Max((lo + hi) / 2, earliest);
-        return bestTime;
-
-        // The angle between where the burn at t comes down and the site then (infinite where no burn at t reaches the braking height).
-        double Miss(double t)
-        {
-            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var deltaV)) return double.PositiveInfinity;
+            if (!EntryDeorbitPlanner.TryHorizontalBurn(request, t, out var deltaV)) continue;
             // The burn leaves t at apoapsis; the periapsis is opposite it, half the lowered period later.
             double3 burnAt = source.GetStateVectorsAt(new UniverseTime(t)).PositionCci;
             double a = (burnAt.Length() + target) / 2, half = Math.PI * Math.Sqrt(a * a * a / mu);
             var periapsis = -double3.Normalize(burnAt);
             var site = SiteAt(body, siteCcf, request.Epoch, t + half);
             if (air is { } fall) Landing(request, fall with { AreaOverMass = fall.AreaOverMass * Math.Exp(deltaV.Length() / request.ExhaustVelocity) }, siteCcf, t, ref periapsis, ref site);
-            return Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
+            double angle = Math.Acos(Math.Clamp(double3.Dot(periapsis, site), -1, 1));
+            if (angle < best) { best = angle; bestTime = t; }
         }
+        return bestTime;
     }
 
     // The craft's fall through the air: gravity and its drag along its centreline, from a sweep of its parts.

@@ -7,8 +7,8 @@
  * over one turn of the parking orbit (EntryDeorbitPlanner.TryHorizontalBurn at each sampled time):
  *  - with air, the burn is placed instead where the fall from its arrival at the atmosphere comes
  *    down nearest the site (ImpactPredictor, with the craft's drag along its centreline from a
- *    KsaAeroSweep at the commit); EntryDeorbitPlanner.PlanAt sizes the burn at that time; the
- *    coast ends at the atmosphere and the retro burn (EntryHere) is committed through the hub.
+ *    KsaAeroSweep at the commit); EntryDeorbitPlanner.PlanAt sizes the burn at that time; the craft turns retrograde (engine first) the last BrakeReadyS of the
+ *    coast, which ends at the atmosphere, and the retro burn (EntryHere) is committed through the hub.
  *  - without air, DeorbitArcCheck walks the arc to that periapsis for terrain.
  * The burn goes on the stock flight plan (NODE PENDING until stock holds it) and stock's auto-burn
  * flies it (DEORBIT BURN). The craft then coasts: without air, BRAKING PLAN finds the time where the
@@ -36,7 +36,7 @@ internal static class DeorbitLandController
 {
     // Departure times sampled over one turn of the parking orbit when the burn is placed without air.
     private const int DepartureSamples = 360;
-    // The craft turns retrograde this long before the braking burn lights (s).
+    // The craft turns retrograde this long before the braking burn lights, or before the air (s).
     private const double BrakeReadyS = 30;
     // Step of the coast walk that finds the braking ignition (s).
     private const double BrakingSearchStepS = 1;
@@ -160,8 +160,11 @@ internal static class DeorbitLandController
                 f.Phase = f.HasAir ? "COAST" : "BRAKING PLAN";
                 break;
             case "COAST":
-                // With air: the coast ends at the atmosphere, where the retro burn takes over once its controller is loaded.
-                if (vehicle.PositionCci.Length() > f.Request.Parent.GetAtmosphereRadius()) break;
+                // With air: the coast ends at the atmosphere, where the retro burn takes over once its controller is loaded;
+                // the craft turns engine first (retrograde) the last BrakeReadyS before it, so that it meets the air as the glide flies it.
+                double above = vehicle.PositionCci.Length() - f.Request.Parent.GetAtmosphereRadius();
+                steer = above < -double3.Dot(vehicle.VelocityCci, double3.Normalize(vehicle.PositionCci)) * BrakeReadyS;
+                if (above > 0) break;
                 if (GuidanceWindow.CommitMode(vehicle, GuidanceModeId.EntryHere, StopTarget.None, false, false)) { End(vehicle, release: false); return; }
                 f.Phase = "DONE";
                 break;

@@ -217,6 +217,21 @@ public sealed partial class BellyflopPlanner
     }
 
     /// <summary>
+    /// The ground a fall from <paramref name="x0In"/> covers to the target altitude at a pitch held (belly first, 0,
+    /// the least; the pitch-up limit, gliding, the most), bank and yaw nil: the reach the entry leaves it.
+    /// </summary>
+    public static double FallGroundM(BellyflopModel model, BellyflopConfig cfg, ReadOnlySpan<double> x0In, double alpha)
+    {
+        var x0 = x0In.ToArray();
+        int N = Math.Max(cfg.Nodes, 6);
+        var u = new double[N, NU];
+        for (int k = 0; k < N; k++) u[k, IA] = alpha;
+        var x = new double[N, NX];
+        Shoot(model, cfg, x0, u, SeedTime(model, cfg, x0, alpha, 0, 0, 0), x);
+        return Math.Sqrt((x[N - 1, 0] - x0[0]) * (x[N - 1, 0] - x0[0]) + (x[N - 1, 1] - x0[1]) * (x[N - 1, 1] - x0[1]));
+    }
+
+    /// <summary>
     /// The miss of flying the remainder of <paramref name="plan"/> from this state, starting from
     /// the present attitude. Infinite when the plan has no time left.
     /// </summary>

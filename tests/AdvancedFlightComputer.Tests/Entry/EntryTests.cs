@@ -106,9 +106,12 @@ public class EntryTests
         Assert.True(FlyUntil(vehicle, () => flight.Entry.Plan is not null, 60), flight.Entry.Status + " " + flight.Entry.LastRefusal);
         EntryPlan plan = flight.Entry.Plan!;
         Assert.Equal("ENTRY", GuidanceWindow.ReadMode(vehicle).Phase);
-        // The plan starts at the range to the site and ends on it, within its gate.
+        // The plan starts at the range to the site and ends, within its gate, in bellyflop's reach short of it: the
+        // ground the fall from the hand-over covers belly first (the least) to gliding at BELLYFLOP PITCH UP (the most).
+        var config = flight.Config!;
+        Assert.True(config.TerminalRangeShortM > 1_000 && config.HasRangeBand, $"{config.TerminalRangeShortM} {config.TerminalRangeLongM}");
         Assert.InRange(plan.S[0] * plan.BodyRadius, 500_000, 620_000);
-        Assert.InRange(plan.S[^1] * plan.BodyRadius, -flight.Config!.GateRangeM, flight.Config.GateRangeM);
+        Assert.InRange(plan.S[^1] * plan.BodyRadius, config.TerminalRangeShortM - config.GateRangeM, config.TerminalRangeLongM + config.GateRangeM);
         Assert.True(double.IsFinite(flight.Last.BankDeg));
         // The plan flown is published as the entry's, in the site's frame: it starts some 600 km west and ends on the site.
         var published = PlannedTrajectories.Get(vehicle).Span;

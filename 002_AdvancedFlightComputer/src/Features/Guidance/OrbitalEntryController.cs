@@ -352,6 +352,7 @@ internal static partial class OrbitalEntryController
         e.FlapTrimDone = true;
         e.TablesReady = true;
         f.Model = Model(vehicle, f);
+        if (state.EntryFlip) BellyflopReach(vehicle, f);
         f.Config = Config(state, f);
         e.LiftToDrag = e.Trim.LiftToDragAt(e.Mach);
         if (e.BellyflopDirect)
@@ -429,8 +430,11 @@ internal static partial class OrbitalEntryController
         CorridorWeight = s.OrbitalEntryCorridorWeight,
         CommandSmoothS = s.OrbitalEntrySmoothS,
         // The hand-over aims short of the site by the ground the fall after it covers: the retro
-        // burn's glide, or nothing for bellyflop, which plans its own fall onto the site.
-        TerminalRangeM = s.EntryFlip ? 0.0 : s.OrbitalEntryRetroAimShortKm * 1000,
+        // burn's glide, or the middle of bellyflop's reach, the range ending within that reach.
+        TerminalRangeM = !s.EntryFlip ? s.OrbitalEntryRetroAimShortKm * 1000
+            : f.Entry.Bellyflop is { TerminalShortM: var lo, TerminalLongM: var hi } && double.IsFinite(lo + hi) ? (lo + hi) / 2 : 0.0,
+        TerminalRangeShortM = s.EntryFlip ? f.Entry.Bellyflop.TerminalShortM : double.NaN,
+        TerminalRangeLongM = s.EntryFlip ? f.Entry.Bellyflop.TerminalLongM : double.NaN,
     };
 
     // ENTRY: adopts the published plan, queues the next solve, tracks the plan's drag and hands over.
@@ -632,14 +636,8 @@ internal static partial class OrbitalEntryController
             bf.NextSolveAt = now + 1.0;
             return false;
         }
-        var cfg = new BellyflopConfig
-        {
-            AngleMaxDeg = state.OrbitalEntryBellyflopAngleMaxDeg,
-            PitchUpMaxDeg = state.OrbitalEntryBellyflopPitchUpDeg,
-            BankMaxDeg = state.OrbitalEntryBellyflopBankMaxDeg,
-        };
-        // The scratch overrides (AFC_XBF_*) are re-asserted on every config.
-        f.BellyConfig = BellyflopExperiment.Apply(cfg);
+        var cfg = BellyConfigOf(state);
+        f.BellyConfig = cfg;
         // The fall aims short of the site by BELLYFLOP AIM SHORT: the planner's origin is that point.
         x[0] -= bf.AimOffsetLocal.X;
         x[1] -= bf.AimOffsetLocal.Y;
@@ -656,6 +654,29 @@ internal static partial class OrbitalEntryController
         });
         bf.NextSolveAt = now + Math.Max(state.OrbitalEntryBellyflopResolveS, 0.25);
         return true;
+    }
+
+    // The scratch overrides (AFC_XBF_*) are re-asserted on every config.
+    private static BellyflopConfig BellyConfigOf(VehicleAutopilotState state) => BellyflopExperiment.Apply(new BellyflopConfig
+    {
+        AngleMaxDeg = state.OrbitalEntryBellyflopAngleMaxDeg,
+        PitchUpMaxDeg = state.OrbitalEntryBellyflopPitchUpDeg,
+        BankMaxDeg = state.OrbitalEntryBellyflopBankMaxDeg,
+    });
+
+    // The bellyflop's reach from the hand-over, level at HAND-OVER MACH: the ground its fall covers belly first (the
+    // least) and gliding at BELLYFLOP PITCH UP (the most). The entry ends its range in that band, so that a bellyflop
+    // plan reaches the site from anywhere along the entry, however late its first solve comes back.
+    private static void BellyflopReach(Vehicle vehicle, Flight f)
+    {
+        var bf = f.Entry.Bellyflop;
+        var model = KsaBellyflopSetup.Build(vehicle, vehicle.Parent, f.Site, f.SiteRadius, f.Entry.Aero, new double3(1, 0, 0), 1.0, out _);
+        if (model is null) return;
+        var cfg = BellyConfigOf(f.State);
+        double alt = f.State.OrbitalEntryHandoverAltKm * 1000;
+        double[] x = { 0, 0, alt, f.State.OrbitalEntryHandoverMach * KsaAeroSweep.AtmosphereOf(vehicle.Parent).SpeedOfSoundAt(alt), 0, 0 };
+        bf.TerminalShortM = BellyflopPlanner.FallGroundM(model, cfg, x, 0);
+        bf.TerminalLongM = BellyflopPlanner.FallGroundM(model, cfg, x, cfg.PitchUpMaxDeg * Deg);
     }
 
     // BELLYFLOP: solves, flies the plan's flow angles and yaw, and commits TOUCHDOWN near the plan's end.

@@ -294,6 +294,12 @@ public class EntryTests
 
         Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle) is not null, 60), flight.Entry.Bellyflop.TouchdownHandoff);
         Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
+        // Meanwhile TOUCHDOWN plans without the belly's drag, which the flip sheds, as an acceleration its model lacks.
+        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
+        int ticks = 0;
+        FlyUntil(vehicle, () => ++ticks >= 3 || !SixDofTouchdownController.AwaitsFirstPlan(VehicleAutopilotState.For(vehicle)), 5);
+        Assert.Equal(3, ticks);
+        Assert.Equal(double3.Zero, touchdown.Inputs.AccelBias);
     }
 
     [Fact]

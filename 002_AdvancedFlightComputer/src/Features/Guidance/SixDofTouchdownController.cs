@@ -185,8 +185,9 @@ internal static class SixDofTouchdownController
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
-        // the thrust flown along the craft's axis), low-passed.
-        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0)
+        // the thrust flown along the craft's axis), low-passed; none while a bellyflop flies on, its belly's drag shed at the flip.
+        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0
+            && OrbitalEntryController.FlightOf(vehicle) is not { Entry.Bellyflop.TouchdownStandby: true })
         {
             Span<double> dx = stackalloc double[Dynamics6Dof.NX];
             Dynamics6Dof.Eval(last, [0, 0, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust, 0, 0, 0, 0], f.Craft, dx);

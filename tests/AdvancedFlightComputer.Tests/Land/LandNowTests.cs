@@ -187,6 +187,24 @@ public class LandNowTests
         Assert.NotNull(GfoldPlanned(host, s => s.GfoldSolveTimeLimitS = 1e-4).Plan);
     }
 
+    [Fact]
+    public void LandNowGfold_FirstPlanIsTheSearchsBest_HoweverOftenTheFramesAskForIt()
+    {
+        // Frames that ask for the plan as fast as they come (HostRun's wait:0) fly the time of flight the
+        // search ends on, as frames that ask late do, not the first candidate it offered on the way.
+        using var host = Hovering(1500, eastM: -130);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.SiteLatDeg, state.SiteLonDeg, state.GfoldNodes) = (0, 0, 20);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        using var search = new GfoldSolveJob(flight.Request! with { Options = flight.Request.Options with { SolveTimeLimitS = 0 } });
+        for (int i = 0; i < 20000 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(1); }
+        GfoldSolveJob.Result? best;
+        bool final;
+        while (!search.TryTakeResult(out best, out final) || !final) Thread.Sleep(5);
+        Assert.Equal(best!.Trajectory!.TimeOfFlight, flight.Plan!.TimeOfFlight, 6);
+    }
+
     [Theory]
     // COMMAND SMOOTHING: where the first plan takes over from the hold, the throttle steps to the plan's at once, or eases over the time constant.
     [InlineData(0.0, 0.02, 1.0)]

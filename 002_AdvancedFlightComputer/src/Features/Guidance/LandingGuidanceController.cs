@@ -358,18 +358,17 @@ internal static class LandingGuidanceController
     // Takes the solve's answer once it is ready; a job that fails leaves the vehicle holding with its reason noted.
     private static void Adopt(Flight flight, double3 r, double now)
     {
-        if (flight.Job is not { } job || !job.TryTakeResult(out var result, out bool final) || result is null) return;
+        // The first plan is the search's own answer, the time of flight it ends on (every re-solve keeps
+        // its arrival), not whichever candidate it had offered by the frame that asked.
+        if (flight.Job is not { } job || !job.TryTakeResult(out var result, out bool final) || result is null
+            || flight.Phase == Phase.Planning && !final) return;
         if (result.Status == GfoldSolveJob.Outcome.Ready && result.Trajectory is { IsUsable: true } plan)
         {
             flight.Plan = plan;
             // The vehicle held its place while the first plan was solved, so that plan starts now from where
-            // it was solved. The search's later answers, solved from that same state for other times of
-            // flight, no longer fit the craft that flies this one: the job ends here. A re-solve's plan
-            // keeps the time it was solved for.
-            bool first = flight.Phase == Phase.Planning;
-            flight.PlanStart = first ? now : job.SimTime;
+            // it was solved. A re-solve's plan keeps the time it was solved for.
+            flight.PlanStart = flight.Phase == Phase.Planning ? now : job.SimTime;
             flight.Phase = Phase.Gfold;
-            final |= first;
         }
         else if (final && flight.Plan is null)
         {

@@ -205,6 +205,16 @@ public class LandNowTests
         Assert.Equal(best!.Trajectory!.TimeOfFlight, flight.Plan!.TimeOfFlight, 6);
     }
 
+    [Fact]
+    public void LandNowGfold_CommittedFalling_FirstPlanStartsAtTheRestTheCraftHeldWhileItWasSolved()
+    {
+        // The hold brings the craft to rest: a plan that starts falling from there leaves it behind a free fall it cannot catch.
+        using var host = Hovering(1500, eastM: -130);
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), host.Vehicle.PositionCci, -3 * double3.Normalize(host.Vehicle.PositionCci));
+        var plan = GfoldPlanned(host, _ => { }).Plan!;
+        Assert.InRange(new double3(plan.Velocity[0], plan.Velocity[1], plan.Velocity[2]).Length(), 0, 1e-3);
+    }
+
     [Theory]
     // COMMAND SMOOTHING: where the first plan takes over from the hold, the throttle steps to the plan's at once, or eases over the time constant.
     [InlineData(0.0, 0.02, 1.0)]

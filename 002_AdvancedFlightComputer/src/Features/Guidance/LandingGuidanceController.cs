@@ -169,12 +169,13 @@ internal static class LandingGuidanceController
         var perf = vehicle.FlightComputer.ActiveEnginePerformanceMax;
         if (!(perf.Thrust > 0) || !(perf.ExhaustVelocity > 0)) throw new InvalidOperationException("NO LIT ENGINE");
         double fuel = FuelOf(vehicle);
-        double3 r = frame.ToEnu(vehicle.PositionCci), v = frame.VectorToEnu(vehicle.VelocityCci);
+        double3 r = frame.ToEnu(vehicle.PositionCci);
         bool hoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
         var parameters = new GfoldParams
         {
-            // G-FOLD's axes are (up, east, north); a craft that hovers is brought to rest at HOVER FROM over the site.
-            R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], Rf = [hoverFlies ? state.GfoldHoverHandoffAltM : 0, 0, 0], Vf = [0, 0, 0],
+            // G-FOLD's axes are (up, east, north). The craft holds zero speed while its first plan is solved, so
+            // that plan starts at rest; a craft that hovers is brought to rest at HOVER FROM over the site.
+            R0 = [r.Z, r.X, r.Y], V0 = [0, 0, 0], Rf = [hoverFlies ? state.GfoldHoverHandoffAltM : 0, 0, 0], Vf = [0, 0, 0],
             R1 = state.GfoldThrottleMin * perf.Thrust, R2 = state.GfoldThrottleMax * perf.Thrust,
             Alpha = 1 / (double)perf.ExhaustVelocity, WetMass = vehicle.TotalMass, FuelMass = fuel,
             AccelMax = state.LandingAccelLimitG > 0 ? state.LandingAccelLimitG * 9.80665 : double.PositiveInfinity,

@@ -187,6 +187,34 @@ public class LandNowTests
         Assert.NotNull(GfoldPlanned(host, s => s.GfoldSolveTimeLimitS = 1e-4).Plan);
     }
 
+    [Fact]
+    public void LandNowGfold_FirstPlanIsTheSearchsBest_HoweverOftenTheFramesAskForIt()
+    {
+        // Frames that ask for the plan as fast as they come (HostRun's wait:0) fly the time of flight the
+        // search ends on, as frames that ask late do, not the first candidate it offered on the way.
+        using var host = Hovering(1500, eastM: -130);
+        var state = VehicleAutopilotState.For(host.Vehicle);
+        (state.SiteLatDeg, state.SiteLonDeg, state.GfoldNodes) = (0, 0, 20);
+        Assert.True(GuidanceWindow.CommitMode(host.Vehicle, GuidanceModeId.GfoldHere, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = LandingGuidanceController.FlightOf(host.Vehicle)!;
+        using var search = new GfoldSolveJob(flight.Request! with { Options = flight.Request.Options with { SolveTimeLimitS = 0 } });
+        for (int i = 0; i < 20000 && flight.Phase == Phase.Planning; i++) { Fly(Dt); Thread.Sleep(1); }
+        GfoldSolveJob.Result? best;
+        bool final;
+        while (!search.TryTakeResult(out best, out final) || !final) Thread.Sleep(5);
+        Assert.Equal(best!.Trajectory!.TimeOfFlight, flight.Plan!.TimeOfFlight, 6);
+    }
+
+    [Fact]
+    public void LandNowGfold_CommittedFalling_FirstPlanStartsAtTheRestTheCraftHeldWhileItWasSolved()
+    {
+        // The hold brings the craft to rest: a plan that starts falling from there leaves it behind a free fall it cannot catch.
+        using var host = Hovering(1500, eastM: -130);
+        host.Vehicle.PlaceInFlight(Universe.GetElapsedTime(), host.Vehicle.PositionCci, -3 * double3.Normalize(host.Vehicle.PositionCci));
+        var plan = GfoldPlanned(host, _ => { }).Plan!;
+        Assert.InRange(new double3(plan.Velocity[0], plan.Velocity[1], plan.Velocity[2]).Length(), 0, 1e-3);
+    }
+
     [Theory]
     // COMMAND SMOOTHING: where the first plan takes over from the hold, the throttle steps to the plan's at once, or eases over the time constant.
     [InlineData(0.0, 0.02, 1.0)]

@@ -169,12 +169,13 @@ internal static class LandingGuidanceController
         var perf = vehicle.FlightComputer.ActiveEnginePerformanceMax;
         if (!(perf.Thrust > 0) || !(perf.ExhaustVelocity > 0)) throw new InvalidOperationException("NO LIT ENGINE");
         double fuel = FuelOf(vehicle);
-        double3 r = frame.ToEnu(vehicle.PositionCci), v = frame.VectorToEnu(vehicle.VelocityCci);
+        double3 r = frame.ToEnu(vehicle.PositionCci);
         bool hoverFlies = LandSolvers.HoverFlies(GuidanceWindow.ReadLandForm(vehicle, LandWay.FromHere).Descent);
         var parameters = new GfoldParams
         {
-            // G-FOLD's axes are (up, east, north); a craft that hovers is brought to rest at HOVER FROM over the site.
-            R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], Rf = [hoverFlies ? state.GfoldHoverHandoffAltM : 0, 0, 0], Vf = [0, 0, 0],
+            // G-FOLD's axes are (up, east, north). The craft holds zero speed while its first plan is solved, so
+            // that plan starts at rest; a craft that hovers is brought to rest at HOVER FROM over the site.
+            R0 = [r.Z, r.X, r.Y], V0 = [0, 0, 0], Rf = [hoverFlies ? state.GfoldHoverHandoffAltM : 0, 0, 0], Vf = [0, 0, 0],
             R1 = state.GfoldThrottleMin * perf.Thrust, R2 = state.GfoldThrottleMax * perf.Thrust,
             Alpha = 1 / (double)perf.ExhaustVelocity, WetMass = vehicle.TotalMass, FuelMass = fuel,
             AccelMax = state.LandingAccelLimitG > 0 ? state.LandingAccelLimitG * 9.80665 : double.PositiveInfinity,
@@ -358,18 +359,17 @@ internal static class LandingGuidanceController
     // Takes the solve's answer once it is ready; a job that fails leaves the vehicle holding with its reason noted.
     private static void Adopt(Flight flight, double3 r, double now)
     {
-        if (flight.Job is not { } job || !job.TryTakeResult(out var result, out bool final) || result is null) return;
+        // The first plan is the search's own answer, the time of flight it ends on (every re-solve keeps
+        // its arrival), not whichever candidate it had offered by the frame that asked.
+        if (flight.Job is not { } job || !job.TryTakeResult(out var result, out bool final) || result is null
+            || flight.Phase == Phase.Planning && !final) return;
         if (result.Status == GfoldSolveJob.Outcome.Ready && result.Trajectory is { IsUsable: true } plan)
         {
             flight.Plan = plan;
             // The vehicle held its place while the first plan was solved, so that plan starts now from where
-            // it was solved. The search's later answers, solved from that same state for other times of
-            // flight, no longer fit the craft that flies this one: the job ends here. A re-solve's plan
-            // keeps the time it was solved for.
-            bool first = flight.Phase == Phase.Planning;
-            flight.PlanStart = first ? now : job.SimTime;
+            // it was solved. A re-solve's plan keeps the time it was solved for.
+            flight.PlanStart = flight.Phase == Phase.Planning ? now : job.SimTime;
             flight.Phase = Phase.Gfold;
-            final |= first;
         }
         else if (final && flight.Plan is null)
         {

@@ -7,7 +7,7 @@
  * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
- * handed to a worker (solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
+ * handed to a worker (each worker's job planning from where the craft will be a second on, its plan flown from then, waited for if not back; solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
  * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds (each solve planning with the acceleration its model
@@ -47,6 +47,8 @@ internal static class SixDofTouchdownController
     private const double LastSecondsS = 3.0, LastSecondRamp = 1 - 8.0 / 27;
     // ESTIMATE UNMODELED ACCEL's low-pass time constant (s).
     private const double BiasTauS = 1.0;
+    // SOLVE ON WORKER THREAD: how far ahead of its start a worker's solve plans from, and its plan is flown from (s).
+    private const double LeadS = 1.0;
 
     internal sealed class Flight
     {
@@ -54,6 +56,8 @@ internal static class SixDofTouchdownController
         public LandingGuidanceController.GroundFrame Frame;
         public required Ksa6DofGuidance Guidance;
         public Task<Ksa6DofSolveResult>? Job;
+        /// <summary>When the job's plan is flown from: the tick that reaches it takes the job's answer, waiting for it if it is not back.</summary>
+        public double Due;
         public double NextSolve;
         public CutSupervisorState Cut;
         public bool Ended;
@@ -207,8 +211,8 @@ internal static class SixDofTouchdownController
             return;
         }
 
-        // A finished job's plan is adopted when it converged; the next one starts from the state then.
-        if (f.Job is { IsCompleted: true } job)
+        // A job's plan is adopted at its time when it converged; the next one starts from the state then.
+        if (f.Job is { } job && now >= f.Due)
         {
             f.Job = null;
             var result = job.Result;
@@ -236,11 +240,16 @@ internal static class SixDofTouchdownController
             || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true };
         // A plan with less left than the solver's shortest burn time is flown to its end, not re-solved: a re-solve stretched
         // it to that time (SigmaMin), and the craft, levelling off to fill it, hovered 10-65 m up and then dropped.
-        bool closing = !state.SixDofFixedTime && f.Guidance.Plan is { } flown && now - flown.SolveTime < flown.Duration
-            && flown.Duration - (now - flown.SolveTime) < f.Guidance.Config.SigmaMin;
+        // SOLVE ON WORKER THREAD: a solve plans from where the craft will be LeadS on, flown as it is meanwhile, and its plan is
+        // flown from then, whenever the worker is done (a first plan came back seconds stale, the burn having flown on).
+        double at = now + (state.SixDofThreaded ? LeadS : 0);
+        bool closing = !state.SixDofFixedTime && f.Guidance.Plan is { } flown && at - flown.SolveTime < flown.Duration
+            && flown.Duration - (at - flown.SolveTime) < f.Guidance.Config.SigmaMin;
         if (f.Job is null && !closing && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
+            double[] from = at > now ? Ahead(f, x, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust,
+                f.Phase != "TOUCHDOWN" && !flownOn, at - now) : x;
             // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's).
             if (state.SixDofBiasEnabled && source.Stepping is null)
             {
@@ -249,7 +258,7 @@ internal static class SixDofTouchdownController
                     source.Tracker, source.SigmaGuess, source.Plan, source.Seed);
             }
             // FIRST PLAN FROM G-FOLD: the first solve starts warm from a G-FOLD descent.
-            if (source.Plan is null && source.Stepping is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, x, now) is { } seed)
+            if (source.Plan is null && source.Stepping is null && state.SixDofGfoldSeed && GfoldSeed(vehicle, state, source, from, at) is { } seed)
                 f.Guidance = source = new Ksa6DofGuidance(source.Config, source.Craft, source.Tracker, source.SigmaGuess, seed);
             int samples = state.SixDofFixedTime ? Math.Max(1, (int)state.SixDofSigmaSamples) : 0;
             // SPREAD FIRST PLAN: the first plan of a craft held for it, solved in the tick, runs one iteration a step, ITERATION
@@ -260,13 +269,14 @@ internal static class SixDofTouchdownController
             // FEWER POINTS ON APPROACH: a re-solve spaces its points about POINT SPACING apart over what is left of the plan.
             if (kind == Ksa6DofJob.Update && state.SixDofNodeGates && state.SixDofNodeDtTarget > 0)
             {
-                int nodes = Math.Clamp((int)Math.Ceiling((source.Plan!.Duration - (now - source.Plan.SolveTime)) / state.SixDofNodeDtTarget) + 1,
+                int nodes = Math.Clamp((int)Math.Ceiling((source.Plan!.Duration - (at - source.Plan.SolveTime)) / state.SixDofNodeDtTarget) + 1,
                     5, Math.Max(5, (int)state.SixDofNodes));
                 if (nodes != source.Config.Nodes)
                     f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(nodes), source.Craft, source.Tracker, source.SigmaGuess, source.Plan);
             }
             // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
-            f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, x, now, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
+            f.Due = at;
+            f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, from, at, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
         if (f.Phase == "PLANNING" && flownOn) return;
@@ -366,6 +376,25 @@ internal static class SixDofTouchdownController
             us[k * nu + 2] = push.Length() * descent.Mass[k];
         }
         return new Ksa6DofPlan(xs, us, descent.TimeOfFlight, now, n);
+    }
+
+    // The state lead seconds on: a held craft's speed dies away at HoldKd; else the acceleration of the thrust flown now
+    // along the craft's axis (the model's, with the acceleration estimated) holds.
+    private static double[] Ahead(Flight f, double[] x, double thrustN, bool held, double lead)
+    {
+        var ahead = (double[])x.Clone();
+        Span<double> dx = stackalloc double[Dynamics6Dof.NX];
+        Dynamics6Dof.Eval(x, [0, 0, thrustN, 0, 0, 0, 0], f.Craft, dx);
+        double3 a = new double3(dx[3], dx[4], dx[5]) + f.Inputs.AccelBias;
+        double[] accel = [a.X, a.Y, a.Z];
+        double kept = Math.Exp(-HoldKd * lead);
+        for (int i = 0; i < 3; i++)
+        {
+            ahead[i] += held ? x[i + 3] * (1 - kept) / HoldKd : (x[i + 3] + accel[i] * lead / 2) * lead;
+            ahead[i + 3] = held ? x[i + 3] * kept : x[i + 3] + accel[i] * lead;
+        }
+        ahead[13] += dx[13] * lead;
+        return ahead;
     }
 
     // The solver's state from the measured one: the attitude is the shortest turn of up onto the thrust axis.

@@ -665,7 +665,7 @@ internal static class GuidanceSettingSpecs
     public static readonly BoolSpec SixDofNodeGates = new("SixDofNodeGates", "FEWER POINTS ON APPROACH", T, true,
         "Uses fewer points as the burn gets shorter.");
     public static readonly BoolSpec SixDofThreaded = new("SixDofThreaded", "SOLVE ON WORKER THREAD", T, true,
-        "Solves on a worker thread. A solve does not stop the simulation.");
+        "Solves on a worker thread, from where the craft will be a second on, its plan flown from then. A solve stops the simulation only if it is not back by then.");
     public static readonly BoolSpec ScvxClarabel = new("ScvxClarabel", "CLARABEL SOLVER", T, true,
         "Solves the 6-DOF and 3-DOF plans with Clarabel. Off solves them with SCS. One switch for every craft, the focused craft's; the same problem either way.");
     public static readonly BoolSpec SixDofSpreadCold = new("SixDofSpreadCold", "SPREAD FIRST PLAN", T, true,

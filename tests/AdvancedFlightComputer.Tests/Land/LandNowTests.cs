@@ -164,6 +164,23 @@ public class LandNowTests
     }
 
     [Fact]
+    public void LandNowGfold_ReSolvesFromWhereTheCraftWillBe_AndFliesThatPlanFromThenWhenTheWorkerIsLate()
+    {
+        // Frames that come faster than the worker solves (HostRun's wait:0) flew each re-solve from its start, the
+        // craft having flown on meanwhile; the tick that reaches the time it plans from takes it, waiting if need be.
+        using var host = Hovering(150, eastM: -60);
+        var flight = GfoldPlanned(host, s => s.GfoldIntervalS = 0);
+        Fly(Dt);
+        var job = flight.Job!;
+        Assert.InRange(job.SimTime - Universe.GetElapsedSeconds(), 0.2, 0.3);
+        for (int i = 0; i < 20 && flight.PlanStart < job.SimTime; i++) Fly(Dt);
+        Assert.Equal(job.SimTime, flight.PlanStart, 6);
+        // Its plan starts where the craft is then (a step, Dt, before now).
+        var plan = flight.Plan!;
+        Assert.InRange((Enu(host.Vehicle) - new double3(plan.Position[1], plan.Position[2], plan.Position[0])).Length(), 0, 0.5);
+    }
+
+    [Fact]
     public void LandNowGfold_SolvesNoMoreInItsPlansLastSeconds()
     {
         using var host = Hovering(150, eastM: -60);

@@ -157,6 +157,9 @@ internal sealed class GfoldSolveJob : IDisposable
         return result is not null;
     }
 
+    /// <summary>Waits for the worker's final result.</summary>
+    public void Wait() => _task.Wait();
+
     public void Dispose()
     {
         // Cancelling does not wait for the worker, so the task may still finish after disposal.

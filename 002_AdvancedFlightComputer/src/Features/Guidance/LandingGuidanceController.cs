@@ -9,11 +9,11 @@
  * PD term on the position and velocity errors (GfoldKp, GfoldKd) added to the planned thrust
  * acceleration (never pointed down, within G-FOLD's MAX TILT), the commands low-passed over
  * COMMAND SMOOTHING (GfoldSmoothTau), and published through PlannedTrajectories; G-FOLD solves
- * again from the state RE-SOLVE EVERY (GfoldIntervalS) after its last solve ended, for the same
- * arrival (one that finds no plan by then keeps the plan flown); the craft turns at the plan's
- * rate while it burns and, while it coasts, points where its next burn pushes. A craft that can
- * hover is planned to rest at HOVER FROM over the site and hands the descent to the hover at the
- * plan's end;
+ * again RE-SOLVE EVERY (GfoldIntervalS) after its last solve ended, for the same arrival, from
+ * where the craft will be LeadS on, that plan flown from then (one that finds no plan by then keeps
+ * the plan flown); the craft turns at the plan's rate while it burns and, while it coasts, points
+ * where its next burn pushes. A craft that can hover is planned to rest at HOVER FROM over the
+ * site and hands the descent to the hover at the plan's end;
  * one that cannot comes down at a slow sink rate after the plan's last node until it rests on the
  * ground; the mode then ends (DONE).
  * HOVER ("hover to touchdown"): stops the drift and sinks to the ground along its sink curve (TOUCHDOWN
@@ -102,6 +102,9 @@ internal static class LandingGuidanceController
     // G-FOLD solves no more in a plan's last seconds (s): a plan solved that near its end turns the thrust
     // faster than the stack turns, and the craft came to the hover still turning.
     private const double LastSolveS = 3;
+    // A re-solve plans from where the craft will be this long after it starts, and its plan is flown from then,
+    // whenever its worker is done (s).
+    private const double LeadS = 0.3;
     // Sink rate after the plan's last node, down to the ground (m/s).
     private const double SettleSinkMs = 1.0;
     // Hold gains of the plan's wait and the settle: a critically damped loop of about 2 s.
@@ -257,8 +260,8 @@ internal static class LandingGuidanceController
                 break;
             case Phase.Gfold:
                 Adopt(flight, r, now);
-                Resolve(vehicle, flight, state, now, r, v);
                 accel = Smooth(flight, state, Track(flight, state, now, r, v, g, out bool ended), now);
+                Resolve(vehicle, flight, state, now, r, v);
                 PublishPlan(vehicle, flight, now);
                 if (ended) { flight.Phase = flight.HoverFlies ? Phase.Hover : Phase.Settle; PlannedTrajectoryPublisher.Withdraw(vehicle); }
                 break;
@@ -361,6 +364,12 @@ internal static class LandingGuidanceController
     {
         // The first plan is the search's own answer, the time of flight it ends on (every re-solve keeps
         // its arrival), not whichever candidate it had offered by the frame that asked.
+        // A re-solve's plan is taken at the time it plans from, waited for if it is not back by then.
+        if (flight.Phase == Phase.Gfold && flight.Job is { } due)
+        {
+            if (now < due.SimTime) return;
+            due.Wait();
+        }
         if (flight.Job is not { } job || !job.TryTakeResult(out var result, out bool final) || result is null
             || flight.Phase == Phase.Planning && !final) return;
         if (result.Status == GfoldSolveJob.Outcome.Ready && result.Trajectory is { IsUsable: true } plan)
@@ -387,19 +396,23 @@ internal static class LandingGuidanceController
         return fuel;
     }
 
-    // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again from the state now
-    // (its mass and fuel too) for the plan's arrival, while more than the solve's shortest flight and LastSolveS are left.
+    // RE-SOLVE EVERY: GfoldIntervalS after the last solve ended, G-FOLD solves again (its mass and fuel now) for the
+    // plan's arrival from where the craft will be LeadS on, flying the plan meanwhile, while more
+    // than the solve's shortest flight and LastSolveS are left then.
     private static void Resolve(Vehicle vehicle, Flight flight, VehicleAutopilotState state, double now, double3 r, double3 v)
     {
         if (flight.Job is not null || flight.Request is not { } request || flight.Plan is not { } plan
             || now < flight.SolvedAt + Math.Max(state.GfoldIntervalS, 0)) return;
-        double arrival = flight.PlanStart + plan.TimeOfFlight;
-        if (arrival - now <= Math.Max(request.MinTime, LastSolveS)) return;
+        double arrival = flight.PlanStart + plan.TimeOfFlight, at = now + LeadS;
+        if (arrival - at <= Math.Max(request.MinTime, LastSolveS)) return;
         double fuel = FuelOf(vehicle);
+        var (fromR, fromV) = StateAt(plan, now - flight.PlanStart);
+        var (atR, atV) = StateAt(plan, at - flight.PlanStart);
+        (r, v) = (r + atR - fromR, v + atV - fromV);
         flight.Job = new GfoldSolveJob(request with
         {
             Parameters = request.Parameters with { R0 = [r.Z, r.X, r.Y], V0 = [v.Z, v.X, v.Y], WetMass = vehicle.TotalMass, FuelMass = fuel },
-            SimTime = now, RetainedArrival = arrival, RestSearch = true,
+            SimTime = at, RetainedArrival = arrival, RestSearch = true,
         });
     }
 
@@ -434,6 +447,15 @@ internal static class LandingGuidanceController
         flight.Coast = next > k ? Enu(plan.ThrustAccel, next) : double3.Zero;
         flight.Turn = next == k && axis.Length() > 0 ? double3.Normalize(axis) * Math.Atan2(axis.Length(), double3.Dot(from, to)) / dt : double3.Zero;
         return Upright(planA + (planR - r) * state.GfoldKp + (planV - v) * state.GfoldKd, state.GfoldPointingDeg);
+    }
+
+    // The plan's position and velocity t seconds into it, between its nodes (east-north-up).
+    private static (double3 R, double3 V) StateAt(GfoldTrajectory plan, double t)
+    {
+        double s = Math.Clamp(t / (plan.TimeOfFlight / (plan.Nodes - 1)), 0, plan.Nodes - 1);
+        int k = Math.Min((int)s, plan.Nodes - 2);
+        double f = s - k;
+        return (Enu(plan.Position, k) * (1 - f) + Enu(plan.Position, k + 1) * f, Enu(plan.Velocity, k) * (1 - f) + Enu(plan.Velocity, k + 1) * f);
     }
 
     // Node k of a G-FOLD (up, east, north) array as (east, north, up).

@@ -272,9 +272,10 @@ internal static class SixDofTouchdownController
         if (f.Phase == "PLANNING" && flownOn) return;
 
         double3 thrust, turn = double3.Zero;
+        bool planned = false;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out double3 rate, out _, out bool ended) && !ended)
         {
-            f.Ended = false;
+            (f.Ended, planned) = (false, true);
             thrust = direction * thrustN;
             turn = f.Frame.VectorFromEnu(rate - direction * double3.Dot(rate, direction));
             PlannedTrajectoryPublisher.ConfirmTouchdown(vehicle, f.Guidance.Plan!, now, f.Frame.Header(PlannedTrajectoryLayout.SourceTouchdown, f.Guidance.Plan!.SolveTime, body.MeanRadius));
@@ -292,7 +293,9 @@ internal static class SixDofTouchdownController
 
         double full = vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
         double wanted = thrust.Length();
-        double throttle = full > 0 ? Math.Clamp(wanted / full, 0, 1) : 0;
+        // The hold and the settle, as the landing controller's, throttle for the share of their thrust along the craft's axis
+        // now: while the craft turns onto it they push no more than that, and never away from the thrust wanted.
+        double throttle = full > 0 ? Math.Clamp((planned ? wanted : double3.Dot(thrust, axis)) / full, 0, 1) : 0;
         if (state.CutSupervisorOn && f.Phase == "TOUCHDOWN")
         {
             var settings = new CutSupervisorSettings(state.CutSupervisorSinkMs, state.CutSupervisorShortfallM,

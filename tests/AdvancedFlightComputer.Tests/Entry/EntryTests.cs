@@ -503,6 +503,39 @@ public class EntryTests
         Assert.InRange(flight.Last.Throttle, VehicleAutopilotState.For(vehicle).ThreeDofBurnCeiling - 0.05, 1);
     }
 
+    [Theory]
+    // 400 m/s at 20 km on an 80 deg path: lit at the ceiling's height (a few km) the burn's stop falls about 1.5 km east, where its
+    // tilt can still carry it onto a site 1 km east; a site 3 km west is out of its reach unless it is lit now.
+    [InlineData(1_000.0, false)]
+    [InlineData(-3_000.0, true)]
+    public void RetroBurn_LightsTheLandingBurnEarly_WhereItsTiltCouldNotCarryItsStopOntoTheSite(double siteM, bool lit)
+    {
+        using var host = Falling(20_000, 400, -80);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, siteM);
+        var flight = CommittedRetroBurn(vehicle);
+        Assert.Equal(lit, flight.Stage == EntryStage.Burn);
+    }
+
+    [Fact]
+    public void RetroBurn_LandingBurnLitEarly_CountsTheAirsDrag()
+    {
+        // 300 m/s straight down at 3 km, lit early: the law's braking to stop at the ground is 15 m/s² plus gravity, of which the air's drag already gives some.
+        using var host = Falling(3_000, 300, -90, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 0);
+        var flight = CommittedRetroBurn(vehicle);
+        flight.Stage = EntryStage.Burn;
+        flight.LitEarly = true;
+        FlyUntil(vehicle, () => flight.Last.Phase == "LANDING BURN", 1);
+        double h = vehicle.PositionCci.Length() - GameHost.Radius, v = vehicle.VelocityCci.Length();
+        double g = vehicle.Parent.Mu / vehicle.PositionCci.LengthSquared();
+        double dragFree = (v * v / (2 * h) + g) * vehicle.TotalMass / vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
+        Assert.InRange(flight.Last.Throttle, 0.05, dragFree - 0.05);
+    }
+
     [Fact]
     public void RetroBurn_LandingBurnTiltsTowardsTheSite_AtMostTrackMaxTilt()
     {

@@ -5,7 +5,8 @@
  * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis off the airflow by an angle of attack
  * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
- * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground; it then brakes
+ * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground (on a steep path sooner, once later would leave the site
+ * beyond its tilt's reach; the air's drag then counts in its braking); it then brakes
  * along the airflow, holding gravity, and throttles to stop at the ground, tilted (at most TRACK MAX TILT) to carry its stop onto the site, both through COMMAND SMOOTHING's low-pass (ThreeDofSmoothTau). With AT BURN LEFT (ThreeDofSixDofTimeS)
  * over zero, TOUCHDOWN is committed once that much burn is left and flies the rest once its first plan is ready (the burn flies on until then); while it
  * refuses, the burn goes on and asks again each second. Without air there is no plan: the
@@ -51,6 +52,8 @@ internal static class EntryGuidanceController
         public double SeenIntegral, SeenLast = double.NaN;
         /// <summary>The roll the glide holds: the body +Z axis's angle about the airflow from lift-up, + to the right (rad), as its first tick found it.</summary>
         public double RollRad = double.NaN;
+        /// <summary>The landing burn was lit above the ceiling's height, its stop otherwise out of its tilt's reach (OutOfReach).</summary>
+        public bool LitEarly;
     }
 
     private static readonly Dictionary<Vehicle, Flight> _flights = new();
@@ -168,7 +171,7 @@ internal static class EntryGuidanceController
         double brake = Math.Max(aMax - g * sinDown, 1e-3);
         double ignitionHeight = speed * speed * sinDown / (2 * brake);
 
-        if (f.Stage == EntryStage.Glide && full > 0 && height <= ignitionHeight)
+        if (f.Stage == EntryStage.Glide && full > 0 && (height <= ignitionHeight || (f.LitEarly = sinDown > 0.8 && OutOfReach(f, r, vAir, up, height, sinDown, g))))
             f.Stage = EntryStage.Burn;
 
         Command command;
@@ -197,10 +200,13 @@ internal static class EntryGuidanceController
             double3 miss = f.Site.Origin - (r + vAir * (burnLeft / 2));
             miss -= up * double3.Dot(miss, up);
             double3 push = miss * (6 / (burnLeft * burnLeft));
-            double most = wanted * Math.Tan(Math.Clamp(state.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
+            // Lit early, high in the air, the air's drag brakes along the airflow too: the engine gives only the rest.
+            double drag = Math.Min(f.LitEarly && f.Aero is { } aero ? 0.5 * atmosphere.Density(Math.Max(altitude, 0)) * speed * speed * aero.ReferenceArea / vehicle.TotalMass
+                * Across(vehicle, aero, vehicle.Attitude, vHat, -vHat) : 0, wanted - g * sinDown);
+            double most = (wanted - drag) * Math.Tan(Math.Clamp(state.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
             if (push.Length() > most) push *= most / push.Length();
             // Gravity is held whole, so that the path stays the straight line the stop above lies on (its part across the path bent it down, short of that stop).
-            double3 thrust = up * g - vHat * (wanted - g * sinDown) + push;
+            double3 thrust = up * g - vHat * (wanted - g * sinDown - drag) + push;
             double3 axis = double3.Normalize(thrust);
             wanted = thrust.Length();
             double throttle = full > 0 ? Math.Clamp(wanted * vehicle.TotalMass / full, 0, 1) : 0;
@@ -231,6 +237,20 @@ internal static class EntryGuidanceController
         }
         f.Last = command;
         LogRow(vehicle, f, now, altitude, speed, atmosphere);
+    }
+
+    // Whether the landing burn lit now could still carry its stop onto the site: the burn's law (below) from here, its push at
+    // most TRACK MAX TILT off its braking over the whole burn left. Past that the glide cannot wait for the ceiling's height
+    // (asked only on a path steeper than 53 deg, where the burn's straight line down the airflow holds).
+    private static bool OutOfReach(Flight f, double3 r, double3 vAir, double3 up, double height, double sinDown, double g)
+    {
+        double speed = vAir.Length();
+        double along = Math.Max(height, 1.0) / sinDown;
+        double burnLeft = 2 * along / Math.Max(speed, 1e-3);
+        double3 miss = f.Site.Origin - (r + vAir * (burnLeft / 2));
+        miss -= up * double3.Dot(miss, up);
+        double most = (speed * speed / (2 * along) + g * sinDown) * Math.Tan(Math.Clamp(f.State.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
+        return miss.Length() * 6 / (burnLeft * burnLeft) >= most;
     }
 
     // The engine-off glide: the thrust axis against the airflow, tilted by the angle of attack that

@@ -521,8 +521,8 @@ public class EntryTests
     [Fact]
     public void RetroBurn_LandingBurnLitEarly_CountsTheAirsDrag()
     {
-        // 300 m/s straight down at 3 km, lit early: the law's braking to stop at the ground is 15 m/s² plus gravity, of which the air's drag already gives some.
-        using var host = Falling(3_000, 300, -90, -double3.UnitX);
+        // 200 m/s straight down at 3 km, lit early: the law's braking to stop at the ground is 6.7 m/s² plus gravity, of which the air's drag already gives some.
+        using var host = Falling(3_000, 200, -90, -double3.UnitX);
         var vehicle = host.Vehicle;
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 0);

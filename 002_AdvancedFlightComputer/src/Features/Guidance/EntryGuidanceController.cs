@@ -191,15 +191,7 @@ internal static class EntryGuidanceController
         else
         {
             // Braking along the airflow, throttled to stop at the ground; once TOUCHDOWN is committed, until its plan is ready.
-            double along = Math.Max(height, 1.0) / sinDown;
-            double wanted = speed * speed / (2 * along) + g * sinDown;
-            // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft: the law's steady braking stops it in twice the path over the speed.
-            double burnLeft = 2 * along / Math.Max(speed, 1e-3);
-            // Steered onto the site: where the law stops the craft (half the burn left at its speed) misses the site by this across the ground;
-            // the push that carries that miss away over the burn left, at most TRACK MAX TILT off the airflow.
-            double3 miss = f.Site.Origin - (r + vAir * (burnLeft / 2));
-            miss -= up * double3.Dot(miss, up);
-            double3 push = miss * (6 / (burnLeft * burnLeft));
+            double3 push = BurnLaw(f, r, vAir, up, height, sinDown, g, out double wanted, out double burnLeft);
             // Lit early, high in the air, the air's drag brakes along the airflow too: the engine gives only the rest.
             double drag = Math.Min(f.LitEarly && f.Aero is { } aero ? 0.5 * atmosphere.Density(Math.Max(altitude, 0)) * speed * speed * aero.ReferenceArea / vehicle.TotalMass
                 * Across(vehicle, aero, vehicle.Attitude, vHat, -vHat) : 0, wanted - g * sinDown);
@@ -243,14 +235,24 @@ internal static class EntryGuidanceController
     // most TRACK MAX TILT off its braking over the whole burn left. Past that the glide cannot wait for the ceiling's height
     // (asked only on a path steeper than 53 deg, where the burn's straight line down the airflow holds).
     private static bool OutOfReach(Flight f, double3 r, double3 vAir, double3 up, double height, double sinDown, double g)
+        => BurnLaw(f, r, vAir, up, height, sinDown, g, out double wanted, out _).Length()
+            >= wanted * Math.Tan(Math.Clamp(f.State.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
+
+    // The landing burn's law from here: braking along the airflow, throttled to stop at the ground (wanted, m/s²), and the push
+    // across the ground that carries its stop onto the site.
+    private static double3 BurnLaw(Flight f, double3 r, double3 vAir, double3 up, double height, double sinDown, double g,
+        out double wanted, out double burnLeft)
     {
         double speed = vAir.Length();
         double along = Math.Max(height, 1.0) / sinDown;
-        double burnLeft = 2 * along / Math.Max(speed, 1e-3);
+        wanted = speed * speed / (2 * along) + g * sinDown;
+        // TOUCHDOWN takes the last AT BURN LEFT seconds of the burn once it accepts the craft: the law's steady braking stops it in twice the path over the speed.
+        burnLeft = 2 * along / Math.Max(speed, 1e-3);
+        // Steered onto the site: where the law stops the craft (half the burn left at its speed) misses the site by this across the ground;
+        // the push that carries that miss away over the burn left, at most TRACK MAX TILT off the airflow.
         double3 miss = f.Site.Origin - (r + vAir * (burnLeft / 2));
         miss -= up * double3.Dot(miss, up);
-        double most = (speed * speed / (2 * along) + g * sinDown) * Math.Tan(Math.Clamp(f.State.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
-        return miss.Length() * 6 / (burnLeft * burnLeft) >= most;
+        return miss * (6 / (burnLeft * burnLeft));
     }
 
     // The engine-off glide: the thrust axis against the airflow, tilted by the angle of attack that

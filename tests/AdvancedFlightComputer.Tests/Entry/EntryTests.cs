@@ -303,6 +303,28 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_Bellyflop_TakesItsFirstPlanByItsNextSolvesTime_WithFramesFasterThanTheSolves()
+    {
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        Site(host, 4_000);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        var bf = flight.Entry.Bellyflop;
+        // The sweep in, the first solve is queued.
+        Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Bellyflop, 60), flight.Entry.Status);
+
+        // Then frames stepped with no wall time between them: 60 frames are 3 s, past the next solve's time.
+        for (int frame = 0; frame < 60 && bf.Plan is null; frame++)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+            vehicle.Attitude = flight.Last.Attitude;
+        }
+        Assert.True(bf.Plan is not null, flight.Entry.Status);
+    }
+
+    [Fact]
     public void OrbitalEntry_Bellyflop_LetsTheCraftTurnOntoItsPlanFasterThanThePlanTurns()
     {
         using var host = Falling(15_000, 400, -30);

@@ -9,7 +9,8 @@
  * to the hand-over at HAND-OVER MACH, re-solved warm every RE-SOLVE EVERY on a Ksa3DofWorker, and
  * EntryTracker banks to hold the plan's drag, reversing the bank when the site leaves the reversal
  * band; the plan flown is published (PlannedTrajectoryPublisher) until the hand-over. From
- * BELLYFLOP FROM MACH bellyflop solves in the background (with FLIP AFTER ENTRY) and
+ * BELLYFLOP FROM MACH bellyflop solves in the background (with FLIP AFTER ENTRY), each answer taken by
+ * the next solve's time (waited for if not back), and
  * takes over at its first plan that reaches the site, or at the hand-over. Without the flip the
  * hand-over commits RETRO BURN; if it refuses, HOLD keeps the entry attitude (chutes armed where
  * the craft has them). BELLYFLOP: 001's BellyflopPlanner over the model KsaBellyflopSetup builds from
@@ -593,6 +594,9 @@ internal static partial class OrbitalEntryController
         var e = f.Entry;
         var bf = e.Bellyflop;
         var state = f.State;
+        // A solve's answer is taken by the time the next solve is due, waited for if it is not back, however fast the
+        // frames come.
+        if (now >= bf.NextSolveAt) bf.Worker?.Wait();
         string failed = bf.Worker?.TakeError(bf) ?? "";
         if (failed.Length > 0) { bf.Refusals++; bf.RefusedInRow++; bf.LastRefusal = "THE BELLYFLOP SOLVE FAILED"; }
         if (bf.Pending is { } result)

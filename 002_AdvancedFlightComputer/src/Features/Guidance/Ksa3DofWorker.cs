@@ -85,6 +85,9 @@ public sealed class Ksa3DofWorker : IDisposable
         get { lock (_gate) return _busy; }
     }
 
+    /// <summary>Blocks until the job in flight, if any, has ended.</summary>
+    public void Wait() => SpinWait.SpinUntil(() => !Busy);
+
     /// <summary>
     /// Wall-clock time the last job spent waiting to start, in milliseconds.
     /// <c>NaN</c> until a job has run.

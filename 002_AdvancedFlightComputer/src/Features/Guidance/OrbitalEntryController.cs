@@ -593,6 +593,9 @@ internal static partial class OrbitalEntryController
         var e = f.Entry;
         var bf = e.Bellyflop;
         var state = f.State;
+        // A solve's answer is taken by the time the next solve is due, waited for if it is not back: taken whenever the
+        // worker was done, with frames outpacing the solves, the craft flew seconds on an old plan or none.
+        if (now >= bf.NextSolveAt) bf.Worker?.Wait();
         string failed = bf.Worker?.TakeError(bf) ?? "";
         if (failed.Length > 0) { bf.Refusals++; bf.RefusedInRow++; bf.LastRefusal = "THE BELLYFLOP SOLVE FAILED"; }
         if (bf.Pending is { } result)

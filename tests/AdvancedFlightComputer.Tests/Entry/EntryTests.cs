@@ -296,6 +296,8 @@ public class EntryTests
         Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
         // Meanwhile TOUCHDOWN plans without the belly's drag, which the flip sheds, as an acceleration its model lacks.
         var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
+        // Its first plan starts from a steady braking's burn time from the bellyflop's height, past the solver's own 25 s.
+        Assert.InRange(touchdown.Guidance.SigmaGuess, 25.5, double.PositiveInfinity);
         int ticks = 0;
         FlyUntil(vehicle, () => ++ticks >= 3 || !SixDofTouchdownController.AwaitsFirstPlan(VehicleAutopilotState.For(vehicle)), 5);
         Assert.Equal(3, ticks);

@@ -2,7 +2,7 @@
  * The 6-DoF TOUCHDOWN controller (SixDofHere without a catch point; a set catch point is the
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
- * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), glide slope and
+ * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN or a bellyflop that hands over), the longest burn (at least the guess), glide slope and
  * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
  * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
@@ -116,10 +116,22 @@ internal static class SixDofTouchdownController
         double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
         var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
             .Where(t => t.Item2 > 0).ToArray();
+        // A bellyflop that hands its fall over, unpowered kilometres up, leaves a steady braking's burn from there (twice the
+        // height over the sink): the first plan starts from that burn time where it is the longer.
+        double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
+        if (OrbitalEntryController.FlightOf(vehicle) is { Entry.Phase: GuidanceWindow.OrbitalEntryPhase.Bellyflop } && sink > 0)
+            sigma = Math.Max(sigma, 2 * r.Z / sink);
+        // The plans' burn may last as long as that first guess: held at the solver's own 25 s, a first plan from a bellyflop's
+        // 3 km, longer to fall, could land in time only by thrusting down, and the solves ran out of iterations.
+        double longest = Math.Max(Solver.SigmaMax, sigma);
+        // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (the same): the first plan starts
+        // from that burn time where it is the longer, within the longest (25 s plans carry the burn handed over).
+        if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
         // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
         Scvx6DofConfig ConfigOf(int nodes) => new()
         {
             Nodes = nodes, Tmax = perf.Thrust,
+            SigmaMax = longest,
             // PLAN MIN THROTTLE MARGIN: the plan's floor lies that far above the engine's, for the tracker's feedback.
             ThrottleFloor = Math.Min((state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor) + state.LandingPlanFloorMargin, 1),
             TiltMaxDeg = state.SixDofTiltDeg,
@@ -155,9 +167,6 @@ internal static class SixDofTouchdownController
             Aero = air, SiteAltitudeM = frame.Origin.Length() - body.MeanRadius,
         };
         var tracker = new Tracker6Dof { Kp = state.SixDofTrackKp, Kd = state.SixDofTrackKd };
-        // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (twice the height over the sink): the first plan starts from that burn time where it is the longer.
-        double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
-        if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, sigma),

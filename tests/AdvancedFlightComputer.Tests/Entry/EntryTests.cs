@@ -296,12 +296,30 @@ public class EntryTests
         Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
         // Meanwhile TOUCHDOWN plans without the belly's drag, which the flip sheds, as an acceleration its model lacks.
         var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
-        // Its first plan starts from a steady braking's burn time from the bellyflop's height, past the solver's own 25 s.
-        Assert.InRange(touchdown.Guidance.SigmaGuess, 25.5, double.PositiveInfinity);
         int ticks = 0;
         FlyUntil(vehicle, () => ++ticks >= 3 || !SixDofTouchdownController.AwaitsFirstPlan(VehicleAutopilotState.For(vehicle)), 5);
         Assert.Equal(3, ticks);
         Assert.Equal(double3.Zero, touchdown.Inputs.AccelBias);
+    }
+
+    [Fact]
+    public void OrbitalEntry_BellyflopFliesOn_PastTouchdownPlansThrustingBelowTheHorizon()
+    {
+        // TOUCHDOWN on standby 3.3 km up, falling at 62 m/s: its plans, 25 s at most, reach the ground only by thrusting down.
+        using var host = Falling(3_300, 62, -85);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 300);
+        var state = VehicleAutopilotState.For(vehicle);
+        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes, state.SixDofThreaded) = (300, 10, false);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle)?.Log.Any(l => l.Result.Ok) == true, 60));
+
+        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
+        Assert.Equal("PLANNING", touchdown.Phase);
+        Assert.Equal("NO TOUCHDOWN PLAN: IGNITION NOT YET DUE", touchdown.Note);
+        Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
     }
 
     [Fact]

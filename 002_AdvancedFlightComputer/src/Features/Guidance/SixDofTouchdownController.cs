@@ -2,7 +2,7 @@
  * The 6-DoF TOUCHDOWN controller (SixDofHere without a catch point; a set catch point is the
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
- * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN or a bellyflop that hands over), the longest burn (at least the guess), glide slope and
+ * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), the longest burn (at least the guess), glide slope and
  * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
  * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
@@ -116,16 +116,11 @@ internal static class SixDofTouchdownController
         double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
         var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
             .Where(t => t.Item2 > 0).ToArray();
-        // A bellyflop that hands its fall over, unpowered kilometres up, leaves a steady braking's burn from there (twice the
-        // height over the sink): the first plan starts from that burn time where it is the longer.
+        // The plans' burn may last as long as FIRST BURN TIME GUESS (it was held at the solver's own 25 s whatever the guess).
         double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
-        if (OrbitalEntryController.FlightOf(vehicle) is { Entry.Phase: GuidanceWindow.OrbitalEntryPhase.Bellyflop } && sink > 0)
-            sigma = Math.Max(sigma, 2 * r.Z / sink);
-        // The plans' burn may last as long as that first guess: held at the solver's own 25 s, a first plan from a bellyflop's
-        // 3 km, longer to fall, could land in time only by thrusting down, and the solves ran out of iterations.
         double longest = Math.Max(Solver.SigmaMax, sigma);
-        // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (the same): the first plan starts
-        // from that burn time where it is the longer, within the longest (25 s plans carry the burn handed over).
+        // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (twice the height over the sink):
+        // the first plan starts from that burn time where it is the longer, within the longest (25 s plans carry the burn handed over).
         if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
         // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
         Scvx6DofConfig ConfigOf(int nodes) => new()
@@ -226,7 +221,13 @@ internal static class SixDofTouchdownController
             f.Job = null;
             var result = job.Result;
             bool spreading = result.Produced?.Stepping is not null;
-            if (result.Ok && result.Produced is { } produced && result.Matches(result.Job, f.Guidance))
+            // Behind a bellyflop a plan that thrusts below the horizon anywhere, to fall faster than the craft falls, is not taken:
+            // its ignition is not yet due, and the bellyflop flies on while the next solve starts afresh (taken, TOUCHDOWN flew
+            // the craft from 3.4 km thrusting down at 180-214 kN, and the flip doubled its speed).
+            bool early = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true } && result.Produced?.Plan is { } p
+                && Enumerable.Range(0, p.Nodes).Select(k => p.X.AsSpan(k * Dynamics6Dof.NX + 6, 4).ToArray())
+                    .Any(q => q[0] * q[0] + q[3] * q[3] < q[1] * q[1] + q[2] * q[2]);
+            if (result.Ok && !early && result.Produced is { } produced && result.Matches(result.Job, f.Guidance))
             {
                 f.Guidance = produced;
                 f.Phase = "TOUCHDOWN";
@@ -236,10 +237,10 @@ internal static class SixDofTouchdownController
             {
                 // A solve that did not converge is no plan; where it got to is the next solve's start.
                 // The head's row holds the solver's status (the words before the reason's first colon).
-                if (result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
+                if (!early && result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
                 // A first plan spread over frames goes on from where its step got to.
                 if (!spreading)
-                    f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
+                    f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "IgnitionNotYetDue").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
             }
             f.Log.Add((now, result));
             f.NextSolve = now + Math.Max(spreading ? state.SixDofColdIntervalS : state.SixDofReplanSec, 0);

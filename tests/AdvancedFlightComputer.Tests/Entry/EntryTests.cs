@@ -325,6 +325,26 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_BellyflopFliesOn_PastTouchdownPlansThrustingBelowTheHorizon()
+    {
+        // TOUCHDOWN on standby 3.3 km up, falling at 62 m/s: its plans, 25 s at most, reach the ground only by thrusting down.
+        using var host = Falling(3_300, 62, -85);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 300);
+        var state = VehicleAutopilotState.For(vehicle);
+        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes, state.SixDofThreaded) = (300, 10, false);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        var flight = OrbitalEntryController.FlightOf(vehicle)!;
+        Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle)?.Log.Any(l => l.Result.Ok) == true, 60));
+
+        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
+        Assert.Equal("PLANNING", touchdown.Phase);
+        Assert.Equal("NO TOUCHDOWN PLAN: IGNITION NOT YET DUE", touchdown.Note);
+        Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
+    }
+
+    [Fact]
     public void OrbitalEntry_Bellyflop_LetsTheCraftTurnOntoItsPlanFasterThanThePlanTurns()
     {
         using var host = Falling(15_000, 400, -30);

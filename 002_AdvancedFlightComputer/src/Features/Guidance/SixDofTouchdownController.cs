@@ -4,7 +4,7 @@
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), the longest burn (at least the guess), glide slope and
  * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
- * the plan's throttle margin, PLAN RCS AND FLAPS' share of the jets' torque) and the lit engines,
+ * the plan's throttle margin) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (each worker's job planning from where the craft will be a second on, its plan flown from then, waited for if not back; solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
@@ -27,7 +27,6 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
-using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Gfold;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
@@ -50,9 +49,6 @@ internal static class SixDofTouchdownController
     private const double BiasTauS = 1.0;
     // SOLVE ON WORKER THREAD: how far ahead of its start a worker's solve plans from, and its plan is flown from (s).
     private const double LeadS = 1.0;
-    // PLAN RCS AND FLAPS: the price of the jets' torque over the share the plan may use, squared, a point (against the fuel term,
-    // the final mass over the craft's): the share held at one point costs a hundredth of the craft.
-    private const double RcsPrice = 0.01;
 
     internal sealed class Flight
     {
@@ -120,11 +116,6 @@ internal static class SixDofTouchdownController
         double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
         var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
             .Where(t => t.Item2 > 0).ToArray();
-        // PLAN RCS AND FLAPS: the plan's share of the jets' most torque either way about plan body x, y and z (the craft's +Y, +Z
-        // and +X), each newton metre priced on that share, so the plan turns on the jets where they help and a lower share plans more gently.
-        var jets = new RcsTorqueAllocator.AxisAuthority[6];
-        KsaRcsTorqueControl.TryCharacterise(vehicle, double3.UnitY, double3.UnitZ, double3.UnitX, jets);
-        double[] Share(int from) => [.. new[] { from, from + 2, from + 4 }.Select(i => jets[i].MaxTorqueNm * state.SixDofSurfaceShare)];
         // The plans' burn may last as long as FIRST BURN TIME GUESS (it was held at the solver's own 25 s whatever the guess).
         double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
         double longest = Math.Max(Solver.SigmaMax, sigma);
@@ -149,7 +140,6 @@ internal static class SixDofTouchdownController
             WDu = Solver.WDu * (state.SixDofControlSmooth / GuidanceSettingSpecs.SixDofControlSmooth.Default),
             ProximalWeight = state.SixDofProximal,
             SideSpeedPerM = state.SixDofSideSpeedPerM,
-            RcsMaxPosNm = Share(0), RcsMaxNegNm = Share(1), RcsWeight = RcsPrice,
             // LAST SECONDS SMOOTH prices tilt and turning over the last 3 s, ramping in, at 1 so that two degrees or
             // 4 deg/s held through the last second (0.70 s of the squared ramp) cost a metre at the miss price scale.
             TerminalPhaseS = state.SixDofLastSecondsSmooth > 0 ? LastSecondsS : 0,

@@ -240,7 +240,7 @@ internal static class SixDofTouchdownController
                 if (!early && result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
                 // A first plan spread over frames goes on from where its step got to.
                 if (!spreading)
-                    f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((result.Error ?? "IgnitionNotYetDue").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
+                    f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((early ? "IgnitionNotYetDue" : result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
             }
             f.Log.Add((now, result));
             f.NextSolve = now + Math.Max(spreading ? state.SixDofColdIntervalS : state.SixDofReplanSec, 0);

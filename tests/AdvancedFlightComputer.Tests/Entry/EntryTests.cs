@@ -325,23 +325,31 @@ public class EntryTests
     }
 
     [Fact]
-    public void OrbitalEntry_BellyflopFliesOn_PastTouchdownPlansThrustingBelowTheHorizon()
+    public void OrbitalEntry_TouchdownBehindTheBellyflop_CoastsToItsBurn_AndTakesTheCraft5sBeforeItsIgnition()
     {
-        // TOUCHDOWN on standby 3.3 km up, falling at 62 m/s: its plans, 25 s at most, reach the ground only by thrusting down.
+        // TOUCHDOWN on standby 3.3 km up, falling at 62 m/s: with 25 s of burn at most it reaches the ground only by thrusting
+        // down, or by coasting first.
         using var host = Falling(3_300, 62, -85);
         var vehicle = host.Vehicle;
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 300);
         var state = VehicleAutopilotState.For(vehicle);
-        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes, state.SixDofThreaded) = (300, 10, false);
+        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes, state.SixDofThreaded, state.SixDofReplanSec) = (300, 10, false, 1);
         Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         var flight = OrbitalEntryController.FlightOf(vehicle)!;
-        Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle)?.Log.Any(l => l.Result.Ok) == true, 60));
+        var bf = flight.Entry.Bellyflop;
+        Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle)?.Guidance.Plan is not null, 60));
 
-        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
-        Assert.Equal("PLANNING", touchdown.Phase);
-        Assert.Equal("NO TOUCHDOWN PLAN: IGNITION NOT YET DUE", touchdown.Note);
-        Assert.Same(flight, OrbitalEntryController.FlightOf(vehicle));
+        var plan = SixDofTouchdownController.FlightOf(vehicle)!.Guidance.Plan!;
+        Assert.True(plan.Coast > 0, $"{plan.Coast}");
+        Assert.Equal(plan.IgnitionTime - 5, bf.StandbyReadyAt);
+        // The bellyflop flies on until 5 s before the ignition of TOUCHDOWN's latest plan.
+        double ready = bf.StandbyReadyAt, taken = Universe.GetElapsedSeconds();
+        Assert.True(FlyUntil(vehicle, () => OrbitalEntryController.FlightOf(vehicle) is null || !double.IsFinite(ready = bf.StandbyReadyAt), 60));
+        Assert.InRange(Universe.GetElapsedSeconds(), Math.Max(ready, taken + 1), ready + 2 * Dt);
+        // TOUCHDOWN flies the rest of the coast engine off.
+        FlyUntil(vehicle, () => true, 5);
+        Assert.Equal(0f, vehicle.Throttle);
     }
 
     [Fact]

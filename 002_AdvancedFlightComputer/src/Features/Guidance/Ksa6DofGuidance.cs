@@ -76,10 +76,11 @@ public sealed class Ksa6DofGuidance
                 xf[6] = 1;
                 var from = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan
                     : Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed : null;
-                double sigma = SigmaGuess;
+                double sigma = SigmaGuess, coast = 0;
                 double[]? xWarm = null, uWarm = null;
-                if (from is not null) Ahead(from, Config.Nodes, x0, now, out sigma, out xWarm, out uWarm);
-                result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm, job == Ksa6DofJob.StepCold ? 1 : int.MaxValue);
+                if (from is not null) Ahead(from, Config, x0, now, out sigma, out coast, out xWarm, out uWarm);
+                else if (Config.HasCoast) (coast, sigma) = Fall(x0);
+                result = solver.Solve(x0, xf, sigma, coast, xWarm, uWarm, job == Ksa6DofJob.StepCold ? 1 : int.MaxValue);
             }
             if (job == Ksa6DofJob.StepCold && result.Status == ScvxStatus.IterationLimit && result.Iterations < new Scvx6DofSolver.Options().MaxIterations)
             {
@@ -90,9 +91,9 @@ public sealed class Ksa6DofGuidance
             if (result.Status != ScvxStatus.Converged)
                 return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false,
                     result.X.All(double.IsFinite) && result.U.All(double.IsFinite) && result.Sigma > 0
-                        ? new Ksa6DofGuidance(Config, Craft, Tracker, SigmaGuess, Plan, new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes))
+                        ? new Ksa6DofGuidance(Config, Craft, Tracker, SigmaGuess, Plan, new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes, result.CoastSigma, Config.CoastIntervals))
                         : null);
-            var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes)
+            var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes, result.CoastSigma, Config.CoastIntervals)
             {
                 WholeDefect = result.Gate,
                 IntervalDefects = result.IntervalDefects,
@@ -109,22 +110,32 @@ public sealed class Ksa6DofGuidance
         }
     }
 
-    // What is left of the plan at now, over n nodes, shifted onto the measured state x0 with its end kept.
-    private static void Ahead(Ksa6DofPlan plan, int n, double[] x0, double now, out double sigma, out double[] x, out double[] u)
+    // A cold plan's coast and burn: engine off until a steady burn at two thirds of the thrust stops the craft at the ground.
+    private (double Coast, double Burn) Fall(double[] x0)
+    {
+        double g = -Craft.Gz, a = 2.0 / 3 * Config.Tmax / x0[13] - g, v = -x0[5];
+        double ignition = Math.Sqrt(Math.Max(v * v + 2 * g * x0[2], 0) * a / (a + g));
+        return (Math.Max(ignition - v, 0) / g, ignition / a);
+    }
+
+    // What is left of the plan at now, over the config's nodes (its coast's first), shifted onto the measured state x0 with its end kept.
+    private static void Ahead(Ksa6DofPlan plan, Scvx6DofConfig config, double[] x0, double now, out double sigma, out double coast,
+        out double[] x, out double[] u)
     {
         double gone = Math.Max(now - plan.SolveTime, 0);
-        int nu = plan.NU;
-        sigma = plan.Duration - gone;
+        int nu = plan.NU, n = config.Nodes, ci = config.CoastIntervals;
+        coast = ci > 0 ? Math.Max(plan.Coast - gone, 0) : 0;
+        sigma = plan.Duration - gone - coast;
         x = new double[n * NX];
         u = new double[n * nu];
         for (int k = 0; k < n; k++)
         {
-            var (i, f) = plan.Locate(gone + sigma * k / (n - 1));
+            var (i, f) = plan.Locate(gone + Scvx6DofSolver.NodeTime(k, n, ci, sigma, coast), k >= ci);
             int i1 = Math.Min(i + 1, plan.Nodes - 1);
             for (int j = 0; j < NX; j++) x[k * NX + j] = plan.X[i * NX + j] * (1 - f) + plan.X[i1 * NX + j] * f;
             for (int j = 0; j < nu; j++) u[k * nu + j] = plan.U[i * nu + j] * (1 - f) + plan.U[i1 * nu + j] * f;
         }
-        ColdReferenceShift.Apply(x, n, sigma, x0, 0, 0, keepEnd: true);
+        ColdReferenceShift.Apply(x, n, sigma, x0, ci, coast, keepEnd: true);
     }
 
     /// <summary>
@@ -147,14 +158,15 @@ public sealed class Ksa6DofGuidance
         var (k, f) = plan.Locate(Math.Min(t, plan.Duration));
         int k1 = Math.Min(k + 1, plan.Nodes - 1), nu = plan.NU;
         double Lerp(double[] values, int stride, int i) => values[k * stride + i] * (1 - f) + values[k1 * stride + i] * f;
-        var body = new double3(Lerp(plan.U, nu, 0), Lerp(plan.U, nu, 1), Lerp(plan.U, nu, 2));
+        // The engine is off through the plan's coast.
+        var body = plan.InCoast(t) ? double3.Zero : new double3(Lerp(plan.U, nu, 0), Lerp(plan.U, nu, 1), Lerp(plan.U, nu, 2));
         double planned = body.Length();
         double qw = Lerp(plan.X, NX, 6), qx = Lerp(plan.X, NX, 7), qy = Lerp(plan.X, NX, 8), qz = Lerp(plan.X, NX, 9);
         double norm = Math.Sqrt(qw * qw + qx * qx + qy * qy + qz * qz);
         var q = norm > 0 ? new doubleQuat(qx / norm, qy / norm, qz / norm, qw / norm) : doubleQuat.Identity;
         direction = double3.UnitZ.Transform(q);
         rate = new double3(Lerp(plan.X, NX, 10), Lerp(plan.X, NX, 11), Lerp(plan.X, NX, 12)).Transform(q);
-        thrustN = track ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
+        thrustN = track && !plan.InCoast(t) ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
         return true;
     }
 }

@@ -688,9 +688,9 @@ internal static partial class OrbitalEntryController
     {
         var e = f.Entry;
         var bf = e.Bellyflop;
-        if (bf.TouchdownStandby && !SixDofTouchdownController.AwaitsFirstPlan(f.State))
+        if (bf.TouchdownStandby && !SixDofTouchdownController.AwaitsFirstPlan(f.State) && now >= bf.StandbyReadyAt)
         {
-            // TOUCHDOWN's first plan is ready: it flies the craft from here.
+            // TOUCHDOWN's plan is 5 s from its ignition: it flies the craft from here.
             HandOver(vehicle, f);
             return false;
         }

@@ -8,7 +8,7 @@
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (each worker's job planning from where the craft will be a second on, its plan flown from then, waited for if not back; solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
- * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile); TOUCHDOWN flies the plan: the
+ * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile; behind a bellyflop the plans coast engine off to their burn, and the bellyflop flies on until 5 s before the ignition); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds (each solve planning with the acceleration its model
  * lacks, measured less modelled, with ESTIMATE UNMODELED ACCEL), its plan adopted when it
@@ -122,10 +122,12 @@ internal static class SixDofTouchdownController
         // A RETRO BURN that hands its landing burn over leaves the burn left of its throttle law (twice the height over the sink):
         // the first plan starts from that burn time where it is the longer, within the longest (25 s plans carry the burn handed over).
         if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
+        // Behind a bellyflop the plans coast, engine off, to their burn: the bellyflop flies on until shortly before its ignition.
+        bool coast = OrbitalEntryController.FlightOf(vehicle) is { Entry.Phase: GuidanceWindow.OrbitalEntryPhase.Bellyflop };
         // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
         Scvx6DofConfig ConfigOf(int nodes) => new()
         {
-            Nodes = nodes, Tmax = perf.Thrust,
+            Nodes = nodes, Tmax = perf.Thrust, CoastIntervals = coast ? 2 : 0,
             SigmaMax = longest,
             // PLAN MIN THROTTLE MARGIN: the plan's floor lies that far above the engine's, for the tracker's feedback.
             ThrottleFloor = Math.Min((state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor) + state.LandingPlanFloorMargin, 1),
@@ -193,8 +195,9 @@ internal static class SixDofTouchdownController
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
-        // the thrust flown along the craft's axis), low-passed; none while a bellyflop flies on, its belly's drag shed at the flip.
-        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0
+        // the thrust flown along the craft's axis), low-passed; none while a bellyflop flies on nor through the plan's coast, the belly's
+        // drag shed at the flip.
+        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0 && f.Guidance.Plan?.InCoast(now - f.Guidance.Plan.SolveTime) != true
             && OrbitalEntryController.FlightOf(vehicle) is not { Entry.Bellyflop.TouchdownStandby: true })
         {
             Span<double> dx = stackalloc double[Dynamics6Dof.NX];
@@ -221,17 +224,20 @@ internal static class SixDofTouchdownController
             f.Job = null;
             var result = job.Result;
             bool spreading = result.Produced?.Stepping is not null;
-            // Behind a bellyflop a plan that thrusts below the horizon anywhere, to fall faster than the craft falls, is not taken:
-            // its ignition is not yet due, and the bellyflop flies on while the next solve starts afresh (taken, TOUCHDOWN flew
-            // the craft from 3.4 km thrusting down at 180-214 kN, and the flip doubled its speed).
+            // Behind a bellyflop a plan that thrusts below the horizon anywhere past its ignition (where it still points as the craft
+            // does at the solve), to fall faster than the craft falls, is not taken: its ignition is not yet due, and the bellyflop flies on
+            // while the next solve starts afresh (taken, TOUCHDOWN flew the craft from 3.4 km thrusting down at 180-214 kN, and the flip
+            // doubled its speed).
             bool early = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true } && result.Produced?.Plan is { } p
-                && Enumerable.Range(0, p.Nodes).Select(k => p.X.AsSpan(k * Dynamics6Dof.NX + 6, 4).ToArray())
+                && Enumerable.Range(p.CoastIntervals + 1, p.Nodes - p.CoastIntervals - 1).Select(k => p.X.AsSpan(k * Dynamics6Dof.NX + 6, 4).ToArray())
                     .Any(q => q[0] * q[0] + q[3] * q[3] < q[1] * q[1] + q[2] * q[2]);
             if (result.Ok && !early && result.Produced is { } produced && result.Matches(result.Job, f.Guidance))
             {
                 f.Guidance = produced;
                 f.Phase = "TOUCHDOWN";
                 f.Note = "";
+                // The bellyflop hands the craft over 5 s before the plan's ignition.
+                if (OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop: { TouchdownStandby: true } bf }) bf.StandbyReadyAt = produced.Plan!.IgnitionTime - 5;
             }
             else
             {
@@ -245,9 +251,9 @@ internal static class SixDofTouchdownController
             f.Log.Add((now, result));
             f.NextSolve = now + Math.Max(spreading ? state.SixDofColdIntervalS : state.SixDofReplanSec, 0);
         }
-        // A retro burn or a bellyflop that handed the craft over flies on until the first plan is ready.
-        bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true }
-            || OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true };
+        // A retro burn that handed the craft over flies on until the first plan is ready, a bellyflop until 5 s before a plan's ignition.
+        bool bellyflop = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true };
+        bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true } || bellyflop;
         // A plan with less left than the solver's shortest burn time is flown to its end, not re-solved: a re-solve stretched
         // it to that time (SigmaMin), and the craft, levelling off to fill it, hovered 10-65 m up and then dropped.
         // SOLVE ON WORKER THREAD: a solve plans from where the craft will be LeadS on, flown as it is meanwhile, and its plan is
@@ -289,15 +295,16 @@ internal static class SixDofTouchdownController
             f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, from, at, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
-        if (f.Phase == "PLANNING" && flownOn) return;
+        if (f.Phase == "PLANNING" && flownOn || bellyflop) return;
 
-        double3 thrust, turn = double3.Zero;
+        double3 thrust, turn = double3.Zero, along = double3.UnitZ;
         bool planned = false;
         if (f.Phase == "TOUCHDOWN" && f.Guidance.Command(now, x, state.SixDofTrack, out double thrustN, out double3 direction, out double3 rate, out _, out bool ended) && !ended)
         {
             (f.Ended, planned) = (false, true);
             thrust = direction * thrustN;
             turn = f.Frame.VectorFromEnu(rate - direction * double3.Dot(rate, direction));
+            along = direction;
             PlannedTrajectoryPublisher.ConfirmTouchdown(vehicle, f.Guidance.Plan!, now, f.Frame.Header(PlannedTrajectoryLayout.SourceTouchdown, f.Guidance.Plan!.SolveTime, body.MeanRadius));
         }
         else if (f.Phase == "TOUCHDOWN")
@@ -323,7 +330,8 @@ internal static class SixDofTouchdownController
             var action = CutSupervisor.Step(ref f.Cut, settings, r.Z, v.Z, dt, throttle > 0, vehicle.Situation != VehicleSituation.Flying, f.Ended);
             if (action is CutSupervisorAction.Cut or CutSupervisorAction.HoldOff) throttle = 0;
         }
-        double3 directionCci = f.Frame.VectorFromEnu(wanted > 0 ? thrust / wanted : new double3(0, 0, 1));
+        // With no thrust the craft points along the plan's thrust axis (through its coast, as the bellyflop left it); up without a plan.
+        double3 directionCci = f.Frame.VectorFromEnu(wanted > 0 ? thrust / wanted : along);
         var attitude = Vehicle.PointingAlong(directionCci);
         vehicle.Throttle = (float)throttle;
         AttitudeController.Steer(vehicle, attitude, turn, AttitudeController.Settings.Default with

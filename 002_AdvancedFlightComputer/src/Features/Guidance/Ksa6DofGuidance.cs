@@ -3,7 +3,7 @@
  * 6-DoF solve job is started from and the guidance it produces (Ksa6DofSolveResult).
  * A driver is immutable: it holds the solver's config, the craft's model, the tracker and the plan
  * it flies (none before the first solve). Solve runs one job from it (InitCold from the cold seed,
- * Update warm from what is left of its own plan, moved onto the measured state, StepCold one iteration of a cold
+ * Update warm from what is left of its own plan (or of the last failed solve's), moved onto the measured state, StepCold one iteration of a cold
  * solve from where the last step got to) and answers with a new driver holding the new plan. Command reads
  * the plan at a time: the planned thrust, corrected by Tracker6Dof against the measured state, and
  * its direction (the plan's thrust axis, body z in the plan's attitude; the gimbal's lateral part
@@ -41,7 +41,7 @@ public sealed class Ksa6DofGuidance
     /// <summary>The plan flown; null before the first solve.</summary>
     public Ksa6DofPlan? Plan { get; }
 
-    /// <summary>What the last solve that did not converge got to: the next solve starts warm from it where no plan flown is left.</summary>
+    /// <summary>What the last solve that did not converge got to: the next solve starts warm from it, not from the plan flown.</summary>
     public Ksa6DofPlan? Seed { get; }
 
     /// <summary>A first plan spread over frames (StepCold): its solver part way through, and the time of its first call.</summary>
@@ -50,7 +50,7 @@ public sealed class Ksa6DofGuidance
     /// <summary>
     /// Runs <paramref name="job"/> from the state <paramref name="x0"/> (14 numbers) taken at
     /// <paramref name="now"/> to the site at rest, upright. Update warm-starts from this driver's plan
-    /// (cold without one or once it is over), seeded with what is left of it; the answer's Produced driver flies the new plan from <paramref name="now"/>.
+    /// (cold without one or once it is over), seeded with what is left of it, or from what the last solve that failed got to; the answer's Produced driver flies the new plan from <paramref name="now"/>.
     /// A solve that does not converge is no plan: Ok false with the solver's reason.
     /// </summary>
     public Ksa6DofSolveResult Solve(Ksa6DofJob job, double[] x0, double now)
@@ -74,8 +74,8 @@ public sealed class Ksa6DofGuidance
             {
                 double[] xf = new double[NX];
                 xf[6] = 1;
-                var from = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan
-                    : Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed : null;
+                var from = Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed
+                    : job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan : null;
                 double sigma = SigmaGuess, coast = 0;
                 double[]? xWarm = null, uWarm = null;
                 if (from is not null) Ahead(from, Config, x0, now, out sigma, out coast, out xWarm, out uWarm);
@@ -114,6 +114,8 @@ public sealed class Ksa6DofGuidance
     private (double Coast, double Burn) Fall(double[] x0)
     {
         double g = -Craft.Gz, a = 2.0 / 3 * Config.Tmax / x0[13] - g, v = -x0[5];
+        // A craft that two thirds of its thrust cannot hold burns at once, over the first burn-time guess.
+        if (!(a > 0)) return (0, SigmaGuess);
         double ignition = Math.Sqrt(Math.Max(v * v + 2 * g * x0[2], 0) * a / (a + g));
         return (Math.Max(ignition - v, 0) / g, ignition / a);
     }

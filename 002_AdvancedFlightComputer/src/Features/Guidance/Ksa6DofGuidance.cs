@@ -3,7 +3,7 @@
  * 6-DoF solve job is started from and the guidance it produces (Ksa6DofSolveResult).
  * A driver is immutable: it holds the solver's config, the craft's model, the tracker and the plan
  * it flies (none before the first solve). Solve runs one job from it (InitCold from the cold seed,
- * Update warm from what is left of its own plan, moved onto the measured state, StepCold one iteration of a cold
+ * Update warm from what is left of its own plan (or of the last failed solve's), moved onto the measured state, StepCold one iteration of a cold
  * solve from where the last step got to) and answers with a new driver holding the new plan. Command reads
  * the plan at a time: the planned thrust, corrected by Tracker6Dof against the measured state, and
  * its direction (the plan's thrust axis, body z in the plan's attitude; the gimbal's lateral part
@@ -41,7 +41,7 @@ public sealed class Ksa6DofGuidance
     /// <summary>The plan flown; null before the first solve.</summary>
     public Ksa6DofPlan? Plan { get; }
 
-    /// <summary>What the last solve that did not converge got to: the next solve starts warm from it where no plan flown is left.</summary>
+    /// <summary>What the last solve that did not converge got to: the next solve starts warm from it, not from the plan flown.</summary>
     public Ksa6DofPlan? Seed { get; }
 
     /// <summary>A first plan spread over frames (StepCold): its solver part way through, and the time of its first call.</summary>
@@ -50,7 +50,7 @@ public sealed class Ksa6DofGuidance
     /// <summary>
     /// Runs <paramref name="job"/> from the state <paramref name="x0"/> (14 numbers) taken at
     /// <paramref name="now"/> to the site at rest, upright. Update warm-starts from this driver's plan
-    /// (cold without one or once it is over), seeded with what is left of it; the answer's Produced driver flies the new plan from <paramref name="now"/>.
+    /// (cold without one or once it is over), seeded with what is left of it, or from what the last solve that failed got to; the answer's Produced driver flies the new plan from <paramref name="now"/>.
     /// A solve that does not converge is no plan: Ok false with the solver's reason.
     /// </summary>
     public Ksa6DofSolveResult Solve(Ksa6DofJob job, double[] x0, double now)
@@ -74,12 +74,13 @@ public sealed class Ksa6DofGuidance
             {
                 double[] xf = new double[NX];
                 xf[6] = 1;
-                var from = job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan
-                    : Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed : null;
-                double sigma = SigmaGuess;
+                var from = Seed is not null && now - Seed.SolveTime < Seed.Duration ? Seed
+                    : job == Ksa6DofJob.Update && Plan is not null && now - Plan.SolveTime < Plan.Duration ? Plan : null;
+                double sigma = SigmaGuess, coast = 0;
                 double[]? xWarm = null, uWarm = null;
-                if (from is not null) Ahead(from, Config.Nodes, x0, now, out sigma, out xWarm, out uWarm);
-                result = solver.Solve(x0, xf, sigma, 0, xWarm, uWarm, job == Ksa6DofJob.StepCold ? 1 : int.MaxValue);
+                if (from is not null) Ahead(from, Config, x0, now, out sigma, out coast, out xWarm, out uWarm);
+                else if (Config.HasCoast) (coast, sigma) = Fall(x0);
+                result = solver.Solve(x0, xf, sigma, coast, xWarm, uWarm, job == Ksa6DofJob.StepCold ? 1 : int.MaxValue);
             }
             if (job == Ksa6DofJob.StepCold && result.Status == ScvxStatus.IterationLimit && result.Iterations < new Scvx6DofSolver.Options().MaxIterations)
             {
@@ -90,9 +91,9 @@ public sealed class Ksa6DofGuidance
             if (result.Status != ScvxStatus.Converged)
                 return new Ksa6DofSolveResult(job, this, false, result.Status + (result.Why.Length > 0 ? ": " + result.Why : ""), false,
                     result.X.All(double.IsFinite) && result.U.All(double.IsFinite) && result.Sigma > 0
-                        ? new Ksa6DofGuidance(Config, Craft, Tracker, SigmaGuess, Plan, new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes))
+                        ? new Ksa6DofGuidance(Config, Craft, Tracker, SigmaGuess, Plan, new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes, result.CoastSigma, Config.CoastIntervals))
                         : null);
-            var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes)
+            var plan = new Ksa6DofPlan(result.X, result.U, result.Sigma, now, Config.Nodes, result.CoastSigma, Config.CoastIntervals)
             {
                 WholeDefect = result.Gate,
                 IntervalDefects = result.IntervalDefects,
@@ -109,22 +110,34 @@ public sealed class Ksa6DofGuidance
         }
     }
 
-    // What is left of the plan at now, over n nodes, shifted onto the measured state x0 with its end kept.
-    private static void Ahead(Ksa6DofPlan plan, int n, double[] x0, double now, out double sigma, out double[] x, out double[] u)
+    // A cold plan's coast and burn: engine off until a steady burn at two thirds of the thrust stops the craft at the ground.
+    private (double Coast, double Burn) Fall(double[] x0)
+    {
+        double g = -Craft.Gz, a = 2.0 / 3 * Config.Tmax / x0[13] - g, v = -x0[5];
+        // A craft that two thirds of its thrust cannot hold burns at once, over the first burn-time guess.
+        if (!(a > 0)) return (0, SigmaGuess);
+        double ignition = Math.Sqrt(Math.Max(v * v + 2 * g * x0[2], 0) * a / (a + g));
+        return (Math.Max(ignition - v, 0) / g, ignition / a);
+    }
+
+    // What is left of the plan at now, over the config's nodes (its coast's first), shifted onto the measured state x0 with its end kept.
+    private static void Ahead(Ksa6DofPlan plan, Scvx6DofConfig config, double[] x0, double now, out double sigma, out double coast,
+        out double[] x, out double[] u)
     {
         double gone = Math.Max(now - plan.SolveTime, 0);
-        int nu = plan.NU;
-        sigma = plan.Duration - gone;
+        int nu = plan.NU, n = config.Nodes, ci = config.CoastIntervals;
+        coast = ci > 0 ? Math.Max(plan.Coast - gone, 0) : 0;
+        sigma = plan.Duration - gone - coast;
         x = new double[n * NX];
         u = new double[n * nu];
         for (int k = 0; k < n; k++)
         {
-            var (i, f) = plan.Locate(gone + sigma * k / (n - 1));
+            var (i, f) = plan.Locate(gone + Scvx6DofSolver.NodeTime(k, n, ci, sigma, coast), k >= ci);
             int i1 = Math.Min(i + 1, plan.Nodes - 1);
             for (int j = 0; j < NX; j++) x[k * NX + j] = plan.X[i * NX + j] * (1 - f) + plan.X[i1 * NX + j] * f;
             for (int j = 0; j < nu; j++) u[k * nu + j] = plan.U[i * nu + j] * (1 - f) + plan.U[i1 * nu + j] * f;
         }
-        ColdReferenceShift.Apply(x, n, sigma, x0, 0, 0, keepEnd: true);
+        ColdReferenceShift.Apply(x, n, sigma, x0, ci, coast, keepEnd: true);
     }
 
     /// <summary>
@@ -147,14 +160,15 @@ public sealed class Ksa6DofGuidance
         var (k, f) = plan.Locate(Math.Min(t, plan.Duration));
         int k1 = Math.Min(k + 1, plan.Nodes - 1), nu = plan.NU;
         double Lerp(double[] values, int stride, int i) => values[k * stride + i] * (1 - f) + values[k1 * stride + i] * f;
-        var body = new double3(Lerp(plan.U, nu, 0), Lerp(plan.U, nu, 1), Lerp(plan.U, nu, 2));
+        // The engine is off through the plan's coast.
+        var body = plan.InCoast(t) ? double3.Zero : new double3(Lerp(plan.U, nu, 0), Lerp(plan.U, nu, 1), Lerp(plan.U, nu, 2));
         double planned = body.Length();
         double qw = Lerp(plan.X, NX, 6), qx = Lerp(plan.X, NX, 7), qy = Lerp(plan.X, NX, 8), qz = Lerp(plan.X, NX, 9);
         double norm = Math.Sqrt(qw * qw + qx * qx + qy * qy + qz * qz);
         var q = norm > 0 ? new doubleQuat(qx / norm, qy / norm, qz / norm, qw / norm) : doubleQuat.Identity;
         direction = double3.UnitZ.Transform(q);
         rate = new double3(Lerp(plan.X, NX, 10), Lerp(plan.X, NX, 11), Lerp(plan.X, NX, 12)).Transform(q);
-        thrustN = track ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
+        thrustN = track && !plan.InCoast(t) ? Tracker.Correct(plan, k, f, x, planned, out error) : planned;
         return true;
     }
 }

@@ -16,7 +16,7 @@
  * the craft has them). BELLYFLOP: 001's BellyflopPlanner over the model KsaBellyflopSetup builds from
  * the sweep, with the AFC_XBF_ overrides (BellyflopExperiment.Apply) on every solve; the craft flies
  * the plan's flow angles and yaw, and TOUCHDOWN is committed TOUCHDOWN FROM seconds before the plan
- * ends, the bellyflop flying on until TOUCHDOWN's first plan is ready. A commit already past the hand-over skips the entry and starts at BELLYFLOP; on a body
+ * ends, the bellyflop flying on until 5 s before the ignition of TOUCHDOWN's plan (it coasts, engine off, to its burn). A commit already past the hand-over skips the entry and starts at BELLYFLOP; on a body
  * without air the mode stays inert with its reason. Each run is logged (OrbitalEntryLog).
  */
 using AdvancedFlightComputer.Api;

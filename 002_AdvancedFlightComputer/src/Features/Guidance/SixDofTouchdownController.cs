@@ -194,11 +194,13 @@ internal static class SixDofTouchdownController
         double3 r = f.Frame.ToEnu(vehicle.PositionCci), v = f.Frame.VectorToEnu(vehicle.VelocityCci);
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
+        // A bellyflop that flies on while TOUCHDOWN plans on standby.
+        var standby = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop: { TouchdownStandby: true } flying } ? flying : null;
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
         // the thrust flown along the craft's axis), low-passed; none while a bellyflop flies on nor through the plan's coast, the belly's
         // drag shed at the flip.
         if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0 && f.Guidance.Plan?.InCoast(now - f.Guidance.Plan.SolveTime) != true
-            && OrbitalEntryController.FlightOf(vehicle) is not { Entry.Bellyflop.TouchdownStandby: true })
+            && standby is null)
         {
             Span<double> dx = stackalloc double[Dynamics6Dof.NX];
             Dynamics6Dof.Eval(last, [0, 0, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust, 0, 0, 0, 0], f.Craft, dx);
@@ -228,7 +230,7 @@ internal static class SixDofTouchdownController
             // does at the solve), to fall faster than the craft falls, is not taken: its ignition is not yet due, and the bellyflop flies on
             // while the next solve starts afresh (taken, TOUCHDOWN flew the craft from 3.4 km thrusting down at 180-214 kN, and the flip
             // doubled its speed).
-            bool early = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true } && result.Produced?.Plan is { } p
+            bool early = standby is not null && result.Produced?.Plan is { } p
                 && Enumerable.Range(p.CoastIntervals + 1, p.Nodes - p.CoastIntervals - 1).Select(k => p.X.AsSpan(k * Dynamics6Dof.NX + 6, 4).ToArray())
                     .Any(q => q[0] * q[0] + q[3] * q[3] < q[1] * q[1] + q[2] * q[2]);
             if (result.Ok && !early && result.Produced is { } produced && result.Matches(result.Job, f.Guidance))
@@ -237,7 +239,7 @@ internal static class SixDofTouchdownController
                 f.Phase = "TOUCHDOWN";
                 f.Note = "";
                 // The bellyflop hands the craft over 5 s before the plan's ignition.
-                if (OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop: { TouchdownStandby: true } bf }) bf.StandbyReadyAt = produced.Plan!.IgnitionTime - 5;
+                if (standby is not null) standby.StandbyReadyAt = produced.Plan!.IgnitionTime - 5;
             }
             else
             {
@@ -252,8 +254,7 @@ internal static class SixDofTouchdownController
             f.NextSolve = now + Math.Max(spreading ? state.SixDofColdIntervalS : state.SixDofReplanSec, 0);
         }
         // A retro burn that handed the craft over flies on until the first plan is ready, a bellyflop until 5 s before a plan's ignition.
-        bool bellyflop = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop.TouchdownStandby: true };
-        bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true } || bellyflop;
+        bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true } || standby is not null;
         // A plan with less left than the solver's shortest burn time is flown to its end, not re-solved: a re-solve stretched
         // it to that time (SigmaMin), and the craft, levelling off to fill it, hovered 10-65 m up and then dropped.
         // SOLVE ON WORKER THREAD: a solve plans from where the craft will be LeadS on, flown as it is meanwhile, and its plan is
@@ -295,7 +296,7 @@ internal static class SixDofTouchdownController
             f.Job = state.SixDofThreaded ? Task.Run(() => Solve(source, kind, from, at, samples)) : Task.FromResult(Solve(source, kind, x, now, samples));
             if (f.Phase == "START") f.Phase = "PLANNING";
         }
-        if (f.Phase == "PLANNING" && flownOn || bellyflop) return;
+        if (standby is not null || f.Phase == "PLANNING" && flownOn) return;
 
         double3 thrust, turn = double3.Zero, along = double3.UnitZ;
         bool planned = false;

@@ -303,7 +303,7 @@ public class EntryTests
     }
 
     [Fact]
-    public void OrbitalEntry_Bellyflop_TakesItsFirstPlanByItsNextSolvesTime_WithFramesFasterThanTheSolves()
+    public void OrbitalEntry_Bellyflop_TakesEachAnswerWhenItsNextSolveIsDue_HoweverFastTheFramesOrTheSolves()
     {
         using var host = Falling(15_000, 400, -30);
         var vehicle = host.Vehicle;
@@ -311,17 +311,26 @@ public class EntryTests
         Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         var flight = OrbitalEntryController.FlightOf(vehicle)!;
         var bf = flight.Entry.Bellyflop;
-        // The sweep in, the first solve is queued.
         Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Bellyflop, 60), flight.Entry.Status);
 
-        // Then frames stepped with no wall time between them: 60 frames are 3 s, past the next solve's time.
-        for (int frame = 0; frame < 60 && bf.Plan is null; frame++)
+        // Frames stepped with no wall time between them; the first queues the first solve.
+        void Step()
         {
             var now = Universe.GetElapsedTime();
             Universe.Simulate(new SimStep(now, now + Dt));
             vehicle.Attitude = flight.Last.Attitude;
         }
+        Step();
+        double due = bf.NextSolveAt;
+        // Its answer back at once is not taken before the next solve is due (15 frames are 0.75 s of the 1 s).
+        bf.Worker!.Wait();
+        for (int frame = 0; frame < 15; frame++) { Step(); Assert.Null(bf.Plan); }
+        for (int frame = 0; frame < 10 && bf.Plan is null; frame++) Step();
         Assert.True(bf.Plan is not null, flight.Entry.Status);
+        Assert.True(Universe.GetElapsedSeconds() >= due);
+        // The next answer, queued then, is waited for when it is due: 25 frames are 1.25 s.
+        for (int frame = 0; frame < 25; frame++) Step();
+        Assert.Equal(2, bf.Solves + bf.Refusals);
     }
 
     [Fact]

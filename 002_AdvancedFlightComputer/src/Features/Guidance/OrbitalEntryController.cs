@@ -10,7 +10,7 @@
  * EntryTracker banks to hold the plan's drag, reversing the bank when the site leaves the reversal
  * band; the plan flown is published (PlannedTrajectoryPublisher) until the hand-over. From
  * BELLYFLOP FROM MACH bellyflop solves in the background (with FLIP AFTER ENTRY), each answer taken by
- * the next solve's time (waited for if not back), and
+ * the time the next solve is due, never before (waited for if not back), and
  * takes over at its first plan that reaches the site, or at the hand-over. Without the flip the
  * hand-over commits RETRO BURN; if it refuses, HOLD keeps the entry attitude (chutes armed where
  * the craft has them). BELLYFLOP: 001's BellyflopPlanner over the model KsaBellyflopSetup builds from
@@ -594,9 +594,10 @@ internal static partial class OrbitalEntryController
         var e = f.Entry;
         var bf = e.Bellyflop;
         var state = f.State;
-        // A solve's answer is taken by the time the next solve is due, waited for if it is not back, however fast the
-        // frames come.
-        if (now >= bf.NextSolveAt) bf.Worker?.Wait();
+        // A solve's answer is taken when the next solve is due, waited for if it is not back, never before: the plan flown
+        // does not hang on how fast the frames come or the solves run.
+        if (now < bf.NextSolveAt) return true;
+        bf.Worker?.Wait();
         string failed = bf.Worker?.TakeError(bf) ?? "";
         if (failed.Length > 0) { bf.Refusals++; bf.RefusedInRow++; bf.LastRefusal = "THE BELLYFLOP SOLVE FAILED"; }
         if (bf.Pending is { } result)
@@ -618,7 +619,6 @@ internal static partial class OrbitalEntryController
                 bf.LastRefusal = result.Why.ToUpperInvariant();
             }
         }
-        if (now < bf.NextSolveAt) return true;
         bf.Worker ??= new Ksa3DofWorker();
         if (bf.Worker.Busy) return true;
 

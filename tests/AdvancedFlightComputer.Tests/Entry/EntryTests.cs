@@ -155,6 +155,19 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_CoastingToTheAirSlowerThanBellyflopFromMach_LeavesTheBellyflopUnsolved()
+    {
+        // 100 km up at 2.8 km/s (Mach 8), falling into the 60 km air: the bellyflop solves, and takes its bearing to the
+        // site, once in it.
+        using var host = Falling(100_000, 2_800, -3);
+        var vehicle = host.Vehicle;
+        Site(host, 1_000_000);
+        var flight = FirstEntryAnswer(vehicle);
+        Assert.True(flight.Entry.Mach < VehicleAutopilotState.For(vehicle).OrbitalEntryBellyflopArmMach, $"{flight.Entry.Mach}");
+        Assert.Null(flight.Entry.Bellyflop.Worker);
+    }
+
+    [Fact]
     public void OrbitalEntry_MeasuresTheDragOverTheStepJustFlown_WhenTheStepsDiffer()
     {
         using var host = Falling(50_000, 3_000, -2.0);

@@ -507,9 +507,9 @@ internal static partial class OrbitalEntryController
 
         // The hand-over: at HAND-OVER MACH, or once the plan is flown out.
         bool handover = e.Mach <= cfg.HandoverMach || (e.Plan is { } flown && e.Energy >= flown.EF);
-        if (f.State.EntryFlip && e.Mach <= f.State.OrbitalEntryBellyflopArmMach)
+        if (f.State.EntryFlip && e.Mach <= f.State.OrbitalEntryBellyflopArmMach && altitude < vehicle.Parent.GetPhysicalAtmosphere()!.Height)
         {
-            // Bellyflop solves in the background and takes over at its first plan that reaches the site.
+            // Bellyflop solves in the background, in the air, and takes over at its first plan that reaches the site.
             if (SolveBellyflop(vehicle, f, now, r, v) && e.Bellyflop.Plan is not null) handover = true;
         }
         if (handover)

@@ -155,6 +155,19 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_CoastingToTheAirSlowerThanBellyflopFromMach_LeavesTheBellyflopUnsolved()
+    {
+        // 100 km up at 2.8 km/s (Mach 8), falling into the 60 km air: the bellyflop solves, and takes its bearing to the
+        // site, once in it.
+        using var host = Falling(100_000, 2_800, -3);
+        var vehicle = host.Vehicle;
+        Site(host, 1_000_000);
+        var flight = FirstEntryAnswer(vehicle);
+        Assert.True(flight.Entry.Mach < VehicleAutopilotState.For(vehicle).OrbitalEntryBellyflopArmMach, $"{flight.Entry.Mach}");
+        Assert.Null(flight.Entry.Bellyflop.Worker);
+    }
+
+    [Fact]
     public void OrbitalEntry_MeasuresTheDragOverTheStepJustFlown_WhenTheStepsDiffer()
     {
         using var host = Falling(50_000, 3_000, -2.0);
@@ -303,7 +316,7 @@ public class EntryTests
     }
 
     [Fact]
-    public void OrbitalEntry_Bellyflop_TakesItsFirstPlanByItsNextSolvesTime_WithFramesFasterThanTheSolves()
+    public void OrbitalEntry_Bellyflop_TakesEachAnswerWhenItsNextSolveIsDue_HoweverFastTheFramesOrTheSolves()
     {
         using var host = Falling(15_000, 400, -30);
         var vehicle = host.Vehicle;
@@ -311,17 +324,26 @@ public class EntryTests
         Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         var flight = OrbitalEntryController.FlightOf(vehicle)!;
         var bf = flight.Entry.Bellyflop;
-        // The sweep in, the first solve is queued.
         Assert.True(FlyUntil(vehicle, () => flight.Entry.Phase == Phase.Bellyflop, 60), flight.Entry.Status);
 
-        // Then frames stepped with no wall time between them: 60 frames are 3 s, past the next solve's time.
-        for (int frame = 0; frame < 60 && bf.Plan is null; frame++)
+        // Frames stepped with no wall time between them; the first queues the first solve.
+        void Step()
         {
             var now = Universe.GetElapsedTime();
             Universe.Simulate(new SimStep(now, now + Dt));
             vehicle.Attitude = flight.Last.Attitude;
         }
+        Step();
+        double due = bf.NextSolveAt;
+        // Its answer back at once is not taken before the next solve is due (15 frames are 0.75 s of the 1 s).
+        bf.Worker!.Wait();
+        for (int frame = 0; frame < 15; frame++) { Step(); Assert.Null(bf.Plan); }
+        for (int frame = 0; frame < 10 && bf.Plan is null; frame++) Step();
         Assert.True(bf.Plan is not null, flight.Entry.Status);
+        Assert.True(Universe.GetElapsedSeconds() >= due);
+        // The next answer, queued then, is waited for when it is due: 25 frames are 1.25 s.
+        for (int frame = 0; frame < 25; frame++) Step();
+        Assert.Equal(2, bf.Solves + bf.Refusals);
     }
 
     [Fact]

@@ -129,4 +129,18 @@ public class SteerTests
         double given = Math.Max(Pitch(20) - Pitch(0), Pitch(-20) - Pitch(0));
         Assert.InRange(authority[0].MaxTorqueNm, 0.9 * given, 1.1 * given);
     }
+
+    [Fact]
+    public void FinsHeadPastAStepThatOnlyMakesTheTorqueWorseForACheaperAnswerFartherOff()
+    {
+        // A flap 10 deg up meets the yaw (Y) demand and misses the pitch (X): each degree down,
+        // within its 4 deg step, gives back more yaw than it gains pitch, but past neutral it gives
+        // pitch alone, and at -30 deg the miss is a third of what it is now.
+        var flap = new AeroTorqueAllocator(1);
+        flap.SetSurface(0, [-40, -20, 0, 20, 40], [40, 0, 0, 20, 0, 0, 0, 0, 0, -6, -20, 0, -12, -40, 0], new double[15]);
+        double[] deflection = new double[1];
+        var result = flap.Allocate(30, -10, 0, [1, 1, 0.3], deflection, [10], [4]);
+        Assert.True(result.Solved);
+        Assert.Equal(6, deflection[0], 6);
+    }
 }

@@ -211,9 +211,60 @@ internal sealed class AeroTorqueAllocator
     private const double RefineWindowMaxDeg = 15d;
     private const double RefineWindowMinDeg = 0.05;
 
+    /// <summary>
+    /// With step limits, the answer over the tables' whole travel is found too, and when it is
+    /// cheaper than the best answer within this step the surfaces head for it, each as far as its
+    /// step allows: a search held to one step's travel stops where that travel only makes the
+    /// torque worse, short of a cheaper answer past it (flaps held past neutral for one axis's
+    /// demand while another axis needs them the other way).
+    /// </summary>
     public Result Allocate(double demandX, double demandY, double demandZ, ReadOnlySpan<double> priority,
         Span<double> deflectionDeg, ReadOnlySpan<double> currentDeg, ReadOnlySpan<double> maxStepDeg,
         ReadOnlySpan<double> backupTorque = default, ReadOnlySpan<double> backupCost = default, Span<double> backupDuty = default)
+    {
+        Result near = AllocateWithin(demandX, demandY, demandZ, priority, deflectionDeg, currentDeg, maxStepDeg,
+            backupTorque, backupCost, backupDuty);
+        int backupCount = backupCost.Length;
+        if (!near.Solved || maxStepDeg.IsEmpty || backupDuty.Length < backupCount)
+        {
+            return near;
+        }
+
+        double[] current = new double[Count], whole = new double[Count], wholeDuty = new double[backupCount];
+        for (int i = 0; i < Count; i++)
+        {
+            current[i] = Math.Clamp(currentDeg.Length > i && double.IsFinite(currentDeg[i]) ? currentDeg[i] : 0d,
+                _deflection[i][0], _deflection[i][^1]);
+        }
+
+        Result far = AllocateWithin(demandX, demandY, demandZ, priority, whole, currentDeg, default,
+            backupTorque, backupCost, wholeDuty);
+        double degree = DegreePriceFromCurves();
+        double change = degree * ChangePriceShare / DegreePriceShare;
+        double demandMagnitude = Math.Sqrt(demandX * demandX + demandY * demandY + demandZ * demandZ);
+        if (!far.Solved || !(TrueCost(demandX, demandY, demandZ, priority, far, whole, current, degree, change,
+                backupTorque, backupCost, wholeDuty) < TrueCost(demandX, demandY, demandZ, priority, near,
+                deflectionDeg.Slice(0, Count).ToArray(), current, degree, change, backupTorque, backupCost,
+                backupDuty.Slice(0, backupCount).ToArray()) - (1d + 0.005 * demandMagnitude)))
+        {
+            return near;
+        }
+
+        for (int i = 0; i < Count; i++)
+        {
+            double step = maxStepDeg.Length > i && maxStepDeg[i] > 0d && double.IsFinite(maxStepDeg[i])
+                ? maxStepDeg[i]
+                : double.PositiveInfinity;
+            deflectionDeg[i] = Math.Clamp(whole[i], current[i] - step, current[i] + step);
+        }
+
+        wholeDuty.AsSpan().CopyTo(backupDuty);
+        return Evaluate(deflectionDeg, demandX, demandY, demandZ);
+    }
+
+    private Result AllocateWithin(double demandX, double demandY, double demandZ, ReadOnlySpan<double> priority,
+        Span<double> deflectionDeg, ReadOnlySpan<double> currentDeg, ReadOnlySpan<double> maxStepDeg,
+        ReadOnlySpan<double> backupTorque, ReadOnlySpan<double> backupCost, Span<double> backupDuty)
     {
         // Outputs are zeroed first, so every early return leaves neutral deflections and zero
         // duty.

@@ -230,15 +230,11 @@ internal sealed class AeroTorqueAllocator
             return near;
         }
 
-        double[] current = new double[Count], whole = new double[Count], wholeDuty = new double[backupCount];
-        for (int i = 0; i < Count; i++)
-        {
-            current[i] = Math.Clamp(currentDeg.Length > i && double.IsFinite(currentDeg[i]) ? currentDeg[i] : 0d,
-                _deflection[i][0], _deflection[i][^1]);
-        }
-
+        double[] whole = new double[Count], wholeDuty = new double[backupCount];
         Result far = AllocateWithin(demandX, demandY, demandZ, priority, whole, currentDeg, default,
             backupTorque, backupCost, wholeDuty);
+        // The present deflections as the search read them (neutral where missing, held to the tables).
+        double[] current = _current;
         double degree = DegreePriceFromCurves();
         double change = degree * ChangePriceShare / DegreePriceShare;
         double demandMagnitude = Math.Sqrt(demandX * demandX + demandY * demandY + demandZ * demandZ);

@@ -83,6 +83,37 @@ public class SteerTests
     }
 
     [Fact]
+    public void AnErrorThatStandsIsIntegrated_NotWhileTheActuatorsFallShortAgainstIt()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        var v = craft.Vehicle;
+        v.PlaceInFlight(Universe.GetElapsedTime(), new double3(GameHost.Radius + 200_000, 0, 0), new double3(0, 2_900, 0));
+        // 2 degrees nose-up, within IntegralWithinDeg; with no pulser run the jets never turn the craft.
+        var target = doubleQuat.CreateFromAxisAngle(double3.UnitY, 2 * Math.PI / 180);
+        double Held(AttitudeController.Settings settings, out double first)
+        {
+            AttitudeController.Release(v);
+            first = AttitudeController.Steer(v, target, double3.Zero, settings).DemandNm.Y;
+            AttitudeController.Report last = default;
+            for (var i = 0; i < 20; i++)
+            {
+                var now = Universe.GetElapsedTime();
+                Universe.Simulate(new SimStep(now, now + 0.1));
+                last = AttitudeController.Steer(v, target, double3.Zero, settings);
+            }
+            return last.DemandNm.Y;
+        }
+
+        // With the jets meeting it, 2 s of a 2 degree error add 0.1/s of the proportional term on 4 deg s.
+        var held = Held(Only with { UseRcs = true }, out var first);
+        Assert.True(first > 0);
+        Assert.InRange(held / first, 1.15, 1.25);
+        // With nothing to give it, the shortfall stands against the error and the integral holds.
+        Assert.Equal(first, Held(Only, out _), 6);
+    }
+
+    [Fact]
     public void TheSpareAccelerationIsTheJetsAuthorityLessWhatTheStepTook()
     {
         using var host = new GameHost();

@@ -586,7 +586,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         /// what the ones before could not give (with PhasePlaneRcs, the jets fly the axes on which they
         /// give more than the fins by the phase-plane law within RcsAngleBandDeg, and watch the fins'
         /// axes over a wider band). The demand is the PD law of WorkerFeedback (capture
-        /// rate capped, inertia-scaled, gyroscopic term added) sampled at the present attitude and
+        /// rate capped, inertia-scaled, gyroscopic term and the error's integral added) sampled at the present attitude and
         /// rates; inside both deadbands nothing is demanded. The jets' duties are published for the
         /// pulser (KsaRcsTorqueControl.RunPulser). Returns and keeps the step's Report.
         /// </summary>
@@ -602,7 +602,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             TargetColumns(targetBody2Cci, out var c0, out var c1, out var c2);
             var body2Cci = vehicle.GetAsmb2Cci();
             var cci2Body = doubleQuat.Inverse(body2Cci);
-            ErrorFromColumns(c0, c1, c2, cci2Body, mz, settings.RollFree, out var theta, out _, out _);
+            ErrorFromColumns(c0, c1, c2, cci2Body, mz, settings.RollFree, out var theta, out var thetaPoint, out var thetaRoll);
             var rateError = KSA.Double3Ex.Transform(targetRateCci, cci2Body) - vehicle.BodyRates;
             var errorDeg = theta.Length() * 180.0 / Math.PI;
             var rateErrorDegS = rateError.Length() * 180.0 / Math.PI;
@@ -616,11 +616,22 @@ namespace AdvancedFlightComputer.Features.Guidance
             var kp = settings.BandwidthRadS * settings.BandwidthRadS;
             var kd = 2.0 * settings.Damping * settings.BandwidthRadS;
             var rollBw = double.IsFinite(settings.RollBandwidthRadS) ? settings.RollBandwidthRadS : settings.BandwidthRadS;
+            // The integral of the error on each model axis, held inside the deadbands and while the last
+            // step fell short against it; its torque is IntegralPerS of the proportional term on it.
+            AttitudeControlMath.UpdateIntegral(slot.Integral.X, slot.Integral.Y, slot.Integral.Z,
+                double3.Dot(thetaPoint, mx), double3.Dot(thetaPoint, my), double3.Dot(thetaRoll, mz), settings.RollFree,
+                settings.IntegralWithinDeg * Math.PI / 180.0, settings.IntegralMaxDegS * Math.PI / 180.0, inDeadband ? 0.0 : stepS,
+                slot.LastDemandModel.X, slot.LastDemandModel.Y, slot.LastDemandModel.Z,
+                slot.LastShortfallModel.X, slot.LastShortfallModel.Y, slot.LastShortfallModel.Z, SaturatedShare,
+                out var ix, out var iy, out var iz);
+            slot.Integral = new double3(ix, iy, iz);
+            var integralNm = inDeadband ? default : Inertia(settings.IntegralPerS * (kp * (ix * mx + iy * my) + rollBw * rollBw * iz * mz),
+                mx, my, mz, ixx, iyy, izz);
             var law = new WorkerFeedback(time, c0, c1, c2, targetRateCci, mx, my, mz, ixx, iyy, izz,
                 settings.RollFree, kp, kd, rollBw * rollBw, 2.0 * settings.Damping * rollBw,
                 settings.CaptureRateDegS * Math.PI / 180.0,
                 settings.RollCaptureRateDegS * Math.PI / 180.0, double.NaN,
-                settings.AuthorityCapture, new double3(double.NaN, double.NaN, double.NaN), !inDeadband, default);
+                settings.AuthorityCapture, new double3(double.NaN, double.NaN, double.NaN), !inDeadband, integralNm);
             var nav = new FlightComputerNavigation { Body2Cci = body2Cci, BodyRates = vehicle.BodyRates, Time = time };
             var demand = inDeadband ? default : law.DemandAt(in nav);
 
@@ -682,7 +693,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             slot.Feedback = !inDeadband;
             slot.LastT = now;
             slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, default, surfacesNm, rcsAsked, rcsNm,
-                jets.FlowKgS, aero is not null,
+                jets.FlowKgS, aero is not null, integralNm,
                 FinCommandDeg: fins.CommandDeg, FinNowDeg: fins.NowDeg, GimbalsNm: gimbalsNm,
                 SpareAccelRadS2: Spare(vehicle, in settings, aero, momentLimiterPerPa, mx, my, mz,
                     new double3(ixx, iyy, izz), Model(demand - left, mx, my, mz)),

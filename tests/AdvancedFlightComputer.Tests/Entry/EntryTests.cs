@@ -369,9 +369,11 @@ public class EntryTests
         double ready = bf.StandbyReadyAt, taken = Universe.GetElapsedSeconds();
         Assert.True(FlyUntil(vehicle, () => OrbitalEntryController.FlightOf(vehicle) is null || !double.IsFinite(ready = bf.StandbyReadyAt), 60));
         Assert.InRange(Universe.GetElapsedSeconds(), Math.Max(ready, taken + 1), ready + 2 * Dt);
-        // TOUCHDOWN flies the rest of the coast engine off.
+        // TOUCHDOWN flies the rest of the coast engine off, the craft's belly kept to the air as the bellyflop left it.
         FlyUntil(vehicle, () => true, 5);
         Assert.Equal(0f, vehicle.Throttle);
+        var belly = double3.UnitZ.Transform(SixDofTouchdownController.FlightOf(vehicle)!.Last.Attitude);
+        Assert.InRange(double3.Dot(belly, double3.UnitZ.Transform(vehicle.Attitude)), 0.95, 1);
     }
 
     [Fact]

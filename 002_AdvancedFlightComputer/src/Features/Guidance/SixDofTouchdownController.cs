@@ -331,9 +331,10 @@ internal static class SixDofTouchdownController
             var action = CutSupervisor.Step(ref f.Cut, settings, r.Z, v.Z, dt, throttle > 0, vehicle.Situation != VehicleSituation.Flying, f.Ended);
             if (action is CutSupervisorAction.Cut or CutSupervisorAction.HoldOff) throttle = 0;
         }
-        // With no thrust the craft points along the plan's thrust axis (through its coast, as the bellyflop left it); up without a plan.
+        // With no thrust the craft points along the plan's thrust axis in its own roll (through its coast, as the bellyflop left it,
+        // the belly to the air); up without a plan.
         double3 directionCci = f.Frame.VectorFromEnu(wanted > 0 ? thrust / wanted : along);
-        var attitude = Vehicle.PointingAlong(directionCci);
+        var attitude = wanted > 0 ? Vehicle.PointingAlong(directionCci) : LandingGuidanceController.Pointing(vehicle.Attitude, directionCci);
         vehicle.Throttle = (float)throttle;
         AttitudeController.Steer(vehicle, attitude, turn, AttitudeController.Settings.Default with
         {

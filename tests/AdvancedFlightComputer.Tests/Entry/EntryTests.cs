@@ -373,7 +373,7 @@ public class EntryTests
         FlyUntil(vehicle, () => true, 5);
         Assert.Equal(0f, vehicle.Throttle);
         var belly = double3.UnitZ.Transform(SixDofTouchdownController.FlightOf(vehicle)!.Last.Attitude);
-        Assert.InRange(double3.Dot(belly, double3.UnitZ.Transform(vehicle.Attitude)), 0.95, 1);
+        Assert.InRange(double3.Dot(belly, double3.UnitZ.Transform(vehicle.Attitude)), 0.95, 1 + 1e-9);
     }
 
     [Fact]

@@ -4,7 +4,7 @@
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), the longest burn (at least the guess), glide slope and
  * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
- * the plan's throttle margin) and the lit engines,
+ * the plan's throttle margin, the jets' torque and PLAN RCS AND FLAPS' share of it) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (each worker's job planning from where the craft will be a second on, its plan flown from then, waited for if not back; solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
@@ -27,6 +27,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Gfold;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
@@ -116,6 +117,9 @@ internal static class SixDofTouchdownController
         double length = vehicle.Parts.Parts.Max(p => p.PositionVehicleAsmb.X) - vehicle.Parts.Parts.Min(p => p.PositionVehicleAsmb.X);
         var tiers = new[] { (length, state.SixDofFunnelNearDeg), (300.0, state.SixDofFunnel300Deg), (1000.0, state.SixDofFunnel1000Deg) }
             .Where(t => t.Item2 > 0).ToArray();
+        // The jets' most torque either way about plan body x, y and z (the craft's +Y, +Z and +X): PLAN RCS AND FLAPS' share of it is the plan's.
+        var jets = new RcsTorqueAllocator.AxisAuthority[6];
+        KsaRcsTorqueControl.TryCharacterise(vehicle, double3.UnitY, double3.UnitZ, double3.UnitX, jets);
         // The plans' burn may last as long as FIRST BURN TIME GUESS (it was held at the solver's own 25 s whatever the guess).
         double sink = -double3.Dot(frame.VectorToEnu(vehicle.VelocityCci), double3.UnitZ), sigma = state.SixDofSigmaSeed;
         double longest = Math.Max(Solver.SigmaMax, sigma);
@@ -142,6 +146,9 @@ internal static class SixDofTouchdownController
             WDu = Solver.WDu * (state.SixDofControlSmooth / GuidanceSettingSpecs.SixDofControlSmooth.Default),
             ProximalWeight = state.SixDofProximal,
             SideSpeedPerM = state.SixDofSideSpeedPerM,
+            RcsMaxPosNm = [jets[0].MaxTorqueNm, jets[2].MaxTorqueNm, jets[4].MaxTorqueNm],
+            RcsMaxNegNm = [jets[1].MaxTorqueNm, jets[3].MaxTorqueNm, jets[5].MaxTorqueNm],
+            PlanRcsShare = state.SixDofSurfaceShare,
             // LAST SECONDS SMOOTH prices tilt and turning over the last 3 s, ramping in, at 1 so that two degrees or
             // 4 deg/s held through the last second (0.70 s of the squared ramp) cost a metre at the miss price scale.
             TerminalPhaseS = state.SixDofLastSecondsSmooth > 0 ? LastSecondsS : 0,

@@ -227,8 +227,10 @@ internal static class SixDofTouchdownController
             return;
         }
 
-        // A job's plan is adopted at its time when it converged; the next one starts from the state then.
-        if (f.Job is { } job && now >= f.Due)
+        // A job's plan is adopted at its time when it converged, by the tick nearest it (the clock's sum of steps falls a hair
+        // short of a due time a step on as often as not, and the plan was taken a step late, its first step's braking lost); the
+        // next one starts from the state then.
+        if (f.Job is { } job && now >= f.Due - dt / 2)
         {
             f.Job = null;
             var result = job.Result;

@@ -1,6 +1,5 @@
 using AdvancedFlightComputer.Api;
 using AdvancedFlightComputer.Features.Guidance;
-using AdvancedFlightComputer.Features.RcsTorque;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Scvx.Bellyflop;
 using AdvancedFlightComputer.Guidance.Scvx.OrbitalEntry;
@@ -140,7 +139,7 @@ public class EntryTests
         double r = GameHost.Radius + 200_000;
         using var host = Falling(200_000, Math.Sqrt(GameHost.Radius * GameHost.Radius * 9.81 / r), -1e-3);
         var vehicle = host.Vehicle;
-        // Jets 4 m fore and aft of the root pushing either way across the long axis, and the craft turning on them.
+        // Jets 4 m fore and aft of the root pushing either way across the long axis.
         var fuel = vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Modules.Get<Tank>()[0];
         foreach (float x in new[] { 4f, -4f })
             foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
@@ -148,13 +147,18 @@ public class EntryTests
         vehicle.Parts.Rebuild();
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 5_000_000);
-        vehicle.BodyRates = new double3(0, 0.2, 0);
         var flight = FirstEntryAnswer(vehicle, () => OrbitalEntryController.FlightOf(vehicle)!.Entry.AimStage == OrbitalEntryState.AimSteps.Check);
         var e = flight.Entry;
-        // The aim steers nothing: no jet fires on the sweep's last command.
-        KsaRcsTorqueControl.TakeFired(vehicle);
-        FlyUntil(vehicle, () => false, 0.2);
-        Assert.True(KsaRcsTorqueControl.TakeFired(vehicle) is not { } fired || fired.Pulse.All(p => p == 0));
+        // While it aims the craft is held in the entry attitude: turned 30 deg off it, its jets fire (on the tick after).
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitY, 30 * Math.PI / 180), flight.Last.Attitude);
+        for (int i = 0; i < 2; i++)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+        }
+        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
+            .TryGetFrom(vehicle.Parts.States, out var jets));
+        Assert.Contains(vehicle.Parts.Modules.Get<ThrusterController>().ToArray(), j => jets!.States[j.StatesIdx].CommandPulseTime > 0);
 
         // The site sits at AIM IN CORRIDOR (the middle) of the corridor where the lowered orbit comes into the air.
         Assert.InRange(e.AimStartRangeM, e.AimShortM + 0.45 * (e.AimLongM - e.AimShortM), e.AimShortM + 0.55 * (e.AimLongM - e.AimShortM));

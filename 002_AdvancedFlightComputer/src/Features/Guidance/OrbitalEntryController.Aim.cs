@@ -54,9 +54,6 @@ internal static partial class OrbitalEntryController
 
     private static void StartAimSearch(Vehicle vehicle, Flight f, double now)
     {
-        // The aim steers nothing (the stock auto-burn points the craft for its burn): the attitude is let go, so that no
-        // jet fires on the sweep's last command.
-        AttitudeController.Release(vehicle);
         var e = f.Entry;
         var s = f.State;
         var perf = vehicle.FlightComputer.ActiveEnginePerformanceMax;

@@ -253,6 +253,8 @@ internal static partial class OrbitalEntryController
                 break;
             case Phase.Entry when e.AimStage != OrbitalEntryState.AimSteps.None:
                 Aim(vehicle, f, now);
+                // Held in the entry attitude as through the sweep, so that no jet fires on a command of the past.
+                HoldEntryAttitude(vehicle, f, vHat, up, 0.0);
                 break;
             case Phase.Entry:
                 if (!FlyEntry(vehicle, f, now, dt, r, v, up, speed, altitude)) return;

@@ -70,6 +70,31 @@ public class EntryTests
         return flight;
     }
 
+    // Jets 4 m fore and aft of the root pushing either way across the long axis.
+    private static void AddJets(Vehicle vehicle)
+    {
+        var fuel = vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Modules.Get<Tank>()[0];
+        foreach (float x in new[] { 4f, -4f })
+            foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
+                vehicle.Parts.Parts.First().Add(new ThrusterController(new Rocket(500, 700, new RocketCore(fuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
+        vehicle.Parts.Rebuild();
+    }
+
+    // Turns the craft deg off the commanded attitude (pitched about the body's Y) and steps twice, the command published on
+    // one tick and fired on the next: whether any jet fires.
+    private static bool JetsFireTurnedOff(Vehicle vehicle, doubleQuat commanded, double deg)
+    {
+        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitY, deg * Math.PI / 180), commanded);
+        for (int i = 0; i < 2; i++)
+        {
+            var now = Universe.GetElapsedTime();
+            Universe.Simulate(new SimStep(now, now + Dt));
+        }
+        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
+            .TryGetFrom(vehicle.Parts.States, out var jets));
+        return vehicle.Parts.Modules.Get<ThrusterController>().ToArray().Any(j => jets!.States[j.StatesIdx].CommandPulseTime > 0);
+    }
+
     // Steps the world (the test holds the commanded attitude perfectly, so the guidance is tested, not the turn)
     // perfectly) until done says so, giving the solve workers wall time between the steps.
     private static bool FlyUntil(Vehicle vehicle, Func<bool> done, double wallSeconds)
@@ -139,26 +164,13 @@ public class EntryTests
         double r = GameHost.Radius + 200_000;
         using var host = Falling(200_000, Math.Sqrt(GameHost.Radius * GameHost.Radius * 9.81 / r), -1e-3);
         var vehicle = host.Vehicle;
-        // Jets 4 m fore and aft of the root pushing either way across the long axis.
-        var fuel = vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Modules.Get<Tank>()[0];
-        foreach (float x in new[] { 4f, -4f })
-            foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
-                vehicle.Parts.Parts.First().Add(new ThrusterController(new Rocket(500, 700, new RocketCore(fuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
-        vehicle.Parts.Rebuild();
+        AddJets(vehicle);
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 5_000_000);
         var flight = FirstEntryAnswer(vehicle, () => OrbitalEntryController.FlightOf(vehicle)!.Entry.AimStage == OrbitalEntryState.AimSteps.Check);
         var e = flight.Entry;
         // While it aims the craft is held in the entry attitude: turned 30 deg off it, its jets fire (on the tick after).
-        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitY, 30 * Math.PI / 180), flight.Last.Attitude);
-        for (int i = 0; i < 2; i++)
-        {
-            var now = Universe.GetElapsedTime();
-            Universe.Simulate(new SimStep(now, now + Dt));
-        }
-        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
-            .TryGetFrom(vehicle.Parts.States, out var jets));
-        Assert.Contains(vehicle.Parts.Modules.Get<ThrusterController>().ToArray(), j => jets!.States[j.StatesIdx].CommandPulseTime > 0);
+        Assert.True(JetsFireTurnedOff(vehicle, flight.Last.Attitude, 30));
 
         // The site sits at AIM IN CORRIDOR (the middle) of the corridor where the lowered orbit comes into the air.
         Assert.InRange(e.AimStartRangeM, e.AimShortM + 0.45 * (e.AimLongM - e.AimShortM), e.AimShortM + 0.55 * (e.AimLongM - e.AimShortM));
@@ -483,12 +495,7 @@ public class EntryTests
     {
         using var host = Falling(20_000, 300, -20);
         var vehicle = host.Vehicle;
-        // Jets 4 m fore and aft of the root pushing either way across the long axis.
-        var fuel = vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Modules.Get<Tank>()[0];
-        foreach (float x in new[] { 4f, -4f })
-            foreach (var push in new[] { new float3(0, 0, 1), new float3(0, 0, -1), new float3(0, 1, 0), new float3(0, -1, 0) })
-                vehicle.Parts.Parts.First().Add(new ThrusterController(new Rocket(500, 700, new RocketCore(fuel))) { PositionAsmb = new float3(x, 0, 0), ThrustDirectionAsmb = push });
-        vehicle.Parts.Rebuild();
+        AddJets(vehicle);
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 6_000);
         var state = VehicleAutopilotState.For(vehicle);
@@ -496,16 +503,8 @@ public class EntryTests
         state.ThreeDofRcsDeadbandDeg = bandDeg;
         var flight = CommittedRetroBurn(vehicle);
 
-        // 10 deg off the glide's axis (pitched about the body's Y): the command is published on one tick and fired on the next.
-        vehicle.Attitude = doubleQuat.Concatenate(doubleQuat.CreateFromAxisAngle(double3.UnitY, 10 * Math.PI / 180), flight.Last.Attitude);
-        for (int i = 0; i < 2; i++)
-        {
-            var now = Universe.GetElapsedTime();
-            Universe.Simulate(new SimStep(now, now + Dt));
-        }
-        Assert.True(ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>
-            .TryGetFrom(vehicle.Parts.States, out var jets));
-        Assert.Equal(fires, vehicle.Parts.Modules.Get<ThrusterController>().ToArray().Any(j => jets!.States[j.StatesIdx].CommandPulseTime > 0));
+        // 10 deg off the glide's axis.
+        Assert.Equal(fires, JetsFireTurnedOff(vehicle, flight.Last.Attitude, 10));
     }
 
     [Theory]

@@ -21,7 +21,7 @@
  * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
  * With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
  * ground; the mode ends when the craft rests (DONE), in any phase.
- * Each solve starts from the craft at rest in rotation (no body rates), pointed along its thrust axis.
+ * Each solve starts from the craft pointed along its thrust axis, turning as it is measured to turn.
  */
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -201,6 +201,9 @@ internal static class SixDofTouchdownController
         double3 r = f.Frame.ToEnu(vehicle.PositionCci), v = f.Frame.VectorToEnu(vehicle.VelocityCci);
         double3 axis = f.Frame.VectorToEnu(double3.UnitX.Transform(vehicle.Attitude));
         double[] x = State(r, v, axis, vehicle.TotalMass);
+        // The craft turning as it is measured, in the plan's body axes.
+        var spin = doubleQuat.Rotate(doubleQuat.Inverse(new doubleQuat(x[7], x[8], x[9], x[6])), f.Frame.VectorToEnu(vehicle.BodyRates.Transform(vehicle.Attitude)));
+        (x[10], x[11], x[12]) = (spin.X, spin.Y, spin.Z);
         // A bellyflop that flies on while TOUCHDOWN plans on standby.
         var standby = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop: { TouchdownStandby: true } flying } ? flying : null;
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
@@ -429,7 +432,7 @@ internal static class SixDofTouchdownController
         return ahead;
     }
 
-    // The solver's state from the measured one: the attitude is the shortest turn of up onto the thrust axis.
+    // A state at rest in rotation along a thrust axis: the attitude is the shortest turn of up onto it.
     private static double[] State(double3 r, double3 v, double3 axis, double mass)
     {
         axis = double3.NormalizeOrZero(axis);

@@ -397,6 +397,11 @@ public class EntryTests
         double ready = bf.StandbyReadyAt, taken = Universe.GetElapsedSeconds();
         Assert.True(FlyUntil(vehicle, () => OrbitalEntryController.FlightOf(vehicle) is null || !double.IsFinite(ready = bf.StandbyReadyAt), 60));
         Assert.InRange(Universe.GetElapsedSeconds(), Math.Max(ready, taken + 1), ready + 2 * Dt);
+        // It flies a plan solved from where the bellyflop left the craft, not the last one solved on standby.
+        double handedAt = Universe.GetElapsedSeconds();
+        int frames = 0;
+        FlyUntil(vehicle, () => ++frames >= 3, 10);
+        Assert.InRange(SixDofTouchdownController.FlightOf(vehicle)!.Guidance.Plan!.SolveTime, handedAt - 1e-6, handedAt + 2 * Dt);
         // TOUCHDOWN flies the rest of the coast engine off, the craft's belly kept to the air as the bellyflop left it.
         FlyUntil(vehicle, () => true, 5);
         Assert.Equal(0f, vehicle.Throttle);

@@ -8,7 +8,7 @@
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
  * handed to a worker (each worker's job planning from where the craft will be a second on, its plan flown from then, waited for if not back; solved in the tick, the simulation held, with SOLVE ON WORKER THREAD off; with SPREAD FIRST PLAN
- * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile; behind a bellyflop the plans coast engine off to their burn, and the bellyflop flies on until 5 s before the ignition); TOUCHDOWN flies the plan: the
+ * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile; behind a bellyflop the plans coast engine off to their burn, and the bellyflop flies on until 5 s before the ignition, a plan solved from where it leaves the craft then taking over); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds (each solve planning with the acceleration its model
  * lacks, measured less modelled, with ESTIMATE UNMODELED ACCEL), its plan adopted when it
@@ -67,6 +67,8 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>A bellyflop flew on, TOUCHDOWN on standby, at the last tick.</summary>
+        public bool BehindBellyflop;
         /// <summary>The craft's model at the commit, and the state of the last tick: ESTIMATE UNMODELED ACCEL measures against it.</summary>
         public Dynamics6Dof.Params Craft = new();
         public double[]? LastX;
@@ -206,6 +208,10 @@ internal static class SixDofTouchdownController
         (x[10], x[11], x[12]) = (spin.X, spin.Y, spin.Z);
         // A bellyflop that flies on while TOUCHDOWN plans on standby.
         var standby = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop: { TouchdownStandby: true } flying } ? flying : null;
+        // Handed the craft, TOUCHDOWN solves at once from where the bellyflop leaves it: the last plan's coast has turned on since
+        // its solve, up to a second before, while the bellyflop held the craft.
+        if (standby is null && f.BehindBellyflop) f.NextSolve = now;
+        f.BehindBellyflop = standby is not null;
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
         // the thrust flown along the craft's axis), low-passed; none while a bellyflop flies on nor through the plan's coast, the belly's
         // drag shed at the flip.

@@ -407,6 +407,10 @@ public class EntryTests
         Assert.Equal(0f, vehicle.Throttle);
         var belly = double3.UnitZ.Transform(SixDofTouchdownController.FlightOf(vehicle)!.Last.Attitude);
         Assert.InRange(double3.Dot(belly, double3.UnitZ.Transform(vehicle.Attitude)), 0.95, 1 + 1e-9);
+        // Its burn is planned with no acceleration measured past its model: the belly's drag, read through the flip, is shed.
+        Assert.True(FlyUntil(vehicle, () => vehicle.Throttle > 0, 30));
+        FlyUntil(vehicle, () => false, 2);
+        Assert.Equal(double3.Zero, SixDofTouchdownController.FlightOf(vehicle)!.Inputs.AccelBias);
     }
 
     [Fact]

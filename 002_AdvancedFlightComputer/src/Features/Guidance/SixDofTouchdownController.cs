@@ -11,7 +11,7 @@
  * too, for a held craft, one iteration every ITERATION GAP, StepCold); PLANNING holds it until the plan comes back (after a RETRO BURN's or a bellyflop's hand-over, that flies on meanwhile; behind a bellyflop the plans coast engine off to their burn, and the bellyflop flies on until 5 s before the ignition, a plan solved from where it leaves the craft then taking over); TOUCHDOWN flies the plan: the
  * planned thrust in the plan's attitude, turned at the plan's rate, corrected by Tracker6Dof against the measured state, and
  * an Update job re-solves from the state every RE-SOLVE EVERY seconds (each solve planning with the acceleration its model
- * lacks, measured less modelled, with ESTIMATE UNMODELED ACCEL), its plan adopted when it
+ * lacks, measured less modelled, with ESTIMATE UNMODELED ACCEL, not behind a bellyflop), its plan adopted when it
  * converged (with FIXED BURN TIME, the first at BURN-TIME SAMPLES burn times, each later one at what is left of the plan;
  * with FEWER POINTS ON APPROACH, on points about POINT SPACING apart over what is left of it; with FIRST PLAN FROM G-FOLD
  * the first starts from a G-FOLD descent);
@@ -213,10 +213,10 @@ internal static class SixDofTouchdownController
         if (standby is null && f.BehindBellyflop) f.NextSolve = now;
         f.BehindBellyflop = standby is not null;
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
-        // the thrust flown along the craft's axis), low-passed; none while a bellyflop flies on nor through the plan's coast, the belly's
-        // drag shed at the flip.
-        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0 && f.Guidance.Plan?.InCoast(now - f.Guidance.Plan.SolveTime) != true
-            && standby is null)
+        // the thrust flown along the craft's axis), low-passed; none behind a bellyflop (its plans coast to their burn), the belly's
+        // drag shed at the flip: the flip runs on into the burn, and the plans held the 8-16 m/s2 up it read there through the burn,
+        // at the throttle's floor or thrusting below the horizon.
+        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0 && !f.Guidance.Config.HasCoast)
         {
             Span<double> dx = stackalloc double[Dynamics6Dof.NX];
             Dynamics6Dof.Eval(last, [0, 0, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust, 0, 0, 0, 0], f.Craft, dx);

@@ -586,6 +586,92 @@ public class EntryTests
         Assert.True(double3.Dot(aero, double3.Normalize(up - vHat * double3.Dot(up, vHat))) > 0.05);
     }
 
+    [Theory]
+    [InlineData(20)]
+    [InlineData(-20)]
+    public void RetroBurn_GlideChoosesItsTiltsSideWithTheFinsAtNeutral_WhereverTheAttitudeControllerLeftThem(double finDeg)
+    {
+        // A 1 m² base and 2 m² yaw fins tilted 1 deg off the airflow: the base pushes the axis towards the lift, the fins held
+        // hard over would push more either way.
+        using var host = Falling(30_000, 2_000, -2, -double3.UnitX);
+        var vehicle = host.Vehicle;
+        host.Booster.Parent.Add(new AeroSurface { Offset = new double3(-1, 0, 0), Normal = -double3.UnitX, Area = 1, TwoSided = false });
+        foreach (double side in new[] { 1.5, -1.5 })
+            vehicle.Parts.Parts.First().Add(new AeroSurface { Offset = new double3(0, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
+        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 1;
+        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 1_000_000);
+        var flight = CommittedRetroBurn(vehicle);
+        double3 axis = flight.Last.ThrustAxisCci;
+
+        foreach (var fin in vehicle.Parts.Modules.Get<AeroSurface>().ToArray().Where(s => s.IsControl)) fin.Command(finDeg);
+        var now = Universe.GetElapsedTime();
+        Universe.Simulate(new SimStep(now, now + Dt));
+        Assert.True(double3.Dot(axis, flight.Last.ThrustAxisCci) > Math.Cos(0.5 * Math.PI / 180), $"{flight.Last.ThrustAxisCci} against {axis}");
+    }
+
+    [Fact]
+    public void RetroBurn_GlideChoosesItsTiltsSideFromThePushOfTheCraftTrimmedThere_ItsFinsIncluded()
+    {
+        // A 1 m² side panel 3 m up the body and 2 m² yaw fins 1 m up, 5 deg off the airflow: at neutral all push the craft
+        // towards the lift on either side, but the fins deflected to cancel that moment push it harder the other way.
+        using var host = Falling(30_000, 2_000, -2);
+        var vehicle = host.Vehicle;
+        var top = vehicle.Parts.Parts.First();
+        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
+        foreach (double side in new[] { 1.5, -1.5 })
+            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
+        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
+        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 1_000_000);
+        var flight = CommittedRetroBurn(vehicle);
+        double3 up = double3.Normalize(vehicle.PositionCci), vHat = double3.Normalize(vehicle.VelocityCci);
+        // Short of the site the lift is up; tilted down, the trimmed craft is pushed down, so the axis tilts up.
+        Assert.True(double3.Dot(flight.Last.ThrustAxisCci, up - vHat * double3.Dot(up, vHat)) > 0, $"{flight.Last.ThrustAxisCci}");
+    }
+
+    [Fact]
+    public void RetroBurn_GlideTiltsEachPlaneToTheSideItsOwnPushNeeds()
+    {
+        // The craft above, the site north of its track too: tilted up the trimmed craft is pushed up, tilted north its belly plate
+        // pushes it south. The axis tilts up and south.
+        using var host = Falling(30_000, 2_000, -2);
+        var vehicle = host.Vehicle;
+        var top = vehicle.Parts.Parts.First();
+        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
+        foreach (double side in new[] { 1.5, -1.5 })
+            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
+        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
+        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 1_000_000, 100_000);
+        var flight = CommittedRetroBurn(vehicle);
+        double3 up = double3.Normalize(vehicle.PositionCci), vHat = double3.Normalize(vehicle.VelocityCci), axis = flight.Last.ThrustAxisCci;
+        Assert.True(double3.Dot(axis, up - vHat * double3.Dot(up, vHat)) > 0 && axis.Z < 0, $"{axis}");
+    }
+
+    [Fact]
+    public void RetroBurn_GlideTiltsInAPlaneNoFurtherThanItsFinsCanTrim()
+    {
+        // A 1 m² side panel 3 m up the body and 0.05 m² yaw fins 1 m up: tilted 5 deg towards the lift, the fins cancel a
+        // tenth of the panel's moment there, so the axis tilts a tenth as far.
+        using var host = Falling(30_000, 2_000, -2);
+        var vehicle = host.Vehicle;
+        var top = vehicle.Parts.Parts.First();
+        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
+        foreach (double side in new[] { 1.5, -1.5 })
+            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 0.05 });
+        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
+        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 1_000_000);
+        var flight = CommittedRetroBurn(vehicle);
+        double tiltDeg = Math.Acos(-double3.Dot(flight.Last.ThrustAxisCci, double3.Normalize(vehicle.VelocityCci))) * 180 / Math.PI;
+        Assert.True(flight.Last.AlphaDeg == 5 && tiltDeg < 2.5, $"{tiltDeg}");
+    }
+
     [Fact]
     public void RetroBurn_LightsTheLandingBurnWhereItsThrottleLawAsksForTheCeiling()
     {

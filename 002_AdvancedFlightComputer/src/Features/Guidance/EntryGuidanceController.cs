@@ -13,6 +13,7 @@
  * engine is held off and nothing is steered. Each run is logged to the entry CSV (EntryLog).
  */
 using AdvancedFlightComputer.Core;
+using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Numerics;
 using AdvancedFlightComputer.Guidance.Numerics.Flight;
@@ -194,7 +195,7 @@ internal static class EntryGuidanceController
             double3 push = BurnLaw(f, r, vAir, up, height, sinDown, g, out double wanted, out double burnLeft);
             // Lit early, high in the air, the air's drag brakes along the airflow too: the engine gives only the rest.
             double drag = Math.Min(f.LitEarly && f.Aero is { } aero ? 0.5 * atmosphere.Density(Math.Max(altitude, 0)) * speed * speed * aero.ReferenceArea / vehicle.TotalMass
-                * Across(vehicle, aero, vehicle.Attitude, vHat, -vHat) : 0, wanted - g * sinDown);
+                * Across(vehicle, aero, vehicle.Attitude, vHat, -vHat, out _) : 0, wanted - g * sinDown);
             double most = (wanted - drag) * Math.Tan(Math.Clamp(state.ThreeDofTrackTiltDeg, 0, 89) * Math.PI / 180);
             if (push.Length() > most) push *= most / push.Length();
             // Gravity is held whole, so that the path stays the straight line the stop above lies on (its part across the path bent it down, short of that stop).
@@ -293,26 +294,57 @@ internal static class EntryGuidanceController
         double3 z = double3.UnitZ.Transform(vehicle.Attitude);
         if (double.IsNaN(f.RollRad)) f.RollRad = Math.Atan2(double3.Dot(z, right), double3.Dot(z, upAcross));
         double3 held = upAcross * Math.Cos(f.RollRad) + right * Math.Sin(f.RollRad);
-        // Engine first, the axis tilted off the airflow to the side where the craft's aero pushes it towards the lift.
-        double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - lift * Math.Sin(alpha));
-        var attitude = Posed(vehicle.Attitude, axis, double3.UnitZ, held);
-        if (f.Aero is { } aero && Across(vehicle, aero, attitude, vHat, lift) < 0)
+        // Engine first, the axis tilted off the airflow so that the craft's aero pushes it towards the lift. A tilt towards the held roll
+        // and one across it push the craft each to its own side and by its own amount (BOOSTBACK's booster, 7.5 deg off: 1.0 and -0.13
+        // per unit q S), so the lift's part in each plane is divided by the push a tilt there gives. A tilt the fins cannot trim is not
+        // one the craft's aero gives (it departs): each plane's part of the tilt is held to the share of the trim the fins give there.
+        double3 tilt = double3.Zero;
+        double3[] planes = [held, double3.Cross(vHat, held)];
+        double[] hold = [1.0, 1.0];
+        for (int i = 0; i < 2; i++)
         {
-            axis = double3.Normalize(-vHat * Math.Cos(alpha) + lift * Math.Sin(alpha));
-            attitude = Posed(vehicle.Attitude, axis, double3.UnitZ, held);
+            double push = f.Aero is { } aero ? Across(vehicle, aero, Posed(vehicle.Attitude, double3.Normalize(-vHat * Math.Cos(alpha) - planes[i] * Math.Sin(alpha)), double3.UnitZ, held), vHat, planes[i], out hold[i]) : 0;
+            tilt += planes[i] * (double3.Dot(lift, planes[i]) / (push != 0 ? push : 1));
         }
+        tilt = double3.Normalize(tilt);
+        tilt = planes[0] * Math.Clamp(double3.Dot(tilt, planes[0]), -hold[0], hold[0]) + planes[1] * Math.Clamp(double3.Dot(tilt, planes[1]), -hold[1], hold[1]);
+        double3 axis = double3.Normalize(-vHat * Math.Cos(alpha) - tilt * Math.Sin(alpha));
+        var attitude = Posed(vehicle.Attitude, axis, double3.UnitZ, held);
         Steer(vehicle, attitude, f.Aero, glide: true);
         return new Command(EntryGuidance.Phases[1], alphaDeg, bankDeg, 0, axis, attitude, height, speed, missM, ignitionHeight);
     }
 
-    // The aero force (per unit dynamic pressure and area) along lift, the craft in attitude moving along vHat: read from the
-    // craft's own aero model there, as the sweep reads it (its tables, 20 deg apart in sideslip, are too coarse at a few degrees off the airflow).
-    private static double Across(Vehicle vehicle, KsaAeroSweep.Result aero, doubleQuat attitude, double3 vHat, double3 lift)
+    // The aero force (per unit dynamic pressure and area) along lift that the craft feels holding attitude, moving along vHat: read from
+    // the craft's own aero model there, as the sweep reads it (its tables, 20 deg apart in sideslip, are too coarse at a few degrees off the airflow),
+    // its surfaces at neutral, plus their push at the deflections that cancel its moment there (the attitude controller's allocator on each
+    // surface's increments at the sweep's deflections, in newtons as the controller reads them), not where the controller left them;
+    // trimmed, the share of that moment the fins cancel.
+    private static double Across(Vehicle vehicle, KsaAeroSweep.Result aero, doubleQuat attitude, double3 vHat, double3 lift, out double trimmed)
     {
         double3 u = vHat.Transform(doubleQuat.Inverse(attitude));
         aero.BodyForce.Angles(u.X, u.Y, u.Z, out double alpha, out double beta);
-        KsaAeroSweep.Coefficients(new Aerodynamics(vehicle.Parts.Parts), aero, aero.Frame, alpha, beta, out double3 force, out _);
-        return double3.Dot(force.Transform(attitude), lift);
+        var model = new Aerodynamics(vehicle.Parts.Parts);
+        foreach (var s in aero.Surfaces) model.Pose(s.Part, 0);
+        KsaAeroSweep.Coefficients(model, aero, aero.Frame, alpha, beta, out double3 force, out double3 moment);
+        double qs = Math.Max(vehicle.ComputeDynamicPressure(), 1) * aero.ReferenceArea, qsl = qs * aero.ReferenceLength;
+        var fins = new AeroTorqueAllocator(aero.Surfaces.Count);
+        for (int i = 0; i < fins.Count; i++)
+        {
+            var s = aero.Surfaces[i];
+            double[] torque = new double[3 * s.DeflectionDeg.Length], push = new double[torque.Length];
+            for (int j = 0; j < s.DeflectionDeg.Length; j++)
+            {
+                model.Pose(s.Part, s.DeflectionDeg[j]);
+                KsaAeroSweep.Coefficients(model, aero, aero.Frame, alpha, beta, out double3 f, out double3 m);
+                (push[3 * j], push[3 * j + 1], push[3 * j + 2]) = ((f.X - force.X) * qs, (f.Y - force.Y) * qs, (f.Z - force.Z) * qs);
+                (torque[3 * j], torque[3 * j + 1], torque[3 * j + 2]) = ((m.X - moment.X) * qsl, (m.Y - moment.Y) * qsl, (m.Z - moment.Z) * qsl);
+            }
+            model.Pose(s.Part, 0);
+            fins.SetSurface(i, s.DeflectionDeg, torque, push);
+        }
+        var trim = fins.Allocate(-moment.X * qsl, -moment.Y * qsl, -moment.Z * qsl, [1.0, 1.0, 1.0], new double[fins.Count]);
+        trimmed = moment != double3.Zero ? Math.Clamp(1 - trim.ShortfallNm / (moment.Length() * qsl), 0, 1) : 1;
+        return double3.Dot((force + new double3(trim.ForceX, trim.ForceY, trim.ForceZ) / qs).Transform(attitude), lift);
     }
 
     /// <summary>

@@ -114,6 +114,30 @@ public class SteerTests
     }
 
     [Fact]
+    public void HeldOffTheAirflow_TheFinsAreAskedForTheAirsMomentBack()
+    {
+        using var host = new GameHost();
+        var craft = new AttitudeCraft();
+        // A 3 m² panel 6 m ahead of the root across pitch: 5 deg off the airflow, the air turns the nose further off.
+        craft.Vehicle.Parts.Parts.First().Add(new AeroSurface { Offset = new double3(6, 0, 0), Normal = double3.UnitZ, Area = 3 });
+        craft.Fly(300);
+        var v = craft.Vehicle;
+        var aero = KsaAeroSweep.Sweep(v, BodyAeroFrame.NoseFirst);
+        v.Attitude = doubleQuat.CreateFromAxisAngle(double3.UnitY, 5 * Math.PI / 180);
+        var report = AttitudeController.Steer(v, doubleQuat.CreateFromAxisAngle(double3.UnitY, 5.01 * Math.PI / 180), double3.Zero,
+            Only with { UseSurfaces = true }, aero);
+
+        // The air's pitch moment on the craft, its fins at neutral: nose up it pitches the nose further up.
+        var model = new KSA.Aero.Aerodynamics(v.Parts.Parts);
+        foreach (var fin in v.Parts.Parts.Where(p => p.Id.StartsWith("fin"))) model.Pose(fin, 0);
+        var flow = double3.Cross(((IParentBody)v.Parent).GetAngularVelocityCci(), v.PositionCci) - v.VelocityCci;
+        double density = 2 * v.ComputeDynamicPressure() / flow.LengthSquared();
+        model.Forces(doubleQuat.Rotate(doubleQuat.Inverse(v.Attitude), flow), density, double3.Unpack(v.CenterOfMassAsmbF), out _, out var air);
+        Assert.True(air.Y < 0);
+        Assert.InRange(report.SurfacesNm.Y, -0.95 * air.Y, -1.05 * air.Y);
+    }
+
+    [Fact]
     public void TheSpareAccelerationIsTheJetsAuthorityLessWhatTheStepTook()
     {
         using var host = new GameHost();

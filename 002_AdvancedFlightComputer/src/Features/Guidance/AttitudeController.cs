@@ -587,7 +587,8 @@ namespace AdvancedFlightComputer.Features.Guidance
         /// give more than the fins by the phase-plane law within RcsAngleBandDeg, and watch the fins'
         /// axes over a wider band). The demand is the PD law of WorkerFeedback (capture
         /// rate capped, inertia-scaled, gyroscopic term and the error's integral added) sampled at the present attitude and
-        /// rates; inside both deadbands nothing is demanded. The jets' duties are published for the
+        /// rates, less the air's moment on the craft read from its aero model when one is given; inside
+        /// both deadbands nothing is demanded. The jets' duties are published for the
         /// pulser (KsaRcsTorqueControl.RunPulser). Returns and keeps the step's Report.
         /// </summary>
         internal static Report Steer(Vehicle vehicle, doubleQuat targetBody2Cci, double3 targetRateCci,
@@ -633,7 +634,10 @@ namespace AdvancedFlightComputer.Features.Guidance
                 settings.RollCaptureRateDegS * Math.PI / 180.0, double.NaN,
                 settings.AuthorityCapture, new double3(double.NaN, double.NaN, double.NaN), !inDeadband, integralNm);
             var nav = new FlightComputerNavigation { Body2Cci = body2Cci, BodyRates = vehicle.BodyRates, Time = time };
-            var demand = inDeadband ? default : law.DemandAt(in nav);
+            // The air's moment on the craft is fed forward: the actuators are asked for the feedback less it (demand = feedback
+            // + gyroscopic - air), so that the fins trim it, not the error.
+            var airNm = inDeadband || aero is null ? default : AirMoment(vehicle, aero, cci2Body);
+            var demand = inDeadband ? default : law.DemandAt(in nav) - airNm;
 
             // The actuators in turn, each asked for what is left.
             var left = demand;
@@ -692,7 +696,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             slot.LastShortfallModel = shortfallModel;
             slot.Feedback = !inDeadband;
             slot.LastT = now;
-            slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, default, surfacesNm, rcsAsked, rcsNm,
+            slot.Last = new Report(errorDeg, rateErrorDegS, inDeadband, demand, airNm, surfacesNm, rcsAsked, rcsNm,
                 jets.FlowKgS, aero is not null, integralNm,
                 FinCommandDeg: fins.CommandDeg, FinNowDeg: fins.NowDeg, GimbalsNm: gimbalsNm,
                 SpareAccelRadS2: Spare(vehicle, in settings, aero, momentLimiterPerPa, mx, my, mz,
@@ -1178,6 +1182,22 @@ namespace AdvancedFlightComputer.Features.Guidance
             // Applies a diagonal inertia along the axes mx, my and mz, so the axes must be
             // orthonormal. For example, v = mx with ixx = 2000 returns 2000·mx.
             return ixx * double3.Dot(v, mx) * mx + iyy * double3.Dot(v, my) * my + izz * double3.Dot(v, mz) * mz;
+        }
+
+        // The air's moment on the craft (body axes, N m) about its centre of mass as it moves through the air now, its control
+        // surfaces at neutral: read from the craft's own aero model, as the sweep reads it.
+        private static double3 AirMoment(Vehicle vehicle, KsaAeroSweep.Result aero, doubleQuat cci2Body)
+        {
+            var body = (IParentBody)vehicle.Parent;
+            var r = vehicle.PositionCci;
+            var density = aero.Atmosphere.Density(Math.Max(r.Length() - body.MeanRadius, 0.0));
+            if (!(density > 0.0)) return default;
+            var airVelocity = KSA.Double3Ex.Transform(vehicle.VelocityCci - double3.Cross(body.GetAngularVelocityCci(), r), cci2Body);
+            var model = new KSA.Aero.Aerodynamics(vehicle.Parts.Parts);
+            foreach (var s in aero.Surfaces) model.Pose(s.Part, 0.0);
+            var com = vehicle.CenterOfMassAsmbF;
+            model.Forces(-airVelocity, density, new double3(com.X, com.Y, com.Z), out _, out var moment);
+            return moment;
         }
 
         // Project-to-model dot for an axis triple.

@@ -61,6 +61,23 @@ public class EntryTests
         return flight;
     }
 
+    // A 1 m² side panel 3 m up the body and two yaw fins of finArea m² 1 m up, falling at 30 km at 2000 m/s, GLIDE MAX AoA 5 deg,
+    // posed engine first along the airflow, its engine staged, the site downrangeM on and crossM north.
+    private static GameHost FinnedGlide(double finArea, double downrangeM, double crossM = 0)
+    {
+        var host = Falling(30_000, 2_000, -2);
+        var vehicle = host.Vehicle;
+        var top = vehicle.Parts.Parts.First();
+        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
+        foreach (double side in new[] { 1.5, -1.5 })
+            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = finArea });
+        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
+        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, downrangeM, crossM);
+        return host;
+    }
+
     // Commits RETRO BURN on the craft and flies until its first command.
     private static EntryGuidanceController.Flight CommittedRetroBurn(Vehicle vehicle)
     {
@@ -616,16 +633,8 @@ public class EntryTests
     {
         // A 1 m² side panel 3 m up the body and 2 m² yaw fins 1 m up, 5 deg off the airflow: at neutral all push the craft
         // towards the lift on either side, but the fins deflected to cancel that moment push it harder the other way.
-        using var host = Falling(30_000, 2_000, -2);
+        using var host = FinnedGlide(2, 1_000_000);
         var vehicle = host.Vehicle;
-        var top = vehicle.Parts.Parts.First();
-        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
-        foreach (double side in new[] { 1.5, -1.5 })
-            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
-        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
-        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
-        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
-        Site(host, 1_000_000);
         var flight = CommittedRetroBurn(vehicle);
         double3 up = double3.Normalize(vehicle.PositionCci), vHat = double3.Normalize(vehicle.VelocityCci);
         // Short of the site the lift is up; tilted down, the trimmed craft is pushed down, so the axis tilts up.
@@ -637,16 +646,8 @@ public class EntryTests
     {
         // The craft above, the site north of its track too: tilted up the trimmed craft is pushed up, tilted north its belly plate
         // pushes it south. The axis tilts up and south.
-        using var host = Falling(30_000, 2_000, -2);
+        using var host = FinnedGlide(2, 1_000_000, 100_000);
         var vehicle = host.Vehicle;
-        var top = vehicle.Parts.Parts.First();
-        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
-        foreach (double side in new[] { 1.5, -1.5 })
-            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 2 });
-        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
-        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
-        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
-        Site(host, 1_000_000, 100_000);
         var flight = CommittedRetroBurn(vehicle);
         double3 up = double3.Normalize(vehicle.PositionCci), vHat = double3.Normalize(vehicle.VelocityCci), axis = flight.Last.ThrustAxisCci;
         Assert.True(double3.Dot(axis, up - vHat * double3.Dot(up, vHat)) > 0 && axis.Z < 0, $"{axis}");
@@ -657,16 +658,8 @@ public class EntryTests
     {
         // A 1 m² side panel 3 m up the body and 0.05 m² yaw fins 1 m up: tilted 5 deg towards the lift, the fins cancel a
         // tenth of the panel's moment there, so the axis tilts a tenth as far.
-        using var host = Falling(30_000, 2_000, -2);
+        using var host = FinnedGlide(0.05, 1_000_000);
         var vehicle = host.Vehicle;
-        var top = vehicle.Parts.Parts.First();
-        top.Add(new AeroSurface { Offset = new double3(3, 0, 0), Normal = double3.UnitY, Area = 1 });
-        foreach (double side in new[] { 1.5, -1.5 })
-            top.Add(new AeroSurface { Offset = new double3(1, 0, side), Normal = double3.UnitY, Hinge = double3.UnitZ, Area = 0.05 });
-        VehicleAutopilotState.For(vehicle).GlideMaxAoaDeg = 5;
-        vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), double3.UnitY, double3.Normalize(vehicle.PositionCci));
-        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
-        Site(host, 1_000_000);
         var flight = CommittedRetroBurn(vehicle);
         double tiltDeg = Math.Acos(-double3.Dot(flight.Last.ThrustAxisCci, double3.Normalize(vehicle.VelocityCci))) * 180 / Math.PI;
         Assert.True(flight.Last.AlphaDeg == 5 && tiltDeg < 2.5, $"{tiltDeg}");

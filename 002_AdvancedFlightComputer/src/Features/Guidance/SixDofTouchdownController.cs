@@ -283,8 +283,11 @@ internal static class SixDofTouchdownController
         if (f.Job is null && !closing && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;
-            double[] from = at > now ? Ahead(f, x, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust,
-                f.Phase != "TOUCHDOWN" && !flownOn, at - now) : x;
+            // Through a plan flown meanwhile the craft throttles as it plans (the thrust flown now, held, put BOOSTBACK's booster
+            // 3-5 m/s up a second on where it went on down, and each re-solve climbed and hovered); else the thrust flown now holds.
+            double thrustAhead = f.Phase == "TOUCHDOWN" && f.Guidance.Command(now + (at - now) / 2, x, false, out double planN, out _, out _, out _, out bool over) && !over
+                ? planN : vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
+            double[] from = at > now ? Ahead(f, x, thrustAhead, f.Phase != "TOUCHDOWN" && !flownOn, at - now) : x;
             // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's).
             if (state.SixDofBiasEnabled && source.Stepping is null)
             {
@@ -419,13 +422,24 @@ internal static class SixDofTouchdownController
         return new Ksa6DofPlan(xs, us, descent.TimeOfFlight, now, n);
     }
 
-    // The state lead seconds on: a held craft's speed dies away at HoldKd; else the acceleration of the thrust flown now
-    // along the craft's axis (the model's, with the acceleration estimated) holds.
+    // The state lead seconds on: a held craft's speed dies away at HoldKd; else the acceleration of the thrust along the craft's
+    // axis half the lead on (the model's, with the acceleration estimated) holds. The craft turns on at the rates measured (held at
+    // its attitude now, each plan started off the craft it was flown from by the turn over the lead, 2-3 deg).
     private static double[] Ahead(Flight f, double[] x, double thrustN, bool held, double lead)
     {
-        var ahead = (double[])x.Clone();
+        var turn = new double[Dynamics6Dof.NX];
+        Dynamics6Dof.Eval(x, [0, 0, 0, 0, 0, 0, 0], f.Craft, turn);
+        double[] Turned(double t)
+        {
+            var y = (double[])x.Clone();
+            double norm = 0;
+            for (int i = 6; i < 10; i++) norm += (y[i] += turn[i] * t) * y[i];
+            for (int i = 6; i < 10; i++) y[i] /= Math.Sqrt(norm);
+            return y;
+        }
+        var ahead = Turned(lead);
         Span<double> dx = stackalloc double[Dynamics6Dof.NX];
-        Dynamics6Dof.Eval(x, [0, 0, thrustN, 0, 0, 0, 0], f.Craft, dx);
+        Dynamics6Dof.Eval(Turned(lead / 2), [0, 0, thrustN, 0, 0, 0, 0], f.Craft, dx);
         double3 a = new double3(dx[3], dx[4], dx[5]) + f.Inputs.AccelBias;
         double[] accel = [a.X, a.Y, a.Z];
         double kept = Math.Exp(-HoldKd * lead);

@@ -545,7 +545,7 @@ public class EntryTests
         vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
         Site(host, 6_000, crossM: 2_000);
         var state = VehicleAutopilotState.For(vehicle);
-        (state.GlideKp, state.GlideKi, state.GlideKd) = (0, ki, kd);
+        (state.GlideKp, state.GlideKi, state.GlideKd, state.GlideNominalAoaDeg) = (0, ki, kd, 0);
         var flight = CommittedRetroBurn(vehicle);
         double t0 = Universe.GetElapsedSeconds();
         Assert.True(FlyUntil(vehicle, () => Universe.GetElapsedSeconds() >= t0 + 1, 5));
@@ -563,6 +563,40 @@ public class EntryTests
         var flight = CommittedRetroBurn(vehicle);
         // Short of the site: the lift is turned up, to carry the craft on.
         Assert.InRange(flight.Last.BankDeg, -90, 90);
+    }
+
+    [Fact]
+    public void RetroBurn_GlidePredictsItsFallAtGlidePlanAoa()
+    {
+        // 2000 m/s at 30 km behind a 20 m² base, short of the site: tilted 10 deg, the base's lift up the path carries the predicted impact on.
+        double Miss(double planDeg)
+        {
+            using var host = Falling(30_000, 2_000, -2, -double3.UnitX);
+            host.Vehicle.Parts.SequenceList.ActivateNextSequence(host.Vehicle);
+            Site(host, 100_000);
+            VehicleAutopilotState.For(host.Vehicle).GlideNominalAoaDeg = planDeg;
+            return CommittedRetroBurn(host.Vehicle).Last.MissM;
+        }
+        Assert.InRange(Miss(0) - Miss(10), 1_000, double.PositiveInfinity);
+    }
+
+    [Fact]
+    public void RetroBurn_PredictsItsGlidePlanAoaFall_WithTheLiftOfTheRollItHolds()
+    {
+        // Behind a 5 m² base, a 20 m² plate along the body's X and Z lifts when tilted towards its Y alone: held with Y up its lift moves
+        // the predicted impact, with Z up it lifts nothing up (the mean of its four sides is the same either way).
+        double Miss(double3 bodyUp)
+        {
+            using var host = Falling(30_000, 2_000, -2, double3.UnitY);
+            var vehicle = host.Vehicle;
+            vehicle.Parts.Parts.First().Add(new AeroSurface { Normal = -double3.UnitX, Area = 5 });
+            vehicle.Attitude = EntryGuidanceController.Posed(doubleQuat.Identity, -double3.Normalize(vehicle.VelocityCci), bodyUp, double3.Normalize(vehicle.PositionCci));
+            vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+            Site(host, 100_000);
+            VehicleAutopilotState.For(vehicle).GlideNominalAoaDeg = 10;
+            return CommittedRetroBurn(vehicle).Last.MissM;
+        }
+        Assert.InRange(Math.Abs(Miss(double3.UnitZ) - Miss(double3.UnitY)), 1_000, double.PositiveInfinity);
     }
 
     [Theory]

@@ -1,9 +1,10 @@
 /*
  * The RETRO BURN controller: the EntryHere mode, registered with the guidance hub through
  * GuidanceWindow.RegisterMode and flown on every vehicle tick. A commit cuts a lit engine, sweeps
- * the craft's aero engine first (the attitude controller steers its fins on it) and starts the glide. The glide falls engine first with the engine off, holding the roll it started with about the airflow; to carry the impact onto the
- * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis off the airflow by an angle of attack
- * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; at most GlideMaxAoaDeg), turned about
+ * the craft's aero engine first (the attitude controller steers its fins on it) and starts the glide. The glide falls engine first with the engine off, holding the roll it started with about the airflow,
+ * at GlideNominalAoaDeg with the lift up, as its impact is predicted; to carry that impact onto the
+ * set site (SiteLatDeg, SiteLonDeg) it tilts the thrust axis further by an angle of attack
+ * from the miss as seen from the craft (GlideKp on it, GlideKi on its integral, GlideKd on its rate; together at most GlideMaxAoaDeg), turned about
  * the airflow (the bank) so the lift points at the site. The landing burn is lit where the burn
  * at ThreeDofBurnCeiling of the engines' thrust stops the fall at the ground (on a steep path sooner, once later would leave the site
  * beyond its tilt's reach; the air's drag then counts in its braking); it then brakes
@@ -262,11 +263,37 @@ internal static class EntryGuidanceController
     {
         double speed = vAir.Length();
         double3 vHat = speed > 1e-6 ? vAir / speed : -up;
-        // The fall through the air to the ground: where the craft comes down if nothing steers it.
+        // The bank: the lift's angle about the airflow from lift-up, + to the right.
+        double3 upAcross = double3.NormalizeOrZero(up - vHat * double3.Dot(up, vHat));
+        if (upAcross == double3.Zero) upAcross = double3.NormalizeOrZero(double3.Cross(vHat, double3.Cross(up, vHat)));
+        double3 right = double3.Cross(vHat, upAcross);
+        // The roll is held where the glide found it, about the airflow from lift-up (it drifted with every unpaired jet pulse).
+        double3 z = double3.UnitZ.Transform(vehicle.Attitude);
+        if (double.IsNaN(f.RollRad)) f.RollRad = Math.Atan2(double3.Dot(z, right), double3.Dot(z, upAcross));
+        double3 held = upAcross * Math.Cos(f.RollRad) + right * Math.Sin(f.RollRad);
+        double3[] planes = [held, double3.Cross(vHat, held)];
+        double Push(int i, double a, out double trimmed)
+        {
+            trimmed = 1;
+            return f.Aero is { } aero ? Across(vehicle, aero, Posed(vehicle.Attitude, double3.Normalize(-vHat * Math.Cos(a) - planes[i] * Math.Sin(a)), double3.UnitZ, held), vHat, planes[i], out trimmed) : 0;
+        }
+
+        // The fall through the air to the ground at GLIDE PLAN AoA, its lift up the path: where the craft comes down if nothing else steers it.
+        // Its lift is the craft's at the roll it holds, tilted in each plane as the glide tilts it below (the lift's part in a plane over the
+        // push there, c and s: 1 / sqrt((c / p0)^2 + (s / p1)^2) per unit q S), not its four sides' mean (BOOSTBACK's booster, 1.0 and 0.13 a side).
         double3 v = vehicle.VelocityCci;
         Span<Dual> x0 = [r.X, r.Y, r.Z, v.X, v.Y, v.Z];
         Span<Dual> scratch = stackalloc Dual[ImpactPredictor.ScratchLength];
         var fall = DeorbitLandController.Fall(vehicle, f.Aero!);
+        double nominal = f.State.GlideNominalAoaDeg * Math.PI / 180, share = 0;
+        for (int i = 0; i < 2 && f.Aero is not null && nominal > 0; i++)
+        {
+            double part = double3.Dot(upAcross, planes[i]), push = Push(i, nominal, out _);
+            share += part * part < 1e-12 ? 0 : push == 0 ? double.PositiveInfinity : part * part / (push * push);
+        }
+        var (drag, lifting) = KsaAeroSweep.Tilted(vehicle.Parts.Parts, fall.AreaOverMass.V * vehicle.TotalMass,
+            share > 0 ? f.Aero!.ReferenceArea / Math.Sqrt(share) : double.NaN, f.State.GlideNominalAoaDeg);
+        fall = fall with { Alpha = nominal, Table = drag, LiftTable = lifting };
         var p = ImpactPredictor.Predict(fall, x0, ImpactOptions.Default(f.Site.Origin.Length()), scratch, Span<double>.Empty);
         double3 impact = p.Hit ? new double3(p.Fx.V, p.Fy.V, p.Fz.V) : r;
         double3 miss = f.Site.Origin - impact;
@@ -274,36 +301,28 @@ internal static class EntryGuidanceController
         double missM = miss.Length();
         double3 toImpact = impact - r;
 
-        // The bank: the lift's angle about the airflow from lift-up, + to the right.
-        double3 upAcross = double3.NormalizeOrZero(up - vHat * double3.Dot(up, vHat));
-        if (upAcross == double3.Zero) upAcross = double3.NormalizeOrZero(double3.Cross(vHat, double3.Cross(up, vHat)));
-        double3 right = double3.Cross(vHat, upAcross);
-        double3 lift = double3.NormalizeOrZero(miss - vHat * double3.Dot(miss, vHat));
-        if (lift == double3.Zero) lift = upAcross;
-        double bankDeg = Math.Atan2(double3.Dot(lift, right), double3.Dot(lift, upAcross)) * 180 / Math.PI;
-
-        // The angle of attack: GlideKp times the miss as seen from the craft, GlideKi its integral and GlideKd its rate, held to GlideMaxAoaDeg.
+        // The angle of attack: GLIDE PLAN AoA with the lift up, as the fall is predicted, and towards the site GlideKp times the miss as
+        // seen from the craft, GlideKi its integral and GlideKd its rate; together held to GlideMaxAoaDeg.
         double seen = Math.Atan2(missM, Math.Max(toImpact.Length(), 1.0));
         f.SeenIntegral += seen * dt;
         double seenRate = double.IsFinite(f.SeenLast) && dt > 0 ? (seen - f.SeenLast) / dt : 0;
         f.SeenLast = seen;
         double pid = f.State.GlideKp * seen + f.State.GlideKi * f.SeenIntegral + f.State.GlideKd * seenRate;
-        double alphaDeg = Math.Clamp(pid * 180 / Math.PI, 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
+        double3 asked = upAcross * f.State.GlideNominalAoaDeg + double3.NormalizeOrZero(miss - vHat * double3.Dot(miss, vHat)) * Math.Max(pid * 180 / Math.PI, 0);
+        double3 lift = double3.NormalizeOrZero(asked);
+        if (lift == double3.Zero) lift = upAcross;
+        double bankDeg = Math.Atan2(double3.Dot(lift, right), double3.Dot(lift, upAcross)) * 180 / Math.PI;
+        double alphaDeg = Math.Clamp(asked.Length(), 0, Math.Max(f.State.GlideMaxAoaDeg, 0));
         double alpha = alphaDeg * Math.PI / 180;
-        // The roll is held where the glide found it, about the airflow from lift-up (it drifted with every unpaired jet pulse).
-        double3 z = double3.UnitZ.Transform(vehicle.Attitude);
-        if (double.IsNaN(f.RollRad)) f.RollRad = Math.Atan2(double3.Dot(z, right), double3.Dot(z, upAcross));
-        double3 held = upAcross * Math.Cos(f.RollRad) + right * Math.Sin(f.RollRad);
         // Engine first, the axis tilted off the airflow so that the craft's aero pushes it towards the lift. A tilt towards the held roll
         // and one across it push the craft each to its own side and by its own amount (BOOSTBACK's booster, 7.5 deg off: 1.0 and -0.13
         // per unit q S), so the lift's part in each plane is divided by the push a tilt there gives. A tilt the fins cannot trim is not
         // one the craft's aero gives (it departs): each plane's part of the tilt is held to the share of the trim the fins give there.
         double3 tilt = double3.Zero;
-        double3[] planes = [held, double3.Cross(vHat, held)];
         double[] hold = [1.0, 1.0];
         for (int i = 0; i < 2; i++)
         {
-            double push = f.Aero is { } aero ? Across(vehicle, aero, Posed(vehicle.Attitude, double3.Normalize(-vHat * Math.Cos(alpha) - planes[i] * Math.Sin(alpha)), double3.UnitZ, held), vHat, planes[i], out hold[i]) : 0;
+            double push = Push(i, alpha, out hold[i]);
             tilt += planes[i] * (double3.Dot(lift, planes[i]) / (push != 0 ? push : 1));
         }
         tilt = double3.Normalize(tilt);

@@ -193,35 +193,19 @@ internal static class AscentUpfgController
         // The site where the plan's clock starts: its inertial frame meets the body's there.
         double3 site = (new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat)) * body.MeanRadius)
             .Transform(doubleQuat.Inverse(((IParentBody)body).GetCci2Ccf()));
-        // GLIDE NOMINAL AOA: the booster falls at that angle of attack from engine first, its lift up its path. The stack's
-        // drag and lift at each angle (air at 1 Pa, as its drag area), the mean of the air tilted toward each of its four
-        // sides, the fall holding no roll.
-        double[] alphaDeg = [.. Enumerable.Range(0, 19).Select(k => 10.0 * k)];
-        double[] drag = new double[alphaDeg.Length], lift = new double[alphaDeg.Length];
-        var aero = new KSA.Aero.Aerodynamics(vehicle.Parts.Parts);
-        for (int k = 0; k < alphaDeg.Length; k++)
-            foreach (var side in new[] { double3.UnitY, -double3.UnitY, double3.UnitZ, -double3.UnitZ })
-            {
-                double a = alphaDeg[k] * Math.PI / 180;
-                double3 flow = double3.UnitX * Math.Cos(a) + side * Math.Sin(a);
-                aero.Forces(flow, 2.0, double3.Zero, out double3 force, out _);
-                drag[k] += double3.Dot(force, flow) / 4;
-                lift[k] += (force - flow * double3.Dot(force, flow)).Length() / 4;
-            }
         var boosters = new List<AscentRecovery>();
         for (int i = 0; i + 1 < p.Stages.Length; i++)
         {
             var s = p.Stages[i];
             if (!(s.JettisonMass > 0) || !(s.LiquidMassFlow > 0)) continue;
-            // The coefficients on the stage's drag area (nothing without one: such a booster is not valid), the drag the one
-            // of that area engine first and what the tilt adds to it.
-            double area = s.ReferenceArea > 0 ? s.ReferenceArea : double.PositiveInfinity;
-            AeroTable Table(double[] force, double at0) => new([0, 100], alphaDeg, force.Concat(force).Select(f => at0 + f / area).ToArray());
+            // GLIDE NOMINAL AOA: the booster falls at that angle of attack from engine first, its lift up its path; the stack's
+            // drag and lift on the stage's drag area (nothing without one: such a booster is not valid).
+            var (drag, lift) = KsaAeroSweep.Tilted(vehicle.Parts.Parts, s.ReferenceArea);
             boosters.Add(new AscentRecovery
             {
                 Stage = i, InitialReserveKg = 0, BoosterDryKg = s.JettisonMass, ExhaustVelocity = s.LiquidThrust / s.LiquidMassFlow,
                 CorrectionDv = state.BoosterCorrectionDvMs, SiteCci = [site.X, site.Y, site.Z], ReferenceArea = s.ReferenceArea,
-                Drag = Table([.. drag.Select(d => d - drag[0])], 1), Lift = Table(lift, 0), Alpha = state.GlideNominalAoaDeg * Math.PI / 180, Air = KsaAeroSweep.AtmosphereOf(body),
+                Drag = drag, Lift = lift, Alpha = state.GlideNominalAoaDeg * Math.PI / 180, Air = KsaAeroSweep.AtmosphereOf(body),
             });
         }
         return boosters.ToArray();

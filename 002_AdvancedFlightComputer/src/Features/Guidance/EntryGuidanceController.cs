@@ -291,7 +291,7 @@ internal static class EntryGuidanceController
             double part = double3.Dot(upAcross, planes[i]), push = Push(i, nominal, out _);
             share += part * part < 1e-12 ? 0 : push == 0 ? double.PositiveInfinity : part * part / (push * push);
         }
-        var (drag, lifting) = KsaAeroSweep.Tilted(vehicle.Parts.Parts, fall.AreaOverMass.V * vehicle.TotalMass,
+        var (drag, lifting) = KsaAeroSweep.TiltedTables(KsaAeroSweep.Tilted(vehicle.Parts.Parts), fall.AreaOverMass.V * vehicle.TotalMass,
             share > 0 ? f.Aero!.ReferenceArea / Math.Sqrt(share) : double.NaN, f.State.GlideNominalAoaDeg);
         fall = fall with { Alpha = nominal, Table = drag, LiftTable = lifting };
         var p = ImpactPredictor.Predict(fall, x0, ImpactOptions.Default(f.Site.Origin.Length()), scratch, Span<double>.Empty);

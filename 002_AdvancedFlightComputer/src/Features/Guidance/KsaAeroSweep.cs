@@ -232,32 +232,43 @@ internal static class KsaAeroSweep
         moment = m / (scale.ReferenceArea * scale.ReferenceLength);
     }
 
+    // The angles of attack from engine first the tilted tables are read at, a degree apart (a panel's lift grows as the square of
+    // the angle, which a table 10 deg apart overstated fourfold at 2.5 deg).
+    private static readonly double[] TiltedDeg = [.. Enumerable.Range(0, 181).Select(k => (double)k)];
+
     /// <summary>
-    /// GLIDE NOMINAL AOA's fall: the craft's drag and lift over the angle of attack from engine first (0 to 180 deg, a degree
-    /// apart: a panel's lift grows as the square of the angle, which a table 10 deg apart overstated fourfold at 2.5 deg) as
-    /// coefficients on <paramref name="area"/>, the drag the one of that area engine first and what the tilt adds to it.
-    /// From its aero model (air at 1 Pa), the mean of the air tilted toward each of its four sides, the fall holding no roll.
+    /// GLIDE NOMINAL AOA's fall: the craft's drag and lift (N in air at 1 Pa) at each of TiltedDeg from engine first, from its aero
+    /// model as its parts stand, the mean of the air tilted toward each of its four sides, the fall holding no roll. TiltedTables makes the tables.
     /// </summary>
-    internal static (AeroTable Drag, AeroTable Lift) Tilted(IEnumerable<Part> parts, double area, double liftAt = double.NaN, double atDeg = 0)
+    internal static (double[] Drag, double[] Lift) Tilted(IEnumerable<Part> parts)
     {
-        double[] alphaDeg = [.. Enumerable.Range(0, 181).Select(k => (double)k)];
-        double[] drag = new double[alphaDeg.Length], lift = new double[alphaDeg.Length];
+        double[] drag = new double[TiltedDeg.Length], lift = new double[TiltedDeg.Length];
         var aero = new Aerodynamics(parts);
-        for (int k = 0; k < alphaDeg.Length; k++)
+        for (int k = 0; k < TiltedDeg.Length; k++)
             foreach (var side in new[] { double3.UnitY, -double3.UnitY, double3.UnitZ, -double3.UnitZ })
             {
-                double a = alphaDeg[k] * Math.PI / 180;
+                double a = TiltedDeg[k] * Math.PI / 180;
                 double3 flow = double3.UnitX * Math.Cos(a) + side * Math.Sin(a);
                 aero.Forces(flow, 2.0, double3.Zero, out double3 force, out _);
                 drag[k] += double3.Dot(force, flow) / 4;
                 lift[k] += (force - flow * double3.Dot(force, flow)).Length() / 4;
             }
+        return (drag, lift);
+    }
+
+    /// <summary>
+    /// The tilted drag and lift as coefficients on <paramref name="area"/> over the angle of attack, the drag the one of that area
+    /// engine first and what the tilt adds to it.
+    /// </summary>
+    internal static (AeroTable Drag, AeroTable Lift) TiltedTables((double[] Drag, double[] Lift) tilted, double area, double liftAt = double.NaN, double atDeg = 0)
+    {
+        var (drag, lift) = tilted;
         // Given the lift the craft has at atDeg (N at 1 Pa, at the roll it holds), the lift at each angle is that share of the mean's.
-        int below = (int)Math.Clamp(Math.Floor(atDeg), 0, alphaDeg.Length - 2);
+        int below = (int)Math.Clamp(Math.Floor(atDeg), 0, TiltedDeg.Length - 2);
         double mean = lift[below] + (lift[below + 1] - lift[below]) * Math.Clamp(atDeg - below, 0, 1);
         if (double.IsFinite(liftAt) && mean > 0) lift = [.. lift.Select(l => l * liftAt / mean)];
         // Nothing on no area (a craft with no drag engine first falls through no air).
-        AeroTable Table(double[] force, double at0) => new([0, 100], alphaDeg, force.Concat(force).Select(f => at0 + (area > 0 ? f / area : 0)).ToArray());
+        AeroTable Table(double[] force, double at0) => new([0, 100], TiltedDeg, force.Concat(force).Select(f => at0 + (area > 0 ? f / area : 0)).ToArray());
         return (Table([.. drag.Select(d => d - drag[0])], 1), Table(lift, 0));
     }
 

@@ -193,14 +193,15 @@ internal static class AscentUpfgController
         // The site where the plan's clock starts: its inertial frame meets the body's there.
         double3 site = (new double3(Math.Cos(lat) * Math.Cos(lon), Math.Cos(lat) * Math.Sin(lon), Math.Sin(lat)) * body.MeanRadius)
             .Transform(doubleQuat.Inverse(((IParentBody)body).GetCci2Ccf()));
+        // GLIDE NOMINAL AOA: the booster falls at that angle of attack from engine first, its lift up its path.
+        var tilted = KsaAeroSweep.Tilted(vehicle.Parts.Parts);
         var boosters = new List<AscentRecovery>();
         for (int i = 0; i + 1 < p.Stages.Length; i++)
         {
             var s = p.Stages[i];
             if (!(s.JettisonMass > 0) || !(s.LiquidMassFlow > 0)) continue;
-            // GLIDE NOMINAL AOA: the booster falls at that angle of attack from engine first, its lift up its path; the stack's
-            // drag and lift on the stage's drag area (nothing without one: such a booster is not valid).
-            var (drag, lift) = KsaAeroSweep.Tilted(vehicle.Parts.Parts, s.ReferenceArea);
+            // The stack's drag and lift on the stage's drag area (nothing without one: such a booster is not valid).
+            var (drag, lift) = KsaAeroSweep.TiltedTables(tilted, s.ReferenceArea);
             boosters.Add(new AscentRecovery
             {
                 Stage = i, InitialReserveKg = 0, BoosterDryKg = s.JettisonMass, ExhaustVelocity = s.LiquidThrust / s.LiquidMassFlow,

@@ -357,7 +357,7 @@ public class EntryTests
         int ticks = 0;
         FlyUntil(vehicle, () => ++ticks >= 3 || !SixDofTouchdownController.AwaitsFirstPlan(VehicleAutopilotState.For(vehicle)), 5);
         Assert.Equal(3, ticks);
-        Assert.Equal(double3.Zero, touchdown.Inputs.AccelBias);
+        Assert.Equal((0.0, 0.0, touchdown.Craft.Gz), (touchdown.Guidance.Craft.Gx, touchdown.Guidance.Craft.Gy, touchdown.Guidance.Craft.Gz));
     }
 
     [Fact]
@@ -425,9 +425,34 @@ public class EntryTests
         var belly = double3.UnitZ.Transform(SixDofTouchdownController.FlightOf(vehicle)!.Last.Attitude);
         Assert.InRange(double3.Dot(belly, double3.UnitZ.Transform(vehicle.Attitude)), 0.95, 1 + 1e-9);
         // Its burn is planned with no acceleration measured past its model: the belly's drag, read through the flip, is shed.
-        Assert.True(FlyUntil(vehicle, () => vehicle.Throttle > 0, 30));
+        // (In-tick solves that stop at the iteration limit take seconds each: the wall time is the machine's, not the flight's.)
+        Assert.True(FlyUntil(vehicle, () => vehicle.Throttle > 0, 120));
         FlyUntil(vehicle, () => false, 2);
-        Assert.Equal(double3.Zero, SixDofTouchdownController.FlightOf(vehicle)!.Inputs.AccelBias);
+        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
+        Assert.Equal((0.0, 0.0, touchdown.Craft.Gz), (touchdown.Guidance.Craft.Gx, touchdown.Guidance.Craft.Gy, touchdown.Guidance.Craft.Gz));
+    }
+
+    [Fact]
+    public void OrbitalEntry_TouchdownOnStandby_OnItsWorker_PlansFromWhereTheBellyLeavesTheCraftASecondOn()
+    {
+        // Belly first 3.3 km up: the belly's drag, which TOUCHDOWN's model does not hold, is about the craft's weight.
+        using var host = Falling(3_300, 62, -85);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 300);
+        var state = VehicleAutopilotState.For(vehicle);
+        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes) = (300, 10);
+        Assert.True(state.SixDofThreaded);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle) is not null, 60));
+        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
+
+        // A plan solved on standby once the drag is measured starts where the craft is when it is taken, a second after its solve began.
+        double first = double.NaN;
+        Assert.True(FlyUntil(vehicle, () => touchdown.Guidance.Plan is { } p && (double.IsNaN(first) ? (first = p.SolveTime) < 0
+            : p.SolveTime > first + 2 && Math.Abs(p.SolveTime - Universe.GetElapsedSeconds()) <= Dt), 60));
+        var plan = touchdown.Guidance.Plan!;
+        Assert.InRange(plan.X[5] - touchdown.Frame.VectorToEnu(vehicle.VelocityCci).Z, -3, 3);
     }
 
     [Fact]

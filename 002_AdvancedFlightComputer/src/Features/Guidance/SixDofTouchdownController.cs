@@ -72,7 +72,8 @@ internal static class SixDofTouchdownController
         /// <summary>The craft's model at the commit, and the state of the last tick: ESTIMATE UNMODELED ACCEL measures against it.</summary>
         public Dynamics6Dof.Params Craft = new();
         public double[]? LastX;
-        /// <summary>The acceleration the model does not hold (site frame, m/s²), low-passed; each solve plans with it.</summary>
+        /// <summary>The acceleration the model does not hold (site frame, m/s²), low-passed; each solve plans with it but behind a
+        /// bellyflop, and plans from where it takes the craft a second on.</summary>
         public Ksa6DofInputs Inputs = Ksa6DofInputs.None;
         /// <summary>The solver's config at a number of points.</summary>
         public Func<int, Scvx6DofConfig> ConfigOf = _ => new();
@@ -213,10 +214,9 @@ internal static class SixDofTouchdownController
         if (standby is null && f.BehindBellyflop) f.NextSolve = now;
         f.BehindBellyflop = standby is not null;
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
-        // the thrust flown along the craft's axis), low-passed; none behind a bellyflop (its plans coast to their burn), the belly's
-        // drag shed at the flip: the flip runs on into the burn, and the plans held the 8-16 m/s2 up it read there through the burn,
-        // at the throttle's floor or thrusting below the horizon.
-        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0 && !f.Guidance.Config.HasCoast)
+        // the thrust flown along the craft's axis), low-passed. Behind a bellyflop it is measured too, for where the craft will be a
+        // second on (the belly's drag, about g: without it each solve on standby started 10 m/s faster down than the craft fell).
+        if (state.SixDofBiasEnabled && f.LastX is { } last && dt > 0)
         {
             Span<double> dx = stackalloc double[Dynamics6Dof.NX];
             Dynamics6Dof.Eval(last, [0, 0, vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust, 0, 0, 0, 0], f.Craft, dx);
@@ -288,10 +288,12 @@ internal static class SixDofTouchdownController
             double thrustAhead = f.Phase == "TOUCHDOWN" && f.Guidance.Command(now + (at - now) / 2, x, false, out double planN, out _, out _, out _, out bool over) && !over
                 ? planN : vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
             double[] from = at > now ? Ahead(f, x, thrustAhead, f.Phase != "TOUCHDOWN" && !flownOn, at - now) : x;
-            // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's).
+            // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's); not
+            // behind a bellyflop (its plans coast to their burn), the belly's drag shed at the flip: the flip runs on into the burn, and
+            // the plans held the 8-16 m/s2 up it read there through the burn, at the throttle's floor or thrusting below the horizon.
             if (state.SixDofBiasEnabled && source.Stepping is null)
             {
-                var bias = f.Inputs.AccelBias;
+                var bias = source.Config.HasCoast ? double3.Zero : f.Inputs.AccelBias;
                 f.Guidance = source = new Ksa6DofGuidance(source.Config, f.Craft with { Gx = bias.X, Gy = bias.Y, Gz = f.Craft.Gz + bias.Z },
                     source.Tracker, source.SigmaGuess, source.Plan, source.Seed);
             }

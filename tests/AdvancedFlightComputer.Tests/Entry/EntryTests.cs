@@ -448,9 +448,9 @@ public class EntryTests
         var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
 
         // A plan solved on standby once the drag is measured starts where the craft is when it is taken, a second after its solve began.
-        double first = double.NaN;
-        Assert.True(FlyUntil(vehicle, () => touchdown.Guidance.Plan is { } p && (double.IsNaN(first) ? (first = p.SolveTime) < 0
-            : p.SolveTime > first + 2 && Math.Abs(p.SolveTime - Universe.GetElapsedSeconds()) <= Dt), 60));
+        Ksa6DofPlan? first = null, taken = null;
+        Assert.True(FlyUntil(vehicle, () => touchdown.Guidance.Plan is { } p && p != taken && (taken = p) is not null
+            && (first ??= p).SolveTime + 2 < p.SolveTime, 60));
         var plan = touchdown.Guidance.Plan!;
         Assert.InRange(plan.X[5] - touchdown.Frame.VectorToEnu(vehicle.VelocityCci).Z, -3, 3);
     }

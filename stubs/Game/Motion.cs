@@ -1,6 +1,6 @@
 // Stand-in for the game: the loads on a flying vehicle and how it turns under them. Each part is a
 // point mass (its dry mass and its tanks' propellant) at its position with the inertia of a solid
-// ball 1 m in radius about it; the vehicle is a rigid body of those parts. A lit engine's rockets
+// ball about it of one square metre times its mass; the vehicle is a rigid body of those parts. A lit engine's rockets
 // push through their nozzles (along the way each nozzle's exhaust leaves, at its place on the part)
 // or, for a nozzle a gimbal swings, along the gimbal's commanded direction at its thrust point; an
 // RCS block pushes for its commanded pulse time along its direction at its position; the air gives
@@ -42,7 +42,7 @@ public partial class Vehicle
             double m = PartMass(part);
             double3 r = part.PositionVehicleAsmb - com;
             double[] c = [r.X, r.Y, r.Z];
-            double own = 0.4 * m; // a solid ball of 1 m radius
+            double own = m; // one square metre times its mass: a solid ball of 1.58 m radius
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
                     inertia[3 * i + j] += m * ((i == j ? r.LengthSquared() : 0) - c[i] * c[j]) + (i == j ? own : 0);

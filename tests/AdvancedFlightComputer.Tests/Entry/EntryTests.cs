@@ -186,7 +186,13 @@ public class EntryTests
         Site(host, 5_000_000);
         var flight = FirstEntryAnswer(vehicle, () => OrbitalEntryController.FlightOf(vehicle)!.Entry.AimStage == OrbitalEntryState.AimSteps.Check);
         var e = flight.Entry;
-        // While it aims the craft is held in the entry attitude: turned 30 deg off it, its jets fire (on the tick after).
+        // While it aims the craft is held in the entry attitude, its jets coasting across RCS DEAD BAND: a minute of it costs
+        // them a few tens of grams (held to a tenth of a degree, 0.7 kg).
+        var tank = vehicle.Parts.Parts.First(p => p.Id == "booster-tank").Modules.Get<Tank>()[0];
+        double before = vehicle.Parts.PropellantOf(tank);
+        for (int i = 0; i < 60 / Dt; i++) Universe.Simulate(new SimStep(Universe.GetElapsedTime(), Universe.GetElapsedTime() + Dt));
+        Assert.InRange(before - vehicle.Parts.PropellantOf(tank), 0, 0.1);
+        // Turned 30 deg off it, its jets fire (on the tick after).
         Assert.True(JetsFireTurnedOff(vehicle, flight.Last.Attitude, 30));
 
         // The site sits at AIM IN CORRIDOR (the middle) of the corridor where the lowered orbit comes into the air.

@@ -787,6 +787,7 @@ internal static partial class OrbitalEntryController
         e.Attitude = AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
         {
             UseRcs = state.OrbitalEntryUseRcs,
+            PhasePlaneRcs = true,
             RcsAngleBandDeg = state.OrbitalEntryRcsDeadbandDeg,
             RollCaptureRateDegS = Math.Max(state.OrbitalEntryRollRateDegS, 10.0),
             CaptureRateDegS = e.Phase == Phase.Bellyflop ? BellyflopCaptureRateDegS : AttitudeController.Settings.Default.CaptureRateDegS,

@@ -397,18 +397,28 @@ public class EntryTests
         Assert.Equal(2, bf.Solves + bf.Refusals);
     }
 
+    // 3.3 km up, falling at 62 m/s belly first, its engine staged, the site 300 m on: ORBITAL ENTRY committed with TOUCHDOWN
+    // FROM 300 s (TOUCHDOWN on standby at once), 10 points, and what set puts on the settings.
+    private static GameHost BellyFirstOverTheSite(Action<VehicleAutopilotState> set)
+    {
+        var host = Falling(3_300, 62, -85);
+        var vehicle = host.Vehicle;
+        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
+        Site(host, 300);
+        var state = VehicleAutopilotState.For(vehicle);
+        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes) = (300, 10);
+        set(state);
+        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
+        return host;
+    }
+
     [Fact]
     public void OrbitalEntry_TouchdownBehindTheBellyflop_CoastsToItsBurn_AndTakesTheCraft5sBeforeItsIgnition()
     {
         // TOUCHDOWN on standby 3.3 km up, falling at 62 m/s: with 25 s of burn at most it reaches the ground only by thrusting
         // down, or by coasting first.
-        using var host = Falling(3_300, 62, -85);
+        using var host = BellyFirstOverTheSite(state => (state.SixDofThreaded, state.SixDofReplanSec) = (false, 1));
         var vehicle = host.Vehicle;
-        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
-        Site(host, 300);
-        var state = VehicleAutopilotState.For(vehicle);
-        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes, state.SixDofThreaded, state.SixDofReplanSec) = (300, 10, false, 1);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         var flight = OrbitalEntryController.FlightOf(vehicle)!;
         var bf = flight.Entry.Bellyflop;
         Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle)?.Guidance.Plan is not null, 60));
@@ -442,14 +452,8 @@ public class EntryTests
     public void OrbitalEntry_TouchdownOnStandby_OnItsWorker_PlansFromWhereTheBellyLeavesTheCraftASecondOn()
     {
         // Belly first 3.3 km up: the belly's drag, which TOUCHDOWN's model does not hold, is about the craft's weight.
-        using var host = Falling(3_300, 62, -85);
+        using var host = BellyFirstOverTheSite(state => Assert.True(state.SixDofThreaded));
         var vehicle = host.Vehicle;
-        vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
-        Site(host, 300);
-        var state = VehicleAutopilotState.For(vehicle);
-        (state.OrbitalEntryBellyflopTouchdownS, state.SixDofNodes) = (300, 10);
-        Assert.True(state.SixDofThreaded);
-        Assert.True(GuidanceWindow.CommitMode(vehicle, GuidanceModeId.OrbitalEntry, StopTarget.None, false, false), GuidanceWindow.RefusedLine);
         Assert.True(FlyUntil(vehicle, () => SixDofTouchdownController.FlightOf(vehicle) is not null, 60));
         var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
 

@@ -512,6 +512,20 @@ public class EntryTests
     }
 
     [Fact]
+    public void OrbitalEntry_Bellyflop_FiresItsJetsOnWhatTheFlapsLeave_NotAcrossRcsDeadBand()
+    {
+        // RCS DEAD BAND's law is the entry's: coasting across the band, it took axes from the bellyflop's flaps and the pitch swung.
+        using var host = Falling(15_000, 400, -30);
+        var vehicle = host.Vehicle;
+        AddJets(vehicle);
+        Site(host, 4_000);
+        VehicleAutopilotState.For(vehicle).OrbitalEntryRcsDeadbandDeg = 20;
+        var flight = FirstBellyflopPlan(vehicle);
+
+        Assert.True(JetsFireTurnedOff(vehicle, flight.Last.Attitude, 10));
+    }
+
+    [Fact]
     public void RetroBurn_CommitsAndGlidesEngineOffWithABankTowardsTheSite()
     {
         using var host = Falling(20_000, 300, -20);

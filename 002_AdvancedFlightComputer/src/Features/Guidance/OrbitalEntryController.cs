@@ -787,7 +787,9 @@ internal static partial class OrbitalEntryController
         e.Attitude = AttitudeController.Steer(vehicle, attitude, double3.Zero, AttitudeController.Settings.Default with
         {
             UseRcs = state.OrbitalEntryUseRcs,
-            PhasePlaneRcs = true,
+            // RCS DEAD BAND's phase-plane law holds the entry; the bellyflop's flaps hold it with the jets on what they leave (the law took
+            // an axis from the flaps wherever their weaker sense fell below the jets', and the bellyflop's pitch swung 10-65 deg).
+            PhasePlaneRcs = e.Phase != Phase.Bellyflop,
             RcsAngleBandDeg = state.OrbitalEntryRcsDeadbandDeg,
             RollCaptureRateDegS = Math.Max(state.OrbitalEntryRollRateDegS, 10.0),
             CaptureRateDegS = e.Phase == Phase.Bellyflop ? BellyflopCaptureRateDegS : AttitudeController.Settings.Default.CaptureRateDegS,

@@ -876,7 +876,7 @@ internal static class GuidanceSettingSpecs
     /// </summary>
     public static readonly SettingSpec OrbitalEntryRcsDeadbandDeg = new("OrbitalEntryRcsDeadbandDeg", "RCS DEAD BAND", "deg",
         E, 4, 0, 20, "%.1f",
-        "The width of the band the RCS holds an axis in, for orbital entry and bellyflop: it coasts across it, firing one small pulse at each edge, as the stock flight computer's attitude dead band (Balanced 1 deg). On axes the flaps fly, the RCS watches a band three times wider and fires only when the flaps are losing. 4 deg by default, to leave the flaps the work: at 1 deg a Starship entry burned 5 t of RCS propellant, 2.3 t of it above Mach 20 where the flaps can do nothing. Wider saves propellant and lets the attitude wander more.");
+        "The width of the band the RCS holds an axis in, for orbital entry (the bellyflop flies its flaps, the RCS taking what they leave): it coasts across it, firing one small pulse at each edge, as the stock flight computer's attitude dead band (Balanced 1 deg). On axes the flaps fly, the RCS watches a band three times wider and fires only when the flaps are losing. 4 deg by default, to leave the flaps the work: at 1 deg a Starship entry burned 5 t of RCS propellant, 2.3 t of it above Mach 20 where the flaps can do nothing. Wider saves propellant and lets the attitude wander more.");
     /// <summary>
     /// A natural frequency of 0.03 rad/s corresponds to a period of about 209 s (2π/0.03). Doubling
     /// it halves that period.

@@ -413,7 +413,7 @@ public class EntryTests
     }
 
     [Fact]
-    public void OrbitalEntry_TouchdownBehindTheBellyflop_CoastsToItsBurn_AndTakesTheCraft5sBeforeItsIgnition()
+    public void OrbitalEntry_TouchdownBehindTheBellyflop_CoastsToItsBurn_AndTakesTheCraft5sBeforeItsIgnition_ThenPlansNoNewCoast()
     {
         // TOUCHDOWN on standby 3.3 km up, falling at 62 m/s: with 25 s of burn at most it reaches the ground only by thrusting
         // down, or by coasting first.
@@ -446,6 +446,10 @@ public class EntryTests
         FlyUntil(vehicle, () => false, 2);
         var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
         Assert.Equal((0.0, 0.0, touchdown.Craft.Gz), (touchdown.Guidance.Craft.Gx, touchdown.Guidance.Craft.Gy, touchdown.Guidance.Craft.Gz));
+        // Past its ignition a re-solve plans the burn on, with no new coast to cut the engine for.
+        double lit = touchdown.Guidance.Plan!.IgnitionTime;
+        Assert.True(FlyUntil(vehicle, () => touchdown.Guidance.Plan!.SolveTime > lit, 120));
+        Assert.Equal(0, touchdown.Guidance.Plan!.Coast);
     }
 
     [Fact]

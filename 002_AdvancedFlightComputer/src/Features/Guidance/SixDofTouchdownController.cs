@@ -67,6 +67,8 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>Committed behind a bellyflop: its plans coast to their burn, and plan with no acceleration measured.</summary>
+        public bool FromBellyflop;
         /// <summary>A bellyflop flew on, TOUCHDOWN on standby, at the last tick.</summary>
         public bool BehindBellyflop;
         /// <summary>The craft's model at the commit, and the state of the last tick: ESTIMATE UNMODELED ACCEL measures against it.</summary>
@@ -75,8 +77,8 @@ internal static class SixDofTouchdownController
         /// <summary>The acceleration the model does not hold (site frame, m/s²), low-passed; each solve plans with it but behind a
         /// bellyflop, and plans from where it takes the craft a second on.</summary>
         public Ksa6DofInputs Inputs = Ksa6DofInputs.None;
-        /// <summary>The solver's config at a number of points.</summary>
-        public Func<int, Scvx6DofConfig> ConfigOf = _ => new();
+        /// <summary>The solver's config at a number of points, its plans coasting to their burn or not.</summary>
+        public Func<int, bool, Scvx6DofConfig> ConfigOf = (_, _) => new();
         /// <summary>Each solve that came back, with the time it was taken: TUNE > DIAG > LOG lists them.</summary>
         public readonly List<(double At, Ksa6DofSolveResult Result)> Log = new();
     }
@@ -132,9 +134,9 @@ internal static class SixDofTouchdownController
         // Behind a bellyflop the plans coast, engine off, to their burn: the bellyflop flies on until shortly before its ignition.
         bool coast = OrbitalEntryController.FlightOf(vehicle) is { Entry.Phase: GuidanceWindow.OrbitalEntryPhase.Bellyflop };
         // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
-        Scvx6DofConfig ConfigOf(int nodes) => new()
+        Scvx6DofConfig ConfigOf(int nodes, bool coasts) => new()
         {
-            Nodes = nodes, Tmax = perf.Thrust, CoastIntervals = coast ? 2 : 0,
+            Nodes = nodes, Tmax = perf.Thrust, CoastIntervals = coasts ? 2 : 0,
             SigmaMax = longest,
             // PLAN MIN THROTTLE MARGIN: the plan's floor lies that far above the engine's, for the tracker's feedback.
             ThrottleFloor = Math.Min((state.SixDofFloorAuto ? perf.MinThrottle : state.SixDofThrottleFloor) + state.LandingPlanFloorMargin, 1),
@@ -159,7 +161,7 @@ internal static class SixDofTouchdownController
             TerminalPhaseRateWeight = state.SixDofLastSecondsSmooth / (4 * LastSecondRamp * 100),
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
         };
-        var config = ConfigOf(Math.Max(5, (int)state.SixDofNodes));
+        var config = ConfigOf(Math.Max(5, (int)state.SixDofNodes), coast);
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.
         var aero = KsaAeroSweep.Sweep(vehicle, BodyAeroFrame.TailFirst);
         // The plan flies through the air on the same sweep, its forces only: plan body x, y and z are the craft's +Y, +Z and +X.
@@ -177,7 +179,7 @@ internal static class SixDofTouchdownController
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, sigma),
-            Aero = aero, ConfigOf = ConfigOf, Craft = craft,
+            Aero = aero, ConfigOf = ConfigOf, Craft = craft, FromBellyflop = coast,
         };
         Flights.AddOrUpdate(state, flight);
     }
@@ -288,12 +290,16 @@ internal static class SixDofTouchdownController
             double thrustAhead = f.Phase == "TOUCHDOWN" && f.Guidance.Command(now + (at - now) / 2, x, false, out double planN, out _, out _, out _, out bool over) && !over
                 ? planN : vehicle.Throttle * vehicle.FlightComputer.ActiveEnginePerformanceMax.Thrust;
             double[] from = at > now ? Ahead(f, x, thrustAhead, f.Phase != "TOUCHDOWN" && !flownOn, at - now) : x;
+            // Past the flown plan's ignition its burn goes on: a re-solve plans no new coast (each one planned there, 0.3-1.4 s, cut the
+            // engine through the flip, and the craft fell from 1.8 km to 600 m, from 53 to 107 m/s down).
+            if (source.Config.HasCoast && source.Plan is { } lit && at >= lit.IgnitionTime)
+                f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(source.Config.Nodes, false), source.Craft, source.Tracker, source.SigmaGuess, source.Plan, source.Seed);
             // The solve plans with the unmodelled acceleration estimated, on top of gravity (a spread one with its first step's); not
             // behind a bellyflop (its plans coast to their burn), the belly's drag shed at the flip: the flip runs on into the burn, and
             // the plans held the 8-16 m/s2 up it read there through the burn, at the throttle's floor or thrusting below the horizon.
             if (state.SixDofBiasEnabled && source.Stepping is null)
             {
-                var bias = source.Config.HasCoast ? double3.Zero : f.Inputs.AccelBias;
+                var bias = f.FromBellyflop ? double3.Zero : f.Inputs.AccelBias;
                 f.Guidance = source = new Ksa6DofGuidance(source.Config, f.Craft with { Gx = bias.X, Gy = bias.Y, Gz = f.Craft.Gz + bias.Z },
                     source.Tracker, source.SigmaGuess, source.Plan, source.Seed);
             }
@@ -312,7 +318,7 @@ internal static class SixDofTouchdownController
                 int nodes = Math.Clamp((int)Math.Ceiling((source.Plan!.Duration - (at - source.Plan.SolveTime)) / state.SixDofNodeDtTarget) + 1,
                     5, Math.Max(5, (int)state.SixDofNodes));
                 if (nodes != source.Config.Nodes)
-                    f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(nodes), source.Craft, source.Tracker, source.SigmaGuess, source.Plan);
+                    f.Guidance = source = new Ksa6DofGuidance(f.ConfigOf(nodes, source.Config.HasCoast), source.Craft, source.Tracker, source.SigmaGuess, source.Plan);
             }
             // SOLVE ON WORKER THREAD off: the solve holds the simulation, and its plan is taken on the next tick.
             f.Due = at;

@@ -1,4 +1,5 @@
 using AdvancedFlightComputer.Api;
+using AdvancedFlightComputer.Features.AeroControl;
 using AdvancedFlightComputer.Features.Guidance;
 using AdvancedFlightComputer.Features.Ui.Logic;
 using AdvancedFlightComputer.Guidance.Scvx.Bellyflop;
@@ -440,6 +441,8 @@ public class EntryTests
         Assert.Equal(0f, vehicle.Throttle);
         var belly = double3.UnitZ.Transform(SixDofTouchdownController.FlightOf(vehicle)!.Last.Attitude);
         Assert.InRange(double3.Dot(belly, double3.UnitZ.Transform(vehicle.Attitude)), 0.95, 1 + 1e-9);
+        // Its fins fly there on the bellyflop's sweep, whose table holds the air on the belly (the engine-first one ends 80 deg off the axis).
+        Assert.True(KsaAeroTorqueControl.Last(vehicle).InTable, $"{KsaAeroTorqueControl.Last(vehicle).AlphaDeg} {KsaAeroTorqueControl.Last(vehicle).BetaDeg}");
         // Its burn is planned with no acceleration measured past its model: the belly's drag, read through the flip, is shed.
         // (In-tick solves that stop at the iteration limit take seconds each: the wall time is the machine's, not the flight's.)
         Assert.True(FlyUntil(vehicle, () => vehicle.Throttle > 0, 120));

@@ -18,7 +18,8 @@
  * a plan with less left than the solver's shortest burn time is flown to its end unsolved;
  * the plan flown is published (PlannedTrajectories, source 1) and withdrawn at its end
  * and on stop. Past the plan's end the craft sinks slowly toward the ground while the re-solves go
- * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep.
+ * on, the next plan taking over. The attitude controller steers the fins too, on the same sweep (behind a bellyflop, on the
+ * bellyflop's while the air comes from further off the craft's axis than that sweep reaches).
  * With CUT SUPERVISOR on, CutSupervisor cuts the engine near the
  * ground; the mode ends when the craft rests (DONE), in any phase.
  * Each solve starts from the craft pointed along its thrust axis, turning as it is measured to turn.
@@ -67,6 +68,9 @@ internal static class SixDofTouchdownController
         public double LastTime = double.NaN;
         /// <summary>The craft's aero swept engine first at the commit: the attitude controller's fins fly on it.</summary>
         public KsaAeroSweep.Result? Aero;
+        /// <summary>Behind a bellyflop, its own sweep: the fins fly on it while the air comes from further off the craft's axis than
+        /// the engine-first sweep reaches (on that sweep, off its table there, the craft turned 50-87 deg away from the plan's coast).</summary>
+        public KsaAeroSweep.Result? BellyAero;
         /// <summary>Committed behind a bellyflop: its plans coast to their burn, and plan with no acceleration measured.</summary>
         public bool FromBellyflop;
         /// <summary>A bellyflop flew on, TOUCHDOWN on standby, at the last tick.</summary>
@@ -132,7 +136,8 @@ internal static class SixDofTouchdownController
         // the first plan starts from that burn time where it is the longer, within the longest (25 s plans carry the burn handed over).
         if (EntryGuidanceController.FlightOf(vehicle) is { Stage: EntryStage.Burn } && sink > 0) sigma = Math.Max(sigma, 2 * r.Z / sink);
         // Behind a bellyflop the plans coast, engine off, to their burn: the bellyflop flies on until shortly before its ignition.
-        bool coast = OrbitalEntryController.FlightOf(vehicle) is { Entry.Phase: GuidanceWindow.OrbitalEntryPhase.Bellyflop };
+        var entry = OrbitalEntryController.FlightOf(vehicle);
+        bool coast = entry is { Entry.Phase: GuidanceWindow.OrbitalEntryPhase.Bellyflop };
         // The config at a number of points: FEWER POINTS ON APPROACH re-solves on fewer.
         Scvx6DofConfig ConfigOf(int nodes, bool coasts) => new()
         {
@@ -179,7 +184,7 @@ internal static class SixDofTouchdownController
         var flight = new Flight
         {
             Frame = frame, Guidance = new Ksa6DofGuidance(config, craft, tracker, sigma),
-            Aero = aero, ConfigOf = ConfigOf, Craft = craft, FromBellyflop = coast,
+            Aero = aero, BellyAero = coast ? entry!.Entry.Aero : null, ConfigOf = ConfigOf, Craft = craft, FromBellyflop = coast,
         };
         Flights.AddOrUpdate(state, flight);
     }
@@ -368,7 +373,7 @@ internal static class SixDofTouchdownController
         AttitudeController.Steer(vehicle, attitude, turn, AttitudeController.Settings.Default with
         {
             UseGimbals = state.LandingGimbalSteers,
-        }, f.Aero);
+        }, f.BellyAero is { } belly && double3.Dot(axis, -double3.NormalizeOrZero(v)) < Math.Cos(KsaAeroSweep.BodyAngleMaxDeg * Math.PI / 180) ? belly : f.Aero);
         f.Last = new TouchdownCommand(f.Phase, throttle * full, throttle, directionCci, attitude);
     }
 

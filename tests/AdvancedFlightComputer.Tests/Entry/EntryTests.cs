@@ -427,9 +427,15 @@ public class EntryTests
         var plan = SixDofTouchdownController.FlightOf(vehicle)!.Guidance.Plan!;
         Assert.True(plan.Coast > 0, $"{plan.Coast}");
         Assert.Equal(plan.IgnitionTime - 5, bf.StandbyReadyAt);
-        // The bellyflop flies on until 5 s before the ignition of TOUCHDOWN's latest plan.
+        // The bellyflop flies on until 5 s before the ignition of TOUCHDOWN's latest plan; a re-solve falls due on the tick that
+        // hands the craft over, and is solved there on standby.
+        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
         double ready = bf.StandbyReadyAt, taken = Universe.GetElapsedSeconds();
-        Assert.True(FlyUntil(vehicle, () => OrbitalEntryController.FlightOf(vehicle) is null || !double.IsFinite(ready = bf.StandbyReadyAt), 60));
+        Assert.True(FlyUntil(vehicle, () =>
+        {
+            if (touchdown.Job is null && Universe.GetElapsedSeconds() >= bf.StandbyReadyAt) touchdown.NextSolve = 0;
+            return OrbitalEntryController.FlightOf(vehicle) is null || !double.IsFinite(ready = bf.StandbyReadyAt);
+        }, 60));
         Assert.InRange(Universe.GetElapsedSeconds(), Math.Max(ready, taken + 1), ready + 2 * Dt);
         // It flies a plan solved from where the bellyflop left the craft, not the last one solved on standby.
         double handedAt = Universe.GetElapsedSeconds();
@@ -447,7 +453,6 @@ public class EntryTests
         // (In-tick solves that stop at the iteration limit take seconds each: the wall time is the machine's, not the flight's.)
         Assert.True(FlyUntil(vehicle, () => vehicle.Throttle > 0, 120));
         FlyUntil(vehicle, () => false, 2);
-        var touchdown = SixDofTouchdownController.FlightOf(vehicle)!;
         Assert.Equal((0.0, 0.0, touchdown.Craft.Gz), (touchdown.Guidance.Craft.Gx, touchdown.Guidance.Craft.Gy, touchdown.Guidance.Craft.Gz));
         // Past its ignition a re-solve plans the burn on, with no new coast to cut the engine for.
         double lit = touchdown.Guidance.Plan!.IgnitionTime;

@@ -216,10 +216,6 @@ internal static class SixDofTouchdownController
         (x[10], x[11], x[12]) = (spin.X, spin.Y, spin.Z);
         // A bellyflop that flies on while TOUCHDOWN plans on standby.
         var standby = OrbitalEntryController.FlightOf(vehicle) is { Entry.Bellyflop: { TouchdownStandby: true } flying } ? flying : null;
-        // Handed the craft, TOUCHDOWN solves at once from where the bellyflop leaves it: the last plan's coast has turned on since
-        // its solve, up to a second before, while the bellyflop held the craft.
-        if (standby is null && f.BehindBellyflop) f.NextSolve = now;
-        f.BehindBellyflop = standby is not null;
         // ESTIMATE UNMODELED ACCEL: the measured acceleration over the last step less the model's (its gravity, its air,
         // the thrust flown along the craft's axis), low-passed. Behind a bellyflop it is measured too, for where the craft will be a
         // second on (the belly's drag, about g: without it each solve on standby started 10 m/s faster down than the craft fell).
@@ -278,6 +274,11 @@ internal static class SixDofTouchdownController
             f.Log.Add((now, result));
             f.NextSolve = now + Math.Max(spreading ? state.SixDofColdIntervalS : state.SixDofReplanSec, 0);
         }
+        // Handed the craft, TOUCHDOWN solves at once from where the bellyflop leaves it: the last plan's coast has turned on since
+        // its solve, up to a second before, while the bellyflop held the craft. A solve begun on standby and taken at or past the
+        // hand-over does not put it off (one begun a tick before it was flown, and the next solve came a second on).
+        if (standby is null && f.BehindBellyflop) f.NextSolve = now;
+        f.BehindBellyflop = standby is not null || f.BehindBellyflop && f.Job is not null;
         // A retro burn that handed the craft over flies on until the first plan is ready, a bellyflop until 5 s before a plan's ignition.
         bool flownOn = EntryGuidanceController.FlightOf(vehicle) is { Standby: true } || standby is not null;
         // A plan with less left than the solver's shortest burn time is flown to its end, not re-solved: a re-solve stretched

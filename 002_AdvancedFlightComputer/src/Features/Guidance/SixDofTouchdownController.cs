@@ -3,7 +3,7 @@
  * landing controller's catch). A commit fixes the ground frame at the craft's site (SiteLatDeg,
  * SiteLonDeg) and builds the craft's 6-DoF driver (Ksa6DofGuidance): the solver's config from the
  * TOUCHDOWN settings (points, max tilt, throttle floor, first burn-time guess (at least the burn left of a RETRO BURN that hands over), the longest burn (at least the guess), glide slope and
- * funnel, climb limit, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
+ * funnel, climb limit, MAX BURN ACCEL, side speed per metre, rate damping, control smoothing, proximal conditioning, last seconds smooth,
  * the plan's throttle margin, the jets' torque and PLAN RCS AND FLAPS' share of it) and the lit engines,
  * the rigid-body model from the parts (mass at each part's place, the engine's lever below the
  * centre of mass) and its air (the craft's aero swept engine first), the tracker's gains. START holds the craft while the first job (InitCold) is
@@ -150,6 +150,8 @@ internal static class SixDofTouchdownController
             GlideFunnelHeightsM = [.. tiers.Select(t => t.Item1)],
             GlideFunnelHalfAngleDeg = [.. tiers.Select(t => t.Item2)],
             VzMax = state.SixDofVzEnabled ? state.SixDofVzMaxMs : -1,
+            // MAX BURN ACCEL prices the plan's thrust acceleration past it (0 switches the limit off; it was read by no TOUCHDOWN plan).
+            AccelMax = state.LandingAccelLimitG > 0 ? state.LandingAccelLimitG * 9.80665 : 0,
             // RATE DAMPING and CONTROL SMOOTHING price the body rates and the control changes against the fuel term (the
             // final mass over the craft's), in proportion to the solver's own weights, which their defaults give.
             WW = Solver.WW * (state.SixDofRateDampShare / GuidanceSettingSpecs.SixDofRateDampShare.Default),

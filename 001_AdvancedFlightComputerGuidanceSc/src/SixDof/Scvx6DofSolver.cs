@@ -39,7 +39,7 @@ public sealed partial class Scvx6DofSolver : IDisposable
     /// <summary>Iteration settings of the solver itself (the problem's are in the config).</summary>
     public sealed record Options
     {
-        public int MaxIterations { get; init; } = 30;
+        public int MaxIterations { get; init; } = 60;
 
         /// <summary>Largest accepted defect per interval, as a share of the component's
         /// virtual-control scale.</summary>

@@ -82,6 +82,22 @@ public class Scvx6DofSolverTests
     }
 
     [Fact]
+    public void Solve_ALongCoastFromThreeKilometres_ConvergesWithinTheIterationBudget()
+    {
+        // As a touchdown behind a bellyflop plans: 3 km up, falling 60 m/s, drifting 20 m/s, a 10 s coast to a 15 s burn.
+        var cfg = new Scvx6DofConfig
+        {
+            Nodes = 12, CoastIntervals = 2, CoastSigmaMin = 0.5, CoastSigmaMax = 30, Tmax = 4e5, ThrottleFloor = 0.3,
+            SigmaMin = 4, SigmaMax = 30, TiltMaxDeg = 30, RcsMaxPosNm = [2e4, 2e4, 5e3], RcsMaxNegNm = [2e4, 2e4, 5e3],
+            XScale = [100, 100, 100, 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, 20000],
+        };
+        using var solver = new Scvx6DofSolver(cfg, Craft with { Rcs = [2e4, 2e4, 5e3] });
+        var res = solver.Solve(State(-300, 0, 3000, 20, 0, -60, 20000), State(0, 0, 0, 0, 0, 0, 0), 15, 10);
+
+        Assert.True(res.Status == ScvxStatus.Converged, $"{res.Status} after {res.Iterations} iterations, gate {res.Gate}");
+    }
+
+    [Fact]
     public void Solve_SoftTerminalAndGimbalSlew_PricesTheMissAndHoldsTheSlew()
     {
         var cfg = new Scvx6DofConfig

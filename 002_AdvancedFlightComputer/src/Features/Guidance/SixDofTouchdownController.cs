@@ -167,6 +167,9 @@ internal static class SixDofTouchdownController
             TerminalPhaseTiltWeight = state.SixDofLastSecondsSmooth / (2 * LastSecondRamp * 100),
             TerminalPhaseRateWeight = state.SixDofLastSecondsSmooth / (4 * LastSecondRamp * 100),
             XScale = [100, 100, Math.Max(100, r.Z), 20, 20, 20, 1, 1, 1, 1, 1, 1, 1, mass],
+            // A plan's height defects are priced and gated in the metres of its horizontal ones, not in the commit's height (at
+            // 1e-3 of 3.4 km a re-solve 10 m up kept heights 1.8 m off its speeds, and the craft, flying the speeds, hovered under it).
+            VirtualControlScale = [100, 100, 100],
         };
         var config = ConfigOf(Math.Max(5, (int)state.SixDofNodes), coast);
         // Plan body z is the thrust axis, the craft's +X: the roll inertia is the one about +X.

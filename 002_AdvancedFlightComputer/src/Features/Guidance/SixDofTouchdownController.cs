@@ -269,9 +269,13 @@ internal static class SixDofTouchdownController
             }
             else
             {
-                // A solve that did not converge is no plan; where it got to is the next solve's start.
+                // A solve that did not converge is no plan; where it got to is the next solve's start, with a plan flown once in a
+                // row: after one begun there that failed too, the next starts from what is left of the plan (each begun from the failure
+                // before, 20 re-solves failed, and the craft flew its plan's end 100 m up and 60 m off the site).
                 // The head's row holds the solver's status (the words before the reason's first colon).
-                if (!early && result.Produced is { } seeded && result.Matches(result.Job, f.Guidance)) f.Guidance = seeded;
+                if (!early && result.Produced is { } seeded && result.Matches(result.Job, f.Guidance))
+                    f.Guidance = seeded.Plan is not null && result.Source.Seed is not null
+                        ? new Ksa6DofGuidance(seeded.Config, seeded.Craft, seeded.Tracker, seeded.SigmaGuess, seeded.Plan) : seeded;
                 // A first plan spread over frames goes on from where its step got to.
                 if (!spreading)
                     f.Note = "NO TOUCHDOWN PLAN: " + Regex.Replace((early ? "IgnitionNotYetDue" : result.Error ?? "").Split(':')[0], "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();

@@ -293,10 +293,12 @@ internal static class SixDofTouchdownController
         // A plan with less left than the solver's shortest burn time is flown to its end, not re-solved: a re-solve stretched
         // it to that time (SigmaMin), and the craft, levelling off to fill it, hovered 10-65 m up and then dropped.
         // SOLVE ON WORKER THREAD: a solve plans from where the craft will be LeadS on, flown as it is meanwhile, and its plan is
-        // flown from then, whenever the worker is done (a first plan came back seconds stale, the burn having flown on).
+        // flown from then, whenever the worker is done (a first plan came back seconds stale, the burn having flown on). There
+        // the last re-solve comes LeadS sooner: one begun with just over SigmaMin left, 5 m up, came back stretched about it,
+        // and the craft hovered 2 m up, where CUT SUPERVISOR cut its engine (5.42 m/s).
         double at = now + (state.SixDofThreaded ? LeadS : 0);
         bool closing = !state.SixDofFixedTime && f.Guidance.Plan is { } flown && at - flown.SolveTime < flown.Duration
-            && flown.Duration - (at - flown.SolveTime) < f.Guidance.Config.SigmaMin;
+            && flown.Duration - (at - flown.SolveTime) < f.Guidance.Config.SigmaMin + (at - now);
         if (f.Job is null && !closing && (f.Phase == "START" || now >= f.NextSolve))
         {
             var source = f.Guidance;

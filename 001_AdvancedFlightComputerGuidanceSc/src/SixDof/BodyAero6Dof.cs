@@ -299,11 +299,11 @@ public sealed class BodyAero6Dof
         fx = r00 * fbx + r01 * fby + r02 * fbz;
         fy = r10 * fbx + r11 * fby + r12 * fbz;
         fz = r20 * fbx + r21 * fby + r22 * fbz;
-        // Cross product of the ComShift offset with the table-axis force, giving the moment about
+        // Cross product of the table-axis force with the ComShift offset, giving the moment about
         // the shifted centre of mass.
-        Dual mvx = ComShiftY * fvz - ComShiftZ * fvy;
-        Dual mvy = ComShiftZ * fvx - ComShiftX * fvz;
-        Dual mvz = ComShiftX * fvy - ComShiftY * fvx;
+        Dual mvx = ComShiftZ * fvy - ComShiftY * fvz;
+        Dual mvy = ComShiftX * fvz - ComShiftZ * fvx;
+        Dual mvz = ComShiftY * fvx - ComShiftX * fvy;
         if (ReferenceLength > 0.0)
         {
             Dual length = scale * ReferenceLength;

@@ -1520,7 +1520,7 @@ internal static partial class ConsoleUi
         if (!string.IsNullOrEmpty(tip) && ConsoleWidgets.RowHovered) Card(label, tip);
         EndRow();
 
-        if (done && !changed) _timeEdits[id] = text; else _timeEdits.Remove(id);
+        if (changed && !Fmt.TryParseTime(text, out _)) _timeEdits[id] = text; else if (changed) _timeEdits.Remove(id);
         if (!changed || !Fmt.TryParseTime(text, out var value)) return false;
         seconds = value;
         return true;

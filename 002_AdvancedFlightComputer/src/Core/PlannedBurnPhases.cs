@@ -87,8 +87,10 @@ internal static class PlannedBurnPhases
         }
         catch (Exception ex)
         {
-            // Failure leaves the cache empty, so the stock phases are returned below.
+            // Failure leaves the cache empty, so the stock phases are returned below, and the
+            // cached mass is cleared so the next call recomputes.
             cache.Count = 0;
+            cache.Mass = Double.NaN;
             LogHelper.WarnOnce("afc-planned-burn-phases:" + ex.GetType().Name,
                 $"[AFC] The burn phases of the active sequence could not be computed, the stock phases " +
                 $"are used: {ex}");

@@ -838,7 +838,16 @@ internal sealed class AeroTorqueAllocator
 
         foreach ((double From, double To) piece in pieces)
         {
+            int before = into.Count;
             AddSegmentAt(into, surface, piece.From, piece.To);
+            // A merged chord across neutral keeps its slope but is cut at zero, so the degree
+            // charge changes sign there.
+            if (piece.From * piece.To < 0d && into.Count > before)
+            {
+                Segment whole = into[^1];
+                into[^1] = whole with { Width = -piece.From };
+                into.Add(whole with { From = 0d, Width = piece.To });
+            }
         }
     }
 

@@ -444,15 +444,15 @@ internal static partial class KsaAeroTorqueControl
                     result = allocator.Allocate(demandX, demandY, demandZ, priority, command, now, reach);
                 }
             }
+        }
 
-            // An unsolved allocation leaves nothing commanded: surfaces go neutral and the whole
-            // demand is reported as shortfall.
-            if (!result.Solved)
-            {
-                Release(vehicle);
-                slot.Last = breakdown with { ShortfallNm = torqueAsmb.Length() };
-                return slot.Last;
-            }
+        // An unsolved allocation leaves nothing commanded: surfaces go neutral and the whole
+        // demand is reported as shortfall.
+        if (!result.Solved)
+        {
+            Release(vehicle);
+            slot.Last = breakdown with { ShortfallNm = torqueAsmb.Length() };
+            return slot.Last;
         }
 
         // Apply the signed deflections.

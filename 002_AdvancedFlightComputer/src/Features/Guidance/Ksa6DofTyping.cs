@@ -53,7 +53,8 @@ public sealed record Ksa6DofInputs(
 	/// <summary>Every input the solver consumes is a REAL number from KSA. A VALUE decides nothing — <c>!= None</c> would answer yes from a lone accel bias.</summary>
 	public bool IsUsable
 		=> double.IsFinite(AccelBias.X) && double.IsFinite(AccelBias.Y) && double.IsFinite(AccelBias.Z)
-		&& double.IsFinite(Ixx) && double.IsFinite(Iyy) && double.IsFinite(Izz);
+		&& double.IsFinite(Ixx) && double.IsFinite(Iyy) && double.IsFinite(Izz)
+		&& Ixx > 0 && Iyy > 0 && Izz > 0;
 
 	/// <summary>KSA's accelerometer bias [m/s²].</summary>
 	public Ksa6DofInputs WithBias(double3 bias) => this with { AccelBias = bias };

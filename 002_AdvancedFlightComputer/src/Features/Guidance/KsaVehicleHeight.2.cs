@@ -115,7 +115,7 @@ public static class KsaVehicleHeight
 					if (animation.Shared.PartLookup.TryGetValue(part.Id, out var animatedPart))
 					{
 						float4x4.Decompose(animation.Shared.EvaluateWorldMatrix(animatedPart, (double)animation.Shared.Duration, false), out var translation, out var rotation, out var scale);
-						deployed[part] = new LocalPose(double3.Unpack(scale), doubleQuat.Unpack(rotation), double3.Unpack(translation));
+						deployed[part] = new LocalPose(double3.Unpack(translation), doubleQuat.Unpack(rotation), double3.Unpack(scale));
 					}
 				}
 			}

@@ -259,10 +259,10 @@ internal sealed class LandingEngineLayout
 			? a.Stats.Engines.CompareTo(b.Stats.Engines)
 			: b.Stats.Gimbals.CompareTo(a.Stats.Gimbals));
 		// Because of the sort, this picks the smallest gimballed Balanced set, and otherwise the
-		// first NoHover one.
+		// smallest Balanced one.
 		var recommended = result.FindIndex(o => o.Stats.Verdict == LandingEngineVerdict.Balanced
 			&& o.Stats.Gimbals > 0);
-		if(recommended < 0) recommended = result.FindIndex(o => o.Stats.Verdict == LandingEngineVerdict.NoHover);
+		if(recommended < 0) recommended = result.FindIndex(o => o.Stats.Verdict == LandingEngineVerdict.Balanced);
 		if(recommended >= 0) result[recommended] = result[recommended] with { Recommended = true };
 		return result.ToArray();
 	}

@@ -58,7 +58,7 @@ internal static class CatchAimRules
     }
 
     /// <summary>Vehicle height from the measured fitting height above the vehicle root.</summary>
-    public static double VehicleHeightM(double fittingAboveComM) => -fittingAboveComM + ApproachClearanceM;
+    public static double VehicleHeightM(double fittingAboveComM) => fittingAboveComM + ApproachClearanceM;
 
     /// <summary>Final-phase thrust acceleration guess: gravity plus <see cref="FinalDecelMs2"/>.</summary>
     public static double FinalThrustAccelMs2(double gravityMs2) => gravityMs2 + FinalDecelMs2;
@@ -126,7 +126,7 @@ internal static class CatchAimRules
         double nHull = Math.Sqrt(lineNose * lineNose + lineSpan * lineSpan);
         double nCatch = Math.Sqrt(catchLineX * catchLineX + catchLineY * catchLineY);
         if (!(nHull > 0.2) || !(nCatch > 0.2) || !double.IsFinite(preferHeading)) return false;
-        double baseYaw = Wrap(Math.Atan2(catchLineY, catchLineX) + Math.Atan2(lineSpan, lineNose));
+        double baseYaw = Wrap(Math.Atan2(catchLineY, catchLineX) - Math.Atan2(lineSpan, lineNose));
         noseHeading = NearestLineYaw(preferHeading, baseYaw);
         return double.IsFinite(noseHeading);
     }

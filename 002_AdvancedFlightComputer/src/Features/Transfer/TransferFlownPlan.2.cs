@@ -103,7 +103,10 @@ internal static class TransferFlownPlan
 
       var plan = KSA.FlightPlan.CreateUninitialized(((KSA.Astronomical)source).Hash);
       if (Core.FiniteBurns.TryAddFiniteBurn(plan, patch, _start, _dvVlf, phases, out var drifted) == null)
+      {
+        _dvVlf = _instantDvVlf;
         return;
+      }
       // When the burn reports drift, the trajectory is left as the burn built it; otherwise it is
       // extended past the burn toward the session's target.
       if (!drifted)

@@ -116,7 +116,10 @@ namespace AdvancedFlightComputer.Features.Transfer
                     Core.FiniteBurnGoal.Transfer(data.Arrival));
                 plan = KSA.FlightPlan.CreateUninitialized(source.Hash);
                 if (Core.FiniteBurns.TryAddFiniteBurn(plan, departure, _start, _dvVlf, phases, out bool burnAdded) is null)
+                {
+                    _dvVlf = _instantDvVlf;
                     return;
+                }
 
                 // When TryAddFiniteBurn reports that no burn was added, the complete trajectory is
                 // computed here instead, passing the transfer target.

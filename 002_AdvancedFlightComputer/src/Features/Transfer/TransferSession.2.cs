@@ -257,7 +257,7 @@ internal static class TransferSession
         // 5000 s and 4000 s become 5000 s and 5001 s.
         info.MinTransferTimeOfFlight = new UniverseTime(Math.Max(1.0, MinTofSec));
         info.MaxTransferTimeOfFlight = new UniverseTime(
-            Math.Max(MinTofSec + 1.0, MaxTofSec));
+            Math.Max(Math.Max(1.0, MinTofSec) + 1.0, MaxTofSec));
         UniverseTime start = Universe.GetElapsedTime();
         // a vehicle source gets no alignment time
         if (info.Source is not Vehicle)

@@ -171,10 +171,10 @@ internal static class TransferSession
         var info = Info;
         // The scores build the departure position from Info.Starting.
         info.Starting = info.Vehicle.Orbit;
-        // Min is at least 1 s and max at least MinTofSec + 1; e.g. MinTofSec 5000 with MaxTofSec
+        // Min is at least 1 s and max at least 1 s above it; e.g. MinTofSec 5000 with MaxTofSec
         // 3000 gives 5000 to 5001, a one-second span.
         info.MinTransferTimeOfFlight = new UniverseTime(Math.Max(1, MinTofSec));
-        info.MaxTransferTimeOfFlight = new UniverseTime(Math.Max(MinTofSec + 1, MaxTofSec));
+        info.MaxTransferTimeOfFlight = new UniverseTime(Math.Max(Math.Max(1, MinTofSec) + 1, MaxTofSec));
 
         var now = Universe.GetElapsedTime();
         // Must run before the synodic period is taken, since it may replace info.Source with the

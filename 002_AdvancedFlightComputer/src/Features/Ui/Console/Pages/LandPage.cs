@@ -35,6 +35,8 @@ internal static class LandPage
                 ctx.PlanHead();
                 GuidanceWindow.DrawLandPlanLine(way);
                 DrawWayRow(in ctx);
+                way = AfcConsole.LandWay;
+                read = GuidanceWindow.ReadLandForm(ctx.Subject, way);
                 GuidanceWindow.DrawLandInputRows(ctx.Subject, way, in ctx.Frame.Situation, in read, withConfig: false);
                 GuidanceWindow.DrawLandPage(ctx.Subject, ctx.Width, way, ctx.FoldsOpen, in read, withConfig: true);
             }

@@ -970,7 +970,10 @@ internal static partial class TransferPage
         var min = TransferSession.MinTofSec;
         var max = TransferSession.MaxTofSec;
         if (ConsoleUi.TimeRow("MIN FLIGHT TIME", "AfcTofMin", ref min, tip))
+        {
             TransferSession.MinTofSec = Math.Max(60, min);
+            TransferSession.MaxTofSec = Math.Max(TransferSession.MinTofSec + 60, TransferSession.MaxTofSec);
+        }
         if (ConsoleUi.TimeRow("MAX FLIGHT TIME", "AfcTofMax", ref max, tip))
             TransferSession.MaxTofSec = Math.Max(TransferSession.MinTofSec + 60, max);
     }

@@ -61,5 +61,6 @@ internal static class AscentHandover
     /// <param name="apKm">The aim orbit's highest point above the surface.</param>
     /// <returns>True when the orbit, not the setting, is the lower figure.</returns>
     public static bool CappedByPe( double settingKm, double peKm, double apKm ) =>
-        AltitudeKm( settingKm, peKm, apKm ) < settingKm;
+        AltitudeKm( settingKm, peKm, apKm ) is var altKm
+        && ( altKm < settingKm || ( !double.IsFinite( settingKm ) && double.IsFinite( altKm ) ) );
 }

@@ -84,6 +84,7 @@ internal static class BodyDefaults
                 if ( string.IsNullOrEmpty( table ) )
                 {
                     notUsed.Add( $"line {lineNumber}: table {line}" );
+                    table = null;
                 }
 
                 continue;

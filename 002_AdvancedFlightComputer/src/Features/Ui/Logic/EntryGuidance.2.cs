@@ -42,7 +42,7 @@ internal static class EntryGuidance
     /// </summary>
     public static (string Text, string Detail) StopText(EntryStage stage, bool controlAcquired)
     {
-        if (stage == EntryStage.Idle) return ("NOTHING STARTED, ENGINE UNCHANGED", "Cancels the entry guidance request before it starts. The engine is not touched.");
+        if (stage == EntryStage.Requested) return ("NOTHING STARTED, ENGINE UNCHANGED", "Cancels the entry guidance request before it starts. The engine is not touched.");
         if (!controlAcquired) return ("ENGINE UNCHANGED", "Ends entry guidance. It holds no control yet. The engine is not touched.");
         if (stage != EntryStage.Burn) return ("ENGINE OFF", "Engine stays off. AFC stops steering.");
         return ("ENGINE LIT", "Engine stays lit at the last throttle. AFC stops steering.");

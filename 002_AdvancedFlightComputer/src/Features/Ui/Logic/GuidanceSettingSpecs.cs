@@ -1227,7 +1227,7 @@ internal static class GuidanceSettingSpecs
         SixDofSigmaSamples, SixDofGlideSlopeDeg, SixDofFunnelNearDeg, SixDofFunnel300Deg,
         SixDofFunnel1000Deg, SixDofSideSpeedPerM, SixDofLastSecondsSmooth, SixDofVzMaxMs,
         SixDofNodeDtTarget, SixDofColdIntervalS, SixDofReplanSec, SixDofRateDampShare,
-        SixDofControlSmooth, SixDofProximal, SixDofTrackKp, SixDofTrackKd,
+        SixDofControlSmooth, SixDofProximal, SixDofTrackKp, SixDofTrackKd, SixDofSurfaceShare,
         CutSupervisorSinkMs, CutSupervisorShortfallM, CutSupervisorMaxHeightM,
         CutSupervisorWatchHeightM, ThreeDofStandbyQkPa, ThreeDofEngageQkPa, ThreeDofEngageTgoS,
         ThreeDofSixDofTimeS, ThreeDofSmoothTau, ThreeDofTurnAccelDegS2, ThreeDofGlideCeiling,

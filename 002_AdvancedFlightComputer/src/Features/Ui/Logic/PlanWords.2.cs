@@ -36,7 +36,7 @@ internal static class PlanWords
     /// Whether the flown plan is still this craft's plan: off further than <see cref="OffPlanM"/>
     /// says OFF PLAN with the distance.
     /// </summary>
-    public static PlanWord Tracking(double offM) => !double.IsFinite(offM) || !(offM > OffPlanM) ? OnPlan : new PlanWord($"OFF PLAN {Fmt.Distance(offM)}");
+    public static PlanWord Tracking(double offM) => !double.IsFinite(offM) || !(offM > OffPlanM) ? OnPlan : new PlanWord($"OFF PLAN {Fmt.Distance(offM)}", Warns: true);
 
     /// <summary>
     /// ON TARGET when the ground track meets the mark at a kilometre or less, OFF TARGET past

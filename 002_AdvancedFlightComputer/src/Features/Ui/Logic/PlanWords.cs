@@ -49,7 +49,7 @@ internal static class PlanWords
     /// <see cref="OffPlanM"/>, or when the distance is not a number.</summary>
     public static PlanWord Tracking(double offM) => !double.IsFinite(offM) || offM <= OffPlanM
         ? OnPlan
-        : new PlanWord("OFF PLAN " + Fmt.Distance(offM), Warns: false);
+        : new PlanWord("OFF PLAN " + Fmt.Distance(offM), Warns: true);
 
     /// <summary>The word for a miss: on target up to <see cref="OnTargetKm"/>, off target
     /// past it, nothing when the miss is not a number.</summary>

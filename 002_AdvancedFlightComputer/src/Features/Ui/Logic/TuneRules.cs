@@ -57,8 +57,8 @@ internal static class TuneRules
     /// </summary>
     public static bool HoldsValues(TuneSet set)
     {
-        // Only these three sets, so Afc and Ascent return false.
-        return set is TuneSet.Diag or TuneSet.Recover or TuneSet.Landing;
+        // Only these three sets, so Afc and Diag return false.
+        return set is TuneSet.Ascent or TuneSet.Recover or TuneSet.Landing;
     }
 
     /// <summary>The changed-value count as text, empty when nothing changed.</summary>

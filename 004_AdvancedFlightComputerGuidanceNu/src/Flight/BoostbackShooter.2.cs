@@ -271,6 +271,8 @@ public static partial class BoostbackShooter
         inner = SolveBurn(template, in frame, x0, mass0, pitchDeg, pitchRate, yawRate,
             yawSeed, durSeed, target, coastOpt, scratch, maxDuration);
         shots += inner.Iterations * 3;   // each Newton iteration: shot + two perturbations
+        if (inner.Converged || inner.Stalled || inner.Infeasible || inner.OutOfPropellant || inner.FlewIntoGround)
+            shots -= 2;                  // the last one stopped after its plain shot
         if (!inner.Converged) return double.PositiveInfinity;
         yawSeed = inner.YawDeg; durSeed = inner.Duration;
         return inner.Duration;

@@ -458,8 +458,11 @@ public static partial class BoostbackShooter
     {
         inner = SolveBurn(template, frame, x0, mass0, pitchDeg, pitchRate, yawRate, yawSeed, durSeed,
             target, coastOpt, scratch, maxDuration, 25.0, 12);
-        // Counts three shots per iteration: the plain one and the two seeded ones.
+        // Counts three shots per iteration: the plain one and the two seeded ones. A solve that
+        // converged, stalled or failed on its plain shot issued only the plain one last.
         shots += inner.Iterations * 3;
+        if (inner.Converged || inner.Stalled || inner.Infeasible || inner.OutOfPropellant || inner.FlewIntoGround)
+            shots -= 2;
         // Unconverged trials cost infinity and leave the seeds untouched, so they never beat a
         // finite best and never steer later trials.
         if (!inner.Converged)

@@ -20,6 +20,10 @@ public class SettingsTests
         host.Frame("AFC");
         host.Frame("ConvexQAlphaMax=4000");
         Assert.Equal(4000, state.ConvexQAlphaMax);
+        // The ASCENT tab counts its changed value.
+        var tabs = host.Frame().Select(l => l.Trim()).ToList();
+        Assert.Equal("1", tabs[tabs.IndexOf("ASCENT") + 1]);
+        SettingAccess.SetDouble(state, "SixDofSurfaceShare", 0.5);
         SettingAccess.SetDouble(state, "PeKm", 312.5);
         SettingAccess.SetBool(state, "ArgPeFixed", true);
         state.AscentMethod = GuidanceWindow.AscentMethod.GravityTurn;
@@ -35,9 +39,11 @@ public class SettingsTests
         state.AscentMethod = default;
         state.MoonTransferId = "";
         Assert.Equal(GuidanceSettingSpecs.PeKm.Default, state.PeKm);
+        Assert.Equal(GuidanceSettingSpecs.SixDofSurfaceShare.Default, state.SixDofSurfaceShare);
 
         Universe.LoadFrom(save);
         Assert.Equal(4000, state.ConvexQAlphaMax);
+        Assert.Equal(0.5, state.SixDofSurfaceShare);
         Assert.Equal(312.5, state.PeKm);
         Assert.True(state.ArgPeFixed);
         Assert.Equal(GuidanceWindow.AscentMethod.GravityTurn, state.AscentMethod);

@@ -67,6 +67,14 @@ public class TransferMapTests
             Assert.Contains(before, l => l.Contains("DESTINATION"));
             Assert.DoesNotContain(before, l => l.Contains("MOVE PICK"));
 
+            // SEARCH's flight times: a time typed half-way stays in its row, and a minimum typed
+            // past the maximum takes the maximum up with it.
+            host.Frame("AfcFoldTransferSearch");
+            host.Frame("AfcTofMin=2h 3x");
+            Assert.Contains(host.Frame(), l => l.Trim() == "[input] AfcTofMin = 2h 3x");
+            host.Frame("AfcTofMin=30d");
+            Assert.Equal(30 * 86400 + 60, TransferSession.MaxTofSec);
+
             TransferTests.Solve(host, moon);
             var after = host.Frame();
             Assert.Contains(after, l => l.Contains("PORKCHOP"));

@@ -227,12 +227,12 @@ public sealed class AscentProblem
                 return $"coast stage {i + 1} cannot carry a liquid load without a preceding carry-over stage";
             // The walk skips carrying coasts and stops at the first stage that is not one. For
             // example, in [A carries, B coast carries, C], it stops at C, and C must burn liquid.
-            int below = i + 1;
-            while (below < Stages.Length && Stages[below].IsCoast && Stages[below].LiquidCarriesOver) below++;
+            int above = i + 1;
+            while (above < Stages.Length && Stages[above].IsCoast && Stages[above].LiquidCarriesOver) above++;
             // Running off the end of the stack and landing on a stage without liquid engines give
             // different messages.
-            if (below >= Stages.Length || !Stages[below].HasLiquid)
-                return $"stage {i + 1} carries its liquid load into {(below >= Stages.Length ? "nothing" : "a stage with no liquid engines")}";
+            if (above >= Stages.Length || !Stages[above].HasLiquid)
+                return $"stage {i + 1} carries its liquid load into {(above >= Stages.Length ? "nothing" : "a stage with no liquid engines")}";
         }
         // The mass checks come after the stage checks because FinalMassFloor reads every stage.
         if (!(M0 > 0.0)) return "the lift-off mass is not positive";

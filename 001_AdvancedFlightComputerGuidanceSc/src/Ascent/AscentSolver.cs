@@ -122,8 +122,7 @@ public static class AscentSolver
                         double rhs = 0;
                         foreach (int nd in (ReadOnlySpan<int>)[n0, n1])
                         {
-                            double fr = lin.F[nd * NX + r] * lt / scale[r];
-                            rhs += fr;
+                            rhs += lin.F[nd * NX + r] * lt / scale[r];
                             for (int col = 0; col < NX; col++)
                             {
                                 // A in scaled units: D^-1 A D T.
@@ -345,10 +344,10 @@ public static class AscentSolver
         double rn = Norm(r0);
         double[] up = [r0[0] / rn, r0[1] / rn, r0[2] / rn];
         double[] pn = p.PlaneNormal;
-        double[] down = [pn[1] * up[2] - pn[2] * up[1], pn[2] * up[0] - pn[0] * up[2], pn[0] * up[1] - pn[1] * up[0]];
+        double[] downrange = [pn[1] * up[2] - pn[2] * up[1], pn[2] * up[0] - pn[0] * up[2], pn[0] * up[1] - pn[1] * up[0]];
         // The downrange direction is the plane's motion: h × r, with h along the normal.
-        double dn = Norm(down);
-        for (int d = 0; d < 3; d++) down[d] /= dn;
+        double dn = Norm(downrange);
+        for (int d = 0; d < 3; d++) downrange[d] /= dn;
         double total = 0;
         foreach (int s in stages) total += burn[s];
         Span<double> f = stackalloc double[NX];
@@ -362,7 +361,7 @@ public static class AscentSolver
             {
                 int node = j * k + i;
                 double turn = Math.Min(1.0, (tAll + i * h) / (0.6 * total)) * 0.5 * Math.PI;
-                for (int d = 0; d < 3; d++) u[node * NU + d] = Math.Cos(turn) * up[d] + Math.Sin(turn) * down[d];
+                for (int d = 0; d < 3; d++) u[node * NU + d] = Math.Cos(turn) * up[d] + Math.Sin(turn) * downrange[d];
                 state.CopyTo(x, node * NX);
                 if (i == k - 1) break;
                 // Sub-steps of the stage's dynamics to the next node.

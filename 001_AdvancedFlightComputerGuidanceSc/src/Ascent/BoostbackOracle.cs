@@ -328,9 +328,9 @@ public sealed class BoostbackOracle
             d = Perturbed(3 + i, StepVelocityMs, 0);
             gvv[i] = double.IsFinite(d) ? dKgDv * (d - impulse) / StepVelocityMs : 0;
         }
-        double mu = Perturbed(-1, 0, StepTimeS);
+        double impulseLater = Perturbed(-1, 0, StepTimeS);
         // Same forward difference over the time step; 0 if that solve failed.
-        double gt = double.IsFinite(mu) ? dKgDv * (mu - impulse) / StepTimeS : 0;
+        double gt = double.IsFinite(impulseLater) ? dKgDv * (impulseLater - impulse) / StepTimeS : 0;
         return new Need(true, impulse, fuel, dv, gp, gvv, gt);
     }
 

@@ -124,16 +124,16 @@ public sealed partial class BellyflopPlanner
         // Trust-region multiplier on XS, UT and SS. Cold starts wider because its guess is cruder.
         double eta = cold ? 2.0 : 1.0;
         int maxIter = cold ? cfg.ColdIterations : cfg.WarmIterations;
-        // prevMaxDef holds the scaled size of the last accepted step; infinity keeps the first
+        // prevStepMax holds the scaled size of the last accepted step; infinity keeps the first
         // pass from stopping.
-        int iterations = 0; double prevMaxDef = double.PositiveInfinity;
+        int iterations = 0; double prevStepMax = double.PositiveInfinity;
         for (; iterations < maxIter; iterations++)
         {
             Linearise(model, cfg, xr, ur, Sr, lin);
             double md = MaxScaledDefect(lin.Defect, N);
             // Early exit from the second pass on, once defect and miss are within a quarter of
             // their gates and the last accepted step was under 0.02 scaled units.
-            if (iterations > 0 && md <= 0.25 * cfg.GateDefect && prevMaxDef < 0.02 && Miss(xr, N) <= 0.25 * cfg.GateMissM) break;
+            if (iterations > 0 && md <= 0.25 * cfg.GateDefect && prevStepMax < 0.02 && Miss(xr, N) <= 0.25 * cfg.GateMissM) break;
             // A shortened horizon, never below SigmaMin, over which the limits below taper.
             double fall = Math.Max(cfg.SigmaMin, Sr - eta * SS);
             for (int k = 0; k < N; k++)
@@ -186,7 +186,7 @@ public sealed partial class BellyflopPlanner
             // accepted with eta unchanged. rho 0.05 is rejected and eta is halved.
             double rho = actualRed / predRed;
             if (rho < 0.1) { eta *= 0.5; if (eta < Hs) break; continue; }
-            Copy(xc, uc, xr, ur); Sr = Sc; prevMaxDef = stepMax;
+            Copy(xc, uc, xr, ur); Sr = Sc; prevStepMax = stepMax;
             // Poor agreement shrinks the region, good agreement doubles it, and eta is capped at
             // 20.
             if (rho < 0.25) eta *= 0.5; else if (rho > 0.7) eta = Math.Min(eta * 2.0, 20.0);
@@ -522,10 +522,10 @@ public sealed partial class BellyflopPlanner
     private static double[,] QuadPrices(BellyflopConfig cfg, double sigma, int N)
     {
         // At 0 the endgame prices do nothing.
-        double qpOverall = Math.Max(cfg.EndLevelPitchWeight, 0), qbOverall = double.IsFinite(cfg.BankWeight) ? Math.Max(cfg.BankWeight, 0) : cfg.EffortWeight;
+        double qpEnd = Math.Max(cfg.EndLevelPitchWeight, 0), qbOverall = double.IsFinite(cfg.BankWeight) ? Math.Max(cfg.BankWeight, 0) : cfg.EffortWeight;
         // Endgame weights are clamped to be non-negative, and a non-finite BankWeight falls back
         // to EffortWeight.
-        double qbOver = Math.Max(cfg.EndLevelWeight, 0), qyOver = Math.Max(cfg.YawQuadWeight, 0);
+        double qEnd = Math.Max(cfg.EndLevelWeight, 0), qyOver = Math.Max(cfg.YawQuadWeight, 0);
         var quad = new double[N, NU];
         for (int i = 0; i < N; i++)
         {
@@ -533,9 +533,9 @@ public sealed partial class BellyflopPlanner
             // ms is the time left at node i. With EndLevelS 10, the gate is 0 at 10 s left, 0.5 at
             // 7.5 s and 1 from 5 s on.
             if (cfg.EndLevelS > 0) { double ms = sigma * (1.0 - (double)i / (N - 1)); endGate = Math.Clamp((cfg.EndLevelS - ms) / (0.5 * cfg.EndLevelS), 0.0, 1.0); }
-            quad[i, IA] = cfg.EffortWeight + endGate * qpOverall;
-            quad[i, IB] = qbOverall + endGate * qbOver;
-            quad[i, IPsi] = qyOver + endGate * qbOver;
+            quad[i, IA] = cfg.EffortWeight + endGate * qpEnd;
+            quad[i, IB] = qbOverall + endGate * qEnd;
+            quad[i, IPsi] = qyOver + endGate * qEnd;
         }
         return quad;
     }

@@ -159,22 +159,22 @@ public sealed class EntryDynamics
     {
         // The search interval runs from the altitude floor up to the lower of the atmosphere top
         // and the zero-speed radius 1/e, shrunk by one part in a million.
-        var rFloorLo = 1.0 + cfg.AltitudeFloor / R0;
-        var rTopLo = 1.0 + Model.AtmosphereTop / R0;
-        var rAtmoLo = e > 1.0e-9 ? Math.Min(rTopLo, 1.0 / e * (1.0 - 1.0e-6)) : rTopLo;
+        var rFloor = 1.0 + cfg.AltitudeFloor / R0;
+        var rTop = 1.0 + Model.AtmosphereTop / R0;
+        var rAtmo = e > 1.0e-9 ? Math.Min(rTop, 1.0 / e * (1.0 - 1.0e-6)) : rTop;
         // An empty interval, or a floor that already meets every limit, returns the floor; if even
         // the highest radius violates, the highest radius is returned.
-        if (rAtmoLo <= rFloorLo) return rFloorLo;
-        if (Violation(e, rFloorLo, cfg) < 1.0) return rFloorLo;
-        if (Violation(e, rAtmoLo, cfg) >= 1.0) return rAtmoLo;
+        if (rAtmo <= rFloor) return rFloor;
+        if (Violation(e, rFloor, cfg) < 1.0) return rFloor;
+        if (Violation(e, rAtmo, cfg) >= 1.0) return rAtmo;
         // A coarse scan steps down from the top in 64 equal steps to find the first violating
         // radius, with safe holding the last passing radius above it.
-        var safe = rAtmoLo;
-        var bad = rAtmoLo;
+        var safe = rAtmo;
+        var bad = rAtmo;
         for (var i = 1; i <= 64; i++)
         {
             // For a floor of 1.01 and a top of 1.02, i = 1 gives rp = 1.02 - 0.01/64 = 1.01984375.
-            var rp = rAtmoLo - (rAtmoLo - rFloorLo) * i / 64;
+            var rp = rAtmo - (rAtmo - rFloor) * i / 64;
             if (Violation(e, rp, cfg) >= 1.0) { bad = rp; break; }
             safe = rp;
             bad = rp;
@@ -283,7 +283,7 @@ public sealed class EntryDynamics
         // atmosphere top, where Rho returns zero.
         var rho = Math.Max(Model.Rho(altitude), 1.0e-12);
         // The drag coefficient at the state's Mach number is floored at 1e-6 for the same reason.
-        var ld = Math.Max(Model.DragCoefficient(Model.Mach(altitude, Speed(e, r) * Vs)), 1.0e-6);
-        return 1.0 / (ld * Math.Sqrt(rho));
+        var cd = Math.Max(Model.DragCoefficient(Model.Mach(altitude, Speed(e, r) * Vs)), 1.0e-6);
+        return 1.0 / (cd * Math.Sqrt(rho));
     }
 }

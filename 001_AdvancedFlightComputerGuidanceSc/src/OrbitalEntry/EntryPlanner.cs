@@ -107,7 +107,7 @@ public sealed partial class EntryPlanner
 		for (int k = 0; k < n; k++) floor[k] = dyn.FloorRadius(e[k], cfg);
 		// The lowest and highest allowed end radius; only an end radius outside this window is
 		// penalised.
-		double rh = 1.0 + (cfg.HandoverAltitude - cfg.HandoverAltitudeTol) / r0;
+		double rLow = 1.0 + (cfg.HandoverAltitude - cfg.HandoverAltitudeTol) / r0;
 		double rHigh = 1.0 + (cfg.HandoverAltitude + cfg.HandoverAltitudeTol) / r0;
 
 		// The control u is L/D times the bank cosine, so each node's admissible u lies between
@@ -193,8 +193,8 @@ public sealed partial class EntryPlanner
 
 			// The reference's merit uses the defects just computed by Linearise, so no extra
 			// shooting is needed.
-			double merit = Merit(dyn, cfg, e, x, u, lin.Defect, weights, qRef, floor, rh, rHigh, tb, xs, uPrev, corridor);
-			var solved = BuildAndSolve(dyn, cfg, e, x0, x, u, lin, weights, qRef, floor, rh, rHigh, tb,
+			double merit = Merit(dyn, cfg, e, x, u, lin.Defect, weights, qRef, floor, rLow, rHigh, tb, xs, uPrev, corridor);
+			var solved = BuildAndSolve(dyn, cfg, e, x0, x, u, lin, weights, qRef, floor, rLow, rHigh, tb,
 				cosMin, cosMax, rollRate, xs, eta, uPrev, corridor, out double jLin);
 			// A failed solve is treated like a rejected step: halve the trust radius and retry,
 			// giving up once it falls below 1e-3.
@@ -210,7 +210,7 @@ public sealed partial class EntryPlanner
 			// The candidate is judged by reshooting each interval from its own nodes, so these are
 			// the true nonlinear defects, not the QP's linear slacks.
 			Defects(dyn, cfg, e, xc, uc, defC);
-			double meritC = Merit(dyn, cfg, e, xc, uc, defC, weights, qRef, floor, rh, rHigh, tb, xs, uPrev, corridor);
+			double meritC = Merit(dyn, cfg, e, xc, uc, defC, weights, qRef, floor, rLow, rHigh, tb, xs, uPrev, corridor);
 			// With merit 10, jLin 8 and meritC 9, predicted is 2 and actual is 1, so rho is 0.5
 			// and the step is accepted with eta unchanged.
 			double predicted = merit - jLin;

@@ -146,12 +146,12 @@ public sealed class BodyAero6Dof
         }
         tables[lower].Coefficients(m, alpha, beta, out Dual l0, out Dual l1, out Dual l2);
         tables[lower + 1].Coefficients(m, alpha, beta, out Dual h0, out Dual h1, out Dual h2);
-        double denominator = 1.0 / (deflection[lower + 1] - deflection[lower]);
+        double invWidth = 1.0 / (deflection[lower + 1] - deflection[lower]);
         // Outside the knot range share is held at 0 or 1. Within 1e-6 of an end the end segment's
         // slope is kept in D; farther out D is zero.
-        Dual share = deg.V <= deflection[0] ? deg.V >= deflection[0] - 1e-6 ? new Dual(0.0, deg.D * denominator) : new Dual(0.0, 0.0)
-                   : deg.V >= deflection[n - 1] ? deg.V <= deflection[n - 1] + 1e-6 ? new Dual(1.0, deg.D * denominator) : new Dual(1.0, 0.0)
-                   : (deg - deflection[lower]) * denominator;
+        Dual share = deg.V <= deflection[0] ? deg.V >= deflection[0] - 1e-6 ? new Dual(0.0, deg.D * invWidth) : new Dual(0.0, 0.0)
+                   : deg.V >= deflection[n - 1] ? deg.V <= deflection[n - 1] + 1e-6 ? new Dual(1.0, deg.D * invWidth) : new Dual(1.0, 0.0)
+                   : (deg - deflection[lower]) * invWidth;
         c0 = l0 + share * (h0 - l0);
         c1 = l1 + share * (h1 - l1);
         c2 = l2 + share * (h2 - l2);
@@ -286,8 +286,8 @@ public sealed class BodyAero6Dof
         }
         if (w2.V > 0.0)
         {
-            var wSpherical = SphereForce!.Frame;
-            BodyAeroTable.SphereAngles(wSpherical, ux, uy, uz, out Dual sa2, out Dual sb2);
+            var frame = SphereForce!.Frame;
+            BodyAeroTable.SphereAngles(frame, ux, uy, uz, out Dual sa2, out Dual sb2);
             AddCoefficients(SphereForce!, SphereMoment, FinSet.Sphere, w2, mach, sa2, sb2, fins, finDeg,
                 ref cx, ref cy, ref cz, ref cl, ref cm, ref cn);
         }

@@ -72,16 +72,16 @@ public static class CatchThrustReserve {
         int pointLen = nodes > 0 && u != null ? u.Length / nodes : 0;
         if ( x == null || u == null || nodes < 2 || pointLen <= 2 || x.Length < nodes * StateLen || firstBurn >= nodes )
             return ( double.NaN, double.NaN );
-        double applied = 0;
+        double peak = 0;
         for ( int k = Math.Max( firstBurn, 0 ); k < nodes; ++k )
-            applied = Math.Max( applied, u[ k * pointLen + 2 ] );       // the peak throttle command
-        if ( !( applied > 0 ) )
+            peak = Math.Max( peak, u[ k * pointLen + 2 ] );       // the peak throttle command
+        if ( !( peak > 0 ) )
             return ( double.NaN, double.NaN );              // no burn
         int first = nodes - 1;
         // The last node is included whatever its command. The walk then moves back while the
         // previous node is at least 0.9 of the peak, never past firstBurn. For example, commands
         // 0.2, 0.95, 1.0 and 0.92 give a peak of 1.0 and stop at node 1.
-        while ( first > Math.Max( firstBurn, 0 ) && u[ ( first - 1 ) * pointLen + 2 ] >= LitShare * applied )
+        while ( first > Math.Max( firstBurn, 0 ) && u[ ( first - 1 ) * pointLen + 2 ] >= LitShare * peak )
             first--;                                        // back to the final burn's first node
         int at = first * StateLen;
         double vx = x[ at + 3 ], vy = x[ at + 3 + 1 ], vz = x[ at + 3 + 2 ];

@@ -54,7 +54,7 @@ public static class IgnitionSearch
         // With n nodes there are n-1 intervals, so n = 3 needs at least 28 entries.
         if (defects == null || n < 2 || defects.Length < (n - 1) * NX) return Phantom.Unknown;
         var tEnd = nodeTime(n - 1);
-        double sx = 0, sy = 0, sz = 0, rx2 = 0, ry2 = 0, rz2 = 0;
+        double sx = 0, sy = 0, sz = 0, vx = 0, vy = 0, vz = 0;
         for (var k = 0; k < n - 1; k++)
         {
             // Time from this interval's end node to the last node. With node times 0, 1 and 3,
@@ -65,10 +65,10 @@ public static class IgnitionSearch
             sx += defects[b] + defects[b + 3] * tau;
             sy += defects[b + 1] + defects[b + 4] * tau;
             sz += defects[b + 2] + defects[b + 5] * tau;
-            rx2 += defects[b + 3]; ry2 += defects[b + 4]; rz2 += defects[b + 5];
+            vx += defects[b + 3]; vy += defects[b + 4]; vz += defects[b + 5];
         }
         // Magnitudes for position and velocity, plus the signed z components of each sum.
-        return new Phantom(Math.Sqrt(sx * sx + sy * sy + sz * sz), Math.Sqrt(rx2 * rx2 + ry2 * ry2 + rz2 * rz2), sz, rz2);
+        return new Phantom(Math.Sqrt(sx * sx + sy * sy + sz * sz), Math.Sqrt(vx * vx + vy * vy + vz * vz), sz, vz);
     }
 
     /// <summary>Why a candidate is not physical; "" when it is. A thrust-reserve shortfall is named

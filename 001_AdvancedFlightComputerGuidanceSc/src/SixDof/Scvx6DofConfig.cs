@@ -673,11 +673,11 @@ public sealed class Scvx6DofConfig
         {
             // Lateral scale = Tmax times (gimbal tangent plus trim magnitude), or 1% of Tmax when
             // the tangent is not positive. With the defaults and no trim this is about 1.058e6.
-            double maxAccel = Tmax * TanGimbal > 0 ? Tmax * (TanGimbal + GimbalTrim) : 0.01 * Tmax;
+            double lateralScale = Tmax * TanGimbal > 0 ? Tmax * (TanGimbal + GimbalTrim) : 0.01 * Tmax;
             double rollBound = TauRollMax;
             // The default lists the two lateral thrust components, Tmax and the roll bound, in
             // that order.
-            double[] u = UScale ?? [maxAccel, maxAccel, Tmax, rollBound];
+            double[] u = UScale ?? [lateralScale, lateralScale, Tmax, rollBound];
             // A UScale covering every control is returned as the same array, without a copy.
             if (u.Length >= NU) return u;
             var scale = new double[NU];
@@ -689,8 +689,8 @@ public sealed class Scvx6DofConfig
             for (int dim = 0; dim < 3; dim++)
             {
                 // Bounds are evaluated at full thrust, so the demand torque is at its largest.
-                var (minBound, maxBound) = ControlTorqueBounds(dim, Tmax);
-                double limit = Math.Max(minBound, maxBound);
+                var (pos, neg) = ControlTorqueBounds(dim, Tmax);
+                double limit = Math.Max(pos, neg);
                 // Gimbal-arm torque is added only without demand torque and with a positive arm.
                 // Axes 0 and 1 use full-thrust gimbal torque, and roll uses TauRollMax.
                 double resolved = TorqueDemand || !(GimbalArm > 0.0) ? 0.0

@@ -348,12 +348,12 @@ public static partial class ColdSeed6Dof
     /// </summary>
     public static void KeepRoll(double[] xSeed, int nodes, double sigma)
     {
-        double rollEnd = xSeed[12];
+        double rollRate = xSeed[12];
         for (int k = 1; k < nodes; k++)
         {
             // Roll at node k assuming evenly spaced nodes over sigma; a rate of 0.1 rad/s with
             // sigma = 20 and nodes = 11 gives 1 rad at node 5.
-            double angle = rollEnd * sigma * k / (nodes - 1);
+            double angle = rollRate * sigma * k / (nodes - 1);
             double c = Math.Cos(0.5 * angle), s = Math.Sin(0.5 * angle);
             int off = k * NX + 6;
             double qr = xSeed[off], qi = xSeed[off + 1], qj = xSeed[off + 2], qk = xSeed[off + 3];
@@ -370,7 +370,7 @@ public static partial class ColdSeed6Dof
             // axes.
             xSeed[wo] = wi * cc + wj * ss;
             xSeed[wo + 1] = wj * cc - wi * ss;
-            xSeed[wo + 2] = rollEnd;
+            xSeed[wo + 2] = rollRate;
         }
     }
 

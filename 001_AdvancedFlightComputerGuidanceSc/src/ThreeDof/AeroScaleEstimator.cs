@@ -80,26 +80,26 @@ public sealed class AeroScaleEstimator
         // Drag and bias are identified only when coasting with enough airflow for the aerodynamic
         // signal to be meaningful.
         if (q < MinDynamicPressure || !(speed > 1.0)) return;
-        double[] drag = { vx / speed, vy / speed, vz / speed };
+        double[] unitVelocity = { vx / speed, vy / speed, vz / speed };
         double gain = 1.0 - Math.Exp(-dt / TimeConstant);
         double[] predicted = PredictedAero(nominal, x, b);
         // Drag opposes velocity, so the negated projection onto the velocity unit vector is
         // positive.
-        double predictedDrag = -(predicted[0] * drag[0] + predicted[1] * drag[1] + predicted[2] * drag[2]);
-        double measuredDrag = -(measured[0] * drag[0] + measured[1] * drag[1] + measured[2] * drag[2]);
+        double predictedDrag = -(predicted[0] * unitVelocity[0] + predicted[1] * unitVelocity[1] + predicted[2] * unitVelocity[2]);
+        double measuredDrag = -(measured[0] * unitVelocity[0] + measured[1] * unitVelocity[1] + measured[2] * unitVelocity[2]);
         if (predictedDrag > 1e-3)
             DragScale = Math.Clamp(DragScale + (measuredDrag / predictedDrag - DragScale) * gain, MinScale, MaxScale);
         double[] cross = { measured[0] - predicted[0], measured[1] - predicted[1], measured[2] - predicted[2] };
-        double mismatchAlongVelocity = cross[0] * drag[0] + cross[1] * drag[1] + cross[2] * drag[2];
+        double mismatchAlongVelocity = cross[0] * unitVelocity[0] + cross[1] * unitVelocity[1] + cross[2] * unitVelocity[2];
         double unitAcceleration = q * nominal.ReferenceArea / x[6];
         if (!(unitAcceleration > 0d)) return;
         // The residual, with its along-velocity part removed, is divided by q·S/m so it is
         // comparable with the stored bias coefficients.
-        double u0 = (cross[0] - mismatchAlongVelocity * drag[0]) / unitAcceleration;
-        double u1 = (cross[1] - mismatchAlongVelocity * drag[1]) / unitAcceleration;
-        double u2 = (cross[2] - mismatchAlongVelocity * drag[2]) / unitAcceleration;
-        double along = BiasX * drag[0] + BiasY * drag[1] + BiasZ * drag[2];
-        double c0 = BiasX - along * drag[0], c1 = BiasY - along * drag[1], c2 = BiasZ - along * drag[2];
+        double u0 = (cross[0] - mismatchAlongVelocity * unitVelocity[0]) / unitAcceleration;
+        double u1 = (cross[1] - mismatchAlongVelocity * unitVelocity[1]) / unitAcceleration;
+        double u2 = (cross[2] - mismatchAlongVelocity * unitVelocity[2]) / unitAcceleration;
+        double along = BiasX * unitVelocity[0] + BiasY * unitVelocity[1] + BiasZ * unitVelocity[2];
+        double c0 = BiasX - along * unitVelocity[0], c1 = BiasY - along * unitVelocity[1], c2 = BiasZ - along * unitVelocity[2];
         c0 += (u0 - c0) * gain; c1 += (u1 - c1) * gain; c2 += (u2 - c2) * gain;
         double mag = Math.Sqrt(c0 * c0 + c1 * c1 + c2 * c2);
         // Rescaling keeps the direction but limits the length to MaxBias.

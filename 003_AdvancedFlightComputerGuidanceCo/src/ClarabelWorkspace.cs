@@ -419,13 +419,13 @@ public sealed class ClarabelWorkspace : IScvxConicWorkspace, IDisposable
             if (P != null)
             {
                 // P must hold only its upper triangle: a row index greater than its column throws.
-                // Here rowsOf is P's column pointer array and vals its row indices.
-                var rowsOf = P.ColumnPointers; var vals = P.RowIndices;
+                // Here colPtr is P's column pointer array and rowIdx its row indices.
+                var colPtr = P.ColumnPointers; var rowIdx = P.RowIndices;
                 for (int j = 0; j < n; j++)
-                    for (int p = rowsOf[j]; p < rowsOf[j + 1]; p++)
-                        if (vals[p] > j) throw new ArgumentException($"P has an entry below the diagonal at ({vals[p]},{j})");
-                Pmat.ColPtr = Pin(Widen(rowsOf));
-                Pmat.RowVal = Pin(Widen(vals));
+                    for (int p = colPtr[j]; p < colPtr[j + 1]; p++)
+                        if (rowIdx[p] > j) throw new ArgumentException($"P has an entry below the diagonal at ({rowIdx[p]},{j})");
+                Pmat.ColPtr = Pin(Widen(colPtr));
+                Pmat.RowVal = Pin(Widen(rowIdx));
                 Pmat.NzVal = Pin(P.Values);
             }
 

@@ -230,11 +230,11 @@ public sealed partial class BodyAeroTable
         var ux = bx / d;
         var uy = by / d;
         var uz = bz / d;
-        // lifty is the flow's component along u, and Lead·lifty must exceed cos(maxTiltRad).
+        // alongU is the flow's component along u, and Lead·alongU must exceed cos(maxTiltRad).
         // Tail-first, Lead = −1, so the flow must point against u. For a belly frame Lead is 0, so
         // the test passes only when cos(maxTiltRad) is negative.
-        Dual lifty = hx * ux + hy * uy + hz * uz;
-        if (!(Lead * lifty.V > Math.Cos(maxTiltRad))) return false;
+        Dual alongU = hx * ux + hy * uy + hz * uz;
+        if (!(Lead * alongU.V > Math.Cos(maxTiltRad))) return false;
         // Removing w's component along u leaves q perpendicular to the body axis.
         var n = ux * wx + uy * wy + uz * wz;
         var qx = wx - n * ux;
@@ -252,9 +252,9 @@ public sealed partial class BodyAeroTable
         var sz = ux * qy - uy * qx;
         // The flow's component on q gives sideslip and its component on s gives angle of attack,
         // both taken against the signed lead component.
-        Dual wy2 = hx * qx + hy * qy + hz * qz;
-        var alpha = Dual.Atan2(hx * sx + hy * sy + hz * sz, Lead * lifty);
-        var beta = Dual.Atan2(wy2, Lead * lifty);
+        Dual alongQ = hx * qx + hy * qy + hz * qz;
+        var alpha = Dual.Atan2(hx * sx + hy * sy + hz * sz, Lead * alongU);
+        var beta = Dual.Atan2(alongQ, Lead * alongU);
         // Clamping replaces mach with a constant, which drops its derivative, so outside the grid
         // the coefficients stop varying with Mach.
         if (mach.V < MachMin) mach = new Dual(MachMin, 0.0);

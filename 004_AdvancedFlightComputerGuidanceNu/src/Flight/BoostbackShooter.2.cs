@@ -109,7 +109,7 @@ public static partial class BoostbackShooter
         double tolM = 25.0, int maxIter = 12)
     {
         var r = new InnerResult { YawDeg = yawGuessDeg, Duration = Math.Min(durationGuess, maxDuration) };
-        double bestMiss = double.PositiveInfinity;
+        double previousMiss = double.PositiveInfinity;
         int stall = 0;
         for (int it = 0; it < maxIter; ++it)
         {
@@ -123,7 +123,7 @@ public static partial class BoostbackShooter
             double dx = s.MissDownrange.V, cx = s.MissCrossrange.V;
             r.MissM = Math.Sqrt(dx * dx + cx * cx);
             if (r.MissM < tolM) { r.Converged = true; return r; }
-            if (r.MissM > 0.99 * bestMiss)
+            if (r.MissM > 0.99 * previousMiss)
             {
                 if (++stall >= 3)
                 {
@@ -136,7 +136,7 @@ public static partial class BoostbackShooter
                 }
             }
             else stall = 0;
-            bestMiss = r.MissM;
+            previousMiss = r.MissM;
             var sy = Shoot(template, in frame, x0, mass0, new Dual(pitchDeg * Deg), Dual.Seed(r.YawDeg * Deg),
                 new Dual(pitchRateDegS * Deg), new Dual(yawRateDegS * Deg), new Dual(r.Duration),
                 target, coastOpt, scratch);

@@ -118,14 +118,14 @@ public static class ImpactPredictor
             if (!double.IsFinite(nxt[0].V) || !double.IsFinite(nxt[3].V))
             { p.Status = ImpactStatus.Invalid; break; }
 
-            double hgNext = Radius(nxt);
-            minHg = System.Math.Min(minHg, hgNext - opt.TargetRadius);
-            if (hgNext <= opt.TargetRadius)
+            double rNext = Radius(nxt);
+            minHg = System.Math.Min(minHg, rNext - opt.TargetRadius);
+            if (rNext <= opt.TargetRadius)
             {
                 // Newton on the length of the final step, seeded by linear
                 // interpolation of the radius: the partial step is refined
                 // until the state's radius equals the target radius.
-                double hg = Radius(cur) - opt.TargetRadius, resid = hgNext - opt.TargetRadius;
+                double hg = Radius(cur) - opt.TargetRadius, resid = rNext - opt.TargetRadius;
                 double frac = hg / (hg - resid); // untrusted seed: a non-finite guess must not escape
                 if (!double.IsFinite(frac) || frac <= 0.0 || frac >= 1.0) frac = 0.5;
                 var h = new Dual(dt * frac, 0.0);
@@ -209,7 +209,7 @@ public static class ImpactPredictor
 
     private static void WritePath(System.Span<double> path, int index, System.ReadOnlySpan<Dual> x, double t)
     {
-        path[index * 4] = x[0].V; path[index * 4 + 1] = x[1].V;
-        path[index * 4 + 2] = x[2].V; path[index * 4 + 3] = t;
+        path[index * PathStrideDoubles] = x[0].V; path[index * PathStrideDoubles + 1] = x[1].V;
+        path[index * PathStrideDoubles + 2] = x[2].V; path[index * PathStrideDoubles + 3] = t;
     }
 }

@@ -28,14 +28,14 @@ public static class ImpactSteering
         freeDir[0] = freeDir[1] = freeDir[2] = 0.0;
 
         // Frobenius norm of the matrix, the scale for the rejection test.
-        double moment = 0.0;
+        double norm = 0.0;
         for (int i = 0; i < 9; i++)
         {
             if (!double.IsFinite(dGroundDv[i])) return false;
-            moment += dGroundDv[i] * dGroundDv[i];
+            norm += dGroundDv[i] * dGroundDv[i];
         }
-        moment = System.Math.Sqrt(moment);
-        if (moment <= 0.0) return false;
+        norm = System.Math.Sqrt(norm);
+        if (norm <= 0.0) return false;
 
         double best = 0.0;
         for (int i = 0; i < 3; i++)
@@ -56,7 +56,7 @@ public static class ImpactSteering
 
         // Too small an area: the rows are nearly parallel and the
         // direction is not well defined.
-        if (best < 1e-6 * moment * moment)
+        if (best < 1e-6 * norm * norm)
         {
             freeDir[0] = freeDir[1] = freeDir[2] = 0.0;
             return false;

@@ -85,9 +85,9 @@ public struct PoweredBurnSystem : IOdeSystem
         Dual mach = fl / (Dual)Atmosphere.SpeedOfSound;
         Dual cd = Table!.Cd(mach, alpha);
         // Drag acceleration −½ρ|v|·CD·A/m along the atmosphere-fixed velocity.
-        Dual speedSq = (Dual)(-0.5) * rho * Dual.Sqrt(fv2) * cd * (Dual)ReferenceArea / mv;
-        dx[3] += speedSq * fx;
-        dx[4] += speedSq * fy;
-        dx[5] += speedSq * fz;
+        Dual drag = (Dual)(-0.5) * rho * Dual.Sqrt(fv2) * cd * (Dual)ReferenceArea / mv;
+        dx[3] += drag * fx;
+        dx[4] += drag * fy;
+        dx[5] += drag * fz;
     }
 }

@@ -186,14 +186,14 @@ internal static partial class ConsoleUi
         var viewport = ImGui.GetMainViewport();
         var screenLeft = viewport.WorkPos.X;
         var screenRight = screenLeft + viewport.WorkSize.X;
-        var workBottom = viewport.WorkPos.Y + viewport.WorkSize.Y * 0.5f;
+        var workMiddleY = viewport.WorkPos.Y + viewport.WorkSize.Y * 0.5f;
 
         ConsoleStyle.PushValueFont();
         var cardW = ImGui.GetFontSize() * CardLines + ConsoleStyle.ScaledWindowPaddingPx.X * 2f;
         ConsoleStyle.PopFont();
 
         if (DockLayout.CardBeside(_cardsLeft, _cardsRight, screenLeft, screenRight,
-                workBottom, mouseY, rowH, cardW, 8f * ImGuiHelper.InterfaceScale) is { } p)
+                workMiddleY, mouseY, rowH, cardW, 8f * ImGuiHelper.InterfaceScale) is { } p)
         {
             ImGui.SetNextWindowPos(new float2(p.X, p.Y), ImGuiCond.Always, new float2(p.PivotX, p.PivotY));
         }
@@ -1083,16 +1083,16 @@ internal static partial class ConsoleUi
         // The chevron, sized from the name's font.
         var lift = rowText * 0.22f;
         var place = new float2(origin.X + lift, origin.Y + rowH * 0.5f);
-        var ink2 = Math.Max(1f, 1.5f * ImGuiHelper.InterfaceScale);
+        var thickness = Math.Max(1f, 1.5f * ImGuiHelper.InterfaceScale);
         if (open)
         {
-            dl.AddLine(place + new float2(-lift, -lift * 0.5f), place + new float2(0f, lift * 0.5f), ribbon, ink2);
-            dl.AddLine(place + new float2(0f, lift * 0.5f), place + new float2(lift, -lift * 0.5f), ribbon, ink2);
+            dl.AddLine(place + new float2(-lift, -lift * 0.5f), place + new float2(0f, lift * 0.5f), ribbon, thickness);
+            dl.AddLine(place + new float2(0f, lift * 0.5f), place + new float2(lift, -lift * 0.5f), ribbon, thickness);
         }
         else
         {
-            dl.AddLine(place + new float2(-lift * 0.5f, -lift), place + new float2(lift * 0.5f, 0f), ribbon, ink2);
-            dl.AddLine(place + new float2(lift * 0.5f, 0f), place + new float2(-lift * 0.5f, lift), ribbon, ink2);
+            dl.AddLine(place + new float2(-lift * 0.5f, -lift), place + new float2(lift * 0.5f, 0f), ribbon, thickness);
+            dl.AddLine(place + new float2(lift * 0.5f, 0f), place + new float2(-lift * 0.5f, lift), ribbon, thickness);
         }
 
         var detailStart = origin.X + lift * 2f + ConsoleWidgets.RegionHeaderRuleGapPx;
@@ -1101,8 +1101,8 @@ internal static partial class ConsoleUi
         var (name, detail) = FoldRules.Split(label);
         var shown = FitEllipsis(name, rowEnd - detailStart - ruleGap);
         // Where the drawn text ends.
-        var detailRoom = detailStart + ImGui.CalcTextSize(shown).X;
-        var summaryStart = Math.Max(detailRoom,
+        var textEnd = detailStart + ImGui.CalcTextSize(shown).X;
+        var summaryStart = Math.Max(textEnd,
             detailStart + ImGui.CalcTextSize("GNC").X) + FoldDetailGap;
 
         var topY = origin.Y + (rowH - rowText) * 0.5f;
@@ -1121,17 +1121,17 @@ internal static partial class ConsoleUi
                     ? ConsoleStyle.ApplyAlpha(hovered ? ConsoleStyle.TextLabelU32 : ConsoleStyle.TextMutedU32)
                     : opener;
                 dl.AddText(new float2(summaryStart, origin.Y + (rowH - ImGui.GetFontSize()) * 0.5f), summaryInk, summary);
-                detailRoom = summaryStart + ImGui.CalcTextSize(summary).X;
+                textEnd = summaryStart + ImGui.CalcTextSize(summary).X;
             }
             partial |= summary != detail;
             ConsoleStyle.PopFont();
         }
 
         // The rule runs from the text's end to the row's end when there is room for it.
-        if (rowEnd - detailRoom - ruleGap
+        if (rowEnd - textEnd - ruleGap
             >= 24f * ImGuiHelper.InterfaceScale)
         {
-            dl.AddLine(new float2(detailRoom + ruleGap, place.Y),
+            dl.AddLine(new float2(textEnd + ruleGap, place.Y),
                 new float2(rowEnd, place.Y),
                 ConsoleStyle.ApplyAlpha(ConsoleStyle.HairlineU32), ConsoleStyle.WindowBorderThicknessPx);
         }

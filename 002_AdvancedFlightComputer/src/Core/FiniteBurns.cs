@@ -147,8 +147,7 @@ internal static partial class FiniteBurns
         impacted = false;
         if (prePatch.PrimaryBody is null) return null;
 
-        bool captured = plan.TryAddFiniteBurn(burnTime, dvVlf, prePatch, phases, ref impacted);
-        if (!captured) return null;
+        if (!plan.TryAddFiniteBurn(burnTime, dvVlf, prePatch, phases, ref impacted)) return null;
 
         // The trailing patch that has a burn trajectory is taken as the piece just added.
         return LastBurnPiece(plan);

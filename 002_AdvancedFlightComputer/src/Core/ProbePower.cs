@@ -33,8 +33,8 @@ internal static class ProbePower
     internal static double RemainingSeconds(Vehicle vehicle)
     {
         if (vehicle.IsDisposed || vehicle.Parts is not { } tree) return double.NaN;
-        Span<Control> structure = tree.Modules.Get<Control>();
-        if (structure.IsEmpty) return double.NaN;
+        Span<Control> controls = tree.Modules.Get<Control>();
+        if (controls.IsEmpty) return double.NaN;
         tree.EnsureHabitatZones();
         UniverseTime elapsed = Universe.GetElapsedTime();
         // per-thread collections, reused across calls
@@ -46,7 +46,7 @@ internal static class ProbePower
         estimates.Clear();
         try
         {
-            foreach (Control module in structure)
+            foreach (Control module in controls)
             {
                 Part part = module.Parent;
                 if (HabitatZone.FindZone(tree, part) is { } zone)
@@ -104,7 +104,7 @@ internal static class ProbePower
             // parts.
             if (circuits.Count == 0) return double.NaN;
             // the forecast of every circuit: the longest remaining time of the active circuits
-            double structureDrain = 0;
+            double baseSeconds = 0;
             foreach (var (circuit, state) in circuits)
             {
                 PowerForecast estimate = PowerForecast.Compute(tree, state.rep);
@@ -113,12 +113,12 @@ internal static class ProbePower
                 {
                     if (estimate.Remaining.IsEndOfTime()) return double.PositiveInfinity;
                     // The longest active circuit sets the base time, not their sum.
-                    structureDrain = System.Math.Max(structureDrain, estimate.Remaining.Seconds());
+                    baseSeconds = System.Math.Max(baseSeconds, estimate.Remaining.Seconds());
                 }
             }
             // circuits with consumers that are not yet drawing: the charge left after the active
             // time is spent at the net draw plus their consumption
-            double remaining = structureDrain;
+            double remaining = baseSeconds;
             foreach (var (circuit, state) in circuits)
             {
                 PowerForecast estimate = estimates[circuit];
@@ -131,11 +131,11 @@ internal static class ProbePower
                 // Charge left after the base time, kept between empty and the summed battery
                 // capacity. Example: charge 1000, net 2, base 100 s gives 800; with other 3 the
                 // rate is 5, so 160 s more, 260 s.
-                double held = System.Math.Clamp(estimate.Charge.Value() - net * structureDrain, 0, capacity);
+                double held = System.Math.Clamp(estimate.Charge.Value() - net * baseSeconds, 0, capacity);
                 double rate = net + state.other;
                 // the circuit gains a net surplus
                 if (rate <= 0) return double.PositiveInfinity;
-                remaining = System.Math.Max(remaining, structureDrain + held / rate);
+                remaining = System.Math.Max(remaining, baseSeconds + held / rate);
             }
             return remaining;
         }

@@ -231,11 +231,11 @@ static class AttitudeControlMath
             return;
         }
 
-        // angleAccel serves as the cap on |angleRate| throughout; rampdownErrDelta is the error
-        // band inside which the closed-form response is left to slow the axis, e.g. angleAccel 0.5
+        // rateCap serves as the cap on |angleRate| throughout; rampdownErrDelta is the error
+        // band inside which the closed-form response is left to slow the axis, e.g. rateCap 0.5
         // and naturalFrequency 5 give 0.2.
-        var angleAccel = 0.07357589f * naturalFrequency * maxAngle;
-        var rampdownErrDelta = 2 * angleAccel / naturalFrequency;
+        var rateCap = 0.07357589f * naturalFrequency * maxAngle;
+        var rampdownErrDelta = 2 * rateCap / naturalFrequency;
         var duration = deltaTime;
 
         for (var iteration = 0; iteration < 4 && duration > 0; iteration++)
@@ -244,12 +244,12 @@ static class AttitudeControlMath
 
             // Already moving at the cap toward a distant command: coast at the capped rate until the
             // remaining error reaches the rampdown band.
-            if (MathF.Abs(angleRate) >= angleAccel && angleRate * dErr > 0 && MathF.Abs(dErr) > rampdownErrDelta)
+            if (MathF.Abs(angleRate) >= rateCap && angleRate * dErr > 0 && MathF.Abs(dErr) > rampdownErrDelta)
             {
                 // With cap 0.5, band 0.2 and error 1.2, catching up takes (1.2 - 0.2)/0.5 = 2 s; a
                 // 0.5 s step coasts the whole step and moves 0.25.
-                var timeToCatchUp = MathF.Min(duration, (MathF.Abs(dErr) - rampdownErrDelta) / angleAccel);
-                angleRate = MathF.CopySign(angleAccel, angleRate);
+                var timeToCatchUp = MathF.Min(duration, (MathF.Abs(dErr) - rampdownErrDelta) / rateCap);
+                angleRate = MathF.CopySign(rateCap, angleRate);
                 angle += angleRate * timeToCatchUp;
                 duration -= timeToCatchUp;
                 continue;
@@ -266,14 +266,14 @@ static class AttitudeControlMath
                 var tBound = d != 0 ? (d + angleRate) / (naturalFrequency * d) : 0;
                 if (tBound > 0 && tBound < dt)
                 {
-                    GimbalProfileEvaluate(angle - angleCommand, angleRate, naturalFrequency, tBound, out var errize, out var rtize);
+                    GimbalProfileEvaluate(angle - angleCommand, angleRate, naturalFrequency, tBound, out var errPeak, out var rtPeak);
                     // If that peak exceeds the cap by more than a small tolerance, the step is cut
                     // at the peak so the bisection below searches only up to it.
-                    if (MathF.Abs(rtize) > 1.0001f * angleAccel)
+                    if (MathF.Abs(rtPeak) > 1.0001f * rateCap)
                     {
                         dt = tBound;
-                        err = errize;
-                        rt = rtize;
+                        err = errPeak;
+                        rt = rtPeak;
                     }
                 }
             }
@@ -281,14 +281,14 @@ static class AttitudeControlMath
             // Twelve halvings narrow dt to within 1/4096 of its span above the cap crossing; the
             // clamp then puts the rate on the cap, ready for the coast branch on the next pass.
             // The last pass skips this and relies on clamping alone.
-            if (MathF.Abs(rt) > 1.0001f * angleAccel && iteration + 1 < 4)
+            if (MathF.Abs(rt) > 1.0001f * rateCap && iteration + 1 < 4)
             {
                 var tLow = 0f;
                 for (var bisect = 0; bisect < 12; bisect++)
                 {
                     var mid = 0.5f * (tLow + dt);
                     GimbalProfileEvaluate(angle - angleCommand, angleRate, naturalFrequency, mid, out var errMid, out var rtMid);
-                    if (MathF.Abs(rtMid) > angleAccel)
+                    if (MathF.Abs(rtMid) > rateCap)
                     {
                         dt = mid;
                         err = errMid;
@@ -302,7 +302,7 @@ static class AttitudeControlMath
             }
 
             angle = angleCommand + err;
-            angleRate = Math.Clamp(rt, -angleAccel, angleAccel);
+            angleRate = Math.Clamp(rt, -rateCap, rateCap);
             duration -= dt;
         }
 
@@ -312,7 +312,7 @@ static class AttitudeControlMath
         {
             GimbalProfileEvaluate(angle - angleCommand, angleRate, naturalFrequency, duration, out var err, out var rt);
             angle = angleCommand + err;
-            angleRate = Math.Clamp(rt, -angleAccel, angleAccel);
+            angleRate = Math.Clamp(rt, -rateCap, rateCap);
         }
 
         // Residual exponential decay is snapped to an exact stop so a settled axis holds still;

@@ -36,10 +36,7 @@ namespace AdvancedFlightComputer.Features.Guidance
     /// error so far, a gimbal K = -ln(0.05) and peak 1-5/(4 K w), a jet axis stops
     /// at arm x impulse/I, removes error near two thirds of a jet width by
     /// command. The deceleration taper bites only when the jets stack behind what
-    /// the cancellation cannot restore
-    /// (Check/_research/20260716_aero_trim_fix_and_title_bang_bang_design.md,
-    /// Check/_research/20260717_gimballed_nozzles_and_the_optimum_for_60_good.md
-    /// part 4). The demand is still
+    /// the cancellation cannot restore. The demand is still
     /// capped last so the look still asks only what is there.
     /// </summary>
     internal static class AttitudeController
@@ -53,8 +50,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         // trimmed by, AND the regime floor: the RCS holds the position below
         // LoadShare of airTop through second stage so the fins see coast
         // dynamic pressure there. One fraction of one measured number; coast
-        // restores the freedom
-        // (Check/_research/20260801_attitude_loses_at_escape_and_the_two_floors.md).
+        // restores the freedom.
         private const double RcsTrimShiftS = 10.0;
 
         // The RCS owns the axes near the target. The authority deadband followed
@@ -63,9 +59,8 @@ namespace AdvancedFlightComputer.Features.Guidance
         // rate error uncontrolled underneath; the RCS close-band owner then read
         // its route "off" instead of too big and waited out its rebuild. A band
         // the loop owns cannot be far smaller than the band the owner gives up
-        // on phase and channel basis when the measure is unknown
-        // (Check/_research/20260803_the_rcs_decay_didnt_see_the_fin_command.md
-        // part 3), the band has to follow the axis the loop sees. Far from
+        // on phase and channel basis when the measure is unknown,
+        // the band has to follow the axis the loop sees. Far from
         // attitude it still follows the jets; within it, the jets stay off
         // except for a bit the don't-rebuild band owes, clearly unallocated
         // minimum bursts, and division by zero the torque number was never
@@ -74,7 +69,7 @@ namespace AdvancedFlightComputer.Features.Guidance
 
         // Minus the fraction either way for the whole close mode, one step
         // wide (7/10 of a grid step, against a boundary that never moved) so
-        // one band sample is never both (part 4).
+        // one band sample is never both.
         private const double RcsOwnerLeaveShare = 0.7;
 
         // When the axis is not being measured the measured falling edges are
@@ -95,10 +90,9 @@ namespace AdvancedFlightComputer.Features.Guidance
         private const double RcsMinPulseFloorS = 0.02;
 
         // Measured residual drift can correct no torque at all below this
-        // share of the jets' minimum torque; release sleeps then, off target
-        // (Check/_research/20260807_the_think_flip_hid_behind_the_build_marker.md
-        // part 5). The bit is applied to the demand, so the fins are offered
-        // it through the nudge route the same head (part 4).
+        // share of the jets' minimum torque; release sleeps then, off target.
+        // The bit is applied to the demand, so the fins are offered
+        // it through the nudge route the same head.
         private const double RcsBitShare = 0.1;
 
         // The square root may use the larger of this share of the axis's
@@ -106,28 +100,24 @@ namespace AdvancedFlightComputer.Features.Guidance
         // they cannot be torqued, and the slew that 1% of AttitudeErrorDeg
         // measures off its torque and inertia when that horizon is gone,
         // equal to the title's floor but apiece to their own torque and rate
-        // limit (Check/_research/20260806_afc_title_exposure_failures.md part
-        // 5). Without the floor the arrest collapsed to zero wherever the
+        // limit. Without the floor the arrest collapsed to zero wherever the
         // jets had gone bad and the square root with it; beside it, a line
         // with no intersection the closed form misses, started once at entry
         // and read with drained RCS it came to rest a fifth of a degree, 18
-        // nozzle-seconds of down-track offset, short of nothing at all
-        // (Check/_research/20260810_the_seed_schedule_fails_below_the_force_law.md).
+        // nozzle-seconds of down-track offset, short of nothing at all.
         // The floor is the loop's own proportional route with its ceiling
         // withdrawn: a command that, on the load the loop actually sees,
         // would slew the arrest channels at this rate the instant it is
         // given; the ceiling stays short of it on every axis that can carry
         // any. The brief overshoot it is allowed (its own overshoot with
         // nothing else added, one boundary holding the peak against the
-        // drag Post 6 ticket 3's banking measure leaves in the law: the
+        // drag the banking measure leaves in the law: the
         // margin holds in the regimes that issue, a stall maroon flies at
         // whatever speed it shoots
-        // (Check/_research/20260807_the_think_flip_hid_behind_the_build_marker.md part 3)
         // corrects itself once thrust lands and the load sequence replans
         // the seed; dynamically impossible stretches repair within the
         // control block's bounded-failure window on that replan rather than
-        // this floor (Post 6 ticket 2, Check/_research/20260828_wedge_every_canary_carries_the_lineage.md
-        // part 2).
+        // this floor.
         private const double AuthorityShare = 0.5;
         /// <summary>
         /// Lower bound, in rad/s², on the arrest deceleration SqrtCapture uses. Because it is
@@ -140,17 +130,13 @@ namespace AdvancedFlightComputer.Features.Guidance
         // The fin command holds through MissionHealth stand-downs long after
         // its budget expired, and the air axis of the report is built from
         // it, so the turbulence that could not be infilled read as fin torque
-        // that never arrived (Check/_research/20260728_p80_overshoot_overthrust.md
-        // part 9); the projections move with the flow the measurement is valid
+        // that never arrived; the projections move with the flow the measurement is valid
         // on. The guard (5% Mach) comes from
         // KsaAeroSweep's measured linear-lift range (8.9% at Mach 12) against
         // 5% across the shipped bodies, the angle guard is the sweep's own
         // solve range; the doublet term is the linear-model build-time
-        // sensitivity (Post 7,
-        // Check/_research/20260717_the_sweep_stops_at_the_
-        // throws_fly.md part 8; per-vehicle at admission), and the altitude
-        // feeding it is the body's own truth, not a packet integer
-        // (Check/_research/20260801_attitude_loses_at_escape_and_the_two_floors.md).
+        // sensitivity (per-vehicle at admission), and the altitude
+        // feeding it is the body's own truth, not a packet integer.
         private const double FinRemeasureMachShare = 0.05;
         private const double FinRemeasureMachMin = 0.05;
         private const double FinRemeasureAirDeg = 2;
@@ -158,9 +144,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         // Watching that the projections move with the flow is not the same
         // as the projections having changed. When the bodies move, Mach, q,
         // the attack angle and SideslipDeg all move the projections across
-        // their whole train's range
-        // (Check/_research/20260816_the_window_is_not_the_air_flight_is_backwards.md
-        // parts 7, 10; survey Check/_research/20260816_the_steering_streams_are_mostly_discovered.md),
+        // their whole train's range,
         // and the flow changing does not. Measure where the wind says the
         // geometry is going before believing the snapshot is stale instead:
         // run a turn past the refresh window (3 s at escape), without a deep
@@ -168,16 +152,14 @@ namespace AdvancedFlightComputer.Features.Guidance
         // measures, and the AUTO rider pull ahead of it. The snapshot is
         // allowed to be this long without that measure: five seconds past
         // its measure, while the air stops moving the projections it has and
-        // the body can no longer answer in a step
-        // (Check/_research/20260823_the_cooked_actuation_budget.md part 7).
+        // the body can no longer answer in a step.
         // First one consumer used it, the attitude loop, held inside its old
         // four-second re-arming, a measure twice old can still believe the
         // air settled when it has not, called without a fin model, back off,
         // read one sample that crossed whatever the loop keys its build
-        // release on, and flew trim with no measure
-        // (Check/_research/20260821_the_law_trusts_a_measure_whose_basis_I_destroy.md
-        // part 3). The consumers that read the wedge recorded on the vehicle's
-        // model status (ticket 3) stop trusting the PRODUCING measure instead
+        // release on, and flew trim with no measure.
+        // The consumers that read the wedge recorded on the vehicle's
+        // model status stop trusting the PRODUCING measure instead
         // of this age: a fresh sample of a broken model is still absent. The
         // follow-the-flow panel below keeps the two-second bar the model and
         // its limit set.
@@ -189,12 +171,11 @@ namespace AdvancedFlightComputer.Features.Guidance
         // transient peak itself, measured across elevators, canards half in,
         // and the +-20 yaw geometry it was captured on. The roll estimate
         // salvage speed is the booster's drag build; the cost-scale
-        // recalibration of it is deferred (Check/_research/20260808_cost_scale_the_drag_build.md).
+        // recalibration of it is deferred.
         private const double FinRemeasureS = 5;
         // Floor under that scaled window: a probe carrying a moment bound
         // that dips under v_a x q_a x A x D / |moment at the throw| times
-        // five seconds would otherwise still ride the watched triple
-        // (Check/_research/20260810_the_seed_schedule_fails_below_the_force_law.md).
+        // five seconds would otherwise still ride the watched triple.
         private const double FinRemeasureMinS = 0.5;
 
         // The moment overshoot this is bounded at is the sweep's own
@@ -205,35 +186,27 @@ namespace AdvancedFlightComputer.Features.Guidance
         // the production floor the pressure seen is, the band collapses to
         // nothing and the adaptive rule prices what is left, the way it
         // already does below the sweep's own altitude band and below the
-        // input normalisation's guard at the sweep's ceiling altitude
-        // (Check/_research/20260717_the_sweep_stops_at_the_throws_fly.md part
-        // 8, Check/_research/20260808_the_504_residual_was_the_first_step.md
-        // part 3, Check/_research/20260810_the_seed_schedule_fails_below_the_force_law.md).
+        // input normalisation's guard at the sweep's ceiling altitude.
         private const double FinMeasureMinQPa = 50.0;
 
         // When RCS is not firing, remeasure periodically even if attitude
         // error is small; the cost is one coupled backward sweep every
         // ~RcsRemeasureS of idle operation (predictions move with mass, fuel
-        // state, and attitude history)
-        // (Check/_research/20260802_ksa_translation_cost_limits.md part 8.4).
+        // state, and attitude history).
         // Ownership and rate-control altitude both act below this; phase
         // along the attitude track blew through the measure-only rebuild at
-        // 50 km and then sat at the authority limits
-        // (Check/_research/20260729_after_the_fix_ten_more_head_runs.md part 3).
+        // 50 km and then sat at the authority limits.
         private const double RcsRemeasureShare = 0.02;
 
         // The fins stop helping near 15% of their own combined authority (the
         // P51 limit descent's floor), above it the fins stepped in and the
-        // equivalence object rose to 40 deg over the last hundreds of metres
-        // (Check/_research/20260803_the_rcs_decay_didnt_see_the_fin_command.md
-        // part 2).
+        // equivalence object rose to 40 deg over the last hundreds of metres.
         private const double SaturatedShare = 0.15;
 
         // Half the usable body + down reserve pairs mapped onto the measured
         // moment about one axis, apiece at their own limits, the reserve when
         // the route is off. One buffer for both roll and standby bounds, so
-        // the valuePost 5 ticket 3 (Check/_research/20260815_exemplar_one_the_roll_factor_and_the_specific_lever.md
-        // part 3) changed for the roll axis does not drift its standby twin.
+        // the value changed for the roll axis does not drift its standby twin.
         private const double RollBrakingShare = 0.5;
 
         // Roll's authority moves with mass and fin aero, refreshed at a slow
@@ -290,17 +263,14 @@ namespace AdvancedFlightComputer.Features.Guidance
             bool AirKnown,
             double3 IntegralNm = default,
             /// <summary>The fin angles last put on the API, one per
-            /// actuator, mix order, or null when no fin fit is current
-            /// ( Check/_research/20260803_the_rcs_decay_didnt_see_the_fin_command.md part 5).
+            /// actuator, mix order, or null when no fin fit is current.
             /// </summary>
             double[]? FinCommandDeg = null,
             /// <summary>The fin angles read back at the report, or null
             /// without the surface state.</summary>
             double[]? FinNowDeg = null,
             /// <summary>The three nozzles' own push in the requested sense,
-            /// the actuator's share beside the fins'
-            /// (Check/_research/20260818_the_nozzle_lane_is_the_coast_trim_fix.md
-            /// part 7).</summary>
+            /// the actuator's share beside the fins'.</summary>
             double3 GimbalsNm = default,
             /// <summary>Each model axis's headroom remaining after the
             /// loop's own command, radians per second squared: the lit
@@ -320,8 +290,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             /// allocation's rebalancing answers it, radians per second
             /// squared: the spare the consider hands the title's worth
             /// question, which is the whole of the road rather than only
-            /// the fin slice (Check/_research/20260816_the_consider_waits_on_the_body_that_paints_last.md
-            /// part 5). NaN per axis where no motion measure that moves
+            /// the fin slice. NaN per axis where no motion measure that moves
             /// is in hand. The zero default is what a report built without
             /// the road (the direct Step consumers) reads back; the road
             /// writer sets both vectors.
@@ -332,9 +301,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         // per-axis generation so a pulse already handed to the API dies with its
         // decision; the hardware has no disable, so zero is the OFF the planner
         // reads align demands without moving, a 6.4 s gap after 784 which by then
-        // was the wrong moment to shut them off
-        // (Check/_research/20260802_owner_end_to_end_defects.md part 3,
-        // Check/_research/20260803_rcs_throttle_axis_and_the_gate_law.md).
+        // was the wrong moment to shut them off.
         private sealed class Slot
         {
             /// <summary>
@@ -371,7 +338,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             // stack's own projection onto its +a: a surface whose sign
             // carries the command carries its huge projection at one end of
             // the travel and is near NaN at the other. Stored per
-            // recording above (2 July defect (2) of the torque dive review)
+            // recording above
             // after the pitch train acted to roll.
             public double FinQEff, FinMach;
 
@@ -382,15 +349,14 @@ namespace AdvancedFlightComputer.Features.Guidance
             public long FinAtTicks;
 
             // The RCS's two sides of the two signed impulse slopes, applied
-            // at their own bits (4 July decision (e)), apiece at their own jet
+            // at their own bits, apiece at their own jet
             // masks; the demand cap and the reported torque follow the chosen
             // side.
             public double3 RcsPlusNm, RcsMinusNm;
 
             // The command the assembled nozzles are asymmetric around, set
             // while the RCS order carries their transverse product (the
-            // roll-balanced route,
-            // Check/_research/20260807_the_aerothrust_body_limit.md part 6).
+            // roll-balanced route).
             public double3 RcsComAsmb;
             /// <summary>
             /// Per-axis generation counters. BuildPhasePlaneLaw hands each law a cloned copy, and
@@ -428,10 +394,9 @@ namespace AdvancedFlightComputer.Features.Guidance
             public double3 RcsMinImpulseNms;
             public double RcsMassKg = double.NaN;
 
-            // The roll corner's own stuff (Post 5, ticket 3): the pitch-yaw
+            // The roll corner's own stuff: the pitch-yaw
             // question is the bimodal attitude the gimballed cases flew, the roll
-            // one is the clock that doubled with it, for one vehicle on one body
-            // (Check/_research/20260815_exemplar_one_the_roll_factor_and_the_specific_lever.md).
+            // one is the clock that doubled with it, for one vehicle on one body.
             public double RollAccel = double.NaN;
             /// <summary>
             /// Time of the last roll-authority refresh. NaN forces RollAuthority to measure on its
@@ -803,9 +768,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         // rate when the demand exceeds it. body-model target demand cap, every
         // arm that runs the loop is capped by the one claim it was built on, in
         // the model's own frame where the sphere is measured and the buffer is
-        // applied; the cap falls open when the measure is not valid (Approved:
-        // com._research/20260816_the_window_is_not_the_air_flight_is_backwards.md part 8 and
-        // 20260816_the_steering_streams_are_mostly_discovered.md)
+        // applied; the cap falls open when the measure is not valid.
         // ---------------------------------------------------------------------
 
         private static double3 Capped(double3 v, double max)
@@ -911,7 +874,7 @@ namespace AdvancedFlightComputer.Features.Guidance
         // The RCS priorities the loop always uses, the same on both paths, so the two can
         // be read against each other the way the close-band case is read today:
         // pitch 1.0, yaw 1.0, roll 0.3, where roll is the axis short of DV along the body
-        // x (Check/_research/20260717_the_torque_dive_review_58cca328.md).
+        // x.
         private static readonly double[] RcsPriority = { 1.0, 1.0, 0.3 };
 
         /// <summary>
@@ -1028,7 +991,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             thetaRoll = rollFree ? default : RollAngle(c0, c1, c2, cci2Body, mz) * mz;
         }
 
-        // The axis and roll study's secondary read (Post 4, ticket 3): the
+        // The axis and roll study's secondary read: the
         // angle of attack that drives zero roll moment under the exact model
         // the allocator is built on, summed over the solid nozzles as found,
         // voided nozzles dropped exactly as the build drops them. The
@@ -1053,8 +1016,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             var speedNow = airVelocityBody.Length();
             var qNow = 0.5 * rho * speedNow * speedNow;
             // The limiter factor one angle reads at, the at-the-angle
-            // reading adapts the roll factor's exposure, Step (3)
-            // (Check/_research/20260816_the_three_road_producers_are_downstream_of_the_go.md part 10(b)).
+            // reading adapts the roll factor's exposure.
             if (!(speedNow > 1.0) || !(qNow > FinMeasureMinQPa))
             {
                 return false;
@@ -1227,9 +1189,7 @@ namespace AdvancedFlightComputer.Features.Guidance
 
             // The rate under which the square root switches to the proportional line, body inertia,
             // for the roll channel the RCS's measured solid-body scale and the fins' at the
-            // scalar aero-lift acceleration
-            // (Check/_research/20260815_exemplar_one_the_roll_factor_and_the_specific_lever.md
-            // part 4); NaN when no channel is allowed.
+            // scalar aero-lift acceleration; NaN when no channel is allowed.
             internal readonly double RollAccelRadS2;
             /// <summary>
             /// Selects the square-root capture (SqrtCapture with Spare) instead of the linear
@@ -1360,12 +1320,12 @@ namespace AdvancedFlightComputer.Features.Guidance
                     out _, out var thetaPoint, out var thetaRoll);
                 // The target rate expressed in body axes minus the measured body rates.
                 var rateErrorNow = KSA.Double3Ex.Transform(TargetRateCci, cci2Body) - nav.BodyRates;
-                var withoutDemand = Inertia(nav.BodyRates, Mx, My, Mz, Ixx, Iyy, Izz);
+                var angularMomentum = Inertia(nav.BodyRates, Mx, My, Mz, Ixx, Iyy, Izz);
                 // ω × (Iω), the gyroscopic torque of the current spin, is added so the feedback
                 // does not have to cancel it.
-                var rateCommand = double3.Cross(nav.BodyRates, withoutDemand);
+                var gyroscopic = double3.Cross(nav.BodyRates, angularMomentum);
 
-                var result = Feedback(thetaPoint, thetaRoll, rateErrorNow) + rateCommand + ConstantNm;
+                var result = Feedback(thetaPoint, thetaRoll, rateErrorNow) + gyroscopic + ConstantNm;
                 // Any non-finite component drops the feedback and gyroscopic parts, so a bad
                 // sample still gives a finite demand.
                 if (!double.IsFinite(result.X) || !double.IsFinite(result.Y) || !double.IsFinite(result.Z))

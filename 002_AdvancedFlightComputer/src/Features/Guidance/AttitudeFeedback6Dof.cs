@@ -12,7 +12,7 @@ namespace AdvancedFlightComputer.Features.Guidance;
 using Brutal.Numerics;
 
 /// <summary>
-/// The bridge from the plan to what the engine produces (§16.2).
+/// The bridge from the plan to what the engine produces.
 /// 
 /// <para>
 /// The error is <c>q_plan conj(q_actual)</c>, its imaginary part in the plan's body frame. Signed by the shorter
@@ -48,7 +48,7 @@ public sealed record AttitudeFeedback6Dof
     public Integrator? Integral { get; init; }
 
     /// <summary>
-    /// The angle integral (§16.5): the attitude error in body axes, integrated over time.
+    /// The angle integral: the attitude error in body axes, integrated over time.
     /// 
     /// <para>
     /// It reads only <b>attitude</b>, never the rate, and its gain is this fraction of the bandwidth cubed. It is
@@ -113,13 +113,13 @@ public sealed record AttitudeFeedback6Dof
         const System.Int32 b = 6;
         // Sign of the dot product of the two node quaternions (state slots 6..9); when it is
         // negative, the next node's quaternion is negated before blending.
-        var dot =
+        var dotSign =
             plan.X[k * NX + b] * plan.X[k1 * NX + b] + plan.X[k * NX + b + 1] * plan.X[k1 * NX + b + 1] +
             plan.X[k * NX + b + 2] * plan.X[k1 * NX + b + 2] + plan.X[k * NX + b + 3] * plan.X[k1 * NX + b + 3] < 0 ? -1 : 1;
-        var d = plan.X[k * NX + b] * (1 - f) + dot * plan.X[k1 * NX + b] * f;
-        var e = plan.X[k * NX + b + 1] * (1 - f) + dot * plan.X[k1 * NX + b + 1] * f;
-        var g = plan.X[k * NX + b + 2] * (1 - f) + dot * plan.X[k1 * NX + b + 2] * f;
-        var h = plan.X[k * NX + b + 3] * (1 - f) + dot * plan.X[k1 * NX + b + 3] * f;
+        var d = plan.X[k * NX + b] * (1 - f) + dotSign * plan.X[k1 * NX + b] * f;
+        var e = plan.X[k * NX + b + 1] * (1 - f) + dotSign * plan.X[k1 * NX + b + 1] * f;
+        var g = plan.X[k * NX + b + 2] * (1 - f) + dotSign * plan.X[k1 * NX + b + 2] * f;
+        var h = plan.X[k * NX + b + 3] * (1 - f) + dotSign * plan.X[k1 * NX + b + 3] * f;
         // The blended quaternion is renormalised because a linear blend shortens it. A NaN or
         // near-zero norm returns an all-zero Result without touching the integral.
         var norm = System.Math.Sqrt(d * d + e * e + g * g + h * h);
@@ -156,9 +156,9 @@ public sealed record AttitudeFeedback6Dof
         // The angle integral. Added to the demand after the PD terms; it accumulates only while the gimbal has
         // lateral authority and the last correction was not cut.
         Brutal.Numerics.double3 integral = default;
-        // Despite its name, this is true whenever the gimbal has lateral authority, and it gates
+        // This is true whenever the gimbal has lateral authority, and it gates
         // whether the integral is used at all.
-        System.Boolean cut = gimbalLateralNm > 0;
+        System.Boolean hasLateralAuthority = gimbalLateralNm > 0;
         // The integral runs only with an Integrator, a finite now and positive bandwidth and gain;
         // otherwise the integral stays zero.
         if (this.Integral is not null && double.IsFinite(now) && this.BandwidthRadS > 0 && this.IntegralGain > 0)
@@ -171,7 +171,7 @@ public sealed record AttitudeFeedback6Dof
 
             // With the defaults, kI = 0.25·1.5³ = 0.84375.
             var kI = this.IntegralGain * this.BandwidthRadS * this.BandwidthRadS * this.BandwidthRadS;
-            if (cut)
+            if (hasLateralAuthority)
             {
                 // Windup: while we cannot go, stop accumulating — but the amount already in is still ours and
                 // still subtracts, so it is applied below whether or not this call serves it.
@@ -205,7 +205,7 @@ public sealed record AttitudeFeedback6Dof
         // The budget's cut is judged against the whole net demand, including the integral part.
         double3 gimbal = default;
         double3 rcs = default;
-        double l = 0;
+        double shortfallNm = 0;
         // The X and Y torque is treated as one vector along a unit direction (ux, uy), so each
         // actuator's room is measured along that single line.
         var lateral = System.Math.Sqrt(tau.X * tau.X + tau.Y * tau.Y);
@@ -227,11 +227,11 @@ public sealed record AttitudeFeedback6Dof
             // Still infinite only when the RCS tables are absent, so missing tables give the RCS
             // no lateral share.
             if (!double.IsFinite(rRoom)) rRoom = 0;
-            // The lateral shortfall from Split is added to l along with the roll shortfall.
+            // The lateral shortfall from Split is added to shortfallNm along with the roll shortfall.
             Split(lateral, gRoom, rRoom, out var toGimbal, out var toRcs, out var shortNm);
             gimbal = new double3(toGimbal * ux, toGimbal * uy, 0);
             rcs = new double3(toRcs * ux, toRcs * uy, 0);
-            l += shortNm;
+            shortfallNm += shortNm;
         }
         if (System.Math.Abs(tau.Z) > 1.0e-6)
         {
@@ -246,21 +246,21 @@ public sealed record AttitudeFeedback6Dof
             Split(System.Math.Abs(tau.Z), gRoll, rRoll, out var toGimbal, out var toRcs, out var shortNm);
             gimbal = new double3(gimbal.X, gimbal.Y, toGimbal * sign);
             rcs = new double3(rcs.X, rcs.Y, toRcs * sign);
-            l += shortNm;
+            shortfallNm += shortNm;
         }
         if (this.Integral is not null)
         {
             // A shortfall above 0.1% of the torque's size, plus 1e-3, counts as a cut. For |tau| =
             // 500, that is any shortfall over 0.501. This blocks accumulation on the next call.
             this.Integral.LastCut =
-                l > 1.0e-3 * (System.Math.Sqrt(double3.Dot(tau, tau)) + 1.0);
+                shortfallNm > 1.0e-3 * (System.Math.Sqrt(double3.Dot(tau, tau)) + 1.0);
         }
         var deg = 180.0 / System.Double.Pi;
         // Wanted carries the torque tau, not the acceleration. IntegralNm is the integral's share,
         // mapped through the same −inertia scaling.
         return new Result(
             angle * deg, System.Math.Sqrt(double3.Dot(rateError, rateError)) * deg,
-            tau, gimbal, rcs, l,
+            tau, gimbal, rcs, shortfallNm,
             new double3(
                 -ixx * integral.X,
                 -iyy * integral.Y,

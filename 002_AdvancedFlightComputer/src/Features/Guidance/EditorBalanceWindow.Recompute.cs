@@ -81,8 +81,7 @@ namespace AdvancedFlightComputer.Features.Guidance
             var pitch = double3.Cross(belly, double3.UnitX);
             foreach (var aoaDeg in AnglesDeg)
             {
-                var row = ReadRow(sweep, MachRows[_machRow], aoaDeg, belly, pitch);
-                _rows.Add(row);
+                _rows.Add(ReadRow(sweep, MachRows[_machRow], aoaDeg, belly, pitch));
             }
         }
 

@@ -89,14 +89,14 @@ internal sealed class GfoldSolveJob : IDisposable
                 return new Result(Outcome.Resting, clock.Elapsed.TotalMilliseconds, request.RetainedArrival);
 
             // 2. The min-fuel refinement search seeded at the current retained arrival (windowed bisection).
-            double fromSeconds = RemainingBudget();
+            double budgetSeconds = RemainingBudget();
             // The search starts from the retained duration when that clears MinTime, otherwise
             // from the EstimateTime guess.
-            var search = !stop.IsCancellationRequested && fromSeconds > 0
+            var search = !stop.IsCancellationRequested && budgetSeconds > 0
                 ? GfoldPlanner.SearchMinFuel(p, request.Nodes, fromTime: 10,
                     step: MinFuelSearchStepS, minTime: request.MinTime, maxTime: request.MaxTime,
                     options: legOptions, initialTime: durationSeconds > request.MinTime
-                        ? durationSeconds : EstimateTime(p), fromSeconds,
+                        ? durationSeconds : EstimateTime(p), budgetSeconds,
                     stop: stop, preview: candidate =>
                     {
                         // Only candidates whose fuel fits are previewed, each stamped with an

@@ -14,7 +14,7 @@ using Brutal.Numerics;
 using KSA;
 
 /// <summary>
-/// <b>Seam B of §18.3</b> — the vehicle's true atmosphere, mass and aerodynamics behind one grid.
+/// The vehicle's true atmosphere, mass and aerodynamics behind one grid.
 /// 
 /// <para>
 /// Every field here is a <i>sample</i> of the real simulation, never a re-derivation from the vehicle's shape.

@@ -174,8 +174,8 @@ internal static class KsaIdleEngineParking
         // Filled in parts order with every idle gimballed engine, including those left at neutral
         // with (0, 0), so n ends equal to idle.
         KSA.GimbalController[] gimbals = new KSA.GimbalController[idle];
-        float[] yy = new float[idle];
-        float[] yz = new float[idle];
+        float[] commandY = new float[idle];
+        float[] commandZ = new float[idle];
         int n = 0, parked = 0;
         double largest = 0;
         for (int i = 0; i < parts.Count; i++)
@@ -185,8 +185,8 @@ internal static class KsaIdleEngineParking
             double cy = solverEngines[i].CommandY[chosen[i]];
             double cz = solverEngines[i].CommandZ[chosen[i]];
             gimbals[n] = gc;
-            yy[n] = (float)cy;
-            yz[n] = (float)cz;
+            commandY[n] = (float)cy;
+            commandZ[n] = (float)cz;
             n++;
             if (chosen[i] == 0) continue;
             parked++;
@@ -197,7 +197,7 @@ internal static class KsaIdleEngineParking
             largest = Math.Max(largest, Math.Sqrt(dy * dy + dz * dz) * 180 / Math.PI);
         }
 
-        return new Plan(gimbals, yy, yz, parked, largest);
+        return new Plan(gimbals, commandY, commandZ, parked, largest);
     }
 
     private static bool Add(Entry entry, KSA.RocketNozzle nozzle)
@@ -228,14 +228,14 @@ internal static class KsaIdleEngineParking
     /// </remarks>
     internal static double3 Swing(KSA.GimbalController gc, double3 restVehicle, double commandY, double commandZ)
     {
-        KSA.Gimbal slot = gc.Gimbal;
+        KSA.Gimbal gimbal = gc.Gimbal;
         doubleQuat g2v = doubleQuat.Unpack(ref gc.Data.Gimbal2VehicleAsmb);
         double3 pivot = KsaTvcAllocator.GimbalPivot(gc);
         // Moving the point into the gimbal frame, relative to the pivot, lets the deflection turn
         // it about the gimbal axes before it is mapped back.
         double3 localRest = (restVehicle - pivot).Transform(doubleQuat.Inverse(g2v));
-        double yRad = Math.Clamp(commandY, -1.0, 1.0) * slot.AxisY.MaxAngle;
-        double zRad = Math.Clamp(commandZ, -1.0, 1.0) * slot.AxisZ.MaxAngle;
+        double yRad = Math.Clamp(commandY, -1.0, 1.0) * gimbal.AxisY.MaxAngle;
+        double zRad = Math.Clamp(commandZ, -1.0, 1.0) * gimbal.AxisZ.MaxAngle;
         return pivot + localRest.Transform(KSA.Gimbal.ComputeGimbal2Asmb(yRad, zRad)).Transform(g2v);
     }
 
@@ -280,10 +280,10 @@ internal static class KsaIdleEngineParking
         float step = (float)(SlewRangePerS * dt);
         for (int i = 0; i < plan.Gimbals.Length; i++)
         {
-            float2 now2 = plan.Gimbals[i].Command;
+            float2 current = plan.Gimbals[i].Command;
             plan.Gimbals[i].Command = new float2(
-                now2.X + Math.Clamp(plan.CommandY[i] - now2.X, -step, step),
-                now2.Y + Math.Clamp(plan.CommandZ[i] - now2.Y, -step, step));
+                current.X + Math.Clamp(plan.CommandY[i] - current.X, -step, step),
+                current.Y + Math.Clamp(plan.CommandZ[i] - current.Y, -step, step));
         }
     }
 

@@ -173,8 +173,8 @@ internal static class KsaThrustMoment
 			default);
 		// Only achieved torque along the requested direction counts, and a negative projection
 		// becomes zero; both returned values are torques.
-		double controlAcceleration = Math.Max(double3.Dot(result.AchievedTorque, direction), 0.0);
-		return (lateralLength, controlAcceleration);
+		double controlTorque = Math.Max(double3.Dot(result.AchievedTorque, direction), 0.0);
+		return (lateralLength, controlTorque);
 	}
 
 	private static bool Contains(IReadOnlyCollection<EngineController> engines, EngineController engine)

@@ -139,18 +139,18 @@ public static class KsaVehicleHeight
             // The radial offset uses the current position, so RadiusM describes the craft as it is
             // now, not as deployed.
             double3 offset = module.PositionVehicleAsmb - com;
-            double towardUp = double3.Dot(offset, mx);
-            double along = double3.Dot(offset, my);
+            double offsetX = double3.Dot(offset, mx);
+            double offsetY = double3.Dot(offset, my);
             // The parent's pose comes from the recursive cache, with deployed leg poses
             // substituted wherever they exist.
-            Pose poseNow = PoseOf(module.Parent, deployed, pose);
+            Pose parentPose = PoseOf(module.Parent, deployed, pose);
             // Where it will be, computed exactly as the game computes it: position and rotation
             // are Transformed by the parent's ROTATION ONLY, then offset by the parent's position
             // -- so an offset vector through the parent's full matrix is wrong whenever the
             // parent rescales during the deployment.
-            double3 positionAfter = Double3Ex.Transform(module.PositionPartAsmb, poseNow.Rotation)
-                                    + poseNow.Position;
-            doubleQuat rotationAfter = QuaternionEx.Concatenate(module.Collider2PartAsmb, poseNow.Rotation);
+            double3 positionAfter = Double3Ex.Transform(module.PositionPartAsmb, parentPose.Rotation)
+                                    + parentPose.Position;
+            doubleQuat rotationAfter = QuaternionEx.Concatenate(module.Collider2PartAsmb, parentPose.Rotation);
             double bottomAfter = ColliderLowest(shapes, module, positionAfter, rotationAfter,
                 mx, my, mz, out double reachAfter, out double halfXAfter, out double halfYAfter, out double highestAfter);
 
@@ -166,7 +166,7 @@ public static class KsaVehicleHeight
                 }
                 // Radius is the planar distance to the collider plus the diagonal of its box: an
                 // offset of (3, 4) with a reach of 1 gives 6.
-                radius = Math.Max(radius, Math.Sqrt(towardUp * towardUp + along * along) + nowReach);
+                radius = Math.Max(radius, Math.Sqrt(offsetX * offsetX + offsetY * offsetY) + nowReach);
                 // The footprint in body axes for the orientation-aware touchdown estimate: where this
                 // body's point sits in the body plane once deployed.
                 double3 offsetAfter = positionAfter - com;
@@ -178,7 +178,7 @@ public static class KsaVehicleHeight
                     // Its section as it is now: bottom and top relative to the centre of mass, and
                     // the reach of its local box about the body axes.
                     sections.Add(new HullSection(bottom - comAlt, highest - comAlt,
-                        FaceReach(towardUp, along, halfX, halfY)));
+                        FaceReach(offsetX, offsetY, halfX, halfY)));
                 }
                 if (double.IsFinite(highestAfter))
                 {
@@ -187,8 +187,8 @@ public static class KsaVehicleHeight
                 }
                 // The foot point's radius is the deployed planar distance plus the box diagonal,
                 // and its depth is measured below the centre of mass.
-                double reachDB = Math.Sqrt(planeX * planeX + planeY * planeY);
-                perBody.Add(new TouchdownContact.FootPoint(reachDB + reachAfter,
+                double planeDistance = Math.Sqrt(planeX * planeX + planeY * planeY);
+                perBody.Add(new TouchdownContact.FootPoint(planeDistance + reachAfter,
                     comAlt - bottomAfter));
                 footprints.Add(new Footprint(planeX, planeY, halfXAfter, halfYAfter, comAlt - bottomAfter));
                 count++;

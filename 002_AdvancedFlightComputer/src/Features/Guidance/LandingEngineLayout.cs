@@ -116,7 +116,7 @@ internal sealed class LandingEngineLayout
 			// The results at 1f and 0f become the dot's maximum and minimum thrust, which Stats
 			// sums.
 			var rated = RocketControllerData.ComputeFromRockets(r.Controller.Rockets, pressure, 1f);
-			var now = RocketControllerData.ComputeFromRockets(r.Controller.Rockets, pressure, 0f);
+			var idle = RocketControllerData.ComputeFromRockets(r.Controller.Rockets, pressure, 0f);
 			var delta = r.Center - pivot;
 			return new LandingEngineDot(
 				r.Key,
@@ -124,7 +124,7 @@ internal sealed class LandingEngineLayout
 				(float)double3.Dot(delta, u),
 				(float)double3.Dot(delta, v),
 				rated.ThrustMax.Length(),
-				now.ThrustMax.Length(),
+				idle.ThrustMax.Length(),
 				rated.MassFlowRateMax,
 				r.Gimballed,
 				double3.Dot(r.Center, axis) - aft <= AftPlaneDepthM)

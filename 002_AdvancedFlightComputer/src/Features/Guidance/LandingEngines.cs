@@ -114,10 +114,10 @@ internal sealed record LandingEngineGroups(LandingEngineGroup[] Groups, string S
             }
         }
         // Used only when no connector joins the part to its tree parent.
-        double3 z = part.PositionParentAsmb;
+        double3 position = part.PositionParentAsmb;
         // Example: a position of 0.1234 m on X becomes 123. The invariant format keeps the
         // separator and the minus sign independent of the player's culture.
-        return FormattableString.Invariant($"{name}@{Math.Round(1000 * z.X)}:{Math.Round(1000 * z.Y)}:{Math.Round(1000 * z.Z)}");
+        return FormattableString.Invariant($"{name}@{Math.Round(1000 * position.X)}:{Math.Round(1000 * position.Y)}:{Math.Round(1000 * position.Z)}");
     }
 
     /// <summary>
@@ -178,8 +178,7 @@ internal sealed record LandingEngineGroups(LandingEngineGroup[] Groups, string S
         // first.
         if (enableSingle != null)
         {
-            bool single = enableSingle.Value;
-            engines[0].SetIsActive(vehicle, single);
+            engines[0].SetIsActive(vehicle, enableSingle.Value);
             return;
         }
         // Walks every engine on the vehicle rather than only the listed ones, so engines outside

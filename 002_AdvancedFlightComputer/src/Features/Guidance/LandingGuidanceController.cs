@@ -341,8 +341,8 @@ internal static class LandingGuidanceController
             waveOff.Phase = CatchWaveOffPhase.Divert;
         }
         var apron = FrameAt(aim.Body, waveOff.ApronLatDeg, waveOff.ApronLonDeg);
-        var over2 = flight.Frame.ToEnu(apron.Origin);
-        return Toward(state, new double3(over2.X, over2.Y, waveOff.HoverUpM), r);
+        var apronEnu = flight.Frame.ToEnu(apron.Origin);
+        return Toward(state, new double3(apronEnu.X, apronEnu.Y, waveOff.HoverUpM), r);
     }
 
     // With LegsAutoDeploy on, a landing deploys every landing leg once, when its time to the touchdown is

@@ -39,10 +39,10 @@ internal static class TierScope
     {
         // Captured before the ID push, so Dispose ends exactly the sections opened under this
         // tier.
-        var previous = new Scope(Current, GuidanceRegion.OpenCount);
+        var scope = new Scope(Current, GuidanceRegion.OpenCount);
         ImGui.PushID(tier.ToString());
         Current = tier;
-        return previous;
+        return scope;
     }
 
     /// <summary>

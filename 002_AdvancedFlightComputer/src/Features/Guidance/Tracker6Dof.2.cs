@@ -126,16 +126,16 @@ public sealed record Tracker6Dof
         double axisZ = 1.0 - 2.0 * (qx * qx + qy * qy);
         // Rescaling by mCur/m keeps the planned acceleration: 10000 N planned at 1000 kg becomes
         // 9000 N at 900 kg, before the feedback term is added.
-        double axialFeedback = thrust * mCur / m
+        double commanded = thrust * mCur / m
             + mCur * (feedback[0] * axisX + feedback[1] * axisY + feedback[2] * axisZ);
         // Negative thrust cannot be commanded, so the result is floored at zero.
-        axialFeedback = System.Math.Max(axialFeedback, 0.0);
+        commanded = System.Math.Max(commanded, 0.0);
 
         error = new Error(
             PositionM: System.Math.Sqrt(posSq),
             VelocityMs: System.Math.Sqrt(velSq),
-            ThrustN: axialFeedback - thrust);
+            ThrustN: commanded - thrust);
 
-        return axialFeedback;
+        return commanded;
     }
 }

@@ -428,13 +428,13 @@ internal static class Picture
 	{
 		float2 o = ImGui.GetCursorScreenPos();
 		float h = TabHeight;
-		float inset = ImGuiHelper.InterfaceScale;
+		float scale = ImGuiHelper.InterfaceScale;
 		ImDrawListPtr dl = ImGui.GetWindowDrawList();
 		ConsoleUi.PushSmall();
-		float x = o.X + 6f * inset;
+		float x = o.X + 6f * scale;
 		dl.AddText(new float2(x, o.Y + (h - ImGui.GetFontSize()) * 0.5f),
 			ConsoleStyle.ApplyAlpha(ConsoleStyle.TextLabelU32), word);
-		x += ImGui.CalcTextSize(word).X + 6f * inset;
+		x += ImGui.CalcTextSize(word).X + 6f * scale;
 		ConsoleStyle.PopFont();
 		float w = ConsoleUi.OwnerChipAt(dl, new float2(x, o.Y), h, Owner.Stock, "STOCK", false);
 		ConsoleUi.StockChipCard(new float2(x, o.Y), new float2(w, h));

@@ -198,14 +198,14 @@ internal static class AfcConsole
         KSA.Vehicle vehicle = Frame.Subject;
         Frame.ReadSituation();
         bool grounded = Frame.Situation.Where == CraftSituation.Ground;
-        bool inOrbit = false, staging = false, targetsBody = false;
+        bool inOrbit = false, hasEngines = false, targetsBody = false;
 
         if (vehicle != null)
         {
             try
             {
                 inOrbit = !grounded && vehicle.Orbit.Periapsis > ((IRadius)vehicle.Parent).MeanRadius;
-                staging = vehicle.Parts?.Modules.Get<EngineController>().Length > 0;
+                hasEngines = vehicle.Parts?.Modules.Get<EngineController>().Length > 0;
 
                 // A targeted body other than the one the craft circles.
                 targetsBody = vehicle.Target is Celestial body && body != vehicle.Parent;
@@ -216,7 +216,7 @@ internal static class AfcConsole
             }
         }
 
-        FlightFacts facts = new(Program.IsEditorOpen, Frame.Stop.Target, grounded, staging, inOrbit, targetsBody,
+        FlightFacts facts = new(Program.IsEditorOpen, Frame.Stop.Target, grounded, hasEngines, inOrbit, targetsBody,
             Frame.TransferPasses, Frame.Activity.RegisteredModeLive, Frame.Situation.Where);
         return FlightContext.FirstPage(in facts);
     }
@@ -789,11 +789,11 @@ internal static class AfcConsole
     private static bool PageTakesWide(ConsolePage page)
     {
         KSA.Vehicle subject = Frame.Subject;
-        bool flying = subject != null && (page is not (ConsolePage.Launch or ConsolePage.Land) || Frame.GuidanceOn);
+        bool pageWorks = subject != null && (page is not (ConsolePage.Launch or ConsolePage.Land) || Frame.GuidanceOn);
         bool rcsNeed = page == ConsolePage.Rcs && subject != null
             && (BurnModeInput.NextNode(subject) != null
                 || (SharedVehicleHooks.MultiPassEnabled && MultiPassRegistry.TryGet(subject.Id, out _)));
-        return DockLayout.PageTakesWide(page, flying, rcsNeed);
+        return DockLayout.PageTakesWide(page, pageWorks, rcsNeed);
     }
 
     /// <summary>
@@ -1420,8 +1420,8 @@ internal static class AfcConsole
         if (!_wideShown) return (contentWidth, 0f);
 
         ConsoleLayout full = ConsoleStyle.CurrentLayout;
-        var (reservedW, reservedX) = Dock.NarrowPlace(WindowKey);
+        var (narrowLeft, narrowWidth) = Dock.NarrowPlace(WindowKey);
         return DockLayout.TabRowPlace(contentWidth, full.WindowPos.X, full.WindowSize.X,
-            reservedW, reservedX);
+            narrowLeft, narrowWidth);
     }
 }

@@ -243,9 +243,9 @@ internal static partial class ConsoleHead
             RaiseBurnCue(f, subject);
             if (FaultedRcs(subject) is { } rcsFault)
                 lines.Add(new StatusLine(Severity.Error, RcsFaultLine(rcsFault), ConsolePages.Key(ConsolePage.Rcs), ""));
-            if (f.Activity.MultiPassActive && MultiPassRegistry.TryGet(((Astronomical)subject).Id, out var longPlan)
-                && MultiPassUI.RunningShortMs(longPlan) is { } longMs and > 0.5)
-                lines.Add(new StatusLine(Severity.Warning, PageText.PassesShort(longMs), "", ""));
+            if (f.Activity.MultiPassActive && MultiPassRegistry.TryGet(((Astronomical)subject).Id, out var passPlan)
+                && MultiPassUI.RunningShortMs(passPlan) is { } shortMs and > 0.5)
+                lines.Add(new StatusLine(Severity.Warning, PageText.PassesShort(shortMs), "", ""));
             if (PassSlot(f) is { } pass and { Refusal: { Length: > 0 } refusal })
                 lines.Add(new StatusLine(Severity.Warning, refusal, "", ""));
             foreach (string booster in HeadDrawer.NewBoosters())
@@ -253,8 +253,8 @@ internal static partial class ConsoleHead
             // A cue expires, or is dropped once the console shows the page it names.
             if (!string.IsNullOrEmpty(_cue.Text))
             {
-                bool onThePageIt = AfcConsole.IsOpen && CueShown(_cue.CueTarget);
-                if (DateTime.UtcNow > _cueUntil || onThePageIt) _cue = default;
+                bool onCuedPage = AfcConsole.IsOpen && CueShown(_cue.CueTarget);
+                if (DateTime.UtcNow > _cueUntil || onCuedPage) _cue = default;
                 else lines.Add(_cue);
             }
             if (_note.Length > 0)
@@ -420,7 +420,7 @@ internal static partial class ConsoleHead
         // The owner chip and the live mode on the first row, the outcome and the action slot on the second, the Stop button at the right.
         private static void DrawModeRows(ConsoleFrame f, float2 origin, float width, float rowH, bool inStrip)
         {
-            var name = f.Mode; float gap = ImGui.GetStyle().ItemSpacing.X;
+            var mode = f.Mode; float gap = ImGui.GetStyle().ItemSpacing.X;
             string who = f.WhoFlies;
             float chipW = ConsoleUi.OwnerChipAt(ImGui.GetWindowDrawList(), origin, ConsoleStyle.FrameHeightPx,
                 PageText.HeadOwner(who), who, false);
@@ -430,11 +430,11 @@ internal static partial class ConsoleHead
                 ConsoleUi.Card(who, PageText.HeadOwnerCard(who, f.Activity.PilotHolds));
             string label = "", method = "";
             uint tone = ConsoleStyle.TextMutedU32;
-            if (name.ModeName.Length > 0)
+            if (mode.ModeName.Length > 0)
             {
-                label = name.PhaseBesideName ? name.ModeName + ", " + name.Phase : name.ModeName;
-                method = name.Method;
-                tone = name.Tone switch
+                label = mode.PhaseBesideName ? mode.ModeName + ", " + mode.Phase : mode.ModeName;
+                method = mode.Method;
+                tone = mode.Tone switch
                 {
                     ModeTone.AfcAccent or ModeTone.Warning => who == "MANUAL" ? ConsoleStyle.TextPrimaryU32 : Palette.Afc.U32,
                     ModeTone.Error => ConsoleStyle.DangerU32,
@@ -466,7 +466,7 @@ internal static partial class ConsoleHead
             else
             {
                 // The plan word sits beside the outcome only when it fits there.
-                PlanWord word = name.Word;
+                PlanWord word = mode.Word;
                 if (word.Shows && ConsoleUi.ValueWidth(word.Text) + gap <= right)
                     DrawWord(row2, right - gap, in word);
             }
@@ -539,8 +539,8 @@ internal static partial class ConsoleHead
             string shown;
             float room = width - moreW - gap, rowH = ConsoleStyle.FrameHeightPx;
             ConsoleUi.NoteRow("AfcHeadSituation", origin, new float2(room, rowH));
-            string inlineWait = SituationText.Line(f.Situation, "MANUAL");
-            string detail = inlineWait;
+            string situationLine = SituationText.Line(f.Situation, "MANUAL");
+            string detail = situationLine;
             bool moreCount = true;
             void TryWider(string better, float wider)
             {
@@ -604,7 +604,7 @@ internal static partial class ConsoleHead
                     ConsoleStyle.PopFont();
                     rowTone = ConsoleStyle.TextPrimaryU32;
                     situationRow = true;
-                    if (shown == inlineWait) detail = "";
+                    if (shown == situationLine) detail = "";
                     break;
                 }
             }
@@ -686,9 +686,9 @@ internal static partial class ConsoleHead
         private static void DrawBurnWarpSlot(Vehicle subject, float width, bool lit)
         {
             float2 a = SlotChip(true);
-            bool arrived = BurnModeInput.WarpingToBurn(subject);
-            string verb = arrived ? "STOP WARP" : "WARP";
-            if (lit && !arrived ? KSA.ConsoleWidgets.PrimaryButton(verb, "AfcHeadBurnWarp") : KSA.ConsoleWidgets.Button(verb, "AfcHeadBurnWarp"))
+            bool warping = BurnModeInput.WarpingToBurn(subject);
+            string verb = warping ? "STOP WARP" : "WARP";
+            if (lit && !warping ? KSA.ConsoleWidgets.PrimaryButton(verb, "AfcHeadBurnWarp") : KSA.ConsoleWidgets.Button(verb, "AfcHeadBurnWarp"))
                 BurnModeInput.ToggleWarpToBurn(subject);
             ConsoleUi.NoteItem("AfcHeadBurnWarp");
             if (ImGui.IsItemHovered(ImGuiHoveredFlags.None))
@@ -733,20 +733,20 @@ internal static partial class ConsoleHead
                 ConsoleStyle.PushValueFont();
                 string shownNumbers = HeadNumbers.Fit(mode.Numbers, MeasureCurrentFont, landingRoom);
                 var cells = HeadNumbers.Cells(mode.Numbers, MeasureCurrentFont, landingRoom);
-                PlanWord tip = mode.Word;
-                bool wordShown = tip.Shows && SlotShown(f);
-                float wordX = wordShown ? HeadNumbers.WordX(cells, tip.Text, MeasureCurrentFont, landingRoom) : -1f;
+                PlanWord word = mode.Word;
+                bool wordShown = word.Shows && SlotShown(f);
+                float wordX = wordShown ? HeadNumbers.WordX(cells, word.Text, MeasureCurrentFont, landingRoom) : -1f;
                 ConsoleStyle.PopFont();
                 foreach (var cell in cells)
                     RowText(new float2(at.X + cell.X, at.Y), landingRoom - cell.X, cell.Text,
                         cell.Tone == default ? ConsoleStyle.TextLabelU32 : Palette.Tone(cell.Tone).U32);
-                if (wordX >= 0) DrawWord(new float2(at.X + wordX, at.Y), landingRoom - wordX, in tip);
+                if (wordX >= 0) DrawWord(new float2(at.X + wordX, at.Y), landingRoom - wordX, in word);
                 RowText(new float2(at.X + width - numW, at.Y), numW, numbers, ConsoleStyle.TextPrimaryU32);
                 if (ConsoleUi.Hovering(at, at + new float2(landingRoom, ConsoleStyle.FrameHeightPx)))
                 {
                     // A word with no room on the row rides the card.
                     string card = HeadNumbers.Card(mode.Numbers, shownNumbers, mode.NumbersCard);
-                    if (wordShown && wordX < 0) card = card.Length > 0 ? tip.Text + "\n\n" + card : tip.Text;
+                    if (wordShown && wordX < 0) card = card.Length > 0 ? word.Text + "\n\n" + card : word.Text;
                     if (card.Length > 0) ConsoleUi.Tooltip(card);
                 }
                 return;
@@ -995,10 +995,7 @@ internal static partial class ConsoleHead
                 if (hovered) ConsoleUi.Tooltip("Opens the console on the page of the active mode.");
                 if (stripClicked)
                 {
-                    var st = f.Stop.Target;
-                    bool tp = f.TransferPasses;
-                    var act = f.Activity;
-                    AfcConsole.OpenRunning(ConsolePages.PageOf(st, tp, act.RegisteredModeLive));
+                    AfcConsole.OpenRunning(ConsolePages.PageOf(f.Stop.Target, f.TransferPasses, f.Activity.RegisteredModeLive));
                 }
             }
             ImGui.SetCursorScreenPos(ref at);
@@ -1016,9 +1013,9 @@ internal static partial class ConsoleHead
         private static float NoticeHeight(float width)
         {
             ConsoleStyle.PushValueFont();
-            float w = ImGui.CalcTextSize(NoticeText(), false, NoticeRoom(width)).Y;
+            float h = ImGui.CalcTextSize(NoticeText(), false, NoticeRoom(width)).Y;
             ConsoleStyle.PopFont();
-            return Math.Max(ConsoleStyle.FrameHeightPx, w) + ImGui.GetStyle().ItemSpacing.Y;
+            return Math.Max(ConsoleStyle.FrameHeightPx, h) + ImGui.GetStyle().ItemSpacing.Y;
         }
 
         // The first-open notice: wrapped text and an OK button that dismisses it.

@@ -93,11 +93,11 @@ internal static class ConsoleMenu
         }
 
         ImGui.Separator();
-        bool isAttachedChecked = PlannerRoute.Active;
-        bool visible = ImGui.MenuItem(
+        bool routing = PlannerRoute.Active;
+        bool clicked = ImGui.MenuItem(
             $"{binding} OPENS AFC", "",
-            ref isAttachedChecked, AfcConsole.Enabled);
-        if (visible) PlannerRoute.SetRouting(isAttachedChecked);
+            ref routing, AfcConsole.Enabled);
+        if (clicked) PlannerRoute.SetRouting(routing);
 
         if (ImGui.MenuItem("RESET WINDOW POSITION"))
         {

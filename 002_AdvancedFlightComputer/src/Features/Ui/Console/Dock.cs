@@ -70,9 +70,9 @@ namespace AdvancedFlightComputer.Features.Ui.Console
                 (float narrowMin, float narrowMax) = DockLayout.WidthLimits(scale, false, screenW);
 
                 float narrowWidth = Math.Clamp(savedNarrow, narrowMin, narrowMax);
-                float stableRight = placedRight - narrowWidth;
+                float narrowLeft = placedRight - narrowWidth;
 
-                _wideGrowsRight = DockLayout.WideGrowsRight(stableRight, placedRight, workPos.X, workEnd.X);
+                _wideGrowsRight = DockLayout.WideGrowsRight(narrowLeft, placedRight, workPos.X, workEnd.X);
                 left = DockLayout.WideLeft(placedRight, narrowWidth, width, workPos.X, workEnd.X);
             }
             else
@@ -89,9 +89,9 @@ namespace AdvancedFlightComputer.Features.Ui.Console
 
             float2 min = new float2(left, top);
             ImGuiCond pin = force ? ImGuiCond.Always : ImGuiCond.Appearing;
-            float2? noScale = default;
+            float2? pivot = default;
 
-            ImGui.SetNextWindowPos(ref min, pin, ref noScale);
+            ImGui.SetNextWindowPos(ref min, pin, ref pivot);
             return new float2(width, MathF.Ceiling(height));
         }
 

@@ -203,11 +203,11 @@ internal static class HeadDrawer
 
         EndSection();
 
-        if (messages.Count > 3)
+        if (messages.Count > NewestShown)
         {
             // Older messages fold away under LOG, closed by default.
             if (Fold("LOG", "DrawerEarlier", false, "Older messages of this flight."))
-                for (int i = 3; i < messages.Count; i++)
+                for (int i = NewestShown; i < messages.Count; i++)
                     DrawMessage(messages[i], subjectId);
         }
 
@@ -243,8 +243,8 @@ internal static class HeadDrawer
         // get their own rows below.
         CraftActivity raw = f.Activity;
 
-        CraftActivity noOpenCraft = raw with { MultiPassActive = false, RcsFlying = false, StockAutoOnNode = false };
-        StopTarget guidance = StopResolver.Resolve(noOpenCraft);
+        CraftActivity guidanceOnly = raw with { MultiPassActive = false, RcsFlying = false, StockAutoOnNode = false };
+        StopTarget guidance = StopResolver.Resolve(guidanceOnly);
 
         bool written = false;
         if (StopResolver.IsGuidance(guidance) && guidance != f.Stop.Target)
@@ -334,26 +334,26 @@ internal static class HeadDrawer
         float btn = ConsoleWidgets.ButtonWidth("STOP".AsSpan());
         BeginRow("STOCK AUTO".AsSpan(), btn);
         RowRight(btn);
-        bool stop2 = ConsoleWidgets.DangerButton("STOP".AsSpan(), "AfcDrawerStopAuto");
+        bool pressed = ConsoleWidgets.DangerButton("STOP".AsSpan(), "AfcDrawerStopAuto");
         NoteItem("AfcDrawerStopAuto");
         if (ImGui.IsItemHovered())
             Card(stop.Label, stop.Detail);
         EndRow();
         if (stop.Outcome.Length > 0) Muted(stop.Outcome.AsSpan());
-        if (stop2) stop.Act();
+        if (pressed) stop.Act();
     }
 
     /// <summary>The NEXT BURN block: FLY BURN and the node delete, one button row right-aligned.</summary>
     private static void DrawNextBurnRow(KSA.Vehicle subject, Burn node, in CraftActivity activity)
     {
-        (string deleteLabel, string deleteTip, string deleteShape) = PageKit.DeleteOf(subject, node, activity);
+        (string deleteLabel, string deleteTip, string deleteLine) = PageKit.DeleteOf(subject, node, activity);
 
         // A node the stock auto-burn or a pass is flying gets no FLY BURN and no
         // countdown; an RCS burn holds back both buttons.
-        bool stockAutoOnNode = activity.StockAutoOnNode || activity.MultiPassActive;
-        bool fly = !stockAutoOnNode && !activity.RcsFlying && BurnModeInput.FlyNextRefusal(subject).Length == 0;
+        bool nodeFlown = activity.StockAutoOnNode || activity.MultiPassActive;
+        bool fly = !nodeFlown && !activity.RcsFlying && BurnModeInput.FlyNextRefusal(subject).Length == 0;
         bool del = !activity.RcsFlying;
-        string info = stockAutoOnNode ? "" : string.Format(Inv, "{0} IN {1}",
+        string info = nodeFlown ? "" : string.Format(Inv, "{0} IN {1}",
             Fmt.Dv(node.DeltaVVlf.Length()),
             FormatHelper.FormatDuration(System.Math.Max(0.0, (node.Time - Universe.GetElapsedTime()).Seconds())));
         if (!fly && !del && info.Length == 0) return;
@@ -386,8 +386,8 @@ internal static class HeadDrawer
         }
         EndRow();
         if (wraps) Muted(info.AsSpan());
-        NoteShape("AfcDrawerDeleteLine", del && deleteShape.Length > 0 ? 1 : 0);
-        if (del && deleteShape.Length > 0) Muted(deleteShape.AsSpan());
+        NoteShape("AfcDrawerDeleteLine", del && deleteLine.Length > 0 ? 1 : 0);
+        if (del && deleteLine.Length > 0) Muted(deleteLine.AsSpan());
     }
 
     /// <summary>A STOP button, its disclosure on hover and its engine outcome below.</summary>

@@ -53,8 +53,8 @@ internal readonly record struct DescentFacts(
     private double StopFrom(double speedMs)
     {
         // Net deceleration is thrust beyond weight; e.g. TWR 1.5 at 9.81 m/s² gives 4.905 m/s².
-        double drag = (TwrMax - 1.0) * GravityMs2;
-        return drag > 0.01 ? speedMs * speedMs / (2.0 * drag) : double.PositiveInfinity;
+        double decel = (TwrMax - 1.0) * GravityMs2;
+        return decel > 0.01 ? speedMs * speedMs / (2.0 * decel) : double.PositiveInfinity;
     }
 
     /// <summary>TWR that would stop in exactly the remaining altitude, against gravity alone.</summary>

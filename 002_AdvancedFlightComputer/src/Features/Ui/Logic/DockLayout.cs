@@ -81,9 +81,9 @@ internal static class DockLayout
         float height = Math.Max(MinHeight * scale, Math.Min(FirstHeight * scale, vpH - HeightMargin * scale));
         float vpRight = vpX + vpW;
         float left = vpRight - RightMargin * scale - prefW;
-        float recordY = vpY + TopMargin * scale;
+        float top = vpY + TopMargin * scale;
         left = Math.Max(vpX, left);
-        return new DockRect(left, recordY, prefW, height);
+        return new DockRect(left, top, prefW, height);
     }
 
     /// <summary>The width limits a page sizes between, before the caller picks
@@ -363,7 +363,7 @@ internal static class DockLayout
     public static float TabPadding(float width, float textWidth, int tabs, float dividerWidth, float scale) =>
         tabs <= 0 ? 0f : Math.Clamp(
             (width - textWidth - dividerWidth) / (tabs * 2f),
-            2f * scale,
+            MinTabPadding * scale,
             MaxTabPadding * scale
         );
 

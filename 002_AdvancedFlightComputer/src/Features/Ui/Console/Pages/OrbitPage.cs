@@ -287,11 +287,11 @@ internal static class OrbitPage
             if (plan.Made || plan.Maneuver is not null)
                 DrawPictureHead(plane, plan);
             using var picture = Picture.Open(ctx.PictureHeight);
-            string chain = otherSource ? "FOR " + source.Id : "";
+            string head = otherSource ? "FOR " + source.Id : "";
             if (plane)
-                DrawPlaneSketch(in picture.Frame, key, source, plan.Basis.Orbit!, plan, chain);
+                DrawPlaneSketch(in picture.Frame, key, source, plan.Basis.Orbit!, plan, head);
             else
-                DrawOrbitSketch(in picture.Frame, key, source, plan.Basis.Orbit!, plan, chain);
+                DrawOrbitSketch(in picture.Frame, key, source, plan.Basis.Orbit!, plan, head);
         }
         else if (!landed)
         {

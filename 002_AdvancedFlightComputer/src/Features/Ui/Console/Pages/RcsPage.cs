@@ -285,7 +285,7 @@ internal static partial class RcsPage
         double now = KSA.Universe.GetElapsedSeconds();
 
         bool flies = BurnModeInput.BurnFlies(vehicle);
-        bool translated = BurnModeInput.CanTranslate(vehicle);
+        bool canTranslate = BurnModeInput.CanTranslate(vehicle);
         for (int i = 0; i < plan.BurnCount; i++)
         {
             if (!plan.TryGetBurn(i, out KSA.Burn burn) || burn == null || burn.ParentDepartureBurn)
@@ -299,16 +299,16 @@ internal static partial class RcsPage
             bool rcsTakes = BurnList.RcsTakes(active,
                 options?.Mode == RcsExecutionMode.Rcs,
                 RcsExecutor.ResolveMode(vehicle, options) == RcsExecutionMode.Rcs,
-                translated);
-            bool flies2 = flies && ReferenceEquals(burn, next);
+                canTranslate);
+            bool rowFlies = flies && ReferenceEquals(burn, next);
             double remaining = dvMs;
 
             BurnTarget target = fc.Burn;
             if (target != null && StockBurnIdentity.IsLoaded(target, burn))
                 remaining = target.DeltaVToGoCci.Length();
-            double charge = BurnList.Charge(time - now, flies2, dvMs, remaining);
+            double charge = BurnList.Charge(time - now, rowFlies, dvMs, remaining);
             int pass = passes != null && ReferenceEquals(burn, passes.CurrentBurn) ? passes.PassIndex + 1 : 0;
-            _rows.Add(new ListRow(burn, pass, time - now, dvMs, flies2, rcsTakes, double.NaN, charge));
+            _rows.Add(new ListRow(burn, pass, time - now, dvMs, rowFlies, rcsTakes, double.NaN, charge));
         }
 
         // The passes the running loop will add. They have no options yet.

@@ -363,7 +363,7 @@ internal static partial class StagingPage
             ConsoleUi.SwatchAfterLabel(swatch.A, swatch.B);
         }
 
-        float2 eraser = ImGui.GetCursorScreenPos();
+        float2 cursor = ImGui.GetCursorScreenPos();
         if (overridden)
         {
             ConsoleUi.RowRight(field + reset + gap);
@@ -381,7 +381,7 @@ internal static partial class StagingPage
                     CultureInfo.InvariantCulture) + " s.");
             }
 
-            ImGui.SetCursorScreenPos(eraser);
+            ImGui.SetCursorScreenPos(cursor);
         }
 
         ConsoleUi.RowRight(field);

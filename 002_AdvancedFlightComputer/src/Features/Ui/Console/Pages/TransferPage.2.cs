@@ -59,9 +59,9 @@ internal static partial class TransferPage
         }
 
         ClearPageWarning();
-        var solveSource = ctx.Subject!;
+        var ship = ctx.Subject!;
         if (TransferSession.Source is null || TransferSession.Source.IsDisposed)
-            TransferSession.SetSource(solveSource);
+            TransferSession.SetSource(ship);
         var source = TransferSession.Source!;
 
         // On the desk, inputs first and picture second.
@@ -70,7 +70,7 @@ internal static partial class TransferPage
             ctx.ToInputs();
             DrawDestinationRow(source);
             DrawSearchFold(in ctx, source);
-            DrawSourceRow(source, solveSource);
+            DrawSourceRow(source, ship);
             source = TransferSession.Source!;
         }
 
@@ -100,14 +100,14 @@ internal static partial class TransferPage
 
         SituationFacts facts;
         CraftActivity act;
-        bool flying;
+        bool ascentFlies;
         if (ctx.Flying)
         {
             Gap();
-            var (goal, ordered) = OrbitPage.RunningGoal(source);
+            var (goal, passCount) = OrbitPage.RunningGoal(source);
             if (
                 Fold(
-                    FlightView.PlanLabel(PageText.PassesPlan(goal, ordered)),
+                    FlightView.PlanLabel(PageText.PassesPlan(goal, passCount)),
                     "FlightPlan",
                     false,
                     "Page setup. The line inside states what applies now."
@@ -120,7 +120,7 @@ internal static partial class TransferPage
                 {
                     DrawDestinationRow(source);
                     DrawSearchFold(in ctx, source);
-                    DrawSourceRow(source, solveSource);
+                    DrawSourceRow(source, ship);
                     DrawCorrectionRow();
                     DrawSelection();
                     DrawHowFold(in ctx);
@@ -133,18 +133,18 @@ internal static partial class TransferPage
             DrawHowFold(in ctx);
         }
 
-        var onGround = ReferenceEquals(source, solveSource);
-        facts = onGround ? ctx.Frame.Situation : ConsoleFrame.ReadFacts(source);
+        var own = ReferenceEquals(source, ship);
+        facts = own ? ctx.Frame.Situation : ConsoleFrame.ReadFacts(source);
         act = ctx.Frame.Activity;
-        flying =
-            onGround
+        ascentFlies =
+            own
             && act.AscentRunning;
         // Scoped to the running subject so a separate vehicle does not disable these shared buttons.
         var otherFlies =
-            onGround
-            && !flying
+            own
+            && !ascentFlies
             && act.AnyGuidanceLive;
-        return BuildCommit(source, facts.Where, flying, otherFlies);
+        return BuildCommit(source, facts.Where, ascentFlies, otherFlies);
     }
 
     /// <summary>
@@ -152,7 +152,7 @@ internal static partial class TransferPage
     /// </summary>
     static void DrawSearchFold(in PageContext ctx, KSA.Vehicle source)
     {
-        var mesh = TransferSession.Info is null
+        var preview = TransferSession.Info is null
             ? "SEARCH"
             : PageText.SearchLabel(TransferSession.MinTofSec, TransferSession.MaxTofSec);
         PartsFold(
@@ -165,7 +165,7 @@ internal static partial class TransferPage
             0,
             ctx.FoldsOpen,
             "Sets the quantity SOLVE searches and whether the destination also becomes the stock target.",
-            mesh
+            preview
         );
     }
 
@@ -210,38 +210,38 @@ internal static partial class TransferPage
             return;
         }
 
-        var index = _destinations[0];
-        var sticky = false;
+        var selected = _destinations[0];
+        var matched = false;
         if (TransferSession.Destination is Astronomical astronomical)
         {
-            index = new(astronomical);
+            selected = new(astronomical);
             foreach (var destination in _destinations)
             {
-                if (destination.GetKey() == index.GetKey())
-                    sticky = true;
+                if (destination.GetKey() == selected.GetKey())
+                    matched = true;
             }
         }
 
-        if (!sticky)
+        if (!matched)
         {
-            index = _destinations[0];
+            selected = _destinations[0];
             if (source.Target is Astronomical target)
             {
                 foreach (var dest in _destinations)
                 {
                     if (dest.GetKey() == target.Id)
-                        index = dest;
+                        selected = dest;
                 }
             }
 
-            if (index.Body is IOrbiter orbiter)
+            if (selected.Body is IOrbiter orbiter)
                 TransferSession.SetDestination(orbiter);
         }
 
-        var prev = index.GetKey();
-        if (ComboRow("DESTINATION", "AfcTransferDestination", ref index, _destinations))
+        var prev = selected.GetKey();
+        if (ComboRow("DESTINATION", "AfcTransferDestination", ref selected, _destinations))
         {
-            if (index.GetKey() != prev && index.Body is IOrbiter dest)
+            if (selected.GetKey() != prev && selected.Body is IOrbiter dest)
             {
                 TransferSession.SetDestination(dest);
                 if (_setTarget)
@@ -286,26 +286,26 @@ internal static partial class TransferPage
         if (refusal.Length == 0 && TransferSession.TransferBurn is not null)
             refusal = "The created transfer burn is still planned. Fly or delete it to solve again.";
 
-        var calculating = TransferSession.Calculating && PassesHoldFooter(source, out _);
-        var buttons = calculating
+        var holdsFooter = TransferSession.Calculating && PassesHoldFooter(source, out _);
+        var buttons = holdsFooter
             ? new[] { "CANCEL" }
             : !TransferSession.Calculating && TransferSession.Calculated
                 ? new[] { "RE-SOLVE" }
                 : Array.Empty<string>();
 
-        var comments = new[]
+        var tips = new[]
         {
-            calculating ? "Cancels the solve." : refusal.Length > 0 ? refusal : "Solves every departure time and flight time in the window.",
+            holdsFooter ? "Cancels the solve." : refusal.Length > 0 ? refusal : "Solves every departure time and flight time in the window.",
         };
 
-        bool[] errors = [!calculating && refusal.Length > 0];
+        bool[] disabled = [!holdsFooter && refusal.Length > 0];
 
         var picked = Canvas.Picture.LegendLine(
             "",
             buttons,
-            comments,
+            tips,
             "AfcTransferLegend",
-            errors,
+            disabled,
             "PLANNER",
             PlannerTipFor(AfcConsole.Frame.Situation.Where)
         );
@@ -315,7 +315,7 @@ internal static partial class TransferPage
         }
         else if (picked == 0)
         {
-            if (calculating)
+            if (holdsFooter)
                 TransferSession.CancelCalculation();
             else
                 TransferSession.StartCalculation();
@@ -346,15 +346,15 @@ internal static partial class TransferPage
 
         var bandY = box.Y + row;
         var bandH = 6 * s;
-        var pivot = box.X + 4 * s;
+        var left = box.X + 4 * s;
         var right = box.Right - 4 * s;
         var below = raster.BudgetBelow(onBoardMs);
         var above = raster.BudgetAbove(onBoardMs);
         var arrow = 4 * s;
         if (below)
         {
-            DrawArrow(f, pivot, bandY + bandH * 0.5f, arrow, Palette.Warn.Solid);
-            pivot += arrow + 3 * s;
+            DrawArrow(f, left, bandY + bandH * 0.5f, arrow, Palette.Warn.Solid);
+            left += arrow + 3 * s;
         }
         else if (above)
         {
@@ -363,13 +363,13 @@ internal static partial class TransferPage
         }
 
         const int bandSteps = 16;
-        var step = (right - pivot) / bandSteps;
+        var step = (right - left) / bandSteps;
         for (var i = 0; i < bandSteps; i++)
         {
             var (r, g, b) = PorkchopRaster.LegendColor(i, bandSteps, raster.PaidShare(onBoardMs));
             f.Dl.AddRectFilled(
-                new(pivot + i * step, bandY),
-                new(pivot + (i + 1) * step + 0.5f, bandY + bandH),
+                new(left + i * step, bandY),
+                new(left + (i + 1) * step + 0.5f, bandY + bandH),
                 new ImColor8(r, g, b, 255)
             );
         }
@@ -387,7 +387,7 @@ internal static partial class TransferPage
         var share = raster.LegendShare(onBoardMs);
         if (double.IsFinite(share))
         {
-            var cx = pivot + (right - pivot) * (float)share;
+            var cx = left + (right - left) * (float)share;
             f.Dl.AddLine(new(cx, bandY - 2 * s), new(cx, bandY + bandH + 2 * s), Palette.Shadow, 3 * s);
             f.Dl.AddLine(new(cx, bandY - 2 * s), new(cx, bandY + bandH + 2 * s), Palette.Flown.Solid, 1 * s);
         }
@@ -568,9 +568,9 @@ internal static partial class TransferPage
         if (!ImGuiApi.ImGui.IsItemHovered())
             return;
         var local = ImGuiApi.ImGui.GetMousePos() - min;
-        var arr = Math.Clamp((int)(local.Y / cell), 0, 72);
-        var dep = Math.Clamp((int)(local.X / cell), 0, 72);
-        var (mr, mc) = raster.EntryOf(arr, dep);
+        var di = Math.Clamp((int)(local.Y / cell), 0, 72);
+        var fi = Math.Clamp((int)(local.X / cell), 0, 72);
+        var (mr, mc) = raster.EntryOf(di, fi);
         if (mr < 0)
         {
             Tooltip(System.MemoryExtensions.AsSpan("No transfer here: impact or infeasible departure."));
@@ -769,8 +769,8 @@ internal static partial class TransferPage
 
         if (double.IsFinite(predicted))
         {
-            float2 horizontal,
-                vertical,
+            float2 direction,
+                marker,
                 dir;
             switch (side)
             {
@@ -788,11 +788,11 @@ internal static partial class TransferPage
                     break;
             }
 
-            horizontal = dir;
-            vertical = locus + horizontal * (float)(predicted * k);
+            direction = dir;
+            marker = locus + direction * (float)(predicted * k);
             Glyphs.Diamond(
                 f.Dl,
-                vertical,
+                marker,
                 5 * s,
                 predicted < meanRadius
                     ? Palette.Bad.Solid
@@ -897,10 +897,10 @@ internal static partial class TransferPage
 
     static void DrawFlightTimeRows()
     {
-        var stock = TransferSession.Info;
-        if (stock is null)
+        var info = TransferSession.Info;
+        if (info is null)
             return;
-        var hohmann = FormatHelper.FormatDuration(stock.HohmannTimeOfFlight.Seconds());
+        var hohmann = FormatHelper.FormatDuration(info.HohmannTimeOfFlight.Seconds());
         var tofTip = PageText.FlightTimeTip(hohmann) + "\nTime entry, such as 14m 24s, 1h 28m or 267d 6h. Enter applies it.";
         using (new ImGuiDisabledScope(TransferSession.Calculating))
         {
@@ -1013,12 +1013,12 @@ internal static partial class TransferPage
             refusal = "PASS PREVIEW FAILED";
         var answer = CreateAnswer(passes);
         // The fit's text, then the fuel fact, then the pass split's shortfall.
-        var warn = fit.Text;
-        if (warn.Length == 0)
-            warn = _fuelFact;
-        if (warn.Length == 0)
-            warn = HohmannMultiPassUI.FuelShortFact();
-        var caution = warn.Length == 0 && PageWarning.Length > 0;
+        var caution = fit.Text;
+        if (caution.Length == 0)
+            caution = _fuelFact;
+        if (caution.Length == 0)
+            caution = HohmannMultiPassUI.FuelShortFact();
+        var warned = caution.Length == 0 && PageWarning.Length > 0;
         return new(
             create,
             PlanVerbs.FlownByFor(passes),
@@ -1031,9 +1031,9 @@ internal static partial class TransferPage
             Owner.AfcPlansStockFlies,
             foot,
             PageKit.NextLink(in fit, null),
-            caution,
+            warned,
             "",
-            warn,
+            caution,
             !fit.Fits && fit.Calm,
             false,
             false,
@@ -1092,15 +1092,15 @@ internal static partial class TransferPage
         var source = TransferSession.Source;
         if (source is null || source.IsDisposed)
             return;
-        if (HohmannMultiPassUI.ShouldRenderOverlay(out var shown))
-            HohmannMultiPassUI.RenderMarkers(viewport, shown);
+        if (HohmannMultiPassUI.ShouldRenderOverlay(out var multiPassVehicle))
+            HohmannMultiPassUI.RenderMarkers(viewport, multiPassVehicle);
 
         if (!SelectedPreviewVisible() || HohmannFlybyUI.ReplacesCenterAimedPreview())
             return;
         var entry = TransferSession.SelectedEntry;
         if (entry is null)
             return;
-        var selected = new Astronomical.UiContext(
+        var context = new Astronomical.UiContext(
             viewport,
             source,
             Color.Green,
@@ -1111,7 +1111,7 @@ internal static partial class TransferPage
         // The same patches as the plot and the same predicate as the world line, so clicking a cell draws that cell.
         TransferFlownPlan
             .Plan(source, entry)
-            .DrawUi(viewport, selected, true, false, false, true);
+            .DrawUi(viewport, context, true, false, false, true);
     }
 
     /// <summary>
@@ -1119,15 +1119,15 @@ internal static partial class TransferPage
     /// </summary>
     public static void RenderLines(IViewport viewport)
     {
-        if (HohmannMultiPassUI.ShouldRenderOverlay(out var form))
+        if (HohmannMultiPassUI.ShouldRenderOverlay(out var multiPassVehicle))
         {
-            HohmannMultiPassUI.RenderOrbits(viewport, form);
+            HohmannMultiPassUI.RenderOrbits(viewport, multiPassVehicle);
             return;
         }
 
-        if (HohmannFlybyUI.ShouldRenderPreview(out var flybyTarget))
+        if (HohmannFlybyUI.ShouldRenderPreview(out var flybyVehicle))
         {
-            HohmannFlybyUI.RenderPreview(viewport, flybyTarget);
+            HohmannFlybyUI.RenderPreview(viewport, flybyVehicle);
             return;
         }
 

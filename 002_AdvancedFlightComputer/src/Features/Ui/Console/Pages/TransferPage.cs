@@ -388,12 +388,12 @@ internal static partial class TransferPage
     {
         // The chip shows as on only when the world line patch applied and ShowMap is set. Without
         // the patch the chip carries the reason instead of a tooltip.
-        var planted = Patch_CelestialSystem_OnPreRender.Applied;
+        var worldPatched = Patch_CelestialSystem_OnPreRender.Applied;
         var mapChip = 0;
         // The return is tested against index 0, the only chip, which toggles ShowMap.
         if (Picture.Header("PORKCHOP", [], ref mapChip, "AfcTransferPic", ["SHOW IN WORLD"],
-                [planted && TransferSession.ShowMap], ["Draws the selected transfer (passes or flyby) in the world and on the map."],
-                [planted ? "" : "SHOW IN WORLD unavailable. The world line patch did not apply. The log names the reason."]) == 0)
+                [worldPatched && TransferSession.ShowMap], ["Draws the selected transfer (passes or flyby) in the world and on the map."],
+                [worldPatched ? "" : "SHOW IN WORLD unavailable. The world line patch did not apply. The log names the reason."]) == 0)
             TransferSession.ShowMap = !TransferSession.ShowMap;
     }
 
@@ -460,22 +460,22 @@ internal static partial class TransferPage
         var y = box.Y + line;
         var x0 = box.X + 4 * s;
         var x1 = box.Right - 4 * s;
-        // At most one arrow draws, and below budget wins. The arrow takes sign + 3 * s from that
+        // At most one arrow draws, and below budget wins. The arrow takes arrowSize + 3 * s from that
         // end of the bar, so at scale 1 the bar starts 7 px in.
         var belowBudget = raster.BudgetBelow(onBoardMs);
         var aboveBudget = raster.BudgetAbove(onBoardMs);
-        var sign = 4 * s;
+        var arrowSize = 4 * s;
         if (belowBudget)
         {
             // A positive size puts the tip at x0, pointing out past the low end.
-            DrawArrow(in f, x0, y + barHeight * 0.5f, sign, Palette.Warn.Solid);
-            x0 += sign + 3 * s;
+            DrawArrow(in f, x0, y + barHeight * 0.5f, arrowSize, Palette.Warn.Solid);
+            x0 += arrowSize + 3 * s;
         }
         else if (aboveBudget)
         {
             // A negative size puts the tip at x1, pointing out past the high end.
-            DrawArrow(in f, x1, y + barHeight * 0.5f, -sign, Palette.Text.Solid);
-            x1 -= sign + 3 * s;
+            DrawArrow(in f, x1, y + barHeight * 0.5f, -arrowSize, Palette.Text.Solid);
+            x1 -= arrowSize + 3 * s;
         }
 
         // 16 steps at any width stand for the 256 table colours.
@@ -545,8 +545,8 @@ internal static partial class TransferPage
         // its left, and both are centred on the row height.
         ConsoleUi.PushSmall();
         var s = f.Scale;
-        var label = ImGui.CalcTextSize("NO TRANSFER", false, -1f).X;
-        var right = row.Right - label - 4 * s;
+        var labelW = ImGui.CalcTextSize("NO TRANSFER", false, -1f).X;
+        var right = row.Right - labelW - 4 * s;
         // The swatch takes LevelColor(255), the last of the 256 table colours.
         var (r, g, b) = PorkchopRaster.LevelColor(255);
         var sw = 8 * s;
@@ -572,8 +572,8 @@ internal static partial class TransferPage
             return;
         }
 
-        using var card = Picture.Open(Picture.EmptyHeight);
-        var f = card.Frame;
+        using var picture = Picture.Open(Picture.EmptyHeight);
+        var f = picture.Frame;
         var s = f.Scale;
         var progress = TransferSession.Progress;
         var barY = f.Center.Y + 10 * s;
@@ -821,11 +821,11 @@ internal static partial class TransferPage
         var shown = Math.Max(body, Math.Max(hasRequest ? radius : body, double.IsFinite(peri) ? peri : body)) * 1.15;
         // The value is half over shown, which is pixels per metre. A 600 km body and a 700 km
         // periapsis with no request give 805 km across about 72 px in a 200 px frame.
-        var metersPerPixel = (float)(half / shown);
-        f.Dl.AddCircleFilled(center, (float)(body * metersPerPixel), new ImColor8(40, 46, 56));
+        var pixelsPerMeter = (float)(half / shown);
+        f.Dl.AddCircleFilled(center, (float)(body * pixelsPerMeter), new ImColor8(40, 46, 56));
         if (hasRequest)
         {
-            f.Dl.AddCircle(center, (float)(radius * metersPerPixel), Palette.Plan.Solid, thickness: 1f * s);
+            f.Dl.AddCircle(center, (float)(radius * pixelsPerMeter), Palette.Plan.Solid, thickness: 1f * s);
             Picture.Text(in f, new float2(f.Min.X + 2 * s, f.Min.Y + 2 * s), HohmannFlybyUI.SideLabel, Palette.Plan.Solid);
         }
 
@@ -840,7 +840,7 @@ internal static partial class TransferPage
                 FlybySide.South => new float2(0, 1),
                 _ => new float2(-1, 0)
             };
-            var marker = center + direction * (float)(peri * metersPerPixel);
+            var marker = center + direction * (float)(peri * pixelsPerMeter);
             // A ground graze stays visible.
             Glyphs.Diamond(f.Dl, marker, 5 * s, peri < body ? Palette.Bad.Solid : Palette.Good.Solid);
             // The label shows the altitude above the mean radius in km. It is negative, and drawn
@@ -1128,13 +1128,13 @@ internal static partial class TransferPage
 
         // The UI context spans the full true anomaly range, 0 to τ, in green, and carries the
         // session destination.
-        var time = new Astronomical.UiContext(viewport, source, Color.Green, TrueAnomaly.Zero, new TrueAnomaly(Math.Tau), TransferSession.Destination);
+        var context = new Astronomical.UiContext(viewport, source, Color.Green, TrueAnomaly.Zero, new TrueAnomaly(Math.Tau), TransferSession.Destination);
         // A flyby preview owned by another craft still returns, so the selected plan never draws
         // on top of it.
         if (!multiPassOwns && HohmannFlybyUI.ShouldRenderPreview(out var previewVehicle))
         {
             if (ReferenceEquals(previewVehicle, source))
-                HohmannFlybyUI.DrawPreviewUi(viewport, time);
+                HohmannFlybyUI.DrawPreviewUi(viewport, context);
             return;
         }
 
@@ -1142,7 +1142,7 @@ internal static partial class TransferPage
         // replaces the center aimed preview.
         if (!SelectedPreviewVisible() || HohmannFlybyUI.ReplacesCenterAimedPreview()) return;
         if (TransferSession.SelectedEntry is not { } entry) return;
-        TransferFlownPlan.Plan(source, entry).DrawUi(viewport, time, true, false, false, true);
+        TransferFlownPlan.Plan(source, entry).DrawUi(viewport, context, true, false, false, true);
     }
 
     /// <summary>

@@ -349,7 +349,7 @@ internal sealed class AeroTorqueAllocator
                 bool firstPass = attempt == 0 && pass == 0;
                 if (!SolvePass(demandX, demandY, demandZ, priority, anchor, current, lo, hi,
                         degree, change, backupTorque, backupCost, trial, trialDuty,
-                        out double pairedX, out double pairedY, out double pairedZ,
+                        out double plannedX, out double plannedY, out double plannedZ,
                         firstPass ? 0d : windowDeg))
                 {
                     if (firstPass)
@@ -365,15 +365,15 @@ internal sealed class AeroTorqueAllocator
                 }
 
                 // Zero demand is passed because only the trial's interpolated torque is read here.
-                Result pairedResult = Evaluate(trial, 0d, 0d, 0d);
+                Result trialResult = Evaluate(trial, 0d, 0d, 0d);
                 double cost = TrueCost(demandX, demandY, demandZ, priority,
-                    pairedResult, trial, current, degree, change,
+                    trialResult, trial, current, degree, change,
                     backupTorque, backupCost, trialDuty);
                 // The gap measures how far the interpolated torque lies from the torque the chords
                 // predicted, not the miss against the demand.
-                double gap = Math.Sqrt((pairedX - pairedResult.TorqueX) * (pairedX - pairedResult.TorqueX)
-                    + (pairedY - pairedResult.TorqueY) * (pairedY - pairedResult.TorqueY)
-                    + (pairedZ - pairedResult.TorqueZ) * (pairedZ - pairedResult.TorqueZ));
+                double gap = Math.Sqrt((plannedX - trialResult.TorqueX) * (plannedX - trialResult.TorqueX)
+                    + (plannedY - trialResult.TorqueY) * (plannedY - trialResult.TorqueY)
+                    + (plannedZ - trialResult.TorqueZ) * (plannedZ - trialResult.TorqueZ));
                 // The relative margin keeps rounding noise from counting as an improvement. The
                 // first solved pass of an attempt always becomes the window's reference.
                 if (double.IsPositiveInfinity(windowCost) || cost < windowCost - 1.0e-9 * (1d + Math.Abs(windowCost)))
@@ -426,7 +426,7 @@ internal sealed class AeroTorqueAllocator
         return Evaluate(deflectionDeg, demandX, demandY, demandZ);
     }
 
-    private void EnsureLpBuffers(int rows, int cols)
+    private void EnsureLpBuffers(int cols, int rows)
     {
         // SolvePass passes its column count first, so the right-hand side is sized by its columns
         // and the cost by its rows, matching how it indexes them.
@@ -436,19 +436,19 @@ internal sealed class AeroTorqueAllocator
             _lpA = new double[need];
         }
 
-        if (_lpCost.Length < cols)
+        if (_lpCost.Length < rows)
         {
-            _lpCost = new double[cols];
+            _lpCost = new double[rows];
         }
 
-        if (_lpB.Length < rows)
+        if (_lpB.Length < cols)
         {
-            _lpB = new double[rows];
+            _lpB = new double[cols];
         }
 
         Array.Clear(_lpA, 0, need);
-        Array.Clear(_lpCost, 0, cols);
-        Array.Clear(_lpB, 0, rows);
+        Array.Clear(_lpCost, 0, rows);
+        Array.Clear(_lpB, 0, cols);
     }
 
     /// <summary>
@@ -579,7 +579,7 @@ internal sealed class AeroTorqueAllocator
             deflection[i] = Math.Clamp(deflection[i], lo[i], hi[i]);
 
             // Deflections within a thousandth of a degree of neutral snap to neutral.
-            if (Math.Abs(deflection[i]) < 1.0e-3)
+            if (Math.Abs(deflection[i]) < DeflectionFloorDeg)
             {
                 deflection[i] = 0d;
             }

@@ -361,39 +361,39 @@ internal static partial class KsaAeroTorqueControl
 
         // Smooth mode: the fins follow a lagged copy of the demand, and the backup takes what the
         // lag leaves behind, within its reach.
-        bool buildmeplsss = smoothS > 0.0 && stepS > 0.0 && backup is not null && backup.Count > 0;
+        bool smooth = smoothS > 0.0 && stepS > 0.0 && backup is not null && backup.Count > 0;
         double[]? duty = null;
         AeroTorqueAllocator.Result result;
-        if (buildmeplsss)
+        if (smooth)
         {
             // On the first smooth beat the lag is seeded with the torque the current deflections
             // give, so it starts from what the fins deliver rather than from zero.
             if (!slot.LaggedKnown)
             {
-                AeroTorqueAllocator.Result atdelivered = allocator.Evaluate(now, 0.0, 0.0, 0.0, true);
-                slot.LaggedNm = new double3(atdelivered.TorqueX, atdelivered.TorqueY, atdelivered.TorqueZ);
+                AeroTorqueAllocator.Result delivered = allocator.Evaluate(now, 0.0, 0.0, 0.0, true);
+                slot.LaggedNm = new double3(delivered.TorqueX, delivered.TorqueY, delivered.TorqueZ);
                 slot.LaggedKnown = true;
             }
 
             // κ = step/(lag + step) is always between 0 and 1; for a 0.02 s beat and a 0.18 s lag,
             // κ = 0.1, so the lag closes 10% of the gap each beat.
-            double atkappa = stepS / (smoothS + stepS);
-            double3 atdemand = new(demandX, demandY, demandZ);
-            slot.LaggedNm += atkappa * (atdemand - slot.LaggedNm);
+            double kappa = stepS / (smoothS + stepS);
+            double3 demand = new(demandX, demandY, demandZ);
+            slot.LaggedNm += kappa * (demand - slot.LaggedNm);
 
             // The part of the demand the lag has not reached yet, limited to what the backup can
             // cover this beat.
-            double3 atresidual = atdemand - slot.LaggedNm;
-            double3 atdeliverable = new(
-                Take(atresidual.X, backupReachPlusNm.X, backupReachMinusNm.X),
-                Take(atresidual.Y, backupReachPlusNm.Y, backupReachMinusNm.Y),
-                Take(atresidual.Z, backupReachPlusNm.Z, backupReachMinusNm.Z));
+            double3 residual = demand - slot.LaggedNm;
+            double3 deliverable = new(
+                Take(residual.X, backupReachPlusNm.X, backupReachMinusNm.X),
+                Take(residual.Y, backupReachPlusNm.Y, backupReachMinusNm.Y),
+                Take(residual.Z, backupReachPlusNm.Z, backupReachMinusNm.Z));
 
             // The fins are asked for the demand net of what the backup covers.
-            double3 atleftover = atdemand - atdeliverable;
+            double3 leftover = demand - deliverable;
             using (new PerfTracker.Scope("Fins.Allocate"))
             {
-                result = allocator.Allocate(atleftover.X, atleftover.Y, atleftover.Z, priority, command,
+                result = allocator.Allocate(leftover.X, leftover.Y, leftover.Z, priority, command,
                 now, reach);
             }
 

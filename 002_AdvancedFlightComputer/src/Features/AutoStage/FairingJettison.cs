@@ -167,9 +167,7 @@ internal static class FairingJettison
 
 		// Leaves may be empty when every decoupler failed the checks; such a row is still
 		// returned, marked mixed.
-		var deferred = new Row(sequence, leaves.ToArray(), mixed);
-
-		return deferred;
+		return new Row(sequence, leaves.ToArray(), mixed);
 	}
 
 	/// <summary>

@@ -58,10 +58,10 @@ internal static class Patch_HohmannFlight
         // The transfer ellipse's semi-major axis is the mean of the two radii, and the time of
         // flight is half its period, π√(a³/μ). For example, 6.7e6 m and 4.2e7 m give a = 2.435e7
         // m; with μ = 3.986e14 this is about 18,900 s.
-        var r_peri = (sma_origin + sma_dest) * 0.5;
+        var sma_transfer = (sma_origin + sma_dest) * 0.5;
         // Only the origin's parent gives μ; the destination's parent is not consulted.
         var mu = origin.Parent.Mu;
-        var tof = System.Math.PI * System.Math.Sqrt(r_peri * r_peri * r_peri / mu);
+        var tof = System.Math.PI * System.Math.Sqrt(sma_transfer * sma_transfer * sma_transfer / mu);
         if (!double.IsFinite(tof))
         {
             // No finite time of flight for this geometry: report no estimate.

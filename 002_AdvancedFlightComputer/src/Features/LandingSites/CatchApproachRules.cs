@@ -506,19 +506,19 @@ internal sealed class CatchIgnitionCommit
         Rate = rate;
         RateUncertainty = Math.Max(se, window > 0 ? dt / window : double.PositiveInfinity);
         // Coverage counts one spacing past the span, so 11 plans 1 s apart in a 10 s window pass.
-        bool windowHalf = WindowSpanS + dt >= window - 1e-9;
+        bool covered = WindowSpanS + dt >= window - 1e-9;
         double mid = _plans[0].At + WindowSpanS / 2;
         // Splits the plans at the midpoint time. Each half needs three plans, and its uncertainty
         // floor uses half the window.
         int split = _plans.FindIndex(p => p.At > mid);
-        double minLead = window / 2;
+        double halfWindow = window / 2;
         if (split >= 3 && n - split >= 3 && Fit(0, split, out var olderRate, out var olderSe)
             && Fit(split, n, out var newerRate, out var newerSe))
         {
             OlderRate = olderRate;
             NewerRate = newerRate;
-            OlderRateUncertainty = Math.Max(olderSe, minLead > 0 ? dt / minLead : double.PositiveInfinity);
-            NewerRateUncertainty = Math.Max(newerSe, minLead > 0 ? dt / minLead : double.PositiveInfinity);
+            OlderRateUncertainty = Math.Max(olderSe, halfWindow > 0 ? dt / halfWindow : double.PositiveInfinity);
+            NewerRateUncertainty = Math.Max(newerSe, halfWindow > 0 ? dt / halfWindow : double.PositiveInfinity);
             // The halves agree when their rates differ by at most CommitRateTolerance plus
             // CommitSigmas combined uncertainties.
             Steady = Math.Abs(olderRate - newerRate)
@@ -527,7 +527,7 @@ internal sealed class CatchIgnitionCommit
         // Commitment needs full coverage, agreeing halves, and a slope that stays within tolerance
         // after two uncertainties are added. For 11 plans 1 s apart in 10 s, the floor is 0.1, so
         // the slope must be within 0.3 at best.
-        Committed = windowHalf && Steady && Math.Abs(rate) + CatchApproachRules.CommitSigmas * RateUncertainty <= CatchApproachRules.CommitRateTolerance;
+        Committed = covered && Steady && Math.Abs(rate) + CatchApproachRules.CommitSigmas * RateUncertainty <= CatchApproachRules.CommitRateTolerance;
     }
 
     /// <summary>

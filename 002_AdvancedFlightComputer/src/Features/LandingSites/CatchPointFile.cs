@@ -119,8 +119,7 @@ internal static class CatchPointFile
                 current = new Dictionary<string, (string, bool)>(System.StringComparer.Ordinal);
                 // Drops two characters from each end, so '[[keepOut]]' gives 'keepOut', the same
                 // word FlushCurrent tests.
-                var inside = squeezed[2..^2];
-                currentTable = inside;
+                currentTable = squeezed[2..^2];
                 currentLine = at;
                 // A known header ends any foreign stretch that came before it.
                 foreign = false;
@@ -301,11 +300,11 @@ internal static class CatchPointFile
             }
             // Built even when there are problems, but its C is only read, and the funnel only
             // stored, while the list is still empty.
-            var argued = new CatchFunnelSpec(radius, slope, neck, top, radiusTop);
-            if (problems.Count == 0 && !(argued.C >= 0.0))
+            var funnel = new CatchFunnelSpec(radius, slope, neck, top, radiusTop);
+            if (problems.Count == 0 && !(funnel.C >= 0.0))
                 problems.Add("a wall that does not flare (c < 0: funnelRadiusTopM under funnelRadiusM + funnelSlope * funnelTopM)");
             if (problems.Count > 0) Revert("funnel", problems);
-            else spec = spec with { Funnel = argued };
+            else spec = spec with { Funnel = funnel };
         }
         var captureKeys = new[] { "captureAlongM", "captureAcrossM", "captureBandBottomM", "captureBandTopM" };
         if (Have(captureKeys))

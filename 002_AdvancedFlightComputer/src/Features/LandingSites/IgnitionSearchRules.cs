@@ -63,7 +63,7 @@ internal static class IgnitionSearchRules
     /// <param name="iterationsPerTest">The iteration count for this coast; defaults to 8 for callers
     /// without one at hand.</param>
     public static double ExpectedWallS(
-        double msPerIteration, double testsPerSearch, int iterationsPerTest = 8)
+        double msPerIteration, double testsPerSearch, int iterationsPerTest = IterationsPerTest)
     {
         // The floors keep the result non-negative and count at least one test and one iteration.
         // For example, 2 ms per iteration, 5 tests and 8 iterations give 0.08 s.

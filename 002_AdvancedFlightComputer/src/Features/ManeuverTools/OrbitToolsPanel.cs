@@ -133,13 +133,13 @@ internal static class OrbitToolsPanel
                 {
                     return PageKit.StockAutoFlies(source);
                 }
-                var made2 = PageKit.FlyNextNode(source, summary);
-                if (made2.Verb.Length <= 0)
+                var flyCard = PageKit.FlyNextNode(source, summary);
+                if (flyCard.Verb.Length <= 0)
                 {
-                    return made2;
+                    return flyCard;
                 }
                 // Deleting the node comes from the page, not from stock's changing editor screens.
-                return made2 with
+                return flyCard with
                 {
                     Secondary = new("DELETE BURN", "",
                         "Removes the created burn from the stock flight plan.",
@@ -668,8 +668,7 @@ internal static class OrbitToolsPanel
             foreach (var patch in plan.Patches)
             {
                 patch.HidePatch = false;
-                var points = KSA.UpdateTaskUtils.GenerateSpacedPoints(patch);
-                patch.Orbit.UpdateCachedPoints(points);
+                patch.Orbit.UpdateCachedPoints(KSA.UpdateTaskUtils.GenerateSpacedPoints(patch));
             }
         }
         plan.AddLineInstances(inViewport, _lastSource, true, false, null, true, true);

@@ -396,9 +396,9 @@ internal static class KsaRcsTorqueControl
         // The target columns are propagated across the law's age to the present instant.
         double3 c0 = law.C0, c1 = law.C1, c2 = law.C2;
         double3 targetRateCci = law.TargetRateCci;
-        UniverseTime untilAge = nav.Time - law.T0;
+        UniverseTime age = nav.Time - law.T0;
         AttitudeController.AdvanceColumns(
-            ref c0, ref c1, ref c2, targetRateCci, untilAge.Seconds());
+            ref c0, ref c1, ref c2, targetRateCci, age.Seconds());
         // The inverse body attitude takes inertial vectors into the body frame, where the errors
         // and rates are compared.
         doubleQuat cci2Body = doubleQuat.Inverse(nav.Body2Cci);
@@ -458,11 +458,11 @@ internal static class KsaRcsTorqueControl
             int side = u >= 0.0 ? 0 : 1;
             // The strong sets fire when the weak set has no torque on this side or cannot
             // take out the rate bias within one period; the other sets' windows are closed.
-            double instSet = jets.SetTorqueNm[JetRow(m, side, false)];
+            double weakTorque = jets.SetTorqueNm[JetRow(m, side, false)];
             // Example: inertia 1000 kg·m² and a rate bias of 0.01 rad/s need 10 N·m·s. A 50 N·m
             // weak set takes 0.2 s, so against a 0.1 s grid the strong sets fire. A weak set with
             // no torque also forces the strong sets.
-            bool strong = !(instSet > 0.0) || inertia * Math.Abs(rateBiasRadS) / instSet > gridS;
+            bool strong = !(weakTorque > 0.0) || inertia * Math.Abs(rateBiasRadS) / weakTorque > gridS;
             // The on and off rows are the positive and negative sides of the chosen strength, and
             // both go to the scheduler together.
             int onRow = JetRow(m, 0, strong);

@@ -171,18 +171,18 @@ internal static class PhasePlaneRcs
 
         // An angle beyond the half width counts as outside; an angle and rate of the same sign
         // mean the error is growing.
-        var sideOfBand = Math.Abs(angle) > halfBandRad;
-        var entering   = angle * rate > 0.0;
+        var outside = Math.Abs(angle) > halfBandRad;
+        var growing = angle * rate > 0.0;
 
         // A direction is latched only from Inside, taken from the angle's sign, and dropped as
         // soon as either condition fails, so this test has no hysteresis and the held direction
         // does not change the output.
         switch (state)
         {
-            case State.Inside when sideOfBand && entering:
+            case State.Inside when outside && growing:
                 state = angle > 0.0 ? State.Above : State.Below;
                 break;
-            case not State.Inside when !sideOfBand || !entering:
+            case not State.Inside when !outside || !growing:
                 state = State.Inside;
                 break;
         }
@@ -209,9 +209,9 @@ internal static class PhasePlaneRcs
     internal static double TargetLine(double angle, double turn, double rateBit, double a, double band, double limit)
     {
         // half is where the braking parabolas come to rest: half the dead zone plus the
-        // turnaround; rateLimit here holds half a rate bit.
+        // turnaround; halfRateBit here holds half a rate bit.
         var half      = 0.5 * band + turn;
-        var rateLimit = 0.5 * rateBit;
+        var halfRateBit = 0.5 * rateBit;
 
         // Each threshold is the angle where a parabola reaches the next piece's rate, so the line
         // is continuous. With a 0.01, band 0.02, turn 0.01, limit 0.05 and bit 0.002, it is 0.05
@@ -227,18 +227,18 @@ internal static class PhasePlaneRcs
             return -limit;
         }
 
-        if (angle <= ParabolaInverse(rateLimit, a, -half))
+        if (angle <= ParabolaInverse(halfRateBit, a, -half))
         {
             return Parabola(angle, a, -half);
         }
 
-        if (angle >= ParabolaInverse(-rateLimit, a, half))
+        if (angle >= ParabolaInverse(-halfRateBit, a, half))
         {
             return Parabola(angle, a, half);
         }
 
         // Exactly zero angle takes the negative side.
-        return angle >= 0.0 ? -rateLimit : rateLimit;
+        return angle >= 0.0 ? -halfRateBit : halfRateBit;
     }
 
     /// <summary>The lower switch line.</summary>

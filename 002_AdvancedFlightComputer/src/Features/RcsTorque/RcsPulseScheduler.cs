@@ -261,13 +261,13 @@ internal static class RcsPulseScheduler
         }
         var plus  = dw > 0.0;
         var end   = plus ? plusEnd : minusEnd;
-        var hold  = plus ? minusEnd : plusEnd;
+        var opposite = plus ? minusEnd : plusEnd;
         var duty  = plus ? plusDuty : minusDuty;
         var torque = plus ? plusTorqueNm : minusTorqueNm;
 
         // The opposite direction's set is shut first, even when this direction has no torque and
         // nothing fires.
-        EndAll(hold, nowS);
+        EndAll(opposite, nowS);
 
         if (!(torque > 0.0))
         {

@@ -11,7 +11,7 @@ using AdvancedFlightComputer.Features.RcsTranslation;
 namespace AdvancedFlightComputer.Features.RcsTorque;
 
 /// <summary>
-/// Allocates a body-frame ATTITUDE TORQUE demand across firing RCS disks (spec §3, mirroring
+/// Allocates a body-frame ATTITUDE TORQUE demand across firing RCS disks (mirroring
 /// RcsTranslationPlanner / RcsLpSolver). Each firing disk i has a unit torque direction (3×N matrix
 /// <see cref="Torque"/>) and a scalar mass-flow rate <see cref="Flow"/>[i] (kg/s). The LP decides the duty
 /// in [0,1] per disk so the summed torque matches the demanded 3-axis torque at minimum mass flow.
@@ -129,13 +129,13 @@ internal sealed class RcsTorqueAllocator
             // error dearer, so weights (5, 1, 1) leave error on Y or Z before X.
             double weight = priority.Length > k && priority[k] > 0d ? priority[k] : 1.0;
             // columns 2n+2k and 2n+2k+1 are the positive and negative shortfall of axis k.
-            int rowBase = 2 * n + 2 * k;
+            int columnBase = 2 * n + 2 * k;
             // Torque row k reads Σ T·u + s⁺ − s⁻ = demand_k, so error of either sign can absorb
             // the unmet part.
-            constraints[rowBase * rowCount + k] = 1.0;
-            constraints[(rowBase + 1) * rowCount + k] = -1.0;
-            cost[rowBase] = weight * shortfallCost;
-            cost[rowBase + 1] = weight * shortfallCost;
+            constraints[columnBase * rowCount + k] = 1.0;
+            constraints[(columnBase + 1) * rowCount + k] = -1.0;
+            cost[columnBase] = weight * shortfallCost;
+            cost[columnBase + 1] = weight * shortfallCost;
         }
 
         double[]? optimal = RcsLpSolver.Solve(rowCount, columnCount, constraints, cost, rhs);

@@ -292,7 +292,7 @@ internal static class RcsExecutor
         double[] force = new double[3 * n], torque = new double[3 * n], flow = new double[n];
         ReadOnlySpan<RocketState> states = RocketStates.Of(vehicle.Parts);
         float3 com = vehicle.CenterOfMassAsmbF;
-        float pressure = (float)vehicle.PhysicsEnvironment.AtmosphericPressure;
+        float pressure = vehicle.PhysicsEnvironment.AtmosphericPressure;
         RcsCtrlFrame body = new(floatQuat.Identity);
         for (int i = 0; i < n; i++)
         {

@@ -197,12 +197,12 @@ internal static class MoonInjectionPlanner
         // arrival position lies out of the parking plane.
         if (costs[bestImpulseOffset] > maximumCost)
         {
-            var node = parking.GetOrbitNormalCci();
+            var normal = parking.GetOrbitNormalCci();
             var arrivalState = moon.Orbit.GetStateVectorsAt(new UniverseTime(t0 + bestImpulseOffset * departureStep + flights[bestImpulseOffset]));
             // Arcsine of the dot product of the orbit normal with the unit vector to the moon at
             // arrival; the clamp keeps rounding from pushing the argument outside [-1, 1] and
             // giving NaN.
-            var planeOffsetRadians = Math.Asin(Math.Clamp(double3.Dot(node, double3.Normalize(arrivalState.PositionCci)), -1d, 1d));
+            var planeOffsetRadians = Math.Asin(Math.Clamp(double3.Dot(normal, double3.Normalize(arrivalState.PositionCci)), -1d, 1d));
             var planeOffsetDegrees = planeOffsetRadians * 180d / Math.PI;
             refusal = $"{moon.Id.ToUpperInvariant()} IS {Math.Abs(planeOffsetDegrees):F0} DEG OUT OF THE PARKING PLANE AT ARRIVAL, THE INJECTION WOULD COST {costs[bestImpulseOffset]:F0} M/S. LAUNCH INTO A PLANE THAT HOLDS {moon.Id.ToUpperInvariant()}";
             return false;
@@ -312,7 +312,7 @@ internal static class MoonInjectionPlanner
         var periapsisTolerance = Math.Max(PeriapsisToleranceFloorM, PeriapsisTolerance * (rp - moonBody.MeanRadius));
         // Each flyby side restarts the aim from rp, while the kept plan carries across sides, so
         // both sides compete.
-        foreach (FlybySide farSide in Enum.GetValues<FlybySide>())
+        foreach (FlybySide side in Enum.GetValues<FlybySide>())
         {
         var burnAltitude = rp;
         var secantBurn = double.NaN;
@@ -328,7 +328,7 @@ internal static class MoonInjectionPlanner
                 start,
                 transit,
                 burnAltitude,
-                farSide,
+                side,
                 3);
             // No solver result ends the attempts on this side.
             if (outcome.Result is not { } runtimePlan)
@@ -390,7 +390,7 @@ internal static class MoonInjectionPlanner
                         impulsiveMs,
                         runtimePlan.Arrival ?? start + transit,
                         periapsisRadius,
-                        farSide);
+                        side);
                     found = true;
                 }
             }
@@ -436,11 +436,11 @@ internal static class MoonInjectionPlanner
     public static UniverseTime? SphereEntryTime(Vehicle vehicle, IParentBody moonBody)
     {
         // Returns the start of the first patch, in plan order, whose parent is the moon.
-        foreach (PatchedConic terminal in vehicle.FlightPlan.Patches)
+        foreach (PatchedConic patch in vehicle.FlightPlan.Patches)
         {
-            if (terminal.Orbit.Parent?.Id == moonBody.Id)
+            if (patch.Orbit.Parent?.Id == moonBody.Id)
             {
-                return terminal.StartTime;
+                return patch.StartTime;
             }
         }
 
@@ -582,8 +582,8 @@ internal static class MoonInjectionPlanner
         {
             // On the first pass, or when the miss barely moved, the gradient length stands in for
             // the slope: along the unit direction the miss changes by that many metres per m/s.
-            var divided = double.IsNaN(previousMiss) || Math.Abs(miss - previousMiss) < 1d;
-            var slope = divided ? length : (miss - previousMiss) / (speed - previousSpeed);
+            var useGradient = double.IsNaN(previousMiss) || Math.Abs(miss - previousMiss) < 1d;
+            var slope = useGradient ? length : (miss - previousMiss) / (speed - previousSpeed);
             if (!(Math.Abs(slope) > 0d))
             {
                 return false;
@@ -674,30 +674,30 @@ internal static class MoonInjectionPlanner
         miss = periapsis = double.NaN;
         arrival = default;
 
-        foreach (PatchedConic terminal in plan.Patches)
+        foreach (PatchedConic patch in plan.Patches)
         {
             // Only the first patch whose parent is the moon is examined.
-            if (terminal.Orbit.Parent?.Id != moonBody.Id)
+            if (patch.Orbit.Parent?.Id != moonBody.Id)
             {
                 continue;
             }
 
-            var eccentricity = terminal.Orbit.Eccentricity;
-            periapsis = terminal.Orbit.Periapsis;
+            var eccentricity = patch.Orbit.Eccentricity;
+            periapsis = patch.Orbit.Periapsis;
             // A bound or degenerate moon patch gives no asymptote, so no miss.
-            if (terminal.Orbit is not Orbit.Hyperbolic || !(eccentricity > 1d) || !(periapsis > 0.0))
+            if (patch.Orbit is not Orbit.Hyperbolic || !(eccentricity > 1d) || !(periapsis > 0.0))
             {
                 return false;
             }
 
             // This is the square of the hyperbolic excess speed, from rp = mu(e - 1) / v².
-            var speed = moonBody.Mu * (eccentricity - 1d) / periapsis;
+            var speedSquared = moonBody.Mu * (eccentricity - 1d) / periapsis;
             // The first term is the patch's impact parameter; the second is the impact parameter
             // giving periapsis rp at the same excess speed. Example: e = 2 and periapsis 2000 km
             // give an impact parameter of 2000 km times the square root of 3, about 3464 km.
             miss = periapsis * Math.Sqrt((eccentricity + 1d) / (eccentricity - 1d))
-                - Math.Sqrt(rp * rp + 2.0 * moonBody.Mu * rp / speed);
-            arrival = terminal.Orbit.TimeAtPeriapsis;
+                - Math.Sqrt(rp * rp + 2.0 * moonBody.Mu * rp / speedSquared);
+            arrival = patch.Orbit.TimeAtPeriapsis;
             return double.IsFinite(miss);
         }
 
@@ -720,11 +720,11 @@ internal static class MoonInjectionPlanner
     {
         // An existing moon patch answers directly: its start when bound, its periapsis time when
         // not.
-        foreach (PatchedConic terminal in vehicle.FlightPlan.Patches)
+        foreach (PatchedConic patch in vehicle.FlightPlan.Patches)
         {
-            if (terminal.Orbit.Parent?.Id == moonBody.Id)
+            if (patch.Orbit.Parent?.Id == moonBody.Id)
             {
-                return terminal.Orbit.IsBound() ? terminal.StartTime : terminal.Orbit.TimeAtPeriapsis;
+                return patch.Orbit.IsBound() ? patch.StartTime : patch.Orbit.TimeAtPeriapsis;
             }
         }
 
@@ -872,7 +872,7 @@ internal static class MoonInjectionPlanner
         // Circle when the budget share covers the cut; else spend the share and check the
         // apoapsis it leaves.
         var deltaV = speed - circularSpeed;
-        var shortfall = deltaV;
+        var circularDv = deltaV;
         var circular = true;
         // Example: 2400 m/s at periapsis and 1600 m/s circular need 800 m/s; with 700 m/s
         // available the share is 679 m/s, so the capture is elliptic at 1721 m/s. The negated test
@@ -881,17 +881,17 @@ internal static class MoonInjectionPlanner
         {
             circular = false;
             deltaV = availableDvMs * CaptureBudgetShare;
-            var unbound = speed - deltaV;
+            var speedAfter = speed - deltaV;
             // Specific orbital energy after the cut; a negative value gives 2a = -mu / energy, and
             // the apoapsis radius is 2a minus the periapsis radius.
-            var episemi = 0.5 * unbound * unbound - mu / radius;
-            var apoapsisRadius = episemi < 0.0 ? -mu / episemi - radius : double.PositiveInfinity;
+            var energy = 0.5 * speedAfter * speedAfter - mu / radius;
+            var apoapsisRadius = energy < 0.0 ? -mu / energy - radius : double.PositiveInfinity;
 
             // No burn at all, or an apoapsis beyond half the sphere of influence, is no capture.
             if (!(deltaV > 0.0) || !(apoapsisRadius <= 0.5 * moonBody.SphereOfInfluence))
             {
                 // The refusal reports the circular cut and the budget, floored at zero.
-                refusal = $"A CAPTURE AT {moonId} NEEDS {shortfall:F0} M/S FOR A CIRCLE, THE CRAFT HAS {Math.Max(availableDvMs, 0.0):F0} M/S";
+                refusal = $"A CAPTURE AT {moonId} NEEDS {circularDv:F0} M/S FOR A CIRCLE, THE CRAFT HAS {Math.Max(availableDvMs, 0.0):F0} M/S";
                 return false;
             }
         }
@@ -946,7 +946,7 @@ internal static class MoonInjectionPlanner
         {
             // A freshly created plan, not the vehicle's own, so the vehicle's plan is left
             // unchanged by the preview.
-            var plan = FlightPlan.CreateUninitialized(((Astronomical)vehicle).Hash);
+            var plan = FlightPlan.CreateUninitialized(vehicle.Hash);
             // The vehicle's bounding radius is used as the impact clearance margin.
             plan.ImpactClearanceMargin = vehicle.BoundingSphereRadiusBody;
             PatchedConic node = Core.FiniteBurns.TryAddFiniteBurn(

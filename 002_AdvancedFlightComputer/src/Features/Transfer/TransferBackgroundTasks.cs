@@ -311,15 +311,15 @@ internal sealed class TransferRefineTask
         // A bound target is searched by sweeping only the burn's local X component across ±5%, in
         // steps of 1.0.
         double delta = entry.TransferData.TransferDvVlf.X * 0.05;
-        double start = entry.TransferData.TransferDvVlf.X - delta, stop2 = entry.TransferData.TransferDvVlf.X + delta;
-        if (start > stop2)
-            (start, stop2) = (stop2, start);
+        double start = entry.TransferData.TransferDvVlf.X - delta, end = entry.TransferData.TransferDvVlf.X + delta;
+        if (start > end)
+            (start, end) = (end, start);
 
         // Caps the attempts: X = 200 gives delta 10, a range of 190 to 210 and limit 19, so 190
         // through 208 are tried. When |X| ≤ 10, limit is 0 or less and nothing is tried.
         double limit = Math.Abs(delta) * 2.0 - 1.0;
         int count = 0;
-        for (double varying = start; varying < stop2 && count < limit; count++, varying += 1.0)
+        for (double varying = start; varying < end && count < limit; count++, varying += 1.0)
         {
             if (stop.IsCancellationRequested)
                 return false;

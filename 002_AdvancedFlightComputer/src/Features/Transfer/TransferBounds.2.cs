@@ -93,17 +93,17 @@ internal static class TransferBounds
   // star, or another celestial orbiting that star: the contiguous "Stellar->" navigation regions.
   private static bool InSameNeighbourhood(KSA.Astronomical astronomical, KSA.IOrbiter orbiter, KSA.IParentBody parent)
   {
-    var source = parent as KSA.Celestial;
-    var sourceStar = parent as KSA.StellarBody;
+    var parentCelestial = parent as KSA.Celestial;
+    var parentStar = parent as KSA.StellarBody;
     if (parent is KSA.OrbitingStar star)
       return ((object?)orbiter.Parent == star) || ((object?)orbiter.Parent == star.Parent);
     if (((KSA.IObjectId)parent).IsMoon())
-      return ((KSA.IObjectId)orbiter.Parent)?.Id == source?.Parent.Id;
+      return ((KSA.IObjectId)orbiter.Parent)?.Id == parentCelestial?.Parent.Id;
     // Otherwise, a moon qualifies only if it orbits the parent itself. Any other body must share
     // the parent's parent, or must orbit the parent when the parent is a star rather than a
     // celestial.
     return astronomical.IsMoon()
       ? ((KSA.IObjectId)orbiter.Parent)?.Id == ((KSA.IObjectId)parent).Id
-      : ((KSA.IObjectId)orbiter.Parent)?.Id == (source != null ? ((KSA.IObjectId)source.Parent).Id : sourceStar?.Id);
+      : ((KSA.IObjectId)orbiter.Parent)?.Id == (parentCelestial != null ? ((KSA.IObjectId)parentCelestial.Parent).Id : parentStar?.Id);
   }
 }

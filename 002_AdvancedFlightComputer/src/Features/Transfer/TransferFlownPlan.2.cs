@@ -96,12 +96,11 @@ internal static class TransferFlownPlan
       return;
     try
     {
-      var effTransit = data.Arrival;
       var burn = Core.FiniteBurns.Refine(patch.Orbit, _start, _instantDvVlf, phases,
-        Core.FiniteBurnGoal.Transfer(effTransit));
+        Core.FiniteBurnGoal.Transfer(data.Arrival));
       _dvVlf = burn.DvVlf;
 
-      var plan = KSA.FlightPlan.CreateUninitialized(((KSA.Astronomical)source).Hash);
+      var plan = KSA.FlightPlan.CreateUninitialized(source.Hash);
       if (Core.FiniteBurns.TryAddFiniteBurn(plan, patch, _start, _dvVlf, phases, out var drifted) == null)
       {
         _dvVlf = _instantDvVlf;

@@ -269,8 +269,8 @@ internal static class TransferSession
 
     // Whether the departure burn is one of this mod's scheduled transfer passes.
     private static bool RunsTransferPasses(Vehicle source) =>
-        source != null && MultiPassRegistry.TryGet(source.Id, out var pass)
-        && pass.Intent is HohmannTransferIntent;
+        source != null && MultiPassRegistry.TryGet(source.Id, out var run)
+        && run.Intent is HohmannTransferIntent;
 
     // Rebuild Info when the source's parent body changes. Skipped while a committed burn
     // owns the transfer.
@@ -478,10 +478,10 @@ internal static class TransferSession
         {
             // The flight plan is solved on first selection and cached in PorkChopData for later
             // selections.
-            var task = _scores?.SolveForSelection(index.X, index.Y);
-            if (task != null)
+            var solved = _scores?.SolveForSelection(index.X, index.Y);
+            if (solved != null)
             {
-                cell = BuildSelection(info, target, task);
+                cell = BuildSelection(info, target, solved);
                 info.PorkChopData[index.X, index.Y] = cell;
             }
         }

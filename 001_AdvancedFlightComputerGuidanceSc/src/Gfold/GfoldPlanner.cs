@@ -253,14 +253,14 @@ public static class GfoldPlanner
     /// <summary>
     /// The time of flight in [<paramref name="minTime"/>, <paramref name="maxTime"/>] that burns
     /// least, to within <paramref name="step"/> seconds. The search starts on a window of
-    /// ±<paramref name="fromTime"/> seconds about <paramref name="initialTime"/>, slides the
+    /// ±<paramref name="halfWindowS"/> seconds about <paramref name="initialTime"/>, slides the
     /// window while its best time sits on an edge, widens it while no time in it gives a path,
     /// then closes on the best time by golden sections. Every new best path is offered to
     /// <paramref name="preview"/>. The whole search stops after <paramref name="budgetS"/> seconds
     /// or when <paramref name="stop"/> is cancelled, and then returns its best so far with
     /// <see cref="SearchResult.Complete"/> false.
     /// </summary>
-    public static SearchResult SearchMinFuel(GfoldParams p, int nodes, double fromTime, double step,
+    public static SearchResult SearchMinFuel(GfoldParams p, int nodes, double halfWindowS, double step,
         double minTime, double maxTime, GfoldOptions options, double initialTime, double budgetS,
         CancellationToken stop, Action<SearchResult>? preview)
     {
@@ -268,7 +268,7 @@ public static class GfoldPlanner
         step = step > 0.0 ? step : 0.25;
         minTime = Math.Max(minTime, step);
         if (!(maxTime >= minTime)) maxTime = minTime;
-        double half = Math.Max(fromTime, step);
+        double half = Math.Max(halfWindowS, step);
         double center = Math.Clamp(double.IsFinite(initialTime) ? initialTime : 0.5 * (minTime + maxTime), minTime, maxTime);
 
         GfoldTrajectory? best = null;

@@ -248,7 +248,7 @@ public sealed class EntryDynamics
     }
 
     /// <summary>Peak heating rate [W/m^2] along the equilibrium glide at the least bank (BankMinDeg), and the speed [m/s] at that peak.</summary>
-    public (double PeakRatio, double VAtPeak) LeastPeakHeating(double e0, double ef, EntryConfig cfg)
+    public (double PeakRate, double VAtPeak) LeastPeakHeating(double e0, double ef, EntryConfig cfg)
     {
         // The cosine of the least bank is the largest vertical share of lift that the
         // configuration allows.

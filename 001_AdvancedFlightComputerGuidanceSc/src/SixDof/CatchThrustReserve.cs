@@ -63,7 +63,7 @@ public static class CatchThrustReserve {
     /// at the last, whose throttle command stays at or above <see cref="LitShare"/> of the peak command from
     /// <paramref name="firstBurn"/> on. NaNs when the inputs are unusable or nothing burns.
     /// </summary>
-    public static (double thrustOverWeight, double terminalSpeedMs) FinalBraking( double[] x, double[] u, int nodes, int firstBurn ) {
+    public static (double speedMs, double massKg) FinalBraking( double[] x, double[] u, int nodes, int firstBurn ) {
         // Each node holds 14 state entries: velocity at offsets 3 to 5, and offset 13 is the value
         // returned second.
         const int StateLen = 14;

@@ -73,7 +73,7 @@ public class GfoldPlannerTests
     {
         var p = Lander();
         var previews = new List<GfoldPlanner.SearchResult>();
-        var res = GfoldPlanner.SearchMinFuel(p, 15, fromTime: 10, step: 0.5, minTime: 5, maxTime: 120,
+        var res = GfoldPlanner.SearchMinFuel(p, 15, halfWindowS: 10, step: 0.5, minTime: 5, maxTime: 120,
             NoLimit, initialTime: 60, 30.0, CancellationToken.None, previews.Add);
 
         Assert.True(res.Complete);

@@ -96,18 +96,18 @@ internal static partial class HohmannFlybyUI
     /// <summary>
     /// The plan the departure gives, followed into the moon's sphere of influence, and the
     /// periapsis it predicts there. The burn goes on the craft's current conic, or with
-    /// allowPklInjection on any conic of its plan; with surface on, a periapsis under the
+    /// allowAnyConic on any conic of its plan; with surface on, a periapsis under the
     /// surface is refused.
     /// </summary>
     internal static FlybyPrediction BuildPreview(Vehicle vehicle, Celestial moon, IParentBody moonBody, FlybyTargeting.FlybyResult flyby,
-        out FlightPlan? copy, bool surface = true, bool allowPklInjection = false)
+        out FlightPlan? copy, bool surface = true, bool allowAnyConic = false)
     {
         copy = null;
         if (!double.IsFinite(flyby.DvVlf.Length()))
             return FlybyPrediction.Fail(FlybyPredictionStatus.NoDeparture, "No departure burn.");
         var patches = vehicle.FlightPlan.Patches;
         var patch = vehicle.FlightPlan.TryFindPatch(flyby.BurnTime);
-        if (patch is null || (!allowPklInjection && !ReferenceEquals(patch, patches[0])))
+        if (patch is null || (!allowAnyConic && !ReferenceEquals(patch, patches[0])))
             return FlybyPrediction.Fail(FlybyPredictionStatus.NoCoveringPatch, "The burn time is on no conic of the plan.");
         var plan = FlightPlan.CreateUninitialized(vehicle.Hash);
         var coast = new PatchedConic(patch) { EndTime = flyby.BurnTime };

@@ -93,7 +93,7 @@ internal sealed class GfoldSolveJob : IDisposable
             // The search starts from the retained duration when that clears MinTime, otherwise
             // from the EstimateTime guess.
             var search = !stop.IsCancellationRequested && budgetSeconds > 0
-                ? GfoldPlanner.SearchMinFuel(p, request.Nodes, fromTime: 10,
+                ? GfoldPlanner.SearchMinFuel(p, request.Nodes, halfWindowS: 10,
                     step: MinFuelSearchStepS, minTime: request.MinTime, maxTime: request.MaxTime,
                     options: legOptions, initialTime: durationSeconds > request.MinTime
                         ? durationSeconds : EstimateTime(p), budgetSeconds,

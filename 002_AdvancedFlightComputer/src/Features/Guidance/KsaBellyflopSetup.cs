@@ -122,7 +122,7 @@ internal static class KsaBellyflopSetup
     /// flow angles; zero when the model has no axes or the nose is along the airstream.
     /// </para>
     /// </summary>
-    public static (double AlphaDeg, double BetaDeg, double RollDeg) AnglesNow(
+    public static (double AlphaRad, double BetaRad, double RollRad) AnglesNow(
         Vehicle vehicle, KsaFrameBridge.SiteFrame frame, BellyflopModel model, double3 bellyBody, System.ReadOnlySpan<double> x)
     {
         doubleQuat bodyToCci = KsaFrameBridge.BodyToCci(vehicle);

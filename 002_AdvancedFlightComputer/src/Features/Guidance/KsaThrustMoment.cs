@@ -105,7 +105,7 @@ internal static class KsaThrustMoment
 	/// <summary>
 	/// Lateral part of the rest torque, and how much torque the engines' gimbals can apply against it.
 	/// </summary>
-	internal static (double SteeringAngularAcceleration, double ControllableYawAngularAcceleration) LateralAgainstGimbals(
+	internal static (double LateralTorque, double ControlTorque) LateralAgainstGimbals(
 		Vehicle vehicle,
 		IReadOnlyCollection<EngineController> engines)
 	{

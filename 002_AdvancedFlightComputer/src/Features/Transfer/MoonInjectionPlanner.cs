@@ -352,7 +352,7 @@ internal static class MoonInjectionPlanner
                 moonBody,
                 runtimePlan,
                 out _,
-                allowPklInjection: true);
+                allowAnyConic: true);
             double periapsisRadius;
             if (prediction.Status == FlybyPredictionStatus.Available && prediction.PeriapsisRadius is { } availablePeriapsis)
             {
@@ -650,7 +650,7 @@ internal static class MoonInjectionPlanner
 
             // Needs an available preview, an edited plan and a hyperbolic moon patch on that plan.
             return HohmannFlybyUI
-                    .BuildPreview(vehicle, moon, moonBody, Result(dvVlf), out var edited, allowPklInjection: true)
+                    .BuildPreview(vehicle, moon, moonBody, Result(dvVlf), out var edited, allowAnyConic: true)
                     .Status == FlybyPredictionStatus.Available
                 && edited != null
                 && TryMiss(edited, moonBody, rp, out burnMiss, out periapsis, out arrival);

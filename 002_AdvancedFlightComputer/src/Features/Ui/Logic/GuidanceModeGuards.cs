@@ -31,7 +31,7 @@ public static class GuidanceModeGuards {
     public const double EmergencyBrakeMinSinkMs = 5.0;
 
     /// <summary>Net deceleration at or below which the engine cannot usefully stop the fall.</summary>
-    public const double EmergencyBrakeTargetSinkMs = 0.5;
+    public const double EmergencyBrakeMinNetDecelMs2 = 0.5;
 
     /// <summary>|v| below this with the engine lit counts as stationary.</summary>
     public const double CatchStallMs = 0.2;
@@ -432,7 +432,7 @@ public static class GuidanceModeGuards {
         var sink = -verticalSpeedMs;
         var net = maxThrustN / massKg - gravityMs2;
         // Example: sinking at 8 m/s with net deceleration at or below 0.5 triggers at 80 m.
-        if (net <= EmergencyBrakeTargetSinkMs) {
+        if (net <= EmergencyBrakeMinNetDecelMs2) {
             // Too little net deceleration for the stop-distance law: use a fixed multiple of the sink rate.
             return legsAltM <= sink * VacuumClimbHoldMaxQPa;
         }

@@ -94,10 +94,10 @@ internal static class LaunchReach
         // East component of the orbit velocity less the ground's eastward speed, equatorSpeedMs
         // times cos(lat). The north component is unaffected by the body's spin. Example: a 7800
         // m/s orbit, a 465 m/s equator speed, lat 0 and inc 0 give 7335 m/s.
-        var headingRightMs = orbitSpeedMs * z - equatorSpeedMs * c;
-        var forwardMs = orbitSpeedMs * Math.Sqrt(1.0 - z * z);
+        var eastMs = orbitSpeedMs * z - equatorSpeedMs * c;
+        var northMs = orbitSpeedMs * Math.Sqrt(1.0 - z * z);
         // The ground-relative speed is the length of the east and north components together.
-        return Math.Sqrt(headingRightMs * headingRightMs + forwardMs * forwardMs);
+        return Math.Sqrt(eastMs * eastMs + northMs * northMs);
     }
 
     /// <summary>The highest inclination the site's latitude reaches, degrees: 180 minus the lowest.</summary>

@@ -43,11 +43,11 @@ internal static class PlanWords
     /// that, nothing where the miss is not known.
     /// </summary>
     public static PlanWord Miss(double km)
-        => double.IsFinite(km) ? (km <= 1 ? OnTarget : OffTarget) : default;
+        => double.IsFinite(km) ? (km <= OnTargetKm ? OnTarget : OffTarget) : default;
 
     /// <summary>The miss word's colour.</summary>
     public static PlanTone MissTone(double km, bool flying)
-        => ColorRules.MissTone(km, flying, km >= FarMissKm, 1);
+        => ColorRules.MissTone(km, flying, km >= FarMissKm, OnTargetKm);
 
     /// <summary>A manual hold until the given time.</summary>
     public static PlanWord Yours(string until) => new PlanWord($"MANUAL UNTIL {until}");

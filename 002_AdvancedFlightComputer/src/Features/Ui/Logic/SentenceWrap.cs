@@ -128,14 +128,14 @@ internal static class SentenceWrap
         // Returns unless the previous row holds at least two spaces, so giving up its last word
         // still leaves it two words.
         if (sp <= prev.Start || text.IndexOf(' ', prev.Start, prev.Length) == sp) return;
-        int ws = sp + 1, we = lastR.Start + lastR.Length - ws;
+        int ws = sp + 1, joinedLen = lastR.Start + lastR.Length - ws;
         // The last row must also begin exactly one space after the previous row ends.
-        if (ws + we > text.Length || lastR.Start != prev.Start + prev.Length + 1) return;
-        if (measure(text.AsSpan(ws, we)) > width) return;
+        if (ws + joinedLen > text.Length || lastR.Start != prev.Start + prev.Length + 1) return;
+        if (measure(text.AsSpan(ws, joinedLen)) > width) return;
         rows[last - 1] = new(prev.Start, sp - prev.Start);
         // Example: rows "aa bb cc" and "dd" become "aa bb" and "cc dd" when "cc dd" fits the
         // width.
-        rows[last] = new(ws, we);
+        rows[last] = new(ws, joinedLen);
     }
 
     private readonly record struct Slice(int Start, int Length);

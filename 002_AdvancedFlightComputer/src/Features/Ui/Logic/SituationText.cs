@@ -74,9 +74,9 @@ internal static class SituationText
     // A falling craft's detail: height first, then the time to impact.
     private static string FallFacts(in SituationFacts f, bool height = true, bool impact = true)
     {
-        string atm = height && double.IsFinite(f.HeightM) ? Fmt.Height(f.HeightM) : "";
+        string heightText = height && double.IsFinite(f.HeightM) ? Fmt.Height(f.HeightM) : "";
         string imp = impact && double.IsFinite(f.ImpactS) && f.ImpactS > 0.0 ? "IMPACT T-" + Fmt.Time(f.ImpactS) : "";
-        return atm.Length > 0 && imp.Length > 0 ? atm + ". " + imp : atm + imp;
+        return heightText.Length > 0 && imp.Length > 0 ? heightText + ". " + imp : heightText + imp;
     }
 
     // The situation alone: where the craft is, named after what it orbits or falls
@@ -131,11 +131,11 @@ internal static class SituationText
         string narrower = word + ", " + full + ". " + who;
         if (measure(narrower) <= room) return narrower;
 
-        string osc = FallFacts(f, height: false);
-        string narrowest = osc.Length > 0 ? word + ". " + osc + ". " + who : word + ". " + who;
+        string impactText = FallFacts(f, height: false);
+        string narrowest = impactText.Length > 0 ? word + ". " + impactText + ". " + who : word + ". " + who;
         if (measure(narrowest) <= room) return narrowest;
 
-        string bare = osc.Length > 0 ? osc + ". " + who : who;
+        string bare = impactText.Length > 0 ? impactText + ". " + who : who;
         return measure(bare) <= room ? bare : who;
     }
 

@@ -70,10 +70,10 @@ internal static class StageNumbers
             return "S" + (index + 1).ToString(Fmt.Inv);
         int key = stack[index];
         RunOf(stack, index, out int lo, out int hi);
-        string sup = "SEQ " + key.ToString(Fmt.Inv);
+        string tag = "SEQ " + key.ToString(Fmt.Inv);
         return hi <= lo
-            ? sup
-            : string.Concat(sup.AsSpan(), ((char)('a' + Math.Min(index - lo, 25))).ToString());
+            ? tag
+            : string.Concat(tag.AsSpan(), ((char)('a' + Math.Min(index - lo, 25))).ToString());
     }
 
     // Whether a refresh keeps the flown stack instead of the computed

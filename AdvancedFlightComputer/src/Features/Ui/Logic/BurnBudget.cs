@@ -1,139 +1,148 @@
-/*
- * Splits planned burns over the craft's stages by the rocket equation. MassForDv and DvFromMass
- * are the two directions of that equation, and everything else is built on them. OnBoard sums each
- * stage's full-fuel dv, while Pay walks the burns in order through the stages, carrying the
- * current stage, its fuel and its mass from burn to burn. After replays the same walk on a copy
- * and returns the stages still holding fuel, and Payer turns one Pay entry into a stage label.
- */
 using System;
 
 namespace AdvancedFlightComputer.Features.Ui.Logic;
 
-/// <summary>
-/// What a burn can spend of the craft: one stage's own fuel by the rocket equation, then the
-/// stage below.
-/// </summary>
+// One stage's fuel for burn arithmetic: the mass the stage ignites with,
+// the propellant it holds and its exhaust velocity.
+internal readonly record struct StageFuel(
+    int Number,
+    double StartMassKg,
+    double FuelKg,
+    double ExhaustVelocityMs);
+
+// What one burn draws: the first and last stage it draws from, the
+// propellant it uses and the Δv the stages cannot cover.
+internal readonly record struct BurnPay(
+    int FirstStage,
+    int LastStage,
+    double PropellantKg,
+    double ShortMs);
+
+// The burn budget: whether the stages carry the Δv the burns ask for, and
+// which stages each burn draws from, by the rocket equation.
 internal static class BurnBudget
 {
-    /// <summary>The propellant mass the rocket equation burns out of <paramref name="m0"/> at
-    /// <paramref name="ve"/> to gain <paramref name="dv"/>.</summary>
+    // The propellant to lose for a mass to change velocity by a Δv: the
+    // inverse of DvFromMass. Zero on a non-positive Δv, mass or exhaust
+    // velocity.
     public static double MassForDv(double m0, double dv, double ve)
     {
-        // A zero, negative or NaN input fails the positive tests and yields 0 kg. Example: m0 1000
-        // kg, ve 3000 m/s and dv 300 m/s give 1000 × (1 − e^−0.1) ≈ 95.2 kg.
-        if (!(m0 > 0d) || !(ve > 0d) || !(dv > 0d)) return 0d;
-        return m0 * (1d - Math.Exp(-dv / ve));
+        return !(m0 > 0.0) || !(ve > 0.0) || !(dv > 0.0) ? 0.0 : m0 * (1.0 - Math.Exp(-dv / ve));
     }
 
     public static double DvFromMass(double m0, double m1, double ve)
     {
-        // Non-positive or NaN masses or velocity, or an end mass above the start mass, give 0.
-        // Example: 1000 kg down to 500 kg at 3000 m/s gives 3000 × ln 2 ≈ 2079 m/s.
-        if (!(m0 > 0d) || !(m1 > 0d) || !(ve > 0d) || m0 < m1) return 0d;
-        return ve * Math.Log(m0 / m1);
+        return !(m0 > 0.0) || !(m1 > 0.0) || !(ve > 0.0) || !(m0 >= m1) ? 0.0 : ve * Math.Log(m0 / m1);
     }
 
-    /// <summary>What the craft's own fuel can do, stage by stage.</summary>
+    // The Δv the stages hold: the sum of each stage's whole draw to
+    // exhaustion.
     public static double OnBoard(StageFuel[] stages)
     {
-        double sum = 0;
-        // A stage whose fuel is at least its start mass leaves no positive end mass and adds 0.
+        double sum = 0.0;
         foreach (StageFuel s in stages)
+        {
             sum += DvFromMass(s.StartMassKg, s.StartMassKg - s.FuelKg, s.ExhaustVelocityMs);
+        }
         return sum;
     }
 
-    /// <summary>Whether the burns ask for more than 0.1% above what is on board.</summary>
+    // Short when the burns ask for more than 0.1 % over what is on board.
     public static bool IsShort(double onBoardMs, double totalDv)
-        => totalDv > onBoardMs * 1.001;
+    {
+        return totalDv > onBoardMs * (1.0 + 0.001);
+    }
 
-    /// <summary>Which stages pay each burn, the propellant it spends and the dv left unpaid.</summary>
+    // The stage draw each burn pays, the stages worked in the given order:
+    // the propellant it uses, the stages it draws down through, and the Δv
+    // left uncovered once the stages run out. A burn that outlasts a stage
+    // goes on with the next one at that stage's start mass.
     public static BurnPay[] Pay(StageFuel[] stages, double[] burnsDv)
     {
-        var result = new BurnPay[burnsDv.Length];
-        int stage = 0;
-        // The running fuel and mass belong to the current stage and carry across burns, so a later
-        // burn starts from what the earlier ones left of that stage.
-        double fuelKg = stages.Length > 0 ? stages[0].FuelKg : 0;
-        double m = stages.Length > 0 ? stages[0].StartMassKg : 0;
-        for (int i = 0; i < burnsDv.Length; i++)
+        var pays = new BurnPay[burnsDv.Length];
+        int current = 0;
+        double left = stages.Length > 0 ? stages[0].FuelKg : 0.0;
+        double mass = stages.Length > 0 ? stages[0].StartMassKg : 0.0;
+        for (int b = 0; b < burnsDv.Length; b++)
         {
-            double remainTarget = Math.Max(0d, burnsDv[i]);
-            int first = -1, last = -1;
-            double spent = 0;
-            // The 1e-6 limits here and below absorb rounding residue in m/s and kg, so a leftover
-            // crumb neither opens a new stage nor counts as unpaid.
-            while (remainTarget > 1e-6 && stage < stages.Length)
+            double want = Math.Max(0.0, burnsDv[b]);
+            int first = -1;
+            int last = -1;
+            double paid = 0.0;
+            while (want > 1.0e-6 && current < stages.Length)
             {
-                // An empty stage hands over to the next, which restarts from its own start mass;
-                // past the last stage the loop ends with the rest of the burn unpaid.
-                if (fuelKg <= 1e-6)
+                if (left <= 1.0e-6)
                 {
-                    stage++;
-                    if (stage < stages.Length)
+                    current++;
+                    if (current < stages.Length)
                     {
-                        fuelKg = stages[stage].FuelKg;
-                        m = stages[stage].StartMassKg;
+                        left = stages[current].FuelKg;
+                        mass = stages[current].StartMassKg;
                     }
                     continue;
                 }
-                double v = stages[stage].ExhaustVelocityMs;
-                double need = MassForDv(m, remainTarget, v);
-                if (first < 0) first = stage;
-                last = stage;
-                // Either the stage covers the rest of the burn, or it burns dry, the dv its whole
-                // remaining fuel gives is taken off, and the next pass moves to the next stage.
-                if (need <= fuelKg)
+                double ve = stages[current].ExhaustVelocityMs;
+                double draw = MassForDv(mass, want, ve);
+                if (first < 0)
                 {
-                    spent += need;
-                    fuelKg -= need;
-                    m -= need;
-                    remainTarget = 0;
+                    first = current;
+                }
+                last = current;
+                if (draw <= left)
+                {
+                    paid += draw;
+                    left -= draw;
+                    mass -= draw;
+                    want = 0.0;
                 }
                 else
                 {
-                    remainTarget -= DvFromMass(m, m - fuelKg, v);
-                    spent += fuelKg;
-                    m -= fuelKg;
-                    fuelKg = 0;
+                    want -= DvFromMass(mass, mass - left, ve);
+                    paid += left;
+                    mass -= left;
+                    left = 0.0;
                 }
             }
-            // First and last stay -1 when the burn is zero or no stage has fuel left to pay it.
-            result[i] = new BurnPay(first, last, spent, remainTarget > 1e-6 ? remainTarget : 0);
+            pays[b] = new BurnPay(first, last, paid, want > 1.0e-6 ? want : 0.0);
         }
-        return result;
+        return pays;
     }
 
-    /// <summary>The stages left after the burns, with the propellant they spent taken off.</summary>
+    // What the stages hold once the given burns have drawn on them in
+    // order; emptied stages are left out.
     public static StageFuel[] After(StageFuel[] stages, double[] burnsDv)
     {
-        // Works on a copy so the caller's array is untouched; index i carries across burns in the
-        // same way as Pay's stage.
-        var chain = (StageFuel[])stages.Clone();
-        int i = 0;
-        foreach (double dv in burnsDv)
+        var left = (StageFuel[])stages.Clone();
+        int current = 0;
+        foreach (double want0 in burnsDv)
         {
-            double rem = Math.Max(0, dv);
-            while (rem > 1e-6 && i < chain.Length)
+            double want = Math.Max(0.0, want0);
+            while (want > 1.0e-6 && current < left.Length)
             {
-                StageFuel s = chain[i];
-                if (s.FuelKg <= 1e-6) { i++; continue; }
-                double need = MassForDv(s.StartMassKg, rem, s.ExhaustVelocityMs);
-                double spend = Math.Min(need, s.FuelKg);
-                // Same split as Pay: the burn is fully paid when the fuel covers it, otherwise the
-                // stage is emptied and its fuel's dv is deducted from what remains.
-                rem = need <= s.FuelKg ? 0d
-                    : rem - DvFromMass(s.StartMassKg, s.StartMassKg - s.FuelKg, s.ExhaustVelocityMs);
-                chain[i] = s with { StartMassKg = s.StartMassKg - spend, FuelKg = s.FuelKg - spend };
+                StageFuel s = left[current];
+                if (s.FuelKg <= 1.0e-6)
+                {
+                    current++;
+                    continue;
+                }
+                double draw = MassForDv(s.StartMassKg, want, s.ExhaustVelocityMs);
+                double payed = Math.Min(draw, s.FuelKg);
+                want = draw <= s.FuelKg ? 0.0 : want - DvFromMass(s.StartMassKg, s.StartMassKg - s.FuelKg, s.ExhaustVelocityMs);
+                left[current] = s with { StartMassKg = s.StartMassKg - payed, FuelKg = s.FuelKg - payed };
             }
         }
-        // Stages emptied to within 1e-6 kg are dropped, so the result can be shorter than the
-        // input.
-        return Array.FindAll(chain, s => s.FuelKg > 1e-6);
+        return Array.FindAll(left, s => s.FuelKg > 1.0e-6);
     }
 
-    /// <summary>"SEQ n" for one stage, "SEQ n-m" when the burn spends across sequences.</summary>
-    public static string Payer(StageFuel[] stages, in BurnPay pay) => pay.FirstStage == pay.LastStage
-        ? "SEQ " + stages[pay.FirstStage].Number.ToString(Fmt.Inv)
-        : "SEQ " + stages[pay.FirstStage].Number.ToString(Fmt.Inv) + "-" + stages[pay.LastStage].Number.ToString(Fmt.Inv);
+    // The stage a burn is drawn from, by name: one stage's number when
+    // its whole draw sits on one stage, the run when it reaches past it.
+    public static string Payer(StageFuel[] stages, in BurnPay pay)
+    {
+        if (pay.FirstStage != pay.LastStage)
+        {
+            return "SEQ " + stages[pay.FirstStage].Number.ToString(Fmt.Inv) + "-"
+                 + stages[pay.LastStage].Number.ToString(Fmt.Inv);
+        }
+        return "SEQ " + stages[pay.FirstStage].Number.ToString(Fmt.Inv);
+    }
 }

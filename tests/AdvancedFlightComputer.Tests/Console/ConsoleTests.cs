@@ -38,6 +38,22 @@ public class ConsoleTests
     }
 
     [Fact]
+    public void AStagingDelayAfterTheFirstBoxKeepsItsWordWhenALaterBoxShowsOneToo()
+    {
+        using var host = new GameHost();
+        // A third row, a decoupler alone, so that the second box's delay has a later one beside it.
+        var mount = new Part("mount", 20);
+        mount.Add(new Decoupler());
+        host.Vehicle.Parts.AddSequence(host.Vehicle.Parts.Root.Attach(mount));
+        host.Frame("AFC");
+        host.Frame("STAGING");
+        host.Frame("AfcFoldHowstaging");
+        host.Frame("AfcDelayDecoupler1=1.5");
+        host.Frame("AfcDelayDecoupler2=0.5");
+        Assert.Contains(host.Frame(), l => l.Trim() == "DECOUPLER +1.5 s");
+    }
+
+    [Fact]
     public void TheMenusStopItemStopsTheAscentTheFooterStarted()
     {
         using var host = new GameHost();

@@ -338,14 +338,14 @@ static class AttitudeControlMath
     }
 
     // Convenience wrapper for callers holding the full 2-axis profile in doubles + the maxima in
-    // normalized units: clamps the normalized demand to [-1,1], steps both axes toward max
-    // rotation rad, writes the post-step normalized cmd to nextCmd, and optionally circle-
-    // clamps (magnitude kept <= 1, direction preserved).
+    // normalized units: clamps the normalized demand to [-1,1], steps both axes' angles and rates
+    // in place toward max rotation rad, writes the post-step normalized cmd to nextCmd, and
+    // optionally circle-clamps (magnitude kept <= 1, direction preserved).
     internal static void StepGimbalNormalized(
-        float angleY,
-        float rateY,
-        float angleZ,
-        float rateZ,
+        ref float angleY,
+        ref float rateY,
+        ref float angleZ,
+        ref float rateZ,
         double cmdY,
         double cmdZ,
         float maxY,

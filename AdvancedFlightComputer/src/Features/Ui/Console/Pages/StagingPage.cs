@@ -227,7 +227,7 @@ internal static partial class StagingPage
             // edge when none follows.
             float room = f.Max.X - x - (2f * s);
 
-            float limit = left + widths[i];
+            float limit = x + widths[i];
             for (int j = i + 1; j < widths.Length; j++)
             {
                 if (delay(_boxes[j]) <= 0.0)
